@@ -1,0 +1,381 @@
+using Godot;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using HorrorTag.Core;
+using HorrorTag.Networking;
+
+namespace HorrorTag.Godot;
+
+public partial class GameRoot
+{
+private string OtherCaseSite(GameState state, HouseStyle style, ObservatoryCaseSite site) =>
+    GameFormat("Or {0} in {1}.", UpperFirst(CaseSiteName(site.Kind)), CaseSiteLocation(state, style, site));
+
+private static string CaseSiteLocation(GameState state, HouseStyle style, ObservatoryCaseSite site)
+{
+    // A layout can be absent, or a site can reference a room that isn't in it. In either case only
+    // the floor name is shown.
+    MansionRoom room = state.House.Layout?.Rooms.FirstOrDefault(candidate => candidate.Id == site.RoomId);
+    // On the observatory style, floor 2 gets its own name, "Dome level". All other floors use
+    // ManorFloorName.
+    string floor = style == HouseStyle.Observatory && site.Floor == 2 ? GameText("Dome level") : ManorFloorName(site.Floor);
+    if (room is not null) return GameText(room.Name) + " · " + floor;
+    return floor;
+}
+
+private void ConnectWardrobe(OptionButton skin, OptionButton hat, OptionButton coat, OptionButton hunter, OptionButton flare, Button back, Button survivorView, Button hunterView, Button evidenceEntry, Button onlineEntry)
+{
+    void OpenWardrobe(Control origin)
+    {
+        // The origin menu, the focused control and whether the title menu was showing are all
+        // recorded before hiding, so closing the wardrobe can restore each of them.
+        _appearanceReturnMenu = origin;
+        _appearanceReturnFocus = GetViewport().GuiGetFocusOwner();
+        _restoreTitleAfterAppearance = _menu.Visible;
+        _menu.Hide();
+        origin.Hide();
+        _appearancePanel.Show();
+        // Edits are made on _appearancePreview, starting from the current appearance. The
+        // dropdowns below are synced to that same starting point.
+        _appearancePreview = _playerAppearance;
+        skin.Select(skin.GetItemIndex((int)_playerAppearance.SkinTone));
+        hat.Select(hat.GetItemIndex((int)_playerAppearance.Hat));
+        coat.Select(coat.GetItemIndex((int)_playerAppearance.Coat));
+        hunter.Select(hunter.GetItemIndex((int)_playerAppearance.HunterAdornment));
+        flare.Select(flare.GetItemIndex((int)_playerAppearance.FlareHue));
+        // The preview stage is built lazily on the first open and reused afterwards.
+        if (_appearanceStage is null) _appearanceStage = BuildAppearancePreview();
+        ShowAppearanceModel(_playAsHunter);
+        RefreshWardrobeControls(null);
+        back.GrabFocus();
+    }
+    survivorView.Pressed += () => ShowAppearanceModel(false);
+    hunterView.Pressed += () => ShowAppearanceModel(true);
+    skin.ItemSelected += _ => { var appearance = _appearancePreview; appearance.SkinTone = (SkinTone)(byte)skin.GetSelectedId(); PreviewAppearance(appearance, false); };
+    hat.ItemSelected += _ => { var appearance = _appearancePreview; appearance.Hat = (SurvivorHat)(byte)hat.GetSelectedId(); PreviewAppearance(appearance, false); };
+    coat.ItemSelected += _ => { var appearance = _appearancePreview; appearance.Coat = (SurvivorCoat)(byte)coat.GetSelectedId(); PreviewAppearance(appearance, false); };
+    hunter.ItemSelected += _ => { var appearance = _appearancePreview; appearance.HunterAdornment = (HunterAdornment)(byte)hunter.GetSelectedId(); PreviewAppearance(appearance, true); };
+    // A flare hue change only updates the stored preview and the controls, with no call to
+    // PreviewAppearance.
+    flare.ItemSelected += _ => { var appearance = _appearancePreview; appearance.FlareHue = (FlareHue)(byte)flare.GetSelectedId(); _appearancePreview = appearance; RefreshWardrobeControls(null); };
+    evidenceEntry.Pressed += () => OpenWardrobe(_evidenceRoom);
+    // Ignored while an online operation is in progress.
+    onlineEntry.Pressed += () => { if (!_onlineBusy) OpenWardrobe(_onlinePanel); };
+}
+
+private static bool ReachedDiagnosticExit(CaseRouteDiagnostic driver, ObservatoryCaseEvent entry) =>
+    entry.Kind == ObservatoryCaseEventKind.Escaped && entry.SiteKind == driver.Exit;
+
+/// <summary>
+/// A seat counts as joined once the round is playing, exactly eight humans are present, and this
+/// actor has sent at least ten commands.
+/// </summary>
+private static bool DiagnosticSeatJoined(GameState state, Guid actorId) =>
+    state.Phase == RoundPhase.Playing && DiagnosticHumanCount(state) == 8 && state.Actors.TryGetValue(actorId, out var actor) && actor.LastCommandSequence >= 10;
+
+/// <summary>
+/// Requires at least four seconds of ticks, measured by the welcome tick rate, since the active
+/// snapshot, within the same round generation. Seat 7 must also show a connection generation newer
+/// than the one recorded.
+/// </summary>
+private static bool DiagnosticSeatSteady(GameState state, Guid actorId, int round, GameState active, DedicatedGameClient client, int seat, int generation) =>
+    state.Phase == RoundPhase.Playing && state.RoundGeneration == round && state.Tick >= active.Tick + client.Welcome.TickRate * 4
+    && DiagnosticHumanCount(state) == 8 && state.Actors.TryGetValue(actorId, out var actor) && !actor.IsBot && actor.LastCommandSequence >= 10
+    && (seat != 7 || client.ConnectionGeneration > generation);
+
+/// <summary>
+/// SetEquals ignores order and duplicates. Bots are excluded, so the human roster must match
+/// exactly, with nobody missing and nobody extra.
+/// </summary>
+private static bool HasExpectedHumans(GameState state, HashSet<Guid> expectedActors) =>
+    expectedActors.SetEquals(state.Actors.Values.Where(actor => !actor.IsBot).Select(actor => actor.Id));
+
+/// <summary>
+/// Both the authoritative state and the client's current snapshot must be in Results for this
+/// round, and the recap UI must be visible.
+/// </summary>
+private bool DiagnosticRecapShown(GameState state, HashSet<Guid> expectedActors, int round) =>
+    state.RoundGeneration == round && state.Phase == RoundPhase.Results && HasExpectedHumans(state, expectedActors)
+    && _sessionPanel.Visible && _copyRoundRecap.Visible
+    && _onlineCurrentSnapshot is { Phase: RoundPhase.Results } snapshot && snapshot.RoundGeneration == round;
+
+private static bool DiagnosticNextRoundOpened(GameState state, HashSet<Guid> expectedActors, int round) =>
+    state.RoundGeneration == round + 1 && state.Phase == RoundPhase.Countdown && HasExpectedHumans(state, expectedActors);
+
+/// <summary>
+/// The local player must have sent at least ten commands beyond openingCommand in the new round,
+/// and the session panel must be closed.
+/// </summary>
+private bool DiagnosticNextRoundPlaying(GameState state, HashSet<Guid> expectedActors, int round, OnlineTicket ticket, uint openingCommand) =>
+    state.RoundGeneration == round + 1 && state.Phase == RoundPhase.Playing && HasExpectedHumans(state, expectedActors)
+    && state.Actors[ticket.PlayerId].LastCommandSequence >= openingCommand + 10 && !_sessionPanel.Visible
+    && _onlineCurrentSnapshot is { Phase: RoundPhase.Playing } snapshot && snapshot.RoundGeneration == state.RoundGeneration;
+
+private async Task ReportSelectedMemberAsync(long reason, System.Threading.CancellationToken token)
+{
+    // Does nothing, and sets no feedback text, when there are no party credentials or no member is
+    // selected.
+    if (_partyCredentials is not { } credentials || SelectedPartyMember() is not { } member) return;
+    await PartyApi.ReportAsync(credentials, member.MemberId, (PartyReportReason)(int)reason, null, token);
+    _partyFeedback.Text = "Report sent.";
+}
+
+private void ConnectAccessibilityToggle(CheckButton toggle, string label, string help, Action<bool> apply)
+{
+    // The setting is applied before saving, so the saved preferences reflect the new state.
+    toggle.Toggled += enabled => { apply(enabled); SaveAccessibilityPreferences(); };
+    _refreshSettingsText.Add(() => { toggle.AccessibilityName = GameText(label); toggle.TooltipText = GameText(help); });
+}
+
+private void ConnectDisplayButtons(Button button, Button display)
+{
+    void RefreshQuality() => button.Text = GameFormat("GRAPHICS: {0}", GameText(_graphicsQuality.ToString()).ToUpperInvariant());
+    void RefreshDisplay() => display.Text = _fullscreen ? "DISPLAY: FULLSCREEN" : "DISPLAY: WINDOWED";
+    button.Pressed += () =>
+    {
+        // Cycles through three quality levels and wraps around, so 0 → 1 → 2 → 0.
+        _graphicsQuality = (GraphicsQuality)(((int)_graphicsQuality + 1) % 3);
+        ApplyGraphicsQuality();
+        SaveGraphicsOption("quality", (int)_graphicsQuality);
+        RefreshQuality();
+    };
+    display.Pressed += () =>
+    {
+        _fullscreen = !_fullscreen;
+        ApplyFullscreen();
+        SaveGraphicsOption("fullscreen", _fullscreen);
+        RefreshDisplay();
+    };
+    RefreshQuality();
+    RefreshDisplay();
+}
+
+private void OpenRenderSettings(Button toggle)
+{
+    var panel = new ColorRect { Position = new Vector2(576, 110), Size = new Vector2(560, 398), Color = new Color(0.02f, .026f, .028f, .96f) };
+    AddChild(panel);
+    toggle.Pressed += () => panel.Visible = !panel.Visible;
+    _refreshSettingsText.Add(() => toggle.TooltipText = GameText("Adjust antialiasing, fog, materials and shadows independently."));
+    void EnumSetting<T>(string label, string key, int row, T current, string[] choices, Action<T> apply) where T : struct, Enum
+    {
+        OnlineText(panel, label, new Vector2(24, row), new Vector2(218, 38), 16);
+        var select = new OptionButton { Position = new Vector2(252, row), Size = new Vector2(285, 38), AccessibilityName = GameText(label) };
+        _refreshSettingsText.Add(() => select.AccessibilityName = GameText(label));
+        StyleMenuButton(select);
+        foreach (string value in choices) select.AddItem(value);
+        // The stored enum value is used directly as the item index, so each member's numeric value
+        // must equal its position in the choices list.
+        select.Select(Convert.ToInt32(current));
+        var values = Enum.GetValues<T>();
+        // The item index is used to pick from Enum.GetValues, which is in declaration order. The
+        // choices array must therefore list labels in the enum's declaration order, one per
+        // member.
+        select.ItemSelected += index => { var value = values[(int)index]; apply(value); SaveGraphicsOption(key, value.ToString()); ApplyGraphicsQuality(); };
+        panel.AddChild(select);
+    }
+    EnumSetting(GameText("Antialiasing"), "anti", 112, _antialiasingQuality, new[] { GameText("Off"), "2x", "4x", "8x" }, value => _antialiasingQuality = value);
+    EnumSetting(GameText("Fog atmosphere"), "fog", 168, _fogQuality, new[] { GameText("Off"), GameText("Low"), GameText("High") }, value => _fogQuality = value);
+    EnumSetting(GameText("Surface detail"), "materials", 224, _materialQuality, new[] { GameText("Standard"), GameText("Enhanced"), GameText("Cinematic") }, value => _materialQuality = value);
+    EnumSetting(GameText("Light and shadow"), "shadows", 280, _shadowQuality, new[] { GameText("Off"), GameText("Hard (fastest)"), GameText("Soft"), GameText("High (sharpest)") }, value => _shadowQuality = value);
+    var done = SetupButton(GameText("DONE"), new Vector2(194, 346), new Vector2(170, 38));
+    // Focus goes back to the toggle that opened the panel.
+    done.Pressed += () => { panel.Hide(); toggle.GrabFocus(); };
+    // Hiding the settings panel also closes this sub-panel, so it never lingers on its own.
+    _settingsPanel.VisibilityChanged += () => { if (!_settingsPanel.Visible) panel.Hide(); };
+}
+
+private void ConnectRecapDialog(FileDialog dialog, string map, string mode, string result, string highlight)
+{
+    dialog.FileSelected += async destination =>
+    {
+        // The dialog is freed before the awaits that follow, so it does not stay open while the
+        // image renders.
+        dialog.QueueFree();
+        // Guarantees a .png extension, ignoring case. For example, "recap" becomes "recap.png",
+        // while "Recap.PNG" is left unchanged.
+        if (!destination.EndsWith(".png", StringComparison.OrdinalIgnoreCase)) destination += ".png";
+        Error saved = await RenderRoundRecap(destination, map, mode, result, highlight);
+        _saveRoundRecap.Text = saved == Error.Ok ? "RECAP SAVED" : "COULD NOT SAVE IMAGE";
+        // The result text stays visible for 2.4 seconds, then the button label reverts.
+        await ToSignal(GetTree().CreateTimer(2.4f), SceneTreeTimer.SignalName.Timeout);
+        _saveRoundRecap.Text = "SAVE RECAP IMAGE";
+    };
+}
+
+private void ConnectMouseSensitivity(Timer saveDelay, Label settingsLabel, Label sessionLabel, HSlider settingsSlider, HSlider sessionSlider)
+{
+    void Refresh()
+    {
+        // Both labels show the same text, computed as the slider value multiplied by
+        // LaunchBenchmarkRoundTimeoutSeconds and rounded to a whole number.
+        settingsLabel.Text = sessionLabel.Text = GameFormat("MOUSE SENSITIVITY  {0:0}%", Math.Round(settingsSlider.Value * LaunchBenchmarkRoundTimeoutSeconds));
+        settingsSlider.AccessibilityName = sessionSlider.AccessibilityName = GameText("Mouse sensitivity");
+        settingsSlider.TooltipText = sessionSlider.TooltipText = GameText("Adjusts how quickly you turn when moving the mouse.");
+    }
+    void SetSensitivity(double value, bool save)
+    {
+        _mouseSensitivity = (float)value;
+        Refresh();
+        // Each change restarts the timer, so only the last value in a burst of changes triggers a
+        // save.
+        if (save) saveDelay.Start();
+    }
+    settingsSlider.ValueChanged += value => SetSensitivity(value, true);
+    sessionSlider.ValueChanged += value => SetSensitivity(value, true);
+    _refreshSettingsText.Add(Refresh);
+}
+
+private void OpenControls(Control origin)
+{
+    // Acts as a toggle. If the panel already exists, this call frees it and returns without
+    // building a new one.
+    if (GetNodeOrNull<Panel>("ControlsPanel") is Panel existing) { existing.QueueFree(); return; }
+    var panel = new Panel { Name = "ControlsPanel", Position = new Vector2(360, 108), Size = new Vector2(900, 438), ZIndex = ControlsZIndex };
+    AddChild(panel);
+    origin.Hide();
+    // Buttons are re-registered by action name as rows are added, so the old entries must be
+    // cleared first to avoid duplicate keys.
+    _bindingButtons.Clear();
+    _bindingNotice = OnlineText(panel, string.Empty, new Vector2(34, 66), new Vector2(650, 32), 16);
+    var input = new Button { Text = GameText("INPUT SOURCE: KEYBOARD"), Position = new Vector2(530, 65), CustomMinimumSize = new Vector2(300, 36) };
+    input.Pressed += () => { CancelBindingCapture(); _editingControllerBindings = !_editingControllerBindings; RefreshBindingRows(); };
+    StyleMenuButton(input);
+    panel.AddChild(input);
+    var columns = new HBoxContainer { Position = new Vector2(28, 102) };
+    panel.AddChild(columns);
+    VBoxContainer Column()
+    {
+        var column = new VBoxContainer { CustomMinimumSize = new Vector2(460, 0) };
+        column.AddThemeConstantOverride("separation", 2);
+        columns.AddChild(column);
+        return column;
+    }
+    var savedKeys = new Dictionary<string, Key>(StringComparer.Ordinal);
+    var usedKeys = new HashSet<Key>();
+    var config = new ConfigFile();
+    if (config.Load(ControlsPath) == Error.Ok)
+    {
+        // Sections are read in this order, so if an action appears in both, the value in "bottom"
+        // wins.
+        foreach (string section in new[] { "top", "bottom" })
+        {
+            if (!config.HasSection(section)) continue;
+            foreach (string action in config.GetSectionKeys(section))
+            {
+                // The stored value is read as a long scancode. Key.None and keys that fail
+                // IsLegalBindingKey are dropped, and that action falls back to its default.
+                var scancode = (Key)(long)config.GetValue(section, action);
+                if (scancode != Key.None && IsLegalBindingKey(scancode)) savedKeys[action] = scancode;
+            }
+        }
+    }
+    void Add(VBoxContainer rows, (string Action, string Label, Key Default)[] controls)
+    {
+        foreach (var control in controls)
+        {
+            Key key;
+            // A default key is used only if no saved key exists and no earlier control has already
+            // claimed that default. Otherwise key keeps default(Key), which is Key.None, and the
+            // action is left unbound.
+            if (!savedKeys.TryGetValue(control.Action, out key) && usedKeys.Add(control.Default))
+            {
+                key = control.Default;
+            }
+            ApplyBinding(control.Action, key);
+            var row = BindingRow(rows, control.Label);
+            var button = new Button { Text = KeyboardCap(control.Action), CustomMinimumSize = new Vector2(115, 27) };
+            StyleMenuButton(button);
+            row.AddChild(button);
+            button.Pressed += () => { CancelBindingCapture(); _bindingTarget = control.Action; _bindingNotice.Text = GameFormat(_editingControllerBindings ? "Press a controller button for {0}. Start cancels." : "Press a key for {0}. Esc cancels.", GameText(control.Label)); button.Text = _editingControllerBindings ? "PRESS BUTTON" : "PRESS KEY"; };
+            _bindingButtons.Add(control.Action, button);
+        }
+    }
+    var topRows = Column();
+    Add(topRows, new[] { ("forward", "Move forward", Key.W), ("backward", "Move backward", Key.S), ("left", "Move left", Key.A), ("right", "Move right", Key.D), ("jump", "Crouch / jump", Key.Space), ("sprint", "Sprint", Key.Shift), ("skill", "Primary ability / treat", Key.E), ("secondary_skill", "Secondary ability", Key.Q), ("flashlight_next", "Next flashlight", Key.Comma), ("flashlight_previous", "Previous flashlight", Key.Period), ("fine_light_brighter", "Fine adjust brighter", Key.Equal), ("fine_light_dimmer", "Fine adjust dimmer", Key.Minus) });
+    var bottomRows = Column();
+    Add(bottomRows, new[] { ("interact", "Interact / emergency exit", Key.F), ("snitch", "Tell the hunter", Key.X), ("report", "Report suspicious behavior", Key.R), ("fix", "Repair / lift shadow", Key.C), ("pray", "Beginner prayer", Key.T), ("evidence", "Evidence board", Key.Tab), ("inventory", "Map box / Repair", Key.B), ("flashlight", "Keep flare lit", Key.Q), ("flare", "Keep flare lit", Key.Q), ("control_help", "Control help", Key.F1), ("voice", "Hunter voice", Key.V), ("party", "Roster list", Key.P), ("social", "Friends", Key.F2), ("replay", "Voice replay", Key.F3), ("submit_ticket", "Submit ticket", Key.M), ("ready", "Ready / cancel", Key.H), ("start", "Host match", Key.Y), ("round_next", "Next round", Key.Slash), ("leave", "Leave party", Key.O) });
+    var done = SetupButton(GameText("DONE"), new Vector2(375, 385), new Vector2(150, 34)); panel.AddChild(done);
+    // Any pending capture is cancelled before the panel is freed, so no binding target outlives
+    // its button.
+    done.Pressed += () => { CancelBindingCapture(); panel.QueueFree(); origin.Show(); };
+}
+
+private void OpenSettings(bool fromSession = false)
+{
+    // The panel is built only once. Later calls just flip its visibility, so the slider setup
+    // never runs twice.
+    if (_settingsPanel is not null) { _settingsPanel.Visible = !_settingsPanel.Visible; return; }
+    _settingsPanel = new Panel { Position = new Vector2(446, 92), Size = new Vector2(740, 480), ZIndex = ReferenceSettingsZIndex };
+    AddChild(_settingsPanel);
+    var file = new ConfigFile();
+    file.Load("user://settings.cfg");
+    var save = _settingsSave;
+    void MakeSlider(string section, string key, string label, Vector2 position, float width, float min, float max, Action<float> apply)
+    {
+        float stored = (float)file.GetValue(section, key, 1f);
+        // A missing entry reads as 1. A stored value that is NaN or infinite also falls back to 1,
+        // and any other value is clamped into [min, max].
+        float initial = float.IsFinite(stored) ? Mathf.Clamp(stored, min, max) : 1f;
+        var caption = OnlineText(_settingsPanel, string.Empty, position, new Vector2(width, 23), 16);
+        var slider = new HSlider { Position = position + new Vector2(0, 26), Size = new Vector2(width, 24), MinValue = min, MaxValue = max, Step = .05, Value = initial, AccessibilityName = label };
+        _settingsPanel.AddChild(slider);
+        void Refresh()
+        {
+            slider.AccessibilityName = GameText(label);
+            caption.Text = GameFormat("{0}  {1:0}%", slider.AccessibilityName, slider.Value * LaunchBenchmarkRoundTimeoutSeconds);
+        }
+        void Show(float value)
+        {
+            Refresh();
+            apply(value);
+        }
+        _refreshSettingsText.Add(Refresh);
+        // Applies the loaded value once at build time, so audio buses and brightness match the
+        // saved settings before any slider moves.
+        Show((float)slider.Value);
+        slider.ValueChanged += value =>
+        {
+            Show((float)value);
+            // Only the latest value per (section, key) is kept. Restarting the shared timer
+            // batches rapid slider moves into a single write.
+            _pendingSettings[(section, key)] = (float)value;
+            save.Start();
+        };
+    }
+    MakeSlider("audio", "music", "Music volume", new Vector2(34, 98), 330, 0, 2, value => { _musicVolume = value; SetPlaybackVolume(MusicBus, value); });
+    MakeSlider("audio", "voice", "Voice playback volume", new Vector2(380, 152), 330, 0, 2, value => { _voicePlaybackVolume = value; SetPlaybackVolume(VoiceBus, value); });
+    MakeSlider("audio", "shake", "Camera shake", new Vector2(34, 237), 330, 0, 2, value => _cameraShake = value);
+    MakeSlider("visual", "brightness", "Screen brightness", new Vector2(34, 288), 330, 0, 2, value => { _brightnessCalibration = value; ApplyDisplayVisibility(); });
+    var motion = new CheckButton { Text = GameText("Reduce scare motion"), Position = new Vector2(34, 340), Size = new Vector2(330, 38), ButtonPressed = _reduceScareMotion };
+    motion.Toggled += enabled =>
+    {
+        _reduceScareMotion = enabled;
+        // The file is reloaded before writing so that keys saved elsewhere are kept and not
+        // overwritten by an empty file.
+        using var config = new ConfigFile(); config.Load("user://settings.cfg"); config.SetValue("graphics", "reduced_scare_motion", enabled); config.Save("user://settings.cfg");
+    };
+    _refreshSettingsText.Add(() => motion.Text = GameText("Reduce scare motion"));
+    StyleMenuToggle(motion);
+    _settingsPanel.AddChild(motion);
+    var shadows = new CheckButton { Text = GameText("Clearer shadows"), Position = new Vector2(380, 340), Size = new Vector2(330, 38), ButtonPressed = _clearerShadows };
+    shadows.Toggled += enabled =>
+    {
+        _clearerShadows = enabled; ApplyDisplayVisibility();
+        using var config = new ConfigFile(); config.Load("user://settings.cfg"); config.SetValue("graphics", "clearer_shadows", enabled); config.Save("user://settings.cfg");
+    };
+    _refreshSettingsText.Add(() => shadows.Text = GameText("Clearer shadows"));
+    StyleMenuToggle(shadows);
+    _settingsPanel.AddChild(shadows);
+    var controls = SetupButton(GameText("CONTROLS"), new Vector2(48, 424), new Vector2(168, 34));
+    controls.Pressed += () => OpenControls(_settingsPanel);
+}
+
+private void ConnectSoloMenu(Button soloStart, OptionButton soloMission)
+{
+    soloStart.Pressed += () => LoadSoloMatch(SoloMenuMode(), (AiDifficulty)(byte)_soloDifficulty.GetSelectedId(), null);
+    soloMission.ItemSelected += _ => RefreshSoloBriefing();
+    _soloDifficulty.ItemSelected += _ => RefreshSoloBriefing();
+}
+}
