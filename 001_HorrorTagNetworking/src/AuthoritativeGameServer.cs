@@ -27,9 +27,9 @@ public sealed class AuthoritativeGameServer {
     public ActorState AddBot(
         string name,
         Team team,
-        AiDifficulty difficulty = AiDifficulty.Standard,
+        AiDifficulty difficulty = AiDifficulty.Normal,
         HunterArchetype hunterArchetype = HunterArchetype.Wraith) =>
-        Simulation.AddActor(name, team, isBot: true, botDifficulty: difficulty, hunterArchetype: hunterArchetype);
+        Simulation.AddActor(name, team, isBot: true, difficulty: difficulty, hunterArchetype: hunterArchetype);
 
     public async ValueTask TickAsync(CancellationToken cancellationToken = default) {
         _transport.Pump();
@@ -37,7 +37,7 @@ public sealed class AuthoritativeGameServer {
 
         // While in the lobby, queued input stays pending and no step or snapshot is produced;
         // joins and start requests were still handled above.
-        if (Simulation.State.Phase == RoundPhase.Lobby) return;
+        if (Simulation.State.Phase == RoundPhase.Waiting) return;
 
         _tickCommands.Clear();
         _appliedEdges.Clear();
@@ -59,8 +59,8 @@ public sealed class AuthoritativeGameServer {
         var incidents = Simulation.Step(_tickCommands);
         foreach (var incident in incidents) {
             var message = new IncidentMessage(incident);
-            if (incident.Kind is IncidentKind.Alarm or IncidentKind.TeamPing) {
-                // Alarm observations go only to the Mourner team; private incidents are
+            if (incident.Kind is IncidentKind.CaseRescueSignal or IncidentKind.TeamPing) {
+                // Rescue signals go only to the Hider team; private incidents are
                 // routed only to their target. Team pings follow their own rules.
                 foreach (var (peer, actorId) in _actorsByPeer) {
                     // A peer whose actor is no longer in the simulation gets no team-routed
@@ -68,7 +68,7 @@ public sealed class AuthoritativeGameServer {
                     if (!Simulation.State.Actors.TryGetValue(actorId, out var teammate)) continue;
                     var eligible = incident.Kind == IncidentKind.TeamPing
                         ? TeamPingRules.CanReceive(Simulation.State, incident, teammate, Simulation.Config.TickRate)
-                        : teammate.Team == Team.Mourner;
+                        : teammate.Team == Team.Hider;
                     if (eligible) await SendAsync(peer, message, DeliveryMode.Reliable, cancellationToken);
                 }
             } else if (MatchVisibilityRules.IsPrivateIncident(incident)) {
@@ -110,7 +110,7 @@ public sealed class AuthoritativeGameServer {
                 if (start.RoundGeneration != Simulation.State.RoundGeneration) break;
                 // A repeated start request in a running round is ignored rather than restarting
                 // it.
-                if (Simulation.State.Phase == RoundPhase.Lobby) {
+                if (Simulation.State.Phase == RoundPhase.Waiting) {
                     Simulation.StartRound();
                     await BroadcastAsync(new SnapshotMessage(Simulation.State.Clone(), IncludeMournerTracks: true), DeliveryMode.Reliable, cancellationToken);
                 }
@@ -141,7 +141,7 @@ public sealed class AuthoritativeGameServer {
         }
 
         // Late joiners are refused rather than given an actor mid-round.
-        if (Simulation.State.Phase != RoundPhase.Lobby) {
+        if (Simulation.State.Phase != RoundPhase.Waiting) {
             await SendAsync(peerId, new DisconnectMessage("The round is already in progress."), DeliveryMode.Reliable, cancellationToken);
             return;
         }
@@ -151,7 +151,7 @@ public sealed class AuthoritativeGameServer {
             // surrounding whitespace.
             var safeName = string.IsNullOrWhiteSpace(join.DisplayName) ? "Lost Soul" : join.DisplayName.Trim();
             var actor = Simulation.AddActor(
-                safeName, join.PreferredTeam, isBot: false, botDifficulty: join.BotDifficulty,
+                safeName, join.PreferredTeam, isBot: false, difficulty: join.BotDifficulty,
                 hunterArchetype: MatchSelection.ResolveHunter(join.HunterArchetype, Random.Shared),
                 appearance: join.Appearance);
             _actorsByPeer[peerId] = actor.Id;

@@ -13,7 +13,7 @@ public sealed record CaseReplayActor(
     Guid Id,
     Team Team,
     bool IsBot = false,
-    AiDifficulty Difficulty = AiDifficulty.Standard,
+    AiDifficulty Difficulty = AiDifficulty.Normal,
     HunterArchetype Hunter = HunterArchetype.Wraith,
     PlayerAppearance Appearance = default,
     uint LastCommandSequence = 0);

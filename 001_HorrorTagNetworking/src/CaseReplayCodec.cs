@@ -97,9 +97,9 @@ public static class CaseReplayCodec
 
     internal static void ValidateFormat(CaseReplayFormat format)
     {
-        // Only Version1 and Version2 are accepted; any other value, including undefined enum
+        // Only Legacy and Canonical are accepted; any other value, including undefined enum
         // values, is rejected.
-        if (format is not (CaseReplayFormat.Version1 or CaseReplayFormat.Version2))
+        if (format is not (CaseReplayFormat.Legacy or CaseReplayFormat.Canonical))
             throw new InvalidDataException("This replay uses an unsupported format.");
     }
 
@@ -140,7 +140,7 @@ public static class CaseReplayCodec
             !Enum.IsDefined(typeof(RoundModifier), config.Modifier) ||
             !Enum.IsDefined(typeof(HouseStyle), config.Style) ||
             config.CaseChallengeId is { } caseId &&
-                (config.MatchMode != MatchMode.CaseChallenge ||
+                (config.MatchMode != MatchMode.Case ||
                  (challenge = CaseSchedule.Find(caseId)) is null ||
                  challenge.Style != config.Style ||
                  challenge.Seed != config.Seed) ||
@@ -166,7 +166,7 @@ public static class CaseReplayCodec
             !roster.Any(actor => actor.Team == Team.Hider) ||
             (config.RitualTutorial
                 ? roster.Count != 1 || roster[0].IsBot
-                : !roster.Any(actor => actor.Team == Team.Hunter)))
+                : !roster.Any(actor => actor.Team == Team.Haunted)))
             throw new InvalidDataException("The replay roster is invalid.");
     }
 
@@ -298,7 +298,7 @@ public static class CaseReplayCodec
     internal static void ValidateControlChange(CaseReplayControlChange change)
     {
         if (change.ActorId == Guid.Empty || !Enum.IsDefined(typeof(CaseReplayControlKind), change.Kind) ||
-            change.Kind == CaseReplayControlKind.Owner && change.LastCommandSequence != 0)
+            change.Kind == CaseReplayControlKind.Disconnect && change.LastCommandSequence != 0)
             throw new InvalidDataException("The replay contains an invalid control change.");
     }
 

@@ -54,7 +54,7 @@ public sealed class CaseReplayRecorder
         IReadOnlyList<CaseReplayControlChange>? controlChanges = null)
     {
         if (
-            _simulation.State.Phase is not (RoundPhase.Number or RoundPhase.Pause)
+            _simulation.State.Phase is not (RoundPhase.Hiding or RoundPhase.Hunting)
         )
         {
             throw new InvalidOperationException("The replay round has ended.");
@@ -177,7 +177,7 @@ public static class CaseReplayVerifier
                 throw new InvalidDataException("Replay ticks are not consecutive.");
             }
             if (
-                simulation.State.Phase is not (RoundPhase.Number or RoundPhase.Pause)
+                simulation.State.Phase is not (RoundPhase.Hiding or RoundPhase.Hunting)
             )
             {
                 throw new InvalidDataException("The replay contains ticks after the round ended.");

@@ -85,6 +85,36 @@ public sealed partial class DedicatedGameClient : IAsyncDisposable {
 		InterruptConnection();return false;
 	}
 
+	/// <summary>
+	/// Runs connections until stopped. A lost connection is resumed with the ticket's resume token
+	/// until its grace period runs out; a rejection by the server, a loss before the first snapshot
+	/// or an expired grace period ends the session as Failed.
+	/// </summary>
+	private async Task RunSession() {
+		long lostAt=0;
+		try {
+			while(!_stop.IsCancellationRequested) {
+				var generation=ConnectionGeneration;
+				Exception? failure=null;
+				try { await RunConnection(); } catch(Exception error) { failure=error; }
+				if(_stop.IsCancellationRequested)break;
+				_error=failure?.Message??"The house closed the connection.";
+				// A rejection or protocol error from the server, or a loss before the first snapshot, is final.
+				if(failure is InvalidDataException||!_ready.Task.IsCompleted) { _status=OnlineConnectionState.Failed; _ready.TrySetException(failure??new IOException(_error)); return; }
+				// The grace period runs from the first loss; a connection admitted since then restarts it.
+				if(ConnectionGeneration!=generation)lostAt=Stopwatch.GetTimestamp();
+				_status=OnlineConnectionState.Reconnecting;
+				while(true) {
+					if(Stopwatch.GetElapsedTime(lostAt).TotalSeconds>=_ticket.ReconnectGraceSeconds) { _error="The connection was lost and could not be resumed."; _status=OnlineConnectionState.Failed; return; }
+					try { _ticket=await _api.ResumeAsync(_ticket,_stop.Token); break; }
+					catch(Exception error) when (!_stop.IsCancellationRequested) { _error=error.Message; }
+					await Task.Delay(TimeSpan.FromSeconds(1),_stop.Token);
+				}
+			}
+		} catch(Exception) when (_stop.IsCancellationRequested) { /* Stop ends the session below. */ }
+		_status=OnlineConnectionState.Closed;_ready.TrySetCanceled();
+	}
+
 	private async Task RunConnection() {
 		using var socket=new ClientWebSocket();
 		using var connection=CancellationTokenSource.CreateLinkedTokenSource(_stop.Token);

@@ -14,9 +14,9 @@ public static partial class MessageCodec
             return;
         }
         if (state.Ritual is not null) throw new InvalidDataException("Ritual objective outside Ritual mode.");
-        // Standard and TutorialSurvivor may carry no Escape objective. If one is present in those
+        // Tag and Case may carry no Escape objective. If one is present in those
         // modes, the next check rejects it because the mode is not Escape.
-        if (state.MatchMode is MatchMode.Standard or MatchMode.TutorialSurvivor && state.Escape is null) return;
+        if (state.MatchMode is MatchMode.Tag or MatchMode.Case && state.Escape is null) return;
         EscapeState? escape = state.Escape;
         if (state.MatchMode != MatchMode.Escape || escape is null || state.House.Layout is not { } layout
             || escape.Seals.Count != 2 || escape.ExitPosition != EscapeRules.ExitPosition(layout))
@@ -41,8 +41,8 @@ public static partial class MessageCodec
                 throw new InvalidDataException("Invalid Escape backup circuit.");
             }
             // Backup power cannot already be restored while the round has not yet passed
-            // Countdown.
-            if (escape.BackupCircuitRestored && state.Phase <= RoundPhase.Countdown)
+            // Hiding.
+            if (escape.BackupCircuitRestored && state.Phase <= RoundPhase.Hiding)
             {
                 throw new InvalidDataException("Invalid Escape backup circuit.");
             }
@@ -52,7 +52,7 @@ public static partial class MessageCodec
         foreach (var seal in escape.Seals)
         {
             if (!layout.Rooms.Any(room => room.Id == seal.RoomId && room.Floor == seal.Floor
-                && room.Kind != MansionRoomKind.Exit && room.Center == seal.Position))
+                && room.Kind != MansionRoomKind.EscapeHatch && room.Center == seal.Position))
                 throw new InvalidDataException("Escape seal is outside its room.");
             if (seal.InteractingActorId is { } actorId)
             {
@@ -68,16 +68,16 @@ public static partial class MessageCodec
         }
         if (escape.EscapedActorId is { } escapedActorId)
         {
-            // An escaped actor is accepted in Ending, or mid-round when a mission is running.
-            // Either way the exit must be unlocked and the winner must be an active survivor
+            // An escaped actor is accepted in HidersWon, or mid-round when a mission is running.
+            // Either way the exit must be unlocked and the winner must be an escaped hider
             // standing at the exit.
-            if ((state.Phase != RoundPhase.Ending && (state.Mission is null || state.Phase != RoundPhase.InRound))
+            if ((state.Phase != RoundPhase.HidersWon && (state.Mission is null || state.Phase != RoundPhase.Hunting))
                 || !escape.ExitUnlocked
-                || !state.Actors.TryGetValue(escapedActorId, out var winner) || winner.Team != Team.Survivors
-                || winner.Condition != ActorCondition.Active || !EscapeRules.IsAtExit(escape, winner, state.House.Style))
+                || !state.Actors.TryGetValue(escapedActorId, out var winner) || winner.Team != Team.Hider
+                || winner.Condition != ActorCondition.Escaped || !EscapeRules.IsAtExit(escape, winner, state.House.Style))
                 throw new InvalidDataException("Invalid Escape winner.");
         }
-        else if (state.Phase == RoundPhase.Ending) throw new InvalidDataException("Escape win has no escaped actor.");
+        else if (state.Phase == RoundPhase.HidersWon) throw new InvalidDataException("Escape win has no escaped actor.");
     }
 
     private static void WriteEscapeShortcut(BinaryWriter writer, EscapeShortcutState? shortcut)
@@ -115,24 +115,24 @@ public static partial class MessageCodec
         if (shortcut is null) return;
         bool closedMatchesAvailability = state.House.Doors.TryGetValue(shortcut.DoorId, out var door)
             && door.IsSealed != shortcut.IsOpened;
-        bool openedBeforeRound = shortcut.IsOpened && state.Phase <= RoundPhase.Countdown;
+        bool openedBeforeRound = shortcut.IsOpened && state.Phase <= RoundPhase.Hiding;
         if (!closedMatchesAvailability || openedBeforeRound || (!shortcut.IsOpened && (door.IsOpen || door.IsLocked || door.IsBarricaded || door.HasFallen)))
             throw new InvalidDataException("Invalid Escape shortcut doorway.");
-        var firstHandle = EscapeShortcutRules.GetHandle(state.House, door.Id, EscapeShortcutSide.First);
-        var secondHandle = EscapeShortcutRules.GetHandle(state.House, door.Id, EscapeShortcutSide.Second);
+        var firstHandle = EscapeShortcutRules.GetHandle(state.House, door.Id, EscapeShortcutSide.A);
+        var secondHandle = EscapeShortcutRules.GetHandle(state.House, door.Id, EscapeShortcutSide.B);
         // The shortcut needs a handle on each side, and the two handles must lie in different
         // rooms.
         if (firstHandle is null || secondHandle is null || firstHandle.Value.RoomId == secondHandle.Value.RoomId)
             throw new InvalidDataException("Invalid Escape shortcut doorway.");
         if (shortcut.ArmedSide is { } side)
         {
-            // Only the First and Second sides are accepted. This also rejects undefined enum
+            // Only the A and B sides are accepted. This also rejects undefined enum
             // values that could arrive from the wire.
-            if ((side is not EscapeShortcutSide.First and not EscapeShortcutSide.Second) || shortcut.IsOpened
-                || state.Phase != RoundPhase.InRound || shortcut.ExpiresAtTick <= state.Tick
+            if ((side is not EscapeShortcutSide.A and not EscapeShortcutSide.B) || shortcut.IsOpened
+                || state.Phase != RoundPhase.Hunting || shortcut.ExpiresAtTick <= state.Tick
                 || !IsValidInteractionDeadline(shortcut.ExpiresAtTick, state.Tick)
                 || shortcut.ArmedBy is not { } actorId || !state.Actors.TryGetValue(actorId, out var actor)
-                || actor.Team != Team.Survivors)
+                || actor.Team != Team.Hider)
                 throw new InvalidDataException("The Escape shortcut has an invalid active handle.");
         }
         else if (shortcut.ArmedBy is not null || shortcut.ExpiresAtTick != 0)
@@ -144,11 +144,11 @@ public static partial class MessageCodec
         var startedAt = state.FinalActStartedAtTick;
         // A start tick of 0 means the final act has not started.
         if (startedAt == 0) return;
-        // Each mode has its own trigger. In Standard, at most 36 seconds of phase time may remain.
+        // Each mode has its own trigger. In Tag, at most 36 seconds of phase time may remain.
         // In Escape, the exit must be unlocked. In Ritual, there must be an active circle with
         // holdout ticks.
-        if (startedAt < 0 || startedAt > state.Tick || state.Phase <= RoundPhase.Countdown
-            || (state.MatchMode == MatchMode.Standard && state.PhaseTimeRemaining > 36f)
+        if (startedAt < 0 || startedAt > state.Tick || state.Phase <= RoundPhase.Hiding
+            || (state.MatchMode == MatchMode.Tag && state.PhaseTimeRemaining > 36f)
             || (state.MatchMode == MatchMode.Escape && state.Escape is not { ExitUnlocked: true })
             || (state.MatchMode == MatchMode.Ritual && state.Ritual is not { ActiveCircle: not null, HoldoutTicks: > 0 }))
             throw new InvalidDataException("Invalid final-act start tick or objective state.");
@@ -185,7 +185,7 @@ public static partial class MessageCodec
         // Without a layout, floors 0 to 2 are accepted.
         int floors = state.House.Layout?.Floors ?? 3;
         int active = 0;
-        if (state.Flares.Count > 4 || (state.Flares.Count > 0 && state.Phase != RoundPhase.Countdown && state.Phase != RoundPhase.InRound))
+        if (state.Flares.Count > 4 || (state.Flares.Count > 0 && state.Phase != RoundPhase.Hiding && state.Phase != RoundPhase.Hunting))
             throw new InvalidDataException("Flares are outside match bounds.");
         foreach (var flare in state.Flares)
         {
@@ -302,8 +302,8 @@ public static partial class MessageCodec
         {
             // A watcher only runs mid-round, on a human survivor, on that survivor's current
             // floor, with the floor in 0 to 15.
-            if (!state.Actors.TryGetValue(watcher.TargetActorId, out var target) || state.Phase != RoundPhase.InRound
-                || target.IsBot || target.Team != Team.Survivors || target.Floor != watcher.Floor
+            if (!state.Actors.TryGetValue(watcher.TargetActorId, out var target) || state.Phase != RoundPhase.Hunting
+                || target.IsBot || target.Team != Team.Hider || target.Floor != watcher.Floor
                 || watcher.Floor is < 0 or > 15 || !IsBoundedVector(watcher.Position)
                 || !Enum.IsDefined(watcher.Phase) || !Enum.IsDefined(watcher.Pose))
                 throw new InvalidDataException("Active watcher state is outside protocol bounds.");

@@ -13,7 +13,7 @@ public static partial class MessageCodec
 {
     private static void ReadObservatoryCase(BinaryReader reader, GameState state)
     {
-        var manorCase = state.House.Style == HouseStyle.Manor;
+        var manorCase = state.House.Style == HouseStyle.Victorian;
         // The style byte must match the house already read: 2 for Manor, 1 for every other style.
         // This stops a case body from being parsed with the wrong field layout.
         var expectedStyleByte = manorCase ? (byte)2 : (byte)1;
@@ -82,7 +82,7 @@ public static partial class MessageCodec
 
     private static void ValidateObservatoryCase(GameState state)
     {
-        var observatoryMatch = state.MatchMode == MatchMode.ObservatoryCase;
+        var observatoryMatch = state.MatchMode == MatchMode.Case;
         var observatory = state.ObservatoryCase;
         var hauntingWarning = state.HorrorDirector.ActiveHaunting;
         if (!observatoryMatch &&
@@ -99,26 +99,26 @@ public static partial class MessageCodec
         var layout = CaseMapRules.IsSupported(state.House.Style) ? state.House.Layout : null;
         if (layout == null || observatory?.Sites.Count != 7 ||
             state.Mission != null || state.Escape != null || state.Ritual != null ||
-            state.Modifier != HouseModifier.None)
+            state.Modifier != RoundModifier.Standard)
         {
             throw new InvalidDataException("Invalid case.");
         }
         var progress = observatory.Progress;
-        var powerEscapeStyle = state.House.Style == HouseStyle.Airport &&
-            progress.HasFlag(ObservatoryCaseProgress.PowerRestored);
+        var powerEscapeStyle = state.House.Style == HouseStyle.Observatory &&
+            progress.HasFlag(ObservatoryCaseProgress.ShutterAligned);
         // Only the low five progress bits are defined, so any of 0xE0 set is rejected. The dome
-        // shutter tick must be set exactly when an Airport case has power restored. Each later
-        // flag also needs its prerequisite (power needs the east panel, the Manor ritual needs
-        // power, escaping needs open exits), and no progress may exist before Hiding.
+        // shutter tick must be set exactly when an Observatory case has its shutter aligned. Each
+        // later flag also needs its prerequisite (the shutter needs the plate, the signal needs the
+        // shutter, the garage needs the crank), and no progress may exist before Hunting.
         if (((int)progress & 0xE0) != 0 ||
             powerEscapeStyle != (state.DomeShutterAtTick > 0) ||
-            (progress.HasFlag(ObservatoryCaseProgress.PowerRestored) &&
-             !progress.HasFlag(ObservatoryCaseProgress.EastPanelOpen)) ||
-            (progress.HasFlag(ObservatoryCaseProgress.ManorRitualChosen) &&
-             !progress.HasFlag(ObservatoryCaseProgress.PowerRestored)) ||
-            (progress.HasFlag(ObservatoryCaseProgress.Escaped) &&
-             !progress.HasFlag(ObservatoryCaseProgress.ExitsOpen)) ||
-            (progress != 0 && state.Phase is RoundPhase.Lobby or RoundPhase.Roaming))
+            (progress.HasFlag(ObservatoryCaseProgress.ShutterAligned) &&
+             !progress.HasFlag(ObservatoryCaseProgress.PlateDeveloped)) ||
+            (progress.HasFlag(ObservatoryCaseProgress.SignalSent) &&
+             !progress.HasFlag(ObservatoryCaseProgress.ShutterAligned)) ||
+            (progress.HasFlag(ObservatoryCaseProgress.GarageOpened) &&
+             !progress.HasFlag(ObservatoryCaseProgress.CrankTaken)) ||
+            (progress != 0 && state.Phase is RoundPhase.Waiting or RoundPhase.Hiding))
         {
             throw new InvalidDataException("Invalid case progress.");
         }
@@ -146,8 +146,8 @@ public static partial class MessageCodec
         }
         // Any escaped actor requires at least one of the two exits to be ready.
         if (state.Actors.Values.Any(actor => actor.Condition == ActorCondition.Escaped) &&
-            !observatory.ExitReady(ObservatoryCaseSiteKind.SouthExit) &&
-            !observatory.ExitReady(ObservatoryCaseSiteKind.NorthExit))
+            !observatory.ExitReady(ObservatoryCaseSiteKind.DomeExit) &&
+            !observatory.ExitReady(ObservatoryCaseSiteKind.GarageExit))
         {
             throw new InvalidDataException("A survivor escaped before a case exit opened.");
         }
@@ -155,9 +155,9 @@ public static partial class MessageCodec
         ValidateCaseJointWork(state, observatory);
         ValidateManorBell(state, observatory);
         // Zero means no deadline. Otherwise the deadline must lie strictly in the future and only
-        // exists during Hiding.
+        // exists during Hunting.
         if (observatory.SoloSelfReleaseUntilTick != 0 &&
-            (state.Phase != RoundPhase.Hiding || observatory.SoloSelfReleaseUntilTick <= state.Tick ||
+            (state.Phase != RoundPhase.Hunting || observatory.SoloSelfReleaseUntilTick <= state.Tick ||
              !IsValidInteractionDeadline(observatory.SoloSelfReleaseUntilTick, state.Tick)))
         {
             throw new InvalidDataException("Invalid case self-release deadline.");
@@ -165,8 +165,8 @@ public static partial class MessageCodec
         // Signals may only point at trapped survivors that exist in Actors.
         if (observatory.RescueSignalReadyAtTicks.Count > 16 ||
             observatory.RescueSignalReadyAtTicks.Any(signal => !IsValidInteractionDeadline(signal.Value, state.Tick) ||
-                !state.Actors.TryGetValue(signal.Key, out var actor) || actor.Condition != ActorCondition.Trapped ||
-                actor.Team != Team.Survivor))
+                !state.Actors.TryGetValue(signal.Key, out var actor) || actor.Condition != ActorCondition.Captured ||
+                actor.Team != Team.Hider))
         {
             throw new InvalidDataException("Invalid case rescue signal.");
         }
@@ -182,15 +182,15 @@ public static partial class MessageCodec
         {
             return;
         }
-        // A bell transfer only exists between opening the east panel and restoring power. Once
+        // A bell transfer only exists between developing the plate and aligning the shutter. Once
         // sent (SentAtTick > 0), nobody may still carry it, and the house must have a dumbwaiter.
         // A carrier must be an existing survivor who can act.
-        if (!ManorBellRules.Applies(state) || !observation.Progress.HasFlag(ObservatoryCaseProgress.EastPanelOpen) ||
-            observation.Progress.HasFlag(ObservatoryCaseProgress.PowerRestored) || transfer.SentAtTick < 0 ||
+        if (!ManorBellRules.Applies(state) || !observation.Progress.HasFlag(ObservatoryCaseProgress.PlateDeveloped) ||
+            observation.Progress.HasFlag(ObservatoryCaseProgress.ShutterAligned) || transfer.SentAtTick < 0 ||
             transfer.SentAtTick > state.Tick ||
             (transfer.SentAtTick > 0 && (transfer.CarrierId is not null || !ManorBellRules.HasDumbwaiter(state))) ||
             (transfer.CarrierId is { } carrierId && (!state.Actors.TryGetValue(carrierId, out var carrier) ||
-                carrier.Team != Team.Survivor || !carrier.CanAct)))
+                carrier.Team != Team.Hider || !carrier.CanAct)))
         {
             throw new InvalidDataException("Invalid Manor bell transfer.");
         }
@@ -241,10 +241,10 @@ public static partial class MessageCodec
         // Both roles are claimed only when both IDs are non-null. A half-claimed station must
         // carry CompletesAtTick 0.
         var complete = work.OperatorId is not null && work.SupportId is not null;
-        // Station work belongs to Hiding after power is restored and before the Manor ritual is
-        // chosen. The two roles must be different players.
-        if (state.Phase != RoundPhase.Hiding || !observatory.Progress.HasFlag(ObservatoryCaseProgress.PowerRestored) ||
-            observatory.Progress.HasFlag(ObservatoryCaseProgress.ManorRitualChosen) ||
+        // Station work belongs to Hunting after the shutter is aligned and before the signal is
+        // sent. The two roles must be different players.
+        if (state.Phase != RoundPhase.Hunting || !observatory.Progress.HasFlag(ObservatoryCaseProgress.ShutterAligned) ||
+            observatory.Progress.HasFlag(ObservatoryCaseProgress.SignalSent) ||
             work.OperatorId == work.SupportId || !LocalTeammate(work.OperatorId, state) ||
             !LocalTeammate(work.SupportId, state) ||
             (complete
@@ -258,7 +258,7 @@ public static partial class MessageCodec
     private static void ValidateObservatoryJournal(GameState state, ObservatoryCaseState observatory)
     {
         if (observatory.Journal.Count > 64 ||
-            (observatory.Journal.Count > 0 && state.Phase is RoundPhase.Lobby or RoundPhase.Roaming))
+            (observatory.Journal.Count > 0 && state.Phase is RoundPhase.Waiting or RoundPhase.Hiding))
         {
             throw new InvalidDataException("Invalid case journal length.");
         }
@@ -276,24 +276,24 @@ public static partial class MessageCodec
             }
             var valid = entry.Kind switch
             {
-                ObservatoryCaseEventKind.ExitOpened => entry.ActorId != null && entry.SiteKind is
+                ObservatoryCaseEventKind.StationActivated => entry.ActorId != null && entry.SiteKind is
                     { } openKind && !ObservatoryCaseRules.IsExit(openKind) &&
                     (entry.TargetActorId == null ||
-                     (openKind == ObservatoryCaseSiteKind.EastExit && entry.TargetActorId != entry.ActorId)),
-                ObservatoryCaseEventKind.PowerConnectionChosen or
-                    ObservatoryCaseEventKind.DuplicatePowerConnectionSubmitted => entry.ActorId is not null &&
+                     (openKind == ObservatoryCaseSiteKind.DomeSignal && entry.TargetActorId != entry.ActorId)),
+                ObservatoryCaseEventKind.Captured or
+                    ObservatoryCaseEventKind.Rescued => entry.ActorId is not null &&
                     entry.TargetActorId is not null && entry.SiteKind == null,
-                ObservatoryCaseEventKind.PowerConnected => entry.ActorId is not null &&
+                ObservatoryCaseEventKind.Escaped => entry.ActorId is not null &&
                     entry.TargetActorId == null && entry.SiteKind is { } powerKind &&
                     observatory.ExitReady(powerKind),
-                ObservatoryCaseEventKind.ConnectionReset => entry.ActorId == null &&
+                ObservatoryCaseEventKind.RoundEnded => entry.ActorId == null &&
                     entry.TargetActorId == null && entry.SiteKind == null &&
-                    state.Phase is RoundPhase.HuntActive or RoundPhase.Results,
-                ObservatoryCaseEventKind.ManorBellCarried or ObservatoryCaseEventKind.ManorBellDelivered or
-                    ObservatoryCaseEventKind.ManorBellResponseClaimed or
-                    ObservatoryCaseEventKind.ManorBellPowerRestored or ObservatoryCaseEventKind.ManorBellBroken =>
+                    state.Phase is RoundPhase.HidersWon or RoundPhase.HauntedWon,
+                ObservatoryCaseEventKind.PursuitSight or ObservatoryCaseEventKind.PursuitSound or
+                    ObservatoryCaseEventKind.PursuitTracks or
+                    ObservatoryCaseEventKind.PursuitReveal or ObservatoryCaseEventKind.PursuitDecoy =>
                     entry.ActorId is not null && entry.ActorId != entry.TargetActorId && entry.SiteKind == null &&
-                    state.Phase is RoundPhase.HuntActive or RoundPhase.Results,
+                    state.Phase is RoundPhase.HidersWon or RoundPhase.HauntedWon,
                 _ => false
             };
             if (!valid)
@@ -436,11 +436,11 @@ public static partial class MessageCodec
     }
 
     /// <summary>
-    /// Fuse deadlines only run during Roaming or Hiding and must lie strictly after the current
+    /// Fuse deadlines only run during Hiding or Hunting and must lie strictly after the current
     /// tick.
     /// </summary>
     private static bool IsActiveFuseDeadline(int deadline, GameState state) =>
-        state.Phase is RoundPhase.Roaming or RoundPhase.Hiding && deadline > state.Tick &&
+        state.Phase is RoundPhase.Hiding or RoundPhase.Hunting && deadline > state.Tick &&
         IsValidInteractionDeadline(deadline, state.Tick);
 
     private static void WriteRitual(BinaryWriter writer, RitualState ritual)

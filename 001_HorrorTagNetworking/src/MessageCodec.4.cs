@@ -72,7 +72,7 @@ public static partial class MessageCodec
         int requiredFloors = state.House.Style switch
         {
             HouseStyle.Outbuildings => 1,
-            HouseStyle.Depot => 2,
+            HouseStyle.RailDepot => 2,
             _ => 3
         };
         // The Ritual and the Escape objective are mutually exclusive, and the anchor must sit on
@@ -85,7 +85,7 @@ public static partial class MessageCodec
             state.Ritual.AnchorFloor != 0 ||
             !layoutMetadata.Rooms.Any(room => room.Id == state.Ritual.AnchorRoomId &&
                                              room.Floor == state.Ritual.AnchorFloor &&
-                                             (outbuildings ? room.Kind == MansionRoomKind.CabinHall : room.Kind != MansionRoomKind.Foyer) &&
+                                             (outbuildings ? room.Kind == MansionRoomKind.RitualRoom : room.Kind != MansionRoomKind.GuestLanding) &&
                                              IsRitualRoomPoint(state.House, room, state.Ritual.AnchorPosition)) ||
             state.Ritual.ExitPosition != EscapeRules.ExitPosition(layoutMetadata) ||
             state.Ritual.HoldoutRequiredTicks <= 0 ||
@@ -94,7 +94,7 @@ public static partial class MessageCodec
             state.Ritual.HoldoutTicks > state.Ritual.HoldoutRequiredTicks ||
             state.Ritual.HoldoutTicks > state.Tick)
             throw new InvalidDataException("Invalid Ritual objective.");
-        bool beforeHunt = state.Phase is RoundPhase.Lobby or RoundPhase.Night;
+        bool beforeHunt = state.Phase is RoundPhase.Waiting or RoundPhase.Hiding;
         bool active = state.Ritual.ActiveCircle.HasValue;
         if (state.Ritual.AlternateCircle is { } alternate)
         {
@@ -119,7 +119,7 @@ public static partial class MessageCodec
         if (!active && (state.Ritual.HoldoutTicks != 0 || state.Ritual.HoldoutContested))
             throw new InvalidDataException("Ritual holdout started before a circle was selected.");
         if ((state.Ritual.DeliveredCount < 3 && (state.Ritual.HoldoutTicks != 0 || state.Ritual.HoldoutContested)) ||
-            state.Ritual.HoldoutContested && (state.Phase != RoundPhase.Hunt || state.Ritual.ExitUnlocked))
+            state.Ritual.HoldoutContested && (state.Phase != RoundPhase.Hunting || state.Ritual.ExitUnlocked))
             throw new InvalidDataException("Invalid Ritual holdout.");
         var actors = new HashSet<Guid>();
         var kinds = new HashSet<RitualRelicKind>();
@@ -150,11 +150,11 @@ public static partial class MessageCodec
             }
             if (relic.CarrierId is { } carrierId)
             {
-                // One Mourner may carry only one relic, and must be conscious, not escaped, not
+                // One hider may carry only one relic, and must be conscious, not escaped, not
                 // falling, with the flashlight off and standing exactly on the relic.
                 bool invalidCarrier = !actors.Add(carrierId) ||
                                       !state.Actors.TryGetValue(carrierId, out var carrier) ||
-                                      (carrier.Team != Team.Mourners || carrier.Condition is ActorCondition.KnockedOut or ActorCondition.Escaped) ||
+                                      (carrier.Team != Team.Hider || carrier.Condition is ActorCondition.Captured or ActorCondition.Escaped) ||
                                       carrier.IsInFallSequence || carrier.FlashlightOn || carrier.Floor != relic.Floor ||
                                       carrier.Position != relic.Position;
                 if (invalidCarrier) throw new InvalidDataException("Invalid Ritual relic carrier.");
@@ -167,18 +167,18 @@ public static partial class MessageCodec
             throw new InvalidDataException("Ritual relics do not cover every floor.");
         if (state.Ritual.EscapedActorId is { } escapedId)
         {
-            // A winner is only valid once the exit is unlocked, with an escaped Mourner at the
-            // exit, in the Escaped phase or, in missions, still during the hunt.
-            bool validWinner = (state.Phase == RoundPhase.Escaped ||
-                                state.Mission is not null && state.Phase == RoundPhase.Hunt) &&
+            // A winner is only valid once the exit is unlocked, with an escaped hider at the
+            // exit, in the HidersWon phase or, in missions, still during the hunt.
+            bool validWinner = (state.Phase == RoundPhase.HidersWon ||
+                                state.Mission is not null && state.Phase == RoundPhase.Hunting) &&
                                state.Ritual.ExitUnlocked &&
                                state.Actors.TryGetValue(escapedId, out var escaped) &&
-                               escaped.Team == Team.Mourners &&
+                               escaped.Team == Team.Hider &&
                                escaped.Condition == ActorCondition.Escaped &&
                                RitualRules.IsAtExit(state.Ritual, escaped, state.House.Style);
             if (!validWinner) throw new InvalidDataException("Invalid Ritual winner.");
         }
-        else if (state.Phase == RoundPhase.Escaped)
+        else if (state.Phase == RoundPhase.HidersWon)
         {
             throw new InvalidDataException("Ritual win has no escaped actor.");
         }
@@ -231,11 +231,11 @@ public static partial class MessageCodec
             // into an error.
             bool invalid = deadboltDoorSeen ||
                            state.House.Layout is null ||
-                           state.Phase != RoundPhase.Hunt ||
+                           state.Phase != RoundPhase.Hunting ||
                            door.HasFallen || door.IsSealed || door.IsBarricaded || door.HauntSealUntilTick != 0 ||
                            !IsValidSignatureWindow(door.DeadboltLatchAtTick, door.DeadboltUntilTick, state.Tick) ||
                            !state.Actors.TryGetValue(ownerId, out var owner) ||
-                           owner.Team != Team.Hunters || owner.HunterArchetype != HunterArchetype.Undertaker ||
+                           owner.Team != Team.Haunted || owner.HunterArchetype != HunterArchetype.Caretaker ||
                            door.IsLocked != (door.DeadboltLatchAtTick <= state.Tick) ||
                            door.IsLocked && door.IsOpen;
             if (invalid) throw new InvalidDataException("Door has an invalid Deadbolt state.");
@@ -249,7 +249,7 @@ public static partial class MessageCodec
                 if (actor.GazeLockReadyTick != 0 || actor.GazeLockUntilTick != 0) throw new InvalidDataException("Gaze Lock has no source.");
                 continue;
             }
-            bool invalid = state.Phase != RoundPhase.Hunt ||
+            bool invalid = state.Phase != RoundPhase.Hunting ||
                            !IsValidSignatureWindow(actor.GazeLockReadyTick, actor.GazeLockUntilTick, state.Tick) ||
                            !GazeLockRules.CanMaintain(state, actor) ||
                            !(locked ??= []).Add(source);
@@ -288,8 +288,8 @@ public static partial class MessageCodec
         writer.Write((byte)state.House.Style);
         // Style-specific tick fields are written only for their style, matching the conditional
         // reads.
-        if (state.House.Style == HouseStyle.NightmareDome) writer.Write(state.DomeShutterAtTick);
-        if (state.House.Style == HouseStyle.Depot) writer.Write(state.DepotLockdownAtTick);
+        if (state.House.Style == HouseStyle.Observatory) writer.Write(state.DomeShutterAtTick);
+        if (state.House.Style == HouseStyle.RailDepot) writer.Write(state.DepotLockdownAtTick);
         // A layout reference sends just the seed; the reader rebuilds the layout from a baseline
         // state and fails if no layout exists.
         if (useLayoutReference) writer.Write((state.House.Layout ?? throw new InvalidDataException("Snapshot has no reusable layout.")).Seed);
@@ -398,8 +398,8 @@ public static partial class MessageCodec
             state.Actors.Add(actor.Id, actor);
         }
         var style = ReadEnum<HouseStyle>(reader);
-        if (style == HouseStyle.NightmareDome) state.DomeShutterAtTick = reader.ReadInt32();
-        if (style == HouseStyle.Depot) state.DepotLockdownAtTick = reader.ReadInt32();
+        if (style == HouseStyle.Observatory) state.DomeShutterAtTick = reader.ReadInt32();
+        if (style == HouseStyle.RailDepot) state.DepotLockdownAtTick = reader.ReadInt32();
         state.House = new HouseState
         {
             Style = style,

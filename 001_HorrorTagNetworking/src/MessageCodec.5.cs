@@ -352,11 +352,11 @@ public static partial class MessageCodec
     /// </summary>
     private static void ValidateState(GameState state)
     {
-        // A SealedDoor modifier needs an existing door that is sealed. Every other modifier must
+        // A ServiceRoute modifier needs an existing door that is sealed. Every other modifier must
         // carry no door id at all.
         if (
             !Enum.IsDefined<RoundModifier>(state.Modifier) ||
-            (state.Modifier == RoundModifier.SealedDoor
+            (state.Modifier == RoundModifier.ServiceRoute
                 ? state.ModifierDoorId is null ||
                     !state.House.Doors.TryGetValue(state.ModifierDoorId.Value, out var modifierDoor) ||
                     !modifierDoor.IsSealed
@@ -374,8 +374,8 @@ public static partial class MessageCodec
             state.DomeShutterAtTick > state.Tick ||
             (
                 state.DomeShutterAtTick != 0 &&
-                (state.House.Style != HouseStyle.BackyardObservatory ||
-                    state.Phase is RoundPhase.Lobby or RoundPhase.Hiding)
+                (state.House.Style != HouseStyle.Observatory ||
+                    state.Phase is RoundPhase.Waiting or RoundPhase.Hiding)
             )
         )
             throw new InvalidDataException("Invalid Observatory shutter timing.");
@@ -386,8 +386,8 @@ public static partial class MessageCodec
             state.DepotLockdownAtTick > state.Tick + 280L ||
             (
                 state.DepotLockdownAtTick != 0 &&
-                (state.House.Style != HouseStyle.OldRailDepot ||
-                    state.Phase is RoundPhase.Lobby or RoundPhase.Hiding)
+                (state.House.Style != HouseStyle.RailDepot ||
+                    state.Phase is RoundPhase.Waiting or RoundPhase.Hiding)
             )
         )
             throw new InvalidDataException("Invalid depot lockdown timing.");
@@ -406,7 +406,7 @@ public static partial class MessageCodec
         if (
             warning is not null &&
             LivingHouseRules.IsVersusPassageWarning(warning) &&
-            state.MatchMode is not (MatchMode.Escape or MatchMode.RitualAscent)
+            state.MatchMode is not (MatchMode.Escape or MatchMode.Ritual)
         )
         {
             throw new InvalidDataException("Shared passage warnings require Escape or Ritual.");
@@ -432,7 +432,7 @@ public static partial class MessageCodec
         var visibilityDistortedDoors = 0;
         foreach (var door in state.House.Doors.Values)
         {
-            // Doors can be ajar only in Financial mode during active play, and only on a door that
+            // Doors can be ajar only in Case mode during active play, and only on a door that
             // is otherwise free: not fallen, sealed, locked, barricaded, haunt-sealed or a managed
             // depot passage.
             if (
@@ -440,8 +440,8 @@ public static partial class MessageCodec
                 (
                     door.IsAjar &&
                     (
-                        state.MatchMode != MatchMode.Financial ||
-                        state.Phase is RoundPhase.Lobby or RoundPhase.Hiding ||
+                        state.MatchMode != MatchMode.Case ||
+                        state.Phase is RoundPhase.Waiting or RoundPhase.Hiding ||
                         door.HasFallen ||
                         door.IsSealed ||
                         door.IsLocked ||
@@ -472,7 +472,7 @@ public static partial class MessageCodec
                     door.IsOpen ||
                     door.IsBarricaded ||
                     door.IsSealed ||
-                    state.Phase != RoundPhase.Hunt ||
+                    state.Phase != RoundPhase.Hunting ||
                     ++visibilityDistortedDoors > 2
                 )
             )
@@ -481,15 +481,15 @@ public static partial class MessageCodec
 
         foreach (var actor in state.Actors.Values)
         {
-            // These are the allowed pairings. Lobby humans are Player and Lobby bots are
-            // RemoteHidden. RedHunters humans are HunterPlayer, and RedHunters bots are
-            // RemoteHunter or HoeCaptain. Any other team is rejected.
+            // These are the allowed pairings. Hider humans are Human and Hider bots are
+            // HiderBot. Haunted humans are Hunter, and Haunted bots are HunterBot or Wraith. Any
+            // other team is rejected.
             var validTeamKind = actor.Team switch
             {
-                Team.Lobby => actor.Kind == (actor.IsBot ? ActorKind.RemoteHidden : ActorKind.Player),
-                Team.RedHunters => actor.IsBot
-                    ? actor.Kind is ActorKind.RemoteHunter or ActorKind.HoeCaptain
-                    : actor.Kind == ActorKind.HunterPlayer,
+                Team.Hider => actor.Kind == (actor.IsBot ? ActorKind.HiderBot : ActorKind.Human),
+                Team.Haunted => actor.IsBot
+                    ? actor.Kind is ActorKind.HunterBot or ActorKind.Wraith
+                    : actor.Kind == ActorKind.Hunter,
                 _ => false
             };
             if (!validTeamKind)
@@ -509,12 +509,12 @@ public static partial class MessageCodec
                     $"Actor {actor.Id} has an invalid tag-immunity deadline."
                 );
             }
-            // Only hunters can be in the Tagged condition. Their recovery timer must be finite and
+            // Only hunters can be recovering from a tag. Their recovery timer must be finite and
             // in the range (0, 5]; zero, negative values and NaN are refused.
             if (
-                actor.Condition == ActorCondition.Tagged &&
+                actor.Condition == ActorCondition.RecoveringFromTag &&
                 (
-                    actor.Team != Team.RedHunters ||
+                    actor.Team != Team.Haunted ||
                     !float.IsFinite(actor.ConditionTimer) ||
                     actor.ConditionTimer is <= 0f or > 5f
                 )
@@ -572,11 +572,11 @@ public static partial class MessageCodec
                 continue;
             }
 
-            // Only non-eliminated Lobby-team actors may hide. They must be on the spot's floor and
+            // Only non-captured hiders may hide. They must be on the spot's floor and
             // at its hidden position.
             if (
-                actor.Team != Team.Lobby ||
-                actor.Condition == ActorCondition.Eliminated ||
+                actor.Team != Team.Hider ||
+                actor.Condition == ActorCondition.Captured ||
                 !state.House.HideSpots.TryGetValue(spotId, out var hideSpot) ||
                 actor.Floor != hideSpot.Floor ||
                 Vector2.DistanceSquared(actor.Position, hideSpot.HiddenPosition) > 0.0001f

@@ -16,7 +16,7 @@ public static partial class MessageCodec
 	        // A zero deadline means no immunity. A nonzero one needs a playing round and must lie
 	        // strictly after the current tick.
 	        if (actor.PropStaggerImmuneUntilTick != 0 &&
-	            (state.Phase != RoundPhase.Playing || actor.PropStaggerImmuneUntilTick <= state.Tick ||
+	            (state.Phase != RoundPhase.Hunting || actor.PropStaggerImmuneUntilTick <= state.Tick ||
 	                !IsValidInteractionDeadline(actor.PropStaggerImmuneUntilTick, state.Tick)))
 	        {
 	            throw new InvalidDataException("Actor has invalid loose-prop immunity timing.");
@@ -24,46 +24,46 @@ public static partial class MessageCodec
 
 	        // Only hunters can be blinded. A survivor may hold at most one flare charge, and a
 	        // spent flare must leave zero charges.
-	        if (actor.BlindedUntilTick != 0 && (actor.Team != Team.Hunter || actor.BlindedUntilTick <= state.Tick ||
+	        if (actor.BlindedUntilTick != 0 && (actor.Team != Team.Haunted || actor.BlindedUntilTick <= state.Tick ||
 	                !IsValidInteractionDeadline(actor.BlindedUntilTick, state.Tick)) ||
 	            actor.Tools.TryGetValue(ToolKind.Flare, out var flareCharges) &&
-	            (actor.Team != Team.Survivor || flareCharges < 0 || flareCharges > 1) ||
+	            (actor.Team != Team.Hider || flareCharges < 0 || flareCharges > 1) ||
 	            actor.FlareSpent && flareCharges > 0)
 	            throw new InvalidDataException("Actor has invalid flare state.");
-	        // The veil dash belongs only to Revenant hunters, with a deadline 1 to 128 ticks
+	        // The veil dash belongs only to Wraith hunters, with a deadline 1 to 128 ticks
 	        // ahead. The long cast stops the subtraction from overflowing.
-	        if (actor.VeiledUntilTick != 0 && (state.Phase != RoundPhase.Playing || actor.Team != Team.Hunter ||
-	                actor.HunterArchetype != HunterArchetype.Revenant || actor.VeiledUntilTick <= state.Tick ||
+	        if (actor.VeiledUntilTick != 0 && (state.Phase != RoundPhase.Hunting || actor.Team != Team.Haunted ||
+	                actor.HunterArchetype != HunterArchetype.Wraith || actor.VeiledUntilTick <= state.Tick ||
 	                (long)actor.VeiledUntilTick - state.Tick > 128))
 	            throw new InvalidDataException("Actor has an invalid veil-dash deadline.");
-	        // Steam blindness needs either an active authored-HUD haunting or a steam hazard
+	        // Steam blindness needs either an active pipe-burst haunting or a steam hazard
 	        // somewhere on this house's routes.
 	        if (actor.SteamBlindedUntilTick != 0 &&
-	            (state.Phase != RoundPhase.Playing || actor.SteamBlindedUntilTick <= state.Tick ||
+	            (state.Phase != RoundPhase.Hunting || actor.SteamBlindedUntilTick <= state.Tick ||
 	                !IsValidInteractionDeadline(actor.SteamBlindedUntilTick, state.Tick) ||
-	                state.HorrorDirector.ActiveHaunting?.Kind != HauntingKind.AuthoredHud &&
-	                    !RoomRouteRules.ForHouse(state.House).Any(risk => risk.Hazard == RoomRouteHazard.Steam)))
+	                state.HorrorDirector.ActiveHaunting?.Kind != HauntingKind.PipeBurst &&
+	                    !RoomRouteRules.ForHouse(state.House).Any(risk => risk.Hazard == RoomRouteHazard.SteamJet)))
 	        {
 	            throw new InvalidDataException("Actor has invalid steam blindness.");
 	        }
 	        // Night vision charge must be finite and within 0 to 18. It can't be active with the
 	        // flashlight on or with no charge left.
 	        if (!float.IsFinite(actor.NightVisionCharge) || actor.NightVisionCharge is < 0f or > 18f ||
-	            actor.NightVisionActive && (actor.Team != Team.Survivor || actor.FlashlightOn || actor.NightVisionCharge <= 0f) ||
-	            (actor.FusePuzzleFloor is { } fuseFloor && (actor.Team != Team.Survivor || actor.Floor != fuseFloor ||
+	            actor.NightVisionActive && (actor.Team != Team.Hider || actor.FlashlightOn || actor.NightVisionCharge <= 0f) ||
+	            (actor.FusePuzzleFloor is { } fuseFloor && (actor.Team != Team.Hider || actor.Floor != fuseFloor ||
 	                actor.DoorPuzzleId is not null || !state.House.FuseCircuits.TryGetValue(fuseFloor, out var circuit) || circuit.Powered)))
 	        {
 	            throw new InvalidDataException("Actor has invalid camera or fuse puzzle state.");
 	        }
 	        // A hide streak can't exceed the longest hide, and neither can exceed the elapsed
-	        // ticks. Noise bonus comes in steps of 5, so Standard allows 0, 5 or 10.
+	        // ticks. Noise bonus comes in steps of 5, so Tag allows 0, 5 or 10.
 	        if (actor.HideStreakTicks < 0 || actor.HideStreakTicks > actor.LongestHideTicks || actor.LongestHideTicks > state.Tick ||
-	            actor.NoiseBonusPoints < 0 || actor.NoiseBonusPoints > (state.MatchMode == MatchMode.Standard ? 10 : 30) ||
+	            actor.NoiseBonusPoints < 0 || actor.NoiseBonusPoints > (state.MatchMode == MatchMode.Tag ? 10 : 30) ||
 	            actor.NoiseBonusPoints % 5 != 0 || actor.HunterTags < 0 || actor.HunterTags > state.Tick ||
 	            actor.ManorTasks is < 0 or > 7 ||
-	            (actor.RestoredFloorCircuit && state.MatchMode != MatchMode.Standard) ||
+	            (actor.RestoredFloorCircuit && state.MatchMode != MatchMode.Tag) ||
 	            !IsValidInteractionDeadline(actor.RattleCooldownUntilTick, state.Tick) ||
-	            actor.HideStreakTicks > 0 && (state.Phase != RoundPhase.Playing || actor.IsBot || actor.Team != Team.Survivor || actor.HiddenSpotId is null))
+	            actor.HideStreakTicks > 0 && (state.Phase != RoundPhase.Hunting || actor.IsBot || actor.Team != Team.Hider || actor.HiddenSpotId is null))
 	        {
 	            throw new InvalidDataException("Actor has an invalid round score.");
 	        }
@@ -147,17 +147,17 @@ public static partial class MessageCodec
 
     private static void ValidateVoodooDolls(GameState state)
     {
-        // Dolls need the Voodoo modifier outside Parasite mode, an enabled rule set, and a playing
-        // round. Otherwise the collection must be empty.
-        if (state.Modifier == RoundModifier.Voodoo && state.MatchMode != MatchMode.Parasite || state.VoodooDolls.Count > 16 ||
-            state.VoodooDolls.Count > 0 && (!VoodooRules.IsEnabled(state) || state.Phase != RoundPhase.Playing)) throw new InvalidDataException("Voodoo dolls are unavailable in this round.");
+        // The VoodooRitual modifier belongs to Ritual mode; dolls need an enabled rule set and a
+        // hunting round. Otherwise the collection must be empty.
+        if (state.Modifier == RoundModifier.VoodooRitual && state.MatchMode != MatchMode.Ritual || state.VoodooDolls.Count > 16 ||
+            state.VoodooDolls.Count > 0 && (!VoodooRules.IsEnabled(state) || state.Phase != RoundPhase.Hunting)) throw new InvalidDataException("Voodoo dolls are unavailable in this round.");
         foreach (var (ownerId, doll) in state.VoodooDolls)
         {
-            // The key must equal the doll's owner, who must be a bound survivor. The floor must
+            // The key must equal the doll's owner, who must be a captured hider. The floor must
             // fall below the layout's floor count, which defaults to 3. The facing must be near
             // unit length, with squared length 0.8 to 1.2.
-            if (doll.OwnerId != ownerId || !state.Actors.TryGetValue(ownerId, out var owner) || owner is null || owner.Team != Team.Survivor ||
-                owner.Condition != ActorCondition.Bound || doll.Floor < 0 || doll.Floor >= (state.House.Layout?.Floors ?? 3) ||
+            if (doll.OwnerId != ownerId || !state.Actors.TryGetValue(ownerId, out var owner) || owner is null || owner.Team != Team.Hider ||
+                owner.Condition != ActorCondition.Captured || doll.Floor < 0 || doll.Floor >= (state.House.Layout?.Floors ?? 3) ||
                 !IsBoundedVector(doll.Position) || !IsBoundedVector(doll.Facing) ||
                 doll.Facing.LengthSquared() is < 0.8f or > 1.2f || doll.NextScareTick < 0 ||
                 (long)doll.NextScareTick - state.Tick > 10_000) throw new InvalidDataException("Invalid voodoo doll state.");
@@ -182,19 +182,19 @@ public static partial class MessageCodec
     private static void ValidateWraithCling(GameState state, ActorState actor)
     {
         if (actor.WraithCling is not { } cling) return;
-        // Floor clinging allows heights from 0.1 to 3.36. Ceiling clinging requires exactly 3.36
-        // and no motion. Wall clinging allows a slow slide down to -24.
+        // Wall clinging allows heights from 0.1 to 3.36. Ceiling clinging requires exactly 3.36
+        // and no motion. Dropping allows a fall down to -24.
         var anchored = cling.Surface switch
         {
-            WraithClingSurface.Floor => actor.VerticalPosition is >= .1f and <= 3.36f && actor.VerticalVelocity == 0f,
+            WraithClingSurface.Wall => actor.VerticalPosition is >= .1f and <= 3.36f && actor.VerticalVelocity == 0f,
             WraithClingSurface.Ceiling => actor.VerticalPosition == 3.36f && actor.VerticalVelocity == 0f,
-            WraithClingSurface.Wall => actor.VerticalPosition is > 0f and <= 3.36f && actor.VerticalVelocity is <= 0f and >= -24f,
+            WraithClingSurface.Dropping => actor.VerticalPosition is > 0f and <= 3.36f && actor.VerticalVelocity is <= 0f and >= -24f,
             _ => false
         };
         // Clinging excludes falling, hiding and veiling. It needs a deadline 1 to 512 ticks ahead
         // and an anchor the house geometry confirms.
-        if (state.Phase != RoundPhase.Playing || actor.Team != Team.Hunter ||
-            actor.HunterArchetype != HunterArchetype.Revenant || actor.IsInFallSequence ||
+        if (state.Phase != RoundPhase.Hunting || actor.Team != Team.Haunted ||
+            actor.HunterArchetype != HunterArchetype.Wraith || actor.IsInFallSequence ||
             actor.HiddenSpotId is not null || actor.VeiledUntilTick != 0 ||
             cling.UntilTick < 0 || (long)cling.UntilTick - state.Tick is <= 0 or > 512 || anchored is false ||
             !WraithClingRules.HasValidAnchor(state.House, actor, cling))
@@ -212,11 +212,22 @@ public static partial class MessageCodec
     /// </summary>
     private static bool IsNoneOrSurvivor(Guid? id, GameState state) =>
         !id.HasValue || id.Value != Guid.Empty && state.Actors.TryGetValue(id.Value, out var target) &&
-        target.Team == Team.Survivor;
+        target.Team == Team.Hider;
+
+    /// <summary>
+    /// Null counts as an unclaimed role. Otherwise the id must name a human hider in Actors.
+    /// </summary>
+    private static bool LocalTeammate(Guid? id, GameState state) =>
+        !id.HasValue || state.Actors.TryGetValue(id.Value, out var teammate) && !teammate.IsBot &&
+        teammate.Team == Team.Hider;
 
     private sealed class ReplaySnapshotWriter : BinaryWriter
     {
         private readonly IReadOnlyDictionary<Guid, Guid> values;
+
+        /// <summary>Writes UTF-8 into output, which stays open, replacing actor ids by their aliases.</summary>
+        internal ReplaySnapshotWriter(Stream output, IReadOnlyDictionary<Guid, Guid> aliases)
+            : base(output, System.Text.Encoding.UTF8, leaveOpen: true) => values = aliases;
 
         /// <summary>
         /// Guid.Empty stays as it is. Any other id must come from the initial roster, or the replay

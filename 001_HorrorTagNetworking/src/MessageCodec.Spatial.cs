@@ -35,34 +35,34 @@ public static partial class MessageCodec
             !float.IsFinite(haunting.Elapsed) || !float.IsFinite(haunting.Duration) ||
             haunting.Elapsed < 0f || haunting.Duration is <= 0f or > 12f ||
             haunting.Elapsed > haunting.Duration ||
-            haunting.Kind == HauntingKind.CrashingProp &&
+            haunting.Kind == HauntingKind.RockingChair &&
             !state.House.Layout.Props.Any(prop => prop.Id == haunting.PropId &&
-                                                  prop.Kind == HousePropKind.KnockoverProp &&
+                                                  prop.Kind == HousePropKind.RockingChair &&
                                                   prop.Floor == haunting.Floor) ||
-            haunting.Kind == HauntingKind.DoorToggle &&
+            haunting.Kind == HauntingKind.DoorPressure &&
             (!state.House.Doors.TryGetValue(haunting.PropId, out var hauntedDoor) ||
              hauntedDoor.Floor != haunting.Floor ||
              hauntedDoor.Position != haunting.Position) ||
-            haunting.Kind == HauntingKind.HideSpotSlam &&
+            haunting.Kind == HauntingKind.ShelterSearch &&
             (!state.House.HideSpots.TryGetValue(haunting.PropId, out var hauntedHide) ||
              hauntedHide.Floor != haunting.Floor) ||
-            haunting.Kind == HauntingKind.MirrorGlint &&
+            haunting.Kind == HauntingKind.MirrorFigure &&
             !state.House.Layout.Rooms.Any(room => room.Floor == haunting.Floor &&
                 room.Id == haunting.PropId &&
                 RoomScareRules.HasMirror(room) &&
                 RoomScareRules.MirrorPosition(room) == haunting.Position) ||
-            haunting.Kind == HauntingKind.CandleDrift &&
+            haunting.Kind == HauntingKind.FalseBell &&
             !state.House.Layout.Rooms.Any(room => room.Floor == haunting.Floor &&
                                                    room.Id == haunting.PropId &&
                                                    room.Center == haunting.Position) ||
             haunting.Kind == HauntingKind.PipeBurst &&
-            (!(director.PipeBurstUsed && state.Phase == RoundPhase.Playing && haunting.Duration == 3.2f) ||
+            (!(director.PipeBurstUsed && state.Phase == RoundPhase.Hunting && haunting.Duration == 3.2f) ||
              !state.House.Layout.Rooms.Any(room => room.Floor == haunting.Floor &&
                  room.Id == haunting.PropId &&
                  RoomScareRules.PipeBurstPosition(state.House, room) == haunting.Position)) ||
-            haunting.Kind is HauntingKind.TalkingObject or HauntingKind.ForcedHand &&
-            (state.Phase != RoundPhase.Playing ||
-             haunting.Duration != (haunting.Kind == HauntingKind.TalkingObject
+            haunting.Kind is HauntingKind.CupboardSlam or HauntingKind.GarageShutter &&
+            (state.Phase != RoundPhase.Hunting ||
+             haunting.Duration != (haunting.Kind == HauntingKind.CupboardSlam
                  ? 3.8f
                  : 4.4f) ||
              !state.House.Layout.Rooms.Any(room => room.Floor == haunting.Floor &&
@@ -70,19 +70,19 @@ public static partial class MessageCodec
                  RoomScareRules.FixtureHauntPosition(state.House, room,
                      haunting.Kind) == haunting.Position)) ||
             haunting.Kind == HauntingKind.ThresholdPursuit &&
-            (state.Phase != RoundPhase.Playing ||
+            (state.Phase != RoundPhase.Hunting ||
              haunting.Duration != 6.55f ||
              !ThresholdPursuitRules.TryGetRoute(state.House, haunting.PropId,
                  haunting.Floor, haunting.Position).HasValue) ||
             LivingHouseRules.IsPassageWarning(haunting) &&
-            (state.Phase != RoundPhase.Playing ||
+            (state.Phase != RoundPhase.Hunting ||
              haunting.Duration != 3f ||
              !state.House.Doors.TryGetValue(haunting.PropId, out var telegraphedDoor) ||
              telegraphedDoor.IsSealed ||
              telegraphedDoor.Floor != haunting.Floor ||
              telegraphedDoor.Position != haunting.Position) ||
             !IsValidStagedHaunting(state, haunting) ||
-            haunting.Kind == HauntingKind.LightCollapse &&
+            haunting.Kind == HauntingKind.LightWave &&
             haunting.PropId != 0 &&
             (!state.House.Lights.TryGetValue(haunting.PropId, out var hauntedLight) ||
              hauntedLight.Floor != haunting.Floor ||
@@ -96,26 +96,26 @@ public static partial class MessageCodec
     private static bool IsValidStagedHaunting(GameState state, HauntingEventState haunting) =>
         haunting.Kind switch
         {
-            HauntingKind.Blackout => state.Phase == RoundPhase.Playing &&
+            HauntingKind.BlackoutFigure => state.Phase == RoundPhase.Hunting &&
                 haunting.Duration == 4.8f &&
                 ThresholdApparitionPlacement.ResolveBlackout(state.House, haunting.PropId, haunting.Position,
                     haunting.Floor) is not null &&
                 state.House.Lights.TryGetValue(haunting.PropId, out var light) &&
                 StagedScareRules.HasPower(state.House, light) &&
                 (!StagedScareRules.IsBlackoutDark(haunting.Elapsed) || !light.IsOn),
-            HauntingKind.FacingChair => state.Phase == RoundPhase.Playing &&
+            HauntingKind.FootstepAftermath => state.Phase == RoundPhase.Hunting &&
                 haunting.Duration == 10.5f &&
                 StagedScareRules.FindChair(state.House, haunting.PropId, haunting.Floor,
                     haunting.Position) is not null &&
                 (haunting.Elapsed >= 3f ||
                  ThresholdApparitionPlacement.ResolveAftermath(state.House, haunting.PropId, haunting.Position,
                      haunting.Floor) is not null),
-            HauntingKind.WetPressure => state.Phase == RoundPhase.Playing &&
+            HauntingKind.WetPressure => state.Phase == RoundPhase.Hunting &&
                 haunting.Duration == 6.8f &&
                 WetPressureRules.FindOutlet(state.House, haunting.PropId) is { } outlet &&
                 outlet.Floor == haunting.Floor && outlet.Position == haunting.Position,
-            HauntingKind.CandleBlink or HauntingKind.DeadMirror or HauntingKind.TaskStain =>
-                state.Phase == RoundPhase.Playing &&
+            HauntingKind.ServicePhoneRing or HauntingKind.ServicePhoneReceiver or HauntingKind.Dumbwaiter =>
+                state.Phase == RoundPhase.Hunting &&
                 PracticalScareRules.IsValidEvent(state.House.Layout, haunting),
             _ => true
         };
@@ -189,6 +189,39 @@ public static partial class MessageCodec
                 CarrierId = ReadNullableGuid(reader),
                 ThrowerId = ReadNullableGuid(reader)
             });
+    }
+
+    private static void ValidateLooseProps(GameState state)
+    {
+        // Props are only placed in a generated layout, at most MaximumPerFloor per spawn floor, so
+        // the count, id, kind and floor bytes WriteLooseProps narrows are never truncated.
+        int floors = state.House.Layout?.Floors ?? 0;
+        var ids = new HashSet<int>();
+        var carriers = new HashSet<Guid>();
+        if (state.LooseProps.Count > LoosePropRules.MaximumCount)
+            throw new InvalidDataException("Too many loose props.");
+        foreach (var prop in state.LooseProps)
+        {
+            var radius = LoosePropRules.Radius(prop.Kind);
+            if (prop.Id is < 1 or > LoosePropRules.MaximumCount || !ids.Add(prop.Id) || !Enum.IsDefined(prop.Kind) ||
+                prop.SpawnFloor < 0 || prop.SpawnFloor >= floors || prop.Floor < 0 || prop.Floor >= floors ||
+                state.LooseProps.Count(other => other.SpawnFloor == prop.SpawnFloor) > LoosePropRules.MaximumPerFloor ||
+                !IsBoundedVector(prop.SpawnPosition) || !IsBoundedVector(prop.Position) || !IsBoundedVector(prop.Velocity) ||
+                !float.IsFinite(prop.VerticalVelocity) || !float.IsFinite(prop.Height) ||
+                prop.Height < radius || prop.Height > LoosePropRules.CeilingHeight - radius)
+                throw new InvalidDataException("Loose prop is outside protocol bounds.");
+            // Props are only carried or thrown during Hiding or Hunting. A carried prop has no
+            // thrower and its carrier, an existing hider, holds no other prop; a free prop is
+            // airborne exactly when it was thrown by an existing actor.
+            if ((prop.CarrierId is not null || prop.ThrowerId is not null || prop.IsAirborne) &&
+                state.Phase is not (RoundPhase.Hiding or RoundPhase.Hunting) ||
+                (prop.CarrierId is { } carrierId
+                    ? prop.ThrowerId is not null || !carriers.Add(carrierId) ||
+                        !state.Actors.TryGetValue(carrierId, out var carrier) || carrier.Team != Team.Hider
+                    : prop.IsAirborne != prop.ThrowerId.HasValue ||
+                        prop.ThrowerId is { } throwerId && !state.Actors.ContainsKey(throwerId)))
+                throw new InvalidDataException("Loose prop has an invalid carrier or thrower.");
+        }
     }
 
     private static void WriteMission(BinaryWriter writer, GameState state)
@@ -300,9 +333,9 @@ public static partial class MessageCodec
         if (state.Mission is not { } mission)
         {
             // && binds tighter than ||. Rescues without a mission are allowed only in
-            // ObservatoryCase, while an escape that requires a mission is never allowed without
+            // Case, while an escape that requires a mission is never allowed without
             // one.
-            if (state.MatchMode != MatchMode.ObservatoryCase &&
+            if (state.MatchMode != MatchMode.Case &&
                 state.MissionRescues.Count != 0 ||
                 state.Escape?.RequiresMission == true)
                 throw new InvalidDataException("Mission progress without a mission.");
@@ -310,8 +343,8 @@ public static partial class MessageCodec
         }
         var layout = state.House.Layout;
         var roomIds = layout?.Rooms.Select(room => room.Id).ToHashSet();
-        var missionMode = state.MatchMode is MatchMode.SurvivalMission or MatchMode.Versus;
-        // Missions exist only in SurvivalMission and Versus and need a layout. The key door's room
+        var missionMode = state.MatchMode is MatchMode.Tag or MatchMode.Ritual;
+        // Missions exist only in Tag and Ritual and need a layout. The key door's room
         // must be a real room.
         if (!(missionMode && layout is not null &&
               ValidSite(mission.Key) && roomIds?.Contains(mission.KeyDoorRoomId) == true &&
@@ -329,18 +362,29 @@ public static partial class MessageCodec
             (!escape.RequiresMission || escape.MissionReady != mission.Ready))
             throw new InvalidDataException("Invalid survival mission.");
         ValidateMissionRescues(state);
+
+        // A site lies inside its own room, on that room's floor.
+        bool ValidSite(MissionSite site) => IsBoundedVector(site.Position) &&
+            layout?.Rooms.Any(room => room.Id == site.RoomId && room.Floor == site.Floor &&
+                room.Contains(site.Position)) == true;
+
+        // Door id 0 means no such door, which can never be unlocked. A real door stays sealed
+        // until it is unlocked, and unlocking opens the seal for good.
+        bool ValidDoor(int doorId, bool unlocked) => doorId == 0
+            ? !unlocked
+            : state.House.Doors.TryGetValue(doorId, out var door) && door.IsSealed != unlocked;
     }
 
     private static void ValidateMissionRescues(GameState state)
     {
         foreach (var (actorId, rescue) in state.MissionRescues)
         {
-            // An unused rescue needs a collapsed survivor. A rescue in progress needs another
+            // An unused rescue needs a captured hider. A rescue in progress needs another
             // actor who may rescue, and a finish tick that is in the future and within the
             // interaction deadline.
             if (!state.Actors.TryGetValue(actorId, out var actor) ||
-                actor.Team != Team.Survivors ||
-                !rescue.Used && actor.Condition != ActorCondition.Collapsed ||
+                actor.Team != Team.Hider ||
+                !rescue.Used && actor.Condition != ActorCondition.Captured ||
                 (rescue.RescuerId is { } rescuerId
                     ? rescue.Used || actorId == rescuerId ||
                       !state.Actors.TryGetValue(rescuerId, out var rescuer) ||

@@ -20,11 +20,11 @@ public static partial class MessageCodec
     const byte DropPropBit = 1 << 1;
     const int ObservatoryCaseSiteCount = 7;
     const ObservatoryCaseProgress KnownObservatoryProgress =
-        ObservatoryCaseProgress.AxisCalibrated |
-        ObservatoryCaseProgress.LunarFilterInstalled |
-        ObservatoryCaseProgress.TimingConfirmed |
-        ObservatoryCaseProgress.AcceptedSolutionReached |
-        ObservatoryCaseProgress.ReviewVerified;
+        ObservatoryCaseProgress.PlateDeveloped |
+        ObservatoryCaseProgress.ShutterAligned |
+        ObservatoryCaseProgress.SignalSent |
+        ObservatoryCaseProgress.CrankTaken |
+        ObservatoryCaseProgress.GarageOpened;
     const int MaxActors = 16;
     const int MaxFloorCollapses = 128;
     const int MaxHideSpots = 256;
@@ -48,7 +48,8 @@ public static partial class MessageCodec
                 writer,
                 state,
                 true,
-                !initial && state.House.Layout is not null);
+                !initial && state.House.Layout is not null,
+                state.SprintTracks);
             // The incident list is preceded by an Int32 count.
             writer.Write(state.RecentIncidents.Count);
             foreach (var incident in state.RecentIncidents) WriteIncident(writer, incident);
@@ -65,13 +66,13 @@ public static partial class MessageCodec
         // Door detail is reduced to its sound range, whether it is quiet, and whether it is the
         // slam text. The last is an exact ordinal match, so any change to that sentence changes
         // replay hashes.
-        if (incident.Kind == IncidentKind.DoorInteraction)
+        if (incident.Kind == IncidentKind.DoorToggled)
         {
             writer.Write(DoorInteractionRules.SoundRange(incident.Detail));
             writer.Write(DoorInteractionRules.IsQuiet(incident.Detail));
             writer.Write(incident.Detail == "The door slams shut.");
         }
-        else if (incident.Kind == ObservatoryHideCueKind)
+        else if (incident.Kind == IncidentKind.HideStateChanged)
         {
             // Observatory hide cues record only whether the detail starts with "Hidden ".
             writer.Write(incident.Detail.StartsWith("Hidden ", StringComparison.Ordinal));
@@ -371,7 +372,7 @@ public static partial class MessageCodec
             reader.ReadBoolean(),
             ThrowProp: false,
             DropProp: false,
-            PropAimDistance: 0f,
+            PropThrowPitch: 0f,
             SpectatorScareTarget: null,
             Teamwork: null));
         // The scare target and teamwork are read after the loose-prop section, matching the last
@@ -537,13 +538,13 @@ public static partial class MessageCodec
     static void WriteEscape(BinaryWriter writer, GameState state)
     {
         writer.Write((byte)state.MatchMode);
-        if (state.MatchMode == MatchMode.ObservatoryCase)
+        if (state.MatchMode == MatchMode.Case)
         {
             WriteObservatoryCase(writer, state);
             return;
         }
         // The writer picks the section from Ritual being set, but the reader picks it from the
-        // mode byte; a ritual must therefore come with MatchMode.SealingRitual, or the two sides
+        // mode byte; a ritual must therefore come with MatchMode.Ritual, or the two sides
         // read different layouts.
         if (state.Ritual is { } ritual)
         {
@@ -580,17 +581,17 @@ public static partial class MessageCodec
     static void ReadEscape(BinaryReader reader, GameState state)
     {
         state.MatchMode = ReadEnum<MatchMode>(reader);
-        if (state.MatchMode == MatchMode.ObservatoryCase)
+        if (state.MatchMode == MatchMode.Case)
         {
             ReadObservatoryCase(reader, state);
             return;
         }
-        if (state.MatchMode == MatchMode.SealingRitual)
+        if (state.MatchMode == MatchMode.Ritual)
         {
             state.Ritual = ReadRitual(reader);
             return;
         }
-        // Modes other than ObservatoryCase, SealingRitual and Escape carry nothing after the mode
+        // Modes other than Case, Ritual and Escape carry nothing after the mode
         // byte, so the reader stops here.
         if (state.MatchMode != MatchMode.Escape) return;
 

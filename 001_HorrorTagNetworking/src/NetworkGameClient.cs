@@ -62,7 +62,7 @@ public sealed class NetworkGameClient(IRealtimeTransport transport, string serve
             tool,
             ability,
             aim,
-            Aiming: false,
+            ToggleFlashlight: false,
             VoiceActivity: voiceActivity,
             Whispering: whispering,
             Crouch: crouch,

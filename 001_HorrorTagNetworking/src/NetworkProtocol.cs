@@ -87,7 +87,7 @@ public sealed record SnapshotMessage(GameState State, bool IncludeMournerTracks 
                             opponent)))
                 : MatchVisibilityRules.IsActiveEscapeHunter(State, recipient)
                     ? State.Actors.Values.Where(opponent =>
-                        opponent.Team == Team.Mournful &&
+                        opponent.Team == Team.Hider &&
                         opponent.HiddenSpotId.HasValue)
                     : null;
             var withheld = opponents?.Select(opponent => opponent.Id).ToHashSet();

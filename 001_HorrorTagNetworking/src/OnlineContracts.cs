@@ -24,7 +24,7 @@ public sealed record OnlineCreateRequest(
     int HunterBots = 2,
     AiDifficulty Difficulty = AiDifficulty.Normal,
     float HunterSpeedMultiplier = 1f,
-    MatchMode MatchMode = MatchMode.Classic,
+    MatchMode MatchMode = MatchMode.Tag,
     bool FriendsNight = false,
     HouseStyle? Style = null,
     bool DailyChallenge = false,

@@ -45,7 +45,7 @@ public sealed class OnlineLobbyApi : IDisposable
             throw new InvalidOperationException("The multiplayer service is being upgraded. Please try again shortly.");
         var ready = await Read<ReadyResponse>(response, token);
         // Any protocol mismatch, older or newer, stops the client before it lists or joins rooms.
-        if (ready.Protocol != GameProtocol.Version)
+        if (ready.Protocol != MessageCodec.ProtocolVersion)
             throw new InvalidOperationException("This build and the server need matching game updates. Check for updates and try again.");
         return latency;
     }
@@ -97,7 +97,7 @@ public sealed class OnlineLobbyApi : IDisposable
         if (!Uri.TryCreate(ticket.WebSocketUrl, UriKind.Absolute, out var uri) ||
             uri.Scheme != (Origin.Scheme == Uri.UriSchemeHttps ? "wss" : "ws") || uri.Host != Origin.Host ||
             uri.Port != Origin.Port || uri.AbsolutePath != "/ws" || uri.UserInfo.Length != 0 ||
-            ticket.Lobby.Protocol != GameProtocol.Version ||
+            ticket.Lobby.Protocol != MessageCodec.ProtocolVersion ||
             ticket.PlayerId == Guid.Empty ||
             ticket.ReconnectGraceSeconds is < 1 or > 600)
             throw new InvalidDataException("The server returned an incompatible or untrusted connection ticket.");

@@ -138,3 +138,65 @@ public sealed class DesktopUpdateSpaceException : IOException {
   public long RequiredBytes { get; }
   public long? AvailableBytes { get; }
 }
+
+/// <summary>
+/// Stages verified release artifacts under the user data folder, one folder per release.
+/// </summary>
+internal static class DesktopReleaseCache {
+  private const string CacheFolderName = "updates";
+
+  /// <summary>
+  /// Reuses an already staged artifact whose size and SHA-256 still match the manifest;
+  /// otherwise downloads it to a partial file, verifies it and only then moves it into place.
+  /// </summary>
+  internal static async Task<string> StageAsync(ReleaseManifest manifest, ReleaseArtifact artifact,
+      string userDataDirectory, Func<Stream, CancellationToken, Task> download, CancellationToken cancellationToken) {
+    ArgumentException.ThrowIfNullOrWhiteSpace(userDataDirectory);
+    // The release ID and file name passed manifest validation, so neither can leave the folder.
+    var directory = Directory.CreateDirectory(
+      Path.Combine(userDataDirectory, CacheFolderName, manifest.ReleaseId)).FullName;
+    var stagedPath = Path.Combine(directory, artifact.FileName);
+    if (!await IsVerifiedAsync(stagedPath, artifact, cancellationToken).ConfigureAwait(false)) {
+      var partialPath = stagedPath + ".partial";
+      try {
+        await using (var destination = new FileStream(partialPath, FileMode.Create, FileAccess.Write,
+          FileShare.None, 64 * 1024, FileOptions.Asynchronous)) {
+          await download(destination, cancellationToken).ConfigureAwait(false);
+        }
+        if (!await IsVerifiedAsync(partialPath, artifact, cancellationToken).ConfigureAwait(false)) {
+          throw new InvalidDataException("The staged update failed integrity verification.");
+        }
+        File.Move(partialPath, stagedPath, overwrite: true);
+      } finally {
+        // Nothing is left behind after a failed or cancelled download; after the move this is a
+        // no-op.
+        File.Delete(partialPath);
+      }
+    }
+    WindowsInternetZoneMarker.MarkIfRequired(stagedPath, artifact);
+    return stagedPath;
+  }
+
+  /// <summary>
+  /// ERROR_DISK_FULL and ERROR_HANDLE_DISK_FULL on Windows; ENOSPC (28 on Linux and macOS)
+  /// elsewhere, where the raw errno is the exception's HResult.
+  /// </summary>
+  internal static bool IsDiskFull(IOException error) => OperatingSystem.IsWindows()
+    ? error.HResult is unchecked((int)0x80070070) or unchecked((int)0x80070027)
+    : error.HResult == 28;
+
+  /// <summary>The manifest carries the SHA-256 as 64 lowercase hexadecimal characters.</summary>
+  internal static bool ChecksumMatches(byte[] hash, string sha256) =>
+    string.Equals(Convert.ToHexStringLower(hash), sha256, StringComparison.Ordinal);
+
+  private static async Task<bool> IsVerifiedAsync(string path, ReleaseArtifact artifact,
+      CancellationToken cancellationToken) {
+    if (!File.Exists(path) || new FileInfo(path).Length != artifact.SizeBytes) {
+      return false;
+    }
+    await using var source = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read,
+      64 * 1024, FileOptions.Asynchronous | FileOptions.SequentialScan);
+    var hash = await SHA256.HashDataAsync(source, cancellationToken).ConfigureAwait(false);
+    return ChecksumMatches(hash, artifact.Sha256);
+  }
+}

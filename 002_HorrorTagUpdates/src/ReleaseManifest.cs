@@ -74,7 +74,7 @@ public static partial class ReleaseManifestValidator
         Validate(manifest, null, false);
     }
 
-    public static void Validate(ReleaseManifest manifest, Uri? trustedArtifactOrigin, bool requireLinuxArtifact = false)
+    public static void Validate(ReleaseManifest manifest, Uri? trustedArtifactOrigin = null, bool requireLinuxArtifact = false)
     {
         // The origin is checked before the manifest itself, so a bad origin is reported even when
         // the manifest is also invalid.

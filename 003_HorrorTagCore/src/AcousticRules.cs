@@ -27,7 +27,7 @@ public static class AcousticRules
             or MansionRoomKind.Laundry or MansionRoomKind.Ossuary or MansionRoomKind.AnatomyTheatre
             or MansionRoomKind.BoilerRoom
             or MansionRoomKind.Darkroom or MansionRoomKind.DomeGallery
-            || (house.Layout is not null && (room?.Kind == MansionRoomKind.Entry || house.Style == HouseStyle.Asylum)))
+            || (house.Layout is not null && (room?.Kind == MansionRoomKind.GrandFoyer || house.Style == HouseStyle.Asylum)))
             return AcousticSurface.Tile;
         if (room is not null && IsCarpet(house, room, position)) return AcousticSurface.Carpet;
         return AcousticSurface.Wood;
@@ -176,10 +176,10 @@ public static class AcousticRules
                 out ajarDoors, out nearestDoor)
             : 0;
         // A wall block needs blocked sight plus a solid reason: a sealed door, any closed door
-        // crossed, or a wall with doors not counted as openings.
+        // crossed, or a wall with service passages not counted as openings.
         var wallBlocked = visibilityBlocked
             && (sealedThreshold || crossedDoors > 0 || !HouseGeometry.HasClearWallSpan(house, listenerFloor, listener,
-                source, allowDoors: false));
+                source, allowServicePassage: false));
         // sourceRoom is taken at the listener and targetRoom at the source; these names are used
         // as they stand.
         var sourceRoom = HouseGeometry.FindRoom(house, listenerFloor, listener);
@@ -208,9 +208,9 @@ public static class AcousticRules
             crossedDoors, floorSeparation, wallBlocked, false) { AjarDoorCount = ajarDoors };
         // Door emergence is only given when sound is not wall blocked and some door was crossed.
         // It reports the crossed door nearest the listener.
-        propagation.DoorEmergence = wallBlocked || nearestDoor is null
+        propagation = propagation with { DoorEmergence = wallBlocked || nearestDoor is null
             ? null
-            : new ValueTuple<Vector2, int>(nearestDoor.Position, nearestDoor.Floor);
+            : new ValueTuple<Vector2, int>(nearestDoor.Position, nearestDoor.Floor) };
         // AtRange applies maxRange to the assembled result. A zero or negative range is rejected
         // at the start of this method.
         return propagation.AtRange(maxRange);

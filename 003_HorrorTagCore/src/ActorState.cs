@@ -11,7 +11,7 @@ public sealed class ActorState
     public bool IsBot { get; set; }
     public AiDifficulty Difficulty { get; init; } = AiDifficulty.Normal;
     public HunterArchetype HunterArchetype { get; set; } = HunterArchetype.Caretaker;
-    public PlayerAppearance? Appearance { get; init; }
+    public PlayerAppearance Appearance { get; init; }
     public Vector2 Position { get; set; }
     public int Floor { get; set; }
     public Vector2 Facing { get; set; } = Vector2.UnitY;
@@ -62,9 +62,9 @@ public sealed class ActorState
     public int GazeLockUntilTick { get; set; }
     public int PropStaggerImmuneUntilTick { get; set; }
     /// <summary>
-    /// Exhausted actors can still act. Every other condition except Active blocks action.
+    /// Frightened actors can still act. Every other condition except Active blocks action.
     /// </summary>
-    public bool CanAct => Condition is ActorCondition.Active or ActorCondition.Exhausted;
+    public bool CanAct => Condition is ActorCondition.Active or ActorCondition.Frightened;
     /// <summary>
     /// Both blindness timers are exclusive end ticks, so sight returns on the tick equal to the
     /// stored value.
@@ -125,6 +125,10 @@ public sealed class StaircaseState
     public required int UpperFloor { get; init; }
     public bool IsRotated { get; init; }
     /// <summary>
+    /// The door nearest the staircase on the floors it connects; haunt seals leave it alone.
+    /// </summary>
+    public int NearestDoorId { get; init; }
+    /// <summary>
     /// Lane and landing measures are in stair-local units and are rotated along with the stair.
     /// </summary>
     public const float FlightHalfRun = 2.2f, LaneHalfWidth = 1.55f, LaneHalfLength = 2.6f, LandingDistance = 3.3f;
@@ -146,7 +150,7 @@ public sealed class StaircaseState
     /// </summary>
     public Vector2 Landing(int floor, float distance = LandingDistance) => ToWorld(new(0, floor == LowerFloor ? distance : -distance));
     internal bool Contains(Vector2 point, float halfWidth, float halfLength) { var local = Vector2.Abs(ToLocal(point)); return local.X <= halfWidth && local.Y <= halfLength; }
-    public StaircaseState Clone() => new() { Id = Id, Position = Position, LowerFloor = LowerFloor, UpperFloor = UpperFloor, IsRotated = IsRotated };
+    public StaircaseState Clone() => new() { Id = Id, Position = Position, LowerFloor = LowerFloor, UpperFloor = UpperFloor, IsRotated = IsRotated, NearestDoorId = NearestDoorId };
 }
 
 public sealed class HideSpotState

@@ -264,9 +264,9 @@ public sealed partial class AiDirector
             // Incidents at or before the last accepted tick are skipped so one noise does not lure
             // the hider repeatedly.
             if (incident.Tick <= plan.LastNoiseTick) continue;
-            if (incident.Kind != IncidentKind.GlassBreak
-                && incident.Kind != IncidentKind.OpenDoor
-                && incident.Kind != IncidentKind.CloseDoor)
+            // DoorToggled covers both a door opening and a door closing.
+            if (incident.Kind != IncidentKind.PropImpact
+                && incident.Kind != IncidentKind.DoorToggled)
                 continue;
             var directDistance = Vector2.Distance(hider.Position, incident.Position);
             const float hiderMaxTempt = 17.5f;
@@ -434,7 +434,7 @@ public sealed partial class AiDirector
                 actor.Id,
                 AccessibleSoundTarget(state, actor.Floor, AddStableUncertainty(actor.Position, hunter.Id, actor.Id, state.Tick / Math.Max(1, _tickRate / 2), uncertainty)),
                 actor.Floor,
-                HunterStimulus.Noise,
+                HunterStimulus.Sound,
                 distance,
                 Math.Clamp(0.42f + actor.Noise * 0.18f - propagation.EffectiveDistance / MathF.Max(hearingRadius, 1f) * 0.2f - (propagation.IsMuffled ? 0.15f : 0f), 0.25f, 0.92f)));
         }
@@ -453,7 +453,7 @@ public sealed partial class AiDirector
         if (plan.LastStimulus == HunterStimulus.Decoy
             && plan.LastKnownTarget is { } lastLive && state.Tick - plan.LastContactTick <= _tickRate * 2
             && Vector2.DistanceSquared(hunter.Position, lastLive) > 4f
-            && best is { Stimulus: HunterStimulus.Noise or HunterStimulus.Decoy or HunterStimulus.ShelterNoise })
+            && best is { Stimulus: HunterStimulus.Sound or HunterStimulus.Decoy or HunterStimulus.ShelterNoise })
         {
             best = null;
         }

@@ -122,7 +122,7 @@ public sealed partial class AiDirector
                 var heardPosition = shelterNoise
                     ? AddStableUncertainty(incident.Position, actor.Id, incident.SourceActorId ?? Guid.Empty, incident.Tick, 0.65f + distance * 0.06f)
                     : incident.Position;
-                TagLureContact? incidentContact = state.MatchMode == MatchMode.Training && incident.SourceActorId is { } incidentContactId
+                TagLureContact? incidentContact = state.MatchMode == MatchMode.Tag && incident.SourceActorId is { } incidentContactId
                     && incident.Kind is IncidentKind.HiderRattle or IncidentKind.NoiseDecoy
                         ? new TagLureContact(incidentContactId, incident.Kind, incident.Tick, incident.Position, floor)
                         : null;
@@ -229,7 +229,7 @@ public sealed partial class AiDirector
     }
 
     private static bool IsHuntableHider(ActorState actor) =>
-        actor.Team == Team.Runner &&
+        actor.Team == Team.Hider &&
         actor.Condition != ActorCondition.Captured &&
         actor.Condition != ActorCondition.Escaped;
 
@@ -399,8 +399,8 @@ public sealed partial class AiDirector
         }
 
         // Clues are about where a hider changed the world.
-        var heardActor = source is { Team: Team.Runner } ? source
-            : target is { Team: Team.Runner } ? target
+        var heardActor = source is { Team: Team.Hider } ? source
+            : target is { Team: Team.Hider } ? target
             : null;
         if (heardActor is null)
         {

@@ -164,10 +164,10 @@ public sealed partial class AiDirector
         if (state.ObservatoryCase is null || contact.ActorId == hunter.Id) return;
         var kind = contact.Stimulus switch
         {
-            HunterStimulus.Sight or HunterStimulus.ShelterEntry => ObservatoryCaseEventKind.HunterSaw,
-            HunterStimulus.Sound or HunterStimulus.ShelterNoise => ObservatoryCaseEventKind.HunterHeard,
-            HunterStimulus.Reveal or HunterStimulus.Incident => ObservatoryCaseEventKind.HunterReacted,
-            HunterStimulus.Decoy => ObservatoryCaseEventKind.HunterTracked,
+            HunterStimulus.Sight or HunterStimulus.ShelterEntry => ObservatoryCaseEventKind.PursuitSight,
+            HunterStimulus.Sound or HunterStimulus.ShelterNoise => ObservatoryCaseEventKind.PursuitSound,
+            HunterStimulus.Reveal or HunterStimulus.Incident => ObservatoryCaseEventKind.PursuitReveal,
+            HunterStimulus.Decoy => ObservatoryCaseEventKind.PursuitDecoy,
             _ => (ObservatoryCaseEventKind?)null
         };
         if (kind is { } eventKind) state.ObservatoryCase.TrackPursuit(

@@ -17,7 +17,7 @@ public sealed partial class AiDirector
         // Human captives are rescued before bots (false sorts before true), then the nearest one
         // first.
         var rescueTarget = state.MissionRescues.Keys
-            .Select(state.GetActor)
+            .Select(id => state.Actors[id])
             .Where(candidate => MissionRules.CanReachTrappedPerson(
                 state,
                 actor,
@@ -75,7 +75,7 @@ public sealed partial class AiDirector
         {
             // Side doors are tried nearest first. The first one whose route is available wins.
             var sideDoors = Enum.GetValues<EscapeShortcutSide>()
-                .Select(state.Shortcut.Door)
+                .Select(side => EscapeShortcutRules.GetHandle(state.House, mission.KeyDoorId, side))
                 .OfType<EscapeShortcutHandle>()
                 .OrderBy(door => Vector2.DistanceSquared(
                     actor.Position,
@@ -101,11 +101,11 @@ public sealed partial class AiDirector
         if (MissionRules.MayUseMechanisms(state) &&
             mission.CompleteMechanisms < mission.Mechanisms.Count)
         {
-            // The index-aware Where keeps positions aligned with CompletedMechanismIndices, so the
+            // The index-aware Where keeps positions aligned with the MechanismComplete indices, so the
             // filtering happens before the ordering.
             var mechanisms = mission.Mechanisms
                 .Where((_, index) =>
-                    mission.CompletedMechanismIndices.Contains(index) is false)
+                    !mission.MechanismComplete(index))
                 .OrderBy(mechanism => Vector2.DistanceSquared(
                     actor.Position,
                     mechanism.Position));
@@ -186,7 +186,7 @@ public sealed partial class AiDirector
             // If routing to a track gives nothing, the next older track is tried.
             if (direction == Vector2.Zero) continue;
             state.ObservatoryCase?.TrackPursuit(
-                ObservatoryCaseEventKind.ContaminationTrailFollowed,
+                ObservatoryCaseEventKind.PursuitTracks,
                 hunter.Id,
                 null,
                 state.Tick,
@@ -733,6 +733,63 @@ public sealed partial class AiDirector
                 return direction;
         }
         return backward;
+    }
+
+    /// <summary>
+    /// The ability a hunter bot casts this tick, or null. Contact on this floor within the last
+    /// half second is pressed with the archetype's signature, a close Jumpscare or a mid-range
+    /// Shadow Dash; a colder trail is worked with Haunt Echo and the trail signatures, and with no
+    /// memory at all the reveal pulse looks for a clue.
+    /// </summary>
+    private AbilityKind? DecideAbility(GameState state, ActorState hunter, Vector2 aim)
+    {
+        if (!hunter.IsBot || state.Phase != RoundPhase.Hunting || !hunter.CanAct || hunter.IsInFallSequence)
+            return null;
+        var plan = GetHunterPlan(hunter, state.Tick);
+        bool onFloor = plan.LastKnownTarget.HasValue && plan.LastKnownFloor == hunter.Floor;
+        var target = plan.LastKnownTarget.GetValueOrDefault();
+        float distance = onFloor ? Vector2.Distance(hunter.Position, target) : float.MaxValue;
+        bool live = onFloor && state.Tick - plan.LastContactTick <= Math.Max(1, _tickRate / 2);
+        if (!live)
+        {
+            // Listen and the reveal pulse both hand their clue back through RememberRevealClue.
+            // Echo and rattle near a cold clue frighten a hider hiding there into making noise.
+            bool trailSignature = IsReady(hunter, AbilityKind.Signature) && hunter.HunterArchetype switch
+            {
+                HunterArchetype.Mourner => HunterSignatureRules.FindListenClue(state, hunter) is not null,
+                HunterArchetype.Poltergeist => onFloor &&
+                    HunterFixtureRattleRules.FindTarget(state, hunter, aim) is not null,
+                _ => false
+            };
+            if (trailSignature) return AbilityKind.Signature;
+            if (plan.LastKnownTarget is null)
+                return IsReady(hunter, AbilityKind.RevealPulse) ? AbilityKind.RevealPulse : null;
+            return ReadyWithin(hunter, AbilityKind.HauntEcho, distance, 7f);
+        }
+
+        bool aimedAtTarget = Vector2.Dot(SafeNormalize(aim), SafeNormalize(target - hunter.Position)) >= 0.9f;
+        bool signature = IsReady(hunter, AbilityKind.Signature) && hunter.HunterArchetype switch
+        {
+            HunterArchetype.PorcelainDoll => GazeLockRules.FindTarget(state, hunter, aim) is not null,
+            // The veil dash always covers its full distance after the windup, so it is thrown from
+            // just beyond that distance.
+            HunterArchetype.Wraith => aimedAtTarget &&
+                distance >= HunterSignatureRules.VeilDashDistance &&
+                distance <= HunterSignatureRules.VeilDashDistance + 1.5f &&
+                HunterSignatureRules.FindVeilDash(state, hunter, aim) is not null,
+            // Only a door behind the target traps it; a door nearer than the target would lock
+            // the Caretaker out.
+            HunterArchetype.Caretaker => DeadboltRules.FindSafeTarget(state, hunter, aim) is { } door &&
+                Vector2.Distance(hunter.Position, door.Position) > distance,
+            _ => false
+        };
+        if (signature) return AbilityKind.Signature;
+        // Jumpscare reaches 4.5 with a clear view; the 5-unit Shadow Dash along the aim brings a
+        // target 4.5 to 6.5 away to within about 1.5.
+        return (plan.LastStimulus == HunterStimulus.Sight
+                ? ReadyWithin(hunter, AbilityKind.Jumpscare, distance, 4.5f)
+                : null) ??
+            (aimedAtTarget ? ReadyBetween(hunter, AbilityKind.ShadowDash, distance, 4.5f, 6.5f) : null);
     }
 
     private static bool IsReady(ActorState actor, AbilityKind ability) =>

@@ -32,7 +32,7 @@ public sealed partial class AiDirector
         if (ritual.ExitUnlocked)
         {
             // The target sits 0.3 units along +X from the exit position rather than on it.
-            return ToIntent(RouteToward(state, actor, ritual.ExitPosition + Vector2.UnitX * 0.3f));
+            return ToIntent(RouteToward(state, actor, ritual.ExitPosition + Vector2.UnitX * 0.3f, 0));
         }
 
         // When a delivery or pickup is already in reach the bot stands still facing forward,
@@ -104,7 +104,7 @@ public sealed partial class AiDirector
     {
         HiderPlan plan = GetHiderPlan(actor);
         List<RitualRelic> loose = ritual.Relics
-            .Where(static relic => !relic.Placed && !relic.Down).ToList();
+            .Where(static relic => !relic.Delivered && relic.CarrierId is null).ToList();
         RitualRelic? prior = loose.Find(relic => relic.Kind == plan.RitualRelic);
         if (prior is not null)
         {
@@ -115,9 +115,9 @@ public sealed partial class AiDirector
         // need an active disguise.
         ActorState[] peers = state.Actors.Values
             .Where(peer => !peer.IsBot && TeamworkRules.CanHelp(state, peer))
-            .Where(peer => peer.Kind == ActorKind.Player ||
+            .Where(peer => peer.Kind == ActorKind.Human ||
                 peer.Floor == actor.Floor)
-            .Where(peer => peer.Kind != ActorKind.Doll ||
+            .Where(peer => peer.Kind != ActorKind.Wraith ||
                 DollRules.Disguise(state, peer.Id) is not null)
             .ToArray();
         foreach (ActorState peer in peers)
@@ -396,13 +396,13 @@ public sealed partial class AiDirector
         if (LoosePropRules.HeldProp(state, actor.Id) is not null &&
             TeamworkRules.FindPassRecipient(state, actor) is not null)
         {
-            return TeamworkAction.Pass;
+            return TeamworkAction.PassItem;
         }
 
         if (NearbyHumanAlly(state, actor, true) is not null &&
             LoosePropRules.FindReachable(state, actor, true) is not null)
         {
-            return TeamworkAction.Claim;
+            return TeamworkAction.FetchSupply;
         }
 
         if (_nextRouteReport.GetValueOrDefault(actor.Id) <= state.Tick &&
@@ -412,7 +412,7 @@ public sealed partial class AiDirector
         {
             // The next report is allowed after 25 seconds' worth of ticks.
             _nextRouteReport[actor.Id] = state.Tick + _tickRate * 25;
-            return TeamworkAction.ReportRoute;
+            return TeamworkAction.ScoutRoute;
         }
 
         return null;
@@ -428,7 +428,7 @@ public sealed partial class AiDirector
             wraith.Team != Team.Haunted ||
             state.Phase != RoundPhase.Hunting ||
             wraith.Cooldowns.GetValueOrDefault(
-                AbilityKind.WraithWallStep) > 0f ||
+                AbilityKind.Signature) > 0f ||
             (state.Tick + (int)((uint)wraith.Id.GetHashCode() % 61U)) %
                 Math.Max(1, _tickRate * 2) != 0)
         {
@@ -480,7 +480,7 @@ public sealed partial class AiDirector
                 wraith,
                 Vector2.Zero,
                 surface,
-                AbilityKind.WraithWallStep);
+                AbilityKind.Signature);
         }
 
         return null;

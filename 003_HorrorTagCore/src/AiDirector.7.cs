@@ -4,10 +4,8 @@ namespace HorrorTag.Core;
 
 public sealed partial class AiDirector
 {
-    private readonly partial struct CaseBotOrder : IEquatable<CaseBotOrder>
+    private readonly partial record struct CaseBotOrder
     {
-        public override bool Equals(object? obj) => obj is CaseBotOrder other && Equals(other);
-
         /// <summary>
         /// Station is nullable and compared through the default comparer, so two orders without a
         /// station count as equal while a null and a non-null station differ.
@@ -67,6 +65,11 @@ public sealed partial class AiDirector
         public Vector2? PendingInvestigation { get; set; }
         public ToolKind? PendingTool { get; set; }
     }
+
+    private enum HunterStimulus : byte { Sight, ShelterEntry, Reveal, Decoy, ShelterNoise, Sound, Incident, Debug }
+    /// <summary>Value 0 is the plain approach; FlankLeft onward are the maneuvers.</summary>
+    private enum HunterTechnique : byte { Direct, FlankLeft, FlankRight, Feint, Lurk }
+    private readonly record struct TagLureContact(Guid HiderId, IncidentKind Kind, int Tick, Vector2 Source, int Floor);
 
     private readonly record struct HunterObservation(
         Guid? ActorId, Vector2 Position, int Floor, HunterStimulus Stimulus,
@@ -138,11 +141,11 @@ public sealed partial class AiDirector
         public int RoomSearchSinceReset { get; set; }
         public int SearchUntilTick { get; set; } = -1;
         /// <summary>
-        /// Maps a hide spot id to the floor and tick it was last checked.
+        /// Maps a hide spot id to the clue tick it was checked for and the tick until which that check holds.
         /// </summary>
-        public Dictionary<int, (int Floor, int Tick)> ShelterRecheck { get; } = new();
+        public Dictionary<int, (int ObservedTick, int UntilTick)> ShelterRecheck { get; } = new();
     }
-    private readonly record struct HunterSearchPoint(Vector2 Position, int? HideSpotId);
+    private readonly record struct HunterSearchPoint(Vector2 Position, int? HideSpotId = null);
     private sealed partial class HunterPathState
     {
         public List<int>? Path { get; set; }
@@ -166,5 +169,31 @@ public sealed partial class AiDirector
         public int RecoveryCount { get; set; }
         public Vector2 RecoveryOrigin { get; set; }
         public Vector2 RecoveryDirection { get; set; }
+        /// <summary>
+        /// The last tick RouteToward ran for this actor; -1 means no route was requested yet.
+        /// </summary>
+        public int RequestedRouteTick { get; set; } = -1;
+        public int RecoveryUntilTick { get; set; } = -1;
+        public int RecoverySuppressedUntilTick { get; set; } = -1;
+        public int DestinationFloor { get; set; }
+        public int StairDestinationFloor { get; set; }
+        public int AvoidedStairFromFloor { get; set; }
+        public int DoorRevision { get; set; }
+        public Vector2? SearchTarget { get; set; }
+        public int SearchTargetFloor { get; set; }
+        public int? SearchTargetHideSpotId { get; set; }
+        public int SearchTargetExpiresAt { get; set; } = -1;
+        public Vector2 SearchLookPoint { get; set; }
+        public int SearchDwellStartedTick { get; set; } = -1;
+        public int SearchDwellUntilTick { get; set; } = -1;
+        /// <summary>
+        /// Floor and position of the last searches, oldest first; SearchRooms keeps at most nine.
+        /// </summary>
+        public List<(int Floor, Vector2 Position)> RecentSearches { get; } = [];
+        public int RoomsSearchedOnFloor { get; set; }
+        /// <summary>
+        /// +1 patrols upward and -1 downward; SearchRooms only flips the sign at the top and bottom floors.
+        /// </summary>
+        public int PatrolFloorDirection { get; set; } = 1;
     }
 }

@@ -14,8 +14,8 @@ public sealed partial class AiDirector
     {
         foreach (var hider in state.Actors.Values)
         {
-            if (hider.Team != TeamId.Hider || hider.Floor != hunter.Floor
-                || hider.Condition is ActorCondition.Trapped or ActorCondition.Slowed
+            if (hider.Team != Team.Hider || hider.Floor != hunter.Floor
+                || hider.Condition is ActorCondition.Captured or ActorCondition.Escaped
                 || hider.HiddenSpotId is not null || !hider.CanSeeAt(state.Tick))
                 continue;
             var toHunter = hunter.Position - hider.Position;
@@ -50,7 +50,7 @@ public sealed partial class AiDirector
         if (plan.StairLead is { } lead)
         {
             plan.StairLead = null;
-            plan.LastKnownTarget = lead.Target;
+            plan.LastKnownTarget = lead.Position;
             plan.LastKnownFloor = lead.Floor;
             plan.LastStimulus = HunterStimulus.Incident;
         }
@@ -122,7 +122,7 @@ public sealed partial class AiDirector
         // line-of-sight test used for plain points.
         bool atPoint = plannedSpot is null
             ? IsAtSearchPoint(state, hunter, target, SearchReachRadiusSquared)
-            : distanceToTarget <= 1.21f && HidingRules.CanApproach(state.House, hunter, plannedSpot);
+            : distanceToTarget <= 1.21f && HidingRules.CanApproach(state.House, hunter, plannedSpot, 1.8f);
         if (!atPoint)
         {
             // Leaving the point cancels any dwell so arriving again starts a fresh listen.
@@ -504,7 +504,7 @@ public sealed partial class AiDirector
                 plan.LastStimulus == HunterStimulus.ShelterEntry
                     ? plan.LastClueTick : null)
             && state.House.HideSpots.TryGetValue(spotId, out var spot)
-            && HidingRules.CanApproach(state.House, hunter, spot))
+            && HidingRules.CanApproach(state.House, hunter, spot, 1.8f))
         {
             // Marks this point as issued so a single dwell opens its spot only once, and flags the
             // tick for TakePlannedInspection.

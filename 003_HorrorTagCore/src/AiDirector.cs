@@ -1,5 +1,4 @@
 using System.Numerics;
-using HorrorTag.Core.AI.Behavior;
 namespace HorrorTag.Core;
 
 public sealed partial class AiDirector
@@ -51,7 +50,7 @@ public sealed partial class AiDirector
         // Any broken precondition (wrong phase, expired order, owner gone, now a bot, not a
         // survivor or unable to act, or the bot in danger) falls back to Idle instead of null, so
         // Decide returns here and skips the normal survivor logic for this tick.
-        if (state.ObservatoryCase is null || state.Phase != RoundPhase.Hunting || !actor.IsBot || actor.Team != Team.Survivors || order.UntilTick <= state.Tick || !state.Actors.TryGetValue(order.OwnerId, out var owner) || owner.IsBot || owner.Team != Team.Survivors || !owner.CanAct || CaseBotOrderRules.IsInDanger(state, actor)) return Idle(state, actor);
+        if (state.ObservatoryCase is null || state.Phase != RoundPhase.Hunting || !actor.IsBot || actor.Team != Team.Hider || order.UntilTick <= state.Tick || !state.Actors.TryGetValue(order.OwnerId, out var owner) || owner.IsBot || owner.Team != Team.Hider || !owner.CanAct || CaseBotOrderRules.IsInDanger(state, actor)) return Idle(state, actor);
         if (order.Station is { } station)
         {
             // A station already used or no longer available ends the order's effect, but the order
@@ -78,7 +77,16 @@ public sealed partial class AiDirector
         // Interact is pressed only when a door lies along the move, and sprint only while
         // following a sprinting owner with stamina above 25.
         return Move(intent.Item1, intent.Item2, CaseBotOrderRules.ApproachDoor(state, actor, intent.Item1) is not null, following && owner.IsSprinting && actor.Stamina > 25f);
+
+        // The order's command is stamped for the next tick, like every other bot command.
+        PlayerCommand Move(Vector2 move, Vector2 look, bool interact, bool sprint) =>
+            new(actor.Id, (uint)(state.Tick + 1), move, sprint, interact, null, null, look);
     }
+    /// <summary>
+    /// A command for the next tick that stands still, keeps the current facing and does nothing else.
+    /// </summary>
+    private static PlayerCommand Idle(GameState state, ActorState actor) =>
+        new(actor.Id, (uint)(state.Tick + 1), Vector2.Zero, false, false, null, null, actor.Facing);
     public AiDirector(GameConfig config, DeterministicRandom random) : this(config, random, null)
     {
     }
@@ -139,19 +147,19 @@ public sealed partial class AiDirector
               ShouldHiderInteract(state, actor);
         // Support actions are offered only when the survivor is neither interacting nor using a
         // tool this tick.
-        var teamworkAction = actor.Team == Team.Survivors && !interact && tool is null
+        var teamworkAction = actor.Team == Team.Hider && !interact && tool is null
             ? DecideHiderSupportAction(state, actor, intent.Item1)
             : null;
         return new(
             actor.Id,
             (uint)(state.Tick + 1),
             intent.Item1,
-            actor.Team == Team.Survivors && actor.Stamina > 25,
+            actor.Team == Team.Hider && actor.Stamina > 25,
             interact,
             tool,
             ability,
             intent.Item2,
-            TeamworkAction: teamworkAction);
+            Teamwork: teamworkAction);
     }
     /// <summary>
     /// Must remove the actor from every per-actor table, including case orders; a new table added
@@ -169,6 +177,10 @@ public sealed partial class AiDirector
     }
     private static (Vector2, Vector2) ToIntent((Vector2 Move, Vector2 Aim) intent) => intent;
     private static (Vector2, Vector2) ToIntent(Vector2 move) => (move, move);
+    /// <summary>
+    /// The Normal-tier hearing radius (DifficultyProfile), used where no hunter profile is at hand.
+    /// </summary>
+    private const float HearingRadius = 11f;
     private const float HiderSenseRadius = 7f;
     private const float HiderPanicRadius = 4.5f;
     private const float HiderHideSearchRadius = 18f;
@@ -282,14 +294,14 @@ public sealed partial class AiDirector
         }
         away = Vector2.Normalize(away);
         var resolved = HouseGeometry.ResolveMovement(state.House, actor.Floor,
-            actor.Position, actor.Position + away * 0.8f, allowStairSwitch: false);
+            actor.Position, actor.Position + away * 0.8f, allowServicePassage: false);
         // If the escape move advances less than 0.2 units (0.04 squared), the perpendicular is
         // tried, and if that is also blocked the opposite side is used without checking it.
         if (Vector2.DistanceSquared(resolved, actor.Position) < 0.04f)
         {
             var side = new Vector2(-away.Y, away.X);
             resolved = HouseGeometry.ResolveMovement(state.House, actor.Floor,
-                actor.Position, actor.Position + side * 0.8f, allowStairSwitch: false);
+                actor.Position, actor.Position + side * 0.8f, allowServicePassage: false);
             away = Vector2.DistanceSquared(resolved, actor.Position) >= 0.04f
                 ? side : -side;
         }
@@ -299,7 +311,7 @@ public sealed partial class AiDirector
     }
 
     private static float AvoidanceRadius(FloorCollapseStage stage) =>
-        stage is FloorCollapseStage.Weakened or FloorCollapseStage.Cracking ? 2.2f : 1.55f;
+        stage is FloorCollapseStage.Bending or FloorCollapseStage.Cracking ? 2.2f : 1.55f;
     private (Vector2 Move, Vector2 Aim) DecideHiderMovement(GameState state, ActorState hider)
     {
         if (!hider.CanAct)

@@ -144,7 +144,7 @@ public static class GazeLockRules
     /// blocked by walls and by closed doors.
     /// </summary>
     private static bool LooksAtDoll(GameState state, ActorState hunter, ActorState hider, float minimumAimDot) =>
-        hider.Team == Team.Human && hider.Floor == hunter.Floor && hider.CanAct
+        hider.Team == Team.Hider && hider.Floor == hunter.Floor && hider.CanAct
         && hider.CanSeeAt(state.Tick) && !hider.IsInFallSequence && hider.HiddenSpotId is null
         && HunterSignatureAim.PointsAt(hider, hider.Facing, hunter.Position, Reach, minimumAimDot)
         && HouseGeometry.HasLineOfSight(state.House, hunter.Floor, hunter.Position, hider.Position, false)

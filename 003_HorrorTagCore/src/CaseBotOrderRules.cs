@@ -10,7 +10,7 @@ public static class CaseBotOrderRules
 
     public static bool IsBotOrder(TeamworkAction action)
     {
-        return action is TeamworkAction.Follow or TeamworkAction.Assist or TeamworkAction.BotInteract;
+        return action is TeamworkAction.BotFollow or TeamworkAction.BotHold or TeamworkAction.BotInteract;
     }
 
     public static ActorState? FindTarget(GameState state, ActorState orderingActor, Vector2 aim = default)
@@ -58,7 +58,7 @@ public static class CaseBotOrderRules
             return "Face a nearby companion you can see.";
         }
 
-        // Follow and Assist need only a target; BotInteract also needs a ready station.
+        // BotFollow and BotHold need only a target; BotInteract also needs a ready station.
         return action != TeamworkAction.BotInteract || AvailableStations(state, bot, tickSeconds).Any() ? null : "No case station is ready for the companion.";
     }
 
@@ -74,7 +74,7 @@ public static class CaseBotOrderRules
         if (move.LengthSquared() < .01f) return null;
         // Only latched doors ahead of the movement count; a dot product of .1 or less means the
         // door is beside or behind the bot.
-        return DoorInteractionRules.FindDoor(state, bot, 1.55f, stealthyForHunters: true, includeOpen: false, door => Vector2.Dot(move, door.Position - bot.Position) > .1f && DoorInteractionRules.LatchState(state, door) is DoorLatchState.Closed or DoorLatchState.LockedByAlarm or DoorLatchState.Barricaded);
+        return DoorInteractionRules.FindDoor(state, bot, 1.55f, closedOnly: true, includeWalled: false, door => Vector2.Dot(move, door.Position - bot.Position) > .1f && DoorInteractionRules.LatchState(state, door) is DoorLatchState.Closed or DoorLatchState.Locked or DoorLatchState.Barricaded);
     }
 
     internal static bool IsInDanger(GameState state, ActorState bot)

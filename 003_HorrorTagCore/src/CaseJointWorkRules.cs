@@ -22,7 +22,7 @@ public static class CaseJointWorkRules
     {
         // Counts only human survivors still in play; bots and caught or escaped players never make
         // a pair necessary.
-        return state.ObservatoryCase is not null && state.Actors.Values.Count(actor => actor.Team == Team.Survivor && !actor.IsBot && actor.Condition is not (ActorCondition.Caught or ActorCondition.Escaped)) >= MinimumSurvivors;
+        return state.ObservatoryCase is not null && state.Actors.Values.Count(actor => actor.Team == Team.Hider && !actor.IsBot && actor.Condition is not (ActorCondition.Captured or ActorCondition.Escaped)) >= MinimumSurvivors;
     }
 
     public static bool IsAvailable(GameState state, float tickSeconds = .05f)

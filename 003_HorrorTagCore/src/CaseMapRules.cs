@@ -18,7 +18,7 @@ public static class CaseMapRules
     private static readonly IReadOnlyDictionary<HouseStyle, CaseMap> Maps =
         new Dictionary<HouseStyle, CaseMap>
         {
-            [HouseStyle.Manor] = new("Blackwood Manor Case", HunterArchetype.Wraith,
+            [HouseStyle.Victorian] = new("Blackwood Manor Case", HunterArchetype.Wraith,
             [
                 Station("Iron Bell", "Take the iron bell", MansionRoomKind.Library, 1, 0.3f,
                     "You recovered the iron bell. Take it to the chapel altar."),
@@ -35,7 +35,7 @@ public static class CaseMapRules
                 Exit("Chapel door", MansionRoomKind.Chapel, 0),
                 Exit("Garden lane", MansionRoomKind.EscapeHatch, 0)
             ], ContentVersion: 3),
-            [HouseStyle.Farmhouse] = new("Hollow Farmhouse Case", HunterArchetype.Brute,
+            [HouseStyle.Farmhouse] = new("Hollow Farmhouse Case", HunterArchetype.Caretaker,
             [
                 Station("Barn hook", "Take the barn hook", MansionRoomKind.Kitchen, 0, 0.25f,
                     "You have the barn hook. Use it at the counterweight in the machine shed."),
@@ -51,7 +51,7 @@ public static class CaseMapRules
                 Exit("Hayloft drop", MansionRoomKind.RafterStorage, 2),
                 Exit("Root-cellar passage", MansionRoomKind.EscapeHatch, 0)
             ], ContentVersion: 2),
-            [HouseStyle.Clinic] = new("Abandoned Infirmary Case", HunterArchetype.Entity,
+            [HouseStyle.Asylum] = new("Abandoned Infirmary Case", HunterArchetype.Poltergeist,
             [
                 Station("Ward register", "Check the ward register",
                     MansionRoomKind.Library, 1, 0.25f,
@@ -69,7 +69,7 @@ public static class CaseMapRules
                 Exit("Ambulance drive", MansionRoomKind.Garage, 0),
                 Exit("Service wing exit", MansionRoomKind.Laundry, 0)
             ], ContentVersion: 3),
-            [HouseStyle.HuntingLodge] = new("Hunting Lodge Case", HunterArchetype.Reaper,
+            [HouseStyle.HuntingLodge] = new("Hunting Lodge Case", HunterArchetype.Mourner,
             [
                 Station("Hunting chart", "Read the blind and creek chart",
                     MansionRoomKind.TrophyRoom, 1, 0.2f,
@@ -86,7 +86,7 @@ public static class CaseMapRules
                 Exit("Far bank of the ford", MansionRoomKind.Yard, 0),
                 Exit("Wooded service lane", MansionRoomKind.EscapeHatch, 0)
             ], ContentVersion: 2),
-            [HouseStyle.FloodedEstate] = new("Flooded Estate Case", HunterArchetype.Reaper,
+            [HouseStyle.FloodedEstate] = new("Flooded Estate Case", HunterArchetype.Mourner,
             [
                 Station("Valve wrench", "Find the pump wrench", MansionRoomKind.Laundry, 1, 0.3f,
                     "The wrench fits the diversion valve in the boiler room."),
@@ -101,7 +101,7 @@ public static class CaseMapRules
                 Exit("Drained cellar culvert", MansionRoomKind.FloodedCellar, 0),
                 Exit("Upper rescue hoist", MansionRoomKind.RafterStorage, 2)
             ], ContentVersion: 2),
-            [HouseStyle.Cabin] = new("Misty Outbuildings Case", HunterArchetype.Brute,
+            [HouseStyle.Outbuildings] = new("Misty Outbuildings Case", HunterArchetype.Caretaker,
             [
                 Station("Chapel lantern", "Take the chapel signal lantern",
                     MansionRoomKind.Chapel, 0, 0.25f, "Take the chapel light to the watchman's cabin."),
@@ -117,7 +117,7 @@ public static class CaseMapRules
                 Exit("Yard gate", MansionRoomKind.Yard, 0),
                 Exit("Yard hatch", MansionRoomKind.EscapeHatch, 0, 0f)
             ], ContentVersion: 2),
-            [HouseStyle.Observatory] = new("Observatory Case", HunterArchetype.Stalker,
+            [HouseStyle.Observatory] = new("Observatory Case", HunterArchetype.Wraith,
             [
                 Station("Plate station", "Develop the plate", MansionRoomKind.Darkroom, 1, 0.25f,
                     "The plate shows claw marks above the shutter controls. Watch the rafters when the dome turns."),
@@ -195,7 +195,7 @@ public static class CaseMapRules
     internal static IEnumerable<MansionRoomKind> RequiredRooms(HouseStyle style, int floor) =>
         (from site in Map(style).Sites
         where site.Floor == floor
-              && (style is not (HouseStyle.Manor or HouseStyle.Farmhouse or HouseStyle.HuntingLodge)
+              && (style is not (HouseStyle.Victorian or HouseStyle.Farmhouse or HouseStyle.HuntingLodge)
                   || site.RoomKind is not (MansionRoomKind.EscapeHatch or MansionRoomKind.BoilerRoom))
         select site.RoomKind).Distinct();
 

@@ -39,7 +39,7 @@ namespace HorrorTag.Core
                 {
                     return status == CasePersonalLeadStatus.ReachExit &&
                            observatoryCaseEvent.SiteKind == exit
-                        ? CasePersonalLeadStatus.Completed
+                        ? CasePersonalLeadStatus.Verified
                         : CasePersonalLeadStatus.Missed;
                 }
             }

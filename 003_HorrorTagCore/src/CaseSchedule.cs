@@ -30,20 +30,20 @@ public static class CaseSchedule
     {
         new CaseChallenge(
             "observatory-last-exposure-v1", "Last Exposure", HouseStyle.Observatory,
-            1, HunterDifficulty: AiDifficulty.Challenging,
-            StartingFuses: 1, StartingToolUses: 2, HunterArchetype: HunterArchetype.Watcher),
+            1, Difficulty: AiDifficulty.Hard,
+            RulesVersion: 1, ContentVersion: 2, Hunter: HunterArchetype.PorcelainDoll),
         new CaseChallenge(
-            "manor-chapel-bell-v1", "The Chapel Bell", HouseStyle.Manor,
-            21, HunterDifficulty: AiDifficulty.Challenging,
-            StartingFuses: 1, StartingToolUses: 3, HunterArchetype: HunterArchetype.Stalker),
+            "manor-chapel-bell-v1", "The Chapel Bell", HouseStyle.Victorian,
+            21, Difficulty: AiDifficulty.Hard,
+            RulesVersion: 1, ContentVersion: 3, Hunter: HunterArchetype.Wraith),
         new CaseChallenge(
             "rail-depot-final-dispatch-v1", "Final Dispatch", HouseStyle.RailDepot,
-            37, HunterDifficulty: AiDifficulty.Tactical,
-            StartingFuses: 1, StartingToolUses: 2, HunterArchetype: HunterArchetype.Stalker),
+            37, Difficulty: AiDifficulty.Nightmare,
+            RulesVersion: 1, ContentVersion: 2, Hunter: HunterArchetype.Wraith),
         new CaseChallenge(
             "flooded-estate-high-water-v1", "High Water", HouseStyle.FloodedEstate,
-            53, HunterDifficulty: AiDifficulty.Challenging,
-            StartingFuses: 1, StartingToolUses: 2, HunterArchetype: HunterArchetype.Hearer),
+            53, Difficulty: AiDifficulty.Hard,
+            RulesVersion: 1, ContentVersion: 2, Hunter: HunterArchetype.Mourner),
     });
 
     /// <summary>The challenge scheduled for <paramref name="utcDay"/> (UTC date) — a total function.</summary>

@@ -134,7 +134,7 @@ public static class DoorInteractionRules
 
     internal static bool CanReachFace(HouseState house, ActorState actor, DoorState door)
     {
-        var normal = door.Orientation == DoorOrientation.Vertical
+        var normal = door.Orientation == DoorOrientation.Horizontal
             ? System.Numerics.Vector2.UnitY
             : System.Numerics.Vector2.UnitX;
         var side = Vector2.Dot(actor.Position - door.Position, normal);
@@ -170,7 +170,7 @@ public static class DoorInteractionRules
 
     internal static System.Numerics.Vector2 SlamDirection(ActorState actor, DoorState door)
     {
-        var normal = door.Orientation == DoorOrientation.Vertical
+        var normal = door.Orientation == DoorOrientation.Horizontal
             ? System.Numerics.Vector2.UnitY
             : System.Numerics.Vector2.UnitX;
         // Points from the hider through the door, so a hit lands on the far side.

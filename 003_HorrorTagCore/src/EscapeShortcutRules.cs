@@ -73,7 +73,7 @@ public static class EscapeShortcutRules
             : handle;
     }
 
-    internal static Vector2 DoorNormal(DoorState door) => door.Orientation == DoorOrientation.Vertical
+    internal static Vector2 DoorNormal(DoorState door) => door.Orientation == DoorOrientation.Horizontal
         ? Vector2.UnitY
         : Vector2.UnitX;
 }

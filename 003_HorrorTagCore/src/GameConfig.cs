@@ -6,6 +6,13 @@ public sealed record GameConfig
 {
     public const float MinimumHunterSpeedMultiplier = 0.65f;
     public const float MaximumHunterSpeedMultiplier = 1.35f;
+    /// <summary>
+    /// Protocol bounds for encoded floor collapses; they match the state reader's caps (count 128,
+    /// floors 1 to 15, grid cells within ±4096).
+    /// </summary>
+    public const int MaximumAuthoredStageCollapses = 128;
+    public const int MaxFloor = 15;
+    public const int MaximumFloorGridCoordinate = 4096;
 
     /// <summary>
     /// Defaults to the shared fixed rate so that FixedDelta matches the simulation step unless
@@ -13,7 +20,7 @@ public sealed record GameConfig
     /// </summary>
     public int TickRate { get; init; } = Timing.FixedTickRate;
     public MatchMode MatchMode { get; init; } = MatchMode.Tag;
-    public RoundModifier Modifier { get; init; } = RoundModifier.None;
+    public RoundModifier Modifier { get; init; } = RoundModifier.Standard;
     public bool RitualTutorial { get; init; }
     public bool SurvivalMissions { get; init; }
 
@@ -97,4 +104,10 @@ public sealed record GameConfig
         float.IsFinite(multiplier)
         && multiplier >= MinimumHunterSpeedMultiplier
         && multiplier <= MaximumHunterSpeedMultiplier;
+}
+
+/// <summary>The shared fixed simulation rate, in ticks per second.</summary>
+public static class Timing
+{
+    public const int FixedTickRate = 20;
 }

@@ -22,7 +22,7 @@ public sealed partial class GameSimulation
         // match-mode result below.
         if (State.Mission is not null || State.ObservatoryCase is not null)
         {
-            ResolveMissionOutcome(objectivesComplete: true);
+            ResolveMissionOutcome(timeExpired: true);
             return;
         }
 
@@ -66,7 +66,7 @@ public sealed partial class GameSimulation
             arrestedCase.JointWork = default;
             arrestedCase.SoloSelfReleaseUntilTick = 0;
             arrestedCase.RescueSignalReadyAtTicks.Clear();
-            RecordCaseEvent(ObservatoryCaseEventKind.Arrested, null, null, null);
+            RecordCaseEvent(ObservatoryCaseEventKind.RoundEnded, null, null, null);
             arrestedCase.PublishPursuitJournal();
         }
         FinishMissionPursuit();
@@ -109,7 +109,7 @@ public sealed partial class GameSimulation
         // the pair and the incident should mark where the tag happened.
         var taggedPosition = hider.Position;
         if (!hunter.IsBot) hunter.HunterTags++;
-        DropRitualRelic(hider, sendHome: true);
+        DropRitualRelic(hider, forced: true);
         DropHeldLooseProp(hider);
         // The roles swap: the old hunter becomes a hider but keeps its archetype value, and the
         // tagged hider becomes a hunter with a different archetype.
@@ -120,7 +120,7 @@ public sealed partial class GameSimulation
         SeparateTaggedPair(hider, hunter);
         _ai.ResetActor(hunter.Id);
         _ai.ResetActor(hider.Id);
-        Emit(IncidentKind.TagDetected, taggedPosition, hunter.Id, hider.Id,
+        Emit(IncidentKind.ActorTagged, taggedPosition, hunter.Id, hider.Id,
             $"{hider.DisplayName} is now the hunter. {hunter.DisplayName} must hide. {detail}",
             hunter.Floor, currentArchetype);
         return true;
@@ -183,9 +183,9 @@ public sealed partial class GameSimulation
         if (team == Team.Hider)
         {
             actor.Tools[ToolKind.Barricade] = _config.StartingTools;
-            actor.Tools[ToolKind.DoorChime] = 1;
-            actor.Tools[ToolKind.FavorToken] = 1;
-            actor.Tools[ToolKind.Restoration] = 1;
+            actor.Tools[ToolKind.DoorLock] = 1;
+            actor.Tools[ToolKind.FlashCharm] = 1;
+            actor.Tools[ToolKind.NoiseMaker] = 1;
             // The flare is granted only if it was not spent earlier, so changing role does not
             // refill it.
             if (!actor.FlareSpent) actor.Tools[ToolKind.Flare] = 1;
@@ -287,7 +287,7 @@ public sealed partial class GameSimulation
             var lure = entry.Value;
             if (State.Tick >= lure.ExpiresAtTick || !State.Actors.TryGetValue(hiderId, out var actor)
                 || actor.IsBot || actor.Team != Team.Hider
-                || actor.Condition is ActorCondition.Extracting or ActorCondition.NearExit)
+                || actor.Condition is ActorCondition.Captured or ActorCondition.Escaped)
             {
                 _tagLures.Remove(hiderId);
                 continue;
@@ -313,7 +313,7 @@ public sealed partial class GameSimulation
                     : !_ai.IsInvestigatingTagLure(hunter.Id, hiderId, lure.Kind, lure.CreatedAtTick)) continue;
                 actor.NoiseBonusPoints += 5;
                 actor.ManorTasks++;
-                Emit(IncidentKind.TaggerNoticed, actor.Position, actor.Id, actor.Id,
+                Emit(IncidentKind.TagJobCompleted, actor.Position, actor.Id, actor.Id,
                     "The hunter took the bait.", actor.Floor);
                 _tagLures.Remove(hiderId);
                 // Once a hunter is credited, other lures within 3 of the same spot drop that
@@ -367,7 +367,7 @@ public sealed partial class GameSimulation
                 break;
             case TeamworkAction.FetchSupply:
                 if (!actor.IsBot) return;
-                TryPickUpLooseProp(actor, fetch: true);
+                TryPickUpLooseProp(actor, allowNpc: true);
                 break;
             case TeamworkAction.ScoutRoute:
                 if (!actor.IsBot) return;
@@ -385,7 +385,7 @@ public sealed partial class GameSimulation
         // Crack and close share one station: each is the symmetric opposite of the other,
         // so a door can never ratchet toward wide open.
         door.Opening = door.IsAjar ? DoorOpening.Closed : DoorOpening.Ajar;
-        Emit(IncidentKind.DoorInteracted, door.Position, actor.Id, null,
+        Emit(IncidentKind.DoorToggled, door.Position, actor.Id, null,
             door.IsAjar ? "The door eases ajar." : "The ajar door eases shut.", door.Floor);
     }
 
@@ -402,7 +402,7 @@ public sealed partial class GameSimulation
             TeamworkAction.BotHold => $"{bot.DisplayName} will hold here.",
             _ => $"{bot.DisplayName} will operate {CaseSchedule.Site(_config.CaseChallengeId, State.House.Style, orderedAssignment!.Value.Kind).Name}.",
         };
-        Emit(IncidentKind.TeamPinged, bot.Position, actor.Id, bot.Id, description, bot.Floor);
+        Emit(IncidentKind.Teamwork, bot.Position, actor.Id, bot.Id, description, bot.Floor);
     }
 
     private bool TryPerformCaseBotInteraction(ActorState actor, PlayerCommand command)
@@ -420,7 +420,7 @@ public sealed partial class GameSimulation
     private void ReportScoutedDoor(ActorState actor)
     {
         var door = DoorInteractionRules.FindDoor(State, actor, FixtureClearance,
-            requireClosed: false, requireLocked: false,
+            closedOnly: false, includeWalled: false,
             from => from.IsOpen && !from.IsLocked && !from.IsBarricaded);
         if (door is null) return;
         var onward = door.Position + DoorInteractionRules.SlamDirection(actor, door) * 0.8f;
@@ -432,7 +432,7 @@ public sealed partial class GameSimulation
                 && Vector2.DistanceSquared(actor.Position, peer.Position) < 14 * 14)
             .MinBy(peer => Vector2.DistanceSquared(actor.Position, peer.Position));
         if (peer is null) return;
-        Emit(IncidentKind.TeamPinged, door.Position, actor.Id, peer.Id,
+        Emit(IncidentKind.Teamwork, door.Position, actor.Id, peer.Id,
             $"Open route into {room.Name}.", door.Floor);
     }
 
@@ -448,7 +448,7 @@ public sealed partial class GameSimulation
         // front.
         _bracedDoors[door.Id] = (actor.Id, DeadlineAfter(2.25f));
         _braceReadyAt[actor.Id] = DeadlineAfter(7);
-        Emit(IncidentKind.TeamPinged, door.Position, actor.Id, null,
+        Emit(IncidentKind.Teamwork, door.Position, actor.Id, null,
             "You brace the door. Stay close to hold it.", door.Floor);
     }
 
@@ -490,7 +490,7 @@ public sealed partial class GameSimulation
             prop.CarrierId = recipient.Id; FollowPropCarrier(prop, recipient); name = prop.Kind.ToString().ToLowerInvariant();
         }
         else return;
-        Emit(IncidentKind.TeamPinged, recipient.Position, actor.Id, recipient.Id,
+        Emit(IncidentKind.Teamwork, recipient.Position, actor.Id, recipient.Id,
             $"{actor.DisplayName} passed the {name} to {recipient.DisplayName}.", recipient.Floor);
     }
 

@@ -5,7 +5,7 @@ namespace HorrorTag.Core;
 
 public sealed partial class GameSimulation
 {
-    private static readonly IReadOnlyDictionary<AbilityKind, float> AbilityCooldowns = new Dictionary<AbilityKind, float> { [AbilityKind.Door] = 12.0f, [AbilityKind.PatrolMove] = 7.0f, [AbilityKind.StealthRoll] = 9.0f, [AbilityKind.GuestRally] = 14.0f, [AbilityKind.PressureAlarm] = 24.0f, [AbilityKind.StairOwnership] = 10.0f };
+    private static readonly IReadOnlyDictionary<AbilityKind, float> AbilityCooldowns = new Dictionary<AbilityKind, float> { [AbilityKind.DoorSlam] = 12.0f, [AbilityKind.ShadowDash] = 7.0f, [AbilityKind.HauntEcho] = 9.0f, [AbilityKind.Jumpscare] = 14.0f, [AbilityKind.RevealPulse] = 24.0f, [AbilityKind.HauntSeal] = 10.0f };
 
     private MansionRoom? FindHauntedMirror(ActorState target) => (from room in State.House.Layout.Rooms
                                                                   where room.Floor == target.Floor && RoomScareRules.HasMirror(room)
@@ -41,7 +41,7 @@ public sealed partial class GameSimulation
                 var position = source.Position + offset;
                 // A figure spot must sit inside the room by a 0.45 margin, be over 3 units from
                 // the target, be unblocked and be visible.
-                if (room.Contains(position, -.45f) && Vector2.DistanceSquared(target.Position, position) > 9.0f && !HidingRules.IsPositionBlocked(State.House, source.Floor, position, ignoredDoorId: null) && RoomScareRules.CanSeeRoomScare(State, target, source.Floor, position, 14.0f)) return (source, position);
+                if (room.Contains(position, -.45f) && Vector2.DistanceSquared(target.Position, position) > 9.0f && !HidingRules.IsPositionBlocked(State.House, source.Floor, position, ignoredSpotId: null) && RoomScareRules.CanSeeRoomScare(State, target, source.Floor, position, 14.0f)) return (source, position);
             }
         }
         return null;
@@ -54,8 +54,8 @@ public sealed partial class GameSimulation
         if (State.House.Style != HouseStyle.RailDepot || !RailDepotRules.ShouldTrigger(State) || !State.House.Doors.TryGetValue(910, out var gate) || gate.IsSealed || !State.House.Doors.TryGetValue(911, out var bypass)) return;
         // First call only arms the deadline and warns; the gates switch on a later tick, and only
         // once no one occupies the gate, so the swap can wait past the deadline.
-        if (State.DepotLockdownAtTick == 0) { State.DepotLockdownAtTick = DeadlineAfter(2.8f); Emit(IncidentKind.ScareTriggered, gate.Position, detail: "Depot lockdown warning.", floor: gate.Floor); }
-        else if (State.Tick >= State.DepotLockdownAtTick && !DoorInteractionRules.IsOccupied(State, gate)) { gate.IsOpen = false; gate.IsSealed = true; bypass.IsSealed = false; bypass.IsOpen = true; State.House.TopologyRevision++; Emit(IncidentKind.ScareTriggered, bypass.Position, detail: "Depot gates switched.", floor: bypass.Floor); }
+        if (State.DepotLockdownAtTick == 0) { State.DepotLockdownAtTick = DeadlineAfter(2.8f); Emit(IncidentKind.DepotLockdown, gate.Position, detail: "Depot lockdown warning.", floor: gate.Floor); }
+        else if (State.Tick >= State.DepotLockdownAtTick && !DoorInteractionRules.IsOccupied(State, gate)) { gate.IsOpen = false; gate.IsSealed = true; bypass.IsSealed = false; bypass.IsOpen = true; State.House.TopologyRevision++; Emit(IncidentKind.DepotLockdown, bypass.Position, detail: "Depot gates switched.", floor: bypass.Floor); }
     }
 
     private bool TryUseRitualRelicTactic(ActorState actor)
@@ -80,14 +80,14 @@ public sealed partial class GameSimulation
         actor.Stamina -= 24.0f;
         // Noise is raised to at least 2.7, never lowered.
         actor.Noise = MathF.Max(actor.Noise, 2.7f);
-        Emit(IncidentKind.Distraction, actor.Position, sourceActorId: actor.Id, detail: "The iron bell rings through the house.", floor: actor.Floor);
+        Emit(IncidentKind.RitualRelicNoise, actor.Position, sourceActorId: actor.Id, detail: "The iron bell rings through the house.", floor: actor.Floor);
         // Floors are shown one-based, so floor 0 displays as floor 1.
         if (RitualRelicTacticsRules.FindBellEvidence(State, actor) is { } answered) ShowRelicTacticHint(actor, $"Another relic answers from {answered.Name} on floor {answered.Floor + 1}.", actor.Position);
         else ShowRelicTacticHint(actor, "No other relic answers nearby.", actor.Position);
         return true;
     }
 
-    private void ShowRelicTacticHint(ActorState actor, string detail, Vector2 position) => Emit(IncidentKind.RoundMessage, position, null, actor.Id, detail, actor.Floor);
+    private void ShowRelicTacticHint(ActorState actor, string detail, Vector2 position) => Emit(IncidentKind.RitualTacticHint, position, null, actor.Id, detail, actor.Floor);
     private void TrySendTeamPing(ActorState sender, TeamPingKind kind)
     {
         // A sender may ping again only once the tick reaches their stored deadline; a sender with
@@ -113,7 +113,17 @@ public sealed partial class GameSimulation
         if (enter < hitTime || actor is not null && target is not null && actor.Id.CompareTo(target.Id) < 0) { hitTime = enter; target = actor; }
     }
 
-    private void EmitHatchDistraction(string detail, PracticalScareFixture hatch, ActorState actor) => Emit(IncidentKind.PracticalScare, hatch.Position, sourceActorId: actor.Id, detail: detail, floor: hatch.Floor);
+    private static bool Clip(float origin,float delta,float min,float max,ref float entry,ref float exit)
+    {
+        // Movement parallel to a slab hits only if the origin already lies between its faces.
+        if(MathF.Abs(delta)<.00001f)return origin>=min&&origin<=max;
+        float first=(min-origin)/delta,second=(max-origin)/delta;
+        entry=MathF.Max(entry,MathF.Min(first,second));
+        exit=MathF.Min(exit,MathF.Max(first,second));
+        return entry<=exit;
+    }
+
+    private void EmitHatchDistraction(string detail, PracticalScareFixture hatch, ActorState actor) => Emit(IncidentKind.NoiseDecoy, hatch.Position, sourceActorId: actor.Id, detail: detail, floor: hatch.Floor);
 
     private bool IsFootprintSpotUsable(Vector2 origin, Vector2 foot, HouseState house, int floor) => IsRitualDropSafe(floor, foot) && MournerRules.HasFootprintSight(house, floor, origin, foot) && AcousticRules.SurfaceAt(house, floor, foot) != AcousticSurface.Water;
 
@@ -123,7 +133,7 @@ public sealed partial class GameSimulation
     private sealed class CaseDoorTrace
     {
         public Queue<(int DoorId, int Tick)> Recent { get; } = new();
-        public (int DoorId, float Time)? Pending { get; set; }
+        public (int DoorId, float Sign)? Pending { get; set; }
 
         /// <summary>
         /// Recording a door use clears any pending entry and keeps only the six most recent uses,

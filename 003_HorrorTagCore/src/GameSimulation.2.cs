@@ -12,7 +12,7 @@ public sealed partial class GameSimulation
         _ai.RememberRecentIncidents(State);
         State.RecentIncidents.Clear();
         // Any other phase returns the freshly cleared, empty list without advancing the tick.
-        if (State.Phase is not (RoundPhase.Calibration or RoundPhase.Preparation or RoundPhase.Hunting or RoundPhase.Intermission))
+        if (State.Phase is not (RoundPhase.Hiding or RoundPhase.Hunting))
             return State.RecentIncidents;
 
         // Captured before the tick runs, so the escape update at the end can tell whether the exit
@@ -58,7 +58,7 @@ public sealed partial class GameSimulation
                         TryScareFromSpectator(actor, requestedTarget);
                 }
                 if (actor.WraithCling is not null)
-                    ApplyWraithClingMovement(actor, default, suppressedByCondition: true);
+                    ApplyWraithClingMovement(actor, default, announce: true);
                 actor.IsSprinting = false;
                 actor.IsHoldingBreath = false;
                 continue;
@@ -113,7 +113,7 @@ public sealed partial class GameSimulation
         // Tutorial rounds never advance the clock or reach the final act.
         if (!_config.RitualTutorial)
         {
-            if (State.Phase is RoundPhase.Hunting or RoundPhase.Intermission)
+            if (State.Phase is RoundPhase.Hiding or RoundPhase.Hunting)
                 AdvanceRoundClock();
             UpdateFinalAct();
             ObservatoryRules.ObserveRoundProgress(State);
@@ -170,13 +170,13 @@ public sealed partial class GameSimulation
             if (State.Phase == RoundPhase.Hunting && actor.Team == Team.Haunted &&
                 decision.Movement.LengthSquared() <= 0.01f &&
                 _ai.StartedListeningAt(State, actor) is { } listeningHide)
-                Emit(IncidentKind.ListenToHideHint, listeningHide.InteractionPosition, actor.Id, null,
+                Emit(IncidentKind.HunterTelltale, listeningHide.InteractionPosition, actor.Id, null,
                     $"Listening near {listeningHide.Label}.", listeningHide.Floor);
         }
     }
 
-    private void Emit(IncidentKind kind, Vector2 position, Guid? source, Guid? target, string detail, int? floor = null, HunterArchetype? sourceHunterArchetype = null) =>
-        State.RecentIncidents.Add(new WorldIncident(kind, State.Tick, position, source, target, detail, floor, sourceHunterArchetype));
+    private void Emit(IncidentKind kind, Vector2 position, Guid? sourceActorId = null, Guid? targetId = null, string detail = "", int? floor = null, HunterArchetype? sourceArchetype = null) =>
+        State.RecentIncidents.Add(new WorldIncident(kind, State.Tick, position, sourceActorId, targetId, detail, floor, sourceArchetype));
 
     private Vector2 SpawnPosition(Team team, int index)
     {
@@ -262,7 +262,7 @@ public sealed partial class GameSimulation
         // The bolt latches 0.9 s after casting and lasts until 5.9 s, about 5 s latched.
         door.DeadboltLatchAtTick = DeadlineAfter(0.9f);
         door.DeadboltUntilTick = DeadlineAfter(5.9f);
-        Emit(IncidentKind.DeadboltSignature, door.Position, hunter.Id, null,
+        Emit(IncidentKind.DeadboltChanged, door.Position, hunter.Id, null,
             "The Caretaker's bolt starts moving.", door.Floor);
         return true;
     }
@@ -298,7 +298,7 @@ public sealed partial class GameSimulation
             door.IsLocked = true;
             // Bumping the revision tells navigation users that door passability changed.
             State.House.TopologyRevision++;
-            Emit(IncidentKind.DeadboltSignature, door.Position, hunter.Id, null,
+            Emit(IncidentKind.DeadboltChanged, door.Position, hunter.Id, null,
                 "The Caretaker's bolt slides home.", door.Floor);
         }
     }
@@ -315,7 +315,7 @@ public sealed partial class GameSimulation
         if (open) door.IsOpen = true;
         door.DeadboltOwnerId = null;
         door.DeadboltUntilTick = door.DeadboltLatchAtTick = 0;
-        if (announce) Emit(IncidentKind.DeadboltSignature, door.Position, actorId, null,
+        if (announce) Emit(IncidentKind.DeadboltChanged, door.Position, actorId, null,
             "The deadbolt falls loose.", door.Floor);
     }
 
@@ -328,7 +328,7 @@ public sealed partial class GameSimulation
         }
         // A hider shove reaches only 2.2, while an ordinary slam reaches 6.
         var distance = shoveHunter ? 2.2f : 6f;
-        var door = DoorInteractionRules.FindDoor(State, actor, distance, false, interactable: !actor.IsBot);
+        var door = DoorInteractionRules.FindDoor(State, actor, distance, false, includeWalled: !actor.IsBot);
         if (door is null)
         {
             RejectAction(actor, "Face a door within reach.");
@@ -361,7 +361,7 @@ public sealed partial class GameSimulation
         if (shoveHunter) door.SlamReadyTick = DeadlineAfter(5f);
         if (victim is not null)
         { victim.Condition = ActorCondition.Stunned; victim.ConditionTimer = 1.5f; victim.IsSprinting = false; }
-        Emit(IncidentKind.DoorSlam, door.Position, actor.Id, null, "The door slams shut.", door.Floor);
+        Emit(IncidentKind.DoorToggled, door.Position, actor.Id, null, "The door slams shut.", door.Floor);
         return true;
     }
 
@@ -398,7 +398,7 @@ public sealed partial class GameSimulation
             .Where(room => room.Kind != MansionRoomKind.GuestLanding &&
                            !OutbuildingRules.IsOutdoors(room) &&
                            !HidingRules.IsPositionBlocked(State.House, room.Floor,
-                               room.Center, includeCoverProps: false))
+                               room.Center, allowServicePassage: false))
             .Select(room => (Room: room, Entrances: CountStandingEntrances(room)))
             .OrderByDescending(entry => entry.Entrances > 1)
                    .ThenBy(_ => layoutRandom.Next(1024))
@@ -465,7 +465,7 @@ public sealed partial class GameSimulation
         {
             // Probes one unit to each side across the door to find which rooms it opens into.
             // Locked doors are not counted.
-            var across = door.Orientation == HouseDoorOrientation.Vertical
+            var across = door.Orientation == DoorOrientation.Horizontal
                 ? Vector2.UnitY
                 : Vector2.UnitX;
             if (room.Contains(door.Position + across) || room.Contains(door.Position - across))
@@ -483,7 +483,7 @@ public sealed partial class GameSimulation
         seal.InteractingActorId = actor.Id;
         // Two seconds are converted to ticks and rounded up.
         seal.CompleteAtTick = State.Tick + (int)MathF.Ceiling(2f / _config.FixedDelta);
-        Emit(IncidentKind.EscapeSealTouched, seal.Position, actor.Id, null, "A manor seal stirs.", seal.Floor);
+        Emit(IncidentKind.EscapeSealStarted, seal.Position, actor.Id, null, "A manor seal stirs.", seal.Floor);
         return true;
     }
 
@@ -510,7 +510,7 @@ public sealed partial class GameSimulation
         // Re-lighting the board after an existing seal lights is a safe resilience move. Only the
         // decisive power-then-seal order forfeits surprise.
         if (!escape.Seals.Any(seal => seal.IsBroken))
-            Emit(IncidentKind.EscapePowerRestored, circuit.Position, actor.Id, null,
+            Emit(IncidentKind.PowerRestored, circuit.Position, actor.Id, null,
                 "The exit relay answers.", circuit.Floor);
         // The flag is set even when no incident is emitted, so restoration is recorded only once.
         escape.BackupCircuitRestored = true;

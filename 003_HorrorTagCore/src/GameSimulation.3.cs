@@ -50,7 +50,7 @@ public sealed partial class GameSimulation
                     !escape.Seals.Any(candidate => candidate.IsBroken))
                 {
                     Emit(
-                        IncidentKind.PowerShort,
+                        IncidentKind.EscapeProgress,
                         seal.Position,
                         actorId,
                         null,
@@ -65,7 +65,7 @@ public sealed partial class GameSimulation
                     actor.ManorTasks++;
                 }
 
-                Emit(IncidentKind.ExitProgress, seal.Position, actorId, null, "A manor seal breaks.", seal.Floor);
+                Emit(IncidentKind.EscapeSealBroken, seal.Position, actorId, null, "A manor seal breaks.", seal.Floor);
                 // Stop once the exit unlocks so later seals finishing on the same tick are not
                 // broken past what the exit needs.
                 if (escape.ExitUnlocked)
@@ -81,7 +81,7 @@ public sealed partial class GameSimulation
         {
             escape.ClearChannels();
             Emit(
-                IncidentKind.Recovered,
+                IncidentKind.EscapeExitOpened,
                 escape.ExitPosition,
                 null,
                 null,
@@ -138,7 +138,7 @@ public sealed partial class GameSimulation
         // end up in shuffled order; the shuffle is still deterministic for a given seed.
         foreach (var door in house.Doors.Values
                      .OrderBy(candidate => candidate.Floor)
-                     .OrderBy(_ => random.NextInt()))
+                     .OrderBy(_ => random.NextUInt()))
         {
             if (door.IsLocked || door.IsBarricaded || door.HasFallen || door.IsSealed ||
                 ObservatoryRules.IsDomeRingDoor(house, door) ||
@@ -146,7 +146,7 @@ public sealed partial class GameSimulation
                 DoorInteractionRules.IsManagedPassage(house, door) ||
                 EscapeRules.IsProtectedFloorPoint(State, door.Floor, door.Position) ||
                 house.Staircases.Values.Any(
-                    stair => EscapeRules.IsProtectedFloorPoint(State, stair.Floor, stair.Position)) ||
+                    stair => EscapeRules.IsProtectedFloorPoint(State, stair.LowerFloor, stair.Position)) ||
                 house.Staircases.Values.Any(
                     stair => EscapeRules.IsProtectedFloorPoint(State, stair.UpperFloor, stair.Position)) ||
                 EscapeShortcutRules.GetHandle(
@@ -243,7 +243,7 @@ public sealed partial class GameSimulation
             shortcut.ArmedBy = actor.Id;
             shortcut.ExpiresAtTick = DeadlineAfter(25f);
             Emit(
-                IncidentKind.Whisper,
+                IncidentKind.EscapeShortcutChanged,
                 handle.Position,
                 actor.Id,
                 null,
@@ -271,7 +271,7 @@ public sealed partial class GameSimulation
             door.IsOpen = true;
             State.House.TopologyRevision++;
             Emit(
-                IncidentKind.Whisper,
+                IncidentKind.EscapeShortcutChanged,
                 door.Position,
                 actor.Id,
                 null,
@@ -302,7 +302,7 @@ public sealed partial class GameSimulation
         if (EscapeShortcutRules.GetHandle(State.House, shortcut.DoorId, side) is { } handle)
         {
             Emit(
-                IncidentKind.Whisper,
+                IncidentKind.EscapeShortcutChanged,
                 handle.Position,
                 null,
                 null,
@@ -326,11 +326,11 @@ public sealed partial class GameSimulation
         switch (stage)
         {
             case FinalActStage.TagDawn:
-                Emit(IncidentKind.FinalAct, Vector2.Zero, null, null, nameof(FinalActStage.TagDawn), 0);
+                Emit(IncidentKind.FinalActBegan, Vector2.Zero, null, null, nameof(FinalActStage.TagDawn), 0);
                 break;
             case FinalActStage.EscapeRun:
                 Emit(
-                    IncidentKind.FinalAct,
+                    IncidentKind.FinalActBegan,
                     State.Escape!.ExitPosition,
                     null,
                     null,
@@ -349,7 +349,7 @@ public sealed partial class GameSimulation
                 }
 
                 Emit(
-                    IncidentKind.FinalAct,
+                    IncidentKind.FinalActBegan,
                     circle.Position,
                     null,
                     null,
@@ -476,7 +476,7 @@ public sealed partial class GameSimulation
             }
         }
 
-        Emit(IncidentKind.Flare, target, actor.Id, null, "A flare ignited.", actor.Floor);
+        Emit(IncidentKind.FlareIgnited, target, actor.Id, null, "A flare ignited.", actor.Floor);
         return true;
     }
 
@@ -498,7 +498,7 @@ public sealed partial class GameSimulation
         // Fear is capped at 100.
         actor.Fear = MathF.Min(100f, actor.Fear + 4f);
         Emit(
-            IncidentKind.FloorCollapseWarning,
+            IncidentKind.FloorCreak,
             cell.Center,
             null,
             actor.Id,
@@ -605,7 +605,7 @@ public sealed partial class GameSimulation
                 collapse.Stage = FloorCollapseStage.Cracking;
                 collapse.StageProgress = 0f;
                 Emit(
-                    IncidentKind.FloorCollapseWarning,
+                    IncidentKind.FloorCreak,
                     collapse.Cell.Center,
                     null,
                     collapse.TriggerActorId,
@@ -615,7 +615,7 @@ public sealed partial class GameSimulation
                 collapse.Stage = FloorCollapseStage.Breaking;
                 collapse.StageProgress = 0f;
                 Emit(
-                    IncidentKind.FloorCollapse,
+                    IncidentKind.FloorCollapsed,
                     collapse.Cell.Center,
                     null,
                     collapse.TriggerActorId,
@@ -686,7 +686,7 @@ public sealed partial class GameSimulation
                 _config.FloorRecoverySeconds);
             actor.Noise = 3f;
             Emit(
-                IncidentKind.Fell,
+                IncidentKind.FloorChanged,
                 actor.Position,
                 actor.Id,
                 actor.Id,
@@ -716,7 +716,7 @@ public sealed partial class GameSimulation
         // The lock ends about 1.65 seconds after it takes hold at the ready tick.
         target.GazeLockUntilTick = DeadlineAfter(2.6999998f);
         Emit(
-            IncidentKind.GazeLock,
+            IncidentKind.GazeLockChanged,
             target.Position,
             hunter.Id,
             target.Id,
@@ -760,7 +760,7 @@ public sealed partial class GameSimulation
             if (hider.GazeLockReadyTick == State.Tick)
             {
                 Emit(
-                    IncidentKind.GazeLock,
+                    IncidentKind.GazeLockChanged,
                     hider.Position,
                     sourceId,
                     hider.Id,
@@ -786,7 +786,7 @@ public sealed partial class GameSimulation
         if (announce)
         {
             Emit(
-                IncidentKind.GazeLock,
+                IncidentKind.GazeLockChanged,
                 hider.Position,
                 sourceId,
                 hider.Id,
@@ -831,7 +831,7 @@ public sealed partial class GameSimulation
         actor.IsSprinting = false;
         actor.FlashlightOn = false;
         Emit(
-            IncidentKind.Hidden,
+            IncidentKind.HideStateChanged,
             spot.InteractionPosition,
             actor.Id,
             null,

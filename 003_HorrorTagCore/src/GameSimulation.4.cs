@@ -33,7 +33,7 @@ public sealed partial class GameSimulation
         // Leaving resets the hide streak and still time so scoring and idle timers start fresh.
         actor.HideStreakTicks = 0;
         actor.StillTime = 0f;
-        Emit(IncidentKind.HideSpotLeft, exit.Value, actor.Id, null, detail, hideSpot.Floor, null);
+        Emit(IncidentKind.HideStateChanged, exit.Value, actor.Id, null, detail, hideSpot.Floor, null);
         return true;
     }
 
@@ -58,7 +58,7 @@ public sealed partial class GameSimulation
         }
         if (plannedSpotId.HasValue)
         {
-            Emit(IncidentKind.FootstepsHeard, hideSpot.InteractionPosition, hunter.Id, null,
+            Emit(IncidentKind.HunterTelltale, hideSpot.InteractionPosition, hunter.Id, null,
                 "Inspecting " + hideSpot.Label + ".", hideSpot.Floor);
         }
         // A hidden occupant is tagged only after being moved to a clear release position. Without
@@ -76,20 +76,20 @@ public sealed partial class GameSimulation
                 }
                 else
                 {
-                    Emit(IncidentKind.FootstepsHeard, hideSpot.InteractionPosition, hunter.Id, hiddenOccupant.Id,
+                    Emit(IncidentKind.HunterTelltale, hideSpot.InteractionPosition, hunter.Id, hiddenOccupant.Id,
                         "Found " + hideSpot.Label + ", but there is no safe room to trade places.",
                         hideSpot.Floor);
                 }
             }
             else
             {
-                Emit(IncidentKind.FootstepsHeard, hideSpot.InteractionPosition, hunter.Id, hiddenOccupant.Id,
+                Emit(IncidentKind.HunterTelltale, hideSpot.InteractionPosition, hunter.Id, hiddenOccupant.Id,
                     "Found " + hideSpot.Label + ", but the tag cannot take hold yet.", hideSpot.Floor);
             }
         }
         else
         {
-            Emit(IncidentKind.FootstepsHeard, hideSpot.InteractionPosition, hunter.Id, null,
+            Emit(IncidentKind.HunterTelltale, hideSpot.InteractionPosition, hunter.Id, null,
                 "Searched " + hideSpot.Label + ", but found nothing.", hideSpot.Floor);
         }
         return true;
@@ -178,9 +178,9 @@ public sealed partial class GameSimulation
         WatcherPose pose = WatcherPose.Standing;
         foreach (ActorState candidate in HorrorDirectorRules.RankTargets(State))
         {
-            // From the Overseeing stage on, a room watcher is preferred for each ranked target
+            // From the Manifestation stage on, a room watcher is preferred for each ranked target
             // before a standing position.
-            if (director.Stage >= HauntingStage.Overseeing
+            if (director.Stage >= HauntingStage.Manifestation
                 && HorrorDirectorRules.FindRoomWatcher(State, candidate,
                     director.Players.GetValueOrDefault(candidate.Id)?.LastWatcherPosition) is { } room)
             {
@@ -228,7 +228,7 @@ public sealed partial class GameSimulation
             Pose = pose
         };
         watcherTarget.Fear = MathF.Min(100f, watcherTarget.Fear + 1.5f);
-        Emit(IncidentKind.WatcherShown, watcherPosition.Value, null, watcherTarget.Id,
+        Emit(IncidentKind.WatcherAppeared, watcherPosition.Value, null, watcherTarget.Id,
             pose == WatcherPose.Standing ? "The corridor holds its breath." : "The room holds its breath.");
     }
 
@@ -236,7 +236,7 @@ public sealed partial class GameSimulation
     {
         watcher.PhaseTime += _config.FixedDelta;
         bool targetCanNotice = State.Actors.TryGetValue(watcher.TargetActorId, out ActorState? target)
-            && !target.IsBot && target.Team == Team.Hunter && target.CanAct
+            && !target.IsBot && target.Team == Team.Hider && target.CanAct
             && target.HiddenSpotId == null && !target.IsInFallSequence && target.Floor == watcher.Floor;
         // target is non-null past this test because targetCanNotice is true only when TryGetValue
         // succeeded. A hunter near the watcher's spot dismisses it at once.
@@ -301,7 +301,7 @@ public sealed partial class GameSimulation
         {
             return;
         }
-        ActorState[] hunters = State.Actors.Values.Where(actor => actor.Team == Team.Hunter
+        ActorState[] hunters = State.Actors.Values.Where(actor => actor.Team == Team.Hider
             && actor.Condition != ActorCondition.Captured).ToArray();
         if (hunters.Length == 0)
         {
@@ -313,7 +313,7 @@ public sealed partial class GameSimulation
         {
             case 0:
                 target.Fear = MathF.Min(100f, target.Fear + 8f);
-                Emit(IncidentKind.WatcherPresence, target.Position, null, target.Id, "Lightning reveals the room.");
+                Emit(IncidentKind.Lightning, target.Position, null, target.Id, "Lightning reveals the room.");
                 break;
             case 1:
             {
@@ -332,7 +332,7 @@ public sealed partial class GameSimulation
                 }
                 door.HasFallen = true;
                 door.IsOpen = true;
-                Emit(IncidentKind.DoorSlam, door.Position, null, target.Id, "A door tore free of its hinges.");
+                Emit(IncidentKind.DoorFell, door.Position, null, target.Id, "A door tore free of its hinges.");
                 break;
             }
             default:
@@ -401,7 +401,7 @@ public sealed partial class GameSimulation
         {
             nearestLight.DesiredOn = !nearestLight.DesiredOn;
         }
-        Emit(IncidentKind.DollSighted, nearestLight.Position, origin.Id, null,
+        Emit(IncidentKind.HunterTelltale, nearestLight.Position, origin.Id, null,
             "The lights stutter as something passes.");
     }
 
@@ -448,7 +448,7 @@ public sealed partial class GameSimulation
         }
         door.HauntSealUntilTick = DeadlineAfter(CaseSplitDistance);
         State.House.TopologyRevision++;
-        Emit(IncidentKind.HauntSealCast, door.Position, hunter.Id, null, "Three runes burn into the door.",
+        Emit(IncidentKind.HauntSealChanged, door.Position, hunter.Id, null, "Three runes burn into the door.",
             door.Floor);
         return true;
     }
@@ -477,11 +477,11 @@ public sealed partial class GameSimulation
         {
             return false;
         }
-        Emit(IncidentKind.HauntEcho, position.Value, hunter.Id, null,
+        Emit(IncidentKind.HunterEcho, position.Value, hunter.Id, null,
             "Something drags across the floor.", hunter.Floor);
         foreach (ActorState actor in State.Actors.Values)
         {
-            if (actor.Team != Team.Hunter || !actor.CanAct)
+            if (actor.Team != Team.Hider || !actor.CanAct)
             {
                 continue;
             }
@@ -556,7 +556,7 @@ public sealed partial class GameSimulation
             actor.DoorPuzzleProgress = 0;
             actor.DoorPuzzleReadUntilTick = DeadlineAfter(1.4f);
             actor.Noise = MathF.Max(actor.Noise, 1.35f);
-            Emit(IncidentKind.HauntSealFailed, door.Position, null, actor.Id,
+            Emit(IncidentKind.DoorPuzzleFeedback, door.Position, null, actor.Id,
                 "Wrong rune. The sequence is visible again.", door.Floor);
             return;
         }
@@ -605,14 +605,14 @@ public sealed partial class GameSimulation
         }
         if (announce)
         {
-            Emit(IncidentKind.HauntSealCast, door.Position, source, null,
+            Emit(IncidentKind.HauntSealChanged, door.Position, source, null,
                 open ? "The seal breaks and the door opens." : "The runes fade from the door.", door.Floor);
         }
     }
 
     private void RattleAsHider(ActorState actor)
     {
-        if (State.Phase != RoundPhase.Hunting || actor.Team != Team.Hunter || actor.IsBot
+        if (State.Phase != RoundPhase.Hunting || actor.Team != Team.Hider || actor.IsBot
             || actor.RattleCooldownUntilTick > State.Tick)
         {
             return;
@@ -652,7 +652,7 @@ public sealed partial class GameSimulation
             {
                 actor.ClearDoorPuzzle();
             }
-            bool hidden = State.Phase == RoundPhase.Hunting && actor.Team == Team.Hunter && !actor.IsBot
+            bool hidden = State.Phase == RoundPhase.Hunting && actor.Team == Team.Hider && !actor.IsBot
                 && actor.CanAct && actor.HiddenSpotId is int hid
                 && State.House.HideSpots.TryGetValue(hid, out HideSpotState? hideSpot)
                 && actor.Floor == hideSpot.Floor && actor.Position == hideSpot.HiddenPosition;

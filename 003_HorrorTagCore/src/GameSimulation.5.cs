@@ -34,7 +34,7 @@ public sealed partial class GameSimulation
                     : active.Kind==HauntingKind.CupboardSlam
                         ? !RoomScareRules.CupboardSwingIsClear(State,active.PropId)
                         : active.Kind==HauntingKind.ShelterSearch
-                            ? !State.Actors.TryGetValue(active.TargetActorId,out var searcher)||searcher.HiddenSpotId!=active.PropId||searcher.Team!=Team.Escapees
+                            ? !State.Actors.TryGetValue(active.TargetActorId,out var searcher)||searcher.HiddenSpotId!=active.PropId||searcher.Team!=Team.Hider
                             : active.Kind==HauntingKind.DoorPressure&&(!State.House.Doors.TryGetValue(active.PropId,out var pressuredDoor)||pressuredDoor.IsOpen||pressuredDoor.HasFallen||pressuredDoor.IsSealed);
             if(active.Elapsed>=active.Duration||!StagedScareRules.CanContinue(State,active,finishedScareTime)||scareIsInvalid)
             {
@@ -69,7 +69,7 @@ public sealed partial class GameSimulation
         // Haunted actor on their floor are targeted. Sorting by Id makes the random pick
         // reproducible for a given random sequence.
         var eligible=State.Actors.Values
-            .Where(actor=>!actor.IsBot&&actor.Team==Team.Escapees&&actor.CanAct&&!actor.IsInFallSequence&&
+            .Where(actor=>!actor.IsBot&&actor.Team==Team.Hider&&actor.CanAct&&!actor.IsInFallSequence&&
                 State.Actors.Values.All(other=>other.Team!=Team.Haunted||other.Floor!=actor.Floor||
                     Vector2.DistanceSquared(actor.Position,other.Position)>81)).OrderBy(actor=>actor.Id)
             .ToArray();
@@ -145,9 +145,9 @@ public sealed partial class GameSimulation
             // flavour.
             kind=kind==HauntingKind.BlackoutFigure?HauntingKind.LightWave:HauntingKind.FalseFootsteps;
         }
-        var thresholdChase=director.Stage>=HauntingStage.Pursuit&&
+        var thresholdChase=director.Stage>=HauntingStage.Manifestation&&
             director.LastHauntingKind!=HauntingKind.ThresholdPursuit;
-        // Threshold pursuit needs Pursuit stage or later, must not repeat back to back, and fires
+        // Threshold pursuit needs Manifestation stage or later, must not repeat back to back, and fires
         // on a one in three roll.
         if(thresholdChase&&kind is not
             HauntingKind.PassingFigure and not HauntingKind.MirrorFigure&&_random.Next(3)==0&&
@@ -357,15 +357,6 @@ public sealed partial class GameSimulation
                 !Clip(start.Z,delta.Z,minimum.Z,maximum.Z,ref entry,ref exit)||entry>=time)return;
             time=entry;target=actor;
         }
-        static bool Clip(float origin,float delta,float min,float max,ref float entry,ref float exit)
-        {
-            // Movement parallel to a slab hits only if the origin already lies between its faces.
-            if(MathF.Abs(delta)<.00001f)return origin>=min&&origin<=max;
-            float first=(min-origin)/delta,second=(max-origin)/delta;
-            entry=MathF.Max(entry,MathF.Min(first,second));
-            exit=MathF.Min(exit,MathF.Max(first,second));
-            return entry<=exit;
-        }
         static float PropObstacleHeight(HousePropKind kind)=>kind switch{
             HousePropKind.Bookshelf or HousePropKind.Statue or HousePropKind.MetalShelf =>2.05f,
             HousePropKind.GarageCar or HousePropKind.Boiler =>1.5f,
@@ -394,9 +385,9 @@ public sealed partial class GameSimulation
         foreach(var spot in structures.HideSpots.Values)
         {
             if(spot.Floor!=floor)continue;
-            // Standing lockers block up to 0.78 units, other hide spots up to 2.1 units.
+            // Spots under furniture block up to 0.78 units, other hide spots up to 2.1 units.
             HitBox(spot.Position,spot.FootprintHalfExtents,0,
-                spot.Kind==HideSpotKind.Locker_Standing ?.78f:2.1f,null);
+                spot.Kind==HideSpotKind.Under ?.78f:2.1f,null);
         }
         foreach(var staircase in structures.Staircases.Values)
         {
@@ -409,7 +400,7 @@ public sealed partial class GameSimulation
         {
             foreach(var actor in State.Actors.Values)
             {
-                if(actor.Id==thrower||actor.Team!=Team.Haunted||actor.Floor!=floor||actor.Condition is ActorCondition.Removed or ActorCondition.Escaped||
+                if(actor.Id==thrower||actor.Team!=Team.Haunted||actor.Floor!=floor||actor.Condition is ActorCondition.Captured or ActorCondition.Escaped||
                     actor.IsInFallSequence)continue;
                 var bottom=MathF.Max(0,actor.VerticalPosition);
                 // Hunters are 0.76 unit wide boxes, 1.8 tall or 1.05 when crouching, starting at

@@ -143,8 +143,8 @@ public sealed partial class GameSimulation
                 // stepped out, hiding in a spot or falling.
                 bool active = State.Actors.TryGetValue(carrierId, out var carrier)
                     && carrier.Team == Team.Hider
-                    && carrier.Condition is not ActorCondition.SteppedOut
-                        and not ActorCondition.Caught
+                    && carrier.Condition is not ActorCondition.Escaped
+                        and not ActorCondition.Captured
                     && !carrier.HiddenSpotId.HasValue
                     && !carrier.IsInFallSequence;
                 if (active) FollowPropCarrier(prop, carrier!);
@@ -192,7 +192,7 @@ public sealed partial class GameSimulation
         actor.VeiledUntilTick = 0;
         // After a stun, the same actor cannot be stunned by another prop for eight seconds.
         actor.PropStaggerImmuneUntilTick = DeadlineAfter(8.0f);
-        Emit(IncidentKind.PropEffect, impact, throwerId, actor.Id, prop.Kind.ToString(), prop.Floor);
+        Emit(IncidentKind.PropStaggered, impact, throwerId, actor.Id, prop.Kind.ToString(), prop.Floor);
         return true;
     }
 
@@ -242,7 +242,7 @@ public sealed partial class GameSimulation
 
     private bool IsOpenPropFloor(int floor, Vector2 position)
         => State.House.FloorCollapses.Values.Any(collapse => collapse.Cell.Floor == floor
-            && collapse.Stage is FloorCollapseStage.Opening or FloorCollapseStage.Open
+            && collapse.Stage is FloorCollapseStage.Breaking or FloorCollapseStage.Open
             && Vector2.DistanceSquared(collapse.Cell.Center, position) <= 0.9f * 0.9f);
 
     private bool TryInteractManorBell(ActorState actor, ObservatoryCaseState observation)
@@ -270,6 +270,10 @@ public sealed partial class GameSimulation
             default:
                 return false;
         }
+
+        // Each dumbwaiter step is announced from the hatch that moves, on behalf of the actor
+        // working it.
+        void AdvanceHatch(string message, PracticalScareFixture hatch) => EmitHatchDistraction(message, hatch, actor);
     }
 
     private void ReturnManorBell(ObservatoryCaseState observation, Guid carrier)
@@ -279,7 +283,7 @@ public sealed partial class GameSimulation
         observation.ManorBell = default;
         // Single throws unless the case has exactly one darkroom site.
         var site = observation.Sites.Single(site => site.Kind == ObservatoryCaseSiteKind.Darkroom);
-        Emit(IncidentKind.CaseClueFound, site.Position, carrier, null,
+        Emit(IncidentKind.ObservatoryCaseProgress, site.Position, carrier, null,
             "The iron bell is back on its stand in the library.", site.Floor);
     }
 
@@ -422,7 +426,7 @@ public sealed partial class GameSimulation
                 State.House.TopologyRevision++;
                 if (door.Id == mission.KeyDoorId) mission.MainDoorUnlocked = true;
                 else mission.ShortcutUnlocked = true;
-                Emit(IncidentKind.DoorStateChanged, door.Position, actor.Id, null,
+                Emit(IncidentKind.DoorUnlocked, door.Position, actor.Id, null,
                     "Key", door.Floor);
                 RecordMissionProgress(actor, door.Id == mission.KeyDoorId ? "The keyed passage is open." : "The shortcut is open.");
             }
@@ -450,8 +454,8 @@ public sealed partial class GameSimulation
     {
         if (!actor.IsBot) actor.ManorTasks++;
         actor.Noise = MathF.Max(actor.Noise, 1.15f);
-        // Mission progress is reported through the ExitSealed incident kind, carrying the detail
+        // Mission progress is reported through the MissionProgress incident kind, carrying the detail
         // text.
-        Emit(IncidentKind.ExitSealed, actor.Position, actor.Id, null, detail, actor.Floor);
+        Emit(IncidentKind.MissionProgress, actor.Position, actor.Id, null, detail, actor.Floor);
     }
 }

@@ -114,13 +114,13 @@ public sealed partial class GameSimulation
             }
 
             RecordCaseEvent(
-                ObservatoryCaseEventKind.RescueCompleted,
+                ObservatoryCaseEventKind.Rescued,
                 rescuer.Id,
                 target.Id);
         }
 
         Emit(
-            IncidentKind.MissionRescueCompleted,
+            IncidentKind.SurvivorRescued,
             target.Position,
             rescuer.Id,
             target.Id,
@@ -184,7 +184,7 @@ public sealed partial class GameSimulation
         actor.Condition = ActorCondition.Escaped;
         actor.FlashlightOn = actor.IsSprinting = actor.NightVisionActive = false;
         Emit(
-            IncidentKind.StormEscaped,
+            IncidentKind.SurvivorEscaped,
             actor.Position,
             actor.Id,
             detail: actor.DisplayName + " escaped.",
@@ -401,7 +401,7 @@ public sealed partial class GameSimulation
         {
             actor.Noise = 3.0f;
             Emit(
-                IncidentKind.FloorboardCreak,
+                IncidentKind.FloorCreak,
                 actor.Position,
                 actor.Id,
                 detail: "The floorboards creaked.");
@@ -413,7 +413,7 @@ public sealed partial class GameSimulation
         {
             actor.Noise = MathF.Max(actor.Noise, 0.65f);
             Emit(
-                IncidentKind.FloorboardCreak,
+                IncidentKind.FloorCreak,
                 actor.Position,
                 actor.Id,
                 detail: "The service hatch creaks.",
@@ -562,7 +562,7 @@ public sealed partial class GameSimulation
         }
 
         Emit(
-            IncidentKind.StillnessExposed,
+            IncidentKind.LocationRevealed,
             actor.Position,
             actor.Id,
             actor.Id,
@@ -595,7 +595,7 @@ public sealed partial class GameSimulation
 
             actor.Floor = climbing ? staircase.UpperFloor : staircase.LowerFloor;
             Emit(
-                IncidentKind.StaircaseTraversed,
+                IncidentKind.FloorChanged,
                 actor.Position,
                 actor.Id,
                 detail: $"Entered floor {actor.Floor + 1}.");
@@ -738,6 +738,95 @@ public sealed partial class GameSimulation
         };
     }
 
+    /// <summary>
+    /// Places a case site in the room, or returns null when the room is on another floor or has no
+    /// safe point reachable from the entrance. A station sits on the room's depth axis, shifted
+    /// toward the exterior wall by its ExteriorBias (away from it when negative), and slides
+    /// sideways when that spot is taken. Gates, winches and boarding points authored by a style
+    /// are used as they are.
+    /// </summary>
+    private ObservatoryCaseSite? CreateCaseSite(
+        ObservatoryCaseSiteKind kind,
+        CaseSiteDefinition definition,
+        MansionRoom room,
+        HouseStyle style,
+        HouseNavigation navigation)
+    {
+        if (definition.Floor is { } floor && room.Floor != floor)
+        {
+            return null;
+        }
+
+        HouseState house = State.House;
+        static Vector2[] Authored(Vector2? point) => point is { } value ? [value] : [];
+        IEnumerable<Vector2> candidates = style switch
+        {
+            HouseStyle.HuntingLodge when OutbuildingRules.IsOutdoors(room) => Authored(
+                HuntingLodgeCaseRules.ServiceGate(house) is { } gate
+                    ? HuntingLodgeCaseRules.Site(kind, room, gate)
+                    : null),
+            HouseStyle.Farmhouse when kind == ObservatoryCaseSiteKind.GarageShutter => Authored(
+                FarmhouseCaseFieldRules.CellarGate(house) is { } cellarGate
+                    ? FarmhouseCaseFieldRules.CrankPosition(cellarGate)
+                    : null),
+            HouseStyle.Victorian when kind == ObservatoryCaseSiteKind.GarageShutter => Authored(
+                ManorGardenRules.Entrance(house) is { } entrance
+                    ? ManorGardenRules.LinkagePosition(entrance)
+                    : null),
+            HouseStyle.Outbuildings when kind == ObservatoryCaseSiteKind.DomeExit => Authored(
+                OutbuildingRules.CaseYardGate(house) is { } yardGate
+                    ? OutbuildingRules.YardEscapePosition(yardGate)
+                    : null),
+            HouseStyle.Observatory when kind == ObservatoryCaseSiteKind.DomeExit => Authored(
+                ObservatoryCaseGantryRules.IsGantry(style, room)
+                    ? ObservatoryCaseGantryRules.BoardingPoint(room)
+                    : null),
+            HouseStyle.Observatory when kind == ObservatoryCaseSiteKind.GarageShutter => Authored(
+                ObservatoryCaseGantryRules.ServiceShutter(house) is { } shutter
+                    ? ObservatoryCaseGantryRules.ShutterWinch(shutter)
+                    : null),
+            HouseStyle.RailDepot when kind == ObservatoryCaseSiteKind.DomeExit => Authored(
+                house.Layout is { } layout ? RailDepotCaseRules.BoardingPoint(layout) : null),
+            _ => StationCandidates(room, definition.ExteriorBias)
+        };
+        foreach (Vector2 point in candidates)
+        {
+            // The same tests as survival mission sites: inside the room, standable, clear of
+            // furniture and stair landings, and reachable from the entrance on floor 0.
+            if (!room.Contains(point)
+                || HidingRules.IsPositionBlocked(house, room.Floor, point)
+                || HidingRules.OverlapsFurniture(house, room.Floor, point, 0.45f)
+                || house.Staircases.Values.Any(stair => stair.Connects(room.Floor)
+                    && stair.Contains(point, FixtureClearance, 3.6f))
+                || navigation.FindPath(Vector2.Zero, 0, point, room.Floor) is null)
+            {
+                continue;
+            }
+
+            return new ObservatoryCaseSite(kind, room.Id, room.Floor, point);
+        }
+
+        return null;
+    }
+
+    /// <summary>
+    /// The biased point first, then steps of 0.9 to alternating sides along the room's width.
+    /// Like mission sites, the points stay 0.78 inside the walls; a bias of 1 reaches that inset
+    /// on the side facing away from the middle of the house.
+    /// </summary>
+    private static IEnumerable<Vector2> StationCandidates(MansionRoom room, float exteriorBias)
+    {
+        float depth = MathF.Max(0f, room.Size.Y * 0.5f - 0.78f);
+        float width = MathF.Max(0f, room.Size.X * 0.5f - 0.78f);
+        Vector2 anchor = room.Center + new Vector2(0f, exteriorBias * MathF.CopySign(depth, room.Center.Y));
+        yield return anchor;
+        for (float offset = 0.9f; offset <= width; offset += 0.9f)
+        {
+            yield return anchor + new Vector2(offset, 0f);
+            yield return anchor - new Vector2(offset, 0f);
+        }
+    }
+
     private bool TryInteractObservatoryCase(ActorState actor)
     {
         if (State.ObservatoryCase is not { } observation)
@@ -803,7 +892,7 @@ public sealed partial class GameSimulation
                 if (observation.Has(ObservatoryCaseProgress.PlateDeveloped))
                 {
                     Emit(
-                        IncidentKind.MissionObjectiveCompleted,
+                        IncidentKind.ObservatoryCaseProgress,
                         site.Position,
                         actor.Id,
                         detail:
@@ -849,7 +938,7 @@ public sealed partial class GameSimulation
             actor.ManorTasks++;
         }
         Emit(
-            IncidentKind.MissionObjectiveCompleted,
+            IncidentKind.ObservatoryCaseProgress,
             site.Position,
             actor.Id,
             detail: definition.CompletionDetail,

@@ -53,7 +53,7 @@ namespace HorrorTag.Core
                             ? HuntingLodgeCaseRules.DecoyPosition(room)
                             : room.Center;
                         _revealHistory.RecordDecoy(State, target, site.Floor);
-                        Emit(IncidentKind.Sound, target, actor.Id, message: "The decoy whistle sounds from the far blind.",
+                        Emit(IncidentKind.NoiseDecoy, target, actor.Id, detail: "The decoy whistle sounds from the far blind.",
                             floor: site.Floor);
                     }
                     break;
@@ -98,14 +98,14 @@ namespace HorrorTag.Core
             {
                 observation.Progress |= ObservatoryCaseProgress.GarageOpened;
                 var gate = observation.Sites.Single(site => site.Kind == ObservatoryCaseSiteKind.GarageShutter);
-                Emit(IncidentKind.Checkpoint, gate.Position, message: "The service lift has landed. The service wing exit is open.",
+                Emit(IncidentKind.ObservatoryCaseProgress, gate.Position, detail: "The service lift has landed. The service wing exit is open.",
                     floor: gate.Floor);
             }
             if (FloodedEstateHoistRules.IsDeploying(State) && FloodedEstateHoistRules.Progress(State, _config.FixedDelta) >= 1)
             {
                 observation.Progress |= ObservatoryCaseProgress.GarageOpened;
                 var gate = observation.Sites.Single(site => site.Kind == ObservatoryCaseSiteKind.GarageExit);
-                Emit(IncidentKind.Checkpoint, gate.Position, message: "The rescue harness is ready. Step into it to escape.",
+                Emit(IncidentKind.ObservatoryCaseProgress, gate.Position, detail: "The rescue harness is ready. Step into it to escape.",
                     floor: gate.Floor);
             }
             if (observation.Stage != ObservatoryCaseStage.Extraction) return;
@@ -141,7 +141,7 @@ namespace HorrorTag.Core
                 !near.Any(actor => actor.Team == Team.Hider && !actor.IsBot && actor.CanAct &&
                     HouseGeometry.HasLineOfSight(State.House, shutter.Floor, actor.Position, shutter.Position, false) &&
                     !HouseGeometry.CrossesClosedDoor(State.House, shutter.Floor, actor.Position, shutter.Position))) return;
-            Emit(IncidentKind.Ambient, shutter.Position, message: HauntingKind.WraithDrop.ToString(),
+            Emit(IncidentKind.SpellCast, shutter.Position, detail: WraithClingRules.DropCue,
                 floor: shutter.Floor, sourceArchetype: HunterArchetype.Wraith);
         }
 
@@ -174,9 +174,9 @@ namespace HorrorTag.Core
             // neither tagged nor offering.
             if (observation.RescueSignalReadyAtTicks.GetValueOrDefault(actor.Id) > State.Tick ||
                 !State.Actors.Values.Any(teammate => teammate.Id != actor.Id && teammate.Team == Team.Hider &&
-                    teammate.Condition is not (ActorCondition.Tagged or ActorCondition.Offering))) return;
+                    teammate.Condition is not (ActorCondition.Captured or ActorCondition.Escaped))) return;
             observation.RescueSignalReadyAtTicks[actor.Id] = DeadlineAfter(10.0f);
-            Emit(IncidentKind.HelpCall, actor.Position, actor.Id, message: $"{actor.DisplayName} is calling for help.",
+            Emit(IncidentKind.CaseRescueSignal, actor.Position, actor.Id, detail: $"{actor.DisplayName} is calling for help.",
                 floor: actor.Floor);
         }
 
@@ -258,8 +258,8 @@ namespace HorrorTag.Core
             {
                 actor.RestoredFloorCircuit = true;
                 if (!actor.IsBot)
-                    Emit(IncidentKind.TaskCompleted, circuit.Position,
-                        actor.Id, actor.Id, message: "Power restored.", floor: circuit.Floor);
+                    Emit(IncidentKind.TagJobCompleted, circuit.Position,
+                        actor.Id, actor.Id, detail: "Power restored.", floor: circuit.Floor);
             }
             RecordEscapePowerRestored(circuit, actor);
             foreach (var id in circuit.LightIds)
@@ -273,8 +273,8 @@ namespace HorrorTag.Core
             // least 2.8.
             actor.RevealedTimer = MathF.Max(actor.RevealedTimer, 7);
             actor.Noise = MathF.Max(actor.Noise, 2.8f);
-            Emit(IncidentKind.FuseBoxPowered, circuit.Position, actor.Id,
-                message: "Power is back. The relay gave away your position.", floor: circuit.Floor);
+            Emit(IncidentKind.PowerRestored, circuit.Position, actor.Id,
+                detail: "Power is back. The relay gave away your position.", floor: circuit.Floor);
             return true;
         }
 
@@ -294,8 +294,8 @@ namespace HorrorTag.Core
                 {
                     if (!circuit.IsOverloaded || State.Tick < circuit.OutageUntilTick) continue;
                     circuit.OutageUntilTick = 0;
-                    Emit(IncidentKind.FuseBoxReset, circuit.Position,
-                        message: "The fuse relay closes again.", floor: circuit.Floor);
+                    Emit(IncidentKind.FuseCircuitRecovered, circuit.Position,
+                        detail: "The fuse relay closes again.", floor: circuit.Floor);
                 }
                 return;
             }
@@ -336,8 +336,8 @@ namespace HorrorTag.Core
             // All counters and warnings are cleared after the single trip so no further warning
             // starts.
             foreach (var circuit in house.FuseCircuits.Values) { circuit.SustainedLoadTicks = 0; circuit.OverloadWarningUntilTick = 0; }
-            Emit(IncidentKind.FuseBoxOverloaded, overdue.Position,
-                message: "The overworked fuse trips.", floor: overdue.Floor);
+            Emit(IncidentKind.FuseCircuitTripped, overdue.Position,
+                detail: "The overworked fuse trips.", floor: overdue.Floor);
         }
 
         private void EndFuseOverloads()
@@ -360,7 +360,7 @@ namespace HorrorTag.Core
             var scare = director.PracticalScare;
             // Only one haunting may be active, a finished or ringing scare is never restarted, and
             // nothing starts in the first 32 seconds of the round.
-            if (director.HauntingSerial != 0 || scare.Step is PracticalScareStep.Ringing or PracticalScareStep.Finished ||
+            if (director.ActiveHaunting is not null || scare.Step is PracticalScareStep.Ringing or PracticalScareStep.Finished ||
                 house.Layout is not { } layout || State.PhaseTimeRemaining > _config.RoundTimeSeconds - 32f) return false;
 
             if (scare.Step == PracticalScareStep.WaitingForPhoneReturn)
@@ -381,8 +381,8 @@ namespace HorrorTag.Core
             if (!ManorBellRules.HasDumbwaiter(State) && (layout.Seed & 1) != 0 &&
                 fixtures.UpperHatch is { } upper && fixtures.LowerHatch is { } lower &&
                 TryAtticApproach(HauntingKind.Dumbwaiter, upper, actor =>
-                    (actor.Floor == upper.Floor && HouseGeometry.ApproximateDistance(actor.Position, lower.Position) <= 7f) ||
-                    HouseGeometry.ApproximateDistance(actor.Position, upper.Position) <= 7f))
+                    (actor.Floor == upper.Floor && Vector2.Distance(actor.Position, lower.Position) <= 7f) ||
+                    Vector2.Distance(actor.Position, upper.Position) <= 7f))
                 return true;
             // Without a dumbwaiter the phone ring waits until half the round has elapsed.
             if (!ManorBellRules.HasDumbwaiter(State) && State.PhaseTimeRemaining > _config.RoundTimeSeconds * .5f) return false;
@@ -399,6 +399,27 @@ namespace HorrorTag.Core
             StartHaunting(kind, witness.Id, fixture.Position, fixture.Floor, fixture.RoomId);
             if (kind == HauntingKind.ServicePhoneRing)
                 State.HorrorDirector.HauntingCooldown = 8.8f;
+        }
+
+        /// <summary>
+        /// Starts a phone ring or dumbwaiter for the first human witness, in id order, who is
+        /// approaching the fixture and can hear it. The ring waits for the receiver follow-up; a
+        /// dumbwaiter finishes the practical scare.
+        /// </summary>
+        private bool TryAtticApproach(HauntingKind kind, PracticalScareFixture fixture, Func<ActorState, bool> approaching)
+        {
+            float range = kind == HauntingKind.Dumbwaiter ? PracticalScareRules.DumbwaiterRange : PracticalScareRules.PhoneRange;
+            foreach (var witness in State.Actors.Values.OrderBy(actor => actor.Id))
+            {
+                if (!PracticalScareRules.CanWitness(witness) || !approaching(witness) ||
+                    PracticalScareRules.YieldToPriority(State, witness, fixture) ||
+                    PracticalScareRules.Hear(State.House, witness, fixture, range) is not { IsAudible: true }) continue;
+                StartPracticalScare(kind, witness, fixture);
+                State.HorrorDirector.PracticalScare = new PracticalScareProgress(
+                    kind == HauntingKind.ServicePhoneRing ? PracticalScareStep.Ringing : PracticalScareStep.Finished, witness.Id);
+                return true;
+            }
+            return false;
         }
 
         private void TrackPhoneVisit()
@@ -476,7 +497,7 @@ namespace HorrorTag.Core
 
         public void PredictLocalMovement(PlayerCommand command)
         {
-            if (State.Phase is not (RoundPhase.Hidden or RoundPhase.Hunting) ||
+            if (State.Phase is not (RoundPhase.Hiding or RoundPhase.Hunting) ||
                 !State.Actors.TryGetValue(command.ActorId, out var actor) ||
                 (!actor.CanAct && actor.Condition != ActorCondition.RecoveringFromTag &&
                     actor.WraithCling is null) ||

@@ -72,7 +72,7 @@ public sealed partial class GameSimulation
             Emit(IncidentKind.RitualRelicDelivered, ritual.AnchorPosition, actor.Id, null, $"{RitualRules.RelicName(carried.Kind)} placed at the altar.", ritual.AnchorFloor);
             // When an alternate circle exists, activation waits until a circle is committed below,
             // so the message is only sent here when there is no choice to make.
-            if (ritual.AllRelicsDelivered && ritual.AlternateCircle is null) Emit(IncidentKind.RitualCircleActivated, ritual.AnchorPosition, actor.Id, null, "The ritual awakens. Hold the circle.", ritual.AnchorFloor);
+            if (ritual.AllRelicsDelivered && ritual.AlternateCircle is null) Emit(IncidentKind.RitualHoldoutStarted, ritual.AnchorPosition, actor.Id, null, "The ritual awakens. Hold the circle.", ritual.AnchorFloor);
             return true;
         }
         if ((!ritual.RequiresPlayer || !actor.IsBot) && RitualRules.FindReachableCircle(State, actor) is { } chosen)
@@ -80,7 +80,7 @@ public sealed partial class GameSimulation
             ritual.CommittedCircle = chosen;
             // Assumes ActiveCircle is set once a circle has been committed.
             var active = ritual.ActiveCircle!.Value;
-            Emit(IncidentKind.RitualCircleActivated, active.Position, actor.Id, null, chosen == RitualCircleChoice.Gallery ? "The Gallery Circle ignites." : "The Inner Circle ignites.", active.Floor);
+            Emit(IncidentKind.RitualHoldoutStarted, active.Position, actor.Id, null, chosen == RitualCircleChoice.Gallery ? "The Gallery Circle ignites." : "The Inner Circle ignites.", active.Floor);
             return true;
         }
         if (RitualRules.FindReachableRelic(State, actor) is not { } relic) return false;
@@ -136,7 +136,7 @@ public sealed partial class GameSimulation
         // scrapes every 60 ticks, a walker every 120.
         if ((State.Tick + (byte)relic.Kind * _config.TickRate) % cadence != 0) return;
         actor.Noise = MathF.Max(actor.Noise, 1.35f);
-        Emit(IncidentKind.RitualRelicScraped, actor.Position, actor.Id, null, $"{RitualRules.RelicName(relic.Kind)} knocks against its carrier.", actor.Floor);
+        Emit(IncidentKind.RitualRelicNoise, actor.Position, actor.Id, null, $"{RitualRules.RelicName(relic.Kind)} knocks against its carrier.", actor.Floor);
     }
 
     private void UpdateRitualObjective()
@@ -163,7 +163,7 @@ public sealed partial class GameSimulation
             ritual.HoldoutTicks++;
             // The exit unlock is announced only on the tick the count reaches the requirement.
             if (!ritual.ExitUnlocked) return;
-            Emit(IncidentKind.RitualExitUnlocked, ritual.ExitPosition, announcement: State.House.Style == HouseStyle.Outbuildings
+            Emit(IncidentKind.RitualExitOpened, ritual.ExitPosition, detail: State.House.Style == HouseStyle.Outbuildings
             ? "The escape hatch unlocks. Run for the yard."
             : "The front gate breaks open. Escape through the Entrance Gallery.", floor: 0);
         }
@@ -285,7 +285,7 @@ public sealed partial class GameSimulation
             && (actor.Team == Team.Hider ? !actor.IsSprinting : actor.Noise < 0.35f)) return;
         actor.Noise = MathF.Max(actor.Noise, zone.Hazard == RoomRouteHazard.SteamJet ? 1.15f : 2.55f);
         if (zone.Hazard == RoomRouteHazard.SteamJet) actor.SteamBlindedUntilTick = Math.Max(actor.SteamBlindedUntilTick, DeadlineAfter(ObservatoryPerchCueDelaySeconds));
-        Emit(IncidentKind.RoomSecretTriggered, zone.Position, actor.Id, announcement: zone.Hazard.ToString(), floor: zone.Floor);
+        Emit(IncidentKind.RoomRouteCrossed, zone.Position, actor.Id, detail: zone.Hazard.ToString(), floor: zone.Floor);
     }
 
     private void ResolveTags()
@@ -322,7 +322,7 @@ public sealed partial class GameSimulation
         // Condition timers are paused while an actor is recovering from a tag.
         if (actor.ConditionTimer <= 0f || actor.Condition == ActorCondition.RecoveringFromTag) return;
         actor.ConditionTimer = MathF.Max(0f, actor.ConditionTimer - _config.FixedDelta);
-        if (actor.ConditionTimer <= 0f && actor.Condition is ActorCondition.FlailFalling or ActorCondition.ProppedFalling)
+        if (actor.ConditionTimer <= 0f && actor.Condition is ActorCondition.Frightened or ActorCondition.Stunned)
         {
             // Fall progress is reset only for actors who are recovering from a fall when it ends.
             if (actor.IsRecoveringFromFall) actor.FallProgress = 0f;

@@ -28,7 +28,7 @@ public sealed partial class GameSimulation
             // Toggling the flashlight always ends night vision, so the two are never left active
             // together by this path.
             actor.NightVisionActive = false;
-            Emit(IncidentKind.FlashlightToggled, actor.Position, actor.Id, detail: actor.FlashlightOn ? "The flashlight clicks on." : "The flashlight clicks off.");
+            Emit(IncidentKind.LanternToggled, actor.Position, actor.Id, detail: actor.FlashlightOn ? "The flashlight clicks on." : "The flashlight clicks off.");
         }
         if (command.ToggleNightVision && actor.Team == Team.Hider && !actor.IsBot)
             ToggleNightVision(actor);
@@ -39,7 +39,7 @@ public sealed partial class GameSimulation
 
         // Slam takes precedence over Interact. If a hider sends both, only the slam is attempted.
         if (command.SlamDoor && actor.Team == Team.Hider)
-            TrySlamDoor(actor, requireLineOfSight: true);
+            TrySlamDoor(actor, shoveHunter: true);
         else if (command.Interact && !tookRelic)
         {
             // A bot hunter with a planned inspection uses it instead of the general world
@@ -94,7 +94,7 @@ public sealed partial class GameSimulation
         }
         actor.Tools[tool] = uses - 1;
         if (tool == ToolKind.FlashCharm)
-            Emit(IncidentKind.FlashCharmUsed, actor.Position, actor.Id, detail: tool.ToString(), floor: actor.Floor);
+            Emit(IncidentKind.ToolUsed, actor.Position, actor.Id, detail: tool.ToString(), floor: actor.Floor);
     }
 
     private void CastAbility(ActorState hunter, AbilityKind ability, Vector2 aim)
@@ -122,7 +122,7 @@ public sealed partial class GameSimulation
         var used = ability switch
         {
             AbilityKind.ShadowDash => ShadowDash(hunter, aim),
-            AbilityKind.DoorSlam => TrySlamDoor(hunter, requireLineOfSight: false),
+            AbilityKind.DoorSlam => TrySlamDoor(hunter, shoveHunter: false),
             AbilityKind.Jumpscare => Jumpscare(hunter, 4.5f),
             AbilityKind.HauntSeal => CastHauntSeal(hunter),
             AbilityKind.HauntEcho => CastHauntEcho(hunter, aim),
@@ -140,7 +140,7 @@ public sealed partial class GameSimulation
         hunter.Cooldowns[ability] = AbilityCooldowns[ability];
         // Only abilities without their own incident emit the generic HunterAbilityUsed here.
         if (ability is not (AbilityKind.DoorSlam or AbilityKind.Jumpscare or AbilityKind.HauntSeal or AbilityKind.HauntEcho))
-            Emit(IncidentKind.HunterAbilityUsed, hunter.Position, hunter.Id, detail: ability.ToString());
+            Emit(IncidentKind.SpellCast, hunter.Position, hunter.Id, detail: ability.ToString());
     }
 
     private void CastHunterSignature(ActorState hunter, Vector2 aim)
@@ -163,7 +163,7 @@ public sealed partial class GameSimulation
     {
         // Bots get no rejection feedback. Their failed actions are silent.
         if (!actor.IsBot)
-            Emit(IncidentKind.ActionRejected, actor.Position, targetId: actor.Id, detail: reason, floor: actor.Floor);
+            Emit(IncidentKind.ActionUnavailable, actor.Position, targetId: actor.Id, detail: reason, floor: actor.Floor);
     }
 
     private void CastRevealPulse(ActorState hunter)
@@ -176,7 +176,7 @@ public sealed partial class GameSimulation
         }
         // For a human hunter the incident position carries the clue bearing, with zero meaning no
         // clue. Bots only store the clue in AI memory.
-        Emit(IncidentKind.HunterAbilityUsed, clue?.Bearing ?? Vector2.Zero, hunter.Id, hunter.Id, nameof(AbilityKind.RevealPulse), hunter.Floor);
+        Emit(IncidentKind.SpellCast, clue?.Bearing ?? Vector2.Zero, hunter.Id, hunter.Id, nameof(AbilityKind.RevealPulse), hunter.Floor);
     }
 
     private bool ShadowDash(ActorState hunter, Vector2 aim)
@@ -238,16 +238,32 @@ public sealed partial class GameSimulation
         // shown instead.
         var target = FindProjectedSoundPosition(actor, aim, 7.01f);
         if (target is null) return false;
-        Emit(IncidentKind.NoiseMakerThrown, target.Value, actor.Id, detail: "Decoy thrown", floor: actor.Floor);
+        Emit(IncidentKind.NoiseDecoy, target.Value, actor.Id, detail: "Decoy thrown", floor: actor.Floor);
         TrackTagLure(actor, IncidentKind.NoiseDecoy, target.Value);
         _revealHistory.RecordDecoy(State, target.Value, actor.Floor);
         RecordDecoySprintTrail(actor, target.Value);
         return true;
     }
 
+    /// <summary>
+    /// A decoy thrown while sprinting leaves a false sprint trail from the thrower to where it
+    /// lands, no sparser than the tracks a sprinter records. The landing point is at least 1.4
+    /// units away, so the direction is never a zero vector.
+    /// </summary>
+    private void RecordDecoySprintTrail(ActorState actor, Vector2 target)
+    {
+        if (State.Phase != RoundPhase.Hunting || !actor.IsSprinting) return;
+        Vector2 offset = target - actor.Position;
+        float spacing = _config.HiderSprintSpeed * Math.Max(1, (_config.TickRate + 2) / 3) / _config.TickRate;
+        int steps = Math.Max(1, (int)MathF.Ceiling(offset.Length() / spacing));
+        for (int step = 1; step <= steps; step++)
+            AddSprintTrack(new SprintTrack(actor.Position + offset * step / steps, actor.Floor,
+                Vector2.Normalize(offset), DeadlineAfter(8.0f)));
+    }
+
     private bool SecureNearbyDoor(ActorState actor, bool barricade)
     {
-        var door = DoorInteractionRules.FindDoor(State, actor, radius: 2.8f, providePassageHint: !actor.IsBot);
+        var door = DoorInteractionRules.FindDoor(State, actor, range: 2.8f, includeWalled: !actor.IsBot);
         if (door is null)
         {
             RejectAction(actor, "Face a door within reach.");
@@ -281,7 +297,7 @@ public sealed partial class GameSimulation
         var releaseDoor = DeadboltRules.FindReleaseDoor(State, actor);
         if (releaseDoor is not null)
         {
-            ReleaseDeadbolt(releaseDoor, actor.Id, animate: true);
+            ReleaseDeadbolt(releaseDoor, actor.Id, open: true);
             return;
         }
         // The order of the chain is the priority: the first handler that accepts the press
@@ -305,7 +321,7 @@ public sealed partial class GameSimulation
         {
             // Hunters check a close door first, including one in the same room, so a door at hand
             // wins over inspecting a hiding spot.
-            var interiorDoor = DoorInteractionRules.FindDoor(State, actor, radius: 1.6f, allowSameRoom: true, providePassageHint: !actor.IsBot);
+            var interiorDoor = DoorInteractionRules.FindDoor(State, actor, range: 1.6f, closedOnly: true, includeWalled: !actor.IsBot);
             if (interiorDoor is not null)
             {
                 InteractWithDoor(actor, interiorDoor);
@@ -314,7 +330,7 @@ public sealed partial class GameSimulation
         }
         if (actor.Team == Team.Haunted && TryInspectHideSpot(actor))
             return;
-        var door = DoorInteractionRules.FindDoor(State, actor, radius: 2.8f, providePassageHint: !actor.IsBot);
+        var door = DoorInteractionRules.FindDoor(State, actor, range: 2.8f, includeWalled: !actor.IsBot);
         if (door is not null)
             InteractWithDoor(actor, door);
         else if (LightSwitchRules.FindClassicLight(State.House, actor) is { } classicLight)
@@ -334,7 +350,7 @@ public sealed partial class GameSimulation
         // power returns.
         light.IsOn = light.DesiredOn && !outage;
         if (light.SwitchPosition is null) light.FlickerTimer = 0f;
-        Emit(IncidentKind.RoomLightToggled, light.SwitchPosition ?? light.Position, actor.Id, detail: LightSwitchDetail(light, outage), floor: light.Floor);
+        Emit(IncidentKind.LightToggled, light.SwitchPosition ?? light.Position, actor.Id, detail: LightSwitchDetail(light, outage), floor: light.Floor);
     }
 
     private static string LightSwitchDetail(HouseLightState light, bool outage) => outage
@@ -354,12 +370,12 @@ public sealed partial class GameSimulation
         }
         if (latch == DoorLatchState.Deadbolted)
         {
-            ReleaseDeadbolt(door, actor.Id, animate: true);
+            ReleaseDeadbolt(door, actor.Id, open: true);
             return;
         }
         if (latch == DoorLatchState.RuneSealed)
         {
-            if (actor.Team == Team.Haunted) ReleaseHauntSeal(door, actor.Id, animate: false);
+            if (actor.Team == Team.Haunted) ReleaseHauntSeal(door, actor.Id, open: false);
             else RejectAction(actor, "Move closer to read the rune seal.");
             return;
         }
@@ -379,7 +395,7 @@ public sealed partial class GameSimulation
                 // a lock. Hiders open the door without a stun.
                 actor.ConditionTimer = wasBarricaded ? 1.1f : 0.65f;
             }
-            Emit(IncidentKind.DoorForced, door.Position, actor.Id, detail: wasHunter ? "Forced" : wasBarricaded ? "Barricade" : "Lock", floor: door.Floor);
+            Emit(IncidentKind.DoorUnlocked, door.Position, actor.Id, detail: wasHunter ? "Forced" : wasBarricaded ? "Barricade" : "Lock", floor: door.Floor);
             return;
         }
         if (latch is DoorLatchState.Blocked or DoorLatchState.WalledShut)
@@ -455,7 +471,7 @@ public sealed partial class GameSimulation
             hunter.InvestigationFloor = target.Floor;
             hunter.InvestigationTimer = NextInvestigationInterval(hunter.Difficulty);
             hunter.Noise = 3f;
-            Emit(IncidentKind.HauntedInvestigationStarted, hunter.Position, hunter.Id, target.Id,
+            Emit(IncidentKind.HunterTelltale, hunter.Position, hunter.Id, target.Id,
                 $"{HunterProfile.For(hunter.HunterArchetype).Title} whispers {target.DisplayName}'s name.");
         }
     }

@@ -133,7 +133,7 @@ public sealed partial class GameSimulation
         owner.FlashlightOn = true;
         _ai.ResetActor(owner.Id);
         if (!rescuer.IsBot) rescuer.ManorTasks++;
-        Emit(IncidentKind.ActorRevived, doll.Position, rescuer.Id, owner.Id,
+        Emit(IncidentKind.VoodooRevived, doll.Position, rescuer.Id, owner.Id,
             rescuer.DisplayName + " brought " + owner.DisplayName + " back.", doll.Floor, null);
         return true;
     }
@@ -270,7 +270,7 @@ public sealed partial class GameSimulation
             && Vector2.Dot(candidate.Position - doll.Position, direction) > 0f);
         if (door == null) return false;
         door.IsOpen = true;
-        Emit(IncidentKind.DoorOpened, door.Position, null, null, "The door creaks open.", door.Floor, null);
+        Emit(IncidentKind.DoorToggled, door.Position, null, null, "The door creaks open.", door.Floor, null);
         return true;
     }
 
@@ -323,7 +323,7 @@ public sealed partial class GameSimulation
         wraith.WraithCling = new WraithClingState(WraithClingSurface.Wall, attachment.Item1,
             attachment.Item3, DeadlineAfter(6f));
         wraith.Noise = MathF.Max(wraith.Noise, 0.75f);
-        Emit(IncidentKind.HunterSignature, wraith.Position, wraith.Id, null, "WraithCling", wraith.Floor, null);
+        Emit(IncidentKind.SpellCast, wraith.Position, wraith.Id, null, "WraithCling", wraith.Floor, null);
         return true;
     }
 
@@ -411,7 +411,7 @@ public sealed partial class GameSimulation
         actor.WraithCling = dropping;
         actor.VerticalVelocity = -0.6f;
         if (cueDelay > 0f && announce)
-            Emit(IncidentKind.HunterSignature, actor.Position, actor.Id, null, "WraithDrop", actor.Floor, null);
+            Emit(IncidentKind.SpellCast, actor.Position, actor.Id, null, "WraithDrop", actor.Floor, null);
         return dropping;
     }
 
@@ -435,7 +435,7 @@ public sealed partial class GameSimulation
         }
         actor.Noise = MathF.Max(actor.Noise, 1.55f);
         if (announce)
-            Emit(IncidentKind.HunterSignature, actor.Position, actor.Id, null, "WraithLand", actor.Floor, null);
+            Emit(IncidentKind.SpellCast, actor.Position, actor.Id, null, "WraithLand", actor.Floor, null);
     }
 
     private static void ClearWraithCling(ActorState actor)
@@ -479,7 +479,7 @@ public sealed partial class GameSimulation
 
     private void RattleFixture(Guid hunterId, RattledFixture fixture, string detail)
     {
-        Emit(IncidentKind.HunterSignature, fixture.Position, hunterId, null, detail, fixture.Floor, null);
+        Emit(IncidentKind.SpellCast, fixture.Position, hunterId, null, detail, fixture.Floor, null);
         _revealHistory.RecordDecoy(State, fixture.Position, fixture.Floor);
     }
 
@@ -494,7 +494,7 @@ public sealed partial class GameSimulation
             return false;
         _veilWindups.Add(hunter.Id,
             (Vector2.Normalize(destination - hunter.Position), hunter.Floor, DeadlineAfter(0.6f)));
-        Emit(IncidentKind.HunterSignature, hunter.Position, hunter.Id, null, "VeilDashWarning", hunter.Floor, null);
+        Emit(IncidentKind.SpellCast, hunter.Position, hunter.Id, null, "VeilDashWarning", hunter.Floor, null);
         return true;
     }
 
@@ -520,7 +520,7 @@ public sealed partial class GameSimulation
             Vector2 origin = hunter.Position;
             hunter.Position = destination;
             hunter.VeiledUntilTick = DeadlineAfter(ObservatoryPerchCueDelaySeconds);
-            Emit(IncidentKind.HunterSignature, origin, hunterId, null, "VeilDash", hunter.Floor, null);
+            Emit(IncidentKind.SpellCast, origin, hunterId, null, "VeilDash", hunter.Floor, null);
         }
     }
 
@@ -537,9 +537,9 @@ public sealed partial class GameSimulation
         {
             // Human hunters always get a Listen incident; with no clue found, its position is the
             // origin.
-            Emit(IncidentKind.HunterSignature, clue ?? Vector2.Zero, hunter.Id, hunter.Id, "Listen", hunter.Floor, null);
+            Emit(IncidentKind.SpellCast, clue ?? Vector2.Zero, hunter.Id, hunter.Id, "Listen", hunter.Floor, null);
         }
-        Emit(IncidentKind.HunterSignature, hunter.Position, hunter.Id, null, "MournerInhale", hunter.Floor, null);
+        Emit(IncidentKind.SpellCast, hunter.Position, hunter.Id, null, "MournerInhale", hunter.Floor, null);
         return true;
     }
 

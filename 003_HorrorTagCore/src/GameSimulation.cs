@@ -30,7 +30,7 @@ public sealed partial class GameSimulation
             if (!actor.IsHoldingBreath) { RejectAction(actor, "Stop and hold your breath to listen."); return true; }
             var message = CaseStealthRules.HearsMovementAcross(State, actor, door)
                 ? "You hear movement beyond the door." : "You hear nothing through the door.";
-            Emit(IncidentKind.DoorListen, door.Position, null, actor.Id, message, door.Floor);
+            Emit(IncidentKind.CaseDoorListen, door.Position, null, actor.Id, message, door.Floor);
             return true;
         }
         return false;
@@ -41,7 +41,7 @@ public sealed partial class GameSimulation
     private readonly DeterministicRandom _tagArchetypes;
     private readonly AiDirector _ai;
     private readonly RevealHistory _revealHistory;
-    private readonly Dictionary<int, (Guid, int)> _bracedDoors = [];
+    private readonly Dictionary<int, (Guid HiderId, int ExpiresAtTick)> _bracedDoors = [];
     private readonly Dictionary<Guid, int> _braceReadyAt = [];
     private readonly HashSet<Guid> _creditedBraces = [];
     private readonly Dictionary<Guid, int> _nextTeamPingAt = [];
@@ -77,7 +77,7 @@ public sealed partial class GameSimulation
         var site = CaseJointWorkRules.Site(State, role);
         var message = claimedId is null ? "Station released."
             : role == CaseJointRole.Operator ? "Operator ready. Stay at the controls." : "Support ready. Stay at the holding station.";
-        Emit(IncidentKind.CaseJointWorkChanged, site.Position, actor.Id, null, message, site.Floor);
+        Emit(IncidentKind.Teamwork, site.Position, actor.Id, null, message, site.Floor);
         return true;
     }
 
@@ -95,7 +95,7 @@ public sealed partial class GameSimulation
         if (claims.CompletesAtTick == 0)
         {
             observation.JointWork = claims with { CompletesAtTick = DeadlineAfter(1.25f) };
-            Emit(IncidentKind.CaseJointWorkChanged, site.Position, operatorId, supportId,
+            Emit(IncidentKind.Teamwork, site.Position, operatorId, supportId,
                 "Both stations are held. Stay in place.", site.Floor);
         }
         else if (claims.CompletesAtTick <= State.Tick)
@@ -113,8 +113,8 @@ public sealed partial class GameSimulation
         // When joint work isn't available all claims are dropped, and a claim is kept only while
         // its holder still qualifies for that role.
         if (!CaseJointWorkRules.IsAvailable(State, _config.FixedDelta)) return default;
-        var operatorId = ok(work.OperatorId, CaseJointRole.Operator) ? work.OperatorId : null;
-        var supportId = ok(work.SupportId, CaseJointRole.Support) ? work.SupportId : null;
+        var operatorId = CanHoldCaseJointRole(work.OperatorId, CaseJointRole.Operator) ? work.OperatorId : null;
+        var supportId = CanHoldCaseJointRole(work.SupportId, CaseJointRole.Support) ? work.SupportId : null;
         // The completion deadline survives only while both roles stay filled; losing either holder
         // restarts the countdown from zero.
         return new(operatorId, supportId, operatorId is not null && supportId is not null ? work.CompletesAtTick : 0);
@@ -191,7 +191,7 @@ public sealed partial class GameSimulation
     }
 
     private static Vector2 CaseDoorNormal(DoorState door) =>
-        door.Orientation == DoorOrientation.NorthSouth ? Vector2.UnitY : Vector2.UnitX;
+        door.Orientation == DoorOrientation.Horizontal ? Vector2.UnitY : Vector2.UnitX;
 
     private void ObserveCaseTeamSeparation()
     {
@@ -293,7 +293,7 @@ public sealed partial class GameSimulation
                            .All(actor => navigation.FindPath(
                                HouseNavigation.ResolveStandingDestination(State.House, actor.Floor, actor.Position),
                                actor.Floor, Vector2.Zero, 0) is not null);
-            }, verify: false);
+            }, ignoreAuthoredSeals: false);
     }
 
     private readonly Dictionary<Guid, TagLure> _tagLures = [];
@@ -318,8 +318,8 @@ public sealed partial class GameSimulation
             // Each chain site is silenced for 1.25 seconds after rattling so that steady contact
             // doesn't emit every tick.
             _chainCooldowns[site] = DeadlineAfter(1.25f);
-            Emit(IncidentKind.ChainRattled, site.Position, actor.Id,
-                description: "An iron chain rattles.", floor: site.Floor);
+            Emit(IncidentKind.HangingChainRattled, site.Position, actor.Id,
+                detail: "An iron chain rattles.", floor: site.Floor);
         }
     }
     private HangingChainSite[] _hangingChains;
@@ -451,11 +451,11 @@ public sealed partial class GameSimulation
         };
         if (team == Team.Hider)
         {
-            joined.Tools[ToolKind.NoiseLure] = _config.StartingTools;
-            joined.Tools[ToolKind.Ink] = 1;
-            joined.Tools[ToolKind.Fog] = 1;
-            joined.Tools[ToolKind.VoodooDoll] = 1;
-            joined.Tools[ToolKind.Decoy] = 1;
+            joined.Tools[ToolKind.Barricade] = _config.StartingTools;
+            joined.Tools[ToolKind.DoorLock] = 1;
+            joined.Tools[ToolKind.FlashCharm] = 1;
+            joined.Tools[ToolKind.Flare] = 1;
+            joined.Tools[ToolKind.NoiseMaker] = 1;
         }
         else
         {

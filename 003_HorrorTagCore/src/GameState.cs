@@ -130,7 +130,7 @@ public static class CreditCacheRules
         collapse.Cell.Floor == cache.Floor && Vector2.DistanceSquared(cache.Position, collapse.Cell.Center) <= 1.44f);
 
     public static bool CanCollect(GameState state, ActorState actor, CreditCache cache) =>
-        ((state.Phase == RoundPhase.Hunting) || (state.Phase == RoundPhase.Hiding && actor.Team == Team.Survivors)) &&
+        ((state.Phase == RoundPhase.Hunting) || (state.Phase == RoundPhase.Hiding && actor.Team == Team.Hider)) &&
         actor.CanAct && !actor.IsBot && actor.HiddenSpotId is null && !actor.IsInFallSequence &&
         actor.WraithCling is null && actor.DoorPuzzleId is null && actor.FusePuzzleFloor is null &&
         actor.VerticalPosition <= 0.2f && actor.Floor == cache.Floor &&
@@ -206,11 +206,11 @@ public static class DeadboltRules
     public static DoorState? FindReleaseDoor(GameState state, ActorState actor)
     {
         if (state.Phase != RoundPhase.Hunting || !actor.CanAct || actor.HiddenSpotId is not null || actor.IsInFallSequence) return null;
-        return DoorInteractionRules.FindDoor(state, actor, Reach, allowLocked: false, allowBarricaded: false, canInteract: IsActive);
+        return DoorInteractionRules.FindDoor(state, actor, Reach, closedOnly: false, includeWalled: false, filter: IsActive);
     }
 
     internal static bool CanCast(ActorState hunter) => hunter.Team == Team.Haunted &&
-        hunter.HunterArchetype == HunterArchetype.Warden && hunter.CanAct && !hunter.IsInFallSequence;
+        hunter.HunterArchetype == HunterArchetype.Caretaker && hunter.CanAct && !hunter.IsInFallSequence;
 
     internal static bool CanLatch(GameState state, DoorState door)
     {

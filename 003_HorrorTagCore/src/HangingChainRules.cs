@@ -21,8 +21,8 @@ public static class HangingChainRules
         if (house.Layout is null) return [];
         return house.Layout.Rooms.Where(room => IsChainRoom(room.Kind))
             .GroupBy(room => room.Floor)
-            .SelectMany(floor => floor.OrderByDescending(room => room.Kind is MansionRoomKind.LongGallery
-                or MansionRoomKind.OpenGallery or MansionRoomKind.WestWing).ThenBy(room => room.Id)
+            .SelectMany(floor => floor.OrderByDescending(room => room.Kind is MansionRoomKind.GuestLanding
+                or MansionRoomKind.DomeGallery or MansionRoomKind.WestWing).ThenBy(room => room.Id)
                 .SelectMany(room => FindRoomSites(house, room)).Take(1)).ToArray();
     }
 
@@ -43,7 +43,7 @@ public static class HangingChainRules
     }
 
     private static bool IsChainRoom(MansionRoomKind kind) => kind is MansionRoomKind.WestWing
-        or MansionRoomKind.BilliardRoom or MansionRoomKind.OpenGallery or MansionRoomKind.LongGallery
+        or MansionRoomKind.BilliardRoom or MansionRoomKind.DomeGallery or MansionRoomKind.GuestLanding
         or MansionRoomKind.FurnaceRoom or MansionRoomKind.RafterStorage or MansionRoomKind.StoneVault;
 
     private static IEnumerable<HangingChainSite> FindRoomSites(HouseState house, MansionRoom room)

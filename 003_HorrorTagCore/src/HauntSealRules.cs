@@ -69,6 +69,6 @@ public static class HauntSealRules
     /// Only grounded human players who are not hiding can read the runes. Bots cannot.
     /// </summary>
     private static bool CanUsePuzzle(ActorState actor) =>
-        actor.Team == Team.Human && !actor.IsBot && actor.CanAct && !actor.IsInFallSequence
+        actor.Team == Team.Hider && !actor.IsBot && actor.CanAct && !actor.IsInFallSequence
         && actor.HiddenSpotId is null && actor.VerticalPosition <= 0f;
 }

@@ -41,7 +41,7 @@ public static class HorrorDirectorRules
     {
         // Before the haunting manifests the quiet radius is 18, the full watcher range. After that
         // it shrinks to 14.
-        return stage < HauntingStage.Manifested ? MaximumWatcherDistance : 14f;
+        return stage < HauntingStage.Manifestation ? MaximumWatcherDistance : 14f;
     }
 
     internal static (Vector2 Position, WatcherPose Pose)? FindRoomWatcher(
@@ -168,7 +168,7 @@ public static class HorrorDirectorRules
         var toWatcher = Vector2.Normalize(watcher.Position - viewer.Position);
         // Noticing needs a tighter look than keeping it in view (0.7 against 0.55). A player who
         // has already spotted the watcher does not lose it from a small turn of the head.
-        var threshold = watcher.Phase == WatcherPhase.Approach ? NoticeFacingDot : RetainFacingDot;
+        var threshold = watcher.Phase == WatcherEventPhase.Watching ? NoticeFacingDot : RetainFacingDot;
         return Vector2.Dot(facing, toWatcher) >= threshold;
     }
 
@@ -233,7 +233,7 @@ public static class HorrorDirectorRules
             if (CanSeeCornerEyes(state, target, eyes, side)
                 && !HouseGeometry.IsInsideWall(state.House, target.Floor,
                     eyes + side * CornerBodyOffset,
-                    requiredClearance: 0.05f))
+                    radius: 0.05f))
             {
                 // Rest behind the protruding wall, with the body fully out of line.
                 return eyes;
@@ -308,11 +308,11 @@ public static class HorrorDirectorRules
     {
         // Only human survivors during the hunting phase qualify. Captured, hidden and falling
         // survivors are skipped.
-        if (state.Phase != RoundPhase.Hunting || actor.IsBot || actor.Team != Team.Survivor)
+        if (state.Phase != RoundPhase.Hunting || actor.IsBot || actor.Team != Team.Hider)
         {
             return false;
         }
-        if (actor.Condition is not (ActorCondition.Normal or ActorCondition.Injured)
+        if (actor.Condition is not (ActorCondition.Active or ActorCondition.Frightened)
             || actor.HiddenSpotId != null
             || actor.IsInFallSequence)
         {
@@ -329,7 +329,7 @@ public static class HorrorDirectorRules
 
         var aloneEnough = state.Actors.Values
             .Where(other => other.Id != actor.Id
-                && other.Team == Team.Survivor
+                && other.Team == Team.Hider
                 && other.Floor == actor.Floor
                 && other.Condition != ActorCondition.Captured)
             .All(other => Vector2.DistanceSquared(actor.Position, other.Position)
@@ -359,7 +359,7 @@ public static class HorrorDirectorRules
             .Min();
         var nearestTeammate = state.Actors.Values
             .Where(other => other.Id != actor.Id
-                && other.Team == Team.Survivor
+                && other.Team == Team.Hider
                 && other.Floor == actor.Floor
                 && other.Condition != ActorCondition.Captured)
             .Select(other => Vector2.Distance(actor.Position, other.Position))

@@ -55,8 +55,8 @@ public static class HouseFactory
             upperStair = PickStairPosition(random, 1, 2, lowerStair);
         }
 
-        if (floorCount >= 2) layout.Staircases.Add(1, new StaircaseState { Id = 1, Position = lowerStair, LowerFloor = 0, UpperFloor = 1 });
-        if (floorCount >= 3) layout.Staircases.Add(2, new StaircaseState { Id = 2, Position = upperStair, LowerFloor = 1, UpperFloor = 2 });
+        if (floorCount >= 2) layout.Staircases.Add(1, new StaircaseState { Id = 1, Position = lowerStair, LowerFloor = 0, UpperFloor = 1, NearestDoorId = HouseGeometry.NearestDoorId(layout, lowerStair, 0, 1) });
+        if (floorCount >= 3) layout.Staircases.Add(2, new StaircaseState { Id = 2, Position = upperStair, LowerFloor = 1, UpperFloor = 2, NearestDoorId = HouseGeometry.NearestDoorId(layout, upperStair, 1, 2) });
 
         // Doors are disturbed only after staircases exist, because locking skips doors within 6
         // units of a stair.

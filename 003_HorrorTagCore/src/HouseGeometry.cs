@@ -488,6 +488,15 @@ public static class HouseGeometry
                || includeAjar && door.IsAjar && door.Id != excludedAjarDoorId
                  && new AjarDoorLeaf(door).Crosses(from, to, margin)));
 
+    /// <summary>
+    /// The door nearest a staircase on either floor it connects, ties going to the lower id; 0
+    /// when those floors have no door.
+    /// </summary>
+    internal static int NearestDoorId(HouseState house, Vector2 position, int lowerFloor, int upperFloor)
+        => house.Doors.Values.Where(door => door.Floor == lowerFloor || door.Floor == upperFloor)
+            .OrderBy(door => Vector2.DistanceSquared(door.Position, position)).ThenBy(door => door.Id)
+            .FirstOrDefault()?.Id ?? 0;
+
     public static Vector2 SealedDoorHalfExtents(DoorState door)
         => door.Orientation == DoorOrientation.Horizontal ? new Vector2(1.25f, 0.3f) : new Vector2(0.3f, 1.25f);
 

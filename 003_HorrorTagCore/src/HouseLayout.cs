@@ -133,7 +133,7 @@ public readonly record struct HouseWall(int Floor, Vector2 Center, Vector2 HalfE
 /// primitive family (gameplay/render/AI contract), not arbitrary designer geometry.
 /// </summary>
 public readonly record struct HouseProp(
-    int Id, HousePropKind Kind, int Floor, Vector2 Position, Vector2 HalfExtents, bool FacesSouth);
+    int Id, HousePropKind Kind, int Floor, Vector2 Position, Vector2 HalfExtents, bool FacesSouth = false);
 
 /// <summary>
 /// Four-foot connecting doorway adjacent to a dead-end room. It is a higher-resolution
@@ -153,8 +153,8 @@ public readonly record struct ServicePassage(
     /// <summary>
     /// The normal is perpendicular to the opening axis, so a doorway running along X faces along Y.
     /// </summary>
-    public Vector2 Normal => Orientation == DoorOrientation.AlongX ? Vector2.UnitY : Vector2.UnitX;
-    public Vector2 HalfExtents => Orientation == DoorOrientation.AlongX
+    public Vector2 Normal => Orientation == DoorOrientation.Horizontal ? Vector2.UnitY : Vector2.UnitX;
+    public Vector2 HalfExtents => Orientation == DoorOrientation.Horizontal
         ? new Vector2(HalfWidth, HalfDepth)
         : new Vector2(HalfDepth, HalfWidth);
 }

@@ -169,7 +169,7 @@ public sealed class HouseNavigation
                 {
                     // Each door gives three standing points: the doorway itself and one unit to
                     // either side along its crossing axis, so both approaches can reach it.
-                    Vector2 inward = door.Orientation == DoorOrientation.Portrait
+                    Vector2 inward = door.Orientation == DoorOrientation.Horizontal
                         ? Vector2.UnitY : Vector2.UnitX;
                     waypoints.Add(new NavWaypoint(floor, door.Position, 0));
                     waypoints.Add(new NavWaypoint(floor, door.Position + inward, 0));

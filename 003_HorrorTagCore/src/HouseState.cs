@@ -111,7 +111,7 @@ public sealed class GameState
 /// <summary>
 /// WallNormal points away from the wall toward the side the wraith is on.
 /// </summary>
-public readonly record struct WraithClingState(
+public record struct WraithClingState(
     WraithClingSurface Surface, int WallIndex, System.Numerics.Vector2 WallNormal, int UntilTick);
 
 public static class WraithClingRules

@@ -77,7 +77,7 @@ public static class HunterFixtureRattleRules
             if (!house.Doors.TryGetValue(fixture.Id, out var door) || !IsRattlable(door)) return false;
             // A closed door blocks its own wall segment, so test a point just
             // clear of whichever side the viewer is on.
-            var normal = door.Orientation == HouseWallOrientation.Horizontal ? Vector2.UnitY : Vector2.UnitX;
+            var normal = door.Orientation == DoorOrientation.Horizontal ? Vector2.UnitY : Vector2.UnitX;
             // The side sign follows the viewer. If the viewer is exactly on the door line,
             // CopySign of +0 shifts the target toward the positive side.
             target += normal * MathF.CopySign(0.38f, Vector2.Dot(viewer - target, normal));

@@ -101,7 +101,7 @@ public static class HunterSignatureRules
             // A flashlight reveals the Wraith within 2.5 units from any angle. Out to 8.75 units
             // it must fall inside the beam cone, roughly 31 degrees off the seeker's facing (cos
             // 0.86). Hiders in a hiding spot never reveal.
-            if (seeker.Team != Team.Haunt || seeker.Floor != floor || !seeker.CanAct || !seeker.FlashlightOn ||
+            if (seeker.Team != Team.Hider || seeker.Floor != floor || !seeker.CanAct || !seeker.FlashlightOn ||
                 seeker.HiddenSpotId.HasValue || distance > 6.25f && (distance >= 76.5625f ||
                 Vector2.Dot(seeker.Facing, toHunter) < 0.86f * MathF.Sqrt(distance))) continue;
             if (HasSight(house, floor, seeker.Position, position)) return false;

@@ -123,7 +123,7 @@ public static class LightSwitchRules
     {
         Vector2 walkPosition = plate + normal;
         return room.Contains(walkPosition) &&
-               !HidingRules.OverlapsFurniture(house, room.Floor, plate) &&
+               !HidingRules.OverlapsFurniture(house, room.Floor, plate, 0.45f) &&
                HouseGeometry.HasWalkableSegment(house, room.Floor, walkPosition, plate + normal * 0.48f) &&
                HouseGeometry.HasLineOfSight(house, room.Floor, walkPosition, plate);
     }

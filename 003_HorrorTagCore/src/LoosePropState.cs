@@ -92,8 +92,8 @@ public static class LoosePropRules
     }
 
     internal static bool CanHandle(GameState state, ActorState actor, bool allowNpc = false) =>
-        state.Phase is RoundPhase.Live or RoundPhase.Climax
-        && actor.Team == Team.Suspect
+        state.Phase is RoundPhase.Hiding or RoundPhase.Hunting
+        && actor.Team == Team.Hider
         && (allowNpc || !actor.IsBot)
         && actor.CanAct
         && actor.HiddenSpotId is null

@@ -51,7 +51,7 @@ public static class ManorBellRules
         var observation = state.ObservatoryCase;
         if (observation is null) return null;
 
-        var fixtures = state.House.Layout!.PracticalFixtures!.Value;
+        var fixtures = state.House.Layout!.PracticalFixtures;
         var transfer = observation.ManorBell;
         // Sending is offered first, so a carrier standing at the upper hatch sends rather than
         // waits.

@@ -116,6 +116,9 @@ public enum HousePropKind : byte
     DepotTicketBooth,
     DepotBench,
     DepotCargo,
+    WardrobeCloset,
+    ChestOfDrawers,
+    MedicineCabinet,
 }
 
 public enum HouseStyle : byte
@@ -180,13 +183,9 @@ public enum MansionRoomKind : byte
     RelayOffice,
     SignalTower,
     DispatchWalk,
-}
-
-public enum RattledFixtureKind : byte
-{
-    Door,
-    Chain,
-    Furniture,
+    WestWing,
+    BilliardRoom,
+    StoneVault,
 }
 
 public enum RoomRouteHazard : byte

@@ -2,7 +2,7 @@ namespace HorrorTag.Core;
 
 public static class MatchVisibilityRules{
     public static bool IsActiveEscapeHunter(GameState state,ActorState actor)=>state.MatchMode==MatchMode.Escape
-        &&state.Phase is RoundPhase.Active or RoundPhase.Cashout
+        &&state.Phase is RoundPhase.Hiding or RoundPhase.Hunting
         &&actor.Team==Team.Haunted;
 
     public static bool CanReceiveWorldIncident(GameState state,ActorState recipient,WorldIncident incident){
@@ -19,15 +19,15 @@ public static class MatchVisibilityRules{
     /// <summary>
     /// Bots never use voice, and downed or blacked-out actors are muted.
     /// </summary>
-    public static bool CanUseProximityVoice(ActorState actor)=>!actor.IsBot&&actor.Condition is not (ActorCondition.Down or ActorCondition.Blacked);
+    public static bool CanUseProximityVoice(ActorState actor)=>!actor.IsBot&&actor.Condition is not (ActorCondition.Captured or ActorCondition.Escaped);
 
     public static bool IsPersonalHaunting(HauntingKind kind)=>kind is HauntingKind.FalseFootsteps
         or HauntingKind.Breathing or HauntingKind.PassingFigure or HauntingKind.ShelterSearch or HauntingKind.MirrorFigure;
 
     public static bool IsPrivateIncident(WorldIncident incident)=>incident.Kind is IncidentKind.WatcherAppeared or IncidentKind.WatcherNoticed
             or IncidentKind.WatcherVanished
-            or IncidentKind.DoorPuzzleFeedback or IncidentKind.FavorStateChanged
-            or IncidentKind.EscapeStateChanged or IncidentKind.JumpscareHit or IncidentKind.ActionUnavailable
+            or IncidentKind.DoorPuzzleFeedback or IncidentKind.RitualTacticHint
+            or IncidentKind.CaseDoorListen or IncidentKind.JumpscareHit or IncidentKind.ActionUnavailable
         ||RevealRules.IsPrivateCue(incident)||HunterSignatureRules.IsPrivateCue(incident)
         ||TagJobsRules.IsPrivateCue(incident)||VoodooRules.IsPrivateCue(incident);
 }

@@ -81,8 +81,8 @@ public static class MissionRules
         // qualify.
         return campaign is not null && CanInteract(state, actor)
             ? DoorInteractionRules.FindDoor(state, actor, InteractionRange + 0.15f,
-                openableOnly: false, sealedOnly: true,
-                predicate: door => door.IsSealed && (door.Id == campaign.KeyDoorId
+                closedOnly: false, includeWalled: true,
+                filter: door => door.IsSealed && (door.Id == campaign.KeyDoorId
                                                      || door.Id == campaign.ShortcutDoorId))
             : null;
     }
@@ -132,15 +132,25 @@ public static class MissionRules
     }
 
     /// <summary>
-    /// Only a captured Pale actor with an unused rescue entry can be rescued; no entry means no
+    /// Only a captured hider with an unused rescue entry can be rescued; no entry means no
     /// rescue.
     /// </summary>
     public static bool CanRescue(GameState state, ActorState rescuer, ActorState target)
-        => target.Team == TeamSide.Pale
+        => target.Team == Team.Hider
            && target.Condition == ActorCondition.Captured
            && state.MissionRescues.TryGetValue(target.Id, out var rescue)
            && !rescue.Used
            && InReach(state, rescuer, target.Floor, target.Position);
+
+    /// <summary>
+    /// CanRescue without the reach test: a captive the rescuer may walk to and then rescue.
+    /// </summary>
+    public static bool CanReachTrappedPerson(GameState state, ActorState rescuer, ActorState target)
+        => target.Team == Team.Hider
+           && target.Condition == ActorCondition.Captured
+           && state.MissionRescues.TryGetValue(target.Id, out var rescue)
+           && !rescue.Used
+           && CanInteract(state, rescuer);
 
     public static bool CanReach(GameState state, ActorState actor, MissionSite site)
         => InReach(state, actor, site.Floor, site.Position);
@@ -156,7 +166,7 @@ public static class MissionRules
 
     private static bool CanInteract(GameState state, ActorState actor)
         => state.Phase == RoundPhase.Hunting
-           && actor.Team == TeamSide.Pale
+           && actor.Team == Team.Hider
            && actor.CanAct
            && actor.HiddenSpotId is null
            && !actor.IsInFallSequence

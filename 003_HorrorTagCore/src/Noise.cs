@@ -18,8 +18,8 @@ public readonly record struct SoundPropagation(
     /// <summary>Doors standing ajar across the sound's path.</summary>
     public int AjarDoorCount { get; init; }
 
-    /// <summary>Where the sound emerges through a door, with its direction.</summary>
-    public (Vector2 Position, int Direction)? DoorEmergence { get; init; }
+    /// <summary>Where the sound emerges through a door, with the door's floor.</summary>
+    public (Vector2 Position, int Floor)? DoorEmergence { get; init; }
 
     public float TotalLossDb => DistanceLossDb + OcclusionLossDb;
     /// <summary>

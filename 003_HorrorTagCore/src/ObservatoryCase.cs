@@ -22,8 +22,8 @@ public sealed class ObservatoryCaseState
 
     public required IReadOnlyList<ObservatoryCaseSite> Sites { get; init; }
     public ObservatoryCaseProgress Progress { get; set; }
-    public CaseJointWork? JointWork { get; set; }
-    public ManorBellTransfer? ManorBell { get; set; }
+    public CaseJointWork JointWork { get; set; }
+    public ManorBellTransfer ManorBell { get; set; }
 
     public int SoloSelfReleaseUntilTick { get; set; }
 

@@ -17,11 +17,11 @@ public static class ObservatoryCaseRules
     {
         ObservatoryCaseSiteKind.Darkroom => (MansionRoomKind.Darkroom, 1),
         ObservatoryCaseSiteKind.DomeShutter => (MansionRoomKind.DomeGallery, 2),
-        ObservatoryCaseSiteKind.DomeExit => (MansionRoomKind.MaintenanceVoid, 2),
-        ObservatoryCaseSiteKind.DomeSignal => (MansionRoomKind.RooftopCatwalk, 2),
-        ObservatoryCaseSiteKind.WorkshopCrank => (MansionRoomKind.Workshop, 0),
+        ObservatoryCaseSiteKind.DomeExit => (MansionRoomKind.EscapeHatch, 2),
+        ObservatoryCaseSiteKind.DomeSignal => (MansionRoomKind.ChartArchive, 2),
+        ObservatoryCaseSiteKind.WorkshopCrank => (MansionRoomKind.InstrumentWorkshop, 0),
         ObservatoryCaseSiteKind.GarageShutter => (MansionRoomKind.Garage, 0),
-        ObservatoryCaseSiteKind.GarageExit => (MansionRoomKind.MaintenanceVoid, 0),
+        ObservatoryCaseSiteKind.GarageExit => (MansionRoomKind.EscapeHatch, 0),
         _ => throw new ArgumentOutOfRangeException(nameof(kind))
     };
 

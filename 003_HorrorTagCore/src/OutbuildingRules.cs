@@ -13,7 +13,7 @@ public static class OutbuildingRules
     private const int CaseBeaconLightId = 941;
 
     public static bool IsOutdoors(MansionRoom room) =>
-        room.Kind is MansionRoomKind.ReceivingYard or MansionRoomKind.ServiceLane;
+        room.Kind is MansionRoomKind.Yard or MansionRoomKind.EscapeHatch;
 
     public static Vector2? HatchPosition(HouseState house) =>
         house.Style == HouseStyle.Outbuildings ? HatchPosition(house.Layout) : null;

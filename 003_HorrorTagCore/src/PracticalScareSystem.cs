@@ -35,9 +35,9 @@ public static class PracticalScareRules
     /// <summary>
     /// Only human mortals who can act and are not falling count as witnesses.
     /// </summary>
-    internal static bool CanWitness(ActorState actor) => !actor.IsBot && actor.Team == PlayerTeam.Mortal && actor.CanAct && !actor.IsInFallSequence;
+    internal static bool CanWitness(ActorState actor) => !actor.IsBot && actor.Team == Team.Hider && actor.CanAct && !actor.IsInFallSequence;
     internal static bool YieldToPriority(GameState state, ActorState witness, PracticalScareFixture fixture)
-        => FinalActRules.Stage(state) != FinalActStage.Normal
+        => FinalActRules.Stage(state) != FinalActStage.None
         || (state.Escape?.Seals.Any(seal => seal.InteractingActorId is not null) ?? false)
         || (state.Ritual?.AllRelicsDelivered ?? false)
         || StagedScareRules.HunterCloseTo(state, witness.Floor, witness.Position)

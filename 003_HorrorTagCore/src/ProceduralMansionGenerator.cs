@@ -35,7 +35,7 @@ public static class ProceduralMansionGenerator {
             ? config with { ProceduralHouses = true, MansionFloors = 3, HouseWidth = 64f, HouseHeight = 80f }
             : config.Style == HouseStyle.Victorian && config.MatchMode == MatchMode.Case
                 ? config with { ProceduralHouses = true, MansionFloors = 3, HouseWidth = 64f, HouseHeight = 62f }
-                : config.MatchMode is MatchMode.Training or MatchMode.Ritual ? config with { ProceduralHouses = true, MansionFloors = 3, HouseWidth = 64f, HouseHeight = 36f }
+                : config.MatchMode is MatchMode.Escape or MatchMode.Ritual ? config with { ProceduralHouses = true, MansionFloors = 3, HouseWidth = 64f, HouseHeight = 36f }
                     : !IsFloodedEstate(config.Style) ? config : config with {
                           ProceduralHouses = true,
                           HouseWidth = Math.Max(64f, config.HouseWidth),
@@ -364,8 +364,8 @@ public static class ProceduralMansionGenerator {
 
         // Outdoor areas and stair landings get no furniture.
         var furnitureRooms = rooms.Where(room => room.Kind is not (
-            MansionRoomKind.GuestLanding or MansionRoomKind.Farmsteading
-                or MansionRoomKind.OversizedStorage)).ToArray();
+            MansionRoomKind.GuestLanding or MansionRoomKind.Yard
+                or MansionRoomKind.EscapeHatch)).ToArray();
         var props = new List<HouseProp>();
         foreach (var room in furnitureRooms)
             if (InfirmarySecurityRules.IsSecurityOffice(config.Style, room))
@@ -379,6 +379,7 @@ public static class ProceduralMansionGenerator {
         if (huntingCaseMap)
             AddHuntingLodgeYards(house, width, rooms, walls, props);
         house.Layout = new HouseLayout(config.Seed, floors, width, height, rooms, walls, props, serviceExits);
+        RecordStairDoors(house);
         // The layout is assigned before the locking loop because the connectivity and bypass
         // checks below read house.Layout.
         LightSwitchRules.Install(house, house.Layout);
@@ -457,11 +458,11 @@ public static class ProceduralMansionGenerator {
         var exit = spotCenter - new Vector2(0f, sign * 1.65f);
         int id = room.Id;
         var (kind, label) = room.Kind switch {
-            MansionRoomKind.FloodedCellar => (HideSpotKind.Crate, "above the cellar pipes"),
-            MansionRoomKind.RafterStorage => (HideSpotKind.Crate, "among the attic rafters"),
-            MansionRoomKind.ServantsQuarters => (HideSpotKind.Bed, "under the servants' bed"),
+            MansionRoomKind.FloodedCellar => (HideSpotKind.Above, "above the cellar pipes"),
+            MansionRoomKind.RafterStorage => (HideSpotKind.Above, "among the attic rafters"),
+            MansionRoomKind.ServantsQuarters => (HideSpotKind.Under, "under the servants' bed"),
             MansionRoomKind.Nursery or MansionRoomKind.MasterBedroom or MansionRoomKind.GuestSuite
-                => (HideSpotKind.Bed, "under the bed"),
+                => (HideSpotKind.Under, "under the bed"),
             MansionRoomKind.Kitchen => (HideSpotKind.Behind, "behind the pantry cupboard"),
             MansionRoomKind.InstrumentWorkshop
                 => (HideSpotKind.Behind, "behind the instrument cabinet"),
@@ -471,7 +472,7 @@ public static class ProceduralMansionGenerator {
         };
         house.HideSpots.Add(id, new HideSpotState {
             Id = id, Floor = room.Floor, Position = spotCenter, Kind = kind, Label = label,
-            FootprintHalfExtents = kind == HideSpotKind.Bed
+            FootprintHalfExtents = kind == HideSpotKind.Under
                 ? new(1.07f, .78f) : new(.9f, .55f),
             InteractionPosition = exit,
             HiddenPosition = kind == HideSpotKind.Behind
@@ -680,9 +681,9 @@ public static class ProceduralMansionGenerator {
         AddBoundary(walls, 0, -39f, -34f, shedOpening + 3.5f);
         AddBoundary(walls, 0, shedOpening - 3.5f - .28f, shedOpening + 3.5f + .28f, -39f, null, horizontal: true);
         // Ids 60 and up are set aside for outdoor areas on floor 0, above the indoor range.
-        rooms.Add(new(MansionRoomKind.Farmsteading, "Fallow Field", 0, new(fieldOpening, -26f),
+        rooms.Add(new(MansionRoomKind.Yard, "Fallow Field", 0, new(fieldOpening, -26f),
             new(20f, 16f)) { Id = 60 });
-        rooms.Add(new(MansionRoomKind.OversizedStorage, "Root Cellar", 0, new(shedOpening, -36.5f),
+        rooms.Add(new(MansionRoomKind.EscapeHatch, "Root Cellar", 0, new(shedOpening, -36.5f),
             new(7f, 5f)) { Id = 61 });
         house.Doors.Add(920, new DoorState {
             Id = 920, Floor = 0, Orientation = DoorOrientation.Horizontal,
@@ -861,7 +862,7 @@ public static class ProceduralMansionGenerator {
             // The first segment is always id floor*16+1. Later segments start at columns*2+2,
             // after the room ids.
             int id = floor * 16 + (segment == 0 ? 1 : columns * 2 + 1 + segment);
-            rooms.Add(new(MansionRoomKind.ConnectingGallery, name, floor, center,
+            rooms.Add(new(MansionRoomKind.GuestLanding, name, floor, center,
                 new(end - start, 4.6f)) { Id = id });
             if (edge != columns)
                 AddBoundary(walls, floor, -2.3f, GalleryHalfWidth, end);
@@ -937,13 +938,13 @@ public static class ProceduralMansionGenerator {
         AddBoundary(walls, 0, 2.72f, 9.28f, -39f, horizontal: true);
 
         var outerLookout = new MansionRoom(
-            MansionRoomKind.Farmsteading, "Lookout Ford",
+            MansionRoomKind.Yard, "Lookout Ford",
             0, new(-13f, -28f), new(26f, 20f)) { Id = 60 };
         var outerBlind = new MansionRoom(
-            MansionRoomKind.Farmsteading, "Hunting Blinds",
+            MansionRoomKind.Yard, "Hunting Blinds",
             0, new(13f, -26f), new(26f, 16f)) { Id = 61 };
         var outerService = new MansionRoom(
-            MansionRoomKind.OversizedStorage, "Wooded Service Lane", 0,
+            MansionRoomKind.EscapeHatch, "Wooded Service Lane", 0,
             new(6f, -36.5f), new(6f, 5f)) { Id = 62 };
         rooms.AddRange([outerLookout, outerBlind, outerService]);
 
@@ -984,9 +985,9 @@ public static class ProceduralMansionGenerator {
             right);
         AddBoundary(walls, 0, left - .28f, right + .28f, gate.Y, gate.X, horizontal: true);
         AddBoundary(walls, 0, left - .28f, right + .28f, side * 30.25f, horizontal: true);
-        var garden = new MansionRoom(MansionRoomKind.Farmsteading, "Manor Garden", 0,
+        var garden = new MansionRoom(MansionRoomKind.Yard, "Manor Garden", 0,
             new(doorX, (side * 18f + gate.Y) / 2f), new(8.1f, 9.6f)) { Id = 60 };
-        var lane = new MansionRoom(MansionRoomKind.OversizedStorage, "Garden Lane", 0,
+        var lane = new MansionRoom(MansionRoomKind.EscapeHatch, "Garden Lane", 0,
             new(gate.X, (gate.Y + side * 30.25f) / 2f), new(4.5f, 30.25f - 27.6f)) { Id = 61 };
         rooms.AddRange([garden, lane]);
         ManorGardenRules.AddPassages(house, doorway, gate);
@@ -1007,7 +1008,7 @@ public static class ProceduralMansionGenerator {
         AddBoundary(walls, room.Floor, laneBack, laneFront, left);
         AddBoundary(walls, room.Floor, laneBack, laneFront, right);
         AddBoundary(walls, room.Floor, left - .28f, right + .28f, gateZ, horizontal: true);
-        rooms.Add(new(MansionRoomKind.OversizedStorage,
+        rooms.Add(new(MansionRoomKind.EscapeHatch,
             servicePath ? "Service Ramp" : "Dome Gantry", room.Floor,
             new(trackX, side * 49.7f / 2f), new(4.32f, 29.7f - 20f)) { Id = servicePath ? 61 : 60 });
         ObservatoryCaseGantryRules.AddThreshold(house, room.Floor, new(trackX, doorZ));
@@ -1096,7 +1097,7 @@ public static class ProceduralMansionGenerator {
             (MansionRoomKind.Chapel, "The Chapel", new Vector2(11f, 10f)),
             (MansionRoomKind.ServantsQuarters, "Watchman's Cabin", new Vector2(11f, 10f)),
             (MansionRoomKind.BoilerRoom, "Pump House", new Vector2(12f, 10f)),
-            (MansionRoomKind.MourningParlour, "Mourning Parlour", new Vector2(13f, 12f)),
+            (MansionRoomKind.RitualRoom, "Mourning Parlour", new Vector2(13f, 12f)),
             (MansionRoomKind.Garage, "Coach Barn", new Vector2(13f, 10f))
         };
         var house = new HouseState { Style = HouseStyle.Outbuildings };
@@ -1123,9 +1124,9 @@ public static class ProceduralMansionGenerator {
         }
 
         var secondExit = shape switch { 0 => new Vector2(26f, -1f), 1 => new(3f,19f), _ => new(-1f,6f) };
-        rooms.Add(new(MansionRoomKind.OversizedStorage, "Escape Hatch", 0,
+        rooms.Add(new(MansionRoomKind.EscapeHatch, "Escape Hatch", 0,
             secondExit, new(3f, 3f)) { Id = 6 });
-        rooms.Add(new(MansionRoomKind.Farmsteading, "The Yard", 0, Vector2.Zero,
+        rooms.Add(new(MansionRoomKind.Yard, "The Yard", 0, Vector2.Zero,
             new(config.HouseWidth, config.HouseHeight)) { Id = 7 });
 
         float halfWidth = config.HouseWidth / 2f, halfHeight = config.HouseHeight / 2f;
@@ -1207,7 +1208,7 @@ public static class ProceduralMansionGenerator {
             (MansionRoomKind.FreightShed, "Freight Shed"),
             (MansionRoomKind.RelayOffice, "Relay Office"),
             (MansionRoomKind.SignalTower, "Signal Tower"),
-            (MansionRoomKind.DispatcherWalk, "Dispatcher Walk")
+            (MansionRoomKind.DispatchWalk, "Dispatcher Walk")
         };
         int[] lowerSplits = family switch {
             0 => Array.Empty<int>(), 1 => new[] { upperServiceWest }, _ => new[] { 1, 2 }
@@ -1217,7 +1218,7 @@ public static class ProceduralMansionGenerator {
             float right = cuts[split], center = (left + right) / 2f;
             string name = left < 0 && right > 0 ? "Covered Platform"
                 : right < 0 ? "West Platform" : "Freight Platform";
-            rooms.Add(new(MansionRoomKind.ConnectingGallery, name, 0, new(center,
+            rooms.Add(new(MansionRoomKind.GuestLanding, name, 0, new(center,
                 splitY / 2f), new(right - left, -splitY)) {
                 Id = left == cuts[0] ? 1 : 8 + split
             });
@@ -1311,7 +1312,7 @@ public static class ProceduralMansionGenerator {
         AddBoundary(walls, 0, 0f, halfLength, -halfWidth - .28f);
         AddBoundary(walls, 0, 0f, halfLength, halfWidth + .28f);
 
-        rooms.Add(new(MansionRoomKind.Farmsteading, "Foggy Rail Yard", 0, new(0f, halfLength / 2f),
+        rooms.Add(new(MansionRoomKind.Yard, "Foggy Rail Yard", 0, new(0f, halfLength / 2f),
             new(config.HouseWidth, halfLength)) { Id = 8 });
         for (int i = 0; i < 2; i++) {
             int blockedLower = i == 0 ? 0 : 2;
@@ -1328,7 +1329,21 @@ public static class ProceduralMansionGenerator {
             rooms, walls, props, serviceExits);
         house.Layout = layout;
         LightSwitchRules.Install(house, layout);
+        RecordStairDoors(house);
         return house;
+    }
+
+    /// <summary>
+    /// Staircases are placed before the doors around them, so each is rebuilt once every door
+    /// exists to record the door nearest it.
+    /// </summary>
+    static void RecordStairDoors(HouseState house) {
+        foreach (var stair in house.Staircases.Values.ToArray())
+            house.Staircases[stair.Id] = new StaircaseState {
+                Id = stair.Id, Position = stair.Position, LowerFloor = stair.LowerFloor,
+                UpperFloor = stair.UpperFloor, IsRotated = stair.IsRotated,
+                NearestDoorId = HouseGeometry.NearestDoorId(house, stair.Position, stair.LowerFloor, stair.UpperFloor)
+            };
     }
 
     static void AddDepotDoor(int id, int floor, Vector2 point, DoorOrientation orientation,

@@ -47,7 +47,7 @@ public static class ProximityVoiceRules
         var direct = AcousticRules.Propagation(house, listenerFloor, listener, sourceFloor, source, range);
         var directRoute = new ProximityVoiceRoute(
             direct,
-            direct.DoorEmergence?.Point ?? source,
+            direct.DoorEmergence?.Position ?? source,
             ThroughStairs: false);
         // Same-floor or two-plus-floor separations never get a stair route.
         if (direct.FloorSeparation != 1) return new ProximityVoicePath(directRoute, null);

@@ -73,10 +73,10 @@ internal sealed class RevealHistory
         foreach (var sample in _decoys) Consider(sample, isDecoy: true);
         foreach (var (actorId, sample) in _footsteps)
         {
-            // Footsteps of actors gone, switched team, mimicking or caught are ignored.
+            // Footsteps of actors gone, switched team, escaped or captured are ignored.
             var actorIsCurrentHider = state.Actors.TryGetValue(actorId, out var actor) &&
                 actor.Team == Team.Hider &&
-                actor.Condition is not (ActorCondition.Mimicking or ActorCondition.Caught);
+                actor.Condition is not (ActorCondition.Escaped or ActorCondition.Captured);
             if (actorIsCurrentHider) Consider(sample, isDecoy: false);
         }
         return clue;

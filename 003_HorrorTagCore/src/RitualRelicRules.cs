@@ -176,7 +176,7 @@ public static class RitualRules
 	/// higher than 0.2 above the floor.
 	/// </summary>
 	private static bool InReach(GameState state, ActorState actor, int floor, Vector2 point, float range) =>
-		state.Phase == RoundPhase.Hunting && actor.Team == Team.Survivor && actor.CanAct && IsGrounded(actor) && ReachesPoint(state, actor, floor, point, range);
+		state.Phase == RoundPhase.Hunting && actor.Team == Team.Hider && actor.CanAct && IsGrounded(actor) && ReachesPoint(state, actor, floor, point, range);
 	private static bool IsGrounded(ActorState actor) => actor.HiddenSpotId is null && !actor.IsInFallSequence && actor.VerticalPosition <= .2f;
 	/// <summary>
 	/// Haunters contest from 5.4 m, farther than the 3.1 m survivor holdout radius, so a haunter

@@ -27,7 +27,7 @@ public static class RitualRelicTacticsRules
 		// light and one 6 m away (36) does not.
 		bool dim = light.IsOn && state.Phase == RoundPhase.Hunting
 			&& state.Ritual?.Relics.FirstOrDefault(relic => relic.Kind == RitualRelicKind.AshReliquary && !relic.Delivered)?.CarrierId is { } carrierId
-			&& state.Actors.TryGetValue(carrierId, out keeper) && keeper.Team == Team.Survivor && keeper.CanAct && keeper.Floor == light.Floor
+			&& state.Actors.TryGetValue(carrierId, out keeper) && keeper.Team == Team.Hider && keeper.CanAct && keeper.Floor == light.Floor
 			&& !keeper.IsInFallSequence && System.Numerics.Vector2.DistanceSquared(keeper.Position, light.Position) <= ReliquaryDimRadius * ReliquaryDimRadius
 			&& OpenSightLine(state.House, light.Floor, keeper.Position, light.Position);
 		return dim;

@@ -17,9 +17,9 @@ internal static class RitualTutorialLayout
 	const int HoldoutSeconds = 4;
 	static readonly MansionRoom BellChamber = new(MansionRoomKind.BellTower, "Bell Chamber", 0,
 		new(-(Width / 2f - 5.5f), 0f), new(11f, Depth)) { Id = 1 };
-	static readonly MansionRoom RitualHall = new(MansionRoomKind.GreatHall, "Ritual Hall", 0,
+	static readonly MansionRoom RitualHall = new(MansionRoomKind.RitualRoom, "Ritual Hall", 0,
 		Vector2.Zero, new(10f, Depth)) { Id = 2 };
-	static readonly MansionRoom Gallery = new(MansionRoomKind.EntranceFoyer, "Entrance Gallery", 0,
+	static readonly MansionRoom Gallery = new(MansionRoomKind.GrandFoyer, "Entrance Gallery", 0,
 		new(Width / 2f - 5.5f, 0f), new(11f, Depth)) { Id = 3 };
 	/// <summary>
 	/// Zero hiding and round times, one player and an infinite reveal delay keep the tutorial free

@@ -68,7 +68,7 @@ public static class RoomScareRules
     /// <summary>The spray reaches only actors in the same room, in sight of it and not through a closed door.</summary>
     internal static bool IsInPipeBurst(HouseState house, ActorState actor, MansionRoom room, Vector2 position) =>
         actor.Floor == room.Floor && !actor.IsInFallSequence
-        && actor.Condition is not (ActorCondition.Sprinting or ActorCondition.Vaulting)
+        && actor.Condition is not (ActorCondition.Captured or ActorCondition.Escaped)
         && Vector2.DistanceSquared(actor.Position, position) <= PipeBurstRange * PipeBurstRange
         && HouseGeometry.FindRoom(house, actor.Floor, actor.Position)?.Id == room.Id
         && HouseGeometry.HasLineOfSight(house, room.Floor, actor.Position, position)
@@ -113,9 +113,9 @@ public static class RoomScareRules
         float outward = cupboard.Position.Y < 0 ? 1f : -1f;
         foreach (var actor in state.Actors.Values)
         {
-            // Sprinting or vaulting actors are ignored, as they are in the pipe burst and the
+            // Captured or escaped actors are ignored, as they are in the pipe burst and the
             // water sound checks.
-            if (actor.Floor != cupboard.Floor || actor.Condition is ActorCondition.Sprinting or ActorCondition.Vaulting) continue;
+            if (actor.Floor != cupboard.Floor || actor.Condition is ActorCondition.Captured or ActorCondition.Escaped) continue;
             if (actor.HiddenSpotId == cupboardId) return false;
             var offset = actor.Position - cupboard.Position;
             if (MathF.Abs(offset.X) < swing.X && offset.Y * outward > 0f && offset.Y * outward < swing.Y) return false;

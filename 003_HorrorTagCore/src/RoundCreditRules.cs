@@ -13,8 +13,8 @@ public static class RoundCreditRules
     /// Bots and unfinished rounds earn nothing; a losing player still earns tag and task credits.
     /// </summary>
     public static RoundCreditReward Earned(GameState state, ActorState actor) =>
-        actor.IsBot || state.Phase is not (RoundPhase.HuntersWon or RoundPhase.HidersWon) ? default : new(
-            (byte)state.Phase == (byte)(actor.Team == Team.Hunters ? RoundPhase.HuntersWon : RoundPhase.HidersWon) ? WinCredits : 0,
+        actor.IsBot || state.Phase is not (RoundPhase.HauntedWon or RoundPhase.HidersWon) ? default : new(
+            (byte)state.Phase == (byte)(actor.Team == Team.Haunted ? RoundPhase.HauntedWon : RoundPhase.HidersWon) ? WinCredits : 0,
             Math.Clamp(actor.HunterTags, 0, 6) * CreditsPerTag,
             Math.Clamp(actor.ManorTasks, 0, MaximumManorTasks) * CreditsPerTask);
 }

@@ -60,7 +60,7 @@ public static class HidingRules
     /// </summary>
     public static ActorState? GetHiddenOccupant(GameState state, int hideSpotId) =>
         state.Actors.Values
-            .Where(actor => actor.Team == Team.Playable &&
+            .Where(actor => actor.Team == Team.Hider &&
                 actor.Condition != ActorCondition.Captured &&
                 actor.HiddenSpotId == hideSpotId)
             .OrderBy(actor => actor.Id)

@@ -25,12 +25,12 @@ public static class SpectatorVisibilityRules
     /// <summary>A captured or downed hider who keeps watching the ongoing hunt.</summary>
     public static bool IsLiveSpectator(GameState state, ActorState actor) =>
         state.Phase == RoundPhase.Hunting && actor.Team == Team.Hider &&
-        actor.Condition is ActorCondition.Captured or ActorCondition.Downed;
+        actor.Condition is ActorCondition.Captured or ActorCondition.Escaped;
 
     /// <summary>Whether a live hider currently sees the opponent.</summary>
     public static bool CanSeeOpponent(GameState state, ActorState teammate, ActorState opponent) =>
         teammate.Team == Team.Hider && opponent.Team == Team.Haunted && HasPose(opponent) && !opponent.HiddenSpotId.HasValue &&
-        opponent.Condition is not (ActorCondition.Captured or ActorCondition.Downed) &&
+        opponent.Condition is not (ActorCondition.Captured or ActorCondition.Escaped) &&
         !HunterSignatureRules.IsVeiled(state, opponent) &&
         CanSeePoint(state, teammate, opponent.Floor, opponent.Position);
 

@@ -39,7 +39,7 @@ public static class TeamPingRules
 
     public static bool CanSend(GameState state, ActorState sender) =>
         state.Phase == RoundPhase.Hunting &&
-        state.MatchMode is MatchMode.Ritual or MatchMode.Observatory or MatchMode.Circuit &&
+        state.MatchMode is MatchMode.Ritual or MatchMode.Case or MatchMode.Escape &&
         sender.Team == Team.Hider && !sender.IsBot && sender.CanAct && !sender.IsInFallSequence;
 
     public static bool CanReceive(GameState state, WorldIncident incident,
@@ -57,7 +57,7 @@ public static class TeamPingRules
             !state.Actors.TryGetValue(sourceId, out var sender) || !CanSend(state, sender) ||
             !state.Actors.TryGetValue(receiver.Id, out var recipient) ||
             recipient.Team != sender.Team || recipient.IsBot) return false;
-        return recipient.Condition is not (ActorCondition.Captured or ActorCondition.Downed);
+        return recipient.Condition is not (ActorCondition.Captured or ActorCondition.Escaped);
     }
 
     internal static bool TryGetActionKind(TeamworkAction action, out TeamPingKind kind)

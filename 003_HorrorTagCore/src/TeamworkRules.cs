@@ -15,7 +15,7 @@ public static class TeamworkRules{
   foreach(var peer in state.Actors.Values){if(peer.Id==giver.Id||peer.Floor!=giver.Floor||!CanHelp(state,peer)||peer.IsBot&&!ritual||RitualRules.HeldRelic(state,peer.Id)!=null||LoosePropRules.HeldProp(state,peer.Id)!=null)continue;var delta=peer.Position-giver.Position;var d=delta.LengthSquared();if(d>best||(d==best&&chosen!=null&&chosen.Id.CompareTo(peer.Id)<0)||!giver.IsBot&&d>.12f&&Vector2.Dot(giver.Facing,delta)<.52f*MathF.Sqrt(d)||!HouseGeometry.HasLineOfSight(state.House,giver.Floor,giver.Position,peer.Position,false)||HouseGeometry.CrossesClosedDoor(state.House,giver.Floor,giver.Position,peer.Position))continue;best=d;chosen=peer;}
   return chosen;
  }
- internal static bool CanHelp(GameState state,ActorState actor)=>state.Phase==RoundPhase.Hunting&&actor.Team==ActorTeam.Survivor&&actor.CanAct&&actor.HiddenSpotId==null&&!actor.IsInFallSequence&&actor.VerticalPosition<=.2f&&actor.DoorPuzzleId==null&&actor.FusePuzzleFloor==null;
+ internal static bool CanHelp(GameState state,ActorState actor)=>state.Phase==RoundPhase.Hunting&&actor.Team==Team.Hider&&actor.CanAct&&actor.HiddenSpotId==null&&!actor.IsInFallSequence&&actor.VerticalPosition<=.2f&&actor.DoorPuzzleId==null&&actor.FusePuzzleFloor==null;
  /// <summary>
  /// Squared distance between 16 and 400 means the peer is more than 4 and less than 20 units away,
  /// never in Tag mode.

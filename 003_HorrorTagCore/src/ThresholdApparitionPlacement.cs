@@ -255,12 +255,12 @@ public static class ThresholdApparitionPlacement
     /// ground (height under 0.25) may witness.
     /// </summary>
     private static bool CanWitness(GameState state, ActorState viewer) =>
-        viewer.Team == Team.Survivors && !viewer.IsBot && viewer.CanAct &&
+        viewer.Team == Team.Hider && !viewer.IsBot && viewer.CanAct &&
         viewer.CanSeeAt(state.Tick) && viewer.HiddenSpotId is null &&
         !viewer.IsInFallSequence && viewer.VerticalPosition < 0.25f;
 
     private static Vector2 DoorNormal(DoorState door) =>
-        door.Orientation == RoomBoundaryOrientation.Horizontal ? Vector2.UnitY : Vector2.UnitX;
+        door.Orientation == DoorOrientation.Horizontal ? Vector2.UnitY : Vector2.UnitX;
 
     private static bool IsOpen(DoorState door) =>
         !door.IsSealed && !HauntSealRules.IsActive(door) && (door.IsOpen || door.HasFallen);
@@ -294,7 +294,7 @@ public static class ThresholdApparitionPlacement
         foreach (var actor in state.Actors.Values)
         {
             if (actor.Id == viewer.Id || actor.Floor != floor ||
-                actor.Condition is ActorCondition.Escaped or ActorCondition.Eliminated)
+                actor.Condition is ActorCondition.Escaped or ActorCondition.Captured)
                 continue;
             // Haunted actors must keep 3 units from the path and anyone else 0.86 units.
             var minimum = actor.Team == Team.Haunted ? 3f : 0.86f;

@@ -39,7 +39,7 @@ public static class ThresholdPursuitRules {
     /// stays hidden and audible. Returns null if no candidate passes.
     /// </summary>
     public static (int DoorId, ThresholdPursuitRoute Route)? FindRoute(GameState state, ActorState witness) {
-        if (state.House.Layout is null || witness.Team != Team.Hunter || witness.HiddenSpotId.HasValue || !witness.CanAct || !witness.CanSeeAt(state.Tick) || witness.IsInFallSequence) return null;
+        if (state.House.Layout is null || witness.Team != Team.Hider || witness.HiddenSpotId.HasValue || !witness.CanAct || !witness.CanSeeAt(state.Tick) || witness.IsInFallSequence) return null;
         // Only doors 3.5 to 10 units away are tried (squared 12.25 to 100). Doors nearest 5.2
         // units come first, and equal distances fall back to door id, so the choice does not
         // depend on dictionary order.
@@ -81,12 +81,12 @@ public static class ThresholdPursuitRules {
     /// incapacitated or falls, or once the route is no longer valid or clear.
     /// </summary>
     internal static bool CanContinue(GameState state, HauntingEventState haunting) {
-        return !state.Actors.TryGetValue(haunting.TargetActorId, out var target) || target.Team != Team.Hunter || target.Floor != haunting.Floor || !(!target.HiddenSpotId.HasValue && target.CanAct && !target.IsInFallSequence)
+        return !state.Actors.TryGetValue(haunting.TargetActorId, out var target) || target.Team != Team.Hider || target.Floor != haunting.Floor || !(!target.HiddenSpotId.HasValue && target.CanAct && !target.IsInFallSequence)
             ? false
             : TryGetRoute(state.House, haunting.PropId, haunting.Floor, haunting.Position) is not { } route ? false : IsClear(state, haunting.Floor, route, haunting.Elapsed);
     }
 
-    private static Vector2 DoorNormal(DoorState door) => door.Orientation == DoorOrientation.ConnectsVertically ? Vector2.UnitY : Vector2.UnitX;
+    private static Vector2 DoorNormal(DoorState door) => door.Orientation == DoorOrientation.Horizontal ? Vector2.UnitY : Vector2.UnitX;
     private static ThresholdPursuitRoute RouteAt(DoorState door, Vector2 normal, Vector2 tangent) {
         // Route runs from the origin, along the door side to a corner 2.4 units behind the door,
         // then through the doorway to a point 2.52 units beyond it.
@@ -113,10 +113,10 @@ public static class ThresholdPursuitRules {
         var chasePosition = elapsed is { } seconds ? route.At(Progress(seconds + .18f)) : route.Corner;
         const float totemRadius = 4.2f;
         foreach (var actor in state.Actors.Values) {
-            if (actor.Floor != floor || actor.Condition is ActorCondition.KnockedOut or ActorCondition.Downed) continue;
-            // Only before the event starts, a seeing human hunter within 12 units who has clear
+            if (actor.Floor != floor || actor.Condition is ActorCondition.Captured or ActorCondition.Escaped) continue;
+            // Only before the event starts, a seeing human hider within 12 units who has clear
             // sight of the origin blocks it. Bots do not block it.
-            if (elapsed is null && !actor.IsBot && actor.Team == Team.Hunter && actor.HiddenSpotId is null && actor.CanSeeAt(state.Tick) && Vector2.DistanceSquared(actor.Position, route.Origin) < 144f && HasClearSight(state.House, floor, actor.Position, route.Origin)) return false;
+            if (elapsed is null && !actor.IsBot && actor.Team == Team.Hider && actor.HiddenSpotId is null && actor.CanSeeAt(state.Tick) && Vector2.DistanceSquared(actor.Position, route.Origin) < 144f && HasClearSight(state.House, floor, actor.Position, route.Origin)) return false;
             // Haunted actors keep a 4.2 radius from the whole route at all times. Others need .8
             // before the start and 1.19 from the current stretch while it runs.
             var personalRadius = actor.Team == Team.Haunted ? totemRadius : elapsed is null ? .8f : 1.19f;

@@ -25,9 +25,9 @@ public static class VoodooRules {
     public static bool IsPrivateCue(WorldIncident incident) => incident.Kind == IncidentKind.SpectatorScare;
     /// <summary>Returns a doll only if no wall or closed door lies between rescuer and doll.</summary>
     public static VoodooDollState? FindReachableDoll(GameState state, ActorState rescuer) {
-        // The rescuer must be an active, unhidden hunter who is not falling and is standing no
+        // The rescuer must be an active, unhidden hider who is not falling and is standing no
         // higher than .25.
-        if (!IsEnabled(state) || state.Phase != RoundPhase.Hunting || rescuer.Team != Team.Hunter || !rescuer.CanAct || rescuer.HiddenSpotId.HasValue || rescuer.IsInFallSequence || rescuer.VerticalPosition > .25f) return null;
+        if (!IsEnabled(state) || state.Phase != RoundPhase.Hunting || rescuer.Team != Team.Hider || !rescuer.CanAct || rescuer.HiddenSpotId.HasValue || rescuer.IsInFallSequence || rescuer.VerticalPosition > .25f) return null;
         // Takes the nearest doll within reach, with ties broken by owner id so the pick is
         // deterministic.
         return state.VoodooDolls.Values.Where(doll => doll.Floor == rescuer.Floor && Vector2.DistanceSquared(doll.Position, rescuer.Position) <= ReviveReach * ReviveReach && HouseGeometry.HasLineOfSight(state.House, doll.Floor, rescuer.Position, doll.Position) && !HouseGeometry.CrossesClosedDoor(state.House, doll.Floor, rescuer.Position, doll.Position)).OrderBy(doll => Vector2.DistanceSquared(doll.Position, rescuer.Position)).ThenBy(doll => doll.OwnerId).FirstOrDefault();

@@ -28,7 +28,7 @@ public static class WetPressureRules
     public static SoundPropagation? Hear(
         GameState state, ActorState listener, WetPressureOutlet outlet, Vector2 source)
     {
-        if (listener.Floor != outlet.Floor || listener.Condition is ActorCondition.Sprinting or ActorCondition.Vaulting)
+        if (listener.Floor != outlet.Floor || listener.Condition is ActorCondition.Captured or ActorCondition.Escaped)
             return null;
         var hearing = AcousticRules.Propagation(state.House, listener.Floor, listener.Position,
             outlet.Floor, source, HearingRange);
@@ -41,7 +41,7 @@ public static class WetPressureRules
         && RoomScareRules.CanSeeRoomScare(state, viewer, outlet.Floor, outlet.SpillPosition, 13f);
 
     internal static bool CanWitness(GameState state, ActorState viewer, WetPressureOutlet outlet) =>
-        !viewer.IsBot && viewer.Team == Team.Suspect && viewer.CanAct && viewer.HiddenSpotId is null
+        !viewer.IsBot && viewer.Team == Team.Hider && viewer.CanAct && viewer.HiddenSpotId is null
         && !viewer.IsInFallSequence && !StagedScareRules.HunterCloseTo(state, viewer.Floor, viewer.Position)
         && Hear(state, viewer, outlet, outlet.Position) is not null;
 

@@ -238,3 +238,19 @@ internal readonly record struct FootstepMotion(
     public static FootstepMotion Airborne =>
         new(FootstepMotionKind.Airborne, false, 0);
 }
+
+/// <summary>
+/// What a footstep observation means for playback: Active carries a stride, the others play nothing.
+/// </summary>
+internal enum FootstepMotionKind
+{
+    Active,
+    Discontinuous,
+    Suppressed,
+    Airborne,
+    Idle,
+    Dead,
+    Silent,
+    Reset,
+    Teleport,
+}

@@ -157,8 +157,8 @@ public partial class GameRoot
         root.AddChild(grille);
         AddPrimitive(grille, new BoxMesh { Size = new Vector3(ScareHoldAfterImpact, 0.23f, 0.15f) }, Vector3.Up * 1.4f,
             wornIron, name: "DeadboltCarrier");
-        ShortcutLever leverI = CreateLever(first, "I", steel, wornIron, grip);
-        ShortcutLever leverII = CreateLever(second, "II", steel, wornIron, grip);
+        ShortcutLever leverI = CreateLever(first, "I", steel, wornIron, grip, door, grate);
+        ShortcutLever leverII = CreateLever(second, "II", steel, wornIron, grip, door, grate);
         _escapeShortcutVisual = new ShortcutVisual(grille, leverI, leverII);
         // This applies the current state right away, so a shortcut that is already armed or opened
         // shows correctly on rebuild.

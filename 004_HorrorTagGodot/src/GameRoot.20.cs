@@ -11,35 +11,6 @@ namespace HorrorTag.Godot;
 
 public partial class GameRoot : Node3D
 {
-    private const float ServiceLiftPlaqueDepth = 0.27f;
-    private const float FloorHeight = 4.2f;
-
-    private GameSimulation? _simulation;
-    private Node3D? _houseRoot;
-    private AudioStreamPlayer? _creakSound;
-    private AudioStreamPlayer? _thunderSound;
-    private readonly FlareVisual?[] _flareNodes = new FlareVisual?[GameLogic.FlareInventoryLimit];
-    private ColorRect? _flareAfterimage;
-    private Label? _flareBlindNotice;
-    private readonly Dictionary<FloorCell, FloorCollapseVisual> _floorCollapseVisuals = [];
-    private readonly Dictionary<int, CsgBox3D> _floorSlabs = [];
-    private readonly Dictionary<int, CsgBox3D> _ceilingSlabs = [];
-    private bool _localWasFalling;
-    private bool _localFallImpactHandled;
-    private ulong _fallImpactAtMs;
-    private const float TagReactionSeconds = 0.62f;
-    private const float InspectionReactionSeconds = 0.9f;
-    private const float FloorTransitionSeconds = 0.72f;
-    private const float HunterShinLength = 0.43f;
-    private const float WraithLandingPoseSeconds = 0.42f;
-    private const float WraithSurfaceStride = 0.41f;
-    private const float ScareBlackoutBlend = 0.055f;
-    private const int MaxVisibleSprintTracks = 48;
-    private const float CupboardPullTime = 0.91f;
-    private const float MinimumMouseSensitivity = 0.1f;
-    private const string EffectsBus = "HorrorTagEffects";
-    private float _cameraShake;
-
     private FlareVisual BuildFlareVisual(FlareState flare)
     {
         var tint = FlareTint(flare.Hue);

@@ -13,31 +13,6 @@ namespace HorrorTag.Godot;
 
 public partial class GameRoot : Node3D
 {
-    private const float ServiceLiftPlaqueDepth = 0.27f;
-    private const float FloorHeight = 4.2f;
-    private readonly Dictionary<Guid, Node3D> _actorNodes = [];
-    private GameSimulation? _simulation;
-    private double _accumulator;
-    private const float NearbyMapRadius = 12f;
-    private const float TagReactionSeconds = 0.62f;
-    private const float InspectionReactionSeconds = 0.9f;
-    private const float ListeningReactionSeconds = 0.78f;
-    private const float FloorTransitionSeconds = 0.72f;
-    private readonly Dictionary<Guid, HunterAnimationRig> _hunterAnimationRigs = [];
-    private readonly Queue<WorldIncident> _hunterAnimationIncidents = new();
-    private const float HunterShinLength = 0.43f;
-    private const float HunterAnkleHeight = 0.05f;
-    private const float LimbStance = 0.6f;
-    private const float WraithLandingPoseSeconds = 0.42f;
-    private const float WraithSurfaceStride = 0.41f;
-    private const float ScareHoldAfterImpact = 0.3f;
-    private double _remoteRenderTick;
-    private bool _remoteClockStarted;
-    private DedicatedGameClient? _onlineClient;
-    private const float CupboardPullTime = 0.91f;
-    private const float MinimumMouseSensitivity = 0.1f;
-    private bool _reduceScareMotion;
-    private const float ManorAmbientEnergy = 0.17f;
     private void ApplyHunterCapturePose(ActorState hunter, HunterAnimationRig rig, float delta)
     {
         if (rig.Capture is not { } capture) return;

@@ -490,3 +490,17 @@ public partial class GameRoot : Node3D
         PoseWraithClaw(rig.Right, 1f, figure, side, ceiling, time, impact, motion);
     }
 }
+
+/// <summary>
+/// How an attacking hunter reaches the camera in a jumpscare; Approach is the plain default.
+/// </summary>
+internal enum ScareMotion
+{
+    Approach,
+    SideLunge,
+    Snap,
+    CeilingDrop,
+    FloorRush,
+    SlowTurn,
+    VeilSweep,
+}

@@ -13,16 +13,6 @@ namespace HorrorTag.Godot;
 
 public partial class GameRoot
 {
-    private static readonly Dictionary<string, ArrayMesh> GarmentPanelMeshes = [];
-    private static readonly Dictionary<(Color Tint, float Sway, float Roughness), ShaderMaterial> GarmentFinishes = [];
-    private static Shader? _hunterGarmentShader;
-    private static readonly Dictionary<(Color Color, float Roughness), StandardMaterial3D> ClothMaterials = [];
-    private static SphereMesh? _figureSphere;
-    private const float ServiceLiftPlaqueDepth = 0.27f, NearbyMapRadius = 12f, InspectionReactionSeconds = 0.9f,
-        ListeningReactionSeconds = 0.78f, FloorTransitionSeconds = 0.72f,
-        HunterShinLength = 0.43f, HunterAnkleHeight = 0.05f, RadarRange = 20f, ScareHoldAfterImpact = 0.3f,
-        ScareBlackoutBlend = 0.055f, CupboardPullTime = 0.91f, MinimumMouseSensitivity = 0.1f,
-        ManorAmbientEnergy = 0.17f, WallSwitchHeight = 1.38f;
     private static void AddGarmentPanel(
         Node3D parent,
         GarmentPanel panel,

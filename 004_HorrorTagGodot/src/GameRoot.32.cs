@@ -12,7 +12,6 @@ using Godot;
 using Vector2 = Godot.Vector2;
 using NetVector2 = System.Numerics.Vector2;
 using GodotVector3 = Godot.Vector3;
-using CoreVector3 = HorrorTag.Core.Vector3;
 using GodotPacketPeer = Godot.PacketPeer;
 using GodotHttpClient = Godot.HttpClient;
 using HorrorTag.Core;

@@ -17,24 +17,7 @@ namespace HorrorTag.Godot;
 
 public partial class GameRoot : Node3D
 {
-    private PartyCredentials? _partyCredentials;
-    private PartyView? _partyView;
-    private PartyInvite? _partyInvite;
-    private bool _partyBusy;
-    private bool _readPartyCredentials;
-    private Guid? _partyMatchLobbyId;
-    private ColorRect? _partyPanel;
-    private LineEdit _partyDisplayName = null!, _partyInviteEntry = null!;
-    private Button _partyCreate = null!, _partyJoin = null!, _partyLeave = null!;
-    private Button _partyRotate = null!, _partyCopy = null!, _partyCopyLink = null!, _partyRevoke = null!;
-    private Button? _sendSteamPartyInvite;
     private Button? _steamInviteFriend;
-    private OptionButton _partyMemberPicker = null!;
-    private Button _partyTransfer = null!, _partyKick = null!, _partyBlock = null!, _partyReport = null!;
-    private Button _partyManageBlocks = null!;
-    private Button _partyHostCase = null!, _partyJoinMatch = null!;
-    private PopupMenu _partyReportReasons = null!, _partyBlockedMembers = null!;
-    private Label _partyInfo = null!, _partyFeedback = null!;
 
     private void BuildParties(CanvasLayer layer)
     {

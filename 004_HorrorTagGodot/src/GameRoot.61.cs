@@ -16,39 +16,6 @@ namespace HorrorTag.Godot;
 
 public partial class GameRoot : Node3D
 {
-    private bool _reduceFlashes;
-    private const float WraithMouthLine = 0.31f;
-    private const string RoomAudioBus = "HorrorTagRoom";
-    private const float MotifOpeningQuietSeconds = 5.5f;
-    private const float MotifSpaceBetweenPhrases = 30f;
-    private const float ListeningOnset = 1.1f;
-    private const float BenchmarkDoorApproach = 1.55f;
-    private const float ServiceLiftPlaqueHeight = 1.47f;
-    private const float ServiceLiftPlaqueDepth = 0.27f;
-    private Node3D _houseRoot = null!;
-    private const float FloorTransitionSeconds = 0.72f;
-    private const float LimbStance = 0.6f;
-    private const float WraithLandingPoseSeconds = 0.42f;
-    private const float WraithSurfaceStride = 0.41f;
-    private const float RadarRange = 20f;
-    private const float ScareHoldAfterImpact = 0.3f;
-    private const float ScareBlackoutBlend = 0.055f;
-    private const float CupboardPullTime = 0.91f;
-    private const float ShutterBendTime = 2.05f;
-    private const float MinimumMouseSensitivity = 0.1f;
-    private const float SpectatorScareSeconds = 1.05f;
-    private const float DoorLeafHeight = 2.86f;
-    private readonly List<(Light3D Light, float Energy, float Offset)> _windowLights = new();
-    private const float DomeRimHeight = 3.42f;
-    private const float RailBoardingGateHalfWidth = 1.21f;
-    private static readonly Color RailBoardingClosed = new("#893d32");
-    private readonly List<RoomWater> _roomWater = new();
-    private readonly List<Laundry> _hangingLaundry = new();
-    private readonly List<HangingChain> _atticChains = new();
-    private readonly Dictionary<Guid, (int Tile, Vector2 Anchor)> _lastRoomPositions = new();
-    private int _reactiveRoomTick = -1;
-    private float _windGust;
-
     private RailDepotTrain BuildRailDepotTrain(HouseLayout layout)
     {
         Vector2 boarding = RailDepotCaseRules.BoardingPoint(layout);

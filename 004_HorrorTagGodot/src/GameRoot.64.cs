@@ -324,7 +324,7 @@ public partial class GameRoot
         // new list is allocated each pass.
         var candidates = _nextShadows;
         candidates.Clear();
-        foreach (var light in _detailLights) AddBudgetedLight(light);
+        foreach (var light in _detailLights) AddBudgetedLight(light, capacity, floor, eye, viewForward, viewpoint, house, nearFlight);
 
         var retired = _retiredShadowLights;
         retired.Clear();
@@ -337,9 +337,9 @@ public partial class GameRoot
         }
         foreach (var light in retired) _dynamicShadowLights.Remove(light);
         foreach (var flare in _flareNodes)
-            if (flare != null) AddBudgetedLight(flare.Light);
+            if (flare != null) AddBudgetedLight(flare.Light, capacity, floor, eye, viewForward, viewpoint, house, nearFlight);
         foreach (var rig in _hunterAnimationRigs.Values)
-            AddBudgetedLight(rig.LanternGlow);
+            AddBudgetedLight(rig.LanternGlow, capacity, floor, eye, viewForward, viewpoint, house, nearFlight);
 
         var activeShadows = _activeShadows;
         // Lights that were active and are no longer candidates are switched off; freed lights are

@@ -18,19 +18,15 @@ public partial class GameRoot : Node3D
     /// above on the last element. Values must already be sorted ascending.
     /// </summary>
     internal static double Percentile(double[] values, double p) => values.Length == 0 ? 0 : values[Math.Min(values.Length - 1, (int)Math.Ceiling(p * values.Length) - 1)];
-    static void AddBox(Vector3 size, Vector3 position, StandardMaterial3D material, [System.Runtime.InteropServices.Optional] Vector3 rotation, ref hr a) => AddPrimitive(a.root, new BoxMesh { Size = size }, position, material, null, rotation);
-    static void AddCylinder(float top, float bottom, float height, Vector3 position, StandardMaterial3D material, ref hr a) => AddPrimitive(a.root, new CylinderMesh { TopRadius = top, BottomRadius = bottom, Height = height }, position, material);
-    static void AddTorus(float inner, float outer, Vector3 position, StandardMaterial3D material, [System.Runtime.InteropServices.Optional] Vector3 rotation, ref hr a) => AddPrimitive(a.root, new TorusMesh { InnerRadius = inner, OuterRadius = outer }, position, material, null, rotation);
     internal static void AddWheel(Node3D root, float radius, float width, Vector3 at, Material material) => AddPrimitive(root, new CylinderMesh { TopRadius=radius, BottomRadius=radius, Height=width, RadialSegments=16 }, at, material, null, Vector3.Back*Mathf.Pi/2f);
     bool MatchesCaseEvidence(KeyValuePair<HouseStyle, CaseEvidence> pair) => _caseEvidence.GetValueOrDefault(pair.Key) == pair.Value;
-    static string SealLabel(EscapeSeal seal, ref ie a) => $"{a.state.House.Layout?.Rooms.FirstOrDefault(room => room.Id == seal.RoomId)?.Name ?? "Seal"} · {ManorFloorName(seal.Floor)}{(seal.IsBroken ? " · Broken" : "")}";
-    void AddGratePart(Vector3 local, Vector3 dimensions, ref ih a) => a.grateParts.Add(new(Basis.Identity.Scaled(dimensions), local));
-    ShortcutLever BuildShortcutLever(EscapeShortcutHandle handle, string mark, ref ih a)
+    static string SealLabel(EscapeSeal seal, ref GameState state) => $"{state.House.Layout?.Rooms.FirstOrDefault(room => room.Id == seal.RoomId)?.Name ?? "Seal"} · {ManorFloorName(seal.Floor)}{(seal.IsBroken ? " · Broken" : "")}";
+    ShortcutLever CreateLever(EscapeShortcutHandle handle, string mark, StandardMaterial3D steel, StandardMaterial3D wornIron, StandardMaterial3D grip, DoorState door, BoxMesh mesh)
     {
         // Approach must differ from Position; normalizing a zero vector gives NaN and breaks the
         // yaw and the inward direction.
         Vector2 pull = Vector2.Normalize(handle.Approach - handle.Position);
-        Vector2 towardHandle = handle.Position - a.door.Position;
+        Vector2 towardHandle = handle.Position - door.Position;
         // Removes the pull component from the door-to-handle vector, leaving the unit direction
         // perpendicular to the pull axis that points away from the door. The post, footplate and
         // body are offset along it so they sit beside the handle. The result is NaN if the handle
@@ -44,10 +40,10 @@ public partial class GameRoot : Node3D
         // Applies the inverse basis so the world-space inward direction becomes lever-local. This
         // must come after Rotation is set, because the offsets below are given in lever space.
         Vector3 inwardLocal = lever.Basis.Inverse() * new Vector3(inward.X, 0f, inward.Y);
-        AddPrimitive(lever, a.mesh, inwardLocal * 0.32f + Vector3.Down * 0.59f, a.steel, new Vector3(0.092f, 1.16f, 0.112f), null, "Post");
-        AddPrimitive(lever, a.mesh, inwardLocal * 0.32f + Vector3.Down * 1.15f, a.wornIron, new Vector3(0.150f, 0.055f, 0.180f), null, "Footplate");
-        AddPrimitive(lever, a.mesh, inwardLocal * 0.17f, a.steel, new Vector3(0.414f, 0.160f, 0.106f), null, "LeverBody");
-        AddPrimitive(lever, new CylinderMesh { BottomRadius=0.086f, TopRadius=0.086f, Height=0.053f, RadialSegments=12 }, Vector3.Back*0.036f, a.grip, null, new Vector3(Mathf.Pi/2f,0,0));
+        AddPrimitive(lever, mesh, inwardLocal * 0.32f + Vector3.Down * 0.59f, steel, new Vector3(0.092f, 1.16f, 0.112f), null, "Post");
+        AddPrimitive(lever, mesh, inwardLocal * 0.32f + Vector3.Down * 1.15f, wornIron, new Vector3(0.150f, 0.055f, 0.180f), null, "Footplate");
+        AddPrimitive(lever, mesh, inwardLocal * 0.17f, steel, new Vector3(0.414f, 0.160f, 0.106f), null, "LeverBody");
+        AddPrimitive(lever, new CylinderMesh { BottomRadius=0.086f, TopRadius=0.086f, Height=0.053f, RadialSegments=12 }, Vector3.Back*0.036f, grip, null, new Vector3(Mathf.Pi/2f,0,0));
         // The witness material is returned to the caller with emission enabled, presumably so it
         // can be lit later. Each lever gets its own instance, so lighting one does not light the
         // others.
@@ -55,8 +51,8 @@ public partial class GameRoot : Node3D
         // Only the pivot's children form the movable arm. The returned ShortcutLever holds the
         // pivot, so rotating it swings the arm and grip but leaves the post and body in place.
         Node3D pivot = new() { Name="Lever", Position = Vector3.Back*0.078f }; lever.AddChild(pivot);
-        AddPrimitive(pivot, a.mesh, Vector3.Up*0.086f, a.wornIron, new Vector3(0.042f,0.176f,0.04f));
-        AddPrimitive(pivot, a.mesh, Vector3.Up*0.180f, a.grip, new Vector3(0.116f,0.052f,0.056f));
+        AddPrimitive(pivot, mesh, Vector3.Up*0.086f, wornIron, new Vector3(0.042f,0.176f,0.04f));
+        AddPrimitive(pivot, mesh, Vector3.Up*0.180f, grip, new Vector3(0.116f,0.052f,0.056f));
         Label3D markLabel = new() { Name = "StampedLeverNumber", Text = mark, FontSize = 32, PixelSize = .0024f, Position = inwardLocal * 0.17f + Vector3.Back * 0.054f, OutlineSize = 0, Modulate = new Color("#cfaa74"), DoubleSided = false };
         lever.AddChild(markLabel);
         return new(handle.Side, pivot, witness);
@@ -76,83 +72,84 @@ public partial class GameRoot : Node3D
         client.Send(new VoteForMapMessage(generation, selected));
     }
     internal static void AddRotation(Node3D? node, Vector3 rotation) { if (node is not null) node.Rotation += rotation; }
-    static void PoseCrawlLimb(HunterReach limb, float side, float phase, ref iw a)
+    static void PlantCrawlReach(HunterReach limb, float side, float phase, HouseState? house, HunterAnimationRig rig, Vector3 feet, bool reset,
+        float stride, float delta, int floor, StaircaseState? flight, float crawl, float load, Basis currentBasis, Vector3 flatTravel,
+        Vector3 strideDirection, float scale)
     {
-        ix b;
         // Travel only counts as advancing above a tiny squared speed of 1e-6. When a house exists,
         // the rig must also be in the Advancing crawl phase.
-        Node3D shoulder=limb.Shoulder; bool crawlAdvancing=a.flatTravel.LengthSquared()>1e-6f&&(a.house is null||a.rig.Crawl==CrawlPhase.Advancing); float yaw=side*.35f; b.palmHeight=.049f*a.scale; Vector3 requested=a.feet+a.currentBasis*new Vector3(yaw*a.scale,b.palmHeight,-.63f*a.scale); GroundContact contact=limb.Contact;
-        shoulder.Position=limb.Rest.Lerp(new(side*.285f,.62f-a.load*.078f,-.31f+a.load*.049f),a.crawl);
+        Node3D shoulder=limb.Shoulder; bool crawlAdvancing=flatTravel.LengthSquared()>1e-6f&&(house is null||rig.Crawl==CrawlPhase.Advancing); float yaw=side*.35f; float palmHeight=.049f*scale; Vector3 requested=feet+currentBasis*new Vector3(yaw*scale,palmHeight,-.63f*scale); GroundContact contact=limb.Contact;
+        shoulder.Position=limb.Rest.Lerp(new(side*.285f,.62f-load*.078f,-.31f+load*.049f),crawl);
         // Nearly out of crawl, the limb returns to identity and the contact is cleared. This way
         // the next crawl reseeds its plant instead of reusing a stale one.
-        if(a.crawl<.005f){
+        if(crawl<.005f){
             limb.Elbow.Quaternion=Quaternion.Identity;
             limb.Hand.Quaternion=Quaternion.Identity;
             limb.Contact.Ready=false;
             return;
         }
-        if(a.house is null||crawlAdvancing||a.reset||!contact.Ready)
+        if(house is null||crawlAdvancing||reset||!contact.Ready)
         {
             // The swing state is captured before PlaceLimbContact, so a swing that starts during
             // this call can be detected and snapped to the floor once.
-            bool seedContact=!contact.Ready||a.reset,materialContact=contact.Swinging;
-            PlaceLimbContact(contact,requested,a.strideDirection,a.rig.BodyYaw,phase,a.stride*.83f,.18f,.13f*a.scale,crawlAdvancing,a.reset,a.delta);
-            if(a.house is not null&&(seedContact||!materialContact&&contact.Swinging))
+            bool seedContact=!contact.Ready||reset,materialContact=contact.Swinging;
+            PlaceLimbContact(contact,requested,strideDirection,rig.BodyYaw,phase,stride*.83f,.18f,.13f*scale,crawlAdvancing,reset,delta);
+            if(house is not null&&(seedContact||!materialContact&&contact.Swinging))
             {
-                contact.Plant=MaterialHandBottom(contact.Plant,ref a,ref b);
+                contact.Plant=MaterialHandBottom(contact.Plant,house,floor,feet,flight,palmHeight);
                 if(seedContact)contact.Target=contact.Plant;
             }
         }else{
             if(contact.Swinging){
-                contact.Plant=MaterialHandBottom(new Vector3(contact.Target.X,requested.Y,contact.Target.Z),ref a,ref b);
+                contact.Plant=MaterialHandBottom(new Vector3(contact.Target.X,requested.Y,contact.Target.Z),house,floor,feet,flight,palmHeight);
                 contact.Swinging=false;
             }
             // Frame-rate independent easing toward the plant, with a rate of 25 per second. At 60
             // fps each frame closes about 34% of the remaining gap.
-            contact.Target=contact.Target.Lerp(contact.Plant,1f-MathF.Exp(-a.delta*25f));
+            contact.Target=contact.Target.Lerp(contact.Plant,1f-MathF.Exp(-delta*25f));
         }
         Quaternion shoulderTransform=shoulder.Quaternion;
-        SolveHunterLimb(a.rig.Root,shoulder,contact.Target,limb.UpperLength,limb.LowerLength,new Vector3(side*.77f,0f,.63f),out Quaternion shoulderRotation,out Quaternion elbowRotation);
+        SolveHunterLimb(rig.Root,shoulder,contact.Target,limb.UpperLength,limb.LowerLength,new Vector3(side*.77f,0f,.63f),out Quaternion shoulderRotation,out Quaternion elbowRotation);
         // Both joints are blended by the crawl weight, so partial crawl mixes the solved pose with
         // the current or identity pose.
-        shoulder.Quaternion=shoulderTransform.Slerp(shoulderRotation,a.crawl);
-        limb.Elbow.Quaternion=Quaternion.Identity.Slerp(shoulderRotation.Inverse()*elbowRotation,a.crawl);
+        shoulder.Quaternion=shoulderTransform.Slerp(shoulderRotation,crawl);
+        limb.Elbow.Quaternion=Quaternion.Identity.Slerp(shoulderRotation.Inverse()*elbowRotation,crawl);
         // Lift is a half-sine over the swing part of the phase after LimbStance. It peaks at
         // mid-swing and tilts the palm up by as much as 0.75 rad.
         float lift=contact.Swinging?MathF.Sin((phase-LimbStance)/(1f-LimbStance)*MathF.PI):0f; Quaternion handTransform=new Quaternion(Vector3.Up,contact.Yaw)*new Quaternion(Vector3.Right,1.49f-lift*.75f);
         // Keep the hand on the solved elbow roll, not on the animated pivot's rest-pose offset.
-        Basis root=a.rig.Root.GlobalBasis.Orthonormalized();limb.Hand.Quaternion=Quaternion.Identity.Slerp(elbowRotation.Inverse()*root.GetRotationQuaternion().Inverse()*handTransform,a.crawl);
+        Basis root=rig.Root.GlobalBasis.Orthonormalized();limb.Hand.Quaternion=Quaternion.Identity.Slerp(elbowRotation.Inverse()*root.GetRotationQuaternion().Inverse()*handTransform,crawl);
     }
-    static Vector3 MaterialHandBottom(Vector3 desired, ref iw a, ref ix b)
+    static Vector3 MaterialHandBottom(Vector3 desired, HouseState? house, int houseFloor, Vector3 feet, StaircaseState? flight, float palmHeight)
     {
         // The desired point is passed through ResolveCameraPeek from the feet, so a hand cannot be
         // placed through geometry. A stair sample is used when a flight exists; otherwise the
         // height is the flat floor level.
-        Vector2 filtered=HidingRules.ResolveCameraPeek(a.house,a.floor,new(a.feet.X,a.feet.Z),new(desired.X,desired.Z));
-        float floor=a.flight is not null&&StairContactRules.TrySample(a.flight,filtered,out StairContact lower)?lower.Height:a.floor*FloorHeight;
-        return new Vector3(filtered.X,floor+b.palmHeight,filtered.Y);
+        Vector2 filtered=HidingRules.ResolveCameraPeek(house,houseFloor,new(feet.X,feet.Z),new(desired.X,desired.Z));
+        float floor=flight is not null&&StairContactRules.TrySample(flight,filtered,out StairContact lower)?lower.Height:houseFloor*FloorHeight;
+        return new Vector3(filtered.X,floor+palmHeight,filtered.Y);
     }
-    static void PoseWraithClaw(WraithClaw claw, float anatomicalSide, ref cb a)
+    static void PoseWraithClaw(WraithClaw claw, float anatomicalSide, Node3D figure, float side, bool ceiling, float time, float impact, float motion)
     {
-        // Viewer side is the mirror of the anatomical side. The claw on the side matching a.side
+        // Viewer side is the mirror of the anatomical side. The claw on the side matching side
         // starts 0.045 earlier in each window, so the two hands are staggered.
-        float viewerSide=-anatomicalSide,spacing=viewerSide==a.side?.045f:0f;
+        float viewerSide=-anatomicalSide,spacing=viewerSide==side?.045f:0f;
         // Slip and ride ramp in around the impact time, and bite fades between impact+0.17 and
         // impact+0.32. Each finger closes by ride*bite, so the grip releases after the hit.
-        float slip=SmoothRange(a.time,.018f+(.045f-spacing),a.impact-.032f-spacing),ride=SmoothRange(a.time,a.impact-.120f-spacing,a.impact+.04f),bite=1-SmoothRange(a.time,a.impact+.17f,a.impact+.32f),pull=Mathf.Lerp(.91f,.52f,slip*a.motion);
-        Vector3 aim=new Vector3(viewerSide*pull*1.19f,a.ceiling?pull*.58f:-pull*.58f,-pull-.14f),settle=new Vector3(viewerSide*pull*.79f,a.ceiling?pull*.46f:-pull*.46f,-pull);
-        Vector3 target=aim.Lerp(settle,slip*bite*a.motion); HunterReach arm=claw.Arm;
-        arm.Shoulder.Position=claw.Rest+new Vector3(anatomicalSide*-.018f,.02f*slip,-.013f)*a.motion;
-        SolveHunterLimb(a.figure,arm.Shoulder,target,arm.UpperLength,arm.LowerLength,new Vector3(anatomicalSide*.70f,a.ceiling?.39f:-.21f,.64f),out Quaternion shoulderRotation,out Quaternion elbowRotation);
+        float slip=SmoothRange(time,.018f+(.045f-spacing),impact-.032f-spacing),ride=SmoothRange(time,impact-.120f-spacing,impact+.04f),bite=1-SmoothRange(time,impact+.17f,impact+.32f),pull=Mathf.Lerp(.91f,.52f,slip*motion);
+        Vector3 aim=new Vector3(viewerSide*pull*1.19f,ceiling?pull*.58f:-pull*.58f,-pull-.14f),settle=new Vector3(viewerSide*pull*.79f,ceiling?pull*.46f:-pull*.46f,-pull);
+        Vector3 target=aim.Lerp(settle,slip*bite*motion); HunterReach arm=claw.Arm;
+        arm.Shoulder.Position=claw.Rest+new Vector3(anatomicalSide*-.018f,.02f*slip,-.013f)*motion;
+        SolveHunterLimb(figure,arm.Shoulder,target,arm.UpperLength,arm.LowerLength,new Vector3(anatomicalSide*.70f,ceiling?.39f:-.21f,.64f),out Quaternion shoulderRotation,out Quaternion elbowRotation);
         arm.Shoulder.Quaternion=shoulderRotation;arm.Elbow.Quaternion=shoulderRotation.Inverse()*elbowRotation;
-        Vector3 palmUp=-new Vector3(-viewerSide*.57f,-(a.ceiling?1f:-1f)*.81f,-.14f).Normalized();Vector3 back=Vector3.Back.Slide(palmUp).Normalized();Quaternion palm=new Basis(palmUp.Cross(back),palmUp,back).GetRotationQuaternion();
-        Basis root=a.figure.GlobalBasis.Orthonormalized();Quaternion handle=elbowRotation.Inverse()*root.GetRotationQuaternion().Inverse()*palm;arm.Hand.Quaternion=handle;
+        Vector3 palmUp=-new Vector3(-viewerSide*.57f,-(ceiling?1f:-1f)*.81f,-.14f).Normalized();Vector3 back=Vector3.Back.Slide(palmUp).Normalized();Quaternion palm=new Basis(palmUp.Cross(back),palmUp,back).GetRotationQuaternion();
+        Basis root=figure.GlobalBasis.Orthonormalized();Quaternion handle=elbowRotation.Inverse()*root.GetRotationQuaternion().Inverse()*palm;arm.Hand.Quaternion=handle;
         for(int i=0;i<claw.Fingers.Length;i++)
         {
             (Node3D proximal,Node3D middle,Node3D distal)=claw.Fingers[i];bool thumb=i==4;
             // Each later finger closes a little more, by 0.08 per index; at index 4, the thumb,
             // the factor reaches 1.11 before motion scaling.
-            float close=ride*bite*(.79f+.08f*i)*a.motion;
+            float close=ride*bite*(.79f+.08f*i)*motion;
             // Non-thumb fingers fan out symmetrically around index 1.5, and the spread narrows as
             // the hand closes.
             float roll=thumb?anatomicalSide*.63f:(i-1.5f)*Mathf.Lerp(.105f,.063f,close);
@@ -174,22 +171,6 @@ public partial class GameRoot : Node3D
     }
     bool IsLocalPlayer(OnlinePlayer player) => player.Id == _localActorId;
     bool IsLocalRosterPlayer(OnlinePlayer player) => player.Id == _localActorId;
-    static void AddSprintFootprint(SprintTrack track, Vector2 foot, Basis basis, float fresh, ref cq a)
-    {
-        if (!MournerRules.HasFootprintSight(a.state.House,track.Floor,track.Position,foot)) return;
-        AcousticSurface surface = AcousticRules.SurfaceAt(a.state.House,track.Floor,foot);
-        if (surface == AcousticSurface.NoTreadPath) return;
-        float height = track.Floor*FloorHeight+.028f;StaircaseState? flight=StairContactRules.FindFlight(a.state.House,track.Floor,foot);
-        // On stairs the print is placed on the sampled tread. Elevated boards lift it by 0.013 so
-        // it does not sink into the board.
-        if(flight is not null&&StairContactRules.TrySample(flight,foot,out StairContact contact))height=contact.Height+.023f;
-        else if(surface==AcousticSurface.ElevatedBoard)height+=.013f;
-        Color warm = a.enhanced ? new Color("#d5b186") : surface switch { AcousticSurface.MansionWood=>new("#592b20"), AcousticSurface.TreadmillSimulation=>new("#5e5940"), AcousticSurface.GymnasiumIndoorTrack or AcousticSurface.GymnasiumFloor=>new("#635c4d"),_=>new("#b4a180") };
-        // Alpha falls off as sqrt(fresh), so a footprint at a quarter freshness still shows half
-        // opacity. a.count moves forward only after both the color and the transform are written,
-        // and it must stay within the multimesh instance count.
-        warm.A=(a.enhanced?.88f:.66f)*MathF.Sqrt(fresh);a.mesh.SetInstanceColor(a.count,warm);a.mesh.SetInstanceTransform(a.count++,new(basis,new(foot.X,height,foot.Y)));
-    }
     /// <summary>
     /// Throws on an empty string, because text[0] needs at least one character.
     /// </summary>

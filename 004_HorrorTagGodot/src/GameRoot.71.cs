@@ -135,6 +135,10 @@ public partial class GameRoot : Node3D
         AcousticSurface Surface,
         bool? UpperLanding = null);
 
+    /// <summary>
+    /// One graded reply in the listening test: the cue heard, the answer given, whether it matched,
+    /// and how many times the cue was played.
+    /// </summary>
     private sealed partial record ListeningAnswer(
         string Cue,
         string Answer,

@@ -15,11 +15,6 @@ namespace HorrorTag.Godot;
 public partial class GameRoot : Node3D
 {
     /// <summary>
-    /// One graded reply in the listening test: the cue heard, the answer given, whether it matched,
-    /// and how many times the cue was played.
-    /// </summary>
-    private sealed record ListeningAnswer(string Cue, string Answer, bool Correct, int Plays);
-    /// <summary>
     /// Ear and source each carry a 2D position plus a floor index, so one world state can describe
     /// a sound heard across floors.
     /// </summary>

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Numerics;
 using System.Text.Json;
 using HorrorTag.Core;
-using HorrorTag.Core.HouseNavigation;
+using static HorrorTag.Core.HouseNavigation;
 using HorrorTag.Networking;
 using HorrorTag.Updates;
 using Godot;
@@ -19,35 +19,6 @@ namespace HorrorTag.Godot;
 
 public partial class GameRoot : Node3D
 {
-    private sealed record BenchmarkPass(
-        string Scenario,
-        int Seed,
-        int Repetition,
-        bool Capped,
-        double LoadMs,
-        int Samples,
-        int FocusedSamples,
-        double P50Ms,
-        double P95Ms,
-        double P99Ms,
-        double WorstMs,
-        int FramesOver50Ms,
-        double FirstAttackFrameMs,
-        int Incidents,
-        int CompletedFlights,
-        long PeakWorkingSetBytes,
-        long PeakVideoBytes,
-        double[] FrameTimesMs,
-        bool WorkloadVerified,
-        int DoorCrossings,
-        BenchmarkEvent[] Events,
-        double? FocusedP95Ms,
-        double? LocalRematchMs,
-        bool ExactBackingThroughout,
-        bool FocusedFromLoad,
-        bool LocalRematchFocused,
-        BenchmarkRoundEvidence Round);
-
     private sealed record BenchmarkEvent(
         string Kind,
         int Tick,

@@ -8,10 +8,6 @@ namespace HorrorTag.Godot
     {
         private sealed partial class CasinoTableView : Control
         {
-            public bool Roulette { get; set; }
-            public bool Rolling { get; set; }
-            public float Progress { get; set; }
-            public float WheelAngle { get; set; }
             /// <summary>
             /// Starts the ball at minus a quarter turn, which in Godot's y-down screen space points
             /// straight up from the wheel centre.

@@ -1,13 +1,6 @@
 using Godot;
-using HorrorTag.Architecture;
-using HorrorTag.Audio;
-using HorrorTag.Content;
 using HorrorTag.Core;
 using HorrorTag.Networking;
-using HorrorTag.Persistence;
-using HorrorTag.Reproducibility;
-using HorrorTag.Security;
-using HorrorTag.Ui;
 using HorrorTag.Updates;
 using GCollections = System.Collections.Generic;
 

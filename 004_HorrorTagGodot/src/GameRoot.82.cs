@@ -3,7 +3,6 @@ using Godot;
 using HorrorTag.Core;
 using HorrorTag.Networking;
 using HorrorTag.Updates;
-using CoreCollision = HorrorTag.Core.CollisionLayers;
 
 namespace HorrorTag.Godot;
 

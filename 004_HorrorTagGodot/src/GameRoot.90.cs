@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Threading.Tasks;
 using Godot;
 using HorrorTag.Core;
 using HorrorTag.Networking;

@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Threading;
 using Godot;
 using HorrorTag.Core;
-using HorrorTag.Engine;
 using HorrorTag.Networking;
 using HorrorTag.Updates;
 

@@ -1,3 +1,5 @@
+using Godot;
+
 namespace HorrorTag.Godot;
 
 public partial class GameRoot

@@ -65,7 +65,7 @@ public partial class GameRoot {
         EnsureBusEffect<AudioEffectLowPassFilter>(index, () => new AudioEffectLowPassFilter { CutoffHz = cutoff, Resonance = .12f });
     }
 
-    private void OpenSettings(bool fromMatch) { _settingsFromMatch = fromMatch; if (!fromMatch) HideTitleForOverlay(); _settingsPanel.Show(); BuildDisplayPreview(); _settingsBack.GrabFocus(); }
+    private void OpenSettings(bool fromMatch = false) { _settingsFromMatch = fromMatch; if (!fromMatch) HideTitleForOverlay(); _settingsPanel.Show(); BuildDisplayPreview(); _settingsBack.GrabFocus(); }
     /// <summary>
     /// Overlays opened from a match close themselves once the session panel is gone, so they do not
     /// linger over the game.

@@ -1,4 +1,5 @@
 using HorrorTag.Core;
+using Godot;
 using System.Runtime.CompilerServices;
 
 namespace HorrorTag.Godot;

@@ -1,4 +1,5 @@
 using HorrorTag.Core;
+using Godot;
 using System.Numerics;
 
 namespace HorrorTag.Godot;

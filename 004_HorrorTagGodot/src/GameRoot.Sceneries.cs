@@ -1,4 +1,5 @@
 using HorrorTag.Core;
+using Godot;
 
 namespace HorrorTag.Godot;
 

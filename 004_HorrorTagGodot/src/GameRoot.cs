@@ -18,7 +18,7 @@ namespace HorrorTag.Godot;
 
 public partial class GameRoot : Node3D
 {
-    private static readonly int[] HudTextSizes = [22, 28, 34, 40];
+    private static readonly int[] HudTextSizes = [100, 115, 130];
     private readonly Dictionary<Label, (int BaseSize, Color Outline)> _hudText = [];
     private Label _dangerCaption;
     private int _hudTextSize = 1;
@@ -38,9 +38,9 @@ public partial class GameRoot : Node3D
     private static readonly TorusMesh ForgedChainLink = new()
     {
         InnerRadius = 0.018f,
-        OuterRadius = 0.032f,
-        RingSegments = 8,
-        Sides = 4
+        OuterRadius = 0.029f,
+        Rings = 14,
+        RingSegments = 7
     };
     private static ArrayMesh _funeralMantle;
     private const float HunterCloseDetailRange = 9f;
@@ -58,8 +58,8 @@ public partial class GameRoot : Node3D
         [new(0.128f, 0.048f, 0.104f), new(0.172f, 0.022f, 0.098f), new(0.214f, 0.035f, 0.084f), new(0.246f, 0.055f, 0.072f), new(0.266f, 0.096f, 0.043f), new(0.270f, 0.180f, 0.025f), new(0.260f, 0.312f, 0.025f), new(0.237f, 0.380f, 0.020f), new(0.250f, 0.322f, 0.026f), new(0.216f, 0.192f, 0.038f), new(0.176f, 0.118f, 0.075f), new(0.224f, 0.098f, 0.068f), new(0.252f, 0.103f, 0.055f), new(0.225f, 0.150f, 0.060f), new(0.169f, 0.156f, 0.074f), new(0.138f, 0.118f, 0.088f)];
     private static readonly Dictionary<HunterArchetype, StandardMaterial3D> HunterFaceMaterials = [];
     private static readonly SphereMesh FineFaceDetail = new() { Radius = 0.005f, Height = 0.007f, RadialSegments = 10, Rings = 5 };
-    private static readonly StandardMaterial3D FaceSocketFinish = new() { AlbedoColor = new Color(0.006f, 0.004f, 0.006f, 0.76f), Roughness = 0.42f, TextureFilter = BaseMaterial3D.TextureFilterEnum.LinearWithMipmapsAnisotropic, TransparencyMode = BaseMaterial3D.TransparencyModeEnum.Alpha, CullMode = BaseMaterial3D.CullModeEnum.Front };
-    private static readonly StandardMaterial3D BlackPupilFinish = new() { AlbedoColor = new Color(0.002f, 0.0015f, 0.002f, 0.96f), Roughness = 0.34f, Metallic = 0.20f, TextureFilter = BaseMaterial3D.TextureFilterEnum.LinearWithMipmapsAnisotropic, TransparencyMode = BaseMaterial3D.TransparencyModeEnum.Alpha, CullMode = BaseMaterial3D.CullModeEnum.Front };
+    private static readonly StandardMaterial3D FaceSocketFinish = MakeMaterial(new Color("#211c1b"), roughness: CupboardPullTime);
+    private static readonly StandardMaterial3D BlackPupilFinish = MakeMaterial(new Color("#171419"), roughness: 0.38f);
     private static readonly Dictionary<string, ArrayMesh> GarmentPanelMeshes = [];
     private static readonly Dictionary<(Color Color, float Luminance, float Pattern), ShaderMaterial> GarmentFinishes = [];
     private static Shader _hunterGarmentShader;
@@ -138,11 +138,11 @@ public partial class GameRoot : Node3D
 
     private const string AudioMixPresetKey = "mix_preset";
     private const double WhisperHoldSeconds = 0.26;
-    private static readonly (AudioMixPreset Preset, string Locale, string Detail)[] AudioMixOptions =
+    private static readonly (AudioMixPreset Preset, string Label, string Detail)[] AudioMixOptions =
     [
-        (AudioMixPreset.Balanced, "AUDIO_MIX_BALANCED", "AUDIO_MIX_BALANCED_DETAIL"),
-        (AudioMixPreset.DialogueFocus, "AUDIO_MIX_DIALOGUE", "AUDIO_MIX_DIALOGUE_DETAIL"),
-        (AudioMixPreset.FearFocus, "AUDIO_MIX_FEAR", "AUDIO_MIX_FEAR_DETAIL")
+        (AudioMixPreset.Headphones, "Headphones", "Full stereo direction and dynamic range."),
+        (AudioMixPreset.Speakers, "Speakers", "Narrower stereo and quieter background music and atmosphere."),
+        (AudioMixPreset.ReducedDynamicRange, "Reduced dynamic range", "Softer loud effects and scares, with less background sound.")
     ];
     private AudioMixPreset _audioMixPreset;
     private AudioEffectAmplify _ambienceMixGain;
@@ -197,7 +197,7 @@ public partial class GameRoot : Node3D
     private OptionButton _listeningDevice;
     private OptionButton _listeningMix;
     private Button _listeningAction;
-    private readonly Button[] _listeningChoices = new Button[HorrorTag.Core.RemoteVoicePlayback.CueCount];
+    private readonly Button[] _listeningChoices = new Button[3];
     private Label _listeningInstructions;
     private AudioListener3D _listeningEar;
     private ListeningPhase _listeningPhase;
@@ -223,23 +223,23 @@ public partial class GameRoot : Node3D
 
     private static readonly BenchmarkScenario[] BenchmarkScenarios =
     [
-        BenchmarkScenario.Predator,
-        BenchmarkScenario.Wraith,
-        BenchmarkScenario.Poltergeist,
-        BenchmarkScenario.Doll,
-        BenchmarkScenario.RivalHunters,
-        BenchmarkScenario.Mourner,
-        BenchmarkScenario.Hiders
+        new("First attack", 17, HouseStyle.Manor, MatchMode.Classic, true, false, false, false),
+        new("Staircase chase", 42, HouseStyle.Manor, MatchMode.Classic, false, false, false, false),
+        new("Door traversal", 42, HouseStyle.Manor, MatchMode.Classic, false, true, false, false),
+        new("Crowded Ritual", 17, HouseStyle.Manor, MatchMode.Ritual, false, false, false, false),
+        new("Flooded Estate", 29, HouseStyle.Flooded, MatchMode.Haunt, false, false, false, false),
+        new("Observatory stair chase", 104, HouseStyle.Observatory, MatchMode.Classic, false, false, false, false),
+        new("Observatory Case stair chase", 1, HouseStyle.Observatory, MatchMode.Case, false, false, false, false)
     ];
     private static readonly BenchmarkScenario[] ShowcaseBenchmarkScenarios =
-       [
-            BenchmarkScenario.Predator,
-        BenchmarkScenario.Poltergeist,
-        BenchmarkScenario.Wraith,
-        BenchmarkScenario.Doll,
-        BenchmarkScenario.RivalHunters,
-        BenchmarkScenario.Mourner,
-        BenchmarkScenario.Hiders
+    [
+        new("Observatory Case first attack", CaseMapRules.FirstSeed(HouseStyle.Observatory), HouseStyle.Observatory, MatchMode.Case, true, false, false, false),
+        new("Observatory Case stair chase", CaseMapRules.FirstSeed(HouseStyle.Observatory), HouseStyle.Observatory, MatchMode.Case, false, false, false, false),
+        new("Observatory Case passage shift", CaseMapRules.FirstSeed(HouseStyle.Observatory), HouseStyle.Observatory, MatchMode.Case, false, false, true, false),
+        new("Manor Case first attack", CaseMapRules.FirstSeed(HouseStyle.Manor), HouseStyle.Manor, MatchMode.Case, true, false, false, false),
+        new("Manor Case stair chase", CaseMapRules.FirstSeed(HouseStyle.Manor), HouseStyle.Manor, MatchMode.Case, false, false, false, false),
+        new("Rail Depot Case first attack", CaseMapRules.FirstSeed(HouseStyle.RailDepot), HouseStyle.RailDepot, MatchMode.Case, true, false, false, false),
+        new("Rail Depot Case stair chase", CaseMapRules.FirstSeed(HouseStyle.RailDepot), HouseStyle.RailDepot, MatchMode.Case, false, false, false, false)
     ];
     private bool _benchmarkRunning;
     private bool _benchmarkSampling;
@@ -286,8 +286,12 @@ public partial class GameRoot : Node3D
     private Label _caseJointWorkStatus;
 
     private const CaseEvidence AllCaseRoutes = CaseEvidence.Main | CaseEvidence.Alternate;
-    private static readonly (int, string, int)[] MasteryRewards =
-    [(30, "casino_luck", 160), (50, "ticket_collector", 90), (25, "station_fixer", 120), (75, "dark_window", 220)];
+    private static readonly (int Level, string Kind, int Shards)[] MasteryRewards =
+    [
+        (1, "hat", 9),
+        (3, "coat", 12),
+        (8, "hunter", 3)
+    ];
     private Label _caseMasterySummary;
     private CaseRouteDiagnostic _caseRouteDiagnostic;
 
@@ -323,28 +327,46 @@ public partial class GameRoot : Node3D
     private CancellationTokenSource _cloudCaseAction;
 
     private const string ControllerPauseAction = "pause_match";
-    private static readonly (string Locale, JoyButton Button, string Fallback)[] ControllerButtons =
+    private static readonly (string Action, JoyButton Button, string Label)[] ControllerButtons =
     [
-        ("CONTROLLER_ACTION_PRIMARY", JoyButton.A, "A"),
-        ("CONTROLLER_ACTION_SECONDARY", JoyButton.B, "B"),
-        ("CONTROLLER_ACTION_UTILITY", JoyButton.Y, "Y"),
-        ("CONTROLLER_ACTION_OPTIONS", JoyButton.X, "X"),
-        ("CONTROLLER_ACTION_MENU", JoyButton.Start, "Start"),
-        ("CONTROLLER_ACTION_INFO", JoyButton.Back, "Back")
+        ("interact", JoyButton.A, "South button"),
+        ("crouch", JoyButton.B, "East button"),
+        ("flashlight", JoyButton.X, "West button"),
+        ("jump", JoyButton.Y, "North button"),
+        ("sprint", JoyButton.LeftStick, "Left stick click"),
+        ("throw_flare", JoyButton.RightStick, "Right stick click"),
+        ("hold_breath", JoyButton.LeftShoulder, "Left bumper"),
+        ("show_reference", JoyButton.RightShoulder, "Right bumper"),
+        ("exploration_map", JoyButton.DpadUp, "D-pad up"),
+        ("slot_1", JoyButton.DpadLeft, "D-pad left"),
+        ("slot_2", JoyButton.DpadRight, "D-pad right"),
+        ("slot_3", JoyButton.DpadDown, "D-pad down"),
+        (TeamPingWheelAction, JoyButton.Back, "Back button"),
+        (ControllerPauseAction, JoyButton.Start, "Start")
     ];
     private static readonly (string Action, JoyButton Button)[] ControllerNavigation =
     [
-        (InputBindings.MenuConfirmAction, JoyButton.A),
-        (InputBindings.MenuCancelAction, JoyButton.B)
+        ("ui_accept", JoyButton.A),
+        ("ui_cancel", JoyButton.B),
+        ("ui_left", JoyButton.DpadLeft),
+        ("ui_right", JoyButton.DpadRight),
+        ("ui_up", JoyButton.DpadUp),
+        ("ui_down", JoyButton.DpadDown)
     ];
-    private static readonly (string Locale, JoyAxis Axis, float Value)[] ControllerAxes =
+    private static readonly (string Action, JoyAxis Axis, float Direction)[] ControllerAxes =
     [
-        ("CONTROLLER_AXIS_MOVE_SIDEWAYS", JoyAxis.LeftX, 1f),
-        ("CONTROLLER_AXIS_MOVE_FORWARD", JoyAxis.LeftY, -1f),
-        ("CONTROLLER_AXIS_LOOK_UP", JoyAxis.RightY, -1f),
-        ("CONTROLLER_AXIS_LOOK_RIGHT", JoyAxis.RightX, 1f),
-        ("CONTROLLER_AXIS_SUBTITLE", JoyAxis.TriggerLeft, 1f),
-        ("CONTROLLER_AXIS_VOICE", JoyAxis.TriggerRight, 1f)
+        ("move_left", JoyAxis.LeftX, -1),
+        ("move_right", JoyAxis.LeftX, 1),
+        ("move_up", JoyAxis.LeftY, -1),
+        ("move_down", JoyAxis.LeftY, 1),
+        ("look_left", JoyAxis.RightX, -1),
+        ("look_right", JoyAxis.RightX, 1),
+        ("look_up", JoyAxis.RightY, -1),
+        ("look_down", JoyAxis.RightY, 1),
+        ("ui_left", JoyAxis.LeftX, -1),
+        ("ui_right", JoyAxis.LeftX, 1),
+        ("ui_up", JoyAxis.LeftY, -1),
+        ("ui_down", JoyAxis.LeftY, 1)
     ];
     private const string ControllerBindingSection = "controller_bindings";
     private readonly Dictionary<string, JoyButton> _controllerBindings = [];
@@ -469,7 +491,7 @@ public partial class GameRoot : Node3D
     private bool _exitRequested;
 
     private const float NearbyMapRadius = 12f;
-    private static readonly string MapDifficultyHint = "\nGet all escape tasks done. Hunt: " + string.Join(", ", ExplorationMap.DifficultyDescriptors((uint)CatchAllPractice.None) ?? ["standard catch"]) + ". Prey:";
+    private static readonly string MapDifficultyHint = $"Default guidance shows all floors and objectives on Easy, {NearbyMapRadius:0} m around you on Normal, and explored rooms on Hard and Nightmare.";
     private ExplorationMap _explorationMap;
     private readonly List<ObjectiveHint> _mapObjectiveHints = [];
     private bool _explorationMapRequested;
@@ -493,7 +515,7 @@ public partial class GameRoot : Node3D
     private float _gestureDuration;
     private float _gestureRemaining;
     private float _gestureSide = 1f;
-    private readonly FlareVisual[] _flareNodes = new FlareVisual[GameSession.FlareCapacity];
+    private readonly FlareVisual[] _flareNodes = new FlareVisual[5];
     private ColorRect _flareAfterimage;
     private Label _flareBlindNotice;
     private ShaderMaterial _flareAfterimageMaterial;
@@ -1010,7 +1032,7 @@ void fragment() {
     private PublicMatchPeer[] _publicModerationPeers = [];
     private PublicMatchPeer _publicModerationTarget;
     private bool _publicModerationBusy;
-    private GraphicsQuality _graphicsQuality = GraphicsQuality.Ultra;
+    private GraphicsQuality _graphicsQuality = GraphicsQuality.Balanced;
     private AntialiasingQuality _antialiasingQuality = AntialiasingQuality.Msaa8x;
     private FogQuality _fogQuality = FogQuality.Full;
     private MaterialQuality _materialQuality = MaterialQuality.Full;
@@ -1068,49 +1090,53 @@ void fragment() {
     private const float MaximumMouseSensitivity = 3f;
     private float _mouseSensitivity = 1f;
     private float _savedMouseSensitivity = 1f;
-    private static readonly (string Locale, string Action, Key Key)[] SharedControls =
+    private static readonly (string Action, string Label, Key Key)[] SharedControls =
     [
-        ("CONTROL_MOVE_FORWARD", InputBindings.MoveForwardAction, Key.W),
-        ("CONTROL_MOVE_BACK", InputBindings.MoveBackwardAction, Key.S),
-        ("CONTROL_MOVE_LEFT", InputBindings.MoveLeftAction, Key.A),
-        ("CONTROL_MOVE_RIGHT", InputBindings.MoveRightAction, Key.D),
-        ("CONTROL_SPRINT", InputBindings.SprintAction, Key.Shift),
-        ("CONTROL_CROUCH", InputBindings.CrouchAction, Key.Ctrl),
-        ("CONTROL_INTERACT", InputBindings.InteractAction, Key.F),
-        ("CONTROL_PEEK_LEFT", InputBindings.PeekLeftAction, Key.Q),
-        ("CONTROL_PEEK_RIGHT", InputBindings.PeekRightAction, Key.E),
-        ("CONTROL_CALL_OUT", InputBindings.CallOutAction, Key.R),
-        ("CONTROL_SCANNER", InputBindings.UseHunterRadarAction, Key.T),
-        ("CONTROL_LOOK_AROUND", InputBindings.LookAroundAction, Key.Alt),
-        ("CONTROL_PAUSE_MATCH", InputBindings.PauseMatchAction, Key.Escape),
-        ("CONTROL_ESCAPE_MENU", InputBindings.EscapeMenuAction, Key.Escape)
+        ("move_up", "Move forward", Key.W),
+        ("move_down", "Move back", Key.S),
+        ("move_left", "Move left", Key.A),
+        ("move_right", "Move right", Key.D),
+        ("sprint", "Sprint", Key.Shift),
+        ("crouch", "Crouch", Key.Ctrl),
+        ("jump", "Jump", Key.Space),
+        ("peek_left", "Peek left", Key.Z),
+        ("peek_right", "Peek right", Key.X),
+        ("interact", "Open / break / hide / switch", Key.E),
+        ("calibrate_voice", "Toggle microphone", Key.C),
+        ("push_to_talk", "Push to talk", Key.T),
+        ("whisper", "Whisper", Key.V),
+        ("show_reference", "Current objective and quick controls", Key.Tab),
+        ("exploration_map", "Current floor map", Key.M),
+        ("brace_door", "Brace a closed door", Key.L),
+        ("pass_item", "Pass held item", Key.K),
+        ("bot_follow", "Case companion follow", Key.U),
+        ("bot_hold", "Case companion hold", Key.I),
+        ("bot_interact", "Case companion operate", Key.O),
+        (TeamPingWheelAction, "Team ping wheel", Key.P),
+        ("crack_door", "Open a Case door partway", Key.Comma)
     ];
-    private static readonly (string Locale, string Action, Key Key)[] EquipmentControls =
+    private static readonly (string Action, string Label, Key Key)[] EquipmentControls =
     [
-        ("CONTROL_BREATH", InputBindings.DeepBreathAction, Key.V),
-        ("CONTROL_NIGHT_VISION", InputBindings.ToggleNightVisionAction, Key.N),
-        ("CONTROL_RATTLE", InputBindings.RattleBoxAction, Key.G),
-        ("CONTROL_SURVIVOR_BEAM", InputBindings.SurvivorBeamAction, Key.M),
-        ("CONTROL_TOOL_ONE", InputBindings.UseToolPrimaryAction, Key.Key1),
-        ("CONTROL_TOOL_TWO", InputBindings.UseToolSecondaryAction, Key.Key2),
-        ("CONTROL_TOOL_THREE", InputBindings.UseToolTertiaryAction, Key.Key3),
-        ("CONTROL_TOOL_FOUR", InputBindings.UseToolQuaternaryAction, Key.Key4),
-        ("CONTROL_ABILITY_ONE", InputBindings.UseAbilityPrimaryAction, Key.J),
-        ("CONTROL_ABILITY_TWO", InputBindings.UseAbilitySecondaryAction, Key.K),
-        ("CONTROL_ABILITY_THREE", InputBindings.UseAbilityTertiaryAction, Key.Z),
-        ("CONTROL_ABILITY_FOUR", InputBindings.UseAbilityQuaternaryAction, Key.X),
-        ("CONTROL_THREE_SECONDS", InputBindings.WaitThreeSecondsAction, Key.Y),
-        ("CONTROL_FIFTEEN_SECONDS", InputBindings.WaitFifteenSecondsAction, Key.U),
-        ("CONTROL_THROW_PROP", InputBindings.ThrowPropAction, Key.H),
-        ("CONTROL_DROP_PROP", InputBindings.DropPropAction, Key.B)
+        ("flashlight", "Flashlight", Key.F),
+        ("night_vision", "Night-vision camcorder", Key.N),
+        ("hunter_radar", "Hold hunter dial", Key.R),
+        ("hold_breath", "Hold breath", Key.G),
+        ("throw_flare", "Throw flare", Key.Q),
+        ("slam_door", "Slam an open door", Key.B),
+        ("throw_prop", "Throw held object", Key.H),
+        ("drop_prop", "Drop held item", Key.J),
+        ("slot_1", "Lock / Reveal / Eye rune", Key.Key1),
+        ("slot_2", "Barricade / Dash / Bell rune", Key.Key2),
+        ("slot_3", "Flash charm / Slam / Thorn rune", Key.Key3),
+        ("slot_4", "Noise decoy / Jumpscare", Key.Key4),
+        ("slot_5", "Rattle / Haunt seal", Key.Key5),
+        ("slot_6", "Haunt echo", Key.Key6),
+        ("slot_7", "Hunter signature ability", Key.Key7)
     ];
-    private static readonly (string Locale, string Action, Key Key)[] BindableControls =
+    private static readonly (string Action, string Label, Key Key)[] BindableControls =
     [
-        .. SharedControls, .. EquipmentControls,
-        ("CONTROL_VOICE", InputBindings.VoiceTransmitAction, Key.Unknown),
-        ("CONTROL_TEAM_PING", InputBindings.TeamPingWheelAction, Key.Unknown),
-        ("CONTROL_SUBTITLES", InputBindings.SubtitlesAction, Key.Unknown),
-        ("CONTROL_OVERRIDE_BARRICADES", InputBindings.OverrideBarricadesAction, Key.Unknown)
+        .. SharedControls,
+        .. EquipmentControls
     ];
     private readonly Dictionary<string, Key> _boundKeys = [];
     private readonly Dictionary<string, string> _keyCaptions = [];
@@ -1163,7 +1189,11 @@ void fragment() {
 
     private AudioStream _failingFixtureStream;
 
-    private static readonly string SteamAppId = System.Environment.GetEnvironmentVariable("SteamAppId") ?? System.Environment.GetEnvironmentVariable("SteamGameId") ?? "YOUR_STEAM_APP_ID";
+    private static readonly string? SteamAppId = typeof(GameRoot).Assembly
+        .GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false)
+        .OfType<System.Reflection.AssemblyMetadataAttribute>()
+        .SingleOrDefault(attribute => attribute.Key == "HauntedHunterSteamAppId")
+        ?.Value;
     private SteamStoreClient _steamStore;
     private bool _steamLaunchRefused;
     private Button _openSteamPartyInvite;
@@ -1186,38 +1216,64 @@ void fragment() {
     private Label _fieldNotesBody;
     private (ObservatoryCaseSiteKind Site, StoryClue Clue)[] _recordedFieldNotes = [];
     private HouseStyle _fieldNotesStyle;
-    private readonly DisplayAliasSlots _streamerPlayers = new("Player");
-    private readonly DisplayAliasSlots _streamerRooms = new("location");
-    private readonly DisplayAliasSlots _streamerPartyMembers = new("Member");
+    private readonly DisplayAliasSlots _streamerPlayers = new();
+    private readonly DisplayAliasSlots _streamerRooms = new();
+    private readonly DisplayAliasSlots _streamerPartyMembers = new();
     private bool _streamerSafeNames;
     private static readonly SurvivorProfile[] CaseSurvivorProfiles =
     [
         new(
-            "case_survivor", "CASE_SURVIVOR", "CASE_SURVIVOR_LEAD",
-            "CASE_SURVIVOR_BIO", new Color("7faaaa"), "voice_case_survivor.aif",
-            0.62f, 20f, 2.5f, new(0.0f, 0.0f, 0.0f),
-            "CASE_SURVIVOR_BIRTH", "CASE_SURVIVOR_SHADOW",
-            "CASE_SURVIVOR_FIRST_TICKET", "CASE_SURVIVOR_CONFESSION",
-            "CASE_SURVIVOR_CONFESSION_THREAT", "CASE_SURVIVOR_CONFESSION_QUESTION",
-            "CASE_SURVIVOR_CONFESSION_ANSWER",
-            ["CASE_SURVIVOR_OBSERVATORY", "CASE_SURVIVOR_LODGE",
-             "CASE_SURVIVOR_CLINIC", "CASE_SURVIVOR_INFIRMARY",
-             "CASE_SURVIVOR_ASTRONOMY_TOWER", "CASE_SURVIVOR_CANDLE",
-             "CASE_SURVIVOR_FLOODED"]),
+            "nora-vale",
+            "Nora Vale",
+            "Plate technician",
+            "Nora prepared the Observatory plates for her brother. After he vanished, the darkroom kept producing exposures signed with his initials.",
+            HouseStyle.Observatory,
+            CaseEvidence.Main,
+            "Follow the plates upstairs and see what her brother aimed the telescope at.",
+            "That's his mark on the plate. He always put it beside the time.",
+            "The way out is open. I have enough to come back with help.",
+            "I'm up. Let’s go before the clocks turn again.",
+            "The telescope’s last bearing",
+            "From the gantry I could see where the telescope was aimed. It was looking straight at Last Stop’s signal lamp. My brother marked the plate before he vanished."),
         new(
-            "ethan", "SURVIVOR_ETHAN", "SURVIVOR_ETHAN_LEAD", "SURVIVOR_ETHAN_BIO",
-            new Color("8a7d5f"), "voice_ethan_survivor.aif", 0.72f, 4f, 5f,
-            new(0.38f, -0.05f, -0.72f), "CASE_ETHAN_BIRTH", "CASE_ETHAN_SHADOW",
-            "CASE_ETHAN_FIRST_TICKET", "CASE_ETHAN_CONFESSION",
-            "CASE_ETHAN_CONFESSION_THREAT", null, null,
-            ["CASE_ETHAN_OBSERVATORY", "CASE_ETHAN_LODGE"]),
+            "lena-ward",
+            "Lena Ward",
+            "Railway telegraphist",
+            "Lena received her father's last dispatch at Last Stop. The signal returned on an unplugged receiver the next night.",
+            HouseStyle.RailDepot,
+            CaseEvidence.Main,
+            "Trace the last dispatch to the passenger platform.",
+            "That dispatch is in my father's hand. He sent it after the line went dead.",
+            "There's a route out. Let's take it before the next departure.",
+            "I could still hear the signal. Come on.",
+            "The undelivered departure",
+            "Father’s dispatch clears the train at 11:59. I boarded while the platform clock still read 11:59. The crew can leave, but the dispatch never gets acknowledged."),
         new(
-            "sophia", "SURVIVOR_SOPHIA", "SURVIVOR_SOPHIA_LEAD", "SURVIVOR_SOPHIA_BIO",
-            new Color("b8828e"), "voice_sophia_survivor.aif", 0.43f, 4f, 4f,
-            new(-0.38f, -0.05f, -0.72f), "CASE_SOPHIA_BIRTH", "CASE_SOPHIA_SHADOW",
-            "CASE_SOPHIA_FIRST_TICKET", "CASE_SOPHIA_CONFESSION",
-            "CASE_SOPHIA_CONFESSION_THREAT", null, null,
-            ["CASE_SOPHIA_OBSERVATORY", "CASE_SOPHIA_LODGE"])
+            "elias-wren",
+            "Elias Wren",
+            "Flood surveyor",
+            "Elias marked the Flooded Estate waterline during the first evacuation. His marks returned above the dry floor after the pumps cleared it.",
+            HouseStyle.Flooded,
+            CaseEvidence.Main,
+            "Verify the ground-floor height of the waterline by taking the drained culvert.",
+            "That’s my survey wrench. I left it here when the cellar was dry.",
+            "Keep the way clear. We can prove where the water was now.",
+            "Thanks. I can still make it out.",
+            "The dry waterline",
+            "The culvert was dry when I crossed. My survey mark was wet at exactly the old level. I logged the height again before leaving the estate."),
+        new(
+            "ruth-mercer",
+            "Ruth Mercer",
+            "Infirmary night porter",
+            "Ruth worked the Abandoned Infirmary laundry until the night roster listed the same missing shift three times.",
+            HouseStyle.Infirmary,
+            CaseEvidence.Alternate,
+            "Take the laundry service route and check that the staff could have left that way.",
+            "That's the staff handwriting. I never saw any of them come off shift.",
+            "The exit is open. I'm going to check it for myself.",
+            "You came back for me. Let's get out together.",
+            "The night-shift exit",
+            "The lift brought down the service release. The laundry exit works, and I made it out that way. The rota still lists the missing shift as present.")
     ];
     private const string SurvivorSettingsSection = "case_survivor";
     private SurvivorProfile _preferredCaseSurvivor = CaseSurvivorProfiles[0];
@@ -1248,13 +1304,14 @@ void fragment() {
     private Guid _presentedLocalActorId;
     private Team? _presentedLocalTeam;
     private const string TeamPingWheelAction = "team_ping_wheel";
-    private static readonly (TeamworkAction Action, string Locale, string Fallback)[] TeamPingOptions =
+    private static readonly (TeamworkAction Action, string Label, string Key)[] TeamPingOptions =
     [
-        (TeamworkAction.CoverMe, "WHEEL_COVER", "I'LL COVER YOU"),
-        (TeamworkAction.LightMyPath, "WHEEL_LIGHT", "LIGHT MY WAY"),
-        (TeamworkAction.WatchThePassage, "WHEEL_WATCH", "WATCH THIS PASSAGE")
+        (TeamworkAction.MarkDanger, "Danger", "Up"),
+        (TeamworkAction.MarkHelp, "Help", "Left"),
+        (TeamworkAction.SetRally, "Location", "Down"),
+        (TeamworkAction.MarkItem, "Item", "Right")
     ];
-    private readonly Label[] _teamPingChoices = new Label[3];
+    private readonly Label[] _teamPingChoices = new Label[4];
     private Label _teamPingNotice;
     private bool _teamPingWheelOpen;
     private WorldIncident? _visibleTeamPing;
@@ -1291,12 +1348,7 @@ void fragment() {
     private int _soloMapBeforeCase;
     private int _lastCaseMap;
 
-    private static readonly DesktopReleaseClient DesktopUpdateClient = new(new HttpClient(new SocketsHttpHandler
-    {
-        ConnectCallback = DesktopUpdateNetwork.ConnectAsync, AllowAutoRedirect = true,
-        AutomaticDecompression = DecompressionMethods.All, MaxAutomaticRedirections = DesktopUpdateDiscovery.MaximumHttpRedirects,
-        PooledConnectionLifetime = DesktopUpdateDownloader.WinHttpConnectionClearInterval
-    }) { Timeout = DesktopUpdateNetwork.RequestTimeout });
+    private static readonly DesktopReleaseClient DesktopUpdateClient = DesktopReleaseClient.CreateDefault();
     private CancellationTokenSource _desktopUpdateCancellation;
     private Task _desktopUpdateTask = Task.CompletedTask;
     private SynchronizationContext _desktopUpdateSynchronizationContext;
@@ -1325,8 +1377,8 @@ void fragment() {
     private const int MaxRemoteVoices = 8;
     private readonly Dictionary<Guid, RemoteVoice> _remoteVoices = [];
     private readonly HashSet<Guid> _mutedSpeakers = [];
-    private readonly float[] _voiceMonoFrame = new float[VoiceProtocol.FrameSamples];
-    private readonly Vector2[] _voiceStereoFrame = new Vector2[VoiceProtocol.FrameSamples];
+    private readonly float[] _voiceMonoFrame = new float[VoicePacket.FrameSamples];
+    private readonly Vector2[] _voiceStereoFrame = new Vector2[VoicePacket.FrameSamples];
     private bool _muteAllVoices;
     private int _voiceGeneration;
 
@@ -1353,8 +1405,50 @@ void fragment() {
     private ulong _creditWriteRetry;
     private static readonly WardrobeItem[] WardrobeItems =
     [
-        new(WardrobeSlotNames.Case, "WARDROBE_SURVIVOR_FLIGHT", 0, null),
-        new(WardrobeSlotNames.Case, "WARDROBE_HUNTER_FLIGHT", 0, null)
+        new("hat", 0, "None"),
+        new("hat", 1, "Flat Cap"),
+        new("hat", 2, "Knit Cap"),
+        new("hat", 3, "Fedora"),
+        new("hat", 4, "Oilskin Hood", 24),
+        new("hat", 5, "Storm Cap", 26),
+        new("hat", 6, "Signalman's Cap", 28),
+        new("hat", 7, "Cinder Bowler", 32),
+        new("hat", 8, "Reed Trapper", 34),
+        new("hat", 9, "Surveyor's Hat", 36),
+        new("hat", 10, "Warden Hood", DomeSectors),
+        new("coat", 0, "Charcoal"),
+        new("coat", 1, "Field Olive"),
+        new("coat", 2, "Tobacco"),
+        new("coat", 3, "Burgundy"),
+        new("coat", 4, "Gravedigger", 32),
+        new("coat", 5, "Mourning Blue", 32),
+        new("coat", 6, "Saltworn Coat", 36),
+        new("coat", 7, "Stationmaster", 34),
+        new("coat", 8, "Chapel Keeper", DomeSectors),
+        new("coat", 9, "Canvas Duster", 44),
+        new("coat", 10, "Gamekeeper", 42),
+        new("coat", 11, "Foundry Apron", 50),
+        new("coat", 12, "Stormwatch", 46),
+        new("coat", 13, "Night Porter Coat", 38),
+        new("hunter", 0, "Classic"),
+        new("hunter", 1, "Rust Chains", DomeSectors),
+        new("hunter", 2, "Funeral Shroud", MaxVisibleSprintTracks),
+        new("hunter", 3, "Brass Mourning Mask", 52),
+        new("hunter", 4, "Iron Cage", 54),
+        new("hunter", 5, "Cinder Cowl", 56),
+        new("hunter", 6, "Antler Crown", 68),
+        new("hunter", 7, "Briar Harness", 60),
+        new("hunter", 8, "Bone Gorget", 64),
+        new("hunter", 9, "Oxidized Chains", 56),
+        new("flare", 0, "Ember"),
+        new("flare", 1, "Violet", 20),
+        new("flare", 2, "Ghost Green", 20),
+        new("flare", 3, "Cold White", 20),
+        new("flare", 4, "Cobalt", 22),
+        new("flare", 5, "Sulfur", 22),
+        new("flare", 6, "Signal Red", 24),
+        new("flare", 7, "Rose", 24),
+        new("flare", 8, "Magnesium Blue", 26)
     ];
 
     private const uint WatcherLightLayer = 1 << 18;
@@ -1400,19 +1494,10 @@ void fragment() {
 
     private static readonly TrimProfile[] LowerTrim =
     [
-        new(new Color("3a2822"), new Color("120f0d")),
-        new(new Color("53181f"), new Color("140b0b")),
-        new(new Color("173c34"), new Color("081511")),
-        new(new Color("1d2840"), new Color("0b1020")),
-        new(new Color("4b320f"), new Color("160e05"))
+        new(0.13f, 0.26f, 0.08f),
+        new(0.7f, SpectatorScareSeconds, 0.035f)
     ];
-    private static readonly TrimProfile[] UpperTrim =
-    [
-        new(new Color("1b2338"), new Color("08101c")),
-        new(new Color("33202a"), new Color("0e0b13")),
-        new(new Color("102a29"), new Color("071010")),
-        new(new Color("242622"), new Color("0d0f0e"))
-    ];
+    private static readonly TrimProfile[] UpperTrim = [new(3.4f, 0.18f, 0.12f)];
 
     private QuadMesh _generatedStormPane;
     private ShaderMaterial _stormGlass;

@@ -1,0 +1,27 @@
+using System.Numerics;
+using HorrorTag.Core;
+using Xunit;
+
+namespace HorrorTag.Tests.Core;
+
+public class MatchTests
+{
+    [Fact]
+    public void A_tag_round_with_bots_runs_from_hiding_to_a_result()
+    {
+        var sim = new GameSimulation(new GameConfig { Seed = 7, HidingTimeSeconds = 2f, RoundTimeSeconds = 30f });
+        var hider = sim.AddActor("Player", Team.Hider);
+        sim.AddActor("Bot hider", Team.Hider, isBot: true);
+        sim.AddActor("Bot hunter", Team.Haunted, isBot: true);
+        sim.StartRound();
+        Assert.Equal(RoundPhase.Hiding, sim.State.Phase);
+        var start = sim.State.Actors[hider.Id].Position;
+
+        uint sequence = 0;
+        for (var tick = 0; tick < 40 * sim.Config.TickRate && sim.State.Phase is RoundPhase.Hiding or RoundPhase.Hunting; tick++)
+            sim.Step([new PlayerCommand(hider.Id, ++sequence, new Vector2(1f, 0f), false, false, null, null, new Vector2(1f, 0f))]);
+
+        Assert.NotEqual(start, sim.State.Actors[hider.Id].Position);
+        Assert.True(sim.State.Phase is RoundPhase.HidersWon or RoundPhase.HauntedWon);
+    }
+}
