@@ -229,7 +229,7 @@ public partial class GameRoot : Node3D
     // A seek-range jump scare or a confirmed Wraith bite: a quick, dark full-screen take plus a
     // sting. The caption is intentionally abstract ("Hunter attack") for
     // players who do not want a literal fright notification.
-    private void TriggerJumpscare(HunterArchetype archetype, float duration = 1.05f, ScareMotion? motion = null, HunterAdornment adornment = HunterAdornment.None, float? side = null)
+    private void TriggerJumpscare(HunterArchetype archetype, float duration = 1.05f, ScareMotion? motion = null, HunterAdornment adornment = HunterAdornment.Classic, float? side = null)
     {
         if (DisplayServer.GetName() == "headless") return;
         EnsureScareStage();

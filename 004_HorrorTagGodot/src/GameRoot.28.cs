@@ -173,7 +173,7 @@ public partial class GameRoot : Node3D
         _jumpscareSound.Stop();
     }
 
-    private void PrewarmHunterAttackAssets(HunterArchetype archetype, HunterAdornment adornment = HunterAdornment.None)
+    private void PrewarmHunterAttackAssets(HunterArchetype archetype, HunterAdornment adornment = HunterAdornment.Classic)
     {
         // Headless servers render nothing, and a running scare owns the stage, so no warming
         // happens then.

@@ -186,7 +186,7 @@ public partial class GameRoot
     }
     private static Node3D CreateHiderVisual(PlayerAppearance appearance)
         => BuildGroundedFigure(null, appearance);
-    private Node3D CreateHunterVisual(HunterArchetype archetype,HunterAdornment adornment=HunterAdornment.None)
+    private Node3D CreateHunterVisual(HunterArchetype archetype,HunterAdornment adornment=HunterAdornment.Classic)
         => BuildGroundedFigure(archetype,new PlayerAppearance{HunterAdornment=adornment});
     private static MeshInstance3D AddPrimitive(Node3D parent,PrimitiveMesh mesh,Vector3 position,Material material,
         Vector3? scale=null,Vector3? rotation=null,string? name=null)
