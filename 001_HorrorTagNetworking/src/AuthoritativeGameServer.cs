@@ -94,7 +94,7 @@ public sealed class AuthoritativeGameServer {
         INetworkMessage message;
         try {
             message = MessageCodec.Decode(packet.Payload.Span);
-        } catch (Exception exception) when (exception is IOException or ArgumentException or OverflowException) {
+        } catch (Exception exception) when (exception is IOException or InvalidDataException or ArgumentException or OverflowException) {
             return;
         }
 
@@ -153,6 +153,9 @@ public sealed class AuthoritativeGameServer {
             var actor = Simulation.AddActor(
                 safeName, join.PreferredTeam, isBot: false, difficulty: join.BotDifficulty,
                 hunterArchetype: MatchSelection.ResolveHunter(join.HunterArchetype, Random.Shared),
+                // A peer named by a Guid (a relay ticket's player id) plays as the actor of that id,
+                // which is the id its client expects in the welcome.
+                id: Guid.TryParse(peerId, out var ticketedActorId) ? ticketedActorId : null,
                 appearance: join.Appearance);
             _actorsByPeer[peerId] = actor.Id;
             // The host is set only once, to the first peer successfully added; an AddActor failure

@@ -26,6 +26,7 @@ public sealed class CaseReplayRecorder
     private readonly GameSimulation _simulation;
     private readonly List<CaseReplayFrame> _frames = new();
     private readonly string _initialHash;
+    private readonly Dictionary<Guid, Guid> _aliases;
 
     public CaseReplayRecorder(
         CaseReplayIdentity identity,
@@ -42,9 +43,11 @@ public sealed class CaseReplayRecorder
         // simulation nor the captured replay.
         _roster = roster.ToArray();
         _simulation = CaseReplaySimulation.Start(config, _roster, roundGeneration);
+        // The capture is Canonical, so its hashes use the roster aliases the verifier builds.
+        _aliases = CaseReplaySimulation.MakeAliases(_roster);
         // The initial hash is taken with the flag set to true, and every per-tick hash with false;
         // the verifier uses the same flags at the same points.
-        _initialHash = CaseReplaySimulation.Hash(_simulation.State, true, null);
+        _initialHash = CaseReplaySimulation.Hash(_simulation.State, true, _aliases);
     }
 
     public GameState Snapshot() => _simulation.State.Clone();
@@ -96,7 +99,7 @@ public sealed class CaseReplayRecorder
             postState.Tick,
             Array.AsReadOnly(appliedCommands),
             Array.AsReadOnly(appliedControlChanges),
-            CaseReplaySimulation.Hash(postState, false, null)
+            CaseReplaySimulation.Hash(postState, false, _aliases)
         ));
         return incidents;
     }

@@ -38,7 +38,8 @@ public sealed record OnlineTicket(
     string WebSocketUrl);
 
 /// <summary>
-/// CanReady and Ready both default to false when omitted.
+/// CanReady and Ready both default to false when omitted; Ping is the round trip in milliseconds
+/// the lobby service measured for the player, 0 when it has none.
 /// </summary>
 public sealed record OnlinePlayer(
     Guid Id,
@@ -46,4 +47,5 @@ public sealed record OnlinePlayer(
     bool IsHost,
     bool IsConnected,
     bool CanReady = false,
-    bool Ready = false);
+    bool Ready = false,
+    int Ping = 0);

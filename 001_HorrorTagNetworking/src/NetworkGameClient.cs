@@ -90,7 +90,7 @@ public sealed class NetworkGameClient(IRealtimeTransport transport, string serve
             // exception types still propagate.
             try { message = MessageCodec.Decode(packet.Payload.Span); }
             catch (Exception exception) when (exception is
-                IOException or ArgumentException or OverflowException) { continue; }
+                IOException or InvalidDataException or ArgumentException or OverflowException) { continue; }
             switch (message)
             {
                 case WelcomeMessage welcome:

@@ -29,8 +29,8 @@ static class CaseStoryNotes
     readonly record struct LocalizedClue(StoryClue Note, string DutchTitle, string DutchText);
 
     /// <summary>
-    /// Every location holds exactly two notes, one per site kind, and the tuple field names match
-    /// the ObservatoryCaseSiteKind members that At uses to choose between them. Each StoryClue.Key
+    /// Every location holds exactly two notes, one per site kind: At gives Supports for the
+    /// Darkroom site and Routing for the WorkshopCrank site. Each StoryClue.Key
     /// must be unique across the whole table, since it is the stored identity of a found note.
     /// Changing a Key changes what existing stored values refer to. The Dutch title and text sit
     /// beside their English counterparts so Translations can pair them without a separate lookup.
@@ -68,7 +68,7 @@ static class CaseStoryNotes
                 "De wachter schreef dat het signaal al naar Last Stop was gegaan toen het licht in de koepel uitviel. De garageklok stopte op 11:59. Buiten liep zijn horloge door."
                 /* </translatable-block> */
                 )),
-        [HouseStyle.LastStopHalt] = (
+        [HouseStyle.RailDepot] = (
             new LocalizedClue(
                 // <translatable-block: id="content.clue.last-stop-dispatch" context="Last Stop Halt case clue shown in effects, clue lists, and generated completion reports">
                 new StoryClue(
@@ -122,7 +122,7 @@ static class CaseStoryNotes
                 "De hijslijst telt om 11:59 drie evacués. De daaropvolgende twee nachten tekenden ze opnieuw. In de kolom voor bestemming staat de nachtafdeling van de kliniek."
                 /* </translatable-block> */
                 )),
-        [HouseStyle.Infirmary] = (
+        [HouseStyle.Asylum] = (
             new LocalizedClue(
                 // <translatable-block: id="content.clue.infirmary-register" context="Infirmary case clue shown in effects, clue lists, and generated completion reports">
                 new StoryClue(
@@ -176,7 +176,7 @@ static class CaseStoryNotes
                 "Nadat hij het rietje had gebroken, telde de hutwachter nog tweemaal het fluitsignaal van de kliniek. Hij vroeg de boerderij de lamp na 11:59 uit te laten. Toch ging diezelfde lamp opnieuw aan."
                 /* </translatable-block> */
                 )),
-        [HouseStyle.HollowFarmhouse] = (
+        [HouseStyle.Farmhouse] = (
             new LocalizedClue(
                 // <translatable-block: id="content.clue.farmhouse-hook" context="Hollow Farmhouse case clue shown in effects, clue lists, and generated completion reports">
                 new StoryClue(
@@ -230,7 +230,7 @@ static class CaseStoryNotes
                 "Op de dienstkaart aan de hijsband staat dat om 11:59 een laatste signaal naar de kapel van het landhuis moest. De wachter streepte het door toen de brandstof op was. De volgende nacht antwoordde de kapelbel toch."
                 /* </translatable-block> */
                 )),
-        [HouseStyle.Manor] = (
+        [HouseStyle.Victorian] = (
             new LocalizedClue(
                 // <translatable-block: id="content.clue.manor-bell" context="Manor case clue shown in effects, clue lists, and generated completion reports">
                 new StoryClue(
@@ -277,8 +277,8 @@ static class CaseStoryNotes
             // notes until a third field is added to the tuple and an arm is added here.
             return site switch
             {
-                ObservatoryCaseSiteKind.Supports => notes.Supports.Note,
-                ObservatoryCaseSiteKind.Routing => notes.Routing.Note,
+                ObservatoryCaseSiteKind.Darkroom => notes.Supports.Note,
+                ObservatoryCaseSiteKind.WorkshopCrank => notes.Routing.Note,
                 _ => null,
             };
         }

@@ -75,7 +75,7 @@ internal static class DutchCaseCatalog
     {
         // Manor tuples, in enum order: bell, altar, circle, register, gate mechanism, then the two
         // exits.
-        Registrar(catalog, HouseStyle.Manor, "Dossier Blackwood Manor",
+        Registrar(catalog, HouseStyle.Victorian, "Dossier Blackwood Manor",
             ("IJzeren bel", "Pak de ijzeren bel", "Je hebt de ijzeren bel gevonden. Breng hem naar het altaar in de kapel."),
             ("Kapelaltaar", "Leg de bel op het altaar", "De bel staat klaar. Voltooi de bezegeling bij de cirkel in de kapel."),
             ("Bezweringscirkel", "Bezegel het huis bij de cirkel", "De kapelbel luidt. Verlaat het gebouw via de kapeldeur."),
@@ -91,7 +91,7 @@ internal static class DutchCaseCatalog
             ("Kelderhek", "Draai het kelderhek open", "Het kelderhek staat open. Neem de lage doorgang naar buiten."),
             ("Uitgang hooizolder", "Ontsnap via de hooizolder", ""),
             ("Kelderdoorgang", "Ontsnap via de kelderdoorgang", ""));
-        Registrar(catalog, HouseStyle.Infirmary, "Dossier Verlaten Kliniek",
+        Registrar(catalog, HouseStyle.Asylum, "Dossier Verlaten Kliniek",
             ("Afdelingsregister", "Bekijk het afdelingsregister", "Het afdelingsregister koppelt de ambulancepoort aan de isolatiebediening in de beveiligingsruimte."),
             ("Isolatieterminal", "Isoleer de afdeling vanuit de beveiligingsruimte", "De lichten op de begane grond gaan uit. Ga naar de ambulancegarage."),
             ("Ambulancepoort", "Ontgrendel de ambulancepoort", "De ambulancepoort knalt open. De oprit is vrij."),
@@ -99,7 +99,7 @@ internal static class DutchCaseCatalog
             ("Dienstlift", "Roep de dienstlift", "De lift brengt de noodontgrendeling omlaag. Luister naar de bel."),
             ("Ambulanceoprit", "Ontsnap via de ambulanceoprit", ""),
             ("Uitgang dienstvleugel", "Ontsnap via de dienstvleugel", ""));
-        Registrar(catalog, HouseStyle.Lodge, "Dossier Jachthuis",
+        Registrar(catalog, HouseStyle.HuntingLodge, "Dossier Jachthuis",
             ("Jachtkaart", "Bekijk de kaart van de jachthut en de beek", "De kaart toont een doorwaadbare plek achter de jachthut. Zoek olie voor de uitkijklantaarn."),
             ("Lantaarnolie", "Vul de signaallantaarn bij", "De lantaarn is klaar. Steek hem aan bij de uitkijkpost naast de beek."),
             ("Uitkijkbaken", "Steek het uitkijkbaken aan", "Het baken brandt. Waad door de open beek naar de overkant."),
@@ -107,7 +107,7 @@ internal static class DutchCaseCatalog
             ("Grendel van het boshek", "Ontgrendel het boshek", "Het boshek staat open. Volg het dienstpad."),
             ("Overkant van de beek", "Ontsnap via de overkant van de beek", ""),
             ("Dienstpad in het bos", "Ontsnap via het dienstpad in het bos", ""));
-        Registrar(catalog, HouseStyle.Floodgate, "Dossier Overstroomd Landgoed",
+        Registrar(catalog, HouseStyle.FloodedEstate, "Dossier Overstroomd Landgoed",
             ("Pompsleutel", "Zoek de pompsleutel", "De sleutel past op de omloopklep in het ketelhuis."),
             ("Omloopklep", "Open de omloopklep", "Het water kan weg. Zet de pompen aan bij het bedieningspaneel."),
             ("Pompbediening", "Zet de kelderpompen aan", "De kelder loopt leeg. De lage route is nu rustig genoeg om over te steken."),
@@ -115,7 +115,7 @@ internal static class DutchCaseCatalog
             ("Daklier", "Bevestig de kabel en bedien de daklier", "De lier verraadt waar je bent. Ga naar de daktakel terwijl het harnas zakt."),
             ("Droge kelderdoorgang", "Ontsnap via de droge kelderdoorgang", ""),
             ("Reddingstakel", "Ontsnap via de reddingstakel", ""));
-        Registrar(catalog, HouseStyle.FogField, "Dossier Mistige Bijgebouwen",
+        Registrar(catalog, HouseStyle.Outbuildings, "Dossier Mistige Bijgebouwen",
             ("Kapellantaarn", "Pak de signaallantaarn uit de kapel", "Breng de lantaarn uit de kapel naar het wachthuisje."),
             ("Wachterssignaal", "Steek de lantaarn van de wachter aan", "Het wachthuisje geeft antwoord. Steek het baken op het erf aan om het hek te openen."),
             ("Erfbaken", "Geef het lichtsignaal door over het erf", "Het baken ontgrendelt het noordelijke hek. Steek het erf over om te ontkomen."),

@@ -178,11 +178,11 @@ internal sealed class FootstepPlaybackState
 
     public static FootstepGait ResolveGait(ActorState actor)
     {
-        if (actor.Team == Team.Hunter)
+        if (actor.Team == Team.Haunted)
             return FootstepGait.Hunter;
         return actor.IsCrouching
-            ? FootstepGait.SurvivorWalk
-            : actor.IsSprinting ? FootstepGait.SurvivorSprint : FootstepGait.SurvivorJog;
+            ? FootstepGait.Crouch
+            : actor.IsSprinting ? FootstepGait.Sprint : FootstepGait.Walk;
     }
 
     private static bool ShouldSuppress(ActorState actor)
@@ -248,9 +248,4 @@ internal enum FootstepMotionKind
     Discontinuous,
     Suppressed,
     Airborne,
-    Idle,
-    Dead,
-    Silent,
-    Reset,
-    Teleport,
 }

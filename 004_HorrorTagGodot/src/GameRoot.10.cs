@@ -24,11 +24,11 @@ public partial class GameRoot : Node3D
 
         _listeningDevice = AddPicker("Listening device", 90, ["Choose device", "Headphones", "Speakers", "Other"]);
         _listeningDevice.ItemSelected += _ => RefreshListeningDrill();
-        _listeningMix = AddPicker("Game mix", 650, AudioMixOptions.Select(option => option.SettingText).ToArray());
+        _listeningMix = AddPicker("Game mix", 650, AudioMixOptions.Select(option => option.Noun).ToArray());
         OptionButton AddPicker(string label, float x, string[] choices)
         {
             OnlineText(_listeningDrill, label, new Vector2(x, 158), new Vector2(530, 30), 17);
-            var picker = new OptionButton { AccessibilityName = label, Position = new Vector2(x, 192), Size = new Vector2(540, 42) };
+            var picker = new OptionButton { TooltipText = label, Position = new Vector2(x, 192), Size = new Vector2(540, 42) };
             StyleMenuButton(picker);
             _listeningDrill.AddChild(picker);
             foreach (var choice in choices) picker.AddItem(choice);
@@ -151,7 +151,7 @@ public partial class GameRoot : Node3D
         // heading. Other cues turn the ear toward the source, except when the source sits almost
         // on the ear (squared length under 0.01), where normalizing the offset would fail.
         var front = IsListeningDirection(cue) || left.LengthSquared() < 0.01f
-            ? Vector3.Forward : ToWorldPoint(System.Numerics.Vector2.Normalize(left));
+            ? Vector3.Forward : ToWorldPoint(System.Numerics.Vector2.Normalize(left), 0f);
         _listeningEar!.LookAtFromPosition(earFront, earFront + front);
         _listeningEar.MakeCurrent();
         ApplyRoomAcoustics(AcousticRules.RoomAt(position.World.House, position.EarFloor, position.Ear), 8);

@@ -22,7 +22,7 @@ public partial class GameRoot
         // if no such room exists.
         if (cue is ListeningCue.Outdoors or ListeningCue.Left or ListeningCue.Right || IsListeningDirection(cue))
         {
-            _listeningLodge ??= ListeningWorld(HouseStyle.LakeHouse);
+            _listeningLodge ??= ListeningWorld(HouseStyle.HuntingLodge);
             var room = _listeningLodge.House.Layout.Rooms.First(item => item.Floor == 0 && OutbuildingRules.IsOutdoors(item) == (cue == ListeningCue.Outdoors));
             // Left puts the source one unit toward -X and every other cue here toward +X, so the
             // listener hears it to one side at the same floor.
@@ -73,7 +73,7 @@ public partial class GameRoot
     {
         House = HouseFactory.Create(new GameConfig
         {
-            MatchMode = MatchMode.CaseManual,
+            MatchMode = MatchMode.Case,
             Style = style,
             Seed = ListeningSeed,
             ProceduralHouses = true,
@@ -81,8 +81,8 @@ public partial class GameRoot
             HouseWidth = 40,
             HouseHeight = 28
         }),
-        MatchMode = MatchMode.CaseManual,
-        Phase = RoundPhase.Active
+        MatchMode = MatchMode.Case,
+        Phase = RoundPhase.Hunting
     };
 
     static ActorState ListeningActor(Vector2 point, int floor) => new()
@@ -92,7 +92,7 @@ public partial class GameRoot
         Position = point,
         Floor = floor,
         Team = Team.Hider,
-        Kind = ActorKind.Player
+        Kind = ActorKind.Human
     };
 
     static (DoorState Door, Vector2 Ear, Vector2 Source) ListeningDoor(HouseState house)
@@ -112,8 +112,8 @@ public partial class GameRoot
             // boundary does not match, so the restore below must run whatever the result.
             var canTest = new[] {
                 (DoorOpening.Open, AcousticBoundary.Open),
-                (DoorOpening.Ajar, AcousticBoundary.OpenDoor),
-                (DoorOpening.Closed, AcousticBoundary.ClosedDoor)
+                (DoorOpening.Ajar, AcousticBoundary.AjarDoor),
+                (DoorOpening.Closed, AcousticBoundary.Door)
             }.All(pair => {
                 door.Opening = pair.Item1;
                 // A door qualifies only if open, ajar and closed each give their own distinct
@@ -132,7 +132,7 @@ public partial class GameRoot
     {
         OnlineButton(_settingsPanel, "RUN BENCHMARK", new global::Godot.Vector2(554, 682), new global::Godot.Vector2(170, MotifSpaceBetweenPhrases), () => {
             CloseSettings();
-            StartBenchmark(false);
+            RunBenchmark(false);
         });
         _benchmarkStatus = CreateHudLabel(layer, new global::Godot.Vector2(26, 675), new global::Godot.Vector2(1150, 28), 16, new Color("#efdfb8"));
         _benchmarkStatus.Hide();
@@ -174,7 +174,7 @@ public partial class GameRoot
             BeginBenchmarkFullRound(scenario);
             return;
         }
-        var tagOut = scenario.Mode == MatchMode.TagOut;
+        var tagOut = scenario.Mode == MatchMode.Tag;
         var observatory = scenario.Style == HouseStyle.Observatory;
         _simulation = new GameSimulation(new GameConfig
         {
@@ -188,17 +188,17 @@ public partial class GameRoot
             HidingTimeSeconds = 0,
             RoundTimeSeconds = observatory ? 59 : 720
         });
-        var hider = _simulation.AddActor("Benchmark hider", Team.Hider, false, AiDifficulty.Pursuit,
+        var hider = _simulation.AddActor("Benchmark hider", Team.Hider, false, AiDifficulty.Hard,
             default, BenchmarkActorId(1), default);
         // The third argument is the negation of FirstAttack, unlike the hider's false and the
         // extras' true.
-        var hunter = _simulation.AddActor("Benchmark hunter", Team.Hunter, !scenario.FirstAttack, AiDifficulty.Predator,
-            scenario.Mode == MatchMode.CaseManual ? CaseMapRules.Hunter(scenario.Style) : HunterArchetype.Crypt,
+        var hunter = _simulation.AddActor("Benchmark hunter", Team.Haunted, !scenario.FirstAttack, AiDifficulty.Nightmare,
+            scenario.Mode == MatchMode.Case ? CaseMapRules.Hunter(scenario.Style) : HunterArchetype.Wraith,
             BenchmarkActorId(2), default);
         // The extras are actors 3 to 8: 3 to 6 are hiders and 7 and 8 are hunters. Their
         // archetypes cycle as index % 5, giving 3, 4, 0, 1, 2, 3.
         if (tagOut) for (var index = 3; index <= 8; index++)
-            _simulation.AddActor($"Benchmark {index}", index <= 6 ? Team.Hider : Team.Hunter, true, AiDifficulty.Predator,
+            _simulation.AddActor($"Benchmark {index}", index <= 6 ? Team.Hider : Team.Haunted, true, AiDifficulty.Nightmare,
                 (HunterArchetype)(index % 5), BenchmarkActorId(index), default);
         var state = _simulation.State;
         if (scenario.DoorTraversal)
@@ -212,7 +212,7 @@ public partial class GameRoot
         else if (state.Ritual is { } ritual)
         {
             foreach (var relic in ritual.Relics) relic.Delivered = true;
-            if (ritual.AlternateCircle.HasValue) ritual.CommittedCircle = RitualCircleChoice.Primary;
+            if (ritual.AlternateCircle.HasValue) ritual.CommittedCircle = RitualCircleChoice.Gallery;
             hider.Floor = ritual.AnchorFloor;
             hider.Position = ritual.AnchorPosition + new Vector2(-1.7f, 0);
             hider.Facing = Vector2.UnitX;
@@ -224,7 +224,7 @@ public partial class GameRoot
         }
         else if (scenario.FirstAttack)
         {
-            if (scenario.Mode == MatchMode.CaseManual)
+            if (scenario.Mode == MatchMode.Case)
             {
                 SetUpBenchmarkCaseAttack(state, hider, hunter);
             }
@@ -275,7 +275,7 @@ public partial class GameRoot
         {
             // The haunting is started once, on the first sampled frame in the Active phase, aimed
             // at the chosen passage door.
-            if (!_benchmarkPassageStarted && state.Phase == RoundPhase.Active)
+            if (!_benchmarkPassageStarted && state.Phase == RoundPhase.Hunting)
             {
                 state.HorrorDirector.ActiveHaunting = new HauntingEventState {
                     Serial = ++state.HorrorDirector.HauntingSerial, Kind = HauntingKind.PassageShift,
@@ -334,12 +334,12 @@ public partial class GameRoot
             return [driven];
         }
         if (!_benchmarkSampling || _benchmarkScenario is not { FirstAttack: true } || _benchmarkInjectedAttack ||
-            state.Phase != RoundPhase.Active || state.Tick < 4) return [localCommand];
+            state.Phase != RoundPhase.Hunting || state.Tick < 4) return [localCommand];
         _benchmarkInjectedAttack = true;
-        // The hunter's scripted EntangleClaw rides alongside the local command in the same tick,
+        // The hunter's scripted Jumpscare rides alongside the local command in the same tick,
         // aimed along its current facing.
         return [localCommand, new PlayerCommand(BenchmarkActorId(2), 1, Vector2.Zero, false, false,
-            null, AbilityKind.EntangleClaw, state.Actors[BenchmarkActorId(2)].Facing)];
+            null, AbilityKind.Jumpscare, state.Actors[BenchmarkActorId(2)].Facing)];
     }
 
     void RecordBenchmarkIncident(WorldIncident incident)
@@ -347,12 +347,12 @@ public partial class GameRoot
         if (!_benchmarkMeasuring) return;
         _benchmarkIncidents++;
         if (_benchmarkScenario is { FirstAttack: true } && incident.TargetActorId == _localActorId &&
-            incident.Kind is IncidentKind.TagOut or IncidentKind.CaseHit)
+            incident.Kind is IncidentKind.ActorTagged or IncidentKind.JumpscareHit)
         {
             _benchmarkPendingEvents.Add(("First attack", incident.Tick));
         }
         if (_benchmarkDoor is not null && incident.SourceActorId == _localActorId &&
-            incident.Kind == IncidentKind.DoorUse)
+            incident.Kind == IncidentKind.DoorToggled)
         {
             // Opening and closing are told apart by the incident's exact detail text, so any other
             // text is recorded as a closing.
@@ -403,7 +403,7 @@ public partial class GameRoot
     {
         // The hunter is pinned on the top floor for the full round length, so it cannot interfere
         // with the passage shift.
-        hunter.Floor = state.House.Layout.Floors - 1; hunter.Condition = ActorCondition.Pinned;
+        hunter.Floor = state.House.Layout.Floors - 1; hunter.Condition = ActorCondition.Stunned;
         hunter.ConditionTimer = _simulation!.Config.RoundTimeSeconds;
         foreach (var door in state.House.Doors.Values.Where(door => door.Floor == 0 && !door.IsSealed))
         {

@@ -54,10 +54,10 @@ public partial class GameRoot : Node3D
             hider.Position = firstSide;
             hider.Floor = candidate.Floor;
             hider.Facing = normal;
-            // The hunter is parked on floor 2 and held Caught for the whole round, so it cannot
+            // The hunter is parked on floor 2 and held Stunned for the whole round, so it cannot
             // interrupt the door loop.
             hunter.Floor = 2;
-            hunter.Condition = ActorCondition.Caught;
+            hunter.Condition = ActorCondition.Stunned;
             hunter.ConditionTimer = _simulation.Config.RoundTimeSeconds;
             return;
         }
@@ -79,9 +79,9 @@ public partial class GameRoot : Node3D
         {
             Input.ActionRelease("move_up");
             AimTowards(door.Position);
-            // Interaction is queued only during the Exchanging phase. Outside it, the walker just
+            // Interaction is queued only during the Hunting phase. Outside it, the walker just
             // stands facing the door.
-            _interactQueued = state.Phase == RoundPhase.Exchanging;
+            _interactQueued = state.Phase == RoundPhase.Hunting;
         }
 
         var sidePoint = door.Position +
@@ -123,15 +123,15 @@ public partial class GameRoot : Node3D
         // match the event checks in the gate.
         scenarios.AddRange(ShowcaseBenchmarkScenarios.Where(scenario =>
             scenario.FirstAttack || scenario.PassageShift));
-        scenarios.Add(FullRound(HouseStyle.Utility, "Observatory"));
-        scenarios.Add(FullRound(HouseStyle.Mansion, "Manor"));
-        scenarios.Add(FullRound(HouseStyle.Transit, "Rail Depot"));
+        scenarios.Add(FullRound(HouseStyle.Observatory, "Observatory"));
+        scenarios.Add(FullRound(HouseStyle.Victorian, "Manor"));
+        scenarios.Add(FullRound(HouseStyle.RailDepot, "Rail Depot"));
         return scenarios.ToArray();
     }
 
     static BenchmarkScenario FullRound(HouseStyle style, string chapter) =>
         new(chapter + " Case full round", HorrorTag.Core.CaseMapRules.FirstSeed(style),
-            style, MatchMode.Case, fullRound: true);
+            style, MatchMode.Case, FullRound: true);
 
     void BeginBenchmarkFullRound(BenchmarkScenario scenario)
     {
@@ -310,7 +310,6 @@ public partial class GameRoot : Node3D
         {
             Name = "CaseCompanion",
             Text = "AI companion",
-            AccessibilityName = "Bring an AI companion into the Case",
             Position = new global::Godot.Vector2(91, 429),
             Size = new global::Godot.Vector2(177, 40),
             Visible = false,
@@ -321,21 +320,21 @@ public partial class GameRoot : Node3D
 
     bool TryQueueBotOrder(InputEvent input)
     {
-        // Orders are only taken from a local Hunter who can act in Case mode. In every other case
+        // Orders are only taken from a local hider who can act in Case mode. In every other case
         // the input is left for other handlers.
         var friendlyTurn = _simulation?.State is { MatchMode: MatchMode.Case } state &&
-            state.Actors.GetValueOrDefault(_localActorId) is { Team: Team.Hunters } actor && actor.CanAct;
+            state.Actors.GetValueOrDefault(_localActorId) is { Team: Team.Hider } actor && actor.CanAct;
         if (!friendlyTurn) return false;
         TeamworkAction? order = input switch
         {
-            _ when input.IsActionPressed("bot_follow") => TeamworkAction.Follow,
-            _ when input.IsActionPressed("bot_hold") => TeamworkAction.Hold,
-            _ when input.IsActionPressed("bot_interact") => TeamworkAction.Operator,
+            _ when input.IsActionPressed("bot_follow") => TeamworkAction.BotFollow,
+            _ when input.IsActionPressed("bot_hold") => TeamworkAction.BotHold,
+            _ when input.IsActionPressed("bot_interact") => TeamworkAction.BotInteract,
             InputEventJoypadButton { Pressed: true, ButtonIndex: var button } when Input.IsActionPressed("show_reference") => button switch
             {
-                JoyButton.DpadLeft => TeamworkAction.Follow,
-                JoyButton.DpadDown => TeamworkAction.Hold,
-                JoyButton.DpadRight => TeamworkAction.Operator,
+                JoyButton.DpadLeft => TeamworkAction.BotFollow,
+                JoyButton.DpadDown => TeamworkAction.BotHold,
+                JoyButton.DpadRight => TeamworkAction.BotInteract,
                 _ => null
             },
             _ => null
@@ -358,8 +357,8 @@ public partial class GameRoot : Node3D
         // The fixture passes only if every value in the legacy save loaded as expected. The marker
         // line printed below is what signals success.
         var fixtureReady = _credits == 2468 &&
-            _ownedCosmetics.Contains("coat/" + (int)HorrorTag.Core.SurvivorCoat.BraveryMedalLegacy) &&
-            _playerAppearance.Coat == HorrorTag.Core.SurvivorCoat.BraveryMedalLegacy &&
+            _ownedCosmetics.Contains("coat/" + (int)HorrorTag.Core.SurvivorCoat.MourningBlue) &&
+            _playerAppearance.Coat == HorrorTag.Core.SurvivorCoat.MourningBlue &&
             _rewardedRounds.Contains("legacy-release-fixture") &&
             _boundKeys.GetValueOrDefault("interact") == Key.Y &&
             Mathf.IsEqualApprox(_cameraShake, 0.35f);
@@ -393,18 +392,18 @@ public partial class GameRoot : Node3D
             if (HidingRules.IsPositionBlocked(state.House, actor.Floor, actor.Position)) continue;
             var room = HouseGeometry.FindRoom(state.House, actor.Floor, actor.Position);
             // Positions that are blocked, outside any room, or in a Gallery are skipped.
-            if (room is null || room.Kind == MansionRoomKind.Gallery) continue;
+            if (room is null || room.Kind == MansionRoomKind.GuestLanding) continue;
             var position = corner ? HorrorDirectorRules.FindCornerWatcherPosition(state, actor, door.Position) : door.Position;
             if (position is null) continue;
             actor.Facing = Vector2.Normalize(door.Position - actor.Position);
             _yaw = MathF.Atan2(-actor.Facing.X, -actor.Facing.Y);
             _pitch = 0;
-            state.Phase = RoundPhase.Exchanging;
+            state.Phase = RoundPhase.Hunting;
             state.PhaseTimeRemaining = 180;
             foreach (var other in state.Actors.Values.Where(other => other.Id != actor.Id))
             {
                 other.Floor = 2;
-                other.Condition = ActorCondition.Caught;
+                other.Condition = ActorCondition.Stunned;
                 other.ConditionTimer = 5;
             }
             // Keep the hand-posed capture to one clear break rather than a second overlapping
@@ -433,13 +432,13 @@ public partial class GameRoot : Node3D
         // not cut short.
         actor.TagImmunityUntilTick = state.Tick + _simulation.Config.TickRate * 10;
         foreach (var other in state.Actors.Values)
-            if (other.Id != actor.Id) other.Condition = ActorCondition.Resting;
+            if (other.Id != actor.Id) other.Condition = ActorCondition.RecoveringFromTag;
 
         // Unlike the other yaw calculations, the signs here are not negated, so the view looks
         // along towardHouse reversed, back at the door.
         _yaw = MathF.Atan2(towardHouse.X, towardHouse.Y);
         _pitch = 0;
-        state.Phase = RoundPhase.Exchanging;
+        state.Phase = RoundPhase.Hunting;
         state.PhaseTimeRemaining = 180;
         door.IsOpen = false;
         door.IsLocked = true;

@@ -21,9 +21,9 @@ public partial class GameRoot : Node3D
         // Picks the first reward above the current count that is not yet owned. When none remains,
         // the default entry has Mastered 0 and the unlock line is left off.
         var reward = MasteryRewards.FirstOrDefault(reward => reward.Mastered > mastered &&
-            !_ownedCosmetics.Contains(MasteryItem(reward.Name, reward.Tint).Key));
+            !_ownedCosmetics.Contains(MasteryItem(reward.Category, reward.Value).Key));
         _caseMasterySummary.Text = GameFormat("Cases mastered · {0}/{1}", mastered, CaseMapRules.SupportedStyles.Count) +
-            (reward.Mastered > 0 ? "\n" + GameFormat("Unlock {0} at {1} mastered.", MasteryItem(reward.Name, reward.Tint).Name, reward.Mastered) : "");
+            (reward.Mastered > 0 ? "\n" + GameFormat("Unlock {0} at {1} mastered.", MasteryItem(reward.Category, reward.Value).Name, reward.Mastered) : "");
     }
 
     void RestoreMasteryRewards()
@@ -51,7 +51,7 @@ public partial class GameRoot : Node3D
         }
         _soloMap.Select(_soloMap.GetItemIndex((int)style));
         _soloCaseCompanion.SetPressedNoSignal(false);
-        StartLocalMatch(MatchMode.FindTheTag, AiDifficulty.Rookie);
+        StartLocalMatch(MatchMode.Case, AiDifficulty.Easy);
         _caseRouteDiagnostic = new(
             route == "primary", _simulation.Config.TickRate);
     }
@@ -87,7 +87,7 @@ public partial class GameRoot : Node3D
         // Checking sooner could fail a route that did reach the debrief.
         await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
         await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
-        if (state.Phase != RoundPhase.Settlement || !_observatoryCaseDebrief.IsVisibleInTree() ||
+        if (state.Phase != RoundPhase.HidersWon || !_observatoryCaseDebrief.IsVisibleInTree() ||
             string.IsNullOrWhiteSpace(_observatoryCaseDebriefText.Text))
         {
             GD.PushError("CASE_ROUTE_QA_FAILED the escaped survivor did not see the case debrief");
@@ -153,7 +153,7 @@ public partial class GameRoot : Node3D
         _casinoBet = new()
         {
             Name = "CasinoBet", Position = new(778, 392), Size = new(270, 42),
-            AccessibilityName = "Roulette bet", TooltipText = "Choose a colour or a single number."
+            TooltipText = "Choose a colour or a single number."
         };
         StyleMenuButton(_casinoBet);
         _casinoBet.AddItem("Bet on red", (int)CasinoRouletteBetKind.Red);
@@ -189,11 +189,10 @@ public partial class GameRoot : Node3D
         {
             var result = new SpinBox
             {
-                Name = name, Position = bounds.Position, Size = bounds.Size, AccessibilityName = label,
+                Name = name, Position = bounds.Position, Size = bounds.Size, TooltipText = label,
                 MinValue = minimum, MaxValue = maximum, Step = 1, Value = minimum, Alignment = HorizontalAlignment.Center,
                 SelectAllOnFocus = true
             };
-            result.GetLineEdit().AccessibilityName = label;
             result.GetLineEdit().AddThemeColorOverride("font_color", CasinoParchment);
             _casinoPanel.AddChild(result);
             return result;

@@ -67,7 +67,7 @@ public partial class GameRoot
         _cloudCode = new LineEdit
         {
             Name = "CloudCaseDeviceCode",
-            AccessibilityName = GameText("Evidence link code"),
+            TooltipText = GameText("Evidence link code"),
             PlaceholderText = GameText("Paste the code from your other device"),
             Position = new Vector2(90, 446), Size = new Vector2(695, 46), MaxLength = 96,
         };
@@ -120,17 +120,20 @@ public partial class GameRoot
         // Starting an action cancels any action still running. The superseded action ends quietly
         // through the OperationCanceledException handler.
         _cloudCaseAction?.Cancel();
-        var identity = new OnlineIdentity().LoadOrCreate();
+        // The sync identity is the saved party sign-in; a new one is created when none is saved.
+        ReadPartyCredentials();
+        var restored = _partyCredentials is not null;
         using var cancellation = new CancellationTokenSource();
         _cloudCaseAction = cancellation;
         RefreshCloudCaseControls();
-        _cloudCaseStatus.Text = GameText(identity.RestoredFromBackup
+        _cloudCaseStatus.Text = GameText(restored
             ? "Your sync identity was restored. Checking your Case profile..."
             : "Checking your Case profile...");
         try
         {
-            var api = new CloudCaseProfileApi();
-            _cloudCaseStatus.Text = GameText(await action(api, identity.Credentials, cancellation.Token));
+            var api = new CloudCaseProfileApi(LobbyApi);
+            var identity = await GetPartyCredentials(_onlineName.Text.Trim(), cancellation.Token);
+            _cloudCaseStatus.Text = GameText(await action(api, identity, cancellation.Token));
         }
         catch (OperationCanceledException)
         {
@@ -318,9 +321,9 @@ public partial class GameRoot
         if (!_usingController || _benchmarkRunning || _loadingLocalMatch || DiagnosticCapture || OnlineDiagnostic || _menu.Visible
             || _sessionPanel.Visible || _settingsPanel.Visible || _controlsPanel.Visible || RitualIntroActive) return;
         var state = _simulation?.State;
-        if (state is not { Phase: RoundPhase.Countdown or RoundPhase.Running }) return;
+        if (state is not { Phase: RoundPhase.Hiding or RoundPhase.Hunting }) return;
         var local = state.Actors.GetValueOrDefault(_localActorId);
-        if (local == null || local.Condition is ActorCondition.Down or ActorCondition.CapTimedOut) return;
+        if (local == null || local.Condition is ActorCondition.Captured or ActorCondition.Escaped) return;
         var look = Input.GetVector("look_left", "look_right", "look_up", "look_down");
         // Delta is clamped to 0.05 s, so a long frame cannot snap the camera. Horizontal turning
         // is faster than vertical, at 2.5 against 1.9.
@@ -375,7 +378,7 @@ public partial class GameRoot
     private void UpdateCreditCaches(GameState state, ActorState local)
     {
         var active = !IsHunterPractice(state) && _simulation?.Config.RitualTutorial == false
-            && state.Phase is RoundPhase.Countdown or RoundPhase.Running;
+            && state.Phase is RoundPhase.Hiding or RoundPhase.Hunting;
         if (!active)
         {
             if (_creditCacheRoot != null && GodotObject.IsInstanceValid(_creditCacheRoot)) _creditCacheRoot.Hide();

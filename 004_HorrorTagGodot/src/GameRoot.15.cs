@@ -77,7 +77,7 @@ public partial class GameRoot : Node3D
                 new Vector3(0f, 0.25f, 0f));
             // The glow light is skipped in Performance mode to save lighting cost; the token
             // meshes stay the same.
-            if (_graphicsQuality != GraphicsQualityMode.Performance)
+            if (_graphicsQuality != GraphicsQuality.Performance)
             {
                 mount.AddChild(new OmniLight3D
                 {
@@ -103,7 +103,7 @@ public partial class GameRoot : Node3D
         // round must never pay out.
         if (_creditCacheHouse != _houseRoot ||
             _creditCacheRound != CreditCacheRoundFor(state, local) ||
-            _onlineClient is { Status: not OnlineConnectionState.Disconnected })
+            _onlineClient is { Status: not OnlineConnectionState.Closed })
         {
             return null;
         }
@@ -186,10 +186,10 @@ public partial class GameRoot : Node3D
         // Keep this after first-frame setup so the benchmark includes real presentation cost.
         if (OS.GetCmdlineUserArgs().Contains("--benchmark"))
         {
-            StartBenchmark(true);
+            RunBenchmark(true);
             return;
         }
-        if (OnlineDiagnostic) { StartOnlineDiagnostic(); return; }
+        if (OnlineDiagnostic) { RunOnlineQaDiagnostic(); return; }
         if (DisplayServer.GetName() == "headless"
             && OS.HasEnvironment("HORROR_TAG_CASE_ROUTE_QA"))
         {
@@ -198,16 +198,16 @@ public partial class GameRoot : Node3D
         }
         if (OS.HasEnvironment("HORROR_TAG_AUTOSTART"))
         {
-            // An unknown or undefined mode name falls back to Domination.
+            // An unknown or undefined mode name falls back to Tag.
             MatchMode mode = Enum.TryParse(OS.GetEnvironment("HORROR_TAG_RELEASE_SMOKE_MODE"), out MatchMode parsed)
-                && Enum.IsDefined(parsed) ? parsed : MatchMode.Domination;
-            HouseStyle diagnosticStyle = mode == MatchMode.HuntersLodge
+                && Enum.IsDefined(parsed) ? parsed : MatchMode.Tag;
+            HouseStyle diagnosticStyle = mode == MatchMode.Case
                 && !OS.HasEnvironment("HORROR_TAG_CAPTURE_STYLE") ? HouseStyle.Observatory : DiagnosticMap();
             // The map list is looked up by the style's enum value used as an item id, so its ids
             // must match HouseStyle values.
             _soloMap.Select(_soloMap.GetItemIndex((int)diagnosticStyle));
-            StartLocalMatch(mode, AiDifficulty.Cunning);
-            CaptureDiagnosticFrame();
+            StartLocalMatch(mode, AiDifficulty.Hard);
+            CaptureStartupFrame();
         }
     }
 
@@ -232,7 +232,7 @@ public partial class GameRoot : Node3D
             if (_simulation.State.Tick == 5 && OS.HasEnvironment("HORROR_TAG_RELEASE_SMOKE"))
             {
                 GD.Print("HAUNTED_HUNTER_LOCAL_MATCH_READY");
-                if (IsObservatoryDemo && _simulation.State is { MatchMode: MatchMode.HuntersLodge, House: { Style: HouseStyle.Observatory } })
+                if (IsObservatoryDemo && _simulation.State is { MatchMode: MatchMode.Case, House: { Style: HouseStyle.Observatory } })
                     GD.Print("HAUNTED_HUNTER_OBSERVATORY_DEMO_READY");
             }
         }
@@ -445,17 +445,17 @@ public partial class GameRoot : Node3D
     private void StartRitualTutorial()
     {
         _simulation = new GameSimulation(new GameConfig { RitualTutorial = true });
-        EnterLocalMatch(_simulation.AddActor("You", Team.Survivor, false, appearance: _playerAppearance));
+        EnterLocalMatch(_simulation.AddActor("You", Team.Hider, false, appearance: _playerAppearance));
     }
 
     private void StartLocalMatch(MatchMode mode, AiDifficulty difficulty, CaseChallenge? challenge = null)
     {
         if (IsObservatoryDemo)
         {
-            mode = MatchMode.HuntersLodge;
+            mode = MatchMode.Case;
             challenge = null;
         }
-        bool caseMode = mode == MatchMode.HuntersLodge;
+        bool caseMode = mode == MatchMode.Case;
         CaseChallenge? caseChallenge = caseMode && challenge != null ? CaseSchedule.Find(challenge.Id) : null;
         // HORROR_TAG_SEED pins the seed for repeatable runs; it also turns off the first-seed rule
         // for case maps below.
@@ -485,12 +485,12 @@ public partial class GameRoot : Node3D
             Seed = seed, ProceduralHouses = true, HouseWidth = 40, HouseHeight = 28,
             Style = style, MatchMode = mode,
             HidingTimeSeconds = 10,
-            RoundTimeSeconds = mode == MatchMode.CaptureFlag ? 720
-                : mode == MatchMode.HuntersLodge ? 720
-                : mode == MatchMode.ThirdMode ? 1080 : 360,
-            SurvivalMissions = mode is MatchMode.CaptureFlag or MatchMode.ThirdMode,
-            Modifier = mode == MatchMode.Domination
-                ? RoundModifiers.TagRotation(_soloTagRound) : RoundModifier.None,
+            RoundTimeSeconds = mode == MatchMode.Escape ? 720
+                : mode == MatchMode.Case ? 720
+                : mode == MatchMode.Ritual ? 1080 : 360,
+            SurvivalMissions = mode is MatchMode.Escape or MatchMode.Ritual,
+            Modifier = mode == MatchMode.Tag
+                ? RoundModifiers.TagRotation(_soloTagRound) : RoundModifier.Standard,
             // Ordinary observatory matches begin with one same-device player.
             // The optional AI case companion restores a second Survivor only when
             // its setting is enabled before the case route starts.
@@ -502,36 +502,36 @@ public partial class GameRoot : Node3D
             // use their own route pacing and are not intentionally slowed as drills.
             HunterSpeedMultiplier = caseMode ? 1f : GetSoloHunterSpeed()
         });
-        // Advances the tag rotation for the next Domination match only; it cycles through 0, 1, 2.
-        if (mode == MatchMode.Domination) _soloTagRound = (_soloTagRound + 1) % 3;
+        // Advances the tag rotation for the next Tag match only; it cycles through 0, 1, 2.
+        if (mode == MatchMode.Tag) _soloTagRound = (_soloTagRound + 1) % 3;
         ActorState local;
         if (_playAsHunter && !caseMode)
         {
-            local = _simulation.AddActor("You", Team.Hunter, false, difficulty, firstHunter, appearance: _playerAppearance);
-            _simulation.AddActor("Mara", Team.Survivor, true, difficulty);
-            _simulation.AddActor("Noah", Team.Survivor, true, difficulty);
-            _simulation.AddActor("Iris", Team.Survivor, true, difficulty);
+            local = _simulation.AddActor("You", Team.Haunted, false, difficulty, firstHunter, appearance: _playerAppearance);
+            _simulation.AddActor("Mara", Team.Hider, true, difficulty);
+            _simulation.AddActor("Noah", Team.Hider, true, difficulty);
+            _simulation.AddActor("Iris", Team.Hider, true, difficulty);
             // Slot 0 is the local player here, so AI Hunters fill slots from 1 and the total
             // Hunter count stays at configuredHunterCount.
             for (int slot = 1; slot < configuredHunterCount; slot++)
             {
                 HunterArchetype hunter = HunterForSlot(firstHunter, slot, hunterRandom);
                 _simulation.AddActor(HunterProfile.For(hunter).Title,
-                    Team.Hunter, true, difficulty, hunter);
+                    Team.Haunted, true, difficulty, hunter);
             }
         }
         else
         {
-            local = _simulation.AddActor("You", Team.Survivor, false, difficulty, appearance: _playerAppearance);
+            local = _simulation.AddActor("You", Team.Hider, false, difficulty, appearance: _playerAppearance);
             // In case mode the second Survivor appears only with the companion option, matching
             // CaseSoloSelfRelease being set only when no companion is present.
             if (!caseMode || soloCaseCompanion)
-                _simulation.AddActor("Mara", Team.Survivor, true, difficulty);
+                _simulation.AddActor("Mara", Team.Hider, true, difficulty);
             for (int slot = 0; slot < configuredHunterCount; slot++)
             {
                 HunterArchetype hunter = caseMode ? firstHunter : HunterForSlot(firstHunter, slot, hunterRandom);
                 _simulation.AddActor(HunterProfile.For(hunter).Title,
-                    Team.Hunter, true, difficulty, hunter);
+                    Team.Haunted, true, difficulty, hunter);
             }
         }
         EnterLocalMatch(local);

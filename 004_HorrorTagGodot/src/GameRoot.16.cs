@@ -22,7 +22,7 @@ public partial class GameRoot
         // Online, input is only read while connected and during a hunt phase; otherwise queued
         // input and toggles are cleared so nothing fires late.
         if (_onlineClient is not null && (_onlineClient.Status != OnlineConnectionState.Connected ||
-                                          _simulation.State.Phase is not (RoundPhase.Hunt or RoundPhase.FinalHunt)))
+                                          _simulation.State.Phase is not (RoundPhase.Hunting or RoundPhase.Hiding)))
         {
             ClearQueuedInputs(false);
             ResetMatchInputToggles();
@@ -61,8 +61,8 @@ public partial class GameRoot
             move = System.Numerics.Vector2.Normalize(move);
         }
         System.Numerics.Vector2 look = new(-MathF.Sin(_yaw), -MathF.Cos(_yaw));
-        ToolKind? tool = me.Team != Team.Jack ? null : _queuedTool;
-        AbilityKind? ability = me.Team != Team.Hunter ? null : _queuedAbility;
+        ToolKind? tool = me.Team != Team.Hider ? null : _queuedTool;
+        AbilityKind? ability = me.Team != Team.Haunted ? null : _queuedAbility;
         bool wantsPuzzleKey = freeLook && HasPuzzleKeyContext(me);
         SealRune? puzzleKey = wantsPuzzleKey && _queuedRunes.TryDequeue(out SealRune queuedPuzzleKey)
             ? queuedPuzzleKey
@@ -83,12 +83,12 @@ public partial class GameRoot
             rattleQueued,
             _jumpQueued,
             puzzleKey,
-            freeLook && me.Team == Team.Jack && _rattleQueued,
+            freeLook && me.Team == Team.Hider && _rattleQueued,
             nightVisionToggleQueued,
-            freeLook && me.Team == Team.Jack && _nightVisionToggleQueued,
-            freeLook && me.Team == Team.Jack && _doorSlamQueued,
-            freeLook && me.Team == Team.Jack && _throwPropQueued && !_dropPropQueued,
-            freeLook && me.Team == Team.Jack && _dropPropQueued,
+            freeLook && me.Team == Team.Hider && _nightVisionToggleQueued,
+            freeLook && me.Team == Team.Hider && _doorSlamQueued,
+            freeLook && me.Team == Team.Hider && _throwPropQueued && !_dropPropQueued,
+            freeLook && me.Team == Team.Hider && _dropPropQueued,
             _throwPropQueued && !_dropPropQueued ? Math.Clamp(_pitch, -Mathf.Pi * 0.5f, Mathf.Pi * 0.5f) : 0f,
             spectating && !_sessionPanel.Visible ? _queuedSpectatorScare : null,
             freeLook || CanSendQueuedTeamPing(_simulation.State, me) ? _queuedTeamwork : null);
@@ -203,7 +203,7 @@ public partial class GameRoot
         }
 
         // A real plan door, including its hinge and strike-plate gestures.
-        var doorState = new DoorState { Id = 2, Position = new(-2.78f, -1.64f), Orientation = DoorOrientation.North };
+        var doorState = new DoorState { Id = 2, Position = new(-2.78f, -1.64f), Orientation = DoorOrientation.Horizontal };
         DoorVisual visual = CreateHingedDoor(doorState, woodFloor, false);
         landing.AddChild(visual.Hinge);
         landing.AddChild(visual.Strike);
@@ -235,12 +235,12 @@ public partial class GameRoot
     {
         var contactKind = incident.Kind switch
         {
-            IncidentKind.DoorOpened when incident.Detail == "The door slams shut." => DoorContactKind.Slam,
-            IncidentKind.DoorOpened when incident.Detail is "The door creaks open." or "The latch opens quietly." => DoorContactKind.Open,
-            IncidentKind.DoorOpened when incident.Detail is "The door groans shut." or "The latch closes quietly." => DoorContactKind.Close,
-            IncidentKind.DoorOpened when incident.Detail == "The door eases ajar." => DoorContactKind.CrackOpen,
-            IncidentKind.DoorOpened when incident.Detail == "The ajar door eases shut." => DoorContactKind.CrackClose,
-            IncidentKind.DoorLocked => incident.Detail == "Barricade" ? DoorContactKind.Barricade : DoorContactKind.Lock,
+            IncidentKind.DoorToggled when incident.Detail == "The door slams shut." => DoorContactKind.Slam,
+            IncidentKind.DoorToggled when incident.Detail is "The door creaks open." or "The latch opens quietly." => DoorContactKind.Open,
+            IncidentKind.DoorToggled when incident.Detail is "The door groans shut." or "The latch closes quietly." => DoorContactKind.Close,
+            IncidentKind.DoorToggled when incident.Detail == "The door eases ajar." => DoorContactKind.CrackOpen,
+            IncidentKind.DoorToggled when incident.Detail == "The ajar door eases shut." => DoorContactKind.CrackClose,
+            IncidentKind.DoorSecured => incident.Detail == "Barricade" ? DoorContactKind.Barricade : DoorContactKind.Lock,
             IncidentKind.DoorUnlocked => incident.Detail == "Forced" ? DoorContactKind.ForceOpen : DoorContactKind.Unlock,
             _ => (DoorContactKind?)null
         };
@@ -420,7 +420,7 @@ public partial class GameRoot
         }
 
         ApplySignatureJambMotion(door, ref knobCorrection, ref strikeOffset);
-        Vector3 outward = door.Orientation == DoorOrientation.North ? Vector3.Back : Vector3.Left;
+        Vector3 outward = door.Orientation == DoorOrientation.Horizontal ? Vector3.Back : Vector3.Left;
         Vector3 rotation = new(door.HasFallen ? Mathf.Pi * 0.5f : 0f, door.HasFallen ? 0f : targetAngle * side + HauntedDoorAngle(door, side), 0);
         var latest = visual.LastPose;
         // Node transforms are written only when a value changes from the last pose; LastPose is

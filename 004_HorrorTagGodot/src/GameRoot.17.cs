@@ -10,7 +10,7 @@ public partial class GameRoot : Node3D
 {
 	private bool PlaySpatialContactSound(
 		AudioStream stream, Vector3 source, string bus,
-		float volume, float pitch, float offset = 0f, bool priority = false)
+		float volume, float pitch = 1f, float offset = 0f, bool priority = false)
 	{
 		var voice = _doorContactVoices.FirstOrDefault(candidate =>
 			!candidate.Playing);
@@ -201,7 +201,7 @@ public partial class GameRoot : Node3D
 		var selector = new OptionButton
 		{
 			Position = position, Size = size, FitToLongestItem = false,
-			AccessibilityName = "Game mode", TooltipText = "Choose a survival mission or the Tag minigame."
+			TooltipText = "Choose a survival mission or the Tag minigame."
 		};
 		// The item ids are not in list order: TAG is id 0 but comes after the separator, and
 		// Select(0) picks the first item by index, which is RITUAL.
@@ -318,10 +318,10 @@ public partial class GameRoot : Node3D
 		_escapeObjectiveLabel.Visible = inMatch && state.Escape is not null;
 		if (state.Escape is not { } escape) return;
 		UpdateEscapeWorld(escape);
-		// The exit light's emission pulses only in the Grounded final-act stage; otherwise it
+		// The exit light's emission pulses only in the EscapeRun final-act stage; otherwise it
 		// holds steady at 1.2.
 		if (_openExitMark?.MaterialOverride is StandardMaterial3D gateMaterial)
-			gateMaterial.EmissionEnergyMultiplier = FinalActRules.Stage(state) is FinalActStage.Grounded
+			gateMaterial.EmissionEnergyMultiplier = FinalActRules.Stage(state) is FinalActStage.EscapeRun
 				? 1.25f + 0.23f * Mathf.Sin(Time.GetTicksMsec() * 0.004f)
 				: 1.2f;
 
@@ -342,30 +342,30 @@ public partial class GameRoot : Node3D
 		if (_escapeHudState is { } unchangedState && unchangedState == stateKey) return;
 		_escapeHudState = stateKey;
 		var time = TimeSpan.FromSeconds(remaining);
-		// The shortcut callout is appended only for the Hunter team value.
-		var call = local.Team == Team.Hunter ? EscapeShortcutCallout(state, shortcut) : string.Empty;
-		if (state.Phase == RoundPhase.Hunt && escape.BackupCircuitFloor is null)
+		// The shortcut callout is appended only for the hider team value.
+		var call = local.Team == Team.Hider ? EscapeShortcutCallout(state, shortcut) : string.Empty;
+		if (state.Phase == RoundPhase.Hiding && escape.BackupCircuitFloor is null)
 			_escapeObjectiveLabel.Text = $"ESCAPE  {time:mm\\:ss}\nBreak the seals when the hunt begins.{call}";
 		else if (escape.ExitUnlocked)
 			_escapeObjectiveLabel.Text = _presentOutbuildings
-				? $"HATCH OPEN  {time:mm\\:ss}\n{(local.Team == Team.Hunter
+				? $"HATCH OPEN  {time:mm\\:ss}\n{(local.Team == Team.Hider
 					? $"Step into the escape hatch outside.{call}"
 					: "Stop the hiders at the escape hatch.")}"
-				: $"EXIT OPEN  {time:mm\\:ss}\n{(local.Team == Team.Hunter ? $"Reach the end of the Entrance Gallery.{call}" : "Stop the hiders in the Entrance Gallery.")}";
+				: $"EXIT OPEN  {time:mm\\:ss}\n{(local.Team == Team.Hider ? $"Reach the end of the Entrance Gallery.{call}" : "Stop the hiders in the Entrance Gallery.")}";
 		else if (escape.BackupCircuitFloor is { } floor &&
 			state.House.FuseCircuits.TryGetValue(floor, out var source))
 		{
 			var target = EscapeRules.BackupCircuitRoom(state.House, source);
-			var prefix = state.Phase == RoundPhase.Hunt
+			var prefix = state.Phase == RoundPhase.Hiding
 				? "BACKUP POWER · HUNT BEGINS"
-				: local.Team == Team.Hunter ? "BACKUP POWER" : "GUARD THE MAIN SEAL";
+				: local.Team == Team.Hider ? "BACKUP POWER" : "GUARD THE MAIN SEAL";
 			var restored = escape.BackupCircuitRestored ? " · Restored" : string.Empty;
 			_escapeObjectiveLabel.Text = $"{prefix}  {time:mm\\:ss}\nMain seal: {SealLabel(escape.Seals[0], ref state)}\n" +
 				$"Second seal: {SealLabel(escape.Seals[1], ref state)} OR\nExit fuse: {target?.Name ?? "Fuse box"} · {ManorFloorName(floor)}{restored}{call}";
 		}
 		else
 		{
-			var prefix = local.Team == Team.Hunter ? "BREAK THE MANOR SEALS" : "GUARD THE MANOR SEALS";
+			var prefix = local.Team == Team.Hider ? "BREAK THE MANOR SEALS" : "GUARD THE MANOR SEALS";
 			_escapeObjectiveLabel.Text = $"{prefix}  {time:mm\\:ss}\n{SealLabel(escape.Seals[0], ref state)}\n{SealLabel(escape.Seals[1], ref state)}{call}";
 		}
 	}
@@ -374,9 +374,9 @@ public partial class GameRoot : Node3D
 	{
 		if (shortcut is null ||
 			EscapeShortcutRules.GetHandle(state.House, shortcut.DoorId,
-				EscapeShortcutSide.South) is not { } south ||
+				EscapeShortcutSide.A) is not { } south ||
 			EscapeShortcutRules.GetHandle(state.House, shortcut.DoorId,
-				EscapeShortcutSide.North) is not { } north) return string.Empty;
+				EscapeShortcutSide.B) is not { } north) return string.Empty;
 		var southRoom = HouseGeometry.FindRoom(state.House, south.Floor, south.Approach)?.Name ?? "Handle A";
 		var northRoom = HouseGeometry.FindRoom(state.House, north.Floor, north.Approach)?.Name ?? "Handle B";
 		if (shortcut.IsOpened) return $"\nShortcut open · {southRoom} to {northRoom}";
@@ -384,6 +384,6 @@ public partial class GameRoot : Node3D
 			return $"\nShortcut · {southRoom} + {northRoom} · {ManorFloorName(south.Floor)}";
 		// Seconds until the armed handle expires, rounded up and floored at zero when formatted.
 		var seconds = MathF.Ceiling((shortcut.ExpiresAtTick - state.Tick) * _simulation.Config.FixedDelta);
-		return $"\nShortcut {armed} armed · {EscapeShortcutRules.Opposite(armed)} in {(armed == EscapeShortcutSide.South ? northRoom : southRoom)} · {Math.Max(0f, seconds):0}s";
+		return $"\nShortcut {armed} armed · {EscapeShortcutRules.Opposite(armed)} in {(armed == EscapeShortcutSide.A ? northRoom : southRoom)} · {Math.Max(0f, seconds):0}s";
 	}
 }

@@ -12,7 +12,7 @@ public partial class GameRoot
     private string? EscapeInteractionPrompt(GameState state, ActorState actor, string interactKey)
     {
         EscapeState? escape = state.Escape;
-        if (escape is null || state.Phase != RoundPhase.Active)
+        if (escape is null || state.Phase != RoundPhase.Hunting)
         {
             return null;
         }
@@ -75,9 +75,9 @@ public partial class GameRoot
 
     private static string RoundResultsTitle(GameState state) => GameText(state.MatchMode switch
     {
-        MatchMode.CaseFile => state.Phase == RoundPhase.EscapeWon ? "THE CASE IS CLOSED" : "THE CASE IS UNRESOLVED",
-        MatchMode.CaptureTheTag => state.Phase == RoundPhase.EscapeWon ? "THE HIDERS ESCAPED" : "THE MANOR HELD",
-        MatchMode.FriendsNight => state.Phase == RoundPhase.EscapeWon ? "THE RITUAL BROKE THE CURSE" : "THE MANOR CLAIMED THE RELICS",
+        MatchMode.Case => state.Phase == RoundPhase.HidersWon ? "THE CASE IS CLOSED" : "THE CASE IS UNRESOLVED",
+        MatchMode.Escape => state.Phase == RoundPhase.HidersWon ? "THE HIDERS ESCAPED" : "THE MANOR HELD",
+        MatchMode.Ritual => state.Phase == RoundPhase.HidersWon ? "THE RITUAL BROKE THE CURSE" : "THE MANOR CLAIMED THE RELICS",
         _ => "DAWN HAS COME",
     });
 
@@ -101,8 +101,8 @@ public partial class GameRoot
         _escapeShortcutVisual = null;
         HouseState? house = _simulation?.State.House;
         if (shortcut is null || house is null || !house.Doors.TryGetValue(shortcut.DoorId, out DoorState? door)
-            || EscapeShortcutRules.GetHandle(house, door.Id, EscapeShortcutSide.Attic) is not { } first
-            || EscapeShortcutRules.GetHandle(house, door.Id, EscapeShortcutSide.Cellar) is not { } second)
+            || EscapeShortcutRules.GetHandle(house, door.Id, EscapeShortcutSide.A) is not { } first
+            || EscapeShortcutRules.GetHandle(house, door.Id, EscapeShortcutSide.B) is not { } second)
         {
             return;
         }
@@ -290,7 +290,7 @@ public partial class GameRoot
         {
             Position = position,
             Size = size,
-            AccessibilityName = label,
+            TooltipText = label,
             FitToLongestItem = false,
         };
         StyleMenuButton(picker);
@@ -360,8 +360,8 @@ public partial class GameRoot
             return;
         }
         _evidenceRoom.Hide();
-        _soloMode.Select(_soloMode.GetItemIndex((int)MatchMode.CaseFile));
-        OpenSoloSetup(promptForGuest: false);
+        _soloMode.Select(_soloMode.GetItemIndex((int)MatchMode.Case));
+        OpenSoloSetup(tag: false);
         // Dossier ids and solo map ids are both HouseStyle values, so the same id maps straight
         // across.
         _soloMap.Select(_soloMap.GetItemIndex(_dossierMap.GetSelectedId()));
@@ -382,11 +382,11 @@ public partial class GameRoot
         // to half width there.
         _investigateCase.Size = new Vector2(prologue ? 282f : 580f, _investigateCase.Size.Y);
         _mainEvidenceHeading.Text = GameText(CaseMapRules.GetSite(style,
-            ObservatoryCaseSiteKind.MarkedShelf).Name).ToUpperInvariant();
+            ObservatoryCaseSiteKind.DomeExit).Name).ToUpperInvariant();
         _alternateEvidenceHeading.Text = GameText(CaseMapRules.GetSite(style,
-            ObservatoryCaseSiteKind.BlackRedCrossing).Name).ToUpperInvariant();
-        _mainEvidence.Text = EvidenceText(CaseEvidence.Main, ObservatoryCaseSiteKind.ServiceRegister);
-        _alternateEvidence.Text = EvidenceText(CaseEvidence.Alternate, ObservatoryCaseSiteKind.WardenStation);
+            ObservatoryCaseSiteKind.GarageExit).Name).ToUpperInvariant();
+        _mainEvidence.Text = EvidenceText(CaseEvidence.Main, ObservatoryCaseSiteKind.Darkroom);
+        _alternateEvidence.Text = EvidenceText(CaseEvidence.Alternate, ObservatoryCaseSiteKind.WorkshopCrank);
 
         string EvidenceText(CaseEvidence route, ObservatoryCaseSiteKind first) =>
             routes.HasFlag(route) ? GameText("Recorded in your evidence.") :
@@ -468,13 +468,13 @@ public partial class GameRoot
         }
         CaseChallenge challenge = SelectedArchiveCase;
         _evidenceRoom.Hide();
-        LoadSoloMatch(MatchMode.CaseFile, challenge.Difficulty, challenge);
+        LoadSoloMatch(MatchMode.Case, challenge.Difficulty, challenge);
     }
 
     private async Task HostArchivedCase()
     {
         CaseChallenge challenge = SelectedArchiveCase;
-        await CreateFriendsNightRoom(MatchMode.CaseFile, challenge);
+        await CreateFriendsNightRoom(MatchMode.Case, challenge);
         // The room is hidden only if a room was actually created. On failure it stays open so the
         // status can be read.
         if (_onlineClient is not null)
@@ -485,14 +485,14 @@ public partial class GameRoot
 
     private static string CaseBriefing(HouseStyle style) => GameText(style switch
     {
-        HouseStyle.Chapel => "The chapel bell rang at 11:59 on three nights. The night staff left their coats on the pegs.",
-        HouseStyle.MentalHospital => "The ward register ends at 11:59. The same three names were signed on three different nights.",
-        HouseStyle.Cabin => "A hunter’s watch stopped at 11:59. Every night the creek beacon answers the same whistle.",
+        HouseStyle.Victorian => "The chapel bell rang at 11:59 on three nights. The night staff left their coats on the pegs.",
+        HouseStyle.Asylum => "The ward register ends at 11:59. The same three names were signed on three different nights.",
+        HouseStyle.HuntingLodge => "A hunter’s watch stopped at 11:59. Every night the creek beacon answers the same whistle.",
         HouseStyle.Farmhouse => "The farmhouse clocks stopped at 11:59. Someone keeps lighting a lamp between the chimes.",
-        HouseStyle.PowerPlant => "Each pump log ends at 11:59. The water reaches the same step even after the cellar is drained.",
+        HouseStyle.FloodedEstate => "Each pump log ends at 11:59. The water reaches the same step even after the cellar is drained.",
         HouseStyle.Observatory => "An astronomer vanished at 11:59. The darkroom printed another plate at that same minute the next night.",
-        HouseStyle.Station => "A final departure is stamped 11:59 every night. The station has been empty for years.",
-        HouseStyle.WiretapTower => "A watchman’s signal goes out at 11:59. The same reply comes back from the abandoned yard.",
+        HouseStyle.RailDepot => "A final departure is stamped 11:59 every night. The station has been empty for years.",
+        HouseStyle.Outbuildings => "A watchman’s signal goes out at 11:59. The same reply comes back from the abandoned yard.",
         _ => "Investigate the site and find a route out."
     });
 
@@ -506,22 +506,22 @@ public partial class GameRoot
 
     private static CaseEvidence RecoverCaseEvidence(GameState state, ActorState actor)
     {
-        // Evidence counts only when the actor escaped from a won Case File round and the journal
-        // ends with a Trapped event. It also needs this actor's latest accusation to name a site.
+        // Evidence counts only when the actor escaped from a won Case round and the journal
+        // ends with the RoundEnded entry. It also needs this actor's latest escape to name an exit site.
         // If any of these fails, the result is None.
-        if (state.MatchMode != MatchMode.CaseFile || state.Phase != RoundPhase.EscapeWon
+        if (state.MatchMode != MatchMode.Case || state.Phase != RoundPhase.HidersWon
             || actor.Condition != ActorCondition.Escaped
-            || state.ObservatoryCase?.Journal.LastOrDefault() is not { Kind: ObservatoryCaseEventKind.Trapped } ||
-                state.ObservatoryCase.Journal.LastOrDefault(entry => entry.Kind == ObservatoryCaseEventKind.Accusation
+            || state.ObservatoryCase?.Journal.LastOrDefault() is not { Kind: ObservatoryCaseEventKind.RoundEnded } ||
+                state.ObservatoryCase.Journal.LastOrDefault(entry => entry.Kind == ObservatoryCaseEventKind.Escaped
                     && entry.ActorId == actor.Id) is not { SiteKind: { } site })
         {
             return CaseEvidence.None;
         }
-        // Only the two accusation sites count as routes. Any other accused site records nothing.
+        // Only the two route exits count as routes. Any other exit records nothing.
         return site switch
         {
-            ObservatoryCaseSiteKind.MarkedShelf => CaseEvidence.Main,
-            ObservatoryCaseSiteKind.BlackRedCrossing => CaseEvidence.Alternate,
+            ObservatoryCaseSiteKind.DomeExit => CaseEvidence.Main,
+            ObservatoryCaseSiteKind.GarageExit => CaseEvidence.Alternate,
             _ => CaseEvidence.None,
         };
     }

@@ -43,7 +43,7 @@ public partial class GameRoot : Node3D
         {
             Name = "ExplorationMap",
             Position = new Vector2(952, 375), Size = new Vector2(302, 207), MouseFilter = Control.MouseFilterEnum.Ignore,
-            AccessibilityName = "Map of the current floor",
+            TooltipText = "Map of the current floor",
             Visible = false
         };
         layer.AddChild(_explorationMap);
@@ -64,7 +64,7 @@ public partial class GameRoot : Node3D
         }
         // Captured or eliminated players, and players who cannot see at the current tick, get no
         // map and no observation update.
-        bool visible = inMatch && local.Condition is not (ActorCondition.Captured or ActorCondition.Eliminated) && local.CanSeeAt(state.Tick);
+        bool visible = inMatch && local.Condition is not (ActorCondition.Captured or ActorCondition.Escaped) && local.CanSeeAt(state.Tick);
         _explorationMap.Visible = visible && _explorationMapRequested && house != null;
         if (!visible || house == null) return;
         var room = HouseGeometry.FindRoom(state.House, local.Floor, local.Position);
@@ -80,7 +80,7 @@ public partial class GameRoot : Node3D
     }
     bool PresentFinalActCue(WorldIncident incident)
     {
-        if (incident.Kind != IncidentKind.EndgameWarning) return false;
+        if (incident.Kind != IncidentKind.FinalActBegan) return false;
         // Acknowledge the host's authoritative sequencing even on headless
         // smoke, but perform no physical playback there.
         if (DisplayServer.GetName() == "headless" || _simulation is null
@@ -110,7 +110,7 @@ public partial class GameRoot : Node3D
         float requested = 0;
         // Only a survivor who can act, is not falling, and is crouched or hidden can peek, and
         // only while the mouse is captured and the session panel is closed.
-        if (actor.Team == Team.Survivor && actor.CanAct && !actor.IsInFallSequence
+        if (actor.Team == Team.Hider && actor.CanAct && !actor.IsInFallSequence
             && (actor.IsCrouching || actor.HiddenSpotId is not null)
             && Input.MouseMode == Input.MouseModeEnum.Captured && !_sessionPanel.Visible)
             requested = Input.GetActionStrength("peek_right") - Input.GetActionStrength("peek_left");
@@ -137,24 +137,24 @@ public partial class GameRoot : Node3D
     void PlayFirstPersonGesture(WorldIncident incident)
     {
         bool local = incident.SourceActorId == _localActorId;
-        // Only the local player's own actions, or rejections aimed at them, play a gesture, and
+        // Only the local player's own actions, or teamwork aimed at them, play a gesture, and
         // only while the local actor is a survivor.
-        if (!local && !(incident.Kind == IncidentKind.ActionRejected && incident.TargetActorId == _localActorId)
+        if (!local && !(incident.Kind == IncidentKind.Teamwork && incident.TargetActorId == _localActorId)
             || _simulation?.State is not { } state
-            || state.Actors.GetValueOrDefault(_localActorId) is not { Team: Team.Survivor } actor) return;
+            || state.Actors.GetValueOrDefault(_localActorId) is not { Team: Team.Hider } actor) return;
         var gesture = incident.Kind switch
         {
-            IncidentKind.DoorOpened when incident.Detail == "The door slams shut." => HandGesture.Shove,
-            IncidentKind.DoorOpened => HandGesture.Latch,
-            IncidentKind.WarningObserved or IncidentKind.ExitSignalObserved => HandGesture.Bolt,
-            IncidentKind.TorchBroken => HandGesture.Flashlight,
-            IncidentKind.GateTraversed => HandGesture.Bolt,
-            IncidentKind.StateChanged when local && incident.Detail.StartsWith("Hidden ", StringComparison.Ordinal)
+            IncidentKind.DoorToggled when incident.Detail == "The door slams shut." => HandGesture.Shove,
+            IncidentKind.DoorToggled => HandGesture.Latch,
+            IncidentKind.DoorSecured or IncidentKind.DoorUnlocked => HandGesture.Bolt,
+            IncidentKind.LanternToggled => HandGesture.Flashlight,
+            IncidentKind.EscapeShortcutChanged => HandGesture.Bolt,
+            IncidentKind.HideStateChanged when local && incident.Detail.StartsWith("Hidden ", StringComparison.Ordinal)
                 && actor.HiddenSpotId is int spotId && state.House.HideSpots.TryGetValue(spotId, out var spot)
                 && HidingRules.IsBed(spot) => HandGesture.SlideUnderBed,
-            IncidentKind.ActionRejected when local && incident.TargetActorId == null && incident.Detail == BraceConfirmation => HandGesture.Brace,
-            IncidentKind.ActionRejected when IsConfirmedRelicHandoff(state, incident) => local ? HandGesture.GiveRelic : HandGesture.ReceiveRelic,
-            IncidentKind.Knockdown or IncidentKind.Extracted when incident.TargetActorId is Guid teammate && teammate != actor.Id => HandGesture.Revive,
+            IncidentKind.Teamwork when local && incident.TargetActorId == null && incident.Detail == BraceConfirmation => HandGesture.Brace,
+            IncidentKind.Teamwork when IsConfirmedRelicHandoff(state, incident) => local ? HandGesture.GiveRelic : HandGesture.ReceiveRelic,
+            IncidentKind.SurvivorRescued or IncidentKind.VoodooRevived when incident.TargetActorId is Guid teammate && teammate != actor.Id => HandGesture.Revive,
             _ => (HandGesture?)null
         };
         if (gesture is not { } played) return;
@@ -186,7 +186,7 @@ public partial class GameRoot : Node3D
     void UpdateFirstPersonHands(ActorState actor, float delta)
     {
         _gestureRemaining = MathF.Max(0, _gestureRemaining - delta);
-        bool inFirstPerson = actor.Team == Team.Survivor && actor.CanAct && !_sessionPanel.Visible && !_menu.Visible;
+        bool inFirstPerson = actor.Team == Team.Hider && actor.CanAct && !_sessionPanel.Visible && !_menu.Visible;
         // The arms are rebuilt whenever the look changes. The old nodes are queued for freeing
         // first, so only one pair stays attached.
         if (inFirstPerson && (_flashlightHand is null || _handAppearance != actor.Appearance))
@@ -331,7 +331,7 @@ public partial class GameRoot : Node3D
         // Only a hunter sees the afterimage, and it is hidden while menus are open. It fades out
         // over the final 0.52 seconds of blindness.
         float blindSeconds = (float)(local.BlindedUntilTick - state.Tick) / tickRate;
-        bool blinded = local.Team == Team.Hunter && blindSeconds > 0f
+        bool blinded = local.Team == Team.Haunted && blindSeconds > 0f
             && !_sessionPanel.Visible && !_menu.Visible;
         _flareAfterimage.Visible = _flareBlindNotice.Visible = blinded;
         if (blinded)

@@ -43,8 +43,8 @@ public partial class GameRoot : Node3D
             _accessibilityPanel.Show();
             // Take the settings entry out of focus navigation while the panel is open, and put
             // focus on BACK so keyboard and gamepad users start there.
-            _accessibilityEntry.FocusMode = FocusModeEnum.None;
-            back.FocusMode = FocusModeEnum.All;
+            _accessibilityEntry.FocusMode = Control.FocusModeEnum.None;
+            back.FocusMode = Control.FocusModeEnum.All;
             back.GrabFocus();
         });
         AddAccessibilityToggle("Danger captions", "Show the direction of audible threats and objective cues.", new Vector2(165, 148), _dangerCaptions, value => _dangerCaptions = value);
@@ -74,6 +74,9 @@ public partial class GameRoot : Node3D
         // Apply the restored size and contrast to the HUD labels right away, not only after a
         // button press.
         ApplyHudTextPreferences();
+
+        // Shows the current size as its percentage of the base size, e.g. "HUD TEXT · 115%".
+        void UpdateHudTextSizeButton() => textSize.Text = GameFormat("HUD TEXT · {0}%", HudTextSizes[_hudTextSize]);
     }
 
     private void ApplyHudTextPreferences()
@@ -97,7 +100,7 @@ public partial class GameRoot : Node3D
 
     private void AddAccessibilityToggle(string label, string help, Vector2 position, bool initial, Action<bool> apply)
     {
-        var toggle = new CheckButton { Text = label, AccessibilityName = label, TooltipText = help };
+        var toggle = new CheckButton { Text = label, TooltipText = help };
         toggle.ButtonPressed = initial;
         toggle.Position = position;
         toggle.Size = new Vector2(335, 45);
@@ -164,21 +167,21 @@ public partial class GameRoot : Node3D
         if (_simulation?.State is not { } state || !state.Actors.TryGetValue(_localActorId, out var local)) return;
         // Only a WraithDrop melee gets a caption among melee incidents. Any other melee falls to
         // the default arm and returns below.
-        bool slamCaption = incident.Kind == IncidentKind.HunterMelee && incident.Detail == "WraithDrop";
+        bool slamCaption = incident.Kind == IncidentKind.SpellCast && incident.Detail == "WraithDrop";
         var danger = incident.Kind switch
         {
-            IncidentKind.HunterAttackWindup or IncidentKind.HunterCatch or IncidentKind.HunterSuppressionFire => ("Hunter attack", 18.0f),
-            IncidentKind.HunterMelee when slamCaption => ("Claws scrape overhead", 13.0f),
-            IncidentKind.HunterProximity => ("Hunter nearby", 16.0f),
-            IncidentKind.ProjectileImpact => ("Thrown object hits", 24.0f),
-            IncidentKind.RoomRoute when Enum.TryParse(incident.Detail, out RoomRouteHazard hazard) =>
+            IncidentKind.JumpscareHit or IncidentKind.ActorCaptured or IncidentKind.ActorTagged => ("Hunter attack", 18.0f),
+            IncidentKind.SpellCast when slamCaption => ("Claws scrape overhead", 13.0f),
+            IncidentKind.HunterTelltale => ("Hunter nearby", 16.0f),
+            IncidentKind.PropImpact => ("Thrown object hits", 24.0f),
+            IncidentKind.RoomRouteCrossed when Enum.TryParse(incident.Detail, out RoomRouteHazard hazard) =>
                 (RoomRouteRules.CrossingCue(hazard), 18.0f),
-            IncidentKind.DoorLifecycle when incident.Detail == "The door slams shut." =>
+            IncidentKind.DoorToggled when incident.Detail == "The door slams shut." =>
                 ("Door slams", DoorInteractionRules.SoundRange(incident.Detail)),
-            IncidentKind.DoorFires => (incident.Detail, 38.0f),
-            IncidentKind.ExitAlmostUnlocked or IncidentKind.ExitActivated => ("Exit bell", 42.0f),
-            IncidentKind.BossRoomAwakened => ("Ritual circle awakens", 40.0f),
-            IncidentKind.TripwireArmed => ("Circuit trips", 25.0f),
+            IncidentKind.DoorFell => (incident.Detail, 38.0f),
+            IncidentKind.RitualExitOpened or IncidentKind.EscapeExitOpened => ("Exit bell", 42.0f),
+            IncidentKind.RitualHoldoutStarted => ("Ritual circle awakens", 40.0f),
+            IncidentKind.FuseCircuitTripped => ("Circuit trips", 25.0f),
             _ => (null, 0f)
         };
         // Incident kinds with no caption map to a null text and stop here.
@@ -195,7 +198,7 @@ public partial class GameRoot : Node3D
         // Exit cues reserve 1250 and other cues 750, presumably in milliseconds. Slam captions do
         // not reserve a priority slot.
         if (!slamCaption)
-            PrioritizeDangerCue(incident.Kind is IncidentKind.ExitAlmostUnlocked or IncidentKind.ExitActivated ? 1250u : 750u);
+            PrioritizeDangerCue(incident.Kind is IncidentKind.RitualExitOpened or IncidentKind.EscapeExitOpened ? 1250u : 750u);
         // Caption the routed anchor.
         if (sound.Audible)
             ShowRoutedDangerCaption(danger.Item1, sound, local, effectiveSoundFloor, true);
@@ -212,7 +215,7 @@ public partial class GameRoot : Node3D
         ShowAudibleDangerCaption(caption, sound.IsMuffled, priority, direction);
     }
 
-    private void ShowRoutedDangerCaption(string caption, HunterSoundRoute sound, ActorState listener, int floor, bool priority)
+    private void ShowRoutedDangerCaption(string caption, HunterSoundRoute sound, ActorState listener, int floor, bool priority = false)
     {
         if (!sound.Audible) return;
         // Sound on the stair bus is treated as on the listener's floor, so its caption gives a
@@ -306,8 +309,8 @@ public partial class GameRoot : Node3D
         // toggling is allowed for every team.
         if (_toggleCrouch && input.IsActionPressed("crouch")) { _crouchLatched = !_crouchLatched; return true; }
         // Sprint and breath toggles apply only to survivors.
-        if (_toggleSprint && actor.Team == Team.Survivor && input.IsActionPressed("sprint")) { _sprintLatched = !_sprintLatched; return true; }
-        if (_toggleBreath && actor.Team == Team.Survivor && input.IsActionPressed("hold_breath")) { _breathLatched = !_breathLatched; return true; }
+        if (_toggleSprint && actor.Team == Team.Hider && input.IsActionPressed("sprint")) { _sprintLatched = !_sprintLatched; return true; }
+        if (_toggleBreath && actor.Team == Team.Hider && input.IsActionPressed("hold_breath")) { _breathLatched = !_breathLatched; return true; }
         return false;
     }
 
@@ -320,7 +323,7 @@ public partial class GameRoot : Node3D
         if (!canControl || !actor.CanAct) { ResetMatchInputToggles(); return default; }
         bool crouching = _toggleCrouch ? _crouchLatched : Input.IsActionPressed("crouch");
         // Non-survivors can only crouch, and sprint and breath are always false for them.
-        if (actor.Team != Team.Survivor) return (false, crouching, false);
+        if (actor.Team != Team.Hider) return (false, crouching, false);
         // Running out of stamina releases latched sprint and breath, as the tooltips describe.
         if (actor.Stamina <= 0) _sprintLatched = _breathLatched = false;
         // A latched breath holds only while still and in cover, meaning crouched or in a hiding
@@ -335,29 +338,29 @@ public partial class GameRoot : Node3D
 
     private static (Color Primary, Color Highlight) SkinColors(SkinTone tone) => tone switch
     {
-        SkinTone.Porcelain => (new Color("#d5a995"), new Color(1.16f, 1.19f, 1.17f)),
-        SkinTone.Amber => (new Color("#c29a81"), new Color("#e6ddd2")),
-        SkinTone.Espresso => (new Color("#9e7b54"), new Color("#baab86")),
-        SkinTone.Walnut => (new Color("#78503b"), new Color("#977d69")),
-        SkinTone.Obsidian => (new Color("#4e332a"), new Color("#69564f")),
+        SkinTone.Fair => (new Color("#d5a995"), new Color(1.16f, 1.19f, 1.17f)),
+        SkinTone.Light => (new Color("#c29a81"), new Color("#e6ddd2")),
+        SkinTone.Olive => (new Color("#9e7b54"), new Color("#baab86")),
+        SkinTone.Brown => (new Color("#78503b"), new Color("#977d69")),
+        SkinTone.Deep => (new Color("#4e332a"), new Color("#69564f")),
         _ => (new Color("#b08b73"), new Color("#c0bbb0"))
     };
 
     private static Color CoatColor(SurvivorCoat coat) => coat switch
     {
-        SurvivorCoat.Moss => new Color("#454c32"),
+        SurvivorCoat.FieldOlive => new Color("#454c32"),
         SurvivorCoat.Tobacco => new Color("#664938"),
-        SurvivorCoat.Wool => new Color("#573238"),
-        SurvivorCoat.Gaslamp => new Color("#554f38"),
-        SurvivorCoat.Slate => new Color("#2b3f51"),
-        SurvivorCoat.Charcoal => new Color("#666f64"),
-        SurvivorCoat.Naval => new Color("#284c42"),
-        SurvivorCoat.Plum => new Color("#423849"),
-        SurvivorCoat.Mahogany => new Color("#8c7152"),
-        SurvivorCoat.Olive => new Color("#5c603c"),
-        SurvivorCoat.Heather => new Color("#4e4541"),
-        SurvivorCoat.Mustard => new Color("#94713a"),
-        SurvivorCoat.Cadet => new Color("#354759"),
+        SurvivorCoat.Burgundy => new Color("#573238"),
+        SurvivorCoat.Gravedigger => new Color("#554f38"),
+        SurvivorCoat.MourningBlue => new Color("#2b3f51"),
+        SurvivorCoat.Saltworn => new Color("#666f64"),
+        SurvivorCoat.Stationmaster => new Color("#284c42"),
+        SurvivorCoat.ChapelKeeper => new Color("#423849"),
+        SurvivorCoat.CanvasDuster => new Color("#8c7152"),
+        SurvivorCoat.Gamekeeper => new Color("#5c603c"),
+        SurvivorCoat.FoundryApron => new Color("#4e4541"),
+        SurvivorCoat.Stormwatch => new Color("#94713a"),
+        SurvivorCoat.NightPorter => new Color("#354759"),
         _ => new Color("#35352f")
     };
 
@@ -381,7 +384,7 @@ public partial class GameRoot : Node3D
     {
         switch (style)
         {
-            case SurvivorHat.Beret:
+            case SurvivorHat.FlatCap:
                 {
                     var beret = ClothMaterial(new Color("#665849"), 0.92f);
                     AddEllipsoid(head, new Vector3(0, 0.148f, 0.014f), new Vector3(0.123f, 0.044f, 0.134f), beret, default);
@@ -413,12 +416,12 @@ public partial class GameRoot : Node3D
                 }
             // Hat styles with no case here add nothing to the head.
             case SurvivorHat.OilskinHood: AddOilskinHood(head); break;
-            case SurvivorHat.Storm: AddStormCap(head); break;
-            case SurvivorHat.Signalman: AddSignalmanCap(head); break;
-            case SurvivorHat.Bowler: AddCinderBowler(head); break;
-            case SurvivorHat.Reed: AddReedTrapper(head); break;
-            case SurvivorHat.Survey: AddSurveyorHat(head); break;
-            case SurvivorHat.Warden: AddWardenHood(head); break;
+            case SurvivorHat.StormCap: AddStormCap(head); break;
+            case SurvivorHat.SignalmanCap: AddSignalmanCap(head); break;
+            case SurvivorHat.CinderBowler: AddCinderBowler(head); break;
+            case SurvivorHat.ReedTrapper: AddReedTrapper(head); break;
+            case SurvivorHat.SurveyorHat: AddSurveyorHat(head); break;
+            case SurvivorHat.WardenHood: AddWardenHood(head); break;
         }
     }
 

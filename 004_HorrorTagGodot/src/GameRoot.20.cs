@@ -98,13 +98,13 @@ public partial class GameRoot : Node3D
     private static Color FlareTint(FlareHue hue) => hue switch
     {
         FlareHue.Violet => new Color("#ba7bfa"),
-        FlareHue.Green => new Color("#79e9ac"),
-        FlareHue.Chalk => new Color("#cedfe9"),
-        FlareHue.Azure => new Color("#589bff"),
-        FlareHue.Yellow => new Color("#f2d948"),
-        FlareHue.Red => new Color("#ff474c"),
+        FlareHue.GhostGreen => new Color("#79e9ac"),
+        FlareHue.ColdWhite => new Color("#cedfe9"),
+        FlareHue.Cobalt => new Color("#589bff"),
+        FlareHue.Sulfur => new Color("#f2d948"),
+        FlareHue.SignalRed => new Color("#ff474c"),
         FlareHue.Rose => new Color("#f96cb1"),
-        FlareHue.Cyan => new Color("#8cf3f3"),
+        FlareHue.Magnesium => new Color("#8cf3f3"),
         _ => new Color("#ff744b"),
     };
 
@@ -167,11 +167,11 @@ public partial class GameRoot : Node3D
             }
             // Once the passage is ready, the boards, cracks and debris are freed and only the
             // root, opening and sound remain.
-            if (state.Stage == FloorCollapseStage.PassageReady)
+            if (state.Stage == FloorCollapseStage.Open)
                 FreeFloorCollapseTransients(visual);
             // Slab cutouts are added once per collapse. Adding them again would stack duplicate
             // subtraction cylinders on the same slab.
-            if (!visual.SlabsOpened && state.Stage is FloorCollapseStage.Opening or FloorCollapseStage.PassageReady)
+            if (!visual.SlabsOpened && state.Stage is FloorCollapseStage.Breaking or FloorCollapseStage.Open)
             {
                 OpenFloorSlabs(state.Cell);
                 visual.SlabsOpened = true;
@@ -205,6 +205,13 @@ public partial class GameRoot : Node3D
             CalculateTangents = false,
             UseCollision = false,
         });
+    }
+
+    /// <summary>Sizes of the simulation's map that the visuals follow.</summary>
+    private static class LogicalGameMap
+    {
+        /// <summary>Core drops actors within 0.9 of a breaking or open cell's centre, a 1.8 wide hole.</summary>
+        public const float FloorCollapseOpeningDiameterCells = 0.9f * 2f;
     }
 
     private FloorCollapseVisual CreateFloorCollapseVisual(FloorCell cell)
@@ -305,9 +312,9 @@ public partial class GameRoot : Node3D
     {
         // Stage progress is clamped so out-of-range values cannot overshoot the poses.
         var progress = Math.Clamp(collapse.StageProgress, 0.0f, 1.0f);
-        var waitingForPlayer = collapse.Stage is FloorCollapseStage.Observed or FloorCollapseStage.Cracking;
+        var waitingForPlayer = collapse.Stage is FloorCollapseStage.Bending or FloorCollapseStage.Cracking;
         // The black opening stays hidden while the floor only sags or cracks, and shows from
-        // Opening onward.
+        // Breaking onward.
         visual.Opening.Visible = !waitingForPlayer;
         // After FreeFloorCollapseTransients the board, crack and debris nodes are queued for
         // deletion and must not be touched, so only the opening is updated.
@@ -318,13 +325,13 @@ public partial class GameRoot : Node3D
             var board = visual.Boards[index];
             // Alternating sides make neighbouring boards tilt and slide in opposite directions.
             var side = index % 2 == 0 ? -1.0f : 1.0f;
-            board.Visible = collapse.Stage != FloorCollapseStage.PassageReady;
+            board.Visible = collapse.Stage != FloorCollapseStage.Open;
             // Each frame rebuilds the board pose from its rest values, so stage offsets never
             // accumulate between frames.
             board.Scale = Vector3.One;
             board.Position = new Vector3(-0.72f + index * 0.48f, 0.045f, 0.0f);
             board.Rotation = Vector3.Zero;
-            if (collapse.Stage == FloorCollapseStage.Observed)
+            if (collapse.Stage == FloorCollapseStage.Bending)
             {
                 board.Position += Vector3.Down * (0.035f + progress * 0.075f);
                 board.Rotation = new Vector3(0.0f, 0.0f, side * progress * ScareBlackoutBlend);
@@ -334,7 +341,7 @@ public partial class GameRoot : Node3D
                 board.Position += Vector3.Down * (0.11f + progress * 0.04f);
                 board.Rotation = new Vector3(side * progress * 0.035f, 0.0f, side * (ScareBlackoutBlend + progress * 0.07f));
             }
-            else if (collapse.Stage == FloorCollapseStage.Opening)
+            else if (collapse.Stage == FloorCollapseStage.Breaking)
             {
                 // Quadratic easing makes the boards start slowly and then accelerate downward,
                 // like falling.
@@ -358,16 +365,16 @@ public partial class GameRoot : Node3D
         for (var index = 0; index < visual.Debris.Length; index++)
         {
             var debris = visual.Debris[index];
-            var visible = collapse.Stage is FloorCollapseStage.Cracking or FloorCollapseStage.Opening;
+            var visible = collapse.Stage is FloorCollapseStage.Cracking or FloorCollapseStage.Breaking;
             debris.Visible = visible;
             if (!visible)
                 continue;
             // 2.39996 rad is the golden angle, which spreads the ten debris pieces evenly around
             // the hole without lining them up.
             var angle = index * 2.39996f;
-            var opening = collapse.Stage == FloorCollapseStage.Opening;
+            var opening = collapse.Stage == FloorCollapseStage.Breaking;
             var radius = (opening ? 0.35f : 0.12f) + progress * (opening ? 0.82f : 0.28f);
-            // During Opening the height rises and then falls with progress squared, giving a short
+            // During Breaking the height rises and then falls with progress squared, giving a short
             // arc downward into the hole.
             debris.Position = new Vector3(
                 Mathf.Cos(angle) * radius,
@@ -382,22 +389,22 @@ public partial class GameRoot : Node3D
 
     private void PlayFloorCollapseStage(FloorCollapseVisual visual, FloorCollapseStage stage)
     {
-        // PassageReady has no sound of its own.
-        if (stage == FloorCollapseStage.PassageReady)
+        // Open has no sound of its own.
+        if (stage == FloorCollapseStage.Open)
             return;
         // Stopping first makes a new stage cut off the previous stage's sound instead of
         // overlapping with it.
         visual.Sound.Stop();
-        // Opening uses the thunder stream and earlier stages use the creak stream. Both sound
+        // Breaking uses the thunder stream and earlier stages use the creak stream. Both sound
         // nodes must exist before any collapse plays.
-        visual.Sound.Stream = stage == FloorCollapseStage.Opening ? _thunderSound!.Stream : _creakSound!.Stream;
+        visual.Sound.Stream = stage == FloorCollapseStage.Breaking ? _thunderSound!.Stream : _creakSound!.Stream;
         visual.Sound.PitchScale = stage switch
         {
-            FloorCollapseStage.Observed => TagReactionSeconds,
+            FloorCollapseStage.Bending => TagReactionSeconds,
             FloorCollapseStage.Cracking => 1.18f,
             _ => 0.74f,
         };
-        visual.Sound.VolumeDb = stage == FloorCollapseStage.Opening ? -1.0f : -5.0f;
+        visual.Sound.VolumeDb = stage == FloorCollapseStage.Breaking ? -1.0f : -5.0f;
         visual.Sound.Play();
     }
 
@@ -432,7 +439,7 @@ public partial class GameRoot : Node3D
         }
         // Counts as landed only when downed with a finished fall, so the impact still fires if the
         // Falling state itself was never observed locally.
-        var landed = local.Condition == ActorCondition.Downed && local.FallProgress >= 1.0f;
+        var landed = local.Condition == ActorCondition.Stunned && local.FallProgress >= 1.0f;
         // The impact sound and shake start once per landing. _localFallImpactHandled blocks
         // repeats on every later frame while the actor stays downed.
         if (!_localFallImpactHandled && (_localWasFalling || landed))

@@ -36,7 +36,6 @@ public partial class GameRoot : Node3D
         {
             Position = new Vector2(810, 256),
             Size = new Vector2(300, 46),
-            AccessibilityName = "Friends Night difficulty",
             TooltipText = MapDifficultyHint
         };
         StyleMenuButton(_friendsDifficulty);
@@ -113,26 +112,7 @@ public partial class GameRoot : Node3D
 
     private async Task CreateFriendsNightRoom(MatchMode mode, CaseChallenge? challenge = null)
     {
-        await RunOnlineUi("Opening your private room…", async () =>
-        {
-            // The challenge is published before connecting so the room can be created with its
-            // seed.
-            if (challenge is not null)
-                await PublishCaseChallengeAsync(challenge);
-
-            // Any existing session is left before a new client replaces the field, so events are
-            // not attached to two clients at once.
-            await LeaveOnlineSessionAsync(null);
-            _onlineClient = new OnlineClient();
-            OnlineRoomTicket ticket = await _onlineClient.ConnectAsync(_onlineBaseUri, _friendsName.Text.Trim(),
-                LocalPlayerId(), _localPlayerToken, null, challenge?.Seed,
-                PreferredEvidenceArchiveId(), PreferredMapForDifficulty(mode, challenge), mode, RequestedAiDifficulty(),
-                _preferredMatchDisplayName, challenge);
-            // Host status comes from the lobby entry whose id matches this ticket; Single throws
-            // if the player is missing or listed twice.
-            _isOnlineHost = _onlineClient.Ticket.Lobby.Players.Single(player => player.Id == ticket.PlayerId).IsHost;
-            AttachOnlineClientEvents(ticket);
-        });
+        await RunOnlineUi("Opening your private room…", () => CreateFriendsSessionAsync(challenge, mode));
     }
 
     private void BuildOnlineResultsActions()
@@ -142,7 +122,7 @@ public partial class GameRoot : Node3D
             GameState? snapshot = _onlineCurrentSnapshot;
             // Only the host may restart, and only after the round has ended at dawn or by
             // depletion; the round generation lets the server ignore a request for an older round.
-            if (_isOnlineHost && snapshot is { Phase: RoundPhase.Dawn or RoundPhase.Depleted })
+            if (_isOnlineHost && snapshot is { Phase: RoundPhase.HidersWon or RoundPhase.HauntedWon })
                 _onlineClient?.Send(new PlayAgainMessage(snapshot.RoundGeneration));
         });
         StylePrimaryButton(_playAgain);
@@ -154,7 +134,7 @@ public partial class GameRoot : Node3D
 
         BuildRoundModifierPicker();
 
-        _rematchMapVote = new OptionButton { Position = new Vector2(340, 447), Size = new Vector2(420, 40), Visible = false, FitToLongestItem = false, AccessibilityName = "Rematch map vote" };
+        _rematchMapVote = new OptionButton { Position = new Vector2(340, 447), Size = new Vector2(420, 40), Visible = false, FitToLongestItem = false, TooltipText = "Rematch map vote" };
         StyleMenuButton(_rematchMapVote);
         // int.MaxValue keeps the prompt's id clear of every map id, which are byte values.
         _rematchMapVote.AddItem("VOTE FOR THE NEXT MAP", int.MaxValue);
@@ -187,7 +167,7 @@ public partial class GameRoot : Node3D
         _roundModifierPicker.ItemSelected += index =>
         {
             // Modifiers can only be changed by the host while the room is still in the lobby.
-            if (_isOnlineHost && _onlineCurrentSnapshot is { Phase: RoundPhase.Lobby } state)
+            if (_isOnlineHost && _onlineCurrentSnapshot is { Phase: RoundPhase.Waiting } state)
             {
                 _roundCommandFeedback = string.Empty;
                 // The item id, not the selected index, is converted back to the modifier.
@@ -200,14 +180,14 @@ public partial class GameRoot : Node3D
 
     private void BuildStartingHunterPicker()
     {
-        _startingHunterPicker = new OptionButton { Position = new Vector2(288, 370), Size = new Vector2(250, 41), Visible = false, AccessibilityName = "Starting hunter" };
+        _startingHunterPicker = new OptionButton { Position = new Vector2(288, 370), Size = new Vector2(250, 41), Visible = false, TooltipText = "Starting hunter" };
         StyleMenuButton(_startingHunterPicker);
         AddHunterChoices(_startingHunterPicker);
         _startingHunterPicker.ItemSelected += _ =>
         {
             // Only the player named as starting hunter may pick the archetype, and only in the
             // lobby.
-            if (_startingHunterId != _localActorId || _onlineCurrentSnapshot is not { Phase: RoundPhase.Lobby } state)
+            if (_startingHunterId != _localActorId || _onlineCurrentSnapshot is not { Phase: RoundPhase.Waiting } state)
                 return;
             _onlineClient?.Send(new SelectStartingHunterMessage(state.RoundGeneration, HunterChoice(_startingHunterPicker)));
             // Zeroing the poll timer makes the roster refresh soon so the choice shows without
@@ -253,7 +233,7 @@ public partial class GameRoot : Node3D
     {
         GameState? state = _onlineCurrentSnapshot;
         // A recap exists only once the round has ended.
-        if (state is not { Phase: RoundPhase.Dawn or RoundPhase.Depleted })
+        if (state is not { Phase: RoundPhase.HidersWon or RoundPhase.HauntedWon })
             return;
         DisplayServer.ClipboardSet($"{RoundRecapDescription(state)}\nhttps://game.example/");
         // The copied confirmation stays for 1.6 s from now, in engine milliseconds.
@@ -268,7 +248,7 @@ public partial class GameRoot : Node3D
             MatchMode.Escape or MatchMode.Ritual when state.Mission is not null => MissionRecap(state),
             MatchMode.Escape when state.Escape is { } escape => EscapeRoundRecap(state, escape),
             MatchMode.Ritual when state.Ritual is { } ritual =>
-                state.Phase != RoundPhase.Dawn
+                state.Phase != RoundPhase.HidersWon
                     ? $"We got {ritual.Relics.Count(relic => relic.Delivered)}/{ritual.Relics.Count} relics to the circle before dawn in {MapName(state.House.Style)}."
                     : $"We finished the ritual and escaped {MapName(state.House.Style)} with {Math.Max(0, (int)state.PhaseTimeRemaining)}s left.",
             _ => $"We played Tag in No Dawn at Blackwood. Our longest hide was {state.Actors.Values.Where(actor => !actor.IsBot).Select(actor => actor.LongestHideTicks / (_simulation?.Config.TickRate ?? 20)).DefaultIfEmpty(0).Max()}s."
@@ -277,7 +257,7 @@ public partial class GameRoot : Node3D
 
     private string MissionRecap(GameState state)
     {
-        string[] escaped = state.Actors.Values.Where(actor => actor.Team == Team.Survivor && !actor.IsBot && actor.Condition == ActorCondition.Escaped).Select(DisplayActorName).ToArray();
+        string[] escaped = state.Actors.Values.Where(actor => actor.Team == Team.Hider && !actor.IsBot && actor.Condition == ActorCondition.Escaped).Select(DisplayActorName).ToArray();
         // Rescue entries whose actor has left the state are skipped so the lookup cannot throw.
         string[] rescued = state.MissionRescues.Where(entry => entry.Value.Used && state.Actors.ContainsKey(entry.Key)).Select(entry => DisplayActorName(state.Actors[entry.Key])).ToArray();
         string escapedText = escaped.Length > 0 ? "Escaped: " + string.Join(", ", escaped) + "." : "No players escaped.";
@@ -288,11 +268,11 @@ public partial class GameRoot : Node3D
     private static string EscapeRoundRecap(GameState state, EscapeState escape)
     {
         if (escape.RequiresMission && state.Mission is { } mission)
-            return state.Phase != RoundPhase.Dawn
+            return state.Phase != RoundPhase.HidersWon
                 ? $"We activated {mission.CompleteMechanisms}/{mission.Mechanisms.Count} mechanisms in {MapName(state.House.Style)}."
                 : $"We broke the seal and escaped {MapName(state.House.Style)} with {Math.Max(0, (int)state.PhaseTimeRemaining)}s to spare.";
         int sealsBroken = escape.Seals.Count(seal => seal.IsBroken);
-        if (state.Phase == RoundPhase.Dawn)
+        if (state.Phase == RoundPhase.HidersWon)
         {
             // Dawn is reached either by breaking both seals or by the main seal plus restored
             // backup power.
@@ -387,10 +367,10 @@ public partial class GameRoot : Node3D
     /// </summary>
     private static float CapturePoseSeconds(HunterArchetype archetype) => archetype switch
     {
-        HunterArchetype.GoliathMower => 0.77F,
-        HunterArchetype.RidgedBack => 0.625F,
-        HunterArchetype.TransformingHorror => 0.64F,
-        HunterArchetype.ShadowMarauder => 0.69F,
+        HunterArchetype.Caretaker => 0.77F,
+        HunterArchetype.Poltergeist => 0.625F,
+        HunterArchetype.Wraith => 0.64F,
+        HunterArchetype.PorcelainDoll => 0.69F,
         _ => 0.98F
     };
 
@@ -406,7 +386,7 @@ public partial class GameRoot : Node3D
         if (incident.Tick <= rig.LastCaptureTick || elapsed < 0 || elapsed >= CapturePoseSeconds(hunter.HunterArchetype)
             || incident.Floor != hunter.Floor || incident.SourceHunterArchetype != hunter.HunterArchetype
             || incident.TargetActorId is not { } targetId || !state.Actors.TryGetValue(targetId, out ActorState? target)
-            || target.Team != Team.Survivor || target.Condition != ActorCondition.Captured || target.Floor != hunter.Floor)
+            || target.Team != Team.Hider || target.Condition != ActorCondition.Captured || target.Floor != hunter.Floor)
             return;
 
         rig.LastCaptureTick = incident.Tick;

@@ -52,10 +52,10 @@ public partial class GameRoot : Node3D
                      SmoothRange(elapsed, 0, 0.14f) *
                      (1 - SmoothRange(elapsed, 0.34f, CapturePoseSeconds(hunter.HunterArchetype))) *
                      (_reduceScareMotion ? 0.07f : 0.22f);
-        SetBone(rig.Body, pose.Body);
-        SetBone(rig.Head, pose.Head + Vector3.Up * impact);
-        SetBone(rig.LeftArm, pose.LeftArm);
-        SetBone(rig.RightArm, pose.RightArm);
+        AddRotation(rig.Body, pose.Body);
+        AddRotation(rig.Head, pose.Head + Vector3.Up * impact);
+        AddRotation(rig.LeftArm, pose.LeftArm);
+        AddRotation(rig.RightArm, pose.RightArm);
     }
     /// <summary>
     /// Returns the default (zero) pose outside [0, duration), so callers can apply it without
@@ -94,12 +94,12 @@ public partial class GameRoot : Node3D
                 new Vector3(.22f, -.13f, .17f) * body * motion,
                 new Vector3(-.92f * body, .34f * body, -.36f * body - .23f * pull) * motion,
                 new Vector3(-.95f * body, -.33f * body, .39f * body + .22f * pull) * motion),
-            HunterArchetype.Siphon => new(
+            HunterArchetype.Wraith => new(
                 new Vector3(.14f * body, WraithLandingPoseSeconds * body - .24f * grip, .23f * body) * motion,
                 new Vector3(-.12f, -.18f, -.25f) * body * motion,
                 new Vector3(-1.12f * body, .52f * body, -.26f * body) * motion,
                 new Vector3(-1.02f * grip, -.51f * grip, .22f * grip) * motion),
-            HunterArchetype.Specimen => new(
+            HunterArchetype.PorcelainDoll => new(
                 new Vector3(.14f, 0, 0) * body * motion,
                 new Vector3(HunterAnkleHeight, 0, -.36f) * body * motion,
                 new Vector3(-1.02f, .13f, -.12f) * body * motion,
@@ -160,7 +160,7 @@ public partial class GameRoot : Node3D
         // a posthumous spectator, a round-boundary broadcast, or before the fixed
         // host heartbeat. A missing bodily pocket in one of those frames is not
         // proof that a real Wraith has sought open floor.
-        var canPlantCrawlingPose = _simulation?.State.Phase == RoundPhase.Running &&
+        var canPlantCrawlingPose = _simulation?.State.Phase == RoundPhase.Hunting &&
             actor.CanAct && !actor.IsInFallSequence &&
             actor.VerticalPosition <= .025f && !walkingOnStairs;
         // Thresholds have hysteresis: a crawl already advancing keeps going at a lower speed than
@@ -266,12 +266,12 @@ public partial class GameRoot : Node3D
         _hunterAnimationRigs.Remove(actorId);
     private void QueueHunterAnimationIncident(WorldIncident incident)
     {
-        var relevant = incident.Kind is IncidentKind.HunterAttacked or
-            IncidentKind.HunterPowerUsed or IncidentKind.FloorTransitioned or
-            IncidentKind.HunterInspected or IncidentKind.DoorOpened or
-            IncidentKind.StaircaseUsed or
-            IncidentKind.HunterCaptured ||
-            incident.Kind == IncidentKind.Ambience && incident.Detail is
+        var relevant = incident.Kind is IncidentKind.JumpscareHit or
+            IncidentKind.ActorTagged or IncidentKind.FloorChanged or
+            IncidentKind.HunterTelltale or IncidentKind.DoorToggled or
+            IncidentKind.DoorUnlocked or
+            IncidentKind.ActorCaptured ||
+            incident.Kind == IncidentKind.SpellCast && incident.Detail is
                 "VeilDashWarning" or "VeilDash" or "MournerInhale";
         if (!relevant) return;
         // The queue is capped at 64; the oldest incident is dropped so a burst of events cannot
@@ -287,13 +287,13 @@ public partial class GameRoot : Node3D
         {
             var actorId = incident.Kind switch
             {
-                IncidentKind.HunterPowerUsed => incident.TargetActorId,
-                IncidentKind.FloorTransitioned or IncidentKind.HunterInspected or
-                    IncidentKind.DoorOpened or IncidentKind.StaircaseUsed =>
+                IncidentKind.ActorTagged => incident.TargetActorId,
+                IncidentKind.FloorChanged or IncidentKind.HunterTelltale or
+                    IncidentKind.DoorToggled or IncidentKind.DoorUnlocked =>
                     incident.SourceActorId,
-                IncidentKind.HunterCaptured or IncidentKind.HunterAttacked =>
+                IncidentKind.ActorCaptured or IncidentKind.JumpscareHit =>
                     incident.SourceActorId,
-                IncidentKind.Ambience when incident.Detail is
+                IncidentKind.SpellCast when incident.Detail is
                     "VeilDashWarning" or "VeilDash" or "MournerInhale" =>
                     incident.SourceActorId,
                 _ => null,
@@ -302,33 +302,33 @@ public partial class GameRoot : Node3D
             // node.
             if (actorId is not { } id ||
                 !_simulation.State.Actors.TryGetValue(id, out var actor) ||
-                actor.Team != Team.Hunter ||
+                actor.Team != Team.Haunted ||
                 !_actorNodes.TryGetValue(id, out var root)) continue;
             var rig = GetHunterAnimationRig(actor, root);
             switch (incident.Kind)
             {
-                case IncidentKind.Ambience when incident.Detail == "VeilDashWarning":
+                case IncidentKind.SpellCast when incident.Detail == "VeilDashWarning":
                     rig.VeilWindupRemaining = LimbStance;
                     break;
-                case IncidentKind.Ambience when incident.Detail == "VeilDash":
+                case IncidentKind.SpellCast when incident.Detail == "VeilDash":
                     rig.VeilWindupRemaining = 0;
                     break;
-                case IncidentKind.Ambience when incident.Detail == "MournerInhale":
+                case IncidentKind.SpellCast when incident.Detail == "MournerInhale":
                     rig.ListeningReactionRemaining = LimbStance;
                     break;
-                case IncidentKind.HunterPowerUsed or IncidentKind.HunterAttacked:
+                case IncidentKind.ActorTagged or IncidentKind.JumpscareHit:
                     rig.TagReactionRemaining = TagReactionSeconds;
                     break;
-                case IncidentKind.FloorTransitioned:
+                case IncidentKind.FloorChanged:
                     rig.FloorTransitionRemaining = FloorTransitionSeconds;
                     break;
-                case IncidentKind.DoorOpened or IncidentKind.StaircaseUsed:
+                case IncidentKind.DoorToggled or IncidentKind.DoorUnlocked:
                     rig.DoorReachRemaining = .36f;
                     break;
-                case IncidentKind.HunterCaptured:
+                case IncidentKind.ActorCaptured:
                     ConfirmHunterCapture(incident, actor, rig);
                     break;
-                case IncidentKind.HunterInspected:
+                case IncidentKind.HunterTelltale:
                     // A new inspection always restarts the reaction and its look point. Searched
                     // or Found only restart it when no reaction is running, so they do not stretch
                     // an active one.
@@ -372,8 +372,8 @@ public partial class GameRoot : Node3D
         var resetMotion = !rig.HasRenderSample || travel.LengthSquared() > 1.2f * 1.2f || actor.IsInFallSequence;
         var facingYaw = root.Rotation.Y;
         var yawDelta = Mathf.AngleDifference(rig.BodyYaw, facingYaw);
-        var turnSmoothing = actor.HunterArchetype == HunterArchetype.Specimen ? 14f : 8.5f;
-        // The Specimen turns faster (14 versus 8.5) to track its facing.
+        var turnSmoothing = actor.HunterArchetype == HunterArchetype.PorcelainDoll ? 14f : 8.5f;
+        // The Porcelain Doll turns faster (14 versus 8.5) to track its facing.
         rig.BodyYaw = resetMotion ? facingYaw :
             Mathf.LerpAngle(rig.BodyYaw, facingYaw, 1 - MathF.Exp(-delta * turnSmoothing));
         rig.TurnLean = Damp(rig.TurnLean, resetMotion ? 0 : Math.Clamp(yawDelta, -.64f, .64f), NearbyMapRadius, delta);
@@ -400,7 +400,7 @@ public partial class GameRoot : Node3D
         var stride = actor.HunterArchetype switch
         {
             HunterArchetype.Caretaker => Mathf.Lerp(.66f, .93f, walkEnergy),
-            HunterArchetype.Specimen => Mathf.Lerp(.41f, .58f, walkEnergy),
+            HunterArchetype.PorcelainDoll => Mathf.Lerp(.41f, .58f, walkEnergy),
             HunterArchetype.Poltergeist => .62f,
             _ => .82f,
         };
@@ -440,8 +440,8 @@ public partial class GameRoot : Node3D
         {
             HunterArchetype.Caretaker => ScareHoldAfterImpact,
             HunterArchetype.Poltergeist => .46f,
-            HunterArchetype.Siphon => .38f,
-            HunterArchetype.Specimen => .2f,
+            HunterArchetype.Wraith => .38f,
+            HunterArchetype.PorcelainDoll => .2f,
             _ => .28f,
         };
         // The sideways peek offset runs through ResolveCameraPeek so the body cannot slide into
@@ -470,8 +470,8 @@ public partial class GameRoot : Node3D
                 PoseCaretaker(rig, strideMotion, speedEnergy, walkEnergy, tagReaction, transition, doorReach);
                 break;
             case HunterArchetype.Poltergeist: PoseWraith(rig, strideMotion, speedEnergy, walkEnergy, tagReaction, transition, doorReach); break;
-            case HunterArchetype.Siphon: PosePoltergeist(rig, strideMotion, speedEnergy, walkEnergy, tagReaction, transition, doorReach); break;
-            case HunterArchetype.Specimen: PosePorcelainDoll(rig, speedEnergy, walkEnergy, tagReaction, transition, doorReach); break;
+            case HunterArchetype.Wraith: PosePoltergeist(rig, strideMotion, speedEnergy, walkEnergy, tagReaction, transition, doorReach); break;
+            case HunterArchetype.PorcelainDoll: PosePorcelainDoll(rig, speedEnergy, walkEnergy, tagReaction, transition, doorReach); break;
             case HunterArchetype.Mourner: PoseMourner(rig, strideMotion, speedEnergy, walkEnergy, tagReaction, transition, doorReach); break;
         }
 

@@ -31,7 +31,7 @@ public partial class GameRoot : Node3D
         // A jump larger than 3.5 m, or than 9 m/s over the elapsed ticks, is treated as a
         // teleport. The speed is then zeroed so the gait does not spike.
         var teleported = distance > MathF.Max(3.5f, delta * 9.0f);
-        var speed = teleported || actor.Condition == ActorCondition.Pinned
+        var speed = teleported || actor.Condition == ActorCondition.Stunned
             ? 0.0f
             : distance / MathF.Max(delta, 0.001f);
         // This fires only on a sharp fall from over 1.8 m/s to under 0.42 m/s while grounded. It
@@ -52,7 +52,7 @@ public partial class GameRoot : Node3D
         var verticalDelta = baseHeight - rig.LastBaseHeight;
         var climbing = MathF.Abs(verticalDelta) > 0.005f &&
                        distance > 0.005f &&
-                       actor.Condition != ActorCondition.Pinned;
+                       actor.Condition != ActorCondition.Stunned;
         rig.TargetStairPitch = climbing
             ? Math.Clamp(-MathF.Atan2(verticalDelta, distance) * 0.34f, -0.2f, 0.2f)
             : 0.0f;
@@ -477,7 +477,7 @@ public partial class GameRoot : Node3D
                          Vector3.Up * (MathF.Sin(swingProgress * MathF.PI) * liftHeight);
         var stair = default(StairContact);
         if (flight is not null && StairContactRules.TrySample(
-                flight, new Vector2(contact.Target.X, contact.Target.Z), ref stair))
+                flight, new Vector2(contact.Target.X, contact.Target.Z), out stair))
         {
             // A forward swing may legitimately land on a different tread. Do not pull it down onto the old contact;
             // mantle only to that tread's toe or landing height.
@@ -506,7 +506,7 @@ public partial class GameRoot : Node3D
         }
         var world = flight.ToWorld(local);
         var sample = default(StairContact);
-        if (!StairContactRules.TrySample(flight, world, ref sample))
+        if (!StairContactRules.TrySample(flight, world, out sample))
         {
             // Where no stair contact can be sampled, the point is returned unchanged, including
             // its original height.

@@ -11,10 +11,10 @@ public partial class GameRoot : Node3D
 	{
 		float pulse = Mathf.Sin(rig.AmbientTime * 3.1f + rig.Seed);
 		if (rig.GlowLight is not null)
-			rig.GlowLight.LightEnergy = archetype == HorrorTag.Core.HunterArchetype.Veil ? Mathf.Lerp(0.04f, 0.42f, moving) : 0.32f + pulse * 0.07f + running * HunterAnkleHeight;
+			rig.GlowLight.LightEnergy = archetype == HorrorTag.Core.HunterArchetype.Wraith ? Mathf.Lerp(0.04f, 0.42f, moving) : 0.32f + pulse * 0.07f + running * HunterAnkleHeight;
 		if (rig.FloorGlow is not null)
 		{
-			float footprint = archetype == HorrorTag.Core.HunterArchetype.Veil ? Mathf.Lerp(TagReactionSeconds, 1f, moving) : 1f + pulse * 0.06f + running * 0.04f;
+			float footprint = archetype == HorrorTag.Core.HunterArchetype.Wraith ? Mathf.Lerp(TagReactionSeconds, 1f, moving) : 1f + pulse * 0.06f + running * 0.04f;
 			rig.FloorGlow.Scale = Vector3.One * footprint;
 		}
 		if (rig.FaceLight is not null)
@@ -94,7 +94,14 @@ public partial class GameRoot : Node3D
 		HouseWall? wall = world.Layout is not null && cling.WallIndex < world.Layout.Walls.Count ?
 			world.Layout.Walls[cling.WallIndex] : null;
 		Vector3 normal = new(cling.WallNormal.X, 0f, cling.WallNormal.Y);
-		if (cling.Surface == WraithClingSurface.Fall)
+		// The limb posing reads the surface state captured here; the contact frame is added once
+		// it is known below.
+		var limbs = new WraithLimbPose
+		{
+			Owner = this, Rig = rig, Actor = actor, World = world, Anchor = anchor, Wall = wall, Normal = normal,
+			Surface = surface, Reset = reset, LeftHand = leftHand, RightHand = rightHand, LeftFoot = leftFoot, RightFoot = rightFoot,
+		};
+		if (cling.Surface == WraithClingSurface.Dropping)
 		{
 			// descent goes from 0 at 0.2 units above the floor to 1 at 2.9 units, and drives both
 			// the righting speed and the flailing of the limbs.
@@ -107,7 +114,7 @@ public partial class GameRoot : Node3D
 			surface.VisibleOffset = surface.VisibleOffset.Lerp(Vector3.Zero, 1f - MathF.Exp(-delta * 16f));
 			rig.Root.Position = anchor + surface.VisibleOffset;
 			rig.Root.Quaternion = surface.Rotation;
-			PoseWraithSurface(rig, 0.36f + descent * 0.24f, 0.65f + descent * 0.29f, 0.2f, 0.09f);
+			limbs.PoseBody(0.36f + descent * 0.24f, 0.65f + descent * 0.29f, 0.2f, 0.09f);
 			PoseAirborneLimb(leftHand, leftFoot, -1f, descent);
 			PoseAirborneLimb(rightHand, rightFoot, 1f, descent);
 			surface.Previous = cling.Surface;
@@ -173,12 +180,27 @@ public partial class GameRoot : Node3D
 		Vector3 contactOrigin = anchor + desiredOffset;
 		// Sine of twice the cycle gives two stride peaks per cycle, one for each side.
 		float contactGait = moving ? MathF.Sin(surface.Cycle * (MathF.PI * 2f) * 2f) : 0f;
-		PoseWraithSurface(rig, WraithSurfaceStride - 0.032f * contactGait, TagReactionSeconds + (ceiling ? 0.16f : 0.07f), ceiling ? 0.81f : 0.38f, contactGait * 0.13f);
+		limbs.Moving = moving; limbs.Ceiling = ceiling; limbs.Support = support; limbs.Direction = direction;
+		limbs.TangentTravel = tangentTravel; limbs.DesiredRotation = desiredRotation; limbs.SurfaceBasis = surfaceBasis;
+		limbs.ContactOrigin = contactOrigin; limbs.RenderedBasis = currentBasis; limbs.Scale = scale; limbs.ContactGait = contactGait;
+		limbs.PoseBody(WraithSurfaceStride - 0.032f * contactGait, TagReactionSeconds + (ceiling ? 0.16f : 0.07f), ceiling ? 0.81f : 0.38f, contactGait * 0.13f);
 
-		ground(leftHand, leftFoot, -1f);
-		ground(rightHand, rightFoot, 1f);
+		limbs.PoseLimbPair(leftHand, leftFoot, -1f);
+		limbs.PoseLimbPair(rightHand, rightFoot, 1f);
 		surface.Previous = cling.Surface;
 		return true;
+	}
+
+	/// <summary>
+	/// Starts the surface rig over from the given rotation: the gait cycle restarts and every limb
+	/// contact snaps to its nominal point at its next placement.
+	/// </summary>
+	static void SettleWraithSurface(HunterAnimationRig rig, WraithSurfaceRig surface, Quaternion rotation)
+	{
+		surface.Rotation = rotation;
+		surface.Cycle = 0f;
+		rig.LeftReach.Contact.Ready = rig.RightReach.Contact.Ready = false;
+		rig.LeftFoot.Contact.Ready = rig.RightFoot.Contact.Ready = false;
 	}
 
 	private void PresentWraithSurfaceContact(ActorState wraith, WraithSurfaceRig surface, Vector3 wrist, float side)
@@ -206,13 +228,13 @@ public partial class GameRoot : Node3D
 	private void BuildHunterRadar(CanvasLayer layer)
 	{
 		_hunterRadar = new HunterRadarDial { Position = new Vector2(27, 514), Size = new Vector2(84, 84), MouseFilter = Control.MouseFilterEnum.Ignore, Visible = false,
-			AccessibilityName = "Hunter proximity dial" };
+			TooltipText = "Hunter proximity dial" };
 		layer.AddChild(_hunterRadar);
 	}
 
 	private void UpdateHunterRadar(GameState state, ActorState local, bool inMatch)
 	{
-		if (!inMatch || state.Phase != RoundPhase.InProgress || local.Team != Team.Survivor || !local.CanAct || !Input.IsActionPressed("hunter_radar"))
+		if (!inMatch || state.Phase != RoundPhase.Hunting || local.Team != Team.Hider || !local.CanAct || !Input.IsActionPressed("hunter_radar"))
 		{
 			_hunterRadar.Hide();
 			// Clearing the timer makes the next press scan at once.
@@ -240,7 +262,7 @@ public partial class GameRoot : Node3D
 		_radarStrength = 0f;
 		foreach (ActorState other in state.Actors.Values)
 		{
-			if (other.Team != Team.Hunter || other.Floor != local.Floor || other.Condition is ActorCondition.Stunned or ActorCondition.Eliminated)
+			if (other.Team != Team.Haunted || other.Floor != local.Floor || other.Condition is ActorCondition.Stunned or ActorCondition.RecoveringFromTag)
 				continue;
 			var propagation = AcousticRules.Propagation(state.House, local.Floor, local.Position, other.Floor, other.Position, RadarRange);
 			if (!propagation.IsAudible)
@@ -260,13 +282,13 @@ public partial class GameRoot : Node3D
 	private bool PresentHunterSignature(WorldIncident incident)
 	{
 		bool fixtureRattle = HunterFixtureRattleRules.IsCue(incident);
-		bool veilDash = incident.Kind == IncidentKind.HunterReveal && incident.Detail == "VeilDash";
-		bool veilWarning = incident.Kind == IncidentKind.HunterReveal && incident.Detail == "VeilDashWarning";
-		bool mournerInhale = incident.Kind == IncidentKind.HunterReveal && incident.Detail == "MournerInhale";
-		bool wraithSurface = incident.Kind == IncidentKind.HunterReveal && (incident.Detail == "WraithCling" ||
+		bool veilDash = incident.Kind == IncidentKind.SpellCast && incident.Detail == "VeilDash";
+		bool veilWarning = incident.Kind == IncidentKind.SpellCast && incident.Detail == "VeilDashWarning";
+		bool mournerInhale = incident.Kind == IncidentKind.SpellCast && incident.Detail == "MournerInhale";
+		bool wraithSurface = incident.Kind == IncidentKind.SpellCast && (incident.Detail == "WraithCling" ||
 			incident.Detail == "WraithDrop" || incident.Detail == "WraithLand");
 		if (!fixtureRattle && !veilDash && !veilWarning && !mournerInhale && !wraithSurface &&
-			incident.Kind is not (IncidentKind.CaretakerDoorSeal or IncidentKind.DollGaze))
+			incident.Kind is not (IncidentKind.DeadboltChanged or IncidentKind.GazeLockChanged))
 			return false;
 		int floor;
 		if (DisplayServer.GetName() != "headless" && _simulation?.State is { } state &&
@@ -311,7 +333,7 @@ public partial class GameRoot : Node3D
 					landed ? _wraithLanding ??= HorrorAudio.WraithLanding() : _wraithGrip ??= HorrorAudio.ShelterScratch(),
 					landed ? -8f : -14f, landed ? CupboardPullTime : 1.18f, landed ? 18f : 11f);
 		}
-		else if (incident.Kind == IncidentKind.CaretakerDoorSeal)
+		else if (incident.Kind == IncidentKind.DeadboltChanged)
 		{
 			DoorState door = state.House.Doors.Values.FirstOrDefault(door => door.Floor == floor && door.Position == incident.Position);
 			// Doors that are sealed, fallen or have no visual skip all feedback, but the incident
@@ -325,14 +347,14 @@ public partial class GameRoot : Node3D
 			// The door motion is only queued when the local player can see the door. An open door
 			// is checked by line of sight to its room; a closed door as a fixture.
 			if (visible) _signatureDoorMotion[door.Id] = (0f, locking ? 1.15f : 0.65f);
-			if (!locking && !loose && visible && local.Team == Team.Survivor &&
+			if (!locking && !loose && visible && local.Team == Team.Hider &&
 				System.Numerics.Vector2.DistanceSquared(local.Position, door.Position) <= 25f)
 				ShowActionFeedback($"Deadbolt turning. Use {KeyCap("interact")} at the latch or take another route.");
 			PlaySignatureAt(state, local, floor, incident.Position, mesh.Seat,
 				locking || loose ? _lockStream : _signatureLatch ??= HorrorAudio.LatchRattle(),
 				locking ? -4.5f : -8f, locking ? 0.73f : 0.93f, 15f, locking || loose ? 0.4f : 0f);
 		}
-		else if (incident.Kind == IncidentKind.DollGaze && incident.Detail is not ("The Doll's grip breaks." or "Two survivors break the Doll's gaze.") &&
+		else if (incident.Kind == IncidentKind.GazeLockChanged && incident.Detail is not ("The Doll's grip breaks." or "Two survivors break the Doll's gaze.") &&
 			incident.SourceActorId is { } dollActorId && state.Actors.TryGetValue(dollActorId, out ActorState gazingDoll) &&
 			local.Floor == floor && (local.Id == dollActorId || RoomScareRules.CanSeeRoomScare(state, local, floor, gazingDoll.Position, 11f)))
 		{
@@ -343,7 +365,7 @@ public partial class GameRoot : Node3D
 		}
 		// Gaze feedback also runs for the grip-break and two-survivor details, which the branch
 		// above skips.
-		if (incident.Kind == IncidentKind.DollGaze)
+		if (incident.Kind == IncidentKind.GazeLockChanged)
 			PresentGazeFeedback(state, local, incident);
 		return true;
 	}
@@ -369,10 +391,10 @@ public partial class GameRoot : Node3D
 		}
 		if (targeted)
 		{
-			bool canHelp = state.Actors.Values.Any(actor => actor.Id != viewer.Id && actor.Team == Team.Survivor && !actor.IsBot && actor.CanAct);
+			bool canHelp = state.Actors.Values.Any(actor => actor.Id != viewer.Id && actor.Team == Team.Hider && !actor.IsBot && actor.CanAct);
 			ShowActionFeedback(canHelp ? "The Doll has your gaze. Look away or get behind cover.\nTwo survivors can break the gaze together." : "The Doll has your gaze. Look away or get behind cover.");
 		}
-		else if (viewer is not null && viewer.Team == Team.Survivor && viewer.CanAct && !viewer.IsBot && RoomScareRules.CanSeeRoomScare(state, viewer, doll.Floor, doll.Position, 7.5f))
+		else if (viewer is not null && viewer.Team == Team.Hider && viewer.CanAct && !viewer.IsBot && RoomScareRules.CanSeeRoomScare(state, viewer, doll.Floor, doll.Position, 7.5f))
 			ShowActionFeedback("Look at the Doll from a different angle to free your teammate.");
 	}
 

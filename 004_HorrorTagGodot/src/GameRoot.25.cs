@@ -66,9 +66,9 @@ public partial class GameRoot : Node3D
             // wood sound plays.
             var cover = state.House.Layout?.Props
                 .FirstOrDefault(prop => prop.Id == fixture.Id).Kind;
-            var metal = cover is HousePropKind.FilingCabinet or
-                HousePropKind.MetalLocker or
-                HousePropKind.ElectricalCabinet;
+            var metal = cover is HousePropKind.MedicineCabinet or
+                HousePropKind.MetalShelf or
+                HousePropKind.KitchenRange;
             contactSound = metal
                 ? _fixtureMetalRattle
                     ??= HorrorAudio.ShutterImpact()
@@ -171,8 +171,8 @@ public partial class GameRoot : Node3D
             return;
         PlayInteraction(
             _signatureListen ??= HorrorAudio.Breath(),
-            origin: RailTrainStopAt,
-            volumeOffset: -15f);
+            pitch: RailTrainStopAt,
+            volume: -15f);
     }
 
     private void PlaySignatureAt(
@@ -216,7 +216,7 @@ public partial class GameRoot : Node3D
         string advice)
     {
         // Advice is shown only to runners on the same floor who can hear the spot.
-        if (viewer.Team == Team.Runners && viewer.Floor == floor
+        if (viewer.Team == Team.Hider && viewer.Floor == floor
             && AcousticRules.Propagation(
                    state.House,
                    viewer.Floor,
@@ -317,7 +317,7 @@ public partial class GameRoot : Node3D
         ActorState actor,
         Node3D node)
     {
-        if (actor.HunterArchetype == HunterArchetype.Veil)
+        if (actor.HunterArchetype == HunterArchetype.Wraith)
         {
             var veiled = HunterSignatureRules.IsVeiled(state, actor);
             // The visual is reused only if it belongs to this exact node. If the actor's node was
@@ -352,7 +352,7 @@ public partial class GameRoot : Node3D
                     GeometryInstance3D.ShadowCastingSetting.Off;
             }
         }
-        else if (actor.HunterArchetype == HunterArchetype.Mirror
+        else if (actor.HunterArchetype == HunterArchetype.PorcelainDoll
             && node.GetNodeOrNull<Node3D>("Head") is { } head)
         {
             var reflection = head.GetNodeOrNull<Node3D>("GazeReflection");
@@ -562,7 +562,7 @@ public partial class GameRoot : Node3D
             return true;
         }
         var slot = ReadSlot(input);
-        if (actor.Team == Team.Runners)
+        if (actor.Team == Team.Hider)
         {
             // A joypad press of flashlight while show_reference is held also counts as crack door.
             var solo = input is InputEventJoypadButton
@@ -614,7 +614,7 @@ public partial class GameRoot : Node3D
     }
 
     private bool HasPuzzleKeyContext(ActorState actor)
-        => actor.Team == Team.Runners
+        => actor.Team == Team.Hider
             && (actor.DoorPuzzleId.HasValue
                 || actor.FusePuzzleFloor.HasValue
                 || (_interactQueued

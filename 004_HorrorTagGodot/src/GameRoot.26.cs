@@ -1,5 +1,6 @@
 using Godot;
 using HorrorTag.Core;
+using System.Linq;
 
 namespace HorrorTag.Godot;
 
@@ -262,7 +263,7 @@ public partial class GameRoot : Node3D
         {
             // In Classic mode the fuse box is marked optional until this actor has restored their
             // floor circuit. Other modes always show the plain text.
-            return interact + "  " + (state.MatchMode != MatchMode.Classic
+            return interact + "  " + (state.MatchMode != MatchMode.Tag
                 || actor.RestoredFloorCircuit
                 ? GameText("OPEN FUSE BOX")
                 : GameText("OPEN FUSE BOX · OPTIONAL JOB"));
@@ -270,10 +271,10 @@ public partial class GameRoot : Node3D
 
         if (HauntSealRules.FindPuzzleDoor(state, actor) != null)
             return interact + "  " + GameText("READ THE RUNES");
-        // Escape distractions are excluded here. Those props are prompted elsewhere through the
-        // escape objective prompt.
+        // Only the player's own reach counts here; bots are left out (allowNpc: false), so the
+        // prompt never offers a prop on behalf of a bot.
         if (LoosePropRules.FindReachable(state, actor,
-                includeEscapeDistractions: false) is not { } prop)
+                allowNpc: false) is not { } prop)
             return null;
         return GameFormat("{0}  PICK UP {1}", interact,
             GameText(LoosePropName(prop.Kind)).ToUpperInvariant());
@@ -295,13 +296,13 @@ public partial class GameRoot : Node3D
 	private string DoorPrompt(ActorState actor, DoorState door)
 	{
         var state = _simulation.State;
-        var isHunter = actor.Team == Team.Hunter;
+        var isHunter = actor.Team == Team.Haunted;
 		var interact = "[ " + KeyCap("interact") + " ]";
         var latch = DoorInteractionRules.LatchState(state, door);
         var action = latch switch
         {
-            DoorLatchState.Damaged => GameText("PASSAGE WALLED SHUT"),
-            DoorLatchState.Sealed => isHunter
+            DoorLatchState.WalledShut => GameText("PASSAGE WALLED SHUT"),
+            DoorLatchState.RuneSealed => isHunter
                 ? interact + "  " + GameText("DISPEL SEAL")
                 : GameText("RUNE SEALED  ·  MOVE CLOSER TO READ"),
             DoorLatchState.Deadbolted => GameText(
@@ -312,7 +313,7 @@ public partial class GameRoot : Node3D
                 ? "BREAK LOCK" : "UNLOCK DOOR"),
             DoorLatchState.Blocked => GameText("DOORWAY BLOCKED"),
             DoorLatchState.Open => interact + "  " + GameText("CLOSE DOOR"),
-            DoorLatchState.AjarHeld => interact + "  " + GameText("OPEN FULLY"),
+            DoorLatchState.Ajar => interact + "  " + GameText("OPEN FULLY"),
             _ => interact + "  " + GameText("OPEN DOOR")
         };
         // Hunters return early and get only the slam hint. The crack, quiet-work, brace, lock and
@@ -323,9 +324,9 @@ public partial class GameRoot : Node3D
             // picks. This keeps a hunter from seeing SLAM on a nearer door than the one the
             // ability would hit.
             if (latch == DoorLatchState.Open &&
-                state.Phase == RoundPhase.Hunt &&
+                state.Phase == RoundPhase.Hunting &&
                 (actor.Cooldowns.GetValueOrDefault(
-                    AbilityKind.SlamDoor)) <= 0 &&
+                    AbilityKind.DoorSlam)) <= 0 &&
                 DoorInteractionRules.FindDoor(
                     state, actor, 6f, false) is { } hunterDoor &&
                 hunterDoor.Id == door.Id)
@@ -339,12 +340,11 @@ public partial class GameRoot : Node3D
 			&& crackable.Id == door.Id
             ? CrackDoorPrompt(door.IsAjar)
             : string.Empty;
-        var match = state.MatchMode == MatchMode.EscapeTheManor;
-        // Quiet handling applies only in EscapeTheManor mode while crouching, and only to doors
-        // that are open, ajar or held ajar.
+        var match = state.MatchMode == MatchMode.Case;
+        // Quiet handling applies only in Case mode while crouching, and only to doors
+        // that are open or ajar.
         var quietWork = match && actor.IsCrouching && (latch == DoorLatchState.Open
-            || latch == DoorLatchState.Ajar
-            || latch == DoorLatchState.AjarHeld);
+            || latch == DoorLatchState.Ajar);
 		if (quietWork)
 		{
             // Holding breath at a plain ajar door swaps the whole prompt for listening. This
@@ -354,7 +354,7 @@ public partial class GameRoot : Node3D
             action = latch switch
             {
                 DoorLatchState.Open => interact + "  " + GameText("CLOSE QUIETLY"),
-                DoorLatchState.AjarHeld => interact + "  "
+                DoorLatchState.Ajar => interact + "  "
                     + GameText("OPEN FULLY, QUIETLY"),
                 _ => interact + "  " + GameText("OPEN QUIETLY")
             };
@@ -373,10 +373,10 @@ public partial class GameRoot : Node3D
                 + " ]  " + GameText("BRACE");
 		if (latch == DoorLatchState.Open || latch == DoorLatchState.Ajar)
 		{
-			if (actor.Tools.GetValueOrDefault(ToolKind.Lockpick) > 0)
+			if (actor.Tools.GetValueOrDefault(ToolKind.DoorLock) > 0)
 				action += "   [ " + KeyCap("slot_1")
 					+ " ]  " + GameText("LOCK");
-			if (actor.Tools.GetValueOrDefault(ToolKind.Plank) > 0)
+			if (actor.Tools.GetValueOrDefault(ToolKind.Barricade) > 0)
 				action += "   [ " + KeyCap("slot_2")
 					+ " ]  " + GameText("BARRICADE");
 		}
@@ -513,7 +513,7 @@ public partial class GameRoot : Node3D
         var state = _simulation.State;
         var playing = !_menu.Visible && !_sessionPanel.Visible
             && !RitualIntroActive
-            && state.Phase is RoundPhase.Hide or RoundPhase.Hunt;
+            && state.Phase is RoundPhase.Hiding or RoundPhase.Hunting;
         var round = playing && !spectating;
         UpdateDangerCaption(round);
         PresentTeamPingHud(state, local, round);
@@ -528,11 +528,11 @@ public partial class GameRoot : Node3D
 		// outside a live round. Neither this check nor the deadline clears the text.
 		_actionFeedback.Visible = round && Time.GetTicksMsec() < _actionFeedbackUntil;
         _controlReference.Visible = reference;
-        UpdateRevealCue(local, round && state.Phase == RoundPhase.Hunt);
+        UpdateRevealCue(local, round && state.Phase == RoundPhase.Hunting);
         UpdateExplorationMap(state, local, round);
         if (reference)
         {
-			if (_usingController && state.MatchMode == MatchMode.EscapeTheManor)
+			if (_usingController && state.MatchMode == MatchMode.Case)
 			{
 				_controlReference.Text = GameFormat(
 					"Left stick move   Right stick look   {0} interact   {1} crouch   {2} jump\n"
@@ -549,7 +549,7 @@ public partial class GameRoot : Node3D
 			{
 				_controlReference.Text = LegacyControlReference(local);
 			}
-            var isHiderCoordinator = state.MatchMode == MatchMode.EscapeTheManor
+            var isHiderCoordinator = state.MatchMode == MatchMode.Case
                 && local.Team == Team.Hider;
             if (isHiderCoordinator && state.Actors.Values.Any(actor =>
                 actor.IsBot && actor.Team == Team.Hider))
@@ -560,8 +560,8 @@ public partial class GameRoot : Node3D
         }
         // Hunters get no prompt while captured or during the Hide phase, even though the round is
         // otherwise live.
-        if (!round || (local.Team == Team.Hunter && (local.Condition == ActorCondition.Captured
-              || state.Phase == RoundPhase.Hide)))
+        if (!round || (local.Team == Team.Haunted && (local.Condition == ActorCondition.Captured
+              || state.Phase == RoundPhase.Hiding)))
             _interactionLabel.Text = string.Empty;
         else UpdateInteractionPrompt(local);
         UpdateHunterRadar(state, local, round);

@@ -22,11 +22,11 @@ public partial class GameRoot : Node3D
             : GameFormat("{0}/{1}/{2}/{3} move", new object[] { KeyCap("move_up"), KeyCap("move_left"), KeyCap("move_down"), KeyCap("move_right") }))
             + "   " + ControlHelp("exploration_map", "map");
         var voice = $"{ControlHelp("calibrate_voice", "mic")}   {ControlHelp("push_to_talk", "talk")}   {ControlHelp("whisper", "whisper")}   ({VoiceStatusText()})";
-        if (local.Team == Team.Hunter)
+        if (local.Team == Team.Haunted)
             return $"{movement}   {ControlHelp("interact", "break or open")}   {voice}\n" + HunterAbilityReference(local);
         return $"{movement}   {ControlHelp("sprint", "sprint")}   {ControlHelp("crouch", "crouch")}   {ControlHelp("jump", "jump")}   {ControlHelp("interact", "interact")}   {ControlHelp("flashlight", "flashlight")}   {ControlHelp("night_vision", "camcorder")}\n" +
                $"{ControlHelp("hunter_radar", "dial")}   {ControlHelp("hold_breath", "hold breath")}   {KeyCap("peek_left")}/{KeyCap("peek_right")} {GameText("peek")}   {voice}\n" +
-               $"{Tool("slot_1", "Lock", ToolKind.Lock)}   {Tool("slot_2", "Barricade", ToolKind.Barricade)}   {Tool("slot_3", "Flash", ToolKind.Flash)}   {Tool("slot_4", "Decoy", ToolKind.Decoy)}   {ControlHelp("slot_5", "Rattle")}   {ControlHelp("throw_flare", "Flare")} ×{(local.FlareSpent ? 0 : 1)}   {ControlHelp("slam_door", "Slam door")}\n" +
+               $"{Tool("slot_1", "Lock", ToolKind.DoorLock)}   {Tool("slot_2", "Barricade", ToolKind.Barricade)}   {Tool("slot_3", "Flash", ToolKind.FlashCharm)}   {Tool("slot_4", "Decoy", ToolKind.NoiseMaker)}   {ControlHelp("slot_5", "Rattle")}   {ControlHelp("throw_flare", "Flare")} ×{(local.FlareSpent ? 0 : 1)}   {ControlHelp("slam_door", "Slam door")}\n" +
                $"{ControlHelp("throw_prop", "Throw object")}   {ControlHelp("drop_prop", "Put down")}   {ControlHelp("brace_door", "Brace door")}   {ControlHelp("pass_item", "Pass item")}";
     }
 
@@ -40,8 +40,8 @@ public partial class GameRoot : Node3D
             return $"{KeyCap($"slot_{number}")} {GameText(label)} · {(seconds > 0 ? $"{seconds}s" : GameText("Ready"))}";
         }
 
-        var abilities = $"{Slot(1, "Reveal", AbilityKind.Reveal)}    {Slot(2, "Dash", AbilityKind.Dash)}    {Slot(3, "Slam", AbilityKind.Slam)}\n{Slot(4, "Jumpscare", AbilityKind.Jumpscare)}    {Slot(5, "Seal", AbilityKind.Seal)}    ";
-        var echo = Slot(6, "Echo", AbilityKind.Echo);
+        var abilities = $"{Slot(1, "Reveal", AbilityKind.RevealPulse)}    {Slot(2, "Dash", AbilityKind.ShadowDash)}    {Slot(3, "Slam", AbilityKind.DoorSlam)}\n{Slot(4, "Jumpscare", AbilityKind.Jumpscare)}    {Slot(5, "Seal", AbilityKind.HauntSeal)}    ";
+        var echo = Slot(6, "Echo", AbilityKind.HauntEcho);
         // While the wraith clings to a wall or ceiling, slot 7 becomes the drop action instead of
         // the signature ability.
         var clinging = hunter.WraithCling?.Surface is WraithClingSurface.Wall or WraithClingSurface.Ceiling;
@@ -73,7 +73,7 @@ public partial class GameRoot : Node3D
         var now = Time.GetTicksMsec();
         // Leaving the hunter role, being eliminated, or stopping the hunt clears any pending cue
         // so it never carries over into another state.
-        if (!hunting || actor.Team != Team.Hunter || actor.Condition == ActorCondition.Eliminated)
+        if (!hunting || actor.Team != Team.Haunted || actor.Condition == ActorCondition.RecoveringFromTag)
             _revealCueUntil = 0;
         _revealCue.Visible = now < _revealCueUntil;
         if (!_revealCue.Visible) return;
@@ -174,9 +174,25 @@ public partial class GameRoot : Node3D
         ShowTitleHome();
     }
 
+    /// <summary>
+    /// Fades the splash in from black, drifts the oversized cover across its slack, raises the
+    /// title after the artwork, and starts the timeout. Like the timer, the tween ignores time
+    /// scale; FinishIntroSplash kills it.
+    /// </summary>
+    private void AnimateIntroSplash(ColorRect backdrop, TextureRect cover, Label title, Timer timer)
+    {
+        cover.Modulate = title.Modulate = new Color(1, 1, 1, 0);
+        _introTween = backdrop.CreateTween().SetParallel().SetIgnoreTimeScale();
+        _introTween.TweenProperty(cover, "modulate:a", 1f, 0.6);
+        _introTween.TweenProperty(cover, "position", cover.Position + new Vector2(24, 15), timer.WaitTime)
+            .SetTrans(Tween.TransitionType.Sine).SetEase(Tween.EaseType.Out);
+        _introTween.TweenProperty(title, "modulate:a", 1f, 0.5).SetDelay(0.45);
+        timer.Start();
+    }
+
     private Vector2I ScareStageSize => _graphicsQuality switch
     {
-        GraphicsQuality.Fast => new Vector2I(960, 540),
+        GraphicsQuality.Performance => new Vector2I(960, 540),
         GraphicsQuality.Cinematic => new Vector2I(2560, 1440),
         _ => new Vector2I(1600, 900)
     };
@@ -191,18 +207,18 @@ public partial class GameRoot : Node3D
     /// the world capture in progress is not disturbed.
     /// </summary>
     private bool WorldCaptureInProgress =>
-        _scareIncidentKind == IncidentKind.WraithJumpscare &&
+        _scareIncidentKind == IncidentKind.ActorCaptured &&
         _jumpscareTimer > 0 &&
         _scareDuration - _jumpscareTimer < ScareBlackoutAt;
 
     private void PresentJumpscareIncident(WorldIncident incident)
     {
         if (DisplayServer.GetName() == "headless" || WorldCaptureInProgress) return;
-        var announce = incident.Kind is IncidentKind.WraithJumpscare or IncidentKind.CeilingJumpscare;
+        var announce = incident.Kind is IncidentKind.ActorCaptured or IncidentKind.ActorTagged;
         var repeatedAnnouncement = _scareIncidentTick == incident.Tick;
         // The same tick arriving again is dropped, unless both the new incident and the stored one
         // are wraith or ceiling announcements, which may upgrade or refresh the scare.
-        if (repeatedAnnouncement && !(announce && _scareIncidentKind is IncidentKind.WraithJumpscare or IncidentKind.CeilingJumpscare))
+        if (repeatedAnnouncement && !(announce && _scareIncidentKind is IncidentKind.ActorCaptured or IncidentKind.ActorTagged))
             return;
         var source = incident.SourceActorId is { } actorId
             ? _simulation?.State.Actors.GetValueOrDefault(actorId)
@@ -212,7 +228,7 @@ public partial class GameRoot : Node3D
         var archetype = incident.SourceHunterArchetype ?? source?.HunterArchetype ?? _soloHunterChoice.GetValueOrDefault();
         _scareIncidentTick = incident.Tick;
         _scareIncidentKind = incident.Kind;
-        if (announce) PrioritizeDangerCue();
+        if (announce) PrioritizeDangerCue(1180);
         // An announced repeat with the same figure already staged only re-prioritises the danger
         // cue. It does not restart the scare.
         if (repeatedAnnouncement && _scareFigure is not null && archetype == _scareArchetype) return;
@@ -223,7 +239,7 @@ public partial class GameRoot : Node3D
             incident.Tick - landedTick <= simulation.Config.TickRate * 2;
         var motion = SelectScareMotion(archetype, recognizedBite);
         var side = ChooseScareSide(source, incident);
-        TriggerJumpscare(archetype, announce ? 1.18f : 0.94f, motion, source?.Appearance.HunterAdornment ?? HunterAdornment.None, side);
+        TriggerJumpscare(archetype, announce ? 1.18f : 0.94f, motion, source?.Appearance.HunterAdornment ?? HunterAdornment.Classic, side);
     }
 
     // A seek-range jump scare or a confirmed Wraith bite: a quick, dark full-screen take plus a

@@ -110,6 +110,19 @@ public partial class GameRoot : Node3D
         return options[index] != _scareMotion ? options[index] : options[(index + 1) % options.Length];
     }
 
+    /// <summary>
+    /// The motions each archetype's attacks draw from. The Wraith's list holds its bite motions
+    /// and the veil sweep but not the ceiling drop, which only follows a drop.
+    /// </summary>
+    private static ScareMotion[] StandardScareMotions(HunterArchetype archetype) => archetype switch
+    {
+        HunterArchetype.Wraith => [ScareMotion.FloorRush, ScareMotion.SlowTurn, ScareMotion.VeilSweep],
+        HunterArchetype.Poltergeist => [ScareMotion.SideLunge, ScareMotion.Snap, ScareMotion.CeilingDrop],
+        HunterArchetype.PorcelainDoll => [ScareMotion.Snap, ScareMotion.SlowTurn],
+        HunterArchetype.Mourner => [ScareMotion.SlowTurn, ScareMotion.Approach],
+        _ => [ScareMotion.Approach, ScareMotion.SideLunge],
+    };
+
     private float ChooseScareSide(ActorState? source, WorldIncident incident)
     {
         var local = _simulation?.State.Actors.GetValueOrDefault(_localActorId);
@@ -146,9 +159,9 @@ public partial class GameRoot : Node3D
     private static ScareStyle StyleFor(HunterArchetype archetype) => archetype switch
     {
         HunterArchetype.Wraith => new(-0.045f, -0.19f, 0.39f, 1.42f, 0.22f, 56f, 2.8f, Color.FromHtml("#a9bccf")),
-        HunterArchetype.Revenant => new(-0.02f, 0.095f, WraithSurfaceStride, 1.29f, -0.22f, 74f, 3.25f, Color.FromHtml("#c0c6a4")),
-        HunterArchetype.Cultist => new(0.02f, -0.06f, 0.34f, 1.13f, 0.33f, 89f, 3.6f, Color.FromHtml("#e4dacd")),
-        HunterArchetype.Specter =>
+        HunterArchetype.Poltergeist => new(-0.02f, 0.095f, WraithSurfaceStride, 1.29f, -0.22f, 74f, 3.25f, Color.FromHtml("#c0c6a4")),
+        HunterArchetype.PorcelainDoll => new(0.02f, -0.06f, 0.34f, 1.13f, 0.33f, 89f, 3.6f, Color.FromHtml("#e4dacd")),
+        HunterArchetype.Mourner =>
             new(0.045f, 0.11f, 0.37f, 0.81f, -0.14f, 27f, 3.5f, Color.FromHtml("#bfd0dd")),
         _ => new(0f, 0.035f, 0.40f, 1.29f, -0.085f, 38f, 3.2f, Color.FromHtml("#edcdb4"))
     };
@@ -190,7 +203,7 @@ public partial class GameRoot : Node3D
             var model = BuildGroundedFigure(archetype, new() { HunterAdornment = adornment });
             model.Hide();
             var wraithRig = archetype == HunterArchetype.Wraith ? BuildWraithScareRig(model) : null;
-            _scareViewport.AddChild(model, internalMode: Node.InternalMode.Disabled);
+            _scareViewport.AddChild(model, @internal: Node.InternalMode.Disabled);
             // The arms' rest rotations are captured at build time so warming can restore them
             // after posing.
             prepared = new(archetype, adornment, model, wraithRig,
@@ -307,7 +320,7 @@ public partial class GameRoot : Node3D
         }
         warmed = null;
         var model = BuildGroundedFigure(archetype, new() { HunterAdornment = adornment });
-        _scareViewport.AddChild(model, internalMode: Node.InternalMode.Disabled);
+        _scareViewport.AddChild(model, @internal: Node.InternalMode.Disabled);
         return model;
     }
 
@@ -356,7 +369,7 @@ public partial class GameRoot : Node3D
             new(ScareBlackoutBlend, 0.046f, 0.025f), WraithMouthFinish);
         AddCloseFacePiece(upperMouthTeeth, new(0f, mouthY + 0.001f, -0.085f),
             new(0.045f, 0.0057f, 0.011f), WraithGumFinish);
-        AddCloseFacePiece(lowerMouthTeeth, new(0f, mouthY - 0.010f, -0.085f) - jawHinge.Position,
+        AddCloseFacePiece(lowerMouthTeeth, new Vector3(0f, mouthY - 0.010f, -0.085f) - jawHinge.Position,
             new(0.042f, PigmentOffset, 0.010f), WraithGumFinish);
         AddWraithTeeth(upperMouthTeeth, Vector3.Zero, mouthY, false);
         AddWraithTeeth(lowerMouthTeeth, jawHinge.Position, mouthY, true);

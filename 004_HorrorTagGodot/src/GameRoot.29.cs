@@ -52,7 +52,7 @@ public partial class GameRoot : Node3D
         // Leave every haunting visual hidden or reset unless a round is running, the local actor
         // exists and a haunting is active. Serials go back to -1 so the next haunting counts as
         // new.
-        if (state?.Phase != RoundPhase.Running || !state.Actors.TryGetValue(_localActorId, out var localActor) || state.HorrorDirector.ActiveHaunting is not { } haunting)
+        if (state?.Phase != RoundPhase.Hunting || !state.Actors.TryGetValue(_localActorId, out var localActor) || state.HorrorDirector.ActiveHaunting is not { } haunting)
         {
             _shelterFigure?.Hide();
             _thresholdPursuer?.Hide();
@@ -66,13 +66,13 @@ public partial class GameRoot : Node3D
             _thresholdPursuitRoute = null;
             return;
         }
-        if (haunting.Kind != HauntingKind.SpatialDirectional)
+        if (haunting.Kind != HauntingKind.ThresholdPursuit)
             _thresholdPursuer?.Hide();
         // Visitor-style hauntings show only to the hider they target. A shelter intrusion also
         // needs that hider to be in the searched spot. Other kinds show to everyone.
-        var playerVisitorCanReachSpot = (haunting.Kind is not (HauntingKind.PlayerShelterProbe or HauntingKind.PlayerShelterGaze or HauntingKind.PassingFigure or HauntingKind.PlayerShelterIntrusion or HauntingKind.HunterFootprints) ||
+        var playerVisitorCanReachSpot = (haunting.Kind is not (HauntingKind.Breathing or HauntingKind.MirrorFigure or HauntingKind.PassingFigure or HauntingKind.ShelterSearch or HauntingKind.FalseFootsteps) ||
                                          haunting.TargetActorId == localActor.Id && localActor.Team == Team.Hider) &&
-                                        (haunting.Kind != HauntingKind.PlayerShelterIntrusion || localActor.HiddenSpotId == haunting.PropId);
+                                        (haunting.Kind != HauntingKind.ShelterSearch || localActor.HiddenSpotId == haunting.PropId);
         if (!playerVisitorCanReachSpot)
         {
             _shelterFigure?.Hide();
@@ -90,10 +90,10 @@ public partial class GameRoot : Node3D
             _lastHauntingSerial = haunting.Serial;
             _lastHauntingBeat = -1;
             _thresholdVisualSerial = -1;
-            _thresholdPursuitRoute = haunting.Kind == HauntingKind.SpatialDirectional
+            _thresholdPursuitRoute = haunting.Kind == HauntingKind.ThresholdPursuit
                 ? ThresholdPursuitRules.TryGetRoute(state.House, haunting.PropId, haunting.Floor, haunting.Position)
                 : null;
-            var nearestDoor = haunting.Kind == HauntingKind.PropNoiseLure
+            var nearestDoor = haunting.Kind == HauntingKind.DoorPressure
                 ? state.House.Doors.GetValueOrDefault(haunting.PropId)
                 : state.House.Doors.Values.Where(door => door.Floor == haunting.Floor).MinBy(door => Vector2.DistanceSquared(door.Position, haunting.Position));
             // 2.4 is a squared distance, so the haunting must sit within about 1.55 units of the
@@ -121,7 +121,7 @@ public partial class GameRoot : Node3D
         PresentPipeSteam(state, haunting, localActor, elapsed);
         PresentFixtureScare(haunting, elapsed);
         PresentRoomScare(state, localActor, haunting, elapsed);
-        if (haunting.Kind == HauntingKind.WetBoilerPressure)
+        if (haunting.Kind == HauntingKind.WetPressure)
         {
             PresentWetPressure(state, localActor, haunting, elapsed);
             return;
@@ -130,7 +130,7 @@ public partial class GameRoot : Node3D
         // costs nothing extra.
         if (_wetPressureVisual is not null || _wetPressureWheel is not null)
             ResetWetPressure();
-        if (haunting.Kind == HauntingKind.SpatialDirectional)
+        if (haunting.Kind == HauntingKind.ThresholdPursuit)
         {
             if (_thresholdPursuitRoute is not { } thresholdRoute)
             {
@@ -141,14 +141,14 @@ public partial class GameRoot : Node3D
         }
         var nearestDoorId = _hauntingDoorId;
         var door = nearestDoorId.HasValue ? state.House.Doors.GetValueOrDefault(nearestDoorId.Value) : null;
-        // A noise lure needs a closed, standing, unsealed door to rattle. Otherwise its sound is
+        // Door pressure needs a closed, standing, unsealed door to rattle. Otherwise its sound is
         // stopped.
-        if (haunting.Kind == HauntingKind.PropNoiseLure && (door is null || door.IsOpen || door.HasFallen || door.IsSealed))
+        if (haunting.Kind == HauntingKind.DoorPressure && (door is null || door.IsOpen || door.HasFallen || door.IsSealed))
         {
             _hauntingSound?.Stop();
             return;
         }
-        if (haunting.Kind == HauntingKind.FalseDoorRocking && _propNodes.TryGetValue(haunting.PropId, out var rockingProp))
+        if (haunting.Kind == HauntingKind.RockingChair && _propNodes.TryGetValue(haunting.PropId, out var rockingProp))
         {
             // The sine envelope is 0 at the start and end of the haunting and peaks at
             // mid-duration, so the rocking eases in and out. For example, at elapsed = Duration/2
@@ -159,7 +159,7 @@ public partial class GameRoot : Node3D
         }
         if (haunting.Kind == HauntingKind.PassingFigure && door is not null)
             ShowFigureCrossing(haunting, door, localActor, elapsed);
-        var shelter = haunting.Kind == HauntingKind.PlayerShelterIntrusion && state.House.HideSpots.TryGetValue(haunting.PropId, out var searchedShelter)
+        var shelter = haunting.Kind == HauntingKind.ShelterSearch && state.House.HideSpots.TryGetValue(haunting.PropId, out var searchedShelter)
             ? searchedShelter
             : null;
         if (shelter is not null && localActor.Floor == shelter.Floor)
@@ -179,9 +179,9 @@ public partial class GameRoot : Node3D
         var localFrameAge = _onlineClient is null
             ? Math.Clamp((float)_accumulator, 0f, 0.05f)
             : Math.Clamp((float)(Time.GetTicksMsec() - _onlineSnapshotAt) / 1000f, 0f, 0.1f);
-        // A delayed reveal is held at 3.65 s until the simulation itself passes that point. Other
+        // The dumbwaiter scare is held at 3.65 s until the simulation itself passes that point. Other
         // kinds are capped at Duration.
-        return MathF.Min(haunting.Kind == HauntingKind.DelayedReveal && haunting.Elapsed <= 3.65f
+        return MathF.Min(haunting.Kind == HauntingKind.Dumbwaiter && haunting.Elapsed <= 3.65f
             ? 3.65f
             : haunting.Duration, haunting.Elapsed + localFrameAge);
     }
@@ -194,7 +194,7 @@ public partial class GameRoot : Node3D
             haunting.PropId != door.Id)
             return 0;
         var passageWarning = LivingHouseRules.IsPassageWarning(haunting);
-        if (!passageWarning && (door.IsOpen || haunting.Kind != HauntingKind.PropNoiseLure))
+        if (!passageWarning && (door.IsOpen || haunting.Kind != HauntingKind.DoorPressure))
             return 0;
 
         var elapsed = VisibleHauntingTime(haunting);
@@ -206,7 +206,7 @@ public partial class GameRoot : Node3D
             return MathF.Sin(elapsed * 38) * envelope * 0.068f * hingeDirection;
         }
 
-        // The noise lure has a slow lean that rises from 2.54 s and settles by 4.1 s, plus damped
+        // Door pressure has a slow lean that rises from 2.54 s and settles by 4.1 s, plus damped
         // knocks at each pressure beat.
         var noiseLure = 0.038f * SmoothRange(elapsed, 2.54f, 3.5f) * (1 - SmoothRange(elapsed, 3.55f, 4.1f));
         foreach (var beatStart in DoorPressureBeats)
@@ -243,7 +243,7 @@ public partial class GameRoot : Node3D
             shelterLantern.OmniRange = 2.85f;
             _shelterFigure.GetNode<Node3D>("LeftArm/Lantern").Position = new Vector3(0.015f, -0.76f, -0.1f);
             AddChild(_shelterFigure);
-            _shelterFigureRig = new HunterAnimationRig(_shelterFigure, local, 0);
+            _shelterFigureRig = new HunterAnimationRig(_shelterFigure, local, 0, _simulation?.State.Tick ?? 0);
         }
         // Folding is the crouch toward the shutter. It peaks between 4.36 and 5.25 s and is back
         // to 0 by 6.21 s.
@@ -300,11 +300,11 @@ public partial class GameRoot : Node3D
         }
         if (_passingFigure is null)
         {
-            _passingFigure = BuildGroundedFigure(HunterArchetype.Grue);
+            _passingFigure = BuildGroundedFigure(HunterArchetype.Wraith);
             _passingFigure.Name = "PassingFigure";
             _passingFigure.Scale = new Vector3(0.81f, 1.17f, 0.81f);
             AddChild(_passingFigure);
-            _passingFigureRig = new HunterAnimationRig(_passingFigure, local, 0);
+            _passingFigureRig = new HunterAnimationRig(_passingFigure, local, 0, _simulation?.State.Tick ?? 0);
         }
         var direction = FigureDirection(door, haunting.Serial);
         var position = FigurePosition(anchor, direction, travel);

@@ -55,7 +55,7 @@ public partial class GameRoot
             }
             // The indices must describe a grid of (panelRows + 1) x (panelColumns + 1) vertices,
             // matching the loops above.
-            foreach (var index in RingIndices(panelRows, panelColumns))
+            foreach (var index in RingIndices(panelRows, panelColumns, 1))
             {
                 tool.AddIndex(index);
             }
@@ -156,29 +156,29 @@ void fragment() {
         PlayerAppearance appearance = default)
     {
         var root = new Node3D { Name = archetype?.ToString() ?? "Survivor" };
-        var nurse = archetype is HunterArchetype.Nurse;
+        var nurse = archetype is HunterArchetype.PorcelainDoll;
         var wraith = archetype is HunterArchetype.Wraith;
-        var plagueDoctor = archetype is HunterArchetype.PlagueDoctor;
+        var plagueDoctor = archetype is HunterArchetype.Poltergeist;
         var caretaker = archetype is HunterArchetype.Caretaker;
         var dress = archetype is HunterArchetype.Mourner;
         var (skinTone, throat) = SkinColors(appearance.SkinTone);
         var skin = MakeMaterial(
             nurse ? new Color("#b7ad94") : archetype.HasValue ? new Color("#797362") : skinTone,
-            frequency: 1.0f,
+            textureScale: 1.0f,
             roughness: nurse ? 0.38f : 0.73f);
         var cloth = ClothMaterial(
             wraith
                 ? new Color("#1e2127")
-                : archetype is HunterArchetype.PlagueDoctor
+                : archetype is HunterArchetype.Poltergeist
                     ? new Color("#43423b")
-                    : archetype is HunterArchetype.Nurse
+                    : archetype is HunterArchetype.PorcelainDoll
                         ? new Color("#3b2927")
                         : caretaker
                             ? new Color("#353029")
                             : dress
                                 ? new Color("#2d292c")
                                 : CoatColor(appearance.Coat),
-            !archetype.HasValue && appearance.Coat == SurvivorCoat.Altar ? 0.76f : 0.92f);
+            !archetype.HasValue && appearance.Coat == SurvivorCoat.ChapelKeeper ? 0.76f : 0.92f);
         var workGloves = ClothMaterial(new Color("#24201b"), 0.65f);
         var siteDirt = ClothMaterial(new Color("#272722"));
         var body = new Node3D { Name = "Body", Position = new Vector3(0.0f, 0.87f, 0.01f) };
@@ -191,7 +191,7 @@ void fragment() {
                 new Vector3(0.55f, 0.231f, 0.155f), new Vector3(0.74f, 0.259f, 0.143f),
                 new Vector3(0.85f, 0.238f, 0.123f), new Vector3(0.95f, 0.127f, 0.105f),
                 new Vector3(1.00f, 0.076f, 0.073f)
-            ], cloth, bias: 0.013f, shape: SculptShape.Garment, taper: 0.0f);
+            ], cloth, folds: 0.013f, shape: SculptShape.Garment, from: 0.0f);
             if (archetype.HasValue) switch (archetype)
             {
                 case HunterArchetype.Caretaker:
@@ -200,7 +200,7 @@ void fragment() {
                 case HunterArchetype.Wraith:
                     torso.Scale = new Vector3(0.79f, 1.0f, 0.71f);
                     break;
-                case HunterArchetype.PlagueDoctor:
+                case HunterArchetype.Poltergeist:
                     torso.Scale = new Vector3(1.08f, 1.0f, 1.04f);
                     break;
             }
@@ -223,7 +223,7 @@ void fragment() {
                 new Vector3(0.0f, 0.4f, 0.29f), new Vector3(0.19f, 0.35f, 0.25f),
                 new Vector3(0.48f, ServiceLiftPlaqueDepth, 0.18f), new Vector3(0.67f, 0.184f, 0.15f),
                 new Vector3(1.0f, 0.223f, 0.15f)
-            ], cloth, new Vector3(0.0f, -0.85f, 0.032f), bias: 0.037f, shape: SculptShape.Coat);
+            ], cloth, new Vector3(0.0f, -0.85f, 0.032f), folds: 0.037f, shape: SculptShape.Coat);
         }
         else if (caretaker)
         {
@@ -232,7 +232,7 @@ void fragment() {
                 new Vector3(0.0f, 0.264f, 0.203f), new Vector3(0.20f, 0.251f, 0.173f),
                 new Vector3(0.52f, 0.204f, 0.147f), new Vector3(0.72f, 0.200f, 0.139f),
                 new Vector3(1.0f, 0.237f, 0.147f)
-            ], cloth, new Vector3(0.0f, -0.63f, 0.013f), bias: 0.022f, shape: SculptShape.Coat);
+            ], cloth, new Vector3(0.0f, -0.63f, 0.013f), folds: 0.022f, shape: SculptShape.Coat);
         }
         else if (archetype.HasValue)
         {
@@ -242,7 +242,7 @@ void fragment() {
             [
                 new Vector3(0.0f, nurse ? 0.36f : 0.30f, 0.23f), new Vector3(0.35f, 0.26f, 0.20f),
                 new Vector3(0.75f, 0.21f, 0.16f), new Vector3(1.0f, 0.19f, 0.15f)
-            ], cloth, new Vector3(0.0f, 0.25f, 0.025f), bias: 0.03f,
+            ], cloth, new Vector3(0.0f, 0.25f, 0.025f), folds: 0.03f,
                 shape: SculptShape.Garment);
         }
         foreach (var side in new[] { -1.0f, 1.0f })
@@ -263,7 +263,7 @@ void fragment() {
                     new Vector3(0.0f, 0.057f, 0.064f), new Vector3(0.25f, 0.075f, 0.075f),
                     new Vector3(0.47f, 0.069f, 0.079f), new Vector3(0.66f, 0.080f, 0.091f),
                     new Vector3(0.90f, 0.104f, 0.112f), new Vector3(1.0f, 0.098f, 0.106f)
-                ], siteDirt, new Vector3(0.0f, -0.86f, 0.0f), bias: 0.012f, shape: SculptShape.Trouser);
+                ], siteDirt, new Vector3(0.0f, -0.86f, 0.0f), folds: 0.012f, shape: SculptShape.Trouser);
                 AddFigureBoot(leg, workGloves, -0.94f);
             }
             var limb = new Node3D { Name = prefix + "Arm", Position = new Vector3(side * 0.24f, 1.48f, 0.0f),
@@ -281,7 +281,7 @@ void fragment() {
                     new Vector3(0.40f, 0.071f, 0.064f), new Vector3(0.56f, 0.074f, 0.081f),
                     new Vector3(0.73f, 0.093f, 0.094f), new Vector3(0.87f, 0.110f, 0.104f),
                     new Vector3(0.95f, 0.078f, 0.074f), new Vector3(1.0f, 0.014f, 0.014f)
-                ], cloth, new Vector3(0.0f, -length, 0.0f), bias: 0.014f, shape: SculptShape.Sleeve);
+                ], cloth, new Vector3(0.0f, -length, 0.0f), folds: 0.014f, shape: SculptShape.Sleeve);
                 // The hand node is placed just past the sleeve tip, at -length - 0.053.
                 crawlingArm = new Node3D { Name = "Hand", Position = new Vector3(0.0f, -length - 0.053f, -0.027f) };
                 limb.AddChild(crawlingArm);
@@ -349,11 +349,11 @@ void fragment() {
                 new Vector3(0.0f, 0.101f, 0.083f), new Vector3(0.20f, 0.132f, 0.119f),
                 new Vector3(0.48f, 0.151f, 0.148f), new Vector3(0.72f, 0.146f, 0.154f),
                 new Vector3(0.91f, 0.103f, 0.114f), new Vector3(1.0f, 0.009f, 0.015f)
-            ], cloth, new Vector3(0.0f, -0.20f, 0.014f), bias: 0.017f, shape: SculptShape.Hood);
+            ], cloth, new Vector3(0.0f, -0.20f, 0.014f), folds: 0.017f, shape: SculptShape.Hood);
         }
         if (caretaker)
         {
-            var lamp = MakeMaterial(new Color("#6d6551"), frequency: 1.0f, roughness: 0.45f,
+            var lamp = MakeMaterial(new Color("#6d6551"), textureScale: 1.0f, roughness: 0.45f,
                 metallic: 0.8f);
             var lantern = new Node3D { Name = "Lantern", Position = new Vector3(0.0f, -0.89f, 0.0f) };
             // This relies on the arm nodes created in the side loop above, so it must run after
@@ -371,7 +371,7 @@ void fragment() {
                 new Vector3(0.61f, 0.185f, 0.171f), new Vector3(0.8f, 0.148f, 0.183f),
                 new Vector3(1.0f, 0.137f, 0.158f)
             ], ClothMaterial(new Color("#635441")), new Vector3(0.0f, -0.515f, -0.008f),
-                bias: 0.010f, shape: SculptShape.Apron);
+                folds: 0.010f, shape: SculptShape.Apron);
             AddSculpted(body, "ApronBelt", "apron-belt", 0.052f,
             [
                 new Vector3(0.0f, 0.213f, 0.185f), new Vector3(0.50f, 0.215f, 0.190f),
@@ -395,7 +395,7 @@ void fragment() {
     {
         // The flame does not cast shadows, so it does not block the shadow-casting Glow light
         // inside the same lantern.
-        var flame = MakeMaterial(new Color("#bd6a36"), 0.9f, frequency: 1.0f, roughness: 0.36f);
+        var flame = MakeMaterial(new Color("#bd6a36"), 0.9f, textureScale: 1.0f, roughness: 0.36f);
         lantern.AddChild(new MeshInstance3D
         {
             Mesh = new CylinderMesh { TopRadius = 0.052f, BottomRadius = 0.058f,
@@ -448,7 +448,7 @@ void fragment() {
     /// </summary>
     private static float FigureScale(HunterArchetype? archetype) => archetype switch
     {
-        HunterArchetype.Nurse => 0.72f,
+        HunterArchetype.PorcelainDoll => 0.72f,
         HunterArchetype.Caretaker => 1.25f,
         HunterArchetype.Wraith => 1.30f,
         HunterArchetype.Mourner => 1.19f,

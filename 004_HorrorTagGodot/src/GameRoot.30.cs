@@ -106,11 +106,11 @@ public partial class GameRoot : Node3D
 
     private void UpdateLocalCaseClip(bool hasWindowFocus)
     {
-        // Recording runs only with a real display, outside diagnostic modes, in Ambush matches,
+        // Recording runs only with a real display, outside diagnostic modes, in Case matches,
         // and online only while connected. Any other state discards the clip at once.
         var wanted = _recordCaseClips && DisplayServer.GetName() != "headless"
             && !DiagnosticCapture && !OnlineDiagnostic && _simulation?.State is GameState state
-            && state.MatchMode == MatchMode.Ambush
+            && state.MatchMode == MatchMode.Case
             && (_onlineClient is null || _onlineClient.Status == OnlineConnectionState.Connected);
         if (!wanted)
         {
@@ -128,9 +128,9 @@ public partial class GameRoot : Node3D
         if (_caseClipRound != roundIdentity)
             ClearCaseClip();
 
-        // On Reveal or RoundComplete the rolling buffer is frozen once into the finished clip, but
+        // When the round ends (HidersWon or HauntedWon) the rolling buffer is frozen once into the finished clip, but
         // only if its last audio drain succeeded. Capture then stops either way.
-        if (currentState.Phase is RoundPhase.Reveal or RoundPhase.RoundComplete)
+        if (currentState.Phase is RoundPhase.HidersWon or RoundPhase.HauntedWon)
         {
             if (_caseClipRolling is { } rolling)
             {
@@ -343,15 +343,15 @@ public partial class GameRoot : Node3D
             Position = new Vector2(901f, 675f),
             Size = new Vector2(214f, 37f),
             FitToLongestItem = false,
-            AccessibilityName = "Game language"
+            TooltipText = "Game language"
         };
         StyleMenuButton(language);
         language.AddItem("English", 0);
         language.AddItem("Nederlands", 1);
         language.Select(TranslationServer.GetLocale() == "nl" ? 1 : 0);
         _settingsPanel.AddChild(language);
-        language.AccessibilityName = GameText("Game language");
-        _refreshSettingsText.Add(() => language.AccessibilityName = GameText("Game language"));
+        language.TooltipText = GameText("Game language");
+        _refreshSettingsText.Add(() => language.TooltipText = GameText("Game language"));
         language.ItemSelected += index =>
         {
             var locale = language.GetItemId((int)index) == 1 ? "nl" : "en";
@@ -407,13 +407,13 @@ public partial class GameRoot : Node3D
     private string OnlineRosterText(OnlineRoster roster,
         GameState? snapshot) => string.Join('\n', roster.Players.Select(player =>
         {
-            var actor = snapshot?.Actors.GetValueOrDefault(player.ActorId);
-            var role = actor is null ? "—" : GameText(actor.Role == ActorRole.Hunter
-                ? "Hunter" : actor.Role == ActorRole.Survivor ? "Survivor" : "Spectator");
+            var actor = snapshot?.Actors.GetValueOrDefault(player.Id);
+            var role = actor is null ? "—" : GameText(actor.Team == Team.Haunted
+                ? "Hunter" : actor.Condition is not (ActorCondition.Captured or ActorCondition.Escaped) ? "Survivor" : "Spectator");
             // An actor missing from the snapshot counts as reconnecting, the same as a
             // disconnected one.
-            var state = actor is not { IsConnected: true }
-                ? GameText("Reconnecting") : actor.IsIncapacitated ? GameText("Worn")
+            var state = actor is null || !player.IsConnected
+                ? GameText("Reconnecting") : !actor.CanAct ? GameText("Worn")
                 : GameText("Ready");
             return $"{player.DisplayName}  ·  {role}  ·  {state}  ·  {player.Ping} ms";
         }));
@@ -573,11 +573,11 @@ public partial class GameRoot : Node3D
         // Returns false for other incident kinds so they can be handled elsewhere. Any prop kind
         // is consumed here even when nothing is shown or played.
         if (incident.Kind is not (IncidentKind.PropThrown or IncidentKind.PropImpact
-            or IncidentKind.PropCaught or IncidentKind.PropPlaced or IncidentKind.PropHazard))
+            or IncidentKind.PropPickedUp or IncidentKind.PropDropped or IncidentKind.PropStaggered))
             return false;
-        if (incident.Kind == IncidentKind.PropHazard && incident.SourceActorId == _localActorId)
+        if (incident.Kind == IncidentKind.PropStaggered && incident.SourceActorId == _localActorId)
             ShowActionFeedback("Hunter staggered");
-        else if (incident.Kind == IncidentKind.PropHazard && incident.TargetActorId == _localActorId)
+        else if (incident.Kind == IncidentKind.PropStaggered && incident.TargetActorId == _localActorId)
             ShowActionFeedback("A thrown object staggered you");
         if (incident.Kind != IncidentKind.PropImpact || _simulation?.State is not { } state
             || !state.Actors.TryGetValue(_localActorId, out var local))
@@ -590,7 +590,7 @@ public partial class GameRoot : Node3D
             return true;
         var bottleImpact = incident.Detail == "Bottle";
         // Falls back to the door-close sound when no recorded contact is returned for this tick.
-        var impact = RecordedDoorContact(bottleImpact ? DoorFoley.Glass : DoorFoley.Wood, incident.Tick)
+        var impact = RecordedDoorContact(bottleImpact ? DoorFoley.Latch : DoorFoley.Knock, incident.Tick)
             ?? _doorCloseStream;
         var where = RitualWorldPosition(incident.Position, targetFloor) + Vector3.Up * 0.18f;
         // Volume drops by the loss along the propagation path. Bottles play at a higher pitch than

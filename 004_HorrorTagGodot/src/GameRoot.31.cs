@@ -12,10 +12,10 @@ public partial class GameRoot : Node3D
     private bool PresentManorAction(WorldIncident incident)
     {
         if (PresentHunterSignature(incident)) return true;
-        // HauntEcho and HauntSeal fuse switches are consumed here with no sound or text, so they
+        // HauntEcho and HauntSeal spell casts are consumed here with no sound or text, so they
         // never reach the generic switch below.
-        if (incident.Kind == IncidentKind.FuseSwitch && incident.Detail is "HauntEcho" or "HauntSeal") return true;
-        if (incident.Kind is IncidentKind.DuressFailed or IncidentKind.DuressLost)
+        if (incident.Kind == IncidentKind.SpellCast && incident.Detail is "HauntEcho" or "HauntSeal") return true;
+        if (incident.Kind is IncidentKind.DoorPuzzleFeedback or IncidentKind.CaseDoorListen)
         {
             if (incident.TargetActorId == _localActorId)
                 ShowActionFeedback(incident.Detail);
@@ -23,23 +23,23 @@ public partial class GameRoot : Node3D
         }
         switch (incident.Kind)
         {
-            case IncidentKind.RedHanded:
+            case IncidentKind.Teamwork:
                 if (incident.SourceActorId != _localActorId && incident.TargetActorId != _localActorId)
                     break;
                 ShowActionFeedback(DisplayIncidentDetail(incident));
                 break;
-            case IncidentKind.ObjectiveWorked or IncidentKind.UtilityAligned or IncidentKind.UtilityInterrupted or IncidentKind.HunterAlarmSilenced or IncidentKind.FuseRerouted or IncidentKind.ObservatoryApproached or IncidentKind.AlarmShutterReset or IncidentKind.FuseTripStarted or IncidentKind.DistinctDiagnostic or IncidentKind.CatwalkRouteOpened or IncidentKind.BellCourierSummoned or IncidentKind.BellSentToCourier or IncidentKind.BellArrived or IncidentKind.WheelAligned or IncidentKind.LanternFavor or IncidentKind.ProtectivePivotUsed or IncidentKind.ChimneyQuietedAlarm or IncidentKind.ManorInvestigationApproached or IncidentKind.SpectralTranscriptStrengthened or IncidentKind.DepotRelayRedundancyLost:
+            case IncidentKind.MissionProgress or IncidentKind.HiderRattle or IncidentKind.EscapeSealStarted or IncidentKind.EscapeSealBroken or IncidentKind.PowerRestored or IncidentKind.FlareIgnited or IncidentKind.EscapeExitOpened or IncidentKind.EscapeProgress or IncidentKind.FuseCircuitTripped or IncidentKind.FuseCircuitRecovered or IncidentKind.RitualRelicTaken or IncidentKind.RitualRelicDropped or IncidentKind.RitualRelicDelivered or IncidentKind.RitualHoldoutStarted or IncidentKind.RitualRelicNoise or IncidentKind.RitualExitOpened or IncidentKind.HangingChainRattled or IncidentKind.EscapeShortcutChanged or IncidentKind.RoomRouteCrossed or IncidentKind.DepotLockdown:
                 // The source actor sees text feedback only for its own courier, reroute and
-                // investigation actions. For UtilityAligned this holds only when the detail is
+                // investigation actions. For HiderRattle this holds only when the detail is
                 // this exact decoy message. Everyone else gets sound only.
                 if ((incident.SourceActorId == _localActorId &&
-                        incident.Kind is IncidentKind.FuseRerouted or IncidentKind.BellCourierSummoned or IncidentKind.BellSentToCourier or IncidentKind.BellArrived or IncidentKind.ManorInvestigationApproached) ||
+                        incident.Kind is IncidentKind.PowerRestored or IncidentKind.RitualRelicTaken or IncidentKind.RitualRelicDropped or IncidentKind.RitualRelicDelivered or IncidentKind.EscapeShortcutChanged) ||
                     (incident.SourceActorId == _localActorId &&
-                        incident.Kind == IncidentKind.UtilityAligned &&
+                        incident.Kind == IncidentKind.HiderRattle &&
                         incident.Detail == "You draw attention away from the objective."))
                     ShowActionFeedback(incident.Detail);
-                if (incident.Kind == IncidentKind.ChimneyQuietedAlarm) ObserveChainIncident(incident);
-                if (incident.Kind == IncidentKind.SpectralTranscriptStrengthened)
+                if (incident.Kind == IncidentKind.HangingChainRattled) ObserveChainIncident(incident);
+                if (incident.Kind == IncidentKind.RoomRouteCrossed)
                     PresentRoomRouteCrossing(incident);
                 // Past this point the method only plays positional audio. The headless display
                 // server, a missing simulation or a local actor absent from State.Actors skips the
@@ -51,20 +51,20 @@ public partial class GameRoot : Node3D
                 int sourceFloor = incident.Floor ?? ResolveIncidentFloor(incident, local);
                 // Hearing radius per kind, in the same units as incident.Position. Kinds not
                 // listed default to 26.
-                float hearingDistance = incident.Kind == IncidentKind.UtilityAligned ? 15f :
-                    incident.Kind == IncidentKind.FuseRerouted ? 36f :
-                    incident.Kind == IncidentKind.ObservatoryApproached ? 16f :
-                    incident.Kind is IncidentKind.DistinctDiagnostic or IncidentKind.CatwalkRouteOpened ? 25f :
-                    incident.Kind == IncidentKind.FuseTripStarted ? 29f :
-                    incident.Kind == IncidentKind.ManorInvestigationApproached ? 14f :
-                    incident.Kind == IncidentKind.AlarmShutterReset ? 42f :
-                    incident.Kind == IncidentKind.DepotRelayRedundancyLost ? 38f :
-                    incident.Kind is IncidentKind.ChimneyQuietedAlarm or IncidentKind.SpectralTranscriptStrengthened ? 18f :
-                    incident.Kind is IncidentKind.BellSentToCourier or IncidentKind.LanternFavor ? RadarRange :
-                    incident.Kind == IncidentKind.BellArrived ? 29f :
-                    incident.Kind == IncidentKind.WheelAligned ? 40f :
-                    incident.Kind == IncidentKind.ProtectivePivotUsed ? 42f :
-                    incident.Kind == IncidentKind.BellCourierSummoned ? 10f :
+                float hearingDistance = incident.Kind == IncidentKind.HiderRattle ? 15f :
+                    incident.Kind == IncidentKind.PowerRestored ? 36f :
+                    incident.Kind == IncidentKind.FlareIgnited ? 16f :
+                    incident.Kind is IncidentKind.FuseCircuitTripped or IncidentKind.FuseCircuitRecovered ? 25f :
+                    incident.Kind == IncidentKind.EscapeProgress ? 29f :
+                    incident.Kind == IncidentKind.EscapeShortcutChanged ? 14f :
+                    incident.Kind == IncidentKind.EscapeExitOpened ? 42f :
+                    incident.Kind == IncidentKind.DepotLockdown ? 38f :
+                    incident.Kind is IncidentKind.HangingChainRattled or IncidentKind.RoomRouteCrossed ? 18f :
+                    incident.Kind is IncidentKind.RitualRelicDropped or IncidentKind.RitualRelicNoise ? RadarRange :
+                    incident.Kind == IncidentKind.RitualRelicDelivered ? 29f :
+                    incident.Kind == IncidentKind.RitualHoldoutStarted ? 40f :
+                    incident.Kind == IncidentKind.RitualExitOpened ? 42f :
+                    incident.Kind == IncidentKind.RitualRelicTaken ? 10f :
                     26f;
                 var propagation = AcousticRules.Propagation(
                     _simulation.State.House,
@@ -77,7 +77,7 @@ public partial class GameRoot : Node3D
                 // therefore never creates a cached player. The depot message below is also shown
                 // only to those who can hear it.
                 if (!propagation.IsAudible) return true;
-                if (incident.Kind == IncidentKind.DepotRelayRedundancyLost)
+                if (incident.Kind == IncidentKind.DepotLockdown)
                     ShowActionFeedback(incident.Detail == "Depot lockdown warning." ? "Depot lockdown · Follow the relief passage" : "Direct gate shut · Relief passage open");
                 // Maps each incident to a cue id that keys one cached player in _manorSounds.
                 // Kinds that share an id also share a player, and so share its stream and its
@@ -85,24 +85,24 @@ public partial class GameRoot : Node3D
                 // by tick. Tick 7 gives 2 + 7 % 3 = 3.
                 int cueId = incident.Kind switch
                 {
-                    IncidentKind.UtilityAligned => 0,
-                    IncidentKind.UtilityInterrupted => 1,
-                    IncidentKind.HunterAlarmSilenced => 5,
-                    IncidentKind.FuseRerouted => 6,
-                    IncidentKind.ObservatoryApproached => 7,
-                    IncidentKind.DistinctDiagnostic => 8,
-                    IncidentKind.CatwalkRouteOpened => 9,
-                    IncidentKind.FuseTripStarted => 10,
-                    IncidentKind.AlarmShutterReset or IncidentKind.ProtectivePivotUsed => 11,
-                    IncidentKind.ChimneyQuietedAlarm => 12,
-                    IncidentKind.BellCourierSummoned or IncidentKind.LanternFavor => 13,
-                    IncidentKind.BellSentToCourier or IncidentKind.BellArrived => 14,
-                    IncidentKind.WheelAligned => 15,
-                    IncidentKind.ManorInvestigationApproached =>
+                    IncidentKind.HiderRattle => 0,
+                    IncidentKind.EscapeSealStarted => 1,
+                    IncidentKind.EscapeSealBroken => 5,
+                    IncidentKind.PowerRestored => 6,
+                    IncidentKind.FlareIgnited => 7,
+                    IncidentKind.FuseCircuitTripped => 8,
+                    IncidentKind.FuseCircuitRecovered => 9,
+                    IncidentKind.EscapeProgress => 10,
+                    IncidentKind.EscapeExitOpened or IncidentKind.RitualExitOpened => 11,
+                    IncidentKind.HangingChainRattled => 12,
+                    IncidentKind.RitualRelicTaken or IncidentKind.RitualRelicNoise => 13,
+                    IncidentKind.RitualRelicDropped or IncidentKind.RitualRelicDelivered => 14,
+                    IncidentKind.RitualHoldoutStarted => 15,
+                    IncidentKind.EscapeShortcutChanged =>
                         incident.Detail == "The shortcut swings open." ? 17 : 16,
-                    IncidentKind.DepotRelayRedundancyLost =>
+                    IncidentKind.DepotLockdown =>
                         incident.Detail == "Depot lockdown warning." ? 21 : 22,
-                    IncidentKind.SpectralTranscriptStrengthened => incident.Detail switch
+                    IncidentKind.RoomRouteCrossed => incident.Detail switch
                     {
                         "LoosePans" => 18,
                         "GarageChain" => 12,
@@ -238,9 +238,9 @@ public partial class GameRoot : Node3D
         }
         if (!ManorBellRules.Applies(state) || state.ObservatoryCase is not { } courier) return;
         if (_manorLibraryBell is not null)
-            _manorLibraryBell.Visible = !courier.Progress.HasFlag(ObservatoryCaseProgress.CaseSecured) &&
+            _manorLibraryBell.Visible = !courier.Progress.HasFlag(ObservatoryCaseProgress.ShutterAligned) &&
                 courier.ManorBell == default;
-        if (_manorAltarBell is not null) _manorAltarBell.Visible = courier.Progress.HasFlag(ObservatoryCaseProgress.CaseSecured);
+        if (_manorAltarBell is not null) _manorAltarBell.Visible = courier.Progress.HasFlag(ObservatoryCaseProgress.ShutterAligned);
         // Gate, carriage and placard animation need both hatches. The library and altar bells
         // above are still updated without them.
         if (!ManorBellRules.HasDumbwaiter(state) ||
@@ -275,9 +275,9 @@ public partial class GameRoot : Node3D
         // prompt".
         return ManorBellRules.FindInteraction(state, actor, _simulation!.Config.FixedDelta) switch
         {
-            ManorBellInteraction.SendUpperBell => interact + "  " + GameText("SEND THE BELL DOWN"),
-            ManorBellInteraction.Wait => GameText("DUMBWAITER DESCENDING · WAIT"),
-            ManorBellInteraction.TakeLowerBell => interact + "  " + GameText("TAKE THE BELL FROM THE HATCH"),
+            ManorBellInteraction.Send => interact + "  " + GameText("SEND THE BELL DOWN"),
+            ManorBellInteraction.AwaitArrival => GameText("DUMBWAITER DESCENDING · WAIT"),
+            ManorBellInteraction.Receive => interact + "  " + GameText("TAKE THE BELL FROM THE HATCH"),
             _ => null
         };
     }
@@ -286,7 +286,7 @@ public partial class GameRoot : Node3D
         string HatchRoom(PracticalScareFixture hatch) => ObjectiveRoom(state, hatch.RoomId, hatch.Floor);
         if (!ManorBellRules.HasDumbwaiter(state) ||
             state.ObservatoryCase is not { } courier ||
-            state.Phase != RoundPhase.Active) return string.Empty;
+            state.Phase != RoundPhase.Hunting) return string.Empty;
         var fixtures = state.House.Layout.PracticalFixtures;
         // Both branches assume the lower hatch fixture exists once the bell has been sent. The
         // upper hatch is assumed to exist whenever this actor is the carrier.
@@ -326,14 +326,14 @@ public partial class GameRoot : Node3D
         if (_simulation is null) return;
         var state = _simulation.State;
         int rate = _simulation.Config.TickRate;
-        bool active = state.Phase == RoundPhase.Active;
+        bool active = state.Phase == RoundPhase.Hunting;
         // The modifier notice shows only during the first five seconds of the intro, and is hidden
         // behind the session panel.
-        bool roomIntro = state.Phase == RoundPhase.Intro && state.Tick <= rate * 5;
-        _roundModifierNotice!.Visible = roomIntro && state.Modifier != RoundModifier.None && !_sessionPanel!.Visible;
+        bool roomIntro = state.Phase == RoundPhase.Hiding && state.Tick <= rate * 5;
+        _roundModifierNotice!.Visible = roomIntro && state.Modifier != RoundModifier.Standard && !_sessionPanel!.Visible;
         if (_roundModifierNotice.Visible)
             _roundModifierNotice.Text = RoundModifiers.Title(state.Modifier) + "\n" + RoundModifiers.Description(state.Modifier);
-        _manorScore!.Visible = showReference && state.MatchMode == MatchMode.ManorReference;
+        _manorScore!.Visible = showReference && state.MatchMode == MatchMode.Tag;
         if (_manorScore.Visible)
         {
             // Rounds the remaining cooldown ticks up to whole seconds. With rate 30, 31 ticks left
@@ -352,7 +352,7 @@ public partial class GameRoot : Node3D
                     ? $"HIDING {local.HideStreakTicks / rate}s   " : "";
                 _manorScore.Text += $"\n{hideText}[ {KeyCap("slot_5")} ] RATTLE  {(rattleSeconds > 0 ? $"{rattleSeconds}s" : "READY")}";
             }
-            if (state.MatchMode == MatchMode.ManorReference && local.Team == Team.Hider)
+            if (state.MatchMode == MatchMode.Tag && local.Team == Team.Hider)
                 _manorScore.Text += "\nOPTIONAL JOBS\n" + HiderObjectiveProgress(local, rate);
         }
         // An open fuse puzzle on an unpowered circuit takes priority and returns early. That

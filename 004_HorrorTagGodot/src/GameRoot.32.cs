@@ -34,7 +34,7 @@ public partial class GameRoot
         // 20 is the fallback when no simulation is running; it divides hide ticks into seconds
         // below.
         int tickRate = _simulation?.Config.TickRate ?? 20;
-        if (state.MatchMode != MatchMode.Solo)
+        if (state.MatchMode != MatchMode.Tag)
         {
             // Bots are left out; humans are grouped by team, then by objectives, with Id as the
             // final tie-break so the order is stable between refreshes.
@@ -45,7 +45,7 @@ public partial class GameRoot
                 .ThenBy(actor => actor.Id)
                 .Select(actor =>
                 {
-                    if (actor.Team == Team.Monster)
+                    if (actor.Team == Team.Haunted)
                         return GameFormat("{0}  ·  Hunter  ·  {1} caught", DisplayActorName(actor), actor.HunterTags);
 
                     string state = actor.Condition switch
@@ -103,10 +103,10 @@ public partial class GameRoot
     private void ShowSoloRoundResults(GameState state)
     {
         // Local results are shown only when no online client, menu or unfinished benchmark round
-        // owns the screen, and only in the RoundOver or Results phase.
+        // owns the screen, and only in the HidersWon or HauntedWon phase.
         bool awaitingPlayers = _benchmarkRunning && _benchmarkRound == null
             || _onlineClient != null || _menu.Visible
-            || state.Phase is not (RoundPhase.RoundOver or RoundPhase.Results);
+            || state.Phase is not (RoundPhase.HidersWon or RoundPhase.HauntedWon);
         if (awaitingPlayers)
         {
             return;
@@ -151,18 +151,18 @@ public partial class GameRoot
     {
         // IsDefined rejects numeric strings that parse but match no member, such as "99".
         return System.Enum.TryParse(OS.GetEnvironment("HORROR_TAG_CAPTURE_STYLE"), out HouseStyle style)
-               && System.Enum.IsDefined(style) ? style : HouseStyle.BlackwoodManor;
+               && System.Enum.IsDefined(style) ? style : HouseStyle.Victorian;
     }
 
     private static string MapName(HouseStyle style) => style switch
     {
-        HouseStyle.AbandonedInfirmary => "Abandoned Infirmary",
+        HouseStyle.Asylum => "Abandoned Infirmary",
         HouseStyle.HuntingLodge => "Hunting Lodge",
-        HouseStyle.HollowFarmhouse => "Hollow Farmhouse",
+        HouseStyle.Farmhouse => "Hollow Farmhouse",
         HouseStyle.FloodedEstate => "Flooded Estate",
-        HouseStyle.BlackwoodObservatory => "Blackwood Observatory",
-        HouseStyle.LastStopDepot => "Last Stop Rail Depot",
-        HouseStyle.MistyOutbuildings => "Misty Outbuildings",
+        HouseStyle.Observatory => "Blackwood Observatory",
+        HouseStyle.RailDepot => "Last Stop Rail Depot",
+        HouseStyle.Outbuildings => "Misty Outbuildings",
         _ => "Blackwood Manor"
     };
 
@@ -172,7 +172,7 @@ public partial class GameRoot
         Vector2 size)
     {
         var selector = new OptionButton { Position = position, Size = size,
-            AccessibilityName = "Map", TooltipText = "Choose the map.",
+            TooltipText = "Choose the map.",
             FitToLongestItem = false };
         StyleMenuButton(selector);
         selector.AddItem("Random map", RandomChoiceId);
@@ -277,11 +277,11 @@ public partial class GameRoot
         // Only the opening human attack merits holding the first match on the
         // loading screen. Later Hunter switches cannot be predicted and keep
         // their ordinary one-time lazy-load behavior.
-        if (local.Team != Team.Human) return;
+        if (local.Team != Team.Hider) return;
         // Picks the nearest hunter on the local player's floor; hunters on other floors all rank
         // equal at float.MaxValue, so one of them is still chosen when none share the floor.
         var hunter = state.Actors.Values
-            .Where(actor => actor.Team == Team.Monster)
+            .Where(actor => actor.Team == Team.Haunted)
             .MinBy(actor => actor.Floor == local.Floor
                 ? NetVector2.DistanceSquared(actor.Position, local.Position)
                 : float.MaxValue);
@@ -309,6 +309,81 @@ public partial class GameRoot
             new(380, 52),
             async () => await RunMatchmakingAction(token => VerifyMatchmakingIdentity(null, token), false));
         _matchmakingExistingAccount.Name = "MatchmakingExistingAccount";
+    }
+
+    /// <summary>
+    /// Browser sign-in: opens the relay's sign-in page and polls until the account is verified,
+    /// fails or expires, or the player cancels. Transient poll errors are retried; a verified
+    /// credential is saved the same way as a save retry.
+    /// </summary>
+    private async Task VerifyMatchmakingIdentity(PartyCredentials? identity, CancellationToken token)
+    {
+        using var verification = CancellationTokenSource.CreateLinkedTokenSource(token);
+        _matchmakingVerification = verification;
+        RefreshMatchmakingControls();
+        try
+        {
+            var challenge = await VerifiedAccountApi.BeginAsync(_onlineName.Text.Trim(), identity, verification.Token);
+            OS.ShellOpen(challenge.BrowserUrl.AbsoluteUri);
+            _matchmakingStatus.Text = "Finish signing in with your browser.";
+            while (DateTimeOffset.UtcNow < challenge.ExpiresAt)
+            {
+                await Task.Delay(TimeSpan.FromSeconds(2), verification.Token);
+                VerifiedIdentityPollResult result;
+                try { result = await VerifiedAccountApi.PollAsync(challenge.PollToken, identity, verification.Token); }
+                catch (Exception error) when (IsTransientSignInError(error) && !verification.IsCancellationRequested) { continue; }
+                if (result.State == VerifiedIdentityPollState.Waiting) continue;
+                if (result is { State: VerifiedIdentityPollState.Verified, Credentials: { } credentials })
+                {
+                    _unsavedMatchmakingIdentity = credentials;
+                    SaveVerifiedMatchmakingIdentity();
+                }
+                else _matchmakingStatus.Text = result.Detail ?? "Sign-in failed. Try again.";
+                return;
+            }
+            _matchmakingStatus.Text = "The sign-in expired. Try again.";
+        }
+        catch (OperationCanceledException) when (verification.IsCancellationRequested && !token.IsCancellationRequested)
+        {
+            _matchmakingStatus.Text = "Sign-in canceled.";
+        }
+        finally
+        {
+            _matchmakingVerification = null;
+        }
+    }
+
+    /// <summary>
+    /// The main matchmaking action: retries a pending sign-in save, verifies the account when
+    /// the service requires it, claims the room of a found match, or otherwise queues a search.
+    /// </summary>
+    private async Task JoinOrClaimMatch(CancellationToken token)
+    {
+        if (_unsavedMatchmakingIdentity is not null)
+        {
+            SaveVerifiedMatchmakingIdentity();
+            return;
+        }
+        if (MatchmakingNeedsVerification)
+        {
+            await VerifyMatchmakingIdentity(_partyCredentials, token);
+            return;
+        }
+        if (_matchmakingView is { State: MatchmakingState.Matched } found && _partyCredentials is { } player)
+        {
+            var ticket = await MatchmakingApi.ClaimAsync(player,
+                found.AllocationId ?? throw new InvalidDataException("The match has no room yet."), token);
+            _matchmadeLobbyId = ticket.Lobby.Id;
+            await EnterOnlineSession(ticket);
+            SetMatchmakingView(null);
+            _matchmakingPanel.Hide();
+            return;
+        }
+        var credentials = await GetPartyCredentials(_onlineName.Text.Trim(), token);
+        var latency = await LobbyApi.ProbeReadinessAsync(token);
+        SetMatchmakingView(await MatchmakingApi.JoinAsync(credentials, new MatchmakingRequest(
+            (MatchmakingPlaylist)_matchmakingPlaylist.GetSelectedId(), (MatchmakingRole)_matchmakingRole.GetSelectedId(),
+            SelectedMatchmakingRegion, (int)latency.TotalMilliseconds), token));
     }
 
     private async Task ReadMatchmakingIdentity(CancellationToken token)
@@ -442,7 +517,7 @@ public partial class GameRoot
         {
             OnlineText(_matchmakingPanel, title, position, new(460, 26), MaxSpatialFootstepEmitters);
             var selector = new OptionButton { Position = position + new Vector2(0, 34), Size = new(465, 50),
-                AccessibilityName = GameText(title) };
+                TooltipText = GameText(title) };
             StyleMenuButton(selector);
             _matchmakingPanel.AddChild(selector);
             return selector;

@@ -83,18 +83,17 @@ public partial class GameRoot
     {
         // The arena check reads the playlist dropdown, not the view, so the controls follow the
         // player's current selection.
-        var arena = _matchmakingPlaylist.GetSelectedId() is (int)MatchmakingPlaylist.HunterArena;
-        var ready = _matchmakingView?.State is MatchmakingState.Ready;
-        var searching = _matchmakingView?.State is MatchmakingState.Searching;
+        var arena = _matchmakingPlaylist.GetSelectedId() is (int)MatchmakingPlaylist.Cooperative;
+        var ready = _matchmakingView?.State is MatchmakingState.Matched;
+        var searching = _matchmakingView?.State is MatchmakingState.Waiting;
         // The hunter arena allows only the flexible role, so it is forced whenever that option
         // exists.
-        if (arena && _matchmakingRole.GetItemIndex((int)MatchmakingRole.Flexible) >= 0)
-            _matchmakingRole.Select(_matchmakingRole.GetItemIndex((int)MatchmakingRole.Flexible));
+        if (arena && _matchmakingRole.GetItemIndex((int)MatchmakingRole.Either) >= 0)
+            _matchmakingRole.Select(_matchmakingRole.GetItemIndex((int)MatchmakingRole.Either));
         _matchmakingRole.Disabled = arena ||
                                     _matchmakingBusy || _matchmakingView is not null;
         _matchmakingPlaylist.Disabled = _matchmakingBusy || _matchmakingView is not null;
         _matchmakingRegion.Disabled = _matchmakingBusy || _matchmakingView is not null;
-        _matchmakingRegion.AccessibilityName = GameText("PREFERRED REGION");
         _matchmakingRegion.TooltipText =
             GameText("This preference helps group players on the available relay.");
         _matchmakingDescription.Text = arena
@@ -127,14 +126,14 @@ public partial class GameRoot
                 Texture = key,
                 ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
                 StretchMode = TextureRect.StretchModeEnum.KeepAspectCovered,
-                MouseFilter = MouseFilterEnum.Ignore
+                MouseFilter = Control.MouseFilterEnum.Ignore
             });
         }
 
         _menu.AddChild(new ColorRect
         {
             Size = new Vector2(1280, 720),
-            MouseFilter = MouseFilterEnum.Ignore,
+            MouseFilter = Control.MouseFilterEnum.Ignore,
             Material = new ShaderMaterial
             {
                 Shader = new Shader
@@ -166,7 +165,7 @@ public partial class GameRoot
             Position = position,
             Size = size,
             Color = new Color("#595145"),
-            MouseFilter = MouseFilterEnum.Ignore
+            MouseFilter = Control.MouseFilterEnum.Ignore
         });
     }
 
@@ -263,7 +262,7 @@ public partial class GameRoot
         _missionLocks.Clear();
         var iron = MakeMaterial(new Color("#282a29"), roughness: 0.71f, metallic: 0.56f);
         var brass = MakeMaterial(new Color("#a99259"), roughness: 0.68f);
-        var wood = MakeMaterial(new Color("#4f3d36"), mansionSurface: LoadMansionSurface("wood_floor_worn"), roughness: 0.83f);
+        var wood = MakeMaterial(new Color("#4f3d36"), texture: LoadMansionSurface("wood_floor_worn"), roughness: 0.83f);
         // The lamp materials are created once and shared across rebuilds, because
         // PresentMissionWorld swaps lamps between these two instances.
         _missionIdleLamp ??= MakeMaterial(new Color("#683528"), 0.25f, roughness: 0.94f);
@@ -303,7 +302,7 @@ public partial class GameRoot
             station.AddChild(actuator);
             // Only these two house styles get the wheel actuator; PresentMissionWorld uses the
             // same flag to choose the operated pose.
-            var trainLever = state.House.Style is HouseStyle.AhoghillNoir or HouseStyle.BallyglassTwins;
+            var trainLever = state.House.Style is HouseStyle.FloodedEstate or HouseStyle.HuntingLodge;
             if (trainLever)
             {
                 AddPrimitive(actuator, new TorusMesh { InnerRadius = 0.105f, OuterRadius = 0.148f, Rings = 22, RingSegments = 8 },

@@ -122,9 +122,9 @@ public partial class GameRoot : Node3D
         };
         // The wraith cling switches straight away when the surface changes. Otherwise it switches
         // late, at 85%, so the pose does not swap early.
-        result.WraithCling = before.WraithCling?.Surface != after.WraithCling?.Surface || fraction >= 0.85f
+        result = result with { WraithCling = before.WraithCling?.Surface != after.WraithCling?.Surface || fraction >= 0.85f
             ? after.WraithCling
-            : before.WraithCling;
+            : before.WraithCling };
         return result;
     }
 
@@ -369,9 +369,9 @@ void fragment() {
         {
             mesh.SetInstanceTransform(count, new Transform3D(basis,
                 new Vector3(center.X, .026f, center.Y)));
-            // The red channel separates condensed tracks (1) from normal ones (0.42). The alpha
-            // carries the fade.
-            mesh.SetInstanceColor(count++, new Color(track.Condensed ? 1 : .42f, 1, 1, opacity));
+            // The red channel separates tracks under enhanced sight (1) from normal ones (0.42).
+            // The alpha carries the fade.
+            mesh.SetInstanceColor(count++, new Color(enhanced ? 1 : .42f, 1, 1, opacity));
         }
     }
 
@@ -429,7 +429,7 @@ void fragment() {
             new Vector2(961, 48), new Vector2(154, 42), CloseNavigationSettings);
         _navigationPicker = new OptionButton { Name = "NavigationAidPicker",
             Position = new Vector2(165, 143), Size = new Vector2(520, 46),
-            AccessibilityName = "Navigation aid preference", FitToLongestItem = false };
+            TooltipText = "Navigation aid preference", FitToLongestItem = false };
         StyleMenuButton(_navigationPicker);
         _navigationPanel.AddChild(_navigationPicker);
         _navigationPicker.AddItem("Match default", (int)NavigationAid.MatchDefault);
@@ -516,12 +516,12 @@ void fragment() {
 
     /// <summary>
     /// Offline play always allows a personal choice. Online, only private rooms that are not
-    /// player-hunter, curated versus or classic allow it.
+    /// player-hunter, curated versus or Tag allow it.
     /// </summary>
     private static bool AllowsPersonalNavigation(OnlineLobby? lobby)
         => lobby is null || lobby.IsPrivate
             && !lobby.PlayerHunter && !lobby.CuratedVersus
-            && lobby.MatchMode != MatchMode.Classic;
+            && lobby.MatchMode != MatchMode.Tag;
 
     private NavigationAid EffectiveNavigationAid(AiDifficulty difficulty)
         => ResolveNavigationAid(_preferredNavigationAid, difficulty,
@@ -529,7 +529,7 @@ void fragment() {
 
     /// <summary>
     /// MatchDefault, or any room that locks the choice, falls back to the difficulty's aid:
-    /// Experienced gives Full, Junior gives Nearby, and everything else gives Explored.
+    /// Easy gives Full, Normal gives Nearby, and everything else gives Explored.
     /// </summary>
     private static NavigationAid ResolveNavigationAid(
         NavigationAid preferred, AiDifficulty difficulty, OnlineLobby? lobby)
@@ -538,8 +538,8 @@ void fragment() {
                 ? preferred
                 : difficulty switch
                 {
-                    AiDifficulty.Experienced => NavigationAid.Full,
-                    AiDifficulty.Junior => NavigationAid.Nearby,
+                    AiDifficulty.Easy => NavigationAid.Full,
+                    AiDifficulty.Normal => NavigationAid.Nearby,
                     _ => NavigationAid.Explored
                 };
 

@@ -76,11 +76,11 @@ public partial class GameRoot
         var title = _simulation.Config.RitualTutorial ? GameText("Ritual tutorial") :
             state.MatchMode switch
             {
-                MatchMode.TagMinigame => GameText("Tag minigame"),
-                MatchMode.StyleCampaign => CaseName(state.House.Style),
+                MatchMode.Tag => GameText("Tag minigame"),
+                MatchMode.Case => CaseName(state.House.Style),
                 _ => GameText(state.MatchMode.ToString()),
             };
-        var clock = GameText(state.Phase == RoundPhase.Preparation ?
+        var clock = GameText(state.Phase == RoundPhase.Hiding ?
             "Hunt begins in" : "Time left");
         var next = NextObjective(state, local);
         _guideHeader.Text = $"{title.ToUpperInvariant()}  /  {clock} {left:mm\\:ss}";
@@ -119,14 +119,14 @@ public partial class GameRoot
             return (GameText("You made it out"), GameFormat(
                 "Watch the remaining survivors. Press {0} or {1} to switch teammates.",
                 KeyCap("slot_1"), KeyCap("slot_2")));
-        if (actor.Team == Team.Hunter) return HunterObjective(state, actor);
+        if (actor.Team == Team.Haunted) return HunterObjective(state, actor);
 
-        if (state.MatchMode == MatchMode.TagMinigame)
+        if (state.MatchMode == MatchMode.Tag)
             return (GameText("Survive until dawn"), GameText("Stay quiet and hide when the hunter gets close. If caught, you become the hunter."));
 
         // During preparation, hiders only get guidance about where to go, because pickups and
         // seals open only once the hunt starts.
-        if (state.Phase == RoundPhase.Preparation)
+        if (state.Phase == RoundPhase.Hiding)
         {
             if (state.ObservatoryCase is not null)
                 return ObservatoryCaseObjective(state, actor, interact);
@@ -330,7 +330,7 @@ public partial class GameRoot
 
     private static (string Title, string Detail) ExitObjective(GameState state)
     {
-        if (state.House.Style != HouseStyle.Suburban)
+        if (state.House.Style != HouseStyle.Outbuildings)
             return (GameText("Run to the exit"),
                 GameFormat("Go to {0} and run through the open gate.", ExitRoom(state)));
         return (GameText("Run to the escape hatch"),
@@ -372,16 +372,16 @@ public partial class GameRoot
 
     private (string Title, string Detail) HunterObjective(GameState state, ActorState actor)
     {
-        if (actor.Condition == ActorCondition.Resetting)
+        if (actor.Condition == ActorCondition.RecoveringFromTag)
             return (GameText("The curse is passing to you"), GameFormat(
                 "You can hunt again in {0:0}s.", MathF.Ceiling(actor.ConditionTimer)));
-        if (state.Phase == RoundPhase.Preparation)
+        if (state.Phase == RoundPhase.Hiding)
             return (GameText("Wait for the hunt"), GameText("Hiders have a head start. Listen for movement and plan where to search first."));
         if (state.ObservatoryCase is not null)
             return (GameText("Catch the survivors"), GameText("Listen for survivors at stations and stop them from reaching a usable exit."));
         // A suburban house exits through the outdoor hatch, not a room gate.
         if ((state.Escape is { ExitUnlocked: true }) || (state.Ritual is { ExitUnlocked: true }))
-            return state.House.Style == HouseStyle.Suburban
+            return state.House.Style == HouseStyle.Outbuildings
                 ? (GameText("Intercept the hiders at the hatch"), GameText("Find the open hatch outside. Catch survivors before they reach it."))
                 : (GameText("Intercept the hiders at the gate"), GameFormat(
                     "Guard the open exit in {0}.", ExitRoom(state)));

@@ -16,7 +16,7 @@ public partial class GameRoot : Node3D
         hints.Clear();
         // Hints are always cleared first, so a caller never sees stale entries when the actor or
         // phase does not qualify.
-        if (actor.Team != Team.Survivor || !actor.CanAct || state.Phase is not (RoundPhase.Setup or RoundPhase.Running))
+        if (actor.Team != Team.Hider || !actor.CanAct || state.Phase is not (RoundPhase.Hiding or RoundPhase.Hunting))
             return;
 
         // The case mode replaces every other objective chain; nothing below runs when a case is
@@ -38,9 +38,9 @@ public partial class GameRoot : Node3D
             : (Vector2?)null;
         if (exit is Vector2 exitPosition)
         {
-            // Outside the labyrinth the approach point sits 0.64 units toward negative X from the
+            // Outside the outbuildings yard the approach point sits 0.64 units toward negative X from the
             // exit position; for example an exit at (10, 4) gives (9.36, 4).
-            Vector2 approach = house.Style == HouseStyle.Labyrinth ? exitPosition : exitPosition - Vector2.UnitX * 0.64f;
+            Vector2 approach = house.Style == HouseStyle.Outbuildings ? exitPosition : exitPosition - Vector2.UnitX * 0.64f;
             hints.Add(new(ObjectiveHintKind.Exit, approach, 0, 0));
             return;
         }
@@ -101,24 +101,52 @@ public partial class GameRoot : Node3D
         if (state.Mission is { Ready: false }) return;
         if (ritual.ActiveCircle is { } active)
         {
-            // With no committed circle yet, the active circle is reported under the West choice,
-            // so AddObjectiveMeshes looks up the West circle node for its glow.
-            AddRitualCircleSite(house, active, ritual.CommittedCircle ?? RitualCircleChoice.West, hints);
+            // With no committed circle yet, the active circle is reported under the Gallery choice,
+            // so AddObjectiveMeshes looks up the Gallery circle node for its glow.
+            AddRitualCircleSite(house, active, ritual.CommittedCircle ?? RitualCircleChoice.Gallery, hints);
             return;
         }
         if (ritual.AlternateCircle is { } alternate)
         {
-            AddRitualCircleSite(house, ritual.PrimaryCircle, RitualCircleChoice.West, hints);
-            AddRitualCircleSite(house, alternate, RitualCircleChoice.East, hints);
+            AddRitualCircleSite(house, ritual.PrimaryCircle, RitualCircleChoice.Gallery, hints);
+            AddRitualCircleSite(house, alternate, RitualCircleChoice.Inner, hints);
         }
     }
+
+    /// <summary>
+    /// The seal this actor is breaking, as the escape objective names it before the seal order.
+    /// </summary>
+    private static bool IsPreferredEscapeSeal(GameState state, ActorState actor, EscapeSeal seal) =>
+        !seal.IsBroken && seal.InteractingActorId == actor.Id;
+
+    /// <summary>
+    /// One hint per unfinished mission mechanism; its index in the mission is the hint id, as
+    /// AddObjectiveMeshes reads it.
+    /// </summary>
+    private static void AddMissionObjectives(GameState state, ActorState actor, List<ObjectiveHint> hints)
+    {
+        if (state.Mission is not { } mission) return;
+        for (int index = 0; index < mission.Mechanisms.Count; index++)
+            if (!mission.MechanismComplete(index))
+                hints.Add(new ObjectiveHint(ObjectiveHintKind.Mechanism, mission.Mechanisms[index], index));
+    }
+
+    /// <summary>The altar at the ritual anchor, where relics are delivered.</summary>
+    private static void AddRitualSite(List<ObjectiveHint> hints, RitualState ritual) =>
+        hints.Add(new ObjectiveHint(ObjectiveHintKind.RitualAltar,
+            new MissionSite(ritual.AnchorRoomId, ritual.AnchorFloor, ritual.AnchorPosition)));
+
+    /// <summary>A ritual circle, reported under its choice so its own circle node glows.</summary>
+    private static void AddRitualCircleSite(HouseState house, RitualCircle circle, RitualCircleChoice choice, List<ObjectiveHint> hints) =>
+        hints.Add(new ObjectiveHint(ObjectiveHintKind.RitualCircle,
+            new MissionSite(circle.RoomId, circle.Floor, circle.Position), (int)choice));
 
     private void PresentObjectiveHighlights(GameState state, ActorState? actor)
     {
         // Any failed condition clears every current overlay, so glows never linger while hidden,
         // falling, blinded, in a tutorial or outside a known room.
         if (actor is null || EffectiveNavigationAid(actor.Difficulty) != NavigationAid.Nearby
-            || actor.Team != Team.Survivor || !actor.CanAct || actor.HiddenSpotId is not null
+            || actor.Team != Team.Hider || !actor.CanAct || actor.HiddenSpotId is not null
             || actor.IsInFallSequence || !actor.CanSeeAt(state.Tick) || RitualIntroActive
             || _simulation!.Config.RitualTutorial
             || HouseGeometry.FindRoom(state.House, actor.Floor, actor.Position) is not MansionRoom room)
@@ -211,12 +239,12 @@ void fragment() {
 
     private static string CaseName(HouseStyle style) => GameText(CaseMapRules.Title(style));
     private static string MatchModeName(MatchMode mode, HouseStyle style) =>
-        mode == MatchMode.Observatory ? CaseName(style) : $"{GameText(MapName(style))} · {GameText(mode.ToString())}";
+        mode == MatchMode.Case ? CaseName(style) : $"{GameText(MapName(style))} · {GameText(mode.ToString())}";
 
     private string? ObservatoryCaseInteractionPrompt(GameState state, ActorState actor, string interact)
     {
         ObservatoryCaseState? observatory = state.ObservatoryCase;
-        if (observatory is null || actor.Team != Team.Survivor || !actor.CanAct) return null;
+        if (observatory is null || actor.Team != Team.Hider || !actor.CanAct) return null;
         // Prompts are checked in priority order; the first match wins, so a specific lift or
         // harness message hides the general station prompt.
         if (ManorBellRules.Applies(state))
@@ -228,7 +256,7 @@ void fragment() {
         if (FloodedEstateHoistRules.Applies(state))
         {
             bool deploying = FloodedEstateHoistRules.IsDeploying(state);
-            ObservatoryCaseSite harness = observatory.Sites.Single(site => site.Kind == ObservatoryCaseSiteKind.Shelter);
+            ObservatoryCaseSite harness = observatory.Sites.Single(site => site.Kind == ObservatoryCaseSiteKind.GarageExit);
             if (ObservatoryCaseRules.CanReach(state, actor, harness))
             {
                 if (observatory.ExitReady(harness.Kind)) return GameText("The rescue harness is ready. Step into it to escape.");
@@ -236,14 +264,14 @@ void fragment() {
             }
             if (deploying && ObservatoryCaseRules.CanReach(state,
                     actor,
-                    observatory.Sites.Single(site => site.Kind == ObservatoryCaseSiteKind.Securing)))
+                    observatory.Sites.Single(site => site.Kind == ObservatoryCaseSiteKind.GarageShutter)))
                 return GameText("Rescue harness lowering");
         }
         // The lift prompt shows only while the lift is requested and the shelter exit is not yet
         // ready.
         if (InfirmaryCaseLiftRules.RequestedAt(state) > 0
-            && !observatory.ExitReady(ObservatoryCaseSiteKind.Shelter)
-            && ObservatoryCaseRules.CanReach(state, actor, observatory.Sites.Single(site => site.Kind == ObservatoryCaseSiteKind.Securing)))
+            && !observatory.ExitReady(ObservatoryCaseSiteKind.GarageExit)
+            && ObservatoryCaseRules.CanReach(state, actor, observatory.Sites.Single(site => site.Kind == ObservatoryCaseSiteKind.GarageShutter)))
             return GameText("Service lift coming down");
 
         ObservatoryCaseSite? objective = ObservatoryCaseRules.FindReachableObjective(state, actor, _simulation!.Config.FixedDelta);
@@ -265,58 +293,64 @@ void fragment() {
         ObservatoryCaseState observatory = state.ObservatoryCase!;
         HouseStyle style = state.House.Style;
         bool manor = ManorBellRules.Applies(state);
-        MansionBellState bell = observatory.ManorBell;
+        ManorBellTransfer bell = observatory.ManorBell;
         string bellHint = manor ? ManorBellRouteHint(state, actor, interact) : string.Empty;
-        // Under the manor bell, the ManorMenuCcvRules site is hidden until the bell has been sent,
+        // Under the manor bell, the workshop crank site is hidden until the bell has been sent,
         // unless it is an exit. Ready exits sort first, then by kind and X position, so the first
         // entry is stable.
         ObservatoryCaseSite[] nextSites = ObservatoryCaseRules.NextSites(state, _simulation!.Config.FixedDelta)
-            .Where(site => site.Kind != ManorMenuCcvRules.SiteKind || site.IsExit || !manor || bell.SentAtTick > 0)
+            .Where(site => site.Kind != ObservatoryCaseSiteKind.WorkshopCrank || ObservatoryCaseRules.IsExit(site.Kind) || !manor || bell.SentAtTick > 0)
             .OrderByDescending(site => observatory.ExitReady(site.Kind))
             .ThenBy(site => (int)site.Kind)
             .ThenBy(site => site.Position.X)
             .ToArray();
         // During setup only the first next site is described, as a place to find before the hunt
         // starts.
-        if (state.Phase == RoundPhase.Setup && nextSites.Length != 0)
+        if (state.Phase == RoundPhase.Hiding && nextSites.Length != 0)
         {
             ObservatoryCaseSite first = nextSites[0];
             return (GameFormat("Search {0}", GameText(MapName(style))),
-                GameFormat("Find {0} in {1}. Use it when the hunt begins.", StationName(first.Kind), StationPlace(first)));
+                GameFormat("Find {0} in {1}. Use it when the hunt begins.", StationName(first.Kind), CaseSiteLocation(state, style, first)));
         }
         // Open exits list as completed lines in progress-step order, followed by at most one next
         // requirement.
         ObservatoryCaseSite[] openExits = observatory.Sites
             .Where(site => observatory.ExitReady(site.Kind))
-            .OrderBy(ManorDualPathPlanner.ProgressStep)
+            .OrderBy(site => (int)site.Kind)
             .ThenBy(site => site.Position.X)
             .ToArray();
         if (openExits.Length != 0)
         {
-            string completed = string.Join("\n", openExits.Select(site => $"✓ {StationName(site.Kind)} — {StationPlace(site)}"));
+            string completed = string.Join("\n", openExits.Select(site => $"✓ {StationName(site.Kind)} — {CaseSiteLocation(state, style, site)}"));
             string next = FloodedEstateHoistRules.IsDeploying(state) ? $"\n{GameText("Rescue harness lowering")}"
-                : nextSites.Length == 0 ? string.Empty : $"\n{NextRequirement(nextSites[0])} {GameFormat("Press {0}.", interact)}";
+                : nextSites.Length == 0 ? string.Empty : $"\n{OtherCaseSite(state, style, nextSites[0])} {GameFormat("Press {0}.", interact)}";
             return (GameText("Walk into an open exit"), ObjectiveDetail(completed + next));
         }
         if (FloodedEstateHoistRules.IsDeploying(state))
         {
-            ObservatoryCaseSite rescueSite = observatory.Sites.Single(site => site.Kind == ObservatoryCaseSiteKind.Shelter);
-            string rescue = GameFormat("Move to {0} while the harness lowers.", StationPlace(rescueSite));
-            string followNext = nextSites.Length == 0 ? string.Empty : $"\n{NextRequirement(nextSites[0])}";
+            ObservatoryCaseSite rescueSite = observatory.Sites.Single(site => site.Kind == ObservatoryCaseSiteKind.GarageExit);
+            string rescue = GameFormat("Move to {0} while the harness lowers.", CaseSiteLocation(state, style, rescueSite));
+            string followNext = nextSites.Length == 0 ? string.Empty : $"\n{OtherCaseSite(state, style, nextSites[0])}";
             return (GameText("Rescue harness lowering"), rescue + followNext);
         }
         if (bell.SentAtTick > 0 && bellHint.Length > 0) return (GameText("Follow the bell"),
-            nextSites.Length == 0 ? bellHint : $"{bellHint}\n{NextRequirement(nextSites[0])}");
-        if (nextSites.Length == 0) return (GameText(style == HouseStyle.Greenhouse
+            nextSites.Length == 0 ? bellHint : $"{bellHint}\n{OtherCaseSite(state, style, nextSites[0])}");
+        if (nextSites.Length == 0) return (GameText(style == HouseStyle.Observatory
                 ? "Wait for the dome shutters"
                 : "Look for the next available station"),
-            GameText(style == HouseStyle.Greenhouse
+            GameText(style == HouseStyle.Observatory
                 ? "Once the shutters are open, you can use the signal lamp."
                 : "Check the map for your position and keep an escape route clear."));
         // At most two upcoming sites are described: the current one and the one after it.
-        string laterNeeds = nextSites.Length <= 1 ? string.Empty : $"\n{NextRequirement(nextSites[1])}";
-        string current = GameFormat("{0} in {1}.", StationTitle(nextSites[0].Kind), StationPlace(nextSites[0]));
+        string laterNeeds = nextSites.Length <= 1 ? string.Empty : $"\n{OtherCaseSite(state, style, nextSites[1])}";
+        string current = GameFormat("{0} in {1}.", StationTitle(nextSites[0].Kind), CaseSiteLocation(state, style, nextSites[0]));
         return (StationTitle(nextSites[0].Kind), ObjectiveDetail($"{current} {GameFormat("Press {0}.", interact)}{laterNeeds}"));
+
+        // A station is named by the current case's site name and titled by its action; the manor
+        // bell route hint, when there is one, follows an objective's detail.
+        string StationName(ObservatoryCaseSiteKind kind) => GameText(CurrentCaseSite(style, kind).Name);
+        string StationTitle(ObservatoryCaseSiteKind kind) => GameText(CurrentCaseSite(style, kind).Action);
+        string ObjectiveDetail(string detail) => bellHint.Length == 0 ? detail : $"{detail}\n{bellHint}";
     }
 
     private void PresentObservatoryCase(GameState state, ActorState? observer)
@@ -347,7 +381,7 @@ void fragment() {
         bool floodedMotionChanged = floodedDeploying != _floodedHarnessWasLowering;
         _floodedHarnessWasLowering = floodedDeploying;
         bool caseLiftMoving = InfirmaryCaseLiftRules.RequestedAt(state) > 0
-            && !observatory.ExitReady(ObservatoryCaseSiteKind.Shelter);
+            && !observatory.ExitReady(ObservatoryCaseSiteKind.GarageExit);
         bool caseMotionChanged = caseLiftMoving != _caseLiftWasMoving;
         _caseLiftWasMoving = caseLiftMoving;
 
@@ -363,20 +397,20 @@ void fragment() {
             // available.
             bool completed = site.Kind switch
             {
-                ObservatoryCaseSiteKind.Nursery => observatory.Progress.HasFlag(ObservatoryCaseProgress.Nursery)
+                ObservatoryCaseSiteKind.Darkroom => observatory.Progress.HasFlag(ObservatoryCaseProgress.PlateDeveloped)
                     && (!ManorBellRules.Applies(state) || !available),
-                ObservatoryCaseSiteKind.Pantry => observatory.Progress.HasFlag(ObservatoryCaseProgress.Pantry),
-                ObservatoryCaseSiteKind.Cistern => observatory.Progress.HasFlag(ObservatoryCaseProgress.Cistern),
-                ObservatoryCaseSiteKind.Archive => observatory.Progress.HasFlag(ObservatoryCaseProgress.Archive),
-                ObservatoryCaseSiteKind.Securing => observatory.Progress.HasFlag(ObservatoryCaseProgress.Securing),
+                ObservatoryCaseSiteKind.DomeShutter => observatory.Progress.HasFlag(ObservatoryCaseProgress.ShutterAligned),
+                ObservatoryCaseSiteKind.DomeSignal => observatory.Progress.HasFlag(ObservatoryCaseProgress.SignalSent),
+                ObservatoryCaseSiteKind.WorkshopCrank => observatory.Progress.HasFlag(ObservatoryCaseProgress.CrankTaken),
+                ObservatoryCaseSiteKind.GarageShutter => observatory.Progress.HasFlag(ObservatoryCaseProgress.GarageOpened),
                 _ => false,
             };
             StandardMaterial3D indicator = completed ? _caseIndicatorUsed! : available ? _caseIndicatorReady! : _caseIndicatorWaiting!;
-            bool deploysNow = state.House.Style == HouseStyle.Flooding
-                && site.Kind is ObservatoryCaseSiteKind.Shelter or ObservatoryCaseSiteKind.Securing;
+            bool deploysNow = state.House.Style == HouseStyle.FloodedEstate
+                && site.Kind is ObservatoryCaseSiteKind.GarageExit or ObservatoryCaseSiteKind.GarageShutter;
             bool rescueExit = deploysNow && floodedDeploying;
             bool openRescueHarness = deploysNow && (available && exit || completed);
-            bool caseLiftRide = state.House.Style == HouseStyle.InfirmaryFilm && site.Kind == ObservatoryCaseSiteKind.Securing;
+            bool caseLiftRide = state.House.Style == HouseStyle.Asylum && site.Kind == ObservatoryCaseSiteKind.GarageShutter;
             // Sign text is rewritten only when its material changes, the language changed, or
             // harness or lift motion changed, which keeps label updates out of most frames.
             if (sign.MaterialOverride != indicator || _caseSignsNeedLanguageRefresh

@@ -37,15 +37,15 @@ public partial class GameRoot
 
         var frameMaterial = MakeMaterial(new Color("#3c3e37"), 0f, null, 1f, 0.55f, 0.55f);
         var accentMaterial = MakeMaterial(
-            style == HouseStyle.Clinic
+            style == HouseStyle.Asylum
                 ? new Color("#a6aaa1")
-                : style == HouseStyle.Mill || style == HouseStyle.Outbuilding
+                : style == HouseStyle.Farmhouse || style == HouseStyle.Outbuildings
                     ? new Color("#93785b")
-                    : style == HouseStyle.Flooded
+                    : style == HouseStyle.FloodedEstate
                         ? new Color("#75948d")
-                        : style == HouseStyle.Cemetery
+                        : style == HouseStyle.HuntingLodge
                             ? new Color("#a38358")
-                            : style == HouseStyle.Rail
+                            : style == HouseStyle.RailDepot
                                 ? new Color("#a36e4c")
                                 : new Color("#bb9862"),
             0f, null, 1f, 0.47f, 0.63f);
@@ -67,20 +67,20 @@ public partial class GameRoot
                 Position = SpatialPosition(site.Position, site.Floor)
             };
             root.AddChild(station);
-            var serviceLift = style == HouseStyle.Clinic
-                && site.Kind == ObservatoryCaseSiteKind.DistressCall;
+            var serviceLift = style == HouseStyle.Asylum
+                && site.Kind == ObservatoryCaseSiteKind.GarageShutter;
             if (serviceLift) BuildInfirmaryLift(station, frameMaterial, accentMaterial);
-            var compactTerminal = site.Kind is ObservatoryCaseSiteKind.Cover
-                or ObservatoryCaseSiteKind.Concealment;
-            var tallControl = site.Kind == ObservatoryCaseSiteKind.Concealment &&
-                style is HouseStyle.Clinic or HouseStyle.Cemetery;
+            var compactTerminal = site.Kind is ObservatoryCaseSiteKind.DomeExit
+                or ObservatoryCaseSiteKind.GarageExit;
+            var tallControl = site.Kind == ObservatoryCaseSiteKind.GarageExit &&
+                style is HouseStyle.Asylum or HouseStyle.HuntingLodge;
             // A tall control is pushed along the depth axis by a fixed distance whose sign follows
             // the site's Y position, so a site with positive Y gets a positive offset and one with
             // negative Y a negative offset.
             var drop = tallControl ? MathF.CopySign(TagReactionSeconds, site.Position.Y) : 0f;
             Vector3? specificControlCenter = null;
             var specificControlSemanticControl = false;
-            if (style == HouseStyle.Clinic && site.Kind == ObservatoryCaseSiteKind.MainPower)
+            if (style == HouseStyle.Asylum && site.Kind == ObservatoryCaseSiteKind.DomeShutter)
             {
                 var securityRoom = house.Layout?.Rooms.FirstOrDefault(room => room.Id == site.RoomId);
                 if (securityRoom is not null && InfirmarySecurityRules.IsSecurityOffice(style, securityRoom))
@@ -91,20 +91,20 @@ public partial class GameRoot
             }
             // On the flooded house the winch and hoist replace the default geometry; other kinds
             // keep whatever center was already chosen.
-            if (style == HouseStyle.Flooded)
+            if (style == HouseStyle.FloodedEstate)
                 specificControlCenter = site.Kind switch
                 {
-                    ObservatoryCaseSiteKind.DistressCall =>
+                    ObservatoryCaseSiteKind.GarageShutter =>
                         BuildFloodedRoofWinch(station, frameMaterial, accentMaterial),
-                    ObservatoryCaseSiteKind.Concealment =>
+                    ObservatoryCaseSiteKind.GarageExit =>
                         BuildFloodedRescueHoist(station, frameMaterial, accentMaterial),
                     _ => specificControlCenter
                 };
-            if (style == HouseStyle.Outbuilding &&
-                site.Kind == ObservatoryCaseSiteKind.Concealment)
+            if (style == HouseStyle.Outbuildings &&
+                site.Kind == ObservatoryCaseSiteKind.GarageExit)
                 specificControlCenter = BuildOutbuildingCaseHatchPlaque(
                     station, frameMaterial);
-            // Cover and concealment get a torus with two posts only when no style-specific control
+            // The two exits get a torus with two posts only when no style-specific control
             // was built; a specific control always takes the place of the generic frame.
             if (compactTerminal && specificControlCenter is null)
             {
@@ -146,9 +146,9 @@ public partial class GameRoot
                 BuildCaseStationProp(
                     station, style, site.Kind,
                     frameMaterial, accentMaterial, signMaterial, glassMaterial);
-                if (style == HouseStyle.Manor && site.Kind == ObservatoryCaseSiteKind.LifeSupport)
+                if (style == HouseStyle.Victorian && site.Kind == ObservatoryCaseSiteKind.Darkroom)
                     _manorLibraryBell = AddManorBell(station, Vector3.Up * InspectionReactionSeconds);
-                if (style == HouseStyle.Manor && site.Kind == ObservatoryCaseSiteKind.MainPower)
+                if (style == HouseStyle.Victorian && site.Kind == ObservatoryCaseSiteKind.DomeShutter)
                     _manorAltarBell = AddManorBell(
                         station, new Vector3(-0.12f, InspectionReactionSeconds, 0f));
                 // A prologue shows a clue prop and a normal round shows a story prop, never both.
@@ -269,7 +269,7 @@ public partial class GameRoot
             Visible = false,
             HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled
         };
-        _observatoryCaseDebrief.AccessibilityName = "Case debrief";
+        _observatoryCaseDebrief.TooltipText = "Case debrief";
         _sessionPanel.AddChild(_observatoryCaseDebrief);
         _observatoryCaseDebriefText = CreateHudLabel(
             _observatoryCaseDebrief, Vector2.Zero, new Vector2(700, 0),
@@ -281,9 +281,9 @@ public partial class GameRoot
 
     private void PresentObservatoryCaseDebrief(GameState state)
     {
-        var roundEnded = state.Phase is RoundPhase.Tagged or RoundPhase.Escaped;
-        var onlineResult = _onlineClient?.Status is OnlineConnectionState.NoOnlineGames
-            or OnlineConnectionState.RoundFinished;
+        var roundEnded = state.Phase is RoundPhase.HauntedWon or RoundPhase.HidersWon;
+        var onlineResult = _onlineClient?.Status is OnlineConnectionState.Failed
+            or OnlineConnectionState.Closed;
         // The local debrief shows only in an open session panel after a tagged or escaped round
         // with a case present; an online result status hides it so the two summaries never
         // overlap.
@@ -338,17 +338,17 @@ public partial class GameRoot
             : GameText("a survivor");
         var action = entry.Kind switch
         {
-            ObservatoryCaseEventKind.SiteCompleted when entry.SiteKind is { } kind &&
+            ObservatoryCaseEventKind.StationActivated when entry.SiteKind is { } kind &&
                 entry.TargetActorId is not null => GameFormat(
                     "{0} used {1} with {2} holding support",
                     actor, GameText(CurrentCaseSite(state.House.Style, kind).Name), other),
-            ObservatoryCaseEventKind.SiteCompleted when entry.SiteKind is
+            ObservatoryCaseEventKind.StationActivated when entry.SiteKind is
                 { } kind => GameFormat(
                     "{0} used {1}", actor,
                     GameText(CurrentCaseSite(state.House.Style, kind).Name)),
-            ObservatoryCaseEventKind.Trapped => GameFormat(
+            ObservatoryCaseEventKind.Captured => GameFormat(
                 "{0} caught {1}", actor, other),
-            ObservatoryCaseEventKind.Released => entry.ActorId == entry.TargetActorId
+            ObservatoryCaseEventKind.Rescued => entry.ActorId == entry.TargetActorId
                 ? GameFormat("{0} broke free", actor)
                 : GameFormat("{0} rescued {1}", actor, other),
             ObservatoryCaseEventKind.Escaped when entry.SiteKind is { } kind =>
@@ -356,15 +356,15 @@ public partial class GameRoot
                     "{0} escaped through {1}", actor,
                     GameText(CurrentCaseSite(state.House.Style, kind).Name)),
             ObservatoryCaseEventKind.Escaped => GameFormat("{0} escaped", actor),
-            ObservatoryCaseEventKind.HunterInvestigation =>
+            ObservatoryCaseEventKind.PursuitSight =>
                 GameFormat("{0} started searching after spotting {1}", actor, other),
-            ObservatoryCaseEventKind.AudioInvestigation =>
+            ObservatoryCaseEventKind.PursuitSound =>
                 GameFormat("{0} started searching after hearing a sound", actor),
-            ObservatoryCaseEventKind.SprintInvestigation =>
+            ObservatoryCaseEventKind.PursuitTracks =>
                 GameFormat("{0} started searching after following sprint tracks", actor),
-            ObservatoryCaseEventKind.ClueInvestigation =>
+            ObservatoryCaseEventKind.PursuitReveal =>
                 GameFormat("{0} started searching after noticing a clue", actor),
-            ObservatoryCaseEventKind.DecoyInvestigation =>
+            ObservatoryCaseEventKind.PursuitDecoy =>
                 GameFormat("{0} started searching after hearing a decoy", actor),
             ObservatoryCaseEventKind.RoundEnded => GameText("The round ended"),
             _ => GameText("Case updated")
@@ -378,27 +378,27 @@ public partial class GameRoot
         string Completed(ObservatoryCaseSiteKind kind) =>
             GameFormat("{0} ready", GameText(CurrentCaseSite(style, kind).Name));
         var progress = observation.Progress;
-        // Each route reports its furthest step: ExitActive wins, then LifeSupport done means
-        // MainPower is the step still named, then MainPower done names LifeSupport, else still
+        // Each route reports its furthest step: SignalSent wins, then ShutterAligned names
+        // the dome shutter as ready, then PlateDeveloped names the darkroom, else still
         // sealed.
-        var control = progress.HasFlag(ObservatoryCaseProgress.ExitActive)
+        var control = progress.HasFlag(ObservatoryCaseProgress.SignalSent)
             ? GameText("Exit open")
-            : progress.HasFlag(ObservatoryCaseProgress.LifeSupport)
-                ? Completed(ObservatoryCaseSiteKind.MainPower)
-                : progress.HasFlag(ObservatoryCaseProgress.MainPower)
-                    ? Completed(ObservatoryCaseSiteKind.LifeSupport)
+            : progress.HasFlag(ObservatoryCaseProgress.ShutterAligned)
+                ? Completed(ObservatoryCaseSiteKind.DomeShutter)
+                : progress.HasFlag(ObservatoryCaseProgress.PlateDeveloped)
+                    ? Completed(ObservatoryCaseSiteKind.Darkroom)
                     : GameText("Still sealed");
-        // The emergency route has one step before the exit, so only DistressCall is checked before
+        // The emergency route has one step before the exit, so only CrankTaken is checked before
         // falling back to still sealed.
-        var emergency = progress.HasFlag(ObservatoryCaseProgress.ExitOpen)
+        var emergency = progress.HasFlag(ObservatoryCaseProgress.GarageOpened)
             ? GameText("Exit open")
-            : progress.HasFlag(ObservatoryCaseProgress.DistressCall)
-                ? Completed(ObservatoryCaseSiteKind.StairRelief)
+            : progress.HasFlag(ObservatoryCaseProgress.CrankTaken)
+                ? Completed(ObservatoryCaseSiteKind.WorkshopCrank)
                 : GameText("Still sealed");
         return (
-            GameText(CurrentCaseSite(style, ObservatoryCaseSiteKind.Cover).Name)
+            GameText(CurrentCaseSite(style, ObservatoryCaseSiteKind.DomeExit).Name)
                 + " · " + control,
-            GameText(CurrentCaseSite(style, ObservatoryCaseSiteKind.Concealment).Name)
+            GameText(CurrentCaseSite(style, ObservatoryCaseSiteKind.GarageExit).Name)
                 + " · " + emergency);
     }
 
@@ -409,13 +409,13 @@ public partial class GameRoot
         // Only human survivors are listed, sorted by display name without regard to case so the
         // order does not depend on capitalization.
         var rows = state.Actors.Values
-            .Where(actor => actor.Team == Team.Survivor && !actor.IsBot)
+            .Where(actor => actor.Team == Team.Hider && !actor.IsBot)
             .OrderBy(DisplayActorName, StringComparer.OrdinalIgnoreCase)
             .Select(actor =>
             {
                 var outcome = actor.Condition switch
                 {
-                    ActorCondition.Trapped => "Captured",
+                    ActorCondition.Captured => "Captured",
                     ActorCondition.Escaped => "Escaped",
                     _ => "Still inside"
                 };

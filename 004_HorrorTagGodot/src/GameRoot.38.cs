@@ -106,11 +106,11 @@ public partial class GameRoot : Node3D
 		AddMenuRule(_demoLobbyPanel, new Vector2(90, 128), new Vector2(1100, 1));
 		OnlineText(_demoLobbyPanel, "Invite up to three friends to investigate the Observatory.", new Vector2(90, 158), new Vector2(1000, 46), 19);
 		OnlineText(_demoLobbyPanel, "YOUR NAME", new Vector2(90, 228), new Vector2(450, 28), 16);
-		_demoName = new LineEdit { Position = new Vector2(90, 265), Size = new Vector2(460, 46), MaxLength = 32, AccessibilityName = GameText("Your name") };
+		_demoName = new LineEdit { Position = new Vector2(90, 265), Size = new Vector2(460, 46), MaxLength = 32, TooltipText = GameText("Your name") };
 		_demoLobbyPanel.AddChild(_demoName);
 		StylePrimaryButton(OnlineButton(_demoLobbyPanel, "HOST DEMO CASE", new Vector2(90, 337), new Vector2(460, 48), async () => await EnterObservatoryDemoLobby(true)));
 		OnlineText(_demoLobbyPanel, "DEMO INVITE CODE OR LINK", new Vector2(650, 228), new Vector2(540, 28), 16);
-		_demoInvite = new LineEdit { Position = new Vector2(650, 265), Size = new Vector2(540, 46), MaxLength = 160, AccessibilityName = GameText("Demo invite code or link") };
+		_demoInvite = new LineEdit { Position = new Vector2(650, 265), Size = new Vector2(540, 46), MaxLength = 160, TooltipText = GameText("Demo invite code or link") };
 		_demoLobbyPanel.AddChild(_demoInvite);
 		_demoInvite.TextSubmitted += async _ => await EnterObservatoryDemoLobby(false);
 		OnlineButton(_demoLobbyPanel, "JOIN DEMO CASE", new Vector2(650, 337), new Vector2(540, 48), async () => await EnterObservatoryDemoLobby(false));
@@ -165,12 +165,12 @@ public partial class GameRoot : Node3D
 		var token = _onlineUiStop.Token;
 		await LobbyApi.CheckVersionAsync(token);
 		var ticket = roomCode is null
-			? await LobbyApi.CreateAsync(new HorrorTag.Networking.OnlineCreateRequest("Observatory Demo", _onlineName.Text, true, 8, 3, 2, AiDifficulty.Normal, 1f, MatchMode.CaseFile, true, HouseStyle.Observatory, false, false, null, false, true), token)
+			? await LobbyApi.CreateAsync(new HorrorTag.Networking.OnlineCreateRequest("Observatory Demo", _onlineName.Text, true, 8, 3, 2, AiDifficulty.Normal, 1f, MatchMode.Case, true, HouseStyle.Observatory, false, false, null, false, true), token)
 			: await LobbyApi.JoinAsync(roomCode, _onlineName.Text, token, true);
 		var lobby = ticket.Lobby;
 		// The server response is checked against every property the demo requires; any mismatch
 		// rejects the room even if the join succeeded.
-		if (lobby is null || !lobby.ObservatoryDemo || lobby.MatchMode != MatchMode.CaseFile || lobby.Style != HouseStyle.Observatory ||
+		if (lobby is null || !lobby.ObservatoryDemo || lobby.MatchMode != MatchMode.Case || lobby.Style != HouseStyle.Observatory ||
 			!lobby.IsPrivate || lobby.MaxPlayers != 4 || !lobby.FriendsNight)
 			throw new System.IO.InvalidDataException(GameText("This room is unavailable in the Observatory demo."));
 		return ticket;
@@ -192,9 +192,9 @@ public partial class GameRoot : Node3D
 		_connectionNotice.Text = client.Status is OnlineConnectionState.Reconnecting
 			? GameText("RECONNECTING…\nYour character remains in the round under NPC control.")
 			: GameText(client.Error ?? "Connecting to the house…");
-		// Removed and Stopped are final: the session panel shows the error and every action
+		// Failed and Closed are final: the session panel shows the error and every action
 		// control is hidden before the snapshot is processed.
-		if (client.Status is OnlineConnectionState.Removed or OnlineConnectionState.Stopped)
+		if (client.Status is OnlineConnectionState.Failed or OnlineConnectionState.Closed)
 		{
 			_sessionPanel.Visible = true; Input.MouseMode = Input.MouseModeEnum.Visible;
 			_sessionTitle.Text = GameText("CONNECTION LOST");
@@ -218,7 +218,7 @@ public partial class GameRoot : Node3D
 			// A round "begins" when the snapshot is in Hiding or Hunting and the previous view was
 			// the lobby, there was no previous snapshot, or the round generation changed. Joining
 			// mid-hunt therefore still counts as a round start for camera and input setup.
-			var roundBegan = snapshot.Phase is RoundPhase.Hiding or RoundPhase.Hunting && (previousPhase == RoundPhase.Lobby || replaced || nextRound);
+			var roundBegan = snapshot.Phase is RoundPhase.Hiding or RoundPhase.Hunting && (previousPhase == RoundPhase.Waiting || replaced || nextRound);
 			if (reconnected || nextRound) StopRitualIntro();
 			// Compared before _onlineHouseSeed is updated below, so a layout with a new seed
 			// rebuilds the house exactly once; a null layout seed against a stored seed also
@@ -284,24 +284,24 @@ public partial class GameRoot : Node3D
 				Input.MouseMode = OnlineDiagnostic ? Input.MouseModeEnum.Visible : Input.MouseModeEnum.Captured;
 				// The ritual intro plays only on a live Lobby-to-Hiding transition, not when
 				// rejoining mid-round or in diagnostic mode.
-				if (!OnlineDiagnostic && !reconnected && previousPhase == RoundPhase.Lobby && snapshot.Phase == RoundPhase.Hiding)
+				if (!OnlineDiagnostic && !reconnected && previousPhase == RoundPhase.Waiting && snapshot.Phase == RoundPhase.Hiding)
 					TryStartRitualIntro(_simulation.State);
 			}
-			else if (nextRound && snapshot.Phase == RoundPhase.Lobby)
+			else if (nextRound && snapshot.Phase == RoundPhase.Waiting)
 			{
 				_sessionPanel.Show();
 				Input.MouseMode = Input.MouseModeEnum.Visible;
 			}
-			if (snapshot.Phase is RoundPhase.Ended or RoundPhase.Invalid)
+			if (snapshot.Phase is RoundPhase.HidersWon or RoundPhase.HauntedWon)
 			{
 				_sessionPanel.Visible = true;
 				Input.MouseMode = Input.MouseModeEnum.Visible;
 			}
 		}
-		// All queued incidents are drained every frame. In the lobby, LobbyState incidents replace
+		// All queued incidents are drained every frame. In the lobby, ActionUnavailable incidents replace
 		// the command feedback text instead of being shown as in-world events.
 		while (client.Incidents.TryDequeue(out var incident))
-			if (_onlineCurrentSnapshot is { Phase: RoundPhase.Lobby } && incident.Kind is IncidentKind.LobbyState)
+			if (_onlineCurrentSnapshot is { Phase: RoundPhase.Waiting } && incident.Kind is IncidentKind.ActionUnavailable)
 				_roundCommandFeedback = incident.Detail;
 			else ShowIncident(incident);
 		AdvanceOnlineMotion(delta);
@@ -309,8 +309,8 @@ public partial class GameRoot : Node3D
 		{
 			if (_onlineCurrentSnapshot is { } current)
 			{
-				var lobby = current.Phase == RoundPhase.Lobby;
-				var ended = current.Phase is RoundPhase.Ended or RoundPhase.Invalid;
+				var lobby = current.Phase == RoundPhase.Waiting;
+				var ended = current.Phase is RoundPhase.HidersWon or RoundPhase.HauntedWon;
 				// Only the player currently chosen as starting hunter sees the picker.
 				_startingHunterPicker.Visible = lobby && _startingHunterId == _localActorId;
 				_startingHunterPicker.Disabled = client.Status is not OnlineConnectionState.Connected;
@@ -350,15 +350,15 @@ public partial class GameRoot : Node3D
 				_copyRoundRecap.Visible = ended;
 				_copyRoundRecap.Text = Time.GetTicksMsec() < _recapCopiedUntil ? "COPIED" : "COPY ROUND RECAP";
 				_saveRoundRecap.Visible = ended;
-				var observatoryCase = current.MatchMode is MatchMode.CaseFile;
+				var observatoryCase = current.MatchMode is MatchMode.Case;
 				_roundModifierPicker.Visible = lobby && _isOnlineHost && !observatoryCase &&
-					(!client.Ticket.Lobby.FriendsNight || current.RoundGeneration > 0 || current.MatchMode is MatchMode.CabinFever);
+					(!client.Ticket.Lobby.FriendsNight || current.RoundGeneration > 0 || current.MatchMode is MatchMode.Ritual);
 				// A friends-night lobby at round generation 0 is a restored match, so modifier
 				// items 1 and 2 are disabled there.
 				var restoredMatch = client.Ticket.Lobby.FriendsNight && current.RoundGeneration == 0;
 				_roundModifierPicker.SetItemDisabled(1, restoredMatch);
 				_roundModifierPicker.SetItemDisabled(2, restoredMatch);
-				_roundModifierPicker.SetItemDisabled(3, current.MatchMode is not MatchMode.CabinFever);
+				_roundModifierPicker.SetItemDisabled(3, current.MatchMode is not MatchMode.Ritual);
 				var challengeDay = client.Ticket.Lobby.ChallengeDay;
 				// Daily-challenge and curated-versus lobbies hide the modifier picker regardless
 				// of the conditions above.

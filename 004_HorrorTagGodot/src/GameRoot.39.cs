@@ -43,7 +43,7 @@ public partial class GameRoot : Node3D
             // an older or newer round cannot drive the waiting panel.
             if (roster.RoundGeneration == _onlineCurrentSnapshot?.RoundGeneration)
             {
-                _waitingRoster = roster.Lobby.Phase == RoundPhase.Lobby
+                _waitingRoster = roster.Lobby.Phase == RoundPhase.Waiting
                     ? roster
                     : null;
                 RefreshStartingHunter(roster);
@@ -185,7 +185,7 @@ public partial class GameRoot : Node3D
         // The loop stops early once the connection fails or drops, because the round can then
         // never start.
         while (Time.GetTicksMsec() < deadline &&
-               client.Status is not (OnlineConnectionState.Failed or OnlineConnectionState.Disconnected))
+               client.Status is not (OnlineConnectionState.Failed or OnlineConnectionState.Closed))
         {
             var state = client.Status == OnlineConnectionState.Connected
                 ? client.LatestState
@@ -193,7 +193,7 @@ public partial class GameRoot : Node3D
             // Reaching Hiding or Hunt in the target round counts as success, whether this client
             // pressed start or another one did.
             if (state?.RoundGeneration == round &&
-                state.Phase is RoundPhase.Hiding or RoundPhase.Hunt)
+                state.Phase is RoundPhase.Hiding or RoundPhase.Hunting)
             {
                 TraceDiagnosticAdmission(
                     client,
@@ -206,10 +206,10 @@ public partial class GameRoot : Node3D
             // visible snapshot are in the target round's lobby, and the roster shows no blocker
             // with every expected player connected and able to ready.
             if (state?.RoundGeneration == round &&
-                state.Phase == RoundPhase.Lobby &&
+                state.Phase == RoundPhase.Waiting &&
                 state.Actors.Values.Count(actor => !actor.IsBot) == 8 &&
                 _onlineGeneration == client.ConnectionGeneration &&
-                _onlineCurrentSnapshot is { Phase: RoundPhase.Lobby } visible &&
+                _onlineCurrentSnapshot is { Phase: RoundPhase.Waiting } visible &&
                 visible.RoundGeneration == round &&
                 _waitingRoster is { } waiting &&
                 waiting.StartBlocker is null &&
@@ -254,7 +254,7 @@ public partial class GameRoot : Node3D
         Func<GameState, bool> condition)
     {
         while (Time.GetTicksMsec() < deadline &&
-               client.Status is not (OnlineConnectionState.Failed or OnlineConnectionState.Disconnected))
+               client.Status is not (OnlineConnectionState.Failed or OnlineConnectionState.Closed))
         {
             if (client.Status == OnlineConnectionState.Connected &&
                 client.LatestState is { } observed && condition(observed))
@@ -310,7 +310,7 @@ public partial class GameRoot : Node3D
     {
         if (!OnlineDiagnostic || !OS.HasEnvironment("HORROR_TAG_VOICE_QA") ||
             _onlineClient?.Status != OnlineConnectionState.Connected ||
-            _simulation?.State.Phase is not (RoundPhase.Hiding or RoundPhase.Hunt))
+            _simulation?.State.Phase is not (RoundPhase.Hiding or RoundPhase.Hunting))
         {
             return;
         }
@@ -347,6 +347,33 @@ public partial class GameRoot : Node3D
         }
     }
 
+    /// <summary>
+    /// Plays the Opus frames the dedicated client received. A speaker gets a positioned voice on
+    /// its first frame; muted speakers, the local player and everything under mute-all are
+    /// dropped, and each live voice is traced from the local listener every frame.
+    /// </summary>
+    private void UpdateProximityVoice()
+    {
+        if (_onlineClient is not { } client || _simulation?.State is not { } state ||
+            !state.Actors.TryGetValue(_localActorId, out var local)) return;
+        var now = Time.GetTicksMsec() / 1000.0;
+        while (client.Voices.TryDequeue(out var received))
+        {
+            if (_eightPlayerDiagnostic) _diagnosticVoicePacketsReceived++;
+            if (_muteAllVoices || received.SpeakerId == _localActorId || _mutedSpeakers.Contains(received.SpeakerId)) continue;
+            if (!_remoteVoices.TryGetValue(received.SpeakerId, out var voice))
+                _remoteVoices.Add(received.SpeakerId, voice = CreateProximityVoice());
+            // The buffer is fed the frame's arrival time on the game clock, so socket jitter is
+            // measured from when the frame came in, not from when this frame drained it.
+            voice.LastPacket = now - System.Diagnostics.Stopwatch.GetElapsedTime(received.ArrivalTimestamp).TotalSeconds;
+            voice.Buffer.Enqueue(received.Packet, voice.LastPacket);
+        }
+        foreach (var (speakerId, voice) in _remoteVoices)
+            if (state.Actors.TryGetValue(speakerId, out var speaker))
+                PresentProximityVoice(state.House, local, speaker,
+                    SpatialPosition(speaker.Position, speaker.Floor, BenchmarkDoorApproach), voice, now);
+    }
+
     private async Task VerifyDiagnosticRematch(
         DedicatedGameClient client,
         ulong deadline,
@@ -361,7 +388,7 @@ public partial class GameRoot : Node3D
             deadline,
             "the first debrief",
             candidate => candidate.RoundGeneration == round &&
-                         candidate.Phase == RoundPhase.Ended);
+                         candidate.Phase >= RoundPhase.HidersWon);
         var debriefPath = receiptPath + ".debrief.json";
         WriteDiagnosticJson(debriefPath, new DiagnosticDebrief(
             debrief.Tick,
@@ -402,7 +429,7 @@ public partial class GameRoot : Node3D
             "rematch Hiding with the original roster",
             candidate => candidate.RoundGeneration == round + 1 &&
                          candidate.Phase == RoundPhase.Hiding &&
-                         candidate.Actors.Count(actor => !actor.IsBot) == 8);
+                         candidate.Actors.Values.Count(actor => !actor.IsBot) == 8);
         // The command sequence seen at Hiding is the baseline. Hunt only counts once the server
         // has acknowledged a newer input from this player.
         var openingCommand = rematch.Actors[ticket.PlayerId].LastCommandSequence;
@@ -411,7 +438,7 @@ public partial class GameRoot : Node3D
             deadline,
             "rematch Hunt with acknowledged input",
             candidate => candidate.RoundGeneration == round + 1 &&
-                         candidate.Phase == RoundPhase.Hunt &&
+                         candidate.Phase == RoundPhase.Hunting &&
                          candidate.Actors[ticket.PlayerId].LastCommandSequence >
                              openingCommand);
         // A rematch must keep the same lobby and actor id and carry a layout; anything else fails

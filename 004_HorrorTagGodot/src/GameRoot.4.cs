@@ -250,12 +250,12 @@ public partial class GameRoot
         // Coats not listed here get no trim.
         switch (coat)
         {
-            case SurvivorCoat.StationmasterWool: AddStationmasterTrim(torso); break;
-            case SurvivorCoat.ChapelKeeperMantle: AddChapelKeeperTrim(torso); break;
+            case SurvivorCoat.Stationmaster: AddStationmasterTrim(torso); break;
+            case SurvivorCoat.ChapelKeeper: AddChapelKeeperTrim(torso); break;
             case SurvivorCoat.CanvasDuster: AddCanvasDuster(torso); break;
-            case SurvivorCoat.GamekeeperTwill: AddGamekeeperTrim(torso); break;
+            case SurvivorCoat.Gamekeeper: AddGamekeeperTrim(torso); break;
             case SurvivorCoat.FoundryApron: AddFoundryApron(torso); break;
-            case SurvivorCoat.StormwatchLaminate: AddStormwatchTrim(torso); break;
+            case SurvivorCoat.Stormwatch: AddStormwatchTrim(torso); break;
         }
     }
 

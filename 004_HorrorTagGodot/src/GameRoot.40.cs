@@ -31,7 +31,7 @@ public partial class GameRoot : Node3D
         _onlineTeam.AddItem("TAG ROLE · HIDER"); _onlineTeam.AddItem("TAG ROLE · HUNTER");
         _onlineTeam.TooltipText = "Starting role for custom rooms running the Tag minigame.";
         _onlinePanel.AddChild(_onlineTeam);
-        _onlineHunterPicker = new() { Position = new(410, 241), Size = new(250, 40), AccessibilityName = "Hunter archetype", TooltipText = "Choose the first NPC hunter when you host, or your hunter in Tag." };
+        _onlineHunterPicker = new() { Position = new(410, 241), Size = new(250, 40), TooltipText = "Choose the first NPC hunter when you host, or your hunter in Tag." };
         StyleMenuButton(_onlineHunterPicker);
         AddHunterChoices(_onlineHunterPicker);
         _onlinePanel.AddChild(_onlineHunterPicker);
@@ -59,7 +59,7 @@ public partial class GameRoot : Node3D
         _onlineMap = CreateMapSelector(_onlinePanel, new(740, 258), new(240, 42));
         _onlinePrivate = new CheckButton { Position = new(995, 258), Size = new(195, 42), Text = "PRIVATE ROOM", ButtonPressed = true };
         _onlinePanel.AddChild(_onlinePrivate);
-        _onlineOpposition = new() { Position = new(740, 315), Size = new(450, 40), AccessibilityName = "Who plays the hunter" };
+        _onlineOpposition = new() { Position = new(740, 315), Size = new(450, 40), TooltipText = "Who plays the hunter" };
         StyleMenuButton(_onlineOpposition);
         _onlineOpposition.AddItem("CO-OP · AI HUNTER");
         _onlineOpposition.AddItem("VERSUS · PLAYER HUNTER");
@@ -71,7 +71,7 @@ public partial class GameRoot : Node3D
         OnlineText(_onlinePanel, "HUNTER NPCs", new(963, 387), new(128, 32), 16);
         _onlineHunterBots = new() { Position = new(1106, 378), Size = new(84, 42), MinValue = 0, MaxValue = 4, Value = 1 };
         _onlinePanel.AddChild(_onlineHunterBots);
-        _onlineDifficulty = new() { Position = new(740, 438), Size = new(450, 44), AccessibilityName = "Match difficulty", TooltipText = MapDifficultyHint };
+        _onlineDifficulty = new() { Position = new(740, 438), Size = new(450, 44), TooltipText = MapDifficultyHint };
         StyleMenuButton(_onlineDifficulty);
         // Item ids are the enum's byte values, so GetSelectedId casts straight back. Select(1)
         // picks the second enum entry by position.
@@ -113,7 +113,7 @@ public partial class GameRoot : Node3D
         {
             // Only the host can start, and only from the lobby. The round generation is sent
             // along, presumably so a start aimed at an older round can be told apart.
-            if (_isOnlineHost && _onlineCurrentSnapshot is { Phase: RoundPhase.Lobby } snapshot)
+            if (_isOnlineHost && _onlineCurrentSnapshot is { Phase: RoundPhase.Waiting } snapshot)
                 _onlineClient?.Send(new StartMatchMessage(snapshot.RoundGeneration));
         });
         _onlineResume = OnlineButton(_sessionPanel, "RETURN TO THE HOUSE", new(40, 510), new(720, 48), () =>
@@ -135,10 +135,10 @@ public partial class GameRoot : Node3D
     private async Task OpenOnlineRooms(bool versus)
     {
         // Tag is not offered from this entry point, so a leftover Tag selection falls back to
-        // Objectives; this must come before the opposition choice, because IsVersusSetup is false
+        // Ritual; this must come before the opposition choice, because IsVersusSetup is false
         // whenever Tag is selected.
         if ((MatchMode)_onlineMode!.GetSelectedId() == MatchMode.Tag)
-            _onlineMode.Select(_onlineMode.GetItemIndex((int)MatchMode.Objectives));
+            _onlineMode.Select(_onlineMode.GetItemIndex((int)MatchMode.Ritual));
         // Versus opens on index 2 (curated 1v4), co-op on index 0 (AI hunter); indices follow the
         // order the items were added in BuildOnlineInterface.
         _onlineOpposition!.Select(versus ? 2 : 0);
@@ -158,7 +158,7 @@ public partial class GameRoot : Node3D
         // matchmade lobby may still share its invite; other rooms return without touching the
         // clipboard.
         if (client is not { Status: OnlineConnectionState.Connected }
-            || (_onlineCurrentSnapshot is { Phase: not RoundPhase.Lobby }
+            || (_onlineCurrentSnapshot is { Phase: not RoundPhase.Waiting }
                 && client.Ticket.Lobby.Id != _partyMatchLobbyId
                 && client.Ticket.Lobby.Id != _matchmadeLobbyId)) return;
         DisplayServer.ClipboardSet(LobbyInvite.Link(ShareableInviteCode(client.Ticket)));
@@ -239,7 +239,7 @@ public partial class GameRoot : Node3D
         {
             // A room is joinable only while in the lobby phase, not full, and on protocol 43.
             // Other rooms are still listed but disabled.
-            var joinable = room.Phase == RoundPhase.Lobby && room.PlayerCount < room.MaxPlayers
+            var joinable = room.Phase == RoundPhase.Waiting && room.PlayerCount < room.MaxPlayers
                 && room.Protocol == 43;
             var button = new Button { Text = OnlineRoomRow(room, joinable) };
             // Row text contains player-chosen room names, so auto-translation is turned off to
@@ -263,9 +263,9 @@ public partial class GameRoot : Node3D
             // Versus is read first because it overrides capacity and the bot counts below.
             bool playerHunter = IsVersusSetup;
             var mode = (MatchMode)(byte)_onlineMode.GetSelectedId();
-            // Co-op rooms in Doorkeeping or Cold Storage objectives hold 4 players; every other
+            // Co-op rooms in Ritual or Escape objectives hold 4 players; every other
             // setup holds 8.
-            int capacity = !playerHunter && mode is MatchMode.DoorkeepingObjectives or MatchMode.ColdStorageObjectives
+            int capacity = !playerHunter && mode is MatchMode.Ritual or MatchMode.Escape
                 ? 4 : 8;
             // In co-op, hider and hunter NPCs together may not exceed 7. For example, 6 hiders
             // plus 1 hunter is allowed, 6 plus 2 is rejected. Versus skips this check because its
@@ -279,7 +279,7 @@ public partial class GameRoot : Node3D
                 _onlineRoomName.Text.Trim(), _onlineName.Text.Trim(), _onlinePrivate.ButtonPressed, capacity,
                 playerHunter ? 0 : (int)_onlineHiderBots.Value, playerHunter ? 0 : (int)_onlineHunterBots.Value, (AiDifficulty)(byte)_onlineDifficulty.GetSelectedId(),
                 (float)_onlineHunterSpeed.Value, mode, false, MapChoice(_onlineMap), false,
-                playerHunter, PublicMatchModerator: false,
+                playerHunter,
                 CuratedVersus: IsCuratedVersusSetup), _onlineUiStop.Token);
             await EnterOnlineSession(ticket);
         });
@@ -321,12 +321,12 @@ public partial class GameRoot : Node3D
     }
 
     /// <summary>
-    /// NightShift rooms show their case name in place of the mode. The co-op, versus or 1v4 suffix
+    /// Case rooms show their case name in place of the mode. The co-op, versus or 1v4 suffix
     /// is added to every mode except Tag.
     /// </summary>
     private static string LobbyModeName(OnlineLobby lobby) =>
         lobby.MatchMode == MatchMode.Tag ? GameText("Tag minigame")
-            : (lobby.MatchMode == MatchMode.NightShift ? CaseName(lobby.Style) : GameText(lobby.MatchMode.ToString()))
+            : (lobby.MatchMode == MatchMode.Case ? CaseName(lobby.Style) : GameText(lobby.MatchMode.ToString()))
             + " · " + GameText(lobby.CuratedVersus ? "1v4" : lobby.PlayerHunter ? "Versus" : "Co-op");
 
     private async Task JoinOnlineRoom(string code)

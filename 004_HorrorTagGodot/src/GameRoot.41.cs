@@ -34,81 +34,47 @@ public partial class GameRoot : Node3D
         OnlineText(_partyPanel, "DISPLAY NAME", new Vector2(90f, 153f), new Vector2(430f, 25f), 16);
         _partyDisplayName = new LineEdit { Position = new Vector2(90f, 183f), Size = new Vector2(420f, 43f), MaxLength = 32 };
         _partyPanel.AddChild(_partyDisplayName);
-        _partyCreate = OnlineButton(_partyPanel, "CREATE PARTY", new Vector2(525f, 183f), new Vector2(204f, 43f), () => RunPartyAction("Creating your party…", async token =>
-        {
-            string displayName = _partyDisplayName.Text.Trim();
-            await GetPartyCredentials(token);
-            SetPartyView(await PartyApi.CreateAsync(displayName, token));
-        }));
+        _partyCreate = OnlineButton(_partyPanel, "CREATE PARTY", new Vector2(525f, 183f), new Vector2(204f, 43f), OnCreatePartyPressed);
         StylePrimaryButton(_partyCreate);
 
         OnlineText(_partyPanel, "PARTY CODE OR LINK", new Vector2(90f, 245f), new Vector2(430f, 25f), 16);
         _partyInviteEntry = new LineEdit
         {
             Position = new Vector2(90f, 276f), Size = new Vector2(420f, 43f),
-            MaxLength = 512, AccessibilityName = "PARTY CODE OR LINK"
+            MaxLength = 512, TooltipText = "PARTY CODE OR LINK"
         };
         _partyPanel.AddChild(_partyInviteEntry);
-        _partyJoin = OnlineButton(_partyPanel, "JOIN PARTY", new Vector2(525f, 276f), new Vector2(204f, 43f), () => RunPartyAction("Joining the party…", async token =>
-        {
-            string displayName = _partyDisplayName.Text.Trim();
-            string invite = _partyInviteEntry.Text;
-            await GetPartyCredentials(token);
-            SetPartyView(await PartyApi.JoinAsync(invite, displayName, token));
-            // The entry is cleared only after a successful join, so a failed attempt keeps the
-            // typed code.
-            _partyInviteEntry.Clear();
-        }));
+        _partyJoin = OnlineButton(_partyPanel, "JOIN PARTY", new Vector2(525f, 276f), new Vector2(204f, 43f), OnJoinPartyPressed);
         _partyInviteEntry.TextChanged += _ => RefreshPartyControls();
         OnlineButton(_partyPanel, "REFRESH", new Vector2(748f, 276f), new Vector2(170f, 43f),
             () => _ = RefreshPartyView());
         _partyLeave = OnlineButton(_partyPanel, "LEAVE PARTY", new Vector2(936f, 276f), new Vector2(254f, 43f),
-            () => RunPartyAction("Leaving the party…", async token =>
-        {
-            await PartyApi.LeaveAsync(_partyCredentials!, token);
-            SetPartyView(null);
-        }));
+            OnLeavePartyPressed);
 
         AddMenuRule(_partyPanel, new Vector2(90f, 344f), new Vector2(1100f, 1f));
         _partyInfo = OnlineText(_partyPanel, "", new Vector2(90f, 370f), new Vector2(460f, 239f), 18);
         _partyInfo.VerticalAlignment = VerticalAlignment.Top;
         _partyRotate = OnlineButton(_partyPanel, "GENERATE INVITE", new Vector2(560f, 368f), new Vector2(158f, 43f),
-            () => RunPartyAction("Creating an invite…", async token =>
-        {
-            SetPartyInvite(await PartyApi.RotateInviteAsync(RequirePartyCredentials(), token));
-        }));
+            OnCreatePartyInvitePressed);
         _partyCopy = OnlineButton(_partyPanel, "COPY CODE", new Vector2(728f, 368f),
             new Vector2(130f, 43f), () => CopyPartyInvite(asLink: false));
         _partyCopyLink = OnlineButton(_partyPanel, "COPY LINK", new Vector2(868f, 368f),
             new Vector2(130f, 43f), () => CopyPartyInvite(asLink: true));
         _partyRevoke = OnlineButton(_partyPanel, "REVOKE INVITE", new Vector2(1008f, 368f), new Vector2(182f, 43f),
-            () => RunPartyAction("Revoking the invite…", async token =>
-        {
-            await PartyApi.RevokeInviteAsync(RequirePartyCredentials(), token);
-            _partyInvite = null;
-            SetPartyView(await PartyApi.GetCurrentAsync(RequirePartyCredentials(), token));
-        }));
+            OnRevokePartyInvitePressed);
 
         _partyMemberPicker = new OptionButton
         {
             Position = new Vector2(560f, 445f), Size = new Vector2(630f, 43f), FitToLongestItem = false,
-            AccessibilityName = "Party member"
+            TooltipText = "Party member"
         };
         StyleMenuButton(_partyMemberPicker);
         _partyPanel.AddChild(_partyMemberPicker);
         _partyMemberPicker.ItemSelected += _ => RefreshPartyControls();
         _partyTransfer = OnlineButton(_partyPanel, "TRANSFER LEADERSHIP", new Vector2(560f, 503f),
-            new Vector2(300f, 43f), () => RunPartyAction("Transferring leadership…", async token =>
-        {
-            PartyMember target = SelectedPartyMember()!;
-            SetPartyView(await PartyApi.TransferAsync(RequirePartyCredentials(), target.MemberId, token));
-        }));
+            new Vector2(300f, 43f), OnTransferLeadershipPressed);
         _partyKick = OnlineButton(_partyPanel, "REMOVE MEMBER", new Vector2(875f, 503f),
-            new Vector2(315f, 43f), () => RunPartyAction("Removing the member…", async token =>
-        {
-            PartyMember target = SelectedPartyMember()!;
-            SetPartyView(await PartyApi.RemoveAsync(RequirePartyCredentials(), target.MemberId, token));
-        }));
+            new Vector2(315f, 43f), OnKickPartyMemberPressed);
         BuildPartyModeration();
         _partyHostCase = OnlineButton(_partyPanel, "HOST A CASE FOR PARTY", new Vector2(320f, 590f), new Vector2(225f, 39f),
             () => _ = RunPartyAction("Creating your party case…", token => HostPartyCase(token)));
@@ -136,11 +102,11 @@ public partial class GameRoot : Node3D
         if (_partyCredentials is not { } identity || _partyView is not { } party ||
             party.LeaderId != identity.MemberId) return;
         PartyMember member = party.Members.Single(player => player.MemberId == identity.MemberId);
-        HouseStyle style = MapChoice(_friendsMap) ?? HouseStyle.Parsonage;
+        HouseStyle style = MapChoice(_friendsMap) ?? HouseStyle.Victorian;
         await LobbyApi.CheckVersionAsync(token);
         string region = PreferredPartyRegion;
         OnlineCreateRequest request = new("Party Case", member.DisplayName, true, 8,
-            3, 2, (AiDifficulty)_friendsDifficulty.GetSelectedId(), 1f, MatchMode.FindThem, true, style);
+            3, 2, (AiDifficulty)_friendsDifficulty.GetSelectedId(), 1f, MatchMode.Case, true, style);
         OnlineTicket ticket = await PartyApi.CreateRoomAsync(identity, party.Id, request, region, token);
         _onlineName.Text = member.DisplayName;
         _partyMatchLobbyId = ticket.Lobby.Id;
@@ -163,62 +129,22 @@ public partial class GameRoot : Node3D
     private void BuildPartyModeration()
     {
         _partyBlock = OnlineButton(_partyPanel!, "BLOCK & LEAVE PARTY", new Vector2(560f, 558f),
-            new Vector2(300f, 43f), () => RunPartyAction("Blocking member…", async token =>
-            {
-                PartyMember target = SelectedPartyMember()!;
-                await UserPreferencesApi.BlockAsync(RequirePartyCredentials(), target.MemberId, token);
-                SetPartyView(null);
-            }));
+            new Vector2(300f, 43f), OnPartyBlockPressed);
         _partyReportReasons = new PopupMenu { Name = "PartyReportReasons" };
         _partyReportReasons.AddItem("Harassment", 1);
         _partyReportReasons.AddItem("Inappropriate name", 2);
         _partyReportReasons.AddItem("Disruptive behavior", 3);
         _partyReportReasons.AddItem("Other", 4);
-        _partyReportReasons.IdPressed += reason => RunPartyAction("Sending report…", async token =>
-        {
-            PartyMember target = SelectedPartyMember()!;
-            ReportReasonKind kind = reason switch
-            {
-                1 => ReportReasonKind.Harassment, 2 => ReportReasonKind.InappropriateName,
-                3 => ReportReasonKind.DisruptivePlay, _ => ReportReasonKind.Other,
-            };
-            await UserPreferencesApi.ReportAsync(RequirePartyCredentials(), target.MemberId, kind, token);
-            _partyFeedback.Text = "Report received. Blocking left the party; it did not change the room or roster.";
-        });
+        _partyReportReasons.IdPressed += OnPartyReasonSelected;
         _partyPanel!.AddChild(_partyReportReasons);
         _partyReport = OnlineButton(_partyPanel!, "REPORT MEMBER", new Vector2(875f, 558f),
             new Vector2(315f, 43f), () => _partyReportReasons.Popup(new Rect2I(
                 (Vector2I)(_partyReport.GetScreenPosition() + new Vector2(0f, _partyReport.Size.Y)), new Vector2I(260, 0))));
         _partyBlockedMembers = new PopupMenu { Name = "PartyBlockedMembers" };
-        _partyBlockedMembers.IdPressed += id => RunPartyAction("Unblocking member…", async token =>
-        {
-            // The pressed id is mapped back to its item index, and the member GUID is rebuilt from
-            // the 16 bytes stored as metadata, not from the id.
-            await UserPreferencesApi.UnblockAsync(RequirePartyCredentials(), new Guid(_partyBlockedMembers.GetItemMetadata(_partyBlockedMembers.GetItemIndex((int)id)).AsByteArray()), token);
-        });
+        _partyBlockedMembers.IdPressed += OnPartyUnblockSelected;
         _partyPanel!.AddChild(_partyBlockedMembers);
         _partyManageBlocks = OnlineButton(_partyPanel!, "MANAGE BLOCKS", new Vector2(90f, 590f),
-            new Vector2(215f, 39f), () => _ = RunPartyAction("Loading blocked members…", async token =>
-            {
-                BlockedUserView[] blocked = await UserPreferencesApi.BlocksAsync(RequirePartyCredentials(), token);
-                // The old entries are cleared before the empty check, so an empty result never
-                // shows a stale list.
-                _partyBlockedMembers.Clear();
-                if (blocked.Length == 0)
-                {
-                    _partyFeedback.Text = "You have not blocked anyone.";
-                    return;
-                }
-                foreach (BlockedUserView entry in blocked)
-                {
-                    // The item id packs the first four GUID bytes into an int, only so the item
-                    // can be found again. The full GUID is kept in the item metadata and is what
-                    // gets unblocked.
-                    _partyBlockedMembers.AddItem(entry.DisplayName, (int)entry.BlockedMemberId.ToByteArray()[..4].Aggregate(0U, (value, current) => value << 8 | current));
-                    _partyBlockedMembers.SetItemMetadata(_partyBlockedMembers.ItemCount - 1, entry.BlockedMemberId.ToByteArray());
-                }
-                _partyBlockedMembers.Popup(new Rect2I((Vector2I)(_partyManageBlocks.GetScreenPosition() + new Vector2(0f, _partyManageBlocks.Size.Y)), new Vector2I(330, 0)));
-            }));
+            new Vector2(215f, 39f), OnPartyBlockListPressed);
     }
 
     private async void OpenPartyPanel()
@@ -272,8 +198,6 @@ public partial class GameRoot : Node3D
             if (member.MemberId != _partyCredentials?.MemberId)
             {
                 _partyMemberPicker.AddItem(DisplayPartyName(member.MemberId, member.DisplayName));
-                int item = _partyMemberPicker.ItemCount - 1;
-                _partyMemberPicker.SetItemAutoTranslateMode(item, Node.AutoTranslateModeEnum.Disabled);
             }
         _partyMemberPicker.Select(0);
     }
@@ -319,7 +243,7 @@ public partial class GameRoot : Node3D
         // The leader can host only when the party has no current room.
         _partyHostCase.Disabled = _partyBusy || !leader || party?.CurrentRoom is not null;
         // A party match can be joined only while its room is still in the lobby phase.
-        _partyJoinMatch.Disabled = _partyBusy || party?.CurrentRoom is not { Phase: RoundPhase.Lobby };
+        _partyJoinMatch.Disabled = _partyBusy || party?.CurrentRoom is not { Phase: RoundPhase.Waiting };
         _partyJoinMatch.Text = party?.CurrentRoom is { } room
             ? GameFormat("JOIN PARTY MATCH · {0}  ·  {1}",
                 GameText(MapName(room.Style)).ToUpperInvariant(), GameText(room.Phase.ToString()).ToUpperInvariant())
@@ -429,7 +353,7 @@ public partial class GameRoot : Node3D
         string path = PartyIdentityPath();
         // The temporary name is unique, and CreateNew fails rather than reuse an existing file.
         string temporary = $"{path}.{Guid.NewGuid():N}.tmp";
-        FileStreamOptions options = new() { Mode = FileMode.CreateNew, Access = FileAccess.Write };
+        FileStreamOptions options = new() { Mode = FileMode.CreateNew, Access = System.IO.FileAccess.Write };
         // On Unix the file is created with owner read and write only, from the start rather than
         // by a later chmod.
         if (!OperatingSystem.IsWindows()) options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
@@ -459,7 +383,7 @@ public partial class GameRoot : Node3D
         // Steam is shown only on the same floor and within interaction range, and never on a
         // headless display server.
         if (haunting.Kind != HauntingKind.PipeBurst || local.Floor != haunting.Floor ||
-            System.Numerics.Vector2.DistanceSquared(local.Position, haunting.Position) > GameConfig.InteractionRange * GameConfig.InteractionRange ||
+            System.Numerics.Vector2.DistanceSquared(local.Position, haunting.Position) > HidingRules.InteractionRange * HidingRules.InteractionRange ||
             DisplayServer.GetName() == "headless")
         {
             ResetPipeSteam();

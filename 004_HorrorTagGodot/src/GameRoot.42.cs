@@ -145,14 +145,6 @@ Rotation=Vector3.Up*(location.Inward>0?0:Mathf.Pi)};
 _houseRoot.AddChild(root);
 return root;
 }
-Node3D Box(Node3D parent,Vector3 position,Vector3 size,Material material)
-{
-var node=AddPrimitive(parent,PracticalBox,position,material,size);
-// Small fixture parts are culled beyond 21 units, fading over a 3-unit margin.
-node.VisibilityRangeEnd=21;
-node.VisibilityRangeEndMargin=3;
-return node;
-}
 void AddHatch(PracticalScareFixture location,bool upper)
 {
 var mount=Mount(upper?"DumbwaiterUpper":"DumbwaiterLower",location,1.27f);
@@ -208,6 +200,15 @@ if(layout.PracticalFixtures.LowerHatch is {} lower)AddHatch(lower,false);
 if(layout.PracticalFixtures.UpperHatch is {} upper)AddHatch(upper,true);
 }
 
+private static Node3D Box(Node3D parent,Vector3 position,Vector3 size,Material material)
+{
+var node=AddPrimitive(parent,PracticalBox,position,material,size);
+// Small fixture parts are culled beyond 21 units, fading over a 3-unit margin.
+node.VisibilityRangeEnd=21;
+node.VisibilityRangeEndMargin=3;
+return node;
+}
+
 private void ResetPracticalFixtureMotion()
 {
 // This returns early when nothing has moved, so a call every frame does no work.
@@ -231,14 +232,14 @@ if(PracticalScareRules.Resolve(state.House.Layout,haunting.Kind) is not {} fixtu
 if(PracticalScareRules.CanSee(state,viewer,fixture))
 {
 _practicalMotionVisible=true;
-if(haunting.Kind==HauntingKind.UnansweredReceiver&&_practicalPhoneReceiver is {} receiver)
+if(haunting.Kind==HauntingKind.ServicePhoneReceiver&&_practicalPhoneReceiver is {} receiver)
 {
 // The receiver lifts between 0.38 s and 1.38 s and settles again between 2 s and 2.42 s.
 float hit=SmoothRange(elapsed,.38f,1.38f)*(1-SmoothRange(elapsed,2,2.42f));
 receiver.Position=PhoneReceiverRest+new Vector3(.012f,.11f,.06f)*hit;
 receiver.Rotation=Vector3.Back*(hit*.3f);
 }
-else if(haunting.Kind==HauntingKind.BasementHatch&&_dumbwaiterGate is {} gate)
+else if(haunting.Kind==HauntingKind.Dumbwaiter&&_dumbwaiterGate is {} gate)
 {
 // The hatch rises 0.8 between 2.06 s and 2.7 s, then drops back between 4.82 s and 5.19 s; the
 // product of the two ramps is zero outside that window.
@@ -266,8 +267,8 @@ private void PlayPracticalScareCue(GameState state,ActorState? listener,Haunting
 {
 float[] beats=haunting.Kind switch
 {
-HauntingKind.UnreachableTelephone=>PhoneRingBeats,
-HauntingKind.UnansweredReceiver=>PhoneReceiverBeats,
+HauntingKind.ServicePhoneRing=>PhoneRingBeats,
+HauntingKind.ServicePhoneReceiver=>PhoneReceiverBeats,
 _=>DumbwaiterBeats
 };
 // Index of the latest beat already reached; -1 before the first beat, which the check below then
@@ -279,21 +280,20 @@ _lastHauntingBeat=beat;
 // A beat found more than 0.2 s late is marked as played but stays silent, so a late join or a
 // resumed pause does not replay stale cues.
 if(elapsed-beats[beat]>.2f)return;
-bool dumbwaiter=haunting.Kind==HauntingKind.BasementHatch;
+bool dumbwaiter=haunting.Kind==HauntingKind.Dumbwaiter;
 // The dumbwaiter's first two beats, the wind-up and the rising chain, are heard from the lower
 // hatch; from beat 2 on the sound comes from the resolved fixture.
 var source=!dumbwaiter||beat>=2 ? fixture : state.House.Layout!.PracticalFixtures.LowerHatch!.Value;
-var propagation=PracticalScareRules.Hear(state.House,listener,source,dumbwaiter ? MotifSpaceBetweenPhrases : 28);
-if(!propagation.IsAudible)return;
+if(PracticalScareRules.Hear(state.House,listener,source,dumbwaiter ? MotifSpaceBetweenPhrases : 28) is not {IsAudible:true} propagation)return;
 
 string caption;
 float timbre;
 AudioStream sound;
 (AudioStream Sound,string Caption,float VolumeDb,float Timbre) cue = haunting.Kind switch
 {
-HauntingKind.UnreachableTelephone =>(_servicePhoneBell??=HorrorAudio.ServicePhoneBell(),
+HauntingKind.ServicePhoneRing =>(_servicePhoneBell??=HorrorAudio.ServicePhoneBell(),
 "Telephone rings",-4,1),
-HauntingKind.UnansweredReceiver=>(RecordedDoorContact(DoorFoley.Latch,haunting.Serial+beat)??
+HauntingKind.ServicePhoneReceiver=>(RecordedDoorContact(DoorFoley.Latch,haunting.Serial+beat)??
 HorrorAudio.DoorSoftCatch(),"Telephone cradle clicks",-10,beat==0?1.17f:.96f),
 _=>beat switch
 {

@@ -113,7 +113,7 @@ public partial class GameRoot
         {
             MatchMode = MatchMode.Tag,
             SurvivalMissions = true,
-            Style = HouseStyle.Bungalow,
+            Style = HouseStyle.Farmhouse,
             MansionFloors = 1,
             HouseWidth = 32,
             HouseHeight = 24,
@@ -123,7 +123,7 @@ public partial class GameRoot
             HiderWalkSpeed = 2.6f,
             HiderSprintSpeed = FixtureEnergy
         });
-        var hunter = _simulation.AddActor("You", Team.Hunter, appearance: _playerAppearance);
+        var hunter = _simulation.AddActor("You", Team.Haunted, appearance: _playerAppearance);
         _simulation.AddActor("Mara", Team.Hider, true);
         _hunterPracticeActorId = hunter.Id;
         // Reset the ability flags so a retry reports only abilities used on this run.
@@ -174,7 +174,7 @@ public partial class GameRoot
         var hunter = IsHunterPractice(state);
         var tutorial = _onlineClient is null && _simulation?.Config.RitualTutorial == true;
         var practice = hunter || tutorial;
-        var finished = state.Phase is RoundPhase.HiderWin or RoundPhase.HunterWin;
+        var finished = state.Phase is RoundPhase.HidersWon or RoundPhase.HauntedWon;
         var showRestart = _sessionPanel.Visible && practice;
         var retryText = finished ? "RETRY PRACTICE" : "RESTART PRACTICE";
         // Focus is taken only on the frame the finished text first appears, so a controller player
@@ -193,12 +193,12 @@ public partial class GameRoot
         var hunterState = state.Actors[_hunterPracticeActorId];
         // These flags only accumulate: once an ability's cooldown is seen above zero during the
         // run, it stays marked as used until the next hunter practice resets them.
-        _practicedReveal |= hunterState.Cooldowns.GetValueOrDefault(AbilityKind.Reveal) > 0;
+        _practicedReveal |= hunterState.Cooldowns.GetValueOrDefault(AbilityKind.RevealPulse) > 0;
         _practicedDash |= hunterState.Cooldowns.GetValueOrDefault(AbilityKind.ShadowDash) > 0;
         if (showRestart && finished)
         {
             _sessionTitle.Text = hunterState.HunterTags > 0 ? "HUNTER PRACTICE COMPLETE" : "HUNTER PRACTICE ENDED";
-            _sessionRoster.Text = PracticeOutcome("Reveal", _practicedReveal) + "\n" + PracticeOutcome("Shadow Dash", _practicedDash) + "\n" + (hunterState.HunterTags > 0 ? "Caught the survivor." : state.Phase == RoundPhase.HiderWin ? "The survivor escaped." : "Time ran out before the capture.");
+            _sessionRoster.Text = PracticeOutcome("Reveal", _practicedReveal) + "\n" + PracticeOutcome("Shadow Dash", _practicedDash) + "\n" + (hunterState.HunterTags > 0 ? "Caught the survivor." : state.Phase == RoundPhase.HidersWon ? "The survivor escaped." : "Time ran out before the capture.");
         }
         if (!_hunterPracticeHud.Visible) return;
         if (state.Phase == RoundPhase.Hiding)
@@ -248,9 +248,9 @@ public partial class GameRoot
         foreach (var actor in _simulation.State.Actors.Values)
         {
             if (!_actorNodes.TryGetValue(actor.Id, out var node)) continue;
-            // A captured actor is shown lying down only in missions or Faceoff and only without
+            // A captured actor is shown lying down only in missions or Case rounds and only without
             // voodoo rules; otherwise captured or escaped actors are not drawn.
-            var downed = actor.Condition == ActorCondition.Captured && (state.Mission is not null || state.MatchMode == MatchMode.Faceoff) && !VoodooRules.IsEnabled(state);
+            var downed = actor.Condition == ActorCondition.Captured && (state.Mission is not null || state.MatchMode == MatchMode.Case) && !VoodooRules.IsEnabled(state);
             // The local actor and the hider being followed are never drawn as world models, since
             // the camera is theirs.
             var observedByLocal = actor.Id != _localActorId && actor.Id != followedHider?.Id && (downed || actor.Condition is not (ActorCondition.Captured or ActorCondition.Escaped));
@@ -266,7 +266,7 @@ public partial class GameRoot
                 node.Rotation = new Vector3(downed ? -Mathf.Pi / 2 * .94f : 0f, pose.Yaw, downed ? .07f : 0f);
                 if (!downed)
                 {
-                    if (actor.Team == Team.Hunter)
+                    if (actor.Team == Team.Haunted)
                     {
                         AnimateHunterPresentation(actor, node, pose.WraithCling);
                         PresentSignatureActor(_simulation.State, actor, node);
@@ -320,7 +320,7 @@ public partial class GameRoot
     private void PresentLocalView(GameState state, ActorState local, float delta)
     {
         var cameraFall = UpdateLocalFallCamera(local);
-        _camera.Position = GetLocalCameraPosition(local, delta) + cameraFall.Offset;
+        _camera.Position = GetLocalCameraPosition(local, delta) + cameraFall.Position;
         var peekRoll = ApplyFirstPersonPeek(local, delta);
         _camera.Rotation = new Vector3(_pitch + cameraFall.Pitch, _yaw, cameraFall.Roll + peekRoll + _strideCameraRoll);
         PresentCarriedLight(local, true);
@@ -343,9 +343,9 @@ public partial class GameRoot
 
     private void RefreshSoloPrologueEntry()
     {
-        // The prologue entry appears only in solo setup, in Faceoff mode on the Observatory map,
+        // The prologue entry appears only in solo setup, in Case mode on the Observatory map,
         // and never in the Observatory demo.
-        _soloPrologueButton.Visible = !IsObservatoryDemo && _soloSetup.Visible && SoloMenuMode() == MatchMode.Faceoff && MapChoice(_soloMap) == HouseStyle.Observatory;
+        _soloPrologueButton.Visible = !IsObservatoryDemo && _soloSetup.Visible && SoloMenuMode() == MatchMode.Case && MapChoice(_soloMap) == HouseStyle.Observatory;
     }
 
     private async Task StartObservatoryPrologue()
@@ -354,10 +354,10 @@ public partial class GameRoot
         // match.
         if (_onlineBusy || _loadingLocalMatch || _simulation is not null) return;
         _evidenceRoom.Hide(); _soloSetup.Hide();
-        var challenge = new CaseChallenge("observatory-prologue-v1", "The Last Minute", HouseStyle.Observatory, CaseMapRules.FirstSeed(HouseStyle.Observatory), AiDifficulty.Standard, 0, 0, HunterArchetype.Skirmisher);
+        var challenge = new CaseChallenge("observatory-prologue-v1", "The Last Minute", HouseStyle.Observatory, CaseMapRules.FirstSeed(HouseStyle.Observatory), AiDifficulty.Normal, 0, 0, HunterArchetype.Wraith);
         await RunLocalMatchLoadingAsync(() =>
         {
-            StartLocalMatch(MatchMode.Faceoff, challenge.Difficulty, challenge);
+            StartLocalMatch(MatchMode.Case, challenge.Difficulty, challenge);
             // The prologue is tied to this local actor; IsObservatoryPrologue compares against it.
             _prologueActorId = _localActorId;
             // The simulation exists here because StartLocalMatch has just created it.
@@ -366,15 +366,15 @@ public partial class GameRoot
         });
     }
 
-    private bool IsObservatoryPrologue(GameState state) => _prologueActorId == _localActorId && _onlineClient is null && state.MatchMode == MatchMode.Faceoff && state.House.Style == HouseStyle.Observatory;
+    private bool IsObservatoryPrologue(GameState state) => _prologueActorId == _localActorId && _onlineClient is null && state.MatchMode == MatchMode.Case && state.House.Style == HouseStyle.Observatory;
 
     private static StoryClue? PrologueStationClue(ObservatoryCaseSiteKind site) => site switch
     {
         ObservatoryCaseSiteKind.Darkroom => new("prologue-exposure", "Exposure log", "Three plates are stamped 11:59. Each shows the same pale figure above the shutters. On the third, it has turned towards the camera."),
-        ObservatoryCaseSiteKind.CentreCore => new("prologue-clock", "Dome clock", "The dome clock slips back to 11:59 as the shutters turn. In the last plate, the figure is closer to the lens. It remembers what happened before."),
-        ObservatoryCaseSiteKind.TransferHall => new("prologue-reply", "Reply from Last Stop", "The lamp gets a reply from the rail depot. ‘11:59. Still no dawn.’ The gantry is clear while the Observatory waits for a second reply."),
-        ObservatoryCaseSiteKind.ServiceCorridor => new("prologue-watchman", "Watchman’s service log", "Three return slips read 11:59. Each describes the same final bell. The last slip reads, ‘Use the garage while the bell is still ringing.’"),
-        ObservatoryCaseSiteKind.ServiceCourt => new("prologue-service-clock", "Garage time clock", "The service clock falls back to 11:59. The watchman wrote that the bell only repeats indoors. Step across the garage threshold while it stays open."),
+        ObservatoryCaseSiteKind.DomeShutter => new("prologue-clock", "Dome clock", "The dome clock slips back to 11:59 as the shutters turn. In the last plate, the figure is closer to the lens. It remembers what happened before."),
+        ObservatoryCaseSiteKind.DomeSignal => new("prologue-reply", "Reply from Last Stop", "The lamp gets a reply from the rail depot. ‘11:59. Still no dawn.’ The gantry is clear while the Observatory waits for a second reply."),
+        ObservatoryCaseSiteKind.WorkshopCrank => new("prologue-watchman", "Watchman’s service log", "Three return slips read 11:59. Each describes the same final bell. The last slip reads, ‘Use the garage while the bell is still ringing.’"),
+        ObservatoryCaseSiteKind.GarageShutter => new("prologue-service-clock", "Garage time clock", "The service clock falls back to 11:59. The watchman wrote that the bell only repeats indoors. Step across the garage threshold while it stays open."),
         _ => null
     };
 
@@ -386,7 +386,7 @@ public partial class GameRoot
         var (paper, ink) = AddStoryEvidenceCard(station, "PrologueEvidenceCard");
         // Only the centre core and service court clues refer to a clock, so only they get a clock
         // model.
-        if (site is ObservatoryCaseSiteKind.CentreCore or ObservatoryCaseSiteKind.ServiceCourt) BuildPrologueClock(station, paper, ink);
+        if (site is ObservatoryCaseSiteKind.DomeShutter or ObservatoryCaseSiteKind.GarageShutter) BuildPrologueClock(station, paper, ink);
     }
 
     private static void AddCaseStoryProp(Node3D station, HouseStyle style, ObservatoryCaseSiteKind site)

@@ -141,7 +141,7 @@ public partial class GameRoot
         // is written out in the same call.
         FlushStoryEvidence();
         if (state.ObservatoryCase is not { } storyState || local is null
-            || local.Team != Team.Houseguests || local.Id != _localActorId)
+            || local.Team != Team.Hider || local.Id != _localActorId)
         {
             _prologueNote.Hide();
             return;
@@ -153,7 +153,7 @@ public partial class GameRoot
             // _shownStorySites.Add returns false for a site already seen this round. This is what
             // keeps each clue note to one showing per round, even though the whole journal is
             // rescanned every call.
-            if (entry.Kind != ObservatoryCaseEventKind.ClueRead
+            if (entry.Kind != ObservatoryCaseEventKind.StationActivated
                 || entry.SiteKind is not { } site
                 || entry.ActorId != _localActorId
                 || !_shownStorySites.Add(site)
@@ -170,13 +170,13 @@ public partial class GameRoot
         // passes.
         _prologueNote.Visible = !_menu.Visible && !_sessionPanel.Visible
             && local.CanAct
-            && (state.Phase is RoundPhase.Hiding or RoundPhase.Active)
+            && (state.Phase is RoundPhase.Hiding or RoundPhase.Hunting)
             && state.Tick < _prologueNoteUntil;
     }
 
     string StoryJournalNote(GameState state, ObservatoryCaseEvent entry)
     {
-        if (entry.ActorId != _localActorId || entry.Kind != ObservatoryCaseEventKind.ClueRead
+        if (entry.ActorId != _localActorId || entry.Kind != ObservatoryCaseEventKind.StationActivated
             || entry.SiteKind is not { } site)
             return "";
         var clue = IsObservatoryPrologue(state) ? PrologueStationClue(site)
@@ -195,13 +195,13 @@ public partial class GameRoot
         _sessionPanel.AddChild(_publicModerationPlayers);
         _sessionPanel.AddChild(_publicModerationActions);
         _sessionPanel.AddChild(_publicReportReasons);
-        _publicModerationPlayers.IdPressed += id => ChoosePublicModerationPlayer((int)id);
+        _publicModerationPlayers.IdPressed += OnPublicPeerSelected;
         _publicModerationActions.IdPressed += id =>
         {
-            // Action id 1 opens the reason list first. Id 2 blocks straight away with no reason,
+            // Action id 0 opens the reason list first. Id 1 blocks straight away with no reason,
             // which SubmitPublicMatchModeration treats as a block.
-            if (id == 1) _publicReportReasons.PopupCentered();
-            else if (id == 2) _ = SubmitPublicMatchModeration();
+            if (id == 0) _publicReportReasons.PopupCentered();
+            else if (id == 1) _ = SubmitPublicMatchModeration();
         };
         _publicReportReasons.AddItem("Harassment", 1);
         _publicReportReasons.AddItem("Inappropriate name", 2);
@@ -209,11 +209,10 @@ public partial class GameRoot
         _publicReportReasons.AddItem("Other", 4);
         _publicReportReasons.IdPressed += id =>
         {
-            // Report reason ids start at 1 and map onto PartyReportReason by subtracting 1, so
-            // "Harassment" maps to enum value 0. The menu order must match the enum order. Ids
-            // outside 1..4 are ignored.
+            // Report reason ids are the PartyReportReason values, which start at 1 with
+            // "Harassment". The menu order must match the enum order. Ids outside 1..4 are ignored.
             if (id is >= 1 and <= 4)
-                _ = SubmitPublicMatchModeration((PartyReportReason)(id - 1));
+                _ = SubmitPublicMatchModeration((PartyReportReason)id);
         };
     }
 
@@ -336,23 +335,23 @@ public partial class GameRoot
     }
 
     /// <summary>
-    /// A manual setting wins unless a benchmark is running. Automatic, or any benchmark run, falls
+    /// A manual setting wins unless a benchmark is running. Preset, or any benchmark run, falls
     /// back to the overall quality preset.
     /// </summary>
     AntialiasingQuality EffectiveAntialiasingQuality =>
-        !_benchmarkRunning && _antialiasingQuality != AntialiasingQuality.Automatic ? _antialiasingQuality
+        !_benchmarkRunning && _antialiasingQuality != AntialiasingQuality.Preset ? _antialiasingQuality
         : _graphicsQuality switch
         {
             GraphicsQuality.Performance => AntialiasingQuality.Off,
             GraphicsQuality.Balanced => AntialiasingQuality.Smaa,
             _ => AntialiasingQuality.Temporal,
         };
-    FogQuality EffectiveFogQuality => !_benchmarkRunning && _fogQuality != FogQuality.Automatic ? _fogQuality
+    FogQuality EffectiveFogQuality => !_benchmarkRunning && _fogQuality != FogQuality.Preset ? _fogQuality
         : _graphicsQuality == GraphicsQuality.Cinematic ? FogQuality.Volumetric : FogQuality.Atmospheric;
-    bool UseHighResolutionMaterials => !_benchmarkRunning && _materialQuality != MaterialQuality.Automatic
+    bool UseHighResolutionMaterials => !_benchmarkRunning && _materialQuality != MaterialQuality.Preset
         ? _materialQuality == MaterialQuality.High : _graphicsQuality == GraphicsQuality.Cinematic;
     ShadowQuality EffectiveShadowQuality =>
-        !_benchmarkRunning && _shadowQuality != ShadowQuality.Automatic ? _shadowQuality
+        !_benchmarkRunning && _shadowQuality != ShadowQuality.Preset ? _shadowQuality
         : _graphicsQuality switch
         {
             GraphicsQuality.Performance => ShadowQuality.Low,

@@ -24,7 +24,7 @@ public partial class GameRoot : Node3D
             AntialiasingQuality.Msaa4 => Viewport.Msaa.Msaa4X,
             _ => Viewport.Msaa.Disabled
         };
-        viewport.ScreenSpaceAA = antialiasing == AntialiasingQuality.Smaa ? Viewport.ScreenSpaceAAEnum.Smaa : Viewport.ScreenSpaceAAEnum.Disabled;
+        viewport.ScreenSpaceAA = antialiasing == AntialiasingQuality.Smaa ? Viewport.ScreenSpaceAAEnum.Fxaa : Viewport.ScreenSpaceAAEnum.Disabled;
         // High-resolution materials take 16× anisotropy before the preset is considered; otherwise
         // performance uses 4× and the rest 8×.
         viewport.AnisotropicFilteringLevel = UseHighResolutionMaterials ? Viewport.AnisotropicFiltering.Anisotropy16X : performance ? Viewport.AnisotropicFiltering.Anisotropy4X : Viewport.AnisotropicFiltering.Anisotropy8X;
@@ -58,19 +58,17 @@ public partial class GameRoot : Node3D
     private void AddQualityControl()
     {
         var button = new Button { Position = new Vector2(554, 157), Size = new Vector2(206, 40), TooltipText = "Performance lowers render resolution. Balanced uses screen-space smoothing and distance fog. Cinematic uses 4K materials and volumetric fog." };
-        void RefreshQuality() => button.Text = $"QUALITY {QualityName(_graphicsQuality).ToUpperInvariant()}";
+        void RefreshQuality() => button.Text = $"QUALITY {GameText(_graphicsQuality.ToString()).ToUpperInvariant()}";
         _refreshSettingsText.Add(RefreshQuality);
         RefreshQuality();
         StyleMenuButton(button);
         button.Pressed += () =>
         {
-            _graphicsQuality = _graphicsQuality.Next();
-            // Persist the new quality by name; loading relies on the enum names staying stable.
-            _probe[QualityKey] = _graphicsQuality.ToString();
-            SaveProbe();
-            // Signals a change on the environment resource so quality-dependent rendering is
-            // reapplied without rebuilding the scene.
-            Environment.ResourceChanged(Environment);
+            _graphicsQuality = (GraphicsQuality)(((int)_graphicsQuality + 1) % 3);
+            // Persist the new quality as its number, which ConfigureGraphics reads back clamped.
+            SaveGraphicsOption("quality", (int)_graphicsQuality);
+            // Quality-dependent rendering is reapplied without rebuilding the scene.
+            ApplyGraphicsQuality();
             RefreshQuality();
         };
         _settingsPanel.AddChild(button);
@@ -85,9 +83,8 @@ public partial class GameRoot : Node3D
             _displayPresentation = _displayPresentation == FriendDisplayPresentation.ProjectionCold
                 ? FriendDisplayPresentation.ProjectionLuma
                 : FriendDisplayPresentation.ProjectionCold;
-            _probe[DisplayPresentationKey] = _displayPresentation.ToString();
-            SaveProbe();
-            Environment.ResourceChanged(Environment);
+            SaveGraphicsOption(DisplayPresentationKey, _displayPresentation.ToString());
+            ApplyGraphicsQuality();
             RefreshPresentation();
         };
         _settingsPanel.AddChild(presentation);
@@ -119,8 +116,8 @@ public partial class GameRoot : Node3D
                 var value = values[(System.Array.IndexOf(values, _probe.TryGetValue(key, out var stored) && System.Enum.TryParse<T>(stored, out var parsed) ? parsed : current) + 1) % values.Length];
                 apply(value);
                 _probe[key] = value.ToString();
-                SaveProbe();
-                Environment.ResourceChanged(Environment);
+                SaveGraphicsOption(key, value.ToString());
+                ApplyGraphicsQuality();
             });
             _refreshSettingsText.Add(() =>
             {
@@ -175,7 +172,7 @@ public partial class GameRoot : Node3D
         ember.Emission = new Color("#e98d4b");
         AddMarkings("AshRing", BuildRitualMarkings(circle.RoomId, false), ash);
         AddMarkings("EmberInlay", BuildRitualMarkings(circle.RoomId, true), ember);
-        if (choice == RitualCircleChoice.Alternate)
+        if (choice == RitualCircleChoice.Inner)
         {
             AddPrimitive(root, new CylinderMesh { BottomRadius = 0.4f, TopRadius = 0.33f, Height = 0.15f, RadialSegments = 20 }, Vector3.Up * 0.075f, stone, null, null, "OfferingStone");
             AddPrimitive(root, new TorusMesh { InnerRadius = 0.25f, OuterRadius = 0.33f, Rings = 24, RingSegments = 8 }, Vector3.Up * 0.15f, iron, new Vector3(1, 0.55f, 1), null, "BrazierLip");
@@ -291,9 +288,9 @@ public partial class GameRoot : Node3D
             anchorPosition + Vector3.Up * 0.15f, wallMaterial);
         AddPrimitive(_houseRoot, new CylinderMesh { BottomRadius = 0.59f, TopRadius = 0.59f, Height = 0.04f },
             anchorPosition + Vector3.Up * 0.34f, stoneMaterial);
-        _ritualCircles.Add(BuildRitualCircleVisual(ritual.PrimaryCircle, RitualCircleChoice.Primary, wallMaterial, stoneMaterial));
+        _ritualCircles.Add(BuildRitualCircleVisual(ritual.PrimaryCircle, RitualCircleChoice.Gallery, wallMaterial, stoneMaterial));
         if (ritual.AlternateCircle is { } alternate)
-            _ritualCircles.Add(BuildRitualCircleVisual(alternate, RitualCircleChoice.Alternate, wallMaterial, stoneMaterial));
+            _ritualCircles.Add(BuildRitualCircleVisual(alternate, RitualCircleChoice.Inner, wallMaterial, stoneMaterial));
         foreach (var relic in ritual.Relics)
         {
             var position = RitualWorldPosition(relic.SpawnPosition, relic.SpawnFloor);
@@ -306,13 +303,13 @@ public partial class GameRoot : Node3D
             _ritualRelics.Add(relic.Kind, relicRoot);
             switch (relic.Kind)
             {
-                case RitualRelicKind.Chalice:
+                case RitualRelicKind.IronBell:
                     AddPrimitive(relicRoot, new CylinderMesh { TopRadius = 0.085f, BottomRadius = 0.205f, Height = 0.3f }, Vector3.Up * 0.18f, stoneMaterial);
                     AddPrimitive(relicRoot, new TorusMesh { InnerRadius = 0.1f, OuterRadius = 0.221f }, Vector3.Up * 0.045f, stoneMaterial);
                     AddPrimitive(relicRoot, LowPolySphere(0.052f), Vector3.Up * 0.025f, wickMaterial);
                     AddPrimitive(relicRoot, new TorusMesh { InnerRadius = 0.028f, OuterRadius = 0.057f }, Vector3.Up * 0.36f, stoneMaterial, rotation: new Vector3(Mathf.Pi / 2, 0, 0));
                     break;
-                case RitualRelicKind.Mask:
+                case RitualRelicKind.BoneEffigy:
                     AddPrimitive(relicRoot, LowPolySphere(0.15f), Vector3.Up * 0.22f, boneMaterial, new Vector3(0.82f, 0.98f, 0.83f));
                     AddPrimitive(relicRoot, new BoxMesh { Size = new Vector3(0.125f, 0.09f, 0.13f) }, new Vector3(0, 0.082f, 0.038f), boneMaterial);
                     foreach (var side in new[] { -1f, 1f })
@@ -322,7 +319,7 @@ public partial class GameRoot : Node3D
                     }
                     AddPrimitive(relicRoot, new TorusMesh { InnerRadius = 0.105f, OuterRadius = 0.126f }, Vector3.Up * 0.19f, woodMaterial, rotation: new Vector3(0.06f, 0, 0.23f));
                     break;
-                case RitualRelicKind.Doll:
+                case RitualRelicKind.AshReliquary:
                     AddPrimitive(relicRoot, new BoxMesh { Size = new Vector3(0.31f, 0.22f, 0.27f) }, Vector3.Up * 0.14f, floorMaterial);
                     AddPrimitive(relicRoot, new BoxMesh { Size = new Vector3(0.35f, 0.065f, 0.31f) }, Vector3.Up * 0.268f, woodMaterial);
                     AddPrimitive(relicRoot, new BoxMesh { Size = new Vector3(0.046f, 0.32f, 0.035f) }, new Vector3(0, 0.165f, 0.139f), stoneMaterial);

@@ -21,7 +21,7 @@ public partial class GameRoot : Node3D
         {
             ActorState? observer = state.Actors.GetValueOrDefault(_localActorId);
             bool holdingEffigy = observer?.CanAct == true &&
-                RitualRules.HeldRelic(state, observer.Id)?.Kind == RitualRelicKind.Effigy;
+                RitualRules.HeldRelic(state, observer.Id)?.Kind == RitualRelicKind.BoneEffigy;
             // The passage marker ends at once when the local actor stops holding the effigy or the
             // hunt phase ends, even if its 7.5 second window has not run out.
             if (!holdingEffigy || state.Phase != RoundPhase.Hunting)
@@ -72,6 +72,24 @@ public partial class GameRoot : Node3D
                     new Vector3(((int)relic.Kind - 1) * 0.32f, 0.39f, 0)
                 : RitualWorldPosition(relic.Position, relic.Floor) +
                     Vector3.Up * (onSpawnShelf ? 0.66f : 0.025f);
+        }
+    }
+
+    /// <summary>
+    /// The circle the holdout runs in lights its wicks once every relic is placed; its surge
+    /// charges while the count runs and sends its shockwave when the exit unlocks.
+    /// </summary>
+    void PresentRitualCircles(GameState state, RitualState ritual, float delta)
+    {
+        RitualCircleChoice? activeChoice = ritual.AlternateCircle is null ? RitualCircleChoice.Gallery : ritual.CommittedCircle;
+        float progress = ritual.HoldoutRequiredTicks > 0 ? Math.Min(1f, (float)ritual.HoldoutTicks / ritual.HoldoutRequiredTicks) : 0f;
+        float time = Time.GetTicksMsec() / 1000f;
+        foreach (RitualCircleVisual circle in _ritualCircles)
+        {
+            bool lit = ritual.AllRelicsDelivered && circle.Choice == activeChoice;
+            circle.Wicks.Visible = lit;
+            bool holding = lit && ritual.HoldoutTicks > 0 && !ritual.HoldoutContested && !ritual.ExitUnlocked;
+            circle.Surge.Present(delta, time, lit ? progress : 0f, holding, lit && ritual.ExitUnlocked);
         }
     }
 
@@ -150,7 +168,7 @@ public partial class GameRoot : Node3D
             // ticks still needed at 0.05 gives 24 seconds.
             float seconds = (ritual.HoldoutRequiredTicks - ritual.HoldoutTicks) *
                 (_simulation?.Config.FixedDelta ?? 0.05f);
-            if (actor!.Team == Team.Hunter)
+            if (actor!.Team == Team.Haunted)
                 objective = ritual.ActiveCircle is null
                     ? "Listen for a circle to awaken."
                     : "Interrupt the circle before the gate opens.";
@@ -170,7 +188,7 @@ public partial class GameRoot : Node3D
                 objective = "Choose a circle for the team · " + interact + " at its centre\n" +
                     RitualCircleLocations(state, ritual);
         }
-        else if (actor!.Team == Team.Hunter)
+        else if (actor!.Team == Team.Haunted)
             objective = $"Track the hiders by the sound of their relics.\nStop them from holding the circle · {ritual.DeliveredCount}/{totalRelics} relics delivered";
         else
         {
@@ -179,7 +197,7 @@ public partial class GameRoot : Node3D
                 ? $"Carry the {RitualRules.RelicName(carried.Kind)} to the altar\n" +
                     RitualRoom(state, ritual.AnchorFloor, ritual.AnchorPosition) +
                     $"\n{interact} to place it · {KeyCap("drop_prop")} to put it down · {KeyCap("crouch")} to muffle it\n" +
-                    (carried.Kind == RitualRelicKind.Lamp
+                    (carried.Kind == RitualRelicKind.AshReliquary
                         ? "Nearby lamps dim while you carry it."
                         : $"Use {KeyCap("crouch")} + {KeyCap("hold_breath")} + {interact} for the relic’s clue.")
                 : $"Bring the relics to the altar · {ritual.DeliveredCount}/{totalRelics} placed\n" +
@@ -231,7 +249,7 @@ public partial class GameRoot : Node3D
         if (RitualRules.CanDeliver(state, actor))
             return interactKey + "  " + GameText("PLACE RELIC ON THE ALTAR");
         if (RitualRules.FindReachableCircle(state, actor) is { } circle)
-            return interactKey + "  " + GameText(circle == RitualCircleChoice.Primary
+            return interactKey + "  " + GameText(circle == RitualCircleChoice.Gallery
                 ? "CHOOSE THE GALLERY CIRCLE"
                 : "CHOOSE THE INNER CIRCLE");
         if (RitualRules.FindReachableRelic(state, actor) is { } relic)
@@ -253,11 +271,11 @@ public partial class GameRoot : Node3D
 
     void TryStartRitualIntro(GameState? state)
     {
-        // The tour runs only for a local hider who can act, offline, during hiding, with a display
-        // and a generated layout, and never during diagnostic runs.
+        // The tour runs only for a local hider who can act, in a Ritual match, during hiding, with
+        // a display and a generated layout, and never during diagnostic runs.
         if (RitualIntroActive || DiagnosticCapture || OnlineDiagnostic ||
             DisplayServer.GetName() == "headless" ||
-            state is not { MatchMode: MatchMode.Offline, Phase: RoundPhase.Hiding } ||
+            state is not { MatchMode: MatchMode.Ritual, Phase: RoundPhase.Hiding } ||
             state.Ritual is not { } ritual || state.House.Layout is not { } layout ||
             !state.Actors.TryGetValue(_localActorId, out ActorState? viewer) ||
             viewer.Team != Team.Hider || !viewer.CanAct)
@@ -414,7 +432,7 @@ public partial class GameRoot : Node3D
             SpotAngle = 39f,
             SpotAttenuation = 0.8f,
             LightSize = 0.06f,
-            ShadowEnabled = _graphicsQuality != GraphicsQuality.Basic
+            ShadowEnabled = _graphicsQuality != GraphicsQuality.Performance
         };
         _ritualIntroCamera.AddChild(_ritualIntroLight);
         _ritualIntroFill = new OmniLight3D
@@ -527,7 +545,7 @@ public partial class GameRoot : Node3D
                 RitualRoom(state, alternate.Floor, alternate.Position),
                 $"Choose a circle. Keep a {holdoutActor} inside for {holdoutSeconds} seconds."));
         }
-        if (state.House.Style == HouseStyle.AdaptiveManor)
+        if (state.House.Style == HouseStyle.Outbuildings)
         {
             shots.Add(FrameRitualIntroShot(state.House, viewer, 0,
                 ritual.ExitPosition, 0.13f, 1.85f, 3.0f, 1.25f, 61, 4.7f,

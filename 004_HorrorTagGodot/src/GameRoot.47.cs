@@ -25,8 +25,8 @@ public partial class GameRoot
         var boss = new SphereMesh { Radius = 0.09f, Height = 0.18f, RadialSegments = 16, Rings = 8 };
         var dot = new SphereMesh { Radius = 0.014f, Height = 0.028f, RadialSegments = 8, Rings = 4 };
         var faceRotation = new Vector3(Mathf.Pi / 2, 0, 0);
-        var cross = door.Orientation == DoorOrientation.WestEast ? Vector3.Back : Vector3.Right;
-        var yaw = door.Orientation == DoorOrientation.WestEast ? 0f : Mathf.Pi / 2;
+        var cross = door.Orientation == DoorOrientation.Horizontal ? Vector3.Back : Vector3.Right;
+        var yaw = door.Orientation == DoorOrientation.Horizontal ? 0f : Mathf.Pi / 2;
         // side takes only the values -1 and 1, one face for each side of the door.
         for (var side = -1; side <= 1; side += 2)
         {
@@ -84,6 +84,13 @@ public partial class GameRoot
             sessionLabel.Text = GameFormat("Sensitivity ×{0:0.00}", new object[] { _mouseSensitivity });
         }
         _refreshSettingsText.Add(UpdateText);
+        void ApplyMouseSensitivity(double value, bool save = true)
+        {
+            _mouseSensitivity = (float)value;
+            UpdateText();
+            // Each change restarts the timer, so only the last value of a drag is saved.
+            if (save) saveDelay.Start();
+        }
         // The second argument is false so the initial value is applied without going through the
         // delayed save.
         ApplyMouseSensitivity(settingsSlider.Value, false);
@@ -159,8 +166,8 @@ public partial class GameRoot
                 var button = new Button { CustomMinimumSize = new Vector2(0, 38), TooltipText = "Choose a key to rebind", ClipText = true };
                 button.AddThemeFontSizeOverride("font_size", 15);
                 StyleBindingColumn(button);
-                var row = MenuRow(label, "", button);
-                rows.AddChild(row);
+                var row = AddSettingsRow(rows, label);
+                row.AddChild(button);
                 _bindingButtons.Add(action, button);
                 _keyCaptions.Add(action, savedKeys.TryGetValue(action, out var key) ? OS.GetKeycodeString(key) : "Unbound");
                 // A separate local is captured for each button's handler.
@@ -172,7 +179,7 @@ public partial class GameRoot
         AddRows(right, EquipmentControls);
         void AddFixedRow(VBoxContainer rows, string title, string binding)
         {
-            var row = AddMenuRow(rows, title);
+            var row = AddSettingsRow(rows, title);
             var value = new Label { Text = binding, CustomMinimumSize = new Vector2(115, 27), HorizontalAlignment = HorizontalAlignment.Center };
             value.AddThemeFontSizeOverride("font_size", 14);
             row.AddChild(value);
@@ -225,6 +232,29 @@ public partial class GameRoot
     private string KeyCap(string action) => _usingController && ControllerCaption(action) is { } caption ? GameText(caption) : GameText(KeyboardCap(action));
     private string KeyboardCap(string action) => _keyCaptions.GetValueOrDefault(action, "");
     private static bool CanBindKey(Key key) => key != Key.None && key != Key.Escape && Enum.IsDefined(key);
+    /// <summary>
+    /// The pressed row waits for the next key, or for a controller button while controller
+    /// bindings are edited; any capture already running is cancelled first.
+    /// </summary>
+    private void BeginBindingCapture(string action)
+    {
+        CancelBindingCapture();
+        _bindingTarget = action;
+        _bindingButtons[action].Text = "…";
+        _bindingNotice.Text = _editingControllerBindings ? "Press a controller button. Start cancels." : "Press a key. Esc cancels.";
+    }
+    /// <summary>
+    /// A binding button fills the rest of its row beside the action label, in the row style.
+    /// </summary>
+    private static void StyleBindingColumn(Button button)
+    {
+        button.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
+        button.AddThemeColorOverride("font_color", new Color("d6d2bf"));
+        button.AddThemeStyleboxOverride("normal", MenuRowStyle(new Color("192022")));
+        button.AddThemeStyleboxOverride("hover", MenuRowStyle(new Color("252c2a"), true));
+        button.AddThemeStyleboxOverride("pressed", MenuRowStyle(new Color("372e21"), true));
+        button.AddThemeStyleboxOverride("focus", MenuRowStyle(new Color("252c2a"), true));
+    }
     private void CancelBindingCapture()
     {
         if (_bindingTarget is not { } active) return;
@@ -246,9 +276,7 @@ public partial class GameRoot
             button.Text = _editingControllerBindings ? caption ?? "—" : KeyboardCap(action);
             // In controller mode, actions with no controller binding cannot be rebound.
             button.Disabled = _editingControllerBindings && !_controllerBindings.ContainsKey(action);
-            button.AccessibilityName = GameFormat(_editingControllerBindings ? "Change controller binding for {0}" : "Change keyboard binding for {0}", new object[] { GameText(label) });
             button.TooltipText = caption is null ? "" : GameFormat("Controller · {0}", new object[] { GameText(caption) });
-            button.AccessibilityDescription = caption is null ? "" : GameFormat("Controller uses {0}.", new object[] { GameText(caption) });
         }
     }
     private void ResetActiveBindings()

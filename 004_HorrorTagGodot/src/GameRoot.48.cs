@@ -30,7 +30,7 @@ public partial class GameRoot
             if (CaseStoryNotes.At(style, station) is { } note) yield return (station, note);
         foreach (var profile in CaseSurvivorProfiles.Where(profile => profile.LeadMap == style))
             yield return (profile.ExitSite, profile.Note);
-        if (style == HouseStyle.CaseObservatory)
+        if (style == HouseStyle.Observatory)
         {
             foreach (ObservatoryCaseSiteKind site in Enum.GetValues<ObservatoryCaseSiteKind>())
                 if (PrologueStationClue(site) is { } note) yield return (site, note);
@@ -260,7 +260,7 @@ public partial class GameRoot
             RefreshStartingHunter(waiting);
             RefreshHunterNomination(waiting);
         }
-        if (_simulation?.State is { Phase: RoundPhase.Report or RoundPhase.Intermission } state)
+        if (_simulation?.State is { Phase: RoundPhase.HidersWon or RoundPhase.HauntedWon } state)
             _sessionRoster.Text = BuildRoundScoreText(state);
         SetPartyView(_partyView);
         RefreshPartyControls();
@@ -319,8 +319,8 @@ public partial class GameRoot
     {
         if (!UseSafeDisplayNames ||
             _simulation?.State is not { } state || incident.Kind is not (
-            IncidentKind.DoorOpened or IncidentKind.DoorClosed or IncidentKind.CaseLead or
-            IncidentKind.CaseWitness or IncidentKind.CaseEscape or IncidentKind.CaseAccused))
+            IncidentKind.DoorToggled or IncidentKind.CaseDoorListen or IncidentKind.CaseRescueSignal or
+            IncidentKind.SurvivorRescued or IncidentKind.SurvivorEscaped or IncidentKind.ActorCaptured))
             return incident.Detail;
 
         var aliases = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -425,7 +425,7 @@ public partial class GameRoot
 
     private void RefreshSoloSurvivorProfile() =>
         _soloSurvivorProfile.Visible = _soloSetup.Visible &&
-                                       SoloMenuMode() == MatchMode.CaseFiles;
+                                       SoloMenuMode() == MatchMode.Case;
 
     private void OpenCaseSurvivorSelection(Control origin)
     {

@@ -49,7 +49,7 @@ public partial class GameRoot : Node3D
         // Every early return above only hides it.
         if (_thresholdPursuer is null)
         {
-            _thresholdPursuer = BuildGroundedFigure(HunterArchetype.Arsonist, default);
+            _thresholdPursuer = BuildGroundedFigure(HunterArchetype.Caretaker, default);
             _thresholdPursuer.Name = "ThresholdPursuer";
             // The lantern glow is hidden so the borrowed figure reads as unlit.
             _thresholdPursuer.GetNodeOrNull<Node3D>("LeftArm/Lantern/Glow")?.Hide();
@@ -142,7 +142,7 @@ public partial class GameRoot : Node3D
         var takes = FootstepTakes(surface, true);
         // Falls back to the generic burst when the surface has no takes. The serial and the beat
         // offset spread successive steps across the available takes.
-        return takes.Length == 0 ? HauntingStream(HauntingKind.FootstepBurst) : takes[(eventState.Serial + beat * 3) % takes.Length];
+        return takes.Length == 0 ? HauntingStream(HauntingKind.FalseFootsteps) : takes[(eventState.Serial + beat * 3) % takes.Length];
     }
 
     private void BuildTitleMenu()
@@ -183,35 +183,43 @@ public partial class GameRoot : Node3D
         var missionFields = new HBoxContainer { Position = new(96f, 256f) };
         missionFields.AddThemeConstantOverride("separation", 13);
         _soloSetup.AddChild(missionFields);
+        // Each field stacks its caption over the control added to it, at the given width.
+        VBoxContainer GroupedMissionField(string caption, float width)
+        {
+            var field = new VBoxContainer { CustomMinimumSize = new(width, 0) };
+            missionFields.AddChild(field);
+            OnlineText(field, caption, Vector2.Zero, Vector2.Zero, 15);
+            return field;
+        }
         _soloMissionField = GroupedMissionField("Mission", 177);
-        _soloMode = new() { AccessibilityName = "Game mode", FitToLongestItem = false };
-        // The item ids, not the labels, decide the mode: "Ritual" carries Escape and "Escape"
-        // carries Protect. This matches the briefing switch below.
-        _soloMode.AddItem("Ritual", (int)MatchMode.Escape); _soloMode.AddItem("Escape", (int)MatchMode.Protect);
+        _soloMode = new() { TooltipText = "Game mode", FitToLongestItem = false };
+        // The item ids, not the labels, decide the mode; each label carries its own mode. This
+        // matches the briefing switch below.
+        _soloMode.AddItem("Ritual", (int)MatchMode.Ritual); _soloMode.AddItem("Escape", (int)MatchMode.Escape);
         _soloMode.AddItem("Case", (int)MatchMode.Case);
         _soloMode.Select(0); StyleMenuButton(_soloMode);
         _soloMissionField.AddChild(_soloMode); _soloMode.CustomMinimumSize = new(0, 47);
         _soloMap = CreateMapSelector(GroupedMissionField("Location", 224), Vector2.Zero, Vector2.Zero);
         _soloMap.CustomMinimumSize = new(0, 47);
-        _soloDifficulty = new() { CustomMinimumSize = new(0, 47), AccessibilityName = "Solo difficulty", FitToLongestItem = false, TooltipText = MapDifficultyHint };
+        _soloDifficulty = new() { CustomMinimumSize = new(0, 47), FitToLongestItem = false, TooltipText = MapDifficultyHint };
         foreach (var difficulty in Enum.GetValues<AiDifficulty>()) _soloDifficulty.AddItem(difficulty.ToString(), (int)difficulty);
-        _soloDifficulty.Select(_soloDifficulty.GetItemIndex((int)AiDifficulty.Standard)); StyleMenuButton(_soloDifficulty);
+        _soloDifficulty.Select(_soloDifficulty.GetItemIndex((int)AiDifficulty.Normal)); StyleMenuButton(_soloDifficulty);
         GroupedMissionField("Difficulty", 145).AddChild(_soloDifficulty);
         if (IsObservatoryDemo)
         {
             _soloMode.Select(_soloMode.GetItemIndex((int)MatchMode.Case));
             _soloMode.Disabled = true;
-            _soloMap.Select(_soloMap.GetItemIndex((int)HouseStyle.StressTest));
+            _soloMap.Select(_soloMap.GetItemIndex((int)HouseStyle.Observatory));
             _soloMap.Disabled = true;
         }
         // The mode, map and difficulty are read when the button is pressed, not when it is built.
-        _soloStartButton = OnlineButton(_soloSetup, "", new(96f, 362f), new(254f, 51f), () => _ = StartHostedMatch(SoloMenuMode(), SelectedMapOrDefault(_soloMap, HouseStyle.StressTest), _soloDifficulty.Selected, 0)); StylePrimaryButton(_soloStartButton);
+        _soloStartButton = OnlineButton(_soloSetup, "", new(96f, 362f), new(254f, 51f), () => LoadSoloMatch(SoloMenuMode(), (AiDifficulty)(byte)_soloDifficulty.GetSelectedId())); StylePrimaryButton(_soloStartButton);
         _soloOptionsButton = AddTitleAction(_soloSetup, "Match options", new(79f, 429f), new(181f, 40f), ToggleSoloOptions, true);
-    _soloTutorialButton = AddTitleAction(_soloSetup, "Ritual tutorial", new(270f, 429f), new(180f, 40f), () => _ = StartHostedMatch(MatchMode.Escape, HouseStyle.DateNight, _soloDifficulty.Selected, 0, true), true);
+    _soloTutorialButton = AddTitleAction(_soloSetup, "Ritual tutorial", new(270f, 429f), new(180f, 40f), () => StartPractice(false), true);
     _soloTutorialButton.Name = "RitualTutorialButton";
     _soloTutorialButton.TooltipText = "Practice finding a relic, completing the ritual, and reaching the exit.";
         _soloMode.ItemSelected += _ => RefreshSoloBriefing();
-        _soloMap.ItemSelected += _ => { SelectMissionColor(_soloMap); RefreshSoloBriefing(); };
+        _soloMap.ItemSelected += _ => RefreshSoloBriefing();
         BuildSoloOptions(); BuildSoloCaseCompanion();
     }
     private void BuildSoloOptions()
@@ -248,10 +256,10 @@ public partial class GameRoot : Node3D
         button.AddThemeColorOverride("font_hover_color", new("#fff0d4"));
         button.AddThemeColorOverride("font_focus_color", new("#fff0d4"));
         button.AddThemeColorOverride("font_pressed_color", new("#fff0d4"));
-        button.AddThemeStyleboxOverride("normal", TitleActionStyle(Colors.Transparent, false));
-        button.AddThemeStyleboxOverride("hover", TitleActionStyle(new("#c19a5c24"), false));
-        button.AddThemeStyleboxOverride("pressed", TitleActionStyle(new("#c19a5c3a"), false));
-        button.AddThemeStyleboxOverride("focus", TitleActionStyle(new("#c19a5c26"), true));
+        button.AddThemeStyleboxOverride("normal", MenuRowStyle(Colors.Transparent, false));
+        button.AddThemeStyleboxOverride("hover", MenuRowStyle(new("#c19a5c24"), false));
+        button.AddThemeStyleboxOverride("pressed", MenuRowStyle(new("#c19a5c3a"), false));
+        button.AddThemeStyleboxOverride("focus", MenuRowStyle(new("#c19a5c26"), true));
         // A handler is attached only when one is given.
         if (pressed is not null) button.Pressed += pressed; parent.AddChild(button); return button;
     }
@@ -264,18 +272,18 @@ public partial class GameRoot : Node3D
         RefreshSoloBriefing(); _soloSetup.Show();
         (IsObservatoryDemo ? _soloDifficulty : tag ? _soloMap : _soloMode).GrabFocus();
     }
-    private MatchMode SoloMenuMode() => _soloTagSetup ? MatchMode.Classic : (MatchMode)_soloMode.GetSelectedId();
+    private MatchMode SoloMenuMode() => _soloTagSetup ? MatchMode.Tag : (MatchMode)_soloMode.GetSelectedId();
     private void RefreshSoloBriefing()
     {
         var mode = SoloMenuMode();
         var isCase = mode == MatchMode.Case;
         _soloSetupHeading.Text = _soloTagSetup ? "Tag" : "Solo mission";
     // On entering Case, the current map is remembered and the last Case map is restored. A
-    // negative _lastCaseMap means none has been chosen yet, so the stress-test house is used.
+    // negative _lastCaseMap means none has been chosen yet, so the Observatory is used.
     if (isCase && !_soloCaseSetup)
     {
       _soloMapBeforeCase = _soloMap.Selected;
-      _soloMap.Select(_lastCaseMap < 0 ? _soloMap.GetItemIndex((int)HouseStyle.StressTest) : _lastCaseMap);
+      _soloMap.Select(_lastCaseMap < 0 ? _soloMap.GetItemIndex((int)HouseStyle.Observatory) : _lastCaseMap);
       _soloOptions.Hide();
       _soloOptionsButton.Text = "Match options  +";
     }
@@ -291,8 +299,8 @@ public partial class GameRoot : Node3D
         _soloTutorialButton.Visible = !_soloTagSetup && !isCase;
     (_soloBriefing.Text, _soloStartButton.Text) = mode switch
     {
-      MatchMode.Protect => ("Find the key, break the seal, and get the exit working.", "Start Escape"),
-      MatchMode.Classic => ("Pass the curse with a catch. Stay free until dawn.", "Play Tag"),
+      MatchMode.Escape => ("Find the key, break the seal, and get the exit working.", "Start Escape"),
+      MatchMode.Tag => ("Pass the curse with a catch. Stay free until dawn.", "Play Tag"),
       MatchMode.Case => (MapChoice(_soloMap) is { } location ? CaseBriefing(location) : "Investigate a random location and find a way out.", "Start Case"),
       _ => ("Recover the relics, hold the circle, and get out.", "Start Ritual")
     };

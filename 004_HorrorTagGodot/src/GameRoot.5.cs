@@ -27,7 +27,7 @@ public partial class GameRoot : Node3D
         AddEllipsoid(head, new Vector3(0f, 0.112f, -0.118f), new Vector3(0.119f, 0.014f, 0.091f), brim,
             new Vector3(0.27f, 0f, 0f));
         AddEllipsoid(head, new Vector3(0f, 0.178f, -0.126f), new Vector3(0.026f, 0.019f, 0.010f),
-            MakeMaterial(new Color("#aa8850"), 0f, roughness: 0.55f, uvScaleY: 0.64f));
+            MakeMaterial(new Color("#aa8850"), 0f, roughness: 0.55f, metallic: 0.64f));
     }
 
     private static void AddCinderBowler(Node3D head)
@@ -102,8 +102,8 @@ public partial class GameRoot : Node3D
 
     private static void AddIronCage(Node3D head)
     {
-        StandardMaterial3D iron = MakeMaterial(new Color("#807c6b"), 0f, roughness: 0.60f, uvScaleY: 0.71f);
-        StandardMaterial3D leather = MakeMaterial(new Color("#554439"), 0f, roughness: 0.72f, uvScaleY: 0.55f);
+        StandardMaterial3D iron = MakeMaterial(new Color("#807c6b"), 0f, roughness: 0.60f, metallic: 0.71f);
+        StandardMaterial3D leather = MakeMaterial(new Color("#554439"), 0f, roughness: 0.72f, metallic: 0.55f);
         AddEllipsoid(head, new Vector3(0f, -0.123f, -0.128f), new Vector3(0.107f, 0.025f, 0.060f), leather);
         AddWardrobeBar(head, new Vector3(-0.113f, -0.038f, -0.136f), new Vector3(0.113f, -0.038f, -0.136f),
             0.019f, 0.016f, iron);
@@ -147,7 +147,7 @@ public partial class GameRoot : Node3D
     private static void AddAntlerCrown(Node3D head)
     {
         StandardMaterial3D bone = MakeMaterial(new Color("#aa9477"), 0f,
-            roughness: 0.87f, uvScaleY: 0f, lineStrength: 1f);
+            roughness: 0.87f, metallic: 0f, textureScale: 1f);
         StandardMaterial3D leather = ClothMaterial(new Color("#765743"), 0.73f);
         AddSculpted(head, "AntlerBinding", "antler-binding", 0.042f, [
             new(0.00f, 0.152f, 0.166f), new(0.47f, 0.156f, 0.167f), new(1.00f, 0.152f, 0.165f),
@@ -175,7 +175,7 @@ public partial class GameRoot : Node3D
     {
         StandardMaterial3D leather = ClothMaterial(new Color("#665344"), 0.73f);
         StandardMaterial3D wax = MakeMaterial(new Color("#846851"), 0f,
-            roughness: 0.88f, uvScaleY: 0f, lineStrength: 1f);
+            roughness: 0.88f, metallic: 0f, textureScale: 1f);
         foreach (float side in new[] { -1.0f, 1.0f })
         {
             var shoulder = new Vector3(side * 0.192f, 0.687f, -0.082f);
@@ -197,7 +197,7 @@ public partial class GameRoot : Node3D
     private static void AddBoneGorget(Node3D torso)
     {
         StandardMaterial3D hide = ClothMaterial(new Color("#584842"), 0.78f);
-        StandardMaterial3D bone = MakeMaterial(new Color("#b0a088"), 0f, roughness: 0.68f, uvScaleY: 0f);
+        StandardMaterial3D bone = MakeMaterial(new Color("#b0a088"), 0f, roughness: 0.68f, metallic: 0f);
         AddSculpted(torso, "GorgetBacking", "bone-gorget-backing", 0.208f, [
             new(0.00f, 0.292f, 0.188f), new(0.37f, 0.293f, 0.181f), new(0.73f, 0.211f, 0.145f),
             new(1.00f, 0.098f, 0.102f),
@@ -273,11 +273,11 @@ public partial class GameRoot : Node3D
         }, _previewHunter);
         hat.ItemSelected += index => PreviewAppearance(_appearancePreview with
         {
-            Hat = (PlayerHat)hat.GetItemId((int)index),
+            Hat = (SurvivorHat)hat.GetItemId((int)index),
         }, _previewHunter);
         coat.ItemSelected += index => PreviewAppearance(_appearancePreview with
         {
-            Coat = (PlayerCoat)coat.GetItemId((int)index),
+            Coat = (SurvivorCoat)coat.GetItemId((int)index),
         }, _previewHunter);
         AddMenuRule(_appearancePanel, new Vector2(616, 374), new Vector2(572, 1));
         StyleMenuHeading(OnlineText(_appearancePanel, "Hunter", new Vector2(616, 389), new Vector2(270, 38), 24));
@@ -310,11 +310,34 @@ public partial class GameRoot : Node3D
         // close and starts on the hunter preview.
         evidenceWardrobe.Pressed += () =>
         {
-            CloseCase();
+            CloseEvidenceRoom();
             OpenAppearance(_menu, restoreTitleOnClose: true, showHunterPreview: true);
         };
         OnlineButton(_onlinePanel, "WARDROBE", new Vector2(1050, 104), new Vector2(140, 35),
             () => OpenAppearance(_onlinePanel, restoreTitleOnClose: false));
+
+        // Opens the wardrobe over origin with the pickers and preview on the equipped look. The
+        // origin, the focused control and the title choice are kept so CloseAppearance can restore them.
+        void OpenAppearance(Control origin, bool restoreTitleOnClose, bool showHunterPreview = false)
+        {
+            _appearanceReturnMenu = origin;
+            _appearanceReturnFocus = GetViewport().GuiGetFocusOwner();
+            _restoreTitleAfterAppearance = restoreTitleOnClose;
+            _menu.Hide();
+            origin.Hide();
+            _appearancePanel.Show();
+            _appearancePreview = _playerAppearance;
+            skin.Select(skin.GetItemIndex((int)_playerAppearance.SkinTone));
+            hat.Select(hat.GetItemIndex((int)_playerAppearance.Hat));
+            coat.Select(coat.GetItemIndex((int)_playerAppearance.Coat));
+            hunter.Select(hunter.GetItemIndex((int)_playerAppearance.HunterAdornment));
+            flare.Select(flare.GetItemIndex((int)_playerAppearance.FlareHue));
+            // The preview stage is built on the first opening and reused afterwards.
+            _appearanceStage ??= BuildAppearancePreview();
+            ShowAppearanceModel(showHunterPreview);
+            RefreshWardrobeControls();
+            back.GrabFocus();
+        }
     }
 
     private OptionButton AddAppearanceChoice(string label, string category, Vector2 position, int selected,
@@ -323,7 +346,7 @@ public partial class GameRoot : Node3D
         OnlineText(_appearancePanel, label, position, new Vector2(278, 25), 16);
         var choice = new OptionButton
         {
-            Position = position + new Vector2(0, 29), Size = new Vector2(278, 44), AccessibilityName = label,
+            Position = position + new Vector2(0, 29), Size = new Vector2(278, 44), TooltipText = label,
         };
         StyleMenuButton(choice);
         _appearancePanel.AddChild(choice);

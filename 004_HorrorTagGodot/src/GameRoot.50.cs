@@ -407,7 +407,7 @@ public partial class GameRoot : Node3D
     {
         _visionCover = new ColorRect { Size = new Vector2(1280, 720), MouseFilter = Control.MouseFilterEnum.Ignore, Visible = false, Color = Colors.Black };
         layer.AddChild(_visionCover);
-        _steamCover = new ColorRect { Size = new Vector2(1280, 720), MouseFilter = Control.MouseFilterEnum.Ignore, Visible = false, Material = BuildSteamCoverMaterial(), AccessibilityName = "Vision obscured by steam" };
+        _steamCover = new ColorRect { Size = new Vector2(1280, 720), MouseFilter = Control.MouseFilterEnum.Ignore, Visible = false, Material = BuildSteamCoverMaterial(), TooltipText = "Vision obscured by steam" };
         layer.AddChild(_steamCover);
         _visionNotice = CreateHudLabel(layer, new Vector2(390, 339), new Vector2(500, 42), 22, new Color("#ede0c9"));
         _visionNotice.HorizontalAlignment = HorizontalAlignment.Center;
@@ -417,12 +417,13 @@ public partial class GameRoot : Node3D
 
     private void UpdateVisionCover(GameState state, ActorState local)
     {
-        var hiding = local.Condition == ActorCondition.Hiding;
-        var covering = local.Team == Team.Voodoo && (hiding || state.Phase == RoundPhase.Countdown);
+        var hiding = local.Condition == ActorCondition.RecoveringFromTag;
+        var covering = local.Team == Team.Haunted && (hiding || state.Phase == RoundPhase.Hiding);
         // Negative once the blind has expired. A TickRate of 60 with 90 ticks left gives 1.5 s.
         var steamSeconds = (local.SteamBlindedUntilTick - state.Tick) / (float)_simulation.Config.TickRate;
-        var visible = state.Phase is RoundPhase.Countdown or RoundPhase.Hunting;
-        // The full black cover applies only to the Voodoo team, while hiding or during countdown.
+        var visible = state.Phase is RoundPhase.Hiding or RoundPhase.Hunting;
+        // The full black cover applies only to the hunter team, while recovering from a tag or
+        // during the hiding phase.
         // It takes priority over steam, so the two never show together.
         _visionCover.Visible = visible && covering;
         _steamCover.Visible = visible && !covering && steamSeconds > 0;
@@ -546,7 +547,7 @@ public partial class GameRoot : Node3D
         }
 
         var captureAllowed = !IsLocalVoodooSpectating()
-            && _simulation?.State.Phase is RoundPhase.Countdown or RoundPhase.Hunting
+            && _simulation?.State.Phase is RoundPhase.Hiding or RoundPhase.Hunting
             && !_sessionPanel.Visible
             && GetWindow().HasFocus()
             && Input.MouseMode == Input.MouseModeEnum.Captured;
@@ -561,7 +562,7 @@ public partial class GameRoot : Node3D
             _microphoneMode,
             captureAllowed,
             rawTalking,
-            _onlineClient?.Status == OnlineConnectionState.Ready) && _voiceCalibrationTime <= 0;
+            _onlineClient?.Status == OnlineConnectionState.Connected) && _voiceCalibrationTime <= 0;
         var whispering = Input.IsActionPressed("whisper");
         _voiceTransmitting = transmitting;
         // Starting, stopping, or switching whisper while live resets capture and encoder. Packets

@@ -58,11 +58,12 @@ public partial class GameRoot
         // list is rebuilt.
         var selectedId = _voiceSpeakerChoice.Selected >= 0 && _voiceSpeakerChoice.Selected < _voiceSpeakerIds.Count ? _voiceSpeakerIds[_voiceSpeakerChoice.Selected] : Guid.Empty;
         _voiceSpeakerIds.Clear(); _voiceSpeakerChoice.Clear();
-        // Auto-translation is turned off per item so player names are shown exactly as given. The
-        // index is Count - 1 because the id was just added.
-        foreach (var speaker in speakers) { _voiceSpeakerIds.Add(speaker.Id); _voiceSpeakerChoice.AddItem(DisplayPlayerName(speaker.Id, speaker.DisplayName)); _voiceSpeakerChoice.SetItemAutoTranslateMode(_voiceSpeakerIds.Count - 1, Node.AutoTranslateModeEnum.Disabled); }
+        // Auto-translation is turned off while the list holds player names, so they are shown
+        // exactly as given; the placeholder alone is still translated.
+        foreach (var speaker in speakers) { _voiceSpeakerIds.Add(speaker.Id); _voiceSpeakerChoice.AddItem(DisplayPlayerName(speaker.Id, speaker.DisplayName)); }
         if (speakers.Length == 0) _voiceSpeakerChoice.AddItem("No other players in this room");
         _voiceSpeakerChoice.Disabled = speakers.Length == 0;
+        _voiceSpeakerChoice.AutoTranslateMode = _voiceSpeakerChoice.GetPopup().AutoTranslateMode = speakers.Length == 0 ? Node.AutoTranslateModeEnum.Inherit : Node.AutoTranslateModeEnum.Disabled;
         // If the previous player is gone, IndexOf returns -1 and the first entry is selected. With
         // no speakers this is the placeholder item, which the mute button then ignores.
         _voiceSpeakerChoice.Select(Math.Max(0, _voiceSpeakerIds.IndexOf(selectedId)));
@@ -150,7 +151,7 @@ public partial class GameRoot
         // A voice that comes out through a door gets a MaxDistance of 0, which Godot treats as no
         // distance cutoff; other voices are cut off past 26 m.
         player.MaxDistance = route.Sound.DoorEmergence is null ? 26f : 0f;
-        player.Bus = route.Sound.Boundary == AcousticBoundary.Stairs ? StairVoiceBus
+        player.Bus = route.Sound.Boundary == AcousticBoundary.Stairwell ? StairVoiceBus
             : route.Sound.Boundary == AcousticBoundary.Floor ? FloorVoiceBus
             : route.Sound.Boundary == AcousticBoundary.Wall ? WallVoiceBus
             : route.Sound.Boundary == AcousticBoundary.Door ? DoorVoiceBus
@@ -174,14 +175,14 @@ void fragment() {
         _voodooNotice.HorizontalAlignment = HorizontalAlignment.Center; _voodooNotice.Hide();
     }
     /// <summary>
-    /// A round with a mission or in Coordination mode spectates anyone eliminated or escaped.
+    /// A round with a mission or in Case mode spectates anyone captured or escaped.
     /// Otherwise only an eliminated player who still has a doll on the voodoo board spectates.
     /// </summary>
-    private static bool IsVoodooSpectating(GameState state, ActorState local) => state.Phase == RoundPhase.Running &&
-        ((state.Mission is not null || state.MatchMode == MatchMode.Coordination) && local.Condition is ActorCondition.Eliminated or ActorCondition.Escaped ||
-        VoodooRules.IsEnabled(state) && local.Condition == ActorCondition.Eliminated && state.VoodooDolls.ContainsKey(local.Id));
+    private static bool IsVoodooSpectating(GameState state, ActorState local) => state.Phase == RoundPhase.Hunting &&
+        ((state.Mission is not null || state.MatchMode == MatchMode.Case) && local.Condition is ActorCondition.Captured or ActorCondition.Escaped ||
+        VoodooRules.IsEnabled(state) && local.Condition == ActorCondition.Captured && state.VoodooDolls.ContainsKey(local.Id));
     private bool IsLocalVoodooSpectating() => _simulation?.State is { } state && state.Actors.TryGetValue(_localActorId, out var local) && IsVoodooSpectating(state, local);
-    private static bool CanFollowVoodooHider(ActorState actor) => actor.Team == Team.Hider && actor.Condition is not (ActorCondition.Eliminated or ActorCondition.Escaped);
+    private static bool CanFollowVoodooHider(ActorState actor) => actor.Team == Team.Hider && actor.Condition is not (ActorCondition.Captured or ActorCondition.Escaped);
     private static bool CanScareFollowedHider(ActorState actor) => !actor.IsBot && actor.CanAct && !actor.IsInFallSequence;
     private ActorState? FollowedVoodooHider(GameState state) => _voodooFollow is { } id && state.Actors.TryGetValue(id, out var actor) && CanFollowVoodooHider(actor) ? actor : SelectVoodooHider(state, 0);
     private ActorState? SelectVoodooHider(GameState state, int step)
@@ -200,7 +201,7 @@ void fragment() {
     private bool TryHandleVoodooInput(GameState state, InputEvent input)
     {
         if (_sessionPanel.Visible || _controlsPanel.Visible || _settingsPanel.Visible ||
-            (state.MatchMode == MatchMode.Coordination && WorldCaptureInProgress) || !IsLocalVoodooSpectating()) return false;
+            (state.MatchMode == MatchMode.Case && WorldCaptureInProgress) || !IsLocalVoodooSpectating()) return false;
         var direction = input.IsActionPressed("slot_1") ? -1 : input.IsActionPressed("slot_2") ? 1 : 0;
         if (direction != 0) { SelectVoodooHider(state, direction); return true; }
         if (!input.IsActionPressed("interact")) return false;
@@ -209,7 +210,7 @@ void fragment() {
         {
             // Only an eliminated player queues the interact. An escaped spectator still has the
             // key used up, so nothing else acts on it.
-            if (state.Actors.GetValueOrDefault(_localActorId) is { Condition: ActorCondition.Eliminated }) _interactQueued = true;
+            if (state.Actors.GetValueOrDefault(_localActorId) is { Condition: ActorCondition.Captured }) _interactQueued = true;
             return true;
         }
         // A scare is only queued once the doll's cooldown tick has passed and the target is a
@@ -233,8 +234,8 @@ void fragment() {
         }
         _wasVoodooSpectating = spectating;
         if (!spectating) _voodooFollow = null;
-        var notice = !_menu.Visible && !_sessionPanel.Visible && state.Phase == RoundPhase.Running &&
-            (VoodooRules.IsEnabled(state) || (state.MatchMode == MatchMode.Coordination && spectating && !WorldCaptureInProgress));
+        var notice = !_menu.Visible && !_sessionPanel.Visible && state.Phase == RoundPhase.Hunting &&
+            (VoodooRules.IsEnabled(state) || (state.MatchMode == MatchMode.Case && spectating && !WorldCaptureInProgress));
         _voodooNotice.Visible = notice && (spectating || local.Team == Team.Hider && local.CanAct && state.VoodooDolls.Count > 0);
         if (_voodooNotice.Visible)
         {
@@ -251,11 +252,11 @@ void fragment() {
                     ? $"YOU DIED   ·   WATCHING {DisplayActorName(followed)}\n{KeyCap("slot_1")}/{KeyCap("slot_2")} Switch{haunt}\nYour doll is in {location}."
                     : $"YOU DIED\nYour doll is in {location}. A teammate can revive you.";
             }
-            else if (state.MatchMode == MatchMode.Coordination)
+            else if (state.MatchMode == MatchMode.Case)
             {
                 var fate = GameText(local.Condition == ActorCondition.Escaped ? "YOU ESCAPED" : "YOU WERE CAUGHT");
                 var watching = followed is null ? fate : GameFormat("{0}   ·   WATCHING {1}\n{2}/{3} Switch teammate", fate, DisplayActorName(followed), KeyCap("slot_1"), KeyCap("slot_2"));
-                _voodooNotice.Text = local.Condition == ActorCondition.Eliminated && state.ObservatoryCase is { } observatoryCase
+                _voodooNotice.Text = local.Condition == ActorCondition.Captured && state.ObservatoryCase is { } observatoryCase
                     ? watching + "\n" + ObservatoryCaseCapturedHint(state, observatoryCase, local) : watching;
             }
             else
@@ -283,20 +284,20 @@ void fragment() {
     }
     private bool PresentVoodooIncident(WorldIncident incident)
     {
-        if (incident.Kind is IncidentKind.FateEscaped or IncidentKind.VoodooRevived)
+        if (incident.Kind is IncidentKind.SurvivorRescued or IncidentKind.VoodooRevived)
         {
             PlayFirstPersonGesture(incident);
             if (incident.TargetActorId == _localActorId) ShowActionFeedback(GameText(incident.SourceActorId == _localActorId ? "You broke free." : "A teammate brought you back."));
             else if (incident.SourceActorId == _localActorId) ShowActionFeedback(GameText("Your teammate is alive again."));
             return true;
         }
-        if (incident.Kind != IncidentKind.VoodooScare) return false;
+        if (incident.Kind != IncidentKind.SpectatorScare) return false;
         // A scare aimed at someone else is still reported as handled, so no other handler presents
         // it.
         if (incident.TargetActorId != _localActorId) return true;
         _voodooScareUntil = Time.GetTicksMsec() + 1050;
         _voodooScareSound ??= CreateVoodooScareSound(); _voodooScareSound.Play();
-        ShowDangerCaption("A breath at your shoulder");
+        ShowAudibleDangerCaption("A breath at your shoulder", false, true);
         return true;
     }
     private AudioStreamPlayer CreateVoodooScareSound()

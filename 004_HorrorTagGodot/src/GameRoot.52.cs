@@ -178,20 +178,20 @@ public partial class GameRoot : Node3D
     /// <summary>Replace any paid item that is not owned with the free default.</summary>
     private PlayerAppearance OwnedOutfit(PlayerAppearance appearance) => appearance with
     {
-        Hat = WardrobeCost("hat", (int)appearance.Hat) == 0 ? appearance.Hat : SurvivorHat.Cap,
-        Coat = WardrobeCost("coat", (int)appearance.Coat) == 0 ? appearance.Coat : SurvivorCoat.Olive,
+        Hat = WardrobeCost("hat", (int)appearance.Hat) == 0 ? appearance.Hat : SurvivorHat.FlatCap,
+        Coat = WardrobeCost("coat", (int)appearance.Coat) == 0 ? appearance.Coat : SurvivorCoat.FieldOlive,
         HunterAdornment = WardrobeCost("hunter", (int)appearance.HunterAdornment) == 0
-            ? appearance.HunterAdornment : HunterAdornment.None,
+            ? appearance.HunterAdornment : HunterAdornment.Classic,
         FlareHue = WardrobeCost("flare", (int)appearance.FlareHue) == 0
-            ? appearance.FlareHue : FlareHue.Amber
+            ? appearance.FlareHue : FlareHue.Ember
     };
 
     static PlayerAppearance ReadOutfit(ConfigFile stored) => new(
-        ReadAppearanceChoice(stored, "skin", SkinTone.Warm),
-        ReadAppearanceChoice(stored, "hat", SurvivorHat.Cap),
-        ReadAppearanceChoice(stored, "coat", SurvivorCoat.Olive),
-        ReadAppearanceChoice(stored, "hunter", HunterAdornment.None),
-        ReadAppearanceChoice(stored, "flare", FlareHue.Amber));
+        ReadAppearanceChoice(stored, "skin", SkinTone.Medium),
+        ReadAppearanceChoice(stored, "hat", SurvivorHat.FlatCap),
+        ReadAppearanceChoice(stored, "coat", SurvivorCoat.FieldOlive),
+        ReadAppearanceChoice(stored, "hunter", HunterAdornment.Classic),
+        ReadAppearanceChoice(stored, "flare", FlareHue.Ember));
 
     private bool SaveWardrobe(
         PlayerAppearance appearance, int credits,
@@ -253,7 +253,7 @@ public partial class GameRoot : Node3D
     {
         // Benchmarks, diagnostic scenes and hunter practice earn no credits.
         if (_benchmarkRunning || _eightPlayerDiagnostic || _caseRouteDiagnostic != null
-            || IsHunterPractice(state) || state.Phase is not (RoundPhase.Caught or RoundPhase.Hideout)
+            || IsHunterPractice(state) || state.Phase is not (RoundPhase.HauntedWon or RoundPhase.HidersWon)
             || !state.Actors.TryGetValue(_localActorId, out var actor) || actor.IsBot)
             return string.Empty;
         // Online rounds are keyed by lobby and round generation so each one pays once.
@@ -319,10 +319,10 @@ public partial class GameRoot : Node3D
 
     private void UpdateWatcherPresentation()
     {
-        if (_simulation == null || _simulation.State.Phase != RoundPhase.HeavensGateOpen
+        if (_simulation == null || _simulation.State.Phase != RoundPhase.Hunting
             || !_simulation.State.Actors.TryGetValue(_localActorId, out var local)
             || _simulation.State.HorrorDirector.ActiveWatcher is not { } watcher
-            || watcher.TargetActorId != _localActorId || local.Team == Team.Hunter)
+            || watcher.TargetActorId != _localActorId || local.Team == Team.Haunted)
         { ResetWatcherPresentation(); return; }
         // When the watcher moves to a new spot or floor, the seen and looked-away latches reset so
         // it can be seen again.
@@ -338,13 +338,13 @@ public partial class GameRoot : Node3D
         var cornerPosition = Vector2.Zero;
         var hiddenInCorner = watcher.Pose == WatcherPose.Standing && HorrorDirectorRules
             .TryGetCornerCoverDirection(_simulation.State.House, watcher.Floor, watcher.Position,
-                ref cornerPosition);
+                out cornerPosition);
         var lookHeight = GetActorBaseHeight(local) + local.VerticalPosition
             + GetLocalEyeHeight(local);
-        // The target height depends on the pose: 1.51 when hidden in a corner, .89 seated and 1.25
+        // The target height depends on the pose: 1.51 when hidden in a corner, .89 crouched and 1.25
         // standing, added to the floor's base height.
         var pitch = float.Atan2(watcher.Floor * FloorHeight + (hiddenInCorner ? 1.51f
-            : watcher.Pose == WatcherPose.Seated ? .89f : 1.25f) - lookHeight, delta.Length());
+            : watcher.Pose == WatcherPose.Crouched ? .89f : 1.25f) - lookHeight, delta.Length());
         // The vertical check allows just over half the vertical FOV, so the watcher must lie
         // within the visible frame.
         var vertical = MathF.Abs(_pitch - pitch) <= Mathf.DegToRad(_camera.Fov * .51f);
@@ -356,12 +356,12 @@ public partial class GameRoot : Node3D
         { HideWatcherVisuals(); return; }
         // Being seen is latched during the omen warning, or when the player looks almost straight
         // at it (facing of .7 or more).
-        _watcherWasSeen |= watcher.Phase == WatcherEventPhase.OmenWarning || facing >= .7f;
+        _watcherWasSeen |= watcher.Phase == WatcherEventPhase.Noticed || facing >= .7f;
         // The interpolation fraction comes from the simulation accumulator offline and from
         // snapshot age online, clamped differently in each case.
         var alpha = _onlineClient == null ? Math.Clamp((float)_accumulator, 0, HunterAnkleHeight)
             : Math.Clamp((Time.GetTicksMsec() - _onlineSnapshotAt) / 1000f, 0, MinimumMouseSensitivity);
-        var omen = watcher.Phase == WatcherEventPhase.OmenWarning ? watcher.PhaseTime + alpha : 0f;
+        var omen = watcher.Phase == WatcherEventPhase.Noticed ? watcher.PhaseTime + alpha : 0f;
         var bearing = MathF.Atan2(delta.X, delta.Y);
         if (hiddenInCorner)
         { _watcherFigure?.Hide(); ShowCornerEyes(watcher, cornerPosition, bearing, omen); return; }

@@ -6,7 +6,7 @@ namespace HorrorTag.Godot
     public partial class GameRoot : Node3D
     {
         private void ShowStandingWatcher(WatcherEventState watcher, float yaw, float lookTime) {
-            bool veiled = watcher.Pose == WatcherPose.Spectator;
+            bool veiled = watcher.Pose == WatcherPose.Veiled;
             // The figure is rebuilt only when it is missing or when the veiled state changes,
             // because the veiled pose uses a different archetype. The old one is hidden first
             // because QueueFree only frees it at the end of the frame, and it would otherwise show
@@ -15,7 +15,7 @@ namespace HorrorTag.Godot
                 _watcherFigure?.Hide();
                 _watcherFigure?.QueueFree();
                 _watcherIsVeiled = veiled;
-                _watcherFigure = BuildGroundedFigure(veiled ? HunterArchetype.Recovery : HunterArchetype.Avery);
+                _watcherFigure = BuildGroundedFigure(veiled ? HunterArchetype.Mourner : HunterArchetype.Caretaker);
                 _watcherFigure.Name = "DistantWatcher";
                 _watcherFigure.Scale = new Vector3(.96f, 1.19f, .92f);
                 _watcherHead = _watcherFigure.GetNode<Node3D>("Head");
@@ -37,7 +37,7 @@ namespace HorrorTag.Godot
             // every lean and tilt below holds its resting value.
             float emerge = SmoothRange(lookTime, 4.66f, 5.20f), motion = _reduceScareMotion ? 0 : SmoothRange(lookTime, .25f, 2.5f);
             foreach (var mesh in _watcherMeshes) mesh.Transparency = emerge;
-            bool cupboardPull = watcher.Pose == WatcherPose.CupboardPull;
+            bool cupboardPull = watcher.Pose == WatcherPose.Crouched;
             // Scale is set again on every call, so the scale given at build time only covers the
             // first frame. The cupboard pull squats the figure to 0.66 height and lets it rise to
             // 0.74 as motion reaches 1.
@@ -177,7 +177,7 @@ namespace HorrorTag.Godot
             material.AlbedoColor = material.AlbedoColor with { A = .56f }; material.Transparency = BaseMaterial3D.TransparencyEnum.Alpha;
             var basePosition = SpatialPosition(outlet.Position, outlet.Floor);
             _wetPressureDrops = new MultiMesh { TransformFormat = MultiMesh.TransformFormatEnum.Transform3D,
-                Mesh = new SphereMesh { Radius = 1, Height = 2, RadialSegments = 8, Rings = 4, Material = material }, InstanceCount = _graphicsQuality == GraphicsQuality.Full ? 82 : 48,
+                Mesh = new SphereMesh { Radius = 1, Height = 2, RadialSegments = 8, Rings = 4, Material = material }, InstanceCount = _graphicsQuality == GraphicsQuality.Cinematic ? 82 : 48,
                 CustomAabb = new Aabb(basePosition - new Vector3(5, .4f, 5), new Vector3(10, 3.6f, 10)) };
             _wetPressureVisual.AddChild(new MultiMeshInstance3D { Name = "WaterAndSplash", Multimesh = _wetPressureDrops, CastShadow = GeometryInstance3D.ShadowCastingSetting.Off });
             _wetPressureRippleShader ??= new Shader { Code = "shader_type spatial;\nrender_mode blend_mix, depth_draw_never;\nuniform float age = -1.0;\nuniform float tail = 1.65;\nuniform float last_drip = 2.2;\nfloat ring(float phase, float radius) {\n    float front = radius - phase * 0.72;\n    return exp(-abs(front) * 45.0) * smoothstep(0.0, 0.04, phase) *\n        (1.0 - smoothstep(0.45, 1.12, phase));\n}\nvoid fragment() {\n    vec2 p = UV - 0.5;\n    float distance_from_impact = length(p * 2.1);\n    float rough_edge = sin(p.x * 48.0 + p.y * 18.0) * sin(p.y * 45.0 - p.x * 16.0);\n    float size = 0.20 + smoothstep(0.02, 1.28, age) * 0.62;\n    float wet = (1.0 - smoothstep(size - 0.12, size, distance_from_impact + rough_edge * 0.04)) *\n        smoothstep(0.0, 0.12, age) * (1.0 - smoothstep(tail + 0.8, tail + 2.4, age));\n    float waves = (ring(age - min(floor(age * 4.0) * 0.25, tail), distance_from_impact) +\n        0.7 * ring(age - min(floor(age * 4.0) * 0.25, tail) + 0.25, distance_from_impact) +\n        0.65 * ring(age - last_drip, distance_from_impact)) * step(0.0, age);\n    float boundary = 1.0 - smoothstep(0.73, 1.0, distance_from_impact);\n    ALBEDO = mix(vec3(0.037, 0.058, 0.054), vec3(0.36, 0.5, 0.48), clamp(waves, 0.0, 1.0));\n    ROUGHNESS = 0.23;\n    METALLIC = 0.28;\n    SPECULAR = 0.8;\n    ALPHA = max(wet * 0.58, waves * boundary * max(wet, 0.09) * 0.67);\n}" };
@@ -210,9 +210,9 @@ namespace HorrorTag.Godot
             // Gain is in dB before propagation loss is subtracted. For example, knock beat 0 is
             // −10.5 dB and beat 2 is −7.8 dB.
             float protect = beat switch { 4 => -12, 3 => -5, _ => -10.5f + beat * 1.35f };
-            // Knocks on a court wall fixture start quieter, at 0.81 instead of 0.95, and each
+            // Knocks on a pipe fixture start quieter, at 0.81 instead of 0.95, and each
             // later knock adds 0.045.
-            float volume = beat is 3 or 4 ? 1 : (outlet.Fixture == WetPressureFixture.CourtWall ? .81f : .95f) + beat * .045f;
+            float volume = beat is 3 or 4 ? 1 : (outlet.Fixture == WetPressureFixture.Pipe ? .81f : .95f) + beat * .045f;
             PlayHauntingSound(stream, propagation, SpatialPosition(position, outlet.Floor, beat == 4 ? .04f : outlet.Height), protect - propagation.TotalLossDb, volume, action);
         }
 
@@ -241,7 +241,7 @@ namespace HorrorTag.Godot
             }
             foreach (float row in HouseGeometry.WallRows) {
                 float left = -36f;
-                float[] openingCentres = HouseGeometry.GetDoorColumns(row);
+                IReadOnlyList<float> openingCentres = HouseGeometry.GetDoorColumns(row);
                 foreach (float centre in openingCentres) {
                     float openingLeft = centre - 1.05f;
                     // Gaps of 0.2 or less between openings get no skirting piece. Each opening is

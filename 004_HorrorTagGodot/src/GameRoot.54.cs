@@ -15,7 +15,7 @@ public partial class GameRoot
 	{
 		float floorY = door.Floor * FloorHeight;
 		Color painted = new("#1e1512");
-		bool firstAxis = door.Orientation == DoorOrientation.FacingNorth;
+		bool firstAxis = door.Orientation == DoorOrientation.Horizontal;
 		// The posts stand 1.13 either side of the door centre on the axis across the opening; the
 		// size vectors swap X and Z to match the orientation.
 		Vector3 post = firstAxis ? new Vector3(1.13f, 0, 0) : new Vector3(0, 0, 1.13f);
@@ -30,7 +30,7 @@ public partial class GameRoot
 
 	private static Node3D[] AddDoorStops(Node3D parent, DoorState door, Texture2D wood)
 	{
-		bool axisE = door.Orientation == DoorOrientation.FacingNorth;
+		bool axisE = door.Orientation == DoorOrientation.Horizontal;
 		Vector3 across = axisE ? Vector3.Right : Vector3.Back;
 		Vector3 along = axisE ? Vector3.Forward : Vector3.Right;
 		// Stops are pushed 0.116 along the door's depth axis so they sit to one side of the frame
@@ -65,6 +65,88 @@ public partial class GameRoot
 		// indexer reads, and the strike is appended so it is tracked and cleared with the frame
 		// parts.
 		_doorFrames[door.Id] = _doorFrames[door.Id].Append(visual.Strike).ToArray();
+	}
+
+	/// <summary>
+	/// Builds a door on a hinge at the negative end of the doorway along the door's axis, as Core's
+	/// AjarDoorLeaf has it: the leaf runs from the hinge across the doorway, so the hinge yaw the
+	/// pose applies (angle times HingeDirection) swings it the way Core swings the ajar leaf. The
+	/// leaf is axis-aligned like the frame; the knobs, bolt and strike sit at the far (latch) end.
+	/// </summary>
+	private static DoorVisual CreateHingedDoor(DoorState door, Texture2D wood, bool gardenGate)
+	{
+		bool horizontal = door.Orientation == DoorOrientation.Horizontal;
+		Vector3 along = horizontal ? Vector3.Right : Vector3.Back;
+		Vector3 normal = horizontal ? Vector3.Back : Vector3.Right;
+		Vector3 Sized(float width, float height, float depth) => along * width + Vector3.Up * height + normal * depth;
+		float latchY = 1.05f - DoorLeafHeight / 2f;
+		var hinge = new Node3D
+		{
+			Name = $"DoorHinge{door.Id}",
+			Position = SpatialPosition(door.Position, door.Floor) - along * HouseGeometry.DoorHalfWidth
+		};
+		var material = gardenGate
+			? MakeMaterial(new Color("#2b2a26"), roughness: 0.62f, metallic: 0.6f)
+			: StairTimber("#3b2a20", wood);
+		// The leaf is 2.02 wide, leaving a small gap to both posts, and 0.12 thick like Core's leaf.
+		// A garden gate's leaf is its middle rail, with bars and outer rails hung from it.
+		var leaf = new MeshInstance3D
+		{
+			Name = gardenGate ? "GateLeaf" : "DoorLeaf",
+			Mesh = new BoxMesh { Size = gardenGate ? Sized(2.02f, 0.09f, 0.07f) : Sized(2.02f, DoorLeafHeight, 0.12f) },
+			Position = along * HouseGeometry.DoorHalfWidth + Vector3.Up * (DoorLeafHeight / 2f),
+			MaterialOverride = material
+		};
+		hinge.AddChild(leaf);
+		if (gardenGate)
+		{
+			// Eleven bars 0.18 apart, between a top and a bottom rail.
+			for (int bar = -5; bar <= 5; bar++)
+				AddPrimitive(leaf, new BoxMesh { Size = Sized(0.035f, DoorLeafHeight, 0.035f) }, along * (bar * 0.18f), material, name: "GateBar");
+			foreach (float end in new[] { -1f, 1f })
+				AddPrimitive(leaf, new BoxMesh { Size = Sized(2.02f, 0.09f, 0.07f) }, Vector3.Up * (end * (DoorLeafHeight / 2f - 0.05f)), material, name: "GateRail");
+		}
+		else
+		{
+			// A raised panel above and below the lock rail on each face.
+			foreach (float face in new[] { -1f, 1f })
+			{
+				AddPrimitive(leaf, new BoxMesh { Size = Sized(1.56f, 1.04f, 0.02f) }, Vector3.Up * 0.7f + normal * (face * 0.065f), material, name: "DoorPanel");
+				AddPrimitive(leaf, new BoxMesh { Size = Sized(1.56f, 0.92f, 0.02f) }, Vector3.Up * -0.82f + normal * (face * 0.065f), material, name: "DoorPanel");
+			}
+		}
+
+		// One knob on each face, turned by the pose about its mount's Z, which faces out of the leaf;
+		// the handle points back toward the hinge.
+		var knobs = new Node3D[2];
+		for (int i = 0; i < 2; i++)
+		{
+			float face = i == 0 ? -1f : 1f;
+			var mount = new Node3D
+			{
+				Position = along * 0.86f + Vector3.Up * latchY + normal * (face * 0.06f),
+				Rotation = Vector3.Up * (horizontal ? 0f : MathF.PI / 2f)
+			};
+			leaf.AddChild(mount);
+			knobs[i] = new Node3D { Name = "DoorKnob" };
+			mount.AddChild(knobs[i]);
+			AddPrimitive(knobs[i], new CylinderMesh { TopRadius = 0.034f, BottomRadius = 0.034f, Height = 0.012f, RadialSegments = 16 },
+				Vector3.Back * (face * 0.006f), DoorKnobFinish, rotation: Vector3.Right * (MathF.PI / 2f));
+			AddPrimitive(knobs[i], new BoxMesh { Size = new Vector3(0.11f, 0.022f, 0.02f) },
+				new Vector3(horizontal ? -0.04f : 0.04f, 0f, face * 0.045f), DoorKnobFinish, name: "DoorHandle");
+		}
+
+		// The latch bolt rests at the leaf's free edge and slides along the doorway into the strike.
+		var bolt = new Node3D { Name = "DoorBolt", Position = along * 0.99f + Vector3.Up * latchY };
+		leaf.AddChild(bolt);
+		AddPrimitive(bolt, new BoxMesh { Size = Sized(0.05f, 0.03f, 0.025f) }, Vector3.Zero, DoorKnobFinish);
+
+		// The strike stays in the far jamb, outside the hinge, so the leaf can swing away from it.
+		Vector3 seat = SpatialPosition(door.Position, door.Floor) + along * 1.035f + Vector3.Up * 1.05f;
+		var strike = new Node3D { Name = $"DoorStrike{door.Id}", Position = seat };
+		AddPrimitive(strike, new BoxMesh { Size = Sized(0.012f, 0.19f, 0.06f) }, Vector3.Zero, DoorKnobFinish, name: "StrikePlate");
+		AddPrimitive(strike, new BoxMesh { Size = Sized(0.014f, 0.05f, 0.026f) }, along * -0.002f, DoorStrikeSocketFinish, name: "StrikeSocket");
+		return new DoorVisual(hinge, leaf, knobs, bolt, strike, seat, along);
 	}
 
 	private void AddStormWindows(int floor)
@@ -275,9 +357,9 @@ public partial class GameRoot
 
 	private void PresentCarriedLight(ActorState? actor, bool showEquipment)
 	{
-		// A missing actor counts as a survivor; anyone not on the Killers team gets the survivor
+		// A missing actor counts as a survivor; anyone not on the Haunted team gets the survivor
 		// beam.
-		bool survivor = actor is null || actor.Team != Team.Killers;
+		bool survivor = actor is null || actor.Team != Team.Haunted;
 		// Reconfiguring happens only when the side flips, so the beam is not reset every frame.
 		if (survivor != _usingSurvivorBeam)
 		{
@@ -289,7 +371,7 @@ public partial class GameRoot
 		_flashlight.Visible = actor is not null && (!survivor || actor.FlashlightOn);
 		// The survivor's torch is a hand-held prop.
 		_heldFlashlight.Visible = showEquipment && actor is not null
-			&& actor.Team == Team.Survivors && actor.CanAct && actor.HiddenSpotId is null
+			&& actor.Team == Team.Hider && actor.CanAct && actor.HiddenSpotId is null
 			&& !actor.NightVisionActive && RitualRules.HeldRelic(_simulation!.State, actor.Id) is null;
 	}
 
@@ -371,9 +453,9 @@ public partial class GameRoot
 			"res://assets/textures/haunted-family-portrait.png", cacheMode: ResourceLoader.CacheMode.Reuse);
 		var partition = house.Style switch
 		{
-			HouseStyle.OfficeStorage => new Color("#b0a186"),
-			HouseStyle.MedicalClinic => new Color("#93a49b"),
-			HouseStyle.AcademyCorridors => new Color("#947a5c"),
+			HouseStyle.RailDepot => new Color("#b0a186"),
+			HouseStyle.Asylum => new Color("#93a49b"),
+			HouseStyle.Observatory => new Color("#947a5c"),
 			_ => new Color("#a1a39b")
 		};
 		// Floor count comes from the highest floor any door sits on, plus one; with no doors
@@ -466,7 +548,7 @@ public partial class GameRoot
 			var fixturePosition = SpatialPosition(light.Position, light.Floor);
 			bool specialFixture = HuntingLodgeCaseRules.IsLookoutLamp(house, light.Id)
 				|| OutbuildingRules.IsCaseBeacon(house, light.Id);
-			if (house.Style == HouseStyle.MedicalClinic)
+			if (house.Style == HouseStyle.Asylum)
 			{
 				// A mounted wired lamp with its own direct bulb.
 				AddWardLightFixture(fixturePosition + Vector3.Up * 3.22f);

@@ -167,16 +167,16 @@ public partial class GameRoot : Node3D
     {
         // Only these room kinds get haze. All other rooms add no fog volume.
         if (room.Kind is not (
-                MansionRoomKind.Conservatory or MansionRoomKind.Vestibule or
-                MansionRoomKind.Archives or MansionRoomKind.GreatHall or
-                MansionRoomKind.Cellar or MansionRoomKind.StudyCorridor or
-                MansionRoomKind.Ballroom or MansionRoomKind.ServiceCorridor))
+                MansionRoomKind.Conservatory or MansionRoomKind.GrandFoyer or
+                MansionRoomKind.ChartArchive or MansionRoomKind.DiningHall or
+                MansionRoomKind.FloodedCellar or MansionRoomKind.AtticLanding or
+                MansionRoomKind.TrophyRoom or MansionRoomKind.DispatchWalk))
         {
             return;
         }
-        // Ballroom and Great Hall get a taller, thinner layer of haze. Other rooms get a low,
+        // TrophyRoom and DiningHall get a taller, thinner layer of haze. Other rooms get a low,
         // denser band.
-        bool tall = room.Kind is MansionRoomKind.Ballroom or MansionRoomKind.GreatHall;
+        bool tall = room.Kind is MansionRoomKind.TrophyRoom or MansionRoomKind.DiningHall;
         var volume = new FogVolume
         {
             Name = $"RoomHaze{room.Id}",
@@ -205,21 +205,21 @@ public partial class GameRoot : Node3D
     {
         // Landings and rooms shallower than 5 units in z get neither ground details nor wall
         // dressing.
-        if (room.Kind == MansionRoomKind.Landing || room.Size.Y < 5f)
+        if (room.Kind == MansionRoomKind.GuestLanding || room.Size.Y < 5f)
             return;
         AddRoomGroundDetails(house, room, theme, batches);
         var dressing = room.Kind switch
         {
-            MansionRoomKind.Conservatory or MansionRoomKind.Scullery or
-            MansionRoomKind.Greenhouse or MansionRoomKind.Scullery2 or
-            MansionRoomKind.Cellar or MansionRoomKind.Sump or
-            MansionRoomKind.Dumbwaiter => RoomDressing.Workshop,
-            MansionRoomKind.Study or MansionRoomKind.Archives or
-            MansionRoomKind.StudyCorridor or MansionRoomKind.Servery or
-            MansionRoomKind.ServiceCorridor or MansionRoomKind.Issuance or
-            MansionRoomKind.Attic or MansionRoomKind.ServantWing => RoomDressing.Records,
-            MansionRoomKind.Vestibule or MansionRoomKind.Chapel or
-            MansionRoomKind.Sacristy or MansionRoomKind.GreatHall => RoomDressing.Sacristy,
+            MansionRoomKind.Conservatory or MansionRoomKind.Kitchen or
+            MansionRoomKind.Garage or MansionRoomKind.Laundry or
+            MansionRoomKind.FloodedCellar or MansionRoomKind.BoilerRoom or
+            MansionRoomKind.InstrumentWorkshop => RoomDressing.Workshop,
+            MansionRoomKind.Library or MansionRoomKind.ChartArchive or
+            MansionRoomKind.AtticLanding or MansionRoomKind.WaitingRoom or
+            MansionRoomKind.DispatchWalk or MansionRoomKind.TicketHall or
+            MansionRoomKind.RafterStorage or MansionRoomKind.ServantsQuarters => RoomDressing.Records,
+            MansionRoomKind.GrandFoyer or MansionRoomKind.Chapel or
+            MansionRoomKind.RitualRoom or MansionRoomKind.DiningHall => RoomDressing.Sacristy,
             _ => RoomDressing.Household,
         };
         const float side = 1.56f;
@@ -230,10 +230,10 @@ public partial class GameRoot : Node3D
         // the storage and pipe searches as the preferred position.
         float entranceSpan = room.Center.Y -
             MathF.CopySign(room.Size.Y * 0.22f, room.Center.Y);
-        // The && binds tighter than the or-pattern, so only Cellar rooms call TryAddUtilityWalls;
-        // Scullery, Scullery2 and Sump return at once without any dressing.
-        if (room.Kind is MansionRoomKind.Scullery or MansionRoomKind.Scullery2 or
-                MansionRoomKind.Sump or MansionRoomKind.Cellar &&
+        // The && binds tighter than the or-pattern, so only FloodedCellar rooms call TryAddUtilityWalls;
+        // Kitchen, Laundry and BoilerRoom return at once without any dressing.
+        if (room.Kind is MansionRoomKind.Kitchen or MansionRoomKind.Laundry or
+                MansionRoomKind.BoilerRoom or MansionRoomKind.FloodedCellar &&
             TryAddUtilityWalls(house, room, sign, entranceSpan))
         {
             return;

@@ -16,7 +16,7 @@ public partial class GameRoot : Node3D
         var rng = new DeterministicRandom((house.Layout?.Seed ?? 0) ^ room.Id * 73856093);
         // The sign pushes the marks toward the room edge farther from the Z = 0 line. Paper rooms
         // get flat paper scraps; all others get plaster slivers tinted toward the wall colour.
-        var inward = room.Center.Y < 0f ? -1f : 1f; var dust = new Color("#6f6555").Lerp(theme.Wall, 0.22f); var paper = room.Kind is MansionRoomKind.Gallery or MansionRoomKind.ServantStairRow or MansionRoomKind.ConservatoryWest;
+        var inward = room.Center.Y < 0f ? -1f : 1f; var dust = new Color("#6f6555").Lerp(theme.Wall, 0.22f); var paper = room.Kind is MansionRoomKind.Library or MansionRoomKind.GuestSuite or MansionRoomKind.TrunkRoom;
         // This is the number of attempts, not the number of marks placed; skipped points reduce
         // it. For example, a room 12 wide gives 8 attempts, and any width gives at least 5 and at
         // most 14.
@@ -60,9 +60,9 @@ public partial class GameRoot : Node3D
         // The sign here points away from the wall into the room, which is the opposite convention
         // to the one used in AddRoomGroundDetails.
         var inward = room.Center.Y < 0f ? 1f : -1f; var baseY = room.Floor * FloorHeight;
-        if (room.Kind == MansionRoomKind.ServantStairRow)
+        if (room.Kind == MansionRoomKind.GuestSuite)
         {
-            var shaftX = room.Center.X - room.Size.X * .27f; var paper = MakeMaterial(new Color("#635047"), surface: LoadMansionSurface("rough_linen"), roughness: .96f);
+            var shaftX = room.Center.X - room.Size.X * .27f; var paper = MakeMaterial(new Color("#635047"), texture: LoadMansionSurface("rough_linen"), roughness: .96f);
             var rail = new BoxMesh { Size = new Vector3(.068f, 2.39f, .073f) };
             foreach (var side in new[] { -1f, 1f })
                 for (var column = 0; column < 4; column++) AddPrimitive(_houseRoot, rail, new Vector3(shaftX + side * (.89f + column * .061f), baseY + 1.46f, wallZ + inward * (.165f + column % 2 * .028f)), paper);
@@ -70,7 +70,7 @@ public partial class GameRoot : Node3D
             return;
         }
         // Only these two kinds get the damp wall stain.
-        if (room.Kind is not (MansionRoomKind.ConservatoryBreezeway or MansionRoomKind.GreenhouseStair)) return;
+        if (room.Kind is not (MansionRoomKind.Conservatory or MansionRoomKind.GuestLanding)) return;
         // The shader is built once and shared by every damp room.
         _estateDampShader ??= new Shader
         {
@@ -133,24 +133,24 @@ void fragment() {
     private bool AddExpeditionLandmark(MansionRoom room, float wallZ, Texture2D timber)
     {
         // Other kinds add nothing and return false.
-        if (room.Kind is not (MansionRoomKind.HunterOssuary or MansionRoomKind.AnatomyTheatre or MansionRoomKind.BellTower)) return false;
+        if (room.Kind is not (MansionRoomKind.Ossuary or MansionRoomKind.AnatomyTheatre or MansionRoomKind.BellTower)) return false;
         // The landmark is anchored 22% of the room width right of centre, at floor level against
         // the wall.
         var inward = room.Center.Y < 0f ? 1f : -1f; var origin = new Vector3(room.Center.X + room.Size.X * .22f, room.Floor * FloorHeight, wallZ); var prefix = $"ExpeditionRoom{room.Id}";
         var stone = LoadMansionSurface("damaged_plaster");
-        if (room.Kind is MansionRoomKind.HunterOssuary or MansionRoomKind.AnatomyTheatre)
+        if (room.Kind is MansionRoomKind.Ossuary or MansionRoomKind.AnatomyTheatre)
         {
             // The overlay is inset 0.11 in each direction so its edges stay inside the walls.
             var size = new Vector2(room.Size.X - .11f, room.Size.Y - .11f);
             // The last argument scales the room size by a tile pitch. For example, a 6.0-wide
             // ossuary floor gives 6.0 / 0.64 ≈ 9.4 across.
-            var floor = room.Kind == MansionRoomKind.HunterOssuary ? MakeServiceTile("#5e574e", "#7a7060", size / .64f) : MakeServiceTile("#68786e", "#a39d88", size / .35f, true);
+            var floor = room.Kind == MansionRoomKind.Ossuary ? MakeServiceTile("#5e574e", "#7a7060", size / .64f) : MakeServiceTile("#68786e", "#a39d88", size / .35f, true);
             // The overlay is raised 0.019 so it draws above the base floor.
             AddPrimitive(_houseRoot, new PlaneMesh { Size = size }, SpatialPosition(room.Center, room.Floor, .019f), floor);
         }
         switch (room.Kind)
         {
-            case MansionRoomKind.HunterOssuary: AddOssuaryCrypts(prefix, origin, inward, stone); break;
+            case MansionRoomKind.Ossuary: AddOssuaryCrypts(prefix, origin, inward, stone); break;
             case MansionRoomKind.AnatomyTheatre:
                 var board = origin + new Vector3(0f, 1.96f, inward * .1f);
                 AddBox(prefix + "ObservationBoardFrame", board, new Vector3(3.65f, 1.72f, .1f), new Color("#543c29"), timber, .6f);

@@ -108,10 +108,10 @@ public partial class GameRoot : Node3D
 
     static void BuildGarageCar(FixtureModel f)
     {
-        var paint = MakeMaterial(new Color("#344446"), roughness: 0.64f, emission: 0.32f);
+        var paint = MakeMaterial(new Color("#344446"), roughness: 0.64f, emissionEnergy: 0.32f);
         var chrome = FixtureMetal("#838378", 0.62f);
         var glass = MakeMaterial(new Color("#292a27"), roughness: 0.98f);
-        var glazing = MakeMaterial(new Color("#233238"), roughness: 0.29f, emission: 0.37f);
+        var glazing = MakeMaterial(new Color("#233238"), roughness: 0.29f, emissionEnergy: 0.37f);
         var tyre = FixtureEnamel("#9a9074");
         var lens = FixtureEnamel("#604038");
         // The body profile closes to a point at the rear.
@@ -167,7 +167,7 @@ public partial class GameRoot : Node3D
         var f = new FixtureModel(root, true);
         switch (prop.Kind)
         {
-            case HousePropKind.DoorPanel:
+            case HousePropKind.KitchenRange:
                 // Tuned raws from the first daylight playthrough: the hinge
                 // lip read past the jamb and the dark stops felt like a mask.
                 var brass = FixtureMetal("#4b4840", 0.73f);
@@ -177,7 +177,7 @@ public partial class GameRoot : Node3D
                 f.Pipe(brass, new Vector3(0.3f, 1.103f, 0.25f), new Vector3(0.43f, 1.125f, 0.37f), 0.013f);
                 f.Ring(hingeKnob, new Vector3(-0.25f, 1.201f, -0.2f), new Vector3(0.063f, 0.018f, 0.075f));
                 break;
-            case HousePropKind.VentGrille:
+            case HousePropKind.WashingMachine:
                 var grilleIron = FixtureMetal("#89897c", 0.53f);
                 var frame = FixtureOak(new Color("#66462e"));
                 // Odd and even prop ids alternate the screw tint, so neighbouring grilles do not
@@ -192,17 +192,17 @@ public partial class GameRoot : Node3D
                 f.Ring(screw, new Vector3(0.24f, 1.071f, 0.15f), new Vector3(0.094f, 0.016f, 0.138f));
                 f.Ring(screw, new Vector3(0.292f, 1.019f, 0.15f), new Vector3(0.061f, 0.015f, 0.057f), Vector3.Back * (Mathf.Pi / 2));
                 break;
-            case HousePropKind.LinenWrap:
+            case HousePropKind.Bathtub:
                 DressFoldedLinen(f, new Vector3(0.447f, 0.666f, 0.067f),
                     new Vector2(0.098f, 0.25f), new Color("#989183"));
                 break;
-            case HousePropKind.PassiveAlcove:
+            case HousePropKind.Toilet:
                 var bellPull = FixtureEnamel("#676b5e");
                 f.Cylinder(bellPull, new Vector3(0.433f, 0.926f, 0.047f), new Vector3(0.1f, 0.025f, 0.19f));
                 f.Ring(bellPull, new Vector3(0.433f, 0.941f, 0.047f), new Vector3(0.105f, 0.013f, 0.19f));
                 f.Sphere(FixtureEnamel("#a99375"), new Vector3(0.433f, 0.954f, 0.051f), new Vector3(0.067f, 0.036f, 0.113f));
                 break;
-            case HousePropKind.StudySocket:
+            case HousePropKind.Workbench:
                 var wallJack = FixtureMetal((prop.Id & 1) == 0 ? "#70523e" : "#625342", 0.71f);
                 var coveredScrew = FixtureMetal("#7d7d6b", 0.59f);
                 var socket = MakeMaterial(new Color("#a59b7d"), roughness: 0.96f);
@@ -219,7 +219,7 @@ public partial class GameRoot : Node3D
                 f.Pipe(coveredScrew, new Vector3(-0.082f, 1.037f, 0.19f), new Vector3(0.025f, 1.037f, 0.3f), 0.007f);
                 f.Ring(coveredScrew, new Vector3(0.028f, 1.037f, 0.304f), new Vector3(0.054f, 0.013f, 0.067f));
                 break;
-            case HousePropKind.Tramcar:
+            case HousePropKind.Sink:
                 var trimPanel = FixtureOak(new Color("#6f5940"));
                 var rail = FixtureMetal("#686456", 0.7f);
                 f.Box(trimPanel, new Vector3(0.24f, 1.452f, 0.029f), new Vector3(0.32f, 0.175f, 0.57f));
@@ -228,7 +228,7 @@ public partial class GameRoot : Node3D
                 f.Cylinder(rail, new Vector3(-0.21f, 0.89f, 0.032f), new Vector3(0.186f, 0.235f, 0.34f));
                 f.Cylinder(rail, new Vector3(-0.21f, 1.014f, 0.032f), new Vector3(0.192f, 0.024f, 0.344f));
                 break;
-            case HousePropKind.Cupboard:
+            case HousePropKind.MetalShelf:
                 // The same parity rule as the grille tints alternates cupboard linen.
                 var cupboardColor = new Color((prop.Id & 1) == 0 ? "#8a8e81" : "#8d7165");
                 DressFoldedLinen(f, new Vector3(-0.19f, 0.98f, 0.095f), new Vector2(0.39f, 0.52f), cupboardColor, 3);
@@ -236,7 +236,7 @@ public partial class GameRoot : Node3D
                 f.Box(lift, new Vector3(0.265f, 1.091f, -0.168f), new Vector3(0.2f, 0.22f, 0.34f));
                 f.Box(lift, new Vector3(0.265f, RailBoardingGateHalfWidth, -0.168f), new Vector3(0.22f, 0.024f, 0.36f));
                 break;
-            case HousePropKind.Switchboard:
+            case HousePropKind.KitchenCounter:
                 var plate = FixtureMetal("#363733", 0.8f);
                 foreach (var i in new[] { -1f, 1f })
                 {

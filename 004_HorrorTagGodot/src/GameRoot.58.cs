@@ -26,9 +26,9 @@ public partial class GameRoot : Node3D
         };
         _houseRoot.AddChild(root);
 
-        var brass = MakeMaterial(new Color("#786449"), roughness: 0.64f, wearAmount: 0.69f);
+        var brass = MakeMaterial(new Color("#786449"), roughness: 0.64f, metallic: 0.69f);
         var ivory = MakeMaterial(new Color("#bab29c"), roughness: 0.57f);
-        var ink = MakeMaterial(new Color("#47443c"), roughness: 0.56f, wearAmount: 0.5f);
+        var ink = MakeMaterial(new Color("#47443c"), roughness: 0.56f, metallic: 0.5f);
 
         AddPrimitive(root, new BoxMesh { Size = new Vector3(0.164f, 0.226f, 0.023f) },
             Vector3.Zero, brass);
@@ -220,14 +220,14 @@ public partial class GameRoot : Node3D
         _houseRoot.AddChild(root);
 
         var rootCopperExterior = MakeMaterial(new Color("#454b4d"), roughness: 0.8f,
-            wearAmount: WraithSurfaceStride);
+            metallic: WraithSurfaceStride);
         rootCopperExterior.VertexColorUseAsAlbedo = true;
         rootCopperExterior.CullMode = BaseMaterial3D.CullModeEnum.Disabled;
         var weatheredCopper = MakeMaterial(new Color("#384b4f"), roughness: 0.7f,
-            wearAmount: TagReactionSeconds);
+            metallic: TagReactionSeconds);
         weatheredCopper.CullMode = BaseMaterial3D.CullModeEnum.Disabled;
-        var darkIron = MakeMaterial(new Color("#374248"), roughness: 0.7f, wearAmount: 0.55f);
-        var brass = MakeMaterial(new Color("#756248"), roughness: 0.57f, wearAmount: 0.52f);
+        var darkIron = MakeMaterial(new Color("#374248"), roughness: 0.7f, metallic: 0.55f);
+        var brass = MakeMaterial(new Color("#756248"), roughness: 0.57f, metallic: 0.52f);
         // The fixed roof covers sectors 2 to DomeSectors-2. The two shutters fill sectors -2..0
         // and 0..2, so together the three surfaces close the full circle.
         AddRoof("CopperRoof", radius, 2, DomeSectors - 2, rootCopperExterior);
@@ -393,17 +393,17 @@ void fragment() {
         _domeBeam.LookAt(aimed);
         // Energy scales with how open the dome is. The low quality setting uses the fixture energy
         // instead of 5.2.
-        _domeBeam.LightEnergy = opening * (_graphicsQuality == GraphicsQuality.Potato ? FixtureEnergy : 5.2f);
+        _domeBeam.LightEnergy = opening * (_graphicsQuality == GraphicsQuality.Performance ? FixtureEnergy : 5.2f);
     }
 
     Node3D AddObservatoryTelescope(HouseProp prop)
     {
         var root = new Node3D { Name = "EquatorialTelescope", Position = SpatialPosition(prop.Position, prop.Floor) };
         _houseRoot.AddChild(root);
-        var ebonyMatt = MakeMaterial(new Color("#28343b"), roughness: 0.56f, wearAmount: 0.7f);
-        var copperMatt = MakeMaterial(new Color("#a77c47"), roughness: 0.44f, wearAmount: 0.75f);
+        var ebonyMatt = MakeMaterial(new Color("#28343b"), roughness: 0.56f, metallic: 0.7f);
+        var copperMatt = MakeMaterial(new Color("#a77c47"), roughness: 0.44f, metallic: 0.75f);
         var glassAndSpeculum = MakeMaterial(new Color("#557b85"), metallic: 0.15f, roughness: 0.19f,
-            wearAmount: ScareHoldAfterImpact);
+            emissionEnergy: ScareHoldAfterImpact);
         AddPrimitive(root, new CylinderMesh { TopRadius = 0.83f, BottomRadius = 0.95f, Height = 0.14f, RadialSegments = 28 },
             Vector3.Up * 0.07f, ebonyMatt);
         AddPrimitive(root, new CylinderMesh { TopRadius = 0.33f, BottomRadius = 0.48f, Height = 1.2f, RadialSegments = 24 },

@@ -262,7 +262,7 @@ public partial class GameRoot : Node3D
             {
                 tool.SetColor(color);
                 tool.SetNormal(Vector3.Back);
-                tool.AddVertex(SpatialPosition(point, 0) + Vector3.Back * PigmentOffset);
+                tool.AddVertex(new Vector3(point.X, point.Y, 0f) + Vector3.Back * PigmentOffset);
             }
             Vertex(a); Vertex(b); Vertex(d);
             Vertex(a); Vertex(d); Vertex(c);
@@ -323,9 +323,9 @@ public partial class GameRoot : Node3D
     }
 
     private MeshInstance3D AddBox(string name, Vector3 position, Vector3 size,
-        Color color, Texture2D texture = null, float textureDensity = 1f)
+        Color color, Texture2D texture = null, float textureDensity = 1f, float roughness = 0.94f)
     {
-        var material = MakeMaterial(color, texture: texture, textureScale: textureDensity);
+        var material = MakeMaterial(color, texture: texture, textureScale: textureDensity, roughness: roughness);
         if (texture != null) ConfigureWorldAlignedBoxTexture(material, textureDensity);
         var node = new MeshInstance3D
         {
@@ -373,11 +373,12 @@ public partial class GameRoot : Node3D
 
     private static StandardMaterial3D MakeMaterial(
         Color color,
-        float emission = 0.0f,
+        float emissionEnergy = 0.0f,
         Texture2D texture = null,
         float textureScale = 1.0f,
         float roughness = 0.94f,
-        float metallic = 0.0f)
+        float metallic = 0.0f,
+        Color? emissive = null)
     {
         var material = new StandardMaterial3D
         {
@@ -412,20 +413,21 @@ public partial class GameRoot : Node3D
             material.Roughness = 1.0f;
             material.MetallicSpecular = 0.50f;
         }
-        if (emission > 0)
+        // Without an emissive colour the material glows in its own albedo colour.
+        if (emissionEnergy > 0)
         {
             material.EmissionEnabled = true;
-            material.Emission = color;
-            material.EmissionEnergyMultiplier = emission;
+            material.Emission = emissive ?? color;
+            material.EmissionEnergyMultiplier = emissionEnergy;
         }
         return material;
     }
 
     private static Color HunterColor(HunterArchetype archetype) => archetype switch
     {
-        HunterArchetype.Shade => new Color("#b30d3b"),
-        HunterArchetype.Entity => new Color("#7655c7"),
-        HunterArchetype.Ghost => new Color("#3aa89b"),
+        HunterArchetype.Caretaker => new Color("#b30d3b"),
+        HunterArchetype.Poltergeist => new Color("#7655c7"),
+        HunterArchetype.Mourner => new Color("#3aa89b"),
         HunterArchetype.Wraith => new Color("#e3d8ce"),
         _ => new Color("#b30d3b")
     };

@@ -39,9 +39,9 @@ public partial class GameRoot
         _appearanceModel=_previewHunter?CreateHunterVisual(hunter,_appearancePreview.HunterAdornment):CreateHiderVisual(_appearancePreview);
         _appearanceModel.RotationDegrees=new Vector3(0,-21,0);
         _appearanceStage.AddChild(_appearanceModel);
-        // The Shadow Savant adornment is taller, so it gets a larger orthographic frame and a
+        // The Antler Crown adornment is taller, so it gets a larger orthographic frame and a
         // higher eye and target. Everything is then multiplied by the figure scale.
-        var scale=FigureScale(_previewHunter?hunter:null); var tall=_previewHunter&&_appearancePreview.HunterAdornment==HunterAdornment.ShadowSavant;
+        var scale=FigureScale(_previewHunter?hunter:null); var tall=_previewHunter&&_appearancePreview.HunterAdornment==HunterAdornment.AntlerCrown;
         _appearanceCamera!.Size=(tall?2.53f:2.28f)*scale;
         _appearanceCamera.LookAtFromPosition(new Vector3(.23f,(tall?1.48f:1.39f)*scale,-3.2f),new Vector3(0,(tall?1.14f:1.02f)*scale,0),Vector3.Up);
     }
@@ -76,8 +76,8 @@ public partial class GameRoot
 
     private static string AcousticBus(SoundPropagation propagation)=>propagation.Boundary switch
     {
-        AcousticBoundary.DoorwayGap=>DoorEffectsBus,AcousticBoundary.OpenDoorway=>AjarDoorEffectsBus,AcousticBoundary.Solid=>MuffledAudioBus,
-        AcousticBoundary.Floor=>FloorEffectsBus,AcousticBoundary.Stair=>StairEffectsBus,_=>RoomAudioBus
+        AcousticBoundary.Door=>DoorEffectsBus,AcousticBoundary.AjarDoor=>AjarDoorEffectsBus,AcousticBoundary.Wall=>MuffledAudioBus,
+        AcousticBoundary.Floor=>FloorEffectsBus,AcousticBoundary.Stairwell=>StairEffectsBus,_=>RoomAudioBus
     };
 
     private static Vector3 AcousticOrigin(SoundPropagation propagation,Vector3 source)
@@ -87,7 +87,7 @@ public partial class GameRoot
         // the wall above or below.
         if(propagation.DoorEmergence is not{} gap)return source;
         var baseY=gap.Floor*FloorHeight;
-        return ToWorldPoint(gap.Doorway,Mathf.Clamp(source.Y,baseY,baseY+DoorLeafHeight));
+        return ToWorldPoint(gap.Position,Mathf.Clamp(source.Y,baseY,baseY+DoorLeafHeight));
     }
 
     private void RouteAcousticPlayers()
@@ -167,10 +167,17 @@ public partial class GameRoot
         AudioServer.AddBus();index=AudioServer.BusCount-1;AudioServer.SetBusName(index,name);return index;
     }
 
+    private static T EnsureBusEffect<T>(int bus,Func<T> create) where T:AudioEffect
+    {
+        // Also idempotent: the bus's first effect of this type is reused, otherwise create() is added.
+        for(var i=0;i<AudioServer.GetBusEffectCount(bus);i++)if(AudioServer.GetBusEffect(bus,i) is T effect)return effect;
+        var added=create();AudioServer.AddBusEffect(bus,added);return added;
+    }
+
     private void UpdateChaseMix(GameState state,ActorState listener,float delta)
     {
         _chaseSampleDelay-=delta;
-        var visible=state.Phase==RoundPhase.Hunt&&listener.Team==Team.Hiders&&listener.Condition is not(ActorCondition.Bound or ActorCondition.Captured);
+        var visible=state.Phase==RoundPhase.Hunting&&listener.Team==Team.Hider&&listener.Condition is not(ActorCondition.Escaped or ActorCondition.Captured);
         var listening=visible&&listener.CanAct&&!listener.HiddenSpotId.HasValue;
         // Threat is sampled every 0.08 s while the listener can hear. When the listener stops
         // being able to listen, the sample runs right away and the contact grace is cleared, so a
@@ -203,7 +210,7 @@ public partial class GameRoot
         var searching=Mathf.Clamp(_chaseSilence*1.65f,0,1);
         var fear=Mathf.Clamp(listener.Fear/100,0,1);
         var sprint=listener.IsSprinting?.18f:0;
-        var finale=FinalActRules.Stage(state)!=FinalStage.None;
+        var finale=FinalActRules.Stage(state)!=FinalActStage.None;
         var finalePulse=finale?.13f:0;
         // Tension is a clamped sum with a 0.24 floor. Fear 50, sprinting, proximity 0.5 and no
         // chase or finale give 0.24 + 0.16 + 0.18 + 0.15 = 0.73.
@@ -230,7 +237,7 @@ public partial class GameRoot
         var strongest=0f;var convincing=0f;
         foreach(var actor in state.Actors.Values)
         {
-            if(actor.Team!=Team.Hunters||actor.Floor!=listener.Floor||!actor.CanAct||actor.WraithCling.HasValue)continue;
+            if(actor.Team!=Team.Haunted||actor.Floor!=listener.Floor||!actor.CanAct||actor.WraithCling.HasValue)continue;
             var offset=listener.Position-actor.Position;
             // Hunters at or beyond 13.5 m are skipped before propagation runs. The check compares
             // squared lengths to avoid a square root.

@@ -212,7 +212,7 @@ public partial class GameRoot
 		var iron = MakeMaterial(new Color("#3b423f"), 0f, null, 1f, 0.71f, 0.61f);
 		switch (prop.Kind)
 		{
-			case HousePropKind.TicketCounter:
+			case HousePropKind.DepotTicketBooth:
 				Box(new Vector3(5.02f, 0.98f, 1.66f), Vector3.Up * 0.49f, crate);
 				Box(new Vector3(5.1f, 0.12f, 1.69f), Vector3.Up * 1.04f, iron);
 				Box(new Vector3(5.1f, 0.22f, 1.69f), Vector3.Up * 2.37f, crate);
@@ -225,7 +225,7 @@ public partial class GameRoot
 						Box(new Vector3(0.025f, 0.95f, 0.025f),
 							new Vector3(x * 0.806f + z * 0.238f, 1.77f, WraithLandingPoseSeconds), iron);
 				break;
-			case HousePropKind.FreightPallet:
+			case HousePropKind.DepotBench:
 				for (var z = 0; z < 4; z++)
 					Box(new Vector3(3.16f, 0.078f, 0.116f), new Vector3(0f, 0.46f, z * ManorAmbientEnergy - 0.25f), crate);
 				for (var i = 0; i < 3; i++)
@@ -257,14 +257,14 @@ public partial class GameRoot
 		var label = room.Kind switch
 		{
 			MansionRoomKind.TicketHall => "TICKETS     ·     LOST PROPERTY",
-			MansionRoomKind.SignalCabin => "NORTH SIGNAL     ·     CONTROL",
-			MansionRoomKind.Loading => "FREIGHT     /     No. 03",
+			MansionRoomKind.SignalTower => "NORTH SIGNAL     ·     CONTROL",
+			MansionRoomKind.FreightShed => "FREIGHT     /     No. 03",
 			_ => room.Name.ToUpperInvariant()
 		};
 		AddPrimitive(_houseRoot, new BoxMesh { Size = new Vector3(3.38f, 0.63f, 0.079f) }, plaque, sign);
 		_houseRoot.AddChild(new Label3D { Text = label, FontSize = DomeSectors, PixelSize = 0.0048f, OutlineSize = 4,
 			Modulate = new Color("#ead0a0"), Position = plaque + Vector3.Back * 0.051f });
-		if (room.Kind != MansionRoomKind.SignalCabin) return;
+		if (room.Kind != MansionRoomKind.SignalTower) return;
 		var board = plaque + new Vector3(2.8f, -0.89f, 0.06f);
 		AddPrimitive(_houseRoot, new BoxMesh { Size = new Vector3(2.9f, 0.61f, 0.25f) }, board, sign);
 		for (var i = 0; i < 12; i++)
@@ -283,8 +283,8 @@ public partial class GameRoot
 		// The train is built lazily on first use and then reused across rounds.
 		var train = _railDepotTrain ??= BuildRailDepotTrain(layout);
 		var bellTick = RailDepotCaseRules.DepartureBellTick(state);
-		var arrived = caseState.ExitReady(ObservatoryCaseSiteKind.RailYard);
-		var calling = bellTick > 0 && !arrived && state.Phase == RoundPhase.Playing;
+		var arrived = caseState.ExitReady(ObservatoryCaseSiteKind.DomeExit);
+		var calling = bellTick > 0 && !arrived && state.Phase == RoundPhase.Hunting;
 		var fixedDelta = _simulation.Config.FixedDelta;
 		var rawProgress = RailDepotCaseRules.ArrivalProgress(state, fixedDelta);
 		var reducedMotion = _reduceScareMotion || _cameraShake <= 0f;

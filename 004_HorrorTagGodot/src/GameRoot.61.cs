@@ -40,21 +40,21 @@ public partial class GameRoot : Node3D
         {
             var pivot = new Node3D { Name = name };
             engine.AddChild(pivot);
-            yv(pivot, new Vector3(0.89f, 1.36f, 0.075f), Vector3.Zero, paint, null);
-            yv(pivot, new Vector3(0.67f, 0.39f, 0.087f), new Vector3(0, 0.4f, 0), glass, null);
-            yv(pivot, new Vector3(0.07f, 0.23f, 0.079f), new Vector3(0.23f, -0.17f, -0.013f), brass, null);
+            AddNamedBox(pivot, new Vector3(0.89f, 1.36f, 0.075f), Vector3.Zero, paint, null);
+            AddNamedBox(pivot, new Vector3(0.67f, 0.39f, 0.087f), new Vector3(0, 0.4f, 0), glass, null);
+            AddNamedBox(pivot, new Vector3(0.07f, 0.23f, 0.079f), new Vector3(0.23f, -0.17f, -0.013f), brass, null);
             return pivot;
         }
         void BuildCarriageSide(float center, float span, float face)
         {
-            yv(engine, new Vector3(span, 0.87f, 0.11f), new Vector3(center, 1.31f, face), carriagePaint, null);
-            yv(engine, new Vector3(span, WraithSurfaceStride, 0.11f), new Vector3(center, 2.88f, face), carriagePaint, null);
-            yv(engine, new Vector3(span, 0.058f, 0.13f), new Vector3(center, 1.8f, face), brass, null);
+            AddNamedBox(engine, new Vector3(span, 0.87f, 0.11f), new Vector3(center, 1.31f, face), carriagePaint, null);
+            AddNamedBox(engine, new Vector3(span, WraithSurfaceStride, 0.11f), new Vector3(center, 2.88f, face), carriagePaint, null);
+            AddNamedBox(engine, new Vector3(span, 0.058f, 0.13f), new Vector3(center, 1.8f, face), brass, null);
             // Short sides, such as the 0.96 span beside the doorway, get one solid panel where a
             // row of windows would be too narrow to read.
             if (span < 1.5f)
             {
-                yv(engine, new Vector3(span, 1.1f, 0.11f), new Vector3(center, 2.33f, face), carriagePaint, null);
+                AddNamedBox(engine, new Vector3(span, 1.1f, 0.11f), new Vector3(center, 2.33f, face), carriagePaint, null);
                 return;
             }
             // Window count is span / 1.4 rounded, so a 10.9 span gives round(7.79) = 8 panes of
@@ -68,8 +68,8 @@ public partial class GameRoot : Node3D
                 // sits on the left edge of its slot, so the far right edge has no mullion of its
                 // own.
                 float x = center - span / 2f + (i + 0.5f) * width;
-                yv(engine, new Vector3(width - 0.13f, 0.79f, 0.09f), new Vector3(x, 2.29f, face), glass, null);
-                yv(engine, new Vector3(0.13f, 1.05f, 0.13f), new Vector3(x - width * 0.5f, 2.28f, face), castIron, null);
+                AddNamedBox(engine, new Vector3(width - 0.13f, 0.79f, 0.09f), new Vector3(x, 2.29f, face), glass, null);
+                AddNamedBox(engine, new Vector3(0.13f, 1.05f, 0.13f), new Vector3(x - width * 0.5f, 2.28f, face), castIron, null);
             }
         }
 
@@ -77,7 +77,7 @@ public partial class GameRoot : Node3D
         var dryPine = MakeMaterial(new Color("#7a583e"), 0, null, 1, 0.77f);
         var ballast = MakeMaterial(new Color("#666158"), 0, null, 1, 0.93f);
         var caution = MakeMaterial(new Color("#be9e63"), 0.28f, null, 1, 0.94f);
-        var sidingFloor = new StaticFloorBatches();
+        var sidingFloor = new StaticFloorBatches(0);
         // Ballast, sleepers and rails go into one static batch that is added to the house once
         // after it is filled. Anything added after AddTo below would not be part of that call.
         sidingFloor.Add("PassengerSidingBallast", new Vector3(0, -0.04f, trainZ), new Vector3(layout.Width, 0.12f, 3.64f), new Color("#3e3834"));
@@ -88,19 +88,19 @@ public partial class GameRoot : Node3D
         foreach (float z in new[] { -1f, 1f })
             sidingFloor.Add("PassengerSidingRail", new Vector3(0, 0.12f, trainZ + z * 0.74f), new Vector3(layout.Width, 0.12f, 0.1f), new Color("#62645b"));
         sidingFloor.AddTo(_houseRoot);
-        yv(terminal, new Vector3(4.76f, 0.11f, 2.8f), new Vector3(0, -0.02f, -0.2f), ballast, "BoardingApron");
-        yv(terminal, new Vector3(4.65f, 0.025f, 0.12f), new Vector3(0, 0.042f, -0.87f), caution, "BoardingSafetyLine");
+        AddNamedBox(terminal, new Vector3(4.76f, 0.11f, 2.8f), new Vector3(0, -0.02f, -0.2f), ballast, "BoardingApron");
+        AddNamedBox(terminal, new Vector3(4.65f, 0.025f, 0.12f), new Vector3(0, 0.042f, -0.87f), caution, "BoardingSafetyLine");
         foreach (float side in new[] { -1f, 1f })
         {
-            yv(terminal, new Vector3(0.07f, 0.027f, 1.63f), new Vector3(side * 0.97f, 0.043f, 0.07f), caution, null);
-            yv(terminal, new Vector3(0.13f, 2.68f, 0.18f), new Vector3(side * RailBoardingGateHalfWidth, 1.34f, 1.22f), castIron, null);
+            AddNamedBox(terminal, new Vector3(0.07f, 0.027f, 1.63f), new Vector3(side * 0.97f, 0.043f, 0.07f), caution, null);
+            AddNamedBox(terminal, new Vector3(0.13f, 2.68f, 0.18f), new Vector3(side * RailBoardingGateHalfWidth, 1.34f, 1.22f), castIron, null);
         }
         var barrier = AddPrimitive(terminal, new BoxMesh { Size = new Vector3(2.38f, 0.093f, 0.11f) }, new Vector3(0, 1.02f, 1.15f), carriagePaint);
         barrier.Name = "BoardingBarrier";
         var barrierPlate = MakeMaterial(new Color("#303633"), 0, null, 1, 0.77f);
         Label3D AddBoardingPlaque(Node3D parent, string name, Vector3 position, Vector3 size, StandardMaterial3D material)
         {
-            yv(parent, size, position, material, null);
+            AddNamedBox(parent, size, position, material, null);
             Label3D label = new Label3D
             {
                 Name = name,
@@ -115,7 +115,7 @@ public partial class GameRoot : Node3D
             return label;
         }
         var barrierLabel = AddBoardingPlaque(barrier, "BarrierInstructions", new Vector3(0, 0.085f, -0.069f), new Vector3(1.42f, 0.22f, 0.046f), barrierPlate);
-        yv(terminal, new Vector3(3.65f, 0.58f, 0.12f), new Vector3(0, 2.44f, 1.17f), castIron, null);
+        AddNamedBox(terminal, new Vector3(3.65f, 0.58f, 0.12f), new Vector3(0, 2.44f, 1.17f), castIron, null);
         var journeyInstructions = new Label3D
         {
             Name = "BoardingInstructions",
@@ -136,39 +136,39 @@ public partial class GameRoot : Node3D
             AddPrimitive(terminal, LowPolySphere(0.076f), new Vector3(side * 1.52f, 2.47f, 1.09f), leftLed);
             AddRailTrainLight(terminal, new Vector3(side * BenchmarkDoorApproach, 1.96f, 0.82f), new Color("#e6c28e"), 0.65f, 6.7f);
         }
-        yv(engine, new Vector3(7.3f, 0.44f, 2.7f), new Vector3(-6.05f, 0.7f, 0), castIron, null);
+        AddNamedBox(engine, new Vector3(7.3f, 0.44f, 2.7f), new Vector3(-6.05f, 0.7f, 0), castIron, null);
         Cylinder(engine, CupboardPullTime, 5.45f, new Vector3(-6.47f, 1.76f, 0), paint, Vector3.Back * (MathF.PI / 2f));
         Cylinder(engine, 0.97f, 0.26f, new Vector3(-9.21f, 1.76f, 0), castIron, Vector3.Back * (MathF.PI / 2f));
         foreach (float disc in new[] { -8.25f, -6.65f, -5.16f })
             Cylinder(engine, 0.934f, 0.086f, new Vector3(disc, 1.76f, 0), brass, Vector3.Back * (MathF.PI / 2f));
         Cylinder(engine, 0.19f, 0.82f, new Vector3(-8.41f, 3.04f, 0), castIron, Vector3.Zero);
         Cylinder(engine, 0.29f, 0.16f, new Vector3(-8.41f, 3.47f, 0), castIron, Vector3.Zero);
-        yv(engine, new Vector3(2.17f, 2.06f, 2.64f), new Vector3(-3.6f, 1.97f, 0), paint, null);
-        yv(engine, new Vector3(2.38f, 0.16f, 2.86f), new Vector3(-3.6f, 3.05f, 0), castIron, null);
-        yv(engine, new Vector3(0.15f, 0.25f, 2.67f), new Vector3(-9.77f, 0.57f, 0), carriagePaint, null);
+        AddNamedBox(engine, new Vector3(2.17f, 2.06f, 2.64f), new Vector3(-3.6f, 1.97f, 0), paint, null);
+        AddNamedBox(engine, new Vector3(2.38f, 0.16f, 2.86f), new Vector3(-3.6f, 3.05f, 0), castIron, null);
+        AddNamedBox(engine, new Vector3(0.15f, 0.25f, 2.67f), new Vector3(-9.77f, 0.57f, 0), carriagePaint, null);
         Cylinder(engine, WraithMouthLine, 0.19f, new Vector3(-9.42f, 2.33f, 0), brass, Vector3.Back * (MathF.PI / 2f));
         Cylinder(engine, 0.238f, 0.055f, new Vector3(-9.54f, 2.33f, 0), warmBone, Vector3.Back * (MathF.PI / 2f));
         foreach (float side in new[] { -1f, 1f })
         {
-            yv(engine, new Vector3(0.94f, 0.7f, 0.052f), new Vector3(-3.76f, 2.37f, side * 1.33f), glass, null);
-            yv(engine, new Vector3(6.53f, 0.08f, 0.13f), new Vector3(-6.11f, 0.46f, side * 0.99f), brass, null);
+            AddNamedBox(engine, new Vector3(0.94f, 0.7f, 0.052f), new Vector3(-3.76f, 2.37f, side * 1.33f), glass, null);
+            AddNamedBox(engine, new Vector3(6.53f, 0.08f, 0.13f), new Vector3(-6.11f, 0.46f, side * 0.99f), brass, null);
         }
         // With reduced flashes on, the headlamp energy drops from 1 to 0.53 while its range stays
         // the same.
         AddRailTrainLight(engine, new Vector3(-9.84f, 2.17f, 0), new Color("#d4ba87"), _reduceFlashes ? 0.53f : 1f, 8.6f);
-        yv(engine, new Vector3(0.97f, 0.16f, ServiceLiftPlaqueDepth), new Vector3(-2.31f, 0.54f, 0), castIron, null);
-        yv(engine, new Vector3(10.9f, 0.18f, 2.7f), new Vector3(3.64f, 0.7f, 0), castIron, null);
-        yv(engine, new Vector3(10.9f, 0.083f, 2.58f), new Vector3(3.64f, 0.835f, 0), dryPine, null);
-        yv(engine, new Vector3(11.2f, 0.21f, 2.92f), new Vector3(3.64f, 3.15f, 0), castIron, null);
-        yv(engine, new Vector3(10.9f, 0.13f, 2.53f), new Vector3(3.64f, 3.29f, 0), paint, null);
+        AddNamedBox(engine, new Vector3(0.97f, 0.16f, ServiceLiftPlaqueDepth), new Vector3(-2.31f, 0.54f, 0), castIron, null);
+        AddNamedBox(engine, new Vector3(10.9f, 0.18f, 2.7f), new Vector3(3.64f, 0.7f, 0), castIron, null);
+        AddNamedBox(engine, new Vector3(10.9f, 0.083f, 2.58f), new Vector3(3.64f, 0.835f, 0), dryPine, null);
+        AddNamedBox(engine, new Vector3(11.2f, 0.21f, 2.92f), new Vector3(3.64f, 3.15f, 0), castIron, null);
+        AddNamedBox(engine, new Vector3(10.9f, 0.13f, 2.53f), new Vector3(3.64f, 3.29f, 0), paint, null);
         foreach (float wall in new[] { -1.82f, 9.1f })
-            yv(engine, new Vector3(0.13f, 2.2f, 2.6f), new Vector3(wall, 1.99f, 0), carriagePaint, null);
+            AddNamedBox(engine, new Vector3(0.13f, 2.2f, 2.6f), new Vector3(wall, 1.99f, 0), carriagePaint, null);
         BuildCarriageSide(3.64f, 10.9f, 1.35f);
         // The near side is built in two pieces, 0.96 wide at -1.36 and 8.22 wide at 4.99, which
         // leaves the doorway gap around x = 0 where the steps and doors go.
         BuildCarriageSide(-1.36f, 0.96f, -1.35f);
         BuildCarriageSide(4.99f, 8.22f, -1.35f);
-        yv(engine, new Vector3(2.65f, 0.25f, 0.045f), new Vector3(3.7f, 1.33f, -1.43f), castIron, null);
+        AddNamedBox(engine, new Vector3(2.65f, 0.25f, 0.045f), new Vector3(3.7f, 1.33f, -1.43f), castIron, null);
         engine.AddChild(new Label3D
         {
             Text = "LAST STOP  ·  03", Position = new Vector3(3.7f, 1.33f, -1.46f), Rotation = Vector3.Up * MathF.PI,
@@ -176,21 +176,21 @@ public partial class GameRoot : Node3D
         });
         foreach (float arm in new[] { -1f, 1f })
         {
-            yv(engine, new Vector3(0.1f, 2.13f, 0.1f), new Vector3(arm * 0.94f, 1.89f, -1.36f), brass, null);
-            yv(engine, new Vector3(0.045f, 0.72f, 0.052f), new Vector3(arm * 0.77f, 1.43f, -1.66f), brass, null);
+            AddNamedBox(engine, new Vector3(0.1f, 2.13f, 0.1f), new Vector3(arm * 0.94f, 1.89f, -1.36f), brass, null);
+            AddNamedBox(engine, new Vector3(0.045f, 0.72f, 0.052f), new Vector3(arm * 0.77f, 1.43f, -1.66f), brass, null);
             foreach (float box in new[] { -8.66f, -7.52f, -6.38f, -4.95f, -0.8f, 0.36f, 7.15f, 8.31f })
             {
                 Cylinder(engine, 0.39f, 0.205f, new Vector3(box, 0.51f, arm * 0.76f), castIron, Vector3.Right * (MathF.PI / 2f));
                 Cylinder(engine, 0.1f, 0.235f, new Vector3(box, 0.51f, arm * 0.76f), brass, Vector3.Right * (MathF.PI / 2f));
             }
         }
-        yv(engine, new Vector3(1.83f, 0.15f, 0.5f), new Vector3(0, 0.5f, -1.61f), castIron, "CarriageStep");
-        yv(engine, new Vector3(1.83f, 0.14f, 0.42f), new Vector3(0, 0.27f, -1.99f), castIron, "LowerCarriageStep");
-        yv(engine, new Vector3(1.83f, 0.032f, 0.09f), new Vector3(0, 0.354f, -2.18f), caution, "CarriageStepNosing");
-        yv(engine, new Vector3(2.05f, 0.19f, 0.25f), new Vector3(0, 2.83f, -1.35f), brass, null);
-        yv(engine, new Vector3(0.84f, 0.075f, 0.38f), new Vector3(0, 2.98f, -0.66f), warmBone, null);
-        yv(engine, new Vector3(1.58f, 0.26f, 0.54f), new Vector3(1.9f, 1.13f, 0.88f), dryPine, null);
-        yv(engine, new Vector3(1.58f, 0.59f, 0.11f), new Vector3(1.9f, 1.47f, 1.11f), dryPine, null);
+        AddNamedBox(engine, new Vector3(1.83f, 0.15f, 0.5f), new Vector3(0, 0.5f, -1.61f), castIron, "CarriageStep");
+        AddNamedBox(engine, new Vector3(1.83f, 0.14f, 0.42f), new Vector3(0, 0.27f, -1.99f), castIron, "LowerCarriageStep");
+        AddNamedBox(engine, new Vector3(1.83f, 0.032f, 0.09f), new Vector3(0, 0.354f, -2.18f), caution, "CarriageStepNosing");
+        AddNamedBox(engine, new Vector3(2.05f, 0.19f, 0.25f), new Vector3(0, 2.83f, -1.35f), brass, null);
+        AddNamedBox(engine, new Vector3(0.84f, 0.075f, 0.38f), new Vector3(0, 2.98f, -0.66f), warmBone, null);
+        AddNamedBox(engine, new Vector3(1.58f, 0.26f, 0.54f), new Vector3(1.9f, 1.13f, 0.88f), dryPine, null);
+        AddNamedBox(engine, new Vector3(1.58f, 0.59f, 0.11f), new Vector3(1.9f, 1.47f, 1.11f), dryPine, null);
         AddRailTrainLight(engine, new Vector3(0, 2.54f, -0.4f), new Color("#f0c17c"), 1, 5.5f);
         var doorLabel = AddBoardingPlaque(engine, "VestibuleInstructions", new Vector3(0, 2.05f, 1.27f), new Vector3(1.12f, 0.24f, 0.046f), barrierPlate);
         // The vestibule plaque starts hidden even inside the hidden carriage, so showing the
@@ -323,7 +323,7 @@ public partial class GameRoot : Node3D
 
     private void AddCellarDryMargin(MansionRoom room, Vector3 center, Texture2D? stoneTexture)
     {
-        Vector2 interior = AcousticRules.WaterPatchHalfExtents(HouseStyle.FloodedCellar, room);
+        Vector2 interior = AcousticRules.WaterPatchHalfExtents(HouseStyle.FloodedEstate, room);
         Vector2 halfSize = room.Size / 2f - new Vector2(0.16f, 0.16f);
         // The band is the gap between the inset room half-size and the water patch half-extents.
         // For example, a 6 by 4 room with a 2.4 by 1.5 patch gives a halfSize of (2.84, 1.84) and

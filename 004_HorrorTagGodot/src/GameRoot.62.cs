@@ -12,7 +12,7 @@ public partial class GameRoot : Node3D
     {
         // Nothing is shown unless the incident is a room route crossing on a known floor, its
         // position lies in a route zone, and that zone's room has a registered fixture.
-        if (_simulation is null || incident.Kind != IncidentKind.RoomRouteCrossing
+        if (_simulation is null || incident.Kind != IncidentKind.RoomRouteCrossed
             || incident.Floor is not { } floor
             || RoomRouteRules.At(_simulation.State.House, floor, incident.Position)
                 is not { } zone || !_roomRouteFixtures.TryGetValue(zone.RoomId, out var fixture))
@@ -21,8 +21,8 @@ public partial class GameRoot : Node3D
         // fixture below.
         if (incident.SourceActorId == _localActorId)
             ShowActionFeedback(RoomRouteRules.CrossingCue(zone.Hazard));
-        // Dark water and open void zones give the cue but never a fixture wobble.
-        if (zone.Hazard is RoomRouteHazard.DarkWater or RoomRouteHazard.OpenVoid) return;
+        // Deep water and steam jet zones give the cue but never a fixture wobble.
+        if (zone.Hazard is RoomRouteHazard.DeepWater or RoomRouteHazard.SteamJet) return;
         // Binding the tween to the fixture ties its lifetime to that node, so it does not keep
         // running after the fixture leaves the tree.
         var t = GetTree().CreateTween().BindNode(fixture);
@@ -164,9 +164,9 @@ public partial class GameRoot : Node3D
     void AddScannedShelter(HideSpotState spot, Texture2D floorboards, MansionRoomKind? roomKind)
     {
         bool bed = HidingRules.IsBed(spot);
-        // Shutters and non-bed surfaces use the plain hide-spot visual and get no scanned model,
+        // Above spots and non-bed Under spots use the plain hide-spot visual and get no scanned model,
         // contact wear or legs.
-        if (spot.Kind == HideSpotKind.Shutter || (spot.Kind == HideSpotKind.Surface && !bed)) { AddHideSpotVisual(spot, floorboards); return; }
+        if (spot.Kind == HideSpotKind.Above || (spot.Kind == HideSpotKind.Under && !bed)) { AddHideSpotVisual(spot, floorboards); return; }
         // A cabinet that becomes a service cupboard returns here, so it never gets the scanned
         // cabinet model.
         if (!bed && TryAddServiceCupboard(spot, roomKind)) return;

@@ -11,13 +11,13 @@ public partial class GameRoot
         // Only the sign of the offset matters: the wear mark goes on whichever long face the
         // player approaches from.
         float side = MathF.CopySign(1f, spot.InteractionPosition.Y - spot.Position.Y);
-        float lift = spot.Kind == HideSpotKind.Bed ? LimbStance : ShutterLiftTime;
+        float lift = spot.Kind == HideSpotKind.Under ? LimbStance : ShutterLiftTime;
         // Slightly inside the footprint edge so the mark sits on the surface instead of floating
         // past it.
         float inboardFace = spot.FootprintHalfExtents.Y * 0.96f;
         var wear = MakeMaterial(new Color("#856c50"), 0f, wood, 1f, 0.47f);
         Vector3 position = Vector3.Up * lift + Vector3.Back * (side * inboardFace);
-        Vector3 size = new(spot.Kind == HideSpotKind.Bed ? 0.28f : 0.12f, 0.018f, 0.021f);
+        Vector3 size = new(spot.Kind == HideSpotKind.Under ? 0.28f : 0.12f, 0.018f, 0.021f);
         var mark = AddPrimitive(anchor, PracticalBox, position, wear, size, null, "ShelterHandWear");
         // Small wear marks fade out beyond 8 m to save draw calls where they can't be seen.
         mark.VisibilityRangeEnd = 8f;
@@ -26,17 +26,17 @@ public partial class GameRoot
 
     private void AddScannedProp(HouseProp prop)
     {
-        if (prop.Kind == HousePropKind.WorkerCart)
+        if (prop.Kind == HousePropKind.DepotWagon)
         {
             _propNodes[prop.Id] = BuildDepotWagon(prop);
             return;
         }
-        if (prop.Kind is HousePropKind.SawhorseWorkTable or HousePropKind.TimberRack or HousePropKind.StoredTimber)
+        if (prop.Kind is HousePropKind.DepotTicketBooth or HousePropKind.DepotBench or HousePropKind.DepotCargo)
         {
             _propNodes[prop.Id] = BuildDepotInteriorProp(prop);
             return;
         }
-        if (prop.Kind == HousePropKind.BestInNageExamTable)
+        if (prop.Kind == HousePropKind.ExamTable)
         {
             _propNodes[prop.Id] = AddExpeditionExamTable(prop);
             return;
@@ -59,7 +59,7 @@ public partial class GameRoot
         if (prop.Kind == HousePropKind.Armchair && currentHouse != null)
         {
             var room = HouseGeometry.FindRoom(currentHouse, prop.Floor, prop.Position)?.Kind;
-            if (room is MansionRoomKind.Bedroom or MansionRoomKind.Attic)
+            if (room is MansionRoomKind.MasterBedroom or MansionRoomKind.RafterStorage)
             {
                 _propNodes[prop.Id] = AddBedroomDresser(prop);
                 return;
@@ -194,13 +194,13 @@ public partial class GameRoot
         }
         var palette = room.Kind switch
         {
-            MansionRoomKind.Pantry => new TilePalette("#a69b7f", "#5b6558", "#a0977c", "#96896c", .38f, .65f),
-            MansionRoomKind.Pool => new TilePalette("#a6a599", "#6a7775", "#a1aaa5", "#82918b", 0.31f, 1.50f),
-            MansionRoomKind.ServiceLift => new TilePalette("#887c65", "#4d5a50", "#768d7e", "#61796c", .27f, 1.46f),
-            MansionRoomKind.WestStair => style == HouseStyle.Industrial
+            MansionRoomKind.Kitchen => new TilePalette("#a69b7f", "#5b6558", "#a0977c", "#96896c", .38f, .65f),
+            MansionRoomKind.Bathroom => new TilePalette("#a6a599", "#6a7775", "#a1aaa5", "#82918b", 0.31f, 1.50f),
+            MansionRoomKind.Laundry => new TilePalette("#887c65", "#4d5a50", "#768d7e", "#61796c", .27f, 1.46f),
+            MansionRoomKind.PowderRoom => style == HouseStyle.Asylum
                 ? new TilePalette("#858a7b", "#63776f", "#959f8b", "#748b78", .42f, 1.42f)
                 : new TilePalette("#978c6f", "#82785e", "#a49a83", "#948871", .45f, 1.22f),
-            MansionRoomKind.Wine => new TilePalette("#62635a", "#4d514b", "#616758", "#4c544a", .48f, .82f),
+            MansionRoomKind.BoilerRoom => new TilePalette("#62635a", "#4d514b", "#616758", "#4c544a", .48f, .82f),
             _ => null
         };
         // Returning false tells the caller this room kind has no service dressing.
@@ -300,7 +300,7 @@ public partial class GameRoot
     }
 
     /// <summary>Large masses use a shader, keeping the grouted tiles from becoming a triangle forest.</summary>
-    private Material MakeServiceTile(string first, string second, Vector2 count, bool checker)
+    private Material MakeServiceTile(string first, string second, Vector2 count, bool checker = false)
     {
         _serviceTileShader ??= new Shader
         {

@@ -522,92 +522,52 @@ public partial class GameRoot
 
         void ScanMaterial(Material material)
         {
-            // Only unique material resources are scanned, and each only once; shared materials are
-            // skipped.
-            if (!material.IsResourceUnique() || !materials.Add(material)) return;
-
-            void RegisterCompact(string property, string texture)
+            // Each material is scanned only once, which also stops a NextPass chain that loops
+            // back from recursing forever.
+            if (material is null || !materials.Add(material)) return;
+            ScanMaterial(material.NextPass);
+            if (material is StandardMaterial3D surface)
             {
-                if (texture.Length == 0) return;
-                // In the high tier, the compact suffix is cut off the path and ".tex" added to
-                // point to the full-size import; the low tier keeps the compact path.
-                paths[property] = high
-                    ? texture[..^PixelateImportHelper.CompactPropertySuffix.Length] + ".tex"
-                    : texture;
+                Queue(surface.AlbedoTexture, texture => surface.AlbedoTexture = texture);
+                Queue(surface.NormalTexture, texture => surface.NormalTexture = texture);
+                Queue(surface.AOTexture, texture => surface.AOTexture = texture);
+                Queue(surface.RoughnessTexture, texture => surface.RoughnessTexture = texture);
+                return;
             }
-
-            void RegisterStandard(string property, string name)
+            // Shader materials are scanned by uniform name, and only parameters currently holding
+            // a Texture2D are queued.
+            if (material is ShaderMaterial authored && authored.Shader is { } shader)
             {
-                var texture = $"res://assets/materials/{name}_n.png";
-                // A standard normal map is preferred when it exists; otherwise the compact texture
-                // is used.
-                if (ResourceLoader.Exists(texture))
+                foreach (var uniform in shader.GetShaderUniformList())
                 {
-                    paths[property] = texture;
-                    return;
-                }
-                RegisterCompact(property, $"res://assets/materials/{name}_c.tex");
-            }
-
-            void Add(string texture, Action<Texture2D> assign) =>
-                bindings.Add((texture, texture == $"{MansionAssetPath}/wainscot_front.png"
-                    ? _wainscotFrontCostumeTexture ?? assign
-                    : assign));
-
-            if (FloorMaterialTextu.TryGetValue(material, out var record))
-            {
-                RegisterCompact("albedo_texture", record.Texture);
-                Add(paths["albedo_texture"], assigned => record.Material.AlbedoTexture = assigned);
-            }
-            else if (MansionMaterialTextu.TryGetValue(material, out record))
-            {
-                var compactProperty = record.Normal ? "normal_texture" : "albedo_texture";
-                RegisterCompact(compactProperty, record.Texture);
-                // Only normal-mapped records whose compact file is in this list have a standard
-                // equivalent; any other file gets null and keeps the compact path.
-                var standardProperty = record.Normal && paths.TryGetValue(compactProperty, out var compactPath)
-                    ? (Path.GetFileName(compactPath) switch
-                    {
-                        "decrepit_wallpaper_c.tex" => "wall_decrepit_wallpaper",
-                        "damaged_plaster_c.tex" => "wall_damaged_plaster",
-                        "wood_floor_worn_c.tex" => "floor_wood_floor_worn",
-                        "pale_ritual_carpet_c.tex" => "floor_pale_ritual_carpet",
-                        "rough_linen_c.tex" => "accent_rough_linen",
-                        "dirty_carpet_c.tex" => "accent_dirty_carpet",
-                        _ => null
-                    })
-                    : null;
-
-                if (record.Sharpen && high && standardProperty != null)
-                {
-                    // The standard asset name comes from the second-highest tier in
-                    // CandidateLadder.
-                    RegisterStandard(standardProperty, CandidateLadder.Tiers[CandidateLadder.Tiers.Count - 2].Asset);
-                    Add(paths[standardProperty], assigned => record.Material.NormalTexture = assigned);
-                }
-                else
-                {
-                    Add(paths[compactProperty], assigned =>
-                    {
-                        if (record.Normal) record.Material.NormalTexture = assigned;
-                        else record.Material.AlbedoTexture = assigned;
-                    });
+                    var key = uniform.AsGodotDictionary()["name"].AsStringName();
+                    var value = authored.GetShaderParameter(key);
+                    if (value.VariantType == Variant.Type.Object && value.AsGodotObject() is Texture2D current)
+                        Queue(current, texture => authored.SetShaderParameter(key, texture));
                 }
             }
-            else if (FurnitureMaterialTextu.TryGetValue(material, out record) &&
-                     (high || record.Asset == "matchbox_brass_murals" || record.Normal))
+        }
+
+        // Only textures under the polyhaven root are swapped. Each path is resolved once and cached
+        // in paths, including a null result for textures without a replacement.
+        void Queue(Texture2D texture, Action<Texture2D> assign)
+        {
+            const string polyhaven = "res://assets/polyhaven/";
+            if (texture is null || !texture.ResourcePath.StartsWith(polyhaven, StringComparison.Ordinal)) return;
+            var path = texture.ResourcePath;
+            if (!paths.TryGetValue(path, out var replacement))
             {
-                RegisterStandard(record.Normal ? "normal_texture" : "albedo_texture", record.Asset);
-                Add(paths[record.Normal ? "normal_texture" : "albedo_texture"],
-                    assigned
-
-                    =>
-
-                    {
-                        if (record.Normal) record.Material.NormalTexture = assigned;
-                        else record.Material.AlbedoTexture = assigned;
-                    });
+                var parts = path.Substring(polyhaven.Length).Split('/');
+                // "set/file" and "set/4k/file" are accepted: "brick/4k/a.png" maps to "brick/a.png"
+                // on the low tier, and "brick/a.png" to "brick/4k/a.png" on the high tier.
+                if (parts.Length == 2 || (parts.Length == 3 && parts[1] == "4k"))
+                {
+                    replacement = $"{polyhaven}{parts[0]}/{(high ? "4k/" : "")}{parts[parts.Length - 1]}";
+                    if (replacement == path || !ResourceLoader.Exists(replacement, "Texture2D")) replacement = null;
+                }
+                paths.Add(path, replacement);
             }
+            if (replacement != null) bindings.Add((replacement, assign));
         }
     }
 
@@ -616,37 +576,37 @@ public partial class GameRoot
         return style switch
         {
             // White ceilings and walls plus teal and sage colour-coding.
-            HouseStyle.HospitalWard => new MansionTheme(
+            HouseStyle.Asylum => new MansionTheme(
                 "damaged_plaster", "damaged_plaster", new Color("#9eb9ad"),
                 new Color("#b5c4b0"), new Color("#878f8c"), new Color("#526e63"),
                 new Color("#9da89f"), new Color("#c6eee0"), new Color("#9aaaD2"),
                 new Color("#658774")),
-            HouseStyle.Library => new MansionTheme(
+            HouseStyle.HuntingLodge => new MansionTheme(
                 "wood_floor_worn", "wood_floor_worn", new Color("#b08b66"),
                 new Color("#ae9170"), new Color("#655747"), new Color("#3e2a20"),
                 new Color("#856347"), new Color("#ffd191"), new Color("#86a3c6"),
                 new Color("#683d32")),
-            HouseStyle.Manor => new MansionTheme(
+            HouseStyle.Victorian => new MansionTheme(
                 "damaged_plaster", "wood_floor_worn", new Color("#d0bb97"),
                 new Color("#baaa8e"), new Color("#928676"), new Color("#63755e"),
                 new Color("#aca890"), new Color("#edcba4"), new Color("#809eaa"),
                 new Color("#736d57")),
-            HouseStyle.Wallpapered => new MansionTheme(
+            HouseStyle.FloodedEstate => new MansionTheme(
                 "decrepit_wallpaper", "wood_floor_worn", new Color("#a0a89b"),
                 new Color("#92917d"), new Color("#74776e"), new Color("#454844"),
                 new Color("#656b61"), new Color("#e8bc9b"), new Color("#80a9bd"),
                 new Color("#594343")),
-            HouseStyle.DarkFurnished => new MansionTheme(
+            HouseStyle.Observatory => new MansionTheme(
                 "damaged_plaster", "wood_floor_worn", new Color("#838a83"),
                 new Color("#9a886e"), new Color("#666f73"), new Color("#314044"),
                 new Color("#655c51"), new Color("#e3ab72"), new Color("#9cbce8"),
                 new Color("#343e49")),
-            HouseStyle.Renovated => new MansionTheme(
+            HouseStyle.Outbuildings => new MansionTheme(
                 "damaged_plaster", "damaged_plaster", new Color("#777e76"),
                 new Color("#857f75"), new Color("#545f62"), new Color("#2e3e38"),
                 new Color("#68716b"), new Color("#f1cd8c"), new Color("#8499aa"),
                 new Color("#4c5149")),
-            HouseStyle.Office => new MansionTheme(
+            HouseStyle.RailDepot => new MansionTheme(
                 "wood_floor_worn", "wood_floor_worn", new Color("#8b8270"),
                 new Color("#827563"), new Color("#4f4840"), new Color("#544734"),
                 new Color("#665746"), new Color("#e8bd90"), new Color("#879da2"),
@@ -697,8 +657,8 @@ void fragment() {
     private void AddThemedGallery(MansionRoom room, MansionTheme theme,
         HouseStyle style, Vector3 center, string prefix)
     {
-        // Only the Hospital Ward gets painted guide lines instead of a runner.
-        if (style == HouseStyle.HospitalWard)
+        // Only the Asylum ward gets painted guide lines instead of a runner.
+        if (style == HouseStyle.Asylum)
         {
             for (var side = -1; side <= 1; side += 2)
             {
@@ -709,7 +669,7 @@ void fragment() {
             return;
         }
 
-        var runnerTexture = LoadMansionSurface(style == HouseStyle.Manor ? "rough_linen"
+        var runnerTexture = LoadMansionSurface(style == HouseStyle.Victorian ? "rough_linen"
             : "dirty_carpet");
         var runnerSize = AcousticRules.GeneratedCarpetHalfExtents(style, room) * 2f;
         AddBox(prefix + "Runner", center + new Vector3(0f, 0.018f, 0f),

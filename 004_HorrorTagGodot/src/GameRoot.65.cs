@@ -15,7 +15,7 @@ public partial class GameRoot
         Texture2D wood
     )
     {
-        if (style == HouseStyle.Clandestine)
+        if (style == HouseStyle.Outbuildings)
             return false;
 
         // Rooms with negative Y centre face the opposite wall, so every inward offset flips sign
@@ -52,13 +52,13 @@ public partial class GameRoot
             _houseRoot.AddChild(branch);
         }
 
-        if (style == HouseStyle.FormerSanatorium)
+        if (style == HouseStyle.Asylum)
         {
             string classification = room.Kind switch
             {
-                MansionRoomKind.Ward or MansionRoomKind.Dormitory => "PATIENT WARD",
-                MansionRoomKind.Entrance => "ADMISSIONS",
-                MansionRoomKind.Isolation or MansionRoomKind.QuietCell => "ISOLATION",
+                MansionRoomKind.Nursery or MansionRoomKind.ServantsQuarters => "PATIENT WARD",
+                MansionRoomKind.GrandFoyer => "ADMISSIONS",
+                MansionRoomKind.RitualRoom or MansionRoomKind.TrunkRoom => "ISOLATION",
                 _ => "RESTRICTED"
             };
             AddBox(
@@ -83,14 +83,14 @@ public partial class GameRoot
             return true;
         }
 
-        if (style == HouseStyle.GothicVilla)
+        if (style == HouseStyle.HuntingLodge)
         {
             if (
                 room.Kind
-                    is not (MansionRoomKind.Isolation
-                        or MansionRoomKind.Entrance
-                        or MansionRoomKind.GreatHall
-                        or MansionRoomKind.QuietCell)
+                    is not (MansionRoomKind.RitualRoom
+                        or MansionRoomKind.GrandFoyer
+                        or MansionRoomKind.DiningHall
+                        or MansionRoomKind.TrunkRoom)
             )
                 return false;
             AddBox(
@@ -118,12 +118,12 @@ public partial class GameRoot
         }
 
         if (
-            style == HouseStyle.FormerObservatory
+            style == HouseStyle.Observatory
             && room.Kind
-                is MansionRoomKind.Study
-                    or MansionRoomKind.Entrance
-                    or MansionRoomKind.Ward
-                    or MansionRoomKind.ComparativeAnatomy
+                is MansionRoomKind.Library
+                    or MansionRoomKind.GrandFoyer
+                    or MansionRoomKind.Nursery
+                    or MansionRoomKind.AnatomyTheatre
         )
         {
             AddBox(
@@ -234,7 +234,7 @@ public partial class GameRoot
             // use their own lighter pigment.
             bool observatoryGantry =
                 HorrorTag.Core.ObservatoryCaseGantryRules.IsGantry(house.Style, origin)
-                && destination.Kind == MansionRoomKind.ReturnGallery;
+                && destination.Kind == MansionRoomKind.DomeGallery;
             var anchor = SpatialPosition(
                 door.Position,
                 door.Floor,
@@ -292,7 +292,7 @@ public partial class GameRoot
         // and id 2 as well in the military asylum.
         bool service = house.Layout != null
             && (stair.Id >= 3
-                || (house.Style == HouseStyle.MilitaryAsylum && stair.Id == 2));
+                || (house.Style == HouseStyle.Asylum && stair.Id == 2));
         string section = service ? "SERVICE / " : string.Empty;
 
         void MarkLanding(int emerge, int arrive, string side, string arrow)

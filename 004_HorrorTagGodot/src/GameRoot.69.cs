@@ -60,7 +60,7 @@ public partial class GameRoot : Node3D
     void OnRematchMapVoteSelected(long index)
     {
         GameState? current = _onlineCurrentSnapshot;
-        if (current is not { Phase: RoundPhase.Puzzle } ) return;
+        if (current is not { Phase: RoundPhase.Waiting } ) return;
         DedicatedGameClient? client = _onlineClient;
         if (client is null) return;
         // The vote carries the round generation read from the same snapshot that passed the phase
@@ -125,7 +125,7 @@ public partial class GameRoot : Node3D
         // The desired point is passed through ResolveCameraPeek from the feet, so a hand cannot be
         // placed through geometry. A stair sample is used when a flight exists; otherwise the
         // height is the flat floor level.
-        Vector2 filtered=HidingRules.ResolveCameraPeek(house,houseFloor,new(feet.X,feet.Z),new(desired.X,desired.Z));
+        Vector2 filtered=HidingRules.ResolveCameraPeek(house,houseFloor,new(feet.X,feet.Z),new(desired.X,desired.Z),null);
         float floor=flight is not null&&StairContactRules.TrySample(flight,filtered,out StairContact lower)?lower.Height:houseFloor*FloorHeight;
         return new Vector3(filtered.X,floor+palmHeight,filtered.Y);
     }
@@ -160,9 +160,9 @@ public partial class GameRoot : Node3D
     void ToggleLobbyReady()
     {
         var current = _onlineCurrentSnapshot;
-        // The ready toggle is only allowed in the Puzzle phase, and only for the local player's
+        // The ready toggle is only allowed in the Waiting phase, and only for the local player's
         // entry in the waiting roster.
-        OnlinePlayer? local = current is { Phase: RoundPhase.Puzzle } ? _waitingRoster?.Players.FirstOrDefault(player => player.Id == _localActorId) : null;
+        OnlinePlayer? local = current is { Phase: RoundPhase.Waiting } ? _waitingRoster?.Players.FirstOrDefault(player => player.Id == _localActorId) : null;
         if (!(local?.CanReady ?? false)) return;
         _onlineClient?.Send(new SetLobbyReadyMessage(current!.RoundGeneration, !local!.Ready));
         // Resetting the poll timer asks for a fresh roster soon, so the Ready flag shown to the
@@ -188,7 +188,7 @@ public partial class GameRoot : Node3D
             _partyInvite = created.Invite;
         });
     }
-    async void OnJoinPartyPressed() => await RunPartyAction("Joining the party…", JoinPartyAsync);
+    async void OnJoinPartyPressed() => await RunPartyAction("Joining the party…", JoinPartyFromEntry);
     void OnPartyJoinCodeChanged(string _) => RefreshPartyControls();
     async void OnRefreshPartyPressed() => await RefreshPartyView();
     async void OnLeavePartyPressed() => await RunPartyAction("Leaving the party…", async (token) => { if (_partyCredentials is null || _partyView is null) return; await PartyApi.LeaveAsync(_partyCredentials, _partyView.Id, token); SetPartyView(null); });

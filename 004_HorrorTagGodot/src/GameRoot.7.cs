@@ -18,12 +18,12 @@ public partial class GameRoot
         // Team pings and voodoo incidents are consumed before anything else, so they never reach
         // the danger captions or the sounds below.
         if (ReceiveTeamPing(incident) || PresentVoodooIncident(incident)) return;
-        if (incident.Kind == IncidentKind.ActionFeedback)
+        if (incident.Kind == IncidentKind.ActionUnavailable)
         {
             if (incident.TargetActorId == _localActorId) ShowActionFeedback(incident.Detail);
             return;
         }
-        if (incident.Kind == IncidentKind.HazardFeedback)
+        if (incident.Kind == IncidentKind.RitualTacticHint)
         {
             // Hazard feedback is shown only to its target actor. Everyone else ignores it
             // entirely.
@@ -55,7 +55,7 @@ public partial class GameRoot
             return;
         }
         PlayFirstPersonGesture(incident);
-        if (incident.Kind == IncidentKind.CaseCaptureProgress)
+        if (incident.Kind == IncidentKind.ObservatoryCaseProgress)
         {
             PresentObservatoryCaseProgress(incident);
             return;
@@ -68,9 +68,9 @@ public partial class GameRoot
         QueueHunterAnimationIncident(incident);
         if (PresentLoosePropIncident(incident)) return;
         if (PresentManorAction(incident)) return;
-        // Wraith cues meant for another actor stop here, so the wraith branches further down play
+        // Watcher cues meant for another actor stop here, so the watcher branches further down play
         // only for the local target.
-        if (incident.Kind is IncidentKind.WraithLanding or IncidentKind.WraithEarlyWatch or IncidentKind.WraithEmerge
+        if (incident.Kind is IncidentKind.WatcherVanished or IncidentKind.WatcherNoticed or IncidentKind.WatcherAppeared
             && incident.TargetActorId != _localActorId) return;
         if (incident.Kind == IncidentKind.Lightning)
         {
@@ -78,7 +78,7 @@ public partial class GameRoot
             _thunderSound.Play();
             return;
         }
-        // Must stay ahead of the general Noise branch, which would also match a sourced,
+        // Must stay ahead of the general FloorCreak branch, which would also match a sourced,
         // untargeted creak.
         if (IsRoutineFloorboardCreak(incident))
         {
@@ -87,14 +87,14 @@ public partial class GameRoot
         }
         // Noise with a source, or with no target, plays the shared creak. The tick modulo 7 varies
         // the pitch in seven steps of 0.035.
-        if (incident.Kind == IncidentKind.Noise && (incident.SourceActorId is not null || incident.TargetActorId is null))
+        if (incident.Kind == IncidentKind.FloorCreak && (incident.SourceActorId is not null || incident.TargetActorId is null))
         {
             _creakSound.PitchScale = RailTrainStopAt + incident.Tick % 7 * 0.035f;
             _creakSound.VolumeDb = IncidentDb(incident, _creakSound, -6f);
             _creakSound.Play();
             return;
         }
-        if (incident.Kind == IncidentKind.Generator)
+        if (incident.Kind == IncidentKind.LightToggled)
         {
             // A case-insensitive substring test with a leading space picks the switch-on clip. Any
             // detail lacking " on" plays the switch-off clip.
@@ -103,7 +103,7 @@ public partial class GameRoot
                 : _switchOffStream, 1, IncidentDb(incident, _interactionSound, -9f));
             return;
         }
-        if (incident.Kind == IncidentKind.Relay)
+        if (incident.Kind == IncidentKind.LanternToggled)
         {
             // Relay counts "catches" as switching on as well.
             PlayInteraction(incident.Detail.Contains(" on", StringComparison.OrdinalIgnoreCase)
@@ -112,43 +112,43 @@ public partial class GameRoot
                 : _switchOffStream, 1, IncidentDb(incident, _interactionSound, -7f));
             return;
         }
-        if (incident.Kind == IncidentKind.FlashCharm && incident.Detail == "FlashCharm")
+        if (incident.Kind == IncidentKind.ToolUsed && incident.Detail == "FlashCharm")
         {
             PlayInteraction(_matchStream, ShutterLiftTime, IncidentDb(incident, _interactionSound, -4f));
             return;
         }
-        if (incident.Kind == IncidentKind.StandLoss)
+        if (incident.Kind == IncidentKind.FloorChanged)
         {
             PlayFloorImpact(incident);
             return;
         }
-        if (incident.Kind == IncidentKind.HunterSpecial)
+        if (incident.Kind == IncidentKind.HunterTelltale)
         {
             PresentHunterTelltale(incident);
             return;
         }
-        if (incident.Kind == IncidentKind.RevealPulse)
+        if (incident.Kind == IncidentKind.LocationRevealed)
         {
             _creakSound.PitchScale = 1.65f;
             _creakSound.VolumeDb = IncidentDb(incident, _creakSound, -4f, MotifSpaceBetweenPhrases);
             _creakSound.Play();
             return;
         }
-        if (incident.Kind == IncidentKind.WraithLanding)
+        if (incident.Kind == IncidentKind.WatcherVanished)
         {
             _creakSound.PitchScale = WraithLandingPoseSeconds;
             _creakSound.VolumeDb = IncidentDb(incident, _creakSound, -16f, 22f);
             _creakSound.Play();
             return;
         }
-        if (incident.Kind == IncidentKind.WraithEarlyWatch)
+        if (incident.Kind == IncidentKind.WatcherNoticed)
         {
             _creakSound.PitchScale = 0.58f;
             _creakSound.VolumeDb = IncidentDb(incident, _creakSound, -9f, 24f);
             _creakSound.Play();
             return;
         }
-        if (incident.Kind == IncidentKind.WraithEmerge)
+        if (incident.Kind == IncidentKind.WatcherAppeared)
         {
             _creakSound.PitchScale = 1.7f;
             _creakSound.VolumeDb = IncidentDb(incident, _creakSound, -15f, 22f);
@@ -156,7 +156,7 @@ public partial class GameRoot
             return;
         }
         // Only a local target gets the jumpscare. Other actors see the nearby-attack presentation.
-        if (incident.Kind is IncidentKind.Stun or IncidentKind.Scream or IncidentKind.Poison)
+        if (incident.Kind is IncidentKind.JumpscareHit or IncidentKind.ActorCaptured or IncidentKind.ActorTagged)
         {
             if (incident.TargetActorId == _localActorId) PresentJumpscareIncident(incident);
             else PresentNearbyAttack(incident);
@@ -165,14 +165,14 @@ public partial class GameRoot
 
     /// <summary>
     /// Matches only the exact creak text with ordinal comparison, so any rewording falls through to
-    /// the generic Noise branch.
+    /// the generic FloorCreak branch.
     /// </summary>
     private static bool IsRoutineFloorboardCreak(WorldIncident incident) =>
-        incident.Kind == IncidentKind.Noise && incident.SourceActorId is not null && incident.TargetActorId is null
+        incident.Kind == IncidentKind.FloorCreak && incident.SourceActorId is not null && incident.TargetActorId is null
         && incident.Detail.Equals("The floorboards creaked.", StringComparison.Ordinal);
 
     /// <summary>
-    /// On the Hard, Soft and Stairs surfaces, and whenever no state or local actor exists, the flat
+    /// On the Wood, Carpet and Stairs surfaces, and whenever no state or local actor exists, the flat
     /// floorboard clip plays. Other surfaces borrow a spatial footstep take.
     /// </summary>
     private void PlayFloorboardCreak(WorldIncident incident, float pitchBase = 0.68f, float baseDb = -4f)
@@ -182,11 +182,11 @@ public partial class GameRoot
         {
             var floor = ResolveIncidentFloor(incident, listener);
             var surface = AcousticRules.SurfaceAt(state.House, floor, incident.Position);
-            if (surface is not (AcousticSurface.Hard or AcousticSurface.Soft or AcousticSurface.Stairs))
+            if (surface is not (AcousticSurface.Wood or AcousticSurface.Carpet or AcousticSurface.Stairs))
             {
                 var recordings = FootstepTakes(surface, false);
                 var propagation = AcousticRules.Propagation(
-                    state.House, listener.Floor, listener.Position, floor, incident.Position, audibleRange: 19f);
+                    state.House, listener.Floor, listener.Position, floor, incident.Position, maxRange: 19f);
                 // An inaudible creak, or a surface with no takes, plays nothing at all. It does
                 // not fall back to the flat clip.
                 if (propagation.IsAudible && recordings.Length > 0)
@@ -198,7 +198,7 @@ public partial class GameRoot
                         AcousticBus(propagation),
                         -8f - propagation.TotalLossDb,
                         InspectionReactionSeconds + incident.Tick % 5 * 0.032f,
-                        bypassBusEffects: false);
+                        priority: false);
                 }
                 // Returns even when nothing played, so the flat clip never doubles a spatial take.
                 return;
@@ -217,8 +217,8 @@ public partial class GameRoot
         if (_simulation is null || !_simulation.State.Actors.TryGetValue(_localActorId, out var local)) return;
         var state = _simulation.State;
         UpdateChaseMix(state, local, delta);
-        var playingSurvivor = state.Phase == RoundPhase.Playing && local.Team == Team.Survivor
-            && local.Condition is not (ActorCondition.Dead or ActorCondition.Escaped);
+        var playingSurvivor = state.Phase == RoundPhase.Hunting && local.Team == Team.Hider
+            && local.Condition is not (ActorCondition.Captured or ActorCondition.Escaped);
         var target = playingSurvivor
             ? Mathf.Max(Mathf.Clamp(local.Fear / 190f, 0f, 1f), MathF.Max(_hunterProximity * ListeningReactionSeconds, _chaseMix))
             : 0f;
@@ -387,8 +387,8 @@ public partial class GameRoot
         AcousticSurface surface,
         FootstepPlaybackState playback)
     {
-        var heavyBoots = actor.Team == Team.Hunter
-            && actor.HunterArchetype is HunterArchetype.Reaper or HunterArchetype.Bruiser;
+        var heavyBoots = actor.Team == Team.Haunted
+            && actor.HunterArchetype is HunterArchetype.Mourner or HunterArchetype.Caretaker;
         var takes = FootstepTakes(surface, heavyBoots);
         // Indexes the array directly, so FootstepTakes must return a non-empty array.
         return takes[playback.NextVariant(takes.Length)];
@@ -396,7 +396,7 @@ public partial class GameRoot
 
     private AudioStreamWav[] FootstepTakes(AcousticSurface surface, bool heavyBoots)
     {
-        // Arms are tried in order. Concrete must come before the combined Stone-or-Concrete arm,
+        // Arms are tried in order. Concrete must come before the combined Tile-or-Concrete arm,
         // and Grass falls back to carpet, then to wood.
         return surface switch
         {
@@ -407,13 +407,13 @@ public partial class GameRoot
             AcousticSurface.Debris => _debrisFootsteps,
             // CC0 cast concrete and uncarpeted landing stone are distinct receivers.
             AcousticSurface.Concrete when _concreteFootsteps.Length != 0 => _concreteFootsteps,
-            AcousticSurface.Stone or AcousticSurface.Concrete when _stoneFootsteps.Length != 0 => _stoneFootsteps,
-            AcousticSurface.Soft when _carpetFootsteps.Length != 0 => _carpetFootsteps,
-            AcousticSurface.Wet => _wetFootsteps,
+            AcousticSurface.Tile or AcousticSurface.Concrete when _stoneFootsteps.Length != 0 => _stoneFootsteps,
+            AcousticSurface.Carpet when _carpetFootsteps.Length != 0 => _carpetFootsteps,
+            AcousticSurface.Water => _wetFootsteps,
             AcousticSurface.Blood => _bloodFootsteps,
             AcousticSurface.Stairs when heavyBoots && _heavyStairFootsteps.Length != 0 => _heavyStairFootsteps,
             AcousticSurface.Stairs => _stairFootsteps,
-            AcousticSurface.Hard when heavyBoots && _hunterBootsteps.Length != 0 => _hunterBootsteps,
+            AcousticSurface.Wood when heavyBoots && _hunterBootsteps.Length != 0 => _hunterBootsteps,
             _ => _woodFootsteps
         };
     }
@@ -433,12 +433,12 @@ public partial class GameRoot
             _simulation!.State.House,
             _simulation.Config,
             delta);
-        if (motion.Kind == FootstepMotionKind.Silent)
+        if (motion.Kind == FootstepMotionKind.Suppressed)
         {
             StopFootstepVoices();
             return;
         }
-        if (motion.Kind is FootstepMotionKind.Reset or FootstepMotionKind.Teleport
+        if (motion.Kind is FootstepMotionKind.Discontinuous
             || (!motion.Landed && motion.Travelled <= 0f))
             return;
         var contact = SampleStrideContact(local, _localFootstepState.Sequence, motion.Landed);
@@ -480,7 +480,7 @@ public partial class GameRoot
         var horizontal = new System.Numerics.Vector2(point.X, point.Z);
         var flight = StairContactRules.FindFlight(house, actor.Floor, actor.Position);
         var stair = default(StairContact);
-        if (flight is not null && StairContactRules.TrySample(flight, horizontal, ref stair))
+        if (flight is not null && StairContactRules.TrySample(flight, horizontal, out stair))
         {
             var stairPoint = new Vector3(point.X, stair.Height, point.Z);
             // UpperLanding is null on a tread. On a landing it is true for the upper one and false
@@ -505,7 +505,7 @@ public partial class GameRoot
             listener.Position,
             contact.Floor,
             new System.Numerics.Vector2(contact.Point.X, contact.Point.Z),
-            audibleRange: 14f);
+            maxRange: 14f);
         if (!propagation.IsAudible)
             return;
         PlaySpatialContactSound(
@@ -568,7 +568,7 @@ public partial class GameRoot
         var surfaceMix = AcousticRules.FootstepFor(surface, sequence, gait);
         // Survivors keep the surface gain, with pitch held within 0.7 to 1.02 and their own
         // stride.
-        if (actor.Team != Team.Hunter)
+        if (actor.Team != Team.Haunted)
             return surfaceMix with
             {
                 Pitch = Math.Clamp(surfaceMix.Pitch, 0.7f, 1.02f),
@@ -577,13 +577,13 @@ public partial class GameRoot
             };
         var (pitch, gain, stride) = actor.HunterArchetype switch
         {
-            HunterArchetype.Reaper => (-0.06f, 2f, 1.03f),
-            HunterArchetype.Watcher => (0.04f, -9f, ShutterLiftTime),
-            HunterArchetype.Bruiser => (-0.11f, 3.5f, ListeningOnset),
-            HunterArchetype.Spectre => (0.13f, -4f, 0.76f),
+            HunterArchetype.Mourner => (-0.06f, 2f, 1.03f),
+            HunterArchetype.Wraith => (0.04f, -9f, ShutterLiftTime),
+            HunterArchetype.Caretaker => (-0.11f, 3.5f, ListeningOnset),
+            HunterArchetype.PorcelainDoll => (0.13f, -4f, 0.76f),
             _ => (0f, 0f, 1f)
         };
-        // A Reaper on a surface pitch of 1.0 gets 0.94 at +2 dB, with a stride 1.03 times as long.
+        // A Mourner on a surface pitch of 1.0 gets 0.94 at +2 dB, with a stride 1.03 times as long.
         // Pitch stays within 0.68 to 1.08.
         return new FootstepAcoustics(
             Math.Clamp(surfaceMix.Pitch + pitch, 0.68f, 1.08f),

@@ -37,10 +37,10 @@ public partial class GameRoot : Node3D
         {
             if (_partyCredentials is PartyCredentials identity && SelectedPartyMember() is PartyMember member)
             {
-                await PartyApi.SubmitReportAsync(identity, new PartyReport(
+                await PartyApi.ReportAsync(identity,
                     member.MemberId,
                     (PartyReportReason)reason,
-                    "Reported from the party panel."), token);
+                    "Reported from the party panel.", token);
                 _partyFeedback.Text = "Report submitted.";
             }
         });

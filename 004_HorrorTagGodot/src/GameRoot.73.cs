@@ -80,32 +80,32 @@ public partial class GameRoot : Node3D
                 return;
             if (StartTick < 0)
                 StartTick = state.Tick;
-            OpeningObserved |= state.Phase is RoundPhase.Opening;
+            OpeningObserved |= state.Phase is RoundPhase.Hiding;
             switch (session.Stage)
             {
                 // Zero means "not yet seen", so only the first tick in each stage is kept; a stage
                 // first reached on tick zero would be overwritten later.
-                case ObservatoryCaseStage.FindEvidence when HuntTick == 0:
+                case ObservatoryCaseStage.Hunt when HuntTick == 0:
                     HuntTick = state.Tick;
                     break;
-                case ObservatoryCaseStage.ExitHouse when ExtractionTick == 0:
+                case ObservatoryCaseStage.Extraction when ExtractionTick == 0:
                     ExtractionTick = state.Tick;
                     break;
             }
             // Escape is only credited once the driver has extracted and the round has reached the
             // results phase.
-            if (!driver.Extracted || state.Phase is not RoundPhase.Results)
+            if (!driver.Extracted || state.Phase is not (RoundPhase.HidersWon or RoundPhase.HauntedWon))
                 return;
             if (EscapeTick == 0)
             {
-                // The escape tick is the last time the exit station was used; Last throws if the
+                // The escape tick is the last escape logged at the exit station; Last throws if the
                 // journal has no such entry.
-                var final = session.Journal.Last(item => item.Kind is ObservatoryCaseEventKind.StationUsed
+                var final = session.Journal.Last(item => item.Kind is ObservatoryCaseEventKind.Escaped
                     && item.SiteKind == driver.Exit);
                 EscapeTick = final.Tick;
-                // StationsUsed counts house visits from the journal, not station uses, and is read
-                // once alongside the escape tick.
-                StationsUsed = session.Journal.Count(item => item.Kind is ObservatoryCaseEventKind.HouseVisited);
+                // StationsUsed counts the station activations in the journal and is read once
+                // alongside the escape tick.
+                StationsUsed = session.Journal.Count(item => item.Kind is ObservatoryCaseEventKind.StationActivated);
             }
             // EndTick is taken on the first results frame where the debrief is shown, which also
             // finishes the round.
@@ -140,20 +140,27 @@ public partial class GameRoot : Node3D
     {
         /// <summary>
         /// A complete round needs every phase tick in order, starting at tick zero, with at least
-        /// three house visits, a visible debrief and no driver failure.
+        /// three station activations, a visible debrief and no driver failure.
         /// </summary>
         public bool Complete => StartTick == 0 && OpeningObserved && HuntTick > StartTick
             && ExtractionTick > HuntTick && EscapeTick >= ExtractionTick && EndTick >= EscapeTick
             && StationsUsed >= 3 && DebriefVisible && Failure is null;
     }
 
-    private sealed partial class CaseRouteDiagnostic(ObservatoryCaseSiteKind[] stops)
+    /// <summary>
+    /// primary picks the main route (stations 0-2 and the dome exit) over the alternate one
+    /// (stations 3-4 and the garage exit); autoHost is null for a solo route and otherwise tells
+    /// whether this survivor hosts a two-player route.
+    /// </summary>
+    private sealed partial class CaseRouteDiagnostic(bool primary, int tickRate, bool? autoHost = null)
     {
-        private bool _routeFlag;
-        private int _routeCounter;
-        private bool? _routeChoice;
+        private bool _routeFlag = primary;
+        private int _routeCounter = tickRate;
+        private bool? _routeChoice = autoHost;
         private const float TeamCoverDistance = 3.25f;
-        private readonly ObservatoryCaseSiteKind[] _stops = stops;
+        private readonly ObservatoryCaseSiteKind[] _stops = primary
+            ? [ObservatoryCaseSiteKind.Darkroom, ObservatoryCaseSiteKind.DomeShutter, ObservatoryCaseSiteKind.DomeSignal, ObservatoryCaseSiteKind.DomeExit]
+            : [ObservatoryCaseSiteKind.WorkshopCrank, ObservatoryCaseSiteKind.GarageShutter, ObservatoryCaseSiteKind.GarageExit];
         /// <summary>
         /// The last stop on the route is treated as the exit station.
         /// </summary>

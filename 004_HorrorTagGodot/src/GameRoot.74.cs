@@ -23,25 +23,25 @@ public partial class GameRoot
             // Passing the current flashlight state through means the driver never toggles the
             // light by itself.
             PlayerCommand command = input with { Movement = Vector2.Zero, Sprint = false, Interact = false, Crouch = false, ToggleFlashlight = actor.FlashlightOn, Tool = null };
-            if (actor.Condition == ActorCondition.Extracted)
+            if (actor.Condition == ActorCondition.Escaped)
             {
                 // An extracted survivor has to have a logged escape through the chosen exit while
-                // the other exit is still not ready. When aex is set or the round is already won,
-                // that escape must have come through this exit on its own, and anything else stops
-                // the run.
-                if (!(route.Journal.Any(entry => entry.Kind == ObservatoryCaseEventKind.ExitEscaped && entry.ActorId == actor.Id && entry.SiteKind == Exit) && !route.ExitReady(OtherExit(Exit)) && (aex != null || state.Phase == RoundPhase.RoundWon)))
+                // the other exit is still not ready. When _routeChoice is set or the round is
+                // already won, that escape must have come through this exit on its own, and anything
+                // else stops the run.
+                if (!(route.Journal.Any(entry => entry.Kind == ObservatoryCaseEventKind.Escaped && entry.ActorId == actor.Id && entry.SiteKind == Exit) && !route.ExitReady(OtherExit(Exit)) && (_routeChoice != null || state.Phase == RoundPhase.HidersWon)))
                     throw new InvalidOperationException("The selected exit did not record an independent escape.");
                 Extracted = true;
                 return command;
             }
             // While the solo self-release window is open, a downed survivor does nothing but hold
             // interact.
-            if (actor.Condition == ActorCondition.Incapacitated && state.Tick < route.SoloSelfReleaseUntilTick)
+            if (actor.Condition == ActorCondition.Captured && state.Tick < route.SoloSelfReleaseUntilTick)
             {
                 command = command with { Interact = true };
                 return command;
             }
-            if (aex != null && actor.Condition == ActorCondition.Incapacitated && state.Phase == RoundPhase.RoundActive
+            if (_routeChoice != null && actor.Condition == ActorCondition.Captured && state.Phase == RoundPhase.Hunting
                 && state.MissionRescues.TryGetValue(actor.Id, out var selfRescue) && !selfRescue.Used)
             {
                 // Interact is held only once this actor's rescue-signal tick has come. A missing
@@ -51,13 +51,13 @@ public partial class GameRoot
             }
             // Reaching this point requires a playable phase and a survivor who can act. Any other
             // state is taken as a broken route and throws instead of idling.
-            if (state.Phase is not (RoundPhase.HouseOpen or RoundPhase.RoundActive) || !actor.CanAct) throw new InvalidOperationException($"The route is no longer playable. Phase={state.Phase}; survivor={actor.Condition}.");
+            if (state.Phase is not (RoundPhase.Hiding or RoundPhase.Hunting) || !actor.CanAct) throw new InvalidOperationException($"The route is no longer playable. Phase={state.Phase}; survivor={actor.Condition}.");
             if (actor.HiddenSpotId != null) return command with { Interact = true };
             var kind = _stops[_stop];
             // Stations that the journal already shows as activated are skipped, and the cached
             // topology is reset so a new path gets planned. Exits never get skipped, so the stop
             // list has to end in an exit or the index goes out of range.
-            while (!ObservatoryCaseRules.IsExit(kind) && route.Journal.Any(entry => entry.Kind == ObservatoryCaseEventKind.FirstActivation && entry.SiteKind == kind))
+            while (!ObservatoryCaseRules.IsExit(kind) && route.Journal.Any(entry => entry.Kind == ObservatoryCaseEventKind.StationActivated && entry.SiteKind == kind))
             {
                 GD.Print($"CASE_ROUTE_STATION {state.House.Style} {kind} tick={state.Tick}");
                 kind = _stops[++_stop];
@@ -67,20 +67,20 @@ public partial class GameRoot
             int destinationFloor = site.Floor;
             // On the rail depot variant the dock manifest desk target moves along +Y by
             // ScareHoldAfterImpact, so the survivor waits beside the desk and not on it.
-            var destination = RailDepotCaseRules.Applies(state) && kind == ObservatoryCaseSiteKind.DockManifestDesk ? site.Position + Vector2.UnitY * ScareHoldAfterImpact : site.Position;
-            var hunter = state.Actors.Values.Single(candidate => candidate.Team == Team.Hunter);
+            var destination = RailDepotCaseRules.Applies(state) && kind == ObservatoryCaseSiteKind.DomeExit ? site.Position + Vector2.UnitY * ScareHoldAfterImpact : site.Position;
+            var hunter = state.Actors.Values.Single(candidate => candidate.Team == Team.Haunted);
             var toHunter = hunter.Position - actor.Position;
             double distanceSquared = toHunter.LengthSquared();
             // The hunter counts as seen only within 8 units (64 squared), on the same floor, with
             // clear line of sight, and only once the round is active.
-            bool seesHunter = state.Phase == RoundPhase.RoundActive && hunter.Floor == actor.Floor && distanceSquared <= 64 && HouseGeometry.HasLineOfSight(state.House, actor.Floor, actor.Position, hunter.Position);
-            bool hostExit = aex != null && !aev && state.House.Style == HouseStyle.FloodedObservatory;
+            bool seesHunter = state.Phase == RoundPhase.Hunting && hunter.Floor == actor.Floor && distanceSquared <= 64 && HouseGeometry.HasLineOfSight(state.House, actor.Floor, actor.Position, hunter.Position);
+            bool hostExit = _routeChoice != null && !_routeFlag && state.House.Style == HouseStyle.Observatory;
             bool signalledRescue = false;
             // A signalled teammate still needs help while they are downed and their mission rescue
             // has not been used. A missing rescue entry reads as the default value, which counts
             // as unused.
-            bool rescuePending = _signalledSurvivor is { } signalledId && state.Actors.TryGetValue(signalledId, out var signalledActor) && signalledActor.Condition == ActorCondition.Incapacitated && !state.MissionRescues.GetValueOrDefault(signalledActor.Id).Used;
-            bool serviceCover = hostExit && aex == false && _stop == 1;
+            bool rescuePending = _signalledSurvivor is { } signalledId && state.Actors.TryGetValue(signalledId, out var signalledActor) && signalledActor.Condition == ActorCondition.Captured && !state.MissionRescues.GetValueOrDefault(signalledActor.Id).Used;
+            bool serviceCover = hostExit && _routeChoice == false && _stop == 1;
             bool signalFire = hostExit && seesHunter && hunter.CanAct;
             // Going to the signalled teammate takes priority, except during service cover at stop
             // 1 or when the hunter is in view at the host exit.
@@ -101,7 +101,7 @@ public partial class GameRoot
                 // The station belongs to the other player when this survivor's role flag does not
                 // match HostOperates for the stop. This survivor then only escorts or waits and
                 // never activates it.
-                if (aex is bool hostOperates && !ObservatoryCaseRules.IsExit(kind) && hostOperates != HostOperates(_stop))
+                if (_routeChoice is bool hostOperates && !ObservatoryCaseRules.IsExit(kind) && hostOperates != HostOperates(_stop))
                 {
                     signalledRescue = true;
                     if (_stop == 0)
@@ -115,10 +115,10 @@ public partial class GameRoot
                     }
                     if (hostExit && _stop == 1)
                     {
-                        // Service cover starts one time on first arrival, lasts 7 × aew ticks, and
-                        // remembers where it began. A value of zero means cover has not started
-                        // yet.
-                        if (_serviceCoverUntilTick == 0) (_serviceCoverUntilTick, _serviceCoverOrigin) = (state.Tick + 7 * aew, actor.Position);
+                        // Service cover starts one time on first arrival, lasts 7 × _routeCounter
+                        // ticks, and remembers where it began. A value of zero means cover has not
+                        // started yet.
+                        if (_serviceCoverUntilTick == 0) (_serviceCoverUntilTick, _serviceCoverOrigin) = (state.Tick + 7 * _routeCounter, actor.Position);
                         if (state.Tick < _serviceCoverUntilTick) return WaitForTeammate(state, actor, hunter, destination, seesHunter, command, true, true);
                     }
                     // At the host exit, stop 0 waits from anywhere the site can be reached.
@@ -132,7 +132,7 @@ public partial class GameRoot
                 {
                     return WaitForTeammate(state, actor, hunter, destination, seesHunter, command, false);
                 }
-                if (!signalledRescue && ObservatoryCaseRules.CanActivate(state, actor, site, 1f / aew))
+                if (!signalledRescue && ObservatoryCaseRules.CanActivate(state, actor, site, 1f / _routeCounter))
                 {
                     command = command with { Interact = true };
                     return command;
@@ -157,10 +157,10 @@ public partial class GameRoot
             Vector2 toward = nextPoint - actor.Position;
             float distance = toward.Length();
             if (_lastFloor != actor.Floor || Vector2.DistanceSquared(_lastPosition, actor.Position) >= 0.04f || distance < 0.2f) (_lastFloor, _lastPosition, _lastProgressTick) = (actor.Floor, actor.Position, state.Tick);
-            // No movement for aew × 10 ticks counts as a stall and throws. Progress means changing
-            // floor, moving at least 0.2 units (0.04 squared), or being within 0.2 of the next
-            // point.
-            if (state.Tick - _lastProgressTick >= aew * 10) throw new InvalidOperationException($"Movement stalled approaching {kind} at {actor.Position}, floor {actor.Floor}, toward {actor.Position + toward}, next {target}, {_waypoints.Count} waypoints, door {_doorId}.");
+            // No movement for _routeCounter × 10 ticks counts as a stall and throws. Progress
+            // means changing floor, moving at least 0.2 units (0.04 squared), or being within 0.2
+            // of the next point.
+            if (state.Tick - _lastProgressTick >= _routeCounter * 10) throw new InvalidOperationException($"Movement stalled approaching {kind} at {actor.Position}, floor {actor.Floor}, toward {actor.Position + toward}, next {target}, {_waypoints.Count} waypoints, door {_doorId}.");
             Vector2 heading = distance > 0.03f ? toward / distance : actor.Facing;
             // A cloned actor that faces the travel heading is used to look for a closed door ahead
             // without changing the real actor.
@@ -181,34 +181,34 @@ public partial class GameRoot
                     bool pressed = blocking.Id != _doorId || state.Tick >= _nextDoorTick;
                     if (pressed) (_doorId, _nextDoorTick) = (blocking.Id, state.Tick + 10);
                     Vector2 offset = blocking.Position - actor.Position;
-                    command = command with { Aim = offset.LengthSquared() > 0.001f ? Vector2.Normalize(offset) : heading, Interact = pressed, Crouch = aex != null, HoldBreath = aex == null && input.HoldBreath };
+                    command = command with { Aim = offset.LengthSquared() > 0.001f ? Vector2.Normalize(offset) : heading, Interact = pressed, Crouch = _routeChoice != null, HoldBreath = _routeChoice == null && input.HoldBreath };
                     return command;
                 }
             }
             _doorId = 0;
-            bool observatoryPressure = (signalledNeedsCover || kind != ObservatoryCaseSiteKind.ElectricalSwitch) && state.Phase == RoundPhase.RoundActive && hunter.Floor == actor.Floor;
+            bool observatoryPressure = (signalledNeedsCover || kind != ObservatoryCaseSiteKind.DomeShutter) && state.Phase == RoundPhase.Hunting && hunter.Floor == actor.Floor;
             Vector2 aim = heading;
-            bool productiveWindow = seesHunter && (observatoryPressure || aex != null);
+            bool productiveWindow = seesHunter && (observatoryPressure || _routeChoice != null);
             ToolKind? tool = null;
             if (productiveWindow && hunter.CanAct && state.Tick >= _nextToolTick)
             {
                 // Holy spray is used only within about 4.36 units (19 squared).
-                if (distanceSquared <= 19 && actor.Tools.GetValueOrDefault(ToolKind.SilverHolySpray) > 0)
+                if (distanceSquared <= 19 && actor.Tools.GetValueOrDefault(ToolKind.FlashCharm) > 0)
                 {
-                    tool = ToolKind.SilverHolySpray;
+                    tool = ToolKind.FlashCharm;
                 }
-                else if (aex != null && distanceSquared > 0.01f && hunter.WraithCling is not null && !actor.FlareSpent && hunter.CanSeeAt(state.Tick) && actor.Tools.GetValueOrDefault(ToolKind.Revitalizer) > 0)
+                else if (_routeChoice != null && distanceSquared > 0.01f && hunter.WraithCling is not null && !actor.FlareSpent && hunter.CanSeeAt(state.Tick) && actor.Tools.GetValueOrDefault(ToolKind.Flare) > 0)
                 {
-                    tool = ToolKind.Revitalizer;
+                    tool = ToolKind.Flare;
                     aim = Vector2.Normalize(toHunter);
                 }
-                // After any tool is used there is a cooldown of 12 ticks when aex is set and 8
-                // ticks otherwise.
-                if (tool is not null) _nextToolTick = state.Tick + (aex != null ? 12 : 8);
+                // After any tool is used there is a cooldown of 12 ticks when _routeChoice is set
+                // and 8 ticks otherwise.
+                if (tool is not null) _nextToolTick = state.Tick + (_routeChoice != null ? 12 : 8);
             }
             // The survivor backs off only when it is moving toward a hunter within 4 units.
             // _topology is reset afterward because the retreat moves it off the planned path.
-            if (aex != null && productiveWindow && hunter.CanAct && distanceSquared <= 16 && Vector2.Dot(heading, toHunter) > 0 && TryRetreat(state, actor, toHunter, out var movement))
+            if (_routeChoice != null && productiveWindow && hunter.CanAct && distanceSquared <= 16 && Vector2.Dot(heading, toHunter) > 0 && TryRetreat(state, actor, toHunter, out var movement))
             {
                 _topology = -1;
                 command = command with { Movement = movement, Aim = tool is null ? heading : aim, Sprint = actor.Stamina > 25, Crouch = actor.Stamina <= 25, Tool = tool };
@@ -217,7 +217,7 @@ public partial class GameRoot
             command = command with
             {
                 Aim = aim, Movement = heading * Math.Min(1, distance * 2), Tool = tool,
-                Sprint = productiveWindow || (!signalledNeedsCover && kind == ObservatoryCaseSiteKind.ElectricalSwitch && distance > 1.4f),
+                Sprint = productiveWindow || (!signalledNeedsCover && kind == ObservatoryCaseSiteKind.DomeShutter && distance > 1.4f),
                 Crouch = observatoryPressure && !productiveWindow
             };
             return command;
@@ -238,9 +238,9 @@ public partial class GameRoot
             if (seesHunter && hunter.CanAct && distanceSquared <= 16 && TryRetreat(state, actor, toHunter, out var retreat))
             {
                 _topology = -1;
-                bool spraySilver = serviceCover && state.Tick >= _nextToolTick && actor.Tools.GetValueOrDefault(ToolKind.SilverHolySpray) > 0;
+                bool spraySilver = serviceCover && state.Tick >= _nextToolTick && actor.Tools.GetValueOrDefault(ToolKind.FlashCharm) > 0;
                 if (spraySilver) _nextToolTick = state.Tick + 12;
-                command = idle with { Movement = retreat, Aim = Vector2.Normalize(toHunter), Sprint = actor.Stamina > 25, Crouch = actor.Stamina <= 25, Tool = spraySilver ? ToolKind.SilverHolySpray : null };
+                command = idle with { Movement = retreat, Aim = Vector2.Normalize(toHunter), Sprint = actor.Stamina > 25, Crouch = actor.Stamina <= 25, Tool = spraySilver ? ToolKind.FlashCharm : null };
                 return command;
             }
             // After a cover throw, the survivor keeps moving along the saved escape heading until
@@ -253,11 +253,11 @@ public partial class GameRoot
             // During service cover a throw counts only when an escape heading is also found. That
             // heading leads away from the thrown direction and gets saved for the frames that
             // follow.
-            if (canDistract && (serviceCover || seesHunter && hunter.CanAct) && state.Tick >= _nextToolTick && actor.Tools.GetValueOrDefault(ToolKind.SilverThrowingBlade) > 0 && TryMoveAwayFromPoint(state, actor, station, 2f, out Vector2 distractionDirection) && (!serviceCover || TryMoveAwayFromPoint(state, actor, actor.Position + distractionDirection, 0.8f, out _serviceEscapeHeading)))
+            if (canDistract && (serviceCover || seesHunter && hunter.CanAct) && state.Tick >= _nextToolTick && actor.Tools.GetValueOrDefault(ToolKind.NoiseMaker) > 0 && TryMoveAwayFromPoint(state, actor, station, 2f, out Vector2 distractionDirection) && (!serviceCover || TryMoveAwayFromPoint(state, actor, actor.Position + distractionDirection, 0.8f, out _serviceEscapeHeading)))
             {
-                _nextToolTick = state.Tick + aew;
+                _nextToolTick = state.Tick + _routeCounter;
                 if (serviceCover) _serviceCoverOrigin = actor.Position;
-                command = command with { Aim = distractionDirection, Tool = ToolKind.SilverThrowingBlade };
+                command = command with { Aim = distractionDirection, Tool = ToolKind.NoiseMaker };
                 return command;
             }
             return command;
@@ -285,11 +285,11 @@ public partial class GameRoot
         }
 
         private static ObservatoryCaseSiteKind OtherExit(ObservatoryCaseSiteKind exit)
-            => exit == ObservatoryCaseSiteKind.DockManifestDesk ? ObservatoryCaseSiteKind.GanglionCrossing : ObservatoryCaseSiteKind.DockManifestDesk;
+            => exit == ObservatoryCaseSiteKind.DomeExit ? ObservatoryCaseSiteKind.GarageExit : ObservatoryCaseSiteKind.DomeExit;
         /// <summary>
-        /// When aev is set the host runs every stop after the first. Otherwise the host runs only
-        /// stop 0.
+        /// When _routeFlag is set the host runs every stop after the first. Otherwise the host
+        /// runs only stop 0.
         /// </summary>
-        private bool HostOperates(int stop) => aev ? stop > 0 : stop == 0;
+        private bool HostOperates(int stop) => _routeFlag ? stop > 0 : stop == 0;
     }
 }

@@ -61,28 +61,28 @@ namespace HorrorTag.Godot
             {
                 switch(symbol)
                 {
-                    case CasinoSlotSymbol.Seven:
+                    case CasinoSlotSymbol.Bell:
                         DrawColoredPolygon([new(-26,15),new(-21,8),new(-17,-14),new(-9,-23),new(9,-23),new(17,-14),new(21,8),new(26,15)],ink);
                         DrawLine(new(-29,17),new(29,17),ink,5,true);
                         DrawCircle(new Vector2(0,23),5,ink,true,-1,true);
                         DrawArc(new(0,-24),6,MathF.PI,MathF.PI*2,13,ink,3,true);break;
-                    case CasinoSlotSymbol.Cherry:
+                    case CasinoSlotSymbol.Key:
                         DrawArc(new(-15,-5),13,0,MathF.PI*2,24,ink,5,true);
                         DrawLine(new(-5,3),new(26,19),ink,5,true);DrawLine(new(16,7),new(7,21),ink,4,true);DrawLine(new(23,16),new(19,25),ink,4,true);break;
-                    case CasinoSlotSymbol.Lemon:
+                    case CasinoSlotSymbol.Candle:
                         DrawRect(new Rect2(-9,-3,18,27),ink);DrawLine(new(-17,25),new(17,25),ink,4,true);
                         DrawColoredPolygon([new(0,-8),new(-7,-13),new(-6,-19),new(2,-28),new(7,-14),new(4,-9)],ink);
                         // This light stroke uses the reel's background colour, so it cuts a
                         // highlight into the filled body.
                         DrawLine(new(-3,0),new(-3,7),new Color("#beaa83"),2,true);break;
-                    case CasinoSlotSymbol.Ghost:
+                    case CasinoSlotSymbol.Moon:
                         // The second circle in the background colour covers most of the first one
                         // and leaves a crescent. It only works on a reel face of that colour.
                         DrawCircle(new Vector2(-3,2),24,ink,true,-1,true);DrawCircle(new Vector2(7,-6),22,new Color("#beaa83"),true,-1,true);break;
-                    case CasinoSlotSymbol.Night:
+                    case CasinoSlotSymbol.Eye:
                         DrawArc(new(0,14),29,-2.7F,-.44F,26,ink,4,true);DrawArc(new(0,-14),29,.44F,2.7F,26,ink,4,true);
                         DrawCircle(Vector2.Zero,10,ink,true,-1,true);DrawCircle(new Vector2(2,-3),2.4F,new Color("#beaa83"),true,-1,true);break;
-                    case CasinoSlotSymbol.Clover:
+                    case CasinoSlotSymbol.Skull:
                         DrawCircle(new Vector2(0,-6),23,ink,true,-1,true);DrawColoredPolygon([new(-16,6),new(-13,23),new(13,23),new(16,6)],ink);
                         var pupil=new Color("#beaa83");DrawCircle(new Vector2(-9,-4),7.5F,pupil,true,-1,true);DrawCircle(new Vector2(9,-4),7.5F,pupil,true,-1,true);
                         DrawColoredPolygon([new(-3,11),new(0,4),new(3,11)],pupil);DrawLine(new(-5,17),new(-5,24),pupil,2,true);DrawLine(new(5,17),new(5,24),pupil,2,true);break;

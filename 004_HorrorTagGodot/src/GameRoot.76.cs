@@ -13,8 +13,8 @@ namespace HorrorTag.Godot
             /// straight up from the wheel centre.
             /// </summary>
             public float BallAngle { get; set; } = -MathF.PI / 2;
-            public CasinoRouletteBet Bet { get; set; } = new(CasinoRouletteBetKind.Outside, 0);
-            public CasinoSlotSymbol[] Reels { get; } = new[] { CasinoSlotSymbol.Cherry, CasinoSlotSymbol.Lemon, CasinoSlotSymbol.Diamond };
+            public CasinoRouletteBet Bet { get; set; } = new(CasinoRouletteBetKind.Red, 0);
+            public CasinoSlotSymbol[] Reels { get; } = new[] { CasinoSlotSymbol.Key, CasinoSlotSymbol.Candle, CasinoSlotSymbol.Moon };
             private readonly StyleBoxFlat _wood = Surface("#201715", "#493426", 15, 2);
             private readonly StyleBoxFlat _iron = Surface("#161819", "#5d4630", 8, 2);
             private readonly StyleBoxFlat _glass = Surface("#211b19", "#8e6c42", 6, 2);

@@ -110,10 +110,10 @@ public partial class GameRoot : Node3D
             // at all.
             if (!explored)
                 foreach (var room in layout.Rooms)
-                    if (room.Floor == _shownFloor && room.Kind == MansionRoomKind.Corridor)
+                    if (room.Floor == _shownFloor && room.Kind == MansionRoomKind.GuestLanding)
                         DrawChartRoom(room, origin, scale, outline, center, nearbyRadius, font);
             foreach (var room in layout.Rooms)
-                if (room.Floor == _shownFloor && room.Kind != MansionRoomKind.Corridor && (!explored || _visited.Contains(room.Id)))
+                if (room.Floor == _shownFloor && room.Kind != MansionRoomKind.GuestLanding && (!explored || _visited.Contains(room.Id)))
                     DrawChartRoom(room, origin, scale, outline, center, nearbyRadius, font);
             var mark = origin + ToCanvas(_position) * scale;
             if (_guidance == NavigationAid.Full) DrawObjectiveHints(font, area, origin, scale);
@@ -204,7 +204,7 @@ public partial class GameRoot : Node3D
             // small to survive it are skipped.
             var bounds = new Rect2(origin + ToCanvas(room.Center) * scale - size * 0.5f, size).Grow(-0.65f);
             if (bounds.Size.X <= 0 || bounds.Size.Y <= 0) return;
-            var corridor = room.Kind == MansionRoomKind.Corridor;
+            var corridor = room.Kind == MansionRoomKind.GuestLanding;
             var fill = new Color(corridor ? "#171817" : room.Id == _room?.Id ? "#52443c" : "#2b2826");
             var outline_ = new Color(corridor ? "#3e4139" : "#6d5b50");
             if (outline is null)

@@ -36,9 +36,9 @@ public partial class GameRoot : Node3D
             // Boot contact sounds play for every survivor, for stalker and brute hunters, or when
             // the caller forces them; other hunter archetypes stay silent underfoot.
             PlaysBootContacts = forceBootContacts
-                || actor.Team == Team.Survivors
-                || actor.HunterArchetype == HunterArchetype.Stalker
-                || actor.HunterArchetype == HunterArchetype.Brute;
+                || actor.Team == Team.Hider
+                || actor.HunterArchetype == HunterArchetype.Wraith
+                || actor.HunterArchetype == HunterArchetype.Caretaker;
             Keys = root.GetNodeOrNull<Node3D>("Keys");
             FloorGlow = root.GetNodeOrNull<Node3D>("FloorGlow");
             GlowLight = root.GetNodeOrNull<OmniLight3D>("GlowLight");
@@ -274,7 +274,7 @@ public partial class GameRoot : Node3D
         }
     }
 
-    private sealed record VeilVisual(Node3D Root, (MeshInstance3D, float, GeometryInstance3D.ShadowCastingSetting)[] Meshes);
+    private sealed record VeilVisual(Node3D Root, (MeshInstance3D Mesh, float Transparency, GeometryInstance3D.ShadowCastingSetting ShadowCasting)[] Meshes);
 
     private sealed class FixtureRattleVisual
     {

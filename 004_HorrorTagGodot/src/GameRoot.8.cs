@@ -1,4 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
+using System.Linq;
+using System.Threading.Tasks;
 using Godot;
 using HorrorTag.Core;
 using Vector2 = System.Numerics.Vector2;
@@ -11,7 +13,7 @@ public partial class GameRoot
     private void AttachHunterAudio(ActorState actor)
     {
         // Only remote hunters get an emitter, and none is made under a headless display server.
-        if (actor.Id == _localActorId || actor.Team != Team.Hunters ||
+        if (actor.Id == _localActorId || actor.Team != Team.Haunted ||
             DisplayServer.GetName() == "headless")
             return;
         AudioStreamPlayer3D player = new()
@@ -60,8 +62,8 @@ public partial class GameRoot
             // Outside play, for a caught or escaped listener, or when the hunter is gone or can't
             // act, the cue stops and the emitter resets; the first cue after a resume waits at
             // least 450 ms.
-            if (state.Phase != RoundPhase.Playing ||
-                listener.Condition is ActorCondition.Caught or ActorCondition.Escaped ||
+            if (state.Phase != RoundPhase.Hunting ||
+                listener.Condition is ActorCondition.Captured or ActorCondition.Escaped ||
                 !state.Actors.TryGetValue(actorId, out ActorState? hunter) ||
                 !hunter.CanAct)
             {
@@ -136,7 +138,7 @@ public partial class GameRoot
                     now,
                     targetDb,
                     urgency);
-                if (listener.Team == Team.Survivors &&
+                if (listener.Team == Team.Hider &&
                     emitter.Player.VolumeDb >= -33f)
                     ShowRoutedDangerCaption(
                         approaching && urgency >= 0.22f
@@ -163,7 +165,7 @@ public partial class GameRoot
 
         // A cue already playing is left alone; the immediate telltale never interrupts one.
         if (incident.SourceActorId is not { } hunterId ||
-            _simulation?.State?.Phase != RoundPhase.Playing ||
+            _simulation?.State?.Phase != RoundPhase.Hunting ||
             _hunterCueTakes.Length == 0 ||
             !_hunterCueEmitters.TryGetValue(hunterId, out HunterCueEmitter? emitter) ||
             emitter.Player.Playing ||
@@ -201,9 +203,9 @@ public partial class GameRoot
     /// </summary>
     private Vector3 HunterCueOrigin(ActorState actor, HunterCueProfile profile)
     {
-        // Butchers always use the pose fallback below; other hunters use their head only while the
+        // Caretakers always use the pose fallback below; other hunters use their head only while the
         // rig is alive and visible.
-        if (actor.HunterArchetype != HunterArchetype.Butcher &&
+        if (actor.HunterArchetype != HunterArchetype.Caretaker &&
             _hunterAnimationRigs.TryGetValue(actor.Id, out HunterAnimationRig? rig) &&
             GodotObject.IsInstanceValid(rig.Root) && rig.Root.IsVisibleInTree() &&
             rig.Head is { } head)
@@ -236,7 +238,7 @@ public partial class GameRoot
         // it be treated as an ordinary telltale.
         if (spot == null)
             return false;
-        float height = spot.Kind == HideSpotKind.ClosetStanding
+        float height = spot.Kind == HideSpotKind.Under
             ? 0.25f
             : 1.15f;
         Vector3 source = ToWorldPoint(
@@ -252,8 +254,8 @@ public partial class GameRoot
             return true;
         AudioStream stream = spot.Kind switch
         {
-            HideSpotKind.ClosetStanding => _shelterScratchStream ??= HorrorAudio.ShelterScratch(),
-            HideSpotKind.UnderBed => _inspectionStrain ??= HorrorAudio.WoodStrain(),
+            HideSpotKind.Under => _shelterScratchStream ??= HorrorAudio.ShelterScratch(),
+            HideSpotKind.Behind => _inspectionStrain ??= HorrorAudio.WoodStrain(),
             _ => _inspectionCatch ??= HorrorAudio.LatchRattle()
         };
         // Pitch steps with the tick modulo 5: 0.88, 0.925, 0.97, 1.015 or 1.06.
@@ -453,7 +455,7 @@ public partial class GameRoot
         OptionButton chooser = new()
         {
             Name = "AudioMixPreset",
-            AccessibilityName = "Audio mix preset",
+            TooltipText = "Audio mix preset",
             Position = new global::Godot.Vector2(273, 114),
             Size = new global::Godot.Vector2(222, 34),
             FitToLongestItem = false
@@ -475,7 +477,7 @@ public partial class GameRoot
         chooser.Select(chooser.GetItemIndex((int)selectedPreset));
         _refreshSettingsText.Add(() =>
         {
-            chooser.AccessibilityName = Text.AudioMixAccessibilityName();
+            chooser.TooltipText = GameText("Audio mix preset");
             // Selected is clamped because it can be -1 before any item is chosen.
             int selected = Math.Clamp(
                 chooser.Selected,
@@ -485,11 +487,11 @@ public partial class GameRoot
             {
                 chooser.SetItemText(
                     index,
-                    Text.Value("option." + AudioMixOptions[index].Noun));
-                chooser.SetItemTooltip(index, Text.AudioMixOptionDetail(index));
+                    GameText(AudioMixOptions[index].Noun));
+                chooser.SetItemTooltip(index, GameText(AudioMixOptions[index].Detail));
             }
             chooser.SetItemText(chooser.Selected, MenuButtonLabel(
-                Text.AudioMixAccessibilityName(),
+                GameText("Audio mix preset"),
                 chooser.GetItemText(selected)));
         });
         // The refresher just added runs once now so the labels are correct before the first
@@ -499,6 +501,11 @@ public partial class GameRoot
         chooser.ItemSelected += index =>
             ApplyAudioMixPreset((AudioMixPreset)chooser.GetItemId((int)index));
     }
+
+    /// <summary>
+    /// The closed picker shows its setting and the current choice, e.g. "Audio mix preset · Headphones".
+    /// </summary>
+    private static string MenuButtonLabel(string setting, string choice) => $"{setting} · {choice}";
 
     private void ApplyAudioMixPreset(AudioMixPreset preset)
     {
@@ -713,7 +720,7 @@ public partial class GameRoot
         if (state.ObservatoryCase != null)
             return CaseMapRules.Hunter(state.House.Style);
         HunterArchetype[] visible = state.Actors.Values
-            .Where(actor => actor.Team == Team.Hunters)
+            .Where(actor => actor.Team == Team.Haunted)
             .Select(actor => actor.HunterArchetype)
             .Distinct()
             .Take(2)

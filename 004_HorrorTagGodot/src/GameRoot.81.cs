@@ -37,7 +37,12 @@ public partial class GameRoot : global::Godot.Node3D
     private readonly record struct ObjectiveHint(
         ObjectiveHintKind Kind,
         MissionSite Site,
-        int Id = 0);
+        int Id = 0)
+    {
+        /// <summary>A hint at a bare point; its room is not known, so RoomId is -1.</summary>
+        public ObjectiveHint(ObjectiveHintKind kind, System.Numerics.Vector2 position, int floor, int id)
+            : this(kind, new MissionSite(-1, floor, position), id) { }
+    }
 
     private sealed record DiagnosticSnapshotDigest(int Tick, string World, string Poses);
 

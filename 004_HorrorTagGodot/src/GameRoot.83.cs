@@ -23,14 +23,14 @@ public partial class GameRoot : Node3D
         string Finding)
     {
         /// <summary>
-        /// Only CaseEvidence.Main sends the clue to Exam; every other route, including unlisted
-        /// values, falls back to CaseReserve.
+        /// Only CaseEvidence.Main sends the clue to Darkroom; every other route, including unlisted
+        /// values, falls back to WorkshopCrank.
         /// </summary>
-        public ObservatoryCaseSiteKind ClueSite => LeadRoute == CaseEvidence.Main ? ObservatoryCaseSiteKind.Exam : ObservatoryCaseSiteKind.CaseReserve;
+        public ObservatoryCaseSiteKind ClueSite => LeadRoute == CaseEvidence.Main ? ObservatoryCaseSiteKind.Darkroom : ObservatoryCaseSiteKind.WorkshopCrank;
         /// <summary>
-        /// Follows the same rule as ClueSite, so a Main route always pairs Exam with GateDesk.
+        /// Follows the same rule as ClueSite, so a Main route always pairs Darkroom with DomeExit.
         /// </summary>
-        public ObservatoryCaseSiteKind ExitSite => LeadRoute == CaseEvidence.Main ? ObservatoryCaseSiteKind.GateDesk : ObservatoryCaseSiteKind.NominationQuiet;
+        public ObservatoryCaseSiteKind ExitSite => LeadRoute == CaseEvidence.Main ? ObservatoryCaseSiteKind.DomeExit : ObservatoryCaseSiteKind.GarageExit;
         /// <summary>
         /// A new StoryClue is built on each read, so two reads are separate instances; the
         /// "survivor/" prefix keeps its key apart from other clue keys.

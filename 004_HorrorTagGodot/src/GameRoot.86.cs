@@ -11,7 +11,7 @@ namespace HorrorTag.Godot;
 public partial class GameRoot
 {
 private string OtherCaseSite(GameState state, HouseStyle style, ObservatoryCaseSite site) =>
-    GameFormat("Or {0} in {1}.", UpperFirst(CaseSiteName(site.Kind)), CaseSiteLocation(state, style, site));
+    GameFormat("Or {0} in {1}.", GameText(CurrentCaseSite(style, site.Kind).Name), CaseSiteLocation(state, style, site));
 
 private static string CaseSiteLocation(GameState state, HouseStyle style, ObservatoryCaseSite site)
 {
@@ -53,13 +53,13 @@ private void ConnectWardrobe(OptionButton skin, OptionButton hat, OptionButton c
     }
     survivorView.Pressed += () => ShowAppearanceModel(false);
     hunterView.Pressed += () => ShowAppearanceModel(true);
-    skin.ItemSelected += _ => { var appearance = _appearancePreview; appearance.SkinTone = (SkinTone)(byte)skin.GetSelectedId(); PreviewAppearance(appearance, false); };
-    hat.ItemSelected += _ => { var appearance = _appearancePreview; appearance.Hat = (SurvivorHat)(byte)hat.GetSelectedId(); PreviewAppearance(appearance, false); };
-    coat.ItemSelected += _ => { var appearance = _appearancePreview; appearance.Coat = (SurvivorCoat)(byte)coat.GetSelectedId(); PreviewAppearance(appearance, false); };
-    hunter.ItemSelected += _ => { var appearance = _appearancePreview; appearance.HunterAdornment = (HunterAdornment)(byte)hunter.GetSelectedId(); PreviewAppearance(appearance, true); };
+    skin.ItemSelected += _ => { var appearance = _appearancePreview with { SkinTone = (SkinTone)(byte)skin.GetSelectedId() }; PreviewAppearance(appearance, false); };
+    hat.ItemSelected += _ => { var appearance = _appearancePreview with { Hat = (SurvivorHat)(byte)hat.GetSelectedId() }; PreviewAppearance(appearance, false); };
+    coat.ItemSelected += _ => { var appearance = _appearancePreview with { Coat = (SurvivorCoat)(byte)coat.GetSelectedId() }; PreviewAppearance(appearance, false); };
+    hunter.ItemSelected += _ => { var appearance = _appearancePreview with { HunterAdornment = (HunterAdornment)(byte)hunter.GetSelectedId() }; PreviewAppearance(appearance, true); };
     // A flare hue change only updates the stored preview and the controls, with no call to
     // PreviewAppearance.
-    flare.ItemSelected += _ => { var appearance = _appearancePreview; appearance.FlareHue = (FlareHue)(byte)flare.GetSelectedId(); _appearancePreview = appearance; RefreshWardrobeControls(null); };
+    flare.ItemSelected += _ => { var appearance = _appearancePreview with { FlareHue = (FlareHue)(byte)flare.GetSelectedId() }; _appearancePreview = appearance; RefreshWardrobeControls(null); };
     evidenceEntry.Pressed += () => OpenWardrobe(_evidenceRoom);
     // Ignored while an online operation is in progress.
     onlineEntry.Pressed += () => { if (!_onlineBusy) OpenWardrobe(_onlinePanel); };
@@ -73,7 +73,7 @@ private static bool ReachedDiagnosticExit(CaseRouteDiagnostic driver, Observator
 /// actor has sent at least ten commands.
 /// </summary>
 private static bool DiagnosticSeatJoined(GameState state, Guid actorId) =>
-    state.Phase == RoundPhase.Playing && DiagnosticHumanCount(state) == 8 && state.Actors.TryGetValue(actorId, out var actor) && actor.LastCommandSequence >= 10;
+    state.Phase == RoundPhase.Hunting && DiagnosticHumanCount(state) == 8 && state.Actors.TryGetValue(actorId, out var actor) && actor.LastCommandSequence >= 10;
 
 /// <summary>
 /// Requires at least four seconds of ticks, measured by the welcome tick rate, since the active
@@ -81,7 +81,7 @@ private static bool DiagnosticSeatJoined(GameState state, Guid actorId) =>
 /// than the one recorded.
 /// </summary>
 private static bool DiagnosticSeatSteady(GameState state, Guid actorId, int round, GameState active, DedicatedGameClient client, int seat, int generation) =>
-    state.Phase == RoundPhase.Playing && state.RoundGeneration == round && state.Tick >= active.Tick + client.Welcome.TickRate * 4
+    state.Phase == RoundPhase.Hunting && state.RoundGeneration == round && state.Tick >= active.Tick + client.Welcome.TickRate * 4
     && DiagnosticHumanCount(state) == 8 && state.Actors.TryGetValue(actorId, out var actor) && !actor.IsBot && actor.LastCommandSequence >= 10
     && (seat != 7 || client.ConnectionGeneration > generation);
 
@@ -97,21 +97,21 @@ private static bool HasExpectedHumans(GameState state, HashSet<Guid> expectedAct
 /// round, and the recap UI must be visible.
 /// </summary>
 private bool DiagnosticRecapShown(GameState state, HashSet<Guid> expectedActors, int round) =>
-    state.RoundGeneration == round && state.Phase == RoundPhase.Results && HasExpectedHumans(state, expectedActors)
+    state.RoundGeneration == round && state.Phase is RoundPhase.HidersWon or RoundPhase.HauntedWon && HasExpectedHumans(state, expectedActors)
     && _sessionPanel.Visible && _copyRoundRecap.Visible
-    && _onlineCurrentSnapshot is { Phase: RoundPhase.Results } snapshot && snapshot.RoundGeneration == round;
+    && _onlineCurrentSnapshot is { Phase: RoundPhase.HidersWon or RoundPhase.HauntedWon } snapshot && snapshot.RoundGeneration == round;
 
 private static bool DiagnosticNextRoundOpened(GameState state, HashSet<Guid> expectedActors, int round) =>
-    state.RoundGeneration == round + 1 && state.Phase == RoundPhase.Countdown && HasExpectedHumans(state, expectedActors);
+    state.RoundGeneration == round + 1 && state.Phase == RoundPhase.Hiding && HasExpectedHumans(state, expectedActors);
 
 /// <summary>
 /// The local player must have sent at least ten commands beyond openingCommand in the new round,
 /// and the session panel must be closed.
 /// </summary>
 private bool DiagnosticNextRoundPlaying(GameState state, HashSet<Guid> expectedActors, int round, OnlineTicket ticket, uint openingCommand) =>
-    state.RoundGeneration == round + 1 && state.Phase == RoundPhase.Playing && HasExpectedHumans(state, expectedActors)
+    state.RoundGeneration == round + 1 && state.Phase == RoundPhase.Hunting && HasExpectedHumans(state, expectedActors)
     && state.Actors[ticket.PlayerId].LastCommandSequence >= openingCommand + 10 && !_sessionPanel.Visible
-    && _onlineCurrentSnapshot is { Phase: RoundPhase.Playing } snapshot && snapshot.RoundGeneration == state.RoundGeneration;
+    && _onlineCurrentSnapshot is { Phase: RoundPhase.Hunting } snapshot && snapshot.RoundGeneration == state.RoundGeneration;
 
 private async Task ReportSelectedMemberAsync(long reason, System.Threading.CancellationToken token)
 {
@@ -126,7 +126,7 @@ private void ConnectAccessibilityToggle(CheckButton toggle, string label, string
 {
     // The setting is applied before saving, so the saved preferences reflect the new state.
     toggle.Toggled += enabled => { apply(enabled); SaveAccessibilityPreferences(); };
-    _refreshSettingsText.Add(() => { toggle.AccessibilityName = GameText(label); toggle.TooltipText = GameText(help); });
+    _refreshSettingsText.Add(() => { toggle.TooltipText = GameText(help); });
 }
 
 private void ConnectDisplayButtons(Button button, Button display)
@@ -161,8 +161,8 @@ private void OpenRenderSettings(Button toggle)
     void EnumSetting<T>(string label, string key, int row, T current, string[] choices, Action<T> apply) where T : struct, Enum
     {
         OnlineText(panel, label, new Vector2(24, row), new Vector2(218, 38), 16);
-        var select = new OptionButton { Position = new Vector2(252, row), Size = new Vector2(285, 38), AccessibilityName = GameText(label) };
-        _refreshSettingsText.Add(() => select.AccessibilityName = GameText(label));
+        var select = new OptionButton { Position = new Vector2(252, row), Size = new Vector2(285, 38), TooltipText = GameText(label) };
+        _refreshSettingsText.Add(() => select.TooltipText = GameText(label));
         StyleMenuButton(select);
         foreach (string value in choices) select.AddItem(value);
         // The stored enum value is used directly as the item index, so each member's numeric value
@@ -179,9 +179,8 @@ private void OpenRenderSettings(Button toggle)
     EnumSetting(GameText("Fog atmosphere"), "fog", 168, _fogQuality, new[] { GameText("Off"), GameText("Low"), GameText("High") }, value => _fogQuality = value);
     EnumSetting(GameText("Surface detail"), "materials", 224, _materialQuality, new[] { GameText("Standard"), GameText("Enhanced"), GameText("Cinematic") }, value => _materialQuality = value);
     EnumSetting(GameText("Light and shadow"), "shadows", 280, _shadowQuality, new[] { GameText("Off"), GameText("Hard (fastest)"), GameText("Soft"), GameText("High (sharpest)") }, value => _shadowQuality = value);
-    var done = SetupButton(GameText("DONE"), new Vector2(194, 346), new Vector2(170, 38));
     // Focus goes back to the toggle that opened the panel.
-    done.Pressed += () => { panel.Hide(); toggle.GrabFocus(); };
+    OnlineButton(panel, GameText("DONE"), new Vector2(194, 346), new Vector2(170, 38), () => { panel.Hide(); toggle.GrabFocus(); });
     // Hiding the settings panel also closes this sub-panel, so it never lingers on its own.
     _settingsPanel.VisibilityChanged += () => { if (!_settingsPanel.Visible) panel.Hide(); };
 }
@@ -211,7 +210,6 @@ private void ConnectMouseSensitivity(Timer saveDelay, Label settingsLabel, Label
         // Both labels show the same text, computed as the slider value multiplied by
         // LaunchBenchmarkRoundTimeoutSeconds and rounded to a whole number.
         settingsLabel.Text = sessionLabel.Text = GameFormat("MOUSE SENSITIVITY  {0:0}%", Math.Round(settingsSlider.Value * LaunchBenchmarkRoundTimeoutSeconds));
-        settingsSlider.AccessibilityName = sessionSlider.AccessibilityName = GameText("Mouse sensitivity");
         settingsSlider.TooltipText = sessionSlider.TooltipText = GameText("Adjusts how quickly you turn when moving the mouse.");
     }
     void SetSensitivity(double value, bool save)

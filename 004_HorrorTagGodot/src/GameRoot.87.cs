@@ -80,7 +80,6 @@ public partial class GameRoot
 
     private static void DescribeAudioMixChooser(OptionButton chooser)
     {
-        chooser.AccessibilityName = GameText("Audio mix preset");
         chooser.TooltipText = GameText(chooser.GetItemTooltip(chooser.Selected));
     }
 
@@ -185,7 +184,7 @@ public partial class GameRoot
     private static bool MatchesRoomName(MansionRoom room, string roomName)
     {
         // Matching is a case-insensitive substring match, and stairwells are always excluded.
-        return room.Name.Contains(roomName, StringComparison.OrdinalIgnoreCase) && room.Kind != MansionRoomKind.Stairwell;
+        return room.Name.Contains(roomName, StringComparison.OrdinalIgnoreCase) && room.Kind != MansionRoomKind.GuestLanding;
     }
 
     private static bool IsOpenDoorOnFloor(DoorState candidate, ActorState actor)
@@ -196,7 +195,7 @@ public partial class GameRoot
     private bool IsSearchableShelter(HideSpotState shelter)
     {
         // Only wardrobes are searchable, and only when a search start can be found for them.
-        if (shelter.Kind == HideSpotKind.Wardrobe)
+        if (shelter.Kind == HideSpotKind.Behind)
         {
             return LivingHouseRules.FindShelterSearchStart(_simulation.State.House, shelter).HasValue;
         }
@@ -254,11 +253,11 @@ public partial class GameRoot
         await LobbyApi.CheckVersionAsync(_onlineUiStop.Token);
 
         AiDifficulty difficulty = challenge?.Difficulty ?? (AiDifficulty)_friendsDifficulty.GetSelectedId();
-        // A challenge fixes the style. Tournament mode resolves the chosen map randomly here,
+        // A challenge fixes the style. Case mode resolves the chosen map randomly here,
         // while other modes pass the choice through as it stands.
         HouseStyle? style = challenge != null
             ? challenge.Style
-            : mode == MatchMode.Tournament
+            : mode == MatchMode.Case
                 ? MatchSelection.ResolveMap(MapChoice(_friendsMap), Random.Shared)
                 : MapChoice(_friendsMap);
 
@@ -275,7 +274,7 @@ public partial class GameRoot
                 mode,
                 true,
                 style,
-                mode != MatchMode.Tournament && _dailyChallenge.ButtonPressed,
+                mode != MatchMode.Case && _dailyChallenge.ButtonPressed,
                 false,
                 challenge?.Id,
                 false,

@@ -38,7 +38,7 @@ public partial class GameRoot : Node3D
             "HORROR_TAG_CAPTURE_HUNTER"), out var captureHunter))
         {
             // First throws when no actor is on the hunter team.
-            var captureHunterActor = _simulation.State.Actors.Values.First(a => a.Team == Team.Hunters);
+            var captureHunterActor = _simulation.State.Actors.Values.First(a => a.Team == Team.Haunted);
             captureHunterActor.HunterArchetype = captureHunter;
             captureHunterActor.Floor = captureActor.Floor;
             captureHunterActor.Position =
@@ -54,7 +54,7 @@ public partial class GameRoot : Node3D
         if (Enum.TryParse<HauntingKind>(OS.GetEnvironment(
             "HORROR_TAG_CAPTURE_HAUNTING"), out var hauntingKind))
         {
-            _simulation.State.Phase = RoundPhase.Running;
+            _simulation.State.Phase = RoundPhase.Hunting;
             _simulation.State.PhaseTimeRemaining = 300;
             var hauntingPosition = captureActor.Position +
                 new Vector2(-MathF.Sin(_yaw), -MathF.Cos(_yaw)) * 3;
@@ -62,7 +62,7 @@ public partial class GameRoot : Node3D
             // The default lifetime borrows NearbyMapRadius. Only the shelter scene sets its own
             // lifetime.
             var hauntingLifetime = NearbyMapRadius;
-            if (hauntingKind == HauntingKind.MirrorApproach)
+            if (hauntingKind == HauntingKind.MirrorFigure)
             {
                 // Layout must be non-null here, and First throws when no room has a mirror.
                 var mirrorRoom = _simulation.State.House.Layout.Rooms.First(
@@ -79,7 +79,7 @@ public partial class GameRoot : Node3D
                 _pitch = MinimumMouseSensitivity;
                 captureDuration = 1.2;
             }
-            if (hauntingKind == HauntingKind.FlickerFigure &&
+            if (hauntingKind == HauntingKind.LightWave &&
                 OS.HasEnvironment("HORROR_TAG_CAPTURE_FLICKER_FIGURE"))
             {
                 var house = _simulation.State.House;
@@ -122,13 +122,13 @@ public partial class GameRoot : Node3D
                     hauntingPosition = oldPassage.Position;
                 }
             }
-            if (hauntingKind == HauntingKind.PropToppling)
+            if (hauntingKind == HauntingKind.RockingChair)
             {
                 var propletLayout = _simulation.State.House.Layout;
                 if (propletLayout != null)
                 {
                     var prop = propletLayout.Props.First(
-                        p => p.Kind == HousePropKind.TateamiChabudai);
+                        p => p.Kind == HousePropKind.RockingChair);
                     hauntingProp = prop.Id;
                     captureActor.Floor = prop.Floor;
                     captureActor.Position = prop.Position + new Vector2(
@@ -137,13 +137,14 @@ public partial class GameRoot : Node3D
                     hauntingPosition = prop.Position;
                 }
             }
-            if (hauntingKind == HauntingKind.HiddenFootstepsAndWhisper)
+            if (hauntingKind == HauntingKind.FalseFootsteps)
             {
-                // Needs a sealed door linked to a hide spot. First throws if the layout has none.
+                // Needs a sealed door with a hide spot in the room behind it. First throws if none.
                 var hiddenDoor = _simulation.State.House.Doors.Values.First(door =>
-                    Geometry.IsDoorSealed(_simulation.State.House.Layout, door.Id) &&
-                    _simulation.State.House.HideSpots.Values.Any(spot =>
-                        spot.LinkedDoorIds.Contains(door.Id)));
+                    door.IsSealed &&
+                    _simulation.State.House.HideSpots.Values.Any(spot => spot.Floor == door.Floor &&
+                        HouseGeometry.FindRoom(_simulation.State.House, spot.Floor, spot.Position) is { } shelterRoom &&
+                        shelterRoom == HouseGeometry.FindRoom(_simulation.State.House, door.Floor, door.Position - DoorNormal(door))));
                 var doorNormal = DoorNormal(hiddenDoor);
                 captureActor.Position = hiddenDoor.Position + doorNormal * 3.5f;
                 _yaw = MathF.Atan2(doorNormal.X, doorNormal.Y);
@@ -152,10 +153,10 @@ public partial class GameRoot : Node3D
                 hiddenDoor.IsOpen = false;
                 captureDuration = 3.9;
             }
-            if (hauntingKind == HauntingKind.ShelterChaseAndBreath)
+            if (hauntingKind == HauntingKind.ShelterSearch)
             {
                 var ventLink = _simulation.State.House.HideSpots.Values.First(spot =>
-                    spot.AllowsHiddenSeat);
+                    IsSearchableShelter(spot));
                 captureActor.Position = ventLink.HiddenPosition;
                 captureActor.Floor = ventLink.Floor;
                 captureActor.HiddenSpotId = ventLink.Id;
@@ -184,14 +185,14 @@ public partial class GameRoot : Node3D
                 };
             // Blinds every hunter for the capture time plus 2 s, so none can interfere before the
             // screenshot.
-            if (hauntingKind is HauntingKind.FlickerFigure or
-                HauntingKind.HiddenFootstepsAndWhisper or
-                HauntingKind.ShelterChaseAndBreath or
-                HauntingKind.MirrorApproach)
+            if (hauntingKind is HauntingKind.LightWave or
+                HauntingKind.FalseFootsteps or
+                HauntingKind.ShelterSearch or
+                HauntingKind.MirrorFigure)
                 foreach (var actor in _simulation.State.Actors.Values
-                    .Where(a => a.Team == Team.Hunters))
+                    .Where(a => a.Team == Team.Haunted))
                 {
-                    actor.Condition = ActorCondition.Blindness;
+                    actor.Condition = ActorCondition.Stunned;
                     actor.ConditionTimer = (float)captureDuration + 2f;
                 }
         }
@@ -284,7 +285,7 @@ public partial class GameRoot : Node3D
         GetTree().Quit();
     }
 
-    private async Task ConnectOnline(OnlineTicket ticket, Team? assignedTeam)
+    private async Task EnterOnlineSession(OnlineTicket ticket, Team? assignedTeam = null)
     {
         _benchmarkStatus.Hide();
         var api = LobbyApi;

@@ -56,7 +56,7 @@ public partial class GameRoot : global::Godot.Node3D
 				8,
 				3,
 				2,
-				AiDifficulty.Brutal,
+				AiDifficulty.Nightmare,
 				1f,
 				MatchMode.Tag,
 				true,
@@ -75,7 +75,7 @@ public partial class GameRoot : global::Godot.Node3D
 			throw new InvalidOperationException(
 				"Eight-player QA did not receive a private eight-seat Tag room."
 			);
-		await EnterOnlineSession(ticket, Team.Monsters);
+		await EnterOnlineSession(ticket, Team.Haunted);
 		DedicatedGameClient client = _onlineClient!;
 		Guid actorId = ticket.PlayerId;
 		TraceDiagnosticAdmission(client, "attached");
@@ -98,7 +98,7 @@ public partial class GameRoot : global::Godot.Node3D
 			client,
 			deadline,
 			"first Hunt with acknowledged input",
-			state => state.Tagging && state.TimeLeft < 235
+			state => state.Phase == RoundPhase.Hunting && state.PhaseTimeRemaining < 235
 		);
 		TraceDiagnosticAdmission(client, "first-hunt");
 		int round = active.RoundGeneration;
@@ -115,8 +115,8 @@ public partial class GameRoot : global::Godot.Node3D
 			client,
 			deadline,
 			"first Hunt after reconnect",
-			state => state.Tagging
-				&& state.TimeLeft < 235
+			state => state.Phase == RoundPhase.Hunting
+				&& state.PhaseTimeRemaining < 235
 				&& state.House.Layout?.Seed == expectedSeed
 		);
 		// After the reconnect the client must keep the same actor and layout seed, and the
@@ -144,12 +144,12 @@ public partial class GameRoot : global::Godot.Node3D
 		);
 		if (!string.IsNullOrEmpty(snapshotFile))
 		{
-			await WriteDiagnosticSnapshotWitness(
-				client,
+			await WaitForOnlineSettledSnapshot(
+				snapshotFile,
 				deadline,
+				client,
 				actorId,
-				round,
-				snapshotFile
+				round
 			);
 			// The rematch check gets a fresh 420-second budget, replacing the 80-second one
 			// started before joining.
@@ -180,7 +180,7 @@ public partial class GameRoot : global::Godot.Node3D
 			await ToSignal(GetTree().CreateTimer(0.1), SceneTreeTimer.SignalName.Timeout);
 		if (
 			!File.Exists(releaseFile)
-			|| client.Status != OnlineConnectionState.Open
+			|| client.Status != OnlineConnectionState.Connected
 		)
 			throw new InvalidOperationException(
 				"The native client left before the other seats finished verifying."
@@ -197,7 +197,7 @@ public partial class GameRoot : global::Godot.Node3D
 			return;
 		// Records whether the view was already Ready, so focus moves to the action button only
 		// when this action made it Ready.
-		bool returnFocus = _matchmakingView?.State == MatchmakingState.Ready;
+		bool returnFocus = _matchmakingView?.State == MatchmakingState.Matched;
 		_matchmakingBusy = true;
 		if (!passive)
 			RefreshMatchmakingControls();
@@ -252,7 +252,7 @@ public partial class GameRoot : global::Godot.Node3D
 				if (
 					!returnFocus
 					&& _matchmakingPanel.Visible
-					&& _matchmakingView?.State == MatchmakingState.Ready
+					&& _matchmakingView?.State == MatchmakingState.Matched
 				)
 					_matchmakingAction.GrabFocus();
 			}

@@ -177,10 +177,10 @@ public partial class GameRoot : Node3D
     private void UpdateAdaptiveScore(GameState state, ActorState listener, bool finalAct, float postChaseQuiet, float delta)
     {
         var lobby = state.Phase is not (RoundPhase.Hiding or RoundPhase.Hunting);
-        var silent = lobby || listener.Condition is ActorCondition.Zombie or ActorCondition.DownedZombie;
+        var silent = lobby || listener.Condition is ActorCondition.Captured or ActorCondition.Escaped;
         var hidingPhase = state.Phase == RoundPhase.Hiding;
         if (silent) { FadeOutAdaptiveScore(delta); return; }
-        float signalStrength = hidingPhase ? 0f : listener.Team == Team.Survivor ? _chaseMix :
+        float signalStrength = hidingPhase ? 0f : listener.Team == Team.Hider ? _chaseMix :
             listener.IsSprinting && listener.CanAct ? 0.28f : 0f;
         // A short decaying hold makes the listener's just-accomplished action immediately dominate the
         // still-audible chase, while shelter searches apply an ordinary pressure floor of the same magnitude.
@@ -206,7 +206,7 @@ public partial class GameRoot : Node3D
         // normal stem level.
         float safety = (1 - 0.94f * signalSafety) * (concealed ? 0.18f : 1);
         // A jump scare or a hunter hit forces all stems toward silence.
-        if (_jumpscareTimer > 0 || listener.Condition == ActorCondition.HitByHunter) safety = 0;
+        if (_jumpscareTimer > 0 || listener.Condition == ActorCondition.Frightened) safety = 0;
         float pad = Mathf.Lerp(0.28f, 0.12f, signalStrength) * (hidingPhase ? 0.7f : 1f);
         float drone = (0.06f + 0.20f * _scoreRoomColor) * (1 - 0.68f * signalStrength);
         float pressure = MathF.Pow(signalStrength, 1.2f) * 0.32f;
@@ -238,13 +238,13 @@ public partial class GameRoot : Node3D
         var room = HouseGeometry.FindRoom(house, listener.Floor, listener.Position)?.Kind;
         return room switch
         {
-            MansionRoomKind.Hall or MansionRoomKind.DiningRoom or MansionRoomKind.Gallery or
-            MansionRoomKind.LibraryNook or MansionRoomKind.Landing => 0.95f,
-            MansionRoomKind.ChapelNave or MansionRoomKind.ChapelTransept or MansionRoomKind.AltarStep => 0.7f,
-            MansionRoomKind.Cellar or MansionRoomKind.CableRoom or MansionRoomKind.GeneratorRoom or
-            MansionRoomKind.FuseRoom =>
+            MansionRoomKind.GrandFoyer or MansionRoomKind.DiningHall or MansionRoomKind.DomeGallery or
+            MansionRoomKind.Library or MansionRoomKind.GuestLanding => 0.95f,
+            MansionRoomKind.Chapel or MansionRoomKind.BellTower or MansionRoomKind.RitualRoom => 0.7f,
+            MansionRoomKind.FloodedCellar or MansionRoomKind.RelayOffice or MansionRoomKind.FurnaceRoom or
+            MansionRoomKind.BoilerRoom =>
                 0.08f,
-            null when house.Style == HouseStyle.Cathedral => 0.95f,
+            null when house.Style == HouseStyle.Victorian => 0.95f,
             _ => 0.35f
         };
     }
@@ -349,12 +349,12 @@ public partial class GameRoot : Node3D
             // must remain spatial without a propagation raycast for each camera-frame or animation sample.
             bool newBootContact = nextBootContact > 0 && nextBootContact != emitter.LastBootContact;
             emitter.LastBootContact = nextBootContact;
-            if (motion.Kind is FootstepMotionKind.Idle) emitter.StopVoices();
+            if (motion.Kind is FootstepMotionKind.Suppressed) emitter.StopVoices();
             if (motion.Kind is FootstepMotionKind.Active)
             {
                 if (motion.Landed)
                 {
-                    PlaySpatialFootstep(listener, actor, emitter, SampleStrideContact(actor, emitter.Playback.Sequence, true), FootstepGait.LandingImpact);
+                    PlaySpatialFootstep(listener, actor, emitter, SampleStrideContact(actor, emitter.Playback.Sequence, true), FootstepGait.Landing);
                     // A landing replaces the boot contact for that frame, so the two never play
                     // together.
                     return;
@@ -368,17 +368,17 @@ public partial class GameRoot : Node3D
         }
 
         emitter.LastBootContact = 0;
-        if (motion.Kind is FootstepMotionKind.Idle)
+        if (motion.Kind is FootstepMotionKind.Suppressed)
         {
             emitter.StopVoices();
             return;
         }
-        if (motion.Kind is FootstepMotionKind.Airborne or FootstepMotionKind.Dead) return;
+        if (motion.Kind is FootstepMotionKind.Airborne or FootstepMotionKind.Discontinuous) return;
         // Nothing to play unless there was a landing or some distance was travelled.
         if (!motion.Landed && motion.Travelled <= 0f) return;
         // Resolve only the ground under the actor's present body point on a boot contact, stride event or landing.
         var contact = SampleStrideContact(actor, emitter.Playback.Sequence, motion.Landed);
-        if (motion.Landed) PlaySpatialFootstep(listener, actor, emitter, contact, FootstepGait.LandingImpact);
+        if (motion.Landed) PlaySpatialFootstep(listener, actor, emitter, contact, FootstepGait.Landing);
         if (motion.Travelled <= 0f) return;
         var gait = FootstepPlaybackState.ResolveGait(actor);
         var mix = FootstepMix(actor, contact.Surface, emitter.Playback.Sequence, gait);
@@ -390,7 +390,7 @@ public partial class GameRoot : Node3D
     private void PlaySpatialFootstep(ActorState listener, ActorState actor, SpatialFootstepEmitter emitter,
         FootstepContact contact, FootstepGait gait, FootstepAcoustics? preparedMix = null)
     {
-        if (actor.Team == Team.Hunter)
+        if (actor.Team == Team.Haunted)
         {
             PlayHunterStep(listener, actor, emitter, contact, gait, preparedMix);
             return;
@@ -430,8 +430,8 @@ public partial class GameRoot : Node3D
         // Lobby cosmetics and a just-ended round stay silent.
         if (_simulation!.State.Phase != RoundPhase.Hunting) return;
         var position = contact.Point + Vector3.Up * 0.035f;
-        // Dog steps can be heard up to 20 m away; other hunters up to 29 m.
-        var range = hunter.HunterArchetype == HunterArchetype.Dog ? 20f : 29f;
+        // Wraith steps can be heard up to 20 m away; other hunters up to 29 m.
+        var range = hunter.HunterArchetype == HunterArchetype.Wraith ? 20f : 29f;
         var route = RouteHunterSound(listener, contact.Floor,
             new System.Numerics.Vector2(position.X, position.Z), position, range);
         if (!route.Audible)
@@ -454,7 +454,7 @@ public partial class GameRoot : Node3D
         player.Play();
         // Captions appear at most once every 1600 ms, and only when the step is at -33 dB or
         // louder.
-        if (_dangerCaptions && listener.Team == Team.Survivor && listener.CanAct && now >= _hunterFootstepCaptionAfter && player.VolumeDb >= -33f)
+        if (_dangerCaptions && listener.Team == Team.Hider && listener.CanAct && now >= _hunterFootstepCaptionAfter && player.VolumeDb >= -33f)
         {
             string hint = route.DirectProximity >= 0.54f ? "Hunter footsteps close" : "Hunter footsteps";
             ShowRoutedDangerCaption(hint, route, listener, contact.Floor);
@@ -476,25 +476,25 @@ public partial class GameRoot : Node3D
         if (actorId == _localActorId)
         {
             // Landing mix made 3 dB louder for a stop or fall.
-            var mix = FootstepMix(actor, surface, _localFootstepState.Sequence, FootstepGait.LandingImpact) with { ImpactVolumeDb = FootstepMix(actor, surface, _localFootstepState.Sequence, FootstepGait.LandingImpact).ImpactVolumeDb + 3f };
-            PlayFootstep(actor, surface, FootstepGait.LandingImpact, mix);
+            var mix = FootstepMix(actor, surface, _localFootstepState.Sequence, FootstepGait.Landing) with { ImpactVolumeDb = FootstepMix(actor, surface, _localFootstepState.Sequence, FootstepGait.Landing).ImpactVolumeDb + 3f };
+            PlayFootstep(actor, surface, FootstepGait.Landing, mix);
         }
         else if (_spatialFootstepEmitters.TryGetValue(actorId, out var emitter))
         {
             var contact = new FootstepContact(SpatialPosition(incident.Position, floor), floor, surface);
-            var mix = FootstepMix(actor, surface, emitter.Playback.Sequence, FootstepGait.LandingImpact);
+            var mix = FootstepMix(actor, surface, emitter.Playback.Sequence, FootstepGait.Landing);
             mix = mix with { ImpactVolumeDb = mix.ImpactVolumeDb + 3f };
-            PlaySpatialFootstep(listener, actor, emitter, contact, FootstepGait.LandingImpact, mix);
+            PlaySpatialFootstep(listener, actor, emitter, contact, FootstepGait.Landing, mix);
         }
     }
 
     /// <summary>
-    /// Audible radius in metres for each gait. Creep steps carry the shortest distance.
+    /// Audible radius in metres for each gait. Crouch steps carry the shortest distance.
     /// </summary>
     private static float FootstepAudibleRange(FootstepGait gait) => gait switch
     {
-        FootstepGait.Creep => 11, FootstepGait.Walk => 20, FootstepGait.Sprint => 26,
-        FootstepGait.HeavySprint => 28, FootstepGait.LandingImpact => 24, _ => 20
+        FootstepGait.Crouch => 11, FootstepGait.Walk => 20, FootstepGait.Sprint => 26,
+        FootstepGait.Hunter => 28, FootstepGait.Landing => 24, _ => 20
     };
 
     private void RemoveSpatialFootstepEmitter(Guid actorId)

@@ -1,4 +1,6 @@
+using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -38,7 +40,7 @@ public partial class GameRoot
         // All steps must finish within 110 seconds of engine time or the method throws below.
         var deadline = Time.GetTicksMsec() + 110_000;
         while (Time.GetTicksMsec() < deadline &&
-               client.Status is not (OnlineConnectionState.Disconnected or OnlineConnectionState.Failed))
+               client.Status is not (OnlineConnectionState.Closed or OnlineConnectionState.Failed))
         {
             // Polls about every 0.12 s; states seen while not connected are skipped rather than
             // judged.
@@ -50,14 +52,14 @@ public partial class GameRoot
             }
             // Starts only once exactly two human actors are in the lobby; a failed send leaves
             // launched false so it retries.
-            if (host && !launched && state.Phase == RoundPhase.Lobby &&
+            if (host && !launched && state.Phase == RoundPhase.Waiting &&
                 state.Actors.Values.Count(actor => !actor.IsBot) == 2)
             {
                 launched = client.Send(new StartMatchMessage(state.RoundGeneration));
                 continue;
             }
             // Once the exit stage is seen, the guest deliberately drops its connection.
-            if (!host && !reconnected && state.ObservatoryCase?.Stage == ObservatoryCaseStage.Exit)
+            if (!host && !reconnected && state.ObservatoryCase?.Stage == ObservatoryCaseStage.Extraction)
             {
                 reconnected = true;
                 client.InterruptConnection();
@@ -74,21 +76,21 @@ public partial class GameRoot
                 resumed = true;
                 driver.ResumeExtraction();
             }
-            if (state.Phase is not (RoundPhase.Extraction or RoundPhase.Ended))
+            if (state.Phase is not (RoundPhase.HidersWon or RoundPhase.HauntedWon))
             {
                 continue;
             }
             var caseState = state.ObservatoryCase;
-            var survivors = state.Actors.Values.Where(actor => actor.Team == Team.Survivor).ToArray();
-            // Both survivors must have escaped during Extraction with two distinct escapee
+            var survivors = state.Actors.Values.Where(actor => actor.Team == Team.Hider).ToArray();
+            // Both survivors must have escaped in a won round with two distinct escapee
             // entries, this player must have logged exactly two rescues, and the guest must have
             // resumed after its drop.
-            var coordinatedExit = state.Phase == RoundPhase.Extraction && survivors.Length == 2 &&
+            var coordinatedExit = state.Phase == RoundPhase.HidersWon && survivors.Length == 2 &&
                 survivors.All(actor => actor.Condition == ActorCondition.Escaped) &&
-                caseState.Journal.Where(entry => entry.Kind == ObservatoryCaseEventKind.Escapee)
+                caseState.Journal.Where(entry => entry.Kind == ObservatoryCaseEventKind.Escaped)
                     .Select(entry => entry.ActorId).Distinct().Count() == 2 &&
                 caseState.Journal.Count(entry =>
-                    entry.Kind == ObservatoryCaseEventKind.Rescue && entry.ActorId == localPlayer) == 2 &&
+                    entry.Kind == ObservatoryCaseEventKind.Rescued && entry.ActorId == localPlayer) == 2 &&
                 (host || resumed);
             if (!coordinatedExit)
             {
@@ -109,7 +111,7 @@ public partial class GameRoot
             // player's.
             GD.Print($"CASE_ONLINE_ROUTE_QA_OK {(host ? "host" : "guest")} {driver.Exit} " +
                      $"tick={state.Tick} connection={client.ConnectionGeneration} " +
-                     $"rescues={caseState.Journal.Count(entry => entry.Kind == ObservatoryCaseEventKind.Rescue)}");
+                     $"rescues={caseState.Journal.Count(entry => entry.Kind == ObservatoryCaseEventKind.Rescued)}");
             return;
         }
         var latest = client.LatestState;

@@ -149,11 +149,11 @@ public partial class GameRoot : Node3D
                 int rounds = gate || quick ? 1 : 3;
                 for (int repetition = 1; repetition <= rounds; repetition++)
                 {
-                    // The observatory demo only measures the Classic lab scenario. This is one
+                    // The observatory demo only measures the Observatory Tag scenario. This is one
                     // reason a gate run in that mode also fails the count check after the loops.
                     foreach (BenchmarkScenario scenario in scenarios
                         .Where(scenario => !IsObservatoryDemo
-                            || (scenario.Mode == MatchMode.Classic && scenario.Style == HouseStyle.DamogorgonsLab)))
+                            || (scenario.Mode == MatchMode.Tag && scenario.Style == HouseStyle.Observatory)))
                     {
                         // The snapshot of lostFocus lets the code detect a focus loss during
                         // loading, even if focus came back before sampling started.
@@ -293,9 +293,9 @@ public partial class GameRoot : Node3D
                         double loadMilliseconds = loadMs;
                         int sampleCount = sorted.Length;
                         int focusedSampleCount = focusedSorted.Length;
-                        double p50 = Quantile(sorted, .50);
-                        double p95 = Quantile(sorted, .95);
-                        double p99 = Quantile(sorted, .99);
+                        double p50 = Percentile(sorted, .50);
+                        double p95 = Percentile(sorted, .95);
+                        double p99 = Percentile(sorted, .99);
                         double maximum = sorted.LastOrDefault();
                         // Frames over 50 ms are counted as over budget.
                         int overBudget = sorted.Count(sample => sample > 50.0);
@@ -308,7 +308,7 @@ public partial class GameRoot : Node3D
                         bool verified = workloadVerified;
                         int doorCrossings = _benchmarkDoorCrossings;
                         BenchmarkEvent[] eventRecords = _benchmarkEvents.ToArray();
-                        double? focusedP95 = focusedSorted.Length > 0 ? Quantile(focusedSorted, .95) : null;
+                        double? focusedP95 = focusedSorted.Length > 0 ? Percentile(focusedSorted, .95) : null;
                         bool startFocused = focusedAfterLoad;
                         bool actualBacking = startedActualBacking;
                         var pass = new BenchmarkPass(
@@ -319,10 +319,10 @@ public partial class GameRoot : Node3D
                             false, roundEvidence);
                         _benchmarkMeasuring = _benchmarkSampling = false;
                         ReleaseBenchmarkInput();
-                        // Because && binds tighter than ||, PvP scenarios always time a rematch.
+                        // Because && binds tighter than ||, Tag scenarios always time a rematch.
                         // Showcase scenarios time one only if they are not attack or passage runs,
                         // and a full round must also be verified.
-                        if (scenario.Mode == MatchMode.Pvp || showcase
+                        if (scenario.Mode == MatchMode.Tag || showcase
                             && !scenario.FirstAttack
                             && !scenario.PassageShift
                             && (!scenario.FullRound || workloadVerified))
@@ -448,5 +448,14 @@ public partial class GameRoot : Node3D
         }
 
         void CountBenchmarkFocusLoss() => lostFocus++;
+        // The report is written by BenchmarkReportContext from this run's current values.
+        void WriteBenchmarkResults(string reportPath, List<BenchmarkPass> reportPasses, List<string> issues, bool interim) =>
+            new BenchmarkReportContext
+            {
+                Owner = this, LostFocus = lostFocus, Passes = reportPasses, BenchmarkWindow = window,
+                MeasuredBacking = measuredBacking, SelectedQuality = selectedQuality, Quick = quick,
+                Showcase = showcase, Headless = headless, Gate = gate, Scenarios = scenarios,
+                GateIssues = issues, ReportPath = reportPath,
+            }.WriteReport(interim);
     }
 }

@@ -62,11 +62,11 @@ public partial class GameRoot : Node3D
                 // enum default rather than failing; the observatory demo always forces
                 // Observatory.
                 MatchMode matchMode = IsObservatoryDemo
-                    ? MatchMode.Observatory
+                    ? MatchMode.Case
                     : Enum.TryParse(OS.GetEnvironment("HORROR_TAG_ONLINE_QA_MATCH_MODE"), true, out MatchMode parsed) && Enum.IsDefined(parsed)
                         ? parsed
                         : default;
-                bool observatory = matchMode == MatchMode.Observatory;
+                bool observatory = matchMode == MatchMode.Case;
                 // Voice QA picks team index 1 except in observatory matches, which keep index 0.
                 _onlineTeam.Select(voiceQa && !observatory ? 1 : 0);
 
@@ -94,7 +94,7 @@ public partial class GameRoot : Node3D
                 string caseRoute = OS.GetEnvironment("HORROR_TAG_CASE_ROUTE_QA");
                 if (observatory && (caseRoute == "primary" || caseRoute == "alternate"))
                 {
-                    await RunOnlineCaseRouteDiagnostic(mode == "host", caseRoute == "primary");
+                    await RunOfficialOnlineCaseRouteAsync(mode == "host", caseRoute == "primary");
                     await ExitGame();
                     return;
                 }
@@ -132,7 +132,7 @@ public partial class GameRoot : Node3D
                 // actor, which proves input kept flowing across the interruption.
                 if (_onlineClient.Status != OnlineConnectionState.Connected
                     || state == null
-                    || state.Phase != RoundPhase.Playing
+                    || state.Phase is not (RoundPhase.Hiding or RoundPhase.Hunting)
                     || state.Actors.Count < (observatory ? 3 : 5)
                     || state.Actors[_localActorId].LastCommandSequence < 10u)
                 {

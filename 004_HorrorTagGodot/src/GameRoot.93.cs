@@ -42,11 +42,11 @@ public partial class GameRoot : Node3D
         {
             // Snapshots count only while the same connection generation, actor and round stay
             // live, so a reconnect or a new round never adds to this archive.
-            if (client.Status == OnlineConnectionState.Ready &&
+            if (client.Status == OnlineConnectionState.Connected &&
                 client.Welcome?.ActorId == actorId &&
                 _onlineGeneration == client.ConnectionGeneration &&
                 _onlineCurrentSnapshot is GameState state &&
-                state.Phase == RoundPhase.Active &&
+                state.Phase == RoundPhase.Hunting &&
                 state.RoundGeneration == round)
             {
                 // The threshold is checked before archiving, so the threshold tick itself is never
@@ -79,6 +79,7 @@ public partial class GameRoot : Node3D
     private enum DoorContactKind { Open, Close, Slam, Lock, Barricade, Unlock, ForceOpen, CrackOpen, CrackClose }
     private enum DoorFoley { Open, Close, Slam, Latch, Knock }
     private enum FogQuality { Preset, Off, Atmospheric, Volumetric }
+    private enum FriendDisplayPresentation { ProjectionCold, ProjectionLuma }
     private enum GraphicsQuality { Performance, Balanced, Cinematic }
     private enum HandGesture { Latch, Bolt, Flashlight, Shove, Brace, GiveRelic, ReceiveRelic, Revive, SlideUnderBed }
     private enum HideSpotVisualStyle { Table, Bed, Pew, Crib, Furnace, ButcherBlock, FoldingScreen, Cabinet, DeadTree, Trunks, PipeRack, Shelves, Rafters }

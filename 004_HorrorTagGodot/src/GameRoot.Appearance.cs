@@ -8,10 +8,10 @@ public partial class GameRoot
     private static void AddEarnedJacketTrim(Node3D torso, SurvivorCoat style)
     {
         // Saltworn and every coat other than the two oilskin-style coats are handed off. The code
-        // below runs only for SilverKingOilskin and StillwellHarbor.
+        // below runs only for Gravedigger and NightPorter.
         if(style==SurvivorCoat.Saltworn){AddSaltwornCoat(torso);return;}
-        if(style is not(SurvivorCoat.SilverKingOilskin or SurvivorCoat.StillwellHarbor)){AddWardrobeCoatTrim(torso,style);return;}
-        bool oil=style==SurvivorCoat.SilverKingOilskin;
+        if(style is not(SurvivorCoat.Gravedigger or SurvivorCoat.NightPorter)){AddWardrobeCoatTrim(torso,style);return;}
+        bool oil=style==SurvivorCoat.Gravedigger;
         StandardMaterial3D metal=ClothMaterial(new Color(oil?"#4f3d2a":"#3c5260"),oil?0.74f:0.89f);
         StandardMaterial3D stud=MakeMaterial(new Color(oil?"#766148":"#6e7980"),0f,null,1f,0.58f,0.54f);
         foreach(float side in new[]{-1f,1f})
@@ -36,9 +36,9 @@ public partial class GameRoot
         // Adornments with no case here, such as None, add nothing.
         switch(adornment)
         {
-            case HunterAdornment.RustChainWrap:
+            case HunterAdornment.RustChains:
             // Both chain wraps use the same geometry and differ only in metal colour.
-            case HunterAdornment.OxidizedChainWrap: AddRustChains(torso,adornment==HunterAdornment.OxidizedChainWrap); break;
+            case HunterAdornment.OxidizedChains: AddRustChains(torso,adornment==HunterAdornment.OxidizedChains); break;
             case HunterAdornment.FuneralShroud: AddFuneralShroud(torso); break;
             case HunterAdornment.BrassMourningMask: AddBrassMourningMask(head); break;
             case HunterAdornment.IronCage: AddIronCage(head); break;
@@ -178,7 +178,7 @@ public partial class GameRoot
         ResetHunterAnimationPresentation();
         foreach(var actor in _simulation.State.Actors.Values)
         {
-            Node3D node=actor.Team==Team.Hunter?CreateHunterVisual(actor.HunterArchetype,actor.Appearance.HunterAdornment):CreateHiderVisual(actor.Appearance);
+            Node3D node=actor.Team==Team.Haunted?CreateHunterVisual(actor.HunterArchetype,actor.Appearance.HunterAdornment):CreateHiderVisual(actor.Appearance);
             // The node is added to the tree before it goes into the map. Add throws if two actors
             // share an Id.
             AddChild(node);_actorNodes.Add(actor.Id,node);AttachHunterAudio(actor);
@@ -221,7 +221,7 @@ public partial class GameRoot
     {
         HunterArchetype.Wraith=>(WraithFaceProfile,SculptShape.WraithFace,0.333f),
         HunterArchetype.Poltergeist=>(PoltergeistFaceProfile,SculptShape.PoltergeistFace,0.324f),
-        HunterArchetype.Doll=>(DollFaceProfile,SculptShape.DollFace,0.335f),
+        HunterArchetype.PorcelainDoll=>(DollFaceProfile,SculptShape.DollFace,0.335f),
         HunterArchetype.Mourner=>(MournerFaceProfile,SculptShape.MournerFace,0.349f),
         _=>(HumanFaceProfile,SculptShape.Mask,0.323f)
     };
@@ -235,7 +235,7 @@ public partial class GameRoot
             HunterArchetype.Caretaker=>("caretaker-mask","#c7b197",0.92f),
             HunterArchetype.Wraith=>("revenant-face","#bdc4ca",0.87f),
             HunterArchetype.Poltergeist=>("revenant-face","#9d8572",0.84f),
-            HunterArchetype.Doll=>("porcelain-face","#ded6bd",0.38f),
+            HunterArchetype.PorcelainDoll=>("porcelain-face","#ded6bd",0.38f),
             _=>("revenant-face","#a3a2b2",0.93f)
         };
         var material=MakeMaterial(new Color(colorName),0f,ResourceLoader.Load<Texture2D>($"res://assets/textures/{texture}.png"),1f,roughness);
@@ -255,10 +255,10 @@ public partial class GameRoot
             HunterArchetype.Caretaker=>(0.057f,0.045f,-0.081f,0.009f,"#655c46","#332e22"),
             HunterArchetype.Wraith=>(0.048f,0.04f,-0.084f,0.011f,"#626764","#858783"),
             HunterArchetype.Poltergeist=>(0.056f,0.045f,-0.093f,0.010f,"#70685a","#4a4035"),
-            HunterArchetype.Doll=>(0.073f,0.05f,-0.086f,0.012f,"#483f38","#6e786f"),
+            HunterArchetype.PorcelainDoll=>(0.073f,0.05f,-0.086f,0.012f,"#483f38","#6e786f"),
             _=>(0.043f,0.051f,-0.081f,0.010f,"#7b777c","#3e3a45")
         };
-        var socket=MakeMaterial(new Color(whiteColor),0f,null,1f,hunter==HunterArchetype.Doll?0.19f:0.53f);
+        var socket=MakeMaterial(new Color(whiteColor),0f,null,1f,hunter==HunterArchetype.PorcelainDoll?0.19f:0.53f);
         var pupil=MakeMaterial(new Color(pupilColor),0f,null,1f,0.42f);
         foreach(float side in new[]{-1f,1f})
         {
@@ -267,12 +267,12 @@ public partial class GameRoot
             float squint=hunter==HunterArchetype.Poltergeist&&side<0f?-0.008f:0f;
             var center=new Vector3(side*spacing,height+squint,depth+squint*0.65f);
             var inward=new Vector3(0f,-side*0.25f,side*(hunter==HunterArchetype.Mourner?0.24f:-0.13f));
-            float vocalWidth=hunter==HunterArchetype.Doll?0.009f:0.0062f;
+            float vocalWidth=hunter==HunterArchetype.PorcelainDoll?0.009f:0.0062f;
             // A larger dark socket piece sits just behind the coloured eye, 1.23 times as wide and
             // 1.38 times as tall, so it shows as a rim.
             AddCloseFacePiece(head,center+Vector3.Back*0.003f,new Vector3(scale*1.23f,vocalWidth*1.38f,0.0075f),FaceSocketFinish,inward);
             AddCloseFacePiece(head,center+Vector3.Forward*0.002f,new Vector3(scale,vocalWidth,0.0074f),socket,inward);
-            float pupilSize=hunter==HunterArchetype.Doll?0.0081f:0.0053f;
+            float pupilSize=hunter==HunterArchetype.PorcelainDoll?0.0081f:0.0053f;
             var gaze=center+new Vector3(-side*0.002f,0.0009f,-0.0069f);
             AddCloseFacePiece(head,gaze,new Vector3(pupilSize,pupilSize,0.0027f),pupil);
             // Wraith eyes get no black centre, so they keep only the tinted pupil.
@@ -332,7 +332,7 @@ public partial class GameRoot
                     new Vector3(0.143f,0.693f,-0.115f),new Vector3(0.114f,0.058f,-0.176f),
                     0.056f,0.041f,0.011f,0.026f),"#444c46",0.014f,false);
                 break;
-            case HunterArchetype.Doll:
+            case HunterArchetype.PorcelainDoll:
                 AddLiningPair(torso,"PipedDressCollar",0.094f,0.704f,0.053f,0.472f,0.042f,0.024f,"#543735",0.005f);
                 AddGarmentPanel(torso,new GarmentPanel("DressOverskirt",
                     new Vector3(-0.094f,0.046f,-0.165f),new Vector3(-0.111f,-0.400f,-0.232f),

@@ -53,10 +53,10 @@ public partial class GameRoot
     {
         // Only a finished round with a winner can be recapped; any other phase or a missing
         // snapshot leaves without opening a dialog.
-        if (_onlineCurrentSnapshot is not { Phase: RoundPhase.HunterWin or RoundPhase.HiderWin } state) return;
+        if (_onlineCurrentSnapshot is not { Phase: RoundPhase.HauntedWon or RoundPhase.HidersWon } state) return;
         var map = MapName(state.House.Style);
-        var mode = state.MatchMode is MatchMode.Pursuit ? "Case" : state.MatchMode.ToString();
-        var result = state.Phase is RoundPhase.HiderWin ? "HIDERS WON" : "HUNTERS WON";
+        var mode = state.MatchMode is MatchMode.Case ? "Case" : state.MatchMode.ToString();
+        var result = state.Phase is RoundPhase.HidersWon ? "HIDERS WON" : "HUNTERS WON";
         var highlight = RoundRecapDescription(state);
         var dialog = new FileDialog { Title = "Save No Dawn at Blackwood recap", Access = FileDialog.AccessEnum.Filesystem, FileMode = FileDialog.FileModeEnum.SaveFile, UseNativeDialog = true, CurrentFile = "Blackwood-Round.png", Filters = ["*.png ; PNG image"] };
         AddChild(dialog);
@@ -70,7 +70,7 @@ public partial class GameRoot
             var resolved = AppFileSystem.ResolveDialogTargetPath(chosen);
             if (resolved.path == null)
             {
-                MenuStatus(resolved.error!);
+                SetOnlineStatus(resolved.error!);
                 dialog.QueueFree();
                 return;
             }
@@ -78,7 +78,7 @@ public partial class GameRoot
             // Map, mode, result and highlight were captured when the dialog opened, so the picture
             // shows that round even if the snapshot changes while the dialog is up.
             var error = await RenderRoundRecap(resolved.path, map, mode, result, highlight);
-            MenuStatus(error == Error.Ok ? $"Round recap saved to {Path.GetFileName(resolved.path)}" : "Unable to save the round recap.");
+            SetOnlineStatus(error == Error.Ok ? $"Round recap saved to {Path.GetFileName(resolved.path)}" : "Unable to save the round recap.");
             dialog.QueueFree();
         };
         dialog.PopupCentered(new Vector2I(760, 510));
@@ -156,7 +156,7 @@ public partial class GameRoot
     {
         // Staged scares are always processed first, whatever the haunting kind.
         PresentStagedRoomScare(state, local, haunting, elapsed);
-        if (haunting.Kind == HauntingKind.CrookedMirror
+        if (haunting.Kind == HauntingKind.MirrorFigure
             && HorrorTag.Core.RoomScareRules.CanSeeRoomScare(state, local, haunting.Floor, haunting.Position, 13f)
             && _mirrorMaterials.TryGetValue(haunting.PropId, out var material))
         {
@@ -184,7 +184,7 @@ public partial class GameRoot
                 // nodes.
                 if (_flickerFigure == null)
                 {
-                    _flickerFigure = BuildGroundedFigure(HunterArchetype.Melter);
+                    _flickerFigure = BuildGroundedFigure(HunterArchetype.Wraith);
                     _flickerFigure.Name = "FlickerFigure";
                     AddChild(_flickerFigure);
                 }
@@ -203,10 +203,10 @@ public partial class GameRoot
         _activeHauntedMirror?.SetShaderParameter("haunting", 0f);
         _activeHauntedMirror = null;
         _flickerFigure?.Hide();
-        // Staged scares persist while a wrong-portrait or breathing-doll haunting is still active
+        // Staged scares persist while a blackout-figure or footstep-aftermath haunting is still active
         // in a running round; otherwise they are reset. -1 means nothing is staged.
-        if (_stagedScareSerial != -1 && !(_simulation?.State?.Phase == RoundPhase.RoundInProgress
-            && _simulation.State.HorrorDirector?.ActiveHaunting is { Kind: HauntingKind.WrongPortrait or HauntingKind.BreathingDoll }))
+        if (_stagedScareSerial != -1 && !(_simulation?.State?.Phase == RoundPhase.Hunting
+            && _simulation.State.HorrorDirector?.ActiveHaunting is { Kind: HauntingKind.BlackoutFigure or HauntingKind.FootstepAftermath }))
             ResetStagedRoomScare();
     }
 
@@ -231,8 +231,8 @@ public partial class GameRoot
         {
             RestoreFixtureScare();
             _fixtureScareSerial = haunting.Serial;
-            if (haunting.Kind == HauntingKind.SuctionCupboard && _cupboardLeaves.TryGetValue(haunting.PropId, out var cupboard)) _activeCupboard = cupboard;
-            if (haunting.Kind == HauntingKind.RollingShutter && _shutterLeaves.TryGetValue(haunting.PropId, out var rollingShutter)) _activeShutter = rollingShutter;
+            if (haunting.Kind == HauntingKind.CupboardSlam && _cupboardLeaves.TryGetValue(haunting.PropId, out var cupboard)) _activeCupboard = cupboard;
+            if (haunting.Kind == HauntingKind.GarageShutter && _shutterLeaves.TryGetValue(haunting.PropId, out var rollingShutter)) _activeShutter = rollingShutter;
         }
         // Both fixtures are posed from absolute elapsed time each frame, so no per-frame state
         // builds up and skipped frames do no harm.
@@ -293,7 +293,7 @@ public partial class GameRoot
         var room = HouseGeometry.FindRoom(house, floor, target);
         // The entrance gallery is framed as if no room were found, so the camera is not held
         // inside its bounds.
-        if (room?.Kind == MansionRoomKind.EntranceGallery) room = null;
+        if (room?.Kind == MansionRoomKind.GuestLanding) room = null;
         var baseTarget = RitualWorldPosition(target, floor);
         var targetPoint = baseTarget + Vector3.Up * subjectHeight;
         var fallback = targetPoint + new Vector3(0.03f, 1.64f, 0.01f);
@@ -315,7 +315,7 @@ public partial class GameRoot
                 if (HidingRules.IsPositionBlocked(house, floor, peek)) continue;
                 // If the peek resolver moves the line to the target, a wall is in the way, so that
                 // spot is dropped.
-                if (System.Numerics.Vector2.DistanceSquared(HidingRules.ResolveCameraPeek(house, floor, peek, target), target) > 0.001f) continue;
+                if (System.Numerics.Vector2.DistanceSquared(HidingRules.ResolveCameraPeek(house, floor, peek, target, null), target) > 0.001f) continue;
                 if (viewer.Floor == floor && System.Numerics.Vector2.DistanceSquared(peek, viewer.Position) < 1.35f * 1.35f) continue;
 
                 // corner is the distance to the nearest room wall; it is capped at 2 when scored,
@@ -412,5 +412,28 @@ public partial class GameRoot
         // neighbouring seals don't pulse together.
         var phase = (Time.GetTicksMsec() % 60000ul) * 0.001f + door.Id * 0.63f;
         marker.Ember.EmissionEnergyMultiplier = 0.47f + 0.12f * MathF.Sin(phase * 2.1f);
+    }
+
+    /// <summary>
+    /// Checks the file a save dialog returned before anything is written to it.
+    /// </summary>
+    private static class AppFileSystem
+    {
+        /// <summary>
+        /// Returns the full OS path for the chosen file, with a Godot user:// or res:// path
+        /// globalized; an empty choice, a folder, or a folder that does not exist gives the error
+        /// text instead.
+        /// </summary>
+        public static (string? path, string? error) ResolveDialogTargetPath(string chosen)
+        {
+            if (string.IsNullOrWhiteSpace(chosen)) return (null, "No file was chosen.");
+            var path = chosen.StartsWith("user://", StringComparison.Ordinal) || chosen.StartsWith("res://", StringComparison.Ordinal)
+                ? ProjectSettings.GlobalizePath(chosen)
+                : chosen;
+            if (Directory.Exists(path)) return (null, "Choose a file name, not a folder.");
+            var folder = Path.GetDirectoryName(Path.GetFullPath(path));
+            if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder)) return (null, "That folder does not exist.");
+            return (Path.GetFullPath(path), null);
+        }
     }
 }

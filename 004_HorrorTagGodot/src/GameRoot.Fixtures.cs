@@ -22,14 +22,14 @@ public partial class GameRoot
         }
 
         /// <summary>
-        /// Without a dressing batch each primitive becomes its own node under alm; otherwise it is
+        /// Without a dressing batch each primitive becomes its own node under _root; otherwise it is
         /// queued so AddDressing can draw every mesh and material pair in one instanced call.
         /// </summary>
         private void Place(PrimitiveMesh mesh, Material material, Vector3 position, Vector3 size, Vector3 rotation)
         {
             if (_dressing is null)
             {
-                AddPrimitive(alm, mesh, position, material, size, rotation);
+                AddPrimitive(_root, mesh, position, material, size, rotation);
                 return;
             }
             PlaceDressing(
@@ -70,7 +70,7 @@ public partial class GameRoot
                 {
                     multimesh.SetInstanceTransform(index, transforms[index]);
                 }
-                alm.AddChild(new MultiMeshInstance3D
+                _root.AddChild(new MultiMeshInstance3D
                 {
                     Name = "FixtureDressing",
                     Multimesh = multimesh,
@@ -97,7 +97,7 @@ public partial class GameRoot
                 PlaceDressing(UnitCylinder, material, transform);
                 return;
             }
-            alm.AddChild(new MeshInstance3D
+            _root.AddChild(new MeshInstance3D
             {
                 Mesh = UnitCylinder,
                 MaterialOverride = material,
@@ -143,7 +143,7 @@ public partial class GameRoot
                 }
             }
             surface.GenerateNormals();
-            alm.AddChild(new MeshInstance3D
+            _root.AddChild(new MeshInstance3D
             {
                 Position = position,
                 Mesh = surface.Commit(),

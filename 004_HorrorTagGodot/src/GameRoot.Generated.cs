@@ -155,8 +155,8 @@ public partial class GameRoot
             return HideSpotVisualStyle.Cabinet;
         return hideSpot.Kind switch
         {
-            HideSpotKind.Furniture => HideSpotVisualStyle.Table,
-            HideSpotKind.HighFurniture => HideSpotVisualStyle.Shelves,
+            HideSpotKind.Under => HideSpotVisualStyle.Table,
+            HideSpotKind.Above => HideSpotVisualStyle.Shelves,
             _ => HideSpotVisualStyle.Cabinet
         };
     }
@@ -173,7 +173,7 @@ public partial class GameRoot
         foreach (var yard in new[] { ford, woods, lane })
             AddPrimitive(_houseRoot, new BoxMesh { Size = new(yard.Size.X, 0.24f, yard.Size.Y) },
                 SpatialPosition(yard.Center, yard.Floor, -0.12f), ground,
-                surface: yard.Kind == MansionRoomKind.HuntingLodgeServiceLane ? "ServiceLaneGround" : "LodgeYardGround");
+                name: yard.Kind == MansionRoomKind.EscapeHatch ? "ServiceLaneGround" : "LodgeYardGround");
 
         AddRoomWater(house.Style, ford);
         AddHuntingLodgeShingleBanks(ford);
@@ -203,8 +203,8 @@ public partial class GameRoot
             var scale = Vector3.One * (0.8f + random.NextSingle() * 0.52f);
             // Trunk and canopy heights are multiplied by the same scale as the mesh so the crown
             // stays seated on the trunk for any scale in 0.8 to 1.32.
-            AddPrimitive(_houseRoot, trunkMesh, origin + Vector3.Up * 2.35f * scale.Y, trunk, scale, surface: "LodgePineTrunk");
-            AddPrimitive(_houseRoot, canopyMesh, origin + Vector3.Up * 4.85f * scale.Y, canopy, scale, surface: "LodgePineCrown");
+            AddPrimitive(_houseRoot, trunkMesh, origin + Vector3.Up * 2.35f * scale.Y, trunk, scale, name: "LodgePineTrunk");
+            AddPrimitive(_houseRoot, canopyMesh, origin + Vector3.Up * 4.85f * scale.Y, canopy, scale, name: "LodgePineCrown");
         }
     }
 
@@ -228,7 +228,7 @@ public partial class GameRoot
             // each bank right on the water line, one bank per side.
             var center = SpatialPosition(ford.Center, ford.Floor, 0.013f) +
                          new Vector3(0, 0, side * (water.Y + pebbleDepth / 2f));
-            AddPrimitive(_houseRoot, bank, center, shingle, surface: "FordDryShingleBank");
+            AddPrimitive(_houseRoot, bank, center, shingle, name: "FordDryShingleBank");
         }
     }
 

@@ -25,7 +25,7 @@ public partial class GameRoot {
         OnlineText(_settingsPanel, "DISPLAY", new Vector2(554f, 114f), new Vector2(550f, RailTrainApproachDistance), 19);
         OnlineButton(_sessionPanel, "SETTINGS", new Vector2(222f, 576f), new Vector2(168f, 44f), () => OpenSettings(true));
         OnlineText(_settingsPanel, "CONTROLS", new Vector2(165f, 455f), new Vector2(355f, 31f), 19);
-        OnlineButton(_settingsPanel, "KEY BINDINGS", new Vector2(165f, 624f), new Vector2(160f, 40f), () => { CloseSettings(); OpenControls(); });
+        OnlineButton(_settingsPanel, "KEY BINDINGS", new Vector2(165f, 624f), new Vector2(160f, 40f), () => { CloseSettings(); OpenControls(_settingsPanel); });
         var save = new Timer { WaitTime = .25, OneShot = true };
         // The timer debounces saves to 0.25 s after the last change; TreeExiting flushes anything
         // still pending if the scene closes before it fires.
@@ -33,14 +33,26 @@ public partial class GameRoot {
         using var file = new ConfigFile();
         file.Load("user://settings.cfg");
         BuildAccessibilitySettings(layer, file); BuildNavigationSettings(layer, file); BuildAudioMixSettings(file); BuildGameLanguageSettings(); BuildCaseClipSettings(file);
+        // Each slider restores its saved value (1 when absent or not finite), applies it at once and
+        // queues every change for the debounced save. The preview is built only from the open
+        // panel, since at start-up the controls panel it hooks does not exist yet.
+        void Slider(string section, string key, string label, Vector2 position, float width, float min, float max, Action<float> apply) {
+            var stored = (float)file.GetValue(section, key, 1f);
+            var value = float.IsFinite(stored) ? Math.Clamp(stored, min, max) : 1f;
+            OnlineText(_settingsPanel, label, position, new Vector2(width, 22f), 14);
+            var slider = new HSlider { Position = position + new Vector2(0f, 24f), Size = new Vector2(width, 22f), MinValue = min, MaxValue = max, Step = .01, Value = value, TooltipText = label };
+            _settingsPanel.AddChild(slider);
+            apply(value);
+            slider.ValueChanged += changed => { apply((float)changed); _pendingSettings[(section, key)] = (float)changed; save.Start(); };
+        }
         Slider("audio", "master", "Master volume", new Vector2(165f, 153f), 330f, 0f, 1f, value => SetPlaybackVolume("Master", value));
         Slider("audio", "effects", "Sound effects", new Vector2(165f, 203f), 330f, 0f, 1f, value => SetPlaybackVolume(EffectsBus, value));
         Slider("audio", "scare", "Scare volume", new Vector2(165f, 263f - 10f), 330f, 0f, 1f, value => SetPlaybackVolume(ScareBus, value));
         Slider("audio", "ambience", "Atmosphere and heartbeat", new Vector2(165f, 303f), 330f, 0f, 1f, value => SetPlaybackVolume(AmbienceBus, value));
         Slider("audio", "music", "Music", new Vector2(165f, 353f), 330f, 0f, 1f, value => SetPlaybackVolume(MusicBus, value));
         Slider("audio", "voice", "Proximity voice", new Vector2(165f, 403f), 330f, 0f, 1f, value => SetPlaybackVolume(VoiceBus, value));
-        Slider("graphics", "camera_shake", "Camera motion", new Vector2(165f, 475f + 80f), 330f, 0f, 1f, value => { _cameraShake = value; ApplyCameraMotion(); });
-        Slider("graphics", "brightness", "Brightness", new Vector2(554f, 266f), 561f, .65f, 1.6f, value => { _brightnessCalibration = value; ApplyDisplayVisibility(); BuildDisplayPreview(); });
+        Slider("graphics", "camera_shake", "Camera motion", new Vector2(165f, 475f + 80f), 330f, 0f, 1f, value => _cameraShake = value);
+        Slider("graphics", "brightness", "Brightness", new Vector2(554f, 266f), 561f, .65f, 1.6f, value => { _brightnessCalibration = value; ApplyDisplayVisibility(); if (_settingsPanel.Visible) BuildDisplayPreview(); });
         _clearerShadows = (bool)file.GetValue("graphics", "clearer_shadows", false);
         _reduceScareMotion = (bool)file.GetValue("graphics", "reduced_scare_motion", false);
         var reducedScareMotion = new CheckButton { Text = "Reduced scare motion", Position = new Vector2(817f, 207f), Size = new Vector2(298f, 45f), ButtonPressed = _reduceScareMotion };
@@ -143,7 +155,7 @@ public partial class GameRoot {
     }
 
     private void PresentStagedRoomScare(GameState state, ActorState viewer, HauntingEventState haunting, float elapsed) {
-        if (haunting.Kind is not (HauntingKind.ThresholdApparition or HauntingKind.FootstepAftermath))
+        if (haunting.Kind is not (HauntingKind.BlackoutFigure or HauntingKind.FootstepAftermath))
             return;
         if (DisplayServer.GetName() == "headless")
             return;
@@ -153,10 +165,10 @@ public partial class GameRoot {
         if (_stagedScareSerial != haunting.Serial) {
             ResetStagedRoomScare();
             _stagedScareSerial = haunting.Serial;
-            if (haunting.Kind == HauntingKind.ThresholdApparition)
+            if (haunting.Kind == HauntingKind.BlackoutFigure)
                 _blackoutRoute = ThresholdApparitionPlacement.ResolveBlackout(state.House, haunting.PropId, haunting.Position, haunting.Floor);
         }
-        if (haunting.Kind == HauntingKind.ThresholdApparition)
+        if (haunting.Kind == HauntingKind.BlackoutFigure)
             PresentBlackoutFigure(state, viewer, haunting, elapsed);
         else
             PresentFootstepAftermath(state, viewer, haunting, elapsed);
@@ -189,7 +201,7 @@ public partial class GameRoot {
         var feet = route.PointAt(cinematic);
         if (!StagedScareRules.CanSeeBlackout(state, viewer, route, feet, elapsed)) { _blackoutFigure?.Hide(); return; }
         if (_blackoutFigure == null) {
-            _blackoutFigure = BuildGroundedFigure(HunterArchetype.Hollow);
+            _blackoutFigure = BuildGroundedFigure(HunterArchetype.Wraith);
             _blackoutFigure.Name = "BlackoutFigure";
             _blackoutFigure.Scale = new Vector3(1.15f, 1.23f, 1.12f);
             _blackoutFigure.Hide();
@@ -265,7 +277,7 @@ public partial class GameRoot {
         if (DisplayServer.GetName() == "headless" || listener.Floor != haunting.Floor)
             return;
         var house = state.House;
-        bool blackout = haunting.Kind == HauntingKind.ThresholdApparition;
+        bool blackout = haunting.Kind == HauntingKind.BlackoutFigure;
         var cues = blackout ? BlackoutSounds : AftermathSounds;
         // Finds the last cue whose start time has passed, or -1 before the first cue.
         int beat = cues.Length - 1;
@@ -292,7 +304,7 @@ public partial class GameRoot {
             volume = beat == 1 ? -3.7f : -11f;
             stream = beat switch {
                 0 => _failingFixtureStream ??= HorrorAudio.FailingFixture(),
-                1 => HauntingStream(HauntingKind.PhantomProximityPresence),
+                1 => HauntingStream(HauntingKind.LightWave),
                 _ => _shelterScratchStream ??= HorrorAudio.ShelterScratch(),
             };
         } else if (beat < 6) {

@@ -14,8 +14,9 @@ public partial class GameRoot
 {
     private void PlayHauntingCue(HouseState house, ActorState local, HauntingEventState haunting, DoorState door, HideSpotState? shelter, float elapsed)
     {
-        // The threshold chases have their own staged audio path and skip the beat table below.
-        if (haunting.Kind is HauntingKind.ThresholdPursuit or HauntingKind.ThresholdFarChase)
+        // The blackout figure and the footstep aftermath have their own staged audio path and skip
+        // the beat table below.
+        if (haunting.Kind is HauntingKind.BlackoutFigure or HauntingKind.FootstepAftermath)
         {
             PresentStagedScareAudio(_simulation.State, local, haunting, elapsed);
             return;
@@ -23,21 +24,21 @@ public partial class GameRoot
         bool passageWarning = LivingHouseRules.IsPassageWarning(haunting);
         float[] beats = haunting.Kind switch
         {
-            HauntingKind.PassageUnderstrain when passageWarning => PassageWarningBeats,
-            HauntingKind.NearKnock => KnockBeats,
-            HauntingKind.NearFootsteps => FootstepBeats,
-            HauntingKind.FigureEdge => RockingBeats,
-            HauntingKind.BodyVisitor => FigureBeats,
-            HauntingKind.LatchRattle => DoorPressureBeats,
+            HauntingKind.PassageShift when passageWarning => PassageWarningBeats,
+            HauntingKind.Knocking => KnockBeats,
+            HauntingKind.FalseFootsteps => FootstepBeats,
+            HauntingKind.RockingChair => RockingBeats,
+            HauntingKind.PassingFigure => FigureBeats,
+            HauntingKind.DoorPressure => DoorPressureBeats,
             HauntingKind.ShelterSearch => ShelterSearchBeats,
             HauntingKind.DistantScream => DistantScreamBeat,
             HauntingKind.FalseBell => FalseBellBeats,
-            HauntingKind.MirrorEcho => MirrorBeat,
-            HauntingKind.CupboardKnock => CupboardBeats,
-            HauntingKind.BlindPull => ShutterBeats,
-            HauntingKind.ExtractionPursuit => ThresholdPursuitBeats,
-            HauntingKind.BulbArc when haunting.PropId != 0 => BulbArcBeat,
-            HauntingKind.BulbArc => [],
+            HauntingKind.MirrorFigure => MirrorBeat,
+            HauntingKind.CupboardSlam => CupboardBeats,
+            HauntingKind.GarageShutter => ShutterBeats,
+            HauntingKind.ThresholdPursuit => ThresholdPursuitBeats,
+            HauntingKind.LightWave when haunting.PropId != 0 => BulbArcBeat,
+            HauntingKind.LightWave => [],
             _ => SingleBeat
         };
         // Finds the newest beat whose start time has passed. It gives -1 before the first beat and
@@ -50,7 +51,7 @@ public partial class GameRoot
 
         // cueTime is how long ago the beat began. A beat at 1.5 s seen at 1.6 s gives 0.1 s.
         float cueAt = beats[directedBeat], cueTime = elapsed - cueAt;
-        bool approach = haunting.Kind == HauntingKind.NearBreath;
+        bool approach = haunting.Kind == HauntingKind.Breathing;
         // A late beat is dropped instead of played out of time; NearBreath gets a wider window
         // because it resumes at an offset.
         if (cueTime > (approach ? FloorHeight : 0.22f)) return;
@@ -65,82 +66,82 @@ public partial class GameRoot
         bool distantSource = haunting.Kind == HauntingKind.DistantScream,
             missedPassageCue = passageWarning;
         float range = missedPassageCue ? 24f : distantSource ? 42f : haunting.Kind == HauntingKind.FalseBell ? 39f :
-            haunting.Kind is HauntingKind.PassageUnderstrain or HauntingKind.BlindPull or HauntingKind.ExtractionPursuit ? 29f : 25f;
+            haunting.Kind is HauntingKind.PassageShift or HauntingKind.GarageShutter or HauntingKind.ThresholdPursuit ? 29f : 25f;
         SoundPropagation propagation = AcousticRules.Propagation(
             house, local.Floor, local.Position, haunting.Floor, origin, range);
         if (!propagation.IsAudible) return;
-        if (missedPassageCue && (local.Team == Team.Hunter || LivingHouseRules.IsVersusPassageWarning(haunting)))
+        if (missedPassageCue && (local.Team == Team.Haunted || LivingHouseRules.IsVersusPassageWarning(haunting)))
             ShowDangerCaption("Doorway shifting. Keep clear", propagation, true, local, origin, haunting.Floor);
 
         // BodyVisitor plays a figure sound on its first beat and footsteps after that.
-        HauntingKind threadKind = haunting.Kind == HauntingKind.BodyVisitor
-            ? directedBeat == 0 ? HauntingKind.FigureEdge : HauntingKind.NearFootsteps
+        HauntingKind threadKind = haunting.Kind == HauntingKind.PassingFigure
+            ? directedBeat == 0 ? HauntingKind.RockingChair : HauntingKind.FalseFootsteps
             : haunting.Kind;
         AudioStream stream = threadKind switch
         {
-            HauntingKind.NearFootsteps when haunting.Kind == HauntingKind.BodyVisitor && (haunting.Serial & 1) == 1
+            HauntingKind.FalseFootsteps when haunting.Kind == HauntingKind.PassingFigure && (haunting.Serial & 1) == 1
                 => _shelterScratchStream ??= HorrorAudio.ShelterScratch(),
-            HauntingKind.NearFootsteps when _woodFootsteps.Length > 0 => _woodFootsteps[directedBeat % _woodFootsteps.Length],
-            HauntingKind.PassageUnderstrain when passageWarning => _doorStrainingStream ??= HorrorAudio.WoodStrain(),
-            HauntingKind.LatchRattle when directedBeat is 0 or 1 or 5 => _doorLatchStream ??= HorrorAudio.LatchRattle(),
-            HauntingKind.LatchRattle when directedBeat == 4 => _doorStrainingStream ??= HorrorAudio.WoodStrain(),
-            HauntingKind.LatchRattle => HauntingStream(HauntingKind.NearKnock),
-            HauntingKind.CupboardKnock when directedBeat == 0 => _doorLatchStream ??= HorrorAudio.LatchRattle(),
-            HauntingKind.CupboardKnock when directedBeat == 1 => _doorStrainingStream ??= HorrorAudio.WoodStrain(),
-            HauntingKind.BlindPull when directedBeat < 2 => _shutterLiftStream ??= HorrorAudio.ShutterLift(),
-            HauntingKind.BlindPull when directedBeat == 2 => _shutterStrainStream ??= HorrorAudio.ShutterStrain(),
-            HauntingKind.ExtractionPursuit => ThresholdPursuitSound(house, haunting, origin, directedBeat),
+            HauntingKind.FalseFootsteps when _woodFootsteps.Length > 0 => _woodFootsteps[directedBeat % _woodFootsteps.Length],
+            HauntingKind.PassageShift when passageWarning => _doorStrainingStream ??= HorrorAudio.WoodStrain(),
+            HauntingKind.DoorPressure when directedBeat is 0 or 1 or 5 => _doorLatchStream ??= HorrorAudio.LatchRattle(),
+            HauntingKind.DoorPressure when directedBeat == 4 => _doorStrainingStream ??= HorrorAudio.WoodStrain(),
+            HauntingKind.DoorPressure => HauntingStream(HauntingKind.Knocking),
+            HauntingKind.CupboardSlam when directedBeat == 0 => _doorLatchStream ??= HorrorAudio.LatchRattle(),
+            HauntingKind.CupboardSlam when directedBeat == 1 => _doorStrainingStream ??= HorrorAudio.WoodStrain(),
+            HauntingKind.GarageShutter when directedBeat < 2 => _shutterLiftStream ??= HorrorAudio.ShutterLift(),
+            HauntingKind.GarageShutter when directedBeat == 2 => _shutterStrainStream ??= HorrorAudio.ShutterStrain(),
+            HauntingKind.ThresholdPursuit => ThresholdPursuitSound(house, haunting, origin, directedBeat),
             HauntingKind.ShelterSearch when directedBeat is 5 or 6 => _shelterScratchStream ??= HorrorAudio.ShelterScratch(),
             HauntingKind.ShelterSearch when _woodFootsteps.Length > 0 => _woodFootsteps[directedBeat % _woodFootsteps.Length],
-            HauntingKind.DistantScream or HauntingKind.MirrorEcho or HauntingKind.FalseBell or HauntingKind.BulbArc or HauntingKind.PipeBurst => HauntingStream(threadKind),
+            HauntingKind.DistantScream or HauntingKind.MirrorFigure or HauntingKind.FalseBell or HauntingKind.LightWave or HauntingKind.PipeBurst => HauntingStream(threadKind),
             _ => HauntingStream(threadKind)
         };
         // The base level in dB for each kind and beat, before the loss from distance and
         // occlusion.
         float volume = haunting.Kind switch
         {
-            HauntingKind.NearKnock => (directedBeat == 2 || directedBeat == 5) ? -3 : -7,
-            HauntingKind.NearFootsteps => -7 - (directedBeat * 0.85f),
-            HauntingKind.NearBreath => -2,
-            HauntingKind.BodyVisitor => directedBeat == 0 ? -6 : -9 - directedBeat,
-            HauntingKind.LatchRattle => directedBeat is 2 or 3 ? 0 : -4,
+            HauntingKind.Knocking => (directedBeat == 2 || directedBeat == 5) ? -3 : -7,
+            HauntingKind.FalseFootsteps => -7 - (directedBeat * 0.85f),
+            HauntingKind.Breathing => -2,
+            HauntingKind.PassingFigure => directedBeat == 0 ? -6 : -9 - directedBeat,
+            HauntingKind.DoorPressure => directedBeat is 2 or 3 ? 0 : -4,
             HauntingKind.ShelterSearch => directedBeat is 5 or 6 ? -5 : -11 + (ShelterVisitorTravel(cueAt) * 5),
             HauntingKind.DistantScream => 3,
             HauntingKind.FalseBell => directedBeat == 0 ? 1 : -3,
-            HauntingKind.MirrorEcho => -13,
-            HauntingKind.BulbArc => -6,
+            HauntingKind.MirrorFigure => -13,
+            HauntingKind.LightWave => -6,
             HauntingKind.PipeBurst => -1,
-            HauntingKind.CupboardKnock => directedBeat == 2 ? 1 : -9,
-            HauntingKind.BlindPull => directedBeat == 3 ? 1 : directedBeat == 0 ? -13 : -5,
-            HauntingKind.ExtractionPursuit => directedBeat == 8 ? -11 : cueAt > 4.35f ? -2.5f : -4.4f,
-            HauntingKind.PassageUnderstrain => passageWarning ? -7 - directedBeat : -14,
+            HauntingKind.CupboardSlam => directedBeat == 2 ? 1 : -9,
+            HauntingKind.GarageShutter => directedBeat == 3 ? 1 : directedBeat == 0 ? -13 : -5,
+            HauntingKind.ThresholdPursuit => directedBeat == 8 ? -11 : cueAt > 4.35f ? -2.5f : -4.4f,
+            HauntingKind.PassageShift => passageWarning ? -7 - directedBeat : -14,
             _ => -11
         };
         float height = threadKind switch
         {
-            HauntingKind.NearKnock => 1.28f + (directedBeat % 3 - 1) * 0.12f,
-            HauntingKind.LatchRattle => directedBeat is 0 or 1 or 5 ? 1.43f : 1.75f,
-            HauntingKind.ShelterSearch when directedBeat is 5 or 6 => shelter?.Kind == HideSpotKind.Bed ? 0.5f : 1.35f,
-            HauntingKind.NearBreath => 1.65f,
+            HauntingKind.Knocking => 1.28f + (directedBeat % 3 - 1) * 0.12f,
+            HauntingKind.DoorPressure => directedBeat is 0 or 1 or 5 ? 1.43f : 1.75f,
+            HauntingKind.ShelterSearch when directedBeat is 5 or 6 => shelter?.Kind == HideSpotKind.Under ? 0.5f : 1.35f,
+            HauntingKind.Breathing => 1.65f,
             HauntingKind.DistantScream => 1.49f,
             HauntingKind.FalseBell => 1.35f,
-            HauntingKind.MirrorEcho => 2f,
-            HauntingKind.BulbArc => 2.65f,
+            HauntingKind.MirrorFigure => 2f,
+            HauntingKind.LightWave => 2.65f,
             HauntingKind.PipeBurst => TagReactionSeconds,
-            HauntingKind.CupboardKnock => 1.03f,
-            HauntingKind.BlindPull => directedBeat == 3 ? 0.4f : 1.43f,
-            HauntingKind.ExtractionPursuit when directedBeat == 8 => 0.55f,
+            HauntingKind.CupboardSlam => 1.03f,
+            HauntingKind.GarageShutter => directedBeat == 3 ? 0.4f : 1.43f,
+            HauntingKind.ThresholdPursuit when directedBeat == 8 => 0.55f,
             _ => 0.18f
         };
         float pitch = threadKind switch
         {
-            HauntingKind.NearFootsteps => 0.84f + ((haunting.Serial + directedBeat * 2) % 5 * 0.028f),
-            HauntingKind.NearKnock => 0.87f + (directedBeat % 3) * ScareBlackoutBlend,
-            HauntingKind.NearBreath => InspectionReactionSeconds,
+            HauntingKind.FalseFootsteps => 0.84f + ((haunting.Serial + directedBeat * 2) % 5 * 0.028f),
+            HauntingKind.Knocking => 0.87f + (directedBeat % 3) * ScareBlackoutBlend,
+            HauntingKind.Breathing => InspectionReactionSeconds,
             HauntingKind.DistantScream => 0.96f + ((haunting.Serial % 4) * 0.025f),
             HauntingKind.ShelterSearch => RailTrainStopAt + ((haunting.Serial + directedBeat * 2) % 5 * HunterAnkleHeight),
-            HauntingKind.CupboardKnock or HauntingKind.BlindPull => 1f,
-            HauntingKind.ExtractionPursuit => directedBeat == 8 ? 0.73f : 0.87f + ((haunting.Serial + (directedBeat * 3)) % 5 * 0.039f),
+            HauntingKind.CupboardSlam or HauntingKind.GarageShutter => 1f,
+            HauntingKind.ThresholdPursuit => directedBeat == 8 ? 0.73f : 0.87f + ((haunting.Serial + (directedBeat * 3)) % 5 * 0.039f),
             _ => 0.84f
         };
         // The distance loss is scaled down, while the occlusion loss counts in full except for the
@@ -152,8 +153,8 @@ public partial class GameRoot
         PlayHauntingSound(stream, propagation, SpatialPosition(origin, haunting.Floor, height),
             volume - spatialTransitionLoss, pitch, approach ? cueTime * pitch : 0f,
             distantSource || haunting.Kind == HauntingKind.PipeBurst
-                || (haunting.Kind == HauntingKind.CupboardKnock && directedBeat == 2)
-                || (haunting.Kind == HauntingKind.BlindPull && directedBeat == 3));
+                || (haunting.Kind == HauntingKind.CupboardSlam && directedBeat == 2)
+                || (haunting.Kind == HauntingKind.GarageShutter && directedBeat == 3));
     }
 
     private AudioStream HauntingStream(HauntingKind kind)
@@ -162,17 +163,17 @@ public partial class GameRoot
         if (_hauntingStreams.TryGetValue(kind, out AudioStream? stream)) return stream;
         stream = kind switch
         {
-            HauntingKind.NearKnock => RecordedDoorContact(DoorFoley.Knock, 0) ?? HorrorAudio.Knock(),
-            HauntingKind.NearFootsteps => HorrorAudio.FootstepFallback(),
+            HauntingKind.Knocking => RecordedDoorContact(DoorFoley.Knock, 0) ?? HorrorAudio.Knock(),
+            HauntingKind.FalseFootsteps => HorrorAudio.FootstepFallback(),
             HauntingKind.ShelterSearch => HorrorAudio.FootstepFallback(),
-            HauntingKind.NearBreath => HorrorAudio.Breath(),
-            HauntingKind.PassageUnderstrain => HorrorAudio.Thunder(),
+            HauntingKind.Breathing => HorrorAudio.Breath(),
+            HauntingKind.PassageShift => HorrorAudio.Thunder(),
             HauntingKind.DistantScream => GD.Load<AudioStream>("res://assets/audio/cc0/distant_scream.wav"),
             HauntingKind.FalseBell => HorrorAudio.FalseBell(),
-            HauntingKind.BulbArc => HorrorAudio.BulbArc(),
+            HauntingKind.LightWave => HorrorAudio.BulbArc(),
             HauntingKind.PipeBurst => HorrorAudio.PipeBurst(),
-            HauntingKind.CupboardKnock => HorrorAudio.CupboardImpact(),
-            HauntingKind.BlindPull => HorrorAudio.ShutterImpact(),
+            HauntingKind.CupboardSlam => HorrorAudio.CupboardImpact(),
+            HauntingKind.GarageShutter => HorrorAudio.ShutterImpact(),
             _ => HorrorAudio.Creak()
         };
         _hauntingStreams[kind] = stream;
@@ -222,15 +223,15 @@ public partial class GameRoot
     {
         // The extraction chase follows its route by progress through the cue; if there is no
         // route, the rules below apply.
-        if (haunting.Kind == HauntingKind.ExtractionPursuit
+        if (haunting.Kind == HauntingKind.ThresholdPursuit
             && _thresholdPursuitRoute is ThresholdPursuitRoute route)
             return route.At(ThresholdPursuitRules.Progress(cueTime));
         if (door is null) return haunting.Position;
-        if (haunting.Kind == HauntingKind.BodyVisitor) return FigurePosition(haunting.Position, FigureDirection(door, haunting.Serial), cueTime / haunting.Duration);
-        if (haunting.Kind == HauntingKind.NearKnock) return door.Position + _hauntingFarSide * 0.38f;
-        if (haunting.Kind == HauntingKind.LatchRattle)
+        if (haunting.Kind == HauntingKind.PassingFigure) return FigurePosition(haunting.Position, FigureDirection(door, haunting.Serial), cueTime / haunting.Duration);
+        if (haunting.Kind == HauntingKind.Knocking) return door.Position + _hauntingFarSide * 0.38f;
+        if (haunting.Kind == HauntingKind.DoorPressure)
             return door.Position + _hauntingFarSide * (beat is 2 or 3 ? WraithMouthLine : 0.15f) + FigureDirection(door, door.Id + door.Floor) * 0.74f;
-        if (haunting.Kind == HauntingKind.NearFootsteps)
+        if (haunting.Kind == HauntingKind.FalseFootsteps)
         {
             Vector2 direction = FigureDirection(door, haunting.Serial);
             float distance = 0.55f + beat * 0.24f;
@@ -259,19 +260,19 @@ public partial class GameRoot
     private static Vector2 FigurePosition(Vector2 anchor, Vector2 direction, float progress) =>
         anchor + (direction * ((SmoothRange(progress, 0.15f, InspectionReactionSeconds) * 2 - 1) * 1.85f));
 
-    private static Vector3 SpatialPosition(Vector2 position, int floor, float height) =>
+    private static Vector3 SpatialPosition(Vector2 position, int floor, float height = 0f) =>
         new(position.X, floor * FloorHeight + height, position.Y);
 
     private void BuildLobbyReadyControls()
     {
-        _readyButton = OnlineButton(_sessionPanel, "READY", new(40, 370), new(230, 41), ToggleSelfReady);
+        _readyButton = OnlineButton(_sessionPanel, "READY", new(40, 370), new(230, 41), ToggleLobbyReady);
         _readyButton.Hide();
         _assignHunterPicker = new OptionButton
         {
             Position = new(548, 370), Size = new(212, 41), FitToLongestItem = false
         };
         _assignHunterPicker.Hide();
-        _assignHunterPicker.AccessibilityName = "Designate a hunter";
+        _assignHunterPicker.TooltipText = "Designate a hunter";
         StyleMenuButton(_assignHunterPicker);
         _assignHunterPicker.ItemSelected += selected =>
         {
@@ -303,7 +304,7 @@ public partial class GameRoot
             : null;
         bool connected = session.Status == OnlineConnectionState.Connected;
         OnlinePlayer? self = roster?.Players.FirstOrDefault(player => player.Id == _localActorId);
-        _readyButton.Visible = waiting && state.MatchMode != GameMode.SoloTraining;
+        _readyButton.Visible = waiting && state.MatchMode != MatchMode.Tag;
         _readyButton.Disabled = !connected || self?.CanReady != true;
         _readyButton.Text = self?.Ready == true ? "READY ✓   ·   CANCEL" : "READY";
         bool showNomination = waiting && session.Ticket.Lobby.PlayerHunter && _isOnlineHost;
@@ -334,8 +335,6 @@ public partial class GameRoot
             {
                 _eligibleHunters.Add(player.Id);
                 _assignHunterPicker.AddItem(DisplayPlayerName(player.Id, player.DisplayName), -1);
-                // Player names are shown as typed, without translation.
-                _assignHunterPicker.SetItemAutoTranslateMode(_assignHunterPicker.ItemCount - 1, Node.AutoTranslateModeEnum.Disabled);
             }
         }
         if (_assignHunterPicker.ItemCount == 0) return;

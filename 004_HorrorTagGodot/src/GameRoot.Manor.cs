@@ -31,7 +31,7 @@ public partial class GameRoot
             : manorGarden != null ? 36f : layout.Depth;
         _floorSlabs[floor] = AddSlabWithStairHoles($"Floor{floor}", y - 0.12f, 0.24f, stairs, theme.Floor,
             floorSurface, layout.Width + 1f, generatedWidth + 1f);
-        if (house.Style == HouseStyle.WardHollow)
+        if (house.Style == HouseStyle.Asylum)
             _floorSlabs[floor].Material = WardTileFloor(floorSurface, theme.Floor);
         var ceilingSurface = LoadMansionSurface("damaged_plaster");
         if (_presentOutbuildings)
@@ -56,7 +56,7 @@ public partial class GameRoot
             // floor 2 relies on that.
             if (house.Style == HouseStyle.Observatory && floor == 2)
                 AddObservatoryDome(layout.Rooms.Single(room =>
-                    room.Kind == MansionRoomKind.ObservatoryLanternDome), _ceilingSlabs[floor]);
+                    room.Kind == MansionRoomKind.DomeGallery), _ceilingSlabs[floor]);
         }
 
         var walls = layout.Walls.Where(wall => wall.Floor == floor).ToArray();
@@ -229,14 +229,14 @@ public partial class GameRoot
         AddRoomDressing(house, room, theme, batches);
         if (style == HouseStyle.RailDepot)
         {
-            if (room.Kind != MansionRoomKind.CanteenRoom)
+            if (room.Kind != MansionRoomKind.WaitingRoom)
                 AddRailDepotRoomFinish(room, center);
             return;
         }
         if (isGallery)
         {
             AddThemedGallery(room, theme, style, center, name);
-            if (style != HouseStyle.WardHollow)
+            if (style != HouseStyle.Asylum)
                 for (var x = -room.Size.X / 2f + 3f; x < room.Size.X / 2f; x += 9f)
                     AddCandle(center + new Vector3(x, 2.65f, -2.05f));
             return;
@@ -244,23 +244,23 @@ public partial class GameRoot
         if (style == HouseStyle.Observatory && AddObservatoryRoomFinish(room, shutterZ))
             return;
 
-        if (room.Kind == MansionRoomKind.Basement)
+        if (room.Kind == MansionRoomKind.FloodedCellar)
         {
             AddFloodedCellar(room, shutterZ);
             AddRoomWater(style, room);
             AddWetPressureMount(house, room);
             return;
         }
-        if (room.Kind == MansionRoomKind.Attic) AddAtticRafters(room, wood);
-        if (room.Kind == MansionRoomKind.ServantLaundry) AddServantsLaundry(room, shutterZ, wood);
+        if (room.Kind == MansionRoomKind.RafterStorage) AddAtticRafters(room, wood);
+        if (room.Kind == MansionRoomKind.Laundry) AddServantsLaundry(room, shutterZ, wood);
         var machineryRoom = AddServiceRoomDressing(room, style,
             ObservatoryCaseGantryRules.ServiceShutter(house));
         AddRoomWater(style, room);
         AddWetPressureMount(house, room);
-        if (style == HouseStyle.Estate) AddEstateRoomFinish(room, shutterZ, wood);
+        if (style == HouseStyle.FloodedEstate) AddEstateRoomFinish(room, shutterZ, wood);
         var expeditionLandmark = AddExpeditionLandmark(room, shutterZ, wood);
         // Examination rooms stop here and get no rug, window, portrait or candles.
-        if (room.Kind == MansionRoomKind.ExaminationRoom) return;
+        if (room.Kind == MansionRoomKind.AnatomyTheatre) return;
         var runner = AcousticRules.GeneratedCarpetHalfExtents(style, room) * 2f;
         // A rug is only placed when both carpet extents are positive, which lets the rules turn it
         // off.
@@ -269,10 +269,10 @@ public partial class GameRoot
                 new Vector3(runner.X, 0.025f, runner.Y),
                 room.Kind switch
                 {
-                    MansionRoomKind.FamilyLounge => new Color("#383f38"),
-                    MansionRoomKind.SecretConservatory => new Color("#40392a"),
-                    MansionRoomKind.SecretArchiveVault => new Color("#2d1717"),
-                    MansionRoomKind.GreatHallLanding => new Color("#584040"),
+                    MansionRoomKind.GrandFoyer => new Color("#383f38"),
+                    MansionRoomKind.Conservatory => new Color("#40392a"),
+                    MansionRoomKind.Library => new Color("#2d1717"),
+                    MansionRoomKind.GuestLanding => new Color("#584040"),
                     _ => new Color("#322725")
                 }, ResourceLoader.Load<Texture2D>(
                     "res://assets/polyhaven/dirty_carpet/albedo.jpg", null,
@@ -285,8 +285,8 @@ public partial class GameRoot
             var x = electricRoom.Value.X;
             var electricZ = electricRoom.Value.Z;
             var workbench = room.Kind is MansionRoomKind.Library or
-                MansionRoomKind.Workroom or
-                MansionRoomKind.PowerOffice;
+                MansionRoomKind.InstrumentWorkshop or
+                MansionRoomKind.FurnaceRoom;
             var depth = workbench ? 2.45f : 2f;
             // Workbench rooms get a smaller window, 0.76 wide and 0.53 tall, mounted higher at
             // 2.45. Frame, pane and bars all share the scale so they stay aligned.
@@ -343,7 +343,7 @@ public partial class GameRoot
                 }
             }
         }
-        if (room.Kind is MansionRoomKind.OldDiningRoom or MansionRoomKind.SecretArchiveVault)
+        if (room.Kind is MansionRoomKind.DiningHall or MansionRoomKind.Library)
         {
             var candleX = room.Center.X + room.Size.X * 0.32f;
             AddCandle(new Vector3(candleX, baseY + 0.2f, shutterZ - outwardSign * 1.2f));
@@ -355,7 +355,7 @@ public partial class GameRoot
     {
         // A falling actor has its own height curve, and that takes priority over the hide spot and
         // stair checks.
-        if (actor.Condition == ActorCondition.FallingFromCling)
+        if (actor.Condition == ActorCondition.Falling)
             return FallingBaseHeight(actor);
         // Without a simulation there is no house state to query, so the actor stands flat on its
         // floor.
@@ -391,7 +391,7 @@ public partial class GameRoot
         if (actor.WraithCling is { } cling)
             return cling.Surface switch
             {
-                WraithClingSurface.Ground => -0.47f,
+                WraithClingSurface.Ceiling => -0.47f,
                 WraithClingSurface.Wall => Mathf.Lerp(1.62f, -0.47f, SmoothRange(actor.VerticalPosition, 0.45f, 2.6f)),
                 _ => MathF.Min(0.63f, 3.14f - actor.VerticalPosition)
             };

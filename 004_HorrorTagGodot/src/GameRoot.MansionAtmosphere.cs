@@ -63,7 +63,7 @@ void fragment() {
         // Chapels get the deep tint and near-opaque edges. Every other room uses the shallow look.
         material.SetShaderParameter("shallow_patch", room.Kind != MansionRoomKind.Chapel);
         material.SetShaderParameter("marked_water",
-            room.Kind == MansionRoomKind.Chapel || style == HouseStyle.Subterranean);
+            room.Kind == MansionRoomKind.Chapel || style == HouseStyle.FloodedEstate);
         material.SetShaderParameter("patch_size", new Vector2(size.X, size.Y));
         // The quad is rotated -90° about X to lie flat on the floor. It is lifted 0.036 so it sits
         // above the floor surface.
@@ -226,7 +226,7 @@ void fragment() {
         {
             // Chains react only to seekers, within a radius of 2.8. Hiding actors are not excluded
             // here, unlike for the linen.
-            if (acousticsTick && state.Actors.Values.Any(actor => actor.Team == Team.Seeker
+            if (acousticsTick && state.Actors.Values.Any(actor => actor.Team == Team.Haunted
                 && actor.Floor == chain.Floor
                 && System.Numerics.Vector2.DistanceSquared(chain.Position, actor.Position) < 2.8f * 2.8f
                 && ReactsToTravel(actor)))
@@ -266,8 +266,8 @@ void fragment() {
         // Fixtures are keyed by RoomId, so this method assumes at most one route per room. A
         // repeated RoomId makes Dictionary-style Add throw.
         _roomRouteFixtures.Clear();
-        var material = MakeMaterial(new Color("#3d3e3b"), 0f, roughness: 0.74f, alpha: 0.26f);
-        var bell = MakeMaterial(new Color("#a17c4e"), 0f, roughness: 0.6f, alpha: 0.34f);
+        var material = MakeMaterial(new Color("#3d3e3b"), 0f, roughness: 0.74f, metallic: 0.26f);
+        var bell = MakeMaterial(new Color("#a17c4e"), 0f, roughness: 0.6f, metallic: 0.34f);
         foreach (var route in RoomRouteRules.ForHouse(house))
         {
             var position = SpatialPosition(route.Position, route.Floor);
@@ -276,7 +276,7 @@ void fragment() {
             _roomRouteFixtures.Add(route.RoomId, fixture);
             switch (route.Hazard)
             {
-                case RoomRouteHazard.Plates:
+                case RoomRouteHazard.LoosePans:
                     for (var i = 0; i < 3; i++)
                     {
                         var radius = 0.185f + i * 0.023f;
@@ -298,7 +298,7 @@ void fragment() {
                             Vector3.Back * (radius + 0.197f) + Vector3.Up * 0.029f, bell);
                     }
                     break;
-                case RoomRouteHazard.Bell:
+                case RoomRouteHazard.GarageChain:
                     AddPrimitive(fixture, new CylinderMesh { TopRadius = 0.22f, BottomRadius = 0.14f,
                         Height = 0.08f }, new Vector3(0.24f, 3.45f, 0.05f), material,
                         null, null, "CeremonialBell");
@@ -312,7 +312,7 @@ void fragment() {
                         new Vector3(0.24f, 1.59f, 0.05f), bell, null,
                         Vector3.Right * Mathf.Pi * 0.5f);
                     break;
-                case RoomRouteHazard.Pipe:
+                case RoomRouteHazard.SteamJet:
                     AddPrimitive(fixture, new CylinderMesh { TopRadius = 0.064f, BottomRadius = 0.064f,
                         Height = 1.38f, RadialSegments = 12 }, new Vector3(0f, 0.12f, -0.34f),
                         material, null, Vector3.Back * Mathf.Pi * 0.5f);
@@ -322,7 +322,7 @@ void fragment() {
                         Height = 0.098f }, new Vector3(0.26f, 0.21f, -0.34f), bell);
                     AddRouteSteam(fixture);
                     break;
-                case RoomRouteHazard.Water:
+                case RoomRouteHazard.DeepWater:
                     AddRouteWater(fixture, route.Radius);
                     break;
             }

@@ -11,18 +11,18 @@ public partial class GameRoot : Node3D
     bool AddObservatoryRoomFinish(MansionRoom room, float wallZ)
     {
         // Returns false only for room kinds this method does not handle, so the caller can fall
-        // back to other finishes. The server chamber is claimed but given no finish here.
-        if (room.Kind != MansionRoomKind.DeathWatchPartition && room.Kind != MansionRoomKind.ArrayCorridor &&
-            room.Kind != MansionRoomKind.ServerChamber && room.Kind != MansionRoomKind.MonitoringDarkroom)
+        // back to other finishes. The dome gallery is claimed but given no finish here.
+        if (room.Kind != MansionRoomKind.InstrumentWorkshop && room.Kind != MansionRoomKind.ChartArchive &&
+            room.Kind != MansionRoomKind.DomeGallery && room.Kind != MansionRoomKind.Darkroom)
             return false;
-        if (room.Kind == MansionRoomKind.ServerChamber)
+        if (room.Kind == MansionRoomKind.DomeGallery)
             return true;
         // This is the direction the wall fixtures face into the room: +1 when the room centre has
         // a negative Y, -1 otherwise. Every offset off the wall below is multiplied by it.
         float face = room.Center.Y < 0 ? 1f : -1f;
         Vector3 window = new(room.Center.X - room.Size.X * 0.24f,
             room.Floor * FloorHeight + 1.96f, wallZ);
-        if (room.Kind == MansionRoomKind.MonitoringDarkroom)
+        if (room.Kind == MansionRoomKind.Darkroom)
         {
             var porcelain = LoadMansionSurface("damaged_plaster");
             AddTiledBox("DarkroomPorcelain", SpatialPosition(room.Center, room.Floor, 0.014f),
@@ -30,18 +30,18 @@ public partial class GameRoot : Node3D
                 new Color("#6f7371"), porcelain, 1.4f);
             AddBox("LightSealedWindow", window,
                 new Vector3(1.72f, 1.49f, 0.19f),
-                new Color("#302c2b"), material: null, roughness: 1f);
+                new Color("#302c2b"), texture: null, roughness: 1f);
             // Seven slats spaced 0.195 apart cover about ±0.585 plus half a slat, which stays
             // inside the 1.49-tall sealed window.
             for (int slat = -3; slat <= 3; slat++)
                 AddBox("BlackoutSlat", window + new Vector3(0,
                     slat * 0.195f, face * 0.108f), new Vector3(1.58f, 0.16f, 0.06f),
-                    new Color("#433b35"), material: null, roughness: 1f);
+                    new Color("#433b35"), texture: null, roughness: 1f);
             var safeLight = new Vector3(room.Center.X + room.Size.X * 0.22f,
                 room.Floor * FloorHeight + 2.76f, wallZ + face * 0.2f);
             AddBox("DarkroomSafelightHousing", safeLight,
                 new Vector3(0.44f, 0.21f, 0.29f), new Color("#33302e"),
-                material: null, roughness: 1f);
+                texture: null, roughness: 1f);
             AddPrimitive(_houseRoot, new BoxMesh { Size = new Vector3(0.37f,
                 0.13f, 0.04f) }, safeLight + new Vector3(0, 0, face * 0.15f),
                 MakeMaterial(new Color("#b24f40"), 0.5f, null, 1f, 0.94f));
@@ -49,7 +49,7 @@ public partial class GameRoot : Node3D
                 face, new Color("#ec564d"), 1.28f, 6.8f);
             return true;
         }
-        var chartColor = room.Kind == MansionRoomKind.DeathWatchPartition
+        var chartColor = room.Kind == MansionRoomKind.InstrumentWorkshop
             ? new Color("#646357") : new Color("#545747");
         AddBox("ObservatoryWallChartBacking", window, new Vector3(1.46f, 1.11f, 0.18f),
             new Color("#3d342a"));
@@ -58,7 +58,7 @@ public partial class GameRoot : Node3D
             LoadMansionSurface("rough_linen"), 0.8f);
         var chartLight = window + new Vector3(0, 0.79f, face * 0.19f);
         AddBox("ObservatoryChartLight", chartLight, new Vector3(0.62f,
-            0.11f, 0.27f), new Color("#64513c"), material: null, roughness: 1f);
+            0.11f, 0.27f), new Color("#64513c"), texture: null, roughness: 1f);
         AddObservatoryTaskPool(chartLight + new Vector3(0, -0.105f, face * 0.15f),
             face, new Color("#d9b286"), 1.52f, 7.5f);
         var chartFace = new Node3D { Name = "ObservatoryChartFace",
@@ -182,7 +182,7 @@ public partial class GameRoot : Node3D
 
     void PrepareOutbuildings(HouseState house)
     {
-        _presentOutbuildings = house.Style == HouseStyle.Cabin;
+        _presentOutbuildings = house.Style == HouseStyle.Outbuildings;
         _presentCaseYards = FarmhouseCaseFieldRules.Field(house) != null || HuntingLodgeCaseRules.Ford(house) != null
             || ObservatoryCaseGantryRules.Gantry(house) != null || ManorGardenRules.Garden(house) != null;
         // The hinge is cleared on every prepare, so a hinge left over from an earlier house is
@@ -204,7 +204,7 @@ public partial class GameRoot : Node3D
         {
             // Without a cabin or case yard, the background goes back to a flat colour and the sky
             // is dropped, so the night sky never shows behind interiors.
-            environment.BackgroundMode = Environment.BGMode.CustomColor;
+            environment.BackgroundMode = Environment.BGMode.Color;
             environment.Sky = null;
         }
         SetOutbuildingFog(environment, _outbuildingMist);
@@ -271,7 +271,7 @@ void sky() {
         }
         // A null hinge means no hatch exists for this house, so only the fog is animated.
         if (_outbuildingHatchHinge == null) return;
-        bool gantryOpen = state.ObservatoryCase?.ExitReady(ObservatoryCaseSiteKind.ObservatoryGantry) == true;
+        bool gantryOpen = state.ObservatoryCase?.ExitReady(ObservatoryCaseSiteKind.DomeExit) == true;
         if (state.ObservatoryCase != null) PresentManorExit(gantryOpen);
         // The hatch opens when any of the escape, ritual or gantry exits is unlocked. A null
         // escape or ritual state counts as locked.
@@ -423,7 +423,7 @@ void fragment() {
     {
         // Only the authored front doorway receives porch fitments.
         var doorway = house.Doors.Values.FirstOrDefault(candidate => candidate.Floor == room.Floor
-            && candidate.Orientation == DoorOrientation.NorthSouth
+            && candidate.Orientation == DoorOrientation.Horizontal
             && room.Contains(candidate.Position, 0.1f));
         // Rooms with no north–south door inside them get no lantern.
         if (doorway is null) return;

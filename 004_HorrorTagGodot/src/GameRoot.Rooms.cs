@@ -19,10 +19,10 @@ public partial class GameRoot
             HousePropKind.Bathtub => BuildBathtub,
             HousePropKind.Sink => BuildSink,
             HousePropKind.Toilet => BuildToilet,
-            HousePropKind.Bench => BuildWorkbench,
+            HousePropKind.Workbench => BuildWorkbench,
             HousePropKind.MetalShelf => BuildMetalShelf,
             HousePropKind.WashingMachine => BuildWashingMachine,
-            HousePropKind.EstateBoiler => BuildEstateBoiler,
+            HousePropKind.Boiler => BuildEstateBoiler,
             HousePropKind.GarageCar => BuildGarageCar,
             _ => null
         };
@@ -65,9 +65,9 @@ public partial class GameRoot
     {
         // Only these five room kinds receive a cupboard model. A null room kind also returns
         // false.
-        if (roomKind is not (MansionRoomKind.BackKitchen
-            or MansionRoomKind.Pantry or MansionRoomKind.BootStore
-            or MansionRoomKind.CellarScullery or MansionRoomKind.CellarCorner))
+        if (roomKind is not (MansionRoomKind.Kitchen
+            or MansionRoomKind.Laundry or MansionRoomKind.Garage
+            or MansionRoomKind.BoilerRoom or MansionRoomKind.FurnaceRoom))
         {
             return false;
         }
@@ -84,7 +84,7 @@ public partial class GameRoot
         StandardMaterial3D hardware = FixtureMetal("#777161", 0.58f);
         StandardMaterial3D grip = FixtureMetal("#a49b81", 0.37f);
 
-        if (roomKind is MansionRoomKind.CellarScullery or MansionRoomKind.CellarCorner)
+        if (roomKind is MansionRoomKind.BoilerRoom or MansionRoomKind.FurnaceRoom)
         {
             // A standing, boarded bay: a dark hollow behind three slatted boards.
             StandardMaterial3D frameWood = FixtureMetal("#4a5451", 0.76f);
@@ -112,7 +112,7 @@ public partial class GameRoot
             return true;
         }
 
-        bool openRun = roomKind == MansionRoomKind.BackKitchen;
+        bool openRun = roomKind == MansionRoomKind.Kitchen;
         StandardMaterial3D frame = FixtureOak(new Color(openRun ? "#6e4d32" : "#737d73"));
         StandardMaterial3D panels = FixtureOak(new Color(openRun ? "#967555" : "#a4aa9c"));
         Node3D BuildDoor(float x, float hingeX)

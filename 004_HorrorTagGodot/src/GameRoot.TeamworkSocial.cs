@@ -40,15 +40,15 @@ public partial class GameRoot
 
     private void PresentCaseSurvivor(GameState state)
     {
-        var lobbyProfilePreview = state.MatchMode == MatchMode.OnlinePrivate &&
-            state.Phase == RoundPhase.Lobby && _onlineClient?.Status == OnlineConnectionState.Connected;
+        var lobbyProfilePreview = state.MatchMode == MatchMode.Case &&
+            state.Phase == RoundPhase.Waiting && _onlineClient?.Status == OnlineConnectionState.Connected;
         _lobbySurvivorProfile.Visible = lobbyProfilePreview;
         // A survivor picker opened from the session panel is closed once the lobby preview no
         // longer applies.
         if (ReferenceEquals(_survivorProfileOrigin, _sessionPanel) && !lobbyProfilePreview)
             CloseCaseSurvivorSelection();
         var caseState = state.ObservatoryCase;
-        if (caseState is null || state.Phase == RoundPhase.Lobby ||
+        if (caseState is null || state.Phase == RoundPhase.Waiting ||
             state.Actors.GetValueOrDefault(_localActorId) is not { Team: Team.Hider } local)
         {
             _caseSurvivorActor = null;
@@ -67,11 +67,11 @@ public partial class GameRoot
             _caseSurvivorPendingDepartures.Clear();
             ClearSurvivorCallout();
         }
-        // Verified evidence is stored even outside Prepare/Active, so it survives into the
+        // Verified evidence is stored even outside Hiding/Hunting, so it survives into the
         // debrief.
-        if (PersonalCaseLead(state) is (var profile, CasePersonalLeadStatus.Holding))
+        if (PersonalCaseLead(state) is (var profile, CasePersonalLeadStatus.Verified))
             RememberStoryEvidence(profile.Note);
-        if (state.Phase is not (RoundPhase.Prepare or RoundPhase.Active))
+        if (state.Phase is not (RoundPhase.Hiding or RoundPhase.Hunting))
         {
             ClearSurvivorCallout();
             return;
@@ -84,15 +84,15 @@ public partial class GameRoot
         while (_caseSurvivorJournalIndex < caseState.Journal.Count)
         {
             var evidence = caseState.Journal[_caseSurvivorJournalIndex++];
-            // Recovering a cellar or bunker site yourself queues the matching exit. It is
+            // Activating the dome signal or garage shutter yourself queues the matching exit. It is
             // announced later, once the case reports that exit as ready.
-            if (evidence.Kind == ObservatoryCaseEventKind.Recovered &&
-                evidence.SiteKind is ObservatoryCaseSiteKind.Cellar or ObservatoryCaseSiteKind.Bunker &&
+            if (evidence.Kind == ObservatoryCaseEventKind.StationActivated &&
+                evidence.SiteKind is ObservatoryCaseSiteKind.DomeSignal or ObservatoryCaseSiteKind.GarageShutter &&
                 evidence.ActorId == local.Id)
-                _caseSurvivorPendingDepartures.Add(evidence.SiteKind == ObservatoryCaseSiteKind.Cellar
-                    ? ObservatoryCaseSiteKind.CellarExit
-                    : ObservatoryCaseSiteKind.BunkerExit);
-            if (evidence.Kind == ObservatoryCaseEventKind.SurvivorRescued &&
+                _caseSurvivorPendingDepartures.Add(evidence.SiteKind == ObservatoryCaseSiteKind.DomeSignal
+                    ? ObservatoryCaseSiteKind.DomeExit
+                    : ObservatoryCaseSiteKind.GarageExit);
+            if (evidence.Kind == ObservatoryCaseEventKind.Rescued &&
                 evidence.TargetActorId == local.Id)
             {
                 cue = evidence.ActorId == local.Id
@@ -103,7 +103,7 @@ public partial class GameRoot
             // A discovery counts only when you recover the active survivor's own clue site on that
             // survivor's lead map.
             if (active is null || state.House.Style != active.LeadMap ||
-                evidence.ActorId != local.Id || evidence.Kind != ObservatoryCaseEventKind.Recovered ||
+                evidence.ActorId != local.Id || evidence.Kind != ObservatoryCaseEventKind.StationActivated ||
                 evidence.SiteKind != active.ClueSite) continue;
             cue ??= SurvivorVoiceCue.Discovery;
         }
@@ -146,23 +146,23 @@ public partial class GameRoot
     private string PersonalCaseLeadGuide(GameState state, ActorState actor)
     {
         // The guide goes empty once this survivor's note is remembered, which happens when the
-        // lead reaches Holding.
+        // lead reaches Verified.
         if (!actor.CanAct || PersonalCaseLead(state) is not var (profile, status) ||
             _storyEvidence.Contains(profile.Note.Key)) return "";
         var site = GameText(CurrentCaseSite(profile.LeadMap, profile.ClueSite).Name);
         var exit = GameText(CurrentCaseSite(profile.LeadMap, profile.ExitSite).Name);
         return status switch
         {
-            CasePersonalLeadStatus.Pending => GameFormat("Personal lead · Examine {0} yourself, then leave through {1}.", site, exit),
-            CasePersonalLeadStatus.Departed => GameFormat("Evidence checked · Leave through {0} to verify your lead.", exit),
-            CasePersonalLeadStatus.ExitOnly => GameText("A teammate examined your evidence. You can retry this lead in another round."),
+            CasePersonalLeadStatus.FindEvidence => GameFormat("Personal lead · Examine {0} yourself, then leave through {1}.", site, exit),
+            CasePersonalLeadStatus.ReachExit => GameFormat("Evidence checked · Leave through {0} to verify your lead.", exit),
+            CasePersonalLeadStatus.Missed => GameText("A teammate examined your evidence. You can retry this lead in another round."),
             _ => ""
         };
     }
 
     private string PersonalCaseLeadDebrief(GameState state)
     {
-        if (PersonalCaseLead(state) is not (var profile, CasePersonalLeadStatus.Holding)) return "";
+        if (PersonalCaseLead(state) is not (var profile, CasePersonalLeadStatus.Verified)) return "";
         return "\n\n" + GameFormat("Personal lead verified · {0}", GameText(profile.FindingTitle)) +
             "\n" + GameText(profile.Finding);
     }
@@ -309,7 +309,7 @@ public partial class GameRoot
         }
         if (_presentedLocalTeam == local.Team) return;
         _presentedLocalTeam = local.Team;
-        if (local.Team == Team.Hunter)
+        if (local.Team == Team.Haunted)
             ShowActionFeedback(HunterProfile.For(local.HunterArchetype).Title);
     }
 
@@ -320,7 +320,7 @@ public partial class GameRoot
         // removed and reattached so it follows the new node.
         if (_actorNodes.Remove(actor.Id, out var old)) old.QueueFree();
         RemoveHunterAudio(actor.Id);
-        var visual = actor.Team == Team.Hunter
+        var visual = actor.Team == Team.Haunted
             ? CreateHunterVisual(actor.HunterArchetype, actor.Appearance.HunterAdornment)
             : CreateHiderVisual(actor.Appearance);
         AddChild(visual);
@@ -357,12 +357,12 @@ public partial class GameRoot
     private static bool CanOpenTeamPingWheel(GameState state, ActorState local) =>
         TeamPingRules.CanSend(state, local) && state.Actors.Values.Any(actor => actor.Id != local.Id &&
             actor.Team == Team.Hider && !actor.IsBot && actor.Condition is not
-                (ActorCondition.Carried or ActorCondition.Caged));
+                (ActorCondition.Captured or ActorCondition.Escaped));
 
     private bool CanSendQueuedTeamPing(GameState state, ActorState local) =>
         !_menu.Visible && !_sessionPanel.Visible && !RitualIntroActive && CanOpenTeamPingWheel(state, local) &&
-        _queuedTeamwork is TeamworkAction.PingDanger or TeamworkAction.PingPath or
-            TeamworkAction.PingClue or TeamworkAction.PingExit;
+        _queuedTeamwork is TeamworkAction.PingDanger or TeamworkAction.PingHelp or
+            TeamworkAction.PingLocation or TeamworkAction.PingItem;
 
     private bool HandleTeamPingInput(GameState state, InputEvent input)
     {
@@ -448,8 +448,8 @@ public partial class GameRoot
             !TeamPingRules.TryGetKind(incident, out var kind))
         {
             // The stored ping is kept across brief hides during play and dropped only outside
-            // Prepare/Active.
-            if (state.Phase is not (RoundPhase.Prepare or RoundPhase.Active)) _visibleTeamPing = null;
+            // Hiding/Hunting.
+            if (state.Phase is not (RoundPhase.Hiding or RoundPhase.Hunting)) _visibleTeamPing = null;
             _teamPingNotice.Hide();
             return;
         }

@@ -100,7 +100,8 @@ public partial class GameRoot : Node3D
     private AudioEffectReverb _roomReverb;
     private AudioEffectReverb _muffledReverb;
     private GameState _lastAcousticState;
-    private RoomAcoustics _targetRoomAcoustics = RoomAcoustics.Exposed;
+    // Starts at the open-air profile of AcousticRules.RoomAt until the first room lookup.
+    private RoomAcoustics _targetRoomAcoustics = new(0.36f, 0f, 0.80f, 0f);
     private int _lastAcousticTick = -1;
     private float _chaseSampleDelay;
     private float _chaseContactGrace;
@@ -138,7 +139,7 @@ public partial class GameRoot : Node3D
 
     private const string AudioMixPresetKey = "mix_preset";
     private const double WhisperHoldSeconds = 0.26;
-    private static readonly (AudioMixPreset Preset, string Label, string Detail)[] AudioMixOptions =
+    private static readonly (AudioMixPreset Preset, string Noun, string Detail)[] AudioMixOptions =
     [
         (AudioMixPreset.Headphones, "Headphones", "Full stereo direction and dynamic range."),
         (AudioMixPreset.Speakers, "Speakers", "Narrower stereo and quieter background music and atmosphere."),
@@ -223,12 +224,12 @@ public partial class GameRoot : Node3D
 
     private static readonly BenchmarkScenario[] BenchmarkScenarios =
     [
-        new("First attack", 17, HouseStyle.Manor, MatchMode.Classic, true, false, false, false),
-        new("Staircase chase", 42, HouseStyle.Manor, MatchMode.Classic, false, false, false, false),
-        new("Door traversal", 42, HouseStyle.Manor, MatchMode.Classic, false, true, false, false),
-        new("Crowded Ritual", 17, HouseStyle.Manor, MatchMode.Ritual, false, false, false, false),
-        new("Flooded Estate", 29, HouseStyle.Flooded, MatchMode.Haunt, false, false, false, false),
-        new("Observatory stair chase", 104, HouseStyle.Observatory, MatchMode.Classic, false, false, false, false),
+        new("First attack", 17, HouseStyle.Victorian, MatchMode.Tag, true, false, false, false),
+        new("Staircase chase", 42, HouseStyle.Victorian, MatchMode.Tag, false, false, false, false),
+        new("Door traversal", 42, HouseStyle.Victorian, MatchMode.Tag, false, true, false, false),
+        new("Crowded Ritual", 17, HouseStyle.Victorian, MatchMode.Ritual, false, false, false, false),
+        new("Flooded Estate", 29, HouseStyle.FloodedEstate, MatchMode.Escape, false, false, false, false),
+        new("Observatory stair chase", 104, HouseStyle.Observatory, MatchMode.Tag, false, false, false, false),
         new("Observatory Case stair chase", 1, HouseStyle.Observatory, MatchMode.Case, false, false, false, false)
     ];
     private static readonly BenchmarkScenario[] ShowcaseBenchmarkScenarios =
@@ -236,8 +237,8 @@ public partial class GameRoot : Node3D
         new("Observatory Case first attack", CaseMapRules.FirstSeed(HouseStyle.Observatory), HouseStyle.Observatory, MatchMode.Case, true, false, false, false),
         new("Observatory Case stair chase", CaseMapRules.FirstSeed(HouseStyle.Observatory), HouseStyle.Observatory, MatchMode.Case, false, false, false, false),
         new("Observatory Case passage shift", CaseMapRules.FirstSeed(HouseStyle.Observatory), HouseStyle.Observatory, MatchMode.Case, false, false, true, false),
-        new("Manor Case first attack", CaseMapRules.FirstSeed(HouseStyle.Manor), HouseStyle.Manor, MatchMode.Case, true, false, false, false),
-        new("Manor Case stair chase", CaseMapRules.FirstSeed(HouseStyle.Manor), HouseStyle.Manor, MatchMode.Case, false, false, false, false),
+        new("Manor Case first attack", CaseMapRules.FirstSeed(HouseStyle.Victorian), HouseStyle.Victorian, MatchMode.Case, true, false, false, false),
+        new("Manor Case stair chase", CaseMapRules.FirstSeed(HouseStyle.Victorian), HouseStyle.Victorian, MatchMode.Case, false, false, false, false),
         new("Rail Depot Case first attack", CaseMapRules.FirstSeed(HouseStyle.RailDepot), HouseStyle.RailDepot, MatchMode.Case, true, false, false, false),
         new("Rail Depot Case stair chase", CaseMapRules.FirstSeed(HouseStyle.RailDepot), HouseStyle.RailDepot, MatchMode.Case, false, false, false, false)
     ];
@@ -286,7 +287,7 @@ public partial class GameRoot : Node3D
     private Label _caseJointWorkStatus;
 
     private const CaseEvidence AllCaseRoutes = CaseEvidence.Main | CaseEvidence.Alternate;
-    private static readonly (int Level, string Kind, int Shards)[] MasteryRewards =
+    private static readonly (int Mastered, string Category, int Value)[] MasteryRewards =
     [
         (1, "hat", 9),
         (3, "coat", 12),
@@ -498,7 +499,7 @@ public partial class GameRoot : Node3D
     private Guid _chartOwner;
     private int _chartGeneration;
     private int? _chartSeed;
-    private HouseStyle _chartStyle = HouseStyle.Manor;
+    private HouseStyle _chartStyle = HouseStyle.Victorian;
     private AudioStreamWav _dawnClock;
     private AudioStreamWav _exitGateStrain;
     private AudioStreamWav _circleResonance;
@@ -565,7 +566,7 @@ public partial class GameRoot : Node3D
     private ulong _nextRadarScan;
     private Vector2 _radarDirection = new(0f, -1f);
     private float _radarStrength;
-    private readonly Dictionary<int, (float Angle, float Velocity)> _signatureDoorMotion = [];
+    private readonly Dictionary<int, (float Age, float Strength)> _signatureDoorMotion = [];
     private readonly Dictionary<int, FixtureRattleVisual> _signatureFurnitureMotion = [];
     private readonly Dictionary<Guid, VeilVisual> _veilVisuals = [];
     private readonly Dictionary<Guid, int> _wraithLandTicks = [];
@@ -748,7 +749,7 @@ public partial class GameRoot : Node3D
     private const string AccountSaveError = "Your account was verified. The game could not save the sign-in on this device.";
 
     private VerifiedIdentityApi _verifiedIdentityApi;
-    private VerifiedIdentityStatus _matchmakingIdentity = VerifiedIdentityStatus.Unsigned;
+    private VerifiedIdentityStatus? _matchmakingIdentity;
     private CancellationTokenSource _matchmakingVerification;
     private PartyCredentials _unsavedMatchmakingIdentity;
     private Button _matchmakingExistingAccount;
@@ -770,14 +771,14 @@ public partial class GameRoot : Node3D
     private Button _matchmakingAction;
     private Button _matchmakingCancel;
     private global::Godot.Timer _matchmakingPoll;
-    private MatchmakingView _matchmakingView = new(true, MatchmakingStatus.Idle, null, null, null, null, 0, 0, null, null, 0, 0);
+    private MatchmakingView? _matchmakingView;
     private bool _matchmakingBusy;
     private Guid? _matchmadeLobbyId;
     private Font _menuHeadingFont;
 
     private Node3D _missionWorld;
     private Node3D _missionKey;
-    private readonly List<(Node3D Root, MeshInstance3D Door, bool Spun)> _missionMechanisms = [];
+    private readonly List<(Node3D Mechanism, MeshInstance3D Door, bool Spun)> _missionMechanisms = [];
     private readonly Dictionary<int, Node3D> _missionLocks = [];
     private SurvivalMissionState _builtMission;
     private IReadOnlyList<MissionSite> _builtMissionSites;
@@ -824,7 +825,7 @@ public partial class GameRoot : Node3D
     private HashSet<MeshInstance3D> _visibleObjectiveMeshes;
     private ShaderMaterial _normalObjectiveGlow;
 
-    private readonly Dictionary<ObservatoryCaseSiteKind, (Node3D Root, MeshInstance3D PodMesh, Label3D[] Displays)> _observatoryCaseStations = [];
+    private readonly Dictionary<ObservatoryCaseSiteKind, (Node3D Station, MeshInstance3D PodMesh, Label3D[] Displays)> _observatoryCaseStations = [];
     private Node3D _observatoryCaseWorld;
     private ScrollContainer _observatoryCaseDebrief;
     private Label _observatoryCaseDebriefText;
@@ -1014,7 +1015,7 @@ void fragment() {
     private Guid _hunterPracticeActorId;
     private bool _practicedReveal;
     private bool _practicedDash;
-    private readonly Dictionary<int, (bool Locked, bool Broken, bool Barred)> _doorPresentationState = [];
+    private readonly Dictionary<int, (bool IsSealed, bool locked, bool seal)> _doorPresentationState = [];
     private Guid? _prologueActorId;
     private readonly HashSet<ObservatoryCaseSiteKind> _shownStorySites = [];
     private (Guid Actor, int Attempt, HouseStyle Style, int? Seed, bool Fresh)? _storyNoteRound;
@@ -1033,12 +1034,16 @@ void fragment() {
     private PublicMatchPeer _publicModerationTarget;
     private bool _publicModerationBusy;
     private GraphicsQuality _graphicsQuality = GraphicsQuality.Balanced;
-    private AntialiasingQuality _antialiasingQuality = AntialiasingQuality.Msaa8x;
-    private FogQuality _fogQuality = FogQuality.Full;
-    private MaterialQuality _materialQuality = MaterialQuality.Full;
-    private ShadowQuality _shadowQuality = ShadowQuality.Full;
+    private AntialiasingQuality _antialiasingQuality = AntialiasingQuality.Preset;
+    private FogQuality _fogQuality = FogQuality.Preset;
+    private MaterialQuality _materialQuality = MaterialQuality.Preset;
+    private ShadowQuality _shadowQuality = ShadowQuality.Preset;
     private bool? _loadedHighResolutionMaterials;
     private bool _fullscreen;
+    // Advanced graphics values chosen in this session, by settings key, as they were saved.
+    private readonly Dictionary<string, string> _probe = [];
+    private const string DisplayPresentationKey = "presentation";
+    private FriendDisplayPresentation _displayPresentation;
 
     private readonly Dictionary<RitualRelicKind, Node3D> _ritualRelics = [];
     private readonly List<RitualCircleVisual> _ritualCircles = [];
@@ -1176,7 +1181,7 @@ void fragment() {
     private float _cameraShake = 1f;
     private bool _reduceScareMotion;
 
-    private static readonly ActorState BlackoutAnimationActor = new(Guid.Empty, 0, false, false, 0f, 0f, Vector3.Zero, true, Team.Hunter, true);
+    private static readonly ActorState BlackoutAnimationActor = new() { Id = Guid.Empty, DisplayName = "", Team = Team.Haunted, Kind = ActorKind.Hunter };
     private Node3D _blackoutFigure;
     private HunterAnimationRig _blackoutRig;
     private Node3D _aftermathChair;
@@ -1184,8 +1189,8 @@ void fragment() {
     private OmniLight3D _returningLamp;
     private BlackoutFigureRoute? _blackoutRoute;
     private int _stagedScareSerial = -1;
-    private static readonly float[] BlackoutSounds = [3.85f, 4.65f, 5.0f, 5.68f];
-    private static readonly float[] AftermathSounds = [42f, 44.95f];
+    private static readonly float[] BlackoutSounds = [0.02f, 1.95f, 2.48f];
+    private static readonly float[] AftermathSounds = [0.19f, 0.67f, ShutterLiftTime, 1.57f, 2.06f, 2.51f, 3.0f, 4.04f, 5.45f];
 
     private AudioStream _failingFixtureStream;
 
@@ -1203,7 +1208,7 @@ void fragment() {
     private const string StoryEvidenceSettings = "user://blackwood-field-notes.cfg";
     private const string TemporaryStoryEvidenceSettings = "user://blackwood-field-notes-next.cfg";
     private const int StoryEvidenceVersion = 1;
-    private static readonly ObservatoryCaseSiteKind[] StoryStations = [ObservatoryCaseSiteKind.ListeningRoom, ObservatoryCaseSiteKind.SurvivorTrail, ObservatoryCaseSiteKind.StationExit];
+    private static readonly ObservatoryCaseSiteKind[] StoryStations = [ObservatoryCaseSiteKind.Darkroom, ObservatoryCaseSiteKind.WorkshopCrank, ObservatoryCaseSiteKind.DomeExit];
     private readonly HashSet<string> _storyEvidence = [];
     private bool _storyEvidenceDirty;
     private ulong _storyEvidenceRetryAt;
@@ -1253,7 +1258,7 @@ void fragment() {
             "Elias Wren",
             "Flood surveyor",
             "Elias marked the Flooded Estate waterline during the first evacuation. His marks returned above the dry floor after the pumps cleared it.",
-            HouseStyle.Flooded,
+            HouseStyle.FloodedEstate,
             CaseEvidence.Main,
             "Verify the ground-floor height of the waterline by taking the drained culvert.",
             "That’s my survey wrench. I left it here when the cellar was dry.",
@@ -1266,7 +1271,7 @@ void fragment() {
             "Ruth Mercer",
             "Infirmary night porter",
             "Ruth worked the Abandoned Infirmary laundry until the night roster listed the same missing shift three times.",
-            HouseStyle.Infirmary,
+            HouseStyle.Asylum,
             CaseEvidence.Alternate,
             "Take the laundry service route and check that the staff could have left that way.",
             "That's the staff handwriting. I never saw any of them come off shift.",
@@ -1304,12 +1309,12 @@ void fragment() {
     private Guid _presentedLocalActorId;
     private Team? _presentedLocalTeam;
     private const string TeamPingWheelAction = "team_ping_wheel";
-    private static readonly (TeamworkAction Action, string Label, string Key)[] TeamPingOptions =
+    private static readonly (TeamworkAction Action, string Label, string Input)[] TeamPingOptions =
     [
-        (TeamworkAction.MarkDanger, "Danger", "Up"),
-        (TeamworkAction.MarkHelp, "Help", "Left"),
-        (TeamworkAction.SetRally, "Location", "Down"),
-        (TeamworkAction.MarkItem, "Item", "Right")
+        (TeamworkAction.PingDanger, "Danger", "Up"),
+        (TeamworkAction.PingHelp, "Help", "Left"),
+        (TeamworkAction.PingLocation, "Location", "Down"),
+        (TeamworkAction.PingItem, "Item", "Right")
     ];
     private readonly Label[] _teamPingChoices = new Label[4];
     private Label _teamPingNotice;
@@ -1324,7 +1329,7 @@ void fragment() {
     private Node3D _thresholdPursuer;
     private AudioStream _thresholdChainDrag;
     private int _thresholdVisualSerial = -1;
-    private static readonly ActorState ThresholdAnimationActor = new(Guid.Empty, 0, false, true, 0f, 0f, Vector3.Zero, true, Team.Hunter, true);
+    private static readonly ActorState ThresholdAnimationActor = new() { Id = Guid.Empty, DisplayName = "", Team = Team.Haunted, Kind = ActorKind.Hunter };
 
     private Control _titleHome;
     private Control _soloSetup;
@@ -1362,7 +1367,7 @@ void fragment() {
     private ColorRect _steamCover;
     private Label _visionNotice;
 
-    private MicrophoneMode _microphoneMode = MicrophoneMode.OpenVoice;
+    private MicrophoneMode _microphoneMode = MicrophoneMode.OpenMic;
     private VoiceEncoder _voiceEncoder;
     private bool _voiceWasSending;
     private bool _voiceWasWhispering;
@@ -1579,7 +1584,7 @@ void fragment() {
     private readonly List<RoomWater> _roomWater = [];
     private readonly List<Laundry> _hangingLaundry = [];
     private readonly List<HangingChain> _atticChains = [];
-    private readonly Dictionary<Guid, (int Tick, System.Numerics.Vector2 Position)> _lastRoomPositions = [];
+    private readonly Dictionary<Guid, (int Floor, System.Numerics.Vector2 Position)> _lastRoomPositions = [];
     private int _reactiveRoomTick = int.MinValue;
     private float _windGust;
     private Shader _waterShader;
@@ -1599,8 +1604,8 @@ void fragment() {
     private readonly List<BudgetLight> _detailLights = [];
     private readonly Dictionary<Light3D, BudgetLight> _dynamicShadowLights = [];
     private readonly List<Light3D> _retiredShadowLights = [];
-    private List<(BudgetLight Local, float Score)> _activeShadows = [];
-    private List<(BudgetLight Local, float Score)> _nextShadows = [];
+    private List<(BudgetLight Source, float Score)> _activeShadows = [];
+    private List<(BudgetLight Source, float Score)> _nextShadows = [];
     private Camera3D _budgetCamera;
     private Vector3 _budgetViewpoint;
     private ulong _nextLightBudgetAt;
@@ -1609,8 +1614,8 @@ void fragment() {
     private bool _materialSwapRunning;
 
     private ShaderMaterial _wardTileFloor;
-    private readonly Dictionary<int, (Node3D Frame, Node3D Glow)> _roomPlaques = [];
-    private readonly Dictionary<MeshInstance3D, (Func<string> Text, float FontSize, int BaseSize)> _localizedSigns = [];
+    private readonly Dictionary<int, (Node3D Front, Node3D Back)> _roomPlaques = [];
+    private readonly Dictionary<MeshInstance3D, (Func<string> Text, float Width, int Seed)> _localizedSigns = [];
     private Node3D _localizedSignHouse;
     private StandardMaterial3D _wallPigment;
     private StandardMaterial3D _gantryReturnPigment;

@@ -12,36 +12,36 @@ void Box(Vector3 size,Vector3 at,StandardMaterial3D material,Vector3 rotation=ne
 void Cylinder(float top,float bottom,float height,Vector3 at,StandardMaterial3D material)=>AddPrimitive(root,new CylinderMesh{TopRadius=top,BottomRadius=bottom,Height=height},at,material);
 void Rod(float radius,float height,Vector3 at,StandardMaterial3D material,Vector3 rotation=new())=>AddPrimitive(root,new CylinderMesh{TopRadius=radius,BottomRadius=radius,Height=height},at,material,null,rotation);
 // Matching is done on the style and site pair, so the order of the arms matters. The wildcard
-// SignalRelay arm only catches styles not listed above it, and default covers every pair left
+// WorkshopCrank arm only catches styles not listed above it, and default covers every pair left
 // over.
 switch(s,site)
 {
 // This pairing deliberately adds no fittings.
-case (HouseStyle.RestorationAtelier,ObservatoryCaseSiteKind.BioresonanceMains):break;
-case (HouseStyle.ExperimentalConservatory,ObservatoryCaseSiteKind.BioresonanceMains):Box(new(.29f,.022f,.23f),new(-.042f,.909f,.017f),plate);break;
-case (HouseStyle.DrownedEstate,ObservatoryCaseSiteKind.ServiceLiftControl):Cylinder(.034f,.113f,.16f,new(0,.98f,0),accent);Cylinder(.034f,.035f,HunterAnkleHeight,new(0,1.082f,0),metal);break;
-case (HouseStyle.DrownedEstate or HouseStyle.CoastalManor or HouseStyle.TideRoomInfirmary,ObservatoryCaseSiteKind.BioresonanceMains):
-case (HouseStyle.CoastalManor or HouseStyle.RestorationAtelier,ObservatoryCaseSiteKind.SignalRelay):
+case (HouseStyle.Victorian,ObservatoryCaseSiteKind.Darkroom):break;
+case (HouseStyle.Observatory,ObservatoryCaseSiteKind.Darkroom):Box(new(.29f,.022f,.23f),new(-.042f,.909f,.017f),plate);break;
+case (HouseStyle.FloodedEstate,ObservatoryCaseSiteKind.DomeSignal):Cylinder(.034f,.113f,.16f,new(0,.98f,0),accent);Cylinder(.034f,.035f,HunterAnkleHeight,new(0,1.082f,0),metal);break;
+case (HouseStyle.FloodedEstate or HouseStyle.RailDepot or HouseStyle.Asylum,ObservatoryCaseSiteKind.Darkroom):
+case (HouseStyle.RailDepot or HouseStyle.Victorian,ObservatoryCaseSiteKind.WorkshopCrank):
 Box(new(.29f,.066f,.207f),new(0,.928f,0),accent);Box(new(.264f,.041f,.212f),new(0,.932f,.003f),plate);Box(new(ManorAmbientEnergy,PigmentOffset,.06f),new(-.025f,.966f,0),glass);break;
-case (HouseStyle.ExtractionBay or HouseStyle.ClockworkArchive,ObservatoryCaseSiteKind.BioresonanceMains):
+case (HouseStyle.Farmhouse or HouseStyle.HuntingLodge,ObservatoryCaseSiteKind.Darkroom):
 Box(new(.285f,.025f,.04f),new(0,.921f,0),metal);Box(new(.09f,.025f,.04f),new(.12f,.921f,-.04f),accent,Vector3.Up*LimbStance);
-// Only ClockworkArchive gets the second, mirrored lever.
-if(s==HouseStyle.ClockworkArchive)Box(new(.09f,.025f,.04f),new(.12f,.921f,.04f),accent,Vector3.Down*LimbStance);break;
-case (HouseStyle.ExperimentalConservatory or HouseStyle.TideRoomInfirmary,ObservatoryCaseSiteKind.ServiceLiftControl):
-case (HouseStyle.LighthouseKeep,ObservatoryCaseSiteKind.BioresonanceMains or ObservatoryCaseSiteKind.RapidResponseRack or ObservatoryCaseSiteKind.ServiceLiftControl):
+// Only HuntingLodge gets the second, mirrored lever.
+if(s==HouseStyle.HuntingLodge)Box(new(.09f,.025f,.04f),new(.12f,.921f,.04f),accent,Vector3.Down*LimbStance);break;
+case (HouseStyle.Observatory or HouseStyle.Asylum,ObservatoryCaseSiteKind.DomeSignal):
+case (HouseStyle.Outbuildings,ObservatoryCaseSiteKind.Darkroom or ObservatoryCaseSiteKind.DomeShutter or ObservatoryCaseSiteKind.DomeSignal):
 Cylinder(.078f,.113f,.175f,new(0,.985f,0),glass);Cylinder(.079f,.091f,.042f,new(0,1.08f,0),accent);break;
-case (HouseStyle.ClockworkArchive or HouseStyle.LighthouseKeep,ObservatoryCaseSiteKind.SignalRelay):Rod(.067f,MinimumMouseSensitivity,new(-.02f,.93f,0),metal);Rod(MinimumMouseSensitivity,.13f,new(.025f,.94f,.02f),accent);break;
-case (HouseStyle.TideRoomInfirmary,ObservatoryCaseSiteKind.SignalRelay):AddPrimitive(root,new CylinderMesh{TopRadius=.027f,BottomRadius=.036f,Height=.21f},new(0,.933f,0),accent,null,Vector3.Back*(float)(Math.PI/2));break;
-case (HouseStyle.RestorationAtelier,ObservatoryCaseSiteKind.PressureValve):
+case (HouseStyle.HuntingLodge or HouseStyle.Outbuildings,ObservatoryCaseSiteKind.WorkshopCrank):Rod(.067f,MinimumMouseSensitivity,new(-.02f,.93f,0),metal);Rod(MinimumMouseSensitivity,.13f,new(.025f,.94f,.02f),accent);break;
+case (HouseStyle.Asylum,ObservatoryCaseSiteKind.WorkshopCrank):AddPrimitive(root,new CylinderMesh{TopRadius=.027f,BottomRadius=.036f,Height=.21f},new(0,.933f,0),accent,null,Vector3.Back*(float)(Math.PI/2));break;
+case (HouseStyle.Victorian,ObservatoryCaseSiteKind.GarageShutter):
 // Five rods step right and down along a diagonal, and every other one is turned a quarter turn
 // about X.
 for(int k=0;k<5;k++)Rod(.042f,ScareBlackoutBlend,new(.06f+.038f*k,1.02f-.043f*k,.073f),metal,k%2==0?Vector3.Zero:Vector3.Right*(float)(Math.PI/2));
 Box(new(.22f,.035f,.035f),new(-.055f,1.025f,0),accent,Vector3.Back*.32f);break;
-case (HouseStyle.RestorationAtelier,ObservatoryCaseSiteKind.ServiceLiftControl):Rod(.45f,.48f,Vector3.Up*.025f,accent);Rod(.111f,.141f,Vector3.Up*.92f,glass);break;
-case (HouseStyle.ExtractionBay,ObservatoryCaseSiteKind.ServiceLiftControl):
+case (HouseStyle.Victorian,ObservatoryCaseSiteKind.DomeSignal):Rod(.45f,.48f,Vector3.Up*.025f,accent);Rod(.111f,.141f,Vector3.Up*.92f,glass);break;
+case (HouseStyle.Farmhouse,ObservatoryCaseSiteKind.DomeSignal):
 foreach(var x in new float[]{-.11f,.11f})Box(new(.024f,.04f,.33f),new(x,.925f,0),accent);
 for(int y=-1;y<=1;y++)Box(new(.2f,.026f,.026f),new(0,.937f,y*.099f),metal);break;
-case (_,ObservatoryCaseSiteKind.SignalRelay):Box(new(.24f,.045f,.045f),Vector3.Up*.93f,metal,Vector3.Up*.22f);Cylinder(.032f,.032f,.15f,new(.095f,1.02f,-.02f),accent);break;
+case (_,ObservatoryCaseSiteKind.WorkshopCrank):Box(new(.24f,.045f,.045f),Vector3.Up*.93f,metal,Vector3.Up*.22f);Cylinder(.032f,.032f,.15f,new(.095f,1.02f,-.02f),accent);break;
 default:Rod(.092f,.124f,Vector3.Up*1.015f,accent,Vector3.Right*(float)(Math.PI/2));Box(new(.23f,.025f,.026f),Vector3.Up*1.015f,accent);break;
 }
 }
@@ -62,7 +62,7 @@ FloodedHoistBox(rig,new(.073f,.56f,.08f),new(x,WraithMouthLine,MinimumMouseSensi
 FloodedHoistBox(rig,new(ListeningReactionSeconds,.09f,.13f),new(0,WraithMouthLine,-.07f),iron);
 FloodedHoistBox(rig,new(.23f,.28f,.26f),new(-.44f,.79f,-.02f),brass);
 _floodedWinchDrum=new Node3D{Name="WinchDrum",Position=new(0,.81f,-.045f)}; rig.AddChild(_floodedWinchDrum);
-var dark=MakeMaterial(new("#37332c"),emission:1,roughness:.85f);
+var dark=MakeMaterial(new("#37332c"),emissionEnergy:1,roughness:.85f);
 // Cylinders stand along Y by default, so the quarter turn about Back lays each axle along X,
 // matching the drum's spin about Right.
 void Axle(Node3D a,float r,float w,Vector3 u,Material m)=>AddPrimitive(a,new CylinderMesh{TopRadius=r,BottomRadius=r,Height=w,RadialSegments=16},u,m,null,Vector3.Back*(float)(Math.PI/2));
@@ -94,7 +94,7 @@ void PresentFloodedHoist(GameState state)
 if(!FloodedEstateHoistRules.Applies(state))return;
 // With reduced scare motion the hoist snaps between its two end states, depending on whether the
 // print probe exit is ready, instead of following the simulated progress.
-float progress=_reduceScareMotion?(state.ObservatoryCase.ExitReady(ObservatoryCaseSiteKind.MiddleDayPrintProbe)?1:0):FloodedEstateHoistRules.Progress(state,_simulation.Config.FixedDelta);
+float progress=_reduceScareMotion?(state.ObservatoryCase.ExitReady(ObservatoryCaseSiteKind.GarageExit)?1:0):FloodedEstateHoistRules.Progress(state,_simulation.Config.FixedDelta);
 // The drum turns 2.25 full revolutions over the whole descent, so at progress 0.5 it has turned
 // 1.125 turns, about 7.07 radians. The harness is still placed when the drum is missing.
 if(_floodedWinchDrum!=null)_floodedWinchDrum.Rotation=Vector3.Right*(progress*2.25f*(float)(Math.PI*2));SetFloodedHarnessPosition(progress);
@@ -147,7 +147,7 @@ void PlayInfirmaryLiftArrival(GameState state,ActorState listener,WorldIncident 
  var channel=SpatialPosition(incident.Position,floor,1.27f);
  // The base level is -13 dB, lowered further by the propagation loss, so more distant or occluded
  // arrivals play quieter.
- PlaySpatialContactSound(_infirmaryLiftBell,AcousticOrigin(sound,channel),AcousticBus(sound),-13-sound.TotalLossDb,1.27f,pan:0);
+ PlaySpatialContactSound(_infirmaryLiftBell,AcousticOrigin(sound,channel),AcousticBus(sound),-13-sound.TotalLossDb,1.27f,offset:0);
  ShowDangerCaption("The service lift has landed. The service wing exit is open.",sound,true,listener,incident.Position,floor);
 }
 void BuildCaseJointWorkHud(CanvasLayer layer)
@@ -167,12 +167,12 @@ void PresentCaseJointWork(GameState state,ActorState local,bool live)
 {
  // The label shows only to live observers while joint work is available, and hiding it here also
  // skips the text updates below.
- float fixedDelta=_simulation.Config.FixedDelta;_caseJointWorkStatus.Visible=live&&local.Team==Team.Observer&&state.ObservatoryCase!=null&&CaseJointWorkRules.IsAvailable(state,fixedDelta);if(!_caseJointWorkStatus.Visible)return;
+ float fixedDelta=_simulation.Config.FixedDelta;_caseJointWorkStatus.Visible=live&&local.Team==Team.Hider&&state.ObservatoryCase!=null&&CaseJointWorkRules.IsAvailable(state,fixedDelta);if(!_caseJointWorkStatus.Visible)return;
  var work=state.ObservatoryCase.JointWork;
  // While a completion tick is pending, a countdown replaces the role list. Example: 45 ticks at a
  // 1/60 s step shows 0.8s.
  if(work.CompletesAtTick>state.Tick){float seconds=(work.CompletesAtTick-state.Tick)*fixedDelta;_caseJointWorkStatus.Text=GameFormat("Both stations held · Stay in position for {0:0.0}s",seconds);return;}
- string opName=GameText(CurrentCaseSite(state.House.Style,ObservatoryCaseSiteKind.ServiceLiftControl).Name),hold=GameText(CurrentCaseSite(state.House.Style,ObservatoryCaseSiteKind.RapidResponseRack).Name);
+ string opName=GameText(CurrentCaseSite(state.House.Style,ObservatoryCaseSiteKind.DomeSignal).Name),hold=GameText(CurrentCaseSite(state.House.Style,ObservatoryCaseSiteKind.DomeShutter).Name);
  string ready(Guid? actor)=>GameText(actor==local.Id?"You":actor==null?"Open":"Ready");
  _caseJointWorkStatus.Text=GameFormat("Operate {0} · {1}\nHold {2} · {3}",opName,ready(work.OperatorId),hold,ready(work.SupportId));
 }
@@ -187,7 +187,7 @@ WardrobeItem[] UnawardedMasteryRewards((HouseStyle,CaseEvidence)? update=null,IR
  int mastered=MasteredCases(update,combinedEvidence);
  // Every reward whose threshold is met is listed, minus cosmetics already owned, so repeat calls
  // never hand out the same item twice.
- return MasteryRewards.Where(reward=>mastered>=reward.Count).Select(reward=>MasteryItem(reward.Category,reward.Value)).Where(item=>!_ownedCosmetics.Contains(item.Key)).ToArray();
+ return MasteryRewards.Where(reward=>mastered>=reward.Mastered).Select(reward=>MasteryItem(reward.Category,reward.Value)).Where(item=>!_ownedCosmetics.Contains(item.Key)).ToArray();
 }
 /// <summary>
 /// Single throws when no wardrobe item, or more than one, matches the category and value pair.

@@ -600,7 +600,7 @@ public static class HorrorAudio
     }
 
     internal static AudioStreamWav JumpscareSting(
-        HunterArchetype archetype = HunterArchetype.Stalker,
+        HunterArchetype archetype = HunterArchetype.Caretaker,
         float impactTime = 0.169f,
         ScareMotion motion = ScareMotion.Approach,
         float side = 0f)
@@ -609,11 +609,11 @@ public static class HorrorAudio
         // produces a sting.
         var (weight, bodyHz, breath, grit) = archetype switch
         {
-            HunterArchetype.Stalker => (0.45f, 49f, 0.76f, 0.3f),
-            HunterArchetype.Reaper => (0.42f, 57f, 0.89f, 0.48f),
-            HunterArchetype.Mirrorwake => (0.46f, 67f, 0.53f, 0.54f),
-            HunterArchetype.Veilcatcher => (0.4f, 91f, 0.38f, 0.72f),
-            HunterArchetype.Duskhollow => (0.47f, 44f, 0.97f, 0.27f),
+            HunterArchetype.Caretaker => (0.45f, 49f, 0.76f, 0.3f),
+            HunterArchetype.Wraith => (0.42f, 57f, 0.89f, 0.48f),
+            HunterArchetype.Poltergeist => (0.46f, 67f, 0.53f, 0.54f),
+            HunterArchetype.PorcelainDoll => (0.4f, 91f, 0.38f, 0.72f),
+            HunterArchetype.Mourner => (0.47f, 44f, 0.97f, 0.27f),
             _ => (0.44f, 57f, 0.7f, 0.42f)
         };
         // The clip runs 0.74 s past the impact, so a later impactTime lengthens the whole sting by
@@ -642,7 +642,7 @@ public static class HorrorAudio
             // leaves about 10% after 0.1 s.
             var mass = MathF.Sin(MathF.Tau * age * (bodyHz - 14f * age)) * MathF.Exp(-age * 23f) * weight;
             var sourcePulse = (chest * breath + surface * grit * 0.43f)
-                * MathF.Exp(-age * (archetype == HunterArchetype.Duskhollow ? 5.3f : 7.7f));
+                * MathF.Exp(-age * (archetype == HunterArchetype.Mourner ? 5.3f : 7.7f));
             var transientGrit = surface * grit * MathF.Exp(-age * 38f);
             var motionWeight = motion switch
             {

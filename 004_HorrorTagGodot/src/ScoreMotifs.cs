@@ -18,24 +18,24 @@ internal static class ScoreMotifs
 
     public static byte[] Location(HouseStyle style) => style switch
     {
-        HouseStyle.CapePointCottage => Render(Felt, new(62, 0, .85f), new(65, 1.45f, .8f), new(69, 2.5f, 1.35f), new(67, 4.55f, .7f, .75f), new(62, 5.85f, 1.25f, .8f)),
-        HouseStyle.Hollowreed => Render(Reed, new(50, 0, 1.95f, .8f), new(57, .48f, 1.4f), new(55, 3.25f, .9f), new(53, 4.65f, 1.1f), new(50, 6.2f, 1.1f, .8f)),
-        HouseStyle.StarwatchEverafter => Render(Glass, new(61, 0, 1.75f), new(62, 1.25f, 2.7f, .62f), new(65, 3.75f, .8f), new(61, 5, 1, .7f), new(62, 6.25f, .85f)),
-        HouseStyle.FenHollow => Render(Strings, new(50, 0, 2.8f, .75f), new(57, 1.1f, 2.15f), new(60, 3.35f, 1.4f), new(62, 4.65f, 1.35f), new(57, 6.55f, 1.15f, .72f)),
-        HouseStyle.StormfieldCrows => Render(Strings, new(58, 0, 2.1f), new(57, 1.7f, 2.15f, .76f), new(53, 3.6f, 1.8f), new(52, 5.15f, 1.85f, .65f), new(50, 6.55f, 1.8f, .85f)),
-        HouseStyle.DunstanLofts => Render(Air, new(57, 0, 1.25f), new(62, .85f, 2.1f), new(69, 3.35f, 1.15f, .8f), new(64, 4.95f, .95f, .65f), new(62, 6.35f, 1.3f)),
-        HouseStyle.MarlowMews => Render(Glass, new(62, 0, 1.2f), new(65, 1.25f, .9f), new(69, 2.5f, 1.2f), new(72, 3.75f, 1.25f, .8f), new(69, 5, 1), new(64, 6.25f, 1.1f, .75f)),
-        HouseStyle.HaversateHouse => Render(Felt, new(50, 0, 1.45f), new(53, 1.15f, 1.3f, .72f), new(57, 2.75f, 1.25f), new(55, 4.05f, 1.1f, .72f), new(50, 5.75f, 1.5f)),
+        HouseStyle.Victorian => Render(Felt, new(62, 0, .85f), new(65, 1.45f, .8f), new(69, 2.5f, 1.35f), new(67, 4.55f, .7f, .75f), new(62, 5.85f, 1.25f, .8f)),
+        HouseStyle.Farmhouse => Render(Reed, new(50, 0, 1.95f, .8f), new(57, .48f, 1.4f), new(55, 3.25f, .9f), new(53, 4.65f, 1.1f), new(50, 6.2f, 1.1f, .8f)),
+        HouseStyle.Asylum => Render(Glass, new(61, 0, 1.75f), new(62, 1.25f, 2.7f, .62f), new(65, 3.75f, .8f), new(61, 5, 1, .7f), new(62, 6.25f, .85f)),
+        HouseStyle.HuntingLodge => Render(Strings, new(50, 0, 2.8f, .75f), new(57, 1.1f, 2.15f), new(60, 3.35f, 1.4f), new(62, 4.65f, 1.35f), new(57, 6.55f, 1.15f, .72f)),
+        HouseStyle.FloodedEstate => Render(Strings, new(58, 0, 2.1f), new(57, 1.7f, 2.15f, .76f), new(53, 3.6f, 1.8f), new(52, 5.15f, 1.85f, .65f), new(50, 6.55f, 1.8f, .85f)),
+        HouseStyle.Outbuildings => Render(Air, new(57, 0, 1.25f), new(62, .85f, 2.1f), new(69, 3.35f, 1.15f, .8f), new(64, 4.95f, .95f, .65f), new(62, 6.35f, 1.3f)),
+        HouseStyle.Observatory => Render(Glass, new(62, 0, 1.2f), new(65, 1.25f, .9f), new(69, 2.5f, 1.2f), new(72, 3.75f, 1.25f, .8f), new(69, 5, 1), new(64, 6.25f, 1.1f, .75f)),
+        HouseStyle.RailDepot => Render(Felt, new(50, 0, 1.45f), new(53, 1.15f, 1.3f, .72f), new(57, 2.75f, 1.25f), new(55, 4.05f, 1.1f, .72f), new(50, 5.75f, 1.5f)),
         _ => throw new System.ArgumentOutOfRangeException(nameof(style))
     };
 
     public static byte[] Hunter(HunterArchetype hunter) => hunter switch
     {
-        HunterArchetype.CarnationBrougham => Render(Strings, new(50, 0, 2.6f), new(49, 2.45f, 1.5f, .86f), new(50, 4.3f, 2.2f), new(57, 5, 1.35f, .45f)),
-        HunterArchetype.TheFlamingHuntress => Render(Air, new(65, 0, 1.2f, .75f), new(69, .9f, 2.2f), new(63, 3.7f, 1.4f), new(62, 5.05f, 2, .8f)),
-        HunterArchetype.ThePainterNun => Render(Glass, new(55, 0, .9f), new(62, 1.6f, .85f), new(58, 2.32f, .75f, .85f), new(65, 4.55f, .75f), new(55, 5.2f, 1.65f, .85f)),
-        HunterArchetype.TheCoachman => Render(Felt, new(72, 0, .8f), new(69, .9f, .65f, .7f), new(74, 1.75f, 1.25f), new(72, 3.75f, .75f), new(69, 4.65f, .8f, .7f), new(61, 5.55f, 1.3f)),
-        HunterArchetype.TheLiftboy => Render(Reed, new(65, 0, 2.85f), new(64, 2.45f, 2.4f, .8f), new(62, 4.4f, 2.6f)),
+        HunterArchetype.Caretaker => Render(Strings, new(50, 0, 2.6f), new(49, 2.45f, 1.5f, .86f), new(50, 4.3f, 2.2f), new(57, 5, 1.35f, .45f)),
+        HunterArchetype.Wraith => Render(Air, new(65, 0, 1.2f, .75f), new(69, .9f, 2.2f), new(63, 3.7f, 1.4f), new(62, 5.05f, 2, .8f)),
+        HunterArchetype.Poltergeist => Render(Glass, new(55, 0, .9f), new(62, 1.6f, .85f), new(58, 2.32f, .75f, .85f), new(65, 4.55f, .75f), new(55, 5.2f, 1.65f, .85f)),
+        HunterArchetype.PorcelainDoll => Render(Felt, new(72, 0, .8f), new(69, .9f, .65f, .7f), new(74, 1.75f, 1.25f), new(72, 3.75f, .75f), new(69, 4.65f, .8f, .7f), new(61, 5.55f, 1.3f)),
+        HunterArchetype.Mourner => Render(Reed, new(65, 0, 2.85f), new(64, 2.45f, 2.4f, .8f), new(62, 4.4f, 2.6f)),
         _ => throw new System.ArgumentOutOfRangeException(nameof(hunter))
     };
 

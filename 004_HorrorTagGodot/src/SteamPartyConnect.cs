@@ -15,8 +15,8 @@ internal static class SteamPartyConnect
         code = string.Empty;
         var prefix = Prefix(relay);
         // The length is checked first, so a connect string must be exactly the prefix plus one
-        // invite link before anything else is parsed.
-        return connect.Length == prefix.Length + PartyInviteLink.Length
+        // invite code before anything else is parsed.
+        return connect.Length == prefix.Length + PartyInviteLink.CodeLength
             && connect.StartsWith(prefix, StringComparison.Ordinal)
             && PartyInviteLink.TryRead(relay, connect[prefix.Length..], out code);
     }

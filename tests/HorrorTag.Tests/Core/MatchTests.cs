@@ -12,16 +12,19 @@ public class MatchTests
         var sim = new GameSimulation(new GameConfig { Seed = 7, HidingTimeSeconds = 2f, RoundTimeSeconds = 30f });
         var hider = sim.AddActor("Player", Team.Hider);
         sim.AddActor("Bot hider", Team.Hider, isBot: true);
-        sim.AddActor("Bot hunter", Team.Haunted, isBot: true);
+        var hunter = sim.AddActor("Bot hunter", Team.Haunted, isBot: true);
         sim.StartRound();
         Assert.Equal(RoundPhase.Hiding, sim.State.Phase);
         var start = sim.State.Actors[hider.Id].Position;
+        var hunterStart = sim.State.Actors[hunter.Id].Position;
 
         uint sequence = 0;
         for (var tick = 0; tick < 40 * sim.Config.TickRate && sim.State.Phase is RoundPhase.Hiding or RoundPhase.Hunting; tick++)
             sim.Step([new PlayerCommand(hider.Id, ++sequence, new Vector2(1f, 0f), false, false, null, null, new Vector2(1f, 0f))]);
 
         Assert.NotEqual(start, sim.State.Actors[hider.Id].Position);
+        // The bot hunter goes looking once the hunt begins.
+        Assert.NotEqual(hunterStart, sim.State.Actors[hunter.Id].Position);
         Assert.True(sim.State.Phase is RoundPhase.HidersWon or RoundPhase.HauntedWon);
     }
 }
