@@ -810,20 +810,25 @@ public sealed partial class GameSimulation
     }
 
     /// <summary>
-    /// The biased point first, then steps of 0.9 to alternating sides along the room's width.
-    /// Like mission sites, the points stay 0.78 inside the walls; a bias of 1 reaches that inset
-    /// on the side facing away from the middle of the house.
+    /// The biased point first, then steps of 0.9 to alternating sides along the room's width;
+    /// when that whole row is taken, the next row 0.9 nearer the room's middle. Like mission
+    /// sites, the points stay 0.78 inside the walls; a bias of 1 reaches that inset on the side
+    /// facing away from the middle of the house.
     /// </summary>
     private static IEnumerable<Vector2> StationCandidates(MansionRoom room, float exteriorBias)
     {
         float depth = MathF.Max(0f, room.Size.Y * 0.5f - 0.78f);
         float width = MathF.Max(0f, room.Size.X * 0.5f - 0.78f);
-        Vector2 anchor = room.Center + new Vector2(0f, exteriorBias * MathF.CopySign(depth, room.Center.Y));
-        yield return anchor;
-        for (float offset = 0.9f; offset <= width; offset += 0.9f)
+        float biased = exteriorBias * MathF.CopySign(depth, room.Center.Y);
+        for (float row = 0f; row <= MathF.Abs(biased) + 0.001f; row += 0.9f)
         {
-            yield return anchor + new Vector2(offset, 0f);
-            yield return anchor - new Vector2(offset, 0f);
+            Vector2 anchor = room.Center + new Vector2(0f, biased - MathF.CopySign(row, biased));
+            yield return anchor;
+            for (float offset = 0.9f; offset <= width; offset += 0.9f)
+            {
+                yield return anchor + new Vector2(offset, 0f);
+                yield return anchor - new Vector2(offset, 0f);
+            }
         }
     }
 

@@ -35,7 +35,7 @@ public static class ProceduralMansionGenerator {
             ? config with { ProceduralHouses = true, MansionFloors = 3, HouseWidth = 64f, HouseHeight = 80f }
             : config.Style == HouseStyle.Victorian && config.MatchMode == MatchMode.Case
                 ? config with { ProceduralHouses = true, MansionFloors = 3, HouseWidth = 64f, HouseHeight = 62f }
-                : config.MatchMode is MatchMode.Escape or MatchMode.Ritual ? config with { ProceduralHouses = true, MansionFloors = 3, HouseWidth = 64f, HouseHeight = 36f }
+                : config.MatchMode is MatchMode.Case or MatchMode.Ritual ? config with { ProceduralHouses = true, MansionFloors = 3, HouseWidth = 64f, HouseHeight = 36f }
                     : !IsFloodedEstate(config.Style) ? config : config with {
                           ProceduralHouses = true,
                           HouseWidth = Math.Max(64f, config.HouseWidth),

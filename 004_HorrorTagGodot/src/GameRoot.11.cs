@@ -100,8 +100,8 @@ public partial class GameRoot
         foreach (var door in house.Doors.Values.OrderBy(door => door.Id))
         {
             if (door.HasFallen || door.IsSealed) continue;
-            var normal = door.Orientation == DoorOrientation.Vertical ? Vector2.UnitY : Vector2.UnitX;
-            var along = door.Orientation == DoorOrientation.Vertical ? Vector2.UnitX : Vector2.UnitY;
+            var normal = door.Orientation == DoorOrientation.Horizontal ? Vector2.UnitY : Vector2.UnitX;
+            var along = door.Orientation == DoorOrientation.Horizontal ? Vector2.UnitX : Vector2.UnitY;
             // Odd and even door Ids shift the test points half a unit in opposite directions along
             // the door.
             var midpoint = door.Position + along * (door.Id % 2 == 0 ? -0.5f : 0.5f);

@@ -296,7 +296,7 @@ public partial class GameRoot : Node3D
         // back navigation and before any table or room-code handling below.
         if (TryCloseObservatoryDemoLobby(inputEvent) || TryCloseMatchmaking(inputEvent)
             || TryClosePartyPanel(inputEvent) || TryCloseEvidenceRoom(inputEvent)
-            || TryCloseAppearance(inputEvent) || TryCloseTitleSubpage(inputEvent))
+            || TryCloseAppearance(inputEvent) || TryCloseCasino(inputEvent) || TryCloseTitleSubpage(inputEvent))
             return;
         // Cancel follows the foreground page: each panel above owns its own action.
         if (_friendsNightPanel.Visible && !_onlineBusy

@@ -170,6 +170,7 @@ public partial class GameRoot
             return;
         }
         ApplyGraphicsQuality(_displayPreviewViewport, _displayPreviewEnvironment);
+        UpdatePreviewViewport(_displayPreviewViewport);
         // The landing geometry is built on the first refresh only; later refreshes just reapply
         // quality settings.
         if (_displayPreviewLanding is not null)

@@ -74,7 +74,7 @@ public partial class GameRoot : Node3D
 			_doorDustBursts.Add(burst);
 		}
 
-		var normal = door.Orientation == DoorOrientation.Vertical ? System.Numerics.Vector2.UnitY : System.Numerics.Vector2.UnitX;
+		var normal = door.Orientation == DoorOrientation.Horizontal ? System.Numerics.Vector2.UnitY : System.Numerics.Vector2.UnitX;
 		// CopySign maps a zero dot product (actor exactly in the door plane) to +1, so the burst
 		// always picks a side.
 		var side = MathF.CopySign(1f, System.Numerics.Vector2.Dot(actor.Position - door.Position, normal));

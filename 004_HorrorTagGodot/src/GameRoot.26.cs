@@ -45,6 +45,7 @@ public partial class GameRoot : Node3D
 		AddQualityControl();
         BuildControlsInterface(layer);
         BuildAppearanceInterface(layer, BuildEvidenceRoom(layer));
+        BuildCasinoInterface(layer);
 		BuildCaseMasterySummary();
 		BuildExitInterface();
         BuildBenchmarkInterface(layer);

@@ -374,7 +374,13 @@ public partial class GameRoot
             var ticket = await MatchmakingApi.ClaimAsync(player,
                 found.AllocationId ?? throw new InvalidDataException("The match has no room yet."), token);
             _matchmadeLobbyId = ticket.Lobby.Id;
-            await EnterOnlineSession(ticket);
+            // The role the match assigned is the server-assigned team the player joins on.
+            await EnterOnlineSession(ticket, found.AssignedRole switch
+            {
+                MatchmakingRole.Hunter => Team.Haunted,
+                MatchmakingRole.Survivor => Team.Hider,
+                _ => null
+            });
             SetMatchmakingView(null);
             _matchmakingPanel.Hide();
             return;

@@ -177,6 +177,11 @@ public partial class GameRoot
         }
         AddRows(left, SharedControls);
         AddRows(right, EquipmentControls);
+        // Each action takes its saved key. One with no saved entry takes its standard key unless a
+        // saved or earlier key already claims it; a rejected saved key leaves the action unbound.
+        foreach (var (action, _, standardKey) in BindableControls)
+            ApplyBinding(action, savedKeys.TryGetValue(action, out var saved) ? saved
+                : !settings.HasSectionKey("bindings", action) && usedKeys.Add(standardKey) ? standardKey : Key.None);
         void AddFixedRow(VBoxContainer rows, string title, string binding)
         {
             var row = AddSettingsRow(rows, title);

@@ -246,6 +246,7 @@ public partial class GameRoot : Node3D
         StyleMenuHeading(OnlineText(_minigamesMenu, "Minigames", new(94f, 111f), new(540f, 66f), 49));
         _tagSetupButton = AddTitleAction(_minigamesMenu, "Tag", new(79f, 210f), new(430f, 47f), () => OpenSoloSetup(true));
         OnlineText(_minigamesMenu, "Catch another player to pass the curse. House rules rotate each round.", new(97f, 264f), new(445f, 49f), 17);
+        AddTitleAction(_minigamesMenu, "Casino", new(79f, 323f), new(430f, 47f), OpenCasino);
     }
     private Control AddTitlePage() { var page = new Control { Size = _menu.Size, MouseFilter = Control.MouseFilterEnum.Ignore }; _menu.AddChild(page); return page; }
     private static Button AddTitleAction(Control parent, string text, Vector2 position, Vector2 size, Action? pressed = null, bool quiet = false)

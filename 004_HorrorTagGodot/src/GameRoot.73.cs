@@ -165,7 +165,10 @@ public partial class GameRoot : Node3D
         /// The last stop on the route is treated as the exit station.
         /// </summary>
         public ObservatoryCaseSiteKind Exit => _stops[^1];
-        private bool MayExtract { get; set; }
+        /// <summary>
+        /// A solo or hosting survivor may leave at once; a guest waits until ResumeExtraction.
+        /// </summary>
+        private bool MayExtract { get; set; } = autoHost != false;
         public bool Extracted { get; private set; }
         private readonly Queue<NavWaypoint> _waypoints = [];
         private int _stop;

@@ -499,7 +499,7 @@ public partial class GameRoot
         _refreshSettingsText[^1]();
         ApplyAudioMixPreset(selectedPreset);
         chooser.ItemSelected += index =>
-            ApplyAudioMixPreset((AudioMixPreset)chooser.GetItemId((int)index));
+            OnAudioMixPresetSelected(chooser, index);
     }
 
     /// <summary>

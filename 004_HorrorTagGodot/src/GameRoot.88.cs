@@ -112,7 +112,7 @@ public partial class GameRoot : Node3D
                     _simulation.State, 5, null, null, false);
                 if (oldPassage != null)
                 {
-                    var delta = oldPassage.Orientation == DoorOrientation.Vertical
+                    var delta = oldPassage.Orientation == DoorOrientation.Horizontal
                         ? Vector2.UnitY : Vector2.UnitX;
                     captureActor.Position = oldPassage.Position + delta * 4;
                     captureActor.Floor = oldPassage.Floor;

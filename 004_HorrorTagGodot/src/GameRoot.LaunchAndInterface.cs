@@ -49,8 +49,8 @@ public partial class GameRoot {
         Slider("audio", "effects", "Sound effects", new Vector2(165f, 203f), 330f, 0f, 1f, value => SetPlaybackVolume(EffectsBus, value));
         Slider("audio", "scare", "Scare volume", new Vector2(165f, 263f - 10f), 330f, 0f, 1f, value => SetPlaybackVolume(ScareBus, value));
         Slider("audio", "ambience", "Atmosphere and heartbeat", new Vector2(165f, 303f), 330f, 0f, 1f, value => SetPlaybackVolume(AmbienceBus, value));
-        Slider("audio", "music", "Music", new Vector2(165f, 353f), 330f, 0f, 1f, value => SetPlaybackVolume(MusicBus, value));
-        Slider("audio", "voice", "Proximity voice", new Vector2(165f, 403f), 330f, 0f, 1f, value => SetPlaybackVolume(VoiceBus, value));
+        Slider("audio", "music", "Music", new Vector2(165f, 353f), 330f, 0f, 1f, value => { _musicVolume = value; SetPlaybackVolume(MusicBus, value); });
+        Slider("audio", "voice", "Proximity voice", new Vector2(165f, 403f), 330f, 0f, 1f, value => { _voicePlaybackVolume = value; SetPlaybackVolume(VoiceBus, value); });
         Slider("graphics", "camera_shake", "Camera motion", new Vector2(165f, 475f + 80f), 330f, 0f, 1f, value => _cameraShake = value);
         Slider("graphics", "brightness", "Brightness", new Vector2(554f, 266f), 561f, .65f, 1.6f, value => { _brightnessCalibration = value; ApplyDisplayVisibility(); if (_settingsPanel.Visible) BuildDisplayPreview(); });
         _clearerShadows = (bool)file.GetValue("graphics", "clearer_shadows", false);

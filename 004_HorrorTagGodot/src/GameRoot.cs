@@ -203,7 +203,7 @@ public partial class GameRoot : Node3D
     private AudioListener3D _listeningEar;
     private ListeningPhase _listeningPhase;
     private AudioMixPreset _listeningPreviousMix;
-    private ListeningCue[] _listeningTrials;
+    private ListeningCue[] _listeningTrials = [];
     private readonly List<ListeningAnswer> _listeningAnswers = [];
     private readonly List<ListeningAnswer> _listeningDirectionAnswers = [];
     private int _listeningTrial;
@@ -821,8 +821,8 @@ public partial class GameRoot : Node3D
     private Label _guideDetail;
     private Label _guideLead;
     private readonly List<ObjectiveHint> _normalObjectiveHints = [];
-    private HashSet<MeshInstance3D> _highlightedObjectives;
-    private HashSet<MeshInstance3D> _visibleObjectiveMeshes;
+    private HashSet<MeshInstance3D> _highlightedObjectives = new();
+    private HashSet<MeshInstance3D> _visibleObjectiveMeshes = new();
     private ShaderMaterial _normalObjectiveGlow;
 
     private readonly Dictionary<ObservatoryCaseSiteKind, (Node3D Station, MeshInstance3D PodMesh, Label3D[] Displays)> _observatoryCaseStations = [];
@@ -842,7 +842,7 @@ public partial class GameRoot : Node3D
     private Label _demoStatus;
     private OnlineLobbyApi _lobbyApi;
     private DedicatedGameClient _onlineClient;
-    private ClientPrediction _onlinePrediction;
+    private ClientPrediction _onlinePrediction = new();
     private GameState _onlineCurrentSnapshot;
     private ulong _onlineSnapshotAt;
     private int _onlineGeneration;
@@ -1351,7 +1351,7 @@ void fragment() {
     private bool _soloFromEvidence;
     private bool _soloCaseSetup;
     private int _soloMapBeforeCase;
-    private int _lastCaseMap;
+    private int _lastCaseMap = -1;
 
     private static readonly DesktopReleaseClient DesktopUpdateClient = DesktopReleaseClient.CreateDefault();
     private CancellationTokenSource _desktopUpdateCancellation;
@@ -1491,7 +1491,7 @@ void fragment() {
 
     private const float ManorAmbientEnergy = 0.17f;
     private const float FixtureEnergy = 4.1f;
-    private bool _usingSurvivorBeam;
+    private bool _usingSurvivorBeam = true;
     private static GradientTexture2D _flashlightLens;
     private static GradientTexture2D _hunterLens;
     private Shader _estateDampShader;
