@@ -3,10 +3,11 @@ using System.Numerics;
 namespace HorrorTag.Core;
 
 /// <summary>
-/// The swung leaf of an ajar door. It hangs from the hinge at the negative end of the doorway,
-/// is as long as the doorway is wide, and stands DoorInteractionRules.AjarAngleRadians out of the
-/// threshold. The swing side alternates with door id plus floor, the sign the client poses its
-/// hinged doors with; positive turns the leaf like a positive yaw with Core Y as world Z.
+/// The swung leaf of an ajar door. It is as long as the doorway is wide and stands
+/// DoorInteractionRules.AjarAngleRadians out of the threshold. The hinge sign alternates with door
+/// id plus floor, the sign the client poses its hinged doors with: the hinge hangs at the end of the
+/// doorway opposite that sign, and the leaf swings by the angle times the sign, positive turning it
+/// like a positive yaw with Core Y as world Z, so every door opens toward the same side of its wall.
 /// </summary>
 public readonly struct AjarDoorLeaf
 {
@@ -23,9 +24,10 @@ public readonly struct AjarDoorLeaf
 
     public AjarDoorLeaf(DoorState door)
     {
-        _closed = door.Orientation == DoorOrientation.Horizontal ? Vector2.UnitX : Vector2.UnitY;
+        float side = (door.Id + door.Floor) % 2 != 0 ? 1f : -1f;
+        _closed = (door.Orientation == DoorOrientation.Horizontal ? Vector2.UnitX : Vector2.UnitY) * side;
         _hinge = door.Position - _closed * HouseGeometry.DoorHalfWidth;
-        float angle = DoorInteractionRules.AjarAngleRadians * ((door.Id + door.Floor) % 2 != 0 ? 1f : -1f);
+        float angle = DoorInteractionRules.AjarAngleRadians * side;
         var (sin, cos) = MathF.SinCos(angle);
         _leaf = new Vector2(_closed.X * cos + _closed.Y * sin, _closed.Y * cos - _closed.X * sin);
         var normal = new Vector2(-_closed.Y, _closed.X);

@@ -170,7 +170,7 @@ public partial class GameRoot : Node3D
 	private static DoorSecurity CreateDoorSecurity(DoorState door, Node3D leaf)
 	{
 		var security = new Node3D { Name = "DoorSecurity",
-			Rotation = new Vector3(0f, door.Orientation == DoorOrientation.Vertical ? 0f : Mathf.Pi / 2f, 0f) };
+			Rotation = new Vector3(0f, door.Orientation == DoorOrientation.Horizontal ? 0f : Mathf.Pi / 2f, 0f) };
 		var bolt = new Node3D { Name = "Bolt" };
 		var retractedPins = new Node3D { Name = "BoltPins" };
 		var crossbar = new Node3D { Name = "Barricade" };

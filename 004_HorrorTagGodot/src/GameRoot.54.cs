@@ -68,22 +68,26 @@ public partial class GameRoot
 	}
 
 	/// <summary>
-	/// Builds a door on a hinge at the negative end of the doorway along the door's axis, as Core's
-	/// AjarDoorLeaf has it: the leaf runs from the hinge across the doorway, so the hinge yaw the
-	/// pose applies (angle times HingeDirection) swings it the way Core swings the ajar leaf. The
-	/// leaf is axis-aligned like the frame; the knobs, bolt and strike sit at the far (latch) end.
+	/// Builds a door on a hinge at the end of the doorway opposite HingeDirection along the door's
+	/// axis, as Core's AjarDoorLeaf has it: the leaf runs from the hinge across the doorway toward
+	/// HingeDirection, so the hinge yaw the pose applies (angle times HingeDirection) swings it the way
+	/// Core swings the ajar leaf. The leaf is axis-aligned like the frame; the knobs, bolt and strike
+	/// sit at the far (latch) end.
 	/// </summary>
 	private static DoorVisual CreateHingedDoor(DoorState door, Texture2D wood, bool gardenGate)
 	{
 		bool horizontal = door.Orientation == DoorOrientation.Horizontal;
 		Vector3 along = horizontal ? Vector3.Right : Vector3.Back;
 		Vector3 normal = horizontal ? Vector3.Back : Vector3.Right;
+		// From the hinge across the doorway to the latch end.
+		float side = HingeDirection(door);
+		Vector3 latch = along * side;
 		Vector3 Sized(float width, float height, float depth) => along * width + Vector3.Up * height + normal * depth;
 		float latchY = 1.05f - DoorLeafHeight / 2f;
 		var hinge = new Node3D
 		{
 			Name = $"DoorHinge{door.Id}",
-			Position = SpatialPosition(door.Position, door.Floor) - along * HouseGeometry.DoorHalfWidth
+			Position = SpatialPosition(door.Position, door.Floor) - latch * HouseGeometry.DoorHalfWidth
 		};
 		var material = gardenGate
 			? MakeMaterial(new Color("#2b2a26"), roughness: 0.62f, metallic: 0.6f)
@@ -94,7 +98,7 @@ public partial class GameRoot
 		{
 			Name = gardenGate ? "GateLeaf" : "DoorLeaf",
 			Mesh = new BoxMesh { Size = gardenGate ? Sized(2.02f, 0.09f, 0.07f) : Sized(2.02f, DoorLeafHeight, 0.12f) },
-			Position = along * HouseGeometry.DoorHalfWidth + Vector3.Up * (DoorLeafHeight / 2f),
+			Position = latch * HouseGeometry.DoorHalfWidth + Vector3.Up * (DoorLeafHeight / 2f),
 			MaterialOverride = material
 		};
 		hinge.AddChild(leaf);
@@ -124,7 +128,7 @@ public partial class GameRoot
 			float face = i == 0 ? -1f : 1f;
 			var mount = new Node3D
 			{
-				Position = along * 0.86f + Vector3.Up * latchY + normal * (face * 0.06f),
+				Position = latch * 0.86f + Vector3.Up * latchY + normal * (face * 0.06f),
 				Rotation = Vector3.Up * (horizontal ? 0f : MathF.PI / 2f)
 			};
 			leaf.AddChild(mount);
@@ -133,20 +137,20 @@ public partial class GameRoot
 			AddPrimitive(knobs[i], new CylinderMesh { TopRadius = 0.034f, BottomRadius = 0.034f, Height = 0.012f, RadialSegments = 16 },
 				Vector3.Back * (face * 0.006f), DoorKnobFinish, rotation: Vector3.Right * (MathF.PI / 2f));
 			AddPrimitive(knobs[i], new BoxMesh { Size = new Vector3(0.11f, 0.022f, 0.02f) },
-				new Vector3(horizontal ? -0.04f : 0.04f, 0f, face * 0.045f), DoorKnobFinish, name: "DoorHandle");
+				new Vector3((horizontal ? -0.04f : 0.04f) * side, 0f, face * 0.045f), DoorKnobFinish, name: "DoorHandle");
 		}
 
 		// The latch bolt rests at the leaf's free edge and slides along the doorway into the strike.
-		var bolt = new Node3D { Name = "DoorBolt", Position = along * 0.99f + Vector3.Up * latchY };
+		var bolt = new Node3D { Name = "DoorBolt", Position = latch * 0.99f + Vector3.Up * latchY };
 		leaf.AddChild(bolt);
 		AddPrimitive(bolt, new BoxMesh { Size = Sized(0.05f, 0.03f, 0.025f) }, Vector3.Zero, DoorKnobFinish);
 
 		// The strike stays in the far jamb, outside the hinge, so the leaf can swing away from it.
-		Vector3 seat = SpatialPosition(door.Position, door.Floor) + along * 1.035f + Vector3.Up * 1.05f;
+		Vector3 seat = SpatialPosition(door.Position, door.Floor) + latch * 1.035f + Vector3.Up * 1.05f;
 		var strike = new Node3D { Name = $"DoorStrike{door.Id}", Position = seat };
 		AddPrimitive(strike, new BoxMesh { Size = Sized(0.012f, 0.19f, 0.06f) }, Vector3.Zero, DoorKnobFinish, name: "StrikePlate");
-		AddPrimitive(strike, new BoxMesh { Size = Sized(0.014f, 0.05f, 0.026f) }, along * -0.002f, DoorStrikeSocketFinish, name: "StrikeSocket");
-		return new DoorVisual(hinge, leaf, knobs, bolt, strike, seat, along);
+		AddPrimitive(strike, new BoxMesh { Size = Sized(0.014f, 0.05f, 0.026f) }, latch * -0.002f, DoorStrikeSocketFinish, name: "StrikeSocket");
+		return new DoorVisual(hinge, leaf, knobs, bolt, strike, seat, latch);
 	}
 
 	private void AddStormWindows(int floor)

@@ -13,7 +13,9 @@ public class HouseRulesTests
     {
         var house = HouseFactory.CreateDefault();
         var door = house.Doors.Values.First(candidate => candidate.Floor == 0 && candidate.Orientation == orientation);
-        var along = orientation == DoorOrientation.Horizontal ? Vector2.UnitX : Vector2.UnitY;
+        // Along runs from the hinge end (opposite the id-plus-floor hinge sign) to the latch end.
+        var along = (orientation == DoorOrientation.Horizontal ? Vector2.UnitX : Vector2.UnitY)
+                    * ((door.Id + door.Floor) % 2 != 0 ? 1f : -1f);
         var across = new Vector2(along.Y, along.X);
         bool Sight(float offset) => HouseGeometry.HasLineOfSight(house, 0,
             door.Position + along * offset - across * 1.5f, door.Position + along * offset + across * 1.5f);
