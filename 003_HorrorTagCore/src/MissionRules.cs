@@ -136,10 +136,7 @@ public static class MissionRules
     /// rescue.
     /// </summary>
     public static bool CanRescue(GameState state, ActorState rescuer, ActorState target)
-        => target.Team == Team.Hider
-           && target.Condition == ActorCondition.Captured
-           && state.MissionRescues.TryGetValue(target.Id, out var rescue)
-           && !rescue.Used
+        => CanReachTrappedPerson(state, rescuer, target)
            && InReach(state, rescuer, target.Floor, target.Position);
 
     /// <summary>
