@@ -264,7 +264,7 @@ public partial class GameRoot : Node3D
     private float _benchmarkDoorTargetSide;
     private bool _benchmarkDoorReachedOtherSide;
     private int _benchmarkDoorCrossings;
-    private static readonly Vector2I LaunchBenchmarkBacking = new(1280, 720);
+    private static readonly Vector2I LaunchBenchmarkBacking = new(1920, 1080);
     private const double LaunchBenchmarkFrameBudgetMs = 1000.0 / 60.0;
     private const double LaunchBenchmarkRoundTimeoutSeconds = 100.0;
     private BenchmarkRound _benchmarkRound;
@@ -863,7 +863,7 @@ public partial class GameRoot : Node3D
     private bool _eightPlayerVoiceSender;
     private int _diagnosticVoicePacketsSent;
     private int _diagnosticVoicePacketsReceived;
-    private static readonly JsonSerializerOptions DiagnosticWitnessJson = new() { WriteIndented = true };
+    private static readonly JsonSerializerOptions DiagnosticWitnessJson = new(JsonSerializerDefaults.Web);
 
     private Control _onlinePanel;
     private Control _sessionPanel;
