@@ -485,7 +485,7 @@ public sealed partial class AiDirector
         if (state.Phase != RoundPhase.Hunting
             || (hunter.HunterArchetype == HunterArchetype.PorcelainDoll
                 && IsObservedByHider(state, hunter))) return false;
-        if (moving) return DoorInteractionRules.FindDoor(state, hunter) is not null;
+        if (moving) return DoorInteractionRules.FindDoor(state, hunter, closedOnly: true) is not null;
 
         var plan = GetHunterPlan(hunter, state.Tick);
         // Do not open a free check the instant the search point is reached.

@@ -115,6 +115,7 @@ public partial class GameRoot
             SurvivalMissions = true,
             Style = HouseStyle.Farmhouse,
             MansionFloors = 1,
+            ProceduralHouses = true,
             HouseWidth = 32,
             HouseHeight = 24,
             Seed = 1,

@@ -380,7 +380,7 @@ public partial class GameRoot
             _preferredCaseSurvivor = Array.Find(
                 CaseSurvivorProfiles, profile => profile.Id == stored);
         }
-        OnlineButton(_evidenceRoom, "SURVIVOR PROFILE", new(976, 555), new(214, 49),
+        OnlineButton(_evidenceRoom, "SURVIVOR PROFILE", new(748, 616), new(214, 49),
             () => OpenCaseSurvivorSelection(_evidenceRoom));
         OnlineButton(_friendsNightPanel, "SURVIVOR PROFILE", new(90, 306), new(324, 34),
             () => OpenCaseSurvivorSelection(_friendsNightPanel));

@@ -306,38 +306,10 @@ public partial class GameRoot : Node3D
         _wardrobeEquip = OnlineButton(_appearancePanel, "EQUIP", new Vector2(616, 603), new Vector2(572, 50),
             EquipWardrobe);
         StylePrimaryButton(_wardrobeEquip);
-        // Opening the wardrobe from the case screen closes the case, returns to the title menu on
-        // close and starts on the hunter preview.
-        evidenceWardrobe.Pressed += () =>
-        {
-            CloseEvidenceRoom();
-            OpenAppearance(_menu, restoreTitleOnClose: true, showHunterPreview: true);
-        };
-        OnlineButton(_onlinePanel, "WARDROBE", new Vector2(1050, 104), new Vector2(140, 35),
-            () => OpenAppearance(_onlinePanel, restoreTitleOnClose: false));
-
-        // Opens the wardrobe over origin with the pickers and preview on the equipped look. The
-        // origin, the focused control and the title choice are kept so CloseAppearance can restore them.
-        void OpenAppearance(Control origin, bool restoreTitleOnClose, bool showHunterPreview = false)
-        {
-            _appearanceReturnMenu = origin;
-            _appearanceReturnFocus = GetViewport().GuiGetFocusOwner();
-            _restoreTitleAfterAppearance = restoreTitleOnClose;
-            _menu.Hide();
-            origin.Hide();
-            _appearancePanel.Show();
-            _appearancePreview = _playerAppearance;
-            skin.Select(skin.GetItemIndex((int)_playerAppearance.SkinTone));
-            hat.Select(hat.GetItemIndex((int)_playerAppearance.Hat));
-            coat.Select(coat.GetItemIndex((int)_playerAppearance.Coat));
-            hunter.Select(hunter.GetItemIndex((int)_playerAppearance.HunterAdornment));
-            flare.Select(flare.GetItemIndex((int)_playerAppearance.FlareHue));
-            // The preview stage is built on the first opening and reused afterwards.
-            _appearanceStage ??= BuildAppearancePreview();
-            ShowAppearanceModel(showHunterPreview);
-            RefreshWardrobeControls();
-            back.GrabFocus();
-        }
+        // ConnectWardrobe opens the wardrobe from the evidence room and from Online Rooms; the
+        // pickers and preview buttons above already have their handlers.
+        ConnectWardrobe(skin, hat, coat, hunter, flare, back, _hiderPreviewButton, _hunterPreviewButton, evidenceWardrobe,
+            OnlineButton(_onlinePanel, "WARDROBE", new Vector2(1050, 104), new Vector2(140, 35), () => { }));
     }
 
     private OptionButton AddAppearanceChoice(string label, string category, Vector2 position, int selected,

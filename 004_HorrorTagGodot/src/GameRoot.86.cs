@@ -51,15 +51,6 @@ private void ConnectWardrobe(OptionButton skin, OptionButton hat, OptionButton c
         RefreshWardrobeControls(null);
         back.GrabFocus();
     }
-    survivorView.Pressed += () => ShowAppearanceModel(false);
-    hunterView.Pressed += () => ShowAppearanceModel(true);
-    skin.ItemSelected += _ => { var appearance = _appearancePreview with { SkinTone = (SkinTone)(byte)skin.GetSelectedId() }; PreviewAppearance(appearance, false); };
-    hat.ItemSelected += _ => { var appearance = _appearancePreview with { Hat = (SurvivorHat)(byte)hat.GetSelectedId() }; PreviewAppearance(appearance, false); };
-    coat.ItemSelected += _ => { var appearance = _appearancePreview with { Coat = (SurvivorCoat)(byte)coat.GetSelectedId() }; PreviewAppearance(appearance, false); };
-    hunter.ItemSelected += _ => { var appearance = _appearancePreview with { HunterAdornment = (HunterAdornment)(byte)hunter.GetSelectedId() }; PreviewAppearance(appearance, true); };
-    // A flare hue change only updates the stored preview and the controls, with no call to
-    // PreviewAppearance.
-    flare.ItemSelected += _ => { var appearance = _appearancePreview with { FlareHue = (FlareHue)(byte)flare.GetSelectedId() }; _appearancePreview = appearance; RefreshWardrobeControls(null); };
     evidenceEntry.Pressed += () => OpenWardrobe(_evidenceRoom);
     // Ignored while an online operation is in progress.
     onlineEntry.Pressed += () => { if (!_onlineBusy) OpenWardrobe(_onlinePanel); };

@@ -27,4 +27,29 @@ public class MatchTests
         Assert.NotEqual(hunterStart, sim.State.Actors[hunter.Id].Position);
         Assert.True(sim.State.Phase is RoundPhase.HidersWon or RoundPhase.HauntedWon);
     }
+
+    [Fact]
+    public void A_moving_hunter_bot_does_not_shut_the_door_it_has_just_opened()
+    {
+        var sim = new GameSimulation(new GameConfig { Seed = 1000, ProceduralHouses = true, HouseWidth = 40, HouseHeight = 28, HidingTimeSeconds = 10f, RoundTimeSeconds = 60f });
+        var hider = sim.AddActor("You", Team.Hider);
+        sim.AddActor("Bot hunter", Team.Haunted, isBot: true);
+        sim.StartRound();
+        var doors = sim.State.House.Doors.Values;
+        var openedAt = new Dictionary<int, int>();
+        uint sequence = 0;
+        while (sim.State.Phase is RoundPhase.Hiding or RoundPhase.Hunting)
+        {
+            var wasOpen = doors.Where(door => door.IsOpen).Select(door => door.Id).ToHashSet();
+            sim.Step([new PlayerCommand(hider.Id, ++sequence, Vector2.Zero, false, false, null, null, hider.Facing)]);
+            foreach (var door in doors)
+            {
+                if (!wasOpen.Contains(door.Id) && door.IsOpen) openedAt[door.Id] = sim.State.Tick;
+                // Only the hunter moves, so a door shut within a second of opening was flapped by it.
+                Assert.False(wasOpen.Contains(door.Id) && !door.IsOpen && openedAt.TryGetValue(door.Id, out var opened)
+                    && sim.State.Tick - opened <= sim.Config.TickRate);
+            }
+        }
+        Assert.NotEmpty(openedAt);
+    }
 }

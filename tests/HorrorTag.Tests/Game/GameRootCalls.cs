@@ -80,7 +80,7 @@ static class GameRootCalls
         var simulation = new GameSimulation(new GameConfig
         {
             MatchMode = MatchMode.Tag, SurvivalMissions = true, Style = HouseStyle.Farmhouse, MansionFloors = 1,
-            HouseWidth = 32, HouseHeight = 24, Seed = 1, HidingTimeSeconds = 2, RoundTimeSeconds = 180,
+            ProceduralHouses = true, HouseWidth = 32, HouseHeight = 24, Seed = 1, HidingTimeSeconds = 2, RoundTimeSeconds = 180,
             HiderWalkSpeed = 2.6f, HiderSprintSpeed = 4.1f
         });
         var hunter = simulation.AddActor("You", Team.Haunted);

@@ -51,7 +51,7 @@ public class SoloMatchTests
     public void The_weekly_case_played_solo_lets_a_caught_player_free_themself_once()
     {
         // GameRoot.18.cs: the Evidence Room plays the weekly challenge through StartLocalMatch.
-        var weekly = CaseSchedule.Weekly(DateOnly.FromDateTime(DateTime.UtcNow));
+        var weekly = CaseSchedule.Weekly(new DateOnly(2026, 12, 7));
         var (simulation, local) = StartLocalMatch(MatchMode.Case, weekly.Difficulty, weekly, new SoloSetup(), 5);
         var state = simulation.State;
         Assert.Equal(weekly.Id, simulation.Config.CaseChallengeId);
@@ -106,13 +106,18 @@ public class SoloMatchTests
         var (simulation, hunter) = StartHunterPractice();
         var state = simulation.State;
         Assert.Empty(state.House.Staircases);
+        // The house fits the 32x24 area that movement is clamped to.
+        static bool Inside(Vector2 point) => Math.Abs(point.X) <= 16f && Math.Abs(point.Y) <= 12f;
+        Assert.All(state.House.HideSpots.Values, spot => Assert.True(Inside(spot.Position)));
+        Assert.All(state.House.Doors.Values, door => Assert.True(Inside(door.Position)));
 
         // The practice HUD marks an ability used once its cooldown runs (GameRoot.43.cs PresentPractice).
         Step(simulation, hunter, ability: AbilityKind.RevealPulse);
         Assert.Equal(0f, hunter.Cooldowns[AbilityKind.RevealPulse]);
         while (state.Phase == RoundPhase.Hiding) Step(simulation, hunter);
         Step(simulation, hunter, ability: AbilityKind.RevealPulse);
-        Step(simulation, hunter, ability: AbilityKind.ShadowDash);
+        // The practice's camera starts at yaw -pi/2, looking along +X (GameRoot.16.cs).
+        Step(simulation, hunter, ability: AbilityKind.ShadowDash, aim: Vector2.UnitX);
         Assert.True(hunter.Cooldowns[AbilityKind.RevealPulse] > 0f);
         Assert.True(hunter.Cooldowns[AbilityKind.ShadowDash] > 0f);
     }
