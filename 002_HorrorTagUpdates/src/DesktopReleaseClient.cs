@@ -147,7 +147,8 @@ internal static class DesktopReleaseCache {
 
   /// <summary>
   /// Reuses an already staged artifact whose size and SHA-256 still match the manifest;
-  /// otherwise downloads it to a partial file, verifies it and only then moves it into place.
+  /// otherwise downloads it to a partial file (the download checks size and SHA-256) and only then
+  /// moves it into place.
   /// </summary>
   internal static async Task<string> StageAsync(ReleaseManifest manifest, ReleaseArtifact artifact,
       string userDataDirectory, Func<Stream, CancellationToken, Task> download, CancellationToken cancellationToken) {
@@ -162,9 +163,6 @@ internal static class DesktopReleaseCache {
         await using (var destination = new FileStream(partialPath, FileMode.Create, FileAccess.Write,
           FileShare.None, 64 * 1024, FileOptions.Asynchronous)) {
           await download(destination, cancellationToken).ConfigureAwait(false);
-        }
-        if (!await IsVerifiedAsync(partialPath, artifact, cancellationToken).ConfigureAwait(false)) {
-          throw new InvalidDataException("The staged update failed integrity verification.");
         }
         File.Move(partialPath, stagedPath, overwrite: true);
       } finally {

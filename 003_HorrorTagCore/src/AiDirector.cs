@@ -180,7 +180,7 @@ public sealed partial class AiDirector
     /// <summary>
     /// The Normal-tier hearing radius (DifficultyProfile), used where no hunter profile is at hand.
     /// </summary>
-    private const float HearingRadius = 11f;
+    private static readonly float HearingRadius = DifficultyProfile.For(AiDifficulty.Normal).HearingRadius;
     private const float HiderSenseRadius = 7f;
     private const float HiderPanicRadius = 4.5f;
     private const float HiderHideSearchRadius = 18f;

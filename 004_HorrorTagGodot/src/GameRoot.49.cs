@@ -183,15 +183,7 @@ public partial class GameRoot : Node3D
         var missionFields = new HBoxContainer { Position = new(96f, 256f) };
         missionFields.AddThemeConstantOverride("separation", 13);
         _soloSetup.AddChild(missionFields);
-        // Each field stacks its caption over the control added to it, at the given width.
-        VBoxContainer GroupedMissionField(string caption, float width)
-        {
-            var field = new VBoxContainer { CustomMinimumSize = new(width, 0) };
-            missionFields.AddChild(field);
-            OnlineText(field, caption, Vector2.Zero, Vector2.Zero, 15);
-            return field;
-        }
-        _soloMissionField = GroupedMissionField("Mission", 177);
+        _soloMissionField = AddMissionColumn(missionFields, "Mission", 177);
         _soloMode = new() { TooltipText = "Game mode", FitToLongestItem = false };
         // The item ids, not the labels, decide the mode; each label carries its own mode. This
         // matches the briefing switch below.
@@ -199,12 +191,12 @@ public partial class GameRoot : Node3D
         _soloMode.AddItem("Case", (int)MatchMode.Case);
         _soloMode.Select(0); StyleMenuButton(_soloMode);
         _soloMissionField.AddChild(_soloMode); _soloMode.CustomMinimumSize = new(0, 47);
-        _soloMap = CreateMapSelector(GroupedMissionField("Location", 224), Vector2.Zero, Vector2.Zero);
+        _soloMap = CreateMapSelector(AddMissionColumn(missionFields, "Location", 224), Vector2.Zero, Vector2.Zero);
         _soloMap.CustomMinimumSize = new(0, 47);
         _soloDifficulty = new() { CustomMinimumSize = new(0, 47), FitToLongestItem = false, TooltipText = MapDifficultyHint };
         foreach (var difficulty in Enum.GetValues<AiDifficulty>()) _soloDifficulty.AddItem(difficulty.ToString(), (int)difficulty);
         _soloDifficulty.Select(_soloDifficulty.GetItemIndex((int)AiDifficulty.Normal)); StyleMenuButton(_soloDifficulty);
-        GroupedMissionField("Difficulty", 145).AddChild(_soloDifficulty);
+        AddMissionColumn(missionFields, "Difficulty", 145).AddChild(_soloDifficulty);
         if (IsObservatoryDemo)
         {
             _soloMode.Select(_soloMode.GetItemIndex((int)MatchMode.Case));

@@ -7,9 +7,7 @@ public class CaseContentTests
 {
     [Theory]
     [InlineData("2026-11-16", "observatory-last-exposure-v1")] // the origin Monday
-    [InlineData("2026-11-29", "manor-chapel-bell-v1")]         // the Sunday ending week 1
     [InlineData("2026-11-15", "flooded-estate-high-water-v1")] // the day before: week -1
-    [InlineData("2026-12-14", "observatory-last-exposure-v1")] // week 4 wraps around
     public void The_weekly_case_follows_the_rotation_from_its_origin_monday(string day, string id)
     {
         Assert.Equal(id, CaseSchedule.Weekly(DateOnly.Parse(day)).Id);

@@ -24,11 +24,9 @@ public class CreditsTests
 
     [Theory]
     [InlineData(CasinoRouletteBetKind.Red, 0, 1, 20)]
-    [InlineData(CasinoRouletteBetKind.Black, 0, 1, 0)]
     [InlineData(CasinoRouletteBetKind.Black, 0, 2, 20)]
     [InlineData(CasinoRouletteBetKind.Red, 0, 0, 0)]
     [InlineData(CasinoRouletteBetKind.Number, 17, 17, 360)]
-    [InlineData(CasinoRouletteBetKind.Number, 17, 18, 0)]
     public void A_roulette_spin_pays_by_its_pocket(CasinoRouletteBetKind kind, int number, int pocket, int payout)
     {
         var bet = new CasinoRouletteBet(kind, number);

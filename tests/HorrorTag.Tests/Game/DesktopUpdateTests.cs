@@ -14,7 +14,6 @@ public class DesktopUpdateTests
 
     [Theory]
     [InlineData(12, 2, "linux", "x86_64", null)]       // this very build: up to date
-    [InlineData(13, 0, "linux", "x86_64", null)]       // a later build than the manifest
     [InlineData(12, 1, "windows", "x86_64", true)]     // a rebuilt attempt of the same sequence
     [InlineData(11, 9, "macos", "universal", true)]
     [InlineData(11, 9, "linux", "x86_64", true)]

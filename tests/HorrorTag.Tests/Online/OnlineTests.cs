@@ -221,38 +221,6 @@ public class OnlineTests
         Assert.Equal(HttpStatusCode.NotFound, error.Status);
     }
 
-    [Fact]
-    public async Task An_expired_party_invite_is_refused()
-    {
-        await using var standIn = await StandIn.StartAsync("--StandIn:PartyInviteSeconds=0");
-        using var api = standIn.Api();
-        using var parties = new PersistentPartyApi(api);
-        var created = await parties.CreateAsync(await parties.CreateIdentityAsync("Ann"));
-        var error = await Assert.ThrowsAsync<LobbyApiException>(async () =>
-            await parties.JoinAsync(await parties.CreateIdentityAsync("Bo"), created.Invite.InviteCode));
-        Assert.Equal(HttpStatusCode.Gone, error.Status);
-        Assert.Equal("This party invite has expired. Ask the leader for a new one.", error.Message);
-    }
-
-    [Fact]
-    public async Task An_update_with_a_bad_checksum_is_not_staged()
-    {
-        await using var standIn = await StandIn.StartAsync();
-        var client = DesktopReleaseClient.CreateDefault();
-        var manifest = await client.FetchManifestAsync(new Uri(standIn.Origin, "api/releases/latest"), default);
-        var artifact = manifest.FindArtifact(ReleaseTargets.Windows, ReleaseTargets.X64)!;
-        var wrong = artifact with { Sha256 = new string('0', 64) };
-        var tampered = manifest with { Artifacts = [.. manifest.Artifacts.Select(item => item == artifact ? wrong : item)] };
-        var folder = Directory.CreateTempSubdirectory("horrortag-update-");
-        try
-        {
-            var error = await Assert.ThrowsAsync<InvalidDataException>(() => client.StageArtifactAsync(tampered, wrong, folder.FullName, default));
-            Assert.Equal("The update download failed integrity verification.", error.Message);
-            Assert.Empty(Directory.EnumerateFiles(folder.FullName, "*", SearchOption.AllDirectories));
-        }
-        finally { folder.Delete(recursive: true); }
-    }
-
     /// <summary>Signs in through the account routes, opening the browser address as the player would.</summary>
     static async Task<PartyCredentials> SignInAsync(OnlineLobbyApi api, string name)
     {

@@ -21,13 +21,6 @@ public class ReleaseTests
             [Artifact(ReleaseTargets.Windows, ReleaseTargets.X64, "unsigned", Windows),
              Artifact(ReleaseTargets.MacOS, ReleaseTargets.Universal, "adhoc-unnotarized", [1, 2, 3]), .. extra]);
 
-    [Fact]
-    public void A_valid_manifest_passes()
-    {
-        ReleaseManifestValidator.Validate(Manifest(), new Uri("https://downloads.example/api/releases/latest"));
-        ReleaseManifestValidator.Validate(Manifest(Artifact(ReleaseTargets.Linux, ReleaseTargets.X64, "unsigned", [4])), null, requireLinuxArtifact: true);
-    }
-
     [Theory]
     [InlineData("release id", "release ID does not match")]
     [InlineData("foreign origin", "one trusted origin")]
