@@ -69,6 +69,8 @@ sealed partial class StandInState
                 var room = allocation.Room;
                 // Claiming again hands back the same seat.
                 var seat = room.Seats.FirstOrDefault(seat => seat.MemberId == member.Id) ?? AddSeat(room, member.DisplayName, member.Id);
+                // The player matched to hunt is the room's starting Hunter.
+                if (_queue[member.Id].AssignedRole == MatchmakingRole.Hunter) room.StartingHunter = seat;
                 return Ticket(request, room, seat);
             }
         });
@@ -125,7 +127,7 @@ sealed partial class StandInState
             var versus = entry.Request.Playlist == MatchmakingPlaylist.CuratedVersus;
             // Co-op Escape: two players and a Hunter bot. Curated 1v4: a player Hunter, a player survivor and three bots.
             var settings = versus
-                ? new OnlineCreateRequest("Public 1v4", "", true, 5, 3, 0, AiDifficulty.Normal, 1f, MatchMode.Tag, PlayerHunter: true, CuratedVersus: true)
+                ? new OnlineCreateRequest("Public 1v4", "", true, 5, 3, 0, AiDifficulty.Normal, 1f, MatchMode.Escape, PlayerHunter: true, CuratedVersus: true)
                 : new OnlineCreateRequest("Public co-op escape", "", true, 4, 0, 1, AiDifficulty.Normal, 1f, MatchMode.Escape);
             var allocation = new Allocation();
             allocation.Room = OpenRoom(settings, entry.Request.PreferredRegion ?? other.Request.PreferredRegion ?? Regions[0], allocation);

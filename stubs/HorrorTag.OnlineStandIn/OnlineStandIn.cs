@@ -86,11 +86,11 @@ static class Http
     public static bool SameSecret(string a, string b) =>
         CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(a), Encoding.UTF8.GetBytes(b));
 
-    /// <summary>Trims a display name and requires 1 to 24 characters.</summary>
+    /// <summary>Trims a display name and requires 1 to 32 characters.</summary>
     public static string Name(string? name, string what)
     {
         var trimmed = name?.Trim() ?? "";
-        return trimmed.Length is >= 1 and <= 24 ? trimmed : throw new StandInError(400, $"The {what} must be 1 to 24 characters.");
+        return trimmed.Length is >= 1 and <= 32 ? trimmed : throw new StandInError(400, $"The {what} must be 1 to 32 characters.");
     }
 }
 

@@ -33,9 +33,11 @@ sealed partial class StandInState(IConfiguration configuration, ILogger logger)
             lock (_gate)
             {
                 var room = _rooms.GetValueOrDefault(id) ?? throw new StandInError(404, "This room has closed.");
+                // Every connected player can ready; a player-hunter room waits for its starting Hunter.
                 return new OnlineRoster(room.Lobby(),
-                    [.. room.Seats.Select(seat => new OnlinePlayer(seat.PlayerId, seat.DisplayName, seat.IsHost, seat.Connection is not null))],
-                    RoundGeneration: room.RoundGeneration);
+                    [.. room.Seats.Select(seat => new OnlinePlayer(seat.PlayerId, seat.DisplayName, seat.IsHost, seat.Connection is not null, seat.Connection is not null, seat.Ready))],
+                    room.StartingHunter?.PlayerId, room.StartingHunterChoice, room.RoundGeneration,
+                    StartBlocker: room.Settings.PlayerHunter && room.StartingHunter is null ? "The host chooses a player hunter." : null);
             }
         });
         app.MapPost("/api/lobbies", (HttpRequest request, OnlineCreateRequest body, string? region) =>
@@ -93,11 +95,14 @@ sealed partial class StandInState(IConfiguration configuration, ILogger logger)
     /// <summary>Checks a room request, then opens the room with its bots and starts its game loop.</summary>
     Room OpenRoom(OnlineCreateRequest request, string? region, Allocation? allocation)
     {
+        // An Observatory demo room is a private Friends Night Case at the Observatory for four people; a curated 1v4 holds five.
+        if (request.ObservatoryDemo) request = request with { IsPrivate = true, FriendsNight = true, MatchMode = MatchMode.Case, Style = HouseStyle.Observatory, MaxPlayers = 4 };
+        else if (request.CuratedVersus) request = request with { MaxPlayers = 5 };
         var name = request.Name?.Trim() ?? "";
         if (name.Length is < 1 or > 40) throw new StandInError(400, "The room name must be 1 to 40 characters.");
         if (request.MaxPlayers is < 2 or > 8) throw new StandInError(400, "A room holds 2 to 8 players.");
-        if (request.HiderBots < 0 || request.HunterBots < 0 || request.HiderBots + request.HunterBots >= request.MaxPlayers)
-            throw new StandInError(400, "The bots must leave room for at least one player.");
+        if (request.HiderBots < 0 || request.HunterBots < 0 || request.HiderBots + request.HunterBots > 7)
+            throw new StandInError(400, "A room takes at most seven bots.");
         if (!GameConfig.IsValidHunterSpeedMultiplier(request.HunterSpeedMultiplier))
             throw new StandInError(400, "The Hunter speed is out of range.");
         if (!Enum.IsDefined(request.MatchMode) || !Enum.IsDefined(request.Difficulty) || request.Style is { } style && !Enum.IsDefined(style))
@@ -109,7 +114,7 @@ sealed partial class StandInState(IConfiguration configuration, ILogger logger)
         while (_roomsByCode.ContainsKey(code));
         Room room;
         // The game's own rules (GameSimulation, AddBot) have the last word on the settings.
-        try { room = new Room(request with { Name = name }, code, region, allocation, logger); }
+        try { room = new Room(request with { Name = name }, code, region, allocation, _gate, logger); }
         catch (Exception error) when (error is InvalidOperationException or ArgumentException) { throw new StandInError(400, error.Message); }
         _rooms[room.Id] = room;
         _roomsByCode[code] = room;
@@ -117,11 +122,11 @@ sealed partial class StandInState(IConfiguration configuration, ILogger logger)
         return room;
     }
 
-    /// <summary>Adds a player to a room that is still waiting and has space.</summary>
+    /// <summary>Adds a player to a room that is still waiting and has a free seat.</summary>
     Seat AddSeat(Room room, string displayName, Guid? memberId)
     {
         if (room.Phase != RoundPhase.Waiting) throw new StandInError(409, "The round is already in progress.");
-        if (room.Occupied >= room.Settings.MaxPlayers) throw new StandInError(409, "The room is full.");
+        if (room.Seats.Count >= room.Settings.MaxPlayers) throw new StandInError(409, "The room is full.");
         // The first seat ever taken is the host's, as the game server makes its first joiner host.
         var seat = new Seat(displayName, memberId, isHost: !room.HadHost);
         room.HadHost = true;
@@ -148,8 +153,6 @@ sealed partial class StandInState(IConfiguration configuration, ILogger logger)
                 if (seat.Connection is not null || !seat.Left && now - seat.LostAt < TimeSpan.FromSeconds(_graceSeconds)) continue;
                 room.Seats.Remove(seat);
                 _seatsByToken.Remove(seat.AccessToken);
-                // A player who joined the game keeps an actor there after leaving.
-                if (seat.LastSnapshot is not null) room.DepartedActors++;
                 room.Release(seat);
             }
             if (room.Seats.Count > 0) room.LastOccupied = now;
@@ -172,6 +175,7 @@ sealed class Seat(string displayName, Guid? memberId, bool isHost)
     /// <summary>The account or party member who holds the seat, for matchmade and party rooms.</summary>
     public Guid? MemberId { get; } = memberId;
     public bool IsHost { get; } = isHost;
+    public bool Ready;
     public string AccessToken = Http.NewToken();
     public string ResumeToken = Http.NewToken();
     public RoomConnection? Connection;
@@ -194,24 +198,29 @@ sealed class Room : IRealtimeTransport
     const int EnvelopeBytes = 18;
     readonly ConcurrentQueue<TransportPacket> _inbox = new();
     readonly ConcurrentDictionary<string, Seat> _seatsByPeer = new();
+    readonly object _gate;
     readonly ILogger _logger;
 
-    public Room(OnlineCreateRequest settings, string code, string? region, Allocation? allocation, ILogger logger)
+    public Room(OnlineCreateRequest settings, string code, string? region, Allocation? allocation, object gate, ILogger logger)
     {
         Settings = settings;
         Code = code;
         Region = region;
         Allocation = allocation;
+        _gate = gate;
         _logger = logger;
         Server = new AuthoritativeGameServer(this, new GameConfig
         {
             MatchMode = settings.MatchMode,
-            MaxPlayers = settings.MaxPlayers,
+            // Seats are for people; the room's bots play beside them.
+            MaxPlayers = settings.MaxPlayers + settings.HiderBots + settings.HunterBots,
             HunterSpeedMultiplier = settings.HunterSpeedMultiplier,
             CuratedVersus = settings.CuratedVersus,
             CaseChallengeId = settings.CaseChallengeId,
             Style = settings.Style ?? HouseStyle.Victorian,
-            Seed = Random.Shared.Next(),
+            // A daily challenge plays the day's map and round modifier.
+            Seed = ChallengeDay is { } day ? DailyChallengeRules.Seed(day, settings.MatchMode, 0) : Random.Shared.Next(),
+            Modifier = ChallengeDay is { } today ? DailyChallengeRules.Modifier(today, settings.MatchMode, 0) : RoundModifier.Standard,
         });
         for (var index = 0; index < settings.HiderBots; index++) Server.AddBot($"Hider bot {index + 1}", Team.Hider, settings.Difficulty);
         for (var index = 0; index < settings.HunterBots; index++) Server.AddBot($"Hunter bot {index + 1}", Team.Haunted, settings.Difficulty);
@@ -225,19 +234,19 @@ sealed class Room : IRealtimeTransport
     public DateTimeOffset CreatedAt { get; } = DateTimeOffset.UtcNow;
     public DateTimeOffset LastOccupied = DateTimeOffset.UtcNow;
     public List<Seat> Seats { get; } = [];
-    public int DepartedActors;
     public bool HadHost;
+    /// <summary>In a player-hunter room, the player the host named to start as the Hunter, and the Hunter that player picked.</summary>
+    public Seat? StartingHunter;
+    public HunterArchetype? StartingHunterChoice;
     public AuthoritativeGameServer Server { get; }
     /// <summary>Copied from the simulation after every tick, so routes never read it mid-step.</summary>
     public volatile RoundPhase Phase = RoundPhase.Waiting;
     public volatile int RoundGeneration;
 
-    /// <summary>Places taken in the game: seats, bots, and the actors of players who left.</summary>
-    public int Occupied => Seats.Count + DepartedActors + Settings.HiderBots + Settings.HunterBots;
+    DateOnly? ChallengeDay => Settings.DailyChallenge ? DateOnly.FromDateTime(CreatedAt.UtcDateTime) : null;
 
-    public OnlineLobby Lobby() => new(Id, Settings.Name, Settings.IsPrivate, Occupied, Settings.MaxPlayers, CreatedAt, Phase, MessageCodec.ProtocolVersion,
-        Settings.MatchMode, Settings.FriendsNight, Settings.Style ?? HouseStyle.Victorian,
-        Settings.DailyChallenge ? DateOnly.FromDateTime(CreatedAt.UtcDateTime) : null, Settings.PlayerHunter,
+    public OnlineLobby Lobby() => new(Id, Settings.Name, Settings.IsPrivate, Seats.Count, Settings.MaxPlayers, CreatedAt, Phase, MessageCodec.ProtocolVersion,
+        Settings.MatchMode, Settings.FriendsNight, Settings.Style ?? HouseStyle.Victorian, ChallengeDay, Settings.PlayerHunter,
         Settings.CaseChallengeId, Settings.CuratedVersus, Settings.ObservatoryDemo);
 
     /// <summary>Ticks the game at its own rate until the room closes or the stand-in stops.</summary>
@@ -270,11 +279,13 @@ sealed class Room : IRealtimeTransport
         await Server.DisposeAsync();
     }
 
-    /// <summary>Tells the game server that a released seat's player is gone.</summary>
+    /// <summary>Tells the game server that a released seat's player is gone; a waiting game lets the player's actor go too.</summary>
     public void Release(Seat seat)
     {
         _inbox.Enqueue(new(seat.PeerId, MessageCodec.Encode(new DisconnectMessage("The seat was released.")), DeliveryMode.Reliable));
         _seatsByPeer.TryRemove(seat.PeerId, out _);
+        if (Server.Simulation.State.Phase == RoundPhase.Waiting) Server.Simulation.State.Actors.Remove(seat.PlayerId);
+        if (StartingHunter == seat) (StartingHunter, StartingHunterChoice) = (null, null);
     }
 
     /// <summary>Serves one player's socket until it closes; a newer socket for the seat replaces it.</summary>
@@ -351,7 +362,47 @@ sealed class Room : IRealtimeTransport
             seat.Connection?.Send(last, dropWhenFull: false);
         return ValueTask.CompletedTask;
     }
-    public bool TryReceive(out TransportPacket packet) => _inbox.TryDequeue(out packet);
+    public bool TryReceive(out TransportPacket packet)
+    {
+        // The game server asks between ticks; the lobby messages it does not handle stop here.
+        while (_inbox.TryDequeue(out packet))
+            lock (_gate)
+                if (!TakeLobbyMessage(packet)) return true;
+        return false;
+    }
+
+    /// <summary>
+    /// Applies a waiting room's ready flags and starting Hunter, which the game server leaves to the
+    /// service; true when the message stops here. A player-hunter round starts only once the host
+    /// has named its Hunter, whose actor then joins the game again as the Haunted.
+    /// </summary>
+    bool TakeLobbyMessage(TransportPacket packet)
+    {
+        var state = Server.Simulation.State;
+        if (state.Phase != RoundPhase.Waiting || !_seatsByPeer.TryGetValue(packet.SenderId, out var seat)) return false;
+        INetworkMessage message;
+        try { message = MessageCodec.Decode(packet.Payload.Span); }
+        catch (Exception error) when (error is IOException or InvalidDataException or ArgumentException or OverflowException) { return false; }
+        switch (message)
+        {
+            case SetLobbyReadyMessage ready when ready.RoundGeneration == state.RoundGeneration:
+                seat.Ready = ready.Ready;
+                return true;
+            case AssignStartingHunterMessage assign when assign.RoundGeneration == state.RoundGeneration && seat.IsHost && Settings.PlayerHunter:
+                (StartingHunter, StartingHunterChoice) = (Seats.FirstOrDefault(other => other.PlayerId == assign.ActorId), null);
+                return true;
+            case SelectStartingHunterMessage select when select.RoundGeneration == state.RoundGeneration && seat == StartingHunter:
+                StartingHunterChoice = select.Archetype;
+                return true;
+            case StartMatchMessage start when start.RoundGeneration == state.RoundGeneration && seat.IsHost && Settings.PlayerHunter:
+                if (StartingHunter is null || !state.Actors.Remove(StartingHunter.PlayerId, out var hunter)) return true;
+                Server.Simulation.AddActor(hunter.DisplayName, Team.Haunted, difficulty: hunter.Difficulty,
+                    hunterArchetype: StartingHunterChoice ?? hunter.HunterArchetype, id: hunter.Id, appearance: hunter.Appearance);
+                return false;
+            default:
+                return false;
+        }
+    }
     public void Pump() { }
     public ValueTask DisposeAsync()
     {
