@@ -308,7 +308,7 @@ public partial class GameRoot : Node3D
         StylePrimaryButton(_wardrobeEquip);
         // ConnectWardrobe opens the wardrobe from the evidence room and from Online Rooms; the
         // pickers and preview buttons above already have their handlers.
-        ConnectWardrobe(skin, hat, coat, hunter, flare, back, _hiderPreviewButton, _hunterPreviewButton, evidenceWardrobe,
+        ConnectWardrobe(skin, hat, coat, hunter, flare, back, evidenceWardrobe,
             OnlineButton(_onlinePanel, "WARDROBE", new Vector2(1050, 104), new Vector2(140, 35), () => { }));
     }
 

@@ -25,7 +25,7 @@ private static string CaseSiteLocation(GameState state, HouseStyle style, Observ
     return floor;
 }
 
-private void ConnectWardrobe(OptionButton skin, OptionButton hat, OptionButton coat, OptionButton hunter, OptionButton flare, Button back, Button survivorView, Button hunterView, Button evidenceEntry, Button onlineEntry)
+private void ConnectWardrobe(OptionButton skin, OptionButton hat, OptionButton coat, OptionButton hunter, OptionButton flare, Button back, Button evidenceEntry, Button onlineEntry)
 {
     void OpenWardrobe(Control origin)
     {
