@@ -21,7 +21,7 @@ public sealed record RelayConfiguration
         new UriBuilder(BaseUri)
         {
             Scheme = BaseUri.Scheme == Uri.UriSchemeHttps ? "wss" : "ws",
-            Path = "/ws",
+            Path = BaseUri.AbsolutePath.TrimEnd('/') + "/ws",
         }.Uri;
 
     public static RelayConfiguration FromEnvironment() =>
