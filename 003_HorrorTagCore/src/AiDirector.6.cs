@@ -137,8 +137,8 @@ public sealed partial class AiDirector
         }
 
         // Allies are handled nearest first, ties broken by Id, so every evaluation gives the same
-        // order. Each ally ahead of this bot removes its cheapest relic. If the bot is not among
-        // peers and every ally has claimed one, the result is null without updating the plan.
+        // order. Each ally ahead of this bot removes its cheapest relic. A bot is never among
+        // peers, so it takes its cheapest relic of those the allies leave.
         foreach (ActorState ally in peers
             .OrderBy(peer => Vector2.DistanceSquared(actor.Position, peer.Position))
             .ThenBy(peer => peer.Id))
@@ -155,7 +155,13 @@ public sealed partial class AiDirector
             loose.Remove(owned);
         }
 
-        return null;
+        RitualRelic? mine = loose.MinBy(relic => RelicTravelCost(actor, relic));
+        if (mine is not null)
+        {
+            plan.RitualRelic = mine.Kind;
+        }
+
+        return mine;
     }
 
     /// <summary>
