@@ -457,13 +457,13 @@ public sealed partial class AiDirector
     }
 
     /// <summary>
-    /// With a witness tick, an earlier check counts only if it was made for that sighting or an
-    /// older one; a newer witnessed entry forces a recheck.
+    /// With a witness tick, an earlier check counts only if it was made for that sighting or a
+    /// newer one; a newer witnessed entry forces a recheck.
     /// </summary>
     private static bool WasRecentlyInspected(HunterPlan plan, int spotId, int tick,
         int? witnessTick = null) =>
         plan.ShelterRecheck.TryGetValue(spotId, out var remembered) && tick < remembered.UntilTick
-        && (witnessTick is not { } observed || remembered.ObservedTick <= observed);
+        && (witnessTick is not { } observed || remembered.ObservedTick >= observed);
 
     private void RememberShelterCheck(HunterPlan plan, int spotId, int tick, float seconds) =>
         plan.ShelterRecheck[spotId] = (plan.LastClueTick,
