@@ -345,10 +345,11 @@ public sealed partial class GameSimulation
         {
             var minimum=new Vector3(center.X-half.X-radius,boxHeight-radius,center.Y-half.Y-radius);
             var maximum=new Vector3(center.X+half.X+radius,boxCeiling+radius,center.Y+half.Y+radius);
-            // A box is only tested when the destination falls inside its expanded footprint but
-            // outside its height span, meaning the prop would end up above or below it.
-            if(destination.X<minimum.X||destination.X>maximum.X||destination.Y<minimum.Z||destination.Y>maximum.Z||
-                (destination.X>=minimum.X&&destination.X<=maximum.X&&height>=minimum.Y&&height<=maximum.Y))
+            // A box is only tested when the span of the move overlaps its expanded bounds on every
+            // axis, so a prop ending inside or beyond it is still checked.
+            if(MathF.Max(start.X,destination.X)<minimum.X||MathF.Min(start.X,destination.X)>maximum.X||
+                MathF.Max(start.Z,destination.Y)<minimum.Z||MathF.Min(start.Z,destination.Y)>maximum.Z||
+                MathF.Max(start.Y,height)<minimum.Y||MathF.Min(start.Y,height)>maximum.Y)
                 return;
             // Slab clipping over the segment, with entry and exit as fractions of delta.
             float entry=0,exit=1;
