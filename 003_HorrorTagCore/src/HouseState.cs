@@ -142,7 +142,7 @@ public static class WraithClingRules
             wraith.IsInFallSequence || wraith.VerticalPosition > .05f ||
             wraith.WraithCling.HasValue || wraith.VeiledUntilTick > state.Tick ||
             IsLitByFlare(state, wraith) ||
-            !HouseGeometry.IsOpenAir(house, wraith.Floor,
+            HouseGeometry.IsOpenAir(house, wraith.Floor,
                 HouseGeometry.FindRoom(house, wraith.Floor, wraith.Position)))
             return default;
         float aimLengthSquared = aim.LengthSquared();
