@@ -50,7 +50,7 @@ public static class ObservatoryRules
                    dome.Contains(door.Position - Vector2.UnitX, 0f);
         // For a horizontal door, the side toward the dome's centre in Y is checked against the
         // dome or a room whose id is next to it.
-        Vector2 inside = door.Position + Vector2.UnitY * MathF.Sign(dome.Center.Y);
+        Vector2 inside = door.Position + Vector2.UnitY * MathF.Sign(dome.Center.Y - door.Position.Y);
         return layout.GeometryOn(door.Floor).Rooms.Any(room =>
             Math.Abs(room.Id - dome.Id) <= 1 && room.Contains(inside, 0f));
     }
