@@ -137,6 +137,7 @@ public partial class GameRoot : Node3D
         _accessibilityPanel.Hide();
         _settingsPanel.Show();
         // Return focus to the entry that opened the panel.
+        _accessibilityEntry.FocusMode = Control.FocusModeEnum.All;
         _accessibilityEntry.GrabFocus();
     }
 
