@@ -271,8 +271,11 @@ public partial class GameRoot : Node3D
                 continue;
             }
             var wave = SignatureRattleWave(motion.Age);
-            var current = motion.Node.Transform;
-            // Records the pose from before this frame's wobble so ResetFixtureRattleTransform can
+            var current = motion.Rest is { } rest
+                && motion.Node.Transform == motion.Applied
+                    ? rest
+                    : motion.Node.Transform;
+            // Records the rest pose from before any wobble so ResetFixtureRattleTransform can
             // put it back. The offset is stacked on that pose rather than replacing it.
             motion.Rest = current;
             motion.Applied = new Transform3D(
