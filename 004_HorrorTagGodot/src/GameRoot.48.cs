@@ -86,7 +86,7 @@ public partial class GameRoot
                 // A file in any other version is left untouched rather than overwritten with the
                 // version-1 layout.
                 if (version.AsInt32() != 1)
-                    throw new InvalidDataException("Unsupported field notes version.");
+                    throw new IOException("Unsupported field notes version.");
                 _storyEvidence.UnionWith(ReadStoryEvidence(file));
             }
             else if (load != Error.FileNotFound)
