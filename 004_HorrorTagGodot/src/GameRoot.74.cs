@@ -20,9 +20,9 @@ public partial class GameRoot
         public PlayerCommand ReadInput(GameState state, ActorState actor, PlayerCommand input)
         {
             ObservatoryCaseState route = state.ObservatoryCase;
-            // Passing the current flashlight state through means the driver never toggles the
+            // Clearing the toggle request means the driver never toggles the
             // light by itself.
-            PlayerCommand command = input with { Movement = Vector2.Zero, Sprint = false, Interact = false, Crouch = false, ToggleFlashlight = actor.FlashlightOn, Tool = null };
+            PlayerCommand command = input with { Movement = Vector2.Zero, Sprint = false, Interact = false, Crouch = false, ToggleFlashlight = false, Tool = null };
             if (actor.Condition == ActorCondition.Escaped)
             {
                 // An extracted survivor has to have a logged escape through the chosen exit while
