@@ -179,7 +179,7 @@ void fragment() {
             Slats.SetShaderParameter("bow", bow * Inward);
             // Maps lift so that -0.91 gives arc 0 and 0.52 gives arc 1; this is the normalised
             // travel used to taper the bow.
-            float arc = (-0.91F + lift) / 1.43F;
+            float arc = (lift + 0.91F) / 1.43F;
             // The squared falloff below means the handle takes the full bow at the rest lift and
             // none at either end of the travel.
             float clamp = 1F - arc * arc;
