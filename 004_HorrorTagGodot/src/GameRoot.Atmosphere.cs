@@ -35,7 +35,7 @@ public partial class GameRoot
         "    float drape = shape(reflection, vec2(0.70, 0.53), vec2(0.12, 0.31)) * 0.81;\n" +
         "    float haze = 0.8 + 0.18 * sin(reflection.x * 101.0 + reflection.y * 11.0) + 0.1 * pitting;\n" +
         "    float veil = max(max(hood, shoulders), drape) * haze;\n" +
-        "    float rim = max(0.0, shape(reflection + vec2(0.016, 0), vec2(0.56, 0.39), vec2(0.151, 0.22)) - hood);\n" +
+        "    float rim = max(0.0, shape(reflection + vec2(0.016, 0.0), vec2(0.56, 0.39), vec2(0.151, 0.22)) - hood);\n" +
         "    float face = shape(reflection, vec2(0.531, 0.425), vec2(0.081, 0.142)) * 0.31;\n" +
         "    float sockets = shape(reflection, vec2(0.503, 0.408), vec2(0.019, 0.033)) +\n" +
         "        shape(reflection, vec2(0.561, 0.399), vec2(0.020, 0.033));\n" +
