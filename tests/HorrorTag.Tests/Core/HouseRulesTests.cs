@@ -49,4 +49,22 @@ public class HouseRulesTests
         // Each stain lies inside a room of its floor.
         Assert.All(stains, stain => Assert.NotNull(HouseGeometry.FindRoom(house, stain.Floor, stain.Position)));
     }
+
+    [Fact]
+    public void A_wraith_hunter_clings_to_the_hallway_wall_he_walks_up_to()
+    {
+        var sim = new GameSimulation(new GameConfig { ProceduralHouses = true, Seed = 7, HidingTimeSeconds = 1f });
+        sim.AddActor("Hider", Team.Hider);
+        var wraith = sim.AddActor("Wraith", Team.Haunted, hunterArchetype: HunterArchetype.Wraith);
+        sim.StartRound();
+        while (sim.State.Phase == RoundPhase.Hiding) sim.Step([]);
+        var south = -Vector2.UnitY;
+        uint sequence = 0;
+        for (var tick = 0; tick < sim.Config.TickRate; tick++)
+            sim.Step([new PlayerCommand(wraith.Id, ++sequence, south, false, false, null, null, south)]);
+        var room = HouseGeometry.FindRoom(sim.State.House, wraith.Floor, wraith.Position);
+        Assert.False(HouseGeometry.IsOpenAir(sim.State.House, wraith.Floor, room));
+        sim.Step([new PlayerCommand(wraith.Id, ++sequence, Vector2.Zero, false, false, null, AbilityKind.Signature, south)]);
+        Assert.NotNull(wraith.WraithCling);
+    }
 }

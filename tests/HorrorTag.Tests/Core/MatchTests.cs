@@ -52,4 +52,39 @@ public class MatchTests
         }
         Assert.NotEmpty(openedAt);
     }
+
+    [Fact]
+    public void Bot_hiders_in_a_ritual_round_pick_up_a_relic_instead_of_waiting_empty_handed_at_the_altar()
+    {
+        var sim = new GameSimulation(new GameConfig { MatchMode = MatchMode.Ritual, ProceduralHouses = true, Seed = 77, HidingTimeSeconds = 1f, RoundTimeSeconds = 120f });
+        sim.AddActor("Bot one", Team.Hider, isBot: true);
+        sim.AddActor("Bot two", Team.Hider, isBot: true);
+        sim.AddActor("Hunter", Team.Haunted);
+        sim.StartRound();
+        var relics = sim.State.Ritual!.Relics;
+        // Only the bots can carry relics; the human hunter stands still.
+        for (var tick = 0; tick < 30 * sim.Config.TickRate && !relics.Any(relic => relic.CarrierId is not null || relic.Delivered); tick++)
+            sim.Step([]);
+        Assert.Contains(relics, relic => relic.CarrierId is not null || relic.Delivered);
+    }
+
+    [Fact]
+    public void A_prop_thrown_at_the_hunter_staggers_him()
+    {
+        var sim = new GameSimulation(new GameConfig { ProceduralHouses = true, Seed = 7, HidingTimeSeconds = 1f });
+        var hider = sim.AddActor("Player", Team.Hider);
+        var hunter = sim.AddActor("Hunter", Team.Haunted);
+        sim.StartRound();
+        while (sim.State.Phase == RoundPhase.Hiding) sim.Step([]);
+        var prop = sim.State.LooseProps.First(candidate => candidate.Floor == hider.Floor);
+        hider.Position = prop.Position;
+        sim.Step([new PlayerCommand(hider.Id, 1, Vector2.Zero, false, true, null, null, Vector2.UnitX)]);
+        Assert.Equal(hider.Id, prop.CarrierId);
+        // The hunter stands 2.5 m off, towards the middle of the room.
+        var aim = Vector2.Normalize(HouseGeometry.FindRoom(sim.State.House, hider.Floor, hider.Position)!.Center - hider.Position);
+        hunter.Position = hider.Position + aim * 2.5f;
+        sim.Step([new PlayerCommand(hider.Id, 2, Vector2.Zero, false, false, null, null, aim, ThrowProp: true)]);
+        for (var tick = 0; tick < 5; tick++) sim.Step([]);
+        Assert.Equal(ActorCondition.Stunned, hunter.Condition);
+    }
 }
