@@ -15,7 +15,7 @@ public class CreditsTests
     public void A_slots_spin_pays_by_its_symbols(CasinoSlotSymbol first, CasinoSlotSymbol second, CasinoSlotSymbol third, int stake, int payout)
     {
         Assert.Equal(payout, CasinoRules.ResolveSlots(stake, first, second, third).Payout);
-        // GameRoot.52.cs TrySpinCasinoSlots: a stake outside 1-25 never reaches the reels.
+        // GameRoot.WardrobeEconomy.cs TrySpinCasinoSlots: a stake outside 1-25 never reaches the reels.
         Assert.False(CasinoRules.IsValidStake(0) || CasinoRules.IsValidStake(26));
         Assert.Throws<ArgumentOutOfRangeException>(() => CasinoRules.SpinSlots(26));
         var spin = CasinoRules.SpinSlots(stake);
@@ -32,7 +32,7 @@ public class CreditsTests
         var bet = new CasinoRouletteBet(kind, number);
         Assert.True(CasinoRules.IsValidBet(bet));
         Assert.Equal(payout, CasinoRules.ResolveRoulette(10, bet, pocket).Payout);
-        // GameRoot.52.cs TrySpinCasinoRoulette refuses a bet on a pocket the wheel lacks.
+        // GameRoot.WardrobeEconomy.cs TrySpinCasinoRoulette refuses a bet on a pocket the wheel lacks.
         Assert.False(CasinoRules.IsValidBet(new CasinoRouletteBet(CasinoRouletteBetKind.Number, CasinoRules.RoulettePocketCount)));
         var spin = CasinoRules.SpinRoulette(10, bet);
         Assert.Equal(CasinoRules.ResolveRoulette(10, bet, spin.Number), spin);
@@ -46,7 +46,7 @@ public class CreditsTests
     [InlineData(Team.Hider, RoundPhase.Hunting, 0, 5, false, 0)]
     public void A_finished_round_pays_the_player_for_the_win_tags_and_tasks(Team team, RoundPhase phase, int tags, int tasks, bool bot, int credits)
     {
-        // GameRoot.52.cs pays RoundCreditRules.Earned once per round into the wardrobe.
+        // GameRoot.WardrobeEconomy.cs pays RoundCreditRules.Earned once per round into the wardrobe.
         var state = new GameState { Phase = phase };
         var actor = new ActorState { Id = Guid.NewGuid(), DisplayName = "You", Kind = ActorKind.Human, Team = team, HunterTags = tags, ManorTasks = tasks, IsBot = bot };
         Assert.Equal(credits, RoundCreditRules.Earned(state, actor).Total);
@@ -55,7 +55,7 @@ public class CreditsTests
     [Fact]
     public void A_manor_token_is_taken_by_the_player_standing_at_it()
     {
-        // GameRoot.14.cs places the tokens for the round; GameRoot.15.cs offers the nearest collectible one.
+        // GameRoot.CloudCases.cs places the tokens for the round; GameRoot.NodeLifecycle.cs offers the nearest collectible one.
         var (simulation, local) = StartLocalMatch(MatchMode.Ritual, AiDifficulty.Normal, null, new SoloSetup(HouseStyle.Victorian), 8);
         var state = simulation.State;
         var caches = CreditCacheRules.Place(state);

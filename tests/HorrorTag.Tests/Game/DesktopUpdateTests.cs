@@ -3,7 +3,7 @@ using Xunit;
 
 namespace HorrorTag.Tests.Game;
 
-/// <summary>GameRoot.50.cs CheckAndStageDesktopUpdateAsync: whether a fetched manifest is an update for this build.</summary>
+/// <summary>GameRoot.DesktopUpdates.cs CheckAndStageDesktopUpdateAsync: whether a fetched manifest is an update for this build.</summary>
 public class DesktopUpdateTests
 {
     const string ReleaseId = "r12.2-0123456789abcdef0123456789abcdef01234567";

@@ -13,7 +13,7 @@ sealed record SoloSetup(HouseStyle? Map = null, HunterArchetype? Hunter = null, 
 /// </summary>
 static class GameRootCalls
 {
-    /// <summary>GameRoot.15.cs StartLocalMatch; <paramref name="baseSeed"/> is its random or HORROR_TAG_SEED seed.</summary>
+    /// <summary>GameRoot.NodeLifecycle.cs StartLocalMatch; <paramref name="baseSeed"/> is its random or HORROR_TAG_SEED seed.</summary>
     public static (GameSimulation Simulation, ActorState Local) StartLocalMatch(MatchMode mode, AiDifficulty difficulty,
         CaseChallenge? challenge, SoloSetup setup, int baseSeed, bool caseMapStarted = false)
     {
@@ -62,7 +62,7 @@ static class GameRootCalls
             simulation.AddActor(HunterProfile.For(hunter).Title, Team.Haunted, true, difficulty, hunter);
     }
 
-    /// <summary>GameRoot.15.cs HunterForSlot.</summary>
+    /// <summary>GameRoot.NodeLifecycle.cs HunterForSlot.</summary>
     static HunterArchetype HunterForSlot(HunterArchetype first, int slot, Random random, bool randomRoster)
     {
         if (slot == 0) return first;
@@ -70,11 +70,11 @@ static class GameRootCalls
         return randomRoster ? MatchSelection.ResolveHunter(null, random) : roster[(Array.IndexOf(roster, first) + slot) % roster.Length];
     }
 
-    /// <summary>GameRoot.43.cs StartObservatoryPrologue: a short case that is not in the schedule.</summary>
+    /// <summary>GameRoot.PracticeMode.cs StartObservatoryPrologue: a short case that is not in the schedule.</summary>
     public static CaseChallenge Prologue { get; } = new("observatory-prologue-v1", "The Last Minute", HouseStyle.Observatory,
         CaseMapRules.FirstSeed(HouseStyle.Observatory), AiDifficulty.Normal, 0, 0, HunterArchetype.Wraith);
 
-    /// <summary>GameRoot.43.cs StartHunterPractice (FixtureEnergy is GameRoot.cs's 4.1).</summary>
+    /// <summary>GameRoot.PracticeMode.cs StartHunterPractice (FixtureEnergy is GameRoot.cs's 4.1).</summary>
     public static (GameSimulation Simulation, ActorState Hunter) StartHunterPractice()
     {
         var simulation = new GameSimulation(new GameConfig
@@ -89,7 +89,7 @@ static class GameRootCalls
         return (simulation, hunter);
     }
 
-    /// <summary>GameRoot.15.cs StartRitualTutorial.</summary>
+    /// <summary>GameRoot.NodeLifecycle.cs StartRitualTutorial.</summary>
     public static (GameSimulation Simulation, ActorState Local) StartRitualTutorial()
     {
         var simulation = new GameSimulation(new GameConfig { RitualTutorial = true });
@@ -98,7 +98,7 @@ static class GameRootCalls
         return (simulation, local);
     }
 
-    /// <summary>One tick of the local player's input as GameRoot.16.cs SimulateTick sends it.</summary>
+    /// <summary>One tick of the local player's input as GameRoot.DoorContact.cs SimulateTick sends it.</summary>
     public static IReadOnlyList<WorldIncident> Step(GameSimulation simulation, ActorState local, Vector2 move = default,
         bool interact = false, AbilityKind? ability = null, TeamworkAction? teamwork = null, Vector2? aim = null) =>
         simulation.Step([new PlayerCommand(local.Id, local.LastCommandSequence + 1, move, false, interact, null, ability,

@@ -4,10 +4,10 @@ using Xunit;
 
 namespace HorrorTag.Tests.Game;
 
-/// <summary>The listening drill (GameRoot.10.cs and GameRoot.11.cs): the Core sound rules its answers rest on.</summary>
+/// <summary>The listening drill (GameRoot.ListeningDrill.cs and GameRoot.BenchmarkHarness.cs): the Core sound rules its answers rest on.</summary>
 public class ListeningDrillTests
 {
-    /// <summary>GameRoot.11.cs ListeningWorld, with GameRoot.cs's ListeningSeed.</summary>
+    /// <summary>GameRoot.BenchmarkHarness.cs ListeningWorld, with GameRoot.cs's ListeningSeed.</summary>
     static GameState ListeningWorld(HouseStyle style) => new()
     {
         House = HouseFactory.Create(new GameConfig
@@ -23,7 +23,7 @@ public class ListeningDrillTests
     public void Each_answer_of_the_drill_sounds_different_in_its_world()
     {
         var house = ListeningWorld(HouseStyle.Observatory).House;
-        // Door cues: GameRoot.11.cs ListeningDoor takes the first door whose open, ajar and closed
+        // Door cues: GameRoot.BenchmarkHarness.cs ListeningDoor takes the first door whose open, ajar and closed
         // leaves, heard 1.5 m across the threshold, each give their own boundary; the drill cannot run without one.
         SoundPropagation Heard(DoorState door, DoorOpening opening)
         {
@@ -52,7 +52,7 @@ public class ListeningDrillTests
         Assert.Equal(0f, AcousticRules.RoomAt(lodge, 0, outdoors.Center).Wet);
         Assert.True(AcousticRules.RoomAt(lodge, 0, indoors.Center).Wet > 0f);
 
-        // The nearby whisper, 1.25 m off, carries within the 7 m whisper range (GameRoot.51.cs PresentProximityVoice).
+        // The nearby whisper, 1.25 m off, carries within the 7 m whisper range (GameRoot.VoodooSpectating.cs PresentProximityVoice).
         var whisper = ProximityVoiceRules.Trace(house, 0, upstairs.Center, 0, upstairs.Center + Vector2.UnitX * 1.25f, 24f);
         Assert.True(whisper.AtRange(7f).Sound.IsAudible);
     }

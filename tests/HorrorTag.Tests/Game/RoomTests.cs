@@ -25,7 +25,7 @@ public class RoomTests
         var hostId = host.LocalActorId!.Value;
         uint sequence = 0;
 
-        // GameRoot.16.cs sends the ping chosen on the wheel as the teamwork of the next input.
+        // GameRoot.DoorContact.cs sends the ping chosen on the wheel as the teamwork of the next input.
         async Task<WorldIncident[]> Ping()
         {
             var command = new PlayerCommand(hostId, ++sequence, default, false, false, null, null, System.Numerics.Vector2.UnitY,

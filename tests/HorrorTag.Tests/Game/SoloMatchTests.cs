@@ -50,7 +50,7 @@ public class SoloMatchTests
     [Fact]
     public void The_weekly_case_played_solo_lets_a_caught_player_free_themself_once()
     {
-        // GameRoot.18.cs: the Evidence Room plays the weekly challenge through StartLocalMatch.
+        // GameRoot.EvidenceRoom.cs: the Evidence Room plays the weekly challenge through StartLocalMatch.
         var weekly = CaseSchedule.Weekly(new DateOnly(2026, 12, 7));
         var (simulation, local) = StartLocalMatch(MatchMode.Case, weekly.Difficulty, weekly, new SoloSetup(), 5);
         var state = simulation.State;
@@ -111,12 +111,12 @@ public class SoloMatchTests
         Assert.All(state.House.HideSpots.Values, spot => Assert.True(Inside(spot.Position)));
         Assert.All(state.House.Doors.Values, door => Assert.True(Inside(door.Position)));
 
-        // The practice HUD marks an ability used once its cooldown runs (GameRoot.43.cs PresentPractice).
+        // The practice HUD marks an ability used once its cooldown runs (GameRoot.PracticeMode.cs PresentPractice).
         Step(simulation, hunter, ability: AbilityKind.RevealPulse);
         Assert.Equal(0f, hunter.Cooldowns[AbilityKind.RevealPulse]);
         while (state.Phase == RoundPhase.Hiding) Step(simulation, hunter);
         Step(simulation, hunter, ability: AbilityKind.RevealPulse);
-        // The practice's camera starts at yaw -pi/2, looking along +X (GameRoot.16.cs).
+        // The practice's camera starts at yaw -pi/2, looking along +X (GameRoot.DoorContact.cs).
         Step(simulation, hunter, ability: AbilityKind.ShadowDash, aim: Vector2.UnitX);
         Assert.True(hunter.Cooldowns[AbilityKind.RevealPulse] > 0f);
         Assert.True(hunter.Cooldowns[AbilityKind.ShadowDash] > 0f);
@@ -148,7 +148,7 @@ public class SoloMatchTests
     [Fact]
     public void A_case_companion_takes_follow_hold_and_operate_orders()
     {
-        // GameRoot.12.cs TryQueueBotOrder queues the order; the next tick carries it as the command's teamwork.
+        // GameRoot.BenchmarkDiagnostics.cs TryQueueBotOrder queues the order; the next tick carries it as the command's teamwork.
         var (simulation, local) = StartLocalMatch(MatchMode.Case, AiDifficulty.Normal, null, new SoloSetup(CaseCompanion: true), 3);
         var state = simulation.State;
         var mara = Assert.Single(state.Actors.Values, actor => actor.Team == Team.Hider && actor.IsBot);
