@@ -9,7 +9,7 @@ sealed record SoloSetup(HouseStyle? Map = null, HunterArchetype? Hunter = null, 
 
 /// <summary>
 /// The Core calls the Godot client makes to start its local matches, copied from GameRoot
-/// (004_HorrorTagGodot/src), which cannot run here; the engine parts are left out.
+/// (HorrorTag.Godot/src), which cannot run here; the engine parts are left out.
 /// </summary>
 static class GameRootCalls
 {
