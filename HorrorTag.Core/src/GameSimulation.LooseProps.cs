@@ -245,7 +245,7 @@ public sealed partial class GameSimulation
             && collapse.Stage is FloorCollapseStage.Breaking or FloorCollapseStage.Open
             && Vector2.DistanceSquared(collapse.Cell.Center, position) <= 0.9f * 0.9f);
 
-    private bool TryInteractManorBell(ActorState actor, ObservatoryCaseState observation)
+    private bool TryInteractManorBell(ActorState actor, ObservatoryCaseState caseState)
     {
         if (ManorBellRules.FindInteraction(State, actor, _config.FixedDelta) is not { } interaction)
             return false;
@@ -254,7 +254,7 @@ public sealed partial class GameSimulation
             case ManorBellInteraction.Send:
                 // Send records the tick with no carrier. Receive later records the carrier and
                 // zeroes the tick.
-                observation.ManorBell = new ManorBellTransfer(null, State.Tick);
+                caseState.ManorBell = new ManorBellTransfer(null, State.Tick);
                 actor.Noise = MathF.Max(actor.Noise, 1.25f);
                 AdvanceHatch("The dumbwaiter is taking the iron bell down.",
                     State.House.Layout!.PracticalFixtures.UpperHatch!.Value);
@@ -263,7 +263,7 @@ public sealed partial class GameSimulation
                 RejectAction(actor, "The dumbwaiter is still descending.");
                 return true;
             case ManorBellInteraction.Receive:
-                observation.ManorBell = new ManorBellTransfer(actor.Id, 0);
+                caseState.ManorBell = new ManorBellTransfer(actor.Id, 0);
                 AdvanceHatch("You have the bell. Carry it to the chapel altar.",
                     State.House.Layout!.PracticalFixtures.LowerHatch!.Value);
                 return true;
@@ -276,13 +276,13 @@ public sealed partial class GameSimulation
         void AdvanceHatch(string message, PracticalScareFixture hatch) => EmitHatchDistraction(message, hatch, actor);
     }
 
-    private void ReturnManorBell(ObservatoryCaseState observation, Guid carrier)
+    private void ReturnManorBell(ObservatoryCaseState caseState, Guid carrier)
     {
         // Only the actor recorded as carrying the bell can return it. Any other actor is ignored.
-        if (observation.ManorBell.CarrierId != carrier) return;
-        observation.ManorBell = default;
+        if (caseState.ManorBell.CarrierId != carrier) return;
+        caseState.ManorBell = default;
         // Single throws unless the case has exactly one darkroom site.
-        var site = observation.Sites.Single(site => site.Kind == ObservatoryCaseSiteKind.Darkroom);
+        var site = caseState.Sites.Single(site => site.Kind == ObservatoryCaseSiteKind.Darkroom);
         Emit(IncidentKind.ObservatoryCaseProgress, site.Position, carrier, null,
             "The iron bell is back on its stand in the library.", site.Floor);
     }

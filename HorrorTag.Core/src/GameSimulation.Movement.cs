@@ -834,13 +834,13 @@ public sealed partial class GameSimulation
 
     private bool TryInteractObservatoryCase(ActorState actor)
     {
-        if (State.ObservatoryCase is not { } observation)
+        if (State.ObservatoryCase is not { } caseState)
         {
             return false;
         }
 
-        if (TryInteractManorBell(actor, observation)
-            || TryInteractCaseJointWork(actor, observation))
+        if (TryInteractManorBell(actor, caseState)
+            || TryInteractCaseJointWork(actor, caseState))
         {
             return true;
         }
@@ -863,13 +863,13 @@ public sealed partial class GameSimulation
             return true;
         }
 
-        ActivateCaseSite(actor, observation, caseSite);
+        ActivateCaseSite(actor, caseState, caseSite);
         return true;
     }
 
     private void ActivateCaseSite(
         ActorState actor,
-        ObservatoryCaseState observation,
+        ObservatoryCaseState caseState,
         ObservatoryCaseSite site,
         Guid? assistId = null)
     {
@@ -891,10 +891,10 @@ public sealed partial class GameSimulation
         {
             if (site.Kind == ObservatoryCaseSiteKind.Darkroom)
             {
-                observation.ManorBell = new ManorBellTransfer(actor.Id, 0);
+                caseState.ManorBell = new ManorBellTransfer(actor.Id, 0);
                 // If the plate is already developed, visiting the darkroom again only hands over
                 // the bell and does not activate the site again.
-                if (observation.Has(ObservatoryCaseProgress.PlateDeveloped))
+                if (caseState.Has(ObservatoryCaseProgress.PlateDeveloped))
                 {
                     Emit(
                         IncidentKind.ObservatoryCaseProgress,
@@ -908,7 +908,7 @@ public sealed partial class GameSimulation
             }
             else if (site.Kind == ObservatoryCaseSiteKind.DomeShutter)
             {
-                observation.ManorBell = default;
+                caseState.ManorBell = default;
             }
         }
 
@@ -921,7 +921,7 @@ public sealed partial class GameSimulation
                     || FloodedEstateHoistRules.Applies(State)));
         if (!deferExtraction)
         {
-            observation.Progress |= progress;
+            caseState.Progress |= progress;
         }
         RecordCaseEvent(
             ObservatoryCaseEventKind.StationActivated,

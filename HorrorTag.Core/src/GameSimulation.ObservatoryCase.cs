@@ -82,47 +82,47 @@ namespace HorrorTag.Core
 
         private void UpdateObservatoryCase()
         {
-            if (State.Phase != RoundPhase.Hunting || State.ObservatoryCase is not { } observation) return;
+            if (State.Phase != RoundPhase.Hunting || State.ObservatoryCase is not { } caseState) return;
             // The bell is dropped if its carrier is gone, a bot, or unable to act.
-            if (observation.ManorBell.CarrierId is { } carrierId && (!State.Actors.TryGetValue(carrierId, out var carrier) || carrier.IsBot || !carrier.CanAct))
-                ReturnManorBell(observation, carrierId);
-            UpdateCaseJointWork(observation);
-            UpdateObservatoryPerchCue(observation);
+            if (caseState.ManorBell.CarrierId is { } carrierId && (!State.Actors.TryGetValue(carrierId, out var carrier) || carrier.IsBot || !carrier.CanAct))
+                ReturnManorBell(caseState, carrierId);
+            UpdateCaseJointWork(caseState);
+            UpdateObservatoryPerchCue(caseState);
             // Map-specific exits are opened only once their progress reaches 1 and the exit is not
             // already ready.
-            if (RailDepotCaseRules.Applies(State) && !observation.ExitReady(ObservatoryCaseSiteKind.DomeExit) &&
+            if (RailDepotCaseRules.Applies(State) && !caseState.ExitReady(ObservatoryCaseSiteKind.DomeExit) &&
                 RailDepotCaseRules.ArrivalProgress(State, _config.FixedDelta) >= 1)
-                observation.Progress |= ObservatoryCaseProgress.SignalSent;
-            if (InfirmaryCaseLiftRules.Applies(State) && !observation.ExitReady(ObservatoryCaseSiteKind.GarageExit) &&
+                caseState.Progress |= ObservatoryCaseProgress.SignalSent;
+            if (InfirmaryCaseLiftRules.Applies(State) && !caseState.ExitReady(ObservatoryCaseSiteKind.GarageExit) &&
                 InfirmaryCaseLiftRules.Progress(State, _config.FixedDelta) >= 1)
             {
-                observation.Progress |= ObservatoryCaseProgress.GarageOpened;
-                var gate = observation.Sites.Single(site => site.Kind == ObservatoryCaseSiteKind.GarageShutter);
+                caseState.Progress |= ObservatoryCaseProgress.GarageOpened;
+                var gate = caseState.Sites.Single(site => site.Kind == ObservatoryCaseSiteKind.GarageShutter);
                 Emit(IncidentKind.ObservatoryCaseProgress, gate.Position, detail: "The service lift has landed. The service wing exit is open.",
                     floor: gate.Floor);
             }
             if (FloodedEstateHoistRules.IsDeploying(State) && FloodedEstateHoistRules.Progress(State, _config.FixedDelta) >= 1)
             {
-                observation.Progress |= ObservatoryCaseProgress.GarageOpened;
-                var gate = observation.Sites.Single(site => site.Kind == ObservatoryCaseSiteKind.GarageExit);
+                caseState.Progress |= ObservatoryCaseProgress.GarageOpened;
+                var gate = caseState.Sites.Single(site => site.Kind == ObservatoryCaseSiteKind.GarageExit);
                 Emit(IncidentKind.ObservatoryCaseProgress, gate.Position, detail: "The rescue harness is ready. Step into it to escape.",
                     floor: gate.Floor);
             }
-            if (observation.Stage != ObservatoryCaseStage.Extraction) return;
+            if (caseState.Stage != ObservatoryCaseStage.Extraction) return;
             // Actors are processed in id order for deterministic escapes; the inner break counts
             // each actor at one exit only.
             foreach (var actor in State.Actors.Values.OrderBy(actor => actor.Id))
-            foreach (var exit in observation.Sites)
+            foreach (var exit in caseState.Sites)
             {
                 if (!ObservatoryCaseRules.IsAtExit(State, actor, exit)) continue;
-                ReturnManorBell(observation, actor.Id);
+                ReturnManorBell(caseState, actor.Id);
                 MarkMissionEscape(actor);
                 RecordCaseEvent(ObservatoryCaseEventKind.Escaped, actor.Id, siteKind: exit.Kind);
                 break;
             }
         }
 
-        private void UpdateObservatoryPerchCue(ObservatoryCaseState observation)
+        private void UpdateObservatoryPerchCue(ObservatoryCaseState caseState)
         {
             // Rounds the perch-cue delay up to whole ticks and keeps it at least one, so the cue
             // fires strictly after the shutter tick. For example, 0.5 s at 30 ticks per second
@@ -132,7 +132,7 @@ namespace HorrorTag.Core
             // skipped it never fires. A DomeShutterAtTick of zero means the shutter has not opened
             // yet.
             if (State.DomeShutterAtTick == 0 || State.Tick != State.DomeShutterAtTick + delayTicks) return;
-            var shutter = observation.Sites.Single(site => site.Kind == ObservatoryCaseSiteKind.DomeShutter);
+            var shutter = caseState.Sites.Single(site => site.Kind == ObservatoryCaseSiteKind.DomeShutter);
             // 81 is nine units squared, compared against squared distance to avoid a square root.
             var near = State.Actors.Values.Where(actor => actor.Floor == shutter.Floor && Vector2.DistanceSquared(actor.Position, shutter.Position) <= 81);
             // Any Haunted actor nearby suppresses the cue; otherwise it needs at least one acting
@@ -147,35 +147,35 @@ namespace HorrorTag.Core
 
         private void RecordCaseCapture(ActorState hunter, ActorState hider)
         {
-            var observation = State.ObservatoryCase;
-            if (observation is null) return;
-            ReturnManorBell(observation, hider.Id);
+            var caseState = State.ObservatoryCase;
+            if (caseState is null) return;
+            ReturnManorBell(caseState, hider.Id);
             RecordCaseEvent(ObservatoryCaseEventKind.Captured, hunter.Id, hider.Id);
             // Self-release applies only to a human sole hider who has not used their rescue; it
             // grants an eight-second window.
             bool soloCase = _config.CaseSoloSelfRelease && !hider.IsBot && !State.MissionRescues[hider.Id].Used &&
                 State.Actors.Values.Count(actor => actor.Team == Team.Hider) == 1;
             if (soloCase)
-                observation.SoloSelfReleaseUntilTick = DeadlineAfter(8.0f);
+                caseState.SoloSelfReleaseUntilTick = DeadlineAfter(8.0f);
         }
 
         private void TryCaseCaptureInput(ActorState actor)
         {
-            if (State.Phase != RoundPhase.Hunting || State.ObservatoryCase is not { } observation ||
+            if (State.Phase != RoundPhase.Hunting || State.ObservatoryCase is not { } caseState ||
                 !State.MissionRescues.TryGetValue(actor.Id, out var rescue) || rescue.Used) return;
             // Inside the solo window the capture input frees the actor directly instead of calling
             // for help.
-            if (State.Tick < observation.SoloSelfReleaseUntilTick)
+            if (State.Tick < caseState.SoloSelfReleaseUntilTick)
             {
                 ReleaseCapturedMissionHider(actor, actor);
                 return;
             }
             // A help call is rate-limited to one per ten seconds and needs a teammate hider who is
             // neither tagged nor offering.
-            if (observation.RescueSignalReadyAtTicks.GetValueOrDefault(actor.Id) > State.Tick ||
+            if (caseState.RescueSignalReadyAtTicks.GetValueOrDefault(actor.Id) > State.Tick ||
                 !State.Actors.Values.Any(teammate => teammate.Id != actor.Id && teammate.Team == Team.Hider &&
                     teammate.Condition is not (ActorCondition.Captured or ActorCondition.Escaped))) return;
-            observation.RescueSignalReadyAtTicks[actor.Id] = DeadlineAfter(10.0f);
+            caseState.RescueSignalReadyAtTicks[actor.Id] = DeadlineAfter(10.0f);
             Emit(IncidentKind.CaseRescueSignal, actor.Position, actor.Id, detail: $"{actor.DisplayName} is calling for help.",
                 floor: actor.Floor);
         }
@@ -187,8 +187,8 @@ namespace HorrorTag.Core
             ObservatoryCaseSiteKind? siteKind = default)
         {
             // The journal is capped at 64 entries; later events are silently dropped.
-            if (State.ObservatoryCase is { } observation && observation.Journal.Count < 64)
-                observation.Journal.Add(new ObservatoryCaseEvent(kind, State.Tick, actorId, targetActorId, siteKind));
+            if (State.ObservatoryCase is { } caseState && caseState.Journal.Count < 64)
+                caseState.Journal.Add(new ObservatoryCaseEvent(kind, State.Tick, actorId, targetActorId, siteKind));
         }
 
         private void UpdateNightVision(ActorState actor)

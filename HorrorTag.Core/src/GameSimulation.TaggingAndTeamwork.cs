@@ -62,12 +62,12 @@ public sealed partial class GameSimulation
         if (State.Ritual is { } endedRitual) endedRitual.HoldoutContested = false;
         void FinishMissionPursuit()
         {
-            if (State.ObservatoryCase is not { } arrestedCase) return;
-            arrestedCase.JointWork = default;
-            arrestedCase.SoloSelfReleaseUntilTick = 0;
-            arrestedCase.RescueSignalReadyAtTicks.Clear();
+            if (State.ObservatoryCase is not { } caseState) return;
+            caseState.JointWork = default;
+            caseState.SoloSelfReleaseUntilTick = 0;
+            caseState.RescueSignalReadyAtTicks.Clear();
             RecordCaseEvent(ObservatoryCaseEventKind.RoundEnded, null, null, null);
-            arrestedCase.PublishPursuitJournal();
+            caseState.PublishPursuitJournal();
         }
         FinishMissionPursuit();
         foreach (var actor in State.Actors.Values)

@@ -54,24 +54,24 @@ public sealed partial class GameSimulation
                 actor.Fear = MathF.Max(0, actor.Fear - 3.25f * _config.FixedDelta);
     }
 
-    private bool TryInteractCaseJointWork(ActorState actor, ObservatoryCaseState observation)
+    private bool TryInteractCaseJointWork(ActorState actor, ObservatoryCaseState caseState)
     {
         if (CaseJointWorkRules.FindReachableRole(State, actor, _config.FixedDelta) is not { } role)
             return false;
-        var current = ValidateCaseJointClaims(observation.JointWork);
+        var current = ValidateCaseJointClaims(caseState.JointWork);
         var actorId = current.ActorFor(role);
         // A station held by someone else is refused, but revalidated claims are still saved so
         // claims that are no longer valid get cleared.
         if (actorId is { } otheredId && otheredId != actor.Id)
         {
-            observation.JointWork = current;
+            caseState.JointWork = current;
             RejectAction(actor, "A teammate is already holding this station.");
             return true;
         }
         // Interacting again with your own station releases it; the countdown always resets to zero
         // on any change.
         var claimedId = actorId is null ? actor.Id : (Guid?)null;
-        observation.JointWork = role == CaseJointRole.Operator
+        caseState.JointWork = role == CaseJointRole.Operator
             ? new CaseJointWork(claimedId, current.SupportId, 0)
             : new CaseJointWork(current.OperatorId, claimedId, 0);
         var site = CaseJointWorkRules.Site(State, role);
@@ -81,12 +81,12 @@ public sealed partial class GameSimulation
         return true;
     }
 
-    private void UpdateCaseJointWork(ObservatoryCaseState observation)
+    private void UpdateCaseJointWork(ObservatoryCaseState caseState)
     {
-        var current = observation.JointWork;
+        var current = caseState.JointWork;
         // Default means nobody holds a station, which skips the revalidation work.
         if (current == default) return;
-        var claims = observation.JointWork = ValidateCaseJointClaims(observation.JointWork);
+        var claims = caseState.JointWork = ValidateCaseJointClaims(caseState.JointWork);
         if (claims.OperatorId is not { } operatorId || claims.SupportId is not { } supportId)
             return;
         var site = CaseJointWorkRules.Site(State, CaseJointRole.Operator);
@@ -94,7 +94,7 @@ public sealed partial class GameSimulation
         // starts now.
         if (claims.CompletesAtTick == 0)
         {
-            observation.JointWork = claims with { CompletesAtTick = DeadlineAfter(1.25f) };
+            caseState.JointWork = claims with { CompletesAtTick = DeadlineAfter(1.25f) };
             Emit(IncidentKind.Teamwork, site.Position, operatorId, supportId,
                 "Both stations are held. Stay in place.", site.Floor);
         }
@@ -102,9 +102,9 @@ public sealed partial class GameSimulation
         {
             // Claims are cleared before the site activates, so completion happens once and the
             // next tick sees no holders.
-            observation.JointWork = default;
+            caseState.JointWork = default;
             State.Actors[supportId].ManorTasks++;
-            ActivateCaseSite(State.Actors[operatorId], observation, site, supportId);
+            ActivateCaseSite(State.Actors[operatorId], caseState, site, supportId);
         }
     }
 

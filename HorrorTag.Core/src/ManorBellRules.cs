@@ -48,11 +48,11 @@ public static class ManorBellRules
     {
         // Bots never get a prompt, and houses without both hatches have no dumbwaiter to use.
         if (actor.IsBot || !HasDumbwaiter(state)) return null;
-        var observation = state.ObservatoryCase;
-        if (observation is null) return null;
+        var caseState = state.ObservatoryCase;
+        if (caseState is null) return null;
 
         var fixtures = state.House.Layout!.PracticalFixtures;
-        var transfer = observation.ManorBell;
+        var transfer = caseState.ManorBell;
         // Sending is offered first, so a carrier standing at the upper hatch sends rather than
         // waits.
         if (transfer.CarrierId == actor.Id && CanReach(state, actor, fixtures.UpperHatch!.Value))
@@ -89,7 +89,7 @@ public static class ManorBellRules
     /// The bell counts as still in the library only while its transfer is untouched and the shutter
     /// has not been aligned.
     /// </summary>
-    internal static bool BellAtLibrary(ObservatoryCaseState observation) =>
-        observation.ManorBell == default(ManorBellTransfer)
-        && !observation.Has(ObservatoryCaseProgress.ShutterAligned);
+    internal static bool BellAtLibrary(ObservatoryCaseState caseState) =>
+        caseState.ManorBell == default(ManorBellTransfer)
+        && !caseState.Has(ObservatoryCaseProgress.ShutterAligned);
 }

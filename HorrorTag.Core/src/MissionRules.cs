@@ -61,45 +61,45 @@ public static class MissionRules
     // has mechanisms to work.
     public static bool DrainsWater(GameState state)
         => state.House.Style == HouseStyle.FloodedEstate
-           && state.Mission is { Ready: true } campaign
-           && campaign.Mechanisms.Count > 0;
+           && state.Mission is { Ready: true } mission
+           && mission.Mechanisms.Count > 0;
 
     // Machinery stays dead until the key is found and its door opened; when
     // an escape is running, its first seal must also be broken.
     public static bool MayUseMechanisms(GameState state)
     {
-        var campaign = state.Mission;
+        var mission = state.Mission;
         // With no escape running the seal check passes; with one running, seal 0 must exist.
-        return campaign is { KeyFound: true, KeyDoorOpened: true }
+        return mission is { KeyFound: true, KeyDoorOpened: true }
                && (state.Escape?.Seals[0].IsBroken ?? true);
     }
 
     public static DoorState? ReachableKeyDoor(GameState state, ActorState actor)
     {
-        var campaign = state.Mission;
+        var mission = state.Mission;
         // Reach is 0.15 beyond the normal interaction range, and only sealed key or shortcut doors
         // qualify.
-        return campaign is not null && CanInteract(state, actor)
+        return mission is not null && CanInteract(state, actor)
             ? DoorInteractionRules.FindDoor(state, actor, InteractionRange + 0.15f,
                 closedOnly: false, includeWalled: true,
-                filter: door => door.IsSealed && (door.Id == campaign.KeyDoorId
-                                                     || door.Id == campaign.ShortcutDoorId))
+                filter: door => door.IsSealed && (door.Id == mission.KeyDoorId
+                                                     || door.Id == mission.ShortcutDoorId))
             : null;
     }
 
     public static int ReachableMechanism(GameState state, ActorState actor)
     {
         // Returns -1 both when machinery is locked and when no incomplete mechanism is in reach.
-        if (!MayUseMechanisms(state) || state.Mission is not { } campaign)
+        if (!MayUseMechanisms(state) || state.Mission is not { } mission)
         {
             return -1;
         }
 
         // The lowest-index incomplete mechanism in reach wins, so the order of the list decides
         // which is worked.
-        for (var index = 0; index < campaign.Mechanisms.Count; index++)
+        for (var index = 0; index < mission.Mechanisms.Count; index++)
         {
-            if (!campaign.MechanismComplete(index) && CanReach(state, actor, campaign.Mechanisms[index]))
+            if (!mission.MechanismComplete(index) && CanReach(state, actor, mission.Mechanisms[index]))
             {
                 return index;
             }
@@ -157,9 +157,9 @@ public static class MissionRules
     /// </summary>
     internal static bool Protects(GameState state, int floor, Vector2 position)
         => ObservatoryCaseRules.ProtectsFloor(state, floor, position)
-           || state.Mission is { } campaign
-               && (NearSite(campaign.Key, floor, position)
-                   || campaign.Mechanisms.Any(site => NearSite(site, floor, position)));
+           || state.Mission is { } mission
+               && (NearSite(mission.Key, floor, position)
+                   || mission.Mechanisms.Any(site => NearSite(site, floor, position)));
 
     private static bool CanInteract(GameState state, ActorState actor)
         => state.Phase == RoundPhase.Hunting

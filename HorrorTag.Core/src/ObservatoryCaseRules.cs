@@ -40,28 +40,28 @@ public static class ObservatoryCaseRules
 
     public static bool IsAvailable(GameState state, ObservatoryCaseSiteKind kind, float tickSeconds = DefaultTickSeconds)
     {
-        ObservatoryCaseState? footage = state.ObservatoryCase;
-        if (footage is null)
+        ObservatoryCaseState? caseState = state.ObservatoryCase;
+        if (caseState is null)
             return false;
         // Stations open in a chain: plate developed, then shutter aligned, then signal sent; the
         // crank goes before the garage. Any other kind is treated as an exit and defers to the
         // case state.
         return kind switch
         {
-            ObservatoryCaseSiteKind.Darkroom => ManorBellRules.Applies(state) ? ManorBellRules.BellAtLibrary(footage) : !footage.Has(ObservatoryCaseProgress.PlateDeveloped),
-            ObservatoryCaseSiteKind.DomeShutter => footage.Has(ObservatoryCaseProgress.PlateDeveloped) &&
-                                                  !footage.Has(ObservatoryCaseProgress.ShutterAligned) &&
-                                                  (!ManorBellRules.Applies(state) || footage.ManorBell.CarrierId is not null),
-            ObservatoryCaseSiteKind.DomeSignal => footage.Has(ObservatoryCaseProgress.ShutterAligned) &&
-                                                  !footage.Has(ObservatoryCaseProgress.SignalSent) &&
+            ObservatoryCaseSiteKind.Darkroom => ManorBellRules.Applies(state) ? ManorBellRules.BellAtLibrary(caseState) : !caseState.Has(ObservatoryCaseProgress.PlateDeveloped),
+            ObservatoryCaseSiteKind.DomeShutter => caseState.Has(ObservatoryCaseProgress.PlateDeveloped) &&
+                                                  !caseState.Has(ObservatoryCaseProgress.ShutterAligned) &&
+                                                  (!ManorBellRules.Applies(state) || caseState.ManorBell.CarrierId is not null),
+            ObservatoryCaseSiteKind.DomeSignal => caseState.Has(ObservatoryCaseProgress.ShutterAligned) &&
+                                                  !caseState.Has(ObservatoryCaseProgress.SignalSent) &&
                                                   RailDepotCaseRules.DepartureBellTick(state) == 0 &&
                                                   (state.House.Style != HouseStyle.Observatory || ObservatoryRules.ShutterOpening(state, tickSeconds) >= 1f),
-            ObservatoryCaseSiteKind.WorkshopCrank => !footage.Has(ObservatoryCaseProgress.CrankTaken),
-            ObservatoryCaseSiteKind.GarageShutter => footage.Has(ObservatoryCaseProgress.CrankTaken) &&
-                                                    !footage.Has(ObservatoryCaseProgress.GarageOpened) &&
+            ObservatoryCaseSiteKind.WorkshopCrank => !caseState.Has(ObservatoryCaseProgress.CrankTaken),
+            ObservatoryCaseSiteKind.GarageShutter => caseState.Has(ObservatoryCaseProgress.CrankTaken) &&
+                                                    !caseState.Has(ObservatoryCaseProgress.GarageOpened) &&
                                                     InfirmaryCaseLiftRules.RequestedAt(state) == 0 &&
                                                     FloodedEstateHoistRules.StartedAt(state) == 0,
-            _ => footage.ExitReady(kind)
+            _ => caseState.ExitReady(kind)
         };
     }
 
