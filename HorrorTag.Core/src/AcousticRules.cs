@@ -55,7 +55,7 @@ public static class AcousticRules
         int variationSeed,
         FootstepGait gait)
     {
-        var (gain, tone, duration) = surface switch
+        var (pitch, volumeDb, strideLength) = surface switch
         {
             AcousticSurface.Wood => (0.94f, -11.5f, 1.60f),
             AcousticSurface.Carpet => (0.86f, -18f, 1.70f),
@@ -74,46 +74,46 @@ public static class AcousticRules
         // Permuted-congruential style mix: the top four bits choose a shift of 4 to 19, so nearby
         // seeds give unrelated bytes for the variations below.
         sequence = (sequence >> (int)(sequence >> 28) + 4) ^ sequence;
-        // Bytes 0, 8 and 24 of the mixed value drive gain, tone and duration, so each jitters on
-        // its own. Gain moves by at most ±0.035 and tone by at most ±0.9.
-        gain += SignedVariation(sequence, 0, 0.035f);
-        tone += SignedVariation(sequence, 8, 0.9f);
-        // Duration is jittered by a factor of up to ±3.5%, not by an offset, so short and long
-        // surfaces vary in proportion. For example, 1.60 becomes 1.544 to 1.656.
-        duration *= 1f + SignedVariation(sequence, 24, 0.035f);
+        // Bytes 0, 8 and 24 of the mixed value drive pitch, volume and stride length, so each
+        // jitters on its own. Pitch moves by at most ±0.035 and volume by at most ±0.9.
+        pitch += SignedVariation(sequence, 0, 0.035f);
+        volumeDb += SignedVariation(sequence, 8, 0.9f);
+        // Stride length is jittered by a factor of up to ±3.5%, not by an offset, so short and
+        // long surfaces vary in proportion. For example, 1.60 becomes 1.544 to 1.656.
+        strideLength *= 1f + SignedVariation(sequence, 24, 0.035f);
 
         // Gait adjustments are applied after the random variation, so a crouch on wood at seed
-        // variation zero gives gain 0.88, tone -17.5 and duration 1.44.
+        // variation zero gives pitch 0.88, volume -17.5 and stride length 1.44.
         switch (gait)
         {
             case FootstepGait.Crouch:
-                gain -= 0.06f;
-                tone -= 6f;
-                duration *= 0.90f;
+                pitch -= 0.06f;
+                volumeDb -= 6f;
+                strideLength *= 0.90f;
                 break;
             case FootstepGait.Walk:
                 break;
             case FootstepGait.Sprint:
-                gain += 0.04f;
-                tone += 3.5f;
-                duration *= 1.12f;
+                pitch += 0.04f;
+                volumeDb += 3.5f;
+                strideLength *= 1.12f;
                 break;
             case FootstepGait.Hunter:
-                gain -= 0.10f;
-                tone += 2.5f;
-                duration *= 1.18f;
+                pitch -= 0.10f;
+                volumeDb += 2.5f;
+                strideLength *= 1.18f;
                 break;
-            // Landing changes gain and tone only, so duration stays at the surface value plus
-            // jitter.
+            // Landing changes pitch and volume only, so stride length stays at the surface value
+            // plus jitter.
             case FootstepGait.Landing:
-                gain -= 0.12f;
-                tone += 5.5f;
+                pitch -= 0.12f;
+                volumeDb += 5.5f;
                 break;
             default:
                 throw new ArgumentOutOfRangeException(nameof(gait));
         }
 
-        return new FootstepAcoustics(gain, tone, duration);
+        return new FootstepAcoustics(pitch, volumeDb, strideLength);
     }
 
     public static RoomAcoustics RoomAt(int floor, Vector2 position) =>
@@ -180,21 +180,19 @@ public static class AcousticRules
         var wallBlocked = visibilityBlocked
             && (sealedThreshold || crossedDoors > 0 || !HouseGeometry.HasClearWallSpan(house, listenerFloor, listener,
                 source, allowServicePassage: false));
-        // sourceRoom is taken at the listener and targetRoom at the source; these names are used
-        // as they stand.
-        var sourceRoom = HouseGeometry.FindRoom(house, listenerFloor, listener);
-        var targetRoom = HouseGeometry.FindRoom(house, sourceFloor, source);
+        var listenerRoom = HouseGeometry.FindRoom(house, listenerFloor, listener);
+        var sourceRoom = HouseGeometry.FindRoom(house, sourceFloor, source);
         // Two positions outside any room do not count as the same room, because at least one side
         // must be inside a room.
-        var sameNamedRoom = floorSeparation == 0 && sourceRoom?.Kind == targetRoom?.Kind
-            && (sourceRoom is not null || targetRoom is not null);
+        var sameNamedRoom = floorSeparation == 0 && listenerRoom?.Kind == sourceRoom?.Kind
+            && (listenerRoom is not null || sourceRoom is not null);
         // Effective distance adds fixed penalties. For example, 10 units through one closed door
         // with sight blocked gives 10 + 7 + 4.5 = 21.5.
         var effectiveDistance = distance + floorSeparation * 14f + (visibilityBlocked ? 7f : 0f)
             + crossedDoors * 4.5f + ajarDoors * 2.25f + (sameNamedRoom ? 1.25f : 0f);
-        // The spatial offset carries only the penalties, not the straight-line distance, and
+        // The occlusion loss carries only the penalties, not the straight-line distance, and
         // weighs them more heavily than the effective distance does.
-        var spatialDistance = floorSeparation * 13.5f + (visibilityBlocked ? 10f : 0f)
+        var occlusionLoss = floorSeparation * 13.5f + (visibilityBlocked ? 10f : 0f)
             + crossedDoors * 7f + ajarDoors * 3.5f + (sameNamedRoom ? 1.5f : 0f);
         // Each obstruction can only lower the cutoff, because every step takes the minimum.
         // Dividing by the square root softens stacking: two closed doors give 1680/√2 ≈ 1188 Hz.
@@ -204,7 +202,7 @@ public static class AcousticRules
         if (crossedDoors > 0) cutoff = MathF.Min(cutoff, 1680f / MathF.Sqrt(crossedDoors));
         if (ajarDoors > 0) cutoff = MathF.Min(cutoff, AjarDoorCutoffHz / MathF.Sqrt(ajarDoors));
         if (floorSeparation > 0) cutoff = MathF.Min(cutoff, 820f / MathF.Sqrt(floorSeparation));
-        var propagation = new SoundPropagation(distance, 0f, spatialDistance, effectiveDistance, cutoff,
+        var propagation = new SoundPropagation(distance, 0f, occlusionLoss, effectiveDistance, cutoff,
             crossedDoors, floorSeparation, wallBlocked, false) { AjarDoorCount = ajarDoors };
         // Door emergence is only given when sound is not wall blocked and some door was crossed.
         // It reports the crossed door nearest the listener.

@@ -178,19 +178,19 @@ public sealed partial class AiDirector
                 hearingAvoidance = 4f;
             }
 
-            var doorlessPenalty = 0f;
+            var repeatPenalty = 0f;
             foreach (var recent in plan.RecentShelters)
             {
                 // Each occurrence in the recent list adds 1.2, so a spot chosen twice in the last
                 // three picks costs 2.4.
-                if (recent == spot.Id) doorlessPenalty += 1.2f;
+                if (recent == spot.Id) repeatPenalty += 1.2f;
             }
 
             // Bounded hash offset: only settles near-ties, never overcomes
             // real distance.
             var variety = (float)((uint)(seedState ^ spot.Id) % 100u) / 1000f;
 
-            var score = distance + (clearanceFromThreat + hearingAvoidance) + doorlessPenalty + variety;
+            var score = distance + (clearanceFromThreat + hearingAvoidance) + repeatPenalty + variety;
             if (score < bestScore)
             {
                 bestScore = score;
@@ -231,7 +231,7 @@ public sealed partial class AiDirector
         return (best, bestDistance);
     }
 
-    private static (ActorState? Noise, float Distance) NearestAudibleHunter(GameState state, ActorState hider, float hearingRadius)
+    private static (ActorState? Hunter, float Distance) NearestAudibleHunter(GameState state, ActorState hider, float hearingRadius)
     {
         ActorState? best = null;
         float bestDistance = float.MaxValue;

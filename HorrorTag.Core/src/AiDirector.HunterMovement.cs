@@ -300,7 +300,7 @@ public sealed partial class AiDirector
 
     private (Vector2 AimDirection, Vector2 NavigationDirection) SearchRooms(GameState state, ActorState hunter)
     {
-        if (GetNavigation(state) is null) { var random = Wander(hunter.Id, state.Tick); return (random, random); }
+        if (GetNavigation(state) is null) { var wander = Wander(hunter.Id, state.Tick); return (wander, wander); }
         var pathState = GetPathState(hunter);
         if (state.Tick < pathState.SearchDwellUntilTick)
         {

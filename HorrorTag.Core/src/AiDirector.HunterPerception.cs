@@ -78,14 +78,14 @@ public sealed partial class AiDirector
                 var archetype = HunterProfile.For(actor.HunterArchetype);
                 bool deliberateSightCue = incident.Kind is IncidentKind.LocationRevealed or IncidentKind.FlareIgnited;
                 bool sightCue = fixtureCue || incident.Kind is IncidentKind.NoiseDecoy or IncidentKind.FlareIgnited or IncidentKind.PropImpact;
-                bool noticedShelterExit = incident.Kind == IncidentKind.HideStateChanged && incident.Detail.StartsWith("Hidden ", StringComparison.Ordinal);
-                bool witnessedShelterEntry = noticedShelterExit
+                bool shelterEntered = incident.Kind == IncidentKind.HideStateChanged && incident.Detail.StartsWith("Hidden ", StringComparison.Ordinal);
+                bool witnessedShelterEntry = shelterEntered
                     && WitnessedShelterEntry(state, actor, plan, incident, distance);
-                bool arrivedAtStairWaypoint = noticedShelterExit && distance <= StairWaypointReachRadius;
-                SoundPropagation leftHideAcoustics = arrivedAtStairWaypoint
+                bool nearbyShelterEntry = shelterEntered && distance <= StairWaypointReachRadius;
+                SoundPropagation entrySound = nearbyShelterEntry
                     ? AcousticRules.Propagation(state.House, actor.Floor, actor.Position, floor, incident.Position, 6f)
                     : default;
-                bool confirmedShelterExitAtArrivalFloor = arrivedAtStairWaypoint && leftHideAcoustics.IsAudible && !leftHideAcoustics.IsMuffled;
+                bool clearlyHeardEntry = nearbyShelterEntry && entrySound.IsAudible && !entrySound.IsMuffled;
                 // Fixture, flare and sight-like cues use fixed or capped acoustic ranges. Uncapped
                 // sight-like cues fall back to hearing radius scaled by archetype and strength.
                 // Deliberate reveals need sight, range and line of sight. Anything else uses plain
@@ -115,7 +115,7 @@ public sealed partial class AiDirector
                 // terms are +0.16 and -0.09 on top of the tolerance. The result stays within 0.25
                 // to 0.9.
                 float heardConfidence = Math.Clamp(CaseHoldTolerance + strength * 0.16f - distance / MathF.Max(1f, profile.HearingRadius * strength) * 0.18f, 0.25f, 0.9f);
-                bool shelterNoise = !witnessedShelterEntry && (confirmedShelterExitAtArrivalFloor || incident.Kind == IncidentKind.HiderRattle);
+                bool shelterNoise = !witnessedShelterEntry && (clearlyHeardEntry || incident.Kind == IncidentKind.HiderRattle);
                 // Shelter noises are blurred by a radius of 0.65 plus 0.06 per unit of distance;
                 // at distance 10 that is 1.25. The offset is seeded, so it is stable per hunter,
                 // source and tick.

@@ -4,7 +4,7 @@ namespace HorrorTag.Core;
 
 public sealed partial class AiDirector
 {
-    private (Vector2 Movement, Vector2 Mouse)? DecideSurvivalMissionMovement(
+    private (Vector2 Movement, Vector2 Aim)? DecideSurvivalMissionMovement(
         GameState state,
         ActorState actor)
     {
@@ -118,7 +118,7 @@ public sealed partial class AiDirector
         }
         return null;
 
-        (Vector2 Movement, Vector2 Mouse) Approach(MissionSite site)
+        (Vector2 Movement, Vector2 Aim) Approach(MissionSite site)
         {
             if (MissionRules.CanReach(state, actor, site))
                 return (Vector2.Zero, SafeNormalize(site.Position - actor.Position));
@@ -135,7 +135,7 @@ public sealed partial class AiDirector
          (mission.KeyFound && MissionRules.ReachableKeyDoor(state, actor) is not null) ||
          MissionRules.ReachableMechanism(state, actor) >= 0);
 
-    private (Vector2 Movement, Vector2 Mouse)? TryFollowSprintTrack(
+    private (Vector2 Movement, Vector2 Aim)? TryFollowSprintTrack(
         GameState state,
         ActorState hunter,
         HunterPlan plan)
@@ -579,10 +579,10 @@ public sealed partial class AiDirector
                (ascending ? local.Y <= 2.8f : local.Y >= -2.8f);
     }
 
-    private (Vector2 Movement, Vector2 Mouse) ApplyStuckRecovery(
+    private (Vector2 Movement, Vector2 Aim) ApplyStuckRecovery(
         GameState state,
         ActorState hunter,
-        (Vector2 Movement, Vector2 Mouse) intent)
+        (Vector2 Movement, Vector2 Aim) intent)
     {
         var path = GetPathState(hunter);
         var verifiedUnavailable = path.RouteUnavailable &&
@@ -597,7 +597,7 @@ public sealed partial class AiDirector
             return intent;
         }
         if (state.Tick < path.RecoveryUntilTick)
-            return (path.RecoveryDirection, intent.Mouse);
+            return (path.RecoveryDirection, intent.Aim);
 
         // Moving more than 0.3 units, or changing floor, counts as progress. Moving more than 2
         // units from the last recovery origin also forgets earlier recovery attempts.
@@ -634,8 +634,8 @@ public sealed partial class AiDirector
         // The stuck timer must build to 0.7 s before recovery starts. It resets whenever it fires,
         // so each recovery needs a fresh 0.7 s.
         path.StuckTime += 1f / _tickRate;
-        const float blockedBeforeListening = 0.7f;
-        if (path.StuckTime < blockedBeforeListening)
+        const float stuckDelay = 0.7f;
+        if (path.StuckTime < stuckDelay)
             return intent;
         path.StuckTime = 0;
         if (state.Tick < path.RecoverySuppressedUntilTick)
@@ -696,7 +696,7 @@ public sealed partial class AiDirector
         path.Path = null;
         path.ActiveStairId = 0;
         path.RouteUnavailable = false;
-        return (path.RecoveryDirection, intent.Mouse);
+        return (path.RecoveryDirection, intent.Aim);
     }
 
     private static Vector2 FindRecoveryDirection(

@@ -178,13 +178,13 @@ public static class FuseCircuitRules
             var panel = FindPanel(house, layout, floor); if (panel is null) continue;
             // Falls back to the origin when no staircase touches this floor, so lights are then
             // ranked by nearness to the panel-to-origin line.
-            var stair = house.Staircases.Values.Where(stair => stair.LowerFloor == floor || stair.UpperFloor == floor)
+            var stairPosition = house.Staircases.Values.Where(stair => stair.LowerFloor == floor || stair.UpperFloor == floor)
                 .MinBy(stair => Vector2.DistanceSquared(stair.Position, panel.Value))?.Position
                 ?? Vector2.Zero;
             var route = new List<Vector2> { panel.Value };
-            var ids = navigation?.FindPath(panel.Value, floor, stair, floor);
+            var ids = navigation?.FindPath(panel.Value, floor, stairPosition, floor);
             if (ids is not null) route.AddRange(ids.Select(id => navigation!.GetWaypoint(id).Position));
-            route.Add(stair);
+            route.Add(stairPosition);
             // Lookout lamps and case beacons are never wired to a fuse, and ties on distance go to
             // the lower light id so installs repeat exactly.
             var lightIds = house.Lights.Values.Where(light => light.Floor == floor &&

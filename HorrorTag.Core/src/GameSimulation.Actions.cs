@@ -16,7 +16,7 @@ public sealed partial class GameSimulation
         // The relic drop is tried before the loose-prop action. If it succeeds, the short-circuit
         // skips the prop action. A true result also blocks Interact below, so the same press
         // cannot pick something straight back up.
-        var tookRelic = (command.DropProp && actor.Team == Team.Hider && DropRitualRelic(actor))
+        var handledCarry = (command.DropProp && actor.Team == Team.Hider && DropRitualRelic(actor))
             || ((command.DropProp || command.ThrowProp) && HandleLoosePropAction(actor, command));
         // While a relic is held, the flashlight toggle is refused and the flashlight state stays
         // unchanged.
@@ -40,7 +40,7 @@ public sealed partial class GameSimulation
         // Slam takes precedence over Interact. If a hider sends both, only the slam is attempted.
         if (command.SlamDoor && actor.Team == Team.Hider)
             TrySlamDoor(actor, shoveHunter: true);
-        else if (command.Interact && !tookRelic)
+        else if (command.Interact && !handledCarry)
         {
             // A bot hunter with a planned inspection uses it instead of the general world
             // interaction. Otherwise the case-bot interaction gets first claim on the press.

@@ -182,10 +182,10 @@ public sealed partial class GameSimulation
             // before a standing position.
             if (director.Stage >= HauntingStage.Manifestation
                 && HorrorDirectorRules.FindRoomWatcher(State, candidate,
-                    director.Players.GetValueOrDefault(candidate.Id)?.LastWatcherPosition) is { } room)
+                    director.Players.GetValueOrDefault(candidate.Id)?.LastWatcherPosition) is { } roomWatcher)
             {
-                watcherPosition = room.Item1;
-                pose = room.Item2;
+                watcherPosition = roomWatcher.Item1;
+                pose = roomWatcher.Item2;
                 watcherTarget = candidate;
                 break;
             }
@@ -202,24 +202,24 @@ public sealed partial class GameSimulation
         {
             return;
         }
-        if (!director.Players.TryGetValue(watcherTarget.Id, out PlayerHorrorState? state))
+        if (!director.Players.TryGetValue(watcherTarget.Id, out PlayerHorrorState? playerState))
         {
-            state = new PlayerHorrorState();
-            director.Players[watcherTarget.Id] = state;
+            playerState = new PlayerHorrorState();
+            director.Players[watcherTarget.Id] = playerState;
         }
         if (pose == WatcherPose.Standing
             && State.House.Layout is { } layout
-            && (uint)(layout.Seed + state.WatcherAppearances) % 3u == 0u
+            && (uint)(layout.Seed + playerState.WatcherAppearances) % 3u == 0u
             && HorrorDirectorRules.FindCornerWatcherPosition(State, watcherTarget, watcherPosition.Value)
                 is { } cornerPosition
-            && (!state.LastWatcherPosition.HasValue
-                || Vector2.DistanceSquared(state.LastWatcherPosition.Value, cornerPosition) >= 6.25f))
+            && (!playerState.LastWatcherPosition.HasValue
+                || Vector2.DistanceSquared(playerState.LastWatcherPosition.Value, cornerPosition) >= 6.25f))
         {
             watcherPosition = cornerPosition;
         }
-        state.WatcherAppearances++;
-        state.WatcherCooldown = 38f;
-        state.LastWatcherPosition = watcherPosition;
+        playerState.WatcherAppearances++;
+        playerState.WatcherCooldown = 38f;
+        playerState.LastWatcherPosition = watcherPosition;
         director.ActiveWatcher = new WatcherEventState
         {
             TargetActorId = watcherTarget.Id,
@@ -301,13 +301,13 @@ public sealed partial class GameSimulation
         {
             return;
         }
-        ActorState[] hunters = State.Actors.Values.Where(actor => actor.Team == Team.Hider
+        ActorState[] hiders = State.Actors.Values.Where(actor => actor.Team == Team.Hider
             && actor.Condition != ActorCondition.Captured).ToArray();
-        if (hunters.Length == 0)
+        if (hiders.Length == 0)
         {
             return;
         }
-        ActorState target = hunters[_random.Next(hunters.Length)];
+        ActorState target = hiders[_random.Next(hiders.Length)];
         int choice = _random.Next(3);
         switch (choice)
         {
@@ -337,7 +337,7 @@ public sealed partial class GameSimulation
             }
             default:
             {
-                ActorState[] collapseTargets = hunters.Where(CanStartFloorCollapse).ToArray();
+                ActorState[] collapseTargets = hiders.Where(CanStartFloorCollapse).ToArray();
                 if (collapseTargets.Length > 0)
                 {
                     TryStartFloorCollapse(collapseTargets[_random.Next(collapseTargets.Length)].Id);

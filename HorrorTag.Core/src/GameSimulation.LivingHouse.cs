@@ -22,7 +22,7 @@ public sealed partial class GameSimulation
         {
             // Elapsed is taken before it advances so StagedScareRules can compare the previous and
             // current time of this tick.
-            var finishedScareTime=active.Elapsed;
+            var elapsedBeforeTick=active.Elapsed;
             if(PracticalScareRules.IsPractical(active.Kind))
                 AdvancePracticalScare(active);
             else
@@ -36,7 +36,7 @@ public sealed partial class GameSimulation
                         : active.Kind==HauntingKind.ShelterSearch
                             ? !State.Actors.TryGetValue(active.TargetActorId,out var searcher)||searcher.HiddenSpotId!=active.PropId||searcher.Team!=Team.Hider
                             : active.Kind==HauntingKind.DoorPressure&&(!State.House.Doors.TryGetValue(active.PropId,out var pressuredDoor)||pressuredDoor.IsOpen||pressuredDoor.HasFallen||pressuredDoor.IsSealed);
-            if(active.Elapsed>=active.Duration||!StagedScareRules.CanContinue(State,active,finishedScareTime)||scareIsInvalid)
+            if(active.Elapsed>=active.Duration||!StagedScareRules.CanContinue(State,active,elapsedBeforeTick)||scareIsInvalid)
             {
                 // Passage warnings only apply their outcome when they ran their full duration. A
                 // warning cut short by invalidation or the staged rules just ends.
@@ -363,9 +363,9 @@ public sealed partial class GameSimulation
             HousePropKind.GarageCar or HousePropKind.Boiler =>1.5f,
             HousePropKind.Bathtub or HousePropKind.Toilet =>.68f,
             _ =>1.1f};
-        var structures=State.House;
+        var house=State.House;
         var floor=prop.Floor;
-        if(structures.Layout is {} layout)
+        if(house.Layout is {} layout)
         {
             var geometry=layout.GeometryOn(floor);
             foreach(var wall in geometry.Walls)
@@ -375,7 +375,7 @@ public sealed partial class GameSimulation
             foreach(var fixture in geometry.Props)
                 HitBox(fixture.Position,fixture.HalfExtents,0,PropObstacleHeight(fixture.Kind),null);
         }
-        foreach(var door in structures.Doors.Values)
+        foreach(var door in house.Doors.Values)
         {
             if(door.Floor!=floor)continue;
             var half=HouseGeometry.SealedDoorHalfExtents(door);
@@ -383,14 +383,14 @@ public sealed partial class GameSimulation
             // the full height.
             HitBox(door.Position,half,door.IsOpen||door.HasFallen?2.75f:0,3.46f,null);
         }
-        foreach(var spot in structures.HideSpots.Values)
+        foreach(var spot in house.HideSpots.Values)
         {
             if(spot.Floor!=floor)continue;
             // Spots under furniture block up to 0.78 units, other hide spots up to 2.1 units.
             HitBox(spot.Position,spot.FootprintHalfExtents,0,
                 spot.Kind==HideSpotKind.Under ?.78f:2.1f,null);
         }
-        foreach(var staircase in structures.Staircases.Values)
+        foreach(var staircase in house.Staircases.Values)
         {
             if(!staircase.Connects(floor))continue;
             HitBox(staircase.Position,staircase.CutoutHalfExtents,0,3.46f,null);

@@ -311,7 +311,7 @@ public sealed partial class GameSimulation
                 return landmarkRoom == candidate.A?.RoomId || landmarkRoom == candidate.B?.RoomId;
             })
             .ThenBy(_ => random.Next(int.MaxValue)).ToArray();
-        int keyDoorId = 0; int keyRoom = key.RoomId; int shortcut = 0;
+        int keyDoorId = 0; int keyRoom = key.RoomId; int shortcutDoorId = 0;
         foreach (var candidate in candidates)
         {
             var (door, a, b) = candidate;
@@ -338,11 +338,11 @@ public sealed partial class GameSimulation
                 keyRoom = landmarkRoom == a!.Value.RoomId ? a.Value.RoomId : b!.Value.RoomId;
                 continue;
             }
-            shortcut = door.Id;
+            shortcutDoorId = door.Id;
             break;
         }
         State.Mission = new SurvivalMissionState { Key = key, KeyDoorId = keyDoorId, KeyDoorRoomId = keyRoom,
-            ShortcutDoorId = shortcut };
+            ShortcutDoorId = shortcutDoorId };
         ScaleSurvivalMission();
     }
 

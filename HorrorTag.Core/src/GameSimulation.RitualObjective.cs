@@ -33,7 +33,7 @@ public sealed partial class GameSimulation
         var outbuildings = State.House.Style == HouseStyle.Outbuildings;
         // This takes the room of the first relic that spawns on the ground floor. First throws if
         // every relic spawns upstairs.
-        var groundRelic = layout.Rooms.Single(room => room.Id == relics.First(relic => relic.SpawnFloor == 0).SpawnRoomId);
+        var groundRelicRoom = layout.Rooms.Single(room => room.Id == relics.First(relic => relic.SpawnFloor == 0).SpawnRoomId);
         var exitPosition = EscapeRules.ExitPosition(layout);
         var alternatePair = outbuildings ? null : FindRitualCircleChoices(layout, navigation, exitPosition);
         // Without an alternate pair, the anchor is a ground-floor room with a Y centre of opposite
@@ -41,7 +41,7 @@ public sealed partial class GameSimulation
         // two standing entrances are tried first.
         var anchor = alternatePair is { } alternates ? alternates.Anchor : layout.Rooms.Where(room => room.Floor == 0 && (outbuildings
             ? room.Kind == MansionRoomKind.RitualRoom
-            : room.Kind != MansionRoomKind.GuestLanding && room.Center.Y * groundRelic.Center.Y < 0))
+            : room.Kind != MansionRoomKind.GuestLanding && room.Center.Y * groundRelicRoom.Center.Y < 0))
             .OrderByDescending(room => CountStandingEntrances(room) >= 2)
             .ThenBy(_ => random.Next(2048))
             .SelectMany(room => RitualApproachOffsets.Select(offset => (room, room.Center + offset)))

@@ -17,9 +17,9 @@ public sealed partial class GameSimulation
 
     private MansionRoom? FindFalseBellRoom(ActorState target)
     {
-        var contextualOrigin = HouseGeometry.FindRoom(State.House, target.Floor, target.Position);
+        var targetRoom = HouseGeometry.FindRoom(State.House, target.Floor, target.Position);
         return (from room in State.House.Layout.Rooms
-                where room.Floor == target.Floor && room.Id != contextualOrigin?.Id && room.Size.Y > 5.0f
+                where room.Floor == target.Floor && room.Id != targetRoom?.Id && room.Size.Y > 5.0f
                 let distance = Vector2.DistanceSquared(room.Center, target.Position)
                 where distance > 16.0f && distance < 380.0f
                 let sound = AcousticRules.Propagation(State.House, target.Floor, target.Position, room.Floor, room.Center, 39.0f)
@@ -97,7 +97,7 @@ public sealed partial class GameSimulation
         Emit(IncidentKind.TeamPing, source, sourceActorId: sender.Id, detail: kind.ToString(), floor: sender.Floor);
     }
 
-    private bool CanHoldCaseJointRole(Guid? id, CaseJointRole role) => id is { } value && State.Actors.TryGetValue(value, out var role_actor) && CaseJointWorkRules.CanHold(State, role_actor, role);
+    private bool CanHoldCaseJointRole(Guid? id, CaseJointRole role) => id is { } value && State.Actors.TryGetValue(value, out var actor) && CaseJointWorkRules.CanHold(State, actor, role);
 
     private static void ClipSweepAgainstBox(Vector2 center, Vector2 half, float bottom, float top, ActorState? actor, float radius, Vector3 start, Vector3 delta, ref float hitTime, ref ActorState? target)
     {

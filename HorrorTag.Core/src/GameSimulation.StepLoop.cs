@@ -217,7 +217,7 @@ public sealed partial class GameSimulation
                 .ToArray();
             // If the floor has no eligible rooms, rooms.Length is zero and this modulo throws.
             var roomIndex = index / layout.Floors % rooms.Length;
-            var railDepotFloor = RailDepotCaseRules.Applies(State);
+            var railDepotCase = RailDepotCaseRules.Applies(State);
             foreach (var offset in new[] { Vector2.Zero, Vector2.UnitX, -Vector2.UnitX, Vector2.UnitY, -Vector2.UnitY })
             {
                 for (var attempt = 0; attempt < rooms.Length; attempt++)
@@ -227,7 +227,7 @@ public sealed partial class GameSimulation
                     // The negative margin keeps the spawn point at least 0.38 inside the room
                     // walls.
                     if (room.Contains(candidate, -0.38f) && CanSpawnAt(floor, candidate) &&
-                        (!railDepotFloor || HouseGeometry.HasWalkableSegment(State.House, floor, candidate, candidate)))
+                        (!railDepotCase || HouseGeometry.HasWalkableSegment(State.House, floor, candidate, candidate)))
                         return candidate;
                 }
             }
@@ -408,12 +408,12 @@ public sealed partial class GameSimulation
         var backupFloor = _config.SurvivalMissions
             ? null
             : SelectBackupCircuit(layout, mainSeal);
-        var backupDistrictRoom = backupFloor is null
+        var backupCircuitRoom = backupFloor is null
             ? null
             : EscapeRules.BackupCircuitRoom(
                 State.House,
                 State.House.FuseCircuits[backupFloor.Value]);
-        var backupRoomId = backupDistrictRoom?.Id;
+        var backupRoomId = backupCircuitRoom?.Id;
         // On a single-floor layout, Math.Min makes the backup seal share floor 0 but it must still
         // be a different room, and it is kept out of the backup circuit room.
         var backupSeal = preferredRooms.First(entry =>

@@ -43,9 +43,9 @@ public sealed partial class GameSimulation
     private void EndRound(RoundPhase result, string detail)
     {
         State.HorrorDirector.ActiveWatcher = null;
-        if (State.HorrorDirector.ActiveHaunting is { Kind: HauntingKind.BlackoutFigure } finishedSignature
-            && State.House.Lights.TryGetValue(finishedSignature.PropId, out var restoredSignatureLight))
-            restoredSignatureLight.IsOn = !FuseCircuitRules.IsUnpowered(State.House, restoredSignatureLight) && IsNormallyLit(restoredSignatureLight);
+        if (State.HorrorDirector.ActiveHaunting is { Kind: HauntingKind.BlackoutFigure } blackout
+            && State.House.Lights.TryGetValue(blackout.PropId, out var blackoutLight))
+            blackoutLight.IsOn = !FuseCircuitRules.IsUnpowered(State.House, blackoutLight) && IsNormallyLit(blackoutLight);
         State.HorrorDirector.ActiveHaunting = null;
         State.SprintTracks.Clear();
         State.Flares.Clear();
@@ -421,7 +421,7 @@ public sealed partial class GameSimulation
     {
         var door = DoorInteractionRules.FindDoor(State, actor, FixtureClearance,
             closedOnly: false, includeWalled: false,
-            from => from.IsOpen && !from.IsLocked && !from.IsBarricaded);
+            candidate => candidate.IsOpen && !candidate.IsLocked && !candidate.IsBarricaded);
         if (door is null) return;
         var onward = door.Position + DoorInteractionRules.SlamDirection(actor, door) * 0.8f;
         var room = HouseGeometry.FindRoom(State.House, door.Floor, onward);
@@ -530,14 +530,14 @@ public sealed partial class GameSimulation
         var startIndex = new DeterministicRandom((int)mix).Next(closable.Length);
         for (var offset = 0; offset < closable.Length; offset++)
         {
-            var doorAlias = closable[(startIndex + offset) % closable.Length];
+            var door = closable[(startIndex + offset) % closable.Length];
             // A door qualifies only if closing it keeps a doorway standing, keeps every room
             // connected and keeps the objectives reachable; if none qualifies, the warning stays
             // spent for the round.
-            if (!LivingHouseRules.HasStandingDoorway(State.House, doorAlias)
-                || !LivingHouseRules.AllRoomsConnected(State.House, doorAlias.Id)
-                || !KeepsVersusObjectivesAfterClosing(doorAlias)) continue;
-            StartHaunting(HauntingKind.PassageShift, Guid.Empty, doorAlias.Position, doorAlias.Floor, doorAlias.Id);
+            if (!LivingHouseRules.HasStandingDoorway(State.House, door)
+                || !LivingHouseRules.AllRoomsConnected(State.House, door.Id)
+                || !KeepsVersusObjectivesAfterClosing(door)) continue;
+            StartHaunting(HauntingKind.PassageShift, Guid.Empty, door.Position, door.Floor, door.Id);
             return true;
         }
         return false;

@@ -62,7 +62,7 @@ public sealed partial class GameSimulation
         var actorId = current.ActorFor(role);
         // A station held by someone else is refused, but revalidated claims are still saved so
         // claims that are no longer valid get cleared.
-        if (actorId is { } otheredId && otheredId != actor.Id)
+        if (actorId is { } otherId && otherId != actor.Id)
         {
             caseState.JointWork = current;
             RejectAction(actor, "A teammate is already holding this station.");

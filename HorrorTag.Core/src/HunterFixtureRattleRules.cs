@@ -20,7 +20,7 @@ public static class HunterFixtureRattleRules
         if (aim.LengthSquared() < 0.001f) aim = hunter.Facing;
         if (!float.IsFinite(aim.LengthSquared()) || aim.LengthSquared() < 0.001f) return null;
         var direction = Vector2.Normalize(aim);
-        var bestAperture = float.PositiveInfinity;
+        var bestScore = float.PositiveInfinity;
         RattledFixture? best = null;
         foreach (var fixture in FixturesOnFloor(state.House, hunter.Floor))
         {
@@ -34,10 +34,10 @@ public static class HunterFixtureRattleRules
             if (alignment < 0.79f) continue;
             // Each unit of misalignment costs 12 units of distance. Example: 2 units away at
             // alignment 0.9 scores 3.2, which loses to 3 units away when dead ahead.
-            var aperture = distance + (1 - alignment) * 12f;
+            var score = distance + (1 - alignment) * 12f;
             // The line-of-sight test runs last because it is the costliest check.
-            if (aperture >= bestAperture || !CanSeeFixture(state.House, hunter.Position, fixture)) continue;
-            best = fixture; bestAperture = aperture;
+            if (score >= bestScore || !CanSeeFixture(state.House, hunter.Position, fixture)) continue;
+            best = fixture; bestScore = score;
         }
         return best;
     }

@@ -47,9 +47,9 @@ public static class HunterSignatureRules
         if (state.Phase != RoundPhase.Hunting || hunter.Team != Team.Haunted || hunter.HunterArchetype != HunterArchetype.Wraith ||
             !hunter.CanAct || !hunter.CanSeeAt(state.Tick) || hunter.IsCrouching || hunter.IsInFallSequence ||
             hunter.WraithCling.HasValue || hunter.VeiledUntilTick > state.Tick) return null;
-        var length = aim.LengthSquared();
-        if (!float.IsFinite(length)) return null;
-        var direction = length >= 0.001f ? aim : hunter.Facing;
+        var lengthSquared = aim.LengthSquared();
+        if (!float.IsFinite(lengthSquared)) return null;
+        var direction = lengthSquared >= 0.001f ? aim : hunter.Facing;
         if (!float.IsFinite(direction.LengthSquared()) || direction.LengthSquared() < 0.001f) return null;
         var origin = hunter.Position;
         // The dash always covers the full 3.6 units along the aim, or along facing when the aim is
@@ -127,9 +127,9 @@ public static class HunterSignatureRules
                 toTrack.LengthSquared() is < 0.49f or >= ListenRange * ListenRange) continue;
             var heard = AcousticRules.Propagation(state.House, hunter.Floor, hunter.Position,
                 track.Floor, track.Position, ListenRange);
-            var distance = ListenRange - heard.EffectiveDistance;
-            if (!heard.IsAudible || distance <= best) continue;
-            best = distance;
+            var perceivedRange = ListenRange - heard.EffectiveDistance;
+            if (!heard.IsAudible || perceivedRange <= best) continue;
+            best = perceivedRange;
             // Snaps the bearing to one of 8 compass directions; for example 30 degrees rounds to
             // 45 degrees and gives (0.707, 0.707).
             var step = MathF.Round(MathF.Atan2(toTrack.Y, toTrack.X) / (MathF.PI / 4f)) * (MathF.PI / 4f);

@@ -78,8 +78,8 @@ public static class ManorBellRules
     /// </summary>
     public static bool CanReach(GameState state, ActorState actor, PracticalScareFixture hatch)
     {
-        var room = HouseGeometry.FindRoom(state.House, actor.Floor, actor.Position)?.Id;
-        return room == hatch.RoomId
+        var roomId = HouseGeometry.FindRoom(state.House, actor.Floor, actor.Position)?.Id;
+        return roomId == hatch.RoomId
             && MissionRules.CanReach(state, actor, new MissionSite(hatch.RoomId, hatch.Floor, Controls(hatch)))
             && HouseGeometry.HasLineOfSight(
                 state.House, hatch.Floor, actor.Position, hatch.Position, false);

@@ -143,18 +143,18 @@ public static class ObservatoryCaseRules
     /// </summary>
     internal static bool ProtectsFloor(GameState state, int floor, Vector2 point)
     {
-        static bool shaftControl(ObservatoryCaseSite site, int floor, Vector2 point) =>
+        static bool nearSite(ObservatoryCaseSite site, int floor, Vector2 point) =>
             site.Floor == floor && Vector2.DistanceSquared(site.Position, point) <= ShaftControlRadius * ShaftControlRadius;
-        static bool bellFixture(PracticalScareFixture hatch, int floor, Vector2 point) =>
+        static bool nearHatchControls(PracticalScareFixture hatch, int floor, Vector2 point) =>
             hatch.Floor == floor && Vector2.DistanceSquared(ManorBellRules.Controls(hatch), point) <= ShaftControlRadius * ShaftControlRadius;
-        if (state.ObservatoryCase?.Sites.Any(site => shaftControl(site, floor, point)) == true)
+        if (state.ObservatoryCase?.Sites.Any(site => nearSite(site, floor, point)) == true)
             return true;
         if (!ManorBellRules.HasDumbwaiter(state))
             return false;
         // HasDumbwaiter is expected to guarantee that the layout and both hatches exist; the
         // null-forgiving accesses throw otherwise.
         PracticalScareFixtures fixtures = state.House.Layout!.PracticalFixtures;
-        return bellFixture(fixtures.UpperHatch!.Value, floor, point) ||
-               bellFixture(fixtures.LowerHatch!.Value, floor, point);
+        return nearHatchControls(fixtures.UpperHatch!.Value, floor, point) ||
+               nearHatchControls(fixtures.LowerHatch!.Value, floor, point);
     }
 }

@@ -111,7 +111,7 @@ public static class ThresholdPursuitRules {
         // While running, the check covers only the short stretch the haunting crosses in the next
         // .18 s rather than the whole route.
         var chasePosition = elapsed is { } seconds ? route.At(Progress(seconds + .18f)) : route.Corner;
-        const float totemRadius = 4.2f;
+        const float hunterRadius = 4.2f;
         foreach (var actor in state.Actors.Values) {
             if (actor.Floor != floor || actor.Condition is ActorCondition.Captured or ActorCondition.Escaped) continue;
             // Only before the event starts, a seeing human hider within 12 units who has clear
@@ -119,7 +119,7 @@ public static class ThresholdPursuitRules {
             if (elapsed is null && !actor.IsBot && actor.Team == Team.Hider && actor.HiddenSpotId is null && actor.CanSeeAt(state.Tick) && Vector2.DistanceSquared(actor.Position, route.Origin) < 144f && HasClearSight(state.House, floor, actor.Position, route.Origin)) return false;
             // Haunted actors keep a 4.2 radius from the whole route at all times. Others need .8
             // before the start and 1.19 from the current stretch while it runs.
-            var personalRadius = actor.Team == Team.Haunted ? totemRadius : elapsed is null ? .8f : 1.19f;
+            var personalRadius = actor.Team == Team.Haunted ? hunterRadius : elapsed is null ? .8f : 1.19f;
             var distance = actor.Team != Team.Haunted && elapsed is not null
                 ? SegmentDistanceSquared(actor.Position, position, chasePosition)
                 : MathF.Min(SegmentDistanceSquared(actor.Position, route.Origin, route.Corner), SegmentDistanceSquared(actor.Position, route.Corner, route.Approach));
