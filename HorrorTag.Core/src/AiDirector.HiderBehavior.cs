@@ -130,8 +130,7 @@ public sealed partial class AiDirector
         if (shelter is not null)
         {
             plan.CurrentShelter = shelter.Id;
-            var goal = shelter.InteractionPosition;
-            plan.WanderGoal = goal;
+            plan.WanderGoal = shelter.InteractionPosition;
             // About six seconds of ticks, at least one so a zero or tiny tick rate still yields a
             // future deadline.
             plan.WanderGoalDeadlineTick = state.Tick + Math.Max(1, (int)(_tickRate * 6f));
@@ -154,8 +153,7 @@ public sealed partial class AiDirector
         foreach (var spot in state.House.HideSpots.Values)
         {
             if (spot.Floor != hider.Floor) continue;
-            var blocked = HidingRules.IsPositionBlocked(state.House, spot.Floor, spot.HiddenPosition, spot.Id);
-            if (blocked) continue;
+            if (HidingRules.IsPositionBlocked(state.House, spot.Floor, spot.HiddenPosition, spot.Id)) continue;
             if (!HidingRules.HasActorClearance(state, hider, spot.Floor, spot.HiddenPosition)) continue;
 
             var target = spot.InteractionPosition;
@@ -167,10 +165,9 @@ public sealed partial class AiDirector
             var clearanceFromThreat = 0f;
             if (immediateThreat is not null)
             {
-                var threat = immediateThreat;
                 // Only spots within 10 units of the threat are penalised, linearly: a spot 3 units
                 // from the hunter adds 7, one 12 away adds nothing.
-                clearanceFromThreat = Math.Max(0f, 10f - Vector2.Distance(threat.Position, target));
+                clearanceFromThreat = Math.Max(0f, 10f - Vector2.Distance(immediateThreat.Position, target));
             }
             var hearingAvoidance = 0f;
             if (audibleThreat is { } loud && Vector2.Distance(loud.Position, target) < 4f)
@@ -271,10 +268,9 @@ public sealed partial class AiDirector
             var directDistance = Vector2.Distance(hider.Position, incident.Position);
             const float hiderMaxTempt = 17.5f;
             if (directDistance > hiderMaxTempt) continue;
-            var distance = directDistance;
-            if (distance < bestDistance)
+            if (directDistance < bestDistance)
             {
-                bestDistance = distance;
+                bestDistance = directDistance;
                 var floor = hider.Floor;
                 // The cue takes the floor of the actor that caused it when known; otherwise it is
                 // assumed to be on the hider's own floor.

@@ -333,8 +333,7 @@ public sealed partial class AiDirector
             return (Vector2.Zero, SafeNormalize(target - hunter.Position));
         }
 
-        var layoutFloors = state.House.Layout?.Floors ?? (state.House.Staircases.Count == 0 ? 1 : state.House.Staircases.Values.Max(stair => stair.UpperFloor) + 1);
-        var floorCount = layoutFloors;
+        var floorCount = state.House.Layout?.Floors ?? (state.House.Staircases.Count == 0 ? 1 : state.House.Staircases.Values.Max(stair => stair.UpperFloor) + 1);
         var patrolFloor = hunter.Floor;
         // After two completed searches on a floor, patrol moves one floor in the current
         // direction, bouncing at the top and bottom floors.

@@ -470,8 +470,7 @@ public sealed partial class AiDirector
             return (RouteToward(state, hunter, flight.Landing(targetFloor, 3.3f), targetFloor), 1f);
         }
 
-        var maneuver = ChoosePursuitManeuver(state, hunter, plan, contact, ahead);
-        if (maneuver is { } orbitTarget)
+        if (ChoosePursuitManeuver(state, hunter, plan, contact, ahead) is { } orbitTarget)
             return (orbitTarget, hunter.HunterArchetype == HunterArchetype.Poltergeist ? 0.7f : 1f);
 
         var routed = RouteToward(state, hunter, contact.Position, contact.Floor);

@@ -122,8 +122,7 @@ public sealed partial class AiDirector
         {
             if (MissionRules.CanReach(state, actor, site))
                 return (Vector2.Zero, SafeNormalize(site.Position - actor.Position));
-            var direction = RouteToward(state, actor, site.Position, site.Floor);
-            return ToIntent(direction);
+            return ToIntent(RouteToward(state, actor, site.Position, site.Floor));
         }
     }
 

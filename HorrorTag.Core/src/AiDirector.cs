@@ -108,9 +108,8 @@ public sealed partial class AiDirector
         // A clinging wraith skips every other rule, including case orders and collapse avoidance.
         if (actor.WraithCling is { } wraithCling)
                 return DecideWraithSurfaceMovement(state, actor, wraithCling);
-        var caseBotCommand = DecideCaseBotOrder(state, actor);
         // A case-bot order result, even Idle, overrides the team logic.
-        if (caseBotCommand is { } caseBotOrderCommand) return caseBotOrderCommand;
+        if (DecideCaseBotOrder(state, actor) is { } caseBotOrderCommand) return caseBotOrderCommand;
         var intent = actor.Team == Team.Haunted ?
             ToIntent(DecideHauntedMovement(state, actor)) :
             ToIntent(DecideHiderMovement(state, actor));
@@ -370,8 +369,7 @@ public sealed partial class AiDirector
 
         if (DecideHiderSupportMovement(state, hider) is { } supportIntent)
             return supportIntent;
-        var noiseCue = NearestInterestingNoise(state, hider, plan);
-        if (noiseCue is { } cue)
+        if (NearestInterestingNoise(state, hider, plan) is { } cue)
         {
             return InvestigateNoise(state, hider, plan, cue, immediateThreat, audibleThreat);
         }

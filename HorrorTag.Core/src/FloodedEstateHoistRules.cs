@@ -27,9 +27,8 @@ public static class FloodedEstateHoistRules
     public static float Progress(GameState state, float tickSeconds)
     {
         if (!Applies(state)) return 0;
-        var evidence = state.ObservatoryCase!;
         // A ready exit reports full progress even if the start entry is absent.
-        if (evidence.ExitReady(ObservatoryCaseSiteKind.GarageExit)) return 1;
+        if (state.ObservatoryCase!.ExitReady(ObservatoryCaseSiteKind.GarageExit)) return 1;
         int started = StartedAt(state);
         if (started == 0) return 0;
         // Rounded up to whole ticks; at 0.05 s per tick that is 64 ticks.

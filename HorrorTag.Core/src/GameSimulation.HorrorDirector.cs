@@ -308,8 +308,7 @@ public sealed partial class GameSimulation
             return;
         }
         ActorState target = hiders[_random.Next(hiders.Length)];
-        int choice = _random.Next(3);
-        switch (choice)
+        switch (_random.Next(3))
         {
             case 0:
                 target.Fear = MathF.Min(100f, target.Fear + 8f);

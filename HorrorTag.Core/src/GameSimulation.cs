@@ -83,9 +83,8 @@ public sealed partial class GameSimulation
 
     private void UpdateCaseJointWork(ObservatoryCaseState caseState)
     {
-        var current = caseState.JointWork;
         // Default means nobody holds a station, which skips the revalidation work.
-        if (current == default) return;
+        if (caseState.JointWork == default) return;
         var claims = caseState.JointWork = ValidateCaseJointClaims(caseState.JointWork);
         if (claims.OperatorId is not { } operatorId || claims.SupportId is not { } supportId)
             return;

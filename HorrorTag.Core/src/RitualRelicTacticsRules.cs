@@ -25,12 +25,11 @@ public static class RitualRelicTacticsRules
 		ActorState keeper = default;
 		// Distances are compared squared; 5.4 m becomes 29.16, so a keeper 5 m away (25) dims the
 		// light and one 6 m away (36) does not.
-		bool dim = light.IsOn && state.Phase == RoundPhase.Hunting
+		return light.IsOn && state.Phase == RoundPhase.Hunting
 			&& state.Ritual?.Relics.FirstOrDefault(relic => relic.Kind == RitualRelicKind.AshReliquary && !relic.Delivered)?.CarrierId is { } carrierId
 			&& state.Actors.TryGetValue(carrierId, out keeper) && keeper.Team == Team.Hider && keeper.CanAct && keeper.Floor == light.Floor
 			&& !keeper.IsInFallSequence && System.Numerics.Vector2.DistanceSquared(keeper.Position, light.Position) <= ReliquaryDimRadius * ReliquaryDimRadius
 			&& OpenSightLine(state.House, light.Floor, keeper.Position, light.Position);
-		return dim;
 	}
 	/// <summary>
 	/// A dimmed fixture keeps its on state but drops to 12% intensity, so dimming never switches a
