@@ -258,7 +258,7 @@ public sealed partial class GameSimulation
         int steps = Math.Max(1, (int)MathF.Ceiling(offset.Length() / spacing));
         for (int step = 1; step <= steps; step++)
             AddSprintTrack(new SprintTrack(actor.Position + offset * step / steps, actor.Floor,
-                Vector2.Normalize(offset), DeadlineAfter(8.0f)));
+                Vector2.Normalize(offset), DeadlineAfter(MournerRules.TrailSeconds)));
     }
 
     private bool SecureNearbyDoor(ActorState actor, bool barricade)

@@ -241,7 +241,7 @@ public sealed partial class GameSimulation
         {
             shortcut.ArmedSide = handle.Side;
             shortcut.ArmedBy = actor.Id;
-            shortcut.ExpiresAtTick = DeadlineAfter(25f);
+            shortcut.ExpiresAtTick = DeadlineAfter(EscapeShortcutRules.WindowSeconds);
             Emit(
                 IncidentKind.EscapeShortcutChanged,
                 handle.Position,
@@ -430,7 +430,7 @@ public sealed partial class GameSimulation
                     blackout.PropId,
                     blackout.Position,
                     blackout.Floor) is not null,
-            { Kind: HauntingKind.FootstepAftermath } aftermath when aftermath.Elapsed < 3f =>
+            { Kind: HauntingKind.FootstepAftermath } aftermath when aftermath.Elapsed < StagedScareRules.AftermathImpact =>
                 ThresholdApparitionPlacement.ResolveAftermath(
                     state.House,
                     aftermath.PropId,
@@ -449,24 +449,24 @@ public sealed partial class GameSimulation
     {
         // At most 4 flares exist at once, and none may land within 0.9 of an open collapse on the
         // thrower's floor.
-        if (actor.FlareSpent || actor.HiddenSpotId is not null || State.Flares.Count >= 4 ||
+        if (actor.FlareSpent || actor.HiddenSpotId is not null || State.Flares.Count >= FlareRules.MaximumActive ||
             FindProjectedSoundPosition(actor, aim, 5f) is not { } target ||
             State.House.FloorCollapses.Values.Any(collapse =>
                 collapse.Stage == FloorCollapseStage.Open &&
                 collapse.Cell.Floor == actor.Floor &&
-                Vector2.DistanceSquared(collapse.Cell.Center, target) <= 0.9f * 0.9f))
+                Vector2.DistanceSquared(collapse.Cell.Center, target) <= FloorCollapseState.Radius * FloorCollapseState.Radius))
         {
             return false;
         }
 
         // Ids 1 to 4 are reused; the count check above guarantees a free one.
-        var id = Enumerable.Range(1, 4).First(candidate =>
+        var id = Enumerable.Range(1, FlareRules.MaximumActive).First(candidate =>
             State.Flares.All(flare => flare.Id != candidate));
-        var flare = new FlareState(id, actor.Floor, target, DeadlineAfter(6f), actor.Appearance.FlareHue);
+        var flare = new FlareState(id, actor.Floor, target, DeadlineAfter(FlareRules.BurnSeconds), actor.Appearance.FlareHue);
         State.Flares.Add(flare);
         actor.FlareSpent = true;
 
-        var blindedUntil = DeadlineAfter(2f);
+        var blindedUntil = DeadlineAfter(FlareRules.BlindSeconds);
         foreach (var seeker in State.Actors.Values)
         {
             if (FlareRules.CanBlind(State.House, flare, seeker))
@@ -547,13 +547,13 @@ public sealed partial class GameSimulation
         {
             if (EscapeRules.IsProtectedFloorPoint(State, floor, cell.Center) ||
                 RitualRules.IsProtectedFloorPoint(State, floor, cell.Center) ||
-                HouseGeometry.IsInsideWall(State.House, floor, cell.Center, 0.9f) ||
+                HouseGeometry.IsInsideWall(State.House, floor, cell.Center, FloorCollapseState.Radius) ||
                 State.House.Doors.Values.Any(
                     door => door.Floor == floor &&
                             Vector2.Distance(door.Position, cell.Center) < FixtureClearance) ||
                 State.House.Staircases.Values.Any(
                     stair => stair.Connects(floor) && stair.Contains(cell.Center, StairClearanceX, StairClearanceY)) ||
-                HidingRules.OverlapsFurniture(State.House, floor, cell.Center, 0.9f))
+                HidingRules.OverlapsFurniture(State.House, floor, cell.Center, FloorCollapseState.Radius))
             {
                 return false;
             }
@@ -638,7 +638,7 @@ public sealed partial class GameSimulation
                     ActorCondition.RecoveringFromTag ||
                 actor.IsInFallSequence ||
                 actor.VerticalPosition > 0.05f ||
-                Vector2.DistanceSquared(actor.Position, collapse.Cell.Center) > 0.9f * 0.9f)
+                Vector2.DistanceSquared(actor.Position, collapse.Cell.Center) > FloorCollapseState.Radius * FloorCollapseState.Radius)
             {
                 continue;
             }
@@ -712,9 +712,9 @@ public sealed partial class GameSimulation
         }
 
         target.GazeLockSourceId = hunter.Id;
-        target.GazeLockReadyTick = DeadlineAfter(1.05f);
+        target.GazeLockReadyTick = DeadlineAfter(GazeLockRules.WarningSeconds);
         // The lock ends about 1.65 seconds after it takes hold at the ready tick.
-        target.GazeLockUntilTick = DeadlineAfter(2.6999998f);
+        target.GazeLockUntilTick = DeadlineAfter(GazeLockRules.WarningSeconds + GazeLockRules.HoldSeconds);
         Emit(
             IncidentKind.GazeLockChanged,
             target.Position,
@@ -729,7 +729,7 @@ public sealed partial class GameSimulation
     {
         // A ready tick equal to one set this very tick marks a lock cast during this update; such
         // locks cannot be countered until the next tick.
-        var readyTick = DeadlineAfter(1.05f);
+        var readyTick = DeadlineAfter(GazeLockRules.WarningSeconds);
         foreach (var hider in State.Actors.Values)
         {
             if (hider.GazeLockSourceId is not { } sourceId)
@@ -808,8 +808,8 @@ public sealed partial class GameSimulation
         if (spot is null ||
             HidingRules.IsPositionBlocked(State.House, spot.Floor, spot.HiddenPosition, spot.Id) ||
             !HidingRules.HasActorClearance(State, actor, spot.Floor, spot.HiddenPosition) ||
-            Math.Abs(spot.HiddenPosition.X) > _config.HouseWidth * 0.5f - 0.38f ||
-            Math.Abs(spot.HiddenPosition.Y) > _config.HouseHeight * 0.5f - 0.38f)
+            Math.Abs(spot.HiddenPosition.X) > _config.HouseWidth * 0.5f - HidingRules.ActorRadius ||
+            Math.Abs(spot.HiddenPosition.Y) > _config.HouseHeight * 0.5f - HidingRules.ActorRadius)
         {
             return false;
         }

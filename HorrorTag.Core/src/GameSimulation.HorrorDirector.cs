@@ -218,7 +218,7 @@ public sealed partial class GameSimulation
             watcherPosition = cornerPosition;
         }
         playerState.WatcherAppearances++;
-        playerState.WatcherCooldown = 38f;
+        playerState.WatcherCooldown = HorrorDirectorRules.PlayerCooldownSeconds;
         playerState.LastWatcherPosition = watcherPosition;
         director.ActiveWatcher = new WatcherEventState
         {
@@ -256,7 +256,7 @@ public sealed partial class GameSimulation
                 target!.Fear = MathF.Min(100f, target.Fear + 7f);
                 Emit(IncidentKind.WatcherNoticed, watcher.Position, null, target.Id, "Something is watching.");
             }
-            else if (watcher.PhaseTime >= 11.5f)
+            else if (watcher.PhaseTime >= HorrorDirectorRules.UnnoticedLifetimeSeconds)
             {
                 DismissWatcher(director, watcher, "The doorway is empty.");
             }
@@ -265,11 +265,11 @@ public sealed partial class GameSimulation
         watcher.LookAwayTime = visible ? 0f : watcher.LookAwayTime + _config.FixedDelta;
         float coverTime = watcher.Pose == WatcherPose.Standing
             && HorrorDirectorRules.TryGetCornerCoverDirection(State.House, watcher.Floor, watcher.Position,
-                out _) ? 3.15f : 5.2f;
+                out _) ? HorrorDirectorRules.CornerReactionSeconds : HorrorDirectorRules.NoticedReactionSeconds;
         // A noticed watcher vanishes after its cover time (3.15 s at a corner, otherwise 5.2 s) or
         // as soon as the target has looked away for 0.1 s. LookAwayTime resets whenever the
         // watcher is visible.
-        if (watcher.PhaseTime >= coverTime || watcher.LookAwayTime >= 0.1f)
+        if (watcher.PhaseTime >= coverTime || watcher.LookAwayTime >= HorrorDirectorRules.LookAwayGraceSeconds)
         {
             DismissWatcher(director, watcher, "The doorway is empty.");
         }
@@ -280,7 +280,7 @@ public sealed partial class GameSimulation
         director.ActiveWatcher = null;
         // Every dismissal starts a 23 s global cooldown and pushes the haunting cooldown to at
         // least the stage's quiet time. Only a watcher that was noticed announces its vanishing.
-        director.GlobalCooldown = 23f;
+        director.GlobalCooldown = HorrorDirectorRules.GlobalCooldownSeconds;
         director.HauntingCooldown = MathF.Max(director.HauntingCooldown,
             HorrorDirectorRules.QuietAfterHaunting(director.Stage));
         if (watcher.Phase == WatcherEventPhase.Noticed)
@@ -422,11 +422,11 @@ public sealed partial class GameSimulation
     private bool CastHauntSeal(ActorState hunter)
     {
         // At most two doors may carry an active seal at once.
-        if (State.House.Doors.Values.Count(HauntSealRules.IsActive) >= 2)
+        if (State.House.Doors.Values.Count(HauntSealRules.IsActive) >= HauntSealRules.MaximumActiveSeals)
         {
             return false;
         }
-        DoorState? door = FindNearestDoor(hunter.Position, hunter.Floor, 2.4f,
+        DoorState? door = FindNearestDoor(hunter.Position, hunter.Floor, HauntSealRules.InteractionRange,
             candidate => IsSafeSealCandidate(candidate)
                 && HauntSealRules.CanReachPanel(State.House, hunter, candidate)
                 && Vector2.Dot(Vector2.Normalize(candidate.Position - hunter.Position), hunter.Facing) > 0.25f);
@@ -537,7 +537,7 @@ public sealed partial class GameSimulation
             actor.DoorPuzzleId = door.Id;
             actor.DoorPuzzleProgress = 0;
         }
-        actor.DoorPuzzleReadUntilTick = DeadlineAfter(2.2f);
+        actor.DoorPuzzleReadUntilTick = DeadlineAfter(HauntSealRules.ReadSeconds);
         return true;
     }
 
@@ -553,7 +553,7 @@ public sealed partial class GameSimulation
         if (rune != HauntSealRules.RuneAt(door, actor.DoorPuzzleProgress))
         {
             actor.DoorPuzzleProgress = 0;
-            actor.DoorPuzzleReadUntilTick = DeadlineAfter(1.4f);
+            actor.DoorPuzzleReadUntilTick = DeadlineAfter(HauntSealRules.RetryReadSeconds);
             actor.Noise = MathF.Max(actor.Noise, 1.35f);
             Emit(IncidentKind.DoorPuzzleFeedback, door.Position, null, actor.Id,
                 "Wrong rune. The sequence is visible again.", door.Floor);
@@ -565,7 +565,7 @@ public sealed partial class GameSimulation
         actor.DoorPuzzleReadUntilTick = State.Tick;
         // Three correct runes break the seal and open the door. ReleaseHauntSeal then clears the
         // puzzle for every actor working on this door.
-        if (actor.DoorPuzzleProgress == 3)
+        if (actor.DoorPuzzleProgress == HauntSealRules.RuneCount)
         {
             ReleaseHauntSeal(door, actor.Id, open: true);
         }
@@ -618,7 +618,7 @@ public sealed partial class GameSimulation
         }
         // The 12 s cooldown is applied before any effects, so it is spent even when no hunter
         // hears the rattle.
-        actor.RattleCooldownUntilTick = DeadlineAfter(12f);
+        actor.RattleCooldownUntilTick = DeadlineAfter(RoundScoreRules.RattleCooldownSeconds);
         bool coversObjective = TeamworkRules.CoversObjective(State, actor);
         if (State.MatchMode == MatchMode.Tag)
         {
@@ -631,7 +631,7 @@ public sealed partial class GameSimulation
                 actor.Position, actor.Floor)))
             {
                 // Each heard rattle is worth 5 bonus points, capped at 30 in total.
-                actor.NoiseBonusPoints = Math.Min(30, actor.NoiseBonusPoints + 5);
+                actor.NoiseBonusPoints = Math.Min(RoundScoreRules.MaximumNoiseBonusPoints, actor.NoiseBonusPoints + RoundScoreRules.RattlePoints);
             }
         }
         Emit(IncidentKind.HiderRattle, actor.Position, actor.Id, null,

@@ -256,7 +256,7 @@ public sealed partial class GameSimulation
             StartHaunting(HauntingKind.PipeBurst,witness.Id,source,room.Floor,room.Id);
             // Everyone inside the burst is blinded for 1.5 s, bots and hunters included, not just
             // the witness.
-            var steamDeadline=DeadlineAfter(1.5f);
+            var steamDeadline=DeadlineAfter(RoomScareRules.PipeBurstBlindSeconds);
             foreach(var actor in State.Actors.Values)
                 if(RoomScareRules.IsInPipeBurst(State.House,actor,room,source))
                     actor.SteamBlindedUntilTick=steamDeadline;
@@ -273,18 +273,18 @@ public sealed partial class GameSimulation
             Duration=kind switch
             {
                 HauntingKind.PassingFigure =>2.4f,
-                HauntingKind.PassageShift when propId>0=>3f,
+                HauntingKind.PassageShift when propId>0=>LivingHouseRules.PassageWarningSeconds,
                 HauntingKind.ShelterSearch =>8.3f,
                 HauntingKind.DistantScream=>3,
                 HauntingKind.FalseBell =>4.8f,
                 HauntingKind.MirrorFigure =>2.7f,
-                HauntingKind.PipeBurst =>3.2f,
-                HauntingKind.CupboardSlam=>3.8f,
-                HauntingKind.GarageShutter=>4.4f,
-                HauntingKind.ThresholdPursuit =>6.55f,
-                HauntingKind.BlackoutFigure=>4.8f,
-                HauntingKind.FootstepAftermath=>10.5f,
-                HauntingKind.WetPressure=>6.8f,
+                HauntingKind.PipeBurst =>RoomScareRules.PipeBurstDurationSeconds,
+                HauntingKind.CupboardSlam=>RoomScareRules.CupboardDurationSeconds,
+                HauntingKind.GarageShutter=>RoomScareRules.ShutterDurationSeconds,
+                HauntingKind.ThresholdPursuit =>ThresholdPursuitRules.Duration,
+                HauntingKind.BlackoutFigure=>StagedScareRules.BlackoutDuration,
+                HauntingKind.FootstepAftermath=>StagedScareRules.AftermathDuration,
+                HauntingKind.WetPressure=>WetPressureRules.Duration,
                 HauntingKind.ServicePhoneRing or HauntingKind.ServicePhoneReceiver or
                     HauntingKind.Dumbwaiter=>PracticalScareRules.Duration(kind),
                 _=>7f},
@@ -326,7 +326,7 @@ public sealed partial class GameSimulation
         ActorState? target=null;
         // The room ceiling is 3.46 units, lowered by the prop radius so the sphere's top touches
         // it.
-        float ceiling=3.46f-radius;
+        float ceiling=LoosePropRules.CeilingHeight-radius;
         // Floor or ceiling contact is only computed when the destination lies beyond it and the
         // prop moves toward it.
         if(height<=radius&&delta.Y<0)
@@ -369,9 +369,9 @@ public sealed partial class GameSimulation
         {
             var geometry=layout.GeometryOn(floor);
             foreach(var wall in geometry.Walls)
-                HitBox(wall.Center,wall.HalfExtents,0,3.46f,null);
+                HitBox(wall.Center,wall.HalfExtents,0,LoosePropRules.CeilingHeight,null);
             foreach(var passage in geometry.Passages)
-                HitBox(passage.Position,passage.HalfExtents,1.2f,3.46f,null);
+                HitBox(passage.Position,passage.HalfExtents,ServicePassage.LintelHeight,LoosePropRules.CeilingHeight,null);
             foreach(var fixture in geometry.Props)
                 HitBox(fixture.Position,fixture.HalfExtents,0,PropObstacleHeight(fixture.Kind),null);
         }
@@ -381,7 +381,7 @@ public sealed partial class GameSimulation
             var half=HouseGeometry.SealedDoorHalfExtents(door);
             // Open or fallen doors block only the top band from 2.75 units up; closed doors block
             // the full height.
-            HitBox(door.Position,half,door.IsOpen||door.HasFallen?2.75f:0,3.46f,null);
+            HitBox(door.Position,half,door.IsOpen||door.HasFallen?2.75f:0,LoosePropRules.CeilingHeight,null);
         }
         foreach(var spot in house.HideSpots.Values)
         {
@@ -393,7 +393,7 @@ public sealed partial class GameSimulation
         foreach(var staircase in house.Staircases.Values)
         {
             if(!staircase.Connects(floor))continue;
-            HitBox(staircase.Position,staircase.CutoutHalfExtents,0,3.46f,null);
+            HitBox(staircase.Position,staircase.CutoutHalfExtents,0,LoosePropRules.CeilingHeight,null);
         }
         // Only during Hunting and only for thrown props can hunters be struck; the thrower is
         // never hit.

@@ -56,7 +56,7 @@ public sealed partial class GameSimulation
                     Height = LoosePropRules.Radius(kind)
                 });
                 // At most two props per floor.
-                if (++accepted == 2) break;
+                if (++accepted == LoosePropRules.MaximumPerFloor) break;
             }
         }
     }
@@ -107,7 +107,7 @@ public sealed partial class GameSimulation
         // height of 3.46, whether the carrier is standing, crouching or raised.
         prop.Height = Math.Clamp(
             carrier.VerticalPosition + (carrier.IsCrouching ? CrouchCarryHeight : CarryHeight),
-            LoosePropRules.Radius(prop.Kind), 3.46f - LoosePropRules.Radius(prop.Kind));
+            LoosePropRules.Radius(prop.Kind), LoosePropRules.CeilingHeight - LoosePropRules.Radius(prop.Kind));
     }
 
     private void DropHeldLooseProp(ActorState actor)
@@ -187,11 +187,11 @@ public sealed partial class GameSimulation
         if (actor is null || actor.PropStaggerImmuneUntilTick > State.Tick
             || !actor.CanAct || throwerId is null) return true;
         actor.Condition = ActorCondition.Stunned;
-        actor.ConditionTimer = 0.50f;
+        actor.ConditionTimer = LoosePropRules.StaggerSeconds;
         actor.IsSprinting = false;
         actor.VeiledUntilTick = 0;
         // After a stun, the same actor cannot be stunned by another prop for eight seconds.
-        actor.PropStaggerImmuneUntilTick = DeadlineAfter(8.0f);
+        actor.PropStaggerImmuneUntilTick = DeadlineAfter(LoosePropRules.ImmunitySeconds);
         Emit(IncidentKind.PropStaggered, impact, throwerId, actor.Id, prop.Kind.ToString(), prop.Floor);
         return true;
     }
@@ -243,7 +243,7 @@ public sealed partial class GameSimulation
     private bool IsOpenPropFloor(int floor, Vector2 position)
         => State.House.FloorCollapses.Values.Any(collapse => collapse.Cell.Floor == floor
             && collapse.Stage is FloorCollapseStage.Breaking or FloorCollapseStage.Open
-            && Vector2.DistanceSquared(collapse.Cell.Center, position) <= 0.9f * 0.9f);
+            && Vector2.DistanceSquared(collapse.Cell.Center, position) <= FloorCollapseState.Radius * FloorCollapseState.Radius);
 
     private bool TryInteractManorBell(ActorState actor, ObservatoryCaseState caseState)
     {
@@ -403,7 +403,7 @@ public sealed partial class GameSimulation
         // A rescue takes priority over every other mission interaction.
         if (MissionRules.RescueTarget(State, actor) is { } missingHider)
         {
-            State.MissionRescues[missingHider.Id] = new MissionRescue(false, actor.Id, DeadlineAfter(2.0f));
+            State.MissionRescues[missingHider.Id] = new MissionRescue(false, actor.Id, DeadlineAfter(MissionRules.RescueSeconds));
             return true;
         }
         SurvivalMissionState? mission = State.Mission;

@@ -91,7 +91,7 @@ public sealed partial class GameSimulation
         target.Stamina = 100.0f;
         // Three seconds of tag immunity stop the hunter from catching the hider again at once
         // while it stands on the release spot.
-        target.TagImmunityUntilTick = DeadlineAfter(3.0f);
+        target.TagImmunityUntilTick = DeadlineAfter(MissionRules.RescueProtectionSeconds);
         target.BlindedUntilTick = target.SteamBlindedUntilTick = 0;
         target.FlashlightOn = true;
         // The AI state is cleared so no plan made while captured carries over.
@@ -226,13 +226,13 @@ public sealed partial class GameSimulation
             fromFloor == actor.Floor ? actor.Position : from,
             fromFloor,
             Vector2.Normalize(direction),
-            DeadlineAfter(8.0f)));
+            DeadlineAfter(MournerRules.TrailSeconds)));
     }
 
     private void AddSprintTrack(SprintTrack track)
     {
         // The list is capped at 384 tracks; once it is full, the oldest track is dropped first.
-        if (State.SprintTracks.Count >= 384)
+        if (State.SprintTracks.Count >= MournerRules.MaximumTracks)
         {
             State.SprintTracks.RemoveAt(0);
         }
@@ -319,7 +319,7 @@ public sealed partial class GameSimulation
             && actor.IsBot
             && FinalActRules.Stage(State) == FinalActStage.EscapeRun)
         {
-            speed *= 1.09f;
+            speed *= FinalActRules.EscapePursuitSpeedMultiplier;
         }
         if (actor.Condition == ActorCondition.Frightened)
         {
@@ -328,11 +328,11 @@ public sealed partial class GameSimulation
         RitualRelic? heldRelic = RitualRules.HeldRelic(State, actor.Id);
         if (heldRelic is not null)
         {
-            speed *= 0.88f;
+            speed *= RitualRules.CarrySpeedMultiplier;
         }
         else if (LoosePropRules.HeldProp(State, actor.Id) is not null)
         {
-            speed *= 0.88f;
+            speed *= LoosePropRules.CarrySpeedMultiplier;
         }
 
         if (command.Aim.LengthSquared() > 0.001f)
@@ -346,7 +346,7 @@ public sealed partial class GameSimulation
         if (GazeLockRules.IsSlowed(State.Tick, actor)
             && GazeLockRules.CanMaintain(State, actor))
         {
-            speed *= 0.66f;
+            speed *= GazeLockRules.MovementMultiplier;
         }
 
         // The room scale is applied last, after all the multipliers above.
@@ -574,7 +574,7 @@ public sealed partial class GameSimulation
         foreach (StaircaseState staircase in State.House.Staircases.Values)
         {
             if (!staircase.Connects(actor.Floor)
-                || !staircase.Contains(actor.Position, 1.55f, 2.6f))
+                || !staircase.Contains(actor.Position, StaircaseState.LaneHalfWidth, StaircaseState.LaneHalfLength))
             {
                 continue;
             }
@@ -585,9 +585,9 @@ public sealed partial class GameSimulation
             // lower floor, or +2.05 while descending from the upper floor. Only the first matching
             // staircase is used.
             bool climbing = actor.Floor == staircase.LowerFloor
-                && previous > -2.05f && current <= -2.05f;
+                && previous > -StaircaseState.LandingThreshold && current <= -StaircaseState.LandingThreshold;
             bool descending = actor.Floor == staircase.UpperFloor
-                && previous < 2.05f && current >= 2.05f;
+                && previous < StaircaseState.LandingThreshold && current >= StaircaseState.LandingThreshold;
             if (!climbing && !descending)
             {
                 continue;
@@ -614,13 +614,13 @@ public sealed partial class GameSimulation
 
             Vector2 current = staircase.ToLocal(actor.Position);
             Vector2 target = staircase.ToLocal(desired);
-            bool insideFootprint = MathF.Abs(current.X) <= 1.55f
-                && MathF.Abs(current.Y) <= 2.6f;
+            bool insideFootprint = MathF.Abs(current.X) <= StaircaseState.LaneHalfWidth
+                && MathF.Abs(current.Y) <= StaircaseState.LaneHalfLength;
             if (insideFootprint)
             {
                 // Inside the footprint, X is kept 0.22 inside the 1.55 half width, so the actor
                 // cannot pass through the stair side walls.
-                const float wallLimit = 1.55f - 0.22f;
+                const float wallLimit = StaircaseState.LaneHalfWidth - 0.22f;
                 if (MathF.Abs(target.X) <= wallLimit)
                 {
                     continue;
@@ -634,8 +634,8 @@ public sealed partial class GameSimulation
             // keeps the current X and an entry from the far end keeps the current Y, so the stairs
             // can be entered only from their open end.
             bool enteringFootprint = State.House.Layout is not null
-                && MathF.Abs(target.X) <= 1.55f
-                && MathF.Abs(target.Y) <= 2.6f;
+                && MathF.Abs(target.X) <= StaircaseState.LaneHalfWidth
+                && MathF.Abs(target.Y) <= StaircaseState.LaneHalfLength;
             if (!enteringFootprint)
             {
                 continue;
@@ -644,18 +644,18 @@ public sealed partial class GameSimulation
             float along = actor.Floor == staircase.LowerFloor
                 ? current.Y
                 : -current.Y;
-            if (along > 2.6f
-                && MathF.Abs(current.X) <= 1.55f)
+            if (along > StaircaseState.LaneHalfLength
+                && MathF.Abs(current.X) <= StaircaseState.LaneHalfWidth)
             {
                 continue;
             }
 
-            if (MathF.Abs(current.X) > 1.55f)
+            if (MathF.Abs(current.X) > StaircaseState.LaneHalfWidth)
             {
                 target.X = current.X;
             }
 
-            if (along < -2.6f)
+            if (along < -StaircaseState.LaneHalfLength)
             {
                 target.Y = current.Y;
             }

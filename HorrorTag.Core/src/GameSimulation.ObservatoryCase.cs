@@ -133,8 +133,8 @@ namespace HorrorTag.Core
             // yet.
             if (State.DomeShutterAtTick == 0 || State.Tick != State.DomeShutterAtTick + delayTicks) return;
             var shutter = caseState.Sites.Single(site => site.Kind == ObservatoryCaseSiteKind.DomeShutter);
-            // 81 is nine units squared, compared against squared distance to avoid a square root.
-            var near = State.Actors.Values.Where(actor => actor.Floor == shutter.Floor && Vector2.DistanceSquared(actor.Position, shutter.Position) <= 81);
+            // The range is compared squared to avoid a square root.
+            var near = State.Actors.Values.Where(actor => actor.Floor == shutter.Floor && Vector2.DistanceSquared(actor.Position, shutter.Position) <= ObservatoryPerchCueRange * ObservatoryPerchCueRange);
             // Any Haunted actor nearby suppresses the cue; otherwise it needs at least one acting
             // human hider with line of sight to the shutter and no closed door in between.
             if (near.Any(actor => actor.Team == Team.Haunted) ||
@@ -156,7 +156,7 @@ namespace HorrorTag.Core
             bool soloCase = _config.CaseSoloSelfRelease && !hider.IsBot && !State.MissionRescues[hider.Id].Used &&
                 State.Actors.Values.Count(actor => actor.Team == Team.Hider) == 1;
             if (soloCase)
-                caseState.SoloSelfReleaseUntilTick = DeadlineAfter(8.0f);
+                caseState.SoloSelfReleaseUntilTick = DeadlineAfter(ObservatoryCaseRules.SoloSelfReleaseSeconds);
         }
 
         private void TryCaseCaptureInput(ActorState actor)
@@ -175,7 +175,7 @@ namespace HorrorTag.Core
             if (caseState.RescueSignalReadyAtTicks.GetValueOrDefault(actor.Id) > State.Tick ||
                 !State.Actors.Values.Any(teammate => teammate.Id != actor.Id && teammate.Team == Team.Hider &&
                     teammate.Condition is not (ActorCondition.Captured or ActorCondition.Escaped))) return;
-            caseState.RescueSignalReadyAtTicks[actor.Id] = DeadlineAfter(10.0f);
+            caseState.RescueSignalReadyAtTicks[actor.Id] = DeadlineAfter(ObservatoryCaseRules.RescueSignalCooldownSeconds);
             Emit(IncidentKind.CaseRescueSignal, actor.Position, actor.Id, detail: $"{actor.DisplayName} is calling for help.",
                 floor: actor.Floor);
         }
@@ -187,7 +187,7 @@ namespace HorrorTag.Core
             ObservatoryCaseSiteKind? siteKind = default)
         {
             // The journal is capped at 64 entries; later events are silently dropped.
-            if (State.ObservatoryCase is { } caseState && caseState.Journal.Count < 64)
+            if (State.ObservatoryCase is { } caseState && caseState.Journal.Count < ObservatoryCaseRules.MaxJournalEntries)
                 caseState.Journal.Add(new ObservatoryCaseEvent(kind, State.Tick, actorId, targetActorId, siteKind));
         }
 
@@ -311,7 +311,7 @@ namespace HorrorTag.Core
                 // Lights count only on powered circuits; fewer than three clears both the counter
                 // and any pending warning.
                 if (circuit.Powered) foreach (int id in circuit.LightIds) if (house.Lights[id].DesiredOn) lit++;
-                if (lit < 3)
+                if (lit < FuseCircuitRules.OverloadFixtureCount)
                 {
                     circuit.SustainedLoadTicks = 0;
                     circuit.OverloadWarningUntilTick = 0;
@@ -325,14 +325,14 @@ namespace HorrorTag.Core
             }
             if (overdue is null)
             {
-                if (next is not null) next.OverloadWarningUntilTick = DeadlineAfter(2);
+                if (next is not null) next.OverloadWarningUntilTick = DeadlineAfter(FuseCircuitRules.OverloadWarningSeconds);
                 return;
             }
             // The trip happens once per house; FuseOverloadSpent then switches this method to only
             // clearing finished outages.
             if (State.Tick < overdue.OverloadWarningUntilTick) return;
             house.FuseOverloadSpent = true;
-            overdue.OutageUntilTick = DeadlineAfter(6);
+            overdue.OutageUntilTick = DeadlineAfter(FuseCircuitRules.OutageSeconds);
             // All counters and warnings are cleared after the single trip so no further warning
             // starts.
             foreach (var circuit in house.FuseCircuits.Values) { circuit.SustainedLoadTicks = 0; circuit.OverloadWarningUntilTick = 0; }
@@ -463,11 +463,11 @@ namespace HorrorTag.Core
             if (haunting.IsPaused) return;
             float before = haunting.Elapsed;
             float delta = _config.FixedDelta;
-            if (haunting.Kind == HauntingKind.Dumbwaiter && before <= 3.65f)
+            if (haunting.Kind == HauntingKind.Dumbwaiter && before <= PracticalScareRules.AwaitTurn)
             {
                 // Once the witness has turned toward the hatch (wide .65 facing after 2.7 s),
                 // SawEmpty latches so later ticks keep counting it as turned.
-                bool turned = scare.SawEmpty || (before >= 2.7f && PracticalScareRules.CanSee(State, witness, fixture) &&
+                bool turned = scare.SawEmpty || (before >= PracticalScareRules.EmptyVisible && PracticalScareRules.CanSee(State, witness, fixture) &&
                     PracticalScareRules.Facing(witness, fixture, .65f));
                 // Watching needs the witness on the hatch's floor with sight of it but outside the
                 // narrow .18 facing cone.
@@ -475,18 +475,18 @@ namespace HorrorTag.Core
                     !PracticalScareRules.Facing(witness, fixture, .18f);
                 // Waiting time only accumulates once the dumbwaiter has reached the 3.65 s hold
                 // point, and it persists in the scare record across ticks.
-                float waited = scare.WaitedSeconds + (before >= 3.65f ? delta : 0f);
+                float waited = scare.WaitedSeconds + (before >= PracticalScareRules.AwaitTurn ? delta : 0f);
                 director.PracticalScare = scare with { SawEmpty = turned, WaitedSeconds = waited };
                 // At the hold point the haunting stays frozen until the witness watches the hatch;
                 // after 7 s of waiting without that it is ended by jumping Elapsed to Duration.
-                if (before >= 3.65f && !watching)
+                if (before >= PracticalScareRules.AwaitTurn && !watching)
                 {
                     if (waited >= 7f) haunting.Elapsed = haunting.Duration;
                     return;
                 }
                 // Clamps the step so an unwatched dumbwaiter stops exactly at 3.65 s instead of
                 // overshooting the hold point in one tick.
-                if (!watching) delta = MathF.Min(delta, 3.65f - before);
+                if (!watching) delta = MathF.Min(delta, PracticalScareRules.AwaitTurn - before);
             }
             haunting.Elapsed += delta;
             // When the ring runs out the scare waits for the witness to come back to the phone,

@@ -50,7 +50,7 @@ public sealed partial class GameSimulation
             .First();
         // The holdout needs 24 seconds of uncontested, bound ticks, for example 720 ticks at 30
         // ticks per second.
-        State.Ritual = new RitualState { Relics = relics.AsReadOnly(), AnchorRoomId = anchor.RoomId, AnchorFloor = anchor.Floor, AnchorPosition = anchor.Position, ExitPosition = exitPosition, AlternateCircle = alternatePair is { } pair ? pair.Alternate : null, HoldoutRequiredTicks = 24 * _config.TickRate };
+        State.Ritual = new RitualState { Relics = relics.AsReadOnly(), AnchorRoomId = anchor.RoomId, AnchorFloor = anchor.Floor, AnchorPosition = anchor.Position, ExitPosition = exitPosition, AlternateCircle = alternatePair is { } pair ? pair.Alternate : null, HoldoutRequiredTicks = RitualRules.HoldoutSeconds * _config.TickRate };
     }
 
     private bool CanPlaceRitualObject(MansionRoom room, Vector2 point) =>
@@ -222,7 +222,7 @@ public sealed partial class GameSimulation
             // three or more entrances, are preferred.
             if (candidates.Where(candidate => candidate.Circle.RoomId != primary.Circle.RoomId
                 && candidate.Entrances >= 2 && candidate.HasSideApproach
-                && candidate.ExitWalk >= primary.ExitWalk + 10f
+                && candidate.ExitWalk >= primary.ExitWalk + RitualRules.MinimumCircleExitTradeoff
                 && Vector2.Distance(candidate.Circle.Position, exit) >= Vector2.Distance(primary.Circle.Position, exit)
                     + 6f)
                 .OrderBy(candidate => candidate.FacesGallery).ThenBy(candidate => candidate.Entrances < 3)

@@ -51,10 +51,10 @@ public sealed partial class GameSimulation
     {
         // Needs both door 910 and door 911; once the gate is sealed this returns at once, so the
         // switch happens at most once per seal.
-        if (State.House.Style != HouseStyle.RailDepot || !RailDepotRules.ShouldTrigger(State) || !State.House.Doors.TryGetValue(910, out var gate) || gate.IsSealed || !State.House.Doors.TryGetValue(911, out var bypass)) return;
+        if (State.House.Style != HouseStyle.RailDepot || !RailDepotRules.ShouldTrigger(State) || !State.House.Doors.TryGetValue(RailDepotRules.DirectGateId, out var gate) || gate.IsSealed || !State.House.Doors.TryGetValue(RailDepotRules.ServiceGateId, out var bypass)) return;
         // First call only arms the deadline and warns; the gates switch on a later tick, and only
         // once no one occupies the gate, so the swap can wait past the deadline.
-        if (State.DepotLockdownAtTick == 0) { State.DepotLockdownAtTick = DeadlineAfter(2.8f); Emit(IncidentKind.DepotLockdown, gate.Position, detail: "Depot lockdown warning.", floor: gate.Floor); }
+        if (State.DepotLockdownAtTick == 0) { State.DepotLockdownAtTick = DeadlineAfter(RailDepotRules.LockdownWarningSeconds); Emit(IncidentKind.DepotLockdown, gate.Position, detail: "Depot lockdown warning.", floor: gate.Floor); }
         else if (State.Tick >= State.DepotLockdownAtTick && !DoorInteractionRules.IsOccupied(State, gate)) { gate.IsOpen = false; gate.IsSealed = true; bypass.IsSealed = false; bypass.IsOpen = true; State.House.TopologyRevision++; Emit(IncidentKind.DepotLockdown, bypass.Position, detail: "Depot gates switched.", floor: bypass.Floor); }
     }
 
@@ -67,17 +67,17 @@ public sealed partial class GameSimulation
         if (relic.Kind == RitualRelicKind.AshReliquary) { ShowRelicTacticHint(actor, "The reliquary dims nearby lamps while you carry it.", actor.Position); return true; }
         // Both non-reliquary relics cost 24 stamina; the check comes first so a failed use spends
         // nothing.
-        if (!actor.IsHoldingBreath || actor.Stamina < 24.0f) { RejectAction(actor, "Stand still and catch your breath before using the relic."); return true; }
+        if (!actor.IsHoldingBreath || actor.Stamina < RitualRelicTacticsRules.ActivationStamina) { RejectAction(actor, "Stand still and catch your breath before using the relic."); return true; }
         if (relic.Kind == RitualRelicKind.BoneEffigy)
         {
             // The effigy spends stamina only when it finds a passage; a rejection is still handled
             // and returns true.
             if (!RitualRelicTacticsRules.HasWorkingLamplight(State, actor)) RejectAction(actor, "The effigy needs a working lamp nearby.");
-            else if (RitualRelicTacticsRules.FindEffigyPassage(State, actor) is { } passage) { actor.Stamina -= 24.0f; ShowRelicTacticHint(actor, "The effigy points to a nearby service passage.", passage.Position); }
+            else if (RitualRelicTacticsRules.FindEffigyPassage(State, actor) is { } passage) { actor.Stamina -= RitualRelicTacticsRules.ActivationStamina; ShowRelicTacticHint(actor, "The effigy points to a nearby service passage.", passage.Position); }
             else RejectAction(actor, "The effigy finds no passage in the lamplight.");
             return true;
         }
-        actor.Stamina -= 24.0f;
+        actor.Stamina -= RitualRelicTacticsRules.ActivationStamina;
         // Noise is raised to at least 2.7, never lowered.
         actor.Noise = MathF.Max(actor.Noise, 2.7f);
         Emit(IncidentKind.RitualRelicNoise, actor.Position, sourceActorId: actor.Id, detail: "The iron bell rings through the house.", floor: actor.Floor);
@@ -93,7 +93,7 @@ public sealed partial class GameSimulation
         // A sender may ping again only once the tick reaches their stored deadline; a sender with
         // no entry gets the default deadline of zero.
         if (!TeamPingRules.CanSend(State, sender) || _nextTeamPingAt.GetValueOrDefault(sender.Id) > State.Tick) return;
-        var source = TeamPingRules.ResolvePosition(State, sender, kind, _config.FixedDelta); _nextTeamPingAt[sender.Id] = DeadlineAfter(1.5f);
+        var source = TeamPingRules.ResolvePosition(State, sender, kind, _config.FixedDelta); _nextTeamPingAt[sender.Id] = DeadlineAfter(TeamPingRules.CooldownSeconds);
         Emit(IncidentKind.TeamPing, source, sourceActorId: sender.Id, detail: kind.ToString(), floor: sender.Floor);
     }
 
@@ -143,7 +143,7 @@ public sealed partial class GameSimulation
         {
             Pending = null;
             Recent.Enqueue((doorId, tick));
-            while (Recent.Count > 6) Recent.Dequeue();
+            while (Recent.Count > CaseDoorHistoryLimit) Recent.Dequeue();
         }
     }
 

@@ -165,7 +165,7 @@ public sealed partial class GameSimulation
             || target.Team != Team.Hider || !target.CanAct || target.IsBot || target.IsInFallSequence)
             return;
         // Each doll waits 25 s between scares, and any scare blocks every doll for 5 s.
-        doll.NextScareTick = DeadlineAfter(25f);
+        doll.NextScareTick = DeadlineAfter(VoodooRules.ScareCooldownSeconds);
         _spectatorScareReadyTick = DeadlineAfter(5f);
         Emit(IncidentKind.SpectatorScare, target.Position, ghost.Id, target.Id,
             "Something just breathed behind you.", target.Floor, null);
@@ -318,10 +318,10 @@ public sealed partial class GameSimulation
         if (WraithClingRules.FindAttachment(State, wraith, aim) is not { } attachment) return false;
         wraith.Position = attachment.Item2;
         // The wraith starts just above the floor at 0.1, the lowest height wall movement allows.
-        wraith.VerticalPosition = 0.1f;
+        wraith.VerticalPosition = WraithClingRules.InitialHeight;
         wraith.VerticalVelocity = 0f;
         wraith.WraithCling = new WraithClingState(WraithClingSurface.Wall, attachment.Item1,
-            attachment.Item3, DeadlineAfter(6f));
+            attachment.Item3, DeadlineAfter(WraithClingRules.ClingSeconds));
         wraith.Noise = MathF.Max(wraith.Noise, 0.75f);
         Emit(IncidentKind.SpellCast, wraith.Position, wraith.Id, null, "WraithCling", wraith.Floor, null);
         return true;
@@ -366,10 +366,10 @@ public sealed partial class GameSimulation
             actor.Position = WraithClingRules.SlideAlongWall(State.House, actor.Floor, cling, actor.Position,
                 strafe * (WallStrafeSpeed * _config.FixedDelta));
             actor.VerticalPosition = Math.Clamp(actor.VerticalPosition + climb * WallClimbSpeed * _config.FixedDelta,
-                0.1f, 3.36f);
+                WraithClingRules.InitialHeight, WraithClingRules.CeilingHeight);
             // Climbing onto the ceiling needs the height pinned at the clamp top of 3.36 and a
             // clear push upward; a weak push below 0.15 keeps the wraith on the wall.
-            if (actor.VerticalPosition == 3.36f && climb > 0.15f)
+            if (actor.VerticalPosition == WraithClingRules.CeilingHeight && climb > 0.15f)
             {
                 Vector2 ceilingPosition = actor.Position + cling.WallNormal * CeilingReleaseOffset;
                 if (WraithClingRules.CanTraverseCeiling(State.House, actor.Floor, actor.Position, ceilingPosition))
@@ -380,7 +380,7 @@ public sealed partial class GameSimulation
                     actor.WraithCling = ceiling;
                 }
             }
-            else if (actor.VerticalPosition == 0.1f && climb < -0.15f)
+            else if (actor.VerticalPosition == WraithClingRules.InitialHeight && climb < -0.15f)
             {
                 // The returned state is not used here; StartWraithDrop already stores the dropping
                 // state on the actor, and the next tick advances it.
@@ -407,7 +407,7 @@ public sealed partial class GameSimulation
         float cueDelay = cling.Surface == WraithClingSurface.Ceiling ? ObservatoryPerchCueDelaySeconds : 0f;
         WraithClingState dropping = cling;
         dropping.Surface = WraithClingSurface.Dropping;
-        dropping.UntilTick = DeadlineAfter(1.35f + cueDelay);
+        dropping.UntilTick = DeadlineAfter(WraithClingRules.DropSeconds + cueDelay);
         actor.WraithCling = dropping;
         actor.VerticalVelocity = -0.6f;
         if (cueDelay > 0f && announce)
@@ -419,7 +419,7 @@ public sealed partial class GameSimulation
     {
         // The drop starts with UntilTick set 1.35 s plus any cue delay ahead; until the cue delay
         // has run down, the wraith hangs in place without falling.
-        if (cling.UntilTick > DeadlineAfter(1.35f)) return;
+        if (cling.UntilTick > DeadlineAfter(WraithClingRules.DropSeconds)) return;
         actor.VerticalVelocity -= MathF.Max(10f, _config.Gravity) * _config.FixedDelta;
         actor.VerticalPosition = MathF.Max(0f, actor.VerticalPosition + actor.VerticalVelocity * _config.FixedDelta);
         // Landing needs both ground contact and the drop deadline; a wraith that reaches the floor
@@ -431,7 +431,7 @@ public sealed partial class GameSimulation
         if (actor.CanAct || actor.Condition == ActorCondition.Stunned)
         {
             actor.Condition = ActorCondition.Stunned;
-            actor.ConditionTimer = MathF.Max(actor.ConditionTimer, 0.42f);
+            actor.ConditionTimer = MathF.Max(actor.ConditionTimer, WraithClingRules.LandingRecoverySeconds);
         }
         actor.Noise = MathF.Max(actor.Noise, 1.55f);
         if (announce)
@@ -451,7 +451,7 @@ public sealed partial class GameSimulation
         if (HunterFixtureRattleRules.FindTarget(State, hunter, aim) is not { } fixture) return false;
         RattleFixture(hunter.Id, fixture, "FixtureRattle");
         if (HunterFixtureRattleRules.FindFollowUp(State.House, hunter, fixture) is { } followUp)
-            _fixtureFollowUps.Add((hunter.Id, followUp, DeadlineAfter(0.75f)));
+            _fixtureFollowUps.Add((hunter.Id, followUp, DeadlineAfter(HunterFixtureRattleRules.FollowUpSeconds)));
         return true;
     }
 
@@ -493,7 +493,7 @@ public sealed partial class GameSimulation
             || ResolveHorizontalMovement(hunter, destination, false) != destination)
             return false;
         _veilWindups.Add(hunter.Id,
-            (Vector2.Normalize(destination - hunter.Position), hunter.Floor, DeadlineAfter(0.6f)));
+            (Vector2.Normalize(destination - hunter.Position), hunter.Floor, DeadlineAfter(HunterSignatureRules.VeilDashWindupSeconds)));
         Emit(IncidentKind.SpellCast, hunter.Position, hunter.Id, null, "VeilDashWarning", hunter.Floor, null);
         return true;
     }

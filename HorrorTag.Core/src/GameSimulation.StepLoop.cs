@@ -260,8 +260,8 @@ public sealed partial class GameSimulation
         if (door is null) return false;
         door.DeadboltOwnerId = hunter.Id;
         // The bolt latches 0.9 s after casting and lasts until 5.9 s, about 5 s latched.
-        door.DeadboltLatchAtTick = DeadlineAfter(0.9f);
-        door.DeadboltUntilTick = DeadlineAfter(5.9f);
+        door.DeadboltLatchAtTick = DeadlineAfter(DeadboltRules.WarningSeconds);
+        door.DeadboltUntilTick = DeadlineAfter(DeadboltRules.WarningSeconds + DeadboltRules.HoldSeconds);
         Emit(IncidentKind.DeadboltChanged, door.Position, hunter.Id, null,
             "The Caretaker's bolt starts moving.", door.Floor);
         return true;
@@ -327,7 +327,7 @@ public sealed partial class GameSimulation
             return false;
         }
         // A hider shove reaches only 2.2, while an ordinary slam reaches 6.
-        var distance = shoveHunter ? 2.2f : 6f;
+        var distance = shoveHunter ? DoorInteractionRules.SlamReach : DoorInteractionRules.HunterSlamReach;
         var door = DoorInteractionRules.FindDoor(State, actor, distance, false, includeWalled: !actor.IsBot);
         if (door is null)
         {
@@ -358,9 +358,9 @@ public sealed partial class GameSimulation
         }
 
         door.IsOpen = false;
-        if (shoveHunter) door.SlamReadyTick = DeadlineAfter(5f);
+        if (shoveHunter) door.SlamReadyTick = DeadlineAfter(DoorInteractionRules.SlamCooldownSeconds);
         if (victim is not null)
-        { victim.Condition = ActorCondition.Stunned; victim.ConditionTimer = 1.5f; victim.IsSprinting = false; }
+        { victim.Condition = ActorCondition.Stunned; victim.ConditionTimer = DoorInteractionRules.SlamStunSeconds; victim.IsSprinting = false; }
         Emit(IncidentKind.DoorToggled, door.Position, actor.Id, null, "The door slams shut.", door.Floor);
         return true;
     }
@@ -482,7 +482,7 @@ public sealed partial class GameSimulation
         if (seal.InteractingActorId is not null) return true;
         seal.InteractingActorId = actor.Id;
         // Two seconds are converted to ticks and rounded up.
-        seal.CompleteAtTick = State.Tick + (int)MathF.Ceiling(2f / _config.FixedDelta);
+        seal.CompleteAtTick = State.Tick + (int)MathF.Ceiling(EscapeRules.ChannelSeconds / _config.FixedDelta);
         Emit(IncidentKind.EscapeSealStarted, seal.Position, actor.Id, null, "A manor seal stirs.", seal.Floor);
         return true;
     }

@@ -146,7 +146,7 @@ public sealed partial class GameSimulation
         actor.Condition = team == Team.Haunted ? ActorCondition.RecoveringFromTag : ActorCondition.Active;
         // A new hunter spends 5 seconds recovering before acting, and this counts down in whole
         // ticks.
-        actor.ConditionTimer = team == Team.Haunted ? 5 : 0;
+        actor.ConditionTimer = team == Team.Haunted ? HunterTagRecoverySeconds : 0;
         actor.HiddenSpotId = null;
         actor.HideStreakTicks = 0;
         actor.ClearDoorPuzzle();
@@ -249,7 +249,7 @@ public sealed partial class GameSimulation
     private void TrackTagLure(ActorState actor, IncidentKind kind, Vector2 source)
     {
         if (State.MatchMode != MatchMode.Tag || State.Phase != RoundPhase.Hunting
-            || actor.IsBot || TagJobsRules.CompletedLures(actor) >= 2) return;
+            || actor.IsBot || TagJobsRules.CompletedLures(actor) >= TagJobsRules.MaximumLures) return;
         List<HunterApproach> approaches = [];
         foreach (var hunter in State.Actors.Values)
         {
@@ -266,7 +266,7 @@ public sealed partial class GameSimulation
         // seconds.
         if (approaches.Count > 0)
             _tagLures[actor.Id] = new(kind, source, actor.Position, actor.Floor, State.Tick,
-                DeadlineAfter(8), approaches);
+                DeadlineAfter(LureLifetimeSeconds), approaches);
     }
 
     private bool CanHearTagLure(ActorState hunter, IncidentKind kind, Vector2 source, int floor) =>
@@ -311,7 +311,7 @@ public sealed partial class GameSimulation
                 if (!hunter.IsBot
                     ? !HumanFollowedTagLure(actor, hunter, towardSource, distance)
                     : !_ai.IsInvestigatingTagLure(hunter.Id, hiderId, lure.Kind, lure.CreatedAtTick)) continue;
-                actor.NoiseBonusPoints += 5;
+                actor.NoiseBonusPoints += TagJobsRules.PointsPerLure;
                 actor.ManorTasks++;
                 Emit(IncidentKind.TagJobCompleted, actor.Position, actor.Id, actor.Id,
                     "The hunter took the bait.", actor.Floor);
@@ -394,7 +394,7 @@ public sealed partial class GameSimulation
         if (actor.IsBot || State.ObservatoryCase is null) return;
         var bot = CaseBotOrderRules.FindTarget(State, actor);
         if (bot is null) { RejectAction(actor, "Face a nearby companion you can see."); return; }
-        if (!_ai.TrySetCaseBotOrder(State, actor, bot, action, DeadlineAfter(30), out var orderedAssignment))
+        if (!_ai.TrySetCaseBotOrder(State, actor, bot, action, DeadlineAfter(CaseBotOrderRules.OrderSeconds), out var orderedAssignment))
         { RejectAction(actor, "No case station can be reached by the companion."); return; }
         var description = action switch
         {
@@ -443,11 +443,11 @@ public sealed partial class GameSimulation
         var door = TeamworkRules.FindBraceDoor(State, actor);
         if (door is null) { RejectAction(actor, "Face a closed door and leave enough stamina to brace."); return; }
         if (DoorIsBraced(door)) { RejectAction(actor, "A teammate is already holding this door."); return; }
-        actor.Stamina -= 20;
+        actor.Stamina -= TeamworkRules.BraceStamina;
         // A brace lasts 2.25 seconds and has a 7-second per-actor cooldown; it costs 20 stamina up
         // front.
-        _bracedDoors[door.Id] = (actor.Id, DeadlineAfter(2.25f));
-        _braceReadyAt[actor.Id] = DeadlineAfter(7);
+        _bracedDoors[door.Id] = (actor.Id, DeadlineAfter(TeamworkRules.BraceSeconds));
+        _braceReadyAt[actor.Id] = DeadlineAfter(TeamworkRules.BraceCooldownSeconds);
         Emit(IncidentKind.Teamwork, door.Position, actor.Id, null,
             "You brace the door. Stay close to hold it.", door.Floor);
     }
@@ -460,7 +460,7 @@ public sealed partial class GameSimulation
         _bracedDoors.TryGetValue(door.Id, out var brace) && brace.ExpiresAtTick > State.Tick
         && State.Actors.TryGetValue(brace.HiderId, out var hider)
         && !hider.IsBot && TeamworkRules.CanHelp(State, hider) && hider.Floor == door.Floor
-        && Vector2.DistanceSquared(hider.Position, door.Position) <= 1.8f * 1.8f
+        && Vector2.DistanceSquared(hider.Position, door.Position) <= TeamworkRules.BraceReach * TeamworkRules.BraceReach
         && DoorInteractionRules.CanReachFace(State.House, hider, door);
 
     private void CreditUsefulBrace(DoorState door)

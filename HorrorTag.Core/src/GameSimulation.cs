@@ -22,7 +22,7 @@ public sealed partial class GameSimulation
         // Bots never listen at doors; false lets the caller try other interactions.
         if (!actor.IsBot && CaseStealthRules.CanUseQuietLatch(State, actor))
         {
-            var door = DoorInteractionRules.FindDoor(State, actor, 1.65f, true, false, candidate =>
+            var door = DoorInteractionRules.FindDoor(State, actor, CaseStealthRules.ListenReach, true, false, candidate =>
                 DoorInteractionRules.LatchState(State, candidate) == DoorLatchState.Closed);
             if (door is null) return false;
             // Returns true even on rejection so the interaction is consumed rather than passed on
@@ -51,7 +51,7 @@ public sealed partial class GameSimulation
         if (State.ObservatoryCase is null || State.Phase != RoundPhase.Hunting) return;
         foreach (var actor in State.Actors.Values)
             if (CaseStealthRules.CanRecoverComposure(State, actor))
-                actor.Fear = MathF.Max(0, actor.Fear - 3.25f * _config.FixedDelta);
+                actor.Fear = MathF.Max(0, actor.Fear - CaseStealthRules.AdditionalComposurePerSecond * _config.FixedDelta);
     }
 
     private bool TryInteractCaseJointWork(ActorState actor, ObservatoryCaseState caseState)
@@ -93,7 +93,7 @@ public sealed partial class GameSimulation
         // starts now.
         if (claims.CompletesAtTick == 0)
         {
-            caseState.JointWork = claims with { CompletesAtTick = DeadlineAfter(1.25f) };
+            caseState.JointWork = claims with { CompletesAtTick = DeadlineAfter(CaseJointWorkRules.HoldSeconds) };
             Emit(IncidentKind.Teamwork, site.Position, operatorId, supportId,
                 "Both stations are held. Stay in place.", site.Floor);
         }
@@ -207,12 +207,11 @@ public sealed partial class GameSimulation
         !actor.IsBot && actor.Team == Team.Hider && actor.CanAct && !actor.IsInFallSequence;
 
     /// <summary>
-    /// Someone on another floor counts as apart regardless of position; the 18 here matches
-    /// CaseSplitDistance.
+    /// Someone on another floor counts as apart regardless of position.
     /// </summary>
     private static bool CaseSurvivorIsAlone(ActorState actor, ActorState[] survivors) =>
         survivors.All(other => other.Id == actor.Id || other.Floor != actor.Floor ||
-                               Vector2.DistanceSquared(other.Position, actor.Position) >= 18f * 18f);
+                               Vector2.DistanceSquared(other.Position, actor.Position) >= CaseSplitDistance * CaseSplitDistance);
 
     private bool TryWarnCasePassage()
     {
@@ -264,7 +263,7 @@ public sealed partial class GameSimulation
     private bool CanWarnCaseDoor(ActorState actor, DoorState door) =>
         door.Floor == actor.Floor && !door.IsSealed && LivingHouseRules.CanChangePassage(State, door) &&
         AcousticRules.Propagation(State.House, actor.Floor, actor.Position, door.Floor, door.Position,
-            24f).IsAudible &&
+            LivingHouseRules.CasePassageWarningRange).IsAudible &&
         LivingHouseRules.AllRoomsConnected(State.House, door.Id);
 
     private void FinishCasePassageWarning(HauntingEventState warning)
@@ -372,7 +371,7 @@ public sealed partial class GameSimulation
         {
             // A non-finite multiplier falls back to 1 before clamping to the 0.65 to 1.35 range.
             var multiplier = float.IsFinite(_config.HunterSpeedMultiplier) ? _config.HunterSpeedMultiplier : 1f;
-            _config = _config with { HunterSpeedMultiplier = Math.Clamp(multiplier, .65f, 1.35f) };
+            _config = _config with { HunterSpeedMultiplier = Math.Clamp(multiplier, GameConfig.MinimumHunterSpeedMultiplier, GameConfig.MaximumHunterSpeedMultiplier) };
         }
         if (_config.MatchMode == MatchMode.Escape) _config = _config with { ProceduralHouses = true };
         if (_config.ProceduralHouses)
