@@ -45,7 +45,7 @@ public sealed partial class AiDirector
 
         // With three relics delivered the goal switches to the circles: stay put once inside the
         // holdout or in reach of a circle.
-        if (ritual.DeliveredCount == 3)
+        if (ritual.DeliveredCount == RitualRules.RelicCount)
         {
             if (RitualRules.InsideHoldout(state, actor) ||
                 RitualRules.FindReachableCircle(state, actor) is not null)

@@ -122,7 +122,7 @@ public sealed partial class AiDirector
         // line-of-sight test used for plain points.
         bool atPoint = plannedSpot is null
             ? IsAtSearchPoint(state, hunter, target, SearchReachRadiusSquared)
-            : distanceToTarget <= 1.21f && HidingRules.CanApproach(state.House, hunter, plannedSpot, 1.8f);
+            : distanceToTarget <= 1.21f && HidingRules.CanApproach(state.House, hunter, plannedSpot, HidingRules.InspectionRange);
         if (!atPoint)
         {
             // Leaving the point cancels any dwell so arriving again starts a fresh listen.
@@ -504,7 +504,7 @@ public sealed partial class AiDirector
                 plan.LastStimulus == HunterStimulus.ShelterEntry
                     ? plan.LastClueTick : null)
             && state.House.HideSpots.TryGetValue(spotId, out var spot)
-            && HidingRules.CanApproach(state.House, hunter, spot, 1.8f))
+            && HidingRules.CanApproach(state.House, hunter, spot, HidingRules.InspectionRange))
         {
             // Marks this point as issued so a single dwell opens its spot only once, and flags the
             // tick for TakePlannedInspection.

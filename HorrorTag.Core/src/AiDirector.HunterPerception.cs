@@ -57,14 +57,14 @@ public sealed partial class AiDirector
                 float audibilityCap = incident.Kind switch
                 {
                     IncidentKind.FloorChanged => 16f,
-                    IncidentKind.EscapeProgress or IncidentKind.MissionProgress => 29f,
-                    IncidentKind.EscapeExitOpened or IncidentKind.RitualExitOpened => 42f,
+                    IncidentKind.EscapeProgress or IncidentKind.MissionProgress => EscapeRules.ProgressSoundRange,
+                    IncidentKind.EscapeExitOpened or IncidentKind.RitualExitOpened => EscapeRules.ExitBellRange,
                     IncidentKind.HangingChainRattled or IncidentKind.RoomRouteCrossed => HiderHideSearchRadius,
-                    IncidentKind.PropImpact => 24f,
+                    IncidentKind.PropImpact => LoosePropRules.ImpactSoundRange,
                     IncidentKind.DoorToggled => DoorInteractionRules.SoundRange(incident.Detail),
-                    IncidentKind.RitualRelicDropped or IncidentKind.RitualRelicNoise => 20f,
-                    IncidentKind.RitualRelicDelivered => 29f,
-                    IncidentKind.RitualHoldoutStarted => 40f,
+                    IncidentKind.RitualRelicDropped or IncidentKind.RitualRelicNoise => RitualRules.RelicKnockRange,
+                    IncidentKind.RitualRelicDelivered => RitualRules.RelicDeliveryRange,
+                    IncidentKind.RitualHoldoutStarted => RitualRules.HoldoutSoundRange,
                     _ => 0f
                 };
 
@@ -93,13 +93,13 @@ public sealed partial class AiDirector
                 bool heard = fixtureCue
                     ? AcousticRules.Propagation(state.House, actor.Floor, actor.Position, floor, incident.Position, HiderHideSearchRadius).IsAudible
                     : incident.Kind == IncidentKind.FlareIgnited
-                        ? AcousticRules.Propagation(state.House, actor.Floor, actor.Position, floor, incident.Position, 16f).IsAudible
+                        ? AcousticRules.Propagation(state.House, actor.Floor, actor.Position, floor, incident.Position, FlareRules.HearingRange).IsAudible
                         : sightCue
                             ? AcousticRules.Propagation(state.House, actor.Floor, actor.Position, floor, incident.Position, audibilityCap > 0f ? audibilityCap : profile.HearingRadius * archetype.HearingMultiplier * strength).IsAudible
                             : incident.Kind == IncidentKind.HiderRattle
                                 ? RoundScoreRules.CanHearRattle(state.House, actor, incident.Position, floor)
                                 : incident.Kind == IncidentKind.PowerRestored
-                                    ? AcousticRules.Propagation(state.House, actor.Floor, actor.Position, floor, incident.Position, 36f).IsAudible
+                                    ? AcousticRules.Propagation(state.House, actor.Floor, actor.Position, floor, incident.Position, FuseCircuitRules.RestoreSoundRange).IsAudible
                                     : audibilityCap > 0f
                                         ? AcousticRules.Propagation(state.House, actor.Floor, actor.Position, floor, incident.Position, audibilityCap).IsAudible
                                         : deliberateSightCue
@@ -448,7 +448,7 @@ public sealed partial class AiDirector
         }
 
         int floor = contact.Floor == flight.LowerFloor ? flight.UpperFloor : flight.LowerFloor;
-        return (flight.Landing(floor, 3.3f), floor);
+        return (flight.Landing(floor, StaircaseState.LandingDistance), floor);
     }
 
     private (Vector2 Target, float Speed) ChooseVisiblePursuit(
@@ -467,7 +467,7 @@ public sealed partial class AiDirector
             int targetFloor = flight.Contains(contact.Position, 1.55f, 2.0249999f)
                 ? contact.Floor == flight.LowerFloor ? flight.UpperFloor : flight.LowerFloor
                 : contact.Floor;
-            return (RouteToward(state, hunter, flight.Landing(targetFloor, 3.3f), targetFloor), 1f);
+            return (RouteToward(state, hunter, flight.Landing(targetFloor, StaircaseState.LandingDistance), targetFloor), 1f);
         }
 
         if (ChoosePursuitManeuver(state, hunter, plan, contact, ahead) is { } orbitTarget)

@@ -282,7 +282,7 @@ public sealed partial class AiDirector
                     hunter,
                     activeStair,
                     path.StairDestinationFloor > hunter.Floor);
-            var destinationLanding = activeStair.Landing(hunter.Floor, 3.3f);
+            var destinationLanding = activeStair.Landing(hunter.Floor, StaircaseState.LandingDistance);
             // Contains uses 1.55 and 3.3 here against 2.6 in the search below; the wider span
             // keeps a just-arrived actor counted as on the stair until it reaches the landing (0.3
             // units, 0.09 squared).
@@ -297,7 +297,7 @@ public sealed partial class AiDirector
         if (state.House.Layout is not null &&
             state.House.Staircases.Values.FirstOrDefault(stair =>
                 stair.Connects(hunter.Floor) &&
-                stair.Contains(hunter.Position, 1.55f, 2.6f)) is { } activeStaircase)
+                stair.Contains(hunter.Position, StaircaseState.LaneHalfWidth, StaircaseState.LaneHalfLength)) is { } activeStaircase)
         {
             path.RouteUnavailable = false;
             if (targetFloor != hunter.Floor &&
@@ -314,7 +314,7 @@ public sealed partial class AiDirector
                         ? activeStaircase.UpperFloor
                         : activeStaircase.LowerFloor);
             }
-            var exitLanding = activeStaircase.Landing(hunter.Floor, 3.3f);
+            var exitLanding = activeStaircase.Landing(hunter.Floor, StaircaseState.LandingDistance);
             return SafeNormalize(exitLanding - hunter.Position);
         }
         // A clear straight line on the same floor bypasses the graph and discards any stored path.
@@ -535,14 +535,14 @@ public sealed partial class AiDirector
     {
         var sourceFloor = ascending ? staircase.LowerFloor : staircase.UpperFloor;
         var targetFloor = ascending ? staircase.UpperFloor : staircase.LowerFloor;
-        var targetLanding = staircase.Landing(targetFloor, 3.3f);
+        var targetLanding = staircase.Landing(targetFloor, StaircaseState.LandingDistance);
         if (state.House.Layout is not null)
         {
-            var sourceLanding = staircase.Landing(sourceFloor, 3.3f);
+            var sourceLanding = staircase.Landing(sourceFloor, StaircaseState.LandingDistance);
             var insideStairSpace = staircase.Contains(
                 hunter.Position,
-                1.55f,
-                2.6f);
+                StaircaseState.LaneHalfWidth,
+                StaircaseState.LaneHalfLength);
             var local = staircase.ToLocal(hunter.Position);
             // Progress is measured along the stair's local Y, flipped for descent. The lane band
             // from 2.6 to 3.5 past the foot still counts as being on the stair, so the actor is
@@ -671,7 +671,7 @@ public sealed partial class AiDirector
             path.AvoidedStairUntilTick =
                 state.Tick + InvestigationLifetimeTicks();
             path.RecoveryDirection = SafeNormalize(
-                failedStair.Landing(hunter.Floor, 3.3f) -
+                failedStair.Landing(hunter.Floor, StaircaseState.LandingDistance) -
                 hunter.Position);
         }
         // On the second recovery in a row, the current search goal is dropped and recorded in
