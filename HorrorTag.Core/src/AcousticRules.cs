@@ -35,7 +35,7 @@ public static class AcousticRules
 
     public static Vector2 WaterPatchHalfExtents(HouseStyle style, MansionRoom room)
     {
-        if (style == HouseStyle.HuntingLodge && room.Kind == MansionRoomKind.Yard && room.Id == 60)
+        if (style == HouseStyle.HuntingLodge && room.Kind == MansionRoomKind.Yard && room.Id == HuntingLodgeCaseRules.FordRoomId)
             return HuntingLodgeCaseRules.FordWaterHalfExtents(room);
         return room.Kind == MansionRoomKind.FloodedCellar
             ? Vector2.Min(new Vector2(6f, 4f), Vector2.Max(room.Size * 0.20f, room.Size / 2f - new Vector2(0.6f)))

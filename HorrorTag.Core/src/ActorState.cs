@@ -20,7 +20,7 @@ public sealed class ActorState
     public float Fear { get; set; }
     public float Noise { get; set; }
     public bool FlashlightOn { get; set; } = true;
-    public float NightVisionCharge { get; set; } = 18;
+    public float NightVisionCharge { get; set; } = NightVisionRules.Capacity;
     public bool NightVisionActive { get; set; }
     public bool FlareSpent { get; set; }
     public int BlindedUntilTick { get; set; }

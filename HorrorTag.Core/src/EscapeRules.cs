@@ -18,7 +18,7 @@ public static class EscapeRules
     public static Vector2 ExitPosition(HouseLayout layout) =>
         OutbuildingRules.HatchPosition(layout) ?? new Vector2(
             layout.Width / 2f - 0.68f,
-            layout.Rooms.Any(room => room.Kind == MansionRoomKind.TicketHall) ? -2.4f : 0f);
+            layout.Rooms.Any(room => room.Kind == MansionRoomKind.TicketHall) ? RailDepotRules.ExitPlatformY : 0f);
 
     public static bool IsAtExit(EscapeState escape, ActorState actor, HouseStyle style = HouseStyle.Victorian) =>
         IsAtExit(escape.ExitPosition, actor, style);
@@ -29,7 +29,7 @@ public static class EscapeRules
     /// </summary>
     internal static bool IsAtExit(Vector2 exit, ActorState actor, HouseStyle style) =>
         actor.Floor == 0 && (style == HouseStyle.Outbuildings
-            ? Vector2.DistanceSquared(actor.Position, exit) <= 0.85f * 0.85f
+            ? Vector2.DistanceSquared(actor.Position, exit) <= OutbuildingRules.HatchRadius * OutbuildingRules.HatchRadius
             : actor.Position.X >= exit.X
               && MathF.Abs(actor.Position.Y - exit.Y) <= ExitHalfWidth);
 

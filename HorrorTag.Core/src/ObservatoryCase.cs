@@ -88,7 +88,7 @@ public sealed class ObservatoryCaseState
         // Hunter clues and existing entries share one clock in the journal.
         // Keep them in tick order, bounded to 64 entries, with the round-end
         // entry last among equal ticks.
-        var remaining = 64 - Journal.Count;
+        var remaining = ObservatoryCaseRules.MaxJournalEntries - Journal.Count;
         var merged = Journal
             .Concat(_pursuitJournal.Take(remaining))
             .OrderBy(entry => entry.Tick)

@@ -682,14 +682,14 @@ public static class ProceduralMansionGenerator {
         AddBoundary(walls, 0, shedOpening - 3.5f - .28f, shedOpening + 3.5f + .28f, -39f, null, horizontal: true);
         // Ids 60 and up are set aside for outdoor areas on floor 0, above the indoor range.
         rooms.Add(new(MansionRoomKind.Yard, "Fallow Field", 0, new(fieldOpening, -26f),
-            new(20f, 16f)) { Id = 60 });
+            new(20f, 16f)) { Id = FarmhouseCaseFieldRules.FieldRoomId });
         rooms.Add(new(MansionRoomKind.EscapeHatch, "Root Cellar", 0, new(shedOpening, -36.5f),
-            new(7f, 5f)) { Id = 61 });
-        house.Doors.Add(920, new DoorState {
-            Id = 920, Floor = 0, Orientation = DoorOrientation.Horizontal,
+            new(7f, 5f)) { Id = FarmhouseCaseFieldRules.CellarRoomId });
+        house.Doors.Add(FarmhouseCaseFieldRules.YardDoorId, new DoorState {
+            Id = FarmhouseCaseFieldRules.YardDoorId, Floor = 0, Orientation = DoorOrientation.Horizontal,
             Position = new(fieldOpening, -18.28f), IsOpen = true });
-        house.Doors.Add(921, new DoorState {
-            Id = 921, Floor = 0, Orientation = DoorOrientation.Horizontal,
+        house.Doors.Add(FarmhouseCaseFieldRules.GateId, new DoorState {
+            Id = FarmhouseCaseFieldRules.GateId, Floor = 0, Orientation = DoorOrientation.Horizontal,
             Position = new(shedOpening, -34f), IsLocked = true
         });
     }
@@ -939,13 +939,13 @@ public static class ProceduralMansionGenerator {
 
         var outerLookout = new MansionRoom(
             MansionRoomKind.Yard, "Lookout Ford",
-            0, new(-13f, -28f), new(26f, 20f)) { Id = 60 };
+            0, new(-13f, -28f), new(26f, 20f)) { Id = HuntingLodgeCaseRules.FordRoomId };
         var outerBlind = new MansionRoom(
             MansionRoomKind.Yard, "Hunting Blinds",
-            0, new(13f, -26f), new(26f, 16f)) { Id = 61 };
+            0, new(13f, -26f), new(26f, 16f)) { Id = HuntingLodgeCaseRules.WoodsRoomId };
         var outerService = new MansionRoom(
             MansionRoomKind.EscapeHatch, "Wooded Service Lane", 0,
-            new(6f, -36.5f), new(6f, 5f)) { Id = 62 };
+            new(6f, -36.5f), new(6f, 5f)) { Id = HuntingLodgeCaseRules.ExitRoomId };
         rooms.AddRange([outerLookout, outerBlind, outerService]);
 
         void AddOuterDoor(int id, float x, float y, bool locked) {
@@ -956,11 +956,11 @@ public static class ProceduralMansionGenerator {
             });
         }
 
-        AddOuterDoor(930, westDoor, -18.28f, false);
-        AddOuterDoor(931, eastDoor, -18.28f, false);
-        AddOuterDoor(932, 6f, -34f, true);
-        house.Lights.Add(60, new HouseLightState {
-            Id = 60, Floor = 0, Position = HuntingLodgeCaseRules.LookoutPosition(outerLookout),
+        AddOuterDoor(HuntingLodgeCaseRules.FordDoorId, westDoor, -18.28f, false);
+        AddOuterDoor(HuntingLodgeCaseRules.WoodsDoorId, eastDoor, -18.28f, false);
+        AddOuterDoor(HuntingLodgeCaseRules.GateId, 6f, -34f, true);
+        house.Lights.Add(HuntingLodgeCaseRules.FordRoomId, new HouseLightState {
+            Id = HuntingLodgeCaseRules.FordRoomId, Floor = 0, Position = HuntingLodgeCaseRules.LookoutPosition(outerLookout),
             IsOn = false, DesiredOn = false
         });
     }
@@ -986,9 +986,9 @@ public static class ProceduralMansionGenerator {
         AddBoundary(walls, 0, left - .28f, right + .28f, gate.Y, gate.X, horizontal: true);
         AddBoundary(walls, 0, left - .28f, right + .28f, side * 30.25f, horizontal: true);
         var garden = new MansionRoom(MansionRoomKind.Yard, "Manor Garden", 0,
-            new(doorX, (side * 18f + gate.Y) / 2f), new(8.1f, 9.6f)) { Id = 60 };
+            new(doorX, (side * 18f + gate.Y) / 2f), new(8.1f, 9.6f)) { Id = ManorGardenRules.GardenRoomId };
         var lane = new MansionRoom(MansionRoomKind.EscapeHatch, "Garden Lane", 0,
-            new(gate.X, (gate.Y + side * 30.25f) / 2f), new(4.5f, 30.25f - 27.6f)) { Id = 61 };
+            new(gate.X, (gate.Y + side * 30.25f) / 2f), new(4.5f, 30.25f - 27.6f)) { Id = ManorGardenRules.GardenExitId };
         rooms.AddRange([garden, lane]);
         ManorGardenRules.AddPassages(house, doorway, gate);
     }
@@ -1010,7 +1010,7 @@ public static class ProceduralMansionGenerator {
         AddBoundary(walls, room.Floor, left - .28f, right + .28f, gateZ, horizontal: true);
         rooms.Add(new(MansionRoomKind.EscapeHatch,
             servicePath ? "Service Ramp" : "Dome Gantry", room.Floor,
-            new(trackX, side * 49.7f / 2f), new(4.32f, 29.7f - 20f)) { Id = servicePath ? 61 : 60 });
+            new(trackX, side * 49.7f / 2f), new(4.32f, 29.7f - 20f)) { Id = servicePath ? ObservatoryCaseGantryRules.ServiceRampRoomId : ObservatoryCaseGantryRules.GantryRoomId });
         ObservatoryCaseGantryRules.AddThreshold(house, room.Floor, new(trackX, doorZ));
     }
 
@@ -1280,9 +1280,9 @@ public static class ProceduralMansionGenerator {
                         upperDoor);
                     AddBoundary(walls, 0, -12.5f, splitY, cuts[x],
                         lowerDoor);
-                    AddDepotDoor(910, 0, new(cuts[x], upperDoor), DoorOrientation.Vertical,
+                    AddDepotDoor(RailDepotRules.DirectGateId, 0, new(cuts[x], upperDoor), DoorOrientation.Vertical,
                         true, house);
-                    AddDepotDoor(911, 0, new(cuts[x], lowerDoor), DoorOrientation.Vertical,
+                    AddDepotDoor(RailDepotRules.ServiceGateId, 0, new(cuts[x], lowerDoor), DoorOrientation.Vertical,
                         false, house, closedGate: true);
                     continue;
                 }
@@ -1296,7 +1296,7 @@ public static class ProceduralMansionGenerator {
             AddBoundary(walls, floor, -halfWidth, halfWidth, -halfLength - .28f, null, null, true);
             AddBoundary(walls, floor, stationNorthWall, palisade, -halfWidth - .28f);
             AddBoundary(walls, floor, stationNorthWall, palisade, halfWidth + .28f,
-                floor == 0 && config.MatchMode is not (MatchMode.Case or MatchMode.Ritual) ? -2.4f : null);
+                floor == 0 && config.MatchMode is not (MatchMode.Case or MatchMode.Ritual) ? RailDepotRules.ExitPlatformY : null);
             if (floor == 1)
                 AddBoundary(walls, floor, -halfWidth, halfWidth, splitY + .28f, null, null, true);
         }

@@ -59,10 +59,10 @@ public static class ProximityVoiceRules
 
             var listenerLanding = staircase.Landing(
                 listenerFloor,
-                3.3f);
+                StaircaseState.LandingDistance);
             var sourceLanding = staircase.Landing(
                 sourceFloor,
-                3.3f);
+                StaircaseState.LandingDistance);
             var listenerApproach = Vector2.Distance(listener, listenerLanding);
             var sourceApproach = Vector2.Distance(source, sourceLanding);
             // Each side must be within 6.5 units of its landing and have a clear, door-free line
@@ -79,7 +79,7 @@ public static class ProximityVoiceRules
             // apart give about 5.16.
             var stairLength = MathF.Sqrt(
                 Vector2.DistanceSquared(listenerLanding, sourceLanding) +
-                4.2f * 4.2f);
+                StairContactRules.FloorHeight * StairContactRules.FloorHeight);
             var acousticDistance = listenerApproach + stairLength + sourceApproach;
             // Keeps the shortest acoustic distance; an equal distance keeps the earlier staircase.
             if (best is null || best.Value.Sound.Distance > acousticDistance)

@@ -54,7 +54,7 @@ public static class RoundModifiers
             // anything within 6 units of a stair landing.
             var extras = house.Lights.Values
                 .Where(light => light.Floor == circuit.Floor && light.IsOn && !circuit.LightIds.Contains(light.Id) && !IsObjectivePoint(state, light.Floor, light.Position) &&
-                    !house.Staircases.Values.Any(stair => stair.Connects(light.Floor) && System.Numerics.Vector2.DistanceSquared(stair.Landing(light.Floor, 3.3f), light.Position) < 36f))
+                    !house.Staircases.Values.Any(stair => stair.Connects(light.Floor) && System.Numerics.Vector2.DistanceSquared(stair.Landing(light.Floor, StaircaseState.LandingDistance), light.Position) < 36f))
                 .OrderBy(light => System.Numerics.Vector2.DistanceSquared(light.Position, circuit.Position)).ThenBy(light => light.Id)
                 .Take(3).ToArray();
             if (extras.Length == 0) continue;

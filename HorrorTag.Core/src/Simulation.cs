@@ -94,7 +94,7 @@ public static class HidingRules
         float interactionDistance = Vector2.DistanceSquared(actor.Position, spot.InteractionPosition);
         // Direct reach is capped at 0.75 units (compared squared as 0.5625), even when the caller
         // passes a larger range such as InteractionRange.
-        float directReach = MathF.Min(maxDistance, 0.75f * 0.75f);
+        float directReach = MathF.Min(maxDistance, BedSideReach * BedSideReach);
         bool nearBedRail = false;
         if (IsBed(spot))
         {

@@ -269,7 +269,7 @@ public static class ThresholdApparitionPlacement
         HouseGeometry.HasWalkableSegment(house, floor, from, to) &&
         !HouseGeometry.CrossesClosedDoor(house, floor, from, to) &&
         !house.FloorCollapses.Keys.Any(cell => cell.Floor == floor &&
-            DistanceToSegmentSquared(cell.Center, from, to) < 1.6384f);
+            DistanceToSegmentSquared(cell.Center, from, to) < FloorClearance * FloorClearance);
 
     private static bool HasSight(HouseState house, int floor, Vector2 from, Vector2 to) =>
         HouseGeometry.HasLineOfSight(house, floor, from, to) &&
