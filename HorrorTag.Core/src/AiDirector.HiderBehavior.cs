@@ -237,10 +237,10 @@ public sealed partial class AiDirector
             if (actor.Team != Team.Haunted || !actor.CanAct) continue;
             var floorSep = Math.Abs(actor.Floor - hider.Floor);
             if (floorSep > 1) continue;
-            // A floor apart adds HiderDwellSeconds to the effective distance, so a hunter directly
-            // above or below is heard only if that value is within the hearing radius; two or more
-            // floors apart are never heard.
-            var distance = Vector2.Distance(actor.Position, hider.Position) + floorSep * HiderDwellSeconds;
+            // A floor apart adds 14 to the effective distance, so a hunter directly above or below
+            // is heard only if that value is within the hearing radius; two or more floors apart
+            // are never heard.
+            var distance = Vector2.Distance(actor.Position, hider.Position) + floorSep * 14f;
             if (distance > hearingRadius) continue;
             if (distance < bestDistance)
             {
@@ -348,9 +348,9 @@ public sealed partial class AiDirector
 
     internal void RememberRevealClue(GameState state, ActorState hunter, RevealClue clue)
     {
-        // The clue points HiderPanicRadius along the reveal bearing, snapped to a reachable spot,
-        // with fixed confidence 0.65.
-        var target = AccessibleSoundTarget(state, hunter.Floor, hunter.Position + clue.Bearing * HiderPanicRadius);
+        // The clue points 4.5 units along the reveal bearing, snapped to a reachable spot, with
+        // fixed confidence 0.65.
+        var target = AccessibleSoundTarget(state, hunter.Floor, hunter.Position + clue.Bearing * 4.5f);
         GetHunterPlan(hunter, state.Tick).PendingClue = new HunterClue(
             target,
             hunter.Floor,

@@ -189,7 +189,7 @@ public sealed partial class AiDirector
             HunterStimulus.Sight => 3.6f,
             HunterStimulus.ShelterEntry => .8f,
             HunterStimulus.ShelterNoise => 2.8f,
-            HunterStimulus.Sound when plan.ContactConfidence >= .48f => StairWaypointReachRadius,
+            HunterStimulus.Sound when plan.ContactConfidence >= .48f => 3.4f,
             // A loud impact/high-jump mid-air sample has no shelter. Do not
             // make it imply a two-metre shelter-side volume.
             _ => 0f

@@ -232,7 +232,7 @@ public sealed partial class AiDirector
         var ripening = Math.Clamp((tick - plan.AcquiredTick + 1f) / reactionTicks, 0f, 1f);
         var floor = hunter.Difficulty switch
         {
-            AiDifficulty.Easy => CaseHoldTolerance,
+            AiDifficulty.Easy => 0.38f,
             AiDifficulty.Normal => 0.52f,
             AiDifficulty.Hard => 0.7f,
             AiDifficulty.Nightmare => 0.9f,
@@ -249,7 +249,7 @@ public sealed partial class AiDirector
         {
             AiDifficulty.Easy => 5f,
             AiDifficulty.Normal => 9f,
-            AiDifficulty.Hard => HiderDwellSeconds,
+            AiDifficulty.Hard => 14f,
             AiDifficulty.Nightmare => 20f,
             _ => 9f
         };

@@ -59,7 +59,7 @@ public sealed partial class AiDirector
                     IncidentKind.FloorChanged => 16f,
                     IncidentKind.EscapeProgress or IncidentKind.MissionProgress => EscapeRules.ProgressSoundRange,
                     IncidentKind.EscapeExitOpened or IncidentKind.RitualExitOpened => EscapeRules.ExitBellRange,
-                    IncidentKind.HangingChainRattled or IncidentKind.RoomRouteCrossed => HiderHideSearchRadius,
+                    IncidentKind.HangingChainRattled or IncidentKind.RoomRouteCrossed => 18f,
                     IncidentKind.PropImpact => LoosePropRules.ImpactSoundRange,
                     IncidentKind.DoorToggled => DoorInteractionRules.SoundRange(incident.Detail),
                     IncidentKind.RitualRelicDropped or IncidentKind.RitualRelicNoise => RitualRules.RelicKnockRange,
@@ -81,7 +81,7 @@ public sealed partial class AiDirector
                 bool shelterEntered = incident.Kind == IncidentKind.HideStateChanged && incident.Detail.StartsWith("Hidden ", StringComparison.Ordinal);
                 bool witnessedShelterEntry = shelterEntered
                     && WitnessedShelterEntry(state, actor, plan, incident, distance);
-                bool nearbyShelterEntry = shelterEntered && distance <= StairWaypointReachRadius;
+                bool nearbyShelterEntry = shelterEntered && distance <= 3.4f;
                 SoundPropagation entrySound = nearbyShelterEntry
                     ? AcousticRules.Propagation(state.House, actor.Floor, actor.Position, floor, incident.Position, 6f)
                     : default;
@@ -91,7 +91,7 @@ public sealed partial class AiDirector
                 // Deliberate reveals need sight, range and line of sight. Anything else uses plain
                 // distance, unless the entry was witnessed.
                 bool heard = fixtureCue
-                    ? AcousticRules.Propagation(state.House, actor.Floor, actor.Position, floor, incident.Position, HiderHideSearchRadius).IsAudible
+                    ? AcousticRules.Propagation(state.House, actor.Floor, actor.Position, floor, incident.Position, HunterFixtureRattleRules.HearingRange).IsAudible
                     : incident.Kind == IncidentKind.FlareIgnited
                         ? AcousticRules.Propagation(state.House, actor.Floor, actor.Position, floor, incident.Position, FlareRules.HearingRange).IsAudible
                         : sightCue
@@ -112,9 +112,9 @@ public sealed partial class AiDirector
 
                 // Confidence rises with strength and falls with distance relative to scaled
                 // hearing. For example, with strength 1, distance 10 and hearing radius 20, the
-                // terms are +0.16 and -0.09 on top of the tolerance. The result stays within 0.25
-                // to 0.9.
-                float heardConfidence = Math.Clamp(CaseHoldTolerance + strength * 0.16f - distance / MathF.Max(1f, profile.HearingRadius * strength) * 0.18f, 0.25f, 0.9f);
+                // terms are +0.16 and -0.09 on top of a 0.38 base. The result stays within 0.25 to
+                // 0.9.
+                float heardConfidence = Math.Clamp(0.38f + strength * 0.16f - distance / MathF.Max(1f, profile.HearingRadius * strength) * 0.18f, 0.25f, 0.9f);
                 bool shelterNoise = !witnessedShelterEntry && (clearlyHeardEntry || incident.Kind == IncidentKind.HiderRattle);
                 // Shelter noises are blurred by a radius of 0.65 plus 0.06 per unit of distance;
                 // at distance 10 that is 1.25. The offset is seeded, so it is stable per hunter,
@@ -177,7 +177,7 @@ public sealed partial class AiDirector
             && incident.Tick - plan.LastSeenTick <= _tickRate / 2;
         // A dot product of 0.36 or more means the entry lies within about 69 degrees of the facing
         // direction.
-        bool nearbyFacingEntry = distance <= HiderPanicRadius
+        bool nearbyFacingEntry = distance <= 4.5f
             && Vector2.Dot(hunter.Facing, SafeNormalize(incident.Position - hunter.Position)) >= 0.36f;
         return (trackingSource || nearbyFacingEntry)
             && hunter.CanSeeAt(state.Tick)
@@ -498,7 +498,7 @@ public sealed partial class AiDirector
     {
         bool maneuveringHunter = hunter.HunterArchetype switch
         {
-            HunterArchetype.Wraith => contact.Distance is > 4.25f and < HiderDwellSeconds,
+            HunterArchetype.Wraith => contact.Distance is > 4.25f and < 14f,
             HunterArchetype.Poltergeist => contact.Distance is > 3.6f and < 9f,
             _ => false
         };

@@ -650,12 +650,12 @@ public sealed partial class AiDirector
             hunter,
             blockedDirection,
             path.RecoveryCount);
-        // The escape move lasts FinalReachRadius seconds, at least one tick. Recovery is then held
-        // off for 1.2 s more, so the next stuck check does not fire at once.
+        // The escape move lasts 0.55 s, at least one tick. Recovery is then held off for 1.2 s
+        // more, so the next stuck check does not fire at once.
         path.RecoveryUntilTick =
             state.Tick + Math.Max(
                 1,
-                (int)(FinalReachRadius * _tickRate));
+                (int)(0.55f * _tickRate));
         path.RecoverySuppressedUntilTick =
             path.RecoveryUntilTick +
             (int)(1.2f * _tickRate);

@@ -68,11 +68,7 @@ public sealed record GameConfig
     public float RevealDurationSeconds { get; init; } = 6f;
     public float FloorBendSeconds { get; init; } = 0.75f;
     public float FloorCrackSeconds { get; init; } = 0.45f;
-    /// <summary>
-    /// Shares the value of the minimum hunter multiplier, so changing that constant also changes
-    /// this default break time.
-    /// </summary>
-    public float FloorBreakSeconds { get; init; } = MinimumHunterSpeedMultiplier;
+    public float FloorBreakSeconds { get; init; } = 0.65f;
     public float FloorRecoverySeconds { get; init; } = 0.9f;
     /// <summary>
     /// Default seed used when a round supplies none, so layouts repeat across rounds unless it is

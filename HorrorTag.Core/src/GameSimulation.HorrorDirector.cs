@@ -52,7 +52,7 @@ public sealed partial class GameSimulation
         }
         // The approach check applies only to a planned spot; a spot found automatically is
         // searched without it.
-        if (plannedSpotId.HasValue && !HidingRules.CanApproach(State.House, hunter, hideSpot, FixtureClearance))
+        if (plannedSpotId.HasValue && !HidingRules.CanApproach(State.House, hunter, hideSpot, HidingRules.InspectionRange))
         {
             return false;
         }
@@ -118,9 +118,8 @@ public sealed partial class GameSimulation
             Vector2.Normalize(-Vector2.One), Vector2.Normalize(new Vector2(1f, -1f))
         };
         // Failing those, a ring of eight directions is probed around the interaction point at 1.2,
-        // FixtureClearance and 2.4 units. The first position that is safe and clear of others
-        // wins.
-        foreach (float distance in new[] { 1.2f, FixtureClearance, 2.4f })
+        // 1.8 and 2.4 units. The first position that is safe and clear of others wins.
+        foreach (float distance in new[] { 1.2f, 1.8f, 2.4f })
         {
             foreach (Vector2 direction in directions)
             {
@@ -395,7 +394,7 @@ public sealed partial class GameSimulation
         {
             return;
         }
-        nearestLight.FlickerTimer = DollWalkSpeed + _random.NextFloat() * 1.4f;
+        nearestLight.FlickerTimer = 1.1f + _random.NextFloat() * 1.4f;
         if (_random.NextFloat() < 0.18f)
         {
             nearestLight.DesiredOn = !nearestLight.DesiredOn;
@@ -445,7 +444,7 @@ public sealed partial class GameSimulation
             door.Opening = previousOpening;
             return false;
         }
-        door.HauntSealUntilTick = DeadlineAfter(CaseSplitDistance);
+        door.HauntSealUntilTick = DeadlineAfter(HauntSealRules.DurationSeconds);
         State.House.TopologyRevision++;
         Emit(IncidentKind.HauntSealChanged, door.Position, hunter.Id, null, "Three runes burn into the door.",
             door.Floor);
@@ -485,7 +484,7 @@ public sealed partial class GameSimulation
                 continue;
             }
             if (AcousticRules.Propagation(State.House, actor.Floor, actor.Position, hunter.Floor,
-                position.Value, CaseSplitDistance).IsAudible)
+                position.Value, 18f).IsAudible)
             {
                 actor.Fear = MathF.Min(100f, actor.Fear + 7f);
             }

@@ -480,7 +480,7 @@ public sealed partial class GameSimulation
             actor.Noise = MathF.Max(actor.Noise, (actor.Fear - 55.0f) * 0.017f);
         }
 
-        float rate = sprinting ? -24.0f : actor.IsHoldingBreath ? -17.0f : ThrowSpeed;
+        float rate = sprinting ? -24.0f : actor.IsHoldingBreath ? -17.0f : 13.0f;
         actor.Stamina = Math.Clamp(actor.Stamina + rate * _config.FixedDelta, 0.0f, 100.0f);
     }
 

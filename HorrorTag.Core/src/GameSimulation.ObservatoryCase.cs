@@ -301,8 +301,8 @@ namespace HorrorTag.Core
             }
 
             // The load counter is capped at longLoad ticks, so a circuit becomes a candidate after
-            // CaseLongHideSeconds of three or more wanted lights.
-            int longLoad = CaseLongHideSeconds * _config.TickRate;
+            // SustainedLoadSeconds of three or more wanted lights.
+            int longLoad = FuseCircuitRules.SustainedLoadSeconds * _config.TickRate;
             FuseCircuitState? overdue = null;
             FuseCircuitState? next = null;
             foreach (var circuit in house.FuseCircuits.Values)

@@ -284,7 +284,7 @@ public sealed partial class GameSimulation
         if (zone.Hazard is RoomRouteHazard.LoosePans or RoomRouteHazard.SteamJet
             && (actor.Team == Team.Hider ? !actor.IsSprinting : actor.Noise < 0.35f)) return;
         actor.Noise = MathF.Max(actor.Noise, zone.Hazard == RoomRouteHazard.SteamJet ? 1.15f : 2.55f);
-        if (zone.Hazard == RoomRouteHazard.SteamJet) actor.SteamBlindedUntilTick = Math.Max(actor.SteamBlindedUntilTick, DeadlineAfter(ObservatoryPerchCueDelaySeconds));
+        if (zone.Hazard == RoomRouteHazard.SteamJet) actor.SteamBlindedUntilTick = Math.Max(actor.SteamBlindedUntilTick, DeadlineAfter(0.85f));
         Emit(IncidentKind.RoomRouteCrossed, zone.Position, actor.Id, detail: zone.Hazard.ToString(), floor: zone.Floor);
     }
 

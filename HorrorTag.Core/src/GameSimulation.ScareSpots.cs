@@ -11,7 +11,7 @@ public sealed partial class GameSimulation
                                                                   where room.Floor == target.Floor && RoomScareRules.HasMirror(room)
                                                                   let mirror = RoomScareRules.MirrorPosition(room)
                                                                   let toMirror = mirror - target.Position
-                                                                  where toMirror.LengthSquared() > 2.25f && Vector2.Dot(target.Facing, toMirror) > .2f && RoomScareRules.CanSeeRoomScare(State, target, room.Floor, mirror, ThrowSpeed)
+                                                                  where toMirror.LengthSquared() > 2.25f && Vector2.Dot(target.Facing, toMirror) > .2f && RoomScareRules.CanSeeRoomScare(State, target, room.Floor, mirror, 13.0f)
                                                                   orderby Vector2.DistanceSquared(target.Position, RoomScareRules.MirrorPosition(room))
                                                                   select room).FirstOrDefault();
 

@@ -404,7 +404,7 @@ public sealed partial class GameSimulation
     {
         // Only a ceiling drop adds the cue delay and announces itself; a wall drop falls at once
         // with no warning incident.
-        float cueDelay = cling.Surface == WraithClingSurface.Ceiling ? ObservatoryPerchCueDelaySeconds : 0f;
+        float cueDelay = cling.Surface == WraithClingSurface.Ceiling ? WraithClingRules.DropWarningSeconds : 0f;
         WraithClingState dropping = cling;
         dropping.Surface = WraithClingSurface.Dropping;
         dropping.UntilTick = DeadlineAfter(WraithClingRules.DropSeconds + cueDelay);
@@ -519,7 +519,7 @@ public sealed partial class GameSimulation
                 continue;
             Vector2 origin = hunter.Position;
             hunter.Position = destination;
-            hunter.VeiledUntilTick = DeadlineAfter(ObservatoryPerchCueDelaySeconds);
+            hunter.VeiledUntilTick = DeadlineAfter(HunterSignatureRules.VeilDashSeconds);
             Emit(IncidentKind.SpellCast, origin, hunterId, null, "VeilDash", hunter.Floor, null);
         }
     }

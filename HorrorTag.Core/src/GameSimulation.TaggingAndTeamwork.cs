@@ -335,7 +335,7 @@ public sealed partial class GameSimulation
         (actor.Floor != hunter.Floor || actor.HiddenSpotId is not null
             || !HouseGeometry.HasLineOfSight(State.House, hunter.Floor, hunter.Position, actor.Position)
             || HouseGeometry.CrossesClosedDoor(State.House, hunter.Floor, hunter.Position, actor.Position)
-            || distance <= 0.45f || Vector2.Dot(towardSource / distance, actor.Position - hunter.Position) <= (actor.Position - hunter.Position).Length() * CaseThresholdClearance);
+            || distance <= 0.45f || Vector2.Dot(towardSource / distance, actor.Position - hunter.Position) <= (actor.Position - hunter.Position).Length() * 0.55f);
 
     private void ApplyTeamworkAction(ActorState actor, TeamworkAction action)
     {
@@ -419,7 +419,7 @@ public sealed partial class GameSimulation
 
     private void ReportScoutedDoor(ActorState actor)
     {
-        var door = DoorInteractionRules.FindDoor(State, actor, FixtureClearance,
+        var door = DoorInteractionRules.FindDoor(State, actor, 1.8f,
             closedOnly: false, includeWalled: false,
             candidate => candidate.IsOpen && !candidate.IsLocked && !candidate.IsBarricaded);
         if (door is null) return;

@@ -39,9 +39,8 @@ public static class HorrorDirectorRules
 
     internal static float QuietAfterHaunting(HauntingStage stage)
     {
-        // Before the haunting manifests the quiet radius is 18, the full watcher range. After that
-        // it shrinks to 14.
-        return stage < HauntingStage.Manifestation ? MaximumWatcherDistance : 14f;
+        // Before the haunting manifests the quiet time is 18 seconds. After that it shrinks to 14.
+        return stage < HauntingStage.Manifestation ? 18f : 14f;
     }
 
     internal static (Vector2 Position, WatcherPose Pose)? FindRoomWatcher(

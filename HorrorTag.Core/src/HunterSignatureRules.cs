@@ -28,7 +28,7 @@ public static class HunterSignatureRules
         HunterArchetype.Wraith => new("Veil Dash / Wall Crawl", 15f,
             "Aim at a clear route or a nearby wall.",
             "A hiss precedes the dash. Close a door to stop it or use a flashlight to reveal the Wraith. Aim at a wall to climb and use the signature again to drop."),
-        HunterArchetype.Poltergeist => new("Rattle Fixture", ListenRange,
+        HunterArchetype.Poltergeist => new("Rattle Fixture", 14f,
             "Aim at a nearby fixture with a clear view.",
             "Shake one fixture. A second may answer with two knocks. Watch what moved before leaving cover."),
         HunterArchetype.PorcelainDoll => new("Gaze Lock", 16f,
