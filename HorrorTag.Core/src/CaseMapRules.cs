@@ -164,7 +164,7 @@ public static class CaseMapRules
     /// <summary>
     /// Every supported style starts at seed 1; an unsupported style throws here, just as Map does.
     /// </summary>
-    public static int FirstSeed(HouseStyle style) => IsSupported(style) ? 1
+    public static int FirstSeed(HouseStyle style) => IsSupported(style) ? ObservatoryCaseRules.FirstSeed
         : throw new ArgumentOutOfRangeException(nameof(style));
 
     /// <summary>

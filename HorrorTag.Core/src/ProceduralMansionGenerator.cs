@@ -865,7 +865,7 @@ public static class ProceduralMansionGenerator {
             rooms.Add(new(MansionRoomKind.GuestLanding, name, floor, center,
                 new(end - start, 4.6f)) { Id = id });
             if (edge != columns)
-                AddBoundary(walls, floor, -2.3f, GalleryHalfWidth, end);
+                AddBoundary(walls, floor, -GalleryHalfWidth, GalleryHalfWidth, end);
             start = end;
         }
     }
