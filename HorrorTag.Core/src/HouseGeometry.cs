@@ -446,7 +446,7 @@ public static class HouseGeometry
             // The facing component toward the passage must exceed 0.28 times the distance. For a
             // unit Facing, that means the passage lies within roughly 74 degrees of where the
             // actor looks.
-            if (Vector2.Dot(actor.Facing, delta) <= WallHalfThickness * MathF.Sqrt(distanceSquared)) continue;
+            if (Vector2.Dot(actor.Facing, delta) <= 0.28f * MathF.Sqrt(distanceSquared)) continue;
             // Sight is tested with passages allowed, since otherwise the passage's own box would
             // block the view of its mouth.
             if (HasLineOfSight(house, actor.Floor, actor.Position, passage.Position, allowServicePassage: true))
