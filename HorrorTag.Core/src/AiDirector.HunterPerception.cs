@@ -59,7 +59,7 @@ public sealed partial class AiDirector
                     IncidentKind.FloorChanged => 16f,
                     IncidentKind.EscapeProgress or IncidentKind.MissionProgress => EscapeRules.ProgressSoundRange,
                     IncidentKind.EscapeExitOpened or IncidentKind.RitualExitOpened => EscapeRules.ExitBellRange,
-                    IncidentKind.HangingChainRattled or IncidentKind.RoomRouteCrossed => 18f,
+                    IncidentKind.HangingChainRattled or IncidentKind.RoomRouteCrossed => HangingChainRules.HearingRange,
                     IncidentKind.PropImpact => LoosePropRules.ImpactSoundRange,
                     IncidentKind.DoorToggled => DoorInteractionRules.SoundRange(incident.Detail),
                     IncidentKind.RitualRelicDropped or IncidentKind.RitualRelicNoise => RitualRules.RelicKnockRange,
