@@ -307,7 +307,7 @@ public sealed partial class GameSimulation
                 var distance = towardSource.Length();
                 // The hunter must end within 3 of the source and must have closed at least 2.25 of
                 // its starting distance.
-                if (distance > 3 || approach.StartDistance - distance < 2.25f) continue;
+                if (distance > HunterArrivalDistance || approach.StartDistance - distance < 2.25f) continue;
                 if (!hunter.IsBot
                     ? !HumanFollowedTagLure(actor, hunter, towardSource, distance)
                     : !_ai.IsInvestigatingTagLure(hunter.Id, hiderId, lure.Kind, lure.CreatedAtTick)) continue;

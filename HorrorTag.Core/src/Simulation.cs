@@ -403,7 +403,7 @@ public sealed class HorrorDirectorState
     internal bool CasePassageWarningUsed { get; set; }
     internal bool VersusPassageWarningUsed { get; set; }
     public WatcherEventState? ActiveWatcher { get; set; }
-    public float GlobalCooldown { get; set; } = 8f;
+    public float GlobalCooldown { get; set; } = HorrorDirectorRules.InitialCooldownSeconds;
     public Dictionary<Guid, PlayerHorrorState> Players { get; } = [];
 
     /// <summary>
