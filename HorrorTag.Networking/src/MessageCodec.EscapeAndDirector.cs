@@ -184,18 +184,18 @@ public static partial class MessageCodec
     {
         // Without a layout, floors 0 to 2 are accepted.
         int floors = state.House.Layout?.Floors ?? 3;
-        int active = 0;
+        int usedIds = 0;
         if (state.Flares.Count > 4 || (state.Flares.Count > 0 && state.Phase != RoundPhase.Hiding && state.Phase != RoundPhase.Hunting))
             throw new InvalidDataException("Flares are outside match bounds.");
         foreach (var flare in state.Flares)
         {
             // Bit (1 << Id) marks each used id, so a duplicate id is caught. For example, ids 1
             // and 3 set mask 0b1010, and a second 3 finds its bit already set.
-            if (flare.Id is < 1 or > 4 || (active & (1 << flare.Id)) != 0 || flare.Floor < 0 || flare.Floor >= floors
+            if (flare.Id is < 1 or > 4 || (usedIds & (1 << flare.Id)) != 0 || flare.Floor < 0 || flare.Floor >= floors
                 || !IsBoundedVector(flare.Position) || !Enum.IsDefined(flare.Hue) || flare.ExpiresAtTick <= state.Tick
                 || !IsValidInteractionDeadline(flare.ExpiresAtTick, state.Tick))
                 throw new InvalidDataException("Flare is outside match bounds.");
-            active |= 1 << flare.Id;
+            usedIds |= 1 << flare.Id;
         }
     }
 

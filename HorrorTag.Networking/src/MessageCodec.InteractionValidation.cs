@@ -223,11 +223,11 @@ public static partial class MessageCodec
 
     private sealed class ReplaySnapshotWriter : BinaryWriter
     {
-        private readonly IReadOnlyDictionary<Guid, Guid> values;
+        private readonly IReadOnlyDictionary<Guid, Guid> _aliases;
 
         /// <summary>Writes UTF-8 into output, which stays open, replacing actor ids by their aliases.</summary>
         internal ReplaySnapshotWriter(Stream output, IReadOnlyDictionary<Guid, Guid> aliases)
-            : base(output, System.Text.Encoding.UTF8, leaveOpen: true) => values = aliases;
+            : base(output, System.Text.Encoding.UTF8, leaveOpen: true) => _aliases = aliases;
 
         /// <summary>
         /// Guid.Empty stays as it is. Any other id must come from the initial roster, or the replay
@@ -236,7 +236,7 @@ public static partial class MessageCodec
         internal Guid Anonymize(Guid actorId)
         {
             if (actorId == Guid.Empty) return Guid.Empty;
-            if (!values.TryGetValue(actorId, out var alias))
+            if (!_aliases.TryGetValue(actorId, out var alias))
                 throw new InvalidDataException("Replay state referenced an actor outside its initial roster.");
             return alias;
         }

@@ -104,14 +104,14 @@ public static partial class MessageCodec
             throw new InvalidDataException("Invalid case.");
         }
         var progress = observatory.Progress;
-        var powerEscapeStyle = state.House.Style == HouseStyle.Observatory &&
+        var shutterTickExpected = state.House.Style == HouseStyle.Observatory &&
             progress.HasFlag(ObservatoryCaseProgress.ShutterAligned);
         // Only the low five progress bits are defined, so any of 0xE0 set is rejected. The dome
         // shutter tick must be set exactly when an Observatory case has its shutter aligned. Each
         // later flag also needs its prerequisite (the shutter needs the plate, the signal needs the
         // shutter, the garage needs the crank), and no progress may exist before Hunting.
         if (((int)progress & 0xE0) != 0 ||
-            powerEscapeStyle != (state.DomeShutterAtTick > 0) ||
+            shutterTickExpected != (state.DomeShutterAtTick > 0) ||
             (progress.HasFlag(ObservatoryCaseProgress.ShutterAligned) &&
              !progress.HasFlag(ObservatoryCaseProgress.PlateDeveloped)) ||
             (progress.HasFlag(ObservatoryCaseProgress.SignalSent) &&
@@ -173,9 +173,9 @@ public static partial class MessageCodec
         ValidateObservatoryJournal(state, observatory);
     }
 
-    private static void ValidateManorBell(GameState state, ObservatoryCaseState observation)
+    private static void ValidateManorBell(GameState state, ObservatoryCaseState observatory)
     {
-        var transfer = observation.ManorBell;
+        var transfer = observatory.ManorBell;
         // Default is the "no transfer" value that non-Manor reads produce. It is accepted without
         // further checks.
         if (transfer == default)
@@ -185,8 +185,8 @@ public static partial class MessageCodec
         // A bell transfer only exists between developing the plate and aligning the shutter. Once
         // sent (SentAtTick > 0), nobody may still carry it, and the house must have a dumbwaiter.
         // A carrier must be an existing survivor who can act.
-        if (!ManorBellRules.Applies(state) || !observation.Progress.HasFlag(ObservatoryCaseProgress.PlateDeveloped) ||
-            observation.Progress.HasFlag(ObservatoryCaseProgress.ShutterAligned) || transfer.SentAtTick < 0 ||
+        if (!ManorBellRules.Applies(state) || !observatory.Progress.HasFlag(ObservatoryCaseProgress.PlateDeveloped) ||
+            observatory.Progress.HasFlag(ObservatoryCaseProgress.ShutterAligned) || transfer.SentAtTick < 0 ||
             transfer.SentAtTick > state.Tick ||
             (transfer.SentAtTick > 0 && (transfer.CarrierId is not null || !ManorBellRules.HasDumbwaiter(state))) ||
             (transfer.CarrierId is { } carrierId && (!state.Actors.TryGetValue(carrierId, out var carrier) ||
@@ -277,15 +277,15 @@ public static partial class MessageCodec
             var valid = entry.Kind switch
             {
                 ObservatoryCaseEventKind.StationActivated => entry.ActorId != null && entry.SiteKind is
-                    { } openKind && !ObservatoryCaseRules.IsExit(openKind) &&
+                    { } stationKind && !ObservatoryCaseRules.IsExit(stationKind) &&
                     (entry.TargetActorId == null ||
-                     (openKind == ObservatoryCaseSiteKind.DomeSignal && entry.TargetActorId != entry.ActorId)),
+                     (stationKind == ObservatoryCaseSiteKind.DomeSignal && entry.TargetActorId != entry.ActorId)),
                 ObservatoryCaseEventKind.Captured or
                     ObservatoryCaseEventKind.Rescued => entry.ActorId is not null &&
                     entry.TargetActorId is not null && entry.SiteKind == null,
                 ObservatoryCaseEventKind.Escaped => entry.ActorId is not null &&
-                    entry.TargetActorId == null && entry.SiteKind is { } powerKind &&
-                    observatory.ExitReady(powerKind),
+                    entry.TargetActorId == null && entry.SiteKind is { } exitKind &&
+                    observatory.ExitReady(exitKind),
                 ObservatoryCaseEventKind.RoundEnded => entry.ActorId == null &&
                     entry.TargetActorId == null && entry.SiteKind == null &&
                     state.Phase is RoundPhase.HidersWon or RoundPhase.HauntedWon,

@@ -79,15 +79,15 @@ public static partial class MessageCodec
         // floor 0 inside a room of the allowed kind at an unblocked point.
         if (state.Escape is not null ||
             state.Ritual is null ||
-            state.House.Layout is not { } layoutMetadata ||
-            layoutMetadata.Floors != requiredFloors ||
+            state.House.Layout is not { } layout ||
+            layout.Floors != requiredFloors ||
             state.Ritual.Relics.Count != 3 ||
             state.Ritual.AnchorFloor != 0 ||
-            !layoutMetadata.Rooms.Any(room => room.Id == state.Ritual.AnchorRoomId &&
+            !layout.Rooms.Any(room => room.Id == state.Ritual.AnchorRoomId &&
                                              room.Floor == state.Ritual.AnchorFloor &&
                                              (outbuildings ? room.Kind == MansionRoomKind.RitualRoom : room.Kind != MansionRoomKind.GuestLanding) &&
                                              IsRitualRoomPoint(state.House, room, state.Ritual.AnchorPosition)) ||
-            state.Ritual.ExitPosition != EscapeRules.ExitPosition(layoutMetadata) ||
+            state.Ritual.ExitPosition != EscapeRules.ExitPosition(layout) ||
             state.Ritual.HoldoutRequiredTicks <= 0 ||
             state.Ritual.HoldoutRequiredTicks % (state.Mission is { } requiredHoldMission ? MissionRules.RitualHoldSeconds(requiredHoldMission.TeamSize) : 24) != 0 ||
             state.Ritual.HoldoutTicks < 0 ||
@@ -98,11 +98,11 @@ public static partial class MessageCodec
         bool active = state.Ritual.ActiveCircle.HasValue;
         if (state.Ritual.AlternateCircle is { } alternate)
         {
-            var anchorRoom = layoutMetadata.Rooms.First(room => room.Id == state.Ritual.AnchorRoomId);
+            var anchorRoom = layout.Rooms.First(room => room.Id == state.Ritual.AnchorRoomId);
             // An alternate circle is only allowed outside Outbuildings, on floor 0 in another
             // room, and must be at least 6 units farther from the exit than the anchor.
             bool invalidChoice = outbuildings || alternate.RoomId == state.Ritual.AnchorRoomId || alternate.Floor != 0 ||
-                layoutMetadata.Rooms.FirstOrDefault(room => room.Id == alternate.RoomId && room.Floor == alternate.Floor) is not { } alternateRoom ||
+                layout.Rooms.FirstOrDefault(room => room.Id == alternate.RoomId && room.Floor == alternate.Floor) is not { } alternateRoom ||
                 !RitualRules.IsCircleFootprintClear(state.House, anchorRoom, state.Ritual.AnchorPosition) ||
                 !RitualRules.IsCircleFootprintClear(state.House, alternateRoom, alternate.Position) ||
                 Vector2.Distance(alternate.Position, state.Ritual.ExitPosition) < Vector2.Distance(state.Ritual.AnchorPosition, state.Ritual.ExitPosition) + 6f ||
@@ -129,14 +129,14 @@ public static partial class MessageCodec
             bool invalidRelic = !Enum.IsDefined(relic.Kind) ||
                                 !kinds.Add(relic.Kind) ||
                                 !floors.Add(relic.SpawnFloor) && requiredFloors == 3 ||
-                                !layoutMetadata.Rooms.Any(room => room.Id == relic.SpawnRoomId &&
+                                !layout.Rooms.Any(room => room.Id == relic.SpawnRoomId &&
                                                                 room.Floor == relic.SpawnFloor &&
                                                                 room.Kind == RitualRules.RelicRoomKind(relic.Kind, state.House.Style) &&
                                                                 IsRitualRoomPoint(state.House, room, relic.SpawnPosition)) ||
-                                relic.Floor < 0 || relic.Floor >= layoutMetadata.Floors ||
+                                relic.Floor < 0 || relic.Floor >= layout.Floors ||
                                 !IsBoundedVector(relic.Position) ||
-                                MathF.Abs(relic.Position.X) > layoutMetadata.Width / 2f ||
-                                MathF.Abs(relic.Position.Y) > layoutMetadata.Depth / 2f;
+                                MathF.Abs(relic.Position.X) > layout.Width / 2f ||
+                                MathF.Abs(relic.Position.Y) > layout.Depth / 2f;
             if (invalidRelic) throw new InvalidDataException("Invalid Ritual relic position.");
             // Before the hunt every relic must rest untouched at its spawn point.
             if (beforeHunt && (relic.Delivered || relic.CarrierId is not null || relic.Floor != relic.SpawnFloor || relic.Position != relic.SpawnPosition))

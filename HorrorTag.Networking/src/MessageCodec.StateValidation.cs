@@ -80,8 +80,8 @@ public static partial class MessageCodec
         // A redacted actor sends the "no target" flag, so the vector below is never written.
         var investigationTarget = redactInvestigation ? null : actor.InvestigationTarget;
         writer.Write(investigationTarget.HasValue);
-        if (investigationTarget is { } id)
-            WriteVector(writer, id);
+        if (investigationTarget is { } target)
+            WriteVector(writer, target);
         // When redacted, the actor's own Floor is sent instead of the investigation floor.
         // Together with the null target and the zero timer, this means the receiver cannot infer
         // where the actor was investigating.
@@ -187,10 +187,10 @@ public static partial class MessageCodec
         // Both lists are capped at 16 entries before reading, which bounds work on malformed
         // input.
         var toolCount = ReadCount(reader, 16, "tools");
-        for (var count = 0; count < toolCount; count += 1)
+        for (var index = 0; index < toolCount; index += 1)
             actor.Tools.Add(ReadEnum<ToolKind>(reader), reader.ReadInt32());
         var cooldownCount = ReadCount(reader, 16, "cooldowns");
-        for (var count = 0; count < cooldownCount; count += 1)
+        for (var index = 0; index < cooldownCount; index += 1)
             actor.Cooldowns.Add(ReadEnum<AbilityKind>(reader), reader.ReadSingle());
         return actor;
     }
@@ -402,10 +402,10 @@ public static partial class MessageCodec
         ValidateMission(state);
         ValidateEscape(state);
         ValidateObservatoryCase(state);
-        var warning = state.HorrorDirector.ActiveHaunting;
+        var haunting = state.HorrorDirector.ActiveHaunting;
         if (
-            warning is not null &&
-            LivingHouseRules.IsVersusPassageWarning(warning) &&
+            haunting is not null &&
+            LivingHouseRules.IsVersusPassageWarning(haunting) &&
             state.MatchMode is not (MatchMode.Escape or MatchMode.Ritual)
         )
         {
@@ -429,7 +429,7 @@ public static partial class MessageCodec
             )
                 throw new InvalidDataException("Light switch mount is outside protocol bounds.");
         }
-        var visibilityDistortedDoors = 0;
+        var hauntSealedDoors = 0;
         foreach (var door in state.House.Doors.Values)
         {
             // Doors can be ajar only in Case mode during active play, and only on a door that
@@ -473,7 +473,7 @@ public static partial class MessageCodec
                     door.IsBarricaded ||
                     door.IsSealed ||
                     state.Phase != RoundPhase.Hunting ||
-                    ++visibilityDistortedDoors > 2
+                    ++hauntSealedDoors > 2
                 )
             )
                 throw new InvalidDataException("Door has an invalid haunted seal.");
@@ -529,10 +529,10 @@ public static partial class MessageCodec
         // The dictionary key must equal the spot's own Id. All four positions must be unblocked,
         // and the hidden position is tested with the spot's id passed in, unlike the three
         // approach and exit positions.
-        foreach (var (identity, hideSpot) in state.House.HideSpots)
+        foreach (var (id, hideSpot) in state.House.HideSpots)
         {
             if (
-                identity != hideSpot.Id ||
+                id != hideSpot.Id ||
                 HidingRules.IsPositionBlocked(
                     state.House,
                     hideSpot.Floor,
@@ -557,7 +557,7 @@ public static partial class MessageCodec
             )
             {
                 throw new InvalidDataException(
-                    $"Hide spot {identity} has invalid authoritative geometry."
+                    $"Hide spot {id} has invalid authoritative geometry."
                 );
             }
         }

@@ -434,8 +434,8 @@ public static partial class MessageCodec
         // In replay hashing, actor ids are swapped for their aliases, so two recordings with
         // different ids but the same alias mapping hash alike.
         writer.Write(
-            (writer is ReplaySnapshotWriter anonymous
-                ? anonymous.Anonymize(value)
+            (writer is ReplaySnapshotWriter replayWriter
+                ? replayWriter.Anonymize(value)
                 : value).ToByteArray());
     }
 
@@ -599,9 +599,9 @@ public static partial class MessageCodec
         var escapedActorId = ReadNullableGuid(reader);
         // The restored flag is present only when a backup circuit floor was written, which matches
         // WriteEscape writing both together.
-        var hasBackupCircuit = reader.ReadBoolean() ? (int?)reader.ReadByte() : null;
+        var backupCircuitFloor = reader.ReadBoolean() ? (int?)reader.ReadByte() : null;
         var backupCircuitRestored =
-            hasBackupCircuit.HasValue && reader.ReadBoolean();
+            backupCircuitFloor.HasValue && reader.ReadBoolean();
         // Exactly two seals are always read, so the writer must emit exactly two; the seal count
         // is not on the wire.
         var seals = new EscapeSeal[2];
@@ -621,7 +621,7 @@ public static partial class MessageCodec
         {
             ExitPosition = exitPosition,
             EscapedActorId = escapedActorId,
-            BackupCircuitFloor = hasBackupCircuit,
+            BackupCircuitFloor = backupCircuitFloor,
             BackupCircuitRestored = backupCircuitRestored,
             Seals = Array.AsReadOnly(seals),
             Shortcut = ReadEscapeShortcut(reader)
