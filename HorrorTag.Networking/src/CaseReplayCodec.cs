@@ -123,7 +123,7 @@ public static class CaseReplayCodec
     {
         // Every value in this list must be finite and within 0 to 3600. House width and height are
         // limited further to 1 to 128 below.
-        float[] durations =
+        float[] boundedValues =
         {
             config.HouseWidth, config.HouseHeight, config.HidingTimeSeconds, config.RoundTimeSeconds,
             config.HiderWalkSpeed, config.HiderCrouchSpeed, config.HiderSprintSpeed,
@@ -145,7 +145,7 @@ public static class CaseReplayCodec
                  challenge.Style != config.Style ||
                  challenge.Seed != config.Seed) ||
             !GameConfig.IsValidHunterSpeedMultiplier(config.HunterSpeedMultiplier) ||
-            durations.Any(value => !float.IsFinite(value) || value is < 0f or > 3600f) ||
+            boundedValues.Any(value => !float.IsFinite(value) || value is < 0f or > 3600f) ||
             config.HouseWidth is < 1f or > 128f || config.HouseHeight is < 1f or > 128f)
             throw new InvalidDataException("The replay configuration is invalid.");
         // The roster must be non-empty and within MaxPlayers, have unique non-empty ids with

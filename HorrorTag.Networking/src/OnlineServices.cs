@@ -123,7 +123,7 @@ public sealed class FragmentingTransport : IRealtimeTransport
         // A message whose fragments don't all arrive within 5 seconds of its first fragment is
         // dropped, so lost fragments can't hold memory forever.
         var expiry = DateTimeOffset.UtcNow - TimeSpan.FromSeconds(5);
-        foreach (var key in _assemblies.Where(item => item.Value.CreatedAt < expiry).ToArray()) _assemblies.Remove(key.Key);
+        foreach (var entry in _assemblies.Where(item => item.Value.CreatedAt < expiry).ToArray()) _assemblies.Remove(entry.Key);
     }
 
     public ValueTask DisposeAsync() => _inner.DisposeAsync();

@@ -73,8 +73,8 @@ public sealed class VoiceJitterBuffer : IDisposable
         var sequence = VoicePacket.Sequence(packet);
         // The first frame counts as in order. A gap of 2 or 3 keeps the packet queued and conceals
         // one lost frame instead; any other gap decodes the packet.
-        var operation = _playedSequence is uint played ? unchecked((int)(sequence - played)) : 1;
-        var conceal = operation is <= 3 and > 1;
+        var gap = _playedSequence is uint played ? unchecked((int)(sequence - played)) : 1;
+        var conceal = gap is <= 3 and > 1;
         if (!conceal) _packets.Dequeue();
         Span<short> pcm = stackalloc short[VoicePacket.FrameSamples];
         try
