@@ -174,10 +174,10 @@ public sealed class PublicMatchmakingApi : IDisposable
     private static async Task<T> Read<T>(HttpResponseMessage response, CancellationToken token) where T : class
     {
         await EnsureSuccessful(response, token);
-        var value = await response.Content.ReadFromJsonAsync<T>(token);
         // A body of JSON null, or a 204 on these calls, reaches here and is reported as an empty
         // response.
-        return value ?? throw new InvalidDataException("The relay returned an empty matchmaking response.");
+        return await response.Content.ReadFromJsonAsync<T>(token)
+            ?? throw new InvalidDataException("The relay returned an empty matchmaking response.");
     }
 
     private static async Task EnsureSuccessful(HttpResponseMessage response, CancellationToken token)

@@ -28,10 +28,9 @@ public sealed record SnapshotMessage(GameState State, bool IncludeMournerTracks 
 
     public bool CanIncludeTracksFor(Guid actorId)
     {
-        var mournerRestricted = IncludeMournerTracks &&
+        return IncludeMournerTracks &&
             State.Actors.TryGetValue(actorId, out var viewer) &&
             MournerRules.CanSeeFootprints(State, viewer);
-        return mournerRestricted;
     }
 
     public SnapshotMessage WithTracksFor(Guid actorId, int tickRate)

@@ -102,8 +102,8 @@ public sealed class VerifiedIdentityApi : IDisposable
     {
         if (response.IsSuccessStatusCode)
         {
-            var value = await response.Content.ReadFromJsonAsync<T>(token);
-            return value ?? throw new InvalidDataException("The sign-in response was empty.");
+            return await response.Content.ReadFromJsonAsync<T>(token)
+                ?? throw new InvalidDataException("The sign-in response was empty.");
         }
 
         // Error bodies are read as a problem detail. A body that is not JSON, or has no JSON

@@ -18,9 +18,8 @@ public static class VoicePacket
 
     public static bool IsValid(ReadOnlySpan<byte> packet)
     {
-        var length = packet.Length;
         // At least one Opus byte must follow the header, and the flag byte may use bit 0 only.
-        return length is > HeaderBytes and <= MaximumBytes && packet[0] == Version && (packet[5] & 0xfe) == 0;
+        return packet.Length is > HeaderBytes and <= MaximumBytes && packet[0] == Version && (packet[5] & 0xfe) == 0;
     }
     public static uint Sequence(ReadOnlySpan<byte> packet)
         => System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(packet[1..]);
