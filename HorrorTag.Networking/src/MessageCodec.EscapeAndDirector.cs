@@ -264,7 +264,7 @@ public static partial class MessageCodec
             };
         }
         // At most 16 player entries are read, matching the count check in validation.
-        int count = ReadCount(reader, 16, "horror player states");
+        int count = ReadCount(reader, MaxHorrorPlayerStates, "horror player states");
         for (int index = 0; index < count; index++)
         {
             var actorId = ReadGuid(reader);
@@ -286,7 +286,7 @@ public static partial class MessageCodec
         ValidateLivingHouse(state);
         var director = state.HorrorDirector;
         ValidateHorrorTimer(director.GlobalCooldown, "global horror cooldown");
-        if (director.Players.Count > 16)
+        if (director.Players.Count > MaxHorrorPlayerStates)
             throw new InvalidDataException("Horror player state count exceeds 16.");
         foreach (var (actorId, playerState) in director.Players)
         {

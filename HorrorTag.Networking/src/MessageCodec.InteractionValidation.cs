@@ -34,7 +34,7 @@ public static partial class MessageCodec
 	        // ahead. The long cast stops the subtraction from overflowing.
 	        if (actor.VeiledUntilTick != 0 && (state.Phase != RoundPhase.Hunting || actor.Team != Team.Haunted ||
 	                actor.HunterArchetype != HunterArchetype.Wraith || actor.VeiledUntilTick <= state.Tick ||
-	                (long)actor.VeiledUntilTick - state.Tick > 128))
+	                (long)actor.VeiledUntilTick - state.Tick > MaxVeilDashLeadTicks))
 	            throw new InvalidDataException("Actor has an invalid veil-dash deadline.");
 	        // Steam blindness needs either an active pipe-burst haunting or a steam hazard
 	        // somewhere on this house's routes.
@@ -91,7 +91,7 @@ public static partial class MessageCodec
     /// deadlines up to 10,500.
     /// </summary>
     private static bool IsValidInteractionDeadline(int deadline, int tick) =>
-        deadline >= 0 && (long)deadline - tick <= 10_000;
+        deadline >= 0 && (long)deadline - tick <= MaxInteractionDeadlineLeadTicks;
 	    private static void ValidateHideSpot(HideSpotState hideSpot)
     {
         // Ids run from 1 to 4,096 and floors from 0 to 15. Footprint half extents must be finite
@@ -196,7 +196,7 @@ public static partial class MessageCodec
         if (state.Phase != RoundPhase.Hunting || actor.Team != Team.Haunted ||
             actor.HunterArchetype != HunterArchetype.Wraith || actor.IsInFallSequence ||
             actor.HiddenSpotId is not null || actor.VeiledUntilTick != 0 ||
-            cling.UntilTick < 0 || (long)cling.UntilTick - state.Tick is <= 0 or > 512 || anchored is false ||
+            cling.UntilTick < 0 || (long)cling.UntilTick - state.Tick is <= 0 or > MaxWraithClingLeadTicks || anchored is false ||
             !WraithClingRules.HasValidAnchor(state.House, actor, cling))
             throw new InvalidDataException("Actor has an invalid Wraith surface attachment.");
     }

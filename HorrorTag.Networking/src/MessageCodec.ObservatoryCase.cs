@@ -28,7 +28,7 @@ public static partial class MessageCodec
             new ManorBellTransfer(ReadNullableGuid(reader), reader.ReadInt32());
         // The site count is fixed at 7 and not sent on the wire. Reader and writer must agree on
         // it, and validation rejects any other count.
-        var sites = new ObservatoryCaseSite[7];
+        var sites = new ObservatoryCaseSite[ObservatoryCaseSiteCount];
         for (var i = 0; i < sites.Length; i += 1)
         {
             sites[i] = new ObservatoryCaseSite(
@@ -97,7 +97,7 @@ public static partial class MessageCodec
         // A null layout stands for both an unsupported style and a missing layout, and both fail
         // the check below.
         var layout = CaseMapRules.IsSupported(state.House.Style) ? state.House.Layout : null;
-        if (layout == null || observatory?.Sites.Count != 7 ||
+        if (layout == null || observatory?.Sites.Count != ObservatoryCaseSiteCount ||
             state.Mission != null || state.Escape != null || state.Ritual != null ||
             state.Modifier != RoundModifier.Standard)
         {

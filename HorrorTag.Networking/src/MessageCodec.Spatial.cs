@@ -128,7 +128,7 @@ public static partial class MessageCodec
             throw new InvalidDataException("Loose-prop pitch is outside protocol bounds.");
         // Bit 0 is throw and bit 1 is drop. The reader rejects any other bit, so new flags need
         // both sides changed.
-        writer.Write((byte)((command.ThrowProp ? 1 : 0) | (command.DropProp ? 2 : 0)));
+        writer.Write((byte)((command.ThrowProp ? ThrowPropBit : 0) | (command.DropProp ? DropPropBit : 0)));
         writer.Write(command.PropThrowPitch);
     }
 
@@ -141,8 +141,8 @@ public static partial class MessageCodec
             throw new InvalidDataException("Invalid loose-prop input.");
         return command with
         {
-            ThrowProp = (flags & 1) != 0,
-            DropProp = (flags & 2) != 0,
+            ThrowProp = (flags & ThrowPropBit) != 0,
+            DropProp = (flags & DropPropBit) != 0,
             PropThrowPitch = pitch
         };
     }

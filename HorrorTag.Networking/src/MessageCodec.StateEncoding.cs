@@ -322,8 +322,8 @@ public static partial class MessageCodec
         }
         // Checked before writing so the sender never produces a count the reader's 256 limit would
         // reject.
-        if (state.House.HideSpots.Count > 256)
-            throw new InvalidDataException($"Hide spot count exceeds {256}.");
+        if (state.House.HideSpots.Count > MaxHideSpots)
+            throw new InvalidDataException($"Hide spot count exceeds {MaxHideSpots}.");
         writer.Write(state.House.HideSpots.Count);
         foreach (var hideSpot in state.House.HideSpots.Values)
         {
@@ -391,7 +391,7 @@ public static partial class MessageCodec
         int modifierDoorId = reader.ReadInt32();
         if (modifierDoorId != 0) state.ModifierDoorId = modifierDoorId;
         // At most 16 actors; a duplicate actor id makes Dictionary.Add throw.
-        int actorCount = ReadCount(reader, 16, "actors");
+        int actorCount = ReadCount(reader, MaxActors, "actors");
         for (int i = 0; i < actorCount; i++)
         {
             var actor = ReadActor(reader);
@@ -441,7 +441,7 @@ public static partial class MessageCodec
             };
             state.House.Staircases.Add(stair.Id, stair);
         }
-        int hideSpotCount = ReadCount(reader, 256, "hide spots");
+        int hideSpotCount = ReadCount(reader, MaxHideSpots, "hide spots");
         for (int i = 0; i < hideSpotCount; i++)
         {
             var hideSpot = new HideSpotState

@@ -250,7 +250,7 @@ public static partial class MessageCodec
         // from the stream cannot drive the loop.
         var count = ReadCount(
             reader,
-            128,
+            MaxFloorCollapses,
             "floor collapses"
         );
         for (var index = 0; index < count; index += 1)
@@ -502,7 +502,7 @@ public static partial class MessageCodec
             // be set arbitrarily far ahead.
             if (
                 actor.TagImmunityUntilTick < 0 ||
-                (long)actor.TagImmunityUntilTick - state.Tick > 10000L
+                (long)actor.TagImmunityUntilTick - state.Tick > MaxTagImmunityLeadTicks
             )
             {
                 throw new InvalidDataException(
