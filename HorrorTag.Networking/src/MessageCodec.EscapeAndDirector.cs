@@ -338,7 +338,7 @@ public static partial class MessageCodec
         if (layout is null) return;
         // This is the layout format version, and ReadLayout rejects anything but 9. The writer and
         // reader change together.
-        writer.Write(9);
+        writer.Write(HouseLayout.CurrentGeneratorVersion);
         writer.Write(layout.Seed);
         writer.Write(layout.Floors);
         writer.Write(layout.Width);
@@ -383,14 +383,14 @@ public static partial class MessageCodec
     private static HouseLayout? ReadLayout(BinaryReader reader)
     {
         if (!reader.ReadBoolean()) return null;
-        if (reader.ReadInt32() != 9) throw new InvalidDataException("Unsupported mansion layout version.");
+        if (reader.ReadInt32() != HouseLayout.CurrentGeneratorVersion) throw new InvalidDataException("Unsupported mansion layout version.");
         var seed = reader.ReadInt32();
         var floors = reader.ReadInt32();
         var width = reader.ReadSingle();
         var depth = reader.ReadSingle();
         // Counts are capped before arrays are allocated, so a bad count cannot force a huge
         // allocation.
-        var rooms = new MansionRoom[ReadCount(reader, 64, "rooms")];
+        var rooms = new MansionRoom[ReadCount(reader, HouseLayout.MaximumRooms, "rooms")];
         for (int i = 0; i < rooms.Length; i++)
         {
             var id = reader.ReadInt32();
@@ -399,12 +399,12 @@ public static partial class MessageCodec
             var floor = reader.ReadInt32();
             rooms[i] = new MansionRoom(kind, name, floor, ReadVector(reader), ReadVector(reader)) { Id = id };
         }
-        var walls = new HouseWall[ReadCount(reader, MaxWraithClingLeadTicks, "walls")];
+        var walls = new HouseWall[ReadCount(reader, HouseLayout.MaximumWalls, "walls")];
         for (int i = 0; i < walls.Length; i++) walls[i] = new HouseWall(reader.ReadInt32(), ReadVector(reader), ReadVector(reader));
         var props = new HouseProp[ReadCount(reader, 192, "props")];
         for (int i = 0; i < props.Length; i++) props[i] = new HouseProp(reader.ReadInt32(), ReadEnum<HousePropKind>(reader),
             reader.ReadInt32(), ReadVector(reader), ReadVector(reader), reader.ReadBoolean());
-        var passages = new ServicePassage[ReadCount(reader, 12, "service passages")];
+        var passages = new ServicePassage[ReadCount(reader, HouseLayout.MaximumServicePassages, "service passages")];
         for (int i = 0; i < passages.Length; i++) passages[i] = new ServicePassage(reader.ReadInt32(), reader.ReadInt32(),
             ReadVector(reader), ReadEnum<DoorOrientation>(reader));
         // Structural checks happen in the HouseLayout constructor. Its ArgumentException is turned

@@ -260,19 +260,19 @@ public static partial class MessageCodec
                 ReadBoundedInt(
                     reader,
                     1,
-                    15,
+                    GameConfig.MaxFloor,
                     "collapse floor"
                 ),
                 ReadBoundedInt(
                     reader,
-                    -4096,
-                    4096,
+                    -GameConfig.MaximumFloorGridCoordinate,
+                    GameConfig.MaximumFloorGridCoordinate,
                     "collapse X"
                 ),
                 ReadBoundedInt(
                     reader,
-                    -4096,
-                    4096,
+                    -GameConfig.MaximumFloorGridCoordinate,
+                    GameConfig.MaximumFloorGridCoordinate,
                     "collapse Y"
                 ));
             var collapse = new FloorCollapseState
