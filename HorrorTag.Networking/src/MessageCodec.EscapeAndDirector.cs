@@ -19,7 +19,7 @@ public static partial class MessageCodec
         if (state.MatchMode is MatchMode.Tag or MatchMode.Case && state.Escape is null) return;
         EscapeState? escape = state.Escape;
         if (state.MatchMode != MatchMode.Escape || escape is null || state.House.Layout is not { } layout
-            || escape.Seals.Count != 2 || escape.ExitPosition != EscapeRules.ExitPosition(layout))
+            || escape.Seals.Count != EscapeRules.SealCount || escape.ExitPosition != EscapeRules.ExitPosition(layout))
             throw new InvalidDataException("Invalid Escape objective.");
         var firstSeal = escape.Seals[0];
         // The shortcut is checked between reading the two seals. Any failure throws before the
@@ -148,7 +148,7 @@ public static partial class MessageCodec
         // In Escape, the exit must be unlocked. In Ritual, there must be an active circle with
         // holdout ticks.
         if (startedAt < 0 || startedAt > state.Tick || state.Phase <= RoundPhase.Hiding
-            || (state.MatchMode == MatchMode.Tag && state.PhaseTimeRemaining > 36f)
+            || (state.MatchMode == MatchMode.Tag && state.PhaseTimeRemaining > FinalActRules.TagDawnSeconds)
             || (state.MatchMode == MatchMode.Escape && state.Escape is not { ExitUnlocked: true })
             || (state.MatchMode == MatchMode.Ritual && state.Ritual is not { ActiveCircle: not null, HoldoutTicks: > 0 }))
             throw new InvalidDataException("Invalid final-act start tick or objective state.");
@@ -174,7 +174,7 @@ public static partial class MessageCodec
         byte count = reader.ReadByte();
         // Reject oversized counts before allocating, using the same cap of 4 that ValidateFlares
         // enforces.
-        if (count > 4) throw new InvalidDataException("Too many active flares.");
+        if (count > FlareRules.MaximumActive) throw new InvalidDataException("Too many active flares.");
         for (int i = 0; i < count; i++)
             state.Flares.Add(new FlareState(reader.ReadByte(), reader.ReadByte(), ReadVector(reader),
                 reader.ReadInt32(), ReadEnum<FlareHue>(reader)));
@@ -185,13 +185,13 @@ public static partial class MessageCodec
         // Without a layout, floors 0 to 2 are accepted.
         int floors = state.House.Layout?.Floors ?? 3;
         int usedIds = 0;
-        if (state.Flares.Count > 4 || (state.Flares.Count > 0 && state.Phase != RoundPhase.Hiding && state.Phase != RoundPhase.Hunting))
+        if (state.Flares.Count > FlareRules.MaximumActive || (state.Flares.Count > 0 && state.Phase != RoundPhase.Hiding && state.Phase != RoundPhase.Hunting))
             throw new InvalidDataException("Flares are outside match bounds.");
         foreach (var flare in state.Flares)
         {
             // Bit (1 << Id) marks each used id, so a duplicate id is caught. For example, ids 1
             // and 3 set mask 0b1010, and a second 3 finds its bit already set.
-            if (flare.Id is < 1 or > 4 || (usedIds & (1 << flare.Id)) != 0 || flare.Floor < 0 || flare.Floor >= floors
+            if (flare.Id is < 1 or > FlareRules.MaximumActive || (usedIds & (1 << flare.Id)) != 0 || flare.Floor < 0 || flare.Floor >= floors
                 || !IsBoundedVector(flare.Position) || !Enum.IsDefined(flare.Hue) || flare.ExpiresAtTick <= state.Tick
                 || !IsValidInteractionDeadline(flare.ExpiresAtTick, state.Tick))
                 throw new InvalidDataException("Flare is outside match bounds.");
@@ -292,7 +292,7 @@ public static partial class MessageCodec
         {
             // WatcherAppearances is limited to 0 to 2, and every entry must refer to an actor
             // present in the state.
-            if (!state.Actors.ContainsKey(actorId) || playerState.WatcherAppearances is < 0 or > 2)
+            if (!state.Actors.ContainsKey(actorId) || playerState.WatcherAppearances is < 0 or > HorrorDirectorRules.MaxWatcherAppearancesPerPlayer)
                 throw new InvalidDataException("Horror player state references an invalid target.");
             ValidateHorrorTimer(playerState.WatcherCooldown, "watcher cooldown");
             if (playerState.LastWatcherPosition is { } position && !IsBoundedVector(position))

@@ -48,7 +48,7 @@ public static partial class MessageCodec
 	        }
 	        // Night vision charge must be finite and within 0 to 18. It can't be active with the
 	        // flashlight on or with no charge left.
-	        if (!float.IsFinite(actor.NightVisionCharge) || actor.NightVisionCharge is < 0f or > 18f ||
+	        if (!float.IsFinite(actor.NightVisionCharge) || actor.NightVisionCharge is < 0f or > NightVisionRules.Capacity ||
 	            actor.NightVisionActive && (actor.Team != Team.Hider || actor.FlashlightOn || actor.NightVisionCharge <= 0f) ||
 	            (actor.FusePuzzleFloor is { } fuseFloor && (actor.Team != Team.Hider || actor.Floor != fuseFloor ||
 	                actor.DoorPuzzleId is not null || !state.House.FuseCircuits.TryGetValue(fuseFloor, out var circuit) || circuit.Powered)))
@@ -58,9 +58,9 @@ public static partial class MessageCodec
 	        // A hide streak can't exceed the longest hide, and neither can exceed the elapsed
 	        // ticks. Noise bonus comes in steps of 5, so Tag allows 0, 5 or 10.
 	        if (actor.HideStreakTicks < 0 || actor.HideStreakTicks > actor.LongestHideTicks || actor.LongestHideTicks > state.Tick ||
-	            actor.NoiseBonusPoints < 0 || actor.NoiseBonusPoints > (state.MatchMode == MatchMode.Tag ? 10 : 30) ||
+	            actor.NoiseBonusPoints < 0 || actor.NoiseBonusPoints > (state.MatchMode == MatchMode.Tag ? 10 : RoundScoreRules.MaximumNoiseBonusPoints) ||
 	            actor.NoiseBonusPoints % 5 != 0 || actor.HunterTags < 0 || actor.HunterTags > state.Tick ||
-	            actor.ManorTasks is < 0 or > 7 ||
+	            actor.ManorTasks is < 0 or > RoundCreditRules.MaximumManorTasks ||
 	            (actor.RestoredFloorCircuit && state.MatchMode != MatchMode.Tag) ||
 	            !IsValidInteractionDeadline(actor.RattleCooldownUntilTick, state.Tick) ||
 	            actor.HideStreakTicks > 0 && (state.Phase != RoundPhase.Hunting || actor.IsBot || actor.Team != Team.Hider || actor.HiddenSpotId is null))
@@ -71,7 +71,7 @@ public static partial class MessageCodec
 	        // still allow this actor to continue.
 	        if (actor.DoorPuzzleId is { } puzzleId)
 	        {
-	            if (actor.DoorPuzzleProgress >= 3 || actor.DoorPuzzleReadUntilTick <= 0 ||
+	            if (actor.DoorPuzzleProgress >= HauntSealRules.RuneCount || actor.DoorPuzzleReadUntilTick <= 0 ||
 	                !IsValidInteractionDeadline(actor.DoorPuzzleReadUntilTick, state.Tick) ||
 	                !state.House.Doors.TryGetValue(puzzleId, out var puzzleDoor) ||
 	                !HauntSealRules.CanContinuePuzzle(state, actor, puzzleDoor))
@@ -186,9 +186,9 @@ public static partial class MessageCodec
         // and no motion. Dropping allows a fall down to -24.
         var anchored = cling.Surface switch
         {
-            WraithClingSurface.Wall => actor.VerticalPosition is >= .1f and <= 3.36f && actor.VerticalVelocity == 0f,
-            WraithClingSurface.Ceiling => actor.VerticalPosition == 3.36f && actor.VerticalVelocity == 0f,
-            WraithClingSurface.Dropping => actor.VerticalPosition is > 0f and <= 3.36f && actor.VerticalVelocity is <= 0f and >= -24f,
+            WraithClingSurface.Wall => actor.VerticalPosition is >= .1f and <= WraithClingRules.CeilingHeight && actor.VerticalVelocity == 0f,
+            WraithClingSurface.Ceiling => actor.VerticalPosition == WraithClingRules.CeilingHeight && actor.VerticalVelocity == 0f,
+            WraithClingSurface.Dropping => actor.VerticalPosition is > 0f and <= WraithClingRules.CeilingHeight && actor.VerticalVelocity is <= 0f and >= -24f,
             _ => false
         };
         // Clinging excludes falling, hiding and veiling. It needs a deadline 1 to 512 ticks ahead

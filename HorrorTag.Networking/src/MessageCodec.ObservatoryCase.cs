@@ -16,7 +16,7 @@ public static partial class MessageCodec
         var manorCase = state.House.Style == HouseStyle.Victorian;
         // The style byte must match the house already read: 2 for Manor, 1 for every other style.
         // This stops a case body from being parsed with the wrong field layout.
-        var expectedStyleByte = manorCase ? (byte)2 : (byte)1;
+        var expectedStyleByte = manorCase ? ManorBellRules.DefinitionVersion : ObservatoryCaseRules.DefinitionVersion;
         if (reader.ReadByte() != expectedStyleByte)
         {
             throw new InvalidDataException("Unsupported case definition.");
@@ -66,7 +66,7 @@ public static partial class MessageCodec
         }
         // Same cap of 64 that ValidateObservatoryJournal enforces, checked here before any entry
         // is read.
-        var journalCount = ReadCount(reader, 64, "case journal");
+        var journalCount = ReadCount(reader, ObservatoryCaseRules.MaxJournalEntries, "case journal");
         for (var i = 0; i < journalCount; i += 1)
         {
             var kind = ReadEnum<ObservatoryCaseEventKind>(reader);
@@ -257,7 +257,7 @@ public static partial class MessageCodec
 
     private static void ValidateObservatoryJournal(GameState state, ObservatoryCaseState observatory)
     {
-        if (observatory.Journal.Count > 64 ||
+        if (observatory.Journal.Count > ObservatoryCaseRules.MaxJournalEntries ||
             (observatory.Journal.Count > 0 && state.Phase is RoundPhase.Waiting or RoundPhase.Hiding))
         {
             throw new InvalidDataException("Invalid case journal length.");
@@ -351,7 +351,7 @@ public static partial class MessageCodec
             var outageUntil = reader.ReadInt32();
             var lightCount = reader.ReadByte();
             // A circuit with no lights, or more than 7, is rejected before the ID array is sized.
-            if (lightCount is <= 0 or > 7)
+            if (lightCount is <= 0 or > FuseCircuitState.MaximumLights)
             {
                 throw new InvalidDataException("Invalid number of lights on a fuse circuit.");
             }
@@ -398,12 +398,12 @@ public static partial class MessageCodec
             // 0 once spent or when unpowered. For example, Goal 26 and SwitchPositions 26 are the
             // upper bounds.
             if (house.Layout is not { } layout || floor < 0 || floor >= layout.Floors ||
-                circuit.Floor != floor || !IsBoundedVector(circuit.Position) || circuit.Goal is < 1 or > 26 ||
-                circuit.SwitchPositions > 26 || circuit.SustainedLoadTicks is < 0 or > 10_000 ||
+                circuit.Floor != floor || !IsBoundedVector(circuit.Position) || circuit.Goal is < 1 or > FuseCircuitState.MaximumPattern ||
+                circuit.SwitchPositions > FuseCircuitState.MaximumPattern || circuit.SustainedLoadTicks is < 0 or > 10_000 ||
                 (((house.FuseOverloadSpent || !circuit.Powered) && circuit.SustainedLoadTicks != 0) ||
                  (circuit.OverloadWarningUntilTick != 0 && (house.FuseOverloadSpent || !circuit.Powered || !IsActiveFuseDeadline(circuit.OverloadWarningUntilTick, state))) ||
                  (circuit.OutageUntilTick != 0 && (!house.FuseOverloadSpent || !circuit.Powered || !IsActiveFuseDeadline(circuit.OutageUntilTick, state)))) ||
-                circuit.LightIds.Count is > 7 or < 1)
+                circuit.LightIds.Count is > FuseCircuitState.MaximumLights or < 1)
             {
                 throw new InvalidDataException("Invalid fuse circuit.");
             }

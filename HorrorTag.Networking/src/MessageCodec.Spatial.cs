@@ -56,15 +56,15 @@ public static partial class MessageCodec
                                                    room.Id == haunting.PropId &&
                                                    room.Center == haunting.Position) ||
             haunting.Kind == HauntingKind.PipeBurst &&
-            (!(director.PipeBurstUsed && state.Phase == RoundPhase.Hunting && haunting.Duration == 3.2f) ||
+            (!(director.PipeBurstUsed && state.Phase == RoundPhase.Hunting && haunting.Duration == RoomScareRules.PipeBurstDurationSeconds) ||
              !state.House.Layout.Rooms.Any(room => room.Floor == haunting.Floor &&
                  room.Id == haunting.PropId &&
                  RoomScareRules.PipeBurstPosition(state.House, room) == haunting.Position)) ||
             haunting.Kind is HauntingKind.CupboardSlam or HauntingKind.GarageShutter &&
             (state.Phase != RoundPhase.Hunting ||
              haunting.Duration != (haunting.Kind == HauntingKind.CupboardSlam
-                 ? 3.8f
-                 : 4.4f) ||
+                 ? RoomScareRules.CupboardDurationSeconds
+                 : RoomScareRules.ShutterDurationSeconds) ||
              !state.House.Layout.Rooms.Any(room => room.Floor == haunting.Floor &&
                  room.Id == haunting.PropId &&
                  RoomScareRules.FixtureHauntPosition(state.House, room,
@@ -97,21 +97,21 @@ public static partial class MessageCodec
         haunting.Kind switch
         {
             HauntingKind.BlackoutFigure => state.Phase == RoundPhase.Hunting &&
-                haunting.Duration == 4.8f &&
+                haunting.Duration == StagedScareRules.BlackoutDuration &&
                 ThresholdApparitionPlacement.ResolveBlackout(state.House, haunting.PropId, haunting.Position,
                     haunting.Floor) is not null &&
                 state.House.Lights.TryGetValue(haunting.PropId, out var light) &&
                 StagedScareRules.HasPower(state.House, light) &&
                 (!StagedScareRules.IsBlackoutDark(haunting.Elapsed) || !light.IsOn),
             HauntingKind.FootstepAftermath => state.Phase == RoundPhase.Hunting &&
-                haunting.Duration == 10.5f &&
+                haunting.Duration == StagedScareRules.AftermathDuration &&
                 StagedScareRules.FindChair(state.House, haunting.PropId, haunting.Floor,
                     haunting.Position) is not null &&
-                (haunting.Elapsed >= 3f ||
+                (haunting.Elapsed >= StagedScareRules.AftermathImpact ||
                  ThresholdApparitionPlacement.ResolveAftermath(state.House, haunting.PropId, haunting.Position,
                      haunting.Floor) is not null),
             HauntingKind.WetPressure => state.Phase == RoundPhase.Hunting &&
-                haunting.Duration == 6.8f &&
+                haunting.Duration == WetPressureRules.Duration &&
                 WetPressureRules.FindOutlet(state.House, haunting.PropId) is { } outlet &&
                 outlet.Floor == haunting.Floor && outlet.Position == haunting.Position,
             HauntingKind.ServicePhoneRing or HauntingKind.ServicePhoneReceiver or HauntingKind.Dumbwaiter =>
@@ -173,7 +173,7 @@ public static partial class MessageCodec
     private static void ReadLooseProps(BinaryReader reader, GameState state)
     {
         var count = reader.ReadByte();
-        if (count > 6) throw new InvalidDataException("Too many loose props.");
+        if (count > LoosePropRules.MaximumCount) throw new InvalidDataException("Too many loose props.");
         for (var index = 0; index < count; index++)
             state.LooseProps.Add(new()
             {
@@ -272,7 +272,7 @@ public static partial class MessageCodec
         var shortcutUnlocked = reader.ReadBoolean();
         var teamSize = reader.ReadByte();
         var completed = reader.ReadByte();
-        var count = ReadCount(reader, 3, "mechanisms");
+        var count = ReadCount(reader, MissionRules.MaximumMechanisms, "mechanisms");
         var mechanisms = new MissionSite[count];
         for (var index = 0; index < count; index++) mechanisms[index] = ReadSite(reader);
         state.Mission = new()
@@ -351,7 +351,7 @@ public static partial class MessageCodec
               ValidDoor(mission.KeyDoorId, mission.MainDoorUnlocked) &&
               ValidDoor(mission.ShortcutDoorId, mission.ShortcutUnlocked)) ||
             mission.KeyDoorId != 0 && mission.KeyDoorId == mission.ShortcutDoorId ||
-            mission.TeamSize is < 1 or > 8 || mission.Mechanisms.Count > 3 ||
+            mission.TeamSize is < 1 or > 8 || mission.Mechanisms.Count > MissionRules.MaximumMechanisms ||
             !mission.Mechanisms.All(ValidSite) ||
             mission.Mechanisms.Select(site => site.RoomId).Append(mission.Key.RoomId).Distinct().Count() !=
             mission.Mechanisms.Count + 1 || mission.MechanismMask < 0 ||
@@ -409,7 +409,7 @@ public static partial class MessageCodec
         // A caller-supplied visible subset replaces the full list, so a client may receive only
         // some of the tracks.
         var tracks = visibleTracks ?? state.SprintTracks;
-        if (tracks.Count > 384) throw new InvalidDataException("Too many sprint tracks.");
+        if (tracks.Count > MournerRules.MaximumTracks) throw new InvalidDataException("Too many sprint tracks.");
         writer.Write(tracks.Count);
         foreach (var track in tracks)
         {
@@ -423,7 +423,7 @@ public static partial class MessageCodec
 
     private static void ReadMournerTracks(BinaryReader reader, GameState state)
     {
-        var count = ReadCount(reader, 384, "sprint tracks");
+        var count = ReadCount(reader, MournerRules.MaximumTracks, "sprint tracks");
         for (var index = 0; index < count; index++)
         {
             var track = new SprintTrack(ReadVector(reader), reader.ReadInt32(),
@@ -452,7 +452,7 @@ public static partial class MessageCodec
         var @case = state.ObservatoryCase;
         var manorBell = ManorBellRules.Applies(state);
         // The leading byte is 2 when the manor-bell fields follow and 1 when they do not.
-        writer.Write(manorBell ? (byte)2 : (byte)1);
+        writer.Write(manorBell ? ManorBellRules.DefinitionVersion : ObservatoryCaseRules.DefinitionVersion);
         writer.Write((byte)@case.Progress);
         if (manorBell)
         {

@@ -28,7 +28,7 @@ public static partial class MessageCodec
         bool contested = reader.ReadBoolean();
         bool requiresPlayer = reader.ReadBoolean();
         Guid? escapedActorId = ReadNullableGuid(reader);
-        var relics = new RitualRelic[3];
+        var relics = new RitualRelic[RitualRules.RelicCount];
         for (int i = 0; i < relics.Length; i++)
         {
             relics[i] = new RitualRelic
@@ -81,7 +81,7 @@ public static partial class MessageCodec
             state.Ritual is null ||
             state.House.Layout is not { } layout ||
             layout.Floors != requiredFloors ||
-            state.Ritual.Relics.Count != 3 ||
+            state.Ritual.Relics.Count != RitualRules.RelicCount ||
             state.Ritual.AnchorFloor != 0 ||
             !layout.Rooms.Any(room => room.Id == state.Ritual.AnchorRoomId &&
                                              room.Floor == state.Ritual.AnchorFloor &&
@@ -89,7 +89,7 @@ public static partial class MessageCodec
                                              IsRitualRoomPoint(state.House, room, state.Ritual.AnchorPosition)) ||
             state.Ritual.ExitPosition != EscapeRules.ExitPosition(layout) ||
             state.Ritual.HoldoutRequiredTicks <= 0 ||
-            state.Ritual.HoldoutRequiredTicks % (state.Mission is { } requiredHoldMission ? MissionRules.RitualHoldSeconds(requiredHoldMission.TeamSize) : 24) != 0 ||
+            state.Ritual.HoldoutRequiredTicks % (state.Mission is { } requiredHoldMission ? MissionRules.RitualHoldSeconds(requiredHoldMission.TeamSize) : RitualRules.HoldoutSeconds) != 0 ||
             state.Ritual.HoldoutTicks < 0 ||
             state.Ritual.HoldoutTicks > state.Ritual.HoldoutRequiredTicks ||
             state.Ritual.HoldoutTicks > state.Tick)
@@ -107,7 +107,7 @@ public static partial class MessageCodec
                 !RitualRules.IsCircleFootprintClear(state.House, alternateRoom, alternate.Position) ||
                 Vector2.Distance(alternate.Position, state.Ritual.ExitPosition) < Vector2.Distance(state.Ritual.AnchorPosition, state.Ritual.ExitPosition) + 6f ||
                 state.Ritual.CommittedCircle is { } committed &&
-                (!Enum.IsDefined(committed) || beforeHunt || state.Ritual.DeliveredCount != 3);
+                (!Enum.IsDefined(committed) || beforeHunt || state.Ritual.DeliveredCount != RitualRules.RelicCount);
             if (invalidChoice) throw new InvalidDataException("Invalid Ritual circle choice.");
         }
         else if (state.Ritual.CommittedCircle.HasValue)
@@ -118,7 +118,7 @@ public static partial class MessageCodec
         // contention is only possible mid-hunt while the exit is still locked.
         if (!active && (state.Ritual.HoldoutTicks != 0 || state.Ritual.HoldoutContested))
             throw new InvalidDataException("Ritual holdout started before a circle was selected.");
-        if ((state.Ritual.DeliveredCount < 3 && (state.Ritual.HoldoutTicks != 0 || state.Ritual.HoldoutContested)) ||
+        if ((state.Ritual.DeliveredCount < RitualRules.RelicCount && (state.Ritual.HoldoutTicks != 0 || state.Ritual.HoldoutContested)) ||
             state.Ritual.HoldoutContested && (state.Phase != RoundPhase.Hunting || state.Ritual.ExitUnlocked))
             throw new InvalidDataException("Invalid Ritual holdout.");
         var actors = new HashSet<Guid>();

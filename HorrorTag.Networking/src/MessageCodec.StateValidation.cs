@@ -473,7 +473,7 @@ public static partial class MessageCodec
                     door.IsBarricaded ||
                     door.IsSealed ||
                     state.Phase != RoundPhase.Hunting ||
-                    ++hauntSealedDoors > 2
+                    ++hauntSealedDoors > HauntSealRules.MaximumActiveSeals
                 )
             )
                 throw new InvalidDataException("Door has an invalid haunted seal.");
@@ -516,7 +516,7 @@ public static partial class MessageCodec
                 (
                     actor.Team != Team.Haunted ||
                     !float.IsFinite(actor.ConditionTimer) ||
-                    actor.ConditionTimer is <= 0f or > 5f
+                    actor.ConditionTimer is <= 0f or > GameSimulation.HunterTagRecoverySeconds
                 )
             )
             {

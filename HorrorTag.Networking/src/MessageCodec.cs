@@ -604,7 +604,7 @@ public static partial class MessageCodec
             backupCircuitFloor.HasValue && reader.ReadBoolean();
         // Exactly two seals are always read, so the writer must emit exactly two; the seal count
         // is not on the wire.
-        var seals = new EscapeSeal[2];
+        var seals = new EscapeSeal[EscapeRules.SealCount];
         for (var i = 0; i < seals.Length; i++)
         {
             seals[i] = new EscapeSeal
