@@ -64,7 +64,7 @@ public sealed class CaseReplayRecorder
         }
         // This cap equals the frame limit that Verify enforces, so any capture from this recorder
         // stays loadable.
-        if (_frames.Count == 72_000)
+        if (_frames.Count == CaseReplayCodec.MaximumTicks)
         {
             throw new InvalidOperationException("The replay reached the recording tick limit.");
         }
@@ -75,7 +75,7 @@ public sealed class CaseReplayRecorder
         {
             throw new InvalidOperationException("A previous tick could not be recorded.");
         }
-        if (controlChanges is not null && controlChanges.Count > 32)
+        if (controlChanges is not null && controlChanges.Count > CaseReplayCodec.MaximumControlChanges)
         {
             throw new InvalidDataException("The replay tick contains too many control changes.");
         }
@@ -139,7 +139,7 @@ public static class CaseReplayVerifier
             return new(CaseReplayStatus.Incompatible);
         }
         CaseReplayCodec.ValidateFormat(replay.Format);
-        if (replay.Frames.Count > 72_000)
+        if (replay.Frames.Count > CaseReplayCodec.MaximumTicks)
         {
             throw new InvalidDataException("The replay contains too many ticks.");
         }
