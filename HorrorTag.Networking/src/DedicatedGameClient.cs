@@ -184,7 +184,7 @@ public sealed partial class DedicatedGameClient : IAsyncDisposable {
 			// The previous state is passed in, so decoding may depend on it as a baseline.
 			var message=MessageCodec.DecodeBuffer(buffer,EnvelopeBytes,size-EnvelopeBytes,_latest);
 			if(message is WelcomeMessage welcome) {
-				if(welcome.ActorId!=_ticket.PlayerId || welcome.TickRate!=20)throw new InvalidDataException("The session identity or tick rate is incompatible.");
+				if(welcome.ActorId!=_ticket.PlayerId || welcome.TickRate!=Timing.FixedTickRate)throw new InvalidDataException("The session identity or tick rate is incompatible.");
 				// Generation increases once per connection, on its first welcome, letting callers
 				// spot reconnects.
 				if(_welcome is null)Interlocked.Increment(ref _generation);

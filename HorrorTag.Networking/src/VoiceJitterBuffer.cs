@@ -80,7 +80,7 @@ public sealed class VoiceJitterBuffer : IDisposable
         try
         {
             var length = _decoder.Decode(
-                conceal ? ReadOnlySpan<byte>.Empty : packet.AsSpan(6), pcm,
+                conceal ? ReadOnlySpan<byte>.Empty : packet.AsSpan(VoicePacket.HeaderBytes), pcm,
                 samples.Length);
             // A frame that does not fill the buffer exactly resets the stream.
             if (length != samples.Length) { Clear(); return false; }
