@@ -379,10 +379,10 @@ public partial class GameRoot : Node3D
         // still shows 1s rather than 0s.
         int seconds = (door.HauntSealUntilTick - state.Tick + rate - 1) / rate;
         bool reading = state.Tick < local.DoorPuzzleReadUntilTick;
-        _puzzleTitle!.Text = $"BREAK THE SEAL  ·  {local.DoorPuzzleProgress}/{3}  ·  {seconds}s";
+        _puzzleTitle!.Text = $"BREAK THE SEAL  ·  {local.DoorPuzzleProgress}/{HauntSealRules.RuneCount}  ·  {seconds}s";
         // Solved runes stay visible with a check mark. Unsolved runes show only during the read
         // window and appear as dashes after it.
-        _puzzlePattern!.Text = string.Join("   ·   ", Enumerable.Range(0, 3).Select(index =>
+        _puzzlePattern!.Text = string.Join("   ·   ", Enumerable.Range(0, HauntSealRules.RuneCount).Select(index =>
         {
             string rune = HauntSealRules.RuneAt(door, index).ToString().ToUpperInvariant();
             if (index < local.DoorPuzzleProgress) return "✓ " + rune;

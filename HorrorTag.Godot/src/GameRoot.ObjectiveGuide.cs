@@ -325,7 +325,7 @@ public partial class GameRoot
     {
         return (GameText(title), GameFormat("{0}. Press {1} and stay close for {2:0}s.",
             ObjectiveRoom(state, seal.RoomId, seal.Floor), interact,
-            2));
+            EscapeRules.ChannelSeconds));
     }
 
     private static (string Title, string Detail) ExitObjective(GameState state)

@@ -240,7 +240,7 @@ public partial class GameRoot : Node3D
             // A room is joinable only while in the lobby phase, not full, and on protocol 43.
             // Other rooms are still listed but disabled.
             var joinable = room.Phase == RoundPhase.Waiting && room.PlayerCount < room.MaxPlayers
-                && room.Protocol == 43;
+                && room.Protocol == MessageCodec.ProtocolVersion;
             var button = new Button { Text = OnlineRoomRow(room, joinable) };
             // Row text contains player-chosen room names, so auto-translation is turned off to
             // keep them as typed.

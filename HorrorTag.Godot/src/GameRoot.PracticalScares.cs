@@ -36,7 +36,7 @@ AddPrimitive(root,new BoxMesh{Size=new Vector3(.59f,.51f,.22f)},Vector3.Zero,bod
 AddPrimitive(root,new BoxMesh{Size=new Vector3(.4f,.35f,.53f)},new Vector3(0,0,.26f),body);
 AddPrimitive(root,new BoxMesh{Size=new Vector3(.47f,ServiceLiftPlaqueDepth,.03f)},new Vector3(0,-.02f,-.119f),brass);
 AddPrimitive(root,new BoxMesh{Size=new Vector3(.035f,1.23f,.042f)},new Vector3(-.17f,.87f,.04f),body);
-var levers=new MeshInstance3D[3];
+var levers=new MeshInstance3D[FuseCircuitState.SwitchCount];
 var leverMesh=new BoxMesh{Size=new Vector3(.056f,.145f,.045f)};
 for(int lever=0;lever<levers.Length;lever++)
 levers[lever]=AddPrimitive(root,leverMesh,new Vector3((lever-1)*.13f,-.025f,-.17f),body);
@@ -115,7 +115,7 @@ if(!sound.Playing)sound.Play();
 private void PresentFusePuzzle(FuseCircuitState circuit)
 {
 // Switch values are shown plus one, so the first position reads as 1.
-string Pattern(byte value)=>string.Join("     ",Enumerable.Range(0,3).Select(index=>
+string Pattern(byte value)=>string.Join("     ",Enumerable.Range(0,FuseCircuitState.SwitchCount).Select(index=>
 (FuseCircuitState.ReadSwitch(value,index)+1).ToString()));
 // The labels are rebuilt only when floor, goal or switches change.
 var key=(circuit.Floor,circuit.Goal,circuit.SwitchPositions);

@@ -97,7 +97,7 @@ public partial class GameRoot
     private static string HiderObjectiveProgress(ActorState actor, int tickRate) => GameFormat(
         "HIDE {0}/{1}s   LURE {2}/{3}   FUSE BOX {4}",
         RoundScoreRules.HideObjectiveProgress(actor, tickRate), MaxSpatialFootstepEmitters,
-        TagJobsRules.CompletedLures(actor), 2,
+        TagJobsRules.CompletedLures(actor), TagJobsRules.MaximumLures,
         actor.RestoredFloorCircuit ? "✓" : "○");
 
     private void ShowSoloRoundResults(GameState state)

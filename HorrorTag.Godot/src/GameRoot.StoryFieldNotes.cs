@@ -85,7 +85,7 @@ public partial class GameRoot
                 var version = file.GetValue("dossier", "version", 0);
                 // A file in any other version is left untouched rather than overwritten with the
                 // version-1 layout.
-                if (version.AsInt32() != 1)
+                if (version.AsInt32() != StoryEvidenceVersion)
                     throw new IOException("Unsupported field notes version.");
                 _storyEvidence.UnionWith(ReadStoryEvidence(file));
             }
@@ -94,7 +94,7 @@ public partial class GameRoot
                 throw new IOException("The previous field notes could not be read.");
             }
 
-            file.SetValue("dossier", "version", 1);
+            file.SetValue("dossier", "version", StoryEvidenceVersion);
             // The keys are sorted with an ordinal comparer so the same set always gives the same
             // string. Keys are joined with '|', so a key that held '|' would come back split in
             // two.

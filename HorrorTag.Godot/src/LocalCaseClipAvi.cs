@@ -47,8 +47,8 @@ internal static class LocalCaseClipAvi
     {
         // These bounds match LocalCaseClipBuffer. The audio must be exactly the frame span at 4
         // bytes per stereo pair: 96 frames at 48000 Hz gives 96*48000/12*4 = 1536000 bytes.
-        if (clip.SampleRate is < 8000 or > 192000 || clip.Frames.Length is < Fps or > 96 ||
-            clip.Frames.Any(frame => frame.Length is < 4 or > 262144) || clip.Frames.Sum(frame => (long)frame.Length) > 12582912 ||
+        if (clip.SampleRate is < 8000 or > 192000 || clip.Frames.Length is < Fps or > LocalCaseClipBuffer.MaximumFrames ||
+            clip.Frames.Any(frame => frame.Length is < 4 or > LocalCaseClipBuffer.MaximumFrameBytes) || clip.Frames.Sum(frame => (long)frame.Length) > LocalCaseClipBuffer.MaximumVideoBytes ||
             clip.StereoPcm.Length != clip.Frames.Length * clip.SampleRate / Fps * 4)
             throw new InvalidDataException("The Case clip exceeds its format bounds.");
         int audioByterate = clip.SampleRate * 4;
