@@ -72,7 +72,7 @@ public partial class GameRoot : Node3D
         // The seed is XORed with a fixed constant so the treeline draws a different random
         // sequence from other generators seeded with the same layout seed, while staying
         // repeatable for a given layout.
-        var random = new Random(layout.Seed ^ unchecked((int)0x2F33895));
+        var random = new Random(layout.Seed ^ 0x2F33895);
         var trunks = new List<Transform3D>();
         var branches = new List<Transform3D>();
         var pineTransforms = new List<Transform3D>();

@@ -62,7 +62,7 @@ void fragment() {
                 CastShadow = GeometryInstance3D.ShadowCastingSetting.Off
             });
 
-            MultiMesh embers = new() {
+            _embers = new() {
                 TransformFormat = MultiMesh.TransformFormatEnum.Transform3D,
                 Mesh = new SphereMesh {
                     RadialSegments = 5,
@@ -77,7 +77,6 @@ void fragment() {
                 InstanceCount = EmberCount,
                 CustomAabb = new Aabb(new Vector3(-3.6F, 0, -3.6F), new Vector3(7.2F, 2.8F, 7.2F))
             };
-            _embers = embers;
             _rig.AddChild(new MultiMeshInstance3D {
                 Multimesh = _embers,
                 CastShadow = GeometryInstance3D.ShadowCastingSetting.Off

@@ -300,13 +300,12 @@ public partial class GameRoot
         Texture2D oak = LoadMansionSurface("wood_floor_worn");
         Texture2D plaster = LoadMansionSurface("damaged_plaster");
 
-        Node3D houseRoot = _houseRoot;
         BoxMesh grassMesh = new() { Size = new Vector3(field.Size.X + 0.55f, 0.24f, field.Size.Y + 0.55f) };
         // The ground box is 0.24 thick and centred at -0.12, so its top sits at floor level zero.
         // It reaches 0.275 past each field edge so no seam shows at the walls.
         Vector3 grassAt = new(field.Center.X, -0.12f, field.Center.Y);
         ShaderMaterial grass = BuildOutbuildingGroundMaterial();
-        AddPrimitive(houseRoot, grassMesh, grassAt, grass, null, null, "FallowField");
+        AddPrimitive(_houseRoot, grassMesh, grassAt, grass, null, null, "FallowField");
         batches.Add("CellarFloor", new Vector3(cellar.Center.X, -0.12f, cellar.Center.Y),
             new Vector3(cellar.Size.X, 0.24f, cellar.Size.Y), new Color("#453e32"), plaster, 0.85f);
         batches.Add("CellarRoof", new Vector3(cellar.Center.X, 3.63f, cellar.Center.Y),
@@ -400,7 +399,7 @@ public partial class GameRoot
         // Raises the wall by half its height so its base rests at Y = 0.
         Vector3 center = new(wall.Center.X, size.Y / 2f, wall.Center.Y);
         batches.Add("FarmhouseBoundary", center, size, color, texture, 0.78f);
-        ((Node)_houseRoot).AddChild(new OccluderInstance3D
+        _houseRoot.AddChild(new OccluderInstance3D
         {
             Position = center,
             Occluder = new BoxOccluder3D { Size = size },

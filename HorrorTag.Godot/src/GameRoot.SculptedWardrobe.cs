@@ -60,8 +60,7 @@ public partial class GameRoot
             }
             // Indices are added after all vertices because RingIndices assumes the row-major
             // layout of (rows + 1) by (sides + 1) vertices.
-            var indices = RingIndices(rows, sides, 1);
-            foreach (var index in indices) tool.AddIndex(index);
+            foreach (var index in RingIndices(rows, sides, 1)) tool.AddIndex(index);
             tool.GenerateNormals();
             tool.GenerateTangents();
             mesh = new ArrayMesh();

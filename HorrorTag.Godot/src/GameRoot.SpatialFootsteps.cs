@@ -59,7 +59,7 @@ public partial class GameRoot : Node3D
             // Writes little-endian: low byte first, then high byte, which matches the 16-bit WAV
             // data layout.
             data[i * 2] = (byte)sample;
-            data[i * 2 + 1] = (byte)((short)sample >> 8);
+            data[i * 2 + 1] = (byte)(sample >> 8);
         }
 
         return new AudioStreamWav {

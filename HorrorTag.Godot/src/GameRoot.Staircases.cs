@@ -55,7 +55,7 @@ public partial class GameRoot
             // Rotation is applied after scaling, so the scale acts along the mesh's own axes; the
             // nosing cylinder is scaled along Y and then turned to lie across the stair.
             if (rot.HasValue) xform.Basis = rot.Value * xform.Basis;
-            var key = (name, mesh, (Material)material);
+            var key = (name, mesh, material);
             if (!batches.TryGetValue(key, out var xforms))
             {
                 xforms = new List<Transform3D>();
