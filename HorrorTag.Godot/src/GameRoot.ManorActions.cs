@@ -236,19 +236,19 @@ public partial class GameRoot : Node3D
             ((Node3D)sign.GetParent()).Show();
             sign.Text = GameText("DUMBWAITER") + "\n" + GameText(status);
         }
-        if (!ManorBellRules.Applies(state) || state.ObservatoryCase is not { } courier) return;
+        if (!ManorBellRules.Applies(state) || state.ObservatoryCase is not { } caseState) return;
         if (_manorLibraryBell is not null)
-            _manorLibraryBell.Visible = !courier.Progress.HasFlag(ObservatoryCaseProgress.ShutterAligned) &&
-                courier.ManorBell == default;
-        if (_manorAltarBell is not null) _manorAltarBell.Visible = courier.Progress.HasFlag(ObservatoryCaseProgress.ShutterAligned);
+            _manorLibraryBell.Visible = !caseState.Progress.HasFlag(ObservatoryCaseProgress.ShutterAligned) &&
+                caseState.ManorBell == default;
+        if (_manorAltarBell is not null) _manorAltarBell.Visible = caseState.Progress.HasFlag(ObservatoryCaseProgress.ShutterAligned);
         // Gate, carriage and placard animation need both hatches. The library and altar bells
         // above are still updated without them.
         if (!ManorBellRules.HasDumbwaiter(state) ||
             _manorDumbwaiterUpper is null || _manorDumbwaiterLower is null) return;
-        bool sent = courier.ManorBell.SentAtTick > 0;
+        bool sent = caseState.ManorBell.SentAtTick > 0;
         float progress = ManorBellRules.DescentProgress(state, _simulation!.Config.FixedDelta);
         bool arrived = sent && progress >= 1f;
-        bool loadsUpperBell = !sent && courier.ManorBell.CarrierId is not null;
+        bool loadsUpperBell = !sent && caseState.ManorBell.CarrierId is not null;
         // The upper gate stays open while a carrier loads the bell. It then closes over 5% to 30%
         // of the descent. When scare motion is reduced, the gates snap instead of animating.
         float upperGate = loadsUpperBell ? 1f : sent && !_reduceScareMotion ? 1f - SmoothRange(progress, 0.05f, 0.3f) : 0f;
@@ -285,16 +285,16 @@ public partial class GameRoot : Node3D
     {
         string HatchRoom(PracticalScareFixture hatch) => ObjectiveRoom(state, hatch.RoomId, hatch.Floor);
         if (!ManorBellRules.HasDumbwaiter(state) ||
-            state.ObservatoryCase is not { } courier ||
+            state.ObservatoryCase is not { } caseState ||
             state.Phase != RoundPhase.Hunting) return string.Empty;
         var fixtures = state.House.Layout.PracticalFixtures;
         // Both branches assume the lower hatch fixture exists once the bell has been sent. The
         // upper hatch is assumed to exist whenever this actor is the carrier.
-        if (courier.ManorBell.SentAtTick > 0)
+        if (caseState.ManorBell.SentAtTick > 0)
             return ManorBellRules.DescentProgress(state, _simulation!.Config.FixedDelta) < 1f
                 ? GameFormat("The bell is descending. Meet it in {0}.", HatchRoom(fixtures.LowerHatch!.Value))
                 : GameFormat("Retrieve the bell in {0} with {1}.", HatchRoom(fixtures.LowerHatch!.Value), interact);
-        return courier.ManorBell.CarrierId == actor.Id
+        return caseState.ManorBell.CarrierId == actor.Id
             ? GameFormat("You can send the bell down from {0} with {1}.", HatchRoom(fixtures.UpperHatch!.Value), interact)
             : string.Empty;
     }

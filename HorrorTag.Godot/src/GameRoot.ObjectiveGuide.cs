@@ -161,8 +161,8 @@ public partial class GameRoot
             return (GameFormat("Stay with {0}", DisplayActorName(rescued)),
                 GameFormat("Keep close for {0:0.0}s to finish the rescue.", remaining));
         }
-        if (MissionRules.RescueTarget(state, actor) is { } traitor)
-            return (GameFormat("Free {0}", DisplayActorName(traitor)), GameFormat(
+        if (MissionRules.RescueTarget(state, actor) is { } rescueTarget)
+            return (GameFormat("Free {0}", DisplayActorName(rescueTarget)), GameFormat(
                 "Press {0} and stay close until your teammate can move again.", interact));
         if (VoodooRules.FindReachableDoll(state, actor) is { } doll &&
             state.Actors.TryGetValue(doll.OwnerId, out var ally))
@@ -212,8 +212,8 @@ public partial class GameRoot
     private (string Title, string Detail) EscapeObjective(GameState state, EscapeState escape, ActorState actor,
         string interact)
     {
-        var branchA = escape.Seals[0];
-        var branchB = escape.Seals[1];
+        var mainSeal = escape.Seals[0];
+        var secondSeal = escape.Seals[1];
         // The seal this actor is currently breaking is checked before seal order, so the countdown
         // shows even while working on the second seal.
         var breaking = escape.Seals.FirstOrDefault(seal =>
@@ -225,12 +225,12 @@ public partial class GameRoot
         }
         // The main seal comes first. Mechanisms then run, and a mission-gated escape skips the
         // second seal and sends the actor to the exit.
-        if (!branchA.IsBroken) return SealObjective(state, branchA, "Break the main seal", interact);
-        if (MechanismObjective(state, actor, interact) is { } mission) return mission;
+        if (!mainSeal.IsBroken) return SealObjective(state, mainSeal, "Break the main seal", interact);
+        if (MechanismObjective(state, actor, interact) is { } mechanism) return mechanism;
         if (escape.RequiresMission) return ExitObjective(state);
-        if (!branchB.IsBroken)
+        if (!secondSeal.IsBroken)
         {
-            var second = SealObjective(state, branchB, "Break the second seal", interact);
+            var second = SealObjective(state, secondSeal, "Break the second seal", interact);
             // An unrestored backup fuse on a known circuit is offered as an alternative to
             // breaking the second seal.
             if (escape.BackupCircuitFloor is { } circuitFloor &&

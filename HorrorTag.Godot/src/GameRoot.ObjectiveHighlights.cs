@@ -406,15 +406,15 @@ void fragment() {
                 _ => false,
             };
             StandardMaterial3D indicator = completed ? _caseIndicatorUsed! : available ? _caseIndicatorReady! : _caseIndicatorWaiting!;
-            bool deploysNow = state.House.Style == HouseStyle.FloodedEstate
+            bool harnessSite = state.House.Style == HouseStyle.FloodedEstate
                 && site.Kind is ObservatoryCaseSiteKind.GarageExit or ObservatoryCaseSiteKind.GarageShutter;
-            bool rescueExit = deploysNow && floodedDeploying;
-            bool openRescueHarness = deploysNow && (available && exit || completed);
+            bool rescueExit = harnessSite && floodedDeploying;
+            bool openRescueHarness = harnessSite && (available && exit || completed);
             bool caseLiftRide = state.House.Style == HouseStyle.Asylum && site.Kind == ObservatoryCaseSiteKind.GarageShutter;
             // Sign text is rewritten only when its material changes, the language changed, or
             // harness or lift motion changed, which keeps label updates out of most frames.
             if (sign.MaterialOverride != indicator || _caseSignsNeedLanguageRefresh
-                || (deploysNow && floodedMotionChanged)
+                || (harnessSite && floodedMotionChanged)
                 || (caseLiftRide && caseMotionChanged))
             {
                 sign.MaterialOverride = indicator;

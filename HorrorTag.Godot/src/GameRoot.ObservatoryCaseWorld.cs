@@ -79,14 +79,14 @@ public partial class GameRoot
             // negative Y a negative offset.
             var drop = tallControl ? MathF.CopySign(TagReactionSeconds, site.Position.Y) : 0f;
             Vector3? specificControlCenter = null;
-            var specificControlSemanticControl = false;
+            var wardTerminal = false;
             if (style == HouseStyle.Asylum && site.Kind == ObservatoryCaseSiteKind.DomeShutter)
             {
                 var securityRoom = house.Layout?.Rooms.FirstOrDefault(room => room.Id == site.RoomId);
                 if (securityRoom is not null && InfirmarySecurityRules.IsSecurityOffice(style, securityRoom))
                 {
                     specificControlCenter = BuildInfirmaryWardTerminal(station, securityRoom, site);
-                    specificControlSemanticControl = true;
+                    wardTerminal = true;
                 }
             }
             // On the flooded house the winch and hoist replace the default geometry; other kinds
@@ -172,7 +172,7 @@ public partial class GameRoot
                         0f);
             var sign = new BoxMesh
             {
-                Size = specificControlSemanticControl
+                Size = wardTerminal
                     ? new Vector3(1f, 0.29f, 0.048f)
                     : tallControl
                         ? new Vector3(0.86f, 0.26f, 0.048f)
@@ -217,19 +217,19 @@ public partial class GameRoot
                     Position = signCenter + Vector3.Back * (side * 0.027f),
                     Rotation = Vector3.Up * (front ? 0f : Mathf.Pi),
                     DoubleSided = false,
-                    Modulate = specificControlSemanticControl
+                    Modulate = wardTerminal
                         ? new Color("#e4efda")
                         : new Color("#e7d4ae"),
                     OutlineModulate = new Color("#221917"),
                     FontSize = 34,
                     OutlineSize = 5,
-                    PixelSize = specificControlSemanticControl
+                    PixelSize = wardTerminal
                         ? 0.0018f
                         : tallControl
                             ? 0.00155f
                             : 0.00125f,
                     AutowrapMode = TextServer.AutowrapMode.WordSmart,
-                    Width = specificControlSemanticControl
+                    Width = wardTerminal
                         ? 495f
                         : tallControl
                             ? 470f
@@ -288,7 +288,7 @@ public partial class GameRoot
         // with a case present; an online result status hides it so the two summaries never
         // overlap.
         if (!_sessionPanel.Visible || !roundEnded || onlineResult ||
-            state.ObservatoryCase is not { } observation)
+            state.ObservatoryCase is not { } observatory)
         {
             HideObservatoryCaseDebrief();
             return;
@@ -299,7 +299,7 @@ public partial class GameRoot
         ShowLocalCaseClipAction(true);
         // The marker pairs the local actor, the round generation and the journal length, so the
         // timeline text is rebuilt only when one of these changes, not on every present call.
-        var marker = (_localActorId, state.RoundGeneration, observation.Journal.Count);
+        var marker = (_localActorId, state.RoundGeneration, observatory.Journal.Count);
         // While the marker matches, the panel stays shown but the text and scroll position are
         // left alone, so the player's scroll survives repeated updates.
         if (_observatoryCaseDebriefShown == marker)
@@ -309,7 +309,7 @@ public partial class GameRoot
         // back to the score.
         _observatoryCaseDebrief.ScrollVertical = 0;
         var score = BuildRoundScoreText(state);
-        var rows = observation.Journal.Select(entry =>
+        var rows = observatory.Journal.Select(entry =>
             DescribeObservatoryCaseEvent(state, entry));
         _observatoryCaseDebriefText.Text =
             $"{score}{PersonalCaseLeadDebrief(state)}\n\n{GameText("ROUND TIMELINE")}\n" + string.Join('\n', rows);
@@ -373,11 +373,11 @@ public partial class GameRoot
     }
 
     private (string Control, string Emergency) CaseRouteSummary(
-        HouseStyle style, ObservatoryCaseState observation)
+        HouseStyle style, ObservatoryCaseState observatory)
     {
         string Completed(ObservatoryCaseSiteKind kind) =>
             GameFormat("{0} ready", GameText(CurrentCaseSite(style, kind).Name));
-        var progress = observation.Progress;
+        var progress = observatory.Progress;
         // Each route reports its furthest step: SignalSent wins, then ShutterAligned names
         // the dome shutter as ready, then PlateDeveloped names the darkroom, else still
         // sealed.
@@ -403,9 +403,9 @@ public partial class GameRoot
     }
 
     private string ObservatoryCaseResults(
-        GameState state, ObservatoryCaseState observation)
+        GameState state, ObservatoryCaseState observatory)
     {
-        var (control, emergency) = CaseRouteSummary(state.House.Style, observation);
+        var (control, emergency) = CaseRouteSummary(state.House.Style, observatory);
         // Only human survivors are listed, sorted by display name without regard to case so the
         // order does not depend on capitalization.
         var rows = state.Actors.Values

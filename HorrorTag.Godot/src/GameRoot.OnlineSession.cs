@@ -15,27 +15,27 @@ namespace HorrorTag.Godot;
 
 public partial class GameRoot : Node3D
 {
-	private string ObservatoryCaseRecap(GameState state, ObservatoryCaseState observation)
+	private string ObservatoryCaseRecap(GameState state, ObservatoryCaseState observatory)
 	{
 		// Survivors counted here are human hiders only; bots are excluded from both the escaped
 		// and total counts.
-		var (outcome, campusEffect) = CaseRouteSummary(state.House.Style, observation);
+		var (control, emergency) = CaseRouteSummary(state.House.Style, observatory);
 		var survivors = state.Actors.Values.Where(actor => actor.Team == Team.Hider && !actor.IsBot).ToArray();
 		var escaped = survivors.Count(actor => actor.Condition == ActorCondition.Escaped);
-		return GameFormat("{0} of {1} players escaped. {2}. {3}.", escaped, survivors.Length, outcome, campusEffect);
+		return GameFormat("{0} of {1} players escaped. {2}. {3}.", escaped, survivors.Length, control, emergency);
 	}
 
-	private string ObservatoryCaseCapturedHint(GameState state, ObservatoryCaseState observation, ActorState actor)
+	private string ObservatoryCaseCapturedHint(GameState state, ObservatoryCaseState observatory, ActorState actor)
 	{
 		var delta = _simulation.Config.FixedDelta;
 		var key = KeyCap("interact");
 		// While solo self-release is running, the countdown takes priority over every other hint.
 		// Remaining ticks times the fixed delta, rounded up, so 5 ticks at 1/60 s shows "1s"
 		// rather than "0s".
-		if (observation.SoloSelfReleaseUntilTick > state.Tick)
+		if (observatory.SoloSelfReleaseUntilTick > state.Tick)
 		{
-			var startedSeconds = Math.Ceiling((observation.SoloSelfReleaseUntilTick - state.Tick) * delta);
-			return GameFormat("{0} Break free · {1:0}s left", key, startedSeconds);
+			var remainingSeconds = Math.Ceiling((observatory.SoloSelfReleaseUntilTick - state.Tick) * delta);
+			return GameFormat("{0} Break free · {1:0}s left", key, remainingSeconds);
 		}
 		if (state.MissionRescues.GetValueOrDefault(actor.Id).Used)
 			return GameText("You have already used your rescue.");
@@ -43,7 +43,7 @@ public partial class GameRoot : Node3D
 		// captured hider.
 		if (!state.Actors.Values.Any(candidate => candidate.Id != actor.Id && CanFollowVoodooHider(candidate)))
 			return GameText("No teammates remain to help.");
-		var readyAt = observation.RescueSignalReadyAtTicks.GetValueOrDefault(actor.Id);
+		var readyAt = observatory.RescueSignalReadyAtTicks.GetValueOrDefault(actor.Id);
 		if (readyAt > state.Tick)
 			return GameFormat("Rescue signal sent · Ready again in {0:0}s", Math.Ceiling((readyAt - state.Tick) * delta));
 		return GameFormat("{0} Signal your teammates for rescue", key);

@@ -17,9 +17,9 @@ public partial class GameRoot
     static (StandardMaterial3D Paper, StandardMaterial3D Ink) AddStoryEvidenceCard(Node3D station,
         string name)
     {
-        const float paper = 0.91f, deskSurface = 0.93f;
-        var paperMaterial = MakeMaterial(new Color("#d5b97e"), roughness: paper);
-        var ink = MakeMaterial(new Color("#49392e"), roughness: deskSurface);
+        const float paperRoughness = 0.91f, inkRoughness = 0.93f;
+        var paperMaterial = MakeMaterial(new Color("#d5b97e"), roughness: paperRoughness);
+        var ink = MakeMaterial(new Color("#49392e"), roughness: inkRoughness);
         var card = new Node3D { Name = name, Position = new Vector3(0.132f, 0.909f, 0.117f),
             Rotation = Vector3.Up * -0.16f };
         station.AddChild(card);
@@ -140,7 +140,7 @@ public partial class GameRoot
         // Flushed both before and after the journal scan, so evidence remembered during this scan
         // is written out in the same call.
         FlushStoryEvidence();
-        if (state.ObservatoryCase is not { } storyState || local is null
+        if (state.ObservatoryCase is not { } caseState || local is null
             || local.Team != Team.Hider || local.Id != _localActorId)
         {
             _prologueNote.Hide();
@@ -148,7 +148,7 @@ public partial class GameRoot
         }
         var prologue = IsObservatoryPrologue(state);
         ResetStoryNoteRound(state, prologue);
-        foreach (var entry in storyState.Journal)
+        foreach (var entry in caseState.Journal)
         {
             // _shownStorySites.Add returns false for a site already seen this round. This is what
             // keeps each clue note to one showing per round, even though the whole journal is

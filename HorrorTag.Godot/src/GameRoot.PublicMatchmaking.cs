@@ -26,10 +26,10 @@ public partial class GameRoot
     {
         if (state.ObservatoryCase is { } observatoryCase)
         {
-            var title = ObservatoryCaseResults(state, observatoryCase);
+            var results = ObservatoryCaseResults(state, observatoryCase);
             return CreditResult(state) is { Length: > 0 } creditResult
-                ? creditResult + "\n\n" + title
-                : title;
+                ? creditResult + "\n\n" + results
+                : results;
         }
         // 20 is the fallback when no simulation is running; it divides hide ticks into seconds
         // below.
@@ -48,13 +48,13 @@ public partial class GameRoot
                     if (actor.Team == Team.Haunted)
                         return GameFormat("{0}  ·  Hunter  ·  {1} caught", DisplayActorName(actor), actor.HunterTags);
 
-                    string state = actor.Condition switch
+                    string condition = actor.Condition switch
                     {
                         ActorCondition.Captured => "  ·  " + GameText("Captured"),
                         ActorCondition.Escaped => "  ·  " + GameText("Escaped"),
                         _ => ""
                     };
-                    return GameFormat("{0}  ·  {1} objectives", DisplayActorName(actor), actor.ManorTasks) + state;
+                    return GameFormat("{0}  ·  {1} objectives", DisplayActorName(actor), actor.ManorTasks) + condition;
                 });
             var versusText = MatchModeName(state.MatchMode, state.House.Style) + "\n" + string.Join('\n', versusRows);
             return CreditResult(state) is { Length: > 0 } creditedResult

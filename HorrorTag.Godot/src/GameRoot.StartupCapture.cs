@@ -124,10 +124,10 @@ public partial class GameRoot : Node3D
             }
             if (hauntingKind == HauntingKind.RockingChair)
             {
-                var propletLayout = _simulation.State.House.Layout;
-                if (propletLayout != null)
+                var layout = _simulation.State.House.Layout;
+                if (layout != null)
                 {
-                    var prop = propletLayout.Props.First(
+                    var prop = layout.Props.First(
                         p => p.Kind == HousePropKind.RockingChair);
                     hauntingProp = prop.Id;
                     captureActor.Floor = prop.Floor;
@@ -155,19 +155,19 @@ public partial class GameRoot : Node3D
             }
             if (hauntingKind == HauntingKind.ShelterSearch)
             {
-                var ventLink = _simulation.State.House.HideSpots.Values.First(spot =>
+                var shelter = _simulation.State.House.HideSpots.Values.First(spot =>
                     IsSearchableShelter(spot));
-                captureActor.Position = ventLink.HiddenPosition;
-                captureActor.Floor = ventLink.Floor;
-                captureActor.HiddenSpotId = ventLink.Id;
+                captureActor.Position = shelter.HiddenPosition;
+                captureActor.Floor = shelter.Floor;
+                captureActor.HiddenSpotId = shelter.Id;
                 captureActor.FlashlightOn = false;
-                var delta = ventLink.HiddenPosition - ventLink.InteractionPosition;
+                var delta = shelter.HiddenPosition - shelter.InteractionPosition;
                 _yaw = MathF.Atan2(delta.X, delta.Y);
                 _pitch = -0.034f;
                 var searchStart = LivingHouseRules.FindShelterSearchStart(
-                    _simulation.State.House, ventLink).Value;
+                    _simulation.State.House, shelter).Value;
                 hauntingPosition = searchStart;
-                hauntingProp = ventLink.Id;
+                hauntingProp = shelter.Id;
                 hauntingLifetime = 8.3f;
                 captureDuration = 4.7;
             }

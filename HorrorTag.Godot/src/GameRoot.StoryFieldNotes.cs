@@ -267,10 +267,10 @@ public partial class GameRoot
         _partyFeedback.Text = string.Empty;
         // The room list entries are removed and freed so they will be built again with the current
         // name setting.
-        foreach (var score in _onlineRooms.GetChildren(false))
+        foreach (var row in _onlineRooms.GetChildren(false))
         {
-            _onlineRooms.RemoveChild(score);
-            score.QueueFree();
+            _onlineRooms.RemoveChild(row);
+            row.QueueFree();
         }
     }
 

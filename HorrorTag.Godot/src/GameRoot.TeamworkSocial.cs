@@ -83,19 +83,19 @@ public partial class GameRoot
         // discovery only fills an empty cue, so it never replaces a rescue seen in the same frame.
         while (_caseSurvivorJournalIndex < caseState.Journal.Count)
         {
-            var evidence = caseState.Journal[_caseSurvivorJournalIndex++];
+            var entry = caseState.Journal[_caseSurvivorJournalIndex++];
             // Activating the dome signal or garage shutter yourself queues the matching exit. It is
             // announced later, once the case reports that exit as ready.
-            if (evidence.Kind == ObservatoryCaseEventKind.StationActivated &&
-                evidence.SiteKind is ObservatoryCaseSiteKind.DomeSignal or ObservatoryCaseSiteKind.GarageShutter &&
-                evidence.ActorId == local.Id)
-                _caseSurvivorPendingDepartures.Add(evidence.SiteKind == ObservatoryCaseSiteKind.DomeSignal
+            if (entry.Kind == ObservatoryCaseEventKind.StationActivated &&
+                entry.SiteKind is ObservatoryCaseSiteKind.DomeSignal or ObservatoryCaseSiteKind.GarageShutter &&
+                entry.ActorId == local.Id)
+                _caseSurvivorPendingDepartures.Add(entry.SiteKind == ObservatoryCaseSiteKind.DomeSignal
                     ? ObservatoryCaseSiteKind.DomeExit
                     : ObservatoryCaseSiteKind.GarageExit);
-            if (evidence.Kind == ObservatoryCaseEventKind.Rescued &&
-                evidence.TargetActorId == local.Id)
+            if (entry.Kind == ObservatoryCaseEventKind.Rescued &&
+                entry.TargetActorId == local.Id)
             {
-                cue = evidence.ActorId == local.Id
+                cue = entry.ActorId == local.Id
                     ? SurvivorVoiceCue.SelfReleased
                     : SurvivorVoiceCue.Rescued;
                 continue;
@@ -103,8 +103,8 @@ public partial class GameRoot
             // A discovery counts only when you recover the active survivor's own clue site on that
             // survivor's lead map.
             if (active is null || state.House.Style != active.LeadMap ||
-                evidence.ActorId != local.Id || evidence.Kind != ObservatoryCaseEventKind.StationActivated ||
-                evidence.SiteKind != active.ClueSite) continue;
+                entry.ActorId != local.Id || entry.Kind != ObservatoryCaseEventKind.StationActivated ||
+                entry.SiteKind != active.ClueSite) continue;
             cue ??= SurvivorVoiceCue.Discovery;
         }
         // ToArray takes a snapshot so entries can be removed from the set while looping.
@@ -121,7 +121,7 @@ public partial class GameRoot
                 cue = active is not null && departed == active.ExitSite && state.House.Style == active.LeadMap
                     ? SurvivorVoiceCue.PersonalExit : SurvivorVoiceCue.OtherExit;
         }
-        if (audible && active is not null && cue is { } visible) ShowSurvivorCallout(active, visible);
+        if (audible && active is not null && cue is { } callout) ShowSurvivorCallout(active, callout);
         // The subtitle stays up only until its deadline. Opening a menu or losing the ability to
         // act clears it at once.
         if (!audible || Time.GetTicksMsec() >= _caseSurvivorSubtitleUntil)
@@ -137,10 +137,10 @@ public partial class GameRoot
         // A lead exists only for the actor the survivor was assigned to, on the survivor's lead
         // map, outside the prologue.
         if (_activeCaseSurvivor is not { } profile || _caseSurvivorActor != _localActorId ||
-            profile.LeadMap != state.House.Style || state.ObservatoryCase is not { } evidence ||
+            profile.LeadMap != state.House.Style || state.ObservatoryCase is not { } caseState ||
             IsObservatoryPrologue(state)) return null;
         return (profile, CasePersonalLeadRules.Status(
-            evidence.Journal, _localActorId, profile.ClueSite, profile.ExitSite));
+            caseState.Journal, _localActorId, profile.ClueSite, profile.ExitSite));
     }
 
     private string PersonalCaseLeadGuide(GameState state, ActorState actor)
@@ -220,16 +220,16 @@ public partial class GameRoot
         var localized = LoadSurvivorSpeech(SurvivorVoicePath(profile.Id, locale, cue));
         // A hand-recorded clip is tried first, then the generated one. The generated flag is set
         // only when the fallback was the clip actually used.
-        var generated = localized is not null ? localized
+        var clip = localized is not null ? localized
             : LoadSurvivorSpeech(SurvivorVoicePath(profile.Id, locale, cue, true));
-        _caseSurvivorSpeechGenerated = localized is null && generated is not null;
-        if (generated is not null)
+        _caseSurvivorSpeechGenerated = localized is null && clip is not null;
+        if (clip is not null)
         {
-            _caseSurvivorVoice.Stream = generated;
+            _caseSurvivorVoice.Stream = clip;
             _caseSurvivorVoice.Play();
             // Subtitle time follows the clip length plus 450 ms, with a floor of 1800 ms. A 2.0 s
             // clip gives 2450 ms, and a 1.0 s clip gives 1450, which is raised to 1800.
-            duration = Math.Max(1800, (int)Math.Ceiling(generated.GetLength() * 1000) + 450);
+            duration = Math.Max(1800, (int)Math.Ceiling(clip.GetLength() * 1000) + 450);
         }
         _caseSurvivorSubtitleUntil = Time.GetTicksMsec() + (ulong)duration;
         RefreshSurvivorSubtitle();
@@ -241,10 +241,10 @@ public partial class GameRoot
         // Looping streams are rejected, and so are clips shorter than 0.15 s or longer than 12 s.
         // The callout then falls back to the silent subtitle time.
         if (ResourceLoader.Load<AudioStreamWav>(path, null, ResourceLoader.CacheMode.Reuse)
-                is not { LoopMode: AudioStreamWav.LoopModeEnum.Disabled } generated ||
-            generated.GetLength() is not (>= 0.15 and <= 12))
+                is not { LoopMode: AudioStreamWav.LoopModeEnum.Disabled } clip ||
+            clip.GetLength() is not (>= 0.15 and <= 12))
             return null;
-        return generated;
+        return clip;
     }
 
     private void StopSurvivorSpeech()
@@ -439,10 +439,10 @@ public partial class GameRoot
                 label.Text = $"{cap}  {GameText(option.Label)}";
             }
         }
-        var ticks = Time.GetTicksMsec();
+        var now = Time.GetTicksMsec();
         // A ping stops showing after 5 s of wall time, at its expiry tick, or once the receive
         // rules reject it.
-        if (_visibleTeamPing is not { } incident || !inMatch || ticks - _teamPingReceivedAt >= 5000 ||
+        if (_visibleTeamPing is not { } incident || !inMatch || now - _teamPingReceivedAt >= 5000 ||
             state.Tick >= TeamPingRules.ExpiresAtTick(incident, _simulation!.Config.TickRate) ||
             !TeamPingRules.CanReceive(state, incident, local, _simulation.Config.TickRate) ||
             !TeamPingRules.TryGetKind(incident, out var kind))
