@@ -17,17 +17,17 @@ public partial class GameRoot
         var field = FarmhouseCaseFieldRules.Field(house);
         var cellar = FarmhouseCaseFieldRules.Cellar(house);
         var ford = HuntingLodgeCaseRules.Ford(house);
-        var blinds = HuntingLodgeCaseRules.Woods(house);
+        var woods = HuntingLodgeCaseRules.Woods(house);
         var serviceLane = HuntingLodgeCaseRules.ServiceLane(house);
-        var observatoryGround = ObservatoryCaseGantryRules.Gantry(house);
-        var observatoryShelf = ObservatoryCaseGantryRules.ServiceRamp(house);
+        var gantry = ObservatoryCaseGantryRules.Gantry(house);
+        var serviceRamp = ObservatoryCaseGantryRules.ServiceRamp(house);
         var manorGarden = ManorGardenRules.Garden(house);
         var manorGate = ManorGardenRules.Exit(house);
         // The width in Z is widened to 36 or 40 when an outdoor area is present, so the slabs
         // cover the yard past the house depth. Otherwise it is the layout depth. It is padded by 1
         // below, as the width is.
         var generatedWidth = field != null || ford != null ? 36f
-            : observatoryGround != null ? 40f
+            : gantry != null ? 40f
             : manorGarden != null ? 36f : layout.Depth;
         _floorSlabs[floor] = AddSlabWithStairHoles($"Floor{floor}", y - 0.12f, 0.24f, stairs, theme.Floor,
             floorSurface, layout.Width + 1f, generatedWidth + 1f);
@@ -63,11 +63,11 @@ public partial class GameRoot
         var batches = new StaticFloorBatches(floor);
         if (floor == 0 && field != null && cellar != null)
             BuildFarmhouseField(house, field, cellar, batches);
-        if (floor == 0 && ford != null && blinds != null && serviceLane != null)
-            BuildHuntingLodgeYards(house, ford, blinds, serviceLane, batches, wood);
+        if (floor == 0 && ford != null && woods != null && serviceLane != null)
+            BuildHuntingLodgeYards(house, ford, woods, serviceLane, batches, wood);
         // The observatory platform is the gantry on floor 2 and the service ramp on floor 0. Walls
         // near it are replaced by rails below.
-        var observatoryPlatform = floor == 2 ? observatoryGround : floor == 0 ? observatoryShelf : null;
+        var observatoryPlatform = floor == 2 ? gantry : floor == 0 ? serviceRamp : null;
         if (observatoryPlatform != null) BuildObservatoryExterior(observatoryPlatform, batches);
         if (floor == 0 && manorGarden != null && manorGate != null)
             BuildManorGarden(house, manorGarden, manorGate, batches, wood);
@@ -83,9 +83,9 @@ public partial class GameRoot
                 continue;
             }
 
-            if (floor == 0 && blinds != null && wall.Center.Y < -18.3f)
+            if (floor == 0 && woods != null && wall.Center.Y < -18.3f)
             {
-                AddHuntingLodgeBoundary(batches, wall, blinds, wood);
+                AddHuntingLodgeBoundary(batches, wall, woods, wood);
                 continue;
             }
 
@@ -140,7 +140,7 @@ public partial class GameRoot
         // Outdoor areas and platforms were built above as exteriors, so they get no room dressing,
         // rugs or windows.
         foreach (var room in layout.Rooms.Where(room => room.Floor == floor && room != field && room != cellar &&
-                                                          room != ford && room != blinds && room != serviceLane &&
+                                                          room != ford && room != woods && room != serviceLane &&
                                                           room != observatoryPlatform && room != manorGarden &&
                                                           room != manorGate &&
                                                           (!_presentOutbuildings || !OutbuildingRules.IsOutdoors(room))))
@@ -283,32 +283,32 @@ public partial class GameRoot
         if (electricRoom != null)
         {
             var x = electricRoom.Value.X;
-            var electricZ = electricRoom.Value.Z;
+            var windowZ = electricRoom.Value.Z;
             var workbench = room.Kind is MansionRoomKind.Library or
                 MansionRoomKind.InstrumentWorkshop or
                 MansionRoomKind.FurnaceRoom;
-            var depth = workbench ? 2.45f : 2f;
+            var windowHeight = workbench ? 2.45f : 2f;
             // Workbench rooms get a smaller window, 0.76 wide and 0.53 tall, mounted higher at
             // 2.45. Frame, pane and bars all share the scale so they stay aligned.
             var sizeScale = workbench ? new Vector3(0.76f, 0.53f, 1f) : Vector3.One;
-            batches.Add("WindowFrame", new Vector3(x, baseY + depth, electricZ),
+            batches.Add("WindowFrame", new Vector3(x, baseY + windowHeight, windowZ),
                 new Vector3(1.9f, 2.5f, 0.14f) * sizeScale, new Color("#342f29"), wood, 0.7f);
             var pane = new MeshInstance3D
             {
                 Name = $"{name}Window", Mesh = GeneratedStormPane(),
-                Position = new Vector3(x, baseY + depth, electricZ + (facesPositive ? 0.09f : -0.09f)),
+                Position = new Vector3(x, baseY + windowHeight, windowZ + (facesPositive ? 0.09f : -0.09f)),
                 Rotation = new Vector3(0, facesPositive ? 0 : Mathf.Pi, 0), Scale = sizeScale
             };
             _houseRoot.AddChild(pane);
             batches.Add("WindowBars",
-                new Vector3(x, baseY + depth, electricZ + (facesPositive ? 0.13f : -0.13f)),
+                new Vector3(x, baseY + windowHeight, windowZ + (facesPositive ? 0.13f : -0.13f)),
                 new Vector3(0.055f, 2.3f, 0.05f) * sizeScale, new Color("#34302b"));
             batches.Add("WindowBars",
-                new Vector3(x, baseY + depth + 0.2f * sizeScale.Y, electricZ + (facesPositive ? 0.13f : -0.13f)),
+                new Vector3(x, baseY + windowHeight + 0.2f * sizeScale.Y, windowZ + (facesPositive ? 0.13f : -0.13f)),
                 new Vector3(1.7f, 0.065f, 0.05f) * sizeScale, new Color("#34302b"));
             var moon = new SpotLight3D
             {
-                Name = $"{name}Moonlight", Position = new Vector3(x, baseY + 2.8f, electricZ + (facesPositive ? 0.3f : -0.3f)),
+                Name = $"{name}Moonlight", Position = new Vector3(x, baseY + 2.8f, windowZ + (facesPositive ? 0.3f : -0.3f)),
                 Rotation = new Vector3(-0.38f, facesPositive ? Mathf.Pi : 0, 0), LightColor = theme.Moon,
                 LightEnergy = 0.65f, LightVolumetricFogEnergy = 0.7f, SpotRange = 11.5f, SpotAngle = 34f,
                 ShadowEnabled = true, SpotAttenuation = 1.31f, ShadowBlur = 1.9f, ShadowNormalBias = 0.58f,
@@ -331,14 +331,14 @@ public partial class GameRoot
             if (electricRoom != null)
             {
                 var x = electricRoom.Value.X;
-                var doorZ = electricRoom.Value.Z;
+                var portraitZ = electricRoom.Value.Z;
                 // The portrait is skipped when it would land within 1.8 of the window position, so
                 // the two do not overlap.
                 if (MathF.Abs(x - (room.Center.X - room.Size.X * ServiceLiftPlaqueDepth)) > 1.8f)
                 {
-                    AddBox($"{name}PortraitFrame", new Vector3(x, baseY + 2.05f, doorZ - outwardSign * 0.065f),
+                    AddBox($"{name}PortraitFrame", new Vector3(x, baseY + 2.05f, portraitZ - outwardSign * 0.065f),
                         new Vector3(1.35f, 1.85f, 0.14f), new Color("#413728"), wood, 0.8f);
-                    AddBox($"{name}Portrait", new Vector3(x, baseY + 2.05f, doorZ - outwardSign * 0.14f),
+                    AddBox($"{name}Portrait", new Vector3(x, baseY + 2.05f, portraitZ - outwardSign * 0.14f),
                         new Vector3(1.15f, 1.63f, 0.026f), new Color("#b3a88e"), portrait);
                 }
             }

@@ -8,8 +8,8 @@ public partial class GameRoot
 {
     private void AddRoomWater(HouseStyle style, MansionRoom room)
     {
-        var shallow = AcousticRules.WaterPatchHalfExtents(style, room);
-        var size = shallow * 2f;
+        var halfExtents = AcousticRules.WaterPatchHalfExtents(style, room);
+        var size = halfExtents * 2f;
         // A zero size means this room has no water, so no mesh is made. A patch that is zero on
         // only one axis still gets a mesh.
         if (size == System.Numerics.Vector2.Zero) return;

@@ -234,10 +234,10 @@ public partial class GameRoot
         // them in that order.
         for (var i = 0; i < _missionMechanisms.Count; i++)
         {
-            var (housing, lamp, trainLever) = _missionMechanisms[i];
+            var (actuator, lamp, trainLever) = _missionMechanisms[i];
             var operated = mission.MechanismComplete(i);
             lamp.MaterialOverride = operated ? _missionReadyLamp : _missionIdleLamp;
-            housing.Rotation = new Vector3(0f, 0f, operated
+            actuator.Rotation = new Vector3(0f, 0f, operated
                 ? trainLever ? RailTrainStopAt : WraithLandingPoseSeconds
                 : -0.27f);
         }

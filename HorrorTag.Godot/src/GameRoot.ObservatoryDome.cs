@@ -219,10 +219,10 @@ public partial class GameRoot : Node3D
         }
         _houseRoot.AddChild(root);
 
-        var rootCopperExterior = MakeMaterial(new Color("#454b4d"), roughness: 0.8f,
+        var roofCopper = MakeMaterial(new Color("#454b4d"), roughness: 0.8f,
             metallic: WraithSurfaceStride);
-        rootCopperExterior.VertexColorUseAsAlbedo = true;
-        rootCopperExterior.CullMode = BaseMaterial3D.CullModeEnum.Disabled;
+        roofCopper.VertexColorUseAsAlbedo = true;
+        roofCopper.CullMode = BaseMaterial3D.CullModeEnum.Disabled;
         var weatheredCopper = MakeMaterial(new Color("#384b4f"), roughness: 0.7f,
             metallic: TagReactionSeconds);
         weatheredCopper.CullMode = BaseMaterial3D.CullModeEnum.Disabled;
@@ -230,7 +230,7 @@ public partial class GameRoot : Node3D
         var brass = MakeMaterial(new Color("#756248"), roughness: 0.57f, metallic: 0.52f);
         // The fixed roof covers sectors 2 to DomeSectors-2. The two shutters fill sectors -2..0
         // and 0..2, so together the three surfaces close the full circle.
-        AddRoof("CopperRoof", radius, 2, DomeSectors - 2, rootCopperExterior);
+        AddRoof("CopperRoof", radius, 2, DomeSectors - 2, roofCopper);
         // Shutters are 0.065 smaller in radius so they roll back beneath the fixed roof without
         // z-fighting.
         _leftDomeShutter = AddRoof("LeftShutter", radius - 0.065f, -2, 0, weatheredCopper);

@@ -118,7 +118,7 @@ public partial class GameRoot : Node3D
         }
         var trunkMaterial = MakeMaterial(new Color("#34372c"), roughness: 0.94f);
         var crownMaterial = MakeMaterial(new Color("#21322b"), roughness: 0.94f);
-        var unitBox = new CylinderMesh
+        var unitCylinder = new CylinderMesh
         {
             TopRadius = 0.36f,
             BottomRadius = 0.68f,
@@ -126,8 +126,8 @@ public partial class GameRoot : Node3D
             RadialSegments = 5,
             Material = trunkMaterial
         };
-        AddTrees("TreeTrunks", trunks, unitBox);
-        AddTrees("BareBranches", branches, unitBox);
+        AddTrees("TreeTrunks", trunks, unitCylinder);
+        AddTrees("BareBranches", branches, unitCylinder);
         AddTrees("PineCrowns", pineTransforms, OutbuildingPineCrown(crownMaterial));
     }
 
@@ -287,13 +287,13 @@ public partial class GameRoot : Node3D
                 foreach (var part in strokePath.Split(' '))
                 {
                     var digits = part.Split('/');
-                    var cell_x = digits[0][0] - '0';
-                    var cell_y = digits[1][0] - '0';
+                    var cellX = digits[0][0] - '0';
+                    var cellY = digits[1][0] - '0';
                     var advanceCells = letter is '\'' or 'I' ? 1f : 0f;
-                    // The y value is flipped with 3 - cell_y, so row 0 of a glyph is its top;
+                    // The y value is flipped with 3 - cellY, so row 0 of a glyph is its top;
                     // narrow glyphs (' and I) are shifted one cell left to match their smaller
                     // advance.
-                    var local = new Vector2((cell_x - advanceCells) * scale, 3f - cell_y) + new Vector2(lean, 0f);
+                    var local = new Vector2((cellX - advanceCells) * scale, 3f - cellY) + new Vector2(lean, 0f);
                     var point = origin + local.Rotated(lean) * cell;
                     if (previous is { } prior)
                     {

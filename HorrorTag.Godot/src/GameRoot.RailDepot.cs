@@ -85,8 +85,8 @@ public partial class GameRoot
 		// North fence walls of a rail-depot case leave a gap of twice RailBoardingGateHalfWidth at
 		// the boarding point. Each side is clipped to the wall, and AddRange drops a side that
 		// ends up empty.
-		if (alongX && _simulation?.State is { } raceState
-			&& RailDepotCaseRules.Applies(raceState) && raceState.House.Layout is { } layout
+		if (alongX && _simulation?.State is { } state
+			&& RailDepotCaseRules.Applies(state) && state.House.Layout is { } layout
 			&& wall.Center.Y >= layout.Depth * 0.5f)
 		{
 			var gateX = RailDepotCaseRules.BoardingPoint(layout).X;
@@ -156,15 +156,15 @@ public partial class GameRoot
 		foreach (var entry in _railGates)
 		{
 			// Skip gates whose door is absent from the current state instead of throwing.
-			if (!state.House.Doors.TryGetValue(entry.Key, out var protocol)) continue;
-			var target = protocol.IsSealed ? 0f : 1f;
+			if (!state.House.Doors.TryGetValue(entry.Key, out var door)) continue;
+			var target = door.IsSealed ? 0f : 1f;
 			// Reduced scare motion snaps the shutter to its target. Otherwise it moves at 3.6
 			// openings per second, so a full lift takes about 0.28 s.
 			entry.Value.Opening = _reduceScareMotion
 				? target : Mathf.MoveToward(entry.Value.Opening, target, delta * 3.6f);
 			ApplyRailGateOpening(entry.Value);
 			var color = lockdown ? new Color("#ce913a")
-				: protocol.IsSealed ? new Color("#913828") : new Color("#84a283");
+				: door.IsSealed ? new Color("#913828") : new Color("#84a283");
 			entry.Value.Status.AlbedoColor = color;
 			entry.Value.Status.Emission = color;
 			// Under lockdown the lamps blink on an 18-tick cycle, brighter for the first 9 ticks.

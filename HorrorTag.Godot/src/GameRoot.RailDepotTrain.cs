@@ -130,10 +130,10 @@ public partial class GameRoot : Node3D
         terminal.AddChild(journeyInstructions);
         // This LED material is handed to RailDepotTrain, so recolouring it changes both lamps at
         // once. It starts in the closed colour.
-        var leftLed = MakeMaterial(RailBoardingClosed, 0.85f, null, 1, 0.94f);
+        var signalLamp = MakeMaterial(RailBoardingClosed, 0.85f, null, 1, 0.94f);
         foreach (float side in new[] { -1f, 1f })
         {
-            AddPrimitive(terminal, LowPolySphere(0.076f), new Vector3(side * 1.52f, 2.47f, 1.09f), leftLed);
+            AddPrimitive(terminal, LowPolySphere(0.076f), new Vector3(side * 1.52f, 2.47f, 1.09f), signalLamp);
             AddRailTrainLight(terminal, new Vector3(side * BenchmarkDoorApproach, 1.96f, 0.82f), new Color("#e6c28e"), 0.65f, 6.7f);
         }
         AddNamedBox(engine, new Vector3(7.3f, 0.44f, 2.7f), new Vector3(-6.05f, 0.7f, 0), castIron, null);
@@ -178,10 +178,10 @@ public partial class GameRoot : Node3D
         {
             AddNamedBox(engine, new Vector3(0.1f, 2.13f, 0.1f), new Vector3(arm * 0.94f, 1.89f, -1.36f), brass, null);
             AddNamedBox(engine, new Vector3(0.045f, 0.72f, 0.052f), new Vector3(arm * 0.77f, 1.43f, -1.66f), brass, null);
-            foreach (float box in new[] { -8.66f, -7.52f, -6.38f, -4.95f, -0.8f, 0.36f, 7.15f, 8.31f })
+            foreach (float wheelX in new[] { -8.66f, -7.52f, -6.38f, -4.95f, -0.8f, 0.36f, 7.15f, 8.31f })
             {
-                Cylinder(engine, 0.39f, 0.205f, new Vector3(box, 0.51f, arm * 0.76f), castIron, Vector3.Right * (MathF.PI / 2f));
-                Cylinder(engine, 0.1f, 0.235f, new Vector3(box, 0.51f, arm * 0.76f), brass, Vector3.Right * (MathF.PI / 2f));
+                Cylinder(engine, 0.39f, 0.205f, new Vector3(wheelX, 0.51f, arm * 0.76f), castIron, Vector3.Right * (MathF.PI / 2f));
+                Cylinder(engine, 0.1f, 0.235f, new Vector3(wheelX, 0.51f, arm * 0.76f), brass, Vector3.Right * (MathF.PI / 2f));
             }
         }
         AddNamedBox(engine, new Vector3(1.83f, 0.15f, 0.5f), new Vector3(0, 0.5f, -1.61f), castIron, "CarriageStep");
@@ -207,7 +207,7 @@ public partial class GameRoot : Node3D
         engine.AddChild(arrivalAudio);
         // The boarding X is passed on so the carriage and the platform can be lined up along the
         // same X.
-        return new RailDepotTrain(engine, leftDoor, rightDoor, journeyInstructions, barrierLabel, doorLabel, barrier, leftLed, arrivalAudio, boarding.X);
+        return new RailDepotTrain(engine, leftDoor, rightDoor, journeyInstructions, barrierLabel, doorLabel, barrier, signalLamp, arrivalAudio, boarding.X);
     }
 
     private void AddRailTrainLight(Node3D parent, Vector3 position, Color color, float energy, float range)

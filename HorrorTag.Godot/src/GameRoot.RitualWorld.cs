@@ -105,10 +105,10 @@ public partial class GameRoot : Node3D
         // Hiding the settings panel also closes the advanced panel, so it never reopens already
         // expanded.
         _settingsPanel.VisibilityChanged += () => { if (!_settingsPanel.Visible) panel.Visible = false; };
-        void Row<T>(string label, string key, int y, T current, string[] lead, System.Action<T> apply) where T : struct, System.Enum
+        void Row<T>(string label, string key, int y, T current, string[] choiceNames, System.Action<T> apply) where T : struct, System.Enum
         {
             var values = System.Enum.GetValues<T>();
-            var button = OnlineButton(panel, label + ": " + lead[0], new Vector2(270, y), new Vector2(266, 34), () =>
+            var button = OnlineButton(panel, label + ": " + choiceNames[0], new Vector2(270, y), new Vector2(266, 34), () =>
             {
                 // The next value is taken from the stored setting, not the captured start value,
                 // because the captured value goes stale after the first press; an unparsable or
@@ -122,10 +122,10 @@ public partial class GameRoot : Node3D
             _refreshSettingsText.Add(() =>
             {
                 var value = _probe.TryGetValue(key, out var stored) && System.Enum.TryParse<T>(stored, out var parsed) ? parsed : current;
-                // The label array is indexed by the enum's numeric value, so each lead array must
-                // list one label per enum member in declaration order, starting at zero, or this
-                // throws or shows the wrong name.
-                button.Text = label + ": " + lead[System.Convert.ToInt32(value)];
+                // The label array is indexed by the enum's numeric value, so each choiceNames array
+                // must list one label per enum member in declaration order, starting at zero, or
+                // this throws or shows the wrong name.
+                button.Text = label + ": " + choiceNames[System.Convert.ToInt32(value)];
             });
         }
         Row("Antialiasing", "antialiasing", 72, _antialiasingQuality, ["Preset", "Off", "SMAA", "MSAA 2×", "MSAA 4×", "Temporal"], value => _antialiasingQuality = value);
@@ -227,9 +227,9 @@ public partial class GameRoot : Node3D
                 // Every thirteenth segment, at remainder 4, is pulled back by twice the inner
                 // width to leave a visible break in the ring; all others overlap slightly by 0.002
                 // radians.
-                var direction = nextAngle + ((i % 13) == 4 ? -innerWidth * 2f : 0.002f);
-                AddMarkingQuad(painter, RingPoint(angle, lineHeight), RingPoint(direction, lineHeight), previousWidth, outerWidth);
-                AddMarkingQuad(painter, RingPoint(angle, floorHeight - 0.42f), RingPoint(direction, floorHeight - 0.42f), previousWidth * 0.39f, outerWidth * 0.39f);
+                var endAngle = nextAngle + ((i % 13) == 4 ? -innerWidth * 2f : 0.002f);
+                AddMarkingQuad(painter, RingPoint(angle, lineHeight), RingPoint(endAngle, lineHeight), previousWidth, outerWidth);
+                AddMarkingQuad(painter, RingPoint(angle, floorHeight - 0.42f), RingPoint(endAngle, floorHeight - 0.42f), previousWidth * 0.39f, outerWidth * 0.39f);
                 // Only the ring pass carries width forward; the inlay uses each segment's own
                 // width.
                 previousWidth = outerWidth;

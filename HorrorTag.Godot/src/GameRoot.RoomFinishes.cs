@@ -16,7 +16,7 @@ public partial class GameRoot : Node3D
         var rng = new DeterministicRandom((house.Layout?.Seed ?? 0) ^ room.Id * 73856093);
         // The sign pushes the marks toward the room edge farther from the Z = 0 line. Paper rooms
         // get flat paper scraps; all others get plaster slivers tinted toward the wall colour.
-        var inward = room.Center.Y < 0f ? -1f : 1f; var dust = new Color("#6f6555").Lerp(theme.Wall, 0.22f); var paper = room.Kind is MansionRoomKind.Library or MansionRoomKind.GuestSuite or MansionRoomKind.TrunkRoom;
+        var outward = room.Center.Y < 0f ? -1f : 1f; var dust = new Color("#6f6555").Lerp(theme.Wall, 0.22f); var paper = room.Kind is MansionRoomKind.Library or MansionRoomKind.GuestSuite or MansionRoomKind.TrunkRoom;
         // This is the number of attempts, not the number of marks placed; skipped points reduce
         // it. For example, a room 12 wide gives 8 attempts, and any width gives at least 5 and at
         // most 14.
@@ -27,7 +27,7 @@ public partial class GameRoot : Node3D
             // This places the marks in a band 0.52 to 1.01 in from that edge, so they collect
             // along the wall.
             var zOffset = room.Size.Y * 0.5f - 0.52f - rng.Next(50) / 100f;
-            var point = new System.Numerics.Vector2(x, room.Center.Y + inward * zOffset);
+            var point = new System.Numerics.Vector2(x, room.Center.Y + outward * zOffset);
             // Skip points on a stair flight, in blocked space, or within 0.25 of furniture, so
             // debris never clips into them.
             if (StairContactRules.FindFlight(house, room.Floor, point) is not null || HidingRules.IsPositionBlocked(house, room.Floor, point) || HidingRules.OverlapsFurniture(house, room.Floor, point, 0.25f)) continue;
@@ -144,9 +144,9 @@ void fragment() {
             var size = new Vector2(room.Size.X - .11f, room.Size.Y - .11f);
             // The last argument scales the room size by a tile pitch. For example, a 6.0-wide
             // ossuary floor gives 6.0 / 0.64 ≈ 9.4 across.
-            var floor = room.Kind == MansionRoomKind.Ossuary ? MakeServiceTile("#5e574e", "#7a7060", size / .64f) : MakeServiceTile("#68786e", "#a39d88", size / .35f, true);
+            var floorTile = room.Kind == MansionRoomKind.Ossuary ? MakeServiceTile("#5e574e", "#7a7060", size / .64f) : MakeServiceTile("#68786e", "#a39d88", size / .35f, true);
             // The overlay is raised 0.019 so it draws above the base floor.
-            AddPrimitive(_houseRoot, new PlaneMesh { Size = size }, SpatialPosition(room.Center, room.Floor, .019f), floor);
+            AddPrimitive(_houseRoot, new PlaneMesh { Size = size }, SpatialPosition(room.Center, room.Floor, .019f), floorTile);
         }
         switch (room.Kind)
         {

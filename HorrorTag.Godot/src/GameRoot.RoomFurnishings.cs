@@ -25,13 +25,13 @@ public partial class GameRoot : Node3D
         if (zone.Hazard is RoomRouteHazard.DeepWater or RoomRouteHazard.SteamJet) return;
         // Binding the tween to the fixture ties its lifetime to that node, so it does not keep
         // running after the fixture leaves the tree.
-        var t = GetTree().CreateTween().BindNode(fixture);
+        var tween = GetTree().CreateTween().BindNode(fixture);
         // The three steps run one after another: a swing to 0.19 rad over 0.11 s, a swing back to
         // -0.08 rad over 0.18 s, then a settle at 0 over 0.28 s, 0.57 s in all. The last step ends
         // the fixture at zero rotation whatever it started at.
-        t.TweenProperty(fixture, "rotation:y", .19f, .11);
-        t.TweenProperty(fixture, "rotation:y", -.08f, .18);
-        t.TweenProperty(fixture, "rotation:y", 0f, .28);
+        tween.TweenProperty(fixture, "rotation:y", .19f, .11);
+        tween.TweenProperty(fixture, "rotation:y", -.08f, .18);
+        tween.TweenProperty(fixture, "rotation:y", 0f, .28);
     }
     void AddHauntedProps(Texture2D portrait, Texture2D wood, int floor)
     {
@@ -49,23 +49,23 @@ public partial class GameRoot : Node3D
     }
     void AddRoomClutter(Texture2D wood, int floor)
     {
-        float y = floor * FloorHeight; string p = $"F{floor}Clutter"; var dark = new Color("#281d17");
+        float y = floor * FloorHeight; string prefix = $"F{floor}Clutter"; var dark = new Color("#281d17");
         // The sofa's accent color and the crate spots are picked per floor. Floors above 1 share
         // the last pattern.
         var crate = new Color("#493425"); var accent = floor switch { 0 => new Color("#3e1820"), 1 => new Color("#25313a"), _ => new Color("#342d25") };
         var crates = floor switch { 0 => new[] { new Vector2(-31, 20), new Vector2(5, -20), new Vector2(30, 10) }, 1 => new[] { new Vector2(-30, 0), new Vector2(5, 20), new Vector2(29, -20) }, _ => new[] { new Vector2(-28, 10), new Vector2(-2, -9), new Vector2(25, 20) } };
         // Each crate spot gets a second, smaller crate offset by (+0.9, +0.55) and stacked higher,
         // so it reads as a pile.
-        for (int i = 0; i < crates.Length; i++) { var c = crates[i]; AddBox($"{p}Crate{i}A", new Vector3(c.X, y + .42f, c.Y), new Vector3(1.25f, .84f, 1.15f), crate, wood, .58f); AddBox($"{p}Crate{i}B", new Vector3(c.X + .9f, y + .95f, c.Y + .55f), new Vector3(.85f, .8f, .8f), dark, wood, .52f); }
+        for (int i = 0; i < crates.Length; i++) { var spot = crates[i]; AddBox($"{prefix}Crate{i}A", new Vector3(spot.X, y + .42f, spot.Y), new Vector3(1.25f, .84f, 1.15f), crate, wood, .58f); AddBox($"{prefix}Crate{i}B", new Vector3(spot.X + .9f, y + .95f, spot.Y + .55f), new Vector3(.85f, .8f, .8f), dark, wood, .52f); }
         var chairs = new[] { new Vector2(-30, -1), new Vector2(-15, -20), new Vector2(-4, 10), new Vector2(8, -10), new Vector2(24, 18), new Vector2(30, -9) };
         // The chair list is the same on every floor; only the name prefix and height change.
-        for (int i = 0; i < chairs.Length; i++) { var c = chairs[i]; AddBox($"{p}ChairSeat{i}", new Vector3(c.X, y + .56f, c.Y), new Vector3(.9f, .16f, .85f), dark, wood); AddBox($"{p}ChairBack{i}", new Vector3(c.X, y + 1.12f, c.Y + .38f), new Vector3(.9f, .8f, .13f), dark, wood, 1.05f); }
+        for (int i = 0; i < chairs.Length; i++) { var spot = chairs[i]; AddBox($"{prefix}ChairSeat{i}", new Vector3(spot.X, y + .56f, spot.Y), new Vector3(.9f, .16f, .85f), dark, wood); AddBox($"{prefix}ChairBack{i}", new Vector3(spot.X, y + 1.12f, spot.Y + .38f), new Vector3(.9f, .8f, .13f), dark, wood, 1.05f); }
         // The sofa moves 3 units toward -x per floor (18, 15, 12). Its back uses the accent color
         // scaled to 72% so it looks darker.
-        AddBox(p + "SofaBase", new Vector3(18 - floor * 3, y + .48f, -1.8f), new Vector3(4.5f, .82f, 1.65f), accent, null); AddBox(p + "SofaBack", new Vector3(18 - floor * 3, y + 1.18f, -2.5f), new Vector3(4.5f, 1.45f, .32f), new Color(accent.R * .72f, accent.G * .72f, accent.B * .72f, 1), null);
+        AddBox(prefix + "SofaBase", new Vector3(18 - floor * 3, y + .48f, -1.8f), new Vector3(4.5f, .82f, 1.65f), accent, null); AddBox(prefix + "SofaBack", new Vector3(18 - floor * 3, y + 1.18f, -2.5f), new Vector3(4.5f, 1.45f, .32f), new Color(accent.R * .72f, accent.G * .72f, accent.B * .72f, 1), null);
         // Two cabinets, one at z = -22 and one at z = 22, move 5 units along x per floor. The z
         // value is part of the name so the two names stay distinct.
-        foreach (float z in new[] { -22f, 22f }) AddBox($"{p}Cabinet{z}", new Vector3(8 + floor * 5, y + 1.05f, z), new Vector3(3.8f, 2.1f, .72f), dark, wood, .48f);
+        foreach (float z in new[] { -22f, 22f }) AddBox($"{prefix}Cabinet{z}", new Vector3(8 + floor * 5, y + 1.05f, z), new Vector3(3.8f, 2.1f, .72f), dark, wood, .48f);
     }
     void AddRoomIdentityLandmarks(Texture2D wood, int floor)
     {
@@ -135,9 +135,9 @@ public partial class GameRoot : Node3D
     void AddNurseryDetails(float baseY, Texture2D wood)
     {
         AddBox("NurseryRug", new Vector3(-10, baseY + .025f, 20), new Vector3(7, .035f, 4), new Color("#38242c"), null);
-        // Blocks form a 3 by 2 grid: row % 3 picks the column at 1.4 spacing, row / 3 picks the
-        // line at 1.1 spacing, and the two colors alternate.
-        for (int row = 0; row < 6; row++) AddBox($"NurseryBlock{row}", new Vector3(-12 + row % 3 * 1.4f, baseY + .24f, 19 + row / 3 * 1.1f), new Vector3(.48f, .48f, .48f), row % 2 == 0 ? new Color("#65424a") : new Color("#4a5960"), wood, .9f);
+        // Blocks form a 3 by 2 grid: block % 3 picks the column at 1.4 spacing, block / 3 picks
+        // the line at 1.1 spacing, and the two colors alternate.
+        for (int block = 0; block < 6; block++) AddBox($"NurseryBlock{block}", new Vector3(-12 + block % 3 * 1.4f, baseY + .24f, 19 + block / 3 * 1.1f), new Vector3(.48f, .48f, .48f), block % 2 == 0 ? new Color("#65424a") : new Color("#4a5960"), wood, .9f);
         AddPrimitive(_houseRoot, LowPolySphere(.32f), new Vector3(-7.2f, baseY + .34f, 20.5f), MakeMaterial(new Color("#584b39"), 0, null, 1, .94f));
     }
     void AddTrophyRoom(float baseY, Texture2D wood)

@@ -295,7 +295,7 @@ public partial class GameRoot
     private void BuildFarmhouseField(HouseState house, MansionRoom field, MansionRoom cellar,
         StaticFloorBatches batches)
     {
-        DoorState west = FarmhouseCaseFieldRules.FieldEntrance(house);
+        DoorState entrance = FarmhouseCaseFieldRules.FieldEntrance(house);
         DoorState door = FarmhouseCaseFieldRules.CellarGate(house);
         Texture2D oak = LoadMansionSurface("wood_floor_worn");
         Texture2D plaster = LoadMansionSurface("damaged_plaster");
@@ -312,7 +312,7 @@ public partial class GameRoot
             new Vector3(cellar.Size.X + 0.56f, 0.38f, cellar.Size.Y + 0.56f), new Color("#454032"), plaster, 0.70f);
 
         // One slab bridges the gate and the cellar door.
-        Vector2 gatePoint = new(west.Position.X, west.Position.Y);
+        Vector2 gatePoint = new(entrance.Position.X, entrance.Position.Y);
         Vector2 cellarPoint = new(door.Position.X, door.Position.Y);
         Vector2 chord = cellarPoint - gatePoint;
         Vector2 midpoint = (gatePoint + cellarPoint) * 0.5f;
@@ -363,14 +363,13 @@ public partial class GameRoot
             // Walks the line from gate to cellar door at this row's Y, so the gap in each furrow
             // follows the footpath. This divides by chord.Y, so a gate and door at equal Y would
             // give an infinite or NaN crossing.
-            float cellarX = Mathf.Lerp(gatePoint.X, cellarPoint.X, (at - gatePoint.Y) / chord.Y);
-            float end = field.Center.X - (field.Size.X / 2f) + 0.8f;
-            float start = field.Center.X + (field.Size.X / 2f) - 0.8f;
+            float crossingX = Mathf.Lerp(gatePoint.X, cellarPoint.X, (at - gatePoint.Y) / chord.Y);
+            float westLimit = field.Center.X - (field.Size.X / 2f) + 0.8f;
+            float eastLimit = field.Center.X + (field.Size.X / 2f) - 0.8f;
             // The path gap is 2.8 wide, 1.4 either side of the crossing, which leaves about 0.4 of
-            // soil beside the 2.05 wide slab. The variable named end holds the field's west limit
-            // and start holds the east limit.
-            AddFurrow(end, cellarX - 1.4f, at, index);
-            AddFurrow(cellarX + 1.4f, start, at, index);
+            // soil beside the 2.05 wide slab.
+            AddFurrow(westLimit, crossingX - 1.4f, at, index);
+            AddFurrow(crossingX + 1.4f, eastLimit, at, index);
         }
 
         // The masonry jambs either side of the cellar door, each on a darker footing.

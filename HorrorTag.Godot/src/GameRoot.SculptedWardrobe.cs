@@ -437,12 +437,12 @@ public partial class GameRoot
     {
         var visor = new Node3D { Name = "BrassMourningMask" };
         head.AddChild(visor);
-        var reserved = MakeMaterial(new Color("#827054"), 0f, null, 1f, 0.37f, 0.81f);
+        var brass = MakeMaterial(new Color("#827054"), 0f, null, 1f, 0.37f, 0.81f);
         var punch = MakeMaterial(new Color("#4f6051"), 0f, null, 1f, 0.63f, 0.68f);
         var lamp = ClothMaterial(new Color("#382f26"), CupboardPullTime);
-        AddEllipsoid(visor, new Vector3(0f, -0.061f, -0.112f), new Vector3(0.099f, 0.074f, 0.048f), reserved,
+        AddEllipsoid(visor, new Vector3(0f, -0.061f, -0.112f), new Vector3(0.099f, 0.074f, 0.048f), brass,
             new Vector3(-0.120f, 0f, 0f));
-        AddEllipsoid(visor, new Vector3(0f, -0.012f, -0.152f), new Vector3(0.021f, 0.065f, 0.030f), reserved,
+        AddEllipsoid(visor, new Vector3(0f, -0.012f, -0.152f), new Vector3(0.021f, 0.065f, 0.030f), brass,
             new Vector3(-0.180f, 0f, 0f));
         foreach (float side in new[] { -1f, 1f })
         {
@@ -451,7 +451,7 @@ public partial class GameRoot
             AddEllipsoid(visor, new Vector3(side * 0.110f, 0.011f, -0.041f), new Vector3(0.018f, 0.027f, 0.084f),
                 lamp);
             AddEllipsoid(visor, new Vector3(side * 0.093f, -0.012f, -0.146f), new Vector3(0.009f, 0.009f, 0.005f),
-                reserved);
+                brass);
         }
         var breath = MakeMaterial(new Color("#252420"), 0f, null, 1f, 0.68f, 0f);
         // Five slits from i = -2 to 2 get shorter and sit further back toward the edges.

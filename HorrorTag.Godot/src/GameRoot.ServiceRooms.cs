@@ -58,8 +58,8 @@ public partial class GameRoot
         // simulation exists, they load the scanned chair.
         if (prop.Kind == HousePropKind.Armchair && currentHouse != null)
         {
-            var room = HouseGeometry.FindRoom(currentHouse, prop.Floor, prop.Position)?.Kind;
-            if (room is MansionRoomKind.MasterBedroom or MansionRoomKind.RafterStorage)
+            var roomKind = HouseGeometry.FindRoom(currentHouse, prop.Floor, prop.Position)?.Kind;
+            if (roomKind is MansionRoomKind.MasterBedroom or MansionRoomKind.RafterStorage)
             {
                 _propNodes[prop.Id] = AddBedroomDresser(prop);
                 return;
@@ -155,8 +155,8 @@ public partial class GameRoot
             if (node is Node3D transformed) transform *= transformed.Transform;
             if (node is MeshInstance3D mesh)
             {
-                var bounds = transform * mesh.GetAabb();
-                combined = combined?.Merge(bounds) ?? bounds;
+                var meshBounds = transform * mesh.GetAabb();
+                combined = combined?.Merge(meshBounds) ?? meshBounds;
                 mesh.VisibilityRangeEnd = 42f;
                 mesh.VisibilityRangeEndMargin = 5f;
             }

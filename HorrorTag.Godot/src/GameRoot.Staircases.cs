@@ -37,7 +37,7 @@ public partial class GameRoot
         };
         parent.AddChild(stairNode);
         var treadMaterial = StairTimber(grand ? "#7c5035" : "#63574a", wood);
-        var currentRiserMaterial = StairTimber(grand ? "#482d20" : "#484233", wood);
+        var riserMaterial = StairTimber(grand ? "#482d20" : "#484233", wood);
         var framingMaterial = StairTimber(grand ? "#432a1e" : "#3a342a", wood);
         var polishedMaterial = StairTimber(grand ? "#5d3a26" : "#564839", wood);
         var nosingMaterial = StairTimber(grand ? "#937454" : "#84755e", wood);
@@ -73,7 +73,7 @@ public partial class GameRoot
             Tread("Treads", StairBox, treadMaterial,
                 new Vector3(0, topAge - 0.029f, z - treadRun * 0.5f),
                 new Vector3(stairWidth * 2f, 0.058f, treadRun + 0.014f));
-            Tread("Risers", StairBox, currentRiserMaterial,
+            Tread("Risers", StairBox, riserMaterial,
                 new Vector3(0, topAge - treadTime * 0.5f, z - 0.016f),
                 new Vector3(stairWidth * 1.96f, treadTime, 0.042f));
             Tread("Nosings", StairRound, nosingMaterial,
@@ -84,8 +84,8 @@ public partial class GameRoot
             var balusterZ = z - treadRun * balusterSetback;
             // Rail height is sampled at 0.55 of each tread to match the baluster setback, so every
             // spindle top meets the sloped rail.
-            var bottom = Mathf.Lerp(lowerRailX, upperRailX, (i + 0.55f) / treadCount);
-            var height = bottom - topAge - 0.015f;
+            var railHeight = Mathf.Lerp(lowerRailX, upperRailX, (i + 0.55f) / treadCount);
+            var height = railHeight - topAge - 0.015f;
             foreach (var side in new[] { -1f, 1f })
                 Tread("Spindles", spindleMesh, framingMaterial,
                     new Vector3(side * spindleInset, topAge + height * 0.5f, balusterZ),
@@ -107,7 +107,7 @@ public partial class GameRoot
         {
             var to = b - a;
             var beam = new BoxMesh { Size = new Vector3(width, thickness, to.Length()) };
-            var post = new MeshInstance3D
+            var rail = new MeshInstance3D
             {
                 Name = name,
                 Mesh = beam,
@@ -115,7 +115,7 @@ public partial class GameRoot
                 Position = (a + b) * 0.5f,
                 Basis = new Basis(Vector3.Right, Vector3.Up, to.Normalized())
             };
-            stairNode.AddChild(post);
+            stairNode.AddChild(rail);
         }
         void Post(Vector3 pos, float height)
         {

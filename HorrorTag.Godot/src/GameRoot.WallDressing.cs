@@ -127,18 +127,18 @@ public partial class GameRoot : Node3D
         float desiredX,
         float width)
     {
-        var map = house.Layout;
+        var layout = house.Layout;
         // The room must be at least half a unit wider than the fixture, or there is no placement.
-        if (map is null || room.Size.X < width + 0.5f)
+        if (layout is null || room.Size.X < width + 0.5f)
             return null;
         // The mount goes on the wall farther from z = 0. A room centred at z = 0 counts as the
         // positive side.
         float wallSide = room.Center.Y < 0 ? -1f : 1f;
         float wallPlane = room.Center.Y + wallSide * room.Size.Y * 0.5f;
-        float width50 = width * 0.5f;
+        float halfWidth = width * 0.5f;
         WallMount? best = null;
         float bestDistance = float.PositiveInfinity;
-        foreach (var wall in map.Walls)
+        foreach (var wall in layout.Walls)
         {
             // Only walls running along x, where the x half-extent exceeds the z half-extent, lie
             // near the room's far plane. A 0.25 tolerance on top of the wall thickness is allowed.
@@ -147,8 +147,8 @@ public partial class GameRoot : Node3D
                 continue;
             // The usable span is the overlap of the wall and the room, inset by half the fixture
             // width plus 0.08 on each end.
-            float min = MathF.Max(wall.Center.X - wall.HalfExtents.X, room.Center.X - room.Size.X * 0.5f) + width50 + 0.08f;
-            float max = MathF.Min(wall.Center.X + wall.HalfExtents.X, room.Center.X + room.Size.X * 0.5f) - width50 - 0.08f;
+            float min = MathF.Max(wall.Center.X - wall.HalfExtents.X, room.Center.X - room.Size.X * 0.5f) + halfWidth + 0.08f;
+            float max = MathF.Min(wall.Center.X + wall.HalfExtents.X, room.Center.X + room.Size.X * 0.5f) - halfWidth - 0.08f;
             if (min > max)
                 continue;
             float candidate = Mathf.Clamp(desiredX, min, max);
@@ -222,39 +222,39 @@ public partial class GameRoot : Node3D
             MansionRoomKind.RitualRoom or MansionRoomKind.DiningHall => RoomDressing.Sacristy,
             _ => RoomDressing.Household,
         };
-        const float side = 1.56f;
+        const float dressingWidth = 1.56f;
         // The room id's parity picks the starting side wall. Even ids try -x first. If that fails,
         // the other side is tried.
         float sign = (room.Id & 1) == 0 ? -1f : 1f;
         // This target z sits 22% of the room depth from the centre toward z = 0. It is passed to
         // the storage and pipe searches as the preferred position.
-        float entranceSpan = room.Center.Y -
+        float targetZ = room.Center.Y -
             MathF.CopySign(room.Size.Y * 0.22f, room.Center.Y);
         // The && binds tighter than the or-pattern, so only FloodedCellar rooms call TryAddUtilityWalls;
         // Kitchen, Laundry and BoilerRoom return at once without any dressing.
         if (room.Kind is MansionRoomKind.Kitchen or MansionRoomKind.Laundry or
                 MansionRoomKind.BoilerRoom or MansionRoomKind.FloodedCellar &&
-            TryAddUtilityWalls(house, room, sign, entranceSpan))
+            TryAddUtilityWalls(house, room, sign, targetZ))
         {
             return;
         }
-        var mount = FindSideWallMount(house, room, sign, side);
+        var mount = FindSideWallMount(house, room, sign, dressingWidth);
         if (mount is null)
         {
             sign = -sign;
-            mount = FindSideWallMount(house, room, sign, side);
+            mount = FindSideWallMount(house, room, sign, dressingWidth);
             if (mount is null)
                 return;
         }
         AddWallDressing(room, dressing, mount.Value, sign);
         // The storage fixture is placed on the wall opposite the dressing, and only in rooms at
         // least 9 by 7 with an area of at least 98.
-        const float storageSide = side + 0.66f;
+        const float storageWidth = dressingWidth + 0.66f;
         if (room.Size.X >= 9f && room.Size.Y >= 7f &&
             room.Size.X * room.Size.Y >= 98f)
         {
-            var storageMount = FindSideWallMount(house, room, -sign, storageSide,
-                entranceSpan);
+            var storageMount = FindSideWallMount(house, room, -sign, storageWidth,
+                targetZ);
             if (storageMount.HasValue)
                 AddWallStorage(room, storageMount.Value, -sign, false);
         }
@@ -264,24 +264,24 @@ public partial class GameRoot : Node3D
         HouseState house,
         MansionRoom room,
         float side,
-        float entranceSpan)
+        float targetZ)
     {
-        const float pipeSide = 2.94f;
-        var mount = FindSideWallMount(house, room, side, pipeSide, entranceSpan);
+        const float pipeWidth = 2.94f;
+        var mount = FindSideWallMount(house, room, side, pipeWidth, targetZ);
         if (mount is null)
         {
             // The side flip is local. The storage goes opposite whichever side the pipe bank
             // finally used.
             side = -side;
-            mount = FindSideWallMount(house, room, side, pipeSide, entranceSpan);
+            mount = FindSideWallMount(house, room, side, pipeWidth, targetZ);
             if (mount is null)
                 return false;
         }
         AddPipeBank(room, mount.Value, side);
 
-        const float storageSide = 2.22f;
-        var storageMount = FindSideWallMount(house, room, -side, storageSide,
-            entranceSpan);
+        const float storageWidth = 2.22f;
+        var storageMount = FindSideWallMount(house, room, -side, storageWidth,
+            targetZ);
         if (storageMount.HasValue)
             AddWallStorage(room, storageMount.Value, -side, true);
         // This returns true once the pipe bank is placed, whether or not the storage fits.
@@ -295,18 +295,18 @@ public partial class GameRoot : Node3D
         float width,
         float? targetZ = null)
     {
-        var map = house.Layout;
-        if (map is null)
+        var layout = house.Layout;
+        if (layout is null)
             return null;
         var roomHalf = room.Size * 0.5f;
         float wallPlane = room.Center.X + side * roomHalf.X;
         // Without a target, the mount aims 14% of the room depth away from z = 0, toward the wall
         // farther from the centre line.
         float desiredZ = targetZ ?? room.Center.Y + MathF.CopySign(room.Size.Y * 0.14f, room.Center.Y);
-        float width50 = width * 0.5f;
+        float halfWidth = width * 0.5f;
         WallMount? best = null;
         float bestDistance = float.PositiveInfinity;
-        foreach (var wall in map.Walls)
+        foreach (var wall in layout.Walls)
         {
             // Only walls running along z, where the z half-extent exceeds the x half-extent,
             // within 0.09 of the side plane qualify.
@@ -315,8 +315,8 @@ public partial class GameRoot : Node3D
                 continue;
             // The span keeps 1.25 from each room end, plus half the fixture width and 0.12 of
             // clearance.
-            float min = MathF.Max(wall.Center.Y - wall.HalfExtents.Y, room.Center.Y - roomHalf.Y + 1.25f) + width50 + 0.12f;
-            float max = MathF.Min(wall.Center.Y + wall.HalfExtents.Y, room.Center.Y + roomHalf.Y - 1.25f) - width50 - 0.12f;
+            float min = MathF.Max(wall.Center.Y - wall.HalfExtents.Y, room.Center.Y - roomHalf.Y + 1.25f) + halfWidth + 0.12f;
+            float max = MathF.Min(wall.Center.Y + wall.HalfExtents.Y, room.Center.Y + roomHalf.Y - 1.25f) - halfWidth - 0.12f;
             if (min > max)
                 continue;
             float faceX = wall.Center.X - side * wall.HalfExtents.X;
@@ -337,10 +337,10 @@ public partial class GameRoot : Node3D
                 // in the room.
                 var point = new Vector2(faceX - side * 0.18f, candidateZ);
                 if (StairContactRules.FindFlight(house, room.Floor, point) is not null ||
-                    HidingRules.OverlapsFurniture(house, room.Floor, point, width50 + 0.14f) ||
+                    HidingRules.OverlapsFurniture(house, room.Floor, point, halfWidth + 0.14f) ||
                     house.Doors.Values.Any(door => door.Floor == room.Floor &&
                         Vector2.DistanceSquared(door.Position, point) < 1.9f * 1.9f) ||
-                    map.ServicePassages.Any(passage => passage.Floor == room.Floor &&
+                    layout.ServicePassages.Any(passage => passage.Floor == room.Floor &&
                         Vector2.DistanceSquared(passage.Position, point) < 1.65f * 1.65f))
                     continue;
                 bestDistance = candidateDistance;
@@ -450,14 +450,14 @@ public partial class GameRoot : Node3D
 
     private FixtureModel AddSideMountedModel(string name, MansionRoom room, WallMount mount, float side)
     {
-        var air = new Node3D
+        var anchor = new Node3D
         {
             Name = name,
             Position = SpatialPosition(new Vector2(mount.X, mount.Z), room.Floor, 0f),
             Rotation = Vector3.Up * (-side * MathF.PI / 2f),
         };
-        _houseRoot.AddChild(air);
-        return new FixtureModel(air, true);
+        _houseRoot.AddChild(anchor);
+        return new FixtureModel(anchor, true);
     }
 
     private void AddWallDressing(
@@ -466,14 +466,14 @@ public partial class GameRoot : Node3D
         WallMount mount,
         float side)
     {
-        var air = new Node3D
+        var anchor = new Node3D
         {
             Name = $"RoomDressing{room.Id}",
             Position = SpatialPosition(new Vector2(mount.X, mount.Z), room.Floor, 1.47f),
             Rotation = Vector3.Up * (-side * MathF.PI / 2f),
         };
-        _houseRoot.AddChild(air);
-        var fixture = new FixtureModel(air, true);
+        _houseRoot.AddChild(anchor);
+        var fixture = new FixtureModel(anchor, true);
         Material dark = FixtureOak(new Color("#534639"));
         Material brass = FixtureMetal("#716b5b", 0.69f);
         Material enamel = FixtureEnamel("#93856c");
@@ -531,14 +531,13 @@ public partial class GameRoot : Node3D
             case RoomDressing.Sacristy:
                 for (int i = 0; i < 4; i++)
                 {
-                    // The variable named z is used as the local x position. The four candles are
-                    // centred at -0.405, -0.135, 0.135 and 0.405.
-                    float z = (i - 1.5f) * 0.27f;
+                    // The four candles are centred at -0.405, -0.135, 0.135 and 0.405.
+                    float x = (i - 1.5f) * 0.27f;
                     float height = 0.13f + (i % 3) * .079f;
-                    fixture.Cylinder(brass, new(z, -0.261f, .139f), new(.14f, .021f, .14f));
-                    fixture.Cylinder(enamel, new(z, -0.25f + height * .5f, .139f),
+                    fixture.Cylinder(brass, new(x, -0.261f, .139f), new(.14f, .021f, .14f));
+                    fixture.Cylinder(enamel, new(x, -0.25f + height * .5f, .139f),
                         new(.078f, height, .078f));
-                    fixture.Cylinder(accentEnamel, new(z, -0.247f + height, .139f),
+                    fixture.Cylinder(accentEnamel, new(x, -0.247f + height, .139f),
                         new(.023f, .019f, .023f));
                 }
                 break;

@@ -338,13 +338,13 @@ public partial class GameRoot
         {
             // The longer half extent gives the direction the wall runs; the shorter one is its
             // thickness.
-            bool crossesAlongZ = wall.HalfExtents.X > wall.HalfExtents.Y;
-            var along = crossesAlongZ ? Vector2.UnitX : Vector2.UnitY;
-            var inward = crossesAlongZ ? Vector2.UnitY : Vector2.UnitX;
-            float halfSpan = crossesAlongZ
+            bool runsAlongX = wall.HalfExtents.X > wall.HalfExtents.Y;
+            var along = runsAlongX ? Vector2.UnitX : Vector2.UnitY;
+            var inward = runsAlongX ? Vector2.UnitY : Vector2.UnitX;
+            float halfSpan = runsAlongX
                 ? wall.HalfExtents.X
                 : wall.HalfExtents.Y;
-            float halfThickness = crossesAlongZ
+            float halfThickness = runsAlongX
                 ? wall.HalfExtents.Y
                 : wall.HalfExtents.X;
             // Walls too short for the sign plus a 0.09 margin at each end are skipped.
@@ -360,30 +360,30 @@ public partial class GameRoot
                 -editableSpan,
                 editableSpan
             );
-            var pigment = wall.Center + along * projected
+            var paintPoint = wall.Center + along * projected
                 + inward * (halfThickness + PigmentOffset);
-            if (room != null && !room.Contains(pigment, 0.06f))
+            if (room != null && !room.Contains(paintPoint, 0.06f))
                 continue;
             // 121 is 11 squared, so walls farther than 11 units from the landing are skipped.
-            if (Vector2.DistanceSquared(pigment, origin) > 121f)
+            if (Vector2.DistanceSquared(paintPoint, origin) > 121f)
                 continue;
             // The check point sits 0.7 off the exit, on the same side as the sign, to judge
             // whether the sign can be read while leaving.
-            var exitView = exit + side * (0.7f * MathF.Sign(Vector2.Dot(pigment - exit, side)));
+            var exitView = exit + side * (0.7f * MathF.Sign(Vector2.Dot(paintPoint - exit, side)));
             // That point must be at least 0.3 in front of the painted face, which rules out signs
             // seen edge-on or from behind.
-            if (Vector2.Dot(exitView - pigment, inward) < 0.3f)
+            if (Vector2.Dot(exitView - paintPoint, inward) < 0.3f)
                 continue;
-            if (!HouseGeometry.HasLineOfSight(house, floor, exitView, pigment))
+            if (!HouseGeometry.HasLineOfSight(house, floor, exitView, paintPoint))
                 continue;
             // Spots behind the landing cost nine times their distance behind, so signs ahead of
             // the stair win.
-            float backDistance = MathF.Max(0f, -Vector2.Dot(pigment - origin, forward));
-            float score = Vector2.DistanceSquared(pigment, approach) + backDistance * 9f;
+            float backDistance = MathF.Max(0f, -Vector2.Dot(paintPoint - origin, forward));
+            float score = Vector2.DistanceSquared(paintPoint, approach) + backDistance * 9f;
             if (score < bestScore)
             {
                 bestScore = score;
-                best = (pigment, inward);
+                best = (paintPoint, inward);
             }
         }
         return best;

@@ -65,7 +65,7 @@ _floodedWinchDrum=new Node3D{Name="WinchDrum",Position=new(0,.81f,-.045f)}; rig.
 var dark=MakeMaterial(new("#37332c"),emissionEnergy:1,roughness:.85f);
 // Cylinders stand along Y by default, so the quarter turn about Back lays each axle along X,
 // matching the drum's spin about Right.
-void Axle(Node3D a,float r,float w,Vector3 u,Material m)=>AddPrimitive(a,new CylinderMesh{TopRadius=r,BottomRadius=r,Height=w,RadialSegments=16},u,m,null,Vector3.Back*(float)(Math.PI/2));
+void Axle(Node3D parent,float radius,float width,Vector3 at,Material material)=>AddPrimitive(parent,new CylinderMesh{TopRadius=radius,BottomRadius=radius,Height=width,RadialSegments=16},at,material,null,Vector3.Back*(float)(Math.PI/2));
 Axle(_floodedWinchDrum,.12f,.52f,Vector3.Zero,iron); foreach(float x in new[]{-.28f,.28f})Axle(_floodedWinchDrum,.175f,.058f,new(x,0,0),brass);
 // Eleven torus rings spaced 0.042 apart cover about ±0.21 along the drum axle, which stays inside
 // the 0.52-wide barrel.
@@ -127,13 +127,13 @@ Box(_infirmaryLiftCage,new(.26f,MinimumMouseSensitivity,.16f),new(0,.13f,-.03f),
 void PresentInfirmaryLift(GameState state)
 {
  if(_infirmaryLiftCage==null||!InfirmaryCaseLiftRules.Applies(state))return;
- float p=InfirmaryCaseLiftRules.Progress(state,_simulation.Config.FixedDelta);
+ float progress=InfirmaryCaseLiftRules.Progress(state,_simulation.Config.FixedDelta);
  bool stepping=_reduceScareMotion||_cameraShake<=0;
  // The carriage is always shown once it has fully arrived. While it travels, it is shown only when
  // motion is not being stepped and a request tick exists.
- _infirmaryLiftCage.Visible=p>=1||!stepping&&InfirmaryCaseLiftRules.RequestedAt(state)>0;
+ _infirmaryLiftCage.Visible=progress>=1||!stepping&&InfirmaryCaseLiftRules.RequestedAt(state)>0;
  // The carriage drops from 1.2 above the rig to 0 as p goes from 0 to 1, eased by SmoothStep.
- _infirmaryLiftCage.Position=Vector3.Up*(1.2f*(1-Mathf.SmoothStep(0,1,p)));
+ _infirmaryLiftCage.Position=Vector3.Up*(1.2f*(1-Mathf.SmoothStep(0,1,progress)));
 }
 void PlayInfirmaryLiftArrival(GameState state,ActorState listener,WorldIncident incident)
 {
@@ -144,10 +144,10 @@ void PlayInfirmaryLiftArrival(GameState state,ActorState listener,WorldIncident 
  if(!sound.IsAudible)return;
  // The bell stream is created once and then reused for every later arrival.
  _infirmaryLiftBell??=HorrorAudio.EscapeExitBell();
- var channel=SpatialPosition(incident.Position,floor,1.27f);
+ var origin=SpatialPosition(incident.Position,floor,1.27f);
  // The base level is -13 dB, lowered further by the propagation loss, so more distant or occluded
  // arrivals play quieter.
- PlaySpatialContactSound(_infirmaryLiftBell,AcousticOrigin(sound,channel),AcousticBus(sound),-13-sound.TotalLossDb,1.27f,offset:0);
+ PlaySpatialContactSound(_infirmaryLiftBell,AcousticOrigin(sound,origin),AcousticBus(sound),-13-sound.TotalLossDb,1.27f,offset:0);
  ShowDangerCaption("The service lift has landed. The service wing exit is open.",sound,true,listener,incident.Position,floor);
 }
 void BuildCaseJointWorkHud(CanvasLayer layer)
@@ -158,10 +158,10 @@ string CaseJointWorkPrompt(GameState state,ActorState local,string interact)
 {
  // The prompt is null when there is no case, or when the local actor cannot reach either role this
  // tick.
- var progress=state.ObservatoryCase;CaseJointRole? role;if(progress==null||(role=CaseJointWorkRules.FindReachableRole(state,local,_simulation.Config.FixedDelta))is not CaseJointRole value)return null;
+ var caseState=state.ObservatoryCase;CaseJointRole? role;if(caseState==null||(role=CaseJointWorkRules.FindReachableRole(state,local,_simulation.Config.FixedDelta))is not CaseJointRole value)return null;
  // A station already held by the local actor offers release. A station held by someone else blocks
  // the prompt. Only an open station offers to take it, with wording set by its role.
- var work=progress.JointWork;Guid? assigned=work.ActorFor(value);if(assigned==local.Id)return GameFormat("Stay at your station   {0} Release",interact);if(assigned!=null)return GameText("A teammate is holding this station.");return value==CaseJointRole.Operator?GameFormat("{0}  Operate the finale",interact):GameFormat("{0}  Hold the support station",interact);
+ var work=caseState.JointWork;Guid? assigned=work.ActorFor(value);if(assigned==local.Id)return GameFormat("Stay at your station   {0} Release",interact);if(assigned!=null)return GameText("A teammate is holding this station.");return value==CaseJointRole.Operator?GameFormat("{0}  Operate the finale",interact):GameFormat("{0}  Hold the support station",interact);
 }
 void PresentCaseJointWork(GameState state,ActorState local,bool live)
 {
@@ -172,9 +172,9 @@ void PresentCaseJointWork(GameState state,ActorState local,bool live)
  // While a completion tick is pending, a countdown replaces the role list. Example: 45 ticks at a
  // 1/60 s step shows 0.8s.
  if(work.CompletesAtTick>state.Tick){float seconds=(work.CompletesAtTick-state.Tick)*fixedDelta;_caseJointWorkStatus.Text=GameFormat("Both stations held · Stay in position for {0:0.0}s",seconds);return;}
- string opName=GameText(CurrentCaseSite(state.House.Style,ObservatoryCaseSiteKind.DomeSignal).Name),hold=GameText(CurrentCaseSite(state.House.Style,ObservatoryCaseSiteKind.DomeShutter).Name);
- string ready(Guid? actor)=>GameText(actor==local.Id?"You":actor==null?"Open":"Ready");
- _caseJointWorkStatus.Text=GameFormat("Operate {0} · {1}\nHold {2} · {3}",opName,ready(work.OperatorId),hold,ready(work.SupportId));
+ string operatorName=GameText(CurrentCaseSite(state.House.Style,ObservatoryCaseSiteKind.DomeSignal).Name),supportName=GameText(CurrentCaseSite(state.House.Style,ObservatoryCaseSiteKind.DomeShutter).Name);
+ string RoleStatus(Guid? actor)=>GameText(actor==local.Id?"You":actor==null?"Open":"Ready");
+ _caseJointWorkStatus.Text=GameFormat("Operate {0} · {1}\nHold {2} · {3}",operatorName,RoleStatus(work.OperatorId),supportName,RoleStatus(work.SupportId));
 }
 /// <summary>
 /// A style counts as mastered only when its evidence is exactly Main and Alternate. A pending
