@@ -64,9 +64,9 @@ public partial class GameRoot : Node3D
             }
             // With no layout or no matching prop, the kind is not one of the metal kinds, so the
             // wood sound plays.
-            var cover = state.House.Layout?.Props
+            var propKind = state.House.Layout?.Props
                 .FirstOrDefault(prop => prop.Id == fixture.Id).Kind;
-            var metal = cover is HousePropKind.MedicineCabinet or
+            var metal = propKind is HousePropKind.MedicineCabinet or
                 HousePropKind.MetalShelf or
                 HousePropKind.KitchenRange;
             contactSound = metal
@@ -442,11 +442,11 @@ public partial class GameRoot : Node3D
 
     private static void RestoreVeil(VeilVisual veil)
     {
-        foreach (var material in veil.Meshes)
-            if (GodotObject.IsInstanceValid(material.Mesh))
+        foreach (var saved in veil.Meshes)
+            if (GodotObject.IsInstanceValid(saved.Mesh))
             {
-                material.Mesh.Transparency = material.Transparency;
-                material.Mesh.CastShadow = material.ShadowCasting;
+                saved.Mesh.Transparency = saved.Transparency;
+                saved.Mesh.CastShadow = saved.ShadowCasting;
             }
     }
 
@@ -568,10 +568,10 @@ public partial class GameRoot : Node3D
         if (actor.Team == Team.Hider)
         {
             // A joypad press of flashlight while show_reference is held also counts as crack door.
-            var solo = input is InputEventJoypadButton
+            var joypadCrackDoor = input is InputEventJoypadButton
                 && Input.IsActionPressed("show_reference")
                 && input.IsActionPressed("flashlight");
-            if ((input.IsActionPressed("crack_door") || solo)
+            if ((input.IsActionPressed("crack_door") || joypadCrackDoor)
                 && DoorInteractionRules.FindCrackableDoor(
                        _simulation.State,
                        actor) is not null)

@@ -23,7 +23,7 @@ public partial class GameRoot : Node3D
         // Local deterministic white-noise source. It stays low while the chaser is only a hidden rail-signal
         // distance away, then swells into the blackout frame and promptly releases into silence.
         uint seed = 0x7BA4_119C;
-        float hp = 0, lp = 0;
+        float darkNoise = 0, brightNoise = 0;
         for (var i = 0; i < frames; i++)
         {
             float t = i / (float)rate;
@@ -36,8 +36,8 @@ public partial class GameRoot : Node3D
             float noise = ((seed & 0xFFFF) / 32767.5f) - 1f;
             // Two one-pole smoothers of the same noise. The 0.043 coefficient follows slowly and
             // gives a darker layer; 0.29 follows faster and keeps more high end.
-            hp += (noise - hp) * 0.043f;
-            lp += (noise - lp) * 0.29f;
+            darkNoise += (noise - darkNoise) * 0.043f;
+            brightNoise += (noise - brightNoise) * 0.29f;
             // Envelope that rises between 2.36 s and 3.50 s, then falls between 3.74 s and 4.65 s.
             float layerSwell = Mathf.SmoothStep(2.36f, 3.50f, t) * (1f - Mathf.SmoothStep(3.74f, 4.65f, t));
             float rumble = Mathf.SmoothStep(0f, 0.54f, t) * (1f - Mathf.SmoothStep(3.56f, 4.58f, t));
@@ -46,15 +46,15 @@ public partial class GameRoot : Node3D
             // Raising to the 5th power narrows each cosine peak into a short pulse. Because of the
             // 0.72 t² term, the pulse rate drops from 9 Hz over time.
             float pulse = MathF.Pow(0.5f + 0.5f * Mathf.Cos(MathF.Tau * (9f * t - 0.72f * t * t)), 5f);
-            float sD = (0.055f + pulse * 0.14f) * hp
+            float darkLayer = (0.055f + pulse * 0.14f) * darkNoise
                        + energy * 0.086f * Mathf.Sin(MathF.Tau * (57f * t - 2.8f * t * t));
-            float sC = lp * 0.088f + 0.027f * Mathf.Sin(MathF.Tau * (273f * t - 13f * t * t));
+            float brightLayer = brightNoise * 0.088f + 0.027f * Mathf.Sin(MathF.Tau * (273f * t - 13f * t * t));
             // Closing bed that rises from 3.95 s to 4.16 s, then falls to zero exactly at the clip
             // end, so the clip finishes on silence.
             float finalBed = Mathf.SmoothStep(3.95f, seconds - 0.86f, t) * (1f - Mathf.SmoothStep(seconds - 0.75f, seconds, t));
             // The 2.15 makeup gain can overshoot, so the next line clamps to ±1 before converting
             // to short.
-            float signal = (sD * rumble + sC * layerSwell + lp * 0.14f * finalBed) * 2.15f;
+            float signal = (darkLayer * rumble + brightLayer * layerSwell + brightNoise * 0.14f * finalBed) * 2.15f;
             var sample = (short)(Mathf.Clamp(signal, -1f, 1f) * 32767f);
             // Writes little-endian: low byte first, then high byte, which matches the 16-bit WAV
             // data layout.
@@ -129,9 +129,9 @@ public partial class GameRoot : Node3D
             !simulation.State.Actors.TryGetValue(actorId, out var hunter) ||
             _audibleAttackTicks.GetValueOrDefault(actorId, -1) == incident.Tick) return;
         var floor = incident.Floor ?? hunter.Floor;
-        var raw = ToWorldPoint(incident.Position, floor * FloorHeight + 0.85f);
+        var attackPoint = ToWorldPoint(incident.Position, floor * FloorHeight + 0.85f);
         // The existing shared route covers a close door-gap transmission, open access and sealed room-wall fallback.
-        var route = RouteHunterSound(listener, floor, new System.Numerics.Vector2(raw.X, raw.Z), raw, 18f);
+        var route = RouteHunterSound(listener, floor, new System.Numerics.Vector2(attackPoint.X, attackPoint.Z), attackPoint, 18f);
         if (!route.Audible) return;
         // The tick is recorded only after the route is found audible. A hunter that could not be
         // heard can therefore still sound on a later incident in the same tick.
@@ -235,8 +235,8 @@ public partial class GameRoot : Node3D
 
     private static float ScoreRoomColor(HouseState house, ActorState listener)
     {
-        var room = HouseGeometry.FindRoom(house, listener.Floor, listener.Position)?.Kind;
-        return room switch
+        var roomKind = HouseGeometry.FindRoom(house, listener.Floor, listener.Position)?.Kind;
+        return roomKind switch
         {
             MansionRoomKind.GrandFoyer or MansionRoomKind.DiningHall or MansionRoomKind.DomeGallery or
             MansionRoomKind.Library or MansionRoomKind.GuestLanding => 0.95f,

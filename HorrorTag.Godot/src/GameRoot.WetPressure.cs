@@ -25,7 +25,7 @@ namespace HorrorTag.Godot
                     mesh.Layers = WatcherLightLayer;
                     // The override is duplicated before emission is set, so the glow changes only
                     // this figure's copy and not a material that other meshes may share.
-                    if (mesh.MaterialOverride is StandardMaterial3D mat) { var registered = (StandardMaterial3D)mat.Duplicate(); registered.EmissionEnabled = true; registered.Emission = new Color("#20251f"); registered.EmissionEnergyMultiplier = .085f; mesh.MaterialOverride = registered; }
+                    if (mesh.MaterialOverride is StandardMaterial3D mat) { var copy = (StandardMaterial3D)mat.Duplicate(); copy.EmissionEnabled = true; copy.Emission = new Color("#20251f"); copy.EmissionEnergyMultiplier = .085f; mesh.MaterialOverride = copy; }
                 }
                 // The light's cull mask matches the layer set on the meshes above, so the rim
                 // light falls only on the watcher and not on the room around it.
@@ -132,11 +132,11 @@ namespace HorrorTag.Godot
                     float keep = .5f + .5f * (1 - SmoothRange(age, duration - .35f, duration));
                     // The path is a parabola, with drop −arc·t² below a straight horizontal line.
                     // The small sideways sine makes the jet waver more toward its far end.
-                    var cornerPosition = source + horizontalAir * launch - Vector3.Up * (arc * launch * launch) + across * (Mathf.Sin(seenElapsed * 16 - launch * 6) * .012f * launch);
+                    var streamPosition = source + horizontalAir * launch - Vector3.Up * (arc * launch * launch) + across * (Mathf.Sin(seenElapsed * 16 - launch * 6) * .012f * launch);
                     // The direction is the derivative of the path above (horizontal, −2·arc·t), so
                     // each drop is stretched along its motion.
                     var airTravel = (horizontalAir - Vector3.Up * (arc * 2 * launch)).Normalized();
-                    SetDrop(id, cornerPosition, airTravel, .018f * keep, (.047f - launch * .014f) * keep);
+                    SetDrop(id, streamPosition, airTravel, .018f * keep, (.047f - launch * .014f) * keep);
                 } else {
                     // The remaining drops leave evenly across the stream duration. Each one
                     // reaches the floor after 0.38 × (0.88 to 1.13) seconds, so not all of them
@@ -153,12 +153,12 @@ namespace HorrorTag.Godot
                         // Stepping by the golden angle (≈137.5°) per id fans the splashes evenly
                         // around the impact point.
                         float flow = (age - impact) / WraithMouthLine, angle = id * 2.399963f;
-                        var cap = across * Mathf.Sin(angle) + flat * Mathf.Cos(angle);
+                        var splashDirection = across * Mathf.Sin(angle) + flat * Mathf.Cos(angle);
                         // The sine lift is zero at impact and at the end of the splash, and peaks
                         // halfway through.
                         float lift = Mathf.Sin(flow * Mathf.Pi) * (.1f + sizeVariation * .22f);
-                        var position = target + cap * flow * (.24f + sizeVariation * .46f) + Vector3.Up * lift;
-                        SetDrop(id, position, (cap + Vector3.Up).Normalized(), (.009f + sizeVariation * .006f) * (1 - flow * .9f), .024f * (1 - flow * .85f));
+                        var position = target + splashDirection * flow * (.24f + sizeVariation * .46f) + Vector3.Up * lift;
+                        SetDrop(id, position, (splashDirection + Vector3.Up).Normalized(), (.009f + sizeVariation * .006f) * (1 - flow * .9f), .024f * (1 - flow * .85f));
                     }
                 }
             }
@@ -196,10 +196,10 @@ namespace HorrorTag.Godot
             // Each beat fires at most once: a beat at or below the last played index is skipped.
             if (beat <= _lastHauntingBeat) return;
             _lastHauntingBeat = beat;
-            float action = elapsed - WetPressureBeats[beat];
+            float offset = elapsed - WetPressureBeats[beat];
             // A beat reached more than 0.22 s late is still marked as played but stays silent.
             // This way it is never heard out of sync.
-            if (action > .22f) return; // A lag gap cannot replay the toll.
+            if (offset > .22f) return; // A lag gap cannot replay the toll.
             var position = beat == 4 ? outlet.SpillPosition : outlet.Position;
             if (WetPressureRules.Hear(state, viewer, outlet, position) is not { } propagation) return;
             var stream = beat switch {
@@ -209,11 +209,11 @@ namespace HorrorTag.Godot
             };
             // Gain is in dB before propagation loss is subtracted. For example, knock beat 0 is
             // −10.5 dB and beat 2 is −7.8 dB.
-            float protect = beat switch { 4 => -12, 3 => -5, _ => -10.5f + beat * 1.35f };
-            // Knocks on a pipe fixture start quieter, at 0.81 instead of 0.95, and each
+            float volumeDb = beat switch { 4 => -12, 3 => -5, _ => -10.5f + beat * 1.35f };
+            // Knocks on a pipe fixture start at a lower pitch, 0.81 instead of 0.95, and each
             // later knock adds 0.045.
-            float volume = beat is 3 or 4 ? 1 : (outlet.Fixture == WetPressureFixture.Pipe ? .81f : .95f) + beat * .045f;
-            PlayHauntingSound(stream, propagation, SpatialPosition(position, outlet.Floor, beat == 4 ? .04f : outlet.Height), protect - propagation.TotalLossDb, volume, action);
+            float pitch = beat is 3 or 4 ? 1 : (outlet.Fixture == WetPressureFixture.Pipe ? .81f : .95f) + beat * .045f;
+            PlayHauntingSound(stream, propagation, SpatialPosition(position, outlet.Floor, beat == 4 ? .04f : outlet.Height), volumeDb - propagation.TotalLossDb, pitch, offset);
         }
 
         private void ResetWetPressure() {

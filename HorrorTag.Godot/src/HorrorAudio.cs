@@ -33,11 +33,11 @@ public static class HorrorAudio
             var age = time % 0.68f;
             var envelope = MathF.Min(age * 86f, 1f) * MathF.Exp(-age * 6.7f);
             // Fades linearly to zero over the last 0.1 s so the clip does not end on a click.
-            var ceilingFade = MathF.Min((2.42f - time) * 10f, 1f);
+            var tailFade = MathF.Min((2.42f - time) * 10f, 1f);
             var siren = MathF.Sin(2117.4336f * age) * 0.31f
                 + MathF.Sin(4316.5483f * age) * 0.11f
                 + MathF.Sin(6126.106f * age) * 0.07f;
-            return ceilingFade * (envelope * siren + noise * 0.19f * MathF.Exp(-age * 44f));
+            return tailFade * (envelope * siren + noise * 0.19f * MathF.Exp(-age * 44f));
         });
     }
 
@@ -190,13 +190,13 @@ public static class HorrorAudio
             var first = ChainStrike(time, random, 0f, 1f);
             var second = ChainStrike(time, random, 0.041f, 0.68f);
             var third = ChainStrike(time, random, 0.117f, 0.61f);
-            var rustle = ChainStrike(time, random, 0.235f, 0.44f);
+            var fourth = ChainStrike(time, random, 0.235f, 0.44f);
             var fifth = ChainStrike(time, random, 0.39f, 0.24f);
             var sixth = ChainStrike(time, random, 0.64f, 0.14f);
             var ticking = random * 0.065f * MathF.Exp(-time * 4.3f)
                 * MathF.Pow(MathF.Sin(time * 43f), 4f);
 
-            return first + second + third + rustle + fifth + sixth + ticking;
+            return first + second + third + fourth + fifth + sixth + ticking;
         });
     }
 
@@ -275,10 +275,10 @@ public static class HorrorAudio
         {
             var body = MathF.Sin(615.7522f * time) * 0.45f + MathF.Sin(1112.1238f * time) * 0.22f;
             // The rattle starts 0.062 s after the initial hit and decays from full level.
-            var refuge = time > 0.062f ? MathF.Exp(-(time - 0.062f) * 30f) : 0f;
+            var rattleEnvelope = time > 0.062f ? MathF.Exp(-(time - 0.062f) * 30f) : 0f;
             var rattle = MathF.Sin(5359.557f * time) * 0.12f + random * 0.18f;
 
-            return body * MathF.Exp(-time * 15f) + random * 0.4f * MathF.Exp(-time * 83f) + refuge * rattle;
+            return body * MathF.Exp(-time * 15f) + random * 0.4f * MathF.Exp(-time * 83f) + rattleEnvelope * rattle;
         });
     }
 
@@ -768,8 +768,8 @@ public static class HorrorAudio
         var attack = Math.Clamp(time * 840f, 0f, 1f);
         var fundamental = MathF.Sin(MathF.Tau * frequency * time) * 0.27f * MathF.Exp(-time * 2.05f);
         var partial = MathF.Sin(MathF.Tau * (frequency * 2.01f) * time) * 0.19f * MathF.Exp(-time * 2.9f);
-        var unseal = random * 0.12f * MathF.Exp(-time * 125f);
+        var striker = random * 0.12f * MathF.Exp(-time * 125f);
 
-        return attack * (fundamental + partial + unseal);
+        return attack * (fundamental + partial + striker);
     }
 }

@@ -18,14 +18,14 @@ internal static class LocalCaseClipAvi
         // The temporary name sits beside the target so the final move stays on the same volume and
         // replaces the target in one step.
         var temporary = path + "." + Guid.NewGuid().ToString("N") + ".next";
-        var published = false;
+        var temporaryExists = false;
         try
         {
             using (var file = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
                 // From here the temporary file exists and is ours, so any failure before the move
                 // must delete it.
-                published = true;
+                temporaryExists = true;
                 using var writer = new BinaryWriter(file, Encoding.ASCII, leaveOpen: true);
                 Write(writer, clip);
                 writer.Flush();
@@ -34,11 +34,11 @@ internal static class LocalCaseClipAvi
             File.Move(temporary, path, overwrite);
             // After a successful move the temporary name no longer exists, so the cleanup below
             // must not run.
-            published = false;
+            temporaryExists = false;
         }
         finally
         {
-            if (published)
+            if (temporaryExists)
                 File.Delete(temporary);
         }
     }
@@ -56,12 +56,12 @@ internal static class LocalCaseClipAvi
         // SampleRate/Fps. At 22050 Hz slices hold 1837 or 1838 pairs.
         int maximumVideo = clip.Frames.Max(frame => frame.Length), maximumAudio = (clip.SampleRate / Fps + 1) * 4;
 
-        long root = Begin(writer, "RIFF", "AVI "), lists = Begin(writer, "LIST", "hdrl");
+        long root = Begin(writer, "RIFF", "AVI "), headerList = Begin(writer, "LIST", "hdrl");
         // This is microseconds per frame: 1000000/12 = 83333.
-        long main = Begin(writer, "avih"); writer.Write(1_000_000 / Fps); writer.Write(maximumVideo * Fps + audioByterate); writer.Write(0);
+        long mainHeader = Begin(writer, "avih"); writer.Write(1_000_000 / Fps); writer.Write(maximumVideo * Fps + audioByterate); writer.Write(0);
         writer.Write(0x0110); writer.Write(clip.Frames.Length); writer.Write(0); writer.Write(2);
         writer.Write(Math.Max(maximumVideo, maximumAudio)); writer.Write(Width); writer.Write(Height); for (int i = 0; i < 4; i++) writer.Write(0);
-        End(writer, main);
+        End(writer, mainHeader);
         long videoStream = Begin(writer, "LIST", "strl");
         WriteStreamHeader(writer, "vids", "MJPG", 1, Fps, clip.Frames.Length, maximumVideo, 0, Width, Height);
         long videoFormat = Begin(writer, "strf");
@@ -74,7 +74,7 @@ internal static class LocalCaseClipAvi
         WriteStreamHeader(writer, "auds", "\0\0\0\0", 4, audioByterate, clip.StereoPcm.Length / 4, maximumAudio, 4, 0, 0);
         long audioFormat = Begin(writer, "strf");
         writer.Write((ushort)1); writer.Write((ushort)2); writer.Write(clip.SampleRate); writer.Write(audioByterate); writer.Write((ushort)4); writer.Write((ushort)16);
-        End(writer, audioFormat); End(writer, audioStream); End(writer, lists);
+        End(writer, audioFormat); End(writer, audioStream); End(writer, headerList);
 
         long movi = Begin(writer, "LIST", "movi");
         // Index offsets are measured from the "movi" type tag, which follows the 4-byte size field

@@ -84,18 +84,18 @@ internal static class ScoreMotifs
         // Scales the mix so that the loudest dry sample lands at 0.53. This leaves headroom for
         // the two 0.13 echoes, whose sum can peak near 0.67. A silent mix would divide by zero
         // here.
-        var peak = 0.53f / dry.Max(System.MathF.Abs);
+        var gain = 0.53f / dry.Max(System.MathF.Abs);
         // Each frame takes 4 bytes: 16-bit left plus 16-bit right. 4500 extra frames let the
         // longer echo tap ring out fully.
         var data = new byte[(dry.Length + 4499 + 1) * 4];
         for (var index = 0; index < data.Length / 4; index++)
         {
             var sample = Sample(index);
-            float Sample(int other) => other < 0 || other >= dry.Length ? 0 : dry[other];
+            float Sample(int position) => position < 0 || position >= dry.Length ? 0 : dry[position];
             // The left and right channels get echoes at different delays, about 0.19 s and 0.28 s
             // at 16 kHz, which widens the mono source into stereo.
-            var left = (sample + Sample(index - 3031) * .13f) * peak;
-            var right = (sample + Sample(index - 4499) * .13f) * peak;
+            var left = (sample + Sample(index - 3031) * .13f) * gain;
+            var right = (sample + Sample(index - 4499) * .13f) * gain;
             void Write(int offset, float value)
             {
                 // Writes little-endian PCM16, matching the Format16Bits stream that CreateStream
