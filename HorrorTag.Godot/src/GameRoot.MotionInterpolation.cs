@@ -328,14 +328,14 @@ void fragment() {
         }
 
         var mesh = _sprintTrackInstance.Multimesh;
-        var tick = _simulation!.Config.TickRate;
+        var tickRate = _simulation!.Config.TickRate;
         var enhanced = MournerRules.CanSeeTracks(state, mourner);
         // Each track stays fully opaque for `hold` ticks and then fades over `fadeTicks`; either
         // way the total is 8 seconds. At 30 ticks per second normally, hold is 150 and fade is 90,
         // so a track with 195 ticks left has opacity 0.5. With enhanced sight, hold is 0 and the
         // fade takes the whole 8 seconds.
-        var fadeTicks = (enhanced ? 8 : 3) * tick;
-        var hold = 8 * tick - fadeTicks;
+        var fadeTicks = (enhanced ? 8 : 3) * tickRate;
+        var hold = 8 * tickRate - fadeTicks;
         var count = 0;
         // Tracks are stored in tick order. Start at the newest and stop at the
         // render budget so a gameplay-side backlog cannot multiply mesh work.
@@ -343,7 +343,7 @@ void fragment() {
             index >= 0 && count < 95; index--)
         {
             var track = state.SprintTracks[index];
-            if (!MournerRules.CanSeeFootprint(state, mourner, track, tick)) continue;
+            if (!MournerRules.CanSeeFootprint(state, mourner, track, tickRate)) continue;
 
             var opacity = Math.Clamp(
                 (float)(track.ExpiresAtTick - state.Tick - hold) / fadeTicks, 0f, 1f);

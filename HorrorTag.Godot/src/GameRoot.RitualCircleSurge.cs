@@ -181,9 +181,9 @@ void fragment() {
             float arc = (lift + 0.91F) / 1.43F;
             // The squared falloff below means the handle takes the full bow at the rest lift and
             // none at either end of the travel.
-            float clamp = 1F - arc * arc;
+            float falloff = 1F - arc * arc;
             Handle.Position = new Vector3(0F, -0.91F,
-                Inward * (0.071F + bow * clamp * clamp));
+                Inward * (0.071F + bow * falloff * falloff));
         }
     }
 }

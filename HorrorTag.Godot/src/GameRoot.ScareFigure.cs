@@ -18,8 +18,8 @@ public partial class GameRoot : Node3D
             var fade = 0.08f * (1f - SmoothRange(time, 0.12f, impact + 0.06f));
             // The distance is kept at 0.51 or more, even when a style's impact depth plus 0.13
             // comes out smaller.
-            var side = MathF.Max(0.51f, style.ImpactDepth + 0.13f) + fade;
-            return (new Vector3(_scareSide * 0.02f, 0.025f, -side), new Vector3(0f, MathF.PI + _scareSide * 0.04f, 0f));
+            var distance = MathF.Max(0.51f, style.ImpactDepth + 0.13f) + fade;
+            return (new Vector3(_scareSide * 0.02f, 0.025f, -distance), new Vector3(0f, MathF.PI + _scareSide * 0.04f, 0f));
         }
 
         var approach = SmoothRange(time, 0.045f, impact - 0.045f);
@@ -257,9 +257,9 @@ public partial class GameRoot : Node3D
         model.GetNode<Node3D>("RightArm").Rotation = prepared.RightRest;
         prepared.WraithRig?.SetBiteVisible(false);
         model.Rotation = new(0f, MathF.PI, 0f);
-        var neck = model.GetNode<Node3D>("Head");
+        var head = model.GetNode<Node3D>("Head");
         // Places the model so its head, not its origin, sits 1.75 in front of the camera.
-        model.Position = new Vector3(0f, 0f, -1.75f) - model.Basis * neck.Position;
+        model.Position = new Vector3(0f, 0f, -1.75f) - model.Basis * head.Position;
         model.Show();
         // While the loading screen is up, the scare layer is shown under a black cover so its
         // first draw happens off-sight.
@@ -285,7 +285,7 @@ public partial class GameRoot : Node3D
         {
             var contact = AttackContactTime(prepared.Archetype, ScareMotion.FloorRush, false);
             wraithRig.SetBiteVisible(true);
-            model.Position = new Vector3(0f, 0.03f, -0.82f) - model.Basis * neck.Position;
+            model.Position = new Vector3(0f, 0.03f, -0.82f) - model.Basis * head.Position;
             PoseWraithScare(model, wraithRig, ScareMotion.FloorRush, 1f, false, contact - 0.065f, contact);
             viewport.RenderTargetUpdateMode = SubViewport.UpdateMode.Once;
             await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);

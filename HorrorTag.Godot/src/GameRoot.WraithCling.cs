@@ -249,9 +249,9 @@ public partial class GameRoot : Node3D
 		}
 		// The radar direction is turned into screen space by the camera yaw and snapped to 45°
 		// steps, so the dial gives eight coarse bearings.
-		float directionToSnap = Mathf.Snapped(_radarDirection.Angle() + Mathf.Pi / 2f + _yaw, Mathf.Pi / 4f);
+		float snappedAngle = Mathf.Snapped(_radarDirection.Angle() + Mathf.Pi / 2f + _yaw, Mathf.Pi / 4f);
 		float pulse = 0.82f + 0.18f * MathF.Cos(now * 0.01f);
-		_hunterRadar.Direction = Vector2.Up.Rotated(directionToSnap);
+		_hunterRadar.Direction = Vector2.Up.Rotated(snappedAngle);
 		_hunterRadar.Signal = _radarStrength * pulse;
 		_hunterRadar.Show();
 		_hunterRadar.QueueRedraw();
@@ -338,7 +338,7 @@ public partial class GameRoot : Node3D
 			DoorState door = state.House.Doors.Values.FirstOrDefault(door => door.Floor == floor && door.Position == incident.Position);
 			// Doors that are sealed, fallen or have no visual skip all feedback, but the incident
 			// still counts as handled.
-			if (door is null || door.IsSealed || door.HasFallen || !_doorNodes.TryGetValue(door.Id, out DoorVisual mesh)) return true;
+			if (door is null || door.IsSealed || door.HasFallen || !_doorNodes.TryGetValue(door.Id, out DoorVisual doorVisual)) return true;
 			bool locking = incident.Detail == "The Caretaker's bolt slides home.";
 			bool loose = incident.Detail == "The deadbolt falls loose.";
 			bool visible = local.Floor == floor && (door.IsOpen ?
@@ -350,7 +350,7 @@ public partial class GameRoot : Node3D
 			if (!locking && !loose && visible && local.Team == Team.Hider &&
 				System.Numerics.Vector2.DistanceSquared(local.Position, door.Position) <= 25f)
 				ShowActionFeedback($"Deadbolt turning. Use {KeyCap("interact")} at the latch or take another route.");
-			PlaySignatureAt(state, local, floor, incident.Position, mesh.Seat,
+			PlaySignatureAt(state, local, floor, incident.Position, doorVisual.Seat,
 				locking || loose ? _lockStream : _signatureLatch ??= HorrorAudio.LatchRattle(),
 				locking ? -4.5f : -8f, locking ? 0.73f : 0.93f, 15f, locking || loose ? 0.4f : 0f);
 		}
