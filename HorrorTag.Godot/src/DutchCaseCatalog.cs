@@ -66,8 +66,8 @@ internal static class DutchCaseCatalog
     }
 
     /// <summary>
-    /// One Registrar call per HouseStyle. Each tuple list must follow the order of the
-    /// ObservatoryCaseSiteKind values, because Registrar picks the tuple by the enum's integer
+    /// One RegisterCase call per HouseStyle. Each tuple list must follow the order of the
+    /// ObservatoryCaseSiteKind values, because RegisterCase picks the tuple by the enum's integer
     /// value. Every list here has seven entries. The last two are exits with no completion text, so
     /// their third field is empty.
     /// </summary>
@@ -75,7 +75,7 @@ internal static class DutchCaseCatalog
     {
         // Manor tuples, in enum order: bell, altar, circle, register, gate mechanism, then the two
         // exits.
-        Registrar(catalog, HouseStyle.Victorian, "Dossier Blackwood Manor",
+        RegisterCase(catalog, HouseStyle.Victorian, "Dossier Blackwood Manor",
             ("IJzeren bel", "Pak de ijzeren bel", "Je hebt de ijzeren bel gevonden. Breng hem naar het altaar in de kapel."),
             ("Kapelaltaar", "Leg de bel op het altaar", "De bel staat klaar. Voltooi de bezegeling bij de cirkel in de kapel."),
             ("Bezweringscirkel", "Bezegel het huis bij de cirkel", "De kapelbel luidt. Verlaat het gebouw via de kapeldeur."),
@@ -83,7 +83,7 @@ internal static class DutchCaseCatalog
             ("Mechanisme van het tuinhek", "Maak het mechanisme van het tuinhek los", "Het hek zwaait open. Steek de tuin over en volg het pad."),
             ("Kapeldeur", "Ga naar buiten via de kapeldeur", ""),
             ("Tuinpad", "Ontsnap via het tuinpad", ""));
-        Registrar(catalog, HouseStyle.Farmhouse, "Dossier Hollow Farmhouse",
+        RegisterCase(catalog, HouseStyle.Farmhouse, "Dossier Hollow Farmhouse",
             ("Schuurhaak", "Pak de schuurhaak", "Je hebt de schuurhaak. Gebruik hem bij het contragewicht in de machineschuur."),
             ("Contragewicht", "Ontgrendel het contragewicht", "De ladder is los. Laat hem vanaf de hooizolder zakken."),
             ("Hooizolderladder", "Laat de hooizolderladder zakken", "De ladder valt op zijn plek. Ontsnap via de hooizolder."),
@@ -91,7 +91,7 @@ internal static class DutchCaseCatalog
             ("Kelderhek", "Draai het kelderhek open", "Het kelderhek staat open. Neem de lage doorgang naar buiten."),
             ("Uitgang hooizolder", "Ontsnap via de hooizolder", ""),
             ("Kelderdoorgang", "Ontsnap via de kelderdoorgang", ""));
-        Registrar(catalog, HouseStyle.Asylum, "Dossier Verlaten Kliniek",
+        RegisterCase(catalog, HouseStyle.Asylum, "Dossier Verlaten Kliniek",
             ("Afdelingsregister", "Bekijk het afdelingsregister", "Het afdelingsregister koppelt de ambulancepoort aan de isolatiebediening in de beveiligingsruimte."),
             ("Isolatieterminal", "Isoleer de afdeling vanuit de beveiligingsruimte", "De lichten op de begane grond gaan uit. Ga naar de ambulancegarage."),
             ("Ambulancepoort", "Ontgrendel de ambulancepoort", "De ambulancepoort knalt open. De oprit is vrij."),
@@ -99,7 +99,7 @@ internal static class DutchCaseCatalog
             ("Dienstlift", "Roep de dienstlift", "De lift brengt de noodontgrendeling omlaag. Luister naar de bel."),
             ("Ambulanceoprit", "Ontsnap via de ambulanceoprit", ""),
             ("Uitgang dienstvleugel", "Ontsnap via de dienstvleugel", ""));
-        Registrar(catalog, HouseStyle.HuntingLodge, "Dossier Jachthuis",
+        RegisterCase(catalog, HouseStyle.HuntingLodge, "Dossier Jachthuis",
             ("Jachtkaart", "Bekijk de kaart van de jachthut en de beek", "De kaart toont een doorwaadbare plek achter de jachthut. Zoek olie voor de uitkijklantaarn."),
             ("Lantaarnolie", "Vul de signaallantaarn bij", "De lantaarn is klaar. Steek hem aan bij de uitkijkpost naast de beek."),
             ("Uitkijkbaken", "Steek het uitkijkbaken aan", "Het baken brandt. Waad door de open beek naar de overkant."),
@@ -107,7 +107,7 @@ internal static class DutchCaseCatalog
             ("Grendel van het boshek", "Ontgrendel het boshek", "Het boshek staat open. Volg het dienstpad."),
             ("Overkant van de beek", "Ontsnap via de overkant van de beek", ""),
             ("Dienstpad in het bos", "Ontsnap via het dienstpad in het bos", ""));
-        Registrar(catalog, HouseStyle.FloodedEstate, "Dossier Overstroomd Landgoed",
+        RegisterCase(catalog, HouseStyle.FloodedEstate, "Dossier Overstroomd Landgoed",
             ("Pompsleutel", "Zoek de pompsleutel", "De sleutel past op de omloopklep in het ketelhuis."),
             ("Omloopklep", "Open de omloopklep", "Het water kan weg. Zet de pompen aan bij het bedieningspaneel."),
             ("Pompbediening", "Zet de kelderpompen aan", "De kelder loopt leeg. De lage route is nu rustig genoeg om over te steken."),
@@ -115,7 +115,7 @@ internal static class DutchCaseCatalog
             ("Daklier", "Bevestig de kabel en bedien de daklier", "De lier verraadt waar je bent. Ga naar de daktakel terwijl het harnas zakt."),
             ("Droge kelderdoorgang", "Ontsnap via de droge kelderdoorgang", ""),
             ("Reddingstakel", "Ontsnap via de reddingstakel", ""));
-        Registrar(catalog, HouseStyle.Outbuildings, "Dossier Mistige Bijgebouwen",
+        RegisterCase(catalog, HouseStyle.Outbuildings, "Dossier Mistige Bijgebouwen",
             ("Kapellantaarn", "Pak de signaallantaarn uit de kapel", "Breng de lantaarn uit de kapel naar het wachthuisje."),
             ("Wachterssignaal", "Steek de lantaarn van de wachter aan", "Het wachthuisje geeft antwoord. Steek het baken op het erf aan om het hek te openen."),
             ("Erfbaken", "Geef het lichtsignaal door over het erf", "Het baken ontgrendelt het noordelijke hek. Steek het erf over om te ontkomen."),
@@ -123,7 +123,7 @@ internal static class DutchCaseCatalog
             ("Takel van het pomphuis", "Hijs het luik op het erf omhoog", "Het luik is open. Ga via het luik op het erf naar buiten."),
             ("Erfhek", "Ontsnap via het erfhek", ""),
             ("Erfluik", "Ontsnap via het luik op het erf", ""));
-        Registrar(catalog, HouseStyle.Observatory, "Dossier Sterrenwacht",
+        RegisterCase(catalog, HouseStyle.Observatory, "Dossier Sterrenwacht",
             ("Plaatstation", "Ontwikkel de fotoplaat", "Op de plaat staan klauwsporen boven de koepelbediening. Houd de balken in de gaten als de koepel draait."),
             ("Koepelbediening", "Zet de koepelluiken in de juiste stand", "De luiken draaien. Stuur het signaal vanuit het kaartenarchief zodra de koepel open is."),
             ("Signaallamp", "Stuur het signaal", "Het signaal ontgrendelt de buitendeur. Steek de loopbrug bij de koepel over."),
@@ -133,7 +133,7 @@ internal static class DutchCaseCatalog
             ("Diensthelling", "Ontsnap via de diensthelling", ""));
         // Rail depot: the departure bell entry matches the "RING THE DEPARTURE BELL" prompt
         // registered in Register.
-        Registrar(catalog, HouseStyle.RailDepot, "Dossier Station Last Stop",
+        RegisterCase(catalog, HouseStyle.RailDepot, "Dossier Station Last Stop",
             ("Vertrekregister", "Lees het vertrekregister", "Het register wijst aan welk spoor in gebruik is. Bedien de wissels in het seinhuis."),
             ("Handbediening wissels", "Zet de wissels richting het perron", "De wissels staan richting het reizigersperron. Luid beneden de vertrekbel."),
             ("Vertrekbel", "Luid de vertrekbel", "De vertrekbel luidt. Steek het emplacement over naar het instapperron terwijl de trein nadert."),
@@ -148,7 +148,7 @@ internal static class DutchCaseCatalog
     /// house style. The English keys are taken from CaseMapRules, so these always match what the
     /// game looks up. Only the Dutch comes from the tuples.
     /// </summary>
-    private static void Registrar(
+    private static void RegisterCase(
         Translation catalog,
         HouseStyle style,
         string title,
@@ -165,9 +165,9 @@ internal static class DutchCaseCatalog
             // The enum value is used directly as the array index. This assumes the values are 0 to
             // n-1 with no gaps. A list shorter than the enum throws IndexOutOfRangeException.
             // Extra tuples are silently ignored.
-            var pair = sites[(int)kind];
-            catalog.AddMessage(new StringName(definition.Name), pair.Name);
-            catalog.AddMessage(new StringName(definition.Action), pair.Action);
+            var dutch = sites[(int)kind];
+            catalog.AddMessage(new StringName(definition.Name), dutch.Name);
+            catalog.AddMessage(new StringName(definition.Action), dutch.Action);
             // A site with no English completion detail gets no completion message. This keeps an
             // empty Dutch string from being stored under an empty key. It is why the exit tuples
             // can carry "" safely.
@@ -175,7 +175,7 @@ internal static class DutchCaseCatalog
             {
                 catalog.AddMessage(
                     new StringName(definition.CompletionDetail),
-                    pair.Completion);
+                    dutch.Completion);
             }
         }
     }

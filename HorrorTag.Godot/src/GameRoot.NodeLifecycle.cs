@@ -350,9 +350,9 @@ public partial class GameRoot : Node3D
             _sessionPanel.Visible = true;
             if (_onlineClient == null)
             {
-                bool tour = _simulation.Config.RitualTutorial;
-                _sessionTitle.Text = tour ? "RITUAL TUTORIAL" : "THE HUNT CONTINUES";
-                _sessionRoster.Text = tour
+                bool tutorial = _simulation.Config.RitualTutorial;
+                _sessionTitle.Text = tutorial ? "RITUAL TUTORIAL" : "THE HUNT CONTINUES";
+                _sessionRoster.Text = tutorial
                     ? "Hold " + KeyCap("show_reference") + " during play to see your next objective and controls."
                     : "Hold " + KeyCap("show_reference") + " during play to see your next objective and controls.\nThe house keeps moving while this menu is open.";
                 _onlineStart.Visible = false;

@@ -38,11 +38,11 @@ public partial class GameRoot : Node3D
 
         OnlineText(_onlinePanel, "PUBLIC ROOMS", new(90, 297), new(400, 32), 19);
         OnlineButton(_onlinePanel, "REFRESH", new(510, 290), new(150, 42), async () => await RefreshOnlineRooms());
-        var s = new ScrollContainer { Position = new(90, 345), Size = new(570, 210) };
-        _onlinePanel.AddChild(s);
+        var roomScroll = new ScrollContainer { Position = new(90, 345), Size = new(570, 210) };
+        _onlinePanel.AddChild(roomScroll);
         _onlineRooms = new() { CustomMinimumSize = new(540, 0) };
         _onlineRooms.AddThemeConstantOverride("separation", 10);
-        s.AddChild(_onlineRooms);
+        roomScroll.AddChild(_onlineRooms);
         // The cap of 160 characters leaves room for a full invite link, not just a bare code.
         _onlineCode = new() { Position = new(90, 580), Size = new(287, 44), PlaceholderText = "INVITE CODE OR LINK", MaxLength = 160 };
         _onlinePanel.AddChild(_onlineCode);
@@ -75,7 +75,7 @@ public partial class GameRoot : Node3D
         StyleMenuButton(_onlineDifficulty);
         // Item ids are the enum's byte values, so GetSelectedId casts straight back. Select(1)
         // picks the second enum entry by position.
-        foreach (var d in Enum.GetValues<AiDifficulty>()) _onlineDifficulty.AddItem("DIFFICULTY · " + d.ToString().ToUpperInvariant(), (byte)d);
+        foreach (var difficulty in Enum.GetValues<AiDifficulty>()) _onlineDifficulty.AddItem("DIFFICULTY · " + difficulty.ToString().ToUpperInvariant(), (byte)difficulty);
         _onlineDifficulty.Select(1);
         _onlinePanel.AddChild(_onlineDifficulty);
         _onlineHunterSpeed = AddHunterSpeedSlider(_onlinePanel, new(740, 489), 450, 1);
@@ -199,11 +199,11 @@ public partial class GameRoot : Node3D
 
     private static Button OnlineButton(Control parent, string text, Vector2 position, Vector2 size, Action pressed)
     {
-        var b = new Button { Text = text, Position = position, Size = size };
-        StyleMenuButton(b);
-        b.Pressed += pressed;
-        parent.AddChild(b);
-        return b;
+        var button = new Button { Text = text, Position = position, Size = size };
+        StyleMenuButton(button);
+        button.Pressed += pressed;
+        parent.AddChild(button);
+        return button;
     }
     private async Task RunOnlineUi(string status, Func<Task> operation)
     {

@@ -320,8 +320,8 @@ public partial class GameRoot : Node3D
     {
         // The file name is the hex SHA-256 of the service origin, so each server keeps its own
         // separate sign-in file.
-        string origin = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(LobbyApi.Origin.AbsoluteUri)));
-        return Path.Combine(OS.GetUserDataDir(), "party-" + origin + ".json");
+        string originHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(LobbyApi.Origin.AbsoluteUri)));
+        return Path.Combine(OS.GetUserDataDir(), "party-" + originHash + ".json");
     }
 
     private void ReadPartyCredentials()

@@ -60,7 +60,7 @@ public partial class GameRoot : Node3D
         // side, so it follows curves without lagging.
         var bodyYaw = FacingAngle(route.At(progress + 0.045f) - route.At(progress - 0.045f));
         var targetYaw = bodyYaw;
-        if (state.Actors.TryGetValue(haunting.TargetActorId, out var guest)) targetYaw = FacingAngle(guest.Position - position);
+        if (state.Actors.TryGetValue(haunting.TargetActorId, out var target)) targetYaw = FacingAngle(target.Position - position);
         // Engage eases in over 3.05–3.45 s and back out over 4.05–4.28 s; it is the window in
         // which the figure looks toward the target.
         var engage = SmoothRange(elapsed, 3.05f, 3.45f) * (1f - SmoothRange(elapsed, 4.05f, 4.28f));
