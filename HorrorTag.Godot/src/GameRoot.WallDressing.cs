@@ -66,9 +66,9 @@ public partial class GameRoot : Node3D
         float previousMax = -36f;
         foreach (float openingCenter in HouseGeometry.GetDoorColumns(z))
         {
-            // The door half-width comes from SpectatorScareSeconds, so changing that constant also
+            // The door half-width comes from HouseGeometry.DoorHalfWidth, so changing that constant also
             // changes the width of every doorway in interior walls.
-            float min = openingCenter - SpectatorScareSeconds;
+            float min = openingCenter - HouseGeometry.DoorHalfWidth;
             float segmentWidth = min - previousMax;
             // A segment is skipped when two openings meet or overlap, or when the first opening
             // reaches past -36. The trailing segment below has no such check, so an opening that
@@ -83,7 +83,7 @@ public partial class GameRoot : Node3D
                     7f);
             // GetDoorColumns is expected to return openings in ascending order. Otherwise
             // previousMax goes backwards and segments overlap.
-            previousMax = openingCenter + SpectatorScareSeconds;
+            previousMax = openingCenter + HouseGeometry.DoorHalfWidth;
         }
         AddTiledBox(
             $"InteriorWall{floor}_{z}_{previousMax}",
@@ -97,9 +97,9 @@ public partial class GameRoot : Node3D
     private void AddInteriorVerticalWall(HouseGeometry.VerticalWallSegment wall, Texture2D? wallpaper, int floor)
     {
         float baseY = floor * FloorHeight;
-        // SpectatorScareSeconds is also the door half-width here, so a single gap is cut around
+        // HouseGeometry.DoorHalfWidth is also the door half-width here, so a single gap is cut around
         // DoorY. Either side is dropped when the gap reaches past MinY or MaxY.
-        float minZ = wall.DoorY - SpectatorScareSeconds;
+        float minZ = wall.DoorY - HouseGeometry.DoorHalfWidth;
         float lowerLength = minZ - wall.MinY;
         if (lowerLength > 0f)
             AddTiledBox(
@@ -109,7 +109,7 @@ public partial class GameRoot : Node3D
                 new Color("#a1a39b"),
                 wallpaper,
                 7f);
-        float maxZ = wall.DoorY + SpectatorScareSeconds;
+        float maxZ = wall.DoorY + HouseGeometry.DoorHalfWidth;
         float upperLength = wall.MaxY - maxZ;
         if (upperLength > 0f)
             AddTiledBox(
