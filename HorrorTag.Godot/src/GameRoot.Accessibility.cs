@@ -377,7 +377,7 @@ public partial class GameRoot : Node3D
             // These are four small lapel studs down one side of the chest. X is a fixed 0.031 and
             // y runs from 0.49 down to 0.17.
             AddEllipsoid(torso, new Vector3(0.031f, side.x, side.z),
-                new Vector3(0.012f, 0.012f, PigmentOffset), lapel, default);
+                new Vector3(0.012f, 0.012f, 0.006f), lapel, default);
         }
     }
 

@@ -146,7 +146,7 @@ public partial class GameRoot
         _mirrorShader ??= new Shader { Code = MirrorShader };
         var material = new ShaderMaterial { Shader = _mirrorShader };
         // The quad is turned half a turn when it faces -Z so its front side points into the room.
-        AddPrimitive(_houseRoot, new QuadMesh { Size = new Vector2(ListeningOnset, 1.61f) }, center + Vector3.Back * (inward * 0.019f), material, null, new Vector3(0, inward > 0 ? 0 : MathF.PI, 0), n + "Glass");
+        AddPrimitive(_houseRoot, new QuadMesh { Size = new Vector2(1.1f, 1.61f) }, center + Vector3.Back * (inward * 0.019f), material, null, new Vector3(0, inward > 0 ? 0 : MathF.PI, 0), n + "Glass");
         // Keyed by room id, so a second mirror in the same room replaces the first material in
         // this map.
         _mirrorMaterials[room.Id] = material;
@@ -241,12 +241,12 @@ public partial class GameRoot
             var reach = FixtureRebound(elapsed - CupboardBeats[0], 0.16f, 0.043f, 19);
             var openControl = 1 - SmoothRange(elapsed, 2.6f, CupboardSlamTime);
             var opened = 0.45f * SmoothRange(elapsed, CupboardPullTime, 2.11f) * openControl;
-            var mouthLine = WraithMouthLine * SmoothRange(elapsed, 1.12f, 2.28f) * openControl;
+            var mouthLine = 0.31f * SmoothRange(elapsed, 1.12f, 2.28f) * openControl;
             var slam = FixtureRebound(elapsed - CupboardSlamTime, 0.24f, 0.12f, 13);
             // The door leaf turns by the opening, the first jolt and the slam combined; the slam
             // rebound takes over once openControl drops to zero at CupboardSlamTime.
             doorLeaf.Rotation = new Vector3(0, -(opened + reach + slam), 0);
-            counterweight.Rotation = new Vector3(0, mouthLine + reach * ScareHoldAfterImpact + slam * 0.64f, 0);
+            counterweight.Rotation = new Vector3(0, mouthLine + reach * 0.30f + slam * 0.64f, 0);
         }
         if (_activeShutter is { } shutter)
         {
@@ -308,7 +308,7 @@ public partial class GameRoot
         {
             var theta = i * MathF.Tau / 16f;
             var outward = new System.Numerics.Vector2(MathF.Cos(theta), MathF.Sin(theta));
-            foreach (var cameraDistance in new[] { distance, distance * ListeningReactionSeconds, distance * 0.57f })
+            foreach (var cameraDistance in new[] { distance, distance * 0.78f, distance * 0.57f })
             {
                 var peek = target + outward * cameraDistance;
                 if (room != null && !room.Contains(peek, ruleMargin)) continue;
@@ -321,7 +321,7 @@ public partial class GameRoot
                 // corner is the distance to the nearest room wall; it is capped at 2 when scored,
                 // so spots further from the walls gain nothing more.
                 var corner = room == null ? 0f : MathF.Min(room.Size.X * 0.5f - MathF.Abs(peek.X - room.Center.X), room.Size.Y * 0.5f - MathF.Abs(peek.Y - room.Center.Y));
-                var score = cameraDistance + ServiceLiftPlaqueDepth * MathF.Min(2f, corner) + wallPay * sideSign * outward.Y;
+                var score = cameraDistance + 0.27f * MathF.Min(2f, corner) + wallPay * sideSign * outward.Y;
                 if (score <= best) continue;
                 best = score;
                 camera = RitualWorldPosition(peek, floor) + Vector3.Up * cameraHeight;

@@ -81,7 +81,7 @@ public partial class GameRoot : Node3D
             return archetype switch
             {
                 HunterArchetype.Wraith => new HunterCueProfile(21f, -13f, 0.82f, 1.85f, 5700, 2200, 0.06f, 3f, false),
-                HunterArchetype.Poltergeist => new HunterCueProfile(15f, -16f, 0.87f, BenchmarkDoorApproach, 7600, 2900, -0.03f, 3.5f, false),
+                HunterArchetype.Poltergeist => new HunterCueProfile(15f, -16f, 0.87f, 1.55f, 7600, 2900, -0.03f, 3.5f, false),
                 HunterArchetype.Caretaker => new HunterCueProfile(24f, -15f, 0.84f, 0.12f, 6200, 2000, 0.03f, 4f, true),
                 HunterArchetype.PorcelainDoll => new HunterCueProfile(16f, -17f, 1.04f, 1.12f, 6100, 2030, 0.06f, 3f, true),
                 HunterArchetype.Mourner => new HunterCueProfile(21f, -15f, 0.87f, 1.82f, 8400, 3400, -0.05f, 4f, false),

@@ -130,7 +130,7 @@ public partial class GameRoot
 
     void BuildBenchmarkInterface(CanvasLayer layer)
     {
-        OnlineButton(_settingsPanel, "RUN BENCHMARK", new global::Godot.Vector2(554, 682), new global::Godot.Vector2(170, MotifSpaceBetweenPhrases), () => {
+        OnlineButton(_settingsPanel, "RUN BENCHMARK", new global::Godot.Vector2(554, 682), new global::Godot.Vector2(170, 30f), () => {
             CloseSettings();
             RunBenchmark(false);
         });
@@ -241,10 +241,10 @@ public partial class GameRoot
             _benchmarkStair = state.House.Staircases.Values.OrderBy(stair => stair.LowerFloor)
                 .ThenBy(stair => stair.Id).Last(stair => stair.LowerFloor == (observatory ? 1 : 0));
             hider.Floor = _benchmarkStair.LowerFloor;
-            hider.Position = _benchmarkStair.Landing(hider.Floor, ListeningTrialSeconds);
+            hider.Position = _benchmarkStair.Landing(hider.Floor, 3.3f);
             // Both actors face the upper landing. The hunter starts 2.8 units behind the hider on
             // the same floor.
-            var facing = Vector2.Normalize(_benchmarkStair.Landing(_benchmarkStair.UpperFloor, ListeningTrialSeconds) - hider.Position);
+            var facing = Vector2.Normalize(_benchmarkStair.Landing(_benchmarkStair.UpperFloor, 3.3f) - hider.Position);
             hider.Facing = facing;
             hunter.Position = hider.Position - facing * 2.8f;
             hunter.Floor = hider.Floor;
@@ -289,7 +289,7 @@ public partial class GameRoot
         }
         if (_benchmarkStair is { } stair)
         {
-            var landing = stair.Landing(_benchmarkTargetFloor, ListeningTrialSeconds);
+            var landing = stair.Landing(_benchmarkTargetFloor, 3.3f);
             // "Arrived" means within √0.20 ≈ 0.45 units of the target landing.
             if (local.Floor == _benchmarkTargetFloor && Vector2.DistanceSquared(local.Position, landing) < 0.20f)
             {
@@ -301,7 +301,7 @@ public partial class GameRoot
                     _benchmarkPendingEvents.Add(("Stair landing", state.Tick));
                 }
                 _benchmarkTargetFloor = local.Floor == stair.LowerFloor ? stair.UpperFloor : stair.LowerFloor;
-                landing = stair.Landing(_benchmarkTargetFloor, ListeningTrialSeconds);
+                landing = stair.Landing(_benchmarkTargetFloor, 3.3f);
             }
             // The same sign convention as the facing-to-yaw conversion points the camera at the
             // landing.

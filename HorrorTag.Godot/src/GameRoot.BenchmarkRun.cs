@@ -190,8 +190,8 @@ public partial class GameRoot : Node3D
                         _benchmarkSampling = true;
                         _benchmarkMeasuring = warmup == 0.0;
                         // Capacity allows roughly 120 frames per second of duration, with
-                        // SavedRoundCount as the floor.
-                        var samples = new List<double>(Math.Max(SavedRoundCount, (int)duration * 120));
+                        // 256 as the floor.
+                        var samples = new List<double>(Math.Max(256, (int)duration * 120));
                         var foreground = new List<double>(samples.Capacity);
                         long wall = Stopwatch.GetTimestamp();
                         long frameClock = wall;

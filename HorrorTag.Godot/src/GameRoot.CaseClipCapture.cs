@@ -217,7 +217,7 @@ public partial class GameRoot : Node3D
             // Frames are reduced to 640×360 and stored as JPEG bytes to keep the rolling buffer
             // small.
             image.Resize(640, 360, Image.Interpolation.Bilinear);
-            rolling.AppendFrame(now, image.SaveJpgToBuffer(FloorTransitionSeconds));
+            rolling.AppendFrame(now, image.SaveJpgToBuffer(0.72f));
         }
         catch (Exception error) when (error is InvalidOperationException or ArgumentException or IOException)
         {
@@ -492,14 +492,14 @@ public partial class GameRoot : Node3D
                 {
                     // A prop held by the local player is placed in camera space so it stays in
                     // view.
-                    target = _camera.ToGlobal(new Vector3(ServiceLiftPlaqueDepth, -0.35f, -0.58f));
+                    target = _camera.ToGlobal(new Vector3(0.27f, -0.35f, -0.58f));
                     model.Rotation = _camera.Rotation + new Vector3(-0.12f, 0.08f, -0.22f);
                 }
                 else
                 {
                     var carrierPose = GetActorRenderPose(carrier);
                     target = carrierPose.Feet + new Vector3(carrier.Facing.X * 0.4f,
-                        carrier.IsCrouching ? 0.77f : ShutterLiftTime, carrier.Facing.Y * 0.4f);
+                        carrier.IsCrouching ? 0.77f : 1.14f, carrier.Facing.Y * 0.4f);
                     model.Rotation = new Vector3(0f, carrierPose.Yaw, -0.15f);
                 }
             }
@@ -533,12 +533,12 @@ public partial class GameRoot : Node3D
         var marker = new Node3D { Name = "Catchlight" };
         model.AddChild(marker);
         var catchlight = MakeMaterial(new Color("#b59864"), 0.4f, null, 1f, 0.94f, 0f);
-        AddPrimitive(marker, LowPolySphere(0.022f), new Vector3(0.025f, MinimumMouseSensitivity, 0f), catchlight).CastShadow =
+        AddPrimitive(marker, LowPolySphere(0.022f), new Vector3(0.025f, 0.1f, 0f), catchlight).CastShadow =
             GeometryInstance3D.ShadowCastingSetting.Off;
         switch (prop.Kind)
         {
             case LoosePropKind.Bottle:
-                var glass = MakeMaterial(new Color("#476447"), 0f, null, 1f, WraithMouthLine, 0.18f);
+                var glass = MakeMaterial(new Color("#476447"), 0f, null, 1f, 0.31f, 0.18f);
                 AddPrimitive(model, new CylinderMesh
                 {
                     TopRadius = 0.046f, BottomRadius = 0.058f, Height = 0.18f, RadialSegments = 10
@@ -554,14 +554,14 @@ public partial class GameRoot : Node3D
                 break;
             case LoosePropKind.Brick:
                 var clay = MakeMaterial(new Color("#855142"), 0f, LoadMansionSurface("damaged_plaster"), 1f, 0.96f, 0f);
-                AddPrimitive(model, new BoxMesh { Size = new Vector3(ServiceLiftPlaqueDepth, 0.095f, 0.132f) }, Vector3.Zero, clay);
+                AddPrimitive(model, new BoxMesh { Size = new Vector3(0.27f, 0.095f, 0.132f) }, Vector3.Zero, clay);
                 break;
             default:
                 var hunterTool = MakeMaterial(new Color("#70665b"), 0f, null, 1f, 0.58f, 0.68f);
-                var handle = MakeMaterial(new Color("#604531"), 0f, null, 1f, InspectionReactionSeconds, 0f);
-                AddPrimitive(model, new BoxMesh { Size = new Vector3(HunterAnkleHeight, 0.24f, 0.042f) },
+                var handle = MakeMaterial(new Color("#604531"), 0f, null, 1f, 0.9f, 0f);
+                AddPrimitive(model, new BoxMesh { Size = new Vector3(0.05f, 0.24f, 0.042f) },
                     Vector3.Down * 0.04f, handle);
-                AddPrimitive(model, new BoxMesh { Size = new Vector3(0.18f, 0.07f, ScareBlackoutBlend) },
+                AddPrimitive(model, new BoxMesh { Size = new Vector3(0.18f, 0.07f, 0.055f) },
                     Vector3.Up * 0.105f, hunterTool);
                 break;
         }

@@ -66,8 +66,8 @@ public partial class GameRoot
             var site = route.Sites.Single(candidate => candidate.Kind == kind);
             int destinationFloor = site.Floor;
             // On the rail depot variant the dock manifest desk target moves along +Y by
-            // ScareHoldAfterImpact, so the survivor waits beside the desk and not on it.
-            var destination = RailDepotCaseRules.Applies(state) && kind == ObservatoryCaseSiteKind.DomeExit ? site.Position + Vector2.UnitY * ScareHoldAfterImpact : site.Position;
+            // 0.30, so the survivor waits beside the desk and not on it.
+            var destination = RailDepotCaseRules.Applies(state) && kind == ObservatoryCaseSiteKind.DomeExit ? site.Position + Vector2.UnitY * 0.30f : site.Position;
             var hunter = state.Actors.Values.Single(candidate => candidate.Team == Team.Haunted);
             var toHunter = hunter.Position - actor.Position;
             double distanceSquared = toHunter.LengthSquared();
@@ -232,7 +232,7 @@ public partial class GameRoot
             // Breath is held only while the hunter is in view and stamina is above a threshold.
             // The threshold is lower once breath holding has already started, so the survivor
             // keeps holding longer after it begins.
-            var command = idle with { Crouch = true, HoldBreath = seesHunter && actor.Stamina > (actor.IsHoldingBreath ? RailTrainApproachDistance : 70) };
+            var command = idle with { Crouch = true, HoldBreath = seesHunter && actor.Stamina > (actor.IsHoldingBreath ? 35f : 70) };
             var toHunter = hunter.Position - actor.Position;
             double distanceSquared = toHunter.LengthSquared();
             if (seesHunter && hunter.CanAct && distanceSquared <= 16 && TryRetreat(state, actor, toHunter, out var retreat))

@@ -41,7 +41,7 @@ namespace HorrorTag.Godot
                     // effect for all later draw calls.
                     DrawSetTransform(Vector2.Zero);
                     if(spinning)DrawLine(center+new Vector2(-54,-32),center+new Vector2(54,-14),new Color(.92F,.83F,.59F,.20F),4,true);}
-                DrawLine(new Vector2(120,236),new Vector2(567,236),new Color(.53F,.24F,.18F,ScareHoldAfterImpact),1.4F);
+                DrawLine(new Vector2(120,236),new Vector2(567,236),new Color(.53F,.24F,.18F,0.30f),1.4F);
                 DrawColoredPolygon([new Vector2(114,227),new Vector2(130,236),new Vector2(114,245)],BrightBrass);
                 DrawColoredPolygon([new Vector2(572,227),new Vector2(556,236),new Vector2(572,245)],BrightBrass);
                 DrawStyleBox(_glass,new Rect2(143,355,397,56));DrawRect(new Rect2(242,367,203,7),new Color("#0a0a09"));

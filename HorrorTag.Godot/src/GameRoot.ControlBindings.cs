@@ -17,9 +17,9 @@ public partial class GameRoot
         var root = new Node3D { Name = "HauntSeal" };
         leaf.AddChild(root);
         var stone = MakeMaterial(new Color("#34302b"), 0, null, 1, 0.69f, 0.66f);
-        var rune = MakeMaterial(new Color("#574c3d"), 0, null, 1, 0.61f, FloorTransitionSeconds);
+        var rune = MakeMaterial(new Color("#574c3d"), 0, null, 1, 0.61f, 0.72f);
         var rust = MakeMaterial(new Color("#5c5447"), 0.16f, null, 1, 0.51f, 0);
-        var ember = MakeMaterial(new Color("#c9b39b"), 0.47f, null, 1, LimbStance, 0);
+        var ember = MakeMaterial(new Color("#c9b39b"), 0.47f, null, 1, 0.6f, 0);
         var hoop = new CylinderMesh { TopRadius = 0.165f, BottomRadius = 0.178f, Height = 0.022f, RadialSegments = 8, Rings = 1 };
         var ring = new TorusMesh { InnerRadius = 0.083f, OuterRadius = 0.1f, Rings = 16, RingSegments = 6 };
         var boss = new SphereMesh { Radius = 0.09f, Height = 0.18f, RadialSegments = 16, Rings = 8 };
@@ -32,7 +32,7 @@ public partial class GameRoot
         {
             // The two faces sit 0.124 on either side of the door leaf along its cross axis. The
             // far face is turned by π so both faces point outward.
-            var face = new Node3D { Position = cross * (0.124f * side) + Vector3.Up * ManorAmbientEnergy, Rotation = new Vector3(0, yaw + (side < 0 ? Mathf.Pi : 0), 0) };
+            var face = new Node3D { Position = cross * (0.124f * side) + Vector3.Up * 0.17f, Rotation = new Vector3(0, yaw + (side < 0 ? Mathf.Pi : 0), 0) };
             root.AddChild(face);
             AddPrimitive(face, hoop, Vector3.Back * 0.010f, stone, new Vector3(0.79f, 1, 1.18f), faceRotation);
             AddPrimitive(face, ring, Vector3.Back * 0.027f, rune, null, faceRotation);
@@ -40,7 +40,7 @@ public partial class GameRoot
             AddPrimitive(face, dot, new Vector3(0, 0.154f, 0.020f), rune, new Vector3(1, 1, 0.42f));
             AddPrimitive(face, dot, new Vector3(0, -0.154f, 0.020f), rune, new Vector3(1, 1, 0.42f));
             // The three fissures chain end to start into one crack.
-            AddSealFissure(face, new Vector2(-0.037f, ScareBlackoutBlend), new Vector2(0.0060f, 0.012f), 0.005500f, ember);
+            AddSealFissure(face, new Vector2(-0.037f, 0.055f), new Vector2(0.0060f, 0.012f), 0.005500f, ember);
             AddSealFissure(face, new Vector2(0.0060f, 0.012f), new Vector2(-0.013f, -0.030f), 0.0075f, ember);
             AddSealFissure(face, new Vector2(-0.013f, -0.030f), new Vector2(0.041f, -0.061f), 0.0050f, ember);
         }

@@ -151,7 +151,7 @@ public partial class GameRoot
         camera.LookAtFromPosition(new(0, 1.62f, 3.5f), new(0, 1.2f, -3.15f), Vector3.Up);
         Node3D beam = CreateCarriedBeam(true);
         camera.AddChild(beam);
-        var flashlight = new CheckButton { Text = "Preview flashlight", Position = new(930, 319), Size = new(185, RailTrainApproachDistance), ButtonPressed = true };
+        var flashlight = new CheckButton { Text = "Preview flashlight", Position = new(930, 319), Size = new(185, 35f), ButtonPressed = true };
         flashlight.AddThemeColorOverride("font_color", new("#c4bba4"));
         flashlight.AddThemeFontSizeOverride("font_size", 14);
         _settingsPanel.AddChild(flashlight);
@@ -211,13 +211,13 @@ public partial class GameRoot
         AddDoorStops(landing, doorState, woodFloor);
         foreach (float side in new[] { -1f, 1f })
         {
-            RoomBox(new(-2.78f + side * 1.08f, 1.51f, -1.64f), new(0.19f, 3.03f, WraithLandingPoseSeconds), walnut);
+            RoomBox(new(-2.78f + side * 1.08f, 1.51f, -1.64f), new(0.19f, 3.03f, 0.42f), walnut);
         }
         RoomBox(new(-2.78f, 2.99f, -1.64f), new(2.35f, 0.19f, 0.45f), walnut);
         RoomBox(new(-2.78f, 3.29f, -1.64f), new(2.35f, 0.39f, 0.24f), wallpaper);
         RoomBox(new(-4.24f, 1.73f, -1.64f), new(0.68f, 3.46f, 0.23f), wallpaper);
         // A scanned cabinet and a representative staircase occupy the same landing.
-        AddScannedModel(landing, "GothicCabinet_01", new(2.83f, 0, -2.12f), new(1.41f, 2.35f, RailTrainStopAt), -0.14f, "HidingCabinet");
+        AddScannedModel(landing, "GothicCabinet_01", new(2.83f, 0, -2.12f), new(1.41f, 2.35f, 0.86f), -0.14f, "HidingCabinet");
         AddStaircaseVisual(landing, new StaircaseState
             { Id = 1, Position = new(0, -3.12f), LowerFloor = 0, UpperFloor = 1 }, woodFloor);
     }
@@ -482,7 +482,7 @@ public partial class GameRoot
         // used when none is returned.
         if (RecordedDoorContact(foley, contact.Incident.Tick) is { } source)
         {
-            var origin = foley == DoorFoley.Open ? AcousticOrigin(propagation, visual.Hinge.Position + Vector3.Up * ListeningOnset) : contactPosition;
+            var origin = foley == DoorFoley.Open ? AcousticOrigin(propagation, visual.Hinge.Position + Vector3.Up * 1.1f) : contactPosition;
             float trim = foley switch
             {
                 DoorFoley.Slam => -1f,
@@ -501,10 +501,10 @@ public partial class GameRoot
                 break;
             case DoorContactKind.Close:
                 PlaySpatialContactSound(_doorSoftCatch ?? (_doorSoftCatch = HorrorAudio.DoorSoftCatch()), contactPosition, bus, -12 - loss, pitch);
-                PlaySpatialContactSound(_doorCloseStream, contactPosition, bus, -2 - loss, pitch * 1.16f, HunterShinLength);
+                PlaySpatialContactSound(_doorCloseStream, contactPosition, bus, -2 - loss, pitch * 1.16f, 0.43f);
                 break;
             case DoorContactKind.Open:
-                PlaySpatialContactSound(_doorOpenStream, AcousticOrigin(propagation, visual.Hinge.Position + Vector3.Up * ListeningOnset), bus, -2 - loss, pitch * 1.07f, 0.125f);
+                PlaySpatialContactSound(_doorOpenStream, AcousticOrigin(propagation, visual.Hinge.Position + Vector3.Up * 1.1f), bus, -2 - loss, pitch * 1.07f, 0.125f);
                 break;
             default:
                 PlaySpatialContactSound(_lockStream, contactPosition, bus, -3 - loss, pitch * 1.03f, 0.4f);

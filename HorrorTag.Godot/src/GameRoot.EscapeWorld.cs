@@ -188,7 +188,7 @@ public partial class GameRoot : Node3D
 		{
 			AddPrimitive(bolt, new BoxMesh { Size = new Vector3(0.28f, 0.09f, 0.045f) },
 				new Vector3(latchSide * 0.84f, 0.1f, side * 0.12f), iron);
-			AddPrimitive(retractedPins, new BoxMesh { Size = new Vector3(WraithMouthLine, 0.025f, 0.025f) },
+			AddPrimitive(retractedPins, new BoxMesh { Size = new Vector3(0.31f, 0.025f, 0.025f) },
 				new Vector3(latchSide * 0.89f, 0.1f, side * 0.16f), iron);
 			AddPrimitive(crossbar, new BoxMesh { Size = new Vector3(2.02f, 0.15f, 0.09f) },
 				new Vector3(0f, 0.18f, side * 0.15f), pinMaterial);

@@ -109,7 +109,7 @@ public partial class GameRoot
 
         StandardMaterial3D steel = MakeMaterial(new Color("#413b31"), 0f, null, 1f, 0.75f, 0.57f);
         StandardMaterial3D wornIron = MakeMaterial(new Color("#655444"), 0f, null, 1f, 0.67f,
-            TagReactionSeconds);
+            0.62f);
         StandardMaterial3D grip = MakeMaterial(new Color("#ac8758"), 0f, null, 1f, 0.59f, 0.53f);
         Vector3 position = SpatialPosition(door.Position, door.Floor, 0f);
         var root = new Node3D
@@ -130,14 +130,14 @@ public partial class GameRoot
         {
             Cage(new Vector3(bar * 0.162f, 1.435f, 0f), new Vector3(0.053f, 2.84f, 0.079f));
         }
-        foreach (float y in new[] { ManorAmbientEnergy, RailTrainStopAt, 1.96f, 2.69f })
+        foreach (float y in new[] { 0.17f, 0.86f, 1.96f, 2.69f })
         {
             Cage(new Vector3(0f, y, 0f), new Vector3(2.07f, 0.092f, 0.106f));
         }
         foreach (float side in new[] { -1f, 1f })
         {
             Cage(new Vector3(side * 1.004f, 1.44f, 0f),
-                new Vector3(0.076f, DoorLeafHeight, 0.11f));
+                new Vector3(0.076f, 2.86f, 0.11f));
         }
         // All bars, rails and posts share one box mesh and are drawn as a single MultiMesh. Each
         // part's size comes from its scaled transform.
@@ -155,7 +155,7 @@ public partial class GameRoot
             Name = "LockedGrate", Multimesh = multimesh, MaterialOverride = steel,
         };
         root.AddChild(grille);
-        AddPrimitive(grille, new BoxMesh { Size = new Vector3(ScareHoldAfterImpact, 0.23f, 0.15f) }, Vector3.Up * 1.4f,
+        AddPrimitive(grille, new BoxMesh { Size = new Vector3(0.30f, 0.23f, 0.15f) }, Vector3.Up * 1.4f,
             wornIron, name: "DeadboltCarrier");
         ShortcutLever leverI = CreateLever(first, "I", steel, wornIron, grip, door, grate);
         ShortcutLever leverII = CreateLever(second, "II", steel, wornIron, grip, door, grate);
@@ -219,11 +219,11 @@ public partial class GameRoot
         _caseBriefing.Name = "CaseBriefing";
         AddMenuRule(dossierPanel, new Vector2(27f, 199f), new Vector2(578f, 1f));
         _mainEvidenceHeading = OnlineText(dossierPanel, "", new Vector2(27f, 214f),
-            new Vector2(560f, 25f), MaxSpatialFootstepEmitters);
+            new Vector2(560f, 25f), 15);
         _mainEvidence = OnlineText(dossierPanel, "", new Vector2(27f, 241f), new Vector2(574f, 46f), 17);
         _mainEvidence.Name = "MainCaseEvidence";
         _alternateEvidenceHeading = OnlineText(dossierPanel, "", new Vector2(27f, 295f),
-            new Vector2(560f, 25f), MaxSpatialFootstepEmitters);
+            new Vector2(560f, 25f), 15);
         _alternateEvidence = OnlineText(dossierPanel, "", new Vector2(27f, 323f), new Vector2(574f, 46f), 17);
         _alternateEvidence.Name = "AlternateCaseEvidence";
         _investigateCase = OnlineButton(dossierPanel, "INVESTIGATE", new Vector2(26f, 383f),
@@ -244,12 +244,12 @@ public partial class GameRoot
         OnlineButton(_evidenceRoom, "PLAY SOLO", new Vector2(748f, 323f), new Vector2(214f, 44f), PlayArchivedCase);
         OnlineButton(_evidenceRoom, "HOST PRIVATE", new Vector2(976f, 323f), new Vector2(214f, 44f),
             async () => await HostArchivedCase());
-        _archiveStatus = OnlineText(_evidenceRoom, "", new Vector2(748f, 375f), new Vector2(442f, 57f), MaxSpatialFootstepEmitters);
+        _archiveStatus = OnlineText(_evidenceRoom, "", new Vector2(748f, 375f), new Vector2(442f, 57f), 15);
         AddMenuRule(_evidenceRoom, new Vector2(748f, 445f), new Vector2(442f, 1f));
         _evidenceBalance = OnlineText(_evidenceRoom, "", new Vector2(748f, 464f), new Vector2(442f, 40f), 18);
         _evidenceBalance.Name = "EvidenceCredits";
         OnlineText(_evidenceRoom, "Spend earned credits on outfits and gear.",
-            new Vector2(748f, 507f), new Vector2(442f, RailTrainApproachDistance), 17);
+            new Vector2(748f, 507f), new Vector2(442f, 35f), 17);
         var wardrobe = new Button
         {
             Name = "EvidenceWardrobe", Text = "OPEN WARDROBE",

@@ -88,8 +88,8 @@ public partial class GameRoot : Node3D
             var font = ThemeDB.FallbackFont;
             var title = ManorFloorName(_shownFloor);
             if (_shownFloor == _floor && _room is { } currentRoom) title += "  ·  " + GameText(currentRoom.Name);
-            DrawString(font, new Vector2(11, RadarRange), title, HorizontalAlignment.Left, -1, 12, Ink);
-            var area = new Rect2(10, MotifSpaceBetweenPhrases, Size.X - RadarRange, Size.Y - 40);
+            DrawString(font, new Vector2(11, 20f), title, HorizontalAlignment.Left, -1, 12, Ink);
+            var area = new Rect2(10, 30f, Size.X - 20f, Size.Y - 40);
             var nearby = _guidance == NavigationAid.Nearby;
             var explored = _guidance == NavigationAid.Explored;
             var center = area.GetCenter();
@@ -161,7 +161,7 @@ public partial class GameRoot : Node3D
                     diagram.Position + Vector2.One * 4, diagram.End - Vector2.One * 4);
                 // Markers closer than this squared distance to one already drawn are skipped, so
                 // the first hint in list order wins a crowded spot.
-                if (drawn.Any(drawn => drawn.DistanceSquaredTo(point) < NearbyMapRadius)) continue;
+                if (drawn.Any(drawn => drawn.DistanceSquaredTo(point) < 12f)) continue;
                 drawn.Add(point);
                 DrawColoredPolygon([point + Vector2.Up * 4, point + Vector2.Right * 4, point + Vector2.Down * 4, point + Vector2.Left * 4], gold);
                 var label = hint.Kind switch
@@ -244,7 +244,7 @@ public partial class GameRoot : Node3D
             var mid = bounds.GetCenter();
             // The caption band's far edge from the center is the room's vertical offset plus up to
             // half its height; if that reaches the radius, no caption fits.
-            var vertical = MathF.Abs(mid.Y - center.Y) + MathF.Min(bounds.Size.Y * 0.5f, NearbyMapRadius);
+            var vertical = MathF.Abs(mid.Y - center.Y) + MathF.Min(bounds.Size.Y * 0.5f, 12f);
             if (vertical >= radius) return;
             // Width is the half-chord at that height minus the horizontal offset, then capped at
             // half the room width, so the caption stays inside both the circle and the room.
@@ -257,9 +257,9 @@ public partial class GameRoot : Node3D
         private void DrawRoomCaption(Font font, Rect2 bounds, string title)
         {
             var width = bounds.Size.X - 5;
-            // Captions need at least NearbyMapRadius pixels of width and 11 of height; a second
+            // Captions need at least 12 pixels of width and 11 of height; a second
             // line is allowed only when the box is at least 22 high.
-            if (width < NearbyMapRadius || bounds.Size.Y < 11) return;
+            if (width < 12f || bounds.Size.Y < 11) return;
             var lines = new List<string> { "" };
             foreach (var word in title.Split(' '))
             {

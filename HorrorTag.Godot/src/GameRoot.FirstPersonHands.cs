@@ -221,9 +221,9 @@ public partial class GameRoot : Node3D
             _ => (0.42f, 0.58f)
         };
         // The hand eases in over the progress range 0 to enter and eases out from recover to 1. A
-        // shove uses InspectionReactionSeconds as its end point instead of 1.
+        // shove uses 0.9 as its end point instead of 1.
         float phase = Mathf.SmoothStep(0, enter, progress)
-            * (1 - Mathf.SmoothStep(recover, _handGesture == HandGesture.Shove ? InspectionReactionSeconds : 1f, progress));
+            * (1 - Mathf.SmoothStep(recover, _handGesture == HandGesture.Shove ? 0.9f : 1f, progress));
         phase *= shake;
         float pulse = Mathf.SmoothStep(0.33f, 0.64f, progress);
         var holdingPose = _handGesture == HandGesture.SlideUnderBed
@@ -252,7 +252,7 @@ public partial class GameRoot : Node3D
             HandGesture.ReceiveRelic => new Vector3(1.15f, -0.39f, -0.38f) * phase,
             HandGesture.Revive => new Vector3(0.86f - pulse * 0.27f, 0.1f, -0.24f) * phase,
             HandGesture.SlideUnderBed => new Vector3(0.92f, 0.08f, -0.14f) * phase,
-            _ => new Vector3(ListeningReactionSeconds * phase, 0.2f + pulse * 0.49f, (-0.26f + pulse * 0.41f) * phase)
+            _ => new Vector3(0.78f * phase, 0.2f + pulse * 0.49f, (-0.26f + pulse * 0.41f) * phase)
         };
     }
     static Node3D BuildFirstPersonArm(PlayerAppearance appearance, bool gripping)

@@ -16,13 +16,13 @@ public partial class GameRoot : Node3D
         // bottom.
         f.Shell(porcelain, new Vector3(0, 0, 0.105f), 0.86f,
             new(0, 0.32f, 0.33f), new(0.047f, 0.317f, 0.355f), new(0.1f, 0.236f, 0.258f),
-            new(0.2f, 0.283f, ScareHoldAfterImpact), new(ScareHoldAfterImpact, 0.438f, 0.375f),
+            new(0.2f, 0.283f, 0.30f), new(0.30f, 0.438f, 0.375f),
             new(0.433f, 0.472f, 0.39f), new(0.457f, 0.46f, 0.383f), new(0.457f, 0.362f, 0.295f),
-            new(0.405f, 0.34f, ServiceLiftPlaqueDepth), new(ScareHoldAfterImpact, 0.18f, 0.152f),
+            new(0.405f, 0.34f, 0.27f), new(0.30f, 0.18f, 0.152f),
             new(0.255f, 0.001f, 0.001f));
-        f.Ring(woodwork, new Vector3(0, 0.463f, 0.105f), new Vector3(0.874f, 0.034f, FloorTransitionSeconds));
+        f.Ring(woodwork, new Vector3(0, 0.463f, 0.105f), new Vector3(0.874f, 0.034f, 0.72f));
         f.Cylinder(FixtureEnamel("#545e55"), new Vector3(0, 0.296f, 0.102f), new Vector3(0.35f, 0.01f, 0.294f));
-        f.Box(porcelain, new Vector3(0, 0.694f, -0.33f), new Vector3(0.94f, 0.348f, ScareHoldAfterImpact));
+        f.Box(porcelain, new Vector3(0, 0.694f, -0.33f), new Vector3(0.94f, 0.348f, 0.30f));
         f.Box(porcelain, new Vector3(0f, 0.884f, -0.33f), new Vector3(1f, 0.052f, 0.33f));
         f.Pipe(chrome, new(0, 0.515f, -0.385f), new Vector3(0, 0.272f, -0.385f), 0.029f);
         f.Pipe(chrome, new Vector3(0, 0.272f, -0.385f), new Vector3(0, 0.269f, -0.096f), 0.029f);
@@ -35,10 +35,10 @@ public partial class GameRoot : Node3D
         var legs = FixtureOak(new Color("#654b38"));
         var steel = FixtureMetal("#3d4541", 0.7f);
         f.Box(oakTop, new Vector3(0, 0.925f, 0), new Vector3(1f, 0.12f, 1f));
-        f.Box(legs, new Vector3(0, 0.76f, -0.014f), new Vector3(CupboardPullTime, 0.24f, 0.83f));
+        f.Box(legs, new Vector3(0, 0.76f, -0.014f), new Vector3(0.91f, 0.24f, 0.83f));
         f.Box(legs, new Vector3(0, 0.208f, -0.01f), new Vector3(0.94f, 0.054f, 0.8f));
         // Two x positions and two z positions give the four legs.
-        foreach (var x in new[] { -0.43f, HunterShinLength })
+        foreach (var x in new[] { -0.43f, 0.43f })
         {
             foreach (var z in new[] { -0.38f, 0.38f })
             {
@@ -46,12 +46,12 @@ public partial class GameRoot : Node3D
             }
         }
         // A bench vice, fixed to the working end, with a stop and two jaw faces.
-        f.Box(steel, new Vector3(0.33f, 1.025f, ScareHoldAfterImpact), new Vector3(0.18f, 0.092f, 0.23f));
-        f.Box(steel, new Vector3(0.33f, 1.121f, 0.237f), new Vector3(ManorAmbientEnergy, 0.129f, 0.08f));
-        f.Box(steel, new Vector3(0.33f, 1.121f, 0.371f), new Vector3(ManorAmbientEnergy, 0.129f, 0.08f));
+        f.Box(steel, new Vector3(0.33f, 1.025f, 0.30f), new Vector3(0.18f, 0.092f, 0.23f));
+        f.Box(steel, new Vector3(0.33f, 1.121f, 0.237f), new Vector3(0.17f, 0.129f, 0.08f));
+        f.Box(steel, new Vector3(0.33f, 1.121f, 0.371f), new Vector3(0.17f, 0.129f, 0.08f));
         f.Pipe(FixtureMetal("#74766b", 0.58f), new Vector3(0.225f, 1.032f, 0.424f), new Vector3(0.425f, 1.07f, 0.424f), 0.012f);
         // A carver or blade resting at the far end of the bench.
-        f.Box(FixtureMetal("#595745", 0.58f), new Vector3(-0.23f, 1.011f, -0.15f), new Vector3(0.26f, ScareBlackoutBlend, 0.24f));
+        f.Box(FixtureMetal("#595745", 0.58f), new Vector3(-0.23f, 1.011f, -0.15f), new Vector3(0.26f, 0.055f, 0.24f));
     }
 
     static void BuildMetalShelf(FixtureModel f)
@@ -71,20 +71,20 @@ public partial class GameRoot : Node3D
         }
         // The steel shelf and its slat share each height; the slat sits 0.037 above, just clear of
         // the 0.046 steel.
-        foreach (var y in new[] { ManorAmbientEnergy, 0.73f, 1.31f, 1.84f })
+        foreach (var y in new[] { 0.17f, 0.73f, 1.31f, 1.84f })
         {
             f.Box(steel, new Vector3(0, y, 0), new Vector3(0.99f, 0.046f, 1f));
-            f.Box(slat, new Vector3(0, y + 0.037f, 0), new Vector3(0.89f, 0.028f, RailTrainStopAt));
+            f.Box(slat, new Vector3(0, y + 0.037f, 0), new Vector3(0.89f, 0.028f, 0.86f));
         }
         // The two pipes cross as an X brace across the back.
         f.Pipe(steel, new Vector3(-0.45f, 0.21f, -0.455f), new Vector3(0.45f, 1.83f, -0.455f), 0.018f);
         f.Pipe(steel, new Vector3(0.45f, 0.21f, -0.455f), new Vector3(-0.45f, 1.83f, -0.455f), 0.018f);
         // Ledger cards tied to the lower shelf uprights.
-        f.Box(slat, new Vector3(-0.24f, 0.355f, -0.055f), new Vector3(0.4f, ServiceLiftPlaqueDepth, 0.66f));
+        f.Box(slat, new Vector3(-0.24f, 0.355f, -0.055f), new Vector3(0.4f, 0.27f, 0.66f));
         f.Box(slat, new Vector3(0.22f, 0.833f, -0.16f), new Vector3(0.32f, 0.11f, 0.54f));
         // A gas can and a campstove on the bottom shelf.
         var canCol = FixtureMetal("#69634e", 0.68f);
-        f.Cylinder(canCol, new Vector3(-0.25f, ServiceLiftPlaqueHeight, -0.12f), new Vector3(0.16f, 0.219f, WraithMouthLine));
+        f.Cylinder(canCol, new Vector3(-0.25f, 1.47f, -0.12f), new Vector3(0.16f, 0.219f, 0.31f));
         f.Cylinder(canCol, new Vector3(-0.057f, 1.435f, -0.11f), new Vector3(0.15f, 0.151f, 0.28f));
     }
 
@@ -97,9 +97,9 @@ public partial class GameRoot : Node3D
         // Top lid and the low fascia face the lit room.
         f.Box(chrome, new Vector3(0, 0.876f, 0.436f), new Vector3(0.96f, 0.116f, 0.066f));
         f.Cylinder(drum, new Vector3(0, 0.484f, 0.432f), new Vector3(0.64f, 0.065f, 0.597f), Vector3.Right * Mathf.Pi / 2);
-        f.Ring(chrome, new Vector3(0, 0.484f, 0.46f), new Vector3(FloorTransitionSeconds, 0.065f, 0.664f), Vector3.Right * Mathf.Pi / 2);
+        f.Ring(chrome, new Vector3(0, 0.484f, 0.46f), new Vector3(0.72f, 0.065f, 0.664f), Vector3.Right * Mathf.Pi / 2);
         f.Box(chrome, new Vector3(0.351f, 0.494f, 0.477f), new Vector3(0.085f, 0.085f, 0.037f));
-        f.Box(enamel, new Vector3(-0.27f, 0.879f, 0.476f), new Vector3(WraithMouthLine, 0.06f, 0.026f));
+        f.Box(enamel, new Vector3(-0.27f, 0.879f, 0.476f), new Vector3(0.31f, 0.06f, 0.026f));
         f.Cylinder(drum, new Vector3(0.26f, 0.88f, 0.484f), new Vector3(0.13f, 0.028f, 0.086f), Vector3.Right * Mathf.Pi / 2);
         // Copper supply pipes at the back.
         f.Pipe(FixtureMetal("#6e5141", 0.58f), new Vector3(-0.25f, 0.95f, -0.43f), new Vector3(-0.25f, 1.22f, -0.43f), 0.023f);
@@ -116,16 +116,16 @@ public partial class GameRoot : Node3D
         var lens = FixtureEnamel("#604038");
         // The body profile closes to a point at the rear.
         f.Shell(paint, Vector3.Zero, 0.56f,
-            new(0.26f, 0.369f, 0.441f), new(WraithMouthLine, 0.443f, 0.478f), new(0.52f, 0.497f, 0.484f),
-            new(0.75f, 0.477f, 0.468f), new(CupboardPullTime, 0.423f, 0.425f), new(0.937f, 0.405f, 0.404f),
+            new(0.26f, 0.369f, 0.441f), new(0.31f, 0.443f, 0.478f), new(0.52f, 0.497f, 0.484f),
+            new(0.75f, 0.477f, 0.468f), new(0.91f, 0.423f, 0.425f), new(0.937f, 0.405f, 0.404f),
             new(0.99f, 0.001f, 0.001f));
         // The glazing sits 0.035 back from the body shell.
         f.Shell(glazing, new Vector3(0, 0, -0.035f), 0.58f,
             new(0.905f, 0.372f, 0.221f), new(0.99f, 0.375f, 0.22f), new(1.37f, 0.303f, 0.145f),
             new(1.49f, 0.271f, 0.128f), new(1.516f, 0.001f, 0.001f));
-        f.Shell(paint, new Vector3(0, 0, -0.038f), FloorTransitionSeconds,
+        f.Shell(paint, new Vector3(0, 0, -0.038f), 0.72f,
             new(1.432f, 0.282f, 0.139f), new(1.461f, 0.287f, 0.143f), new(1.523f, 0.254f, 0.126f),
-            new(BenchmarkDoorApproach, 0.12f, 0.064f), new(1.557f, 0.001f, 0.001f));
+            new(1.55f, 0.12f, 0.064f), new(1.557f, 0.001f, 0.001f));
         f.Pipe(paint, new Vector3(0, 1.448f, 0.096f), new Vector3(0, 0.99f, 0.186f), 0.015f);
         // i takes only -1 and 1, mirroring every part in the loop to both sides of the car.
         for (var i = -1f; i <= 1f; i += 2f)
@@ -234,7 +234,7 @@ public partial class GameRoot : Node3D
                 DressFoldedLinen(f, new Vector3(-0.19f, 0.98f, 0.095f), new Vector2(0.39f, 0.52f), cupboardColor, 3);
                 var lift = FixtureMetal("#6f755e", 0.79f);
                 f.Box(lift, new Vector3(0.265f, 1.091f, -0.168f), new Vector3(0.2f, 0.22f, 0.34f));
-                f.Box(lift, new Vector3(0.265f, RailBoardingGateHalfWidth, -0.168f), new Vector3(0.22f, 0.024f, 0.36f));
+                f.Box(lift, new Vector3(0.265f, 1.21f, -0.168f), new Vector3(0.22f, 0.024f, 0.36f));
                 break;
             case HousePropKind.KitchenCounter:
                 var plate = FixtureMetal("#363733", 0.8f);
@@ -363,7 +363,7 @@ public partial class GameRoot : Node3D
         // The window and listener share the listener's floor, so loss comes only from doors and
         // walls in between.
         var propagation = AcousticRules.Propagation(
-            state.House, local.Floor, local.Position, local.Floor, source, RailTrainApproachDistance);
+            state.House, local.Floor, local.Position, local.Floor, source, 35f);
         if (!propagation.IsAudible)
         {
             return;

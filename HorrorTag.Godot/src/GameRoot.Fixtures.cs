@@ -75,7 +75,7 @@ public partial class GameRoot
                     Name = "FixtureDressing",
                     Multimesh = multimesh,
                     MaterialOverride = material,
-                    VisibilityRangeEnd = NearbyMapRadius,
+                    VisibilityRangeEnd = 12f,
                 });
             }
         }
@@ -112,11 +112,11 @@ public partial class GameRoot
             surface.Begin(Mesh.PrimitiveType.Triangles);
             for (var ring = 0; ring < profile.Length; ring++)
             {
-                // Sector runs to DomeSectors inclusive, so the seam vertex is duplicated with U =
+                // Sector runs to 40 inclusive, so the seam vertex is duplicated with U =
                 // 1 and the texture does not wrap back to 0 across the last quad.
-                for (var sector = 0; sector <= DomeSectors; sector++)
+                for (var sector = 0; sector <= 40; sector++)
                 {
-                    var u = sector / (float)DomeSectors;
+                    var u = sector / 40f;
                     var angle = u * MathF.PI * 2f;
                     var gamma = RoundedAxis(MathF.Sin(angle), rounding) * profile[ring].Y;
                     var beta = RoundedAxis(MathF.Cos(angle), rounding) * profile[ring].Z;
@@ -128,12 +128,12 @@ public partial class GameRoot
             }
             for (var ring = 0; ring < profile.Length - 1; ring++)
             {
-                for (var sector = 0; sector < DomeSectors; sector++)
+                for (var sector = 0; sector < 40; sector++)
                 {
-                    // Each ring stores DomeSectors + 1 vertices, so b is the same sector on the
+                    // Each ring stores 41 vertices, so b is the same sector on the
                     // next ring and every quad is split into two triangles.
-                    var a = ring * (DomeSectors + 1) + sector;
-                    var b = a + DomeSectors + 1;
+                    var a = ring * 41 + sector;
+                    var b = a + 41;
                     surface.AddIndex(a);
                     surface.AddIndex(b);
                     surface.AddIndex(a + 1);

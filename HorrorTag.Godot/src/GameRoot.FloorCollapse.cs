@@ -25,7 +25,7 @@ public partial class GameRoot : Node3D
             root,
             new CylinderMesh
             {
-                Height = ServiceLiftPlaqueDepth,
+                Height = 0.27f,
                 TopRadius = 0.023f,
                 BottomRadius = 0.023f,
                 RadialSegments = 10,
@@ -55,8 +55,8 @@ public partial class GameRoot : Node3D
         };
         var gradient = new GradientTexture2D
         {
-            Width = MaxVisibleSprintTracks,
-            Height = MaxVisibleSprintTracks,
+            Width = 48,
+            Height = 48,
             Fill = GradientTexture2D.FillEnum.Radial,
             FillFrom = new Vector2(0.5f, 0.5f),
             FillTo = new Vector2(1.0f, 0.5f),
@@ -334,12 +334,12 @@ public partial class GameRoot : Node3D
             if (collapse.Stage == FloorCollapseStage.Bending)
             {
                 board.Position += Vector3.Down * (0.035f + progress * 0.075f);
-                board.Rotation = new Vector3(0.0f, 0.0f, side * progress * ScareBlackoutBlend);
+                board.Rotation = new Vector3(0.0f, 0.0f, side * progress * 0.055f);
             }
             else if (collapse.Stage == FloorCollapseStage.Cracking)
             {
                 board.Position += Vector3.Down * (0.11f + progress * 0.04f);
-                board.Rotation = new Vector3(side * progress * 0.035f, 0.0f, side * (ScareBlackoutBlend + progress * 0.07f));
+                board.Rotation = new Vector3(side * progress * 0.035f, 0.0f, side * (0.055f + progress * 0.07f));
             }
             else if (collapse.Stage == FloorCollapseStage.Breaking)
             {
@@ -378,7 +378,7 @@ public partial class GameRoot : Node3D
             // arc downward into the hole.
             debris.Position = new Vector3(
                 Mathf.Cos(angle) * radius,
-                0.12f + (opening ? progress * WraithLandingPoseSeconds - progress * progress * 1.45f : progress * 0.2f),
+                0.12f + (opening ? progress * 0.42f - progress * progress * 1.45f : progress * 0.2f),
                 Mathf.Sin(angle) * radius);
             debris.Rotation = new Vector3(angle * progress, angle, -angle * progress * 0.7f);
             // Odd indices are dust, which swells as it spreads. Even indices are splinters, which
@@ -400,7 +400,7 @@ public partial class GameRoot : Node3D
         visual.Sound.Stream = stage == FloorCollapseStage.Breaking ? _thunderSound!.Stream : _creakSound!.Stream;
         visual.Sound.PitchScale = stage switch
         {
-            FloorCollapseStage.Bending => TagReactionSeconds,
+            FloorCollapseStage.Bending => 0.62f,
             FloorCollapseStage.Cracking => 1.18f,
             _ => 0.74f,
         };
@@ -431,7 +431,7 @@ public partial class GameRoot : Node3D
             var phase = now * 0.045f;
             // Sway grows with fall progress, from 0.018 up to 0.073 at the bottom. _cameraShake
             // scales every offset, so zero removes the wobble but keeps the downward dip.
-            var scale = (0.018f + progress * ScareBlackoutBlend) * _cameraShake;
+            var scale = (0.018f + progress * 0.055f) * _cameraShake;
             return (new Vector3(
                 Mathf.Sin(phase) * scale,
                 -Mathf.Sin(progress * Mathf.Pi) * 0.14f,

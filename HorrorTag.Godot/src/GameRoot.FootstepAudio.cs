@@ -89,7 +89,7 @@ public partial class GameRoot
         // the pitch in seven steps of 0.035.
         if (incident.Kind == IncidentKind.FloorCreak && (incident.SourceActorId is not null || incident.TargetActorId is null))
         {
-            _creakSound.PitchScale = RailTrainStopAt + incident.Tick % 7 * 0.035f;
+            _creakSound.PitchScale = 0.86f + incident.Tick % 7 * 0.035f;
             _creakSound.VolumeDb = IncidentDb(incident, _creakSound, -6f);
             _creakSound.Play();
             return;
@@ -114,7 +114,7 @@ public partial class GameRoot
         }
         if (incident.Kind == IncidentKind.ToolUsed && incident.Detail == "FlashCharm")
         {
-            PlayInteraction(_matchStream, ShutterLiftTime, IncidentDb(incident, _interactionSound, -4f));
+            PlayInteraction(_matchStream, 1.14f, IncidentDb(incident, _interactionSound, -4f));
             return;
         }
         if (incident.Kind == IncidentKind.FloorChanged)
@@ -130,13 +130,13 @@ public partial class GameRoot
         if (incident.Kind == IncidentKind.LocationRevealed)
         {
             _creakSound.PitchScale = 1.65f;
-            _creakSound.VolumeDb = IncidentDb(incident, _creakSound, -4f, MotifSpaceBetweenPhrases);
+            _creakSound.VolumeDb = IncidentDb(incident, _creakSound, -4f, 30f);
             _creakSound.Play();
             return;
         }
         if (incident.Kind == IncidentKind.WatcherVanished)
         {
-            _creakSound.PitchScale = WraithLandingPoseSeconds;
+            _creakSound.PitchScale = 0.42f;
             _creakSound.VolumeDb = IncidentDb(incident, _creakSound, -16f, 22f);
             _creakSound.Play();
             return;
@@ -197,7 +197,7 @@ public partial class GameRoot
                         AcousticOrigin(propagation, worldPosition),
                         AcousticBus(propagation),
                         -8f - propagation.TotalLossDb,
-                        InspectionReactionSeconds + incident.Tick % 5 * 0.032f,
+                        0.9f + incident.Tick % 5 * 0.032f,
                         priority: false);
                 }
                 // Returns even when nothing played, so the flat clip never doubles a spatial take.
@@ -206,7 +206,7 @@ public partial class GameRoot
         }
 
         _floorboardSound.PitchScale = pitchBase + incident.Tick % 5 * 0.02f;
-        _floorboardSound.VolumeDb = FloorboardIncidentDb(incident, baseDb, RadarRange);
+        _floorboardSound.VolumeDb = FloorboardIncidentDb(incident, baseDb, 20f);
         _floorboardSound.Play();
     }
 
@@ -220,7 +220,7 @@ public partial class GameRoot
         var playingSurvivor = state.Phase == RoundPhase.Hunting && local.Team == Team.Hider
             && local.Condition is not (ActorCondition.Captured or ActorCondition.Escaped);
         var target = playingSurvivor
-            ? Mathf.Max(Mathf.Clamp(local.Fear / 190f, 0f, 1f), MathF.Max(_hunterProximity * ListeningReactionSeconds, _chaseMix))
+            ? Mathf.Max(Mathf.Clamp(local.Fear / 190f, 0f, 1f), MathF.Max(_hunterProximity * 0.78f, _chaseMix))
             : 0f;
         var rate = target > _tension ? 4.6f : 2.4f;
         // Frame-rate independent smoothing. With delta 1/60 and rate 4.6, each frame closes 1 -
@@ -299,7 +299,7 @@ public partial class GameRoot
             // Ramps to full over 1/165 s (about 6 ms), or 1/120 s in viscous mode, so the noise
             // burst does not click.
             var impact = MathF.Min(1f, t * impactDecay);
-            var impactTail = (body - dryAttack) * impact * MathF.Exp(-t * dryDecay) * FloorTransitionSeconds;
+            var impactTail = (body - dryAttack) * impact * MathF.Exp(-t * dryDecay) * 0.72f;
             // The damping layer starts after dryGain seconds, plus 2 ms per variation, which
             // staggers it from take to take.
             var deadening = MathF.Max(0f, t - dryGain - variation * 0.002f);
@@ -320,7 +320,7 @@ public partial class GameRoot
         // The lags are in samples, derived from milliseconds. At 48000 Hz, a non-stair step with
         // variation 0 has a 28 ms lag of 1344 samples.
         var firstLag = recording.MixRate * (stair ? 16 + variation * 2 : 28 + variation * 3) / 1000;
-        var secondLag = recording.MixRate * (stair ? MaxVisibleSprintTracks + variation : 73 + variation * 4) / 1000;
+        var secondLag = recording.MixRate * (stair ? 48 + variation : 73 + variation * 4) / 1000;
         var support = 0f;
         for (var sample = 0; sample < data.Length / 2; sample++)
         {
@@ -331,7 +331,7 @@ public partial class GameRoot
             var first = sample >= firstLag ? Sample(sample - firstLag) : 0f;
             var second = sample >= secondLag ? Sample(sample - secondLag) : 0f;
             var grounded = stair
-                ? current * 0.87f + support * ScareHoldAfterImpact + first * 0.13f + second * 0.07f
+                ? current * 0.87f + support * 0.30f + first * 0.13f + second * 0.07f
                 : current * 0.82f - support * 0.32f + first * 0.19f + second * 0.12f;
             BinaryPrimitives.WriteInt16LittleEndian(data.AsSpan(sample * 2, 2),
                 (short)(Math.Clamp(grounded, -1f, 1f) * short.MaxValue));
@@ -513,7 +513,7 @@ public partial class GameRoot
             AcousticOrigin(propagation, contact.Point),
             AcousticBus(propagation),
             (upperLanding ? -20f : -23f) - propagation.TotalLossDb,
-            upperLanding ? ListeningOnset : 0.87f,
+            upperLanding ? 1.1f : 0.87f,
             upperLanding ? 1.16f : 0.46f);
     }
 
@@ -578,8 +578,8 @@ public partial class GameRoot
         var (pitch, gain, stride) = actor.HunterArchetype switch
         {
             HunterArchetype.Mourner => (-0.06f, 2f, 1.03f),
-            HunterArchetype.Wraith => (0.04f, -9f, ShutterLiftTime),
-            HunterArchetype.Caretaker => (-0.11f, 3.5f, ListeningOnset),
+            HunterArchetype.Wraith => (0.04f, -9f, 1.14f),
+            HunterArchetype.Caretaker => (-0.11f, 3.5f, 1.1f),
             HunterArchetype.PorcelainDoll => (0.13f, -4f, 0.76f),
             _ => (0f, 0f, 1f)
         };
@@ -605,7 +605,7 @@ public partial class GameRoot
         EnsureBusEffect<AudioEffectLowPassFilter>(bus, () => new AudioEffectLowPassFilter
         {
             CutoffHz = cutoff,
-            Resonance = MinimumMouseSensitivity
+            Resonance = 0.1f
         });
     }
 }

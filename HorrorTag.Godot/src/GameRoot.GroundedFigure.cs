@@ -31,7 +31,7 @@ public partial class GameRoot
             {
                 // The divisor matches the 20 rows, so vertical runs from 0 at the shoulder (row 0)
                 // to 1 at the hem (row 20, 20 / 20).
-                var vertical = row / RadarRange;
+                var vertical = row / 20f;
                 var centreLine = panel.Shoulder.Lerp(panel.Hem, vertical);
                 var width = Mathf.Lerp(panel.TopWidth, panel.HemWidth, vertical);
                 for (var column = 0; column <= panelColumns; column++)
@@ -39,13 +39,13 @@ public partial class GameRoot
                     // The divisor matches the 12 columns, so horizontal spans 0 to 1 across the
                     // panel; the later (horizontal - 0.5) * 2 centres it so the edges sit at
                     // ±width.
-                    var horizontal = column / NearbyMapRadius;
+                    var horizontal = column / 12f;
                     var wave = MathF.Sin(((horizontal * MathF.PI * 2.0f * 2.7f) + (vertical * 1.7f)));
-                    var grain = MathF.Sin(horizontal * MathF.PI * 2.0f * 9.6f) * ManorAmbientEnergy;
+                    var grain = MathF.Sin(horizontal * MathF.PI * 2.0f * 9.6f) * 0.17f;
                     // Fray is weighted by vertical^8, so it stays near zero for most of the panel
                     // and only shows at the hem: at vertical 0.5 the factor is about 0.004, at 1.0
                     // it is 1.
-                    var frayed = panel.Fray * MathF.Pow(vertical, 8.0f) * (HunterShinLength + (0.34f * MathF.Sin((horizontal * 37.0f) + 1.0f)) +
+                    var frayed = panel.Fray * MathF.Pow(vertical, 8.0f) * (0.43f + (0.34f * MathF.Sin((horizontal * 37.0f) + 1.0f)) +
                         (0.18f * MathF.Sin(horizontal * 79.0f)));
                     tool.SetUV(new Vector2(horizontal, vertical));
                     tool.AddVertex(centreLine + new Vector3((horizontal - 0.5f) * width * 2.0f,
@@ -218,10 +218,10 @@ void fragment() {
             SculptShape.Garment);
         if (dress)
         {
-            AddSculpted(body, "MourningGown", "mourning-gown", WallSwitchHeight,
+            AddSculpted(body, "MourningGown", "mourning-gown", 1.38f,
             [
                 new Vector3(0.0f, 0.4f, 0.29f), new Vector3(0.19f, 0.35f, 0.25f),
-                new Vector3(0.48f, ServiceLiftPlaqueDepth, 0.18f), new Vector3(0.67f, 0.184f, 0.15f),
+                new Vector3(0.48f, 0.27f, 0.18f), new Vector3(0.67f, 0.184f, 0.15f),
                 new Vector3(1.0f, 0.223f, 0.15f)
             ], cloth, new Vector3(0.0f, -0.85f, 0.032f), folds: 0.037f, shape: SculptShape.Coat);
         }
@@ -258,7 +258,7 @@ void fragment() {
             }
             else
             {
-                AddSculpted(leg, "Trouser", "leg", CupboardPullTime,
+                AddSculpted(leg, "Trouser", "leg", 0.91f,
                 [
                     new Vector3(0.0f, 0.057f, 0.064f), new Vector3(0.25f, 0.075f, 0.075f),
                     new Vector3(0.47f, 0.069f, 0.079f), new Vector3(0.66f, 0.080f, 0.091f),
@@ -309,7 +309,7 @@ void fragment() {
                 var fanAngle = (1.5f - finger) * (wraith ? 0.14f : 0.065f);
                 if (wraith)
                 {
-                    var bend = new Vector3(ServiceLiftPlaqueDepth + (finger * 0.030f), 0.0f, fanAngle);
+                    var bend = new Vector3(0.27f + (finger * 0.030f), 0.0f, fanAngle);
                     var digit = AddSculpted(crawlingArm, "TaperedFinger", thumb ? "wraith-digit-short" : "wraith-digit",
                         fingerLength,
                     [
@@ -399,7 +399,7 @@ void fragment() {
         lantern.AddChild(new MeshInstance3D
         {
             Mesh = new CylinderMesh { TopRadius = 0.052f, BottomRadius = 0.058f,
-                Height = ManorAmbientEnergy, RadialSegments = 10 },
+                Height = 0.17f, RadialSegments = 10 },
             MaterialOverride = flame,
             CastShadow = GeometryInstance3D.ShadowCastingSetting.Off
         });

@@ -19,7 +19,7 @@ public partial class GameRoot
 		// The posts stand 1.13 either side of the door centre on the axis across the opening; the
 		// size vectors swap X and Z to match the orientation.
 		Vector3 post = firstAxis ? new Vector3(1.13f, 0, 0) : new Vector3(0, 0, 1.13f);
-		Vector3 postSize = firstAxis ? new Vector3(0.18f, ShutterDropTime, WraithLandingPoseSeconds) : new Vector3(WraithLandingPoseSeconds, ShutterDropTime, 0.18f);
+		Vector3 postSize = firstAxis ? new Vector3(0.18f, 3.12f, 0.42f) : new Vector3(0.42f, 3.12f, 0.18f);
 		Vector3 lintelSize = firstAxis ? new Vector3(2.46f, 0.24f, 0.46f) : new Vector3(0.46f, 0.24f, 2.46f);
 		Vector3 center = new(door.Position.X, floorY, door.Position.Y);
 		MeshInstance3D first = AddBox($"DoorFrame{door.Id}A", center + post + Vector3.Up * 1.56f, postSize, painted, wood, 0.74f);
@@ -174,7 +174,7 @@ public partial class GameRoot
 		AddBox(
 			$"F{floor}WindowPane{position.X}_{position.Z}",
 			new Vector3(position.X, position.Y, paneZ),
-			new Vector3(3.05f, 2.28f, ScareBlackoutBlend),
+			new Vector3(3.05f, 2.28f, 0.055f),
 			new Color("#31485b"),
 			null).MaterialOverride = glass;
 
@@ -207,12 +207,12 @@ public partial class GameRoot
 		}
 
 		// Only windows beyond these X limits get the dark cone.
-		if (position.X < -20f || position.X > RadarRange)
+		if (position.X < -20f || position.X > 20f)
 		{
 			float side = facesSouth ? -1f : 1f;
 			AddPrimitive(_houseRoot,
 				new CylinderMesh { TopRadius = 0.04f, BottomRadius = 0.22f, Height = 1.7f, RadialSegments = 5 },
-				new Vector3(position.X + FloorTransitionSeconds, position.Y - 0.25f, paneZ + side * 0.09f),
+				new Vector3(position.X + 0.72f, position.Y - 0.25f, paneZ + side * 0.09f),
 				MakeMaterial(new Color("#080b0c"), 0f, null, 1f, 0.94f));
 		}
 
@@ -225,12 +225,12 @@ public partial class GameRoot
 					position.Z + (facesSouth ? -2.0f : 2.0f)),
 				LightColor = new Color("#7294aa"),
 				LightEnergy = 0.28f,
-				OmniRange = MotifOpeningQuietSeconds,
+				OmniRange = 5.5f,
 				ShadowEnabled = false
 			};
 			_houseRoot.AddChild(thunder);
 			// The base energy is stored with the light so the flash logic can come back to 0.28.
-			_windowLights.Add((thunder, 0.28f, ListeningOnset));
+			_windowLights.Add((thunder, 0.28f, 1.1f));
 		}
 	}
 
@@ -284,14 +284,14 @@ public partial class GameRoot
 		// A stepped black aluminium torch: cylindrical grip, metal reflector housing,
 		// polished front bezel and only a small lens window.
 		var anodised = MakeMaterial(new Color("#40464b"), 0.08f, null, 1f, 0.46f, 0.67f);
-		var blackAnodise = MakeMaterial(new Color("#22262a"), ScareBlackoutBlend, null, 1f, 0.89f, 0f);
-		var polished = MakeMaterial(new Color("#74767a"), ScareBlackoutBlend, null, 1f, ScareHoldAfterImpact, 0.73f);
+		var blackAnodise = MakeMaterial(new Color("#22262a"), 0.055f, null, 1f, 0.89f, 0f);
+		var polished = MakeMaterial(new Color("#74767a"), 0.055f, null, 1f, 0.30f, 0.73f);
 		var lens = MakeMaterial(new Color("#80909d"), 0f, null, 1f, 0.16f, 0.52f);
 		Barrel("Grip", 0.036f, 0.038f, 0.18f, 0.030f, anodised);
 		Barrel("TailCap", 0.043f, 0.041f, 0.029f, 0.116f, blackAnodise);
 		Barrel("ReflectorHousing", 0.059f, 0.037f, 0.074f, -0.083f, anodised);
 		Barrel("Bezel", 0.061f, 0.059f, 0.017f, -0.121f, polished);
-		Barrel("Lens", HunterAnkleHeight, HunterAnkleHeight, 0.003f, -0.13f, lens);
+		Barrel("Lens", 0.05f, 0.05f, 0.003f, -0.13f, lens);
 		for (int ring = 0; ring < 5; ring++)
 			Barrel("GripRing", 0.038f, 0.038f, 0.007f, 0.067f - ring * 0.023f, blackAnodise);
 		AddPrimitive(held, new BoxMesh { Size = new Vector3(0.028f, 0.011f, 0.036f) },
@@ -319,14 +319,14 @@ public partial class GameRoot
 		beam.SpotRange = survivor ? 18f : 19f;
 		beam.SpotAngle = survivor ? 39f : 34f;
 		beam.SpotAttenuation = survivor ? 0.95f : 1.11f;
-		beam.SpotAngleAttenuation = survivor ? 0.8f : TagReactionSeconds;
+		beam.SpotAngleAttenuation = survivor ? 0.8f : 0.62f;
 		beam.LightVolumetricFogEnergy = survivor ? 0.38f : 0.82f;
 		beam.ShadowNormalBias = survivor ? 0.24f : 0.49f;
 		beam.ShadowBlur = survivor ? 1.15f : 1.45f;
 		// Each lens texture is created once and cached in its static field, then shared by every
 		// later reconfiguration of that side.
 		beam.LightProjector = survivor ? _flashlightLens ??= CreateBeamLens(
-			new[] { 0f, 0.12f, ServiceLiftPlaqueDepth, HunterShinLength, 0.67f, 0.88f, 1f },
+			new[] { 0f, 0.12f, 0.27f, 0.43f, 0.67f, 0.88f, 1f },
 			new[] {
 				Colors.White,
 				new Color("#f4f4f4"),
@@ -490,13 +490,13 @@ public partial class GameRoot
 				$"Ceiling{floor}", floorY + 3.55f, 0.18f, ceilingHoles,
 				new Color("#111311"), null, 73f, 53f);
 			AddTiledBox($"NorthWall{floor}", new Vector3(0, floorY + 1.75f, -26.5f),
-				new Vector3(73f, 3.5f, LimbStance), partition, wall, 7f);
+				new Vector3(73f, 3.5f, 0.6f), partition, wall, 7f);
 			AddTiledBox($"SouthWall{floor}", new Vector3(0, floorY + 1.75f, 26.5f),
-				new Vector3(73f, 3.5f, LimbStance), partition, wall, 7f);
+				new Vector3(73f, 3.5f, 0.6f), partition, wall, 7f);
 			AddTiledBox($"WestWall{floor}", new Vector3(-36.5f, floorY + 1.75f, 0),
-				new Vector3(LimbStance, 3.5f, 53f), partition, wall, 7f);
+				new Vector3(0.6f, 3.5f, 53f), partition, wall, 7f);
 			AddTiledBox($"EastWall{floor}", new Vector3(36.5f, floorY + 1.75f, 0),
-				new Vector3(LimbStance, 3.5f, 53f), partition, wall, 7f);
+				new Vector3(0.6f, 3.5f, 53f), partition, wall, 7f);
 			foreach (float z in HouseGeometry.WallRows)
 				AddInteriorWall(z, wall, floor);
 			foreach (var segment in HouseGeometry.VerticalWalls)
@@ -538,7 +538,7 @@ public partial class GameRoot
 			AddHingedDoor(door, floorTexture, ManorGardenRules.IsGate(house, door));
 			AddSealedPassage(door, wall, floorTexture);
 		}
-		var lightCap = MakeMaterial(new Color("#302a20"), 0f, null, 1f, TagReactionSeconds, 0.45f);
+		var lightCap = MakeMaterial(new Color("#302a20"), 0f, null, 1f, 0.62f, 0.45f);
 		var lightCapMesh = new CylinderMesh { TopRadius = 0.18f, BottomRadius = 0.32f,
 			Height = 0.22f, RadialSegments = 24 };
 		var socket = new CylinderMesh { TopRadius = 0.029f, BottomRadius = 0.035f,
@@ -576,7 +576,7 @@ public partial class GameRoot
 				LightColor = theme.Lamp,
 				LightEnergy = FixtureEnergy,
 				OmniRange = 8.2f,
-				OmniAttenuation = BenchmarkDoorApproach,
+				OmniAttenuation = 1.55f,
 				ShadowBlur = 1.65f,
 				ShadowNormalBias = 0.55f,
 				ShadowEnabled = false,

@@ -74,10 +74,10 @@ public partial class GameRoot : Node3D
         var body = strike * recovery;
         var grip = SmoothRange(progress, 0.16f, 0.39f) * recovery;
         // The pull only exists with full motion; it rises between 48% and 64% of progress and
-        // fades back out by CupboardPullTime.
+        // fades back out by 91%.
         var pull = reducedMotion
             ? 0
-            : SmoothRange(progress, 0.48f, 0.64f) * (1 - SmoothRange(progress, 0.64f, CupboardPullTime));
+            : SmoothRange(progress, 0.48f, 0.64f) * (1 - SmoothRange(progress, 0.64f, 0.91f));
         var motion = reducedMotion ? 0.35f : 1;
         // With reduced motion the grip follows the body curve exactly, so no separate grip beat
         // plays.
@@ -95,20 +95,20 @@ public partial class GameRoot : Node3D
                 new Vector3(-.92f * body, .34f * body, -.36f * body - .23f * pull) * motion,
                 new Vector3(-.95f * body, -.33f * body, .39f * body + .22f * pull) * motion),
             HunterArchetype.Wraith => new(
-                new Vector3(.14f * body, WraithLandingPoseSeconds * body - .24f * grip, .23f * body) * motion,
+                new Vector3(.14f * body, 0.42f * body - .24f * grip, .23f * body) * motion,
                 new Vector3(-.12f, -.18f, -.25f) * body * motion,
                 new Vector3(-1.12f * body, .52f * body, -.26f * body) * motion,
                 new Vector3(-1.02f * grip, -.51f * grip, .22f * grip) * motion),
             HunterArchetype.PorcelainDoll => new(
                 new Vector3(.14f, 0, 0) * body * motion,
-                new Vector3(HunterAnkleHeight, 0, -.36f) * body * motion,
+                new Vector3(0.05f, 0, -.36f) * body * motion,
                 new Vector3(-1.02f, .13f, -.12f) * body * motion,
                 new Vector3(-1.02f, -.13f, .12f) * body * motion),
             _ => new(
                 new Vector3(.46f, .14f, -.23f) * body * motion,
                 new Vector3(.56f, .12f, .24f) * body * motion,
-                new Vector3(-.58f, .46f, WraithLandingPoseSeconds) * body * motion,
-                new Vector3(-.61f * body + .18f * pull, -.44f * body, ServiceLiftPlaqueDepth * body) * motion),
+                new Vector3(-.58f, .46f, 0.42f) * body * motion,
+                new Vector3(-.61f * body + .18f * pull, -.44f * body, 0.27f * body) * motion),
         };
     }
 
@@ -134,7 +134,7 @@ public partial class GameRoot : Node3D
         shoulder.AddChild(elbow);
         AddSculpted(elbow, "LowerSleeve",
             intimate ? "crawl-long-lower" : "crawl-lower", lower + .028f, [
-                new(0, .041f, .046f), new(.20f, HunterAnkleHeight, .052f),
+                new(0, .041f, .046f), new(.20f, 0.05f, .052f),
                 new(.69f, .064f, .068f), new(1, .061f, .064f)
             ], cloth, Vector3.Down * (lower - .060f), .011f,
             SculptShape.Sleeve);
@@ -224,7 +224,7 @@ public partial class GameRoot : Node3D
         // body follows the real floor while crawling or on stairs.
         var floorDatum = Mathf.Lerp(rig.Root.Position.Y, feet.Y, MathF.Max(crawl, rig.WalkOnStairsBlend));
         rig.Root.Position = new(rig.Root.Position.X, floorDatum, rig.Root.Position.Z);
-        var breath = MathF.Sin(rig.AmbientTime * FloorHeight + rig.Seed) * .017f * rig.BraceBlend;
+        var breath = MathF.Sin(rig.AmbientTime * 4.2f + rig.Seed) * .017f * rig.BraceBlend;
         rig.Body.Position = rig.BodyPositionRest.Lerp(new(lateral,
             .49f - load * .071f + breath, .24f + load * .074f), crawl);
         rig.Body.Rotation = rig.Body.Rotation.Lerp(new(-1.05f - load * .075f,
@@ -237,7 +237,7 @@ public partial class GameRoot : Node3D
         if (rig.Coat is not null)
         {
             rig.Coat.Position = rig.CoatPositionRest.Lerp(new(0,
-                WraithLandingPoseSeconds, .63f), crawl);
+                0.42f, .63f), crawl);
             rig.Coat.Rotation = new(-.93f * crawl, 0, roll * crawl);
         }
         var currentBasis = new Basis(Vector3.Up, rig.BodyYaw);
@@ -308,13 +308,13 @@ public partial class GameRoot : Node3D
             switch (incident.Kind)
             {
                 case IncidentKind.SpellCast when incident.Detail == "VeilDashWarning":
-                    rig.VeilWindupRemaining = LimbStance;
+                    rig.VeilWindupRemaining = 0.6f;
                     break;
                 case IncidentKind.SpellCast when incident.Detail == "VeilDash":
                     rig.VeilWindupRemaining = 0;
                     break;
                 case IncidentKind.SpellCast when incident.Detail == "MournerInhale":
-                    rig.ListeningReactionRemaining = LimbStance;
+                    rig.ListeningReactionRemaining = 0.6f;
                     break;
                 case IncidentKind.ActorTagged or IncidentKind.JumpscareHit:
                     rig.TagReactionRemaining = TagReactionSeconds;
@@ -376,7 +376,7 @@ public partial class GameRoot : Node3D
         // The Porcelain Doll turns faster (14 versus 8.5) to track its facing.
         rig.BodyYaw = resetMotion ? facingYaw :
             Mathf.LerpAngle(rig.BodyYaw, facingYaw, 1 - MathF.Exp(-delta * turnSmoothing));
-        rig.TurnLean = Damp(rig.TurnLean, resetMotion ? 0 : Math.Clamp(yawDelta, -.64f, .64f), NearbyMapRadius, delta);
+        rig.TurnLean = Damp(rig.TurnLean, resetMotion ? 0 : Math.Clamp(yawDelta, -.64f, .64f), 12f, delta);
         rig.LastRenderFeet = current;
         rig.HasRenderSample = true;
         rig.AmbientTime += delta;
@@ -425,7 +425,7 @@ public partial class GameRoot : Node3D
         rig.PeekBlend = Damp(rig.PeekBlend, targetPeek, 6.5f, delta);
         rig.StairPitch = Damp(rig.StairPitch, rig.TargetStairPitch, 8, delta);
         rig.TrackingYaw = Damp(rig.TrackingYaw, ResolveTrackingYaw(actor, rig),
-            rig.InspectionBlend > .2f ? NearbyMapRadius : 5, delta);
+            rig.InspectionBlend > .2f ? 12f : 5, delta);
 
         var strideMotion = MathF.Sin(rig.LocomotionPhase);
         var tagReaction = ReactionArc(rig.TagReactionRemaining, TagReactionSeconds) * (_reduceScareMotion ? .25f : 1f);
@@ -434,11 +434,11 @@ public partial class GameRoot : Node3D
         var braking = .32f - rig.BrakeRemaining;
         // The brake curve rises over the first 0.07 s of the 0.32 s window and fades out from 0.1
         // s to the end.
-        var brake = SmoothRange(braking, 0, .07f) * (1 - SmoothRange(braking, MinimumMouseSensitivity, .32f));
+        var brake = SmoothRange(braking, 0, .07f) * (1 - SmoothRange(braking, 0.1f, .32f));
         var peek = rig.PeekSide * rig.PeekBlend;
         var peekDistance = actor.HunterArchetype switch
         {
-            HunterArchetype.Caretaker => ScareHoldAfterImpact,
+            HunterArchetype.Caretaker => 0.30f,
             HunterArchetype.Poltergeist => .46f,
             HunterArchetype.Wraith => .38f,
             HunterArchetype.PorcelainDoll => .2f,

@@ -69,7 +69,7 @@ public partial class GameRoot : Node3D
             // Hash-derived so each actor gets a stable animation offset without shared random
             // state; the value depends on how Id hashes, so it is only as stable across runs as
             // that hash.
-            Seed = (actor.Id.GetHashCode() & RandomChoiceId) * 0.031f;
+            Seed = (actor.Id.GetHashCode() & 255) * 0.031f;
             // The low hash bit picks the peek side, so each actor keeps leaning the same way while
             // roughly half of the actors lean each way.
             PeekSide = (actor.Id.GetHashCode() & 1) == 0 ? -1f : 1f;
@@ -251,14 +251,14 @@ public partial class GameRoot : Node3D
             // whatever size the layout gives it.
             Vector2 center = Size * 0.5f;
             DrawCircle(center, 39f, new Color("#100d09dd"), true, -1f, true);
-            DrawArc(center, 38f, 0f, Mathf.Tau, DomeSectors, new Color("#766043"), 1.4f, true);
+            DrawArc(center, 38f, 0f, Mathf.Tau, 40, new Color("#766043"), 1.4f, true);
             DrawArc(center, 33f, 0f, Mathf.Tau, 32, new Color("#3c3328"), 1f, true);
             for (int i = 0; i < 8; i++)
             {
                 // Starts at Up and turns by eighths of a full turn; spoke 0, the upward one, uses
                 // the brighter colour to mark the reference heading.
                 Vector2 spoke = Vector2.Up.Rotated(i * Mathf.Pi / 4f);
-                DrawLine(center + spoke * 25f, center + spoke * MotifSpaceBetweenPhrases, i == 0 ? new Color("#c0a47e") : new Color("#685546"), 1.5f, true);
+                DrawLine(center + spoke * 25f, center + spoke * 30f, i == 0 ? new Color("#c0a47e") : new Color("#685546"), 1.5f, true);
             }
             DrawCircle(center, 3f, new Color("#766043"), true, -1f, true);
             // Zero or less means no fix on the hunter, so only the empty dial is drawn.
@@ -268,8 +268,8 @@ public partial class GameRoot : Node3D
                 // the tip out past the spokes.
                 Vector2 tip = center + Direction * 24f;
                 // Opacity rises with Signal, from 0.28 at no signal to 0.95 at a signal of 1.
-                DrawLine(center, tip, new Color(ListeningReactionSeconds, 0.37f, 0.19f, 0.28f + 0.67f * Signal), 1.8f, true);
-                DrawCircle(tip, 2.8f + 2.1f * Signal, new Color(0.85f, 0.39f, 0.19f, 0.38f + LimbStance * Signal), true, -1f, true);
+                DrawLine(center, tip, new Color(0.78f, 0.37f, 0.19f, 0.28f + 0.67f * Signal), 1.8f, true);
+                DrawCircle(tip, 2.8f + 2.1f * Signal, new Color(0.85f, 0.39f, 0.19f, 0.38f + 0.6f * Signal), true, -1f, true);
             }
         }
     }

@@ -22,7 +22,7 @@ public partial class GameRoot
             AttenuationModel = AudioStreamPlayer3D.AttenuationModelEnum.Disabled,
             DopplerTracking = AudioStreamPlayer3D.DopplerTrackingEnum.Disabled,
             MaxDistance = 32f,
-            PanningStrength = InspectionReactionSeconds,
+            PanningStrength = 0.9f,
             VolumeDb = SilentDb
         };
         AddChild(player);
@@ -667,7 +667,7 @@ public partial class GameRoot
             RitualIntroActive || finalAct || _jumpscareTimer > 0 ||
             Time.GetTicksMsec() < _dangerScoreUntil || _simulation?.Config.RitualTutorial == true ||
             !listener.CanAct || listener.HiddenSpotId != null || listener.IsHoldingBreath ||
-            chase >= 0.12f || cuePressure >= HunterAnkleHeight;
+            chase >= 0.12f || cuePressure >= 0.05f;
         if (blocked)
         {
             SilenceScoreMotif();

@@ -325,7 +325,7 @@ public partial class GameRoot : Node3D
         TreeExiting += DiscardPrewarmedAttack;
         _scareViewport = new SubViewport { Name = "ScareStage", OwnWorld3D = true, Size = ScareStageSize, RenderTargetUpdateMode = SubViewport.UpdateMode.Disabled };
         AddChild(_scareViewport);
-        _scareViewport.AddChild(new WorldEnvironment { Environment = new global::Godot.Environment { BackgroundMode = global::Godot.Environment.BGMode.Color, BackgroundColor = new Color("#040303"), AmbientLightSource = global::Godot.Environment.AmbientSource.Color, AmbientLightColor = new Color("#9b8077"), AmbientLightEnergy = ScareBlackoutBlend, TonemapMode = global::Godot.Environment.ToneMapper.Aces } });
+        _scareViewport.AddChild(new WorldEnvironment { Environment = new global::Godot.Environment { BackgroundMode = global::Godot.Environment.BGMode.Color, BackgroundColor = new Color("#040303"), AmbientLightSource = global::Godot.Environment.AmbientSource.Color, AmbientLightColor = new Color("#9b8077"), AmbientLightEnergy = 0.055f, TonemapMode = global::Godot.Environment.ToneMapper.Aces } });
         // A slightly longer frame keeps the attacker's scale, shoulders, and limb displacement
         // comparable; the previous near lens made every realization look cropped close.
         _scareViewport.AddChild(new Camera3D { Current = true, Fov = 49, Near = 0.035f });
@@ -387,7 +387,7 @@ public partial class GameRoot : Node3D
         var armReach = Mathf.Lerp(0.18f, style.Reach, progress) * motionScale;
         var clawPose = Mathf.Lerp(0.12f, style.Reach * 0.64f, SmoothRange(elapsed, contact - 0.02f, contact + 0.16f)) * motionScale;
         var headTilt = style.HeadTilt * (0.45f + progress * 0.55f) * motionScale;
-        Pose(_scareHead, Vector3.Zero, (0.12f - 0.39f * progress) * motionScale, _scareSide * (0.2f - WraithMouthLine * progress) * motionScale, headTilt);
+        Pose(_scareHead, Vector3.Zero, (0.12f - 0.39f * progress) * motionScale, _scareSide * (0.2f - 0.31f * progress) * motionScale, headTilt);
         Pose(_scareBody, Vector3.Zero, 0.12f * armDepth, 0.19f * armDepth * _scareSide, 0.07f * armDepth);
         // The arm on the scare's side reaches toward the camera. The other arm takes the claw
         // pose.
@@ -400,10 +400,10 @@ public partial class GameRoot : Node3D
         // what lets the ledger require the shared room to be truly unchanged.
         var blackFade = SmoothRange(elapsed, contact - 0.22f, contact + ScareBlackoutBlend);
         var keySide = _scareMotion == ScareMotion.CeilingDrop ? -0.31f : _scareSide * Mathf.Lerp(0.52f, 0.16f, blackFade);
-        _scareKey.Position = new Vector3(keySide, _scareMotion == ScareMotion.CeilingDrop ? 0.18f - blackFade * WraithLandingPoseSeconds : -0.34f, 0.21f);
+        _scareKey.Position = new Vector3(keySide, _scareMotion == ScareMotion.CeilingDrop ? 0.18f - blackFade * 0.42f : -0.34f, 0.21f);
         _scareKey.Rotation = new Vector3(0.23f, keySide * 0.48f, 0);
         _scareKey.LightColor = style.KeyColor;
-        var baseline = IsWraithBite ? 0.4f : ManorAmbientEnergy;
+        var baseline = IsWraithBite ? 0.4f : 0.17f;
         _scareKey.LightEnergy = _reduceFlashes ? 0.68f : Mathf.Lerp(baseline, style.KeyEnergy, SmoothRange(elapsed, contact - (_scareReducedMotion ? 0.31f : 0.11f), contact + 0.09f));
         _scareRim.LightEnergy = _reduceFlashes ? 0.58f : 0.58f + progress * 0.94f;
         // Scares must be readable, but sudden strobes are a vestibular hazard.
@@ -416,9 +416,9 @@ public partial class GameRoot : Node3D
         // Darkness is the neutral floor that spans the complete viewport so no
         // ordinary shared-world fragments are left around the fear render. The
         // old color is the facility's stable sRGB whitepoint; zeroing one channel
-        // turns PigmentOffset into a visibly magenta room while the raw Godot
+        // turns 0.006 into a visibly magenta room while the raw Godot
         // surface remains clean.
-        _scareDarkness.Color = new Color(0.008f, 0.005f, PigmentOffset, (_scareReducedMotion || _reduceFlashes ? open : 1) * (1 - dark));
+        _scareDarkness.Color = new Color(0.008f, 0.005f, 0.006f, (_scareReducedMotion || _reduceFlashes ? open : 1) * (1 - dark));
         // Hide the other renderer only for the final blend frame. The ordinary
         // shared world must then be byte-identical at capture start to capture
         // end, dynamic lights included; retired fear geometry may not remain as

@@ -21,8 +21,8 @@ public partial class GameRoot {
         StyleMenuHeading(OnlineText(_settingsPanel, "Settings", new Vector2(165f, 40f), new Vector2(440f, 57f), 35));
         AddMenuRule(_settingsPanel, new Vector2(165f, 103f), new Vector2(950f, 1f));
         _settingsBack = OnlineButton(_settingsPanel, "BACK", new Vector2(961f, 48f), new Vector2(154f, 42f), CloseSettings);
-        OnlineText(_settingsPanel, "AUDIO", new Vector2(165f, 114f), new Vector2(355f, RailTrainApproachDistance), 19);
-        OnlineText(_settingsPanel, "DISPLAY", new Vector2(554f, 114f), new Vector2(550f, RailTrainApproachDistance), 19);
+        OnlineText(_settingsPanel, "AUDIO", new Vector2(165f, 114f), new Vector2(355f, 35f), 19);
+        OnlineText(_settingsPanel, "DISPLAY", new Vector2(554f, 114f), new Vector2(550f, 35f), 19);
         OnlineButton(_sessionPanel, "SETTINGS", new Vector2(222f, 576f), new Vector2(168f, 44f), () => OpenSettings(true));
         OnlineText(_settingsPanel, "CONTROLS", new Vector2(165f, 455f), new Vector2(355f, 31f), 19);
         OnlineButton(_settingsPanel, "KEY BINDINGS", new Vector2(165f, 624f), new Vector2(160f, 40f), () => { CloseSettings(); OpenControls(_settingsPanel); });
@@ -126,8 +126,8 @@ public partial class GameRoot {
     private GradientTexture1D GetShadowDetailRamp() {
         // Built once and cached; later calls reuse the same texture, so changing the gradient here
         // takes effect only for a new GameRoot.
-        return _shadowDetailRamp ??= new GradientTexture1D { Width = SavedRoundCount, Gradient = new Gradient {
-            Offsets = [0f, .02f, .06f, .16f, .32f, TagReactionSeconds, 1f],
+        return _shadowDetailRamp ??= new GradientTexture1D { Width = 256, Gradient = new Gradient {
+            Offsets = [0f, .02f, .06f, .16f, .32f, 0.62f, 1f],
             Colors = [Colors.Black, Gray(.027f), Gray(.088f), Gray(.23f), Gray(.4f), Gray(.67f), Colors.White]
         } };
     }
@@ -188,9 +188,9 @@ public partial class GameRoot {
             // The lamp is remembered so ResetStagedRoomScare can put its energy back to
             // FixtureEnergy.
             _returningLamp = lamp;
-            float scale = lightCycle < 0f ? 1f - .58f * SmoothRange(elapsed, .04f, .25f) : FloorTransitionSeconds + .28f * SmoothRange(lightCycle, 0f, .45f);
+            float scale = lightCycle < 0f ? 1f - .58f * SmoothRange(elapsed, .04f, .25f) : 0.72f + .28f * SmoothRange(lightCycle, 0f, .45f);
             // The short flash on return is skipped when flashes are reduced.
-            if (!_reduceFlashes && lightCycle >= 0f) scale += .38f * SmoothRange(lightCycle, .02f, .13f) * (1f - SmoothRange(lightCycle, ManorAmbientEnergy, .46f));
+            if (!_reduceFlashes && lightCycle >= 0f) scale += .38f * SmoothRange(lightCycle, .02f, .13f) * (1f - SmoothRange(lightCycle, 0.17f, .46f));
             lamp.LightEnergy = FixtureEnergy * scale * RitualRelicTacticsRules.FixtureIntensityScale(state, lightNode);
         }
         const float PresenceEnd = .79999995f;
@@ -212,17 +212,17 @@ public partial class GameRoot {
         var renderPosition = SpatialPosition(feet, route.Floor, .01f);
         // A hidden figure or a large jump snaps into place with zero delta so the legs do not
         // stride across the gap.
-        bool reposition = !_blackoutFigure.Visible || renderPosition.DistanceSquaredTo(rig.LastRenderFeet) > InspectionReactionSeconds;
+        bool reposition = !_blackoutFigure.Visible || renderPosition.DistanceSquaredTo(rig.LastRenderFeet) > 0.9f;
         var delta = reposition ? Vector3.Zero : renderPosition - rig.LastRenderFeet;
-        float visible = SmoothRange(position, 0f, ScareHoldAfterImpact);
+        float visible = SmoothRange(position, 0f, 0.30f);
         float facing = FacingAngle(route.Facing);
         float glanceTarget = FacingAngle(route.Retreat - route.Reveal);
-        float glanceAngle = Mathf.LerpAngle(facing, glanceTarget, SmoothRange(position, HunterAnkleHeight, .76f));
+        float glanceAngle = Mathf.LerpAngle(facing, glanceTarget, SmoothRange(position, 0.05f, .76f));
         // Gait scales with the distance walked along the route, so a longer route gives more
         // steps.
-        float gait = cinematic * System.Numerics.Vector2.Distance(route.Reveal, route.Retreat) / ShutterLiftTime;
+        float gait = cinematic * System.Numerics.Vector2.Distance(route.Reveal, route.Retreat) / 1.14f;
         float pickup = MathF.Sin(gait * MathF.Tau) * visible;
-        float armMotion = .04f + ManorAmbientEnergy * visible;
+        float armMotion = .04f + 0.17f * visible;
         _blackoutFigure.Position = renderPosition;
         _blackoutFigure.Rotation = new Vector3(0f, glanceAngle, .015f + pickup * .038f);
         _blackoutFigure.Show();
@@ -256,7 +256,7 @@ public partial class GameRoot {
         float settle = direction * MathF.Sin(t * 7.8f) * MathF.Exp(-t * 1.35f) * .29f;
         float strength = SmoothRange(t, 0f, .23f) * (1f - SmoothRange(elapsed, 9.9f, 10.5f));
         // Even and odd serials twist the chair in opposite directions.
-        float twist = ((haunting.Serial & 1) == 0 ? ManorAmbientEnergy : -.17f) * strength;
+        float twist = ((haunting.Serial & 1) == 0 ? 0.17f : -.17f) * strength;
         node.Transform = new Transform3D(new Basis(Vector3.Up, twist) * new Basis(Vector3.Right, settle) * _aftermathChairRest.Basis,
             _aftermathChairRest.Origin + Vector3.Up * (MathF.Abs(settle) * .32f) + Vector3.Back * (.068f * strength * direction));
     }

@@ -146,7 +146,7 @@ public partial class GameRoot : Node3D
         _listeningPosition = position;
         _listeningActor = ListeningActor(position.Ear, position.EarFloor);
         var left = position.Source - position.Ear;
-        var earFront = SpatialPosition(position.Ear, position.EarFloor, BenchmarkDoorApproach);
+        var earFront = SpatialPosition(position.Ear, position.EarFloor, 1.55f);
         // Direction trials always face forward, so Left and Right stay relative to a fixed
         // heading. Other cues turn the ear toward the source, except when the source sits almost
         // on the ear (squared length under 0.01), where normalizing the offset would fail.
@@ -316,7 +316,7 @@ public partial class GameRoot : Node3D
             return;
         }
         var route = RouteHunterSound(position.World.House, actor, position.SourceFloor, position.Source,
-            SpatialPosition(position.Source, position.SourceFloor, BenchmarkDoorApproach), 29);
+            SpatialPosition(position.Source, position.SourceFloor, 1.55f), 29);
         // A route that is not audible plays nothing, and the trial still counts as played.
         if (!route.Audible) return;
         var stream = cue is ListeningCue.Indoors or ListeningCue.Outdoors or ListeningCue.Left or ListeningCue.Right
@@ -368,7 +368,7 @@ public partial class GameRoot : Node3D
         int due = Math.Min(packets.Length, 1 + (int)((_listeningElapsed - ListeningOnset) * 50));
         while (_listeningPacketIndex < due) likeness.Buffer.Enqueue(packets[_listeningPacketIndex++], now);
         PresentProximityVoice(position.World.House, listener, speaker,
-            SpatialPosition(speaker.Position, speaker.Floor, BenchmarkDoorApproach), likeness, now);
+            SpatialPosition(speaker.Position, speaker.Floor, 1.55f), likeness, now);
     }
 
     private static byte[][] CreateListeningWhisperPackets()

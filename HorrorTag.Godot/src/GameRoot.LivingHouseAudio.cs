@@ -54,14 +54,14 @@ public partial class GameRoot
         bool approach = haunting.Kind == HauntingKind.Breathing;
         // A late beat is dropped instead of played out of time; NearBreath gets a wider window
         // because it resumes at an offset.
-        if (cueTime > (approach ? FloorHeight : 0.22f)) return;
+        if (cueTime > (approach ? 4.2f : 0.22f)) return;
 
         Vector2 origin = HauntingCuePosition(house, haunting, door, directedBeat, cueAt);
         // In a shelter, beats 5 and 6 sit between the interaction point and the spot itself, and
         // the other beats move from the haunting toward the interaction point.
         if (shelter is not null)
             origin = directedBeat is 5 or 6
-                ? Vector2.Lerp(shelter.InteractionPosition, shelter.Position, TagReactionSeconds)
+                ? Vector2.Lerp(shelter.InteractionPosition, shelter.Position, 0.62f)
                 : Vector2.Lerp(haunting.Position, shelter.InteractionPosition, ShelterVisitorTravel(cueAt));
         bool distantSource = haunting.Kind == HauntingKind.DistantScream,
             missedPassageCue = passageWarning;
@@ -127,7 +127,7 @@ public partial class GameRoot
             HauntingKind.FalseBell => 1.35f,
             HauntingKind.MirrorFigure => 2f,
             HauntingKind.LightWave => 2.65f,
-            HauntingKind.PipeBurst => TagReactionSeconds,
+            HauntingKind.PipeBurst => 0.62f,
             HauntingKind.CupboardSlam => 1.03f,
             HauntingKind.GarageShutter => directedBeat == 3 ? 0.4f : 1.43f,
             HauntingKind.ThresholdPursuit when directedBeat == 8 => 0.55f,
@@ -136,18 +136,18 @@ public partial class GameRoot
         float pitch = threadKind switch
         {
             HauntingKind.FalseFootsteps => 0.84f + ((haunting.Serial + directedBeat * 2) % 5 * 0.028f),
-            HauntingKind.Knocking => 0.87f + (directedBeat % 3) * ScareBlackoutBlend,
-            HauntingKind.Breathing => InspectionReactionSeconds,
+            HauntingKind.Knocking => 0.87f + (directedBeat % 3) * 0.055f,
+            HauntingKind.Breathing => 0.9f,
             HauntingKind.DistantScream => 0.96f + ((haunting.Serial % 4) * 0.025f),
-            HauntingKind.ShelterSearch => RailTrainStopAt + ((haunting.Serial + directedBeat * 2) % 5 * HunterAnkleHeight),
+            HauntingKind.ShelterSearch => 0.86f + ((haunting.Serial + directedBeat * 2) % 5 * 0.05f),
             HauntingKind.CupboardSlam or HauntingKind.GarageShutter => 1f,
             HauntingKind.ThresholdPursuit => directedBeat == 8 ? 0.73f : 0.87f + ((haunting.Serial + (directedBeat * 3)) % 5 * 0.039f),
             _ => 0.84f
         };
         // The distance loss is scaled down, while the occlusion loss counts in full except for the
         // distant scream.
-        float spatialTransitionLoss = propagation.DistanceLossDb * TagReactionSeconds +
-            propagation.OcclusionLossDb * (distantSource ? FloorTransitionSeconds : 1f);
+        float spatialTransitionLoss = propagation.DistanceLossDb * 0.62f +
+            propagation.OcclusionLossDb * (distantSource ? 0.72f : 1f);
         // Only NearBreath starts partway in, with its lateness scaled by pitch so the offset
         // matches the sped-up or slowed-down playback.
         PlayHauntingSound(stream, propagation, SpatialPosition(origin, haunting.Floor, height),
@@ -230,7 +230,7 @@ public partial class GameRoot
         if (haunting.Kind == HauntingKind.PassingFigure) return FigurePosition(haunting.Position, FigureDirection(door, haunting.Serial), cueTime / haunting.Duration);
         if (haunting.Kind == HauntingKind.Knocking) return door.Position + _hauntingFarSide * 0.38f;
         if (haunting.Kind == HauntingKind.DoorPressure)
-            return door.Position + _hauntingFarSide * (beat is 2 or 3 ? WraithMouthLine : 0.15f) + FigureDirection(door, door.Id + door.Floor) * 0.74f;
+            return door.Position + _hauntingFarSide * (beat is 2 or 3 ? 0.31f : 0.15f) + FigureDirection(door, door.Id + door.Floor) * 0.74f;
         if (haunting.Kind == HauntingKind.FalseFootsteps)
         {
             Vector2 direction = FigureDirection(door, haunting.Serial);
@@ -258,7 +258,7 @@ public partial class GameRoot
     }
 
     private static Vector2 FigurePosition(Vector2 anchor, Vector2 direction, float progress) =>
-        anchor + (direction * ((SmoothRange(progress, 0.15f, InspectionReactionSeconds) * 2 - 1) * 1.85f));
+        anchor + (direction * ((SmoothRange(progress, 0.15f, 0.9f) * 2 - 1) * 1.85f));
 
     private static Vector3 SpatialPosition(Vector2 position, int floor, float height = 0f) =>
         new(position.X, floor * FloorHeight + height, position.Y);

@@ -247,7 +247,7 @@ public partial class GameRoot : Node3D
         }
         // Folding is the crouch toward the shutter. It peaks between 4.36 and 5.25 s and is back
         // to 0 by 6.21 s.
-        var folding = SmoothRange(elapsed, ShutterDropTime, 4.36f) * (1 - SmoothRange(elapsed, 5.25f, 6.21f));
+        var folding = SmoothRange(elapsed, 3.12f, 4.36f) * (1 - SmoothRange(elapsed, 5.25f, 6.21f));
         var reassurance = shelter.InteractionPosition - haunting.Position;
         var reassuringTime = ShelterVisitorTravel(elapsed);
         var wallCheck = MathF.Sin(reassuringTime * reassurance.Length() * 2.7f) * (1 - folding);
@@ -267,9 +267,9 @@ public partial class GameRoot : Node3D
         rig.RightArm.Position = new Vector3(0.24f, 1.48f - 0.44f * folding, -0.3f * folding);
         Pose(rig.Head, rig.HeadRest, -0.77f * folding, 0.14f * folding, 0.23f * folding);
         Pose(rig.Body, rig.BodyRest, -0.78f * folding, -0.12f * folding, -0.09f * folding);
-        var shutterCheck = 0.38f * folding + wallCheck * WraithMouthLine;
+        var shutterCheck = 0.38f * folding + wallCheck * 0.31f;
         Pose(rig.LeftArm, rig.LeftArmRest, shutterCheck, 0, -0.1f);
-        Pose(rig.RightArm, rig.RightArmRest, -0.54f * folding - wallCheck * WraithMouthLine, 0, 0.1f);
+        Pose(rig.RightArm, rig.RightArmRest, -0.54f * folding - wallCheck * 0.31f, 0, 0.1f);
         Pose(rig.LeftLeg, rig.LeftLegRest, 0.7f * folding - wallCheck * 0.38f, 0, 0);
         Pose(rig.RightLeg, rig.RightLegRest, -0.7f * folding + wallCheck * 0.38f, 0, 0);
     }

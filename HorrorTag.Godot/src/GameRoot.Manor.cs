@@ -278,7 +278,7 @@ public partial class GameRoot
                     "res://assets/polyhaven/dirty_carpet/albedo.jpg", null,
                     ResourceLoader.CacheMode.Reuse), 0.6f);
 
-        var electricRoom = FindRoomWallMount(house, room, room.Center.X - room.Size.X * ServiceLiftPlaqueDepth,
+        var electricRoom = FindRoomWallMount(house, room, room.Center.X - room.Size.X * 0.27f,
             1.95f);
         if (electricRoom != null)
         {
@@ -327,14 +327,14 @@ public partial class GameRoot
                  !AddThemedWallLandmark(room, style, shutterZ, wood))
         {
             electricRoom = FindRoomWallMount(house, room, room.Center.X + room.Size.X * 0.28f,
-                WallSwitchHeight);
+                1.38f);
             if (electricRoom != null)
             {
                 var x = electricRoom.Value.X;
                 var doorZ = electricRoom.Value.Z;
                 // The portrait is skipped when it would land within 1.8 of the window position, so
                 // the two do not overlap.
-                if (MathF.Abs(x - (room.Center.X - room.Size.X * ServiceLiftPlaqueDepth)) > 1.8f)
+                if (MathF.Abs(x - (room.Center.X - room.Size.X * 0.27f)) > 1.8f)
                 {
                     AddBox($"{name}PortraitFrame", new Vector3(x, baseY + 2.05f, doorZ - outwardSign * 0.065f),
                         new Vector3(1.35f, 1.85f, 0.14f), new Color("#413728"), wood, 0.8f);

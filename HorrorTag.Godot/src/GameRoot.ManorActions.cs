@@ -60,7 +60,7 @@ public partial class GameRoot : Node3D
                     incident.Kind == IncidentKind.EscapeExitOpened ? 42f :
                     incident.Kind == IncidentKind.DepotLockdown ? 38f :
                     incident.Kind is IncidentKind.HangingChainRattled or IncidentKind.RoomRouteCrossed ? 18f :
-                    incident.Kind is IncidentKind.RitualRelicDropped or IncidentKind.RitualRelicNoise ? RadarRange :
+                    incident.Kind is IncidentKind.RitualRelicDropped or IncidentKind.RitualRelicNoise ? 20f :
                     incident.Kind == IncidentKind.RitualRelicDelivered ? 29f :
                     incident.Kind == IncidentKind.RitualHoldoutStarted ? 40f :
                     incident.Kind == IncidentKind.RitualExitOpened ? 42f :
@@ -151,11 +151,11 @@ public partial class GameRoot : Node3D
                     _manorSounds.Add(cueId, player);
                 }
                 // The player is repositioned on every play because a cached player is shared by
-                // all incidents with the same cue id. Cue 7 uses a fixed 0.12 onset instead of
-                // ListeningOnset.
+                // all incidents with the same cue id. Cue 7 sits at a fixed 0.12 height instead of
+                // 1.1.
                 player.Position = AcousticOrigin(
                     propagation,
-                    SpatialPosition(incident.Position, sourceFloor, cueId == 7 ? 0.12f : ListeningOnset));
+                    SpatialPosition(incident.Position, sourceFloor, cueId == 7 ? 0.12f : 1.1f));
                 player.Bus = AcousticBus(propagation);
                 // Cues 5, 6, 8 and 11 start 3 dB louder than the others before propagation loss is
                 // taken off. For example, a 10 dB loss gives -11 dB instead of -14 dB.
@@ -163,7 +163,7 @@ public partial class GameRoot : Node3D
                 player.PitchScale = cueId switch
                 {
                     1 => 0.64f,
-                    5 => ShutterLiftTime,
+                    5 => 1.14f,
                     6 => 0.55f,
                     7 => 1f,
                     8 or 10 or 11 or 15 => 1f,
@@ -310,7 +310,7 @@ public partial class GameRoot : Node3D
         _puzzlePanel = new Panel { Position = new Vector2(432f, 430f), Size = new Vector2(416f, 143f), MouseFilter = Control.MouseFilterEnum.Ignore, Visible = false };
         _puzzlePanel.AddThemeStyleboxOverride("panel", HudPanelStyle(new Color(0.035f, 0.023f, 0.02f, 0.95f), new Color("#87614b"), 1));
         layer.AddChild(_puzzlePanel);
-        _puzzleTitle = MakePuzzleLabel("BREAK THE SEAL", NearbyMapRadius, 22f, 14);
+        _puzzleTitle = MakePuzzleLabel("BREAK THE SEAL", 12f, 22f, 14);
         _puzzlePattern = MakePuzzleLabel(string.Empty, 42f, 38f, 19);
         _puzzleHelp = MakePuzzleLabel(string.Empty, 88f, 44f, 12);
     }

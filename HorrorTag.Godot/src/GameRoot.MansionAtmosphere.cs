@@ -90,7 +90,7 @@ void fragment() {
                     center + new Vector3(side * span * 0.49f, 3.14f, z), material,
                     null, new Vector3(0f, 0f, -side * 0.15f));
         }
-        AddAtticChain(room.Floor, center + new Vector3(span * WraithMouthLine, 2.72f, 0f));
+        AddAtticChain(room.Floor, center + new Vector3(span * 0.31f, 2.72f, 0f));
     }
 
     private void AddAtticChain(int floor, Vector3 origin)

@@ -199,8 +199,8 @@ private void ConnectMouseSensitivity(Timer saveDelay, Label settingsLabel, Label
     void Refresh()
     {
         // Both labels show the same text, computed as the slider value multiplied by
-        // LaunchBenchmarkRoundTimeoutSeconds and rounded to a whole number.
-        settingsLabel.Text = sessionLabel.Text = GameFormat("MOUSE SENSITIVITY  {0:0}%", Math.Round(settingsSlider.Value * LaunchBenchmarkRoundTimeoutSeconds));
+        // 100 and rounded to a whole number.
+        settingsLabel.Text = sessionLabel.Text = GameFormat("MOUSE SENSITIVITY  {0:0}%", Math.Round(settingsSlider.Value * 100.0));
         settingsSlider.TooltipText = sessionSlider.TooltipText = GameText("Adjusts how quickly you turn when moving the mouse.");
     }
     void SetSensitivity(double value, bool save)

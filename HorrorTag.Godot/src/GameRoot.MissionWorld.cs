@@ -238,7 +238,7 @@ public partial class GameRoot
             var operated = mission.MechanismComplete(i);
             lamp.MaterialOverride = operated ? _missionReadyLamp : _missionIdleLamp;
             housing.Rotation = new Vector3(0f, 0f, operated
-                ? trainLever ? RailTrainStopAt : WraithLandingPoseSeconds
+                ? trainLever ? 0.86f : 0.42f
                 : -0.27f);
         }
         foreach (var (doorId, latch) in _missionLocks)
@@ -332,9 +332,9 @@ public partial class GameRoot
             foreach (var side in new[] { -1f, 1f })
             {
                 AddPrimitive(latch, new BoxMesh { Size = new Vector3(0.22f, 0.24f, 0.04f) },
-                    new Vector3(LimbStance, 0f, side * 0.105f), iron);
+                    new Vector3(0.6f, 0f, side * 0.105f), iron);
                 AddPrimitive(latch, new BoxMesh { Size = new Vector3(0.094f, 0.12f, 0.051f) },
-                    new Vector3(LimbStance, 0.015f, side * 0.134f), brass);
+                    new Vector3(0.6f, 0.015f, side * 0.134f), brass);
             }
             // Uses Add, so this throws if KeyDoorId equals ShortcutDoorId.
             _missionLocks.Add(doorId, latch);

@@ -355,7 +355,7 @@ void fragment() {
             // The right print is also moved back along the direction, so the pair is staggered
             // like a stride rather than side by side.
             var rightCenter = track.Position - right
-                - track.Direction * TagReactionSeconds;
+                - track.Direction * 0.62f;
             var basis = new Basis(Vector3.Right, -MathF.PI / 2)
                 .Rotated(Vector3.Up,
                     MathF.Atan2(-track.Direction.X, -track.Direction.Y));
@@ -395,7 +395,7 @@ void fragment() {
                 var heel = 1f - ((u + .03f) * (u + .03f) / .36f
                     + (v - .77f) * (v - .77f) / .0324f);
                 var sole = 1f - ((u - .08f) * (u - .08f) / .59f
-                    + (v - WraithMouthLine) * (v - WraithMouthLine) / .058f);
+                    + (v - 0.31f) * (v - 0.31f) / .058f);
                 // Rows 0 and 1 of every 7 are dimmed to 53%, giving brush streaks.
                 var brushRow = y % 7 is >= 0 and <= 1 ? .53f : 1f;
                 // Pigment is not a filled outline: a deterministic coarse
@@ -585,7 +585,7 @@ void fragment() {
         };
         layer.AddChild(_nightVisionView);
         _nightVisionBattery = OnlineText(_nightVisionView, "",
-            new Vector2(942, 58), new Vector2(266, MotifSpaceBetweenPhrases), 14);
+            new Vector2(942, 58), new Vector2(266, 30f), 14);
         _nightVisionBattery.HorizontalAlignment = HorizontalAlignment.Right;
         _nightVisionBattery.Modulate = new Color("#bdd9ac");
     }

@@ -23,7 +23,7 @@ public partial class GameRoot : Node3D
         // active.
         if (state.ObservatoryCase is not null)
         {
-            foreach (ObservatoryCaseSite site in ObservatoryCaseRules.NextSites(state, HunterAnkleHeight))
+            foreach (ObservatoryCaseSite site in ObservatoryCaseRules.NextSites(state, 0.05f))
                 hints.Add(new ObjectiveHint(ObjectiveHintKind.CaseSite,
                     new MissionSite(site.RoomId, site.Floor, site.Position), (byte)site.Kind));
             return;

@@ -77,7 +77,7 @@ public partial class GameRoot
             // A tall control is pushed along the depth axis by a fixed distance whose sign follows
             // the site's Y position, so a site with positive Y gets a positive offset and one with
             // negative Y a negative offset.
-            var drop = tallControl ? MathF.CopySign(TagReactionSeconds, site.Position.Y) : 0f;
+            var drop = tallControl ? MathF.CopySign(0.62f, site.Position.Y) : 0f;
             Vector3? specificControlCenter = null;
             var specificControlSemanticControl = false;
             if (style == HouseStyle.Asylum && site.Kind == ObservatoryCaseSiteKind.DomeShutter)
@@ -147,10 +147,10 @@ public partial class GameRoot
                     station, style, site.Kind,
                     frameMaterial, accentMaterial, signMaterial, glassMaterial);
                 if (style == HouseStyle.Victorian && site.Kind == ObservatoryCaseSiteKind.Darkroom)
-                    _manorLibraryBell = AddManorBell(station, Vector3.Up * InspectionReactionSeconds);
+                    _manorLibraryBell = AddManorBell(station, Vector3.Up * 0.9f);
                 if (style == HouseStyle.Victorian && site.Kind == ObservatoryCaseSiteKind.DomeShutter)
                     _manorAltarBell = AddManorBell(
-                        station, new Vector3(-0.12f, InspectionReactionSeconds, 0f));
+                        station, new Vector3(-0.12f, 0.9f, 0f));
                 // A prologue shows a clue prop and a normal round shows a story prop, never both.
                 if (prologue)
                     AddPrologueClueProp(station, site.Kind);

@@ -141,7 +141,7 @@ public partial class GameRoot : Node3D
             Vector3 pierCenter = SpatialPosition(gate.Position, 0) + Vector3.Right * (side * 1.31f);
             batches.Add("GatePier", pierCenter + Vector3.Up * 1.44f, new Vector3(0.44f, 2.88f, 0.63f),
                 new Color("#5f584b"), lichen, 0.88f);
-            batches.Add("GatePierCap", pierCenter + Vector3.Up * DoorLeafHeight,
+            batches.Add("GatePierCap", pierCenter + Vector3.Up * 2.86f,
                 new Vector3(0.62f, 0.21f, 0.78f), new Color("#686458"), lichen, 1f);
             // Hedges are inset 0.38 from each side wall and shortened 0.82 in depth so they clear
             // the boundary.
@@ -220,11 +220,11 @@ public partial class GameRoot : Node3D
         _houseRoot.AddChild(root);
 
         var rootCopperExterior = MakeMaterial(new Color("#454b4d"), roughness: 0.8f,
-            metallic: WraithSurfaceStride);
+            metallic: 0.41f);
         rootCopperExterior.VertexColorUseAsAlbedo = true;
         rootCopperExterior.CullMode = BaseMaterial3D.CullModeEnum.Disabled;
         var weatheredCopper = MakeMaterial(new Color("#384b4f"), roughness: 0.7f,
-            metallic: TagReactionSeconds);
+            metallic: 0.62f);
         weatheredCopper.CullMode = BaseMaterial3D.CullModeEnum.Disabled;
         var darkIron = MakeMaterial(new Color("#374248"), roughness: 0.7f, metallic: 0.55f);
         var brass = MakeMaterial(new Color("#756248"), roughness: 0.57f, metallic: 0.52f);
@@ -389,7 +389,7 @@ void fragment() {
         var root = _domeBeam.GetParent<Node3D>();
         // Aims at a point 3.05 from the dome centre at ankle height, swept sideways by the dome
         // angle.
-        Vector3 aimed = root.GlobalPosition + new Vector3(3.05f * Mathf.Cos(_domeAngle), HunterAnkleHeight, 3.05f * Mathf.Sin(_domeAngle));
+        Vector3 aimed = root.GlobalPosition + new Vector3(3.05f * Mathf.Cos(_domeAngle), 0.05f, 3.05f * Mathf.Sin(_domeAngle));
         _domeBeam.LookAt(aimed);
         // Energy scales with how open the dome is. The low quality setting uses the fixture energy
         // instead of 5.2.
@@ -403,7 +403,7 @@ void fragment() {
         var ebonyMatt = MakeMaterial(new Color("#28343b"), roughness: 0.56f, metallic: 0.7f);
         var copperMatt = MakeMaterial(new Color("#a77c47"), roughness: 0.44f, metallic: 0.75f);
         var glassAndSpeculum = MakeMaterial(new Color("#557b85"), metallic: 0.15f, roughness: 0.19f,
-            emissionEnergy: ScareHoldAfterImpact);
+            emissionEnergy: 0.30f);
         AddPrimitive(root, new CylinderMesh { TopRadius = 0.83f, BottomRadius = 0.95f, Height = 0.14f, RadialSegments = 28 },
             Vector3.Up * 0.07f, ebonyMatt);
         AddPrimitive(root, new CylinderMesh { TopRadius = 0.33f, BottomRadius = 0.48f, Height = 1.2f, RadialSegments = 24 },
@@ -419,7 +419,7 @@ void fragment() {
         AddObservatoryRod(root, opticalEnd - axis * 0.23f, opticalEnd, 0.28f, copperMatt, 24);
         AddObservatoryRod(root, opticalEnd - axis * 0.03f, opticalEnd + axis * 0.008f, 0.21f, glassAndSpeculum, 24);
         AddObservatoryRod(root, hinge - axis * 0.11f, hinge + axis * 0.11f, 0.29f, copperMatt, 24);
-        AddObservatoryRod(root, hinge + new Vector3(0, -0.22f, -0.58f), hinge + new Vector3(0, -0.22f, 0.58f), MinimumMouseSensitivity, copperMatt);
+        AddObservatoryRod(root, hinge + new Vector3(0, -0.22f, -0.58f), hinge + new Vector3(0, -0.22f, 0.58f), 0.1f, copperMatt);
         AddPrimitive(root, new TorusMesh { InnerRadius = 0.23f, OuterRadius = 0.29f, Rings = 20, RingSegments = 8 },
             hinge + new Vector3(0, -0.22f, 0.56f), copperMatt,
             rotation: Vector3.Right * (MathF.PI / 2f));

@@ -371,7 +371,7 @@ public partial class GameRoot : Node3D
         foreach (var (speakerId, voice) in _remoteVoices)
             if (state.Actors.TryGetValue(speakerId, out var speaker))
                 PresentProximityVoice(state.House, local, speaker,
-                    SpatialPosition(speaker.Position, speaker.Floor, BenchmarkDoorApproach), voice, now);
+                    SpatialPosition(speaker.Position, speaker.Floor, 1.55f), voice, now);
     }
 
     private async Task VerifyDiagnosticRematch(

@@ -87,12 +87,12 @@ public partial class GameRoot : Node3D
 			// it, neither the sound nor the caption is shown.
 			if (!propagation.IsAudible) return;
 			var origin = SpatialPosition(incident.Position, floor, 1.2f);
-			PlaySpatialContactSound(_lockStream, AcousticOrigin(propagation, origin), AcousticBus(propagation), -13f - propagation.TotalLossDb, RailTrainStopAt);
+			PlaySpatialContactSound(_lockStream, AcousticOrigin(propagation, origin), AcousticBus(propagation), -13f - propagation.TotalLossDb, 0.86f);
 			ShowDangerCaption(incident.Detail, propagation, true, local, incident.Position, floor);
 			return;
 		}
 		if (incident.SourceActorId == _localActorId) ShowActionFeedback(incident.Detail);
-		PlayInteraction(_lockStream, 1f, IncidentDb(incident, _interactionSound, -10f, NearbyMapRadius));
+		PlayInteraction(_lockStream, 1f, IncidentDb(incident, _interactionSound, -10f, 12f));
 	}
 
 	private static bool IsObservatoryDemo => OS.HasFeature("blackwood_demo");

@@ -133,8 +133,8 @@ public partial class GameRoot : Node3D
 
     private static ArrayMesh OutbuildingPineCrown(Material material)
     {
-        float[] levels = { -0.50f, -0.44f, -0.33f, -0.26f, -0.15f, -0.08f, 0.04f, MinimumMouseSensitivity, WraithMouthLine, 0.50f };
-        float[] radii = { 0.12f, 0.73f, 0.37f, 0.59f, WraithMouthLine, 0.44f, 0.24f, 0.32f, 0.14f, 0.006f };
+        float[] levels = { -0.50f, -0.44f, -0.33f, -0.26f, -0.15f, -0.08f, 0.04f, 0.1f, 0.31f, 0.50f };
+        float[] radii = { 0.12f, 0.73f, 0.37f, 0.59f, 0.31f, 0.44f, 0.24f, 0.32f, 0.14f, 0.006f };
 
         Vector3 Edge(int ring, int sector)
         {
@@ -186,7 +186,7 @@ public partial class GameRoot : Node3D
         var shaft = MakeMaterial(new Color("#030605"), 0.018f);
         // The shaft sits slightly below the frame so the opening reads as a dark hole under the
         // hatch.
-        AddPrimitive(_houseRoot, new BoxMesh { Size = new(1.65f, HunterAnkleHeight, opening) }, o - Vector3.Up * 0.122f, shaft, name: "HatchShaft");
+        AddPrimitive(_houseRoot, new BoxMesh { Size = new(1.65f, 0.05f, opening) }, o - Vector3.Up * 0.122f, shaft, name: "HatchShaft");
         foreach (var side in new[] { -1f, 1f })
         {
             AddBox("HatchFrame", o + new Vector3(side * 0.93f, 0.045f, 0f), new(0.18f, 0.18f, 1.64f), new("#4b4335"), wood);
@@ -312,10 +312,10 @@ public partial class GameRoot : Node3D
             {
                 var drop = bottom + new Vector2(cell * 0.2f, -cell * (float)(1.4 + random.NextDouble() * 2.1));
                 var tail = color.Darkened(0.26f);
-                Ribbon(bottom, drop, cell * 0.39f, cell * WraithMouthLine, tail);
+                Ribbon(bottom, drop, cell * 0.39f, cell * 0.31f, tail);
                 if (random.Next(2) == 0)
                 {
-                    Ribbon(drop + Vector2.Up * cell * 0.35f, drop + Vector2.Up * cell * 0.7f, cell * 0.16f, cell * HunterAnkleHeight, tail);
+                    Ribbon(drop + Vector2.Up * cell * 0.35f, drop + Vector2.Up * cell * 0.7f, cell * 0.16f, cell * 0.05f, tail);
                 }
             }
         }
@@ -367,7 +367,7 @@ public partial class GameRoot : Node3D
         material.Uv1Scale = Vector3.One * textureScale;
         material.Uv1Triplanar = true;
         material.Uv1WorldTriplanar = true;
-        material.Uv1TriplanarSharpness = NearbyMapRadius;
+        material.Uv1TriplanarSharpness = 12f;
         material.TextureRepeat = true;
     }
 

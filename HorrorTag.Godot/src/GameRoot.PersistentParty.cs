@@ -79,7 +79,7 @@ public partial class GameRoot : Node3D
         _partyHostCase = OnlineButton(_partyPanel, "HOST A CASE FOR PARTY", new Vector2(320f, 590f), new Vector2(225f, 39f),
             () => _ = RunPartyAction("Creating your party case…", token => HostPartyCase(token)));
         _partyJoinMatch = OnlineButton(_partyPanel, "JOIN PARTY MATCH", new Vector2(560f, 602f),
-            new Vector2(630f, RailTrainApproachDistance), () => _ = RunPartyAction("Joining your party match…", token => JoinPartyMatch(token)));
+            new Vector2(630f, 35f), () => _ = RunPartyAction("Joining your party match…", token => JoinPartyMatch(token)));
         BuildSteamPartyInvite();
         _partyFeedback = OnlineText(_partyPanel, "", new Vector2(90f, 643f), new Vector2(1100f, 45f), 18);
         RefreshPartyControls();
@@ -458,7 +458,7 @@ public partial class GameRoot : Node3D
         MultiMeshInstance3D instance = new()
         {
             Name = "PipeVapor",
-            Position = SpatialPosition(haunting.Position, haunting.Floor, TagReactionSeconds),
+            Position = SpatialPosition(haunting.Position, haunting.Floor, 0.62f),
             MaterialOverride = _pipeSteamMaterial,
             CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
             Multimesh = new MultiMesh

@@ -69,9 +69,9 @@ public partial class GameRoot : global::Godot.Node3D
         public MeshInstance3D Indicator { get; } = indicator;
         public MeshInstance3D[] Levers { get; } = levers;
         /// <summary>
-        /// Starts as RandomChoiceId until a concrete pattern is assigned.
+        /// Starts as 255 until a concrete pattern is assigned.
         /// </summary>
-        public byte Pattern { get; set; } = RandomChoiceId;
+        public byte Pattern { get; set; } = 255;
         /// <summary>
         /// Null until a warning sound is attached.
         /// </summary>

@@ -122,7 +122,7 @@ public partial class GameRoot
             HidingTimeSeconds = 2,
             RoundTimeSeconds = 180,
             HiderWalkSpeed = 2.6f,
-            HiderSprintSpeed = FixtureEnergy
+            HiderSprintSpeed = 4.1f
         });
         var hunter = _simulation.AddActor("You", Team.Haunted, appearance: _playerAppearance);
         _simulation.AddActor("Mara", Team.Hider, true);

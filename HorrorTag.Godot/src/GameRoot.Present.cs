@@ -96,7 +96,7 @@ public partial class GameRoot : Node3D
             ShadowBlur = 1.65f,
             ShadowNormalBias = 0.53f,
             DistanceFadeEnabled = true,
-            DistanceFadeBegin = RadarRange,
+            DistanceFadeBegin = 20f,
             DistanceFadeLength = 5f
         };
         _houseRoot.AddChild(light);
@@ -115,7 +115,7 @@ public partial class GameRoot : Node3D
         float width = platform.Size.X;
         var deck = new Vector3(width + 0.44f, 0.29f, depth);
         var wood = MakeMaterial(new Color(upper ? "#66777d" : "#665f51"),
-            upper ? 0.22f : ManorAmbientEnergy,
+            upper ? 0.22f : 0.17f,
             LoadMansionSurface(upper ? "wood_floor_worn" : "damaged_plaster"));
         ConfigureWorldAlignedBoxTexture(wood, 1.45f);
         AddPrimitive(_houseRoot, new BoxMesh { Size = deck }, center + Vector3.Down *
@@ -126,10 +126,10 @@ public partial class GameRoot : Node3D
             AddPrimitive(_houseRoot, edge, center + new Vector3(x * (width / 2f - 0.29f),
                 0.013f, 0), rivet,
                 name: upper ? "GantryTreadEdge" : "ServiceRampTreadEdge");
-        // Nine grip strips are spaced RailTrainStopAt apart along the deck depth, centred on the
+        // Nine grip strips are spaced 0.86 apart along the deck depth, centred on the
         // platform.
         for (int slot = -4; slot <= 4; slot++)
-            batches.Add("WalkGrip", center + new Vector3(0, 0.026f, slot * RailTrainStopAt),
+            batches.Add("WalkGrip", center + new Vector3(0, 0.026f, slot * 0.86f),
                 new Vector3(width - 0.49f, 0.03f, 0.058f), iron);
         // Only upper gantry decks get the signal mast and lens; the ground-level service ramp
         // stops here.
@@ -137,7 +137,7 @@ public partial class GameRoot : Node3D
         var signal = center + new Vector3(-width / 2f + 0.09f, 0, side * (depth * 0.5f - 0.46f));
         batches.Add("GantrySignalMast", signal + Vector3.Up * 1.66f, new(0.15f, 3.32f, 0.15f), iron);
         batches.Add("GantrySignalHousing", signal + Vector3.Up * 3.17f,
-            new Vector3(WraithSurfaceStride, WraithLandingPoseSeconds, 0.33f), iron);
+            new Vector3(0.41f, 0.42f, 0.33f), iron);
         // These lens materials are created once and shared, because PresentObservatoryExits swaps
         // between them on the lens.
         _gantrySignalWaiting ??= MakeMaterial(new Color("#90604a"), 0.24f);

@@ -96,7 +96,7 @@ public partial class GameRoot
 
     private static string HiderObjectiveProgress(ActorState actor, int tickRate) => GameFormat(
         "HIDE {0}/{1}s   LURE {2}/{3}   FUSE BOX {4}",
-        RoundScoreRules.HideObjectiveProgress(actor, tickRate), MaxSpatialFootstepEmitters,
+        RoundScoreRules.HideObjectiveProgress(actor, tickRate), 15,
         TagJobsRules.CompletedLures(actor), 2,
         actor.RestoredFloorCircuit ? "✓" : "○");
 
@@ -521,7 +521,7 @@ public partial class GameRoot
 
         OptionButton AddQueueChoice(string title, Vector2 position)
         {
-            OnlineText(_matchmakingPanel, title, position, new(460, 26), MaxSpatialFootstepEmitters);
+            OnlineText(_matchmakingPanel, title, position, new(460, 26), 15);
             var selector = new OptionButton { Position = position + new Vector2(0, 34), Size = new(465, 50),
                 TooltipText = GameText(title) };
             StyleMenuButton(selector);

@@ -14,9 +14,9 @@ public partial class GameRoot
 		var ballast = new Color("#777773");
 		var sleeper = new Color("#393231");
 		var rail = new Color("#595d59");
-		var pole = MakeMaterial(new Color("#363f3d"), 0f, null, 1f, 0.67f, FloorTransitionSeconds);
+		var pole = MakeMaterial(new Color("#363f3d"), 0f, null, 1f, 0.67f, 0.72f);
 		var gravel = LoadMansionSurface("damaged_plaster");
-		AddTiledBox("GravelYard", new Vector3(0f, 0.009f, NearbyMapRadius),
+		AddTiledBox("GravelYard", new Vector3(0f, 0.009f, 12f),
 			new Vector3(layout.Width, 0.016f, 24f), ballast, gravel, 2.9f);
 		var floorBatches = new StaticFloorBatches(0);
 		foreach (var trackZ in new[] { 6.2f, 11.7f, 18f })
@@ -24,25 +24,25 @@ public partial class GameRoot
 			// Sleepers are spaced 0.92 apart across roughly ±37 on each of the three tracks. The
 			// rails sit 0.74 either side of the track centre.
 			for (var x = -36.8f; x <= 37.1f; x += 0.92f)
-				floorBatches.Add("WeatheredSleeper", new Vector3(x, HunterAnkleHeight, trackZ),
-					new Vector3(0.39f, HunterAnkleHeight, 2.42f), sleeper);
+				floorBatches.Add("WeatheredSleeper", new Vector3(x, 0.05f, trackZ),
+					new Vector3(0.39f, 0.05f, 2.42f), sleeper);
 			foreach (var side in new[] { -1f, 1f })
 				floorBatches.Add("Rail", new Vector3(0f, 0.101f,
 					trackZ + side * 0.74f),
-					new Vector3(layout.Width, 0.12f, MinimumMouseSensitivity), rail);
+					new Vector3(layout.Width, 0.12f, 0.1f), rail);
 		}
 
 		foreach (var poleX in new[] { -34.2f, -13.8f, 11.2f, 32.3f })
 		{
 			var p = new Vector3(poleX, 0f, 2.12f);
 			AddPrimitive(_houseRoot, new CylinderMesh { TopRadius = 0.052f, BottomRadius = 0.12f, Height = 4.26f, RadialSegments = 10 }, p + Vector3.Up * 2.12f, pole);
-			AddPrimitive(_houseRoot, new BoxMesh { Size = new Vector3(0.55f, MinimumMouseSensitivity, ScareHoldAfterImpact) }, p + new Vector3(0.18f, 4.25f, 0f), pole);
+			AddPrimitive(_houseRoot, new BoxMesh { Size = new Vector3(0.55f, 0.1f, 0.30f) }, p + new Vector3(0.18f, 4.25f, 0f), pole);
 			var light = new OmniLight3D
 			{
 				Position = p + new Vector3(0.23f, 4.06f, 0f), LightColor = new Color("#cfb88f"),
-				LightEnergy = 0.64f, OmniRange = 9.4f, OmniAttenuation = ShutterLiftTime,
+				LightEnergy = 0.64f, OmniRange = 9.4f, OmniAttenuation = 1.14f,
 				ShadowEnabled = false, DistanceFadeEnabled = true,
-				DistanceFadeBegin = 25f, DistanceFadeLength = NearbyMapRadius
+				DistanceFadeBegin = 25f, DistanceFadeLength = 12f
 			};
 			_houseRoot.AddChild(light);
 			RegisterDetailLight(light);
@@ -105,7 +105,7 @@ public partial class GameRoot
 		var signalGreen = MakeMaterial(new Color("#3f514b"), 0f, null, 1f, 0.69f, 0.58f);
 		foreach (var side in new[] { -1f, 1f })
 			AddPrimitive(gate, new BoxMesh { Size = new Vector3(0.19f, 2.72f, 0.33f) },
-				new Vector3(side * SpectatorScareSeconds, 1.36f, 0f), iron);
+				new Vector3(side * 1.05f, 1.36f, 0f), iron);
 		AddPrimitive(gate, new BoxMesh { Size = new Vector3(2.39f, 0.28f, 0.44f) }, Vector3.Up * 2.69f, iron);
 		var label = HorrorTag.Core.RailDepotRules.IsDirectGate(house, door)
 			? "Direct passage" : "Relief passage";
@@ -121,9 +121,9 @@ public partial class GameRoot
 		for (var i = 0; i < 13; i++)
 			AddPrimitive(shutter, new BoxMesh { Size = new Vector3(1.95f, 0.185f, 0.087f) },
 				Vector3.Up * ((i + 0.5f) * 2.57f / 13f - 1.285f), i % 2 == 0 ? iron : signalGreen);
-		var material = MakeMaterial(new Color("#d1a34f"), ListeningOnset, null, 1f, 0.94f, 0f);
+		var material = MakeMaterial(new Color("#d1a34f"), 1.1f, null, 1f, 0.94f, 0f);
 		foreach (var z in new[] { -1f, 1f })
-			AddPrimitive(gate, LowPolySphere(0.068f), new Vector3(0.85f, 2.7f, z * WraithMouthLine), material);
+			AddPrimitive(gate, LowPolySphere(0.068f), new Vector3(0.85f, 2.7f, z * 0.31f), material);
 		// Start at the door's current state so a gate built mid-round does not animate from
 		// closed.
 		var opening = door.IsSealed ? 0f : 1f;
@@ -169,7 +169,7 @@ public partial class GameRoot
 			entry.Value.Status.Emission = color;
 			// Under lockdown the lamps blink on an 18-tick cycle, brighter for the first 9 ticks.
 			// Because it keys off the simulation tick, every client blinks in step.
-			entry.Value.Status.EmissionEnergyMultiplier = lockdown ? ListeningOnset +
+			entry.Value.Status.EmissionEnergyMultiplier = lockdown ? 1.1f +
 				(state.Tick % 18 < 9 ? 0.7f : 0f) : 0.95f;
 		}
 		PresentRailDepotTrain(state, delta);
@@ -178,18 +178,18 @@ public partial class GameRoot
 	{
 		var wagon = new Node3D { Name = "AbandonedRailCar", Position = SpatialPosition(prop.Position, prop.Floor) };
 		_houseRoot.AddChild(wagon);
-		var darkMetal = MakeMaterial(new Color("#313b3a"), 0f, null, 1f, 0.69f, TagReactionSeconds);
+		var darkMetal = MakeMaterial(new Color("#313b3a"), 0f, null, 1f, 0.69f, 0.62f);
 		var seat = MakeMaterial(new Color("#59615a"), 0f, LoadMansionSurface("wood_floor_worn"), 1f, 0.94f, 0f);
-		var signal = MakeMaterial(new Color("#2b3534"), 0f, null, 1f, ServiceLiftPlaqueDepth, WraithLandingPoseSeconds);
+		var signal = MakeMaterial(new Color("#2b3534"), 0f, null, 1f, 0.27f, 0.42f);
 		AddPrimitive(wagon, new BoxMesh { Size = new Vector3(11.72f, 2.22f, 2.4f) },
 			Vector3.Up * 1.99f, seat);
 		AddPrimitive(wagon, new BoxMesh { Size = new Vector3(11.92f, 0.24f, 2.61f) },
 			Vector3.Up * 3.17f, darkMetal);
-		AddPrimitive(wagon, new BoxMesh { Size = new Vector3(11.83f, WraithMouthLine, 2.46f) },
+		AddPrimitive(wagon, new BoxMesh { Size = new Vector3(11.83f, 0.31f, 2.46f) },
 			Vector3.Up * 0.8f, darkMetal);
 		foreach (var side in new[] { -1f, 1f })
 		{
-			foreach (var windowX in new[] { -3.9f, -2.4f, -0.9f, InspectionReactionSeconds, 2.4f, 3.9f })
+			foreach (var windowX in new[] { -3.9f, -2.4f, -0.9f, 0.9f, 2.4f, 3.9f })
 			{
 				AddPrimitive(wagon, new BoxMesh { Size = new Vector3(1f, 0.79f, 0.038f) },
 					new Vector3(windowX, 2.28f, side * 1.217f), darkMetal);
@@ -197,7 +197,7 @@ public partial class GameRoot
 					new Vector3(windowX, 2.28f, side * 1.235f), signal);
 			}
 			foreach (var wheelX in new[] { -4.42f, -3.33f, 3.33f, 4.42f })
-				AddPrimitive(wagon, new CylinderMesh { TopRadius = WraithLandingPoseSeconds, BottomRadius = WraithLandingPoseSeconds, Height = 0.19f, RadialSegments = 16 },
+				AddPrimitive(wagon, new CylinderMesh { TopRadius = 0.42f, BottomRadius = 0.42f, Height = 0.19f, RadialSegments = 16 },
 					new Vector3(wheelX, 0.49f, side * 0.79f), darkMetal, rotation: Vector3.Right * (MathF.PI / 2f));
 		}
 		return wagon;
@@ -223,13 +223,13 @@ public partial class GameRoot
 				for (var x = -2; x <= 2; x += 2)
 					for (var z = -2; z <= 2; z++)
 						Box(new Vector3(0.025f, 0.95f, 0.025f),
-							new Vector3(x * 0.806f + z * 0.238f, 1.77f, WraithLandingPoseSeconds), iron);
+							new Vector3(x * 0.806f + z * 0.238f, 1.77f, 0.42f), iron);
 				break;
 			case HousePropKind.DepotBench:
 				for (var z = 0; z < 4; z++)
-					Box(new Vector3(3.16f, 0.078f, 0.116f), new Vector3(0f, 0.46f, z * ManorAmbientEnergy - 0.25f), crate);
+					Box(new Vector3(3.16f, 0.078f, 0.116f), new Vector3(0f, 0.46f, z * 0.17f - 0.25f), crate);
 				for (var i = 0; i < 3; i++)
-					Box(new Vector3(3.16f, 0.12f, ScareBlackoutBlend), new Vector3(0f, 0.68f + i * 0.15f, -0.315f), crate);
+					Box(new Vector3(3.16f, 0.12f, 0.055f), new Vector3(0f, 0.68f + i * 0.15f, -0.315f), crate);
 				foreach (var side in new[] { -1f, 1f })
 				{
 					Box(new Vector3(0.12f, 0.45f, 0.69f), new Vector3(side * 1.39f, 0.225f, 0f), iron);
@@ -241,7 +241,7 @@ public partial class GameRoot
 				{
 					Box(new Vector3(1.53f, 1.08f, 1.66f), new Vector3(side * 0.79f, 0.54f, 0f), crate);
 					foreach (var x in new[] { -0.54f, 0.54f })
-						Box(new Vector3(0.092f, ListeningOnset, 1.68f),
+						Box(new Vector3(0.092f, 1.1f, 1.68f),
 							new Vector3(side * 0.79f, 0.54f, 0f) + Vector3.Right * x, iron);
 				}
 				break;
@@ -253,7 +253,7 @@ public partial class GameRoot
 		var sign = MakeMaterial(new Color("#403f37"), 0f, null, 1f, 0.81f, 0.61f);
 		var brass = MakeMaterial(new Color("#c09a62"), 0f, null, 1f, 0.7f, 0.54f);
 		var plaque = center + new Vector3(-room.Size.X * 0.21f, 1.99f,
-			-room.Size.Y * 0.5f + WraithLandingPoseSeconds);
+			-room.Size.Y * 0.5f + 0.42f);
 		var label = room.Kind switch
 		{
 			MansionRoomKind.TicketHall => "TICKETS     ·     LOST PROPERTY",
@@ -262,7 +262,7 @@ public partial class GameRoot
 			_ => room.Name.ToUpperInvariant()
 		};
 		AddPrimitive(_houseRoot, new BoxMesh { Size = new Vector3(3.38f, 0.63f, 0.079f) }, plaque, sign);
-		_houseRoot.AddChild(new Label3D { Text = label, FontSize = DomeSectors, PixelSize = 0.0048f, OutlineSize = 4,
+		_houseRoot.AddChild(new Label3D { Text = label, FontSize = 40, PixelSize = 0.0048f, OutlineSize = 4,
 			Modulate = new Color("#ead0a0"), Position = plaque + Vector3.Back * 0.051f });
 		if (room.Kind != MansionRoomKind.SignalTower) return;
 		var board = plaque + new Vector3(2.8f, -0.89f, 0.06f);
@@ -270,8 +270,8 @@ public partial class GameRoot
 		for (var i = 0; i < 12; i++)
 		{
 			var color = i % 3 == 0 ? new Color("#a84838") : new Color("#7c9481");
-			AddPrimitive(_houseRoot, LowPolySphere(ScareBlackoutBlend), board + new Vector3((i - 5.5f) * 0.211f, 0.13f, 0.145f),
-				MakeMaterial(color, CupboardPullTime, null, 1f, 0.94f, 0f));
+			AddPrimitive(_houseRoot, LowPolySphere(0.055f), board + new Vector3((i - 5.5f) * 0.211f, 0.13f, 0.145f),
+				MakeMaterial(color, 0.91f, null, 1f, 0.94f, 0f));
 			AddPrimitive(_houseRoot, new BoxMesh { Size = new Vector3(0.032f, 0.145f, 0.046f) },
 				board + new Vector3((i - 5.5f) * 0.211f, -0.09f, 0.158f), brass);
 		}
@@ -317,8 +317,8 @@ public partial class GameRoot
 		// Progress reaches RailTrainStopAt. An arrived train forces them fully open even if
 		// Progress lags.
 		var open = arrived ? 1f : Mathf.SmoothStep(RailTrainStopAt, 1f, train.Progress);
-		train.LeftDoor.Position = new Vector3(-0.445f - open * InspectionReactionSeconds, BenchmarkDoorApproach, -1.365f);
-		train.RightDoor.Position = new Vector3(0.445f + open * InspectionReactionSeconds, BenchmarkDoorApproach, -1.365f);
+		train.LeftDoor.Position = new Vector3(-0.445f - open * 0.9f, 1.55f, -1.365f);
+		train.RightDoor.Position = new Vector3(0.445f + open * 0.9f, 1.55f, -1.365f);
 		var status = arrived ? GameText("BOARD THROUGH THE OPEN DOORS")
 			: bellTick > 0 ? GameText("TRAIN APPROACHING · WAIT HERE") : GameText("RING THE DEPARTURE BELL");
 		var boardingText = GameText("PASSENGER BOARDING") + "\n" + status;

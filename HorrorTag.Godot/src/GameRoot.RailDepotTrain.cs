@@ -48,7 +48,7 @@ public partial class GameRoot : Node3D
         void BuildCarriageSide(float center, float span, float face)
         {
             AddNamedBox(engine, new Vector3(span, 0.87f, 0.11f), new Vector3(center, 1.31f, face), carriagePaint, null);
-            AddNamedBox(engine, new Vector3(span, WraithSurfaceStride, 0.11f), new Vector3(center, 2.88f, face), carriagePaint, null);
+            AddNamedBox(engine, new Vector3(span, 0.41f, 0.11f), new Vector3(center, 2.88f, face), carriagePaint, null);
             AddNamedBox(engine, new Vector3(span, 0.058f, 0.13f), new Vector3(center, 1.8f, face), brass, null);
             // Short sides, such as the 0.96 span beside the doorway, get one solid panel where a
             // row of windows would be too narrow to read.
@@ -134,10 +134,10 @@ public partial class GameRoot : Node3D
         foreach (float side in new[] { -1f, 1f })
         {
             AddPrimitive(terminal, LowPolySphere(0.076f), new Vector3(side * 1.52f, 2.47f, 1.09f), leftLed);
-            AddRailTrainLight(terminal, new Vector3(side * BenchmarkDoorApproach, 1.96f, 0.82f), new Color("#e6c28e"), 0.65f, 6.7f);
+            AddRailTrainLight(terminal, new Vector3(side * 1.55f, 1.96f, 0.82f), new Color("#e6c28e"), 0.65f, 6.7f);
         }
         AddNamedBox(engine, new Vector3(7.3f, 0.44f, 2.7f), new Vector3(-6.05f, 0.7f, 0), castIron, null);
-        Cylinder(engine, CupboardPullTime, 5.45f, new Vector3(-6.47f, 1.76f, 0), paint, Vector3.Back * (MathF.PI / 2f));
+        Cylinder(engine, 0.91f, 5.45f, new Vector3(-6.47f, 1.76f, 0), paint, Vector3.Back * (MathF.PI / 2f));
         Cylinder(engine, 0.97f, 0.26f, new Vector3(-9.21f, 1.76f, 0), castIron, Vector3.Back * (MathF.PI / 2f));
         foreach (float disc in new[] { -8.25f, -6.65f, -5.16f })
             Cylinder(engine, 0.934f, 0.086f, new Vector3(disc, 1.76f, 0), brass, Vector3.Back * (MathF.PI / 2f));
@@ -146,7 +146,7 @@ public partial class GameRoot : Node3D
         AddNamedBox(engine, new Vector3(2.17f, 2.06f, 2.64f), new Vector3(-3.6f, 1.97f, 0), paint, null);
         AddNamedBox(engine, new Vector3(2.38f, 0.16f, 2.86f), new Vector3(-3.6f, 3.05f, 0), castIron, null);
         AddNamedBox(engine, new Vector3(0.15f, 0.25f, 2.67f), new Vector3(-9.77f, 0.57f, 0), carriagePaint, null);
-        Cylinder(engine, WraithMouthLine, 0.19f, new Vector3(-9.42f, 2.33f, 0), brass, Vector3.Back * (MathF.PI / 2f));
+        Cylinder(engine, 0.31f, 0.19f, new Vector3(-9.42f, 2.33f, 0), brass, Vector3.Back * (MathF.PI / 2f));
         Cylinder(engine, 0.238f, 0.055f, new Vector3(-9.54f, 2.33f, 0), warmBone, Vector3.Back * (MathF.PI / 2f));
         foreach (float side in new[] { -1f, 1f })
         {
@@ -156,7 +156,7 @@ public partial class GameRoot : Node3D
         // With reduced flashes on, the headlamp energy drops from 1 to 0.53 while its range stays
         // the same.
         AddRailTrainLight(engine, new Vector3(-9.84f, 2.17f, 0), new Color("#d4ba87"), _reduceFlashes ? 0.53f : 1f, 8.6f);
-        AddNamedBox(engine, new Vector3(0.97f, 0.16f, ServiceLiftPlaqueDepth), new Vector3(-2.31f, 0.54f, 0), castIron, null);
+        AddNamedBox(engine, new Vector3(0.97f, 0.16f, 0.27f), new Vector3(-2.31f, 0.54f, 0), castIron, null);
         AddNamedBox(engine, new Vector3(10.9f, 0.18f, 2.7f), new Vector3(3.64f, 0.7f, 0), castIron, null);
         AddNamedBox(engine, new Vector3(10.9f, 0.083f, 2.58f), new Vector3(3.64f, 0.835f, 0), dryPine, null);
         AddNamedBox(engine, new Vector3(11.2f, 0.21f, 2.92f), new Vector3(3.64f, 3.15f, 0), castIron, null);
@@ -260,7 +260,7 @@ public partial class GameRoot : Node3D
             new Color("#31251b"), wood, 1.3f);
         foreach (float side in new[] { -1f, 1f })
             AddTiledBox($"ServiceJamb{passage.Id}_{side}",
-                anchor + tangent * (side * 0.775f) + Vector3.Up * LimbStance,
+                anchor + tangent * (side * 0.775f) + Vector3.Up * 0.6f,
                 normal * openingWidth + tangent * 0.11f + Vector3.Up * 1.2f,
                 new Color("#463221"), wood, 1.05f);
         AddTiledBox($"ServiceWear{passage.Id}",
@@ -278,17 +278,17 @@ public partial class GameRoot : Node3D
         // the lamp rotation at 0.
         int side = MathF.Sign(room.Center.Y);
         AddTiledBox($"CellarStone{room.Id}", center + Vector3.Up * 0.014f,
-            new Vector3(room.Size.X - ScareHoldAfterImpact, 0.028f, room.Size.Y - ScareHoldAfterImpact),
+            new Vector3(room.Size.X - 0.30f, 0.028f, room.Size.Y - 0.30f),
             new Color("#4a5756"), stone, 2.1f);
         AddTiledBox($"CellarDampWall{room.Id}",
             new Vector3(center.X, center.Y + 1.73f, wallZ),
-            new Vector3(room.Size.X - 0.47f, DomeRimHeight, 0.08f),
+            new Vector3(room.Size.X - 0.47f, 3.42f, 0.08f),
             new Color("#53605e"), stone, 2.1f);
         AddCellarDryMargin(room, center, stone);
         var metal = MakeMaterial(new Color("#323434"), 0, null, 1, 0.63f, 0.7f);
         // The pipes are shortened by the shared constant, so a room narrower than about 1.55 gives
         // a non-positive pipe length.
-        float pipeLength = room.Size.X - BenchmarkDoorApproach;
+        float pipeLength = room.Size.X - 1.55f;
         foreach (float y in new[] { 1.19f, 1.61f, 2.36f })
         {
             AddPrimitive(_houseRoot, new CylinderMesh

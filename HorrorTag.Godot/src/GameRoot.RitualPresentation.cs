@@ -117,7 +117,7 @@ public partial class GameRoot : Node3D
         _effigyPassageUntil = Time.GetTicksMsec() + 7500;
         _effigyPassageMarker.Position =
             RitualWorldPosition(clue.Position, floor) +
-            Vector3.Up * InspectionReactionSeconds;
+            Vector3.Up * 0.9f;
     }
 
     void UpdateRitualHud(GameState state, ActorState? actor, bool inMatch)

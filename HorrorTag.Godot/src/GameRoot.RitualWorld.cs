@@ -190,7 +190,7 @@ public partial class GameRoot : Node3D
             // Places four wicks at 45°, 135°, 225° and 315°, on a radius of 0.66.
             var angle = Mathf.Pi * (i * 0.5f + 0.25f);
             var point = new Vector3(Mathf.Cos(angle), 0, Mathf.Sin(angle)) * 0.66f;
-            AddPrimitive(root, waxStick, point + Vector3.Up * HunterAnkleHeight, ash_wick);
+            AddPrimitive(root, waxStick, point + Vector3.Up * 0.05f, ash_wick);
             AddPrimitive(litWicks, flame, point + Vector3.Up * 0.117f, ember, new Vector3(0.47f, 1.45f, 0.47f)).CastShadow = GeometryInstance3D.ShadowCastingSetting.Off;
         }
         return new RitualCircleVisual(choice, ember, ash, litWicks, new RitualCircleSurge(root, RegisterDetailLight));
@@ -244,7 +244,7 @@ public partial class GameRoot : Node3D
             var phase = Mathf.Pi * 2 * i / candleCount + 0.19f;
             var center = RingPoint(phase, floorHeight - 0.52f);
             var termination = RingPoint(phase, floorHeight - 0.93f);
-            var forward = RingPoint(phase - 0.046f, floorHeight - FloorTransitionSeconds);
+            var forward = RingPoint(phase - 0.046f, floorHeight - 0.72f);
             var lower = RingPoint(phase + 0.046f, floorHeight - 0.7f);
             if (inlay)
             {
@@ -276,7 +276,7 @@ public partial class GameRoot : Node3D
         if (ritual is null) return;
         BuildManorExit(ritual.ExitPosition);
         PresentManorExit(ritual.ExitUnlocked);
-        var stoneMaterial = MakeMaterial(new Color("#58483a"), 0, null, 1, 0.67f, FloorTransitionSeconds);
+        var stoneMaterial = MakeMaterial(new Color("#58483a"), 0, null, 1, 0.67f, 0.72f);
         var wallMaterial = MakeMaterial(new Color("#746051"), 0, LoadMansionSurface("damaged_plaster"), 1.3f, 0.94f);
         var floorMaterial = MakeMaterial(new Color("#776150"), 0, LoadMansionSurface("wood_floor_worn"), 1, 0.94f);
         var boneMaterial = MakeMaterial(new Color("#ac9979"), 0, null, 1, 0.88f);

@@ -45,7 +45,7 @@ public partial class GameRoot : Node3D
         // branch and gets the library set.
         if (floor == 0) { AddBox(n + "PortraitFrame", new Vector3(-13, y + 1.85f, -15.12f), new Vector3(2.8f, 3.3f, .12f), new Color("#3e2d18"), null); AddBox(n + "Portrait", new Vector3(-13, y + 1.85f, -15.04f), new Vector3(2.35f, 2.95f, .08f), Colors.White, portrait); AddCandle(new Vector3(-15, y + 1.04f, -9)); AddCandle(new Vector3(24.9f, y + 2.42f, -8.6f)); }
         else if (floor == 1) { AddBox(n + "BedFrame", new Vector3(14.5f, y + .4f, 11.2f), new Vector3(4.6f, .42f, 2.5f), dark, wood, .9f); AddBox(n + "Mattress", new Vector3(14.5f, y + .7f, 11.2f), new Vector3(4.1f, .35f, 2.2f), new Color("#5c584e"), null); AddBox(n + "Headboard", new Vector3(16.6f, y + 1.25f, 11.2f), new Vector3(.24f, 2.2f, 2.7f), dark, wood, .8f); AddBox(n + "Wardrobe", new Vector3(-19.5f, y + 1, 10.5f), new Vector3(1.1f, 2, 3.8f), dark, wood, .75f); AddBox(n + "Crib", new Vector3(-10, y + .52f, 18), new Vector3(2.4f, .18f, 1.4f), new Color("#30251e"), wood, .8f); AddCandle(new Vector3(-19.1f, y + 2.15f, 10.5f)); }
-        else { AddBox(n + "LibraryShelfA", new Vector3(-33.8f, y + BenchmarkDoorApproach, -20), new Vector3(1f, 3.1f, 8f), dark, wood, .65f); AddBox(n + "LibraryShelfB", new Vector3(-28, y + BenchmarkDoorApproach, -24.8f), new Vector3(8f, 3.1f, .8f), dark, wood, .65f); AddBox(n + "Trunk", new Vector3(15, y + .48f, -8), new Vector3(2.6f, .96f, 1.3f), new Color("#332319"), wood, .75f); AddBox(n + "RitualTable", new Vector3(3, y + .72f, 18), new Vector3(3.2f, .18f, 2.2f), dark, wood, .8f); AddCandle(new Vector3(2.4f, y + 1.02f, 18)); AddCandle(new Vector3(3.6f, y + 1.02f, 18)); }
+        else { AddBox(n + "LibraryShelfA", new Vector3(-33.8f, y + 1.55f, -20), new Vector3(1f, 3.1f, 8f), dark, wood, .65f); AddBox(n + "LibraryShelfB", new Vector3(-28, y + 1.55f, -24.8f), new Vector3(8f, 3.1f, .8f), dark, wood, .65f); AddBox(n + "Trunk", new Vector3(15, y + .48f, -8), new Vector3(2.6f, .96f, 1.3f), new Color("#332319"), wood, .75f); AddBox(n + "RitualTable", new Vector3(3, y + .72f, 18), new Vector3(3.2f, .18f, 2.2f), dark, wood, .8f); AddCandle(new Vector3(2.4f, y + 1.02f, 18)); AddCandle(new Vector3(3.6f, y + 1.02f, 18)); }
     }
     void AddRoomClutter(Texture2D wood, int floor)
     {
@@ -115,13 +115,13 @@ public partial class GameRoot : Node3D
     {
         for (int i = 0; i < 3; i++) { AddBox($"ChapelPew{i}", new Vector3(-29, baseY + .52f, 17 + i * 2.2f), new Vector3(7, .38f, .8f), new Color("#2b1b14"), wood, .68f); AddBox($"ChapelPewBack{i}", new Vector3(-29, baseY + .98f, 17.34f + i * 2.2f), new Vector3(7, .85f, .14f), new Color("#1b1210"), wood, .68f); }
         AddBox("ChapelAltar", new Vector3(-29, baseY + .82f, 24), new Vector3(4.2f, 1.65f, 1.15f), new Color("#241713"), wood, .72f);
-        AddBox("ChapelStainedGlass", new Vector3(-29, baseY + ShutterBendTime, 26.12f), new Vector3(4.4f, 2.7f, .06f), new Color("#5d2848"), null);
-        AddBox("ChapelGlassCross", new Vector3(-29, baseY + ShutterBendTime, 26.04f), new Vector3(.28f, 2.15f, .08f), new Color("#c1874f"), null); AddBox("ChapelGlassCrossbar", new Vector3(-29, baseY + 2.25f, 26.03f), new Vector3(1.55f, .24f, .08f), new Color("#c1874f"), null);
+        AddBox("ChapelStainedGlass", new Vector3(-29, baseY + 2.05f, 26.12f), new Vector3(4.4f, 2.7f, .06f), new Color("#5d2848"), null);
+        AddBox("ChapelGlassCross", new Vector3(-29, baseY + 2.05f, 26.04f), new Vector3(.28f, 2.15f, .08f), new Color("#c1874f"), null); AddBox("ChapelGlassCrossbar", new Vector3(-29, baseY + 2.25f, 26.03f), new Vector3(1.55f, .24f, .08f), new Color("#c1874f"), null);
     }
     void AddBrokenChandelier(Vector3 position)
     {
         var material = MakeMaterial(new Color("#2a251f"), 0, null, 1, .48f, .7f); AddPrimitive(_houseRoot, new CylinderMesh { TopRadius = .04f, BottomRadius = .04f, Height = 1.25f, RadialSegments = 6 }, position + Vector3.Up * .38f, material);
-        AddPrimitive(_houseRoot, new TorusMesh { InnerRadius = .66f, OuterRadius = ListeningReactionSeconds, Rings = 8, RingSegments = 8 }, position - Vector3.Up * .35f, material, null, new Vector3(.18f, 0, .12f));
+        AddPrimitive(_houseRoot, new TorusMesh { InnerRadius = .66f, OuterRadius = 0.78f, Rings = 8, RingSegments = 8 }, position - Vector3.Up * .35f, material, null, new Vector3(.18f, 0, .12f));
         // Five candle spots lie evenly on a 0.7 ring (72° apart). Index 2 is skipped, leaving a
         // gap in the ring.
         for (int i = 0; i < 5; i++) { float angle = i / 5f * Mathf.Tau; var candle = position + new Vector3(MathF.Cos(angle) * .7f, -.18f, MathF.Sin(angle) * .7f); if (i != 2) AddCandle(candle); }
@@ -142,7 +142,7 @@ public partial class GameRoot : Node3D
     }
     void AddTrophyRoom(float baseY, Texture2D wood)
     {
-        for (int i = 0; i < 3; i++) { float x = 17 + i * 3; AddBox($"TrophyPlaque{i}", new Vector3(x, baseY + ShutterBendTime, -14.66f), new Vector3(1.6f, BenchmarkDoorApproach, .12f), new Color("#2a1a13"), wood, .68f); AddPrimitive(_houseRoot, new CylinderMesh { TopRadius = .08f, BottomRadius = .32f, Height = .72f, RadialSegments = 5 }, new Vector3(x, baseY + 2.08f, -14.48f), MakeMaterial(new Color("#81705a"), 0, null, 1, .94f), new Vector3(Mathf.Pi / 2, 0, 0)); }
+        for (int i = 0; i < 3; i++) { float x = 17 + i * 3; AddBox($"TrophyPlaque{i}", new Vector3(x, baseY + 2.05f, -14.66f), new Vector3(1.6f, 1.55f, .12f), new Color("#2a1a13"), wood, .68f); AddPrimitive(_houseRoot, new CylinderMesh { TopRadius = .08f, BottomRadius = .32f, Height = .72f, RadialSegments = 5 }, new Vector3(x, baseY + 2.08f, -14.48f), MakeMaterial(new Color("#81705a"), 0, null, 1, .94f), new Vector3(Mathf.Pi / 2, 0, 0)); }
     }
     void AddDeadConservatory(float baseY, Texture2D wood)
     {
@@ -155,7 +155,7 @@ public partial class GameRoot : Node3D
     }
     void AddCandle(Vector3 position)
     {
-        AddPrimitive(_houseRoot, new CylinderMesh { TopRadius = .045f, BottomRadius = ScareBlackoutBlend, Height = .34f }, position, MakeMaterial(new Color("#b6a887"), 0, null, 1, .94f));
+        AddPrimitive(_houseRoot, new CylinderMesh { TopRadius = .045f, BottomRadius = 0.055f, Height = .34f }, position, MakeMaterial(new Color("#b6a887"), 0, null, 1, .94f));
         AddPrimitive(_houseRoot, LowPolySphere(.055f), position + new Vector3(0, .22f, 0), MakeMaterial(new Color("#ff9b3d"), 1.8f, null, 1, .94f));
         // The candle light has shadows off and a short 2.4 range. Each candle adds its own light,
         // so the number of candles sets the number of lights.
@@ -176,9 +176,9 @@ public partial class GameRoot : Node3D
         var model = AddScannedModel(bed ? "GothicBed_01" : "GothicCabinet_01", new Vector3(spot.Position.X, spot.Floor * FloorHeight, spot.Position.Y), new Vector3(spot.FootprintHalfExtents.X * 2, bed ? 1.6f : 2.5f, spot.FootprintHalfExtents.Y * 2), bed ? Mathf.Pi / 2 : spot.Position.Y < 0 ? 0 : Mathf.Pi, $"Shelter{spot.Id}");
         AddShelterContactWear(model, spot, floorboards);
         if (!bed) return;
-        // The scanned model's first child is lifted by ServiceLiftPlaqueDepth so the bed mesh sits
+        // The scanned model's first child is lifted by 0.27 so the bed mesh sits
         // on top of the legs added below instead of resting on the floor.
-        model.GetChild<Node3D>(0, false).Position += Vector3.Up * ServiceLiftPlaqueDepth;
+        model.GetChild<Node3D>(0, false).Position += Vector3.Up * 0.27f;
         var bedLegMaterial = MakeMaterial(new Color("#342318"), 0, null, 1, .91f);
         var bedLegMesh = new CylinderMesh { TopRadius = .084f, BottomRadius = .061f, Height = .286f, RadialSegments = 10 };
         // Legs sit at 87% of the footprint half extents, just inside the corners; a half extent of

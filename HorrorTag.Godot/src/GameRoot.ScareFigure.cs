@@ -37,10 +37,10 @@ public partial class GameRoot : Node3D
             var sweep = SmoothRange(time, 0.07f, impact - 0.035f);
             var passingFigure = MathF.Sin(sweep * MathF.PI);
             start = new Vector3(sideSign * Mathf.Lerp(0.94f, -0.23f, sweep),
-                0.25f + ManorAmbientEnergy * passingFigure, Mathf.Lerp(-1.69f, -0.87f, sweep));
+                0.25f + 0.17f * passingFigure, Mathf.Lerp(-1.69f, -0.87f, sweep));
             contact = new Vector3(-0.10f * sideSign, 0.008f + 0.02f * tremor, -style.ImpactDepth);
             return (start.Lerp(contact, surface), new Vector3(
-                0.15f * passingFigure, MathF.PI - sideSign * (0.88f - ListeningReactionSeconds * sweep),
+                0.15f * passingFigure, MathF.PI - sideSign * (0.88f - 0.78f * sweep),
                 sideSign * (-0.29f + 0.48f * sweep) * (1f - surface)));
         }
         start = _scareMotion switch
@@ -83,10 +83,10 @@ public partial class GameRoot : Node3D
         };
         // Yaw starts turned away by the motion's turn amount and ends at the fixed contact angle
         // as the surface blend reaches 1; the side sign mirrors both.
-        var yaw = MathF.PI - sideSign * (turn * (1f - surface) - surface * MinimumMouseSensitivity);
+        var yaw = MathF.PI - sideSign * (turn * (1f - surface) - surface * 0.1f);
         var pitch = _scareMotion switch
         {
-            ScareMotion.Snap => ScareHoldAfterImpact * (1f - surface) - 0.09f * surface,
+            ScareMotion.Snap => 0.30f * (1f - surface) - 0.09f * surface,
             ScareMotion.FloorRush => Mathf.Lerp(-0.64f, -0.11f, surface),
             ScareMotion.CeilingDrop => Mathf.Lerp(0.45f, 0.11f, surface),
             _ => -0.065f * surface
@@ -94,8 +94,8 @@ public partial class GameRoot : Node3D
         // The ceiling drop starts rolled and unrolls shortly before impact, so the figure arrives
         // upright.
         var roll = _scareMotion == ScareMotion.CeilingDrop ? 2.72f * (1f - SmoothRange(time, impact - 0.22f, impact + 0.03f)) : 0f;
-        if (_scareMotion == ScareMotion.FloorRush) roll += ScareHoldAfterImpact * (1f - surface);
-        return (position, new Vector3(pitch, yaw, sideSign * (roll + tremor * ScareBlackoutBlend - surface * 0.105f)));
+        if (_scareMotion == ScareMotion.FloorRush) roll += 0.30f * (1f - surface);
+        return (position, new Vector3(pitch, yaw, sideSign * (roll + tremor * 0.055f - surface * 0.105f)));
     }
 
     private ScareMotion SelectScareMotion(HunterArchetype archetype, bool afterDrop)
@@ -148,7 +148,7 @@ public partial class GameRoot : Node3D
     private static float ScareImpactTime(ScareMotion motion) => motion switch
     {
         ScareMotion.SideLunge => 0.26f,
-        ScareMotion.Snap => WraithSurfaceStride,
+        ScareMotion.Snap => 0.41f,
         ScareMotion.CeilingDrop => 0.44f,
         ScareMotion.FloorRush => 0.36f,
         ScareMotion.SlowTurn => 0.51f,
@@ -159,7 +159,7 @@ public partial class GameRoot : Node3D
     private static ScareStyle StyleFor(HunterArchetype archetype) => archetype switch
     {
         HunterArchetype.Wraith => new(-0.045f, -0.19f, 0.39f, 1.42f, 0.22f, 56f, 2.8f, Color.FromHtml("#a9bccf")),
-        HunterArchetype.Poltergeist => new(-0.02f, 0.095f, WraithSurfaceStride, 1.29f, -0.22f, 74f, 3.25f, Color.FromHtml("#c0c6a4")),
+        HunterArchetype.Poltergeist => new(-0.02f, 0.095f, 0.41f, 1.29f, -0.22f, 74f, 3.25f, Color.FromHtml("#c0c6a4")),
         HunterArchetype.PorcelainDoll => new(0.02f, -0.06f, 0.34f, 1.13f, 0.33f, 89f, 3.6f, Color.FromHtml("#e4dacd")),
         HunterArchetype.Mourner =>
             new(0.045f, 0.11f, 0.37f, 0.81f, -0.14f, 27f, 3.5f, Color.FromHtml("#bfd0dd")),
@@ -366,11 +366,11 @@ public partial class GameRoot : Node3D
         head.AddChild(upperMouthTeeth);
         var mouthY = FaceOrigin.Y + faceDepth * WraithMouthLine;
         AddCloseFacePiece(upperMouthTeeth, new(0f, mouthY - 0.015f, -0.071f),
-            new(ScareBlackoutBlend, 0.046f, 0.025f), WraithMouthFinish);
+            new(0.055f, 0.046f, 0.025f), WraithMouthFinish);
         AddCloseFacePiece(upperMouthTeeth, new(0f, mouthY + 0.001f, -0.085f),
             new(0.045f, 0.0057f, 0.011f), WraithGumFinish);
         AddCloseFacePiece(lowerMouthTeeth, new Vector3(0f, mouthY - 0.010f, -0.085f) - jawHinge.Position,
-            new(0.042f, PigmentOffset, 0.010f), WraithGumFinish);
+            new(0.042f, 0.006f, 0.010f), WraithGumFinish);
         AddWraithTeeth(upperMouthTeeth, Vector3.Zero, mouthY, false);
         AddWraithTeeth(lowerMouthTeeth, jawHinge.Position, mouthY, true);
 
@@ -429,12 +429,12 @@ public partial class GameRoot : Node3D
                     ? new Vector3(side * -0.039f, -0.026f, -0.003f)
                     : new Vector3(-0.032f + i * 0.021f, -0.066f + MathF.Abs(i - 1.5f) * 0.003f, -0.002f)
             };
-            var middle = new Node3D { Name = "Middle", Position = Vector3.Down * (length * WraithLandingPoseSeconds) };
+            var middle = new Node3D { Name = "Middle", Position = Vector3.Down * (length * 0.42f) };
             var tip = new Node3D { Name = "Tip", Position = Vector3.Down * (length * 0.33f) };
             hand.AddChild(finger);
             finger.AddChild(middle);
             middle.AddChild(tip);
-            AddClawPiece(finger, Vector3.Down * (length * 0.20f), new(0.0105f, length * ServiceLiftPlaqueDepth, 0.0112f), keratin);
+            AddClawPiece(finger, Vector3.Down * (length * 0.20f), new(0.0105f, length * 0.27f, 0.0112f), keratin);
             AddClawPiece(middle, Vector3.Down * (length * 0.15f), new(0.0089f, length * 0.22f, 0.0097f), keratin);
             AddClawPiece(middle, Vector3.Zero, new(0.0098f, 0.0113f, 0.0102f), keratin);
             AddClawPiece(tip, Vector3.Zero, new(0.0088f, 0.0093f, 0.0091f), keratin);
@@ -487,17 +487,17 @@ public partial class GameRoot : Node3D
         // percent and closes it again before the hold ends.
         var approach = SmoothRange(time, impact - 0.21f, impact - 0.052f) *
             (1f - SmoothRange(time, impact - 0.045f, impact));
-        var bite = SmoothRange(time, impact + HunterAnkleHeight, impact + 0.14f) *
+        var bite = SmoothRange(time, impact + 0.05f, impact + 0.14f) *
             (1f - SmoothRange(time, impact + 0.14f, impact + ScareHoldAfterImpact));
         // Reduced motion keeps the gape at 35 percent.
         var motion = reduced ? 0.35f : 1f;
         var gape = (approach + bite * 0.32f) * motion;
-        rig.Jaw.Rotation = new(-gape * InspectionReactionSeconds,
+        rig.Jaw.Rotation = new(-gape * 0.9f,
             0f,
             gape * 0.036f * side);
         // Mouth interior and lower teeth show only while the jaw is open past a small threshold,
         // so a closed jaw hides them.
-        rig.Mouth.Visible = rig.LowerTeeth.Visible = gape > HunterAnkleHeight;
+        rig.Mouth.Visible = rig.LowerTeeth.Visible = gape > 0.05f;
 
         PoseWraithClaw(rig.Left, -1f, figure, side, ceiling, time, impact, motion);
         PoseWraithClaw(rig.Right, 1f, figure, side, ceiling, time, impact, motion);

@@ -123,7 +123,7 @@ public partial class GameRoot
                                          0.87f * RingEnvelope(t)),
             // Coats leave a front opening that narrows toward the top.
             SculptShape.Coat => front * (System.MathF.PI - 0.38f +
-                                         ServiceLiftPlaqueDepth * t),
+                                         0.27f * t),
             // Aprons cover the front and narrow toward the top.
             SculptShape.Apron => System.MathF.PI + front * (1.07f - 0.34f * t),
             // Shrouds wrap almost fully, closing further toward the top.
@@ -168,7 +168,7 @@ public partial class GameRoot
             // front is 0 at angle 0 and 1 at PI, placing the strap on the front side.
             float front = 0.5f - 0.5f * System.MathF.Cos(angle);
             float strap = System.MathF.Sin(52f * t + 2f * System.MathF.Sin(angle)) * System.MathF.Exp(-gap * gap) * front;
-            craft = 0.55f * craft + FloorTransitionSeconds * strap;
+            craft = 0.55f * craft + 0.72f * strap;
         }
         // Scaling by the envelope fades folds to zero at the first and last rows so hems and
         // collars stay smooth.
@@ -236,7 +236,7 @@ public partial class GameRoot
         // Gait blends in with smoothed speed and is full at 1.8 units per second.
         float gait = Mathf.Clamp(rig.SmoothedSpeed / 1.8f, 0f, 1f);
         float swing = Mathf.Sin(rig.GaitCycle * Mathf.Tau) * gait;
-        float tension = actor.IsCrouching ? ScareHoldAfterImpact : 0f;
+        float tension = actor.IsCrouching ? 0.30f : 0f;
         Pose(rig.LeftArm, rig.LeftArmRest, -swing * 0.35f, 0f, 0f);
         Pose(rig.RightArm, rig.RightArmRest, swing * 0.35f, 0f, 0f);
         Pose(rig.Body, rig.BodyRest, tension + (actor.IsSprinting ? 0.08f : 0f), 0f, 0f);
@@ -290,7 +290,7 @@ public partial class GameRoot
             new Vector3(1.000f, 0.096f, 0.101f)
         }, border, new Vector3(0f, 0.518f, 0.012f), 0.019f, SculptShape.Coat);
         AddPrimitive(torso, WardrobePlate, new Vector3(0f, 0.749f, -0.100f), silver,
-            new Vector3(0.076f, 0.036f, 0.019f), new Vector3(ManorAmbientEnergy, 0f, 0f));
+            new Vector3(0.076f, 0.036f, 0.019f), new Vector3(0.17f, 0f, 0f));
         AddEllipsoid(torso, new Vector3(0f, 0.637f, -0.142f), new Vector3(0.018f, 0.018f, 0.009f), silver);
     }
 
@@ -311,7 +311,7 @@ public partial class GameRoot
         AddPrimitive(torso, WardrobePlate, new Vector3(0.025f, 0.141f, -0.182f), MakeMaterial(new Color("#a89465"), 0f, null, 1f, 0.55f, 0.59f),
             new Vector3(0.062f, 0.045f, 0.021f));
         // This plate sits slightly in front of the brass plate above, layering the buckle over it.
-        AddPrimitive(torso, WardrobePlate, new Vector3(0.026f, 0.141f, -0.195f), buckle, new Vector3(0.043f, 0.027f, PigmentOffset));
+        AddPrimitive(torso, WardrobePlate, new Vector3(0.026f, 0.141f, -0.195f), buckle, new Vector3(0.043f, 0.027f, 0.006f));
     }
 
     // The gamekeeper wears waxed twill with a diagonal strap, a patch pocket and a metal rivet.
@@ -323,7 +323,7 @@ public partial class GameRoot
         AddWardrobeBar(torso, new Vector3(-0.188f, 0.643f, -0.111f), new Vector3(-0.109f, 0.502f, -0.163f), 0.073f, 0.023f, twill);
         AddWardrobeBar(torso, new Vector3(-0.109f, 0.502f, -0.163f), new Vector3(0.154f, 0.173f, -0.157f), 0.059f, 0.026f, twill);
         AddPrimitive(torso, WardrobePlate, new Vector3(0.129f, 0.251f, -0.150f), patch,
-            new Vector3(0.154f, 0.119f, 0.041f), new Vector3(HunterAnkleHeight, -0.26f, -0.08f));
+            new Vector3(0.154f, 0.119f, 0.041f), new Vector3(0.05f, -0.26f, -0.08f));
         AddPrimitive(torso, WardrobePlate, new Vector3(0.135f, 0.306f, -0.170f), twill,
             new Vector3(0.155f, 0.036f, 0.025f), new Vector3(0f, -0.28f, -0.08f));
         AddEllipsoid(torso, new Vector3(0.137f, 0.273f, -0.183f), new Vector3(0.011f, 0.011f, 0.005f), metal);
@@ -332,7 +332,7 @@ public partial class GameRoot
     // The foundry apron: a dark leather bib with taped shoulder straps and steel clasps.
     static void AddFoundryApron(Node3D torso)
     {
-        var wBlue = ClothMaterial(new Color("#493829"), FloorTransitionSeconds);
+        var wBlue = ClothMaterial(new Color("#493829"), 0.72f);
         var tape = ClothMaterial(new Color("#64604f"), 0.73f);
         var steel = MakeMaterial(new Color("#9c9381"), 0f, null, 1f, 0.59f, 0.65f);
         AddSculpted(torso, "FoundryLeather", "foundry-apron", 0.790f, new[]
@@ -387,7 +387,7 @@ public partial class GameRoot
     static void AddStormCap(Node3D head)
     {
         // A sculpted crown over two stacked, tilted brim layers, with side flaps and buttons.
-        var smoked = ClothMaterial(new Color("#355452"), FloorTransitionSeconds);
+        var smoked = ClothMaterial(new Color("#355452"), 0.72f);
         var cloth = ClothMaterial(new Color("#5d6960"), 0.85f);
         AddSculpted(head, "StormCapCrown", "storm-cap-crown", 0.149f, new[]
         {
@@ -410,9 +410,9 @@ public partial class GameRoot
 
     static void AddSaltwornCoat(Node3D torso)
     {
-        var fog = ClothMaterial(new Color("#81877c"), InspectionReactionSeconds);
+        var fog = ClothMaterial(new Color("#81877c"), 0.9f);
         var binding = ClothMaterial(new Color("#4b5a51"), 0.82f);
-        var glow = MakeMaterial(new Color("#8a8062"), 0f, null, 1f, FloorTransitionSeconds, 0.42f);
+        var glow = MakeMaterial(new Color("#8a8062"), 0f, null, 1f, 0.72f, 0.42f);
         AddSculpted(torso, "SaltwornStormYoke", "saltworn-yoke", 0.222f, new Vector3[]
         {
             new Vector3(0f, 0.272f, 0.169f), new Vector3(0.160f, 0.286f, 0.174f),
@@ -428,9 +428,9 @@ public partial class GameRoot
         {
             AddPrimitive(torso, new BoxMesh { Size = new Vector3(0.105f, 0.031f, 0.018f) },
                 new Vector3(side * 0.118f, 0.274f, -0.149f), binding,
-                rotation: new Vector3(0f, -side * ServiceLiftPlaqueDepth, side * 0.18f));
+                rotation: new Vector3(0f, -side * 0.27f, side * 0.18f));
             AddEllipsoid(torso, new Vector3(side * 0.045f, 0.592f, -0.169f),
-                new Vector3(0.011f, 0.011f, PigmentOffset), glow);
+                new Vector3(0.011f, 0.011f, 0.006f), glow);
         }
     }
 
@@ -440,7 +440,7 @@ public partial class GameRoot
         head.AddChild(visor);
         var reserved = MakeMaterial(new Color("#827054"), 0f, null, 1f, 0.37f, 0.81f);
         var punch = MakeMaterial(new Color("#4f6051"), 0f, null, 1f, 0.63f, 0.68f);
-        var lamp = ClothMaterial(new Color("#382f26"), CupboardPullTime);
+        var lamp = ClothMaterial(new Color("#382f26"), 0.91f);
         AddEllipsoid(visor, new Vector3(0f, -0.061f, -0.112f), new Vector3(0.099f, 0.074f, 0.048f), reserved,
             new Vector3(-0.120f, 0f, 0f));
         AddEllipsoid(visor, new Vector3(0f, -0.012f, -0.152f), new Vector3(0.021f, 0.065f, 0.030f), reserved,
@@ -448,7 +448,7 @@ public partial class GameRoot
         foreach (float side in new[] { -1f, 1f })
         {
             AddEllipsoid(visor, new Vector3(side * 0.084f, -0.006f, -0.112f), new Vector3(0.039f, 0.043f, 0.038f),
-                punch, new Vector3(MinimumMouseSensitivity, -side * WraithSurfaceStride, -side * ServiceLiftPlaqueDepth));
+                punch, new Vector3(0.1f, -side * 0.41f, -side * 0.27f));
             AddEllipsoid(visor, new Vector3(side * 0.110f, 0.011f, -0.041f), new Vector3(0.018f, 0.027f, 0.084f),
                 lamp);
             AddEllipsoid(visor, new Vector3(side * 0.093f, -0.012f, -0.146f), new Vector3(0.009f, 0.009f, 0.005f),

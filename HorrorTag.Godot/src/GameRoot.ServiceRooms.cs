@@ -11,7 +11,7 @@ public partial class GameRoot
         // Only the sign of the offset matters: the wear mark goes on whichever long face the
         // player approaches from.
         float side = MathF.CopySign(1f, spot.InteractionPosition.Y - spot.Position.Y);
-        float lift = spot.Kind == HideSpotKind.Under ? LimbStance : ShutterLiftTime;
+        float lift = spot.Kind == HideSpotKind.Under ? 0.6f : 1.14f;
         // Slightly inside the footprint edge so the mark sits on the surface instead of floating
         // past it.
         float inboardFace = spot.FootprintHalfExtents.Y * 0.96f;
@@ -90,7 +90,7 @@ public partial class GameRoot
         float depth = prop.HalfExtents.Y * 2f;
         var walnut = MakeMaterial(new Color("#4a3124"), 0f, null, 1f, 0.82f);
         var grain = MakeMaterial(new Color("#614534"), 0f, null, 1f, 0.74f);
-        var brass = MakeMaterial(new Color("#967747"), 0f, null, 1f, 0.47f, TagReactionSeconds);
+        var brass = MakeMaterial(new Color("#967747"), 0f, null, 1f, 0.47f, 0.62f);
         AddPrimitive(anchor, PracticalBox, new Vector3(0f, 0.49f, 0f), walnut, new Vector3(width, 0.98f, depth));
         foreach (float height in new[] { 0.28f, 0.54f, 0.8f })
         {
@@ -107,9 +107,9 @@ public partial class GameRoot
     {
         var material = MakeMaterial(new Color("#6e5a42"), 0f, null, 1f, 0.95f);
         material.VertexColorUseAsAlbedo = true;
-        // Four shelf rows, each MaxSpatialFootstepEmitters spines wide; index % picks the column
+        // Four shelf rows, each 15 spines wide; index % picks the column
         // and index / picks the row.
-        const int count = 4 * MaxSpatialFootstepEmitters;
+        const int count = 4 * 15;
         var spines = new MultiMesh
         {
             TransformFormat = MultiMesh.TransformFormatEnum.Transform3D,
@@ -123,12 +123,12 @@ public partial class GameRoot
         for (int index = 0; index < count; index++)
         {
             float height = 0.18f + rng.NextSingle() * 0.09f;
-            float x = -0.53f + index % MaxSpatialFootstepEmitters * 0.075f;
-            float y = 0.18f + index / MaxSpatialFootstepEmitters * HunterShinLength + height * 0.5f;
+            float x = -0.53f + index % 15 * 0.075f;
+            float y = 0.18f + index / 15 * 0.43f + height * 0.5f;
             float z = prop.FacesSouth ? 0.07f : -0.07f;
             spines.SetInstanceTransform(index, new Transform3D(
-                Basis.Identity.Scaled(new Vector3(ScareBlackoutBlend, height, 0.22f)), new Vector3(x, y, z)));
-            spines.SetInstanceColor(index, new Color(ScareHoldAfterImpact + rng.NextSingle() * 0.4f, 0.25f + rng.NextSingle() * 0.32f,
+                Basis.Identity.Scaled(new Vector3(0.055f, height, 0.22f)), new Vector3(x, y, z)));
+            spines.SetInstanceColor(index, new Color(0.30f + rng.NextSingle() * 0.4f, 0.25f + rng.NextSingle() * 0.32f,
                 0.2f + rng.NextSingle() * 0.24f));
         }
         anchor.AddChild(new MultiMeshInstance3D { Name = "WornVolumes", Multimesh = spines,

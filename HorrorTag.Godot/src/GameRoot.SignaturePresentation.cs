@@ -107,7 +107,7 @@ public partial class GameRoot : Node3D
             origin,
             contactSound,
             -5.8f,
-            ListeningReactionSeconds + incident.Tick % 7 * .027f,
+            0.78f + incident.Tick % 7 * .027f,
             18f);
     }
 
@@ -134,7 +134,7 @@ public partial class GameRoot : Node3D
             _veilWake.Amount = 12;
             _veilWake.Lifetime = .44;
             _veilWake.Gravity = Vector3.Up * .29f;
-            _veilWake.InitialVelocityMax = WallSwitchHeight;
+            _veilWake.InitialVelocityMax = 1.38f;
             _houseRoot.AddChild(_veilWake);
         }
         // Without a known source actor, the dust faces along +Y.
@@ -171,7 +171,7 @@ public partial class GameRoot : Node3D
             return;
         PlayInteraction(
             _signatureListen ??= HorrorAudio.Breath(),
-            pitch: RailTrainStopAt,
+            pitch: 0.86f,
             volume: -15f);
     }
 
@@ -254,7 +254,7 @@ public partial class GameRoot : Node3D
             foreach (var (doorId, motion) in _signatureDoorMotion.ToArray())
             {
                 var age = motion.Age + delta;
-                if (age >= InspectionReactionSeconds)
+                if (age >= 0.9f)
                     _signatureDoorMotion.Remove(doorId);
                 else
                     _signatureDoorMotion[doorId] = (age, motion.Strength);
@@ -264,7 +264,7 @@ public partial class GameRoot : Node3D
         foreach (var (propId, motion) in _signatureFurnitureMotion.ToArray())
         {
             motion.Age += delta;
-            if (motion.Age >= InspectionReactionSeconds
+            if (motion.Age >= 0.9f
                 || !GodotObject.IsInstanceValid(motion.Node))
             {
                 _signatureFurnitureMotion.Remove(propId);
@@ -290,13 +290,13 @@ public partial class GameRoot : Node3D
 
     /// <summary>
     /// Decaying shake: a 32 rad/s sine damped by e^(-5.4·age) and faded out between 0.56 s and
-    /// InspectionReactionSeconds. At age 0.05 the sine of 1.6 is about 1.0 and e^-0.27 is about
+    /// 0.9 s. At age 0.05 the sine of 1.6 is about 1.0 and e^-0.27 is about
     /// 0.76, so the wave is about 0.76. At age 0 it is 0, so each rattle starts from the rest pose.
     /// </summary>
     private static float SignatureRattleWave(float age)
         => MathF.Sin(age * 32f)
             * MathF.Exp(-age * 5.4f)
-            * (1f - SmoothRange(age, .56f, InspectionReactionSeconds));
+            * (1f - SmoothRange(age, .56f, 0.9f));
 
     private void ApplySignatureJambMotion(
         DoorState door,
@@ -401,7 +401,7 @@ public partial class GameRoot : Node3D
             var progress = 1
                 - Math.Clamp(
                     ticksRemaining
-                        / (SpectatorScareSeconds
+                        / (1.05f
                             * _simulation.Config.TickRate),
                     0f,
                     1f);
@@ -499,7 +499,7 @@ public partial class GameRoot : Node3D
         };
         // The caption is rebuilt from the slider value on every change.
         slider.ValueChanged += speed =>
-            caption.Text = $"HUNTER SPEED  {Math.Round(speed * LaunchBenchmarkRoundTimeoutSeconds):0}%";
+            caption.Text = $"HUNTER SPEED  {Math.Round(speed * 100.0):0}%";
         parent.AddChild(slider);
         return slider;
     }
@@ -641,7 +641,7 @@ public partial class GameRoot : Node3D
         var refreshRate = DisplayServer.ScreenGetRefreshRate();
         // An unreadable or too-low refresh rate falls back to 60. The result is then rounded and
         // clamped to 60..240: 143.9 Hz gives 144, and 360 Hz gives 240.
-        if (!float.IsFinite(refreshRate) || refreshRate < MotifSpaceBetweenPhrases)
+        if (!float.IsFinite(refreshRate) || refreshRate < 30f)
             refreshRate = 60;
         Engine.MaxFps = Math.Clamp(
             (int)MathF.Round(refreshRate),

@@ -100,7 +100,7 @@ public partial class GameRoot : Node3D
             var t = sample / (float)take.MixRate;
             // A positive side lowers the left channel and a negative side lowers the right. The
             // effect is full at the start and fades out between 0.1 s and 0.49 s of take time.
-            var positionedLift = Mathf.Clamp(side, -1, 1) * ScareHoldAfterImpact * (1 - SmoothRange(t, 0.1f, 0.49f));
+            var positionedLift = Mathf.Clamp(side, -1, 1) * 0.30f * (1 - SmoothRange(t, 0.1f, 0.49f));
             // A 12 ms fade-in from the first kept sample avoids a click where the take was cut. At
             // 44100 Hz that is about 529 samples.
             var fade = Mathf.Clamp((sample - start) / (take.MixRate * 0.012f), 0, 1);
@@ -212,7 +212,7 @@ public partial class GameRoot : Node3D
         float pressure = MathF.Pow(signalStrength, 1.2f) * 0.32f;
         float finalBed = finalAct
             ? Mathf.Lerp(0.34f, 0.23f, signalStrength)
-            : RitualIntroActive ? ManorAmbientEnergy : 0f;
+            : RitualIntroActive ? 0.17f : 0f;
         SetScoreGain(0, pad * safety, delta);
         SetScoreGain(1, drone * safety, delta);
         SetScoreGain(2, pressure * safety, delta);

@@ -24,7 +24,7 @@ public partial class GameRoot
         const float stairWidth = 1.645f;
         const float spindleInset = stairWidth - 0.15f;
         var upperRailX = 5.1099997f - treadTime * 0.55f;
-        var lowerRailX = CupboardPullTime + treadTime * 0.38f;
+        var lowerRailX = 0.91f + treadTime * 0.38f;
         var grand = stair.LowerFloor == 0;
 
         // Landing-top simulator Z runs up-stair. Keep the drawn run identical.
@@ -77,7 +77,7 @@ public partial class GameRoot
                 new Vector3(0, topAge - treadTime * 0.5f, z - 0.016f),
                 new Vector3(stairWidth * 1.96f, treadTime, 0.042f));
             Tread("Nosings", StairRound, nosingMaterial,
-                new Vector3(0, topAge - 0.026f, z + PigmentOffset),
+                new Vector3(0, topAge - 0.026f, z + 0.006f),
                 new Vector3(0.052f, stairWidth * 2f + 0.036f, 0.052f),
                 new Basis(Vector3.Forward, Mathf.Pi * 0.5f));
             const float balusterSetback = 0.55f;
@@ -159,8 +159,8 @@ public partial class GameRoot
             var wellSide = side * (horizontalWellHalf + 0.035f);
             var upperFront = new Vector3(wellSide, FloorHeight, wellStartZ + 0.035f);
             var upperBack = new Vector3(wellSide, FloorHeight, -wellStartZ - 0.035f);
-            Rail("WellRail", polishedMaterial, upperFront + Vector3.Up * CupboardPullTime,
-                upperBack + Vector3.Up * CupboardPullTime, 0.13f, 0.096f);
+            Rail("WellRail", polishedMaterial, upperFront + Vector3.Up * 0.91f,
+                upperBack + Vector3.Up * 0.91f, 0.13f, 0.096f);
             Rail("WellSill", framingMaterial, upperFront + Vector3.Up * 0.031f,
                 upperBack + Vector3.Up * 0.031f, 0.21f, 0.062f);
             Rail("WellFascia", framingMaterial, upperFront - Vector3.Up * 0.39f,
@@ -174,8 +174,8 @@ public partial class GameRoot
         }
         var lowerFront = new Vector3(-horizontalWellHalf - 0.035f, FloorHeight, wellStartZ + 0.035f);
         var lowerBack = new Vector3(horizontalWellHalf + 0.035f, FloorHeight, wellStartZ + 0.035f);
-        Rail("WellRail", polishedMaterial, lowerFront + Vector3.Up * CupboardPullTime,
-            lowerBack + Vector3.Up * CupboardPullTime, 0.13f, 0.096f);
+        Rail("WellRail", polishedMaterial, lowerFront + Vector3.Up * 0.91f,
+            lowerBack + Vector3.Up * 0.91f, 0.13f, 0.096f);
         Rail("WellSill", framingMaterial, lowerFront + Vector3.Up * 0.031f,
             lowerBack + Vector3.Up * 0.031f, 0.21f, 0.062f);
         Rail("WellFascia", framingMaterial, lowerFront - Vector3.Up * 0.39f,

@@ -59,9 +59,9 @@ public partial class GameRoot : Node3D
             var hauntingPosition = captureActor.Position +
                 new Vector2(-MathF.Sin(_yaw), -MathF.Cos(_yaw)) * 3;
             var hauntingProp = 0;
-            // The default lifetime borrows NearbyMapRadius. Only the shelter scene sets its own
+            // The default lifetime is 12. Only the shelter scene sets its own
             // lifetime.
-            var hauntingLifetime = NearbyMapRadius;
+            var hauntingLifetime = 12f;
             if (hauntingKind == HauntingKind.MirrorFigure)
             {
                 // Layout must be non-null here, and First throws when no room has a mirror.
@@ -76,7 +76,7 @@ public partial class GameRoot : Node3D
                     Vector2.UnitY * (3.25f * side);
                 captureActor.Facing = -Vector2.UnitY * side;
                 _yaw = side > 0 ? 0 : MathF.PI;
-                _pitch = MinimumMouseSensitivity;
+                _pitch = 0.1f;
                 captureDuration = 1.2;
             }
             if (hauntingKind == HauntingKind.LightWave &&
@@ -242,7 +242,7 @@ public partial class GameRoot : Node3D
         }
         if (watcherStyle.Equals("pitch", StringComparison.OrdinalIgnoreCase))
         {
-            _pitch = SpectatorScareSeconds;
+            _pitch = 1.05f;
             await ToSignal(GetTree().CreateTimer(0.24,
                 true), SceneTreeTimer.SignalName.Timeout);
             _pitch = 0f;
@@ -258,9 +258,9 @@ public partial class GameRoot : Node3D
                 ? (ScareMotion?)motion : null;
             // The timer below waits until the scare's impact moment, so the screenshot lands on
             // the peak pose.
-            TriggerJumpscare(captureScare, SpectatorScareSeconds, captureMotion);
+            TriggerJumpscare(captureScare, 1.05f, captureMotion);
             var impactTime = ScareImpactTime(_scareMotion) +
-                StyleFor(captureScare).TimingOffset + MinimumMouseSensitivity;
+                StyleFor(captureScare).TimingOffset + 0.1f;
             await ToSignal(GetTree().CreateTimer(impactTime,
                 true), SceneTreeTimer.SignalName.Timeout);
         }

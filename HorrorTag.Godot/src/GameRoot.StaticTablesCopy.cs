@@ -24,12 +24,11 @@ public partial class GameRoot : Node3D
     /// <summary>
     /// X runs from 0 to 1 along each profile and rises strictly from point to point. Y and Z then
     /// give two radii at that position. The first X is exactly 0 and the last is exactly 1, where
-    /// both radii close almost to a point. Here the Z of the first point comes from
-    /// ScareBlackoutBlend, so changing that constant also reshapes this face.
+    /// both radii close almost to a point.
     /// </summary>
     private static readonly Vector3[] HumanFaceProfile =
     [
-        new(0, 0.043f, ScareBlackoutBlend),
+        new(0, 0.043f, 0.055f),
         new(0.14f, 0.076f, 0.079f),
         new(0.35f, 0.097f, 0.102f),
         new(0.57f, 0.112f, 0.111f),
@@ -47,43 +46,30 @@ public partial class GameRoot : Node3D
         new(0.89f, 0.084f, 0.096f),
         new(1, 0.009f, 0.009f)
     ];
-    /// <summary>
-    /// Two X positions here are shared constants, ManorAmbientEnergy and CupboardPullTime. If
-    /// either one is retuned, it must still sit between its neighbours, 0 and 0.35 for the first
-    /// and 0.73 and 1 for the second. Otherwise the profile stops being ordered along X.
-    /// </summary>
     private static readonly Vector3[] PoltergeistFaceProfile =
     [
         new(0, 0.049f, 0.054f),
-        new(ManorAmbientEnergy, 0.087f, 0.085f),
+        new(0.17f, 0.087f, 0.085f),
         new(0.35f, 0.107f, 0.116f),
         new(0.59f, 0.112f, 0.112f),
         new(0.73f, 0.105f, 0.106f),
-        new(CupboardPullTime, 0.073f, 0.081f),
+        new(0.91f, 0.073f, 0.081f),
         new(1, 0.009f, 0.009f)
     ];
-    /// <summary>
-    /// ListeningReactionSeconds sets one X position here. Its value must stay between 0.64 and 0.94
-    /// to keep the points in order.
-    /// </summary>
     private static readonly Vector3[] DollFaceProfile =
     [
         new(0, 0.046f, 0.056f),
         new(0.2f, 0.078f, 0.091f),
         new(0.46f, 0.117f, 0.117f),
         new(0.64f, 0.121f, 0.113f),
-        new(ListeningReactionSeconds, 0.107f, 0.101f),
+        new(0.78f, 0.107f, 0.101f),
         new(0.94f, 0.07f, 0.071f),
         new(1, 0.009f, 0.009f)
     ];
-    /// <summary>
-    /// ManorAmbientEnergy is shared with PoltergeistFaceProfile. Moving it shifts both faces at
-    /// once, and it has to stay below 0.37.
-    /// </summary>
     private static readonly Vector3[] MournerFaceProfile =
     [
         new(0, 0.03f, 0.047f),
-        new(ManorAmbientEnergy, 0.065f, 0.085f),
+        new(0.17f, 0.065f, 0.085f),
         new(0.37f, 0.076f, 0.091f),
         new(0.58f, 0.088f, 0.104f),
         new(0.76f, 0.094f, 0.106f),
@@ -106,7 +92,7 @@ public partial class GameRoot : Node3D
         RadialSegments = 14,
         Rings = 7
     };
-    private static readonly StandardMaterial3D FaceSocketFinish = MakeMaterial(new Color("#211c1b"), roughness: CupboardPullTime);
+    private static readonly StandardMaterial3D FaceSocketFinish = MakeMaterial(new Color("#211c1b"), roughness: 0.91f);
     private static readonly StandardMaterial3D BlackPupilFinish = MakeMaterial(new Color("#171419"), roughness: 0.38f);
     private static readonly Dictionary<string, ArrayMesh> GarmentPanelMeshes = new();
     /// <summary>
@@ -241,22 +227,17 @@ public partial class GameRoot : Node3D
     };
     private static readonly StandardMaterial3D WraithNailFinish = MakeMaterial(new Color("#4b4639"), roughness: 0.59f);
     private static readonly StandardMaterial3D WraithMouthFinish = MakeMaterial(new Color("#1c1113"), roughness: 0.75f);
-    /// <summary>
-    /// The gum roughness is tied to TagReactionSeconds.
-    /// </summary>
-    private static readonly StandardMaterial3D WraithGumFinish = MakeMaterial(new Color("#443031"), roughness: TagReactionSeconds);
+    private static readonly StandardMaterial3D WraithGumFinish = MakeMaterial(new Color("#443031"), roughness: 0.62f);
     private static readonly StandardMaterial3D WraithToothFinish = MakeMaterial(new Color("#b8a58c"), roughness: 0.61f);
     private static readonly float[] PassageWarningBeats = [0, 1.15f, 2.3f];
     /// <summary>
-    /// Beat lists are times in seconds, in ascending order. MinimumMouseSensitivity supplies the
-    /// first beat here and in FootstepBeats and DoorPressureBeats. Changing that setting's floor
-    /// therefore also moves those sounds.
+    /// Beat lists are times in seconds, in ascending order.
     /// </summary>
-    private static readonly float[] KnockBeats = [MinimumMouseSensitivity, 0.61f, 1.19f, 3.38f, 3.71f, 4.43f];
-    private static readonly float[] FootstepBeats = [MinimumMouseSensitivity, 0.64f, 1.19f, 2.75f, 3.22f, 3.71f, 4.25f];
+    private static readonly float[] KnockBeats = [0.1f, 0.61f, 1.19f, 3.38f, 3.71f, 4.43f];
+    private static readonly float[] FootstepBeats = [0.1f, 0.64f, 1.19f, 2.75f, 3.22f, 3.71f, 4.25f];
     private static readonly float[] RockingBeats = [0, 1.41f, 2.93f, 4.66f, 6.35f];
     private static readonly float[] FigureBeats = [0.09f, 0.68f, 1.12f, 1.59f];
-    private static readonly float[] DoorPressureBeats = [MinimumMouseSensitivity, 0.85f, 2.0f, 2.4f, 3.98f, 5.72f];
+    private static readonly float[] DoorPressureBeats = [0.1f, 0.85f, 2.0f, 2.4f, 3.98f, 5.72f];
     private static readonly float[] ShelterSearchBeats = [0.26f, 0.93f, 1.58f, 2.29f, 2.96f, 3.82f, 5.12f, 6.28f, 6.9f, 7.51f];
     private static readonly float[] DistantScreamBeat = [0.19f];
     private static readonly float[] FalseBellBeats = [0.22f, 2.16f];
@@ -283,16 +264,12 @@ public partial class GameRoot : Node3D
     private static readonly JsonSerializerOptions DiagnosticWitnessJson = new(JsonSerializerDefaults.Web);
     private static readonly BoxMesh PracticalBox = new() { Size = Vector3.One };
     private static readonly float[] PhoneRingBeats = [0.15f, 1.45f];
-    /// <summary>
-    /// WraithLandingPoseSeconds is also the first receiver beat. It has to stay below 2.38 s to
-    /// keep this list ascending.
-    /// </summary>
-    private static readonly float[] PhoneReceiverBeats = [WraithLandingPoseSeconds, 2.38f];
+    private static readonly float[] PhoneReceiverBeats = [0.42f, 2.38f];
     private static readonly float[] DumbwaiterBeats = [0.16f, 0.92f, 1.76f, 2.07f, 4.0f, 5.04f];
     private static readonly Vector3 PhoneReceiverRest = new(0, 0.23f, 0.155f);
     /// <summary>
-    /// The pull and slam times are shared constants. CupboardPullTime also appears in face profiles
-    /// and as a roughness value, so the beat list must stay ascending whenever it changes.
+    /// The pull and slam times are shared constants, so the beat list must stay ascending whenever
+    /// either changes.
     /// </summary>
     private static readonly float[] CupboardBeats = [0.18f, CupboardPullTime, CupboardSlamTime];
     /// <summary>
@@ -365,10 +342,7 @@ public partial class GameRoot : Node3D
         HunterArchetype = HunterArchetype.PlagueDoctor
     };
     private static readonly float[] BlackoutSounds = [0.02f, 1.95f, 2.48f];
-    /// <summary>
-    /// ShutterLiftTime appears here as the third beat. It must stay between 0.67 and 1.57.
-    /// </summary>
-    private static readonly float[] AftermathSounds = [0.19f, 0.67f, ShutterLiftTime, 1.57f, 2.06f, 2.51f, 3.0f, 4.04f, 5.45f];
+    private static readonly float[] AftermathSounds = [0.19f, 0.67f, 1.14f, 1.57f, 2.06f, 2.51f, 3.0f, 4.04f, 5.45f];
     /// <summary>
     /// This reads the assembly metadata entry with key "HauntedHunterSteamAppId". The result is
     /// null when no entry exists. SingleOrDefault throws during type initialisation if the key
@@ -473,9 +447,7 @@ public partial class GameRoot : Node3D
     };
     /// <summary>
     /// Entries are keyed by kind plus index, and each kind's index counts up from 0. Index 0 has no
-    /// extra number and is the default. The optional last value is taken from shared constants in
-    /// several places (DomeSectors, MaxVisibleSprintTracks), so retuning those constants also
-    /// changes these items.
+    /// extra number and is the default.
     /// </summary>
     private static readonly WardrobeItem[] WardrobeItems =
     [
@@ -489,7 +461,7 @@ public partial class GameRoot : Node3D
         new("hat", 7, "Cinder Bowler", 32),
         new("hat", 8, "Reed Trapper", 34),
         new("hat", 9, "Surveyor's Hat", 36),
-        new("hat", 10, "Warden Hood", DomeSectors),
+        new("hat", 10, "Warden Hood", 40),
         new("coat", 0, "Charcoal"),
         new("coat", 1, "Field Olive"),
         new("coat", 2, "Tobacco"),
@@ -498,15 +470,15 @@ public partial class GameRoot : Node3D
         new("coat", 5, "Mourning Blue", 32),
         new("coat", 6, "Saltworn Coat", 36),
         new("coat", 7, "Stationmaster", 34),
-        new("coat", 8, "Chapel Keeper", DomeSectors),
+        new("coat", 8, "Chapel Keeper", 40),
         new("coat", 9, "Canvas Duster", 44),
         new("coat", 10, "Gamekeeper", 42),
         new("coat", 11, "Foundry Apron", 50),
         new("coat", 12, "Stormwatch", 46),
         new("coat", 13, "Night Porter Coat", 38),
         new("hunter", 0, "Classic"),
-        new("hunter", 1, "Rust Chains", DomeSectors),
-        new("hunter", 2, "Funeral Shroud", MaxVisibleSprintTracks),
+        new("hunter", 1, "Rust Chains", 40),
+        new("hunter", 2, "Funeral Shroud", 48),
         new("hunter", 3, "Brass Mourning Mask", 52),
         new("hunter", 4, "Iron Cage", 54),
         new("hunter", 5, "Cinder Cowl", 56),
@@ -539,13 +511,9 @@ public partial class GameRoot : Node3D
         RadialSegments = 16,
         Rings = 9
     };
-    /// <summary>
-    /// The latch height comes from HunterAnkleHeight, so tuning that constant also resizes every
-    /// latch.
-    /// </summary>
     private static readonly BoxMesh DoorLatchMesh = new()
     {
-        Size = new Vector3(0.076f, HunterAnkleHeight, 0.061f)
+        Size = new Vector3(0.076f, 0.05f, 0.061f)
     };
     private static readonly BoxMesh DoorStrikeMesh = new()
     {
@@ -560,20 +528,12 @@ public partial class GameRoot : Node3D
         Size = new Vector3(0.003f, 0.007f, 0.066f)
     };
     private static readonly StandardMaterial3D DoorBackplateFinish = MakeMaterial(new Color("#7a6041"), 0, null, 1, 0.63f, 0.5f);
-    /// <summary>
-    /// The knob's roughness slot reads WraithLandingPoseSeconds, so retiming that pose also changes
-    /// how the brass looks.
-    /// </summary>
-    private static readonly StandardMaterial3D DoorKnobFinish = MakeMaterial(new Color("#b48e55"), 0, null, 1, WraithLandingPoseSeconds, 0.5f);
+    private static readonly StandardMaterial3D DoorKnobFinish = MakeMaterial(new Color("#b48e55"), 0, null, 1, 0.42f, 0.5f);
     private static readonly StandardMaterial3D DoorStrikeSocketFinish = MakeMaterial(new Color("#211814"), roughness: 0.94f);
-    /// <summary>
-    /// CupboardPullTime sets both this roughness and a cupboard beat time, so changing it affects
-    /// both.
-    /// </summary>
     private static readonly TrimProfile[] LowerTrim =
     [
         new(0.13f, 0.26f, 0.08f),
-        new(0.7f, SpectatorScareSeconds, 0.035f)
+        new(0.7f, 1.05f, 0.035f)
     ];
     private static readonly TrimProfile[] UpperTrim = [new(3.4f, 0.18f, 0.12f)];
     private static readonly BoxMesh SwitchGlazeWear = new()

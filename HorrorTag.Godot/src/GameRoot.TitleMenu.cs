@@ -101,7 +101,7 @@ public partial class GameRoot : Node3D
         rig.LastRenderFeet = feet;
         rig.BodyYaw = yaw;
         rig.GaitCycle = contact;
-        PoseHunterLegs(rig, ThresholdAnimationActor, feet, velocity, LimbStance + impact * ScareHoldAfterImpact, discontinuity, (float)GetProcessDeltaTime());
+        PoseHunterLegs(rig, ThresholdAnimationActor, feet, velocity, 0.6f + impact * 0.30f, discontinuity, (float)GetProcessDeltaTime());
     }
 
   /// <summary>

@@ -48,12 +48,12 @@ public partial class GameRoot : Node3D
         AddPrimitive(gait, new CapsuleMesh
         {
             Radius = .092f, Height = .25f, RadialSegments = 12, Rings = 5
-        }, new Vector3(0, .338f, PigmentOffset), cloth, new Vector3(1.03f, 1, .68f));
+        }, new Vector3(0, .338f, 0.006f), cloth, new Vector3(1.03f, 1, .68f));
         foreach (var side in new[] { -1f, 1 })
             AddPrimitive(gait, new BoxMesh { Size = new Vector3(.025f, .025f, .011f) },
                 new Vector3(side * .036f, .55f, -.083f), stitch, null, Vector3.Back * (side * .24f));
         for (var stitchIndex = -2; stitchIndex <= 2; stitchIndex++)
-            AddPrimitive(gait, new BoxMesh { Size = new Vector3(.007f, .019f, PigmentOffset) },
+            AddPrimitive(gait, new BoxMesh { Size = new Vector3(.007f, .019f, 0.006f) },
                 new Vector3(stitchIndex * .014f, .506f, -.088f), seam, null, Vector3.Back * (-stitchIndex * .11f));
         AddPrimitive(gait, new BoxMesh
         {
@@ -359,8 +359,8 @@ public partial class GameRoot : Node3D
         _watcherWasSeen |= watcher.Phase == WatcherEventPhase.Noticed || facing >= .7f;
         // The interpolation fraction comes from the simulation accumulator offline and from
         // snapshot age online, clamped differently in each case.
-        var alpha = _onlineClient == null ? Math.Clamp((float)_accumulator, 0, HunterAnkleHeight)
-            : Math.Clamp((Time.GetTicksMsec() - _onlineSnapshotAt) / 1000f, 0, MinimumMouseSensitivity);
+        var alpha = _onlineClient == null ? Math.Clamp((float)_accumulator, 0, 0.05f)
+            : Math.Clamp((Time.GetTicksMsec() - _onlineSnapshotAt) / 1000f, 0, 0.1f);
         var omen = watcher.Phase == WatcherEventPhase.Noticed ? watcher.PhaseTime + alpha : 0f;
         var bearing = MathF.Atan2(delta.X, delta.Y);
         if (hiddenInCorner)

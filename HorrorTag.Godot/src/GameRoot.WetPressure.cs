@@ -142,17 +142,17 @@ namespace HorrorTag.Godot
                     // reaches the floor after 0.38 × (0.88 to 1.13) seconds, so not all of them
                     // land at once.
                     float launch = (id - 10f) / (jet.InstanceCount - 10f) * duration, age = seenElapsed - launch, impact = .38f * (.88f + sizeVariation * .25f);
-                    if (age < 0 || age > impact + WraithMouthLine) { jet.SetInstanceTransform(id, new Transform3D(Basis.Identity.Scaled(Vector3.Zero), Vector3.Zero)); continue; }
+                    if (age < 0 || age > impact + 0.31f) { jet.SetInstanceTransform(id, new Transform3D(Basis.Identity.Scaled(Vector3.Zero), Vector3.Zero)); continue; }
                     if (age < impact) {
-                        float travel = age / impact, side = (sizeVariation * 2 - 1) * ManorAmbientEnergy * travel;
+                        float travel = age / impact, side = (sizeVariation * 2 - 1) * 0.17f * travel;
                         var airPosition = source + horizontalAir * travel - Vector3.Up * (arc * travel * travel) + across * side;
                         var airTravel = (horizontalAir + across * side - Vector3.Up * (arc * 2 * travel)).Normalized();
                         SetDrop(id, airPosition, airTravel, .008f + sizeVariation * .007f, .023f + sizeVariation * .025f);
                     } else {
-                        // After impact, each drop splashes outward for WraithMouthLine seconds.
+                        // After impact, each drop splashes outward for 0.31 seconds.
                         // Stepping by the golden angle (≈137.5°) per id fans the splashes evenly
                         // around the impact point.
-                        float flow = (age - impact) / WraithMouthLine, angle = id * 2.399963f;
+                        float flow = (age - impact) / 0.31f, angle = id * 2.399963f;
                         var cap = across * Mathf.Sin(angle) + flat * Mathf.Cos(angle);
                         // The sine lift is zero at impact and at the end of the splash, and peaks
                         // halfway through.

@@ -11,14 +11,14 @@ public partial class GameRoot : Node3D
 	{
 		float pulse = Mathf.Sin(rig.AmbientTime * 3.1f + rig.Seed);
 		if (rig.GlowLight is not null)
-			rig.GlowLight.LightEnergy = archetype == HorrorTag.Core.HunterArchetype.Wraith ? Mathf.Lerp(0.04f, 0.42f, moving) : 0.32f + pulse * 0.07f + running * HunterAnkleHeight;
+			rig.GlowLight.LightEnergy = archetype == HorrorTag.Core.HunterArchetype.Wraith ? Mathf.Lerp(0.04f, 0.42f, moving) : 0.32f + pulse * 0.07f + running * 0.05f;
 		if (rig.FloorGlow is not null)
 		{
-			float footprint = archetype == HorrorTag.Core.HunterArchetype.Wraith ? Mathf.Lerp(TagReactionSeconds, 1f, moving) : 1f + pulse * 0.06f + running * 0.04f;
+			float footprint = archetype == HorrorTag.Core.HunterArchetype.Wraith ? Mathf.Lerp(0.62f, 1f, moving) : 1f + pulse * 0.06f + running * 0.04f;
 			rig.FloorGlow.Scale = Vector3.One * footprint;
 		}
 		if (rig.FaceLight is not null)
-			rig.FaceLight.LightEnergy = 0.24f + Mathf.Sin(rig.AmbientTime * 5.7f + rig.Seed) * HunterAnkleHeight + rig.InspectionBlend * 0.08f;
+			rig.FaceLight.LightEnergy = 0.24f + Mathf.Sin(rig.AmbientTime * 5.7f + rig.Seed) * 0.05f + rig.InspectionBlend * 0.08f;
 	}
 
 	static void Pose(Node3D node, Vector3 rest, float x, float y, float z)
@@ -32,7 +32,7 @@ public partial class GameRoot : Node3D
 		{
 			hand.Shoulder.Position = new Vector3(side * 0.22f, 0.51f + falling * 0.12f, -0.27f);
 			hand.Shoulder.Rotation = new Vector3(-1.03f + falling * 0.64f, 0f, side * 0.53f);
-			hand.Elbow.Rotation = new Vector3(-1.04f + falling * TagReactionSeconds, 0f, -side * 0.25f);
+			hand.Elbow.Rotation = new Vector3(-1.04f + falling * 0.62f, 0f, -side * 0.25f);
 			hand.Hand.Rotation = new Vector3(0.65f, 0f, 0.07f * side);
 			foot.Hip.Position = new Vector3(side * 0.19f, 0.44f, 0.24f);
 			foot.Hip.Rotation = new Vector3(0.32f + falling * 0.92f, 0f, side * 0.23f);
@@ -70,8 +70,8 @@ public partial class GameRoot : Node3D
 				// Max calls keep it from cutting an existing crawl or brace blend short.
 				float impactWindow = airborneSurface.LandingRemaining / WraithLandingPoseSeconds;
 				rig.Crawl = CrawlPhase.Braced;
-				rig.CrawlPhaseAge = ScareHoldAfterImpact * (1f - impactWindow);
-				rig.CrawlBlend = Mathf.Max(rig.CrawlBlend, SmoothRange(impactWindow, 0f, FloorTransitionSeconds));
+				rig.CrawlPhaseAge = 0.30f * (1f - impactWindow);
+				rig.CrawlBlend = Mathf.Max(rig.CrawlBlend, SmoothRange(impactWindow, 0f, 0.72f));
 				rig.BraceBlend = Mathf.Max(rig.BraceBlend, impactWindow);
 			}
 			// Even during the landing pose, false is returned so the caller still applies its
@@ -142,7 +142,7 @@ public partial class GameRoot : Node3D
 		{
 			// The normal is pushed into the heading so the crawl turns away from the wall and does
 			// not clip through it.
-			direction = (forward.Slide(normal) + normal * WraithLandingPoseSeconds).Normalized();
+			direction = (forward.Slide(normal) + normal * 0.42f).Normalized();
 		}
 
 		// A moving wall crawler leans a little toward its horizontal travel.
@@ -183,7 +183,7 @@ public partial class GameRoot : Node3D
 		limbs.Moving = moving; limbs.Ceiling = ceiling; limbs.Support = support; limbs.Direction = direction;
 		limbs.TangentTravel = tangentTravel; limbs.DesiredRotation = desiredRotation; limbs.SurfaceBasis = surfaceBasis;
 		limbs.ContactOrigin = contactOrigin; limbs.RenderedBasis = currentBasis; limbs.Scale = scale; limbs.ContactGait = contactGait;
-		limbs.PoseBody(WraithSurfaceStride - 0.032f * contactGait, TagReactionSeconds + (ceiling ? 0.16f : 0.07f), ceiling ? 0.81f : 0.38f, contactGait * 0.13f);
+		limbs.PoseBody(0.41f - 0.032f * contactGait, 0.62f + (ceiling ? 0.16f : 0.07f), ceiling ? 0.81f : 0.38f, contactGait * 0.13f);
 
 		limbs.PoseLimbPair(leftHand, leftFoot, -1f);
 		limbs.PoseLimbPair(rightHand, rightFoot, 1f);
@@ -304,7 +304,7 @@ public partial class GameRoot : Node3D
 		else if (veilWarning)
 		{
 			PlaySignatureAt(state, local, floor, incident.Position, SpatialPosition(incident.Position, floor, 1.35f),
-				_signatureVeilWarning ??= HorrorAudio.VeilIntake(), -8f, 1f, NearbyMapRadius, 0f);
+				_signatureVeilWarning ??= HorrorAudio.VeilIntake(), -8f, 1f, 12f, 0f);
 			HearSignatureAdvice(state, local, floor, incident.Position, 9f,
 				"Wraith winding up. Get behind a door or turn on your lantern.");
 		}
@@ -312,8 +312,8 @@ public partial class GameRoot : Node3D
 		{
 			if (incident.SourceActorId != local.Id)
 				PlaySignatureAt(state, local, floor, incident.Position, SpatialPosition(incident.Position, floor, 1.45f),
-					_mournerInhale ??= HorrorAudio.MournerInhale(), -9.5f, 1f, NearbyMapRadius, 0f);
-			HearSignatureAdvice(state, local, floor, incident.Position, NearbyMapRadius,
+					_mournerInhale ??= HorrorAudio.MournerInhale(), -9.5f, 1f, 12f, 0f);
+			HearSignatureAdvice(state, local, floor, incident.Position, 12f,
 				"The Mourner is listening.\nWalk or crouch to stop leaving tracks. Throw a noise maker while sprinting to leave a false trail.");
 		}
 		else if (wraithSurface)
@@ -331,7 +331,7 @@ public partial class GameRoot : Node3D
 			if (local.Floor == floor)
 				PlaySignatureAt(state, local, floor, incident.Position, SpatialPosition(incident.Position, floor, landed ? 0.12f : 0.7f),
 					landed ? _wraithLanding ??= HorrorAudio.WraithLanding() : _wraithGrip ??= HorrorAudio.ShelterScratch(),
-					landed ? -8f : -14f, landed ? CupboardPullTime : 1.18f, landed ? 18f : 11f);
+					landed ? -8f : -14f, landed ? 0.91f : 1.18f, landed ? 18f : 11f);
 		}
 		else if (incident.Kind == IncidentKind.DeadboltChanged)
 		{
@@ -361,7 +361,7 @@ public partial class GameRoot : Node3D
 			bool startle = incident.Detail == "The Doll's stare slows you. Look away.";
 			Vector3 gazeSource = SpatialPosition(gazingDoll.Position, floor, 1.35f);
 			PlaySignatureAt(state, local, floor, gazingDoll.Position, gazeSource, _signatureGaze ??= HorrorAudio.ShelterScratch(),
-				startle ? -9f : -16f, startle ? WallSwitchHeight : 1.8f, 11f);
+				startle ? -9f : -16f, startle ? 1.38f : 1.8f, 11f);
 		}
 		// Gaze feedback also runs for the grip-break and two-survivor details, which the branch
 		// above skips.

@@ -26,7 +26,7 @@ public partial class GameRoot
         VBoxContainer column = new VBoxContainer { CustomMinimumSize = new Vector2(width, 0f) };
         column.AddThemeConstantOverride("separation", 8);
         missionFields.AddChild(column);
-        OnlineText(column, label, Vector2.Zero, Vector2.Zero, MaxSpatialFootstepEmitters).CustomMinimumSize = new Vector2(0f, 26f);
+        OnlineText(column, label, Vector2.Zero, Vector2.Zero, 15).CustomMinimumSize = new Vector2(0f, 26f);
         return column;
     }
 
@@ -328,15 +328,15 @@ public partial class GameRoot
 
             Vector3 footTarget = PlaceContact(foot.Contact, new Vector3(side * 0.29f, 0.048f, 0.58f), footCycle, Moving, 0.095f);
             hand.Shoulder.Position = new Vector3(side * 0.216f, 0.56f, -0.29f + side * ContactGait * 0.045f);
-            foot.Hip.Position = new Vector3(side * 0.16f, HunterShinLength, 0.19f - side * ContactGait * 0.034f);
+            foot.Hip.Position = new Vector3(side * 0.16f, 0.43f, 0.19f - side * ContactGait * 0.034f);
 
             // Grip falls linearly from 1, when the body up axis matches Support, to 0 at an angle
             // of 1.48 radians or more. At 0 the limbs fall back to fixed rig-local poses.
             float grip = Math.Clamp(1f - RenderedBasis.Y.AngleTo(Support) / 1.48f, 0f, 1f);
-            handTarget = Rig.Root.ToGlobal(new Vector3(side * 0.39f, ScareBlackoutBlend, -0.52f)).Lerp(handTarget, grip);
+            handTarget = Rig.Root.ToGlobal(new Vector3(side * 0.39f, 0.055f, -0.52f)).Lerp(handTarget, grip);
             footTarget = Rig.Root.ToGlobal(new Vector3(side * 0.26f, 0.06f, 0.55f)).Lerp(footTarget, grip);
 
-            SolveHunterLimb(Rig.Root, hand.Shoulder, handTarget, hand.UpperLength, hand.LowerLength, new Vector3(side * 0.7f, 0.26f, LimbStance), out Quaternion shoulder, out Quaternion elbow);
+            SolveHunterLimb(Rig.Root, hand.Shoulder, handTarget, hand.UpperLength, hand.LowerLength, new Vector3(side * 0.7f, 0.26f, 0.6f), out Quaternion shoulder, out Quaternion elbow);
             hand.Shoulder.Quaternion = shoulder;
             // SolveHunterLimb returns rotations in the same frame. Each child joint therefore
             // takes the parent's inverse times its own, so the local rotations combine back to the
@@ -394,7 +394,7 @@ public partial class GameRoot
                 // Travel shorter than about 0.00126 (the square root of 1.6e-06) is treated as no
                 // motion, so Direction is used instead of normalizing a near-zero vector.
                 Vector3 heading = TangentTravel.LengthSquared() > 1.6e-06f ? TangentTravel.Normalized() : Direction;
-                contact.Plant = ProjectOntoSurface(nominalPoint + heading * WraithSurfaceStride * FloorTransitionSeconds, nominal.Y * Scale);
+                contact.Plant = ProjectOntoSurface(nominalPoint + heading * WraithSurfaceStride * 0.72f, nominal.Y * Scale);
             }
 
             // Maps the phase range from LimbStance to 1 onto 0 to 1. The sine term then lifts the

@@ -58,7 +58,7 @@ public partial class GameRoot : Node3D
         [new(0.128f, 0.048f, 0.104f), new(0.172f, 0.022f, 0.098f), new(0.214f, 0.035f, 0.084f), new(0.246f, 0.055f, 0.072f), new(0.266f, 0.096f, 0.043f), new(0.270f, 0.180f, 0.025f), new(0.260f, 0.312f, 0.025f), new(0.237f, 0.380f, 0.020f), new(0.250f, 0.322f, 0.026f), new(0.216f, 0.192f, 0.038f), new(0.176f, 0.118f, 0.075f), new(0.224f, 0.098f, 0.068f), new(0.252f, 0.103f, 0.055f), new(0.225f, 0.150f, 0.060f), new(0.169f, 0.156f, 0.074f), new(0.138f, 0.118f, 0.088f)];
     private static readonly Dictionary<HunterArchetype, StandardMaterial3D> HunterFaceMaterials = [];
     private static readonly SphereMesh FineFaceDetail = new() { Radius = 0.005f, Height = 0.007f, RadialSegments = 10, Rings = 5 };
-    private static readonly StandardMaterial3D FaceSocketFinish = MakeMaterial(new Color("#211c1b"), roughness: CupboardPullTime);
+    private static readonly StandardMaterial3D FaceSocketFinish = MakeMaterial(new Color("#211c1b"), roughness: 0.91f);
     private static readonly StandardMaterial3D BlackPupilFinish = MakeMaterial(new Color("#171419"), roughness: 0.38f);
     private static readonly Dictionary<string, ArrayMesh> GarmentPanelMeshes = [];
     private static readonly Dictionary<(Color Color, float Luminance, float Pattern), ShaderMaterial> GarmentFinishes = [];
@@ -1190,7 +1190,7 @@ void fragment() {
     private BlackoutFigureRoute? _blackoutRoute;
     private int _stagedScareSerial = -1;
     private static readonly float[] BlackoutSounds = [0.02f, 1.95f, 2.48f];
-    private static readonly float[] AftermathSounds = [0.19f, 0.67f, ShutterLiftTime, 1.57f, 2.06f, 2.51f, 3.0f, 4.04f, 5.45f];
+    private static readonly float[] AftermathSounds = [0.19f, 0.67f, 1.14f, 1.57f, 2.06f, 2.51f, 3.0f, 4.04f, 5.45f];
 
     private AudioStream _failingFixtureStream;
 
@@ -1420,7 +1420,7 @@ void fragment() {
         new("hat", 7, "Cinder Bowler", 32),
         new("hat", 8, "Reed Trapper", 34),
         new("hat", 9, "Surveyor's Hat", 36),
-        new("hat", 10, "Warden Hood", DomeSectors),
+        new("hat", 10, "Warden Hood", 40),
         new("coat", 0, "Charcoal"),
         new("coat", 1, "Field Olive"),
         new("coat", 2, "Tobacco"),
@@ -1429,15 +1429,15 @@ void fragment() {
         new("coat", 5, "Mourning Blue", 32),
         new("coat", 6, "Saltworn Coat", 36),
         new("coat", 7, "Stationmaster", 34),
-        new("coat", 8, "Chapel Keeper", DomeSectors),
+        new("coat", 8, "Chapel Keeper", 40),
         new("coat", 9, "Canvas Duster", 44),
         new("coat", 10, "Gamekeeper", 42),
         new("coat", 11, "Foundry Apron", 50),
         new("coat", 12, "Stormwatch", 46),
         new("coat", 13, "Night Porter Coat", 38),
         new("hunter", 0, "Classic"),
-        new("hunter", 1, "Rust Chains", DomeSectors),
-        new("hunter", 2, "Funeral Shroud", MaxVisibleSprintTracks),
+        new("hunter", 1, "Rust Chains", 40),
+        new("hunter", 2, "Funeral Shroud", 48),
         new("hunter", 3, "Brass Mourning Mask", 52),
         new("hunter", 4, "Iron Cage", 54),
         new("hunter", 5, "Cinder Cowl", 56),
@@ -1500,7 +1500,7 @@ void fragment() {
     private static readonly TrimProfile[] LowerTrim =
     [
         new(0.13f, 0.26f, 0.08f),
-        new(0.7f, SpectatorScareSeconds, 0.035f)
+        new(0.7f, 1.05f, 0.035f)
     ];
     private static readonly TrimProfile[] UpperTrim = [new(3.4f, 0.18f, 0.12f)];
 

@@ -74,7 +74,7 @@ static class GameRootCalls
     public static CaseChallenge Prologue { get; } = new("observatory-prologue-v1", "The Last Minute", HouseStyle.Observatory,
         CaseMapRules.FirstSeed(HouseStyle.Observatory), AiDifficulty.Normal, 0, 0, HunterArchetype.Wraith);
 
-    /// <summary>GameRoot.PracticeMode.cs StartHunterPractice (FixtureEnergy is GameRoot.cs's 4.1).</summary>
+    /// <summary>GameRoot.PracticeMode.cs StartHunterPractice.</summary>
     public static (GameSimulation Simulation, ActorState Hunter) StartHunterPractice()
     {
         var simulation = new GameSimulation(new GameConfig
