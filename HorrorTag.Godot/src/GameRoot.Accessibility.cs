@@ -82,15 +82,15 @@ public partial class GameRoot : Node3D
     private void ApplyHudTextPreferences()
     {
         // Every registered HUD label is restyled, so changes to size or contrast apply at once.
-        foreach (var (label, (basis, color)) in _hudText)
-            ApplyHudTextPreferences(label, basis, color);
+        foreach (var (label, (baseSize, color)) in _hudText)
+            ApplyHudTextPreferences(label, baseSize, color);
     }
 
-    private void ApplyHudTextPreferences(Label label, int basis, Color color)
+    private void ApplyHudTextPreferences(Label label, int baseSize, Color color)
     {
         // The size is the base size scaled by a percentage from HudTextSizes. For example, a base
         // of 17 at an entry of 125 gives 21.25, which rounds to 21.
-        label.AddThemeFontSizeOverride("font_size", Mathf.RoundToInt(basis * HudTextSizes[_hudTextSize] / 100f));
+        label.AddThemeFontSizeOverride("font_size", Mathf.RoundToInt(baseSize * HudTextSizes[_hudTextSize] / 100f));
         // High contrast replaces every label's own colour with white and uses a fully opaque
         // outline twice as thick.
         label.AddThemeColorOverride("font_color", _highContrastHud ? Colors.White : color);
@@ -191,8 +191,8 @@ public partial class GameRoot : Node3D
         HunterSoundRoute sound = RouteHunterSound(local, effectiveSoundFloor, incident.Position,
             SpatialPosition(incident.Position, effectiveSoundFloor), danger.Item2);
         // Incidents aimed at the local actor are captioned even when not audible.
-        bool heardOwnThrownHit = incident.TargetActorId == _localActorId;
-        if (!sound.Audible && !heardOwnThrownHit) return;
+        bool targetsLocal = incident.TargetActorId == _localActorId;
+        if (!sound.Audible && !targetsLocal) return;
         // A slam heard from another floor drops "overhead", because direction words are added
         // separately.
         if (slamCaption && effectiveSoundFloor != local.Floor) danger.Item1 = "Claws scrape";
@@ -371,12 +371,12 @@ public partial class GameRoot : Node3D
             [new(0, 0.249f, 0.188f), new(0.145f, 0.241f, 0.171f), new(0.24f, 0.228f, 0.156f), new(0.35f, 0.197f, 0.138f), new(0.58f, 0.231f, 0.155f), new(0.76f, 0.259f, 0.143f), new(0.87f, 0.238f, 0.123f), new(0.95f, 0.127f, 0.105f), new(1, 0.076f, 0.073f)],
             cloth, new Vector3(0, -0.05f, 0), 0.009f, SculptShape.Garment);
         var lapel = ClothMaterial(new Color("#60513f"), 0.64f);
-        foreach (var side in new[] { (x: 0.49f, z: -0.150f), (x: 0.39f, z: -0.154f),
-                 (x: 0.28f, z: -0.147f), (x: 0.170f, z: -0.151f) })
+        foreach (var stud in new[] { (y: 0.49f, z: -0.150f), (y: 0.39f, z: -0.154f),
+                 (y: 0.28f, z: -0.147f), (y: 0.170f, z: -0.151f) })
         {
             // These are four small lapel studs down one side of the chest. X is a fixed 0.031 and
             // y runs from 0.49 down to 0.17.
-            AddEllipsoid(torso, new Vector3(0.031f, side.x, side.z),
+            AddEllipsoid(torso, new Vector3(0.031f, stud.y, stud.z),
                 new Vector3(0.012f, 0.012f, 0.006f), lapel, default);
         }
     }
@@ -387,9 +387,9 @@ public partial class GameRoot : Node3D
         {
             case SurvivorHat.FlatCap:
                 {
-                    var beret = ClothMaterial(new Color("#665849"), 0.92f);
-                    AddEllipsoid(head, new Vector3(0, 0.148f, 0.014f), new Vector3(0.123f, 0.044f, 0.134f), beret, default);
-                    AddEllipsoid(head, new Vector3(0, 0.112f, -0.101f), new Vector3(0.104f, 0.010f, 0.064f), beret, new Vector3(0.16f, 0, 0));
+                    var cap = ClothMaterial(new Color("#665849"), 0.92f);
+                    AddEllipsoid(head, new Vector3(0, 0.148f, 0.014f), new Vector3(0.123f, 0.044f, 0.134f), cap, default);
+                    AddEllipsoid(head, new Vector3(0, 0.112f, -0.101f), new Vector3(0.104f, 0.010f, 0.064f), cap, new Vector3(0.16f, 0, 0));
                     break;
                 }
             case SurvivorHat.KnitCap:

@@ -11,12 +11,12 @@ public partial class GameRoot
 {
     private Node3D BuildAppearancePreview()
     {
-        var sizeHolder = new SubViewportContainer{Position=new Vector2(92,130), Size=new Vector2(485,448), Stretch=true, MouseFilter=Control.MouseFilterEnum.Ignore};
-        _appearancePanel!.AddChild(sizeHolder);
+        var container = new SubViewportContainer{Position=new Vector2(92,130), Size=new Vector2(485,448), Stretch=true, MouseFilter=Control.MouseFilterEnum.Ignore};
+        _appearancePanel!.AddChild(container);
         // The preview uses its own 3D world, so its lights and environment stay separate from the
         // game scene. It renders only while visible.
         var viewport = new SubViewport{OwnWorld3D=true, Size=new Vector2I(485,448), RenderTargetUpdateMode=SubViewport.UpdateMode.WhenVisible, Msaa3D=Viewport.Msaa.Msaa2X, GuiDisableInput=true};
-        sizeHolder.AddChild(viewport);
+        container.AddChild(viewport);
         var stage = new Node3D();
         viewport.AddChild(stage);
         stage.AddChild(new WorldEnvironment{Environment=new global::Godot.Environment{BackgroundMode=global::Godot.Environment.BGMode.Color,BackgroundColor=new Color("#151815"),
@@ -222,12 +222,12 @@ public partial class GameRoot
         // the lerp factor to 0.5.
         _fastHeartbeatSound.VolumeDb=Mathf.Lerp(SilentDb,-14f,MathF.Sqrt(_chaseMix));
         _fastHeartbeatSound.PitchScale=Mathf.Lerp(.95f,1.25f,_chaseMix);
-        var quietning=(_jumpscareTimer>0?1:0)+_shelterSearchPressure;
+        var quieting=(_jumpscareTimer>0?1:0)+_shelterSearchPressure;
         // Whichever is larger of proximity and chase ducks the ambience, by up to 4 dB or 7 dB, so
         // both together do not stack.
         var pursuitMix=MathF.Max(_hunterProximity*4f,_chaseMix*7f);
-        _ambientSound.VolumeDb=-26-quietning*14-searching*16-pursuitMix-ScoreAmbienceReductionDb;
-        _windSound.VolumeDb=-32-quietning*12-searching*14-pursuitMix;
+        _ambientSound.VolumeDb=-26-quieting*14-searching*16-pursuitMix-ScoreAmbienceReductionDb;
+        _windSound.VolumeDb=-32-quieting*12-searching*14-pursuitMix;
         UpdateAdaptiveScore(state,listener,finale,searching,delta);
     }
 

@@ -12,13 +12,13 @@ public partial class GameRoot
         if(style==SurvivorCoat.Saltworn){AddSaltwornCoat(torso);return;}
         if(style is not(SurvivorCoat.Gravedigger or SurvivorCoat.NightPorter)){AddWardrobeCoatTrim(torso,style);return;}
         bool oil=style==SurvivorCoat.Gravedigger;
-        StandardMaterial3D metal=ClothMaterial(new Color(oil?"#4f3d2a":"#3c5260"),oil?0.74f:0.89f);
+        StandardMaterial3D trim=ClothMaterial(new Color(oil?"#4f3d2a":"#3c5260"),oil?0.74f:0.89f);
         StandardMaterial3D stud=MakeMaterial(new Color(oil?"#766148":"#6e7980"),0f,null,1f,0.58f,0.54f);
         foreach(float side in new[]{-1f,1f})
         {
-            AddPrimitive(torso,new BoxMesh{Size=new Vector3(0.065f,0.202f,0.024f)},new Vector3(side*0.065f,0.569f,-0.148f),metal,rotation:new Vector3(-0.36f,side*0.24f,-side*0.26f));
+            AddPrimitive(torso,new BoxMesh{Size=new Vector3(0.065f,0.202f,0.024f)},new Vector3(side*0.065f,0.569f,-0.148f),trim,rotation:new Vector3(-0.36f,side*0.24f,-side*0.26f));
             // The side plate sits lower on the oilskin, at 0.216 against 0.302.
-            AddPrimitive(torso,new BoxMesh{Size=new Vector3(0.102f,0.036f,0.019f)},new Vector3(side*0.108f,oil?0.216f:0.302f,-0.15f),metal,rotation:new Vector3(0f,-side*0.32f,-side*0.12f));
+            AddPrimitive(torso,new BoxMesh{Size=new Vector3(0.102f,0.036f,0.019f)},new Vector3(side*0.108f,oil?0.216f:0.302f,-0.15f),trim,rotation:new Vector3(0f,-side*0.32f,-side*0.12f));
             foreach(float studY in new[]{0.27f,0.39f,0.49f})
             {
                 AddEllipsoid(torso,new Vector3(side*0.064f,studY,-0.155f),new Vector3(0.008f,0.008f,0.006f),stud);
@@ -66,10 +66,10 @@ public partial class GameRoot
         // The links share one MultiMesh, so both drapes draw as a single instance set. The fixed
         // custom AABB covers both drapes around the torso, and it must be widened if a drape point
         // moves outside it, or the chains can be culled while still on screen.
-        var field=new MultiMesh{Mesh=ForgedChainLink,TransformFormat=MultiMesh.TransformFormatEnum.Transform3D,
+        var multimesh=new MultiMesh{Mesh=ForgedChainLink,TransformFormat=MultiMesh.TransformFormatEnum.Transform3D,
             InstanceCount=links.Count,CustomAabb=new Aabb(new Vector3(-0.27f,0.19f,-0.26f),new Vector3(0.54f,0.58f,0.21f))};
-        for(int i=0;i<links.Count;i++)field.SetInstanceTransform(i,links[i]);
-        torso.AddChild(new MultiMeshInstance3D{Name="RustChains",Multimesh=field,MaterialOverride=metal},false,Node.InternalMode.Disabled);
+        for(int i=0;i<links.Count;i++)multimesh.SetInstanceTransform(i,links[i]);
+        torso.AddChild(new MultiMeshInstance3D{Name="RustChains",Multimesh=multimesh,MaterialOverride=metal},false,Node.InternalMode.Disabled);
     }
     private static void AddChainDrape(List<Transform3D> links,Vector3 start,Vector3 shoulder,Vector3 sag,Vector3 stop)
     {
@@ -134,13 +134,13 @@ public partial class GameRoot
                 // y runs from 0 to 1 from the collar up to the mantle top, and x runs from -1 to 1
                 // across the back. shoulder = x squared, so it is 0 at the centre and 1 at the
                 // edges.
-                float y=row/(float)rows,angle=column/(float)columns,x=angle*2f-1f,shoulder=x*x;
-                float collarY=0.475f+shoulder*0.143f-x*0.044f+0.024f*MathF.Sin(angle*51f);
+                float y=row/(float)rows,u=column/(float)columns,x=u*2f-1f,shoulder=x*x;
+                float collarY=0.475f+shoulder*0.143f-x*0.044f+0.024f*MathF.Sin(u*51f);
                 float mantleY=0.682f+0.113f*(1f-shoulder);
                 // Small sine ripples in depth give a cloth look. They fade toward the top, to 37%
                 // of their size at y = 1.
-                float sagittal=((0.013f*MathF.Sin(angle*39f+3f*y))+(0.007f*MathF.Sin(angle*71f-y)))*(1f-y*0.63f);
-                tool.SetUV(new Vector2(angle,1f-y));
+                float sagittal=((0.013f*MathF.Sin(u*39f+3f*y))+(0.007f*MathF.Sin(u*71f-y)))*(1f-y*0.63f);
+                tool.SetUV(new Vector2(u,1f-y));
                 tool.AddVertex(new Vector3(x*(0.277f-y*0.044f),Mathf.Lerp(collarY,mantleY,y),-0.177f+shoulder*0.091f+y*0.036f+sagittal));
             }
         }
@@ -193,10 +193,10 @@ public partial class GameRoot
     {
         // Without a name, the node is named after the mesh class. Godot makes sibling names unique
         // when they clash.
-        var mesh_instance=new MeshInstance3D{Name=name??mesh.GetClass(),Mesh=mesh,Position=position,MaterialOverride=material,
+        var instance=new MeshInstance3D{Name=name??mesh.GetClass(),Mesh=mesh,Position=position,MaterialOverride=material,
             Scale=scale??Vector3.One,Rotation=rotation??Vector3.Zero};
-        parent.AddChild(mesh_instance);
-        return mesh_instance;
+        parent.AddChild(instance);
+        return instance;
     }
     private static SphereMesh LowPolySphere(float radius)=>new()
     {
@@ -212,12 +212,12 @@ public partial class GameRoot
                 ResourceLoader.Load<Texture2D>("res://assets/textures/survivor-face.png"),1f,0.9f),FaceOrigin,0f,SculptShape.Face);
             return;
         }
-        var (profile,faceShape,flareY)=HunterFaceShape(hunter);
-        AddSculpted(head,"Face",$"hunter-face-{hunter}",flareY,profile,HunterFaceMaterial(hunter),FaceOrigin,0f,faceShape);
+        var (profile,faceShape,height)=HunterFaceShape(hunter);
+        AddSculpted(head,"Face",$"hunter-face-{hunter}",height,profile,HunterFaceMaterial(hunter),FaceOrigin,0f,faceShape);
         AddHunterEyes(head,hunter);
         if(hunter==HunterArchetype.Poltergeist)AddPoltergeistCheek(head);
     }
-    private static (Vector3[] Profile,SculptShape Shape,float FlareY) HunterFaceShape(HunterArchetype hunter)=>hunter switch
+    private static (Vector3[] Profile,SculptShape Shape,float Height) HunterFaceShape(HunterArchetype hunter)=>hunter switch
     {
         HunterArchetype.Wraith=>(WraithFaceProfile,SculptShape.WraithFace,0.333f),
         HunterArchetype.Poltergeist=>(PoltergeistFaceProfile,SculptShape.PoltergeistFace,0.324f),
@@ -258,7 +258,7 @@ public partial class GameRoot
             HunterArchetype.PorcelainDoll=>(0.073f,0.05f,-0.086f,0.012f,"#483f38","#6e786f"),
             _=>(0.043f,0.051f,-0.081f,0.010f,"#7b777c","#3e3a45")
         };
-        var socket=MakeMaterial(new Color(whiteColor),0f,null,1f,hunter==HunterArchetype.PorcelainDoll?0.19f:0.53f);
+        var eyeWhite=MakeMaterial(new Color(whiteColor),0f,null,1f,hunter==HunterArchetype.PorcelainDoll?0.19f:0.53f);
         var pupil=MakeMaterial(new Color(pupilColor),0f,null,1f,0.42f);
         foreach(float side in new[]{-1f,1f})
         {
@@ -267,11 +267,11 @@ public partial class GameRoot
             float squint=hunter==HunterArchetype.Poltergeist&&side<0f?-0.008f:0f;
             var center=new Vector3(side*spacing,height+squint,depth+squint*0.65f);
             var inward=new Vector3(0f,-side*0.25f,side*(hunter==HunterArchetype.Mourner?0.24f:-0.13f));
-            float vocalWidth=hunter==HunterArchetype.PorcelainDoll?0.009f:0.0062f;
+            float eyeHeight=hunter==HunterArchetype.PorcelainDoll?0.009f:0.0062f;
             // A larger dark socket piece sits just behind the coloured eye, 1.23 times as wide and
             // 1.38 times as tall, so it shows as a rim.
-            AddCloseFacePiece(head,center+Vector3.Back*0.003f,new Vector3(scale*1.23f,vocalWidth*1.38f,0.0075f),FaceSocketFinish,inward);
-            AddCloseFacePiece(head,center+Vector3.Forward*0.002f,new Vector3(scale,vocalWidth,0.0074f),socket,inward);
+            AddCloseFacePiece(head,center+Vector3.Back*0.003f,new Vector3(scale*1.23f,eyeHeight*1.38f,0.0075f),FaceSocketFinish,inward);
+            AddCloseFacePiece(head,center+Vector3.Forward*0.002f,new Vector3(scale,eyeHeight,0.0074f),eyeWhite,inward);
             float pupilSize=hunter==HunterArchetype.PorcelainDoll?0.0081f:0.0053f;
             var gaze=center+new Vector3(-side*0.002f,0.0009f,-0.0069f);
             AddCloseFacePiece(head,gaze,new Vector3(pupilSize,pupilSize,0.0027f),pupil);

@@ -86,13 +86,13 @@ public partial class GameRoot : Node3D
 
     private static void AddWardenHood(Node3D head)
     {
-        StandardMaterial3D iron = ClothMaterial(new Color("#505750"), 0.76f);
+        StandardMaterial3D cloth = ClothMaterial(new Color("#505750"), 0.76f);
         StandardMaterial3D leather = ClothMaterial(new Color("#756c5d"), 0.92f);
         AddSculpted(head, "WardenHood", "warden-hood", 0.405f, [
             new(0.00f, 0.111f, 0.122f), new(0.33f, 0.143f, 0.135f), new(0.67f, 0.146f, 0.151f),
             new(0.86f, 0.103f, 0.126f), new(1.00f, 0.010f, 0.023f),
-        ], iron, new Vector3(0f, -0.187f, 0.029f), 0.009f, SculptShape.Hood);
-        AddEllipsoid(head, new Vector3(0f, 0.154f, -0.084f), new Vector3(0.125f, 0.019f, 0.092f), iron,
+        ], cloth, new Vector3(0f, -0.187f, 0.029f), 0.009f, SculptShape.Hood);
+        AddEllipsoid(head, new Vector3(0f, 0.154f, -0.084f), new Vector3(0.125f, 0.019f, 0.092f), cloth,
             new Vector3(0.48f, 0f, 0f));
         // Side straps mirrored, with the roll negated per side.
         foreach (float side in new[] { -1.0f, 1.0f })
@@ -111,9 +111,9 @@ public partial class GameRoot : Node3D
         // against -0.187 in the middle. The top ends splay out by 1.1 times.
         for (int bar = -2; bar <= +2; ++bar)
         {
-            float side = bar * 0.043f;
+            float x = bar * 0.043f;
             float front = -0.187f + Mathf.Abs(bar) * 0.012f;
-            AddWardrobeBar(head, new Vector3(side * 1.1f, -0.031f, front), new Vector3(side, -0.130f, front + 0.019f),
+            AddWardrobeBar(head, new Vector3(x * 1.1f, -0.031f, front), new Vector3(x, -0.130f, front + 0.019f),
                 0.016f, 0.012f, iron);
         }
         // Mirrored cheek straps running from the cage back toward the ears, with a rivet at each

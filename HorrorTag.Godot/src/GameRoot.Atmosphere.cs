@@ -236,17 +236,17 @@ public partial class GameRoot
         }
         // Both fixtures are posed from absolute elapsed time each frame, so no per-frame state
         // builds up and skipped frames do no harm.
-        if (_activeCupboard is var (doorLeaf, counterweight))
+        if (_activeCupboard is var (leftLeaf, rightLeaf))
         {
             var reach = FixtureRebound(elapsed - CupboardBeats[0], 0.16f, 0.043f, 19);
             var openControl = 1 - SmoothRange(elapsed, 2.6f, CupboardSlamTime);
             var opened = 0.45f * SmoothRange(elapsed, CupboardPullTime, 2.11f) * openControl;
-            var mouthLine = 0.31f * SmoothRange(elapsed, 1.12f, 2.28f) * openControl;
+            var rightSwing = 0.31f * SmoothRange(elapsed, 1.12f, 2.28f) * openControl;
             var slam = FixtureRebound(elapsed - CupboardSlamTime, 0.24f, 0.12f, 13);
-            // The door leaf turns by the opening, the first jolt and the slam combined; the slam
+            // The left leaf turns by the opening, the first jolt and the slam combined; the slam
             // rebound takes over once openControl drops to zero at CupboardSlamTime.
-            doorLeaf.Rotation = new Vector3(0, -(opened + reach + slam), 0);
-            counterweight.Rotation = new Vector3(0, mouthLine + reach * 0.30f + slam * 0.64f, 0);
+            leftLeaf.Rotation = new Vector3(0, -(opened + reach + slam), 0);
+            rightLeaf.Rotation = new Vector3(0, rightSwing + reach * 0.30f + slam * 0.64f, 0);
         }
         if (_activeShutter is { } shutter)
         {
@@ -258,10 +258,10 @@ public partial class GameRoot
             var relock = 0.013f * MathF.Pow(MathF.Sin(elapsed * 50), 2) * SmoothRange(elapsed, ShutterLiftTime, 1.28f)
                 * (1 - SmoothRange(elapsed, 1.92f, 2.09f));
             var release = FixtureRebound(elapsed - ShutterDropTime, 0.53f, 0.053f, 7.5f);
-            var saggFromTop = 0.26f * SmoothRange(elapsed, ShutterBendTime, 2.47f) * (1 - SmoothRange(elapsed, 2.92f, ShutterDropTime));
+            var sag = 0.26f * SmoothRange(elapsed, ShutterBendTime, 2.47f) * (1 - SmoothRange(elapsed, 2.92f, ShutterDropTime));
             // The release rebound also adds 40% of its value to the sag, so the drop shows in both
             // channels.
-            shutter.Pose(tremor + seize + relock + release, saggFromTop + release * 0.4f);
+            shutter.Pose(tremor + seize + relock + release, sag + release * 0.4f);
         }
     }
 
@@ -277,8 +277,8 @@ public partial class GameRoot
 
     private void RestoreFixtureScare()
     {
-        if (_activeCupboard is var (doorLeaf, counterweight))
-            doorLeaf.Rotation = counterweight.Rotation = Vector3.Zero;
+        if (_activeCupboard is var (leftLeaf, rightLeaf))
+            leftLeaf.Rotation = rightLeaf.Rotation = Vector3.Zero;
         _activeShutter?.Pose(0, 0);
         _activeCupboard = null;
         _activeShutter = null;
@@ -289,15 +289,15 @@ public partial class GameRoot
         System.Numerics.Vector2 target, float subjectHeight, float cameraHeight, float distance, float duration,
         float fov, float light, string title, string location, string direction)
     {
-        const float ruleMargin = 0.37f, wallPay = 0.38f;
+        const float roomMargin = 0.37f, sideWeight = 0.38f;
         var room = HouseGeometry.FindRoom(house, floor, target);
         // The entrance gallery is framed as if no room were found, so the camera is not held
         // inside its bounds.
         if (room?.Kind == MansionRoomKind.GuestLanding) room = null;
         var baseTarget = RitualWorldPosition(target, floor);
         var targetPoint = baseTarget + Vector3.Up * subjectHeight;
-        var fallback = targetPoint + new Vector3(0.03f, 1.64f, 0.01f);
-        var camera = fallback;
+        var end = targetPoint + new Vector3(0.03f, 1.64f, 0.01f);
+        var camera = end;
         var best = float.NegativeInfinity;
         // Rooms within 2.4 of the center line get no side preference; others pull the camera
         // toward the house middle.
@@ -311,7 +311,7 @@ public partial class GameRoot
             foreach (var cameraDistance in new[] { distance, distance * 0.78f, distance * 0.57f })
             {
                 var peek = target + outward * cameraDistance;
-                if (room != null && !room.Contains(peek, ruleMargin)) continue;
+                if (room != null && !room.Contains(peek, roomMargin)) continue;
                 if (HidingRules.IsPositionBlocked(house, floor, peek)) continue;
                 // If the peek resolver moves the line to the target, a wall is in the way, so that
                 // spot is dropped.
@@ -321,18 +321,17 @@ public partial class GameRoot
                 // corner is the distance to the nearest room wall; it is capped at 2 when scored,
                 // so spots further from the walls gain nothing more.
                 var corner = room == null ? 0f : MathF.Min(room.Size.X * 0.5f - MathF.Abs(peek.X - room.Center.X), room.Size.Y * 0.5f - MathF.Abs(peek.Y - room.Center.Y));
-                var score = cameraDistance + 0.27f * MathF.Min(2f, corner) + wallPay * sideSign * outward.Y;
+                var score = cameraDistance + 0.27f * MathF.Min(2f, corner) + sideWeight * sideSign * outward.Y;
                 if (score <= best) continue;
                 best = score;
                 camera = RitualWorldPosition(peek, floor) + Vector3.Up * cameraHeight;
-                var look = targetPoint;
-                fallback = camera.Lerp(look, 0.075f);
+                end = camera.Lerp(targetPoint, 0.075f);
             }
         }
 
         // If no candidate passes, camera stays 1.64 above the target with a small offset, which
         // avoids a look-at direction that is exactly vertical.
-        return new RitualIntroShot(camera, fallback, targetPoint, duration, fov, light, title, location, direction);
+        return new RitualIntroShot(camera, end, targetPoint, duration, fov, light, title, location, direction);
     }
 
     private string RitualTutorialGuidance(GameState state, ActorState player, RitualState ritual)

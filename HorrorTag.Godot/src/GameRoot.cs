@@ -19,7 +19,7 @@ namespace HorrorTag.Godot;
 public partial class GameRoot : Node3D
 {
     private static readonly int[] HudTextSizes = [100, 115, 130];
-    private readonly Dictionary<Label, (int BaseSize, Color Outline)> _hudText = [];
+    private readonly Dictionary<Label, (int BaseSize, Color Color)> _hudText = [];
     private Label _dangerCaption;
     private int _hudTextSize = 1;
     private bool _dangerCaptions;
@@ -87,7 +87,7 @@ public partial class GameRoot : Node3D
     private Button _hiderPreviewButton;
     private Button _hunterPreviewButton;
     private ColorRect _flarePreview;
-    private readonly List<(OptionButton Picker, string Slot, (string Locale, int Credits)[] Items)> _wardrobeChoices = [];
+    private readonly List<(OptionButton Picker, string Slot, (string Name, int Id)[] Items)> _wardrobeChoices = [];
 
     private const string RoomAudioBus = "HorrorTagRoom";
     private const string MuffledAudioBus = "HorrorTagMuffled";
