@@ -137,7 +137,7 @@ public partial class GameRoot : Node3D
     {
         // The seed variable, map selection and companion toggle are saved first and restored in
         // finally. This keeps the player's own launch settings even if starting the match throws.
-        var previousSeed = OS.HasEnvironment("HORROR_TAG_SEED");
+        var hadSeed = OS.HasEnvironment("HORROR_TAG_SEED");
         var seedBeforeLaunch = OS.GetEnvironment("HORROR_TAG_SEED");
         var selectedMap = _soloMap.Selected;
         var companionPreference = _soloCaseCompanion.ButtonPressed;
@@ -155,7 +155,7 @@ public partial class GameRoot : Node3D
         }
         finally
         {
-            if (previousSeed) OS.SetEnvironment("HORROR_TAG_SEED", seedBeforeLaunch);
+            if (hadSeed) OS.SetEnvironment("HORROR_TAG_SEED", seedBeforeLaunch);
             else OS.UnsetEnvironment("HORROR_TAG_SEED");
             _soloMap.Select(selectedMap);
             _soloCaseCompanion.SetPressedNoSignal(companionPreference);
@@ -181,24 +181,24 @@ public partial class GameRoot : Node3D
         await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
         await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
         var texture = GetViewport().GetTexture();
-        var originalBacking = (Vector2I)texture.GetSize();
+        var backing = (Vector2I)texture.GetSize();
         // A zero-size texture is returned as it is, which also avoids dividing by zero below.
-        if (originalBacking == LaunchBenchmarkBacking || originalBacking.X == 0 ||
-            originalBacking.Y == 0) return originalBacking;
+        if (backing == LaunchBenchmarkBacking || backing.X == 0 ||
+            backing.Y == 0) return backing;
 
         // The scale factor is set so the backing width lands on the target. Because the rounding
         // of the backing size can miss by a pixel, small nudges of up to ±0.048% are tried in
         // order, nearest first, until the backing size matches exactly.
-        var factor = window.ContentScaleFactor * LaunchBenchmarkBacking.X / originalBacking.X;
+        var factor = window.ContentScaleFactor * LaunchBenchmarkBacking.X / backing.X;
         foreach (var adjustment in new float[] { 0, -0.00016f, 0.00016f, -0.00032f, 0.00032f,
             -0.00048f, 0.00048f })
         {
             window.ContentScaleFactor = factor * (1 + adjustment);
             await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
-            originalBacking = (Vector2I)texture.GetSize();
-            if (originalBacking == LaunchBenchmarkBacking) break;
+            backing = (Vector2I)texture.GetSize();
+            if (backing == LaunchBenchmarkBacking) break;
         }
-        return originalBacking;
+        return backing;
     }
 
     async Task<bool> FocusBenchmarkWindowAsync(Window window)
@@ -322,9 +322,9 @@ public partial class GameRoot : Node3D
     {
         // Orders are only taken from a local hider who can act in Case mode. In every other case
         // the input is left for other handlers.
-        var friendlyTurn = _simulation?.State is { MatchMode: MatchMode.Case } state &&
+        var canOrder = _simulation?.State is { MatchMode: MatchMode.Case } state &&
             state.Actors.GetValueOrDefault(_localActorId) is { Team: Team.Hider } actor && actor.CanAct;
-        if (!friendlyTurn) return false;
+        if (!canOrder) return false;
         TeamworkAction? order = input switch
         {
             _ when input.IsActionPressed("bot_follow") => TeamworkAction.BotFollow,

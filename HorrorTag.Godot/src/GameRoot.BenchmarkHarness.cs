@@ -58,15 +58,15 @@ public partial class GameRoot
         // Only ground rooms with a room directly above qualify. Of these, the one farthest from
         // its nearest landing is taken, so the sound is not heard through the stairs. First throws
         // if no room qualifies.
-        var nearest = state.House.Layout.Rooms.Where(room => room.Floor == stairs.LowerFloor &&
+        var farthest = state.House.Layout.Rooms.Where(room => room.Floor == stairs.LowerFloor &&
             HouseGeometry.FindRoom(state.House, stairs.UpperFloor, room.Center) != null)
             .OrderByDescending(room => landings.Min(landing => Vector2.DistanceSquared(room.Center, landing))).First();
         if (cue != ListeningCue.ThroughFloor)
-            return new ListeningPosition(state, nearest.Center, stairs.LowerFloor, nearest.Center + Vector2.UnitX * 1.25f,
+            return new ListeningPosition(state, farthest.Center, stairs.LowerFloor, farthest.Center + Vector2.UnitX * 1.25f,
                 stairs.LowerFloor);
         // The ear and source share the same X/Y and differ only by floor, so the sound must pass
         // through the floor.
-        return new ListeningPosition(state, nearest.Center, stairs.LowerFloor, nearest.Center, stairs.UpperFloor);
+        return new ListeningPosition(state, farthest.Center, stairs.LowerFloor, farthest.Center, stairs.UpperFloor);
     }
 
     static GameState ListeningWorld(HouseStyle style) => new()
@@ -174,7 +174,7 @@ public partial class GameRoot
             BeginBenchmarkFullRound(scenario);
             return;
         }
-        var tagOut = scenario.Mode == MatchMode.Tag;
+        var tagMode = scenario.Mode == MatchMode.Tag;
         var observatory = scenario.Style == HouseStyle.Observatory;
         _simulation = new GameSimulation(new GameConfig
         {
@@ -197,7 +197,7 @@ public partial class GameRoot
             BenchmarkActorId(2), default);
         // The extras are actors 3 to 8: 3 to 6 are hiders and 7 and 8 are hunters. Their
         // archetypes cycle as index % 5, giving 3, 4, 0, 1, 2, 3.
-        if (tagOut) for (var index = 3; index <= 8; index++)
+        if (tagMode) for (var index = 3; index <= 8; index++)
             _simulation.AddActor($"Benchmark {index}", index <= 6 ? Team.Hider : Team.Haunted, true, AiDifficulty.Nightmare,
                 (HunterArchetype)(index % 5), BenchmarkActorId(index), default);
         var state = _simulation.State;
@@ -316,19 +316,19 @@ public partial class GameRoot
             // The target circles the anchor at radius 1.9, moving 0.055 rad per tick, about 114
             // ticks per lap. Movement stops within √0.19 ≈ 0.44 units.
             var angle = state.Tick * 0.055f;
-            var shepherd = ritual.AnchorPosition + new Vector2(MathF.Cos(angle), MathF.Sin(angle)) * 1.9f;
-            var rehearsal = shepherd - local.Position;
-            _yaw = MathF.Atan2(-rehearsal.X, -rehearsal.Y);
-            if (rehearsal.LengthSquared() > 0.19f) Input.ActionPress("move_up");
+            var target = ritual.AnchorPosition + new Vector2(MathF.Cos(angle), MathF.Sin(angle)) * 1.9f;
+            var toTarget = target - local.Position;
+            _yaw = MathF.Atan2(-toTarget.X, -toTarget.Y);
+            if (toTarget.LengthSquared() > 0.19f) Input.ActionPress("move_up");
             else Input.ActionRelease("move_up");
         }
     }
 
     IReadOnlyList<PlayerCommand> BenchmarkCommands(PlayerCommand localCommand, GameState state)
     {
-        if (_benchmarkSampling && _benchmarkRound is { } rounds)
+        if (_benchmarkSampling && _benchmarkRound is { } round)
         {
-            var driven = rounds.Drive(state, state.Actors[_localActorId], localCommand);
+            var driven = round.Drive(state, state.Actors[_localActorId], localCommand);
             // Near-zero aims are ignored so the yaw does not jump from Atan2 of a tiny vector.
             if (driven.Aim.LengthSquared() > 0.01f) _yaw = MathF.Atan2(-driven.Aim.X, -driven.Aim.Y);
             return [driven];

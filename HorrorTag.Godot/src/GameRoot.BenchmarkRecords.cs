@@ -7,7 +7,6 @@ using HorrorTag;
 using HorrorTag.Core;
 using HorrorTag.Networking;
 using HorrorTag.Updates;
-using ChaseState = HorrorTag.Core.GameState;
 using NetVector2 = System.Numerics.Vector2;
 
 namespace HorrorTag.Godot;
@@ -18,7 +17,7 @@ public partial class GameRoot : Node3D
     /// Ear and source each carry a 2D position plus a floor index, so one world state can describe
     /// a sound heard across floors.
     /// </summary>
-    private sealed record ListeningPosition(ChaseState World, NetVector2 Ear, int EarFloor, NetVector2 Source, int SourceFloor);
+    private sealed record ListeningPosition(GameState World, NetVector2 Ear, int EarFloor, NetVector2 Source, int SourceFloor);
     /// <summary>
     /// Optional flags default to off, so a scenario names only the workloads it adds to a plain
     /// load.

@@ -154,9 +154,9 @@ public partial class GameRoot : Node3D
     /// </summary>
     private sealed partial class CaseRouteDiagnostic(bool primary, int tickRate, bool? autoHost = null)
     {
-        private bool _routeFlag = primary;
-        private int _routeCounter = tickRate;
-        private bool? _routeChoice = autoHost;
+        private bool _primary = primary;
+        private int _tickRate = tickRate;
+        private bool? _autoHost = autoHost;
         private const float TeamCoverDistance = 3.25f;
         private readonly ObservatoryCaseSiteKind[] _stops = primary
             ? [ObservatoryCaseSiteKind.Darkroom, ObservatoryCaseSiteKind.DomeShutter, ObservatoryCaseSiteKind.DomeSignal, ObservatoryCaseSiteKind.DomeExit]

@@ -64,7 +64,7 @@ public partial class GameRoot : Node3D
         float originalContentScale = window.ContentScaleFactor;
         bool originalReducedMotion = _reduceScareMotion;
         bool originalCaseClipRecording = _recordCaseClips;
-        bool originalStateProcessing = IsPhysicsProcessing();
+        bool originalPhysicsProcessing = IsPhysicsProcessing();
         var passes = new List<BenchmarkPass>();
         var gateIssues = new List<string>();
         // The gate always measures Balanced, so --benchmark-performance cannot lower the certified
@@ -146,8 +146,8 @@ public partial class GameRoot : Node3D
             {
                 // Zero means uncapped. Headless runs are always capped at 60.
                 Engine.MaxFps = headless || limitCpu ? 60 : 0;
-                int rounds = gate || quick ? 1 : 3;
-                for (int repetition = 1; repetition <= rounds; repetition++)
+                int repetitions = gate || quick ? 1 : 3;
+                for (int repetition = 1; repetition <= repetitions; repetition++)
                 {
                     // The observatory demo only measures the Observatory Tag scenario. This is one
                     // reason a gate run in that mode also fails the count check after the loops.
@@ -174,7 +174,7 @@ public partial class GameRoot : Node3D
                         // Physics processing is only switched on for the gate's full round, and
                         // only if it was already running. This keeps a paused host paused.
                         bool fullGameFromLaunch = gate && scenario.FullRound;
-                        bool gameplayScenario = fullGameFromLaunch && originalStateProcessing;
+                        bool gameplayScenario = fullGameFromLaunch && originalPhysicsProcessing;
                         double loadMs = await LoadBenchmarkScenarioAsync(scenario, gameplayScenario);
                         bool focusedAfterLoad = startedFocused
                             && window.HasFocus()
@@ -226,12 +226,11 @@ public partial class GameRoot : Node3D
                                 startedActualBacking = targetTexture?.GetSize() == LaunchBenchmarkBacking
                                     && Mathf.IsEqualApprox(GetViewport().Scaling3DScale, 1f);
                             }
-                            BenchmarkRound? finishedRound = _benchmarkRound;
-                            if (finishedRound is not null && _simulation is { } roundSimulation)
+                            BenchmarkRound? round = _benchmarkRound;
+                            if (round is not null && _simulation is { } roundSimulation)
                             {
-                                var roundState = roundSimulation.State;
-                                finishedRound.Observe(
-                                    roundState,
+                                round.Observe(
+                                    roundSimulation.State,
                                     _observatoryCaseDebrief.IsVisibleInTree()
                                         && !string.IsNullOrWhiteSpace(_observatoryCaseDebriefText.Text));
                             }
@@ -261,7 +260,7 @@ public partial class GameRoot : Node3D
                                     (long)Performance.GetMonitor(Performance.Monitor.RenderVideoMemUsed));
                                 _benchmarkStatus.Text = $"Benchmark · {scenario.Name} · "
                                     + $"{(limitCpu ? "60 FPS cap" : "Uncapped")} · "
-                                    + $"run {repetition}/{rounds} · "
+                                    + $"run {repetition}/{repetitions} · "
                                     + $"{Math.Max(0, Math.Ceiling(warmup + duration - frameSeconds))}s";
                             }
                         }
@@ -286,36 +285,18 @@ public partial class GameRoot : Node3D
                             && (!scenario.PassageShift || _benchmarkPassageRecorded)
                             && (_benchmarkStair is null || _benchmarkFlights > 0)
                             && (!scenario.FullRound || roundEvidence is not null && roundEvidence.Complete);
-                        string scenarioName = scenario.Name;
-                        int seed = scenario.Seed;
-                        int repeat = repetition;
-                        bool locked = limitCpu;
-                        double loadMilliseconds = loadMs;
-                        int sampleCount = sorted.Length;
-                        int focusedSampleCount = focusedSorted.Length;
                         double p50 = Percentile(sorted, .50);
                         double p95 = Percentile(sorted, .95);
                         double p99 = Percentile(sorted, .99);
                         double maximum = sorted.LastOrDefault();
                         // Frames over 50 ms are counted as over budget.
                         int overBudget = sorted.Count(sample => sample > 50.0);
-                        double firstAttackFrame = firstAttackFrameMs;
-                        int incidents = _benchmarkIncidents;
-                        int flights = _benchmarkFlights;
-                        long memory = peakWorkingSet;
-                        long gpu = peakGpu;
-                        double[] first = samples.ToArray();
-                        bool verified = workloadVerified;
-                        int doorCrossings = _benchmarkDoorCrossings;
-                        BenchmarkEvent[] eventRecords = _benchmarkEvents.ToArray();
                         double? focusedP95 = focusedSorted.Length > 0 ? Percentile(focusedSorted, .95) : null;
-                        bool startFocused = focusedAfterLoad;
-                        bool actualBacking = startedActualBacking;
                         var pass = new BenchmarkPass(
-                            scenarioName, seed, repeat, locked, loadMilliseconds, sampleCount,
-                            focusedSampleCount, p50, p95, p99, maximum, overBudget, firstAttackFrame, incidents,
-                            flights, memory, gpu, first, verified, doorCrossings,
-                            eventRecords, focusedP95, null, actualBacking, startFocused,
+                            scenario.Name, scenario.Seed, repetition, limitCpu, loadMs, sorted.Length,
+                            focusedSorted.Length, p50, p95, p99, maximum, overBudget, firstAttackFrameMs, _benchmarkIncidents,
+                            _benchmarkFlights, peakWorkingSet, peakGpu, samples.ToArray(), workloadVerified, _benchmarkDoorCrossings,
+                            _benchmarkEvents.ToArray(), focusedP95, null, startedActualBacking, focusedAfterLoad,
                             false, roundEvidence);
                         _benchmarkMeasuring = _benchmarkSampling = false;
                         ReleaseBenchmarkInput();
@@ -407,7 +388,7 @@ public partial class GameRoot : Node3D
             _reduceScareMotion = originalReducedMotion;
             _recordCaseClips = originalCaseClipRecording;
             ApplyGraphicsQuality();
-            SetPhysicsProcess(originalStateProcessing);
+            SetPhysicsProcess(originalPhysicsProcessing);
             Engine.MaxFps = originalMaxFps;
             if (!headless)
             {

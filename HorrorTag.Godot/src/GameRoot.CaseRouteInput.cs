@@ -26,10 +26,10 @@ public partial class GameRoot
             if (actor.Condition == ActorCondition.Escaped)
             {
                 // An extracted survivor has to have a logged escape through the chosen exit while
-                // the other exit is still not ready. When _routeChoice is set or the round is
+                // the other exit is still not ready. When _autoHost is set or the round is
                 // already won, that escape must have come through this exit on its own, and anything
                 // else stops the run.
-                if (!(route.Journal.Any(entry => entry.Kind == ObservatoryCaseEventKind.Escaped && entry.ActorId == actor.Id && entry.SiteKind == Exit) && !route.ExitReady(OtherExit(Exit)) && (_routeChoice != null || state.Phase == RoundPhase.HidersWon)))
+                if (!(route.Journal.Any(entry => entry.Kind == ObservatoryCaseEventKind.Escaped && entry.ActorId == actor.Id && entry.SiteKind == Exit) && !route.ExitReady(OtherExit(Exit)) && (_autoHost != null || state.Phase == RoundPhase.HidersWon)))
                     throw new InvalidOperationException("The selected exit did not record an independent escape.");
                 Extracted = true;
                 return command;
@@ -41,7 +41,7 @@ public partial class GameRoot
                 command = command with { Interact = true };
                 return command;
             }
-            if (_routeChoice != null && actor.Condition == ActorCondition.Captured && state.Phase == RoundPhase.Hunting
+            if (_autoHost != null && actor.Condition == ActorCondition.Captured && state.Phase == RoundPhase.Hunting
                 && state.MissionRescues.TryGetValue(actor.Id, out var selfRescue) && !selfRescue.Used)
             {
                 // Interact is held only once this actor's rescue-signal tick has come. A missing
@@ -74,13 +74,13 @@ public partial class GameRoot
             // The hunter counts as seen only within 8 units (64 squared), on the same floor, with
             // clear line of sight, and only once the round is active.
             bool seesHunter = state.Phase == RoundPhase.Hunting && hunter.Floor == actor.Floor && distanceSquared <= 64 && HouseGeometry.HasLineOfSight(state.House, actor.Floor, actor.Position, hunter.Position);
-            bool hostExit = _routeChoice != null && !_routeFlag && state.House.Style == HouseStyle.Observatory;
+            bool hostExit = _autoHost != null && !_primary && state.House.Style == HouseStyle.Observatory;
             bool signalledRescue = false;
             // A signalled teammate still needs help while they are downed and their mission rescue
             // has not been used. A missing rescue entry reads as the default value, which counts
             // as unused.
             bool rescuePending = _signalledSurvivor is { } signalledId && state.Actors.TryGetValue(signalledId, out var signalledActor) && signalledActor.Condition == ActorCondition.Captured && !state.MissionRescues.GetValueOrDefault(signalledActor.Id).Used;
-            bool serviceCover = hostExit && _routeChoice == false && _stop == 1;
+            bool serviceCover = hostExit && _autoHost == false && _stop == 1;
             bool signalFire = hostExit && seesHunter && hunter.CanAct;
             // Going to the signalled teammate takes priority, except during service cover at stop
             // 1 or when the hunter is in view at the host exit.
@@ -101,7 +101,7 @@ public partial class GameRoot
                 // The station belongs to the other player when this survivor's role flag does not
                 // match HostOperates for the stop. This survivor then only escorts or waits and
                 // never activates it.
-                if (_routeChoice is bool hostOperates && !ObservatoryCaseRules.IsExit(kind) && hostOperates != HostOperates(_stop))
+                if (_autoHost is bool hostOperates && !ObservatoryCaseRules.IsExit(kind) && hostOperates != HostOperates(_stop))
                 {
                     signalledRescue = true;
                     if (_stop == 0)
@@ -115,10 +115,10 @@ public partial class GameRoot
                     }
                     if (hostExit && _stop == 1)
                     {
-                        // Service cover starts one time on first arrival, lasts 7 × _routeCounter
+                        // Service cover starts one time on first arrival, lasts 7 × _tickRate
                         // ticks, and remembers where it began. A value of zero means cover has not
                         // started yet.
-                        if (_serviceCoverUntilTick == 0) (_serviceCoverUntilTick, _serviceCoverOrigin) = (state.Tick + 7 * _routeCounter, actor.Position);
+                        if (_serviceCoverUntilTick == 0) (_serviceCoverUntilTick, _serviceCoverOrigin) = (state.Tick + 7 * _tickRate, actor.Position);
                         if (state.Tick < _serviceCoverUntilTick) return WaitForTeammate(state, actor, hunter, destination, seesHunter, command, true, true);
                     }
                     // At the host exit, stop 0 waits from anywhere the site can be reached.
@@ -132,7 +132,7 @@ public partial class GameRoot
                 {
                     return WaitForTeammate(state, actor, hunter, destination, seesHunter, command, false);
                 }
-                if (!signalledRescue && ObservatoryCaseRules.CanActivate(state, actor, site, 1f / _routeCounter))
+                if (!signalledRescue && ObservatoryCaseRules.CanActivate(state, actor, site, 1f / _tickRate))
                 {
                     command = command with { Interact = true };
                     return command;
@@ -157,10 +157,10 @@ public partial class GameRoot
             Vector2 toward = nextPoint - actor.Position;
             float distance = toward.Length();
             if (_lastFloor != actor.Floor || Vector2.DistanceSquared(_lastPosition, actor.Position) >= 0.04f || distance < 0.2f) (_lastFloor, _lastPosition, _lastProgressTick) = (actor.Floor, actor.Position, state.Tick);
-            // No movement for _routeCounter × 10 ticks counts as a stall and throws. Progress
+            // No movement for _tickRate × 10 ticks counts as a stall and throws. Progress
             // means changing floor, moving at least 0.2 units (0.04 squared), or being within 0.2
             // of the next point.
-            if (state.Tick - _lastProgressTick >= _routeCounter * 10) throw new InvalidOperationException($"Movement stalled approaching {kind} at {actor.Position}, floor {actor.Floor}, toward {actor.Position + toward}, next {target}, {_waypoints.Count} waypoints, door {_doorId}.");
+            if (state.Tick - _lastProgressTick >= _tickRate * 10) throw new InvalidOperationException($"Movement stalled approaching {kind} at {actor.Position}, floor {actor.Floor}, toward {actor.Position + toward}, next {target}, {_waypoints.Count} waypoints, door {_doorId}.");
             Vector2 heading = distance > 0.03f ? toward / distance : actor.Facing;
             // A cloned actor that faces the travel heading is used to look for a closed door ahead
             // without changing the real actor.
@@ -181,14 +181,14 @@ public partial class GameRoot
                     bool pressed = blocking.Id != _doorId || state.Tick >= _nextDoorTick;
                     if (pressed) (_doorId, _nextDoorTick) = (blocking.Id, state.Tick + 10);
                     Vector2 offset = blocking.Position - actor.Position;
-                    command = command with { Aim = offset.LengthSquared() > 0.001f ? Vector2.Normalize(offset) : heading, Interact = pressed, Crouch = _routeChoice != null, HoldBreath = _routeChoice == null && input.HoldBreath };
+                    command = command with { Aim = offset.LengthSquared() > 0.001f ? Vector2.Normalize(offset) : heading, Interact = pressed, Crouch = _autoHost != null, HoldBreath = _autoHost == null && input.HoldBreath };
                     return command;
                 }
             }
             _doorId = 0;
             bool observatoryPressure = (signalledNeedsCover || kind != ObservatoryCaseSiteKind.DomeShutter) && state.Phase == RoundPhase.Hunting && hunter.Floor == actor.Floor;
             Vector2 aim = heading;
-            bool productiveWindow = seesHunter && (observatoryPressure || _routeChoice != null);
+            bool productiveWindow = seesHunter && (observatoryPressure || _autoHost != null);
             ToolKind? tool = null;
             if (productiveWindow && hunter.CanAct && state.Tick >= _nextToolTick)
             {
@@ -197,18 +197,18 @@ public partial class GameRoot
                 {
                     tool = ToolKind.FlashCharm;
                 }
-                else if (_routeChoice != null && distanceSquared > 0.01f && hunter.WraithCling is not null && !actor.FlareSpent && hunter.CanSeeAt(state.Tick) && actor.Tools.GetValueOrDefault(ToolKind.Flare) > 0)
+                else if (_autoHost != null && distanceSquared > 0.01f && hunter.WraithCling is not null && !actor.FlareSpent && hunter.CanSeeAt(state.Tick) && actor.Tools.GetValueOrDefault(ToolKind.Flare) > 0)
                 {
                     tool = ToolKind.Flare;
                     aim = Vector2.Normalize(toHunter);
                 }
-                // After any tool is used there is a cooldown of 12 ticks when _routeChoice is set
+                // After any tool is used there is a cooldown of 12 ticks when _autoHost is set
                 // and 8 ticks otherwise.
-                if (tool is not null) _nextToolTick = state.Tick + (_routeChoice != null ? 12 : 8);
+                if (tool is not null) _nextToolTick = state.Tick + (_autoHost != null ? 12 : 8);
             }
             // The survivor backs off only when it is moving toward a hunter within 4 units.
             // _topology is reset afterward because the retreat moves it off the planned path.
-            if (_routeChoice != null && productiveWindow && hunter.CanAct && distanceSquared <= 16 && Vector2.Dot(heading, toHunter) > 0 && TryRetreat(state, actor, toHunter, out var movement))
+            if (_autoHost != null && productiveWindow && hunter.CanAct && distanceSquared <= 16 && Vector2.Dot(heading, toHunter) > 0 && TryRetreat(state, actor, toHunter, out var movement))
             {
                 _topology = -1;
                 command = command with { Movement = movement, Aim = tool is null ? heading : aim, Sprint = actor.Stamina > 25, Crouch = actor.Stamina <= 25, Tool = tool };
@@ -255,7 +255,7 @@ public partial class GameRoot
             // follow.
             if (canDistract && (serviceCover || seesHunter && hunter.CanAct) && state.Tick >= _nextToolTick && actor.Tools.GetValueOrDefault(ToolKind.NoiseMaker) > 0 && TryMoveAwayFromPoint(state, actor, station, 2f, out Vector2 distractionDirection) && (!serviceCover || TryMoveAwayFromPoint(state, actor, actor.Position + distractionDirection, 0.8f, out _serviceEscapeHeading)))
             {
-                _nextToolTick = state.Tick + _routeCounter;
+                _nextToolTick = state.Tick + _tickRate;
                 if (serviceCover) _serviceCoverOrigin = actor.Position;
                 command = command with { Aim = distractionDirection, Tool = ToolKind.NoiseMaker };
                 return command;
@@ -287,9 +287,9 @@ public partial class GameRoot
         private static ObservatoryCaseSiteKind OtherExit(ObservatoryCaseSiteKind exit)
             => exit == ObservatoryCaseSiteKind.DomeExit ? ObservatoryCaseSiteKind.GarageExit : ObservatoryCaseSiteKind.DomeExit;
         /// <summary>
-        /// When _routeFlag is set the host runs every stop after the first. Otherwise the host
+        /// When _primary is set the host runs every stop after the first. Otherwise the host
         /// runs only stop 0.
         /// </summary>
-        private bool HostOperates(int stop) => _routeFlag ? stop > 0 : stop == 0;
+        private bool HostOperates(int stop) => _primary ? stop > 0 : stop == 0;
     }
 }
