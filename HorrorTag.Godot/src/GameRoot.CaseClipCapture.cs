@@ -346,15 +346,15 @@ public partial class GameRoot : Node3D
             TooltipText = "Game language"
         };
         StyleMenuButton(language);
-        language.AddItem("English", 0);
-        language.AddItem("Nederlands", 1);
-        language.Select(TranslationServer.GetLocale() == "nl" ? 1 : 0);
+        language.AddItem("English", EnglishLanguageChoice);
+        language.AddItem("Nederlands", DutchLanguageChoice);
+        language.Select(TranslationServer.GetLocale() == "nl" ? DutchLanguageChoice : EnglishLanguageChoice);
         _settingsPanel.AddChild(language);
         language.TooltipText = GameText("Game language");
         _refreshSettingsText.Add(() => language.TooltipText = GameText("Game language"));
         language.ItemSelected += index =>
         {
-            var locale = language.GetItemId((int)index) == 1 ? "nl" : "en";
+            var locale = language.GetItemId((int)index) == DutchLanguageChoice ? "nl" : "en";
             using var config = new ConfigFile();
             config.Load("user://settings.cfg");
             config.SetValue(LanguageSection, LanguageKey, locale);
@@ -557,12 +557,12 @@ public partial class GameRoot : Node3D
                 AddPrimitive(model, new BoxMesh { Size = new Vector3(0.27f, 0.095f, 0.132f) }, Vector3.Zero, clay);
                 break;
             default:
-                var hunterTool = MakeMaterial(new Color("#70665b"), 0f, null, 1f, 0.58f, 0.68f);
+                var toolHead = MakeMaterial(new Color("#70665b"), 0f, null, 1f, 0.58f, 0.68f);
                 var handle = MakeMaterial(new Color("#604531"), 0f, null, 1f, 0.9f, 0f);
                 AddPrimitive(model, new BoxMesh { Size = new Vector3(0.05f, 0.24f, 0.042f) },
                     Vector3.Down * 0.04f, handle);
                 AddPrimitive(model, new BoxMesh { Size = new Vector3(0.18f, 0.07f, 0.055f) },
-                    Vector3.Up * 0.105f, hunterTool);
+                    Vector3.Up * 0.105f, toolHead);
                 break;
         }
         return new LoosePropVisual(model, marker);

@@ -19,7 +19,7 @@ public partial class GameRoot
         /// </summary>
         public PlayerCommand ReadInput(GameState state, ActorState actor, PlayerCommand input)
         {
-            ObservatoryCaseState route = state.ObservatoryCase;
+            ObservatoryCaseState caseState = state.ObservatoryCase;
             // Clearing the toggle request means the driver never toggles the
             // light by itself.
             PlayerCommand command = input with { Movement = Vector2.Zero, Sprint = false, Interact = false, Crouch = false, ToggleFlashlight = false, Tool = null };
@@ -29,14 +29,14 @@ public partial class GameRoot
                 // the other exit is still not ready. When _autoHost is set or the round is
                 // already won, that escape must have come through this exit on its own, and anything
                 // else stops the run.
-                if (!(route.Journal.Any(entry => entry.Kind == ObservatoryCaseEventKind.Escaped && entry.ActorId == actor.Id && entry.SiteKind == Exit) && !route.ExitReady(OtherExit(Exit)) && (_autoHost != null || state.Phase == RoundPhase.HidersWon)))
+                if (!(caseState.Journal.Any(entry => entry.Kind == ObservatoryCaseEventKind.Escaped && entry.ActorId == actor.Id && entry.SiteKind == Exit) && !caseState.ExitReady(OtherExit(Exit)) && (_autoHost != null || state.Phase == RoundPhase.HidersWon)))
                     throw new InvalidOperationException("The selected exit did not record an independent escape.");
                 Extracted = true;
                 return command;
             }
             // While the solo self-release window is open, a downed survivor does nothing but hold
             // interact.
-            if (actor.Condition == ActorCondition.Captured && state.Tick < route.SoloSelfReleaseUntilTick)
+            if (actor.Condition == ActorCondition.Captured && state.Tick < caseState.SoloSelfReleaseUntilTick)
             {
                 command = command with { Interact = true };
                 return command;
@@ -46,7 +46,7 @@ public partial class GameRoot
             {
                 // Interact is held only once this actor's rescue-signal tick has come. A missing
                 // entry reads as zero, which counts as ready at once.
-                command = command with { Interact = route.RescueSignalReadyAtTicks.GetValueOrDefault(actor.Id) <= state.Tick };
+                command = command with { Interact = caseState.RescueSignalReadyAtTicks.GetValueOrDefault(actor.Id) <= state.Tick };
                 return command;
             }
             // Reaching this point requires a playable phase and a survivor who can act. Any other
@@ -57,13 +57,13 @@ public partial class GameRoot
             // Stations that the journal already shows as activated are skipped, and the cached
             // topology is reset so a new path gets planned. Exits never get skipped, so the stop
             // list has to end in an exit or the index goes out of range.
-            while (!ObservatoryCaseRules.IsExit(kind) && route.Journal.Any(entry => entry.Kind == ObservatoryCaseEventKind.StationActivated && entry.SiteKind == kind))
+            while (!ObservatoryCaseRules.IsExit(kind) && caseState.Journal.Any(entry => entry.Kind == ObservatoryCaseEventKind.StationActivated && entry.SiteKind == kind))
             {
                 GD.Print($"CASE_ROUTE_STATION {state.House.Style} {kind} tick={state.Tick}");
                 kind = _stops[++_stop];
                 _topology = -1;
             }
-            var site = route.Sites.Single(candidate => candidate.Kind == kind);
+            var site = caseState.Sites.Single(candidate => candidate.Kind == kind);
             int destinationFloor = site.Floor;
             // On the rail depot variant the dock manifest desk target moves along +Y by
             // 0.30, so the survivor waits beside the desk and not on it.
@@ -75,17 +75,17 @@ public partial class GameRoot
             // clear line of sight, and only once the round is active.
             bool seesHunter = state.Phase == RoundPhase.Hunting && hunter.Floor == actor.Floor && distanceSquared <= 64 && HouseGeometry.HasLineOfSight(state.House, actor.Floor, actor.Position, hunter.Position);
             bool hostExit = _autoHost != null && !_primary && state.House.Style == HouseStyle.Observatory;
-            bool signalledRescue = false;
+            bool partnerStation = false;
             // A signalled teammate still needs help while they are downed and their mission rescue
             // has not been used. A missing rescue entry reads as the default value, which counts
             // as unused.
             bool rescuePending = _signalledSurvivor is { } signalledId && state.Actors.TryGetValue(signalledId, out var signalledActor) && signalledActor.Condition == ActorCondition.Captured && !state.MissionRescues.GetValueOrDefault(signalledActor.Id).Used;
             bool serviceCover = hostExit && _autoHost == false && _stop == 1;
-            bool signalFire = hostExit && seesHunter && hunter.CanAct;
+            bool hunterAtHostExit = hostExit && seesHunter && hunter.CanAct;
             // Going to the signalled teammate takes priority, except during service cover at stop
             // 1 or when the hunter is in view at the host exit.
-            bool signalledNeedsCover = rescuePending && !serviceCover && !signalFire;
-            if (signalledNeedsCover)
+            bool goingToRescue = rescuePending && !serviceCover && !hunterAtHostExit;
+            if (goingToRescue)
             {
                 var victim = state.Actors[_signalledSurvivor!.Value];
                 if (MissionRules.CanRescue(state, actor, victim))
@@ -103,13 +103,13 @@ public partial class GameRoot
                 // never activates it.
                 if (_autoHost is bool hostOperates && !ObservatoryCaseRules.IsExit(kind) && hostOperates != HostOperates(_stop))
                 {
-                    signalledRescue = true;
+                    partnerStation = true;
                     if (_stop == 0)
                     {
                         // At stop 0 the survivor heads to the second stop ahead of time rather
                         // than standing at a station the partner will operate.
                         kind = _stops[1];
-                        site = route.Sites.Single(candidate => candidate.Kind == kind);
+                        site = caseState.Sites.Single(candidate => candidate.Kind == kind);
                         destinationFloor = site.Floor;
                         destination = site.Position;
                     }
@@ -128,11 +128,11 @@ public partial class GameRoot
                 }
                 // Exits only hold the survivor while extraction is not yet allowed, or while a
                 // teammate still needs rescue and the hunter is in view.
-                if (ObservatoryCaseRules.IsExit(kind) && (!MayExtract || rescuePending && signalFire))
+                if (ObservatoryCaseRules.IsExit(kind) && (!MayExtract || rescuePending && hunterAtHostExit))
                 {
                     return WaitForTeammate(state, actor, hunter, destination, seesHunter, command, false);
                 }
-                if (!signalledRescue && ObservatoryCaseRules.CanActivate(state, actor, site, 1f / _tickRate))
+                if (!partnerStation && ObservatoryCaseRules.CanActivate(state, actor, site, 1f / _tickRate))
                 {
                     command = command with { Interact = true };
                     return command;
@@ -186,7 +186,7 @@ public partial class GameRoot
                 }
             }
             _doorId = 0;
-            bool observatoryPressure = (signalledNeedsCover || kind != ObservatoryCaseSiteKind.DomeShutter) && state.Phase == RoundPhase.Hunting && hunter.Floor == actor.Floor;
+            bool observatoryPressure = (goingToRescue || kind != ObservatoryCaseSiteKind.DomeShutter) && state.Phase == RoundPhase.Hunting && hunter.Floor == actor.Floor;
             Vector2 aim = heading;
             bool productiveWindow = seesHunter && (observatoryPressure || _autoHost != null);
             ToolKind? tool = null;
@@ -217,7 +217,7 @@ public partial class GameRoot
             command = command with
             {
                 Aim = aim, Movement = heading * Math.Min(1, distance * 2), Tool = tool,
-                Sprint = productiveWindow || (!signalledNeedsCover && kind == ObservatoryCaseSiteKind.DomeShutter && distance > 1.4f),
+                Sprint = productiveWindow || (!goingToRescue && kind == ObservatoryCaseSiteKind.DomeShutter && distance > 1.4f),
                 Crouch = observatoryPressure && !productiveWindow
             };
             return command;
@@ -238,9 +238,9 @@ public partial class GameRoot
             if (seesHunter && hunter.CanAct && distanceSquared <= 16 && TryRetreat(state, actor, toHunter, out var retreat))
             {
                 _topology = -1;
-                bool spraySilver = serviceCover && state.Tick >= _nextToolTick && actor.Tools.GetValueOrDefault(ToolKind.FlashCharm) > 0;
-                if (spraySilver) _nextToolTick = state.Tick + 12;
-                command = idle with { Movement = retreat, Aim = Vector2.Normalize(toHunter), Sprint = actor.Stamina > 25, Crouch = actor.Stamina <= 25, Tool = spraySilver ? ToolKind.FlashCharm : null };
+                bool useFlashCharm = serviceCover && state.Tick >= _nextToolTick && actor.Tools.GetValueOrDefault(ToolKind.FlashCharm) > 0;
+                if (useFlashCharm) _nextToolTick = state.Tick + 12;
+                command = idle with { Movement = retreat, Aim = Vector2.Normalize(toHunter), Sprint = actor.Stamina > 25, Crouch = actor.Stamina <= 25, Tool = useFlashCharm ? ToolKind.FlashCharm : null };
                 return command;
             }
             // After a cover throw, the survivor keeps moving along the saved escape heading until

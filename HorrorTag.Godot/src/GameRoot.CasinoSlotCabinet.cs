@@ -14,7 +14,7 @@ namespace HorrorTag.Godot
                 DrawEllipse(new Vector2(341,488),281,23,new Color(0,0,0,.52F));
                 DrawStyleBox(_wood,new Rect2(77,55,534,423));DrawStyleBox(_iron,new Rect2(99,88,486,353));DrawStyleBox(_wood,new Rect2(115,29,452,107));
                 if(WoodGrain is{} g){var tone=new Color(.38F,.28F,.21F,.66F);DrawTextureRect(g,new Rect2(122,36,438,93),false,tone);DrawTextureRect(g,new Rect2(83,100,18,335),false,tone);DrawTextureRect(g,new Rect2(584,100,18,335),false,tone);}
-                DrawLine(new Vector2(135,46),new Vector2(547,46),DarkBrass,3);DrawLine(new Vector2(135,GridLeft),new Vector2(547,GridLeft),Brass,1);
+                DrawLine(new Vector2(135,46),new Vector2(547,46),DarkBrass,3);DrawLine(new Vector2(135,116F),new Vector2(547,116F),Brass,1);
                 DrawCentered("BLACKWOOD",new Vector2(341,79),29,BrightBrass);
                 foreach(var side in new[]{-1F,1F}){var plate=new Vector2(341+side*178,82);DrawColoredPolygon([plate+Vector2.Left*8,plate+Vector2.Up*8,plate+Vector2.Right*8,plate+Vector2.Down*8],Brass);
                     Rivet(new Vector2(341+side*244,112),3.8F);Rivet(new Vector2(341+side*244,433),3.8F);}
@@ -41,7 +41,7 @@ namespace HorrorTag.Godot
                     // effect for all later draw calls.
                     DrawSetTransform(Vector2.Zero);
                     if(spinning)DrawLine(center+new Vector2(-54,-32),center+new Vector2(54,-14),new Color(.92F,.83F,.59F,.20F),4,true);}
-                DrawLine(new Vector2(120,236),new Vector2(567,236),new Color(.53F,.24F,.18F,0.30f),1.4F);
+                DrawLine(new Vector2(120,236),new Vector2(567,236),new Color(.53F,.24F,.18F,.30F),1.4F);
                 DrawColoredPolygon([new Vector2(114,227),new Vector2(130,236),new Vector2(114,245)],BrightBrass);
                 DrawColoredPolygon([new Vector2(572,227),new Vector2(556,236),new Vector2(572,245)],BrightBrass);
                 DrawStyleBox(_glass,new Rect2(143,355,397,56));DrawRect(new Rect2(242,367,203,7),new Color("#0a0a09"));

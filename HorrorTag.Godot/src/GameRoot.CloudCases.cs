@@ -53,11 +53,11 @@ public partial class GameRoot
             async () => await RunCloudCaseAction(async (api, identity, token) =>
             {
                 await MergeCloudEvidence(api, identity, token);
-                var added = await api.CreateDeviceCodeAsync(identity, token);
+                var deviceCode = await api.CreateDeviceCodeAsync(identity, token);
                 // This checks for cancellation before the clipboard is written, so a cancelled
                 // action never overwrites it.
                 token.ThrowIfCancellationRequested();
-                DisplayServer.ClipboardSet(added.Code);
+                DisplayServer.ClipboardSet(deviceCode.Code);
                 return GameText("Link code copied. Paste it on your other device within 10 minutes.");
             }));
         AddMenuRule(_cloudCasePanel, new Vector2(90, 365), new Vector2(1100, 1));
@@ -350,15 +350,15 @@ public partial class GameRoot
         foreach (var entry in saved.Split('|', StringSplitOptions.RemoveEmptyEntries))
         {
             var parts = entry.Split('/');
-            // An entry has the form kind/scope/generation/index, where kind is o or s, scope is a
-            // 32-digit hex Guid, and index is 0 to 2. Malformed entries are skipped, not rejected.
+            // An entry has the form kind/scope/generation/floor, where kind is o or s, scope is a
+            // 32-digit hex Guid, and floor is 0 to 2. Malformed entries are skipped, not rejected.
             if (parts.Length == 4 && parts[0] is "o" or "s"
                 && Guid.TryParseExact(parts[1], "N", out var scope)
                 && int.TryParse(parts[2], out var generation) && generation >= 0
-                && int.TryParse(parts[3], out var index) && index is >= 0 and < 3)
+                && int.TryParse(parts[3], out var floor) && floor is >= 0 and < 3)
             {
                 _creditCacheClaims.Add(new CreditCacheRound(
-                    scope, generation, parts[0] == "o").Claim(index));
+                    scope, generation, parts[0] == "o").Claim(floor));
             }
         }
     }

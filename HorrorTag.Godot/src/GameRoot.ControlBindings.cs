@@ -64,7 +64,7 @@ public partial class GameRoot
         var stored = (float)settings.GetValue(MouseSettingsSection, SensitivitySetting, 1f);
         // A stored NaN or infinity falls back to 1; finite values are clamped to the slider range,
         // for example 5 becomes 3.
-        var initial = float.IsFinite(stored) ? Math.Clamp(stored, MinimumMouseSensitivity, 3) : 1;
+        var initial = float.IsFinite(stored) ? Math.Clamp(stored, MinimumMouseSensitivity, MaximumMouseSensitivity) : 1;
         var settingsLabel = OnlineText(_settingsPanel, "", new Vector2(165, 491), new Vector2(330, 22), 14);
         var settingsSlider = AddSensitivitySlider(_settingsPanel, new Vector2(165, 518), 330, initial);
         var sessionLabel = OnlineText(_sessionPanel, "", new Vector2(40, 486), new Vector2(220, 22), 14);
@@ -98,7 +98,7 @@ public partial class GameRoot
     }
     private static HSlider AddSensitivitySlider(Node parent, Vector2 position, float width, float initial)
     {
-        var slider = new HSlider { Position = position, Size = new Vector2(width, 22), MinValue = MinimumMouseSensitivity, MaxValue = 3, Step = .05, Value = initial };
+        var slider = new HSlider { Position = position, Size = new Vector2(width, 22), MinValue = MinimumMouseSensitivity, MaxValue = MaximumMouseSensitivity, Step = .05, Value = initial };
         parent.AddChild(slider);
         return slider;
     }
@@ -170,9 +170,7 @@ public partial class GameRoot
                 row.AddChild(button);
                 _bindingButtons.Add(action, button);
                 _keyCaptions.Add(action, savedKeys.TryGetValue(action, out var key) ? OS.GetKeycodeString(key) : "Unbound");
-                // A separate local is captured for each button's handler.
-                var capturedAction = action;
-                button.Pressed += () => BeginBindingCapture(capturedAction);
+                button.Pressed += () => BeginBindingCapture(action);
             }
         }
         AddRows(left, SharedControls);

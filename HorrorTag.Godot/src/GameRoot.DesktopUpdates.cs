@@ -417,8 +417,8 @@ public partial class GameRoot : Node3D
 
     private void UpdateVisionCover(GameState state, ActorState local)
     {
-        var hiding = local.Condition == ActorCondition.RecoveringFromTag;
-        var covering = local.Team == Team.Haunted && (hiding || state.Phase == RoundPhase.Hiding);
+        var recovering = local.Condition == ActorCondition.RecoveringFromTag;
+        var covering = local.Team == Team.Haunted && (recovering || state.Phase == RoundPhase.Hiding);
         // Negative once the blind has expired. A TickRate of 60 with 90 ticks left gives 1.5 s.
         var steamSeconds = (local.SteamBlindedUntilTick - state.Tick) / (float)_simulation.Config.TickRate;
         var visible = state.Phase is RoundPhase.Hiding or RoundPhase.Hunting;
@@ -440,8 +440,8 @@ public partial class GameRoot : Node3D
         _visionNotice.Visible = _visionCover.Visible && !_sessionPanel.Visible;
         if (_visionNotice.Visible)
         {
-            // When hiding, the countdown shows the condition timer and not the phase timer.
-            _visionNotice.Text = $"Hunt begins in {MathF.Ceiling(hiding ? local.ConditionTimer : state.PhaseTimeRemaining):0}s";
+            // When recovering, the countdown shows the condition timer and not the phase timer.
+            _visionNotice.Text = $"Hunt begins in {MathF.Ceiling(recovering ? local.ConditionTimer : state.PhaseTimeRemaining):0}s";
         }
     }
 

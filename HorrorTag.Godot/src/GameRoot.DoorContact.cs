@@ -50,7 +50,7 @@ public partial class GameRoot
         Vector2 controllerMove = freeLook
             ? Input.GetVector("move_left", "move_right", "move_up", "move_down")
             : Vector2.Zero;
-        var (interactQueued, rattleQueued, nightVisionToggleQueued) = ReadMatchPosture(me, freeLook, controllerMove.LengthSquared() > 0.01f);
+        var (sprinting, crouching, breathing) = ReadMatchPosture(me, freeLook, controllerMove.LengthSquared() > 0.01f);
         System.Numerics.Vector2 forward = new(-MathF.Sin(_yaw), -MathF.Cos(_yaw));
         System.Numerics.Vector2 right = new(MathF.Cos(_yaw), -MathF.Sin(_yaw));
         // Input Y is positive downward, so it is subtracted to map "move_up" onto forward.
@@ -72,7 +72,7 @@ public partial class GameRoot
             me.Id,
             _onlineClient is null ? me.LastCommandSequence + 1 : _onlinePrediction.NextSequence(),
             move,
-            interactQueued,
+            sprinting,
             _interactQueued,
             tool,
             ability,
@@ -80,11 +80,11 @@ public partial class GameRoot
             _flashlightToggleQueued,
             freeLook ? _voiceActivity : 0,
             freeLook && Input.IsActionPressed("whisper"),
-            rattleQueued,
+            crouching,
             _jumpQueued,
             puzzleKey,
             freeLook && me.Team == Team.Hider && _rattleQueued,
-            nightVisionToggleQueued,
+            breathing,
             freeLook && me.Team == Team.Hider && _nightVisionToggleQueued,
             freeLook && me.Team == Team.Hider && _doorSlamQueued,
             freeLook && me.Team == Team.Hider && _throwPropQueued && !_dropPropQueued,
@@ -382,7 +382,7 @@ public partial class GameRoot
             visual.ContactAge += delta;
             // A contact animates for at most 0.46 s and stops early if the door falls, is sealed,
             // or its state no longer matches the contact.
-            if (age > 0.46f || door.HasFallen || door.IsSealed || !contact.Matches(door))
+            if (age > DoorContactSeconds || door.HasFallen || door.IsSealed || !contact.Matches(door))
             {
                 visual.Active = null;
             }
