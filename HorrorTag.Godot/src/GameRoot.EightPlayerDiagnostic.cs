@@ -23,7 +23,7 @@ public partial class GameRoot : global::Godot.Node3D
 			|| !int.TryParse(
 				OS.GetEnvironment("HORROR_TAG_ONLINE_QA_SEAT"),
 				out int seat
-			) || seat is < 0 or >= 8
+			) || seat is < 0 or >= DiagnosticRoomSeats
 			|| mode != (seat == 0 ? "host" : "guest")
 		)
 			throw new InvalidOperationException(
@@ -43,17 +43,17 @@ public partial class GameRoot : global::Godot.Node3D
 			);
 		_eightPlayerDiagnostic = true;
 		_eightPlayerVoiceSender = seat is 1 or 2;
-		bool primary = seat == 0;
+		bool host = seat == 0;
 		CancellationToken stop = _onlineUiStop.Token;
 		ulong deadline = Time.GetTicksMsec() + 80000ul;
 		await LobbyApi.CheckVersionAsync(stop);
 		_onlineName.Text = $"QA seat {seat}";
-		OnlineTicket ticket = primary
+		OnlineTicket ticket = host
 			? await LobbyApi.CreateAsync(new(
 				"Eight-player QA",
 				_onlineName.Text,
 				true,
-				8,
+				DiagnosticRoomSeats,
 				3,
 				2,
 				AiDifficulty.Nightmare,
@@ -68,7 +68,7 @@ public partial class GameRoot : global::Godot.Node3D
 				stop
 			);
 		if (
-			ticket.Lobby.MaxPlayers != 8
+			ticket.Lobby.MaxPlayers != DiagnosticRoomSeats
 			|| ticket.Lobby.MatchMode != MatchMode.Tag
 			|| !ticket.Lobby.IsPrivate
 		)
@@ -79,7 +79,7 @@ public partial class GameRoot : global::Godot.Node3D
 		DedicatedGameClient client = _onlineClient!;
 		Guid actorId = ticket.PlayerId;
 		TraceDiagnosticAdmission(client, "attached");
-		if (primary)
+		if (host)
 		{
 			string inviteFile = OS.GetEnvironment("HORROR_TAG_ONLINE_QA_CODE_FILE");
 			if (!Path.IsPathFullyQualified(inviteFile))
@@ -102,7 +102,6 @@ public partial class GameRoot : global::Godot.Node3D
 		);
 		TraceDiagnosticAdmission(client, "first-hunt");
 		int round = active.RoundGeneration;
-		int generation = client.ConnectionGeneration;
 		int expectedSeed = active.House.Layout?.Seed
 			?? throw new InvalidOperationException(
 				"The native client received no seeded layout."
@@ -197,7 +196,7 @@ public partial class GameRoot : global::Godot.Node3D
 			return;
 		// Records whether the view was already Ready, so focus moves to the action button only
 		// when this action made it Ready.
-		bool returnFocus = _matchmakingView?.State == MatchmakingState.Matched;
+		bool wasMatched = _matchmakingView?.State == MatchmakingState.Matched;
 		_matchmakingBusy = true;
 		if (!passive)
 			RefreshMatchmakingControls();
@@ -250,7 +249,7 @@ public partial class GameRoot : global::Godot.Node3D
 			{
 				RefreshMatchmakingControls();
 				if (
-					!returnFocus
+					!wasMatched
 					&& _matchmakingPanel.Visible
 					&& _matchmakingView?.State == MatchmakingState.Matched
 				)

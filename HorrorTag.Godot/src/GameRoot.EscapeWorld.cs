@@ -141,10 +141,10 @@ public partial class GameRoot : Node3D
 		// The bolt and barricade only show on a closed door that is not sealed, fallen or
 		// haunt-sealed. The deadbolt check below ignores whether the door is open, so a latching
 		// deadbolt can animate while the leaf swings.
-		var unlockedHold = !door.IsOpen && !door.IsSealed && !door.HasFallen &&
+		var securable = !door.IsOpen && !door.IsSealed && !door.HasFallen &&
 			!HauntSealRules.IsActive(door);
-		var showBolt = unlockedHold && door.IsLocked;
-		var showBarricade = unlockedHold && door.IsBarricaded;
+		var showBolt = securable && door.IsLocked;
+		var showBarricade = securable && door.IsBarricaded;
 		var tick = _simulation.State.Tick;
 		var showDeadbolt = !door.IsSealed && !door.HasFallen &&
 			!HauntSealRules.IsActive(door) && door.DeadboltLatchAtTick > tick;
@@ -183,7 +183,7 @@ public partial class GameRoot : Node3D
 		var hingeSide = (door.Id + door.Floor) % 2 == 0 ? -1f : 1f;
 		var latchSide = door.Orientation == DoorOrientation.Vertical ? -hingeSide : hingeSide;
 		var iron = MakeMaterial(new Color("#615f53"), roughness: 0.55f, metallic: 0.7f);
-		var pinMaterial = MakeMaterial(new Color("#614635"), roughness: 0.96f);
+		var barMaterial = MakeMaterial(new Color("#614635"), roughness: 0.96f);
 		for (var side = -1; side <= 1; side += 2)
 		{
 			AddPrimitive(bolt, new BoxMesh { Size = new Vector3(0.28f, 0.09f, 0.045f) },
@@ -191,7 +191,7 @@ public partial class GameRoot : Node3D
 			AddPrimitive(retractedPins, new BoxMesh { Size = new Vector3(0.31f, 0.025f, 0.025f) },
 				new Vector3(latchSide * 0.89f, 0.1f, side * 0.16f), iron);
 			AddPrimitive(crossbar, new BoxMesh { Size = new Vector3(2.02f, 0.15f, 0.09f) },
-				new Vector3(0f, 0.18f, side * 0.15f), pinMaterial);
+				new Vector3(0f, 0.18f, side * 0.15f), barMaterial);
 		}
 		return new DoorSecurity(bolt, retractedPins, crossbar, latchSide);
 	}
@@ -286,12 +286,12 @@ public partial class GameRoot : Node3D
 	private void UpdateEscapeWorld(EscapeState escape)
 	{
 		var exitOpen = escape.ExitUnlocked;
-		foreach (var circuit in escape.Seals)
+		foreach (var seal in escape.Seals)
 		{
 			// Seals with no built mark are skipped, which covers entries absent from
 			// RequiredSeals.
-			if (!_escapeSealMarks.TryGetValue(circuit.RoomId, out var visual)) continue;
-			var visible = !circuit.IsBroken && !exitOpen;
+			if (!_escapeSealMarks.TryGetValue(seal.RoomId, out var visual)) continue;
+			var visible = !seal.IsBroken && !exitOpen;
 			// Visibility and text are written only when they differ, to avoid redundant node
 			// updates every frame.
 			if (visual.Visible != visible) visual.Visible = visible;
@@ -343,30 +343,30 @@ public partial class GameRoot : Node3D
 		_escapeHudState = stateKey;
 		var time = TimeSpan.FromSeconds(remaining);
 		// The shortcut callout is appended only for the hider team value.
-		var call = local.Team == Team.Hider ? EscapeShortcutCallout(state, shortcut) : string.Empty;
+		var callout = local.Team == Team.Hider ? EscapeShortcutCallout(state, shortcut) : string.Empty;
 		if (state.Phase == RoundPhase.Hiding && escape.BackupCircuitFloor is null)
-			_escapeObjectiveLabel.Text = $"ESCAPE  {time:mm\\:ss}\nBreak the seals when the hunt begins.{call}";
+			_escapeObjectiveLabel.Text = $"ESCAPE  {time:mm\\:ss}\nBreak the seals when the hunt begins.{callout}";
 		else if (escape.ExitUnlocked)
 			_escapeObjectiveLabel.Text = _presentOutbuildings
 				? $"HATCH OPEN  {time:mm\\:ss}\n{(local.Team == Team.Hider
-					? $"Step into the escape hatch outside.{call}"
+					? $"Step into the escape hatch outside.{callout}"
 					: "Stop the hiders at the escape hatch.")}"
-				: $"EXIT OPEN  {time:mm\\:ss}\n{(local.Team == Team.Hider ? $"Reach the end of the Entrance Gallery.{call}" : "Stop the hiders in the Entrance Gallery.")}";
+				: $"EXIT OPEN  {time:mm\\:ss}\n{(local.Team == Team.Hider ? $"Reach the end of the Entrance Gallery.{callout}" : "Stop the hiders in the Entrance Gallery.")}";
 		else if (escape.BackupCircuitFloor is { } floor &&
-			state.House.FuseCircuits.TryGetValue(floor, out var source))
+			state.House.FuseCircuits.TryGetValue(floor, out var circuit))
 		{
-			var target = EscapeRules.BackupCircuitRoom(state.House, source);
+			var room = EscapeRules.BackupCircuitRoom(state.House, circuit);
 			var prefix = state.Phase == RoundPhase.Hiding
 				? "BACKUP POWER · HUNT BEGINS"
 				: local.Team == Team.Hider ? "BACKUP POWER" : "GUARD THE MAIN SEAL";
 			var restored = escape.BackupCircuitRestored ? " · Restored" : string.Empty;
 			_escapeObjectiveLabel.Text = $"{prefix}  {time:mm\\:ss}\nMain seal: {SealLabel(escape.Seals[0], ref state)}\n" +
-				$"Second seal: {SealLabel(escape.Seals[1], ref state)} OR\nExit fuse: {target?.Name ?? "Fuse box"} · {ManorFloorName(floor)}{restored}{call}";
+				$"Second seal: {SealLabel(escape.Seals[1], ref state)} OR\nExit fuse: {room?.Name ?? "Fuse box"} · {ManorFloorName(floor)}{restored}{callout}";
 		}
 		else
 		{
 			var prefix = local.Team == Team.Hider ? "BREAK THE MANOR SEALS" : "GUARD THE MANOR SEALS";
-			_escapeObjectiveLabel.Text = $"{prefix}  {time:mm\\:ss}\n{SealLabel(escape.Seals[0], ref state)}\n{SealLabel(escape.Seals[1], ref state)}{call}";
+			_escapeObjectiveLabel.Text = $"{prefix}  {time:mm\\:ss}\n{SealLabel(escape.Seals[0], ref state)}\n{SealLabel(escape.Seals[1], ref state)}{callout}";
 		}
 	}
 

@@ -207,13 +207,13 @@ public partial class GameRoot
             new Vector2(580f, 46f), 29));
         _dossierMap = CreateEvidencePicker(dossierPanel, "Case location", new Vector2(26f, 78f),
             new Vector2(580f, 44f));
-        foreach (HouseStyle house in CaseMapRules.SupportedStyles)
+        foreach (HouseStyle style in CaseMapRules.SupportedStyles)
         {
-            _dossierMap.AddItem(MapName(house), (byte)house);
+            _dossierMap.AddItem(MapName(style), (byte)style);
         }
         // The dossier map is preselected by the item whose id is 6. Ids here are HouseStyle byte
         // values.
-        _dossierMap.Select(_dossierMap.GetItemIndex(6));
+        _dossierMap.Select(_dossierMap.GetItemIndex((byte)HouseStyle.Observatory));
         _dossierMap.ItemSelected += _ => RefreshDossier();
         _caseBriefing = OnlineText(dossierPanel, "", new Vector2(27f, 135f), new Vector2(573f, 65f), 18);
         _caseBriefing.Name = "CaseBriefing";
@@ -573,17 +573,17 @@ public partial class GameRoot
     {
         // Both 2D-less and 3D players are searched through every descendant, including ones not
         // owned by this scene. Clearing Stream releases the stream each player was holding.
-        foreach (AudioStreamPlayer stream in FindChildren("*", "AudioStreamPlayer", true, false)
+        foreach (AudioStreamPlayer player in FindChildren("*", "AudioStreamPlayer", true, false)
             .OfType<AudioStreamPlayer>())
         {
-            stream.Stop();
-            stream.Stream = null;
+            player.Stop();
+            player.Stream = null;
         }
-        foreach (AudioStreamPlayer3D stream in FindChildren("*", "AudioStreamPlayer3D", true, false)
+        foreach (AudioStreamPlayer3D player in FindChildren("*", "AudioStreamPlayer3D", true, false)
             .OfType<AudioStreamPlayer3D>())
         {
-            stream.Stop();
-            stream.Stream = null;
+            player.Stop();
+            player.Stream = null;
         }
     }
 }

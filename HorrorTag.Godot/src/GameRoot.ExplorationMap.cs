@@ -125,11 +125,11 @@ public partial class GameRoot : Node3D
                 ? origin + ToCanvas(movedPosition) * scale : (Vector2?)null;
             // The diversion cross must lie inside the area and, in nearby mode, at least 4 pixels
             // inside the circle's rim.
-            if (movedDoor is { } mark2 && area.HasPoint(mark2) && (!nearby || mark2.DistanceSquaredTo(center) <= (nearbyRadius - 4) * (nearbyRadius - 4)))
+            if (movedDoor is { } cross && area.HasPoint(cross) && (!nearby || cross.DistanceSquaredTo(center) <= (nearbyRadius - 4) * (nearbyRadius - 4)))
             {
                 var caution = new Color("#de805e");
-                DrawLine(mark2 - new Vector2(3, 3), mark2 + new Vector2(3, 3), caution, 1.5f);
-                DrawLine(mark2 + new Vector2(-3, 3), mark2 + new Vector2(3, -3), caution, 1.5f);
+                DrawLine(cross - new Vector2(3, 3), cross + new Vector2(3, 3), caution, 1.5f);
+                DrawLine(cross + new Vector2(-3, 3), cross + new Vector2(3, -3), caution, 1.5f);
                 DrawString(font, new Vector2(11, Size.Y - 7), GameText("Service route · take another doorway"), HorizontalAlignment.Left, -1, 10, caution);
             }
             else
@@ -161,7 +161,7 @@ public partial class GameRoot : Node3D
                     diagram.Position + Vector2.One * 4, diagram.End - Vector2.One * 4);
                 // Markers closer than this squared distance to one already drawn are skipped, so
                 // the first hint in list order wins a crowded spot.
-                if (drawn.Any(drawn => drawn.DistanceSquaredTo(point) < 12f)) continue;
+                if (drawn.Any(other => other.DistanceSquaredTo(point) < 12f)) continue;
                 drawn.Add(point);
                 DrawColoredPolygon([point + Vector2.Up * 4, point + Vector2.Right * 4, point + Vector2.Down * 4, point + Vector2.Left * 4], gold);
                 var label = hint.Kind switch
@@ -206,11 +206,11 @@ public partial class GameRoot : Node3D
             if (bounds.Size.X <= 0 || bounds.Size.Y <= 0) return;
             var corridor = room.Kind == MansionRoomKind.GuestLanding;
             var fill = new Color(corridor ? "#171817" : room.Id == _room?.Id ? "#52443c" : "#2b2826");
-            var outline_ = new Color(corridor ? "#3e4139" : "#6d5b50");
+            var edgeColor = new Color(corridor ? "#3e4139" : "#6d5b50");
             if (outline is null)
             {
                 DrawRect(bounds, fill);
-                DrawRect(bounds, outline_, false);
+                DrawRect(bounds, edgeColor, false);
                 if (!corridor) DrawRoomCaption(font, bounds, GameText(room.Name));
                 return;
             }
@@ -238,7 +238,7 @@ public partial class GameRoot : Node3D
                 if (half <= 0) continue;
                 var enter = Mathf.Clamp(along - MathF.Sqrt(half), 0, edgeLength);
                 var leave = Mathf.Clamp(along + MathF.Sqrt(half), 0, edgeLength);
-                if (enter < leave) DrawLine(a + direction * enter, a + direction * leave, outline_, 1);
+                if (enter < leave) DrawLine(a + direction * enter, a + direction * leave, edgeColor, 1);
             }
             if (corridor) return;
             var mid = bounds.GetCenter();
