@@ -50,23 +50,23 @@ public partial class GameRoot : Node3D
     }
     void UpdateExplorationMap(GameState state, ActorState local, bool inMatch)
     {
-        var house = state.House.Layout;
+        var layout = state.House.Layout;
         // The chart is wiped whenever the viewer, round, layout seed or house style changes, so
         // nothing explored earlier carries into a new round or onto another player's map.
         if (_chartOwner != local.Id || _chartGeneration != state.RoundGeneration
-            || _chartSeed != house?.Seed || _chartStyle != state.House.Style)
+            || _chartSeed != layout?.Seed || _chartStyle != state.House.Style)
         {
             _chartOwner = local.Id;
             _chartGeneration = state.RoundGeneration;
-            _chartSeed = house?.Seed;
+            _chartSeed = layout?.Seed;
             _chartStyle = state.House.Style;
             _explorationMap.ResetChart();
         }
         // Captured or eliminated players, and players who cannot see at the current tick, get no
         // map and no observation update.
         bool visible = inMatch && local.Condition is not (ActorCondition.Captured or ActorCondition.Escaped) && local.CanSeeAt(state.Tick);
-        _explorationMap.Visible = visible && _explorationMapRequested && house != null;
-        if (!visible || house == null) return;
+        _explorationMap.Visible = visible && _explorationMapRequested && layout != null;
+        if (!visible || layout == null) return;
         var room = HouseGeometry.FindRoom(state.House, local.Floor, local.Position);
         var modifierDoor = state.ModifierDoorId is int id ? state.House.Doors.GetValueOrDefault(id) : null;
         var aid = EffectiveNavigationAid(local.Difficulty);
@@ -76,7 +76,7 @@ public partial class GameRoot : Node3D
             CollectSurvivalObjectiveHints(state, local, _mapObjectiveHints);
         else
             _mapObjectiveHints.Clear();
-        _explorationMap.Observe(house, state.House.Style, local.Floor, local.Position, room, modifierDoor, aid, _usingController, _mapObjectiveHints);
+        _explorationMap.Observe(layout, state.House.Style, local.Floor, local.Position, room, modifierDoor, aid, _usingController, _mapObjectiveHints);
     }
     bool PresentFinalActCue(WorldIncident incident)
     {
@@ -122,13 +122,12 @@ public partial class GameRoot : Node3D
         var head = _camera.Position;
         var origin = new System.Numerics.Vector2(head.X, head.Z);
         var facing = new System.Numerics.Vector2(MathF.Cos(_yaw), -MathF.Sin(_yaw));
-        const float radius = 0.32f;
-        var requestedCamera = origin + facing * (_peekLean * radius);
+        var requestedCamera = origin + facing * (_peekLean * PeekDistance);
         // The requested offset of up to 0.32 along the facing direction is clamped by the house
         // geometry. The lean that can actually be seen is then measured back from the clamped
         // point.
         var peek = HidingRules.ResolveCameraPeek(_simulation.State.House, actor.Floor, origin, requestedCamera, actor.HiddenSpotId);
-        float visibleLean = System.Numerics.Vector2.Dot(peek - origin, facing) / radius;
+        float visibleLean = System.Numerics.Vector2.Dot(peek - origin, facing) / PeekDistance;
         _camera.Position = new Vector3(peek.X, head.Y, peek.Y);
         // The returned roll follows the lean that can be seen, not the one requested, so the head
         // does not tilt into a wall. A full lean gives -0.11.
@@ -136,10 +135,10 @@ public partial class GameRoot : Node3D
     }
     void PlayFirstPersonGesture(WorldIncident incident)
     {
-        bool local = incident.SourceActorId == _localActorId;
+        bool fromLocal = incident.SourceActorId == _localActorId;
         // Only the local player's own actions, or teamwork aimed at them, play a gesture, and
         // only while the local actor is a survivor.
-        if (!local && !(incident.Kind == IncidentKind.Teamwork && incident.TargetActorId == _localActorId)
+        if (!fromLocal && !(incident.Kind == IncidentKind.Teamwork && incident.TargetActorId == _localActorId)
             || _simulation?.State is not { } state
             || state.Actors.GetValueOrDefault(_localActorId) is not { Team: Team.Hider } actor) return;
         var gesture = incident.Kind switch
@@ -149,11 +148,11 @@ public partial class GameRoot : Node3D
             IncidentKind.DoorSecured or IncidentKind.DoorUnlocked => HandGesture.Bolt,
             IncidentKind.LanternToggled => HandGesture.Flashlight,
             IncidentKind.EscapeShortcutChanged => HandGesture.Bolt,
-            IncidentKind.HideStateChanged when local && incident.Detail.StartsWith("Hidden ", StringComparison.Ordinal)
+            IncidentKind.HideStateChanged when fromLocal && incident.Detail.StartsWith("Hidden ", StringComparison.Ordinal)
                 && actor.HiddenSpotId is int spotId && state.House.HideSpots.TryGetValue(spotId, out var spot)
                 && HidingRules.IsBed(spot) => HandGesture.SlideUnderBed,
-            IncidentKind.Teamwork when local && incident.TargetActorId == null && incident.Detail == BraceConfirmation => HandGesture.Brace,
-            IncidentKind.Teamwork when IsConfirmedRelicHandoff(state, incident) => local ? HandGesture.GiveRelic : HandGesture.ReceiveRelic,
+            IncidentKind.Teamwork when fromLocal && incident.TargetActorId == null && incident.Detail == BraceConfirmation => HandGesture.Brace,
+            IncidentKind.Teamwork when IsConfirmedRelicHandoff(state, incident) => fromLocal ? HandGesture.GiveRelic : HandGesture.ReceiveRelic,
             IncidentKind.SurvivorRescued or IncidentKind.VoodooRevived when incident.TargetActorId is Guid teammate && teammate != actor.Id => HandGesture.Revive,
             _ => (HandGesture?)null
         };
@@ -171,10 +170,10 @@ public partial class GameRoot : Node3D
         System.Numerics.Vector2 target = played == HandGesture.ReceiveRelic
             && incident.SourceActorId is Guid sourceId
             && state.Actors.TryGetValue(sourceId, out var source) ? source.Position : incident.Position;
-        var local2 = target - actor.Position;
+        var offset = target - actor.Position;
         // Projects the offset onto the camera's sideways axis and clamps it to ±0.75, so far
         // targets swing the hand only a little.
-        float side = local2.X * MathF.Cos(_yaw) - local2.Y * MathF.Sin(_yaw);
+        float side = offset.X * MathF.Cos(_yaw) - offset.Y * MathF.Sin(_yaw);
         _gestureSide = Math.Clamp(side, -0.75f, 0.75f);
     }
     static bool IsConfirmedRelicHandoff(GameState state, WorldIncident incident)

@@ -110,9 +110,9 @@ public partial class GameRoot : Node3D
     {
         var paint = MakeMaterial(new Color("#344446"), roughness: 0.64f, emissionEnergy: 0.32f);
         var chrome = FixtureMetal("#838378", 0.62f);
-        var glass = MakeMaterial(new Color("#292a27"), roughness: 0.98f);
+        var rubber = MakeMaterial(new Color("#292a27"), roughness: 0.98f);
         var glazing = MakeMaterial(new Color("#233238"), roughness: 0.29f, emissionEnergy: 0.37f);
-        var tyre = FixtureEnamel("#9a9074");
+        var lampGlass = FixtureEnamel("#9a9074");
         var lens = FixtureEnamel("#604038");
         // The body profile closes to a point at the rear.
         f.Shell(paint, Vector3.Zero, 0.56f,
@@ -139,17 +139,17 @@ public partial class GameRoot : Node3D
             // Wheels and arches.
             foreach (var x in new[] { -0.303f, 0.298f })
             {
-                f.Cylinder(glass, new Vector3(i * 0.422f, 0.327f, x), new Vector3(0.305f, 0.146f, 0.154f), Vector3.Back * Mathf.Pi / 2);
+                f.Cylinder(rubber, new Vector3(i * 0.422f, 0.327f, x), new Vector3(0.305f, 0.146f, 0.154f), Vector3.Back * Mathf.Pi / 2);
                 f.Cylinder(chrome, new Vector3(i * 0.493f, 0.327f, x), new Vector3(0.154f, 0.012f, 0.075f), Vector3.Back * Mathf.Pi / 2);
                 f.Sphere(paint, new Vector3(i * 0.396f, 0.644f, x), new Vector3(0.202f, 0.343f, 0.234f));
             }
             // Headlamps and taillamps.
             f.Cylinder(chrome, new Vector3(i * 0.313f, 0.718f, 0.433f), new Vector3(0.155f, 0.04f, 0.161f), Vector3.Right * Mathf.Pi / 2);
-            f.Cylinder(tyre, new Vector3(i * 0.313f, 0.718f, 0.456f), new Vector3(0.129f, 0.011f, 0.135f), Vector3.Right * Mathf.Pi / 2);
+            f.Cylinder(lampGlass, new Vector3(i * 0.313f, 0.718f, 0.456f), new Vector3(0.129f, 0.011f, 0.135f), Vector3.Right * Mathf.Pi / 2);
             f.Box(lens, new Vector3(i * 0.314f, 0.62f, -0.45f), new Vector3(0.067f, 0.105f, 0.032f));
         }
         // Grille and a plate lying on the bumper.
-        f.Box(glass, new Vector3(0, 0.63f, 0.472f), new Vector3(0.311f, 0.29f, 0.025f));
+        f.Box(rubber, new Vector3(0, 0.63f, 0.472f), new Vector3(0.311f, 0.29f, 0.025f));
         // Seven grille bars 0.043 apart span -0.129 to 0.129, inside the 0.311 grille.
         for (var i = -3; i <= 3; i++)
         {
@@ -212,10 +212,10 @@ public partial class GameRoot : Node3D
                 f.Pipe(coveredScrew, new Vector3(0.12f, 1.191f, -0.25f), new Vector3(0.27f, 1.26f, -0.2f), 0.011f);
                 // The wall back and socket boxes share this offset, while the jack and its pipe
                 // keep their given positions.
-                var boltaway = new Vector3(0, -0.12f, 0);
-                f.Box(wallBack, new Vector3(-0.21f, 0.996f, 0.225f), new Vector3(0.28f, 0.019f, 0.31f), boltaway);
-                f.Box(socket, new Vector3(-0.275f, 1.013f, 0.22f), new Vector3(0.124f, 0.018f, 0.277f), boltaway);
-                f.Box(socket, new Vector3(-0.145f, 1.013f, 0.238f), new Vector3(0.124f, 0.018f, 0.277f), boltaway);
+                var panelOffset = new Vector3(0, -0.12f, 0);
+                f.Box(wallBack, new Vector3(-0.21f, 0.996f, 0.225f), new Vector3(0.28f, 0.019f, 0.31f), panelOffset);
+                f.Box(socket, new Vector3(-0.275f, 1.013f, 0.22f), new Vector3(0.124f, 0.018f, 0.277f), panelOffset);
+                f.Box(socket, new Vector3(-0.145f, 1.013f, 0.238f), new Vector3(0.124f, 0.018f, 0.277f), panelOffset);
                 f.Pipe(coveredScrew, new Vector3(-0.082f, 1.037f, 0.19f), new Vector3(0.025f, 1.037f, 0.3f), 0.007f);
                 f.Ring(coveredScrew, new Vector3(0.028f, 1.037f, 0.304f), new Vector3(0.054f, 0.013f, 0.067f));
                 break;
@@ -284,15 +284,15 @@ public partial class GameRoot : Node3D
         // seconds.
         _lightningFlash = MathF.Max(0, _lightningFlash - delta * 2.8f);
         var flash = _lightningFlash;
-        var storm = _simulation;
-        if (storm?.Config is { RitualTutorial: false } &&
-            storm.State.House.Layout is not null)
+        var simulation = _simulation;
+        if (simulation?.Config is { RitualTutorial: false } &&
+            simulation.State.House.Layout is not null)
         {
             // Storm time is derived from the shared tick and seed, never from wall clock, so every
             // player computes the same phase; seed 5 gives an offset of 5 + 43 = 48 seconds, and
             // the uint cast keeps a negative seed from yielding a negative offset.
-            var stormTime = storm.State.Tick * storm.Config.FixedDelta
-                + (float)(((uint)storm.Config.Seed) % 13) + 43;
+            var stormTime = simulation.State.Tick * simulation.Config.FixedDelta
+                + (float)(((uint)simulation.Config.Seed) % 13) + 43;
             // Each bolt cycle lasts 57 seconds; the flash lives in its first 0.72 seconds and the
             // thunder window follows just after.
             var cycle = stormTime % 57;
@@ -305,7 +305,7 @@ public partial class GameRoot : Node3D
             if (cycle is >= 1.16f and < 1.46f && _lastThunderStrike != (int)(stormTime / 57))
             {
                 _lastThunderStrike = (int)(stormTime / 57);
-                PlayWindowThunder(storm.State);
+                PlayWindowThunder(simulation.State);
             }
         }
         // Reduce-flashes forces the flash to zero after the thunder step, so thunder still plays
@@ -348,18 +348,18 @@ public partial class GameRoot : Node3D
 
         // Only windows on the listener's floor count; the floor comes from light height over
         // FloorHeight, and the nearest is picked on the horizontal plane.
-        var loudest = _windowLights
+        var nearest = _windowLights
             .Select(entry => entry.Light)
             .Where(light => (int)(light.Position.Y / FloorHeight) == local.Floor)
             .MinBy(light => System.Numerics.Vector2.DistanceSquared(
                 new System.Numerics.Vector2(light.Position.X, light.Position.Z), local.Position));
         // With no window on this floor, MinBy yields null and nothing plays.
-        if (loudest is null)
+        if (nearest is null)
         {
             return;
         }
 
-        var source = new System.Numerics.Vector2(loudest.Position.X, loudest.Position.Z);
+        var source = new System.Numerics.Vector2(nearest.Position.X, nearest.Position.Z);
         // The window and listener share the listener's floor, so loss comes only from doors and
         // walls in between.
         var propagation = AcousticRules.Propagation(
@@ -381,7 +381,7 @@ public partial class GameRoot : Node3D
             };
             AddChild(_windowThunder);
         }
-        _windowThunder.Position = loudest.Position;
+        _windowThunder.Position = nearest.Position;
         // A base of -14 dB less the house loss; a muffled path also moves to the floorboard bus,
         // so every player hears it through walls the same way.
         _windowThunder.VolumeDb = -14 - propagation.TotalLossDb;

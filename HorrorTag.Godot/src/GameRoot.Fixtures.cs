@@ -118,12 +118,12 @@ public partial class GameRoot
                 {
                     var u = sector / 40f;
                     var angle = u * MathF.PI * 2f;
-                    var gamma = RoundedAxis(MathF.Sin(angle), rounding) * profile[ring].Y;
-                    var beta = RoundedAxis(MathF.Cos(angle), rounding) * profile[ring].Z;
+                    var x = RoundedAxis(MathF.Sin(angle), rounding) * profile[ring].Y;
+                    var z = RoundedAxis(MathF.Cos(angle), rounding) * profile[ring].Z;
                     // With a single profile entry this divides by zero, and only vertices are
                     // emitted.
                     surface.SetUV(new Vector2(u, ring / (float)(profile.Length - 1)));
-                    surface.AddVertex(new Vector3(gamma, profile[ring].X, beta));
+                    surface.AddVertex(new Vector3(x, profile[ring].X, z));
                 }
             }
             for (var ring = 0; ring < profile.Length - 1; ring++)

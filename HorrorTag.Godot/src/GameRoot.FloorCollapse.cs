@@ -41,13 +41,13 @@ public partial class GameRoot : Node3D
             flamePosition,
             MakeMaterial(tint.Lightened(0.26f), 5.0f, null, 1.0f, 0.94f, 0.0f));
         // A camera-facing quad at the flame carries the radial glow texture.
-        var clipMode = new MeshInstance3D
+        var glow = new MeshInstance3D
         {
             Position = flamePosition,
             Mesh = new QuadMesh { Size = new Vector2(0.8f, 0.8f) },
             CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
         };
-        var clipMaterial = new StandardMaterial3D
+        var glowMaterial = new StandardMaterial3D
         {
             ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded,
             Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
@@ -72,9 +72,9 @@ public partial class GameRoot : Node3D
             tint with { A = 0.0f },
         ];
         gradient.Gradient = stepStops;
-        clipMaterial.AlbedoTexture = gradient;
-        clipMode.MaterialOverride = clipMaterial;
-        root.AddChild(clipMode);
+        glowMaterial.AlbedoTexture = gradient;
+        glow.MaterialOverride = glowMaterial;
+        root.AddChild(glow);
         // The light fades out over 15 to 20 m to limit distant shadowed lights.
         var light = new OmniLight3D
         {
@@ -89,7 +89,7 @@ public partial class GameRoot : Node3D
             DistanceFadeLength = 5.0f,
         };
         root.AddChild(light);
-        return new FlareVisual(flare, root, light, clipMode);
+        return new FlareVisual(flare, root, light, glow);
     }
 
     /// <summary>
@@ -181,8 +181,8 @@ public partial class GameRoot : Node3D
 
     private void OpenFloorSlabs(FloorCell cell)
     {
-        if (_floorSlabs.TryGetValue(cell.Floor, out var floor))
-            AddSlabCutout(floor, cell, "FloorOpening");
+        if (_floorSlabs.TryGetValue(cell.Floor, out var floorSlab))
+            AddSlabCutout(floorSlab, cell, "FloorOpening");
         // The hole also has to go through the ceiling of the storey below, which is keyed by floor
         // - 1. Either slab may be absent, for example on the lowest floor.
         if (_ceilingSlabs.TryGetValue(cell.Floor - 1, out var ceiling))
@@ -312,10 +312,10 @@ public partial class GameRoot : Node3D
     {
         // Stage progress is clamped so out-of-range values cannot overshoot the poses.
         var progress = Math.Clamp(collapse.StageProgress, 0.0f, 1.0f);
-        var waitingForPlayer = collapse.Stage is FloorCollapseStage.Bending or FloorCollapseStage.Cracking;
+        var stillClosed = collapse.Stage is FloorCollapseStage.Bending or FloorCollapseStage.Cracking;
         // The black opening stays hidden while the floor only sags or cracks, and shows from
         // Breaking onward.
-        visual.Opening.Visible = !waitingForPlayer;
+        visual.Opening.Visible = !stillClosed;
         // After FreeFloorCollapseTransients the board, crack and debris nodes are queued for
         // deletion and must not be touched, so only the opening is updated.
         if (visual.TransientsFreed)
@@ -372,13 +372,13 @@ public partial class GameRoot : Node3D
             // 2.39996 rad is the golden angle, which spreads the ten debris pieces evenly around
             // the hole without lining them up.
             var angle = index * 2.39996f;
-            var opening = collapse.Stage == FloorCollapseStage.Breaking;
-            var radius = (opening ? 0.35f : 0.12f) + progress * (opening ? 0.82f : 0.28f);
+            var breaking = collapse.Stage == FloorCollapseStage.Breaking;
+            var radius = (breaking ? 0.35f : 0.12f) + progress * (breaking ? 0.82f : 0.28f);
             // During Breaking the height rises and then falls with progress squared, giving a short
             // arc downward into the hole.
             debris.Position = new Vector3(
                 Mathf.Cos(angle) * radius,
-                0.12f + (opening ? progress * 0.42f - progress * progress * 1.45f : progress * 0.2f),
+                0.12f + (breaking ? progress * 0.42f - progress * progress * 1.45f : progress * 0.2f),
                 Mathf.Sin(angle) * radius);
             debris.Rotation = new Vector3(angle * progress, angle, -angle * progress * 0.7f);
             // Odd indices are dust, which swells as it spreads. Even indices are splinters, which

@@ -264,7 +264,7 @@ public partial class GameRoot
         _debrisFootsteps = hardSource.Select((take, index) => GroundedFootstep(take, index, stair: false)).ToArray();
         // Four voices are used round-robin, so a new step can start while up to three earlier
         // steps keep ringing.
-        for (var index = 0; index < 4; index++)
+        for (var index = 0; index < FootstepVoiceCount; index++)
         {
             var voice = new AudioStreamPlayer { Bus = EffectsBus };
             AddChild(voice); _footstepVoices.Add(voice);
@@ -280,10 +280,10 @@ public partial class GameRoot
         var state = unchecked((uint)(0x9e3779b9 * (variation + 1)));
         var body = 0f;
         var dryAttack = 0f;
-        var impactDecay = viscous ? 120f : 165f;
+        var impactRamp = viscous ? 120f : 165f;
         var dryDecay = viscous ? 10f : 16f;
         var roughness = viscous ? 0.15f : 0.25f;
-        var dryGain = viscous ? 0.07f : 0.042f;
+        var dampingDelay = viscous ? 0.07f : 0.042f;
         var dampingDecay = viscous ? 10f : 18f;
         // Steps two bytes at a time, which assumes 16-bit little-endian mono, as LoadPcmTakes
         // enforces. t is in seconds: at 44100 Hz, byte 88200 is t = 1.
@@ -298,11 +298,11 @@ public partial class GameRoot
             dryAttack += (body - dryAttack) * (viscous ? 0.032f : 0.068f);
             // Ramps to full over 1/165 s (about 6 ms), or 1/120 s in viscous mode, so the noise
             // burst does not click.
-            var impact = MathF.Min(1f, t * impactDecay);
+            var impact = MathF.Min(1f, t * impactRamp);
             var impactTail = (body - dryAttack) * impact * MathF.Exp(-t * dryDecay) * 0.72f;
-            // The damping layer starts after dryGain seconds, plus 2 ms per variation, which
+            // The damping layer starts after dampingDelay seconds, plus 2 ms per variation, which
             // staggers it from take to take.
-            var deadening = MathF.Max(0f, t - dryGain - variation * 0.002f);
+            var deadening = MathF.Max(0f, t - dampingDelay - variation * 0.002f);
             var dampingAttack = MathF.Min(1f, deadening * 115f);
             var dampingTail = dryAttack * dampingAttack * MathF.Exp(-deadening * dampingDecay) * (viscous ? 0.85f : 0.5f);
             var original = BinaryPrimitives.ReadInt16LittleEndian(data.AsSpan(offset, 2)) / 32768f;
@@ -345,7 +345,7 @@ public partial class GameRoot
     private static AudioStreamWav[] LoadFootstepRecording(string material) =>
         LoadPcmTakes(
             $"res://assets/audio/cc0/{material}_steps.wav",
-            6,
+            FootstepRecordingTakes,
             FootstepTakeMilliseconds);
 
     private static AudioStreamWav[] LoadPcmTakes(
@@ -594,7 +594,7 @@ public partial class GameRoot
     private void BuildHunterAudio()
     {
         _hunterCueTakes = LoadPcmTakes("res://assets/audio/cc0/hunter_tells.wav", 12, 2050);
-        _mournerCueTakes = Enumerable.Range(0, 3).Select(HorrorAudio.MournerTell).ToArray();
+        _mournerCueTakes = Enumerable.Range(0, HunterCueVariants).Select(HorrorAudio.MournerTell).ToArray();
         ConfigureHunterTransmission(HunterDoorBus, 1480f);
     }
 

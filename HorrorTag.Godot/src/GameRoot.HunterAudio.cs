@@ -285,9 +285,9 @@ public partial class GameRoot
         emitter.Variation = (variation + 1) % 1080;
         // Each archetype owns three consecutive takes; Mourner draws from its own set of three.
         emitter.Player.Stream = archetype == HunterArchetype.Mourner
-            ? _mournerCueTakes[variation % 3]
-            : _hunterCueTakes[(int)archetype * 3 + variation %
-                3];
+            ? _mournerCueTakes[variation % HunterCueVariants]
+            : _hunterCueTakes[(int)archetype * HunterCueVariants + variation %
+                HunterCueVariants];
 
         // Pitch offset runs -2..+2 steps of 0.027, so at most about ±0.054 before the chase shift.
         emitter.Player.PitchScale = profile.Pitch +

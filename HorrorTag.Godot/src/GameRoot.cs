@@ -778,7 +778,7 @@ public partial class GameRoot : Node3D
 
     private Node3D _missionWorld;
     private Node3D _missionKey;
-    private readonly List<(Node3D Mechanism, MeshInstance3D Door, bool Spun)> _missionMechanisms = [];
+    private readonly List<(Node3D Mechanism, MeshInstance3D Lamp, bool TrainLever)> _missionMechanisms = [];
     private readonly Dictionary<int, Node3D> _missionLocks = [];
     private SurvivalMissionState _builtMission;
     private IReadOnlyList<MissionSite> _builtMissionSites;
@@ -825,7 +825,7 @@ public partial class GameRoot : Node3D
     private HashSet<MeshInstance3D> _visibleObjectiveMeshes = new();
     private ShaderMaterial _normalObjectiveGlow;
 
-    private readonly Dictionary<ObservatoryCaseSiteKind, (Node3D Station, MeshInstance3D PodMesh, Label3D[] Displays)> _observatoryCaseStations = [];
+    private readonly Dictionary<ObservatoryCaseSiteKind, (Node3D Station, MeshInstance3D Indicator, Label3D[] Displays)> _observatoryCaseStations = [];
     private Node3D _observatoryCaseWorld;
     private ScrollContainer _observatoryCaseDebrief;
     private Label _observatoryCaseDebriefText;
