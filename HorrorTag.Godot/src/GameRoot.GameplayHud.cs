@@ -341,10 +341,10 @@ public partial class GameRoot : Node3D
 			&& crackable.Id == door.Id
             ? CrackDoorPrompt(door.IsAjar)
             : string.Empty;
-        var match = state.MatchMode == MatchMode.Case;
+        var caseMode = state.MatchMode == MatchMode.Case;
         // Quiet handling applies only in Case mode while crouching, and only to doors
         // that are open or ajar.
-        var quietWork = match && actor.IsCrouching && (latch == DoorLatchState.Open
+        var quietWork = caseMode && actor.IsCrouching && (latch == DoorLatchState.Open
             || latch == DoorLatchState.Ajar);
 		if (quietWork)
 		{
@@ -515,22 +515,22 @@ public partial class GameRoot : Node3D
         var playing = !_menu.Visible && !_sessionPanel.Visible
             && !RitualIntroActive
             && state.Phase is RoundPhase.Hiding or RoundPhase.Hunting;
-        var round = playing && !spectating;
-        UpdateDangerCaption(round);
-        PresentTeamPingHud(state, local, round);
-        PresentCaseJointWork(state, local, round);
-        var reference = round && Input.IsActionPressed("show_reference");
-        UpdateLoosePropHud(state, local, round && !reference);
+        var inRound = playing && !spectating;
+        UpdateDangerCaption(inRound);
+        PresentTeamPingHud(state, local, inRound);
+        PresentCaseJointWork(state, local, inRound);
+        var reference = inRound && Input.IsActionPressed("show_reference");
+        UpdateLoosePropHud(state, local, inRound && !reference);
         // The stamina meter shows only for hiders who are below 98 stamina, so it hides when they
         // are at or near full.
-        _staminaBar.Visible = round && local.Team == Team.Hider && local.Stamina < 98;
+        _staminaBar.Visible = inRound && local.Team == Team.Hider && local.Stamina < 98;
         _staminaBar.Value = local.Stamina;
 		// Feedback stays visible until the deadline set by ShowActionFeedback and is hidden
 		// outside a live round. Neither this check nor the deadline clears the text.
-		_actionFeedback.Visible = round && Time.GetTicksMsec() < _actionFeedbackUntil;
+		_actionFeedback.Visible = inRound && Time.GetTicksMsec() < _actionFeedbackUntil;
         _controlReference.Visible = reference;
-        UpdateRevealCue(local, round && state.Phase == RoundPhase.Hunting);
-        UpdateExplorationMap(state, local, round);
+        UpdateRevealCue(local, inRound && state.Phase == RoundPhase.Hunting);
+        UpdateExplorationMap(state, local, inRound);
         if (reference)
         {
 			if (_usingController && state.MatchMode == MatchMode.Case)
@@ -561,17 +561,17 @@ public partial class GameRoot : Node3D
         }
         // Hunters get no prompt while captured or during the Hide phase, even though the round is
         // otherwise live.
-        if (!round || (local.Team == Team.Haunted && (local.Condition == ActorCondition.Captured
+        if (!inRound || (local.Team == Team.Haunted && (local.Condition == ActorCondition.Captured
               || state.Phase == RoundPhase.Hiding)))
             _interactionLabel.Text = string.Empty;
         else UpdateInteractionPrompt(local);
-        UpdateHunterRadar(state, local, round);
+        UpdateHunterRadar(state, local, inRound);
         UpdateManorHud(local, reference);
-		UpdateEscapePresentation(state, local, round && state.Mission == null);
-		UpdateRitualHud(state, local, round && state.Mission == null);
+		UpdateEscapePresentation(state, local, inRound && state.Mission == null);
+		UpdateRitualHud(state, local, inRound && state.Mission == null);
 		PresentObjectiveGuide(state, local, playing
 			&& Input.IsActionPressed("show_reference"),
-			round && (state.Mission != null || state.ObservatoryCase != null));
+			inRound && (state.Mission != null || state.ObservatoryCase != null));
         ShowSoloRoundResults(state);
         PresentObservatoryCaseDebrief(state);
     }

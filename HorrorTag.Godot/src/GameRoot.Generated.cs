@@ -122,16 +122,15 @@ public partial class GameRoot
         AddTiledBox($"RaisedWalkway{id}", midpoint + Vector3.Up * 1.35f,
             new(width + 0.12f, 0.16f, depth + 0.05f), new Color("#382b22"), wood, 1.28f);
         var shutter = MakeMaterial(new Color("#574336"), 0, wood, 1.25f, 0.94f);
-        // Here the X offset reuses the name openZ and closedZ reuses the outward Z, so both
-        // shutter posts and rails sit at the same X shift of -0.22 × width and just beyond the
-        // outward face.
-        float closedZ = outward * 1.14f, openZ = -width * 0.22f;
+        // Both shutter posts and rails sit at the same X shift of -0.22 × width and just beyond
+        // the outward face.
+        float shutterZ = outward * 1.14f, shutterX = -width * 0.22f;
         foreach (var edge in new[] { -0.28f, 0.28f })
             AddPrimitive(_houseRoot, new BoxMesh { Size = new(0.065f, 1.4f, 0.08f) },
-                midpoint + new Vector3(openZ + edge, 0.7f, closedZ), shutter);
+                midpoint + new Vector3(shutterX + edge, 0.7f, shutterZ), shutter);
         for (var rail = 1; rail <= 4; rail++)
             AddPrimitive(_houseRoot, new BoxMesh { Size = new(0.6f, 0.052f, 0.11f) },
-                midpoint + new Vector3(openZ, rail * 0.259f, closedZ), shutter);
+                midpoint + new Vector3(shutterX, rail * 0.259f, shutterZ), shutter);
     }
 
     private static HideSpotVisualStyle ResolveHideSpotVisualStyle(HideSpotState hideSpot)
