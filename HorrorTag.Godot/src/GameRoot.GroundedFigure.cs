@@ -156,16 +156,16 @@ void fragment() {
         PlayerAppearance appearance = default)
     {
         var root = new Node3D { Name = archetype?.ToString() ?? "Survivor" };
-        var nurse = archetype is HunterArchetype.PorcelainDoll;
+        var doll = archetype is HunterArchetype.PorcelainDoll;
         var wraith = archetype is HunterArchetype.Wraith;
-        var plagueDoctor = archetype is HunterArchetype.Poltergeist;
+        var poltergeist = archetype is HunterArchetype.Poltergeist;
         var caretaker = archetype is HunterArchetype.Caretaker;
-        var dress = archetype is HunterArchetype.Mourner;
-        var (skinTone, throat) = SkinColors(appearance.SkinTone);
+        var mourner = archetype is HunterArchetype.Mourner;
+        var (skinTone, faceTint) = SkinColors(appearance.SkinTone);
         var skin = MakeMaterial(
-            nurse ? new Color("#b7ad94") : archetype.HasValue ? new Color("#797362") : skinTone,
+            doll ? new Color("#b7ad94") : archetype.HasValue ? new Color("#797362") : skinTone,
             textureScale: 1.0f,
-            roughness: nurse ? 0.38f : 0.73f);
+            roughness: doll ? 0.38f : 0.73f);
         var cloth = ClothMaterial(
             wraith
                 ? new Color("#1e2127")
@@ -175,7 +175,7 @@ void fragment() {
                         ? new Color("#3b2927")
                         : caretaker
                             ? new Color("#353029")
-                            : dress
+                            : mourner
                                 ? new Color("#2d292c")
                                 : CoatColor(appearance.Coat),
             !archetype.HasValue && appearance.Coat == SurvivorCoat.ChapelKeeper ? 0.76f : 0.92f);
@@ -216,7 +216,7 @@ void fragment() {
             new Vector3(1.0f, 0.074f, 0.07f)
         ], caretaker || wraith ? workGloves : skin, new Vector3(0.0f, 0.68f, -0.009f), 0.005f,
             SculptShape.Garment);
-        if (dress)
+        if (mourner)
         {
             AddSculpted(body, "MourningGown", "mourning-gown", 1.38f,
             [
@@ -238,9 +238,9 @@ void fragment() {
         {
             // This coat is parented to root rather than body, so its offset is measured from the
             // figure's feet.
-            AddSculpted(root, "Coat", nurse ? "skirt" : "coat", 0.95f,
+            AddSculpted(root, "Coat", doll ? "skirt" : "coat", 0.95f,
             [
-                new Vector3(0.0f, nurse ? 0.36f : 0.30f, 0.23f), new Vector3(0.35f, 0.26f, 0.20f),
+                new Vector3(0.0f, doll ? 0.36f : 0.30f, 0.23f), new Vector3(0.35f, 0.26f, 0.20f),
                 new Vector3(0.75f, 0.21f, 0.16f), new Vector3(1.0f, 0.19f, 0.15f)
             ], cloth, new Vector3(0.0f, 0.25f, 0.025f), folds: 0.03f,
                 shape: SculptShape.Garment);
@@ -252,7 +252,7 @@ void fragment() {
             // tool later on. Renaming them breaks those lookups.
             var leg = new Node3D { Name = prefix + "Leg", Position = new Vector3(side * 0.115f, 0.94f, 0.0f) };
             root.AddChild(leg);
-            if (caretaker || wraith || nurse || !archetype.HasValue)
+            if (caretaker || wraith || doll || !archetype.HasValue)
             {
                 BuildArticulatedLeg(leg, siteDirt, workGloves);
             }
@@ -269,10 +269,10 @@ void fragment() {
             var limb = new Node3D { Name = prefix + "Arm", Position = new Vector3(side * 0.24f, 1.48f, 0.0f),
                 Rotation = new Vector3(-0.055f, 0.0f, side * 0.11f) };
             root.AddChild(limb);
-            var length = wraith || plagueDoctor ? 0.82f : 0.63f;
+            var length = wraith || poltergeist ? 0.82f : 0.63f;
             // When no crawling arm is built, a plain "Hand" node is created at the sleeve end.
             // Either way, the fingers below attach to crawlingArm.
-            Node3D? crawlingArm = wraith || nurse ? BuildCrawlingArm(limb, length, cloth) : null;
+            Node3D? crawlingArm = wraith || doll ? BuildCrawlingArm(limb, length, cloth) : null;
             if (crawlingArm is null)
             {
                 AddSculpted(limb, "Sleeve", length > 0.7f ? "long-sleeve" : "sleeve", length + 0.095f,
@@ -298,7 +298,7 @@ void fragment() {
             AddEllipsoid(crawlingArm, Vector3.Zero, new Vector3(0.042f, 0.064f, 0.024f), hand);
             for (var finger = 0; finger < 4; finger++)
             {
-                var width = wraith ? 0.164f : plagueDoctor ? 0.128f : 0.092f;
+                var width = wraith ? 0.164f : poltergeist ? 0.128f : 0.092f;
                 // Fingers 0 and 3, the outer pair, are treated as the short ones and use 77% of
                 // the length.
                 var thumb = finger is 0 or 3;
@@ -336,12 +336,12 @@ void fragment() {
         }
         var head = new Node3D { Name = "Head", Position = new Vector3(0.0f, 1.72f, -0.02f) };
         root.AddChild(head);
-        AddFigureFace(head, archetype, throat);
+        AddFigureFace(head, archetype, faceTint);
         if (!archetype.HasValue)
         {
             AddSurvivorHat(head, appearance.Hat);
         }
-        if (dress) AddMournerVeil(head);
+        if (mourner) AddMournerVeil(head);
         if (caretaker || wraith)
         {
             AddSculpted(head, "Hood", "hood", 0.404f,
@@ -353,18 +353,18 @@ void fragment() {
         }
         if (caretaker)
         {
-            var lamp = MakeMaterial(new Color("#6d6551"), textureScale: 1.0f, roughness: 0.45f,
+            var metal = MakeMaterial(new Color("#6d6551"), textureScale: 1.0f, roughness: 0.45f,
                 metallic: 0.8f);
             var lantern = new Node3D { Name = "Lantern", Position = new Vector3(0.0f, -0.89f, 0.0f) };
             // This relies on the arm nodes created in the side loop above, so it must run after
             // that loop.
             root.GetNode<Node3D>("LeftArm").AddChild(lantern);
-            AddCaretakerLantern(lantern, lamp);
-            var rightSite = root.GetNode<Node3D>("RightArm");
-            AddPrimitive(rightSite, new CylinderMesh { TopRadius = 0.018f, BottomRadius = 0.018f,
+            AddCaretakerLantern(lantern, metal);
+            var rightArm = root.GetNode<Node3D>("RightArm");
+            AddPrimitive(rightArm, new CylinderMesh { TopRadius = 0.018f, BottomRadius = 0.018f,
                 Height = 0.35f, RadialSegments = 16 }, new Vector3(0.0f, -0.83f, 0.0f), workGloves);
-            AddPrimitive(rightSite, new BoxMesh { Size = new Vector3(0.19f, 0.24f, 0.016f) },
-                new Vector3(-0.07f, -1.08f, 0.0f), lamp);
+            AddPrimitive(rightArm, new BoxMesh { Size = new Vector3(0.19f, 0.24f, 0.016f) },
+                new Vector3(-0.07f, -1.08f, 0.0f), metal);
             AddSculpted(body, "Apron", "apron", 0.94f,
             [
                 new Vector3(0.0f, 0.235f, 0.211f), new Vector3(0.40f, 0.210f, 0.176f),
@@ -386,7 +386,7 @@ void fragment() {
             AddHunterAdornment(body, head, appearance.HunterAdornment);
         }
         // Scaling the root last scales every part uniformly, including the lantern and its light
-        // position. A nurse ends up 0.72 of survivor height.
+        // position. A doll ends up 0.72 of survivor height.
         root.Scale = Vector3.One * FigureScale(archetype);
         return root;
     }
@@ -463,6 +463,6 @@ void fragment() {
         _figureSphere ??= new SphereMesh { Radius = 1.0f, Height = 2.0f,
             RadialSegments = 24, Rings = 16 };
         return AddPrimitive(parent, _figureSphere, position, material,
-            new Vector3(radii.X, radii.Y, radii.Z), rotation);
+            radii, rotation);
     }
 }
