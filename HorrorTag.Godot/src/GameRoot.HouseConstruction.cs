@@ -30,20 +30,20 @@ public partial class GameRoot
 
 	private static Node3D[] AddDoorStops(Node3D parent, DoorState door, Texture2D wood)
 	{
-		bool axisE = door.Orientation == DoorOrientation.Horizontal;
-		Vector3 across = axisE ? Vector3.Right : Vector3.Back;
-		Vector3 along = axisE ? Vector3.Forward : Vector3.Right;
+		bool horizontal = door.Orientation == DoorOrientation.Horizontal;
+		Vector3 across = horizontal ? Vector3.Right : Vector3.Back;
+		Vector3 along = horizontal ? Vector3.Forward : Vector3.Right;
 		// Stops are pushed 0.116 along the door's depth axis so they sit to one side of the frame
 		// rather than centred in it.
 		Vector3 origin = SpatialPosition(door.Position, door.Floor) + along * 0.116f;
 		var stopMaterial = StairTimber("#493124", wood);
 		BoxMesh stop = new()
 		{
-			Size = axisE ? new Vector3(0.108f, 2.89f, 0.061f) : new Vector3(0.061f, 2.89f, 0.108f)
+			Size = horizontal ? new Vector3(0.108f, 2.89f, 0.061f) : new Vector3(0.061f, 2.89f, 0.108f)
 		};
 		BoxMesh head = new()
 		{
-			Size = axisE ? new Vector3(2.09f, 0.091f, 0.061f) : new Vector3(0.061f, 0.091f, 2.09f)
+			Size = horizontal ? new Vector3(2.09f, 0.091f, 0.061f) : new Vector3(0.061f, 0.091f, 2.09f)
 		};
 		return new Node3D[]
 		{

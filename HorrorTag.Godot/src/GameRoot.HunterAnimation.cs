@@ -95,20 +95,20 @@ public partial class GameRoot : Node3D
                 new Vector3(-.92f * body, .34f * body, -.36f * body - .23f * pull) * motion,
                 new Vector3(-.95f * body, -.33f * body, .39f * body + .22f * pull) * motion),
             HunterArchetype.Wraith => new(
-                new Vector3(.14f * body, 0.42f * body - .24f * grip, .23f * body) * motion,
+                new Vector3(.14f * body, .42f * body - .24f * grip, .23f * body) * motion,
                 new Vector3(-.12f, -.18f, -.25f) * body * motion,
                 new Vector3(-1.12f * body, .52f * body, -.26f * body) * motion,
                 new Vector3(-1.02f * grip, -.51f * grip, .22f * grip) * motion),
             HunterArchetype.PorcelainDoll => new(
                 new Vector3(.14f, 0, 0) * body * motion,
-                new Vector3(0.05f, 0, -.36f) * body * motion,
+                new Vector3(.05f, 0, -.36f) * body * motion,
                 new Vector3(-1.02f, .13f, -.12f) * body * motion,
                 new Vector3(-1.02f, -.13f, .12f) * body * motion),
             _ => new(
                 new Vector3(.46f, .14f, -.23f) * body * motion,
                 new Vector3(.56f, .12f, .24f) * body * motion,
-                new Vector3(-.58f, .46f, 0.42f) * body * motion,
-                new Vector3(-.61f * body + .18f * pull, -.44f * body, 0.27f * body) * motion),
+                new Vector3(-.58f, .46f, .42f) * body * motion,
+                new Vector3(-.61f * body + .18f * pull, -.44f * body, .27f * body) * motion),
         };
     }
 
@@ -134,7 +134,7 @@ public partial class GameRoot : Node3D
         shoulder.AddChild(elbow);
         AddSculpted(elbow, "LowerSleeve",
             intimate ? "crawl-long-lower" : "crawl-lower", lower + .028f, [
-                new(0, .041f, .046f), new(.20f, 0.05f, .052f),
+                new(0, .041f, .046f), new(.20f, .05f, .052f),
                 new(.69f, .064f, .068f), new(1, .061f, .064f)
             ], cloth, Vector3.Down * (lower - .060f), .011f,
             SculptShape.Sleeve);
@@ -237,7 +237,7 @@ public partial class GameRoot : Node3D
         if (rig.Coat is not null)
         {
             rig.Coat.Position = rig.CoatPositionRest.Lerp(new(0,
-                0.42f, .63f), crawl);
+                .42f, .63f), crawl);
             rig.Coat.Rotation = new(-.93f * crawl, 0, roll * crawl);
         }
         var currentBasis = new Basis(Vector3.Up, rig.BodyYaw);
@@ -434,7 +434,7 @@ public partial class GameRoot : Node3D
         var braking = .32f - rig.BrakeRemaining;
         // The brake curve rises over the first 0.07 s of the 0.32 s window and fades out from 0.1
         // s to the end.
-        var brake = SmoothRange(braking, 0, .07f) * (1 - SmoothRange(braking, 0.1f, .32f));
+        var brake = SmoothRange(braking, 0, .07f) * (1 - SmoothRange(braking, .1f, .32f));
         var peek = rig.PeekSide * rig.PeekBlend;
         var peekDistance = actor.HunterArchetype switch
         {

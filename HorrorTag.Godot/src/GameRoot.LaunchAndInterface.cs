@@ -127,7 +127,7 @@ public partial class GameRoot {
         // Built once and cached; later calls reuse the same texture, so changing the gradient here
         // takes effect only for a new GameRoot.
         return _shadowDetailRamp ??= new GradientTexture1D { Width = 256, Gradient = new Gradient {
-            Offsets = [0f, .02f, .06f, .16f, .32f, 0.62f, 1f],
+            Offsets = [0f, .02f, .06f, .16f, .32f, .62f, 1f],
             Colors = [Colors.Black, Gray(.027f), Gray(.088f), Gray(.23f), Gray(.4f), Gray(.67f), Colors.White]
         } };
     }
@@ -188,9 +188,9 @@ public partial class GameRoot {
             // The lamp is remembered so ResetStagedRoomScare can put its energy back to
             // FixtureEnergy.
             _returningLamp = lamp;
-            float scale = lightCycle < 0f ? 1f - .58f * SmoothRange(elapsed, .04f, .25f) : 0.72f + .28f * SmoothRange(lightCycle, 0f, .45f);
+            float scale = lightCycle < 0f ? 1f - .58f * SmoothRange(elapsed, .04f, .25f) : .72f + .28f * SmoothRange(lightCycle, 0f, .45f);
             // The short flash on return is skipped when flashes are reduced.
-            if (!_reduceFlashes && lightCycle >= 0f) scale += .38f * SmoothRange(lightCycle, .02f, .13f) * (1f - SmoothRange(lightCycle, 0.17f, .46f));
+            if (!_reduceFlashes && lightCycle >= 0f) scale += .38f * SmoothRange(lightCycle, .02f, .13f) * (1f - SmoothRange(lightCycle, .17f, .46f));
             lamp.LightEnergy = FixtureEnergy * scale * RitualRelicTacticsRules.FixtureIntensityScale(state, lightNode);
         }
         const float PresenceEnd = .79999995f;
@@ -217,12 +217,12 @@ public partial class GameRoot {
         float visible = SmoothRange(position, 0f, 0.30f);
         float facing = FacingAngle(route.Facing);
         float glanceTarget = FacingAngle(route.Retreat - route.Reveal);
-        float glanceAngle = Mathf.LerpAngle(facing, glanceTarget, SmoothRange(position, 0.05f, .76f));
+        float glanceAngle = Mathf.LerpAngle(facing, glanceTarget, SmoothRange(position, .05f, .76f));
         // Gait scales with the distance walked along the route, so a longer route gives more
         // steps.
         float gait = cinematic * System.Numerics.Vector2.Distance(route.Reveal, route.Retreat) / 1.14f;
         float pickup = MathF.Sin(gait * MathF.Tau) * visible;
-        float armMotion = .04f + 0.17f * visible;
+        float armMotion = .04f + .17f * visible;
         _blackoutFigure.Position = renderPosition;
         _blackoutFigure.Rotation = new Vector3(0f, glanceAngle, .015f + pickup * .038f);
         _blackoutFigure.Show();
@@ -256,7 +256,7 @@ public partial class GameRoot {
         float settle = direction * MathF.Sin(t * 7.8f) * MathF.Exp(-t * 1.35f) * .29f;
         float strength = SmoothRange(t, 0f, .23f) * (1f - SmoothRange(elapsed, 9.9f, 10.5f));
         // Even and odd serials twist the chair in opposite directions.
-        float twist = ((haunting.Serial & 1) == 0 ? 0.17f : -.17f) * strength;
+        float twist = ((haunting.Serial & 1) == 0 ? .17f : -.17f) * strength;
         node.Transform = new Transform3D(new Basis(Vector3.Up, twist) * new Basis(Vector3.Right, settle) * _aftermathChairRest.Basis,
             _aftermathChairRest.Origin + Vector3.Up * (MathF.Abs(settle) * .32f) + Vector3.Back * (.068f * strength * direction));
     }

@@ -395,7 +395,7 @@ void fragment() {
                 var heel = 1f - ((u + .03f) * (u + .03f) / .36f
                     + (v - .77f) * (v - .77f) / .0324f);
                 var sole = 1f - ((u - .08f) * (u - .08f) / .59f
-                    + (v - 0.31f) * (v - 0.31f) / .058f);
+                    + (v - .31f) * (v - .31f) / .058f);
                 // Rows 0 and 1 of every 7 are dimmed to 53%, giving brush streaks.
                 var brushRow = y % 7 is >= 0 and <= 1 ? .53f : 1f;
                 // Pigment is not a filled outline: a deterministic coarse

@@ -34,7 +34,7 @@ Rotation=new Vector3(0,side>0?0:Mathf.Pi,0)};
 _houseRoot.AddChild(root);
 AddPrimitive(root,new BoxMesh{Size=new Vector3(.59f,.51f,.22f)},Vector3.Zero,body);
 AddPrimitive(root,new BoxMesh{Size=new Vector3(.4f,.35f,.53f)},new Vector3(0,0,.26f),body);
-AddPrimitive(root,new BoxMesh{Size=new Vector3(.47f,0.27f,.03f)},new Vector3(0,-.02f,-.119f),brass);
+AddPrimitive(root,new BoxMesh{Size=new Vector3(.47f,.27f,.03f)},new Vector3(0,-.02f,-.119f),brass);
 AddPrimitive(root,new BoxMesh{Size=new Vector3(.035f,1.23f,.042f)},new Vector3(-.17f,.87f,.04f),body);
 var levers=new MeshInstance3D[3];
 var leverMesh=new BoxMesh{Size=new Vector3(.056f,.145f,.045f)};
@@ -136,7 +136,7 @@ _manorDumbwaiterUpper=_manorDumbwaiterLower=null;
 if(layout==null)return;
 var wood=StairTimber("#51402f",LoadMansionSurface("wood_floor_worn")!);
 var polished=MakeMaterial(new Color("#757067"),0,null,1,.46f,.58f);
-var iron=MakeMaterial(new Color("#3f3b32"),0,null,1,0.6f,.65f);
+var iron=MakeMaterial(new Color("#3f3b32"),0,null,1,.6f,.65f);
 var shadow=MakeMaterial(new Color("#171410"),0,null,1,.96f,0);
 Node3D Mount(string name,PracticalScareFixture location,float height)
 {
@@ -170,9 +170,9 @@ mount.AddChild(carriage);
 if(!upper)carriage.Hide();else{_dumbwaiterGate=hatch;_dumbwaiterCarriage=carriage;}
 var box=MakeMaterial(new Color("#635449"),0,null,1,.87f,0);
 Box(carriage,new Vector3(0,-.37f,-.015f),new Vector3(.75f,.047f,.28f),box);
-Box(carriage,new Vector3(0,.02f,-.161f),new Vector3(.75f,0.78f,.032f),wood);
+Box(carriage,new Vector3(0,.02f,-.161f),new Vector3(.75f,.78f,.032f),wood);
 foreach(float side in new float[]{-1,1})
-Box(carriage,new Vector3(side*.37f,.02f,-.015f),new Vector3(.03f,0.78f,.28f),box);
+Box(carriage,new Vector3(side*.37f,.02f,-.015f),new Vector3(.03f,.78f,.28f),box);
 BuildManorDumbwaiterPanel(mount,hatch,carriage,iron,upper);
 }
 var telephoneMaterial=MakeMaterial(new Color("#2c2823"),0,null,1,.28f,.14f);
@@ -194,7 +194,7 @@ Radius=.027f,Height=.33f,RadialSegments=12,Rings=4
 var cup=new CylinderMesh{TopRadius=.063f,BottomRadius=.041f,Height=.078f,RadialSegments=14};
 foreach(float side in new float[]{-1,1})
 AddPrimitive(_practicalPhoneReceiver,cup,new Vector3(side*.158f,-.029f,.018f),telephoneMaterial,rotation:Vector3.Right*Mathf.Pi);
-Box(instrument,new Vector3(-.23f,-.38f,.02f),new Vector3(.021f,0.43f,.024f),shadow);
+Box(instrument,new Vector3(-.23f,-.38f,.02f),new Vector3(.021f,.43f,.024f),shadow);
 }
 if(layout.PracticalFixtures.LowerHatch is {} lower)AddHatch(lower,false);
 if(layout.PracticalFixtures.UpperHatch is {} upper)AddHatch(upper,true);

@@ -120,7 +120,7 @@ void fragment() {
             }
             // The rise (> 1 sim second) and decay (~0.43 s) keep hosts scrubbing the archive from
             // strobing the unshaded floor and its ember ring.
-            _charge = Mathf.MoveToward(_charge, holding ? 0.58F + progress * 0.42f : 0F, delta * 2.1F);
+            _charge = Mathf.MoveToward(_charge, holding ? 0.58F + progress * 0.42F : 0F, delta * 2.1F);
             // Clamp at zero because completion is also used as a shader input and a light term,
             // and a negative value would dim the light below the charge alone.
             _completion = Math.Max(0F, _completion - delta * 1.05f);
@@ -143,11 +143,11 @@ void fragment() {
                 // Each ember loops on its own 0..1 life. Index % 5 varies the speed, and the 0.618
                 // stride staggers the start offsets so the ring never pulses in unison.
                 float life01 = Mathf.PosMod(time * (0.38F + (index % 5) * 0.091F) + index * 0.618F, 1F);
-                float angle = index * 2.4F + life01 * 0.45F + time * 0.1f;
+                float angle = index * 2.4F + life01 * 0.45F + time * 0.1F;
                 // Embers spawn just inside the 3.1 radius and drift inward as they age. For index
                 // 3 at life01 = 1 the radius is 3.1 - (0.16 + 1.03) = 1.91.
                 float radius = 3.1F - (0.16F + life01 * (0.55F + (index % 4) * 0.16F));
-                float y = 0.055f + life01 * (0.63F + 0.046F * index) * life;
+                float y = 0.055F + life01 * (0.63F + 0.046F * index) * life;
                 // A sine over life01 is zero at birth and at death, so an ember grows from and
                 // shrinks back to nothing instead of popping in or out.
                 float fade = MathF.Sin(life01 * MathF.PI) * life;

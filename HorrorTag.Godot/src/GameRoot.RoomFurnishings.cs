@@ -121,7 +121,7 @@ public partial class GameRoot : Node3D
     void AddBrokenChandelier(Vector3 position)
     {
         var material = MakeMaterial(new Color("#2a251f"), 0, null, 1, .48f, .7f); AddPrimitive(_houseRoot, new CylinderMesh { TopRadius = .04f, BottomRadius = .04f, Height = 1.25f, RadialSegments = 6 }, position + Vector3.Up * .38f, material);
-        AddPrimitive(_houseRoot, new TorusMesh { InnerRadius = .66f, OuterRadius = 0.78f, Rings = 8, RingSegments = 8 }, position - Vector3.Up * .35f, material, null, new Vector3(.18f, 0, .12f));
+        AddPrimitive(_houseRoot, new TorusMesh { InnerRadius = .66f, OuterRadius = .78f, Rings = 8, RingSegments = 8 }, position - Vector3.Up * .35f, material, null, new Vector3(.18f, 0, .12f));
         // Five candle spots lie evenly on a 0.7 ring (72° apart). Index 2 is skipped, leaving a
         // gap in the ring.
         for (int i = 0; i < 5; i++) { float angle = i / 5f * Mathf.Tau; var candle = position + new Vector3(MathF.Cos(angle) * .7f, -.18f, MathF.Sin(angle) * .7f); if (i != 2) AddCandle(candle); }
@@ -155,7 +155,7 @@ public partial class GameRoot : Node3D
     }
     void AddCandle(Vector3 position)
     {
-        AddPrimitive(_houseRoot, new CylinderMesh { TopRadius = .045f, BottomRadius = 0.055f, Height = .34f }, position, MakeMaterial(new Color("#b6a887"), 0, null, 1, .94f));
+        AddPrimitive(_houseRoot, new CylinderMesh { TopRadius = .045f, BottomRadius = .055f, Height = .34f }, position, MakeMaterial(new Color("#b6a887"), 0, null, 1, .94f));
         AddPrimitive(_houseRoot, LowPolySphere(.055f), position + new Vector3(0, .22f, 0), MakeMaterial(new Color("#ff9b3d"), 1.8f, null, 1, .94f));
         // The candle light has shadows off and a short 2.4 range. Each candle adds its own light,
         // so the number of candles sets the number of lights.

@@ -107,7 +107,7 @@ public partial class GameRoot : Node3D
             origin,
             contactSound,
             -5.8f,
-            0.78f + incident.Tick % 7 * .027f,
+            .78f + incident.Tick % 7 * .027f,
             18f);
     }
 
@@ -296,7 +296,7 @@ public partial class GameRoot : Node3D
     private static float SignatureRattleWave(float age)
         => MathF.Sin(age * 32f)
             * MathF.Exp(-age * 5.4f)
-            * (1f - SmoothRange(age, .56f, 0.9f));
+            * (1f - SmoothRange(age, .56f, .9f));
 
     private void ApplySignatureJambMotion(
         DoorState door,

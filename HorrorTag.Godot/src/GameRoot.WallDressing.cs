@@ -417,14 +417,14 @@ public partial class GameRoot : Node3D
         var label = FixtureEnamel(service ? "#afa58b" : "#7b6752");
         fixture.Box(darkWood, new Vector3(0f, 1.48f, 0.041f), new Vector3(2.19f, 1.7f, .081f));
         foreach (float column in new[] { -1.055f, 0f, 1.055f })
-            fixture.Box(wood, new Vector3(column, 1.48f, 0.151f), new Vector3(.083f, 1.72f, 0.30f));
+            fixture.Box(wood, new Vector3(column, 1.48f, 0.151f), new Vector3(.083f, 1.72f, .30f));
 
         foreach (float shelfY in new[] { 0.62f, 1.23f, 1.72f, 2.35f })
-            fixture.Box(wood, new Vector3(0f, shelfY, .15f), new Vector3(2.21f, .067f, 0.30f));
+            fixture.Box(wood, new Vector3(0f, shelfY, .15f), new Vector3(2.21f, .067f, .30f));
         foreach (float cupboardX in new[] { -.54f, .54f })
         {
             fixture.Box(wood, new(cupboardX, .932f, .251f), new(.47f*2, .134f*4, .077f));
-            fixture.Box(trim, new(cupboardX - MathF.CopySign(0.31f, cupboardX), 1.07f, .305f),
+            fixture.Box(trim, new(cupboardX - MathF.CopySign(.31f, cupboardX), 1.07f, .305f),
                 new Vector3(.13f, .039f, .025f));
         }
         for (int i = 0; i < 4; i++)
@@ -434,7 +434,7 @@ public partial class GameRoot : Node3D
             float labelX = -.86f + i * .205f;
             float labelHeight = .22f + (i % 3) * .064f;
             fixture.Box(label, new(labelX, 1.262f + labelHeight * .5f, .164f),
-                new(0.17f, labelHeight, .22f));
+                new(.17f, labelHeight, .22f));
             fixture.Box(trim, new(labelX, 1.34f, .279f), new(.083f, .043f, .013f));
         }
         fixture.Box(darkWood, new(.54f, 1.373f, .174f), new(16f/25f, .225f, .22f));
@@ -442,7 +442,7 @@ public partial class GameRoot : Node3D
         foreach (float signX in new[] { -.7f, -.37f, .28f, .78f })
         {
             fixture.Cylinder(label, new(signX, 1.897f, .155f),
-                new(.195f, 0.27f, .195f));
+                new(.195f, .27f, .195f));
             fixture.Cylinder(trim, new(signX, 2.038f, .155f), new(.208f, .027f, .208f));
         }
         fixture.AddDressing();
@@ -559,7 +559,7 @@ public partial class GameRoot : Node3D
                     new(1.18f, .12f, .056f));
                 for (int division = -2; division <= 2; division++)
                     fixture.Pipe(brass,
-                        new(division * .24f, 0.31f, .080f),
+                        new(division * .24f, .31f, .080f),
                         new(division * .24f, .225f, .167f), .013f);
                 break;
         }

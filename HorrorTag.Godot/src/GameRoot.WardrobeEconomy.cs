@@ -48,12 +48,12 @@ public partial class GameRoot : Node3D
         AddPrimitive(gait, new CapsuleMesh
         {
             Radius = .092f, Height = .25f, RadialSegments = 12, Rings = 5
-        }, new Vector3(0, .338f, 0.006f), cloth, new Vector3(1.03f, 1, .68f));
+        }, new Vector3(0, .338f, .006f), cloth, new Vector3(1.03f, 1, .68f));
         foreach (var side in new[] { -1f, 1 })
             AddPrimitive(gait, new BoxMesh { Size = new Vector3(.025f, .025f, .011f) },
                 new Vector3(side * .036f, .55f, -.083f), stitch, null, Vector3.Back * (side * .24f));
         for (var stitchIndex = -2; stitchIndex <= 2; stitchIndex++)
-            AddPrimitive(gait, new BoxMesh { Size = new Vector3(.007f, .019f, 0.006f) },
+            AddPrimitive(gait, new BoxMesh { Size = new Vector3(.007f, .019f, .006f) },
                 new Vector3(stitchIndex * .014f, .506f, -.088f), seam, null, Vector3.Back * (-stitchIndex * .11f));
         AddPrimitive(gait, new BoxMesh
         {

@@ -19,23 +19,23 @@ switch(s,site)
 // This pairing deliberately adds no fittings.
 case (HouseStyle.Victorian,ObservatoryCaseSiteKind.Darkroom):break;
 case (HouseStyle.Observatory,ObservatoryCaseSiteKind.Darkroom):Box(new(.29f,.022f,.23f),new(-.042f,.909f,.017f),plate);break;
-case (HouseStyle.FloodedEstate,ObservatoryCaseSiteKind.DomeSignal):Cylinder(.034f,.113f,.16f,new(0,.98f,0),accent);Cylinder(.034f,.035f,0.05f,new(0,1.082f,0),metal);break;
+case (HouseStyle.FloodedEstate,ObservatoryCaseSiteKind.DomeSignal):Cylinder(.034f,.113f,.16f,new(0,.98f,0),accent);Cylinder(.034f,.035f,.05f,new(0,1.082f,0),metal);break;
 case (HouseStyle.FloodedEstate or HouseStyle.RailDepot or HouseStyle.Asylum,ObservatoryCaseSiteKind.Darkroom):
 case (HouseStyle.RailDepot or HouseStyle.Victorian,ObservatoryCaseSiteKind.WorkshopCrank):
-Box(new(.29f,.066f,.207f),new(0,.928f,0),accent);Box(new(.264f,.041f,.212f),new(0,.932f,.003f),plate);Box(new(0.17f,0.006f,.06f),new(-.025f,.966f,0),glass);break;
+Box(new(.29f,.066f,.207f),new(0,.928f,0),accent);Box(new(.264f,.041f,.212f),new(0,.932f,.003f),plate);Box(new(.17f,.006f,.06f),new(-.025f,.966f,0),glass);break;
 case (HouseStyle.Farmhouse or HouseStyle.HuntingLodge,ObservatoryCaseSiteKind.Darkroom):
-Box(new(.285f,.025f,.04f),new(0,.921f,0),metal);Box(new(.09f,.025f,.04f),new(.12f,.921f,-.04f),accent,Vector3.Up*0.6f);
+Box(new(.285f,.025f,.04f),new(0,.921f,0),metal);Box(new(.09f,.025f,.04f),new(.12f,.921f,-.04f),accent,Vector3.Up*.6f);
 // Only HuntingLodge gets the second, mirrored lever.
-if(s==HouseStyle.HuntingLodge)Box(new(.09f,.025f,.04f),new(.12f,.921f,.04f),accent,Vector3.Down*0.6f);break;
+if(s==HouseStyle.HuntingLodge)Box(new(.09f,.025f,.04f),new(.12f,.921f,.04f),accent,Vector3.Down*.6f);break;
 case (HouseStyle.Observatory or HouseStyle.Asylum,ObservatoryCaseSiteKind.DomeSignal):
 case (HouseStyle.Outbuildings,ObservatoryCaseSiteKind.Darkroom or ObservatoryCaseSiteKind.DomeShutter or ObservatoryCaseSiteKind.DomeSignal):
 Cylinder(.078f,.113f,.175f,new(0,.985f,0),glass);Cylinder(.079f,.091f,.042f,new(0,1.08f,0),accent);break;
-case (HouseStyle.HuntingLodge or HouseStyle.Outbuildings,ObservatoryCaseSiteKind.WorkshopCrank):Rod(.067f,0.1f,new(-.02f,.93f,0),metal);Rod(0.1f,.13f,new(.025f,.94f,.02f),accent);break;
+case (HouseStyle.HuntingLodge or HouseStyle.Outbuildings,ObservatoryCaseSiteKind.WorkshopCrank):Rod(.067f,.1f,new(-.02f,.93f,0),metal);Rod(.1f,.13f,new(.025f,.94f,.02f),accent);break;
 case (HouseStyle.Asylum,ObservatoryCaseSiteKind.WorkshopCrank):AddPrimitive(root,new CylinderMesh{TopRadius=.027f,BottomRadius=.036f,Height=.21f},new(0,.933f,0),accent,null,Vector3.Back*(float)(Math.PI/2));break;
 case (HouseStyle.Victorian,ObservatoryCaseSiteKind.GarageShutter):
 // Five rods step right and down along a diagonal, and every other one is turned a quarter turn
 // about X.
-for(int k=0;k<5;k++)Rod(.042f,0.055f,new(.06f+.038f*k,1.02f-.043f*k,.073f),metal,k%2==0?Vector3.Zero:Vector3.Right*(float)(Math.PI/2));
+for(int k=0;k<5;k++)Rod(.042f,.055f,new(.06f+.038f*k,1.02f-.043f*k,.073f),metal,k%2==0?Vector3.Zero:Vector3.Right*(float)(Math.PI/2));
 Box(new(.22f,.035f,.035f),new(-.055f,1.025f,0),accent,Vector3.Back*.32f);break;
 case (HouseStyle.Victorian,ObservatoryCaseSiteKind.DomeSignal):Rod(.45f,.48f,Vector3.Up*.025f,accent);Rod(.111f,.141f,Vector3.Up*.92f,glass);break;
 case (HouseStyle.Farmhouse,ObservatoryCaseSiteKind.DomeSignal):
@@ -56,10 +56,10 @@ Vector3 BuildFloodedRoofWinch(Node3D station,Material iron,Material brass)
 var rig=new Node3D{Name="FloodedEstateRoofWinch",Position=new(0,0,-.24f)}; station.AddChild(rig);
 foreach(float x in new[]{-.37f,.37f}){
 FloodedHoistBox(rig,new(.16f,.08f,.5f),new(x,.04f,0),iron);
-FloodedHoistBox(rig,new(.095f,.79f,.14f),new(x,0.43f,-.02f),iron);
-FloodedHoistBox(rig,new(.073f,.56f,.08f),new(x,0.31f,0.1f),iron,new(.4f,0,0));
+FloodedHoistBox(rig,new(.095f,.79f,.14f),new(x,.43f,-.02f),iron);
+FloodedHoistBox(rig,new(.073f,.56f,.08f),new(x,.31f,.1f),iron,new(.4f,0,0));
 }
-FloodedHoistBox(rig,new(0.78f,.09f,.13f),new(0,0.31f,-.07f),iron);
+FloodedHoistBox(rig,new(.78f,.09f,.13f),new(0,.31f,-.07f),iron);
 FloodedHoistBox(rig,new(.23f,.28f,.26f),new(-.44f,.79f,-.02f),brass);
 _floodedWinchDrum=new Node3D{Name="WinchDrum",Position=new(0,.81f,-.045f)}; rig.AddChild(_floodedWinchDrum);
 var dark=MakeMaterial(new("#37332c"),emissionEnergy:1,roughness:.85f);
@@ -70,21 +70,21 @@ Axle(_floodedWinchDrum,.12f,.52f,Vector3.Zero,iron); foreach(float x in new[]{-.
 // Eleven torus rings spaced 0.042 apart cover about ±0.21 along the drum axle, which stays inside
 // the 0.52-wide barrel.
 for(int r=-5;r<=5;r++)AddPrimitive(_floodedWinchDrum,new TorusMesh{InnerRadius=.115f,OuterRadius=.135f,Rings=18,RingSegments=5},new(r*.042f,0,0),dark,null,Vector3.Back*(float)(Math.PI/2));
-Axle(_floodedWinchDrum,.042f,.2f,new(.4f,0,0),iron); FloodedHoistBox(_floodedWinchDrum,new(0.05f,.32f,.045f),new(.51f,.13f,0),brass);
-Axle(_floodedWinchDrum,.031f,.16f,new(.58f,0.27f,0),dark);return new(-.36f,1.13f,-.22f);
+Axle(_floodedWinchDrum,.042f,.2f,new(.4f,0,0),iron); FloodedHoistBox(_floodedWinchDrum,new(.05f,.32f,.045f),new(.51f,.13f,0),brass);
+Axle(_floodedWinchDrum,.031f,.16f,new(.58f,.27f,0),dark);return new(-.36f,1.13f,-.22f);
 }
 Vector3 BuildFloodedRescueHoist(Node3D station,Material iron,Material brass)
 {
 var winch=new Node3D{Name="FloodedEstateRescueHoist"};station.AddChild(winch);
 var weather=MakeMaterial(new("#a57a51"),.13f,roughness:.85f);var webbing=MakeMaterial(new("#74513a"),roughness:.92f);var reflective=MakeMaterial(new("#bf9962"),.23f,roughness:.74f);
-FloodedHoistBox(winch,new(1.5f,0.1f,.15f),new(0,2.28f,0),iron);
+FloodedHoistBox(winch,new(1.5f,.1f,.15f),new(0,2.28f,0),iron);
 foreach(float x in new[]{-.68f,.68f}){FloodedHoistBox(winch,new(.09f,2.28f,.095f),new(x,1.14f,0),iron);FloodedHoistBox(winch,new(.19f,.04f,.29f),new(x,.025f,0),brass);}
 foreach(float z in new[]{-.65f,.65f})for(int d=-2;d<=2;d++)FloodedHoistBox(winch,new(.12f,.014f,.095f),new(d*.24f,.016f,z),reflective);
 _floodedHoistCable=AddPrimitive(winch,new CylinderMesh{TopRadius=.012f,BottomRadius=.012f,Height=1,RadialSegments=6},Vector3.Zero,iron,name:"SuspensionCable");
 _floodedRescueHarness=new Node3D{Name="RescueHarness"};winch.AddChild(_floodedRescueHarness);
 FloodedHoistBox(_floodedRescueHarness,new(.34f,.13f,.036f),new(0,-.16f,-.035f),weather);
-FloodedHoistBox(_floodedRescueHarness,new(0.43f,.041f,.11f),new(0,-.28f,.025f),webbing);
-foreach(float s in new[]{-1,1}){FloodedHoistBox(_floodedRescueHarness,new(.048f,.33f,.023f),new(s*.11f,-.14f,0),webbing,new(0,0,s*.55f));FloodedHoistBox(_floodedRescueHarness,new(.071f,.053f,.027f),new(s*.143f,-.23f,.035f),brass);AddPrimitive(_floodedRescueHarness,new TorusMesh{InnerRadius=.085f,OuterRadius=.109f,Rings=18,RingSegments=6},new(s*.115f,-.34f,0.05f),webbing,scale:new(1,.55f,.92f));}
+FloodedHoistBox(_floodedRescueHarness,new(.43f,.041f,.11f),new(0,-.28f,.025f),webbing);
+foreach(float s in new[]{-1,1}){FloodedHoistBox(_floodedRescueHarness,new(.048f,.33f,.023f),new(s*.11f,-.14f,0),webbing,new(0,0,s*.55f));FloodedHoistBox(_floodedRescueHarness,new(.071f,.053f,.027f),new(s*.143f,-.23f,.035f),brass);AddPrimitive(_floodedRescueHarness,new TorusMesh{InnerRadius=.085f,OuterRadius=.109f,Rings=18,RingSegments=6},new(s*.115f,-.34f,.05f),webbing,scale:new(1,.55f,.92f));}
 // The harness starts fully raised so the first frame shows it at rest before any progress is
 // presented.
 SetFloodedHarnessPosition(0);return new(-.7f,1.37f,.11f);
@@ -115,14 +115,14 @@ void BuildInfirmaryLift(Node3D station,StandardMaterial3D iron,StandardMaterial3
 {
 void Box(Node3D root,Vector3 size,Vector3 at,StandardMaterial3D material)=>AddPrimitive(root,new BoxMesh{Size=size},at,material);
 var root=new Node3D{Name="LaundryServiceLift",Position=new Vector3(0,0.91f,0)};station.AddChild(root);
-foreach(float x in new float[]{-1,1})Box(root,new(.045f,1.78f,.048f),new(x*0.30f,.89f,-.21f),iron);
-Box(root,new(.65f,.14f,0.41f),new(0,1.71f,-.08f),iron);
-foreach(float x in new float[]{-1,1})Box(station,new(.042f,.48f,.054f),new(-.18f,1.14f,x*0.27f),iron);
+foreach(float x in new float[]{-1,1})Box(root,new(.045f,1.78f,.048f),new(x*.30f,.89f,-.21f),iron);
+Box(root,new(.65f,.14f,.41f),new(0,1.71f,-.08f),iron);
+foreach(float x in new float[]{-1,1})Box(station,new(.042f,.48f,.054f),new(-.18f,1.14f,x*.27f),iron);
 _infirmaryLiftCage=new Node3D{Name="ServiceLiftCarriage",Position=Vector3.Up*1.2f,Visible=false};root.AddChild(_infirmaryLiftCage);
 Box(_infirmaryLiftCage,new(.56f,.065f,.4f),new(0,.035f,0),iron);
 Box(_infirmaryLiftCage,new(.56f,.065f,.4f),new(0,.35f,0),iron);
-for(int i=-2;i<=2;i++)Box(_infirmaryLiftCage,new(.02f,0.30f,.02f),new(i*.119f,.19f,0.17f),iron);
-Box(_infirmaryLiftCage,new(.26f,0.1f,.16f),new(0,.13f,-.03f),brass);
+for(int i=-2;i<=2;i++)Box(_infirmaryLiftCage,new(.02f,.30f,.02f),new(i*.119f,.19f,.17f),iron);
+Box(_infirmaryLiftCage,new(.26f,.1f,.16f),new(0,.13f,-.03f),brass);
 } 
 void PresentInfirmaryLift(GameState state)
 {
