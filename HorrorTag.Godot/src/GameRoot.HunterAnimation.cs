@@ -431,14 +431,14 @@ public partial class GameRoot : Node3D
         var tagReaction = ReactionArc(rig.TagReactionRemaining, TagReactionSeconds) * (_reduceScareMotion ? .25f : 1f);
         var transition = ReactionArc(rig.FloorTransitionRemaining, FloorTransitionSeconds);
         var doorReach = ReactionArc(rig.DoorReachRemaining, .36f);
-        var braking = .32f - rig.BrakeRemaining;
+        var braking = BrakeSeconds - rig.BrakeRemaining;
         // The brake curve rises over the first 0.07 s of the 0.32 s window and fades out from 0.1
         // s to the end.
-        var brake = SmoothRange(braking, 0, .07f) * (1 - SmoothRange(braking, .1f, .32f));
+        var brake = SmoothRange(braking, 0, .07f) * (1 - SmoothRange(braking, .1f, BrakeSeconds));
         var peek = rig.PeekSide * rig.PeekBlend;
         var peekDistance = actor.HunterArchetype switch
         {
-            HunterArchetype.Caretaker => 0.30f,
+            HunterArchetype.Caretaker => .30f,
             HunterArchetype.Poltergeist => .46f,
             HunterArchetype.Wraith => .38f,
             HunterArchetype.PorcelainDoll => .2f,
@@ -457,10 +457,10 @@ public partial class GameRoot : Node3D
         root.Position += Vector3.Down * (transition * (.16f + walkEnergy * .08f) + brake * .085f);
         if (!_reduceScareMotion)
             root.Position += new Vector3(actor.Facing.X, 0, actor.Facing.Y) * (tagReaction * .22f);
-        const float mouseSensitivity = .1f;
+        const float peekRoll = .1f;
         root.Rotation = new(rig.StairPitch + transition * .08f - tagReaction * .13f - brake * .1f,
             rig.BodyYaw,
-            peek * mouseSensitivity + strideMotion * speedEnergy * .022f - rig.TurnLean * .08f);
+            peek * peekRoll + strideMotion * speedEnergy * .022f - rig.TurnLean * .08f);
 
         // Archetype names and pose methods do not pair by name here; the switch as written decides
         // which pose each archetype gets.

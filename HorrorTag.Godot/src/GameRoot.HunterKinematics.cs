@@ -40,7 +40,7 @@ public partial class GameRoot : Node3D
         {
             // Hunters start footfalls before the simulated transform has fully travelled, so their feet cannot sweep
             // backwards underneath them. One authoritative platform update anticipates only that validator lag.
-            rig.BrakeRemaining = 0.32f;
+            rig.BrakeRemaining = BrakeSeconds;
         }
 
         rig.MeasuredSpeed = speed;
