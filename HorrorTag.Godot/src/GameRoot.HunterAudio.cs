@@ -368,16 +368,16 @@ public partial class GameRoot
             range);
         // A hidden listener hears everything 4.5 dB quieter through the hiding spot, and gets no
         // direct proximity, so urgency stays zero.
-        float doorLoss = listener.HiddenSpotId != null ? 4.5f : 0;
-        string bus = doorLoss > 0 && !propagation.IsMuffled
+        float hidingLoss = listener.HiddenSpotId != null ? 4.5f : 0;
+        string bus = hidingLoss > 0 && !propagation.IsMuffled
             ? HunterDoorBus
             : AcousticBus(propagation);
         HunterSoundRoute route = new(
             propagation.IsAudible,
             AcousticOrigin(propagation, source),
             bus,
-            propagation.TotalLossDb + doorLoss,
-            doorLoss == 0 ? HunterApproachRules.DirectProximity(propagation) : 0);
+            propagation.TotalLossDb + hidingLoss,
+            hidingLoss == 0 ? HunterApproachRules.DirectProximity(propagation) : 0);
         // The stair path is only tried when the floors are exactly one apart.
         if (propagation.FloorSeparation != 1)
             return route;
@@ -417,7 +417,7 @@ public partial class GameRoot
             // Stair loss grows linearly to 26 dB over the range plus a fixed 4 dB; for example
             // distance 8 in range 16 gives 13 + 4 = 17 dB before any hiding loss.
             float stairLoss = 26f * distance / range +
-                4f + doorLoss;
+                4f + hidingLoss;
             // The quietest-loss staircase wins, and any stair route replaces an inaudible direct
             // one.
             if (!route.Audible || stairLoss < route.LossDb)
@@ -663,7 +663,7 @@ public partial class GameRoot
         }
         bool blocked =
             _musicVolume <= 0 ||
-            ((CanvasItem)_menu).Visible || ((CanvasItem)_sessionPanel).Visible ||
+            _menu.Visible || _sessionPanel.Visible ||
             RitualIntroActive || finalAct || _jumpscareTimer > 0 ||
             Time.GetTicksMsec() < _dangerScoreUntil || _simulation?.Config.RitualTutorial == true ||
             !listener.CanAct || listener.HiddenSpotId != null || listener.IsHoldingBreath ||
@@ -719,7 +719,7 @@ public partial class GameRoot
         // round's hunters decide.
         if (state.ObservatoryCase != null)
             return CaseMapRules.Hunter(state.House.Style);
-        HunterArchetype[] visible = state.Actors.Values
+        HunterArchetype[] archetypes = state.Actors.Values
             .Where(actor => actor.Team == Team.Haunted)
             .Select(actor => actor.HunterArchetype)
             .Distinct()
@@ -727,7 +727,7 @@ public partial class GameRoot
             .ToArray();
         // A single hunter kind gets its own motif; several different hunters
         // leave only the house's music.
-        return visible.Length == 1 ? visible[0] : null;
+        return archetypes.Length == 1 ? archetypes[0] : null;
     }
 
     /// <summary>
@@ -738,7 +738,7 @@ public partial class GameRoot
     {
         // Any silencing, even with nothing playing, guarantees at least 3 s of quiet before the
         // next phrase.
-        _scoreMotifWait = MathF.Max(_scoreMotifWait, 3f);
+        _scoreMotifWait = MathF.Max(_scoreMotifWait, MotifQuietRecoverySeconds);
         if (_scoreMotifPlayer is not { Playing: true })
             return;
         _scoreMotifPlayer.VolumeDb = SilentDb;
