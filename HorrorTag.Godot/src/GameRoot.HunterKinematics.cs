@@ -57,13 +57,13 @@ public partial class GameRoot : Node3D
             ? Math.Clamp(-MathF.Atan2(verticalDelta, distance) * 0.34f, -0.2f, 0.2f)
             : 0.0f;
 
-        var grounded = actor.VerticalPosition > 0.025f || actor.IsInFallSequence;
-        if (rig.WasAirborne && !grounded)
+        var airborne = actor.VerticalPosition > 0.025f || actor.IsInFallSequence;
+        if (rig.WasAirborne && !airborne)
         {
             rig.FloorTransitionRemaining = FloorTransitionSeconds;
         }
 
-        rig.WasAirborne = grounded;
+        rig.WasAirborne = airborne;
         rig.LastPosition = actor.Position;
         rig.LastBaseHeight = baseHeight;
         rig.LastTick = _simulation.State.Tick;
@@ -94,7 +94,7 @@ public partial class GameRoot : Node3D
         {
             // While a reaction timer runs, only the spot at the protected interaction point is
             // eligible. Otherwise every spot on the actor's floor is.
-            if (spot.Floor != actor.Floor || protectedSpot is { } locked && spot.InteractionPosition != locked)
+            if (spot.Floor != actor.Floor || protectedSpot is { } protectedPoint && spot.InteractionPosition != protectedPoint)
             {
                 continue;
             }
@@ -128,9 +128,8 @@ public partial class GameRoot : Node3D
 
         rig.InvestigationYaw = 0.0f;
         rig.HasInvestigationLook = false;
-        if (actor.InvestigationTarget is { } rawTarget && actor.InvestigationFloor == actor.Floor)
+        if (actor.InvestigationTarget is { } target && actor.InvestigationFloor == actor.Floor)
         {
-            var target = rawTarget;
             var to = target - actor.Position;
             // Targets within 0.2 m are ignored, because the direction to a point that close is
             // unstable.
@@ -212,7 +211,7 @@ public partial class GameRoot : Node3D
         AddSculpted(leg, "Thigh", "hunter-thigh", thighRings.Item2, thighRings.Item1, cloth, new(0, -0.475f, 0),
             0.012f, SculptShape.Trouser);
 
-        var knee = new Node3D { Name = "Knee", Position = Vector3.Down * 0.46f };
+        var knee = new Node3D { Name = "Knee", Position = Vector3.Down * HunterThighLength };
         leg.AddChild(knee);
         var shinRings = (new Vector3[]
         {
@@ -228,7 +227,7 @@ public partial class GameRoot : Node3D
         // would miss their targets.
         var ankle = new Node3D { Name = "Ankle", Position = Vector3.Down * HunterShinLength };
         knee.AddChild(ankle);
-        AddFigureBoot(ankle, leather, -0.05f);
+        AddFigureBoot(ankle, leather, -HunterAnkleHeight);
     }
 
     private static void AddFigureBoot(Node3D foot, Material leather, float soleHeight)
@@ -311,12 +310,12 @@ public partial class GameRoot : Node3D
 
             var target = feet + floorBasis * new Vector3(
                 foot.Hip.Position.X * scale,
-                0.05f * scale,
+                HunterAnkleHeight * scale,
                 proneRatio * 0.57f * scale);
             return PlaceLimbContact(
                 foot.Contact, target, direction, rig.BodyYaw, cycle, stride, 0.48f,
                 (flight is null ? 0.12f : 0.23f) * scale, walking, reset | airborne, delta, flight,
-                0.05f * scale, rig.BrakeRemaining > 0.0f || proneRatio > 0.15f);
+                HunterAnkleHeight * scale, rig.BrakeRemaining > 0.0f || proneRatio > 0.15f);
         }
         float RequiredPelvisDrop(HunterFoot foot)
         {
@@ -350,7 +349,7 @@ public partial class GameRoot : Node3D
             SolveHunterLeg(rig.Root, foot, foot.Contact.Target);
             if (landed)
             {
-                var ankleHeight = 0.05f * scale;
+                var ankleHeight = HunterAnkleHeight * scale;
                 rig.FootContactSequence++;
                 rig.FootContactPosition = foot.Ankle.GlobalPosition - Vector3.Up * ankleHeight;
             }
@@ -543,7 +542,7 @@ public partial class GameRoot : Node3D
 
     private static void SolveHunterLeg(Node3D root, HunterFoot foot, Vector3 target)
     {
-        SolveHunterLimb(root, foot.Hip, target, 0.46f, HunterShinLength, Vector3.Forward, out var upper, out var lower);
+        SolveHunterLimb(root, foot.Hip, target, HunterThighLength, HunterShinLength, Vector3.Forward, out var upper, out var lower);
         foot.Hip.Quaternion = upper;
         foot.Knee.Quaternion = upper.Inverse() * lower;
 
