@@ -78,7 +78,7 @@ public partial class GameRoot : Node3D
     {
         // Travel only counts as advancing above a tiny squared speed of 1e-6. When a house exists,
         // the rig must also be in the Advancing crawl phase.
-        Node3D shoulder=limb.Shoulder; bool crawlAdvancing=flatTravel.LengthSquared()>1e-6f&&(house is null||rig.Crawl==CrawlPhase.Advancing); float yaw=side*.35f; float palmHeight=.049f*scale; Vector3 requested=feet+currentBasis*new Vector3(yaw*scale,palmHeight,-.63f*scale); GroundContact contact=limb.Contact;
+        Node3D shoulder=limb.Shoulder; bool crawlAdvancing=flatTravel.LengthSquared()>1e-6f&&(house is null||rig.Crawl==CrawlPhase.Advancing); float lateral=side*.35f; float palmHeight=.049f*scale; Vector3 requested=feet+currentBasis*new Vector3(lateral*scale,palmHeight,-.63f*scale); GroundContact contact=limb.Contact;
         shoulder.Position=limb.Rest.Lerp(new(side*.285f,.62f-load*.078f,-.31f+load*.049f),crawl);
         // Nearly out of crawl, the limb returns to identity and the contact is cleared. This way
         // the next crawl reseeds its plant instead of reusing a stale one.
@@ -126,8 +126,8 @@ public partial class GameRoot : Node3D
         // placed through geometry. A stair sample is used when a flight exists; otherwise the
         // height is the flat floor level.
         Vector2 filtered=HidingRules.ResolveCameraPeek(house,houseFloor,new(feet.X,feet.Z),new(desired.X,desired.Z),null);
-        float floor=flight is not null&&StairContactRules.TrySample(flight,filtered,out StairContact lower)?lower.Height:houseFloor*FloorHeight;
-        return new Vector3(filtered.X,floor+palmHeight,filtered.Y);
+        float groundY=flight is not null&&StairContactRules.TrySample(flight,filtered,out StairContact lower)?lower.Height:houseFloor*FloorHeight;
+        return new Vector3(filtered.X,groundY+palmHeight,filtered.Y);
     }
     static void PoseWraithClaw(WraithClaw claw, float anatomicalSide, Node3D figure, float side, bool ceiling, float time, float impact, float motion)
     {
@@ -143,7 +143,7 @@ public partial class GameRoot : Node3D
         SolveHunterLimb(figure,arm.Shoulder,target,arm.UpperLength,arm.LowerLength,new Vector3(anatomicalSide*.70f,ceiling?.39f:-.21f,.64f),out Quaternion shoulderRotation,out Quaternion elbowRotation);
         arm.Shoulder.Quaternion=shoulderRotation;arm.Elbow.Quaternion=shoulderRotation.Inverse()*elbowRotation;
         Vector3 palmUp=-new Vector3(-viewerSide*.57f,-(ceiling?1f:-1f)*.81f,-.14f).Normalized();Vector3 back=Vector3.Back.Slide(palmUp).Normalized();Quaternion palm=new Basis(palmUp.Cross(back),palmUp,back).GetRotationQuaternion();
-        Basis root=figure.GlobalBasis.Orthonormalized();Quaternion handle=elbowRotation.Inverse()*root.GetRotationQuaternion().Inverse()*palm;arm.Hand.Quaternion=handle;
+        Basis root=figure.GlobalBasis.Orthonormalized();arm.Hand.Quaternion=elbowRotation.Inverse()*root.GetRotationQuaternion().Inverse()*palm;
         for(int i=0;i<claw.Fingers.Length;i++)
         {
             (Node3D proximal,Node3D middle,Node3D distal)=claw.Fingers[i];bool thumb=i==4;
