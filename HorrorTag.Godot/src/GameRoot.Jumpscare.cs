@@ -134,7 +134,7 @@ public partial class GameRoot : Node3D
         _menu.Hide();
         // The timeout ignores time scale, so a paused or slowed game still ends the splash after
         // 2.5 s.
-        var timer = new Timer { WaitTime = 2.5, OneShot = true, IgnoreTimeScale = true };
+        var timer = new Timer { WaitTime = IntroSeconds, OneShot = true, IgnoreTimeScale = true };
         timer.Timeout += FinishIntroSplash;
         backdrop.AddChild(timer);
         AnimateIntroSplash(backdrop, cover, title, timer);

@@ -212,9 +212,9 @@ public partial class GameRoot {
         var renderPosition = SpatialPosition(feet, route.Floor, .01f);
         // A hidden figure or a large jump snaps into place with zero delta so the legs do not
         // stride across the gap.
-        bool reposition = !_blackoutFigure.Visible || renderPosition.DistanceSquaredTo(rig.LastRenderFeet) > 0.9f;
+        bool reposition = !_blackoutFigure.Visible || renderPosition.DistanceSquaredTo(rig.LastRenderFeet) > .9f;
         var delta = reposition ? Vector3.Zero : renderPosition - rig.LastRenderFeet;
-        float visible = SmoothRange(position, 0f, 0.30f);
+        float visible = SmoothRange(position, 0f, .30f);
         float facing = FacingAngle(route.Facing);
         float glanceTarget = FacingAngle(route.Retreat - route.Reveal);
         float glanceAngle = Mathf.LerpAngle(facing, glanceTarget, SmoothRange(position, .05f, .76f));
@@ -324,8 +324,8 @@ public partial class GameRoot {
             return;
         var sound = AcousticRules.Propagation(house, listener.Floor, listener.Position, haunting.Floor, origin, 22f);
         // Only part of the distance loss is applied, while occlusion loss counts in full.
-        float distance = sound.DistanceLossDb * .64f + sound.OcclusionLossDb;
-        PlayHauntingSound(stream, sound, SpatialPosition(origin, haunting.Floor, occlusion), volume - distance, pitch, 0f, false);
+        float lossDb = sound.DistanceLossDb * .64f + sound.OcclusionLossDb;
+        PlayHauntingSound(stream, sound, SpatialPosition(origin, haunting.Floor, occlusion), volume - lossDb, pitch, 0f, false);
     }
 
     private bool InitializeSteamLaunch() {
