@@ -88,8 +88,8 @@ public partial class GameRoot
                     multimesh.SetInstanceTransform(
                         index,
                         new Transform3D(Basis.Identity.Scaled(size), local));
-                    var instance = new Aabb(local - size * 0.5f, size);
-                    bounds = bounds is { } value ? value.Merge(instance) : instance;
+                    var boxBounds = new Aabb(local - size * 0.5f, size);
+                    bounds = bounds is { } value ? value.Merge(boxBounds) : boxBounds;
                 }
                 // Setting the bounds by hand keeps culling tight to the boxes actually placed;
                 // groups are created only when a box is added, so a group is never empty.

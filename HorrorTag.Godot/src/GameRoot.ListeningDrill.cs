@@ -145,13 +145,13 @@ public partial class GameRoot : Node3D
         var position = ListeningCuePosition(cue);
         _listeningPosition = position;
         _listeningActor = ListeningActor(position.Ear, position.EarFloor);
-        var left = position.Source - position.Ear;
+        var toSource = position.Source - position.Ear;
         var earFront = SpatialPosition(position.Ear, position.EarFloor, 1.55f);
         // Direction trials always face forward, so Left and Right stay relative to a fixed
         // heading. Other cues turn the ear toward the source, except when the source sits almost
         // on the ear (squared length under 0.01), where normalizing the offset would fail.
-        var front = IsListeningDirection(cue) || left.LengthSquared() < 0.01f
-            ? Vector3.Forward : ToWorldPoint(System.Numerics.Vector2.Normalize(left), 0f);
+        var front = IsListeningDirection(cue) || toSource.LengthSquared() < 0.01f
+            ? Vector3.Forward : ToWorldPoint(System.Numerics.Vector2.Normalize(toSource), 0f);
         _listeningEar!.LookAtFromPosition(earFront, earFront + front);
         _listeningEar.MakeCurrent();
         ApplyRoomAcoustics(AcousticRules.RoomAt(position.World.House, position.EarFloor, position.Ear), 8);
@@ -253,7 +253,7 @@ public partial class GameRoot : Node3D
         string directory = ProjectSettings.GlobalizePath("user://listening-results");
         // The UTC timestamp plus a GUID keeps each file name unique, even when two saves happen in
         // the same second.
-        string path = $"listening-{DateTime.UtcNow:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}.json";
+        string fileName = $"listening-{DateTime.UtcNow:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}.json";
         var build = ReadDesktopBuildIdentity();
         var report = new
         {
@@ -269,11 +269,11 @@ public partial class GameRoot : Node3D
         try
         {
             Directory.CreateDirectory(directory);
-            File.WriteAllText(Path.Combine(directory, path), JsonSerializer.Serialize(
+            File.WriteAllText(Path.Combine(directory, fileName), JsonSerializer.Serialize(
                 report, new JsonSerializerOptions { WriteIndented = true }));
-            _listeningInstructions!.Text = GameFormat("Saved listening results to {0}", "user://listening-results/" + path);
+            _listeningInstructions!.Text = GameFormat("Saved listening results to {0}", "user://listening-results/" + fileName);
         }
-        catch (Exception given) when (given is IOException or UnauthorizedAccessException)
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {
             _listeningInstructions!.Text = GameText("Could not save the listening results.");
         }
@@ -336,9 +336,9 @@ public partial class GameRoot : Node3D
             if (voice.Playing) voice.Stop();
         // The whisper voice is removed from the remote voice table before it is disposed, so
         // presentation never touches a voice that has already been disposed.
-        if (_listeningSpeaker is { } speaker && _remoteVoices.Remove(speaker.Id, out var likeness))
+        if (_listeningSpeaker is { } speaker && _remoteVoices.Remove(speaker.Id, out var remoteVoice))
         {
-            likeness.Dispose();
+            remoteVoice.Dispose();
         }
         _listeningSpeaker = null;
         _listeningVoice = null;
@@ -359,16 +359,16 @@ public partial class GameRoot : Node3D
 
     private void AdvanceListeningWhisper(ListeningPosition position, ActorState listener)
     {
-        if (_listeningVoice is not { } likeness || _listeningSpeaker is not { } speaker
+        if (_listeningVoice is not { } voice || _listeningSpeaker is not { } speaker
             || _listeningWhisperPackets is not { } packets) return;
         double now = Time.GetTicksMsec() / 1000.0;
         // Packets are due at 50 per second after the cue onset, plus one so the first packet goes
         // out on the frame the cue fires. Example: 0.1 s past onset gives 1 + 5 = 6 packets,
         // capped at the packet count so a long trial never reads past the array.
         int due = Math.Min(packets.Length, 1 + (int)((_listeningElapsed - ListeningOnset) * 50));
-        while (_listeningPacketIndex < due) likeness.Buffer.Enqueue(packets[_listeningPacketIndex++], now);
+        while (_listeningPacketIndex < due) voice.Buffer.Enqueue(packets[_listeningPacketIndex++], now);
         PresentProximityVoice(position.World.House, listener, speaker,
-            SpatialPosition(speaker.Position, speaker.Floor, 1.55f), likeness, now);
+            SpatialPosition(speaker.Position, speaker.Floor, 1.55f), voice, now);
     }
 
     private static byte[][] CreateListeningWhisperPackets()
