@@ -51,10 +51,10 @@ public partial class GameRoot
 
         // cueTime is how long ago the beat began. A beat at 1.5 s seen at 1.6 s gives 0.1 s.
         float cueAt = beats[directedBeat], cueTime = elapsed - cueAt;
-        bool approach = haunting.Kind == HauntingKind.Breathing;
+        bool breathing = haunting.Kind == HauntingKind.Breathing;
         // A late beat is dropped instead of played out of time; NearBreath gets a wider window
         // because it resumes at an offset.
-        if (cueTime > (approach ? 4.2f : 0.22f)) return;
+        if (cueTime > (breathing ? 4.2f : 0.22f)) return;
 
         Vector2 origin = HauntingCuePosition(house, haunting, door, directedBeat, cueAt);
         // In a shelter, beats 5 and 6 sit between the interaction point and the spot itself, and
@@ -63,21 +63,20 @@ public partial class GameRoot
             origin = directedBeat is 5 or 6
                 ? Vector2.Lerp(shelter.InteractionPosition, shelter.Position, 0.62f)
                 : Vector2.Lerp(haunting.Position, shelter.InteractionPosition, ShelterVisitorTravel(cueAt));
-        bool distantSource = haunting.Kind == HauntingKind.DistantScream,
-            missedPassageCue = passageWarning;
-        float range = missedPassageCue ? 24f : distantSource ? 42f : haunting.Kind == HauntingKind.FalseBell ? 39f :
+        bool distantSource = haunting.Kind == HauntingKind.DistantScream;
+        float range = passageWarning ? 24f : distantSource ? 42f : haunting.Kind == HauntingKind.FalseBell ? 39f :
             haunting.Kind is HauntingKind.PassageShift or HauntingKind.GarageShutter or HauntingKind.ThresholdPursuit ? 29f : 25f;
         SoundPropagation propagation = AcousticRules.Propagation(
             house, local.Floor, local.Position, haunting.Floor, origin, range);
         if (!propagation.IsAudible) return;
-        if (missedPassageCue && (local.Team == Team.Haunted || LivingHouseRules.IsVersusPassageWarning(haunting)))
+        if (passageWarning && (local.Team == Team.Haunted || LivingHouseRules.IsVersusPassageWarning(haunting)))
             ShowDangerCaption("Doorway shifting. Keep clear", propagation, true, local, origin, haunting.Floor);
 
         // BodyVisitor plays a figure sound on its first beat and footsteps after that.
-        HauntingKind threadKind = haunting.Kind == HauntingKind.PassingFigure
+        HauntingKind soundKind = haunting.Kind == HauntingKind.PassingFigure
             ? directedBeat == 0 ? HauntingKind.RockingChair : HauntingKind.FalseFootsteps
             : haunting.Kind;
-        AudioStream stream = threadKind switch
+        AudioStream stream = soundKind switch
         {
             HauntingKind.FalseFootsteps when haunting.Kind == HauntingKind.PassingFigure && (haunting.Serial & 1) == 1
                 => _shelterScratchStream ??= HorrorAudio.ShelterScratch(),
@@ -93,8 +92,8 @@ public partial class GameRoot
             HauntingKind.ThresholdPursuit => ThresholdPursuitSound(house, haunting, origin, directedBeat),
             HauntingKind.ShelterSearch when directedBeat is 5 or 6 => _shelterScratchStream ??= HorrorAudio.ShelterScratch(),
             HauntingKind.ShelterSearch when _woodFootsteps.Length > 0 => _woodFootsteps[directedBeat % _woodFootsteps.Length],
-            HauntingKind.DistantScream or HauntingKind.MirrorFigure or HauntingKind.FalseBell or HauntingKind.LightWave or HauntingKind.PipeBurst => HauntingStream(threadKind),
-            _ => HauntingStream(threadKind)
+            HauntingKind.DistantScream or HauntingKind.MirrorFigure or HauntingKind.FalseBell or HauntingKind.LightWave or HauntingKind.PipeBurst => HauntingStream(soundKind),
+            _ => HauntingStream(soundKind)
         };
         // The base level in dB for each kind and beat, before the loss from distance and
         // occlusion.
@@ -117,7 +116,7 @@ public partial class GameRoot
             HauntingKind.PassageShift => passageWarning ? -7 - directedBeat : -14,
             _ => -11
         };
-        float height = threadKind switch
+        float height = soundKind switch
         {
             HauntingKind.Knocking => 1.28f + (directedBeat % 3 - 1) * 0.12f,
             HauntingKind.DoorPressure => directedBeat is 0 or 1 or 5 ? 1.43f : 1.75f,
@@ -133,7 +132,7 @@ public partial class GameRoot
             HauntingKind.ThresholdPursuit when directedBeat == 8 => 0.55f,
             _ => 0.18f
         };
-        float pitch = threadKind switch
+        float pitch = soundKind switch
         {
             HauntingKind.FalseFootsteps => 0.84f + ((haunting.Serial + directedBeat * 2) % 5 * 0.028f),
             HauntingKind.Knocking => 0.87f + (directedBeat % 3) * 0.055f,
@@ -151,7 +150,7 @@ public partial class GameRoot
         // Only NearBreath starts partway in, with its lateness scaled by pitch so the offset
         // matches the sped-up or slowed-down playback.
         PlayHauntingSound(stream, propagation, SpatialPosition(origin, haunting.Floor, height),
-            volume - spatialTransitionLoss, pitch, approach ? cueTime * pitch : 0f,
+            volume - spatialTransitionLoss, pitch, breathing ? cueTime * pitch : 0f,
             distantSource || haunting.Kind == HauntingKind.PipeBurst
                 || (haunting.Kind == HauntingKind.CupboardSlam && directedBeat == 2)
                 || (haunting.Kind == HauntingKind.GarageShutter && directedBeat == 3));
@@ -252,9 +251,9 @@ public partial class GameRoot
 
     private static Vector2 FigureDirection(DoorState door, int serial)
     {
-        Vector2 normal = door.Orientation == DoorOrientation.Horizontal ? Vector2.UnitX : Vector2.UnitY;
+        Vector2 along = door.Orientation == DoorOrientation.Horizontal ? Vector2.UnitX : Vector2.UnitY;
         // The serial's lowest bit chooses which side of the door the figure moves toward.
-        return (serial & 1) == 0 ? normal : -normal;
+        return (serial & 1) == 0 ? along : -along;
     }
 
     private static Vector2 FigurePosition(Vector2 anchor, Vector2 direction, float progress) =>
