@@ -13,9 +13,9 @@ public partial class GameRoot : Node3D
 {
     private void AddSealedPassage(DoorState door, Texture2D wallpaper, Texture2D wood)
     {
-        var halfWidth = HouseGeometry.SealedDoorHalfExtents(door);
+        var halfExtents = HouseGeometry.SealedDoorHalfExtents(door);
         var origin = new Vector3(door.Position.X, door.Floor * FloorHeight, door.Position.Y);
-        var size = new Vector3(halfWidth.X * 2f, 3.55f, halfWidth.Y * 2f);
+        var size = new Vector3(halfExtents.X * 2f, 3.55f, halfExtents.Y * 2f);
         var holder = new Node3D
         {
             Name = $"SealedPassage{door.Id}",
@@ -70,10 +70,10 @@ public partial class GameRoot : Node3D
             _thresholdPursuer?.Hide();
         // Visitor-style hauntings show only to the hider they target. A shelter intrusion also
         // needs that hider to be in the searched spot. Other kinds show to everyone.
-        var playerVisitorCanReachSpot = (haunting.Kind is not (HauntingKind.Breathing or HauntingKind.MirrorFigure or HauntingKind.PassingFigure or HauntingKind.ShelterSearch or HauntingKind.FalseFootsteps) ||
-                                         haunting.TargetActorId == localActor.Id && localActor.Team == Team.Hider) &&
-                                        (haunting.Kind != HauntingKind.ShelterSearch || localActor.HiddenSpotId == haunting.PropId);
-        if (!playerVisitorCanReachSpot)
+        var visibleToLocal = (haunting.Kind is not (HauntingKind.Breathing or HauntingKind.MirrorFigure or HauntingKind.PassingFigure or HauntingKind.ShelterSearch or HauntingKind.FalseFootsteps) ||
+                              haunting.TargetActorId == localActor.Id && localActor.Team == Team.Hider) &&
+                             (haunting.Kind != HauntingKind.ShelterSearch || localActor.HiddenSpotId == haunting.PropId);
+        if (!visibleToLocal)
         {
             _shelterFigure?.Hide();
             _hauntingSound?.Stop();
@@ -208,7 +208,7 @@ public partial class GameRoot : Node3D
 
         // Door pressure has a slow lean that rises from 2.54 s and settles by 4.1 s, plus damped
         // knocks at each pressure beat.
-        var noiseLure = 0.038f * SmoothRange(elapsed, 2.54f, 3.5f) * (1 - SmoothRange(elapsed, 3.55f, 4.1f));
+        var lean = 0.038f * SmoothRange(elapsed, 2.54f, 3.5f) * (1 - SmoothRange(elapsed, 3.55f, 4.1f));
         foreach (var beatStart in DoorPressureBeats)
         {
             var localTime = elapsed - beatStart;
@@ -217,9 +217,9 @@ public partial class GameRoot : Node3D
             if (localTime is < 0 or > 0.25f) continue;
             var envelope = MathF.Sin(localTime * 49) * MathF.Exp(-localTime * 14);
             // The beats at 2, 2.4 and 3.98 s are the heavy knocks, about 4 times the others.
-            noiseLure += envelope * (beatStart is 2f or 2.4f or 3.98f ? 0.093f : 0.023f);
+            lean += envelope * (beatStart is 2f or 2.4f or 3.98f ? 0.093f : 0.023f);
         }
-        return noiseLure * hingeDirection;
+        return lean * hingeDirection;
     }
 
     private void ShowShelterSearch(HauntingEventState haunting, HideSpotState shelter, ActorState local, float elapsed)
@@ -248,17 +248,17 @@ public partial class GameRoot : Node3D
         // Folding is the crouch toward the shutter. It peaks between 4.36 and 5.25 s and is back
         // to 0 by 6.21 s.
         var folding = SmoothRange(elapsed, 3.12f, 4.36f) * (1 - SmoothRange(elapsed, 5.25f, 6.21f));
-        var reassurance = shelter.InteractionPosition - haunting.Position;
-        var reassuringTime = ShelterVisitorTravel(elapsed);
-        var wallCheck = MathF.Sin(reassuringTime * reassurance.Length() * 2.7f) * (1 - folding);
+        var approach = shelter.InteractionPosition - haunting.Position;
+        var travel = ShelterVisitorTravel(elapsed);
+        var wallCheck = MathF.Sin(travel * approach.Length() * 2.7f) * (1 - folding);
         // The visitor faces from the haunting position toward the shelter, then turns 180° between
         // 5.38 and 6.21 s to walk back.
-        var reassuringHeading = MathF.Atan2(-reassurance.X, -reassurance.Y) +
-                                MathF.PI * SmoothRange(elapsed, 5.38f, 6.21f);
-        var standingDoorway = Vector2.Lerp(haunting.Position, shelter.InteractionPosition, reassuringTime);
-        _shelterFigure.Position = SpatialPosition(standingDoorway, haunting.Floor,
+        var heading = MathF.Atan2(-approach.X, -approach.Y) +
+                      MathF.PI * SmoothRange(elapsed, 5.38f, 6.21f);
+        var position = Vector2.Lerp(haunting.Position, shelter.InteractionPosition, travel);
+        _shelterFigure.Position = SpatialPosition(position, haunting.Floor,
             -0.22f * folding + MathF.Abs(wallCheck) * 0.018f);
-        _shelterFigure.Rotation = new Vector3(0.21f * folding, reassuringHeading, wallCheck * 0.01f);
+        _shelterFigure.Rotation = new Vector3(0.21f * folding, heading, wallCheck * 0.01f);
         _shelterFigure.Show();
         var rig = _shelterFigureRig;
         rig.Head.Position = new Vector3(0.06f * folding, 1.72f - 0.61f * folding, -0.02f - 0.47f * folding);
@@ -267,8 +267,7 @@ public partial class GameRoot : Node3D
         rig.RightArm.Position = new Vector3(0.24f, 1.48f - 0.44f * folding, -0.3f * folding);
         Pose(rig.Head, rig.HeadRest, -0.77f * folding, 0.14f * folding, 0.23f * folding);
         Pose(rig.Body, rig.BodyRest, -0.78f * folding, -0.12f * folding, -0.09f * folding);
-        var shutterCheck = 0.38f * folding + wallCheck * 0.31f;
-        Pose(rig.LeftArm, rig.LeftArmRest, shutterCheck, 0, -0.1f);
+        Pose(rig.LeftArm, rig.LeftArmRest, 0.38f * folding + wallCheck * 0.31f, 0, -0.1f);
         Pose(rig.RightArm, rig.RightArmRest, -0.54f * folding - wallCheck * 0.31f, 0, 0.1f);
         Pose(rig.LeftLeg, rig.LeftLegRest, 0.7f * folding - wallCheck * 0.38f, 0, 0);
         Pose(rig.RightLeg, rig.RightLegRest, -0.7f * folding + wallCheck * 0.38f, 0, 0);
