@@ -294,7 +294,7 @@ public partial class GameRoot
         var piece=AddPrimitive(parent,FineFaceDetail,position,material,scale,rotation);
         // Face details stop drawing past 9 units, fading over a 1-unit margin, and cast no
         // shadows. At that distance they are too small to matter.
-        piece.VisibilityRangeEnd=9f;piece.VisibilityRangeEndMargin=1f;
+        piece.VisibilityRangeEnd=HunterCloseDetailRange;piece.VisibilityRangeEndMargin=1f;
         piece.CastShadow=GeometryInstance3D.ShadowCastingSetting.Off;
         return piece;
     }

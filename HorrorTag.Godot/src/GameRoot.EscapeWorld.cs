@@ -16,7 +16,7 @@ public partial class GameRoot : Node3D
 			!candidate.Playing);
 		// Voices are created on demand up to eight; only once all eight exist and are playing does
 		// eviction come into play.
-		if (voice is null && _doorContactVoices.Count >= 8)
+		if (voice is null && _doorContactVoices.Count >= SpatialContactVoiceLimit)
 		{
 			if (!priority) return false;
 			// When every emitter is busy, a priority contact may steal the

@@ -72,7 +72,7 @@ public partial class GameRoot
         var instance = new MeshInstance3D { Name = panel.Name, Mesh = mesh, MaterialOverride = HunterGarmentFinish(new Color(tint), sway) };
         // A range end of 0 disables distance culling, so silhouette panels are always drawn. Other
         // panels fade out around 9 units, with a 1.15 margin.
-        instance.VisibilityRangeEnd = silhouette ? 0.0f : 9.0f;
+        instance.VisibilityRangeEnd = silhouette ? 0.0f : HunterCloseDetailRange;
         instance.VisibilityRangeEndMargin = silhouette ? 0.0f : 1.15f;
         instance.ExtraCullMargin = 0.045f;
         parent.AddChild(instance);

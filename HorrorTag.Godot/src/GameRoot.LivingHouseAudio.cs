@@ -112,7 +112,7 @@ public partial class GameRoot
             HauntingKind.PipeBurst => -1,
             HauntingKind.CupboardSlam => directedBeat == 2 ? 1 : -9,
             HauntingKind.GarageShutter => directedBeat == 3 ? 1 : directedBeat == 0 ? -13 : -5,
-            HauntingKind.ThresholdPursuit => directedBeat == 8 ? -11 : cueAt > 4.35f ? -2.5f : -4.4f,
+            HauntingKind.ThresholdPursuit => directedBeat == ThresholdPursuitChainBeat ? -11 : cueAt > 4.35f ? -2.5f : -4.4f,
             HauntingKind.PassageShift => passageWarning ? -7 - directedBeat : -14,
             _ => -11
         };
@@ -129,7 +129,7 @@ public partial class GameRoot
             HauntingKind.PipeBurst => 0.62f,
             HauntingKind.CupboardSlam => 1.03f,
             HauntingKind.GarageShutter => directedBeat == 3 ? 0.4f : 1.43f,
-            HauntingKind.ThresholdPursuit when directedBeat == 8 => 0.55f,
+            HauntingKind.ThresholdPursuit when directedBeat == ThresholdPursuitChainBeat => 0.55f,
             _ => 0.18f
         };
         float pitch = soundKind switch
@@ -140,7 +140,7 @@ public partial class GameRoot
             HauntingKind.DistantScream => 0.96f + ((haunting.Serial % 4) * 0.025f),
             HauntingKind.ShelterSearch => 0.86f + ((haunting.Serial + directedBeat * 2) % 5 * 0.05f),
             HauntingKind.CupboardSlam or HauntingKind.GarageShutter => 1f,
-            HauntingKind.ThresholdPursuit => directedBeat == 8 ? 0.73f : 0.87f + ((haunting.Serial + (directedBeat * 3)) % 5 * 0.039f),
+            HauntingKind.ThresholdPursuit => directedBeat == ThresholdPursuitChainBeat ? 0.73f : 0.87f + ((haunting.Serial + (directedBeat * 3)) % 5 * 0.039f),
             _ => 0.84f
         };
         // The distance loss is scaled down, while the occlusion loss counts in full except for the
