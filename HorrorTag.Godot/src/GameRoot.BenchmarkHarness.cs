@@ -58,15 +58,15 @@ public partial class GameRoot
         // Only ground rooms with a room directly above qualify. Of these, the one farthest from
         // its nearest landing is taken, so the sound is not heard through the stairs. First throws
         // if no room qualifies.
-        var nearest = state.House.Layout.Rooms.Where(room => room.Floor == stairs.LowerFloor &&
+        var farthest = state.House.Layout.Rooms.Where(room => room.Floor == stairs.LowerFloor &&
             HouseGeometry.FindRoom(state.House, stairs.UpperFloor, room.Center) != null)
             .OrderByDescending(room => landings.Min(landing => Vector2.DistanceSquared(room.Center, landing))).First();
         if (cue != ListeningCue.ThroughFloor)
-            return new ListeningPosition(state, nearest.Center, stairs.LowerFloor, nearest.Center + Vector2.UnitX * 1.25f,
+            return new ListeningPosition(state, farthest.Center, stairs.LowerFloor, farthest.Center + Vector2.UnitX * 1.25f,
                 stairs.LowerFloor);
         // The ear and source share the same X/Y and differ only by floor, so the sound must pass
         // through the floor.
-        return new ListeningPosition(state, nearest.Center, stairs.LowerFloor, nearest.Center, stairs.UpperFloor);
+        return new ListeningPosition(state, farthest.Center, stairs.LowerFloor, farthest.Center, stairs.UpperFloor);
     }
 
     static GameState ListeningWorld(HouseStyle style) => new()
@@ -130,7 +130,7 @@ public partial class GameRoot
 
     void BuildBenchmarkInterface(CanvasLayer layer)
     {
-        OnlineButton(_settingsPanel, "RUN BENCHMARK", new global::Godot.Vector2(554, 682), new global::Godot.Vector2(170, MotifSpaceBetweenPhrases), () => {
+        OnlineButton(_settingsPanel, "RUN BENCHMARK", new global::Godot.Vector2(554, 682), new global::Godot.Vector2(170, 30f), () => {
             CloseSettings();
             RunBenchmark(false);
         });
@@ -174,7 +174,7 @@ public partial class GameRoot
             BeginBenchmarkFullRound(scenario);
             return;
         }
-        var tagOut = scenario.Mode == MatchMode.Tag;
+        var tagMode = scenario.Mode == MatchMode.Tag;
         var observatory = scenario.Style == HouseStyle.Observatory;
         _simulation = new GameSimulation(new GameConfig
         {
@@ -197,7 +197,7 @@ public partial class GameRoot
             BenchmarkActorId(2), default);
         // The extras are actors 3 to 8: 3 to 6 are hiders and 7 and 8 are hunters. Their
         // archetypes cycle as index % 5, giving 3, 4, 0, 1, 2, 3.
-        if (tagOut) for (var index = 3; index <= 8; index++)
+        if (tagMode) for (var index = 3; index <= 8; index++)
             _simulation.AddActor($"Benchmark {index}", index <= 6 ? Team.Hider : Team.Haunted, true, AiDifficulty.Nightmare,
                 (HunterArchetype)(index % 5), BenchmarkActorId(index), default);
         var state = _simulation.State;
@@ -241,10 +241,10 @@ public partial class GameRoot
             _benchmarkStair = state.House.Staircases.Values.OrderBy(stair => stair.LowerFloor)
                 .ThenBy(stair => stair.Id).Last(stair => stair.LowerFloor == (observatory ? 1 : 0));
             hider.Floor = _benchmarkStair.LowerFloor;
-            hider.Position = _benchmarkStair.Landing(hider.Floor, ListeningTrialSeconds);
+            hider.Position = _benchmarkStair.Landing(hider.Floor, 3.3f);
             // Both actors face the upper landing. The hunter starts 2.8 units behind the hider on
             // the same floor.
-            var facing = Vector2.Normalize(_benchmarkStair.Landing(_benchmarkStair.UpperFloor, ListeningTrialSeconds) - hider.Position);
+            var facing = Vector2.Normalize(_benchmarkStair.Landing(_benchmarkStair.UpperFloor, 3.3f) - hider.Position);
             hider.Facing = facing;
             hunter.Position = hider.Position - facing * 2.8f;
             hunter.Floor = hider.Floor;
@@ -289,7 +289,7 @@ public partial class GameRoot
         }
         if (_benchmarkStair is { } stair)
         {
-            var landing = stair.Landing(_benchmarkTargetFloor, ListeningTrialSeconds);
+            var landing = stair.Landing(_benchmarkTargetFloor, 3.3f);
             // "Arrived" means within √0.20 ≈ 0.45 units of the target landing.
             if (local.Floor == _benchmarkTargetFloor && Vector2.DistanceSquared(local.Position, landing) < 0.20f)
             {
@@ -301,7 +301,7 @@ public partial class GameRoot
                     _benchmarkPendingEvents.Add(("Stair landing", state.Tick));
                 }
                 _benchmarkTargetFloor = local.Floor == stair.LowerFloor ? stair.UpperFloor : stair.LowerFloor;
-                landing = stair.Landing(_benchmarkTargetFloor, ListeningTrialSeconds);
+                landing = stair.Landing(_benchmarkTargetFloor, 3.3f);
             }
             // The same sign convention as the facing-to-yaw conversion points the camera at the
             // landing.
@@ -316,19 +316,19 @@ public partial class GameRoot
             // The target circles the anchor at radius 1.9, moving 0.055 rad per tick, about 114
             // ticks per lap. Movement stops within √0.19 ≈ 0.44 units.
             var angle = state.Tick * 0.055f;
-            var shepherd = ritual.AnchorPosition + new Vector2(MathF.Cos(angle), MathF.Sin(angle)) * 1.9f;
-            var rehearsal = shepherd - local.Position;
-            _yaw = MathF.Atan2(-rehearsal.X, -rehearsal.Y);
-            if (rehearsal.LengthSquared() > 0.19f) Input.ActionPress("move_up");
+            var target = ritual.AnchorPosition + new Vector2(MathF.Cos(angle), MathF.Sin(angle)) * 1.9f;
+            var toTarget = target - local.Position;
+            _yaw = MathF.Atan2(-toTarget.X, -toTarget.Y);
+            if (toTarget.LengthSquared() > 0.19f) Input.ActionPress("move_up");
             else Input.ActionRelease("move_up");
         }
     }
 
     IReadOnlyList<PlayerCommand> BenchmarkCommands(PlayerCommand localCommand, GameState state)
     {
-        if (_benchmarkSampling && _benchmarkRound is { } rounds)
+        if (_benchmarkSampling && _benchmarkRound is { } round)
         {
-            var driven = rounds.Drive(state, state.Actors[_localActorId], localCommand);
+            var driven = round.Drive(state, state.Actors[_localActorId], localCommand);
             // Near-zero aims are ignored so the yaw does not jump from Atan2 of a tiny vector.
             if (driven.Aim.LengthSquared() > 0.01f) _yaw = MathF.Atan2(-driven.Aim.X, -driven.Aim.Y);
             return [driven];

@@ -25,7 +25,7 @@ public partial class GameRoot : Node3D
             root,
             new CylinderMesh
             {
-                Height = ServiceLiftPlaqueDepth,
+                Height = 0.27f,
                 TopRadius = 0.023f,
                 BottomRadius = 0.023f,
                 RadialSegments = 10,
@@ -41,13 +41,13 @@ public partial class GameRoot : Node3D
             flamePosition,
             MakeMaterial(tint.Lightened(0.26f), 5.0f, null, 1.0f, 0.94f, 0.0f));
         // A camera-facing quad at the flame carries the radial glow texture.
-        var clipMode = new MeshInstance3D
+        var glow = new MeshInstance3D
         {
             Position = flamePosition,
             Mesh = new QuadMesh { Size = new Vector2(0.8f, 0.8f) },
             CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
         };
-        var clipMaterial = new StandardMaterial3D
+        var glowMaterial = new StandardMaterial3D
         {
             ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded,
             Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
@@ -55,8 +55,8 @@ public partial class GameRoot : Node3D
         };
         var gradient = new GradientTexture2D
         {
-            Width = MaxVisibleSprintTracks,
-            Height = MaxVisibleSprintTracks,
+            Width = 48,
+            Height = 48,
             Fill = GradientTexture2D.FillEnum.Radial,
             FillFrom = new Vector2(0.5f, 0.5f),
             FillTo = new Vector2(1.0f, 0.5f),
@@ -72,9 +72,9 @@ public partial class GameRoot : Node3D
             tint with { A = 0.0f },
         ];
         gradient.Gradient = stepStops;
-        clipMaterial.AlbedoTexture = gradient;
-        clipMode.MaterialOverride = clipMaterial;
-        root.AddChild(clipMode);
+        glowMaterial.AlbedoTexture = gradient;
+        glow.MaterialOverride = glowMaterial;
+        root.AddChild(glow);
         // The light fades out over 15 to 20 m to limit distant shadowed lights.
         var light = new OmniLight3D
         {
@@ -89,7 +89,7 @@ public partial class GameRoot : Node3D
             DistanceFadeLength = 5.0f,
         };
         root.AddChild(light);
-        return new FlareVisual(flare, root, light, clipMode);
+        return new FlareVisual(flare, root, light, glow);
     }
 
     /// <summary>
@@ -181,8 +181,8 @@ public partial class GameRoot : Node3D
 
     private void OpenFloorSlabs(FloorCell cell)
     {
-        if (_floorSlabs.TryGetValue(cell.Floor, out var floor))
-            AddSlabCutout(floor, cell, "FloorOpening");
+        if (_floorSlabs.TryGetValue(cell.Floor, out var floorSlab))
+            AddSlabCutout(floorSlab, cell, "FloorOpening");
         // The hole also has to go through the ceiling of the storey below, which is keyed by floor
         // - 1. Either slab may be absent, for example on the lowest floor.
         if (_ceilingSlabs.TryGetValue(cell.Floor - 1, out var ceiling))
@@ -312,10 +312,10 @@ public partial class GameRoot : Node3D
     {
         // Stage progress is clamped so out-of-range values cannot overshoot the poses.
         var progress = Math.Clamp(collapse.StageProgress, 0.0f, 1.0f);
-        var waitingForPlayer = collapse.Stage is FloorCollapseStage.Bending or FloorCollapseStage.Cracking;
+        var stillClosed = collapse.Stage is FloorCollapseStage.Bending or FloorCollapseStage.Cracking;
         // The black opening stays hidden while the floor only sags or cracks, and shows from
         // Breaking onward.
-        visual.Opening.Visible = !waitingForPlayer;
+        visual.Opening.Visible = !stillClosed;
         // After FreeFloorCollapseTransients the board, crack and debris nodes are queued for
         // deletion and must not be touched, so only the opening is updated.
         if (visual.TransientsFreed)
@@ -334,12 +334,12 @@ public partial class GameRoot : Node3D
             if (collapse.Stage == FloorCollapseStage.Bending)
             {
                 board.Position += Vector3.Down * (0.035f + progress * 0.075f);
-                board.Rotation = new Vector3(0.0f, 0.0f, side * progress * ScareBlackoutBlend);
+                board.Rotation = new Vector3(0.0f, 0.0f, side * progress * 0.055f);
             }
             else if (collapse.Stage == FloorCollapseStage.Cracking)
             {
                 board.Position += Vector3.Down * (0.11f + progress * 0.04f);
-                board.Rotation = new Vector3(side * progress * 0.035f, 0.0f, side * (ScareBlackoutBlend + progress * 0.07f));
+                board.Rotation = new Vector3(side * progress * 0.035f, 0.0f, side * (0.055f + progress * 0.07f));
             }
             else if (collapse.Stage == FloorCollapseStage.Breaking)
             {
@@ -372,13 +372,13 @@ public partial class GameRoot : Node3D
             // 2.39996 rad is the golden angle, which spreads the ten debris pieces evenly around
             // the hole without lining them up.
             var angle = index * 2.39996f;
-            var opening = collapse.Stage == FloorCollapseStage.Breaking;
-            var radius = (opening ? 0.35f : 0.12f) + progress * (opening ? 0.82f : 0.28f);
+            var breaking = collapse.Stage == FloorCollapseStage.Breaking;
+            var radius = (breaking ? 0.35f : 0.12f) + progress * (breaking ? 0.82f : 0.28f);
             // During Breaking the height rises and then falls with progress squared, giving a short
             // arc downward into the hole.
             debris.Position = new Vector3(
                 Mathf.Cos(angle) * radius,
-                0.12f + (opening ? progress * WraithLandingPoseSeconds - progress * progress * 1.45f : progress * 0.2f),
+                0.12f + (breaking ? progress * 0.42f - progress * progress * 1.45f : progress * 0.2f),
                 Mathf.Sin(angle) * radius);
             debris.Rotation = new Vector3(angle * progress, angle, -angle * progress * 0.7f);
             // Odd indices are dust, which swells as it spreads. Even indices are splinters, which
@@ -400,7 +400,7 @@ public partial class GameRoot : Node3D
         visual.Sound.Stream = stage == FloorCollapseStage.Breaking ? _thunderSound!.Stream : _creakSound!.Stream;
         visual.Sound.PitchScale = stage switch
         {
-            FloorCollapseStage.Bending => TagReactionSeconds,
+            FloorCollapseStage.Bending => 0.62f,
             FloorCollapseStage.Cracking => 1.18f,
             _ => 0.74f,
         };
@@ -431,7 +431,7 @@ public partial class GameRoot : Node3D
             var phase = now * 0.045f;
             // Sway grows with fall progress, from 0.018 up to 0.073 at the bottom. _cameraShake
             // scales every offset, so zero removes the wobble but keeps the downward dip.
-            var scale = (0.018f + progress * ScareBlackoutBlend) * _cameraShake;
+            var scale = (0.018f + progress * 0.055f) * _cameraShake;
             return (new Vector3(
                 Mathf.Sin(phase) * scale,
                 -Mathf.Sin(progress * Mathf.Pi) * 0.14f,
