@@ -211,8 +211,7 @@ public partial class GameRoot
         {
             _dossierMap.AddItem(MapName(style), (byte)style);
         }
-        // The dossier map is preselected by the item whose id is 6. Ids here are HouseStyle byte
-        // values.
+        // The dossier map is preselected on the Observatory. Ids here are HouseStyle byte values.
         _dossierMap.Select(_dossierMap.GetItemIndex((byte)HouseStyle.Observatory));
         _dossierMap.ItemSelected += _ => RefreshDossier();
         _caseBriefing = OnlineText(dossierPanel, "", new Vector2(27f, 135f), new Vector2(573f, 65f), 18);
