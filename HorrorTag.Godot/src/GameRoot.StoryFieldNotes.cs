@@ -51,7 +51,7 @@ public partial class GameRoot
         using var file = new ConfigFile();
         // A file in an unknown version is skipped here, and the save path then refuses to
         // overwrite it.
-        if (file.Load(StoryEvidenceSettings) == Error.Ok && file.GetValue("dossier", "version", 0).AsInt32() == 1)
+        if (file.Load(StoryEvidenceSettings) == Error.Ok && file.GetValue("dossier", "version", 0).AsInt32() == StoryEvidenceVersion)
             _storyEvidence.UnionWith(ReadStoryEvidence(file));
     }
 
