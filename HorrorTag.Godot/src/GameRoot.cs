@@ -1387,7 +1387,6 @@ void fragment() {
     private bool _muteAllVoices;
     private int _voiceGeneration;
 
-    private const float SpectatorScareSeconds = 1.05f;
     private readonly Dictionary<Guid, VoodooDollVisual> _voodooDolls = [];
     private Guid? _voodooFollow;
     private Guid? _queuedSpectatorScare;
@@ -1437,7 +1436,7 @@ void fragment() {
         new("coat", 13, "Night Porter Coat", 38),
         new("hunter", 0, "Classic"),
         new("hunter", 1, "Rust Chains", 40),
-        new("hunter", 2, "Funeral Shroud", 48),
+        new("hunter", 2, "Funeral Shroud", MaxVisibleSprintTracks),
         new("hunter", 3, "Brass Mourning Mask", 52),
         new("hunter", 4, "Iron Cage", 54),
         new("hunter", 5, "Cinder Cowl", 56),
