@@ -102,7 +102,7 @@ public static class PracticalScareRules
             }
             if (hatch is not null) break;
         }
-        return new(hatch, phone, upperHatch);
+        return new(phone, hatch, upperHatch);
     }
     private static int ServiceRoom(MansionRoom room) => room.Kind switch
     {

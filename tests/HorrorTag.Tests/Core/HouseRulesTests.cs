@@ -51,6 +51,14 @@ public class HouseRulesTests
     }
 
     [Fact]
+    public void The_service_phone_hangs_right_below_the_upper_dumbwaiter_hatch()
+    {
+        var fixtures = HouseFactory.Create(new GameConfig { ProceduralHouses = true, Seed = 404 }).Layout!.PracticalFixtures;
+        var (phone, upper) = (fixtures.Phone!.Value, fixtures.UpperHatch!.Value);
+        Assert.Equal((phone.Floor + 1, phone.Position), (upper.Floor, upper.Position));
+    }
+
+    [Fact]
     public void A_wraith_hunter_clings_to_the_hallway_wall_he_walks_up_to()
     {
         var sim = new GameSimulation(new GameConfig { ProceduralHouses = true, Seed = 7, HidingTimeSeconds = 1f });
