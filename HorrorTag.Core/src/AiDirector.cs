@@ -48,9 +48,9 @@ public sealed partial class AiDirector
     {
         if (!_caseBotOrders.TryGetValue(actor.Id, out var order)) return null;
         // Any broken precondition (wrong phase, expired order, owner gone, now a bot, not a
-        // survivor or unable to act, or the bot in danger) falls back to Idle instead of null, so
-        // Decide returns here and skips the normal survivor logic for this tick.
-        if (state.ObservatoryCase is null || state.Phase != RoundPhase.Hunting || !actor.IsBot || actor.Team != Team.Hider || order.UntilTick <= state.Tick || !state.Actors.TryGetValue(order.OwnerId, out var owner) || owner.IsBot || owner.Team != Team.Hider || !owner.CanAct || CaseBotOrderRules.IsInDanger(state, actor)) return Idle(state, actor);
+        // survivor or unable to act, or the bot in danger) ends the order, and null hands the bot
+        // back to the normal survivor logic.
+        if (state.ObservatoryCase is null || state.Phase != RoundPhase.Hunting || !actor.IsBot || actor.Team != Team.Hider || order.UntilTick <= state.Tick || !state.Actors.TryGetValue(order.OwnerId, out var owner) || owner.IsBot || owner.Team != Team.Hider || !owner.CanAct || CaseBotOrderRules.IsInDanger(state, actor)) { _caseBotOrders.Remove(actor.Id); return null; }
         if (order.Station is { } station)
         {
             // A station already used or no longer available ends the order's effect, but the order

@@ -165,5 +165,12 @@ public class SoloMatchTests
         Assert.Equal("Mara will follow you.", Order(TeamworkAction.BotFollow));
         Assert.Equal("Mara will hold here.", Order(TeamworkAction.BotHold));
         Assert.StartsWith("Mara will operate ", Order(TeamworkAction.BotInteract));
+
+        // A fright ends a hold order, and Mara goes back to her own plans.
+        Order(TeamworkAction.BotHold);
+        var anchor = mara.Position;
+        mara.Condition = ActorCondition.Frightened;
+        for (var tick = 0; tick < simulation.Config.TickRate && mara.Position == anchor; tick++) Step(simulation, local);
+        Assert.NotEqual(anchor, mara.Position);
     }
 }
